@@ -1,0 +1,14 @@
+namespace ElraTro.Desktop.Core.Updates;
+
+/// <summary>
+/// Sha256 is optional; null means no hash came with the result.
+/// </summary>
+public record UpdateCheckResult(
+    bool IsUpdateAvailable,
+    string CurrentVersion,
+    string LatestVersion,
+    string ReleaseNotes,
+    DateTime? ReleaseDate,
+    string InstallerPathOrUrl,
+    bool IsLocalFile,
+    string? Sha256 = null);

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using BranoRel.Domain.Models;
+
+namespace ElraTro.Desktop.Client.Models;
+
+/// <summary>
+/// Pull again from NextServerSequence while HasMore is true; an empty Envelopes list can still come
+/// back.
+/// </summary>
+public record SyncPullResponse(
+    IReadOnlyList<SyncEnvelope> Envelopes,
+    long NextServerSequence,
+    bool HasMore);

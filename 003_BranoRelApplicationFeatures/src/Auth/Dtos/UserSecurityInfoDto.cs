@@ -1,0 +1,3 @@
+namespace BranoRel.Application.Features.Auth.Dtos;
+
+public record UserSecurityInfoDto(bool Found, string? FullName, bool HasSecurityQuestion, string? SecurityQuestion, string? Message = null);

@@ -1,0 +1,7 @@
+using BranoRel.Application.Common.Interfaces;
+
+namespace BranoRel.Application.Features.BranchSync.Commands;
+
+/// <summary>Pulls a branch's locally-entered vouchers down to the hub.</summary>
+public record ConsolidateBranchVouchersCommand(Guid CompanyId, Guid BranchId)
+    : IRequest<BranchConsolidationSummaryDto>, ICompanyScopedRequest;

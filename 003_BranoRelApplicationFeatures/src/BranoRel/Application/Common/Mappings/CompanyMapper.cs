@@ -1,0 +1,19 @@
+using BranoRel.Application.Features.Companies.Dtos;
+using BranoRel.Domain.Entities.Accounting;
+using Riok.Mapperly.Abstractions;
+
+namespace BranoRel.Application.Common.Mappings;
+
+/// <summary>
+/// Mapper for Company entities (no reflection).
+/// Generated as plain C# at build time by Mapperly.
+/// </summary>
+[Mapper]
+public partial class CompanyMapper : ICompanyMapper
+{
+    /// <summary>
+    /// Mapperly fills in this partial method at build time, so the mapping's behavior follows the
+    /// properties of the entity and the DTO.
+    /// </summary>
+    public partial CompanyDto ToDto(Company company);
+}

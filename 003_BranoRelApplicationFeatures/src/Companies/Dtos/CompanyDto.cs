@@ -1,0 +1,83 @@
+namespace BranoRel.Application.Features.Companies.Dtos;
+
+using BranoRel.Domain.Entities.Accounting;
+
+/// <summary>
+/// Positional record: construction and deconstruction both follow this parameter order, and long
+/// runs share a type (string?, bool, decimal), so swapping two neighbours still compiles but
+/// silently moves values between fields. Equality is by value across every member, including the
+/// credential and decimal fields. IsGroup is the only parameter with a default, so it must stay
+/// last, and callers that omit it get false. GstFilingEnvironment is the domain enum itself, not a
+/// string copy.
+/// </summary>
+public record CompanyDto(
+    Guid Id,
+    string Name,
+    string MailingName,
+    string? Address,
+    string? State,
+    string Country,
+    string? PinCode,
+    string? PhoneNumber,
+    string? Email,
+    string? Gstin,
+    string? Pan,
+    string? Tan,
+    string? Cin,
+    string BaseCurrencySymbol,
+    string BaseCurrencyCode,
+    DateOnly BooksBeginningFrom,
+    DateOnly CurrentFinancialYearFrom,
+    bool IsGstEnabled,
+    bool IsTdsEnabled,
+    bool IsTcsEnabled,
+    bool IsPayrollEnabled,
+    bool IsCostCentresEnabled,
+    bool IsBatchTrackingEnabled,
+    bool IsMultiCurrencyEnabled,
+    bool IsActive,
+    string? LogoPath,
+    string? GstFilingFrequency,
+    bool IsEInvoiceApplicable,
+    bool IsEWayBillApplicable,
+    string? GspProviderName,
+    string? GspApiKey,
+    GstFilingEnvironment GstFilingEnvironment,
+    string? GspApiSecret,
+    string? EInvoiceUsername,
+    string? EInvoicePassword,
+    string? EWayBillUsername,
+    string? EWayBillPassword,
+    string? GstrPortalUsername,
+    string? BankName,
+    string? BankAccountNumber,
+    string? BankIfsc,
+    string? BankBranch,
+    string? UpiId,
+    string? UpiPayeeName,
+    string? PosPrintProfile,
+    string? SalesPrintProfile,
+    string? SmsProviderName,
+    string? SmsApiKey,
+    string? SmsSenderId,
+    string? WhatsappProviderName,
+    string? WhatsappApiKey,
+    string? WhatsappPhoneNumberId,
+    bool WhatsappNotificationsEnabled,
+    string? PaymentGatewayProviderName,
+    string? PaymentGatewayKeyId,
+    string? PaymentGatewayKeySecret,
+    string? PaymentGatewayWebhookSecret,
+    bool AutoPrintOnPaymentApproval,
+    bool RestrictSaleBelowDpPrice,
+    bool RestrictSaleOnInsufficientStock,
+    decimal EWayBillThreshold,
+    bool RequireDispatchDetailsBeforeSave,
+    bool EnableCashierShiftAndDayClose,
+    bool RequireOpeningFloat,
+    bool RequireBlindCountOnShiftClose,
+    bool AllowBillingOnlyInOpenShift,
+    decimal DefaultOpeningFloat,
+    decimal MaxAllowedCashDifference,
+    bool IsGroup = false
+);

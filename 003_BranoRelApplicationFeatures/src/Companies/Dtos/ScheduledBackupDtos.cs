@@ -1,0 +1,10 @@
+namespace BranoRel.Application.Features.Companies.Dtos;
+
+public record ScheduledBackupConfigDto(bool IsEnabled, string BackupTime, int RetentionDays);
+
+/// <summary>
+/// The backup password is only sent on update; the read model never returns it.
+/// </summary>
+public record UpdateScheduledBackupConfigDto(bool IsEnabled, string BackupTime, string? BackupPassword, int RetentionDays);
+
+public record BackupHistoryDto(int Id, DateTime BackupDate, string BackupType, string FilePath, string? Status, long FileSize, string? ErrorMessage);

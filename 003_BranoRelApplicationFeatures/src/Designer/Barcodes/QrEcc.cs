@@ -1,0 +1,4 @@
+namespace BranoRel.Application.Features.Designer.Barcodes;
+
+/// <summary>QR error-correction level.</summary>
+public enum QrEcc { Low, Medium, Quartile, High }

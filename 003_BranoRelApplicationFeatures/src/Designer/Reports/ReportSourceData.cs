@@ -1,0 +1,620 @@
+using System.Globalization;
+using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Features.Reporting;
+using BranoRel.Application.Features.Reporting.BalanceSheet;
+using BranoRel.Application.Features.Reporting.Stock;
+using BranoRel.Application.Features.Reporting.TrialBalance;
+using BranoRel.Domain.Enums;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+
+namespace BranoRel.Application.Features.Designer.Reports;
+
+/// <summary>
+/// The catalogue of data sources a Report Designer report can be built from, and the
+/// loader that materialises one source's rows for a company and period.
+///
+/// Sources have five shapes, all exposed as flat dictionaries keyed by field key so a
+/// report of any source runs through the same two engines (web / Android):
+///   - <b>vouchers</b>    — one row per posted voucher in the period (receivables,
+///                          payables, cash/bank, GST);
+///   - <b>itemLines</b>   — one row per item line of every posted voucher in the period
+///                          (sales/purchase by item, GST-by-item, top items);
+///   - <b>ledgerLines</b> — one row per ledger line of every posted voucher in the period
+///                          (expense, income or party analysis by month);
+///   - <b>ledgers</b>     — one row per ledger with period movements and the balance as at
+///                          the period end (Day Book, ledger reports, receivables);
+///   - <b>stockItems</b>  — one row per stock item with the period's movement (Stock
+///                          Summary, Low Stock, Inventory Valuation).
+/// Field keys are PascalCase; <see cref="ReportFieldDto.Format"/> marks amount, quantity,
+/// percentage and date fields for the two renderers.
+/// </summary>
+public sealed partial class ReportSourceData
+{
+    /// <summary>
+    /// Safety cap on rows read per source. Vouchers / item lines / ledger lines run over a
+    /// date range, so their row count is bounded by the period size; the cap protects the
+    /// worst case (a multi-year period on a busy company) from reading unbounded.
+    /// </summary>
+    public const int MaxSourceRows = 200_000;
+
+    readonly IApplicationDbContext _db;
+    readonly ISender _sender;
+
+    public ReportSourceData(IApplicationDbContext db, ISender sender)
+    {
+        _db = db;
+        _sender = sender;
+    }
+
+    /// <summary>
+    /// These period columns come first in every date-range source that concatenates them, and
+    /// AddPeriod must fill each of their keys.
+    /// </summary>
+    static readonly IReadOnlyList<ReportFieldDto> PeriodFields =
+    [
+        F("Date", "Date", "Voucher", "date"),
+        F("MonthKey", "Month (2026-04)", "Period", "text"),
+        F("Month", "Month (Apr 2026)", "Period", "text"),
+        F("Year", "Year", "Period", "number"),
+        F("FinancialYear", "Financial year (2026-27)", "Period", "text"),
+        F("Quarter", "Quarter (Q1 Apr-Jun)", "Period", "text"),
+        F("Weekday", "Day of week", "Period", "text"),
+    ];
+
+    static readonly IReadOnlyList<ReportFieldDto> VoucherFields =
+        PeriodFields.Concat(
+        [
+            F("Number", "Voucher no.", "Voucher", "text"),
+            F("Type", "Voucher type", "Voucher", "text"),
+            F("Category", "Voucher category", "Voucher", "text"),
+            F("Reference", "Reference", "Voucher", "text"),
+            F("Narration", "Narration", "Voucher", "text"),
+            F("Party", "Party", "Party", "text"),
+            F("PartyGSTIN", "Party GSTIN", "Party", "text"),
+            F("PartyState", "Party state", "Party", "text"),
+            F("Interstate", "Interstate (IGST)", "Party", "text"),
+            F("PartyGroup", "Party group", "Party", "text"),
+            F("Salesman", "Salesman", "Party", "text"),
+            F("Route", "Route", "Party", "text"),
+            F("CreditDays", "Credit days", "Party", "number"),
+            F("DueDate", "Due date", "Party", "date"),
+            F("Cashier", "Cashier", "Voucher", "text"),
+            F("Vehicle", "Vehicle no.", "Voucher", "text"),
+            F("Items", "Number of item lines", "Amounts", "number"),
+            F("Qty", "Total quantity", "Amounts", "qty"),
+            F("Gross", "Gross value (qty x rate)", "Amounts", "money"),
+            F("ItemDiscount", "Item discount", "Amounts", "money"),
+            F("BillDiscount", "Bill discount (discount ledger)", "Amounts", "money"),
+            F("Discount", "Total discount", "Amounts", "money"),
+            F("Taxable", "Taxable value", "Amounts", "money"),
+            F("CGST", "CGST", "Amounts", "money"),
+            F("SGST", "SGST", "Amounts", "money"),
+            F("IGST", "IGST", "Amounts", "money"),
+            F("Cess", "Cess", "Amounts", "money"),
+            F("Tax", "Total tax", "Amounts", "money"),
+            F("OtherCharges", "Other charges (freight, packing, TCS ...)", "Amounts", "money"),
+            F("TdsTcs", "TDS / TCS", "Amounts", "money"),
+            F("RoundOff", "Round off", "Amounts", "money"),
+            F("Amount", "Voucher amount", "Amounts", "money"),
+        ]).ToList();
+
+    static readonly IReadOnlyList<ReportFieldDto> ItemLineFields =
+        PeriodFields.Concat(
+        [
+            F("Number", "Voucher no.", "Voucher", "text"),
+            F("Type", "Voucher type", "Voucher", "text"),
+            F("Category", "Voucher category", "Voucher", "text"),
+            F("Reference", "Reference", "Voucher", "text"),
+            F("Party", "Party", "Party", "text"),
+            F("PartyGSTIN", "Party GSTIN", "Party", "text"),
+            F("PartyState", "Party state", "Party", "text"),
+            F("Salesman", "Salesman", "Party", "text"),
+            F("Route", "Route", "Party", "text"),
+            F("Item", "Item", "Item", "text"),
+            F("ItemCode", "Item code", "Item", "text"),
+            F("ItemGroup", "Item group", "Item", "text"),
+            F("ItemCategory", "Item category", "Item", "text"),
+            F("HSN", "HSN / SAC", "Item", "text"),
+            F("Unit", "Unit", "Item", "text"),
+            F("Direction", "Inward / Outward", "Item", "text"),
+            F("IsFree", "Free quantity line", "Item", "text"),
+            F("LineNarration", "Line narration", "Item", "text"),
+            F("Qty", "Quantity", "Amounts", "qty"),
+            F("Rate", "Rate", "Amounts", "money"),
+            F("Gross", "Gross (qty x rate)", "Amounts", "money"),
+            F("DiscountPercent", "Discount %", "Amounts", "percent"),
+            F("Discount", "Discount", "Amounts", "money"),
+            F("NetRate", "Rate after discount", "Amounts", "money"),
+            F("Amount", "Amount (taxable)", "Amounts", "money"),
+            F("GSTPercent", "GST %", "Amounts", "percent"),
+            F("Tax", "GST amount", "Amounts", "money"),
+            F("AmountWithTax", "Amount incl. GST", "Amounts", "money"),
+            F("MRP", "MRP", "Item", "money"),
+            F("SalesRate", "Item selling price", "Item", "money"),
+            F("PurchaseRate", "Item purchase price", "Item", "money"),
+        ]).ToList();
+
+    static readonly IReadOnlyList<ReportFieldDto> LedgerFields =
+    [
+        F("Ledger", "Ledger", "Ledger", "text"),
+        F("Group", "Group", "Ledger", "text"),
+        F("GSTIN", "GSTIN", "Ledger", "text"),
+        F("State", "State", "Ledger", "text"),
+        F("Phone", "Phone", "Ledger", "text"),
+        F("CreditLimit", "Credit limit", "Ledger", "money"),
+        F("CreditDays", "Credit days", "Ledger", "number"),
+        F("Alias", "Alias", "Ledger", "text"),
+        F("PAN", "PAN", "Ledger", "text"),
+        F("Email", "E-mail", "Ledger", "text"),
+        F("Address", "Address", "Ledger", "text"),
+        F("PinCode", "PIN code", "Ledger", "text"),
+        F("ContactPerson", "Contact person", "Ledger", "text"),
+        F("Salesman", "Salesman", "Ledger", "text"),
+        F("Route", "Route", "Ledger", "text"),
+        F("Opening", "Opening (Dr +, Cr -)", "Balances", "money"),
+        F("Debit", "Debits in period", "Balances", "money"),
+        F("Credit", "Credits in period", "Balances", "money"),
+        F("Closing", "Closing (Dr +, Cr -)", "Balances", "money"),
+        F("ClosingDebit", "Closing debit", "Balances", "money"),
+        F("ClosingCredit", "Closing credit", "Balances", "money"),
+        F("Balance", "Closing balance (amount)", "Balances", "money"),
+        F("DrCr", "Dr / Cr", "Balances", "text"),
+    ];
+
+    static readonly IReadOnlyList<ReportFieldDto> StockFields =
+    [
+        F("Item", "Item", "Item", "text"),
+        F("ItemCode", "Item code", "Item", "text"),
+        F("ItemGroup", "Item group", "Item", "text"),
+        F("ItemCategory", "Item category", "Item", "text"),
+        F("Unit", "Unit", "Item", "text"),
+        F("HSN", "HSN / SAC", "Item", "text"),
+        F("GSTPercent", "GST %", "Item", "percent"),
+        F("SalesRate", "Selling price", "Item", "money"),
+        F("PurchaseRate", "Purchase price", "Item", "money"),
+        F("MRP", "MRP", "Item", "money"),
+        F("ReorderLevel", "Reorder level", "Item", "qty"),
+        F("Alias", "Alias", "Item", "text"),
+        F("Barcode", "Barcode", "Item", "text"),
+        F("Description", "Description", "Item", "text"),
+        F("OpeningQty", "Opening quantity", "Stock", "qty"),
+        F("OpeningValue", "Opening value", "Stock", "money"),
+        F("InwardQty", "Inward quantity", "Stock", "qty"),
+        F("InwardValue", "Inward value", "Stock", "money"),
+        F("OutwardQty", "Outward quantity", "Stock", "qty"),
+        F("OutwardValue", "Outward value", "Stock", "money"),
+        F("ClosingQty", "Closing quantity", "Stock", "qty"),
+        F("ClosingValue", "Closing value", "Stock", "money"),
+        F("ClosingRate", "Closing rate (value / qty)", "Stock", "money"),
+        F("BelowReorder", "Below reorder level", "Stock", "text"),
+    ];
+
+    static readonly IReadOnlyList<ReportFieldDto> LedgerLineFields =
+        PeriodFields.Concat(
+        [
+            F("Number", "Voucher no.", "Voucher", "text"),
+            F("Type", "Voucher type", "Voucher", "text"),
+            F("Category", "Voucher category", "Voucher", "text"),
+            F("Reference", "Reference", "Voucher", "text"),
+            F("Narration", "Narration", "Voucher", "text"),
+            F("Party", "Voucher party", "Voucher", "text"),
+            F("Ledger", "Ledger", "Ledger", "text"),
+            F("Group", "Group", "Ledger", "text"),
+            F("LineNarration", "Line narration", "Ledger", "text"),
+            F("DrCr", "Dr / Cr", "Amounts", "text"),
+            F("Debit", "Debit", "Amounts", "money"),
+            F("Credit", "Credit", "Amounts", "money"),
+            F("Amount", "Amount (Dr +, Cr -)", "Amounts", "money"),
+        ]).ToList();
+
+    /// <summary>The report sources the designer offers (wire shape — field lists, no rows).</summary>
+    public static IReadOnlyList<ReportSourceDto> Catalog() =>
+    [
+        new("vouchers", "Vouchers (bills and entries)",
+            "One row per posted voucher in the period: party, taxable value, CGST / SGST / IGST, total.",
+            VoucherFields, IsRange: true),
+        new("itemLines", "Item lines (sales and purchases by item)",
+            "One row per item line of every posted voucher in the period: item, group, HSN, quantity, rate, amount, tax.",
+            ItemLineFields, IsRange: true),
+        new("ledgerLines", "Ledger postings (every Dr / Cr line)",
+            "One row per ledger line of every posted voucher in the period: ledger, group, debit, credit - for expense, income or party analysis by month.",
+            LedgerLineFields, IsRange: true),
+        new("ledgers", "Ledger balances",
+            "One row per ledger: opening, debits and credits in the period, closing balance (as in the Trial Balance).",
+            LedgerFields, IsRange: true),
+        new("stockItems", "Stock items",
+            "One row per stock item: opening, inward, outward and closing quantity and value in the period (as in Stock Movement).",
+            StockFields, IsRange: true),
+    ];
+
+    /// <summary>Returns the field set of a named source; throws on an unknown one.</summary>
+    public static IReadOnlyList<ReportFieldDto> FieldsOf(string source)
+    {
+        // The source key is matched ignoring case here.
+        return Catalog().FirstOrDefault(s => s.Key.Equals(source, StringComparison.OrdinalIgnoreCase))?.Fields
+            ?? throw new ReportDesignException($"Unknown report source \"{source}\".");
+    }
+
+    /// <summary>
+    /// Every field takes its default format from its type, so changing a type also changes how the
+    /// field is displayed.
+    /// </summary>
+    static ReportFieldDto F(string key, string label, string group, string type) =>
+        new(key, label, group, type, DefaultFormat(type));
+
+    /// <summary>
+    /// "money" maps to the "IN" marker, which the renderers read as the Indian amount style. Text
+    /// and any unknown type get no default format (null).
+    /// </summary>
+    public static string? DefaultFormat(string type) => type switch
+    {
+        "money" => "IN",
+        "qty" => "0.###",
+        "percent" => "0.##",
+        "date" => "dd-MM-yyyy",
+        "number" => "0.##",
+        _ => null,
+    };
+
+    /// <summary>Loads one source's rows for a company and period.</summary>
+    public async Task<List<Dictionary<string, object?>>> LoadAsync(
+        string source, Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
+    {
+        // Unlike FieldsOf, this switch matches source keys with exact case.
+        return source switch
+        {
+            "vouchers" => await VouchersAsync(companyId, fromDate, toDate, ct),
+            "itemLines" => await ItemLinesAsync(companyId, fromDate, toDate, ct),
+            "ledgerLines" => await LedgerLinesAsync(companyId, fromDate, toDate, ct),
+            "ledgers" => await LedgersAsync(companyId, fromDate, toDate, ct),
+            "stockItems" => await StockAsync(companyId, fromDate, toDate, ct),
+            _ => throw new ReportDesignException($"Unknown report source \"{source}\".")
+        };
+    }
+
+    /// <summary>The period columns (dates, months, years, quarters) shared by the date-range sources.</summary>
+    static void AddPeriod(Dictionary<string, object?> r, DateOnly d)
+    {
+        r["Date"] = d;
+        // Invariant culture keeps month names and digits the same on every server locale.
+        // "yyyy-MM" also sorts chronologically as text.
+        r["MonthKey"] = d.ToString("yyyy-MM", CultureInfo.InvariantCulture);
+        r["Month"] = d.ToString("MMM yyyy", CultureInfo.InvariantCulture);
+        // The year is boxed as decimal, like the other numeric columns, so the "0.##" number
+        // format applies to it.
+        r["Year"] = (decimal)d.Year;
+        // Indian financial years run April to March, so January to March belong to the year that
+        // began the previous April. For example, 15-Feb-2027 gives fyStart 2026, and 10-May-2026
+        // also gives 2026.
+        var fyStart = d.Month >= 4 ? d.Year : d.Year - 1;
+        // Only the last two digits of the end year are shown, zero-padded. For example, 2026 gives
+        // "2026-27" and 2099 gives "2099-00".
+        r["FinancialYear"] = $"{fyStart}-{(fyStart + 1) % 100:00}";
+        // Quarters follow the April-to-March financial year, so Q1 is April to June and January to
+        // March fall into Q4.
+        r["Quarter"] = d.Month switch
+        {
+            >= 4 and <= 6 => "Q1 Apr-Jun",
+            >= 7 and <= 9 => "Q2 Jul-Sep",
+            >= 10 and <= 12 => "Q3 Oct-Dec",
+            _ => "Q4 Jan-Mar",
+        };
+        // DayOfWeek.ToString() gives English names such as "Monday" whatever the culture.
+        r["Weekday"] = d.DayOfWeek.ToString();
+    }
+
+    /// <summary>
+    /// Keys are compared case-insensitively, so a report field key that differs only in case from
+    /// the PascalCase keys set here still finds its value.
+    /// </summary>
+    static Dictionary<string, object?> Row() =>
+        new(StringComparer.OrdinalIgnoreCase);
+
+    async Task<List<Dictionary<string, object?>>> VouchersAsync(
+        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
+    {
+        // One row per voucher. Money columns are pulled from the explicit voucher
+        // ledger lines (so the Dr/Cr direction gives a signed debit/credit split);
+        // tax columns are summed from the item-line GST split.
+        var items = await _db.VoucherItems.AsNoTracking()
+            .Where(vi => vi.Voucher.CompanyId == companyId
+                         && vi.Voucher.Date >= fromDate && vi.Voucher.Date <= toDate
+                         && vi.Voucher.Status == VoucherStatus.Approved)
+            .ToListAsync(ct);
+        var vouchers = await _db.Vouchers.AsNoTracking()
+            .Include(v => v.Lines).ThenInclude(l => l.Ledger).ThenInclude(l => l!.LedgerGroup)
+            .Include(v => v.Items)
+            .Include(v => v.Salesman)
+            .Include(v => v.Route)
+            .Include(v => v.Order!.Salesman)
+            .Include(v => v.Order!.Route)
+            .Where(v => v.CompanyId == companyId && v.Date >= fromDate && v.Date <= toDate
+                        && v.Status == VoucherStatus.Approved)
+            .OrderBy(v => v.Date)
+            .ToListAsync(ct);
+        // Party details are loaded once per call and then looked up by name for each voucher.
+        var parties = await LoadPartiesAsync(companyId, ct);
+
+        // The list is sized to the voucher count because exactly one row is added per voucher.
+        var rows = new List<Dictionary<string, object?>>(vouchers.Count);
+        foreach (var v in vouchers)
+        {
+            var r = Row();
+            AddPeriod(r, v.Date);
+            r["Number"] = v.VoucherNumber;
+            r["Type"] = v.VoucherType.ToString();
+            r["Category"] = v.VoucherCategory.ToString();
+            r["Reference"] = v.ReferenceNumber;
+            r["Narration"] = v.Narration;
+            var lines = v.Lines;
+            var cashier = lines.FirstOrDefault(l => l.LedgerId == v.CreatedByUserId);
+            r["Cashier"] = cashier?.User?.FullName ?? cashier?.User?.Username;
+            // Salesman / route live on the voucher header (where the voucher screens
+            // set them); pre-column historical vouchers fall back to one-shot order data.
+            r["Salesman"] = v.Salesman?.Name
+                ?? (string?)v.Order?.Salesman?.Name
+                ?? v.Order?.SalesmanNameSnapshot;
+            r["Route"] = v.Route?.Name
+                ?? (string?)v.Order?.Route?.Name
+                ?? v.Order?.RouteNameSnapshot;
+            r["Items"] = v.Items.Count;
+            r["Qty"] = v.Items.Sum(it => it.Quantity);
+            // Bill discount is a DEBIT to a Discount-type ledger (a reduction of a sale);
+            // never let a credit cancel it out or flip the sign.
+            r["BillDiscount"] = lines
+                .Where(l => l.Ledger?.LedgerGroup?.GroupType == LedgerGroupType.Discount && l.IsDebit)
+                .Sum(l => l.Amount);
+            r["Taxable"] = lines.Where(l => l.LedgerId == (v.PartyLedgerId ?? Guid.Empty))
+                .Sum(l => l.IsDebit ? l.Amount : -l.Amount);
+
+            // The voucher PARTY is the ledger the voucher screen marked (party ledgers are
+            // not always Sundry Debtors / Creditors — purchase parties often sit under
+            // direct expenses); a Debtor/Creditor line is only a fallback.
+            var partyLine = (v.PartyLedgerId != null
+                                ? lines.FirstOrDefault(l => l.LedgerId == v.PartyLedgerId)?.Ledger
+                                : null)
+                            ?? lines.Select(l => l.Ledger)
+                                .FirstOrDefault(l => l?.LedgerGroup?.GroupType is LedgerGroupType.Debtors or LedgerGroupType.Creditors);
+            r["Party"] = partyLine?.Name ?? lines.Select(l => l.Ledger?.Name).Where(n => n != null).Skip(1).FirstOrDefault();
+            // Item-side columns: GST split, gross, discount and other charges.
+            var voucherItems = items.Where(it => it.VoucherId == v.Id).ToList();
+            r["PartyGSTIN"] = partyLine?.GSTIN;
+            r["PartyState"] = partyLine?.State;
+
+            // Interstate (IGST instead of CGST+SGST) is a property of the voucher, not of
+            // reference data: compare the tax ledgers' names and amounts.
+            var taxLines = lines
+                .Where(l => l.Ledger?.LedgerGroup?.GroupType == LedgerGroupType.DutiesAndTaxes)
+                .ToList();
+            // The largest credit tax line decides the interstate flag. If there is no credit tax
+            // line, the first tax line of either side is used, and "" stands in when there are no
+            // tax lines at all.
+            var taxName = taxLines.Where(l => !l.IsDebit)
+                .OrderByDescending(l => l.Amount).Select(l => l.Ledger!.Name).FirstOrDefault()
+                ?? taxLines.Select(l => l.Ledger?.Name).FirstOrDefault() ?? "";
+            // "IGST" is tested first because every IGST ledger name also contains "GST". A name
+            // with no "GST" in it, or a voucher with no tax lines (empty name), leaves the column
+            // null rather than "No".
+            r["Interstate"] = taxName.Contains("IGST", StringComparison.OrdinalIgnoreCase)
+                ? "Yes" : taxName.Contains("GST", StringComparison.OrdinalIgnoreCase) ? "No" : null;
+            r["PartyGroup"] = partyLine?.LedgerGroup?.Name;
+            // Parties are matched by ledger name, so CreditDays and DueDate stay unset when the
+            // name has no entry in the lookup.
+            if (partyLine != null && parties.TryGetValue(partyLine.Name, out var p))
+            {
+                r["CreditDays"] = p.CreditDays;
+                // The due date is the voucher date plus the party's credit days. For example,
+                // 01-Apr-2026 with 30 days gives 01-May-2026. A party without credit days leaves
+                // it null.
+                r["DueDate"] = p.CreditDays is { } days ? v.Date.AddDays(days) : null;
+            }
+
+            r["Vehicle"] = v.Order?.VehicleNumber;
+            r["ItemDiscount"] = voucherItems.Sum(it => it.DiscountAmount);
+            // BillDiscount is assigned earlier in this loop as a decimal, so the unboxing cast
+            // holds. Moving this line above that assignment would throw.
+            r["Discount"] = voucherItems.Sum(it => it.DiscountAmount) + (decimal)r["BillDiscount"]!;
+            // Gross is summed over every item line, free-quantity lines included.
+            r["Gross"] = voucherItems.Sum(it => it.Quantity * it.Rate);
+            r["CGST"] = voucherItems.Sum(it => it.CGSTAmount);
+            r["SGST"] = voucherItems.Sum(it => it.SGSTAmount);
+            r["IGST"] = voucherItems.Sum(it => it.IGSTAmount);
+            decimal cess = voucherItems.Sum(it => it.CessAmount), tax = voucherItems.Sum(it => it.TaxAmount);
+            r["Cess"] = cess;
+            r["Tax"] = tax;
+
+            // Other charges = the party-side amount not accounted for by goods net of
+            // discount, tax and round-off (freight, packing, loading, TCS, etc.).
+            var accounted = (r["Taxable"] as decimal? ?? 0m) + tax
+                            + lines.Where(l => l.Ledger?.LedgerGroup?.GroupType == LedgerGroupType.IndirectExpenses)
+                                .Sum(l => l.IsDebit ? l.Amount : -l.Amount);
+            r["OtherCharges"] = v.IsPartyLedgerDebit ? accounted - (decimal)r["Taxable"]! - tax : v.TotalAmount - (decimal)r["Taxable"]! - tax;
+            r["RoundOff"] = lines.Where(l => l.Ledger?.LedgerGroup?.GroupType == LedgerGroupType.IndirectExpenses)
+                .Sum(l => l.IsDebit ? l.Amount : -l.Amount);
+            // TDS / TCS arrives through the optional TdsSection (withholding) or a
+            // TDS/TCS-named ledger line; other deduction-type ledgers must NOT be
+            // labelled TDS, so judge them by name.
+            r["TdsTcs"] = lines.Where(l =>
+                    l.Ledger?.RequiredBillReferenceType == VoucherNumberType.TdsSection
+                    || l.Ledger?.Name.Contains("TDS", StringComparison.OrdinalIgnoreCase) == true
+                    || l.Ledger?.Name.Contains("TCS", StringComparison.OrdinalIgnoreCase) == true)
+                .Sum(l => l.IsDebit ? -l.Amount : l.Amount);
+            r["Amount"] = v.TotalAmount;
+            rows.Add(r);
+        }
+        return rows;
+    }
+
+    async Task<List<Dictionary<string, object?>>> ItemLinesAsync(
+        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
+    {
+        var items = await _db.VoucherItems.AsNoTracking()
+            .Include(vi => vi.Item)
+            .Include(vi => vi.Item!.ItemGroup)
+            .Include(vi => vi.Item!.Category)
+            .Include(vi => vi.Item!.Unit)
+            .Include(vi => vi.ItemUnit)
+            .Where(vi => vi.Voucher.CompanyId == companyId
+                         && vi.Voucher.Date >= fromDate && vi.Voucher.Date <= toDate
+                         && vi.Voucher.Status == VoucherStatus.Approved)
+            .Take(MaxSourceRows)
+            .ToListAsync(ct);
+        var vouchers = (await _db.Vouchers.AsNoTracking()
+                .Where(v => v.CompanyId == companyId && v.Date >= fromDate && v.Date <= toDate
+                            && v.Status == VoucherStatus.Approved)
+                .Select(v => new
+                {
+                    v.Id, v.Date, v.VoucherNumber, v.VoucherType, v.VoucherCategory,
+                    v.ReferenceNumber, PartyName = v.PartyLedger.Name, SalesmanName = v.Salesman!.Name,
+                    RouteName = v.Route!.Name,
+                    v.IsPartyLedgerDebit, StockDirection = v.InventoryAllocations.Select(a => a.IsDeemedPositive).Cast<bool?>().FirstOrDefault(),
+                })
+                .ToListAsync(ct))
+            .ToDictionary(v => v.Id);
+        // PartyGSTIN / GST% are GST-register, not invoice, fields: the voucher
+        // stores the GST percentage on the ledger line and the party GSTIN on
+        // the ledger master, so both are resolved here rather than left null.
+        var gstPercentByVoucher = (await _db.VoucherLedgerLines.AsNoTracking()
+                .Where(l => l.Voucher.CompanyId == companyId && l.Voucher.Date >= fromDate && l.Voucher.Date <= toDate
+                            && l.Voucher.Status == VoucherStatus.Approved && l.GSTRate != null)
+                .ToListAsync(ct))
+            .GroupBy(l => l.VoucherId)
+            .ToDictionary(g => g.Key, g => g.Max(l => l.GSTRate));
+        var partyGstinByVoucher = (await _db.VoucherLedgerLines.AsNoTracking()
+                .Where(l => l.Voucher.CompanyId == companyId && l.Voucher.Date >= fromDate && l.Voucher.Date <= toDate
+                            && l.Voucher.Status == VoucherStatus.Approved && l.Ledger.GSTIN != null)
+                .Select(l => new { l.VoucherId, l.Ledger.GSTIN })
+                .ToListAsync(ct))
+            .GroupBy(l => l.VoucherId)
+            .ToDictionary(g => g.Key, g => g.Select(l => l.GSTIN).FirstOrDefault());
+
+        var rows = new List<Dictionary<string, object?>>(items.Count);
+        foreach (var it in items)
+        {
+            var r = Row();
+            // A missing voucher date leaves the period columns empty, so the
+            // designer's grouped pivot shows the line under a "-" row.
+            DateOnly? grpDate = vouchers.TryGetValue(it.VoucherId, out var d0) ? d0.Date : null;
+            if (grpDate != null)
+                AddPeriod(r, grpDate.Value);
+            var v = vouchers.GetValueOrDefault(it.VoucherId);
+            r["Number"] = v?.VoucherNumber;
+            r["Type"] = v?.VoucherType.ToString();
+            r["Category"] = v?.VoucherCategory.ToString();
+            r["Reference"] = v?.ReferenceNumber;
+            r["Party"] = v?.PartyName;
+            r["PartyGSTIN"] = v != null && partyGstinByVoucher.TryGetValue(v.Id, out var g) ? g : null;
+            // The item-line source always leaves PartyState empty.
+            r["PartyState"] = null;
+            r["Salesman"] = v?.SalesmanName;
+            r["Route"] = v?.RouteName;
+            r["Item"] = it.ItemName;
+            r["ItemCode"] = it.Item?.Code;
+            r["ItemGroup"] = it.Item?.ItemGroup?.Name;
+            r["ItemCategory"] = it.Item?.Category?.Name;
+            r["HSN"] = it.Item?.HsnCode;
+            r["Unit"] = it.Item?.Unit?.Symbol ?? it.Unit;
+            // The XOR marks a line Outward when the first inventory allocation's IsDeemedPositive
+            // differs from the party-side direction. A voucher with no allocations falls back to
+            // IsPartyLedgerDebit, so the XOR is false and the line reads Inward.
+            r["Direction"] = v != null ? ((v.IsPartyLedgerDebit ^ (v.StockDirection ?? v.IsPartyLedgerDebit)) ? "Outward" : "Inward") : null;
+            r["IsFree"] = it.IsFreeQuantity ? "Yes" : "No";
+            r["LineNarration"] = it.LineNarration;
+            r["Qty"] = it.Quantity;
+            r["Rate"] = it.Rate;
+            // Gross is quantity times rate before discount. For example, 4 × 250 gives 1000.
+            r["Gross"] = it.Quantity * it.Rate;
+            r["DiscountPercent"] = it.DiscountPercent;
+            r["Discount"] = it.DiscountAmount;
+            r["NetRate"] = it.NetRate;
+            r["Amount"] = it.Amount;
+            r["GSTPercent"] = v != null && gstPercentByVoucher.TryGetValue(v.Id, out var gp) ? gp : null;
+            r["Tax"] = it.TaxAmount;
+            // The amount including GST is the taxable amount plus the line's tax. For example,
+            // 1000 plus 180 gives 1180.
+            r["AmountWithTax"] = it.Amount + it.TaxAmount;
+            r["MRP"] = it.MRP;
+            r["SalesRate"] = it.Item?.SellingPrice;
+            r["PurchaseRate"] = it.Item?.PurchasePrice;
+            rows.Add(r);
+        }
+        return rows;
+    }
+
+    async Task<List<Dictionary<string, object?>>> LedgerLinesAsync(
+        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
+    {
+        // One row per ledger line of a posted voucher in the period: the raw Dr/Cr
+        // postings, for month-wise expense/income/party analysis. The voucher header
+        // date is used (a voucher is dated as a whole), as in the other period sources.
+        var lines = await _db.VoucherLedgerLines.AsNoTracking()
+            .Join(_db.Vouchers.AsNoTracking(), l => l.VoucherId, v => v.Id,
+                (l, v) => new { l, v })
+            .Where(x => x.v.CompanyId == companyId
+                        && x.v.Date >= fromDate && x.v.Date <= toDate
+                        && x.v.Status == VoucherStatus.Approved)
+            .Select(x => new { x.l, x.v.Date, x.v.VoucherNumber, x.v.VoucherType,
+                x.v.VoucherCategory, x.v.ReferenceNumber, x.v.Narration,
+                Party = x.v.PartyLedger.Name,
+                LedgerName = x.l.Ledger.Name, GroupName = x.l.Ledger.LedgerGroup.Name })
+            .Take(MaxSourceRows)
+            .ToListAsync(ct);
+
+        var rows = new List<Dictionary<string, object?>>(lines.Count);
+        foreach (var x in lines)
+        {
+            var r = Row();
+            AddPeriod(r, x.Date);
+            r["Number"] = x.VoucherNumber;
+            r["Type"] = x.VoucherType.ToString();
+            r["Category"] = x.VoucherCategory.ToString();
+            r["Reference"] = x.ReferenceNumber;
+            r["Narration"] = x.Narration;
+            r["Party"] = x.Party;
+            r["Ledger"] = x.LedgerName;
+            r["Group"] = x.GroupName;
+            r["LineNarration"] = x.l.Narration;
+            r["DrCr"] = x.l.IsDebit ? "Dr" : "Cr";
+            // Debit and Credit are both always set, with zero on the other side, so column totals
+            // never meet a null.
+            r["Debit"] = x.l.IsDebit ? x.l.Amount : 0m;
+            r["Credit"] = x.l.IsDebit ? 0m : x.l.Amount;
+            // The signed amount is Dr positive and Cr negative, so summing it per ledger gives the
+            // net debit balance of the postings.
+            r["Amount"] = x.l.IsDebit ? x.l.Amount : -x.l.Amount;
+            rows.Add(r);
+        }
+        return rows;
+    }
+
+    Task<List<Dictionary<string, object?>>> LedgersAsync(
+        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
+    {
+        // The same figures the Trial Balance operates on: ledger master + balances.
+        return FromReportingAsync(
+            new TrialBalanceQuery(companyId, fromDate, toDate, false, false), ct);
+    }
+
+    Task<List<Dictionary<string, object?>>> StockAsync(
+        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
+    {
+        // The same figures the Stock Summary / Inventory Valuation operate on.
+        return FromReportingAsync(
+            new StockSummaryQuery(companyId, fromDate, toDate,
+                IncludeBelowReorder: true, ReorderOnly: false, Order: "itemName"), ct);
+    }
+
+    async Task<List<Dictionary<string, object?>>> FromReportingAsync(
+        IRequest<ReportingResult<List<Dictionary<string, object?>>>> query, CancellationToken ct)
+    {
+        var result = await _sender.Send(query, ct);
+        // A reporting query that returns no value yields an empty row list instead of null, so
+        // callers can always enumerate the result.
+        return result.Value ?? [];
+    }
+
+    sealed record PartyInfo(
+        string Name, string? Gstin, string? State, string? Group,
+        string? Salesman, string? Route, int? CreditDays);
+}

@@ -1,0 +1,4 @@
+namespace BranoRel.Application.Features.Roles.Rights;
+
+/// <summary>A right column: its Key and display Label.</summary>
+public sealed record RightsColumnDto(string Key, string Label);

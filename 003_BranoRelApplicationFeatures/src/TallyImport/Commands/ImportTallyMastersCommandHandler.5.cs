@@ -1,0 +1,8 @@
+using MediatR;
+using BranoRel.Application.Features.TallyImport.Dtos;
+
+namespace BranoRel.Application.Features.TallyImport.Commands;
+
+public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTallyMastersCommand, TallyMastersImportResultDto>
+{
+}

@@ -1,0 +1,9 @@
+namespace BranoRel.Application.Features.TallyImport.Commands;
+
+using BranoRel.Application.Features.TallyImport.Dtos;
+using MediatR;
+
+public partial class ImportTallyVouchersCommandHandler
+    : IRequestHandler<ImportTallyVouchersCommand, TallyVouchersImportResultDto>
+{
+}

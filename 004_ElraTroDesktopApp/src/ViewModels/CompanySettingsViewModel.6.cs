@@ -1,0 +1,129 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using ElraTro.Desktop.Core.Channel;
+using ElraTro.Desktop.Core.Masters;
+using ElraTro.Desktop.Core.Branding;
+using ElraTro.Desktop.Core.Features;
+using BranoRel.Application.Features.Ledgers.Dtos;
+using BranoRel.Application.Features.Notifications.Dtos;
+using BranoRel.Shared.Constants;
+
+namespace ElraTro.Desktop.App.ViewModels;
+
+public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
+{
+    [ObservableProperty] private decimal _purchaseRateAlertPercent;
+    [ObservableProperty] private bool _purchaseCheaperElsewhere;
+    [ObservableProperty] private decimal _purchaseCheaperElsewherePercent;
+    [ObservableProperty] private bool _purchaseAboveMrp;
+    [ObservableProperty] private bool _purchaseLowMargin;
+    [ObservableProperty] private decimal _purchaseLowMarginPercent;
+    [ObservableProperty] private bool _purchaseDuplicateBill;
+
+    [ObservableProperty] private bool _saleBelowCost;
+    [ObservableProperty] private bool _saleAboveMrp;
+    [ObservableProperty] private bool _saleRateChange;
+    [ObservableProperty] private decimal _saleRateChangePercent;
+    [ObservableProperty] private bool _saleHighDiscount;
+    [ObservableProperty] private decimal _saleHighDiscountPercent;
+    [ObservableProperty] private bool _saleCreditLimit;
+    [ObservableProperty] private bool _saleOverdueBills;
+    [ObservableProperty] private decimal _saleOverdueDays;
+
+    /// <summary>
+    /// Both pickers start at code 0 until settings load.
+    /// </summary>
+    [ObservableProperty] private MarginCostingOption _selectedMargin = new(0, "Rate excluding tax");
+    [ObservableProperty] private MarginCostingOption _selectedProductionCost = new(0, "Material cost only");
+
+    [ObservableProperty] private string? _marginInfo;
+
+    /// <summary>The template being edited - null while none is selected.</summary>
+    [ObservableProperty] private MessageTemplateDto? _selectedTemplate;
+
+    /// <summary>The editor is open - for a select or a create.</summary>
+    [ObservableProperty] private bool _isTemplateEditorOpen;
+
+    /// <summary>Null while creating a new template - set to the selected template's id when editing.</summary>
+    [ObservableProperty] private Guid? _editingTemplateId;
+
+    [ObservableProperty]
+    private string _templateName;
+
+    [ObservableProperty]
+    private CodeLabel? _templateChannel;
+
+    [ObservableProperty]
+    private CodeLabel? _templateCategory;
+
+    [ObservableProperty]
+    private string _templateText;
+
+    [ObservableProperty] private bool _templateIsDefault;
+
+    /// <summary>Result of the last template save/delete/default change.</summary>
+    [ObservableProperty] private string? _templateStatus;
+
+    [ObservableProperty] private string? _whatsappTestPhone;
+
+    partial void OnSelectedBankLedgerChanged(LedgerDto? value)
+    {
+        // Returns while a ledger is being chosen programmatically, so that choice does not
+        // overwrite the bank fields.
+        if (_choosingBankLedger || value is null) return;
+        // the ledger's own details first, then this screen's store
+        var (details, note) = BankDetailsFill.FromLedger(value.Name, DetailsOf(value), ShownBankDetails);
+        BankName = details.BankName;
+        BankAccountNumber = details.AccountNumber;
+        BankIfsc = details.Ifsc;
+        BankBranch = details.Branch;
+        // A note from the fill takes precedence; the default reminder only shows when it returns
+        // none.
+        BankLedgerNote = note ?? $"Filled from \"{value.Name}\" - Save settings (Ctrl+S) to print them on bills.";
+    }
+
+    /// <summary>Fills the State picker and the PAN from a complete, well-formed GSTIN.</summary>
+    partial void OnGstinChanged(string? value)
+    {
+        // Clearing first keeps an old warning or fill message from outliving the text it
+        // described.
+        GstinNote = null;
+        if (_filling) return; // the load fills hold state and PAN as their own - wiping them is not what someone typed
+        var text = (value ?? string.Empty).Trim().ToUpperInvariant();
+        // Any length other than 15 leaves the note cleared and touches nothing, so partial input
+        // never raises a warning.
+        if (text.Length != 15) return; // 15 is the only length a GSTIN is - mid-typing is not an error
+        if (!GstStateCodes.IsValidGstinFormat(text))
+        {
+            GstinNote = "This GSTIN does not look right - check it against the GST certificate.";
+            return;
+        }
+        var filled = new List<string>();
+        // The first two characters select the state; if they map to no known name, the state is
+        // left as it is while the PAN can still be filled.
+        var stateName = GstStateCodes.TryGetStateName(text[..2]);
+        // The state is only reassigned when it differs, so the note lists only what actually
+        // changed.
+        if (stateName is not null && !string.Equals(State, stateName, StringComparison.OrdinalIgnoreCase))
+        {
+            // a name the picker does not carry yet is added, not dropped
+            if (!States.Contains(stateName)) States.Add(stateName);
+            State = stateName;
+            filled.Add($"state {stateName}");
+        }
+        // Characters 3 to 12 (Substring(2, 10)) are taken as the PAN; the compare ignores case and
+        // outer spaces so an equal PAN is not rewritten or reported.
+        if (!string.Equals(Pan?.Trim(), text.Substring(2, 10), StringComparison.OrdinalIgnoreCase))
+        {
+            Pan = text.Substring(2, 10);
+            filled.Add($"PAN {Pan}");
+        }
+        // When the GSTIN already agrees with both fields, no note is shown.
+        if (filled.Count > 0) GstinNote = "Filled in from the GSTIN: " + string.Join(", ", filled) + ".";
+    }
+
+    /// <summary>
+    /// Both flags feed SellingBelowCostMode, so a change to either must raise its notification.
+    /// </summary>
+    partial void OnRestrictSaleBelowDpPriceChanged(bool value) => OnPropertyChanged(nameof(SellingBelowCostMode));
+    partial void OnSaleBelowCostChanged(bool value) => OnPropertyChanged(nameof(SellingBelowCostMode));
+}

@@ -1,0 +1,25 @@
+using System;
+namespace ElraTro.Desktop.App.ViewModels;
+/// <summary>
+/// One voucher that could go on a load sheet. OnLoadSheetId and OnLoadSheetNumber are null when no
+/// sheet holds it yet.
+/// </summary>
+public sealed record LoadSheetCandidateRow(
+    Guid VoucherId,
+    string VoucherNumber,
+    DateOnly VoucherDate,
+    string Kind,
+    string Status,
+    Guid? PartyLedgerId,
+    string PartyName,
+    string? PartyAddress,
+    string? PartyPhone,
+    Guid? RouteId,
+    string? RouteName,
+    int ItemCount,
+    decimal Quantity,
+    decimal Amount,
+    decimal Weight,
+    Guid? OnLoadSheetId,
+    string? OnLoadSheetNumber,
+    string DeliveryStatus);

@@ -1,0 +1,145 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace ElraTro.Desktop.App.ViewModels;
+
+public sealed record UserDto(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("email")] string? Email,
+    [property: JsonPropertyName("mobile")] string? Mobile,
+    [property: JsonPropertyName("managerSideNote")] string? ManagerSideNote,
+    [property: JsonPropertyName("isBlockedOrInActive")] bool IsBlockedOrInActive,
+    [property: JsonPropertyName("securityQuestion")] string? SecurityQuestion,
+    [property: JsonPropertyName("securityAnswer")] string? SecurityAnswer,
+    [property: JsonPropertyName("isUserLocal")] bool IsUserLocal,
+    [property: JsonPropertyName("roles")] IReadOnlyList<UserRoleLineDto> Roles,
+    [property: JsonPropertyName("companies")] IReadOnlyList<UserCompanyLineDto> Companies);
+
+public sealed record UserListRow(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("email")] string? Email,
+    [property: JsonPropertyName("mobile")] string? Mobile,
+    [property: JsonPropertyName("note")] string? Note,
+    [property: JsonPropertyName("isInactive")] bool IsInactive,
+    [property: JsonPropertyName("rolesText")] string RolesText,
+    [property: JsonPropertyName("companiesText")] string CompaniesText,
+    [property: JsonPropertyName("roleIds")] IReadOnlyList<string> RoleIds,
+    [property: JsonPropertyName("companyIds")] IReadOnlyList<string> CompanyIds,
+    [property: JsonPropertyName("lastLoginAt")] DateTimeOffset? LastLoginAt);
+
+public sealed record UserRow(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string FullName,
+    [property: JsonPropertyName("typeText")] string TypeText,
+    [property: JsonPropertyName("login")] string Login,
+    [property: JsonPropertyName("email")] string? Email,
+    [property: JsonPropertyName("mobile")] string? Mobile,
+    [property: JsonPropertyName("note")] string? Note,
+    [property: JsonPropertyName("isInactive")] bool IsInactive,
+    [property: JsonPropertyName("statusText")] string StatusText,
+    [property: JsonPropertyName("rolesText")] string RolesText,
+    [property: JsonPropertyName("companiesText")] string CompaniesText,
+    [property: JsonPropertyName("roleIds")] IReadOnlyList<string> RoleIds,
+    [property: JsonPropertyName("companyIds")] IReadOnlyList<string> CompanyIds,
+    [property: JsonPropertyName("lastLoginAt")] DateTimeOffset? LastLoginAt)
+{
+    /// <summary>
+    /// Formatted in local time with the current culture's short "g" pattern; a user who never
+    /// logged in shows empty.
+    /// </summary>
+    public string LastLoginText => LastLoginAt?.ToLocalTime().ToString("g") ?? "";
+}
+
+public sealed record UserListResult(
+    [property: JsonPropertyName("items")] IReadOnlyList<UserRow> Items,
+    [property: JsonPropertyName("total")] long Total);
+
+/// <summary>
+/// The JSON names differ from UserDto, e.g. the login maps from "userProfileSkinLogin".
+/// </summary>
+public sealed record UserEditDto(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("userProfileSkinLogin")] string Login,
+    [property: JsonPropertyName("userMobile")] string? Mobile,
+    [property: JsonPropertyName("userManagerSideNote")] string? ManagerSideNote,
+    [property: JsonPropertyName("userIsBlockedOrInActive")] bool? IsBlockedOrInActive,
+    [property: JsonPropertyName("userSecurityQuestion")] string? SecurityQuestion,
+    [property: JsonPropertyName("userSecurityAnswer")] string? SecurityAnswer,
+    [property: JsonPropertyName("userIsPartyUser")] bool UserIsPartyUser,
+    [property: JsonPropertyName("partyId")] string? PartyId,
+    [property: JsonPropertyName("partyName")] string? PartyName);
+
+public sealed record UserEditResult(
+    [property: JsonPropertyName("card")] UserEditDto Card,
+    [property: JsonPropertyName("roles")] IReadOnlyList<BranoRel.Domain.Users.Role> AssignedRoles,
+    [property: JsonPropertyName("companies")] IReadOnlyList<BranoRel.Domain.Companies.CompanyDto> AssignedCompanies);
+
+/// <summary>
+/// Serialized as a name, e.g. Role.Management becomes "Management".
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<Role>))]
+public enum Role
+{
+    Membership = 0,
+    Management = 1,
+    System = 2
+}
+
+public sealed class JsonStringEnumConverter<TEnum>() : System.Text.Json.Serialization.JsonConverter<TEnum>()
+    where TEnum : struct, Enum
+{
+    public override TEnum Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        if (reader.TokenType == JsonTokenType.String)
+        {
+            var v = reader.GetString();
+            // Matches names case-insensitively, so "management" reads as Management; Enum.TryParse
+            // also accepts numeric strings such as "1".
+            if (Enum.TryParse<TEnum>(v, ignoreCase: true, out var parsed))
+            {
+                return parsed;
+            }
+        }
+
+        // Number fallback — eski istemcilerin number göndermesi durumunda patlatmasın.
+        return (TEnum)(object)reader.GetInt32();
+    }
+
+    public override void Write(Utf8JsonWriter writer, TEnum value, JsonSerializerOptions options)
+    {
+        // Sunucunun beklediği form Pascal-case string — `Enum.GetName` zaten
+        // Pascal-case isimlerini verir; round-trip "Membership"/"Management"/
+        // "System".
+        writer.WriteStringValue(Enum.GetName(value));
+    }
+}
+
+/// <summary>
+/// Wraps the primary-constructor parameter so checkbox changes raise PropertyChanged for the bound
+/// list.
+/// </summary>
+public sealed class RoleChoice(string id, string name, bool isChecked) : ObservableObject
+{
+    public string Id { get; } = id;
+    public string Name { get; } = name;
+    public bool IsChecked
+    {
+        get => isChecked;
+        set => SetProperty(ref isChecked, value);
+    }
+}
+
+public sealed class CompanyChoice(string id, string name, bool isChecked) : ObservableObject
+{
+    public string Id { get; } = id;
+    public string Name { get; } = name;
+    public bool IsChecked
+    {
+        get => isChecked;
+        set => SetProperty(ref isChecked, value);
+    }
+}

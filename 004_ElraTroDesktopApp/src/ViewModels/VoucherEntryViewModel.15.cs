@@ -1,0 +1,128 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using ElraTro.Desktop.App.Printing;
+using ElraTro.Desktop.App.Controls;
+using ElraTro.Desktop.App.Services;
+using ElraTro.Desktop.Client.Auth;
+using ElraTro.Desktop.Client.ClientHost;
+using ElraTro.Desktop.Client.Models;
+using ElraTro.Desktop.Client.Services.Vouchers;
+using ElraTro.Desktop.Core.CustomControls;
+using ElraTro.Desktop.Core.Enums;
+using ElraTro.Desktop.Core.Models;
+using ElraTro.Desktop.Core.Services;
+using ElraTro.Desktop.Core.Shell;
+using ElraTro.Desktop.Core.Shortcuts;
+using ElraTro.Desktop.App.Tenant;
+using ElraTro.Desktop.Sync.Diagnostics;
+using BranoRel.Application.Features.Companies.Dtos;
+using BranoRel.Application.Features.FyBranches.Dtos;
+using BranoRel.Application.Features.Items.Dtos;
+using BranoRel.Application.Features.Ledgers.Dtos;
+using BranoRel.Application.Features.OrderMatching.Queries;
+using BranoRel.Application.Features.PriceListCategories.Dtos;
+using BranoRel.Application.Features.Stock.Queries;
+using BranoRel.Application.Features.Users.Dtos;
+using BranoRel.Application.Features.Vouchers.Dtos;
+using BranoRel.Application.Features.Vouchers.Validation;
+using BranoRel.Shared.Models;
+using BranoRel.Shared.Requests.Vouchers;
+using BranoRel.Shared.Responses;
+
+namespace ElraTro.Desktop.App.ViewModels;
+
+public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUnsavedChanges, ISpotAlterHost
+{
+    /// <summary>True while a spot-alter add/remove is in flight — disables the Modifiy S.Alter buttons to prevent double-clicks.</summary>
+    [ObservableProperty] private bool _spotBusy;
+
+    /// <summary>
+    /// The voucher number is editable only for a new voucher; once an existing bill is loaded it
+    /// stays locked.
+    /// </summary>
+    public bool CanEditVoucherNumber => !IsEditMode;
+
+    // ── SYNCCENTRE import panel ──
+    [ObservableProperty] private bool _isSyncCentreImportOpen;
+    [ObservableProperty] private SyncInboxRow? _selectedStagedSyncVoucher;
+    [ObservableProperty] private bool _hasStagedSyncVouchers;
+
+    // ── TENDER / COUPON POPUP ──
+    [ObservableProperty] private bool _isTenderOpen;
+    /// <summary>
+    /// Tender amounts are held as decimal so that split card, UPI, cheque, coupon and cash sums add
+    /// up without rounding drift.
+    /// </summary>
+    [ObservableProperty] private decimal _tenderBill;
+    [ObservableProperty] private decimal _tenderCard;
+    [ObservableProperty] private decimal _tenderUpi;
+    [ObservableProperty] private decimal _tenderCashGiven;
+    [ObservableProperty] private decimal _tenderCashDue;
+    [ObservableProperty] private decimal _tenderChange;
+    [ObservableProperty] private string? _tenderError;
+    [ObservableProperty] private LedgerDto? _tenderCardLedger;
+    [ObservableProperty] private LedgerDto? _tenderUpiLedger;
+    [ObservableProperty] private decimal _tenderCheque;
+    [ObservableProperty] private string _tenderChequeNo = "";
+    [ObservableProperty] private LedgerDto? _tenderChequeLedger;
+    [ObservableProperty] private decimal _tenderCoupon;
+    [ObservableProperty] private string _tenderCouponCode = "";
+    [ObservableProperty] private LedgerDto? _tenderCouponLedger;
+
+    /// <summary>
+    /// Summary of the last saved bill, shown only while HasLastBillSummary is true.
+    /// </summary>
+    [ObservableProperty] private bool _hasLastBillSummary;
+    [ObservableProperty] private string _lastBillSummaryNumber = "";
+    [ObservableProperty] private decimal _lastBillSummaryAmount;
+
+    /// <summary>
+    /// Read-only mirror of ReturnFromBill, raised again whenever edit mode changes.
+    /// </summary>
+    public bool ShowReturnFromBill => ReturnFromBill;
+
+    // Modification approval (legacy MDISALE.valdata == "Need to Authorised").
+    // Shown as a red notice in the voucher header when the loaded bill needs sign-off.
+    [ObservableProperty] private bool _editNeedsApproval;
+    /// <summary>
+    /// Changing the owner also notifies HasBranchOwner and BranchOwnerText, because both are
+    /// computed from it and have no fields of their own.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasBranchOwner), nameof(BranchOwnerText))]
+    private string _branchOwner;
+
+    // ── NEW SYNC MODEL — staged Sales/SyncCentre import ──
+
+    [ObservableProperty] private string _syncCentreSearchFilter = "";
+    [ObservableProperty] private string _syncCentreStatusInfo = "";
+
+    /// <summary>
+    /// Filter changes currently have no effect on the staged list; the hook exists only so the
+    /// generated setter has somewhere to call.
+    /// </summary>
+    partial void OnSyncCentreSearchFilterChanged(string value)
+    {
+    }
+
+    /// <summary>
+    /// Edit mode drives three derived values that the generator cannot track on its own, so each
+    /// must be raised here; skipping one leaves the voucher-number field, the return-from-bill
+    /// option or the tender mode stale after loading or leaving a bill.
+    /// </summary>
+    partial void OnIsEditModeChanged(bool value)
+    {
+        OnPropertyChanged(nameof(CanEditVoucherNumber));
+        OnPropertyChanged(nameof(ShowReturnFromBill));
+        RaiseTenderMode();
+    }
+
+    /// <summary>
+    /// Blank or whitespace-only owners count as no owner, so the header label stays hidden rather
+    /// than showing a bare "BRANCH: ".
+    /// </summary>
+    public bool HasBranchOwner => !string.IsNullOrWhiteSpace(BranchOwner);
+    public string BranchOwnerText => HasBranchOwner ? $"BRANCH: {BranchOwner}" : "";
+}

@@ -1,0 +1,79 @@
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using ElraTro.Desktop.Client.Services;
+using ElraTro.Desktop.App.Controls;
+using ElraTro.Desktop.App.Services;
+using ElraTro.Desktop.Core.Services;
+using BranoRel.Application.Customization.Dtos;
+using BranoRel.Application.Features.Inventory.Dtos;
+using BranoRel.Application.Features.Ledgers.Dtos;
+using BranoRel.Application.Features.Sales.Dtos;
+using BranoRel.Shared.Enums;
+using BranoRel.Shared.Models;
+
+namespace ElraTro.Desktop.App.ViewModels;
+
+public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUnsavedChanges, ISpotAlterHost
+{
+    [ObservableProperty] private bool showQuickAdd;
+
+    /// <summary>
+    /// QuickPickPanelVisible is derived from ShowQuickAdd and has no backing field, so the view
+    /// only re-reads it when this raises its change notice.
+    /// </summary>
+    partial void OnShowQuickAddChanged(bool value) =>
+        OnPropertyChanged(nameof(QuickPickPanelVisible));
+
+    // Manufacturing: cost-allocation % and the chosen BOM.
+    [ObservableProperty] private decimal costAllocationPercent = 0m;
+
+    /// <summary>
+    /// Changing the cost share alone re-runs the manufacturing totals, even when no BOM is chosen.
+    /// </summary>
+    partial void OnCostAllocationPercentChanged(decimal value) => RefreshMfgTotals();
+
+    [ObservableProperty] private BomDto? selectedMfgBom;
+
+    partial void OnSelectedMfgBomChanged(BomDto? value)
+    {
+        // While _mfgSuspend is set, a new BOM selection is stored but not applied, so the existing
+        // lines stay as they are.
+        if (_mfgSuspend) return;
+        ApplyMfgBom();
+    }
+
+    // --- Sync centre inbox filter ---
+    [ObservableProperty] private string syncCentreSearchFilter = "";
+
+    /// <summary>
+    /// Each keystroke re-filters the inbox. An empty string is a valid filter value.
+    /// </summary>
+    partial void OnSyncCentreSearchFilterChanged(string value) => ApplySyncInboxFilter();
+
+    // --- Tender split ---
+    [ObservableProperty] private decimal tenderCard;
+    [ObservableProperty] private decimal tenderUpi;
+    [ObservableProperty] private decimal tenderCashGiven;
+    [ObservableProperty] private LedgerDto? tenderCardLedger;
+    [ObservableProperty] private LedgerDto? tenderUpiLedger;
+    [ObservableProperty] private decimal tenderCheque;
+    [ObservableProperty] private LedgerDto? tenderChequeLedger;
+    [ObservableProperty] private decimal tenderCoupon;
+    [ObservableProperty] private LedgerDto? tenderCouponLedger;
+
+    /// <summary>
+    /// Every tender amount and ledger change re-runs RecalcTender, so choosing or clearing a ledger
+    /// also updates the split.
+    /// </summary>
+    partial void OnTenderCardChanged(decimal value) => RecalcTender();
+    partial void OnTenderUpiChanged(decimal value) => RecalcTender();
+    partial void OnTenderCashGivenChanged(decimal value) => RecalcTender();
+    partial void OnTenderCardLedgerChanged(LedgerDto? value) => RecalcTender();
+    partial void OnTenderUpiLedgerChanged(LedgerDto? value) => RecalcTender();
+    partial void OnTenderChequeChanged(decimal value) => RecalcTender();
+    partial void OnTenderChequeLedgerChanged(LedgerDto? value) => RecalcTender();
+    partial void OnTenderCouponChanged(decimal value) => RecalcTender();
+    partial void OnTenderCouponLedgerChanged(LedgerDto? value) => RecalcTender();
+}

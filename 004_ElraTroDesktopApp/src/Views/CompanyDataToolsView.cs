@@ -1,0 +1,25 @@
+using System.Diagnostics.CodeAnalysis;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using ElraTro.Desktop.Core.ViewModels;
+using ElraTro.Desktop.Host;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ElraTro.Desktop.App.Views;
+
+public partial class CompanyDataToolsView : UserControl
+{
+    /// <summary>
+    /// Partial class; the generated half from the markup file supplies InitializeComponent and the
+    /// named controls.
+    /// </summary>
+    public CompanyDataToolsView()
+    {
+        // Loads the markup layout; named controls stay null until this runs.
+        InitializeComponent();
+    }
+}

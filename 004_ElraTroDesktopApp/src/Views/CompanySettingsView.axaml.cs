@@ -1,0 +1,16 @@
+using Avalonia.Controls;
+using ElraTro.Desktop.Core.Models;
+
+namespace ElraTro.Desktop.App.Views
+{
+    public partial class CompanySettingsView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML layout; logic belongs in the view model.
+        /// </summary>
+        public CompanySettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.Input;
+using ElraTro.Desktop.Sync;
+using Microsoft.Extensions.DependencyInjection;
+using ElraTro.Desktop.Core.Navigation;
+using ElraTro.Desktop.Setup;
+using ElraTro.Desktop.Core.Runtime;
+using BranoRel.Domain.Exceptions;
+
+namespace ElraTro.Desktop.App.Views;
+
+public partial class DashboardHomeView : UserControl
+{
+    /// <summary>
+    /// Parameterless constructor lets Avalonia's XAML loader and designer create this view
+    /// directly.
+    /// </summary>
+    public DashboardHomeView()
+    {
+        // Loads the layout from the .axaml file; named child controls stay null until this runs.
+        InitializeComponent();
+    }
+}

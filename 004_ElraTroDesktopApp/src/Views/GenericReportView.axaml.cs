@@ -1,0 +1,89 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using ElraTro.Desktop.App.ViewModels;
+
+namespace ElraTro.Desktop.App.Views;
+
+public partial class GenericReportView : UserControl
+{
+    private static readonly ITemplate<Panel?> TitlesPanelTemplate =
+        new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
+
+    /// <summary>
+    /// Builds a fresh TextBlock per item; bindings resolve against each item's DataContext, so
+    /// items need a Title property.
+    /// </summary>
+    private static readonly IDataTemplate TitleTemplate =
+        new FuncDataTemplate<object>((_, _) => BuildTitle());
+
+    private static readonly ITemplate<Panel?> CardsPanelTemplate =
+        new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
+
+    /// <summary>
+    /// Each card binds Label, Value and Tone from its item's DataContext.
+    /// </summary>
+    private static readonly IDataTemplate CardTemplate =
+        new FuncDataTemplate<object>((_, _) => BuildCard());
+
+    private static Control BuildTitle()
+    {
+        var title = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 12.5
+        };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        return title;
+    }
+
+    private static Control BuildCard()
+    {
+        // MinWidth and MaxWidth keep cards between 120 and 260 wide, so the horizontal WrapPanel
+        // wraps them into rows of similar size.
+        var card = new Border
+        {
+            Background = new ImmutableSolidColorBrush(Color.Parse("#FFFAFBFC")),
+            BorderBrush = new ImmutableSolidColorBrush(Color.Parse("#1A0F172A")),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(10, 3, 10, 3),
+            Margin = new Thickness(0, 5, 8, 3),
+            MinWidth = 120,
+            MaxWidth = 260
+        };
+        // The full label is bound as the tooltip because the label line below trims with an
+        // ellipsis once the card reaches its 260 MaxWidth.
+        card.Bind(ToolTip.TipProperty, new Binding("Label"));
+
+        var content = new StackPanel { Spacing = 0 };
+        card.Child = content;
+
+        var label = new TextBlock
+        {
+            FontSize = 10.5,
+            FontWeight = FontWeight.SemiBold,
+            Foreground = new ImmutableSolidColorBrush(Color.Parse("#FF757575")),
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        content.Children.Add(label);
+
+        var value = new TextBlock
+        {
+            FontWeight = FontWeight.Bold,
+            FontSize = 14
+        };
+        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        // Tone drives only the foreground through ReportConverters.ToneToBrush, so a card's text
+        // colour changes whenever its Tone changes, with no rebuild of the card.
+        value.Bind(TextBlock.ForegroundProperty, new Binding("Tone") { Converter = ReportConverters.ToneToBrush });
+        content.Children.Add(value);
+
+        return card;
+    }
+}

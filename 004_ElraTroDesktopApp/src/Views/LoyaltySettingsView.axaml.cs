@@ -1,0 +1,21 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using ElraTro.Desktop.App.ViewModels;
+using BranoRel.Application.Authorization;
+using BranoRel.Application.Authorization.Pricing;
+using BranoRel.Application.DTOs.Requests;
+using BranoRel.Application.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ElraTro.Desktop.App.Views;
+
+public partial class LoyaltySettingsView : UserControl
+{
+    public LoyaltySettingsView()
+    {
+        // Loads the paired AXAML layout; named controls stay unset until this runs, so any setup
+        // that uses them must follow.
+        InitializeComponent();
+    }
+}

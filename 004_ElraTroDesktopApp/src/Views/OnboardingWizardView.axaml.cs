@@ -1,0 +1,27 @@
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Controls;
+
+namespace ElraTro.Desktop.App.Views;
+
+public partial class OnboardingWizardView : UserControl
+{
+    /// <summary>
+    /// Needs no arguments so the Avalonia XAML loader and designer can create it.
+    /// </summary>
+    public OnboardingWizardView()
+    {
+        InitializeComponent(true);
+    }
+
+    /// <summary>
+    /// Passing false skips loading the markup, leaving the control empty.
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

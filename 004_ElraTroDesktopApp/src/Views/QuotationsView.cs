@@ -1,0 +1,24 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Markup.Xaml;
+
+namespace ElraTro.Desktop.App.Views;
+
+public partial class QuotationsView : UserControl
+{
+    public QuotationsView()
+    {
+        // Loads the paired XAML layout.
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    private static TextBlock CreateTitleTextBlock()
+    {
+        var textBlock = new TextBlock();
+        // Path resolves against the inherited DataContext, so the text follows whatever object is
+        // bound there.
+        textBlock.Bind(TextBlock.TextProperty, new Binding("Title"));
+        return textBlock;
+    }
+}

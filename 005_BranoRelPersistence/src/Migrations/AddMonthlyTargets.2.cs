@@ -1,0 +1,15 @@
+using BranoRel.Persistence.Context;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace BranoRel.Persistence.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20260827073553_AddMonthlyTargets")]
+    public partial class AddMonthlyTargets : Migration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace BranoRel.Domain.Entities.AddOns;
+
+/// <summary>
+/// Values start at 1, so 0 is not a valid member.
+/// </summary>
+public enum AddOnItemType { RawMaterial = 1, FinishedGood = 2, Other = 3 }
+
+public enum TargetGranularity { StockGroupWise = 1, ItemWise = 2 }

@@ -1,0 +1,41 @@
+using BranoRel.Domain.Common;
+using BranoRel.Shared.Guards;
+
+namespace BranoRel.Domain.Entities.Printing;
+
+/// <summary>
+/// Company-scoped saved label printer: name + arbitrary JSON payload : physical media, driver profile, etc.
+/// </summary>
+public class BarcodePrinterProfile : BaseAuditableEntity, ICompanyScoped
+{
+    /// <summary>
+    /// The JSON payload is checked only for being non-blank, never parsed here.
+    /// </summary>
+    public Guid CompanyId { get; private set; }
+    public string Name { get; private set; }
+    public string ConfigJson { get; private set; }
+
+    private BarcodePrinterProfile()
+    {
+    }
+
+    public BarcodePrinterProfile(Guid companyId, string name, string configJson)
+    {
+        CompanyId = Guard.AgainstEmpty(companyId, nameof(companyId));
+        Name = Guard.AgainstNullOrWhiteSpace(name, nameof(name));
+        ConfigJson = Guard.AgainstNullOrWhiteSpace(configJson, nameof(configJson));
+    }
+
+    /// <summary>
+    /// Setting this flag does not clear it on other profiles of the company.
+    /// </summary>
+    public bool IsDefault { get; private set; }
+
+    public void Update(string name, string configJson)
+    {
+        Name = Guard.AgainstNullOrWhiteSpace(name, nameof(name));
+        ConfigJson = Guard.AgainstNullOrWhiteSpace(configJson, nameof(configJson));
+    }
+
+    public void SetDefault(bool isDefault) => IsDefault = isDefault;
+}

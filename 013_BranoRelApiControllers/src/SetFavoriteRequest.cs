@@ -1,0 +1,3 @@
+namespace BranoRel.Api.Controllers;
+
+public record SetFavoriteRequest(bool IsFavorite);
