@@ -36,7 +36,7 @@ public class AccountGroup : BaseAuditableEntity, ICompanyScoped
     /// Cost of goods sold counts as revenue here too, so both sides of the trading account answer
     /// true.
     /// </summary>
-    public bool IsRevenue => Nature is GroupNature.Revenue or GroupNature.CostOfGoodsSold;
+    public bool IsRevenue => Nature is GroupNature.Income or GroupNature.Expenses;
     public IReadOnlyCollection<AccountGroup> Children => _children.AsReadOnly();
     private readonly List<AccountGroup> _children = new();
 

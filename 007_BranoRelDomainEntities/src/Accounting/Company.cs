@@ -201,7 +201,7 @@ public class Company : BaseAuditableEntity
 	    /// setters, which reject unknown values.
 	    /// </summary>
 	    public void ConfigureInvoiceEditApproval(InvoiceEditApprovalMode mode)
-	        => InvoiceEditApproval = Enum.IsDefined(mode) ? mode : InvoiceEditApprovalMode.No;
+	        => InvoiceEditApproval = Enum.IsDefined(mode) ? mode : InvoiceEditApprovalMode.Off;
 
 	    // ---------------- Sale/POS invoice compliance (S3) ----------------
 

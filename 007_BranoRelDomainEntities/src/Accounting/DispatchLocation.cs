@@ -1,4 +1,5 @@
 using BranoRel.Domain.Common;
+using BranoRel.Domain.ValueObjects;
 
 namespace BranoRel.Domain.Entities.Accounting;
 

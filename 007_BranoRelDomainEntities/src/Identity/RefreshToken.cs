@@ -20,6 +20,7 @@ public partial class RefreshToken : BaseEntity
     /// Expired from the exact expiry instant onward, since the check uses &gt;=.
     /// </summary>
     public bool IsExpired => DateTimeOffset.UtcNow >= ExpiresAtUtc;
+    public bool IsRevoked => RevokedAtUtc != null;
     public bool IsActive => !IsRevoked && !IsExpired;
 
     private RefreshToken() { }

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BranoRel.Domain.Common;
 using BranoRel.Shared.Guards;
-using BranoRel.Shared.Results;
 
 namespace BranoRel.Domain.Entities.Service;
 
