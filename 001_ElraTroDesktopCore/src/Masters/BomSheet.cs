@@ -1,4 +1,3 @@
-using ElraTro.Desktop.Core.Imports;
 
 namespace ElraTro.Desktop.Core.Masters;
 

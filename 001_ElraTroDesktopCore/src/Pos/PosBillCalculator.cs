@@ -1,4 +1,3 @@
-using ElraTro.Desktop.Core.Models;
 
 namespace ElraTro.Desktop.Core.Pos;
 

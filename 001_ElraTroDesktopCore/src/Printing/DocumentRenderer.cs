@@ -41,7 +41,7 @@ public static class DocumentRenderer
             return VoucherHtml(d, voucher, p, autoPrint);
         }
         // A tax-design document with item lines takes the statutory invoice layout.
-        if (p.Design == PrintDesign.Tax && d.Items.Count > 0)
+        if (p.Design == InvoiceDesign.TaxInvoice && d.Items.Count > 0)
         {
             return TaxInvoiceHtml(d, p, autoPrint);
         }

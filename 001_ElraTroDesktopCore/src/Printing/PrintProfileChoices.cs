@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace ElraTro.Desktop.Core.Printing;
 
+using static PrintProfileChoice;
+
 /// <summary>
 /// One option for the "Print with" dropdowns — plain data, no UI type.
 /// Kind is "standard" (no company profile), "profile" (a company profile)

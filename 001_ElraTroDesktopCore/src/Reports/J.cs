@@ -11,14 +11,14 @@ namespace ElraTro.Desktop.Core.Reports;
 internal static class J
 {
     /// <summary>True when the property exists and isn't JSON null.</summary>
-    public static bool Has(JsonElement e, string n) =>
+    public static bool Has(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
 
     /// <summary>
     /// Numbers keep their raw JSON text, so a numeric invoice number is not reformatted. Booleans
     /// read as "Yes"/"No", and arrays or objects give "".
     /// </summary>
-    public static string S(JsonElement e, string n) =>
+    public static string S(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) ? v.ValueKind switch
         {
             JsonValueKind.String => v.GetString() ?? "",
@@ -29,18 +29,18 @@ internal static class J
         } : "";
 
     /// <summary>Missing/null/non-numeric -> 0. Amounts are never allowed to throw.</summary>
-    public static decimal D(JsonElement e, string n) =>
+    public static decimal D(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDecimal() : 0m;
 
     /// <summary>Preserves "unknown" - used where a null means something (e.g. average cost).</summary>
-    public static decimal? DN(JsonElement e, string n) =>
+    public static decimal? DN(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDecimal() : null;
 
     /// <summary>
     /// A non-integral or out-of-Int32 number falls back through D and the decimal cast. A cast
     /// truncates toward zero, so 2.7 gives 2, and a value beyond the int range throws.
     /// </summary>
-    public static int I(JsonElement e, string n) =>
+    public static int I(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : (int)D(e, n);
 
     /// <summary>
@@ -51,14 +51,14 @@ internal static class J
     /// <summary>
     /// Only a JSON true counts. The string "true" and the number 1 both read as false.
     /// </summary>
-    public static bool B(JsonElement e, string n) =>
+    public static bool B(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
 
     /// <summary>
     /// Anything not a string, or a string that does not parse as a Guid, gives null. Guid.Empty
     /// also gives null.
     /// </summary>
-    public static Guid? G(JsonElement e, string n) =>
+    public static Guid? G(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String
         && Guid.TryParse(v.GetString(), out var g) && g != Guid.Empty ? g : null;
 
@@ -78,7 +78,7 @@ internal static class J
     /// When missing, this returns default(JsonElement), whose kind is Undefined. The other readers
     /// then treat it as absent rather than throwing.
     /// </summary>
-    public static JsonElement O(JsonElement e, string n) =>
+    public static JsonElement O(this JsonElement e, string n) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(n, out var v) ? v : default;
 
     /// <summary>Empty when missing or not an array - so a hierarchy's children list is always usable.</summary>

@@ -15,6 +15,10 @@ internal static class M
     public static ReportRowMetadata Ledger(JsonElement e, string idField = "ledgerId", string nameField = "ledgerName") =>
         new() { LedgerId = J.G(e, idField), LedgerName = J.S(e, nameField) is { Length: > 0 } n ? n : null };
 
+    /// <summary>The ledger with its group, as a layout's ledger filter sees it.</summary>
+    public static AllowedRef Ledger(JsonElement e, string idField, string nameField, string groupField) =>
+        new(J.G(e, idField), J.S(e, nameField), J.G(e, groupField));
+
     public static ReportRowMetadata Item(JsonElement e, string idField = "stockItemId", string nameField = "itemName") =>
         new() { StockItemId = J.G(e, idField), StockItemName = J.S(e, nameField) is { Length: > 0 } n ? n : null };
 

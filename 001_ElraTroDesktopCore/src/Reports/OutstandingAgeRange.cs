@@ -68,6 +68,9 @@ public sealed partial record OutstandingAgeRange(int? From, int? To)
     /// </summary>
     public bool IsInvalid => From is { } from && To is { } to && from > to;
 
+    /// <summary>At least one bound is set; with neither, the range is <see cref="None"/>.</summary>
+    public bool IsActive => From is not null || To is not null;
+
     /// <summary>
     /// The inclusive age window as a stable key for external caches; <see langword="null"/> when
     /// the filter is not active or the range <see cref="IsInvalid"/> — both

@@ -49,7 +49,7 @@ public static partial class ReportLayouts
                 ++n, J.S(x, "ledgerName"), J.S(x, "groupName"), J.D(x, "outstandingBalance"),
                 J.Dt(x, "lastTransactionDate") is { } last ? Fmt.Date(last) : "No transactions",
                 J.IN(x, "daysSinceLastTransaction") is { } days ? $"{days} days" : "—"
-            }, metadata: M.Ledger(x, "ledgerId", "ledgerName"));
+            }, meta: M.Ledger(x, "ledgerId", "ledgerName"));
         }
 
         d.Total(null, "Total", null, J.D(r, "totalOutstanding"), null, null);
@@ -80,20 +80,20 @@ public static partial class ReportLayouts
 
         receipts.Row(new object?[] { "Opening Cash", null, J.D(r, "openingCash") }, kind: ReportRowKind.Subtotal);
 
-        PartyBlock(receipts, "Total Sales Value", J.D(r, "totalSalesValue"), J.A(r, "salesParties"),
-                   "partyName", "totalAmount", p => M.Ledger(p, "partyId", "partyName"), "vouchers", SalesPartyLabel);
+        SectionWithVouchers(receipts, "Total Sales Value", J.D(r, "totalSalesValue"), J.A(r, "salesParties"),
+                   "partyName", "totalAmount", p => M.Ledger(p, "partyId", "partyName"), "vouchers", CashSplitNote);
 
-        PartyBlock(receipts, "Cash Receipts from Parties", J.D(r, "totalCashReceipts"), J.A(r, "receiptParties"),
+        SectionWithVouchers(receipts, "Cash Receipts from Parties", J.D(r, "totalCashReceipts"), J.A(r, "receiptParties"),
                    "partyName", "amount", p => M.Ledger(p, "partyId", "partyName"), "vouchers", null);
 
-        PartyBlock(receipts, "Other Inflows (Bank Cash Withdrawal)", J.D(r, "otherCashInflows"), J.A(r, "otherInflowItems"),
+        SectionWithVouchers(receipts, "Other Inflows (Bank Cash Withdrawal)", J.D(r, "otherCashInflows"), J.A(r, "otherInflowItems"),
                    "ledgerName", "amount", p => M.Ledger(p, "ledgerId", "ledgerName"), "vouchers", null);
 
         receipts.Total("Total Receipts", null, J.D(r, "totalReceipts"));
 
         // ---- payments side ------------------------------------------------------
 
-        PartyBlock(payments, "Cash Deposited to Bank", J.D(r, "cashDepositedToBank"), J.A(r, "bankDeposits"),
+        SectionWithVouchers(payments, "Cash Deposited to Bank", J.D(r, "cashDepositedToBank"), J.A(r, "bankDeposits"),
                    "bankName", "amount", p => M.Ledger(p, "bankLedgerId", "bankName"), "vouchers", null);
 
         // Non-cash sale modes, each with its vouchers beneath it. The party roll-up below is
@@ -110,7 +110,7 @@ public static partial class ReportLayouts
             // total for credit sales, not a sum of the modes. The two can differ if the payload is
             // inconsistent.
             payments.Row(new object?[] { "Sales Not in Cash", heads.Sum(m => J.I(m, "voucherCount")), J.D(r, "totalCreditSales") },
-                         kind: ReportRowKind.Group, metadataKey: head);
+                         kind: ReportRowKind.Group, key: head);
 
             var g = 0;
             foreach (var m in heads)
@@ -119,7 +119,7 @@ public static partial class ReportLayouts
                 // voucher rows can point to their own mode.
                 var key = $"{head}:{++g}";
                 payments.Row(new object?[] { J.S(m, "mode"), J.I(m, "voucherCount"), J.D(m, "amount") },
-                             kind: ReportRowKind.Group, depth: 1, metadataKey: key, parentKey: head);
+                             kind: ReportRowKind.Group, level: 1, key: key, parent: head);
 
                 foreach (var x in J.A(m, "vouchers"))
                 {
@@ -128,28 +128,28 @@ public static partial class ReportLayouts
                     // The separator is appended only when particulars contain more than
                     // whitespace, so a voucher with no particulars shows just its number.
                     payments.Row(new object?[] { J.S(x, "voucherNumber") + (string.IsNullOrWhiteSpace(parties) ? "" : " · " + parties), null, J.D(x, "amount") },
-                                 depth: 2, metadata: M.Voucher(x, "voucherId"), parentKey: key);
+                                 level: 2, meta: M.Voucher(x, "voucherId"), parent: key);
                 }
             }
         }
         else
         {
-            PartyBlock(payments, "Sales Not in Cash", J.D(r, "totalCreditSales"), J.A(r, "creditSalesParties"),
+            SectionWithVouchers(payments, "Sales Not in Cash", J.D(r, "totalCreditSales"), J.A(r, "creditSalesParties"),
                        "partyName", "creditAmount", p => M.Ledger(p, "partyId", "partyName"), "vouchers", null);
         }
 
-        PartyBlock(payments, "Direct Expenses", J.D(r, "directExpenses"), J.A(r, "directExpenseItems"),
+        SectionWithVouchers(payments, "Direct Expenses", J.D(r, "directExpenses"), J.A(r, "directExpenseItems"),
                    "ledgerName", "amount", p => M.Ledger(p, "ledgerId", "ledgerName"), "vouchers", null);
 
-        PartyBlock(payments, "Indirect Expenses", J.D(r, "indirectExpenses"), J.A(r, "indirectExpenseItems"),
+        SectionWithVouchers(payments, "Indirect Expenses", J.D(r, "indirectExpenses"), J.A(r, "indirectExpenseItems"),
                    "ledgerName", "amount", p => M.Ledger(p, "ledgerId", "ledgerName"), "vouchers", null);
 
-        PartyBlock(payments, "Other Cash Payments", J.D(r, "otherCashPayments"), J.A(r, "otherPaymentItems"),
+        SectionWithVouchers(payments, "Other Cash Payments", J.D(r, "otherCashPayments"), J.A(r, "otherPaymentItems"),
                    "ledgerName", "amount", p => M.Ledger(p, "ledgerId", "ledgerName"), "vouchers", null);
 
         payments.Total("Total Payments", null, J.D(r, "totalPayments"));
         payments.Row(new object?[] { "Closing Cash", null, J.D(r, "closingCash") },
-                     kind: ReportRowKind.Subtotal, isNegativeHighlight: J.D(r, "closingCash") < 0m);
+                     kind: ReportRowKind.Subtotal, alert: J.D(r, "closingCash") < 0m);
 
         var sections = new List<ReportTable> { receipts.Done(), payments.Done() };
 
@@ -185,7 +185,7 @@ public static partial class ReportLayouts
             // The highlight follows the isMatched flag, not the sign of the difference, so a zero
             // difference is still marked if the payload says the count does not match.
             count.Row(new object?[] { "Difference vs Closing Cash", null, J.D(denomination, "difference") },
-                      kind: ReportRowKind.Subtotal, isNegativeHighlight: !J.B(denomination, "isMatched"));
+                      kind: ReportRowKind.Subtotal, alert: !J.B(denomination, "isMatched"));
 
             var remarks = J.S(denomination, "remarks");
 
@@ -231,7 +231,7 @@ public static partial class ReportLayouts
                 J.D(l, "totalDebit"), J.D(l, "totalCredit"),
                 Fmt.Bal(J.D(l, "closingAmount"), J.Side(l, "closingBalanceType")),
                 J.I(l, "transactionCount")
-            }, metadata: M.Ledger(l, "ledgerId", "ledgerName"));
+            }, meta: M.Ledger(l, "ledgerId", "ledgerName"));
 
             // The group key is built from the ledger id, so two ledgers with the same id would
             // share one transaction group.
@@ -245,7 +245,7 @@ public static partial class ReportLayouts
                 "Opening " + Fmt.Bal(J.D(l, "openingAmount"), J.Side(l, "openingBalanceType")),
                 J.D(l, "totalDebit"), J.D(l, "totalCredit"),
                 Fmt.Bal(J.D(l, "closingAmount"), J.Side(l, "closingBalanceType"))
-            }, kind: ReportRowKind.Group, metadataKey: key);
+            }, kind: ReportRowKind.Group, key: key);
 
             foreach (var x in J.A(l, "transactions"))
             {
@@ -254,7 +254,7 @@ public static partial class ReportLayouts
                     J.Dt(x, "voucherDate"), J.S(x, "voucherNumber"), J.S(x, "voucherTypeName"),
                     J.S(x, "particulars"), J.S(x, "narration"), J.D(x, "debitAmount"),
                     J.D(x, "creditAmount"), Fmt.Bal(J.D(x, "runningBalance"), J.Side(x, "runningBalanceType"))
-                }, depth: 1, metadata: M.Voucher(x, "voucherId"), parentKey: key);
+                }, level: 1, meta: M.Voucher(x, "voucherId"), parent: key);
             }
         }
 
@@ -359,9 +359,9 @@ public static partial class ReportLayouts
                   kind: children.Count > 0 ? ReportRowKind.Group
                         : subtotal ? (rowKey is "NetProfit" or "NetEffect" ? ReportRowKind.Total : ReportRowKind.Subtotal)
                         : ReportRowKind.Detail,
-                  depth: subtotal || children.Count > 0 ? 0 : 1,
-                  metadataKey: parent,
-                  isNegativeHighlight: subtotal && J.D(line, "totalValue") < 0m);
+                  level: subtotal || children.Count > 0 ? 0 : 1,
+                  key: parent,
+                  alert: subtotal && J.D(line, "totalValue") < 0m);
 
             // The ledgers and sub-groups behind the figure.
             string? headKey = null;
@@ -394,14 +394,14 @@ public static partial class ReportLayouts
                 {
                     headKey = expandable ? $"{parent}:{c}" : null;
                     d.Row(values2.ToArray(), kind: expandable ? ReportRowKind.Group : ReportRowKind.Detail,
-                          depth: 1, metadata: meta, metadataKey: headKey, parentKey: parent);
+                          level: 1, meta: meta, key: headKey, parent: parent);
                 }
                 else
                 {
                     // A deeper child hangs under the last expandable top-level sub-group. If the
                     // preceding top-level entry was not expandable, headKey was reset to null, and
                     // the child falls back to the row itself.
-                    d.Row(values2.ToArray(), depth: 2, metadata: meta, parentKey: headKey ?? parent);
+                    d.Row(values2.ToArray(), level: 2, meta: meta, parent: headKey ?? parent);
                 }
             }
         }
@@ -430,8 +430,8 @@ public static partial class ReportLayouts
                 J.D(it, "gpPlAmount"), J.D(it, "standardPlAmount"), variance, null,
                 J.S(it, "status"), J.S(it, "notes")
             }, kind: expandable ? ReportRowKind.Group : ReportRowKind.Detail,
-               metadataKey: source,
-               isNegativeHighlight: J.S(it, "status") != "Matched");
+               key: source,
+               alert: J.S(it, "status") != "Matched");
 
             if (!expandable)
             {
@@ -486,11 +486,11 @@ public static partial class ReportLayouts
                     group = more ? $"{source}:{groupIndex++}" : null;
 
                     verify.Row(row, kind: more ? ReportRowKind.Group : ReportRowKind.Detail,
-                               depth: 1, metadata: meta, metadataKey: group, parentKey: source);
+                               level: 1, meta: meta, key: group, parent: source);
                 }
                 else
                 {
-                    verify.Row(row, depth: 2, metadata: meta, parentKey: group ?? source);
+                    verify.Row(row, level: 2, meta: meta, parent: group ?? source);
                 }
             }
 
@@ -504,8 +504,8 @@ public static partial class ReportLayouts
                 System.Math.Abs(unexplained) < 0.01m
                     ? $"Explained in full: the headline lines add up to the variance of {Fmt.AmtZero(variance)}"
                     : $"Still unexplained: {Fmt.AmtZero(unexplained)} of the {Fmt.AmtZero(variance)} variance"
-            }, depth: 1, parentKey: source,
-               isNegativeHighlight: System.Math.Abs(unexplained) >= 0.01m);
+            }, level: 1, parent: source,
+               alert: System.Math.Abs(unexplained) >= 0.01m);
         }
 
         verify.Row(new object?[] { "Gross Profit", null, J.D(v, "gpPlGrossProfit"),
@@ -524,7 +524,7 @@ public static partial class ReportLayouts
             unmapped.Row(new object?[]
             {
                 J.S(u, "ledgerName"), J.S(u, "accountGroupName"), J.S(u, "nature"), J.D(u, "amount")
-            }, metadata: M.Ledger(u, "ledgerId", "ledgerName"));
+            }, meta: M.Ledger(u, "ledgerId", "ledgerName"));
         }
 
         var sections = new[]

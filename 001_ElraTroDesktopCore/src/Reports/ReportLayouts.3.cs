@@ -118,7 +118,7 @@ public static partial class ReportLayouts
         // The final check row is a Total and is flagged as a warning when available and used funds
         // do not agree.
         tb.Row(new object?[] { matched ? "Funds available − funds used  ✓ matched" : "Funds available − funds used  (does not match)", null, null, null, J.D(r, "fundsDifference") },
-            ReportRowKind.Total, 0, null, null, null, warn: !matched);
+            ReportRowKind.Total, 0, null, null, null, alert: !matched);
 
         tb.Condensed();
 
@@ -363,7 +363,7 @@ public static partial class ReportLayouts
                         LedgerName = J.S(sc, "supplierName"),
                         PeriodFrom = J.Dt(w, "from"),
                         PeriodTo = J.Dt(w, "to"),
-                    }, parent: group, warn: status == "Missed");
+                    }, parent: group, alert: status == "Missed");
             }
 
             if (J.S(sc, "notes") is { Length: > 0 })
@@ -404,7 +404,7 @@ public static partial class ReportLayouts
 
             // The priority itself - what it is and why it is called out, with the action to take.
             tb.Row(new object?[] { rank, J.S(h, "title"), J.S(h, "summary"), null, J.S(h, "suggestedAction") },
-                ReportRowKind.Group, 0, new ReportRowMetadata { PeriodFrom = pf, PeriodTo = pt }, group, warn: warn);
+                ReportRowKind.Group, 0, new ReportRowMetadata { PeriodFrom = pf, PeriodTo = pt }, group, alert: warn);
 
             // What the drill-down rows actually are - "Parties" or "Items" - set off once above them.
             var capOneP = J.S(h, "detailsCaption");
@@ -433,7 +433,7 @@ public static partial class ReportLayouts
                         StockItemName = si is not null ? nm : null,
                         PeriodFrom = pf,
                         PeriodTo = pt,
-                    }, group: null, parent: group);
+                    }, key: null, parent: group);
             }
 
             // The report that measures this priority - linked whenever the highlight names one.

@@ -94,7 +94,7 @@ public static partial class ReportLayouts
                     var n = Dr6(l);
                     for (var k = 0; k < 6; k++) total[k] += n[k];
                 }
-                foreach (var child in groups.ChildrenOf(id))
+                foreach (var child in groups.Children(id))
                 {
                     var n = Subtree(child);
                     for (var k = 0; k < 6; k++) total[k] += n[k];
@@ -109,7 +109,7 @@ public static partial class ReportLayouts
                     var n = Dr6(l);
                     tb.Row([J.S(l, "ledgerName"), n[0], n[1], n[2], n[3], n[4], n[5]], ReportRowKind.Detail, depth, M.Ledger(l, "ledgerId", "ledgerName"));
                 }
-                foreach (var child in groups.ChildrenOf(id))
+                foreach (var child in groups.Children(id))
                 {
                     // A group row shows its whole filtered subtree total. Its own ledgers print
                     // above it at the parent's depth, and its contents print below it one level
@@ -302,7 +302,7 @@ public static partial class ReportLayouts
                     var a = J.Numbers(l, "monthlyAmounts");
                     for (var i = 0; i < months.Count; i++) sum[i] += i < a.Count ? a[i] : 0m;
                 }
-                foreach (var child in groups.ChildrenOf(id))
+                foreach (var child in groups.Children(id))
                 {
                     var a = Rollup(child);
                     for (var i = 0; i < months.Count; i++) sum[i] += a[i];
@@ -320,7 +320,7 @@ public static partial class ReportLayouts
                 // The row total is the sum of the month columns, not a delivered figure.
                 tb.Row([groups.Name(id), .. sum.Select(v => (object?)v), total], ReportRowKind.Group, depth);
                 // Child groups the context lets through, by name.
-                foreach (var child in c.WalkChildren(id, groups.ChildrenOf, new HashSet<Guid> { id }).OrderBy(xc => groups.Name(xc.ChildId)))
+                foreach (var child in c.WalkChildren(id, groups.Children, new HashSet<Guid> { id }).OrderBy(xc => groups.Name(xc.ChildId)))
                     Walk(child.ChildId, depth + 1);
                 // Ledger lines sit under their group, after the sub-group subtrees.
                 foreach (var l in leafLedgers.GetValueOrDefault(id) ?? [])
@@ -419,7 +419,7 @@ public static partial class ReportLayouts
         var tb = new TB("Cash Flow").Text("Month").Amt("Inflow").Amt("Outflow").Amt("Nett Flow");
         foreach (var m in J.A(r, "months"))
             tb.Row([J.S(m, "monthLabel"), J.D(m, "inflow"), J.D(m, "outflow"), J.D(m, "netFlow")],
-                ReportRowKind.Detail, 0, M.Month(m), negative: J.D(m, "netFlow") < 0);
+                ReportRowKind.Detail, 0, M.Month(m), alert: J.D(m, "netFlow") < 0);
         // Totals come from the delivered figures, not from summing the month rows.
         tb.Total(["Grand Total", J.D(r, "totalInflow"), J.D(r, "totalOutflow"), J.D(r, "totalNetFlow")]);
         return One(tb.Done("Movement through Cash-in-Hand and Bank Accounts ledgers. Double-click a month for its Cash Flow Summary."),

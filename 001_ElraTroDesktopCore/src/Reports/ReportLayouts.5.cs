@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using ElraTro.Desktop.Core.Reports.Models;
 
 namespace ElraTro.Desktop.Core.Reports;
 
@@ -165,7 +164,7 @@ public static partial class ReportLayouts
         // carry a status column.
         bool hasStatus = title.StartsWith("Post", StringComparison.OrdinalIgnoreCase);
 
-        var table = new TB(title).Date("Date").Text("Voucher No.").Text("Type").Text("Narration", width: 280).Amt("Amount");
+        var table = new TB(title).Date("Date").Text("Voucher No.").Text("Type").Text("Narration", w: 280).Amt("Amount");
         if (hasStatus)
         {
             table.Text("Status");
@@ -199,12 +198,12 @@ public static partial class ReportLayouts
     private static TabulatedReport VoucherItemProfitability(JsonElement r)
     {
         var items = new TB("Item Profitability")
-            .Text("Item", width: 240).Qty("Qty").Rate("Sold At").Rate("Cost Price").Amt("Loss / Profit").Pct("%");
+            .Text("Item", w: 240).Qty("Qty").Rate("Sold At").Rate("Cost Price").Amt("Loss / Profit").Pct("%");
 
         // Each sold line's cost is broken down into the sources it was drawn from, with the rate
         // each came in at. Sources without a voucher show too, just without one to open.
         var segments = new TB("Cost Sources")
-            .Text("Item", width: 200).Date("Date").Text("Voucher No", 120).Text("Voucher Type", 160).Qty("Qty").Rate("Rate").Amt("Amount");
+            .Text("Item", w: 200).Date("Date").Text("Voucher No", 120).Text("Voucher Type", 160).Qty("Qty").Rate("Rate").Amt("Amount");
 
         foreach (var l in J.A(r, "lines"))
         {
@@ -322,7 +321,7 @@ public static partial class ReportLayouts
         bool withCost = J.A(r, "lines").Any(l => J.Has(l, "grossProfit"));
         var itemName = J.S(r, "itemName");
         var table = new TB(itemName is { Length: > 0 } ? "Sales of " + itemName : "Item Vouchers")
-            .Date("Date").Text("Voucher No", width: 120).Text("Party", width: 240).Text("Narration", width: 220).Amt("Amount");
+            .Date("Date").Text("Voucher No", w: 120).Text("Party", w: 240).Text("Narration", w: 220).Amt("Amount");
         if (withCost)
         {
             table.Amt("COGS").Amt("Gross Profit").Pct("GP %");
@@ -367,8 +366,8 @@ public static partial class ReportLayouts
         string unit = J.S(r, "unitSymbol");
 
         var table = new TB((inward ? "Inward" : "Outward") + " — " + J.S(r, "itemName"))
-            .Date("Date").Text("Voucher No", width: 120).Text("Voucher Type", width: 140).Text("Party", width: 220)
-            .Text("Narration", width: 200).Qty("Quantity").Rate("Rate").Amt("Amount");
+            .Date("Date").Text("Voucher No", w: 120).Text("Voucher Type", w: 140).Text("Party", w: 220)
+            .Text("Narration", w: 200).Qty("Quantity").Rate("Rate").Amt("Amount");
 
         foreach (var l in J.A(r, "lines"))
         {
@@ -393,7 +392,7 @@ public static partial class ReportLayouts
     {
         string unit = J.S(r, "unit");
         var table = new TB(J.S(r, "itemName") + " from " + J.S(r, "supplierName"))
-            .Date("Date").Text("Voucher No", width: 120).Text("Narration", width: 280).Qty("Quantity").Rate("Rate").Amt("Amount");
+            .Date("Date").Text("Voucher No", w: 120).Text("Narration", w: 280).Qty("Quantity").Rate("Rate").Amt("Amount");
 
         foreach (var l in J.A(r, "lines"))
         {
@@ -413,7 +412,7 @@ public static partial class ReportLayouts
 
     private static TabulatedReport RewardPointsVouchers(JsonElement r)
     {
-        var table = new TB("Reward Points — " + J.S(r, "customerName")).Date("Date").Text("Voucher No", width: 120).Text("Type", width: 130).Text("Narration", width: 300).Cnt("Points");
+        var table = new TB("Reward Points — " + J.S(r, "customerName")).Date("Date").Text("Voucher No", w: 120).Text("Type", w: 130).Text("Narration", w: 300).Cnt("Points");
         foreach (var l in J.A(r, "lines"))
         {
             int points = J.I(l, "points");

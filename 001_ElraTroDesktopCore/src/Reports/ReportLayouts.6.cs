@@ -51,7 +51,7 @@ public static partial class ReportLayouts
         // The closing cash row is flagged when it is below zero. The Cash in Hand card uses the
         // same test for its tone.
         cashT.Row(["Closing cash", J.D(cash, "closing")], ReportRowKind.Total,
-                  severity: J.D(cash, "closing") < 0);
+                  alert: J.D(cash, "closing") < 0);
 
         var moneyT = new TB($"Receipts ({J.I(money, "receiptCount")}) and payments ({J.I(money, "paymentCount")})")
             .Text("Particulars", 280).Amt("Amount");
@@ -186,7 +186,7 @@ public static partial class ReportLayouts
             foreach (var x in collectors)
                 c.Row([J.S(x, "collector"), J.I(x, "receipts"), J.D(x, "collected"), J.D(x, "handedOver"),
                        J.I(x, "pendingReceipts"), J.D(x, "pendingToSubmit"), Fmt.Date(J.Dt(x, "oldestPending"))],
-                      ReportRowKind.Detail, severity: J.D(x, "pendingToSubmit") > 0);
+                      ReportRowKind.Detail, alert: J.D(x, "pendingToSubmit") > 0);
             // The oldest-pending column has no total.
             c.Total("Total", collectors.Sum(x => J.I(x, "receipts")),
                     collectors.Sum(x => J.D(x, "collected")), collectors.Sum(x => J.D(x, "handedOver")),
@@ -290,8 +290,8 @@ public static partial class ReportLayouts
                    Fmt.Qty(inwardQty), inwardQty != 0 ? J.D(l, "inwardEffRate") : 0m, inwardValueCell,
                    Fmt.Qty(outwardQty), outwardQty != 0 ? J.D(l, "outwardEffRate") : 0m, outwardValueCell,
                    Fmt.Qty(closingQty, unit), closingRate, closingValueShown],
-                 ReportRowKind.Detail, drill: M.Item(l, "stockItemId", "itemName"),
-                 severity: closingQty < 0);
+                 ReportRowKind.Detail, meta: M.Item(l, "stockItemId", "itemName"),
+                 alert: closingQty < 0);
         }
 
         // The grand total nets negative stock against stock on hand, while the closing card shows
@@ -357,7 +357,7 @@ public static partial class ReportLayouts
                        J.D(x, "pendingValue"), Fmt.Qty(J.D(x, "stockInHand")),
                        toArrange > 0 ? Fmt.Qty(toArrange, unit) : J.D(x, "pendingQty") > 0 ? "In stock" : "",
                        J.S(x, "oldestPendingOrderDate") is { Length: > 0, } d && DateOnly.TryParse(d, out var od) ? od : null],
-                      ReportRowKind.Detail, drill: M.Item(x, "stockItemId", "itemName"), severity: toArrange > 0);
+                      ReportRowKind.Detail, meta: M.Item(x, "stockItemId", "itemName"), alert: toArrange > 0);
         }
         // The totals come from the server's figures, not from summing the rows. Counts,
         // short-closed and extra quantities are left blank.
@@ -380,8 +380,8 @@ public static partial class ReportLayouts
                        J.S(x, "invoiceDate") is { Length: > 0, } inv && DateOnly.TryParse(inv, out var invoiceOn) ? invoiceOn : null,
                        J.I(x, "daysOpen") is var d && d > 0 ? (object?)d : null],
                       ReportRowKind.Detail,
-                      drill: new ReportRowMetadata { VoucherId = J.G(x, "orderId"), VoucherNumber = J.S(x, "orderNumber"), },
-                      severity: pending > 0);
+                      meta: new ReportRowMetadata { VoucherId = J.G(x, "orderId"), VoucherNumber = J.S(x, "orderNumber"), },
+                      alert: pending > 0);
         }
 
         return Many([
@@ -409,8 +409,8 @@ public static partial class ReportLayouts
             profit.Row([J.S(x, "itemName"), J.S(x, "itemGroupName"),
                         Fmt.Qty(J.D(x, "quantitySold"), J.S(x, "unitSymbol")),
                         J.D(x, "salesValue"), J.D(x, "cogs"), J.D(x, "grossProfit"), J.D(x, "grossProfitPercent")],
-                       ReportRowKind.Detail, drill: M.Item(x, "stockItemId", "itemName"),
-                       severity: J.D(x, "grossProfit") < 0);
+                       ReportRowKind.Detail, meta: M.Item(x, "stockItemId", "itemName"),
+                       alert: J.D(x, "grossProfit") < 0);
         // The totals and GP % come from the server. GP % is not an average of the row percentages.
         profit.Total("Total", null, null, J.D(r, "totalSalesValue"), J.D(r, "totalCogs"), J.D(r, "totalGrossProfit"), J.D(r, "grossProfitPercent"));
         return One(profit.Done("FIFO cost of the quantities sold in the period."),

@@ -21,7 +21,7 @@ namespace ElraTro.Desktop.Core.Reports
                 tb.Row([
                     J.S(l, "itemGroupName"), J.I(l, "itemCount"), J.D(l, "quantitySold"),
                     J.D(l, "salesValue"), J.D(l, "cogs"), J.D(l, "grossProfit"), J.D(l, "grossProfitPercent")
-                ], ReportRowKind.Detail, loss: J.D(l, "grossProfit") < 0);
+                ], ReportRowKind.Detail, alert: J.D(l, "grossProfit") < 0);
             tb.Total(["Total", null, null, J.D(r, "totalSalesValue"), J.D(r, "totalCogs"), J.D(r, "totalGrossProfit"), J.D(r, "grossProfitPercent")]);
             return One(tb.Done(),
                 Money("Sales Value", J.D(r, "totalSalesValue")),
@@ -57,7 +57,7 @@ namespace ElraTro.Desktop.Core.Reports
                     row.Add(q);
                     row.Add(v);
                 }
-                b.Row([.. row], ReportRowKind.Detail, item: M.Item(l, "stockItemId", "itemName"));
+                b.Row([.. row], ReportRowKind.Detail, meta: M.Item(l, "stockItemId", "itemName"));
             }
             var totalRow = new List<object?> { "Grand Total", null, null, total };
             // The bucket total row leaves quantity empty and sums only the value, since the items'
@@ -87,9 +87,9 @@ namespace ElraTro.Desktop.Core.Reports
                 // is blank when the outward value is not positive.
                 tb.Row([
                     J.S(l, "name"),
-                    iq > 0 ? Fmt.Qty(iq, J.S(l, "unitSymbol")) : null, Rate(iq, J.D(l, "inwardEffRate")), J.D(l, "inwardValue"),
-                    ov > 0 ? Fmt.Qty(J.D(l, "outwardQuantity"), J.S(l, "unitSymbol")) : null, Rate(J.D(l, "outwardQuantity"), J.D(l, "outwardEffRate")), ov
-                ], ReportRowKind.Group, indent, key: "cg:" + J.S(l, "name"), parentKey: parent);
+                    iq > 0 ? Fmt.Qty(iq, J.S(l, "unitSymbol")) : null, RateIfMoved(iq, J.D(l, "inwardEffRate")), J.D(l, "inwardValue"),
+                    ov > 0 ? Fmt.Qty(J.D(l, "outwardQuantity"), J.S(l, "unitSymbol")) : null, RateIfMoved(J.D(l, "outwardQuantity"), J.D(l, "outwardEffRate")), ov
+                ], ReportRowKind.Group, indent, key: "cg:" + J.S(l, "name"), parent: parent);
 
                 foreach (JsonElement g in J.A(l, "children"))
                     Level(g, indent + 1, "cg:" + J.S(l, "name"));
@@ -99,9 +99,9 @@ namespace ElraTro.Desktop.Core.Reports
                     decimal ciq = J.D(i, "inwardQuantity"), cov = J.D(i, "outwardValue");
                     tb.Row([
                         J.S(i, "itemName"),
-                        ciq > 0 ? Fmt.Qty(ciq, J.S(i, "unitSymbol")) : null, Rate(ciq, J.D(i, "inwardEffRate")), J.D(i, "inwardValue"),
-                        cov > 0 ? Fmt.Qty(J.D(i, "outwardQuantity"), J.S(i, "unitSymbol")) : null, Rate(J.D(i, "outwardQuantity"), J.D(i, "outwardEffRate")), cov
-                    ], ReportRowKind.Detail, indent + 1, M.Item(i, "stockItemId", "itemName"), parentKey: "cg:" + J.S(l, "name"));
+                        ciq > 0 ? Fmt.Qty(ciq, J.S(i, "unitSymbol")) : null, RateIfMoved(ciq, J.D(i, "inwardEffRate")), J.D(i, "inwardValue"),
+                        cov > 0 ? Fmt.Qty(J.D(i, "outwardQuantity"), J.S(i, "unitSymbol")) : null, RateIfMoved(J.D(i, "outwardQuantity"), J.D(i, "outwardEffRate")), cov
+                    ], ReportRowKind.Detail, indent + 1, M.Item(i, "stockItemId", "itemName"), parent: "cg:" + J.S(l, "name"));
                 }
             }
 
@@ -111,8 +111,8 @@ namespace ElraTro.Desktop.Core.Reports
             // are no lines it is null.
             string? unit = J.A(r, "lines").Select(l => J.S(l, "unitSymbol")).FirstOrDefault();
             tb.Total(["Grand Total",
-                J.D(r, "totalInwardQty") > 0 ? Fmt.Qty(J.D(r, "totalInwardQty"), unit) : null, Rate(J.D(r, "totalInwardQty"), J.D(r, "totalInwardEffRate")), J.D(r, "totalInwardValue"),
-                J.D(r, "totalOutwardQty") > 0 ? Fmt.Qty(J.D(r, "totalOutwardQty"), unit) : null, Rate(J.D(r, "totalOutwardQty"), J.D(r, "totalOutwardEffRate")), J.D(r, "totalOutwardValue")]);
+                J.D(r, "totalInwardQty") > 0 ? Fmt.Qty(J.D(r, "totalInwardQty"), unit) : null, RateIfMoved(J.D(r, "totalInwardQty"), J.D(r, "totalInwardEffRate")), J.D(r, "totalInwardValue"),
+                J.D(r, "totalOutwardQty") > 0 ? Fmt.Qty(J.D(r, "totalOutwardQty"), unit) : null, RateIfMoved(J.D(r, "totalOutwardQty"), J.D(r, "totalOutwardEffRate")), J.D(r, "totalOutwardValue")]);
             tb.Condensed();
             return One(tb.Done(), Money("Inward Value", J.D(r, "totalInwardValue")), Money("Outward Value", J.D(r, "totalOutwardValue")));
         }
@@ -158,7 +158,7 @@ namespace ElraTro.Desktop.Core.Reports
                         Fmt.Qty(J.D(i, "inwardQty"), iunit), J.D(i, "inwardQty") != 0 ? J.D(i, "inwardEffRate") : null, J.D(i, "inwardValue"),
                         Fmt.Qty(J.D(i, "outwardQty"), iunit), J.D(i, "outwardQty") != 0 ? J.D(i, "outwardEffRate") : null, J.D(i, "outwardValue"),
                         Fmt.Qty(J.D(i, "closingQty"), iunit), J.D(i, "closingValue"), J.D(i, "profitValue"), J.D(i, "outwardValue") != 0 ? J.D(i, "profitPercent") : null
-                    ], ReportRowKind.Detail, 1, M.Item(i, "stockItemId", "itemName"), parentKey: key, loss: J.D(i, "closingQty") < 0);
+                    ], ReportRowKind.Detail, 1, M.Item(i, "stockItemId", "itemName"), parent: key, alert: J.D(i, "closingQty") < 0);
                 }
             }
             // The grand total carries values only, since the categories' quantities can be in
@@ -193,6 +193,23 @@ namespace ElraTro.Desktop.Core.Reports
             Dictionary<Guid, List<JsonElement>> byNode = lines.GroupBy(Node).ToDictionary(g => g.Key, g => g.ToList());
             var memo = new Dictionary<Guid, List<JsonElement>>();
 
+            // Every line under a node and its sub-nodes, cached per node. Guid.Empty also collects
+            // the lines whose node the index does not know.
+            List<JsonElement> Subtree(Guid id)
+            {
+                if (memo.TryGetValue(id, out var cached)) return cached;
+                var all = new List<JsonElement>();
+                memo[id] = all;
+                foreach (var (node, own) in byNode)
+                    if (node == id || (id == Guid.Empty && !idx.AllIds.Contains(node)))
+                        all.AddRange(own);
+                foreach (Guid child in idx.Children(id))
+                    if (child != id) all.AddRange(Subtree(child));
+                return all;
+            }
+            // The top-level nodes of the index.
+            bool NeededSub(Guid id) => idx.Parent(id) is null;
+
             void LevelChildren(Guid id, int indent, string? parent)
             {
                 if (byNode.TryGetValue(id, out List<JsonElement>? own))
@@ -203,7 +220,7 @@ namespace ElraTro.Desktop.Core.Reports
                         // each of opening, inward, outward and closing.
                         decimal[] row = RollUp([l]).U;
                         tb.Row([J.S(l, "itemName"),
-                            row[0], Rate(row[0], row[1]), row[2], row[3], Rate(row[3], row[4]), row[5], Rate(row[5], row[6]), row[7]],
+                            row[0], RateIfMoved(row[0], row[1]), row[2], row[3], RateIfMoved(row[3], row[4]), row[5], RateIfMoved(row[5], row[6]), row[7]],
                             ReportRowKind.Detail, indent, M.Item(l, "stockItemId", "itemName"), null, parent);
                     }
                 foreach (Guid sub in idx.DescendantChildrenOf(byNode, id))
@@ -219,8 +236,8 @@ namespace ElraTro.Desktop.Core.Reports
                     return;
                 decimal[] v = RollUp(sub).U;
                 string key = (byCategory ? "sc:" : "sg:") + id;
-                tb.Row([idx.Name(id), v[0], Rate(v[0], v[1]), v[2], v[3], Rate(v[3], v[4]), v[5], Rate(v[5], v[6]), v[7]],
-                    ReportRowKind.Group, indent, key: key, parentKey: parent);
+                tb.Row([idx.Name(id), v[0], RateIfMoved(v[0], v[1]), v[2], v[3], RateIfMoved(v[3], v[4]), v[5], RateIfMoved(v[5], v[6]), v[7]],
+                    ReportRowKind.Group, indent, key: key, parent: parent);
                 LevelChildren(id, indent + 1, key);
             }
             // Top-level nodes are emitted in name order; Guid.Empty is emitted last for lines
@@ -241,6 +258,20 @@ namespace ElraTro.Desktop.Core.Reports
         }
 
         /// <summary>
+        /// Opening, inward, outward and closing sums of the lines as quantity/value pairs (see
+        /// <see cref="SumStockLines"/>): T as summed, U with the quantities zeroed when the lines
+        /// are in more than one unit.
+        /// </summary>
+        private static (decimal[] U, decimal[] T) RollUp(IEnumerable<JsonElement> lines)
+        {
+            var (sums, units) = SumStockLines(lines);
+            var u = (decimal[])sums.Clone();
+            if (units.Count > 1)
+                for (var k = 0; k < u.Length; k += 2) u[k] = 0m;
+            return (u, sums);
+        }
+
+        /// <summary>
         /// Tally's "List of Stock Items": one line per item (stock and rates),
         /// ordered by closing quantity.
         /// </summary>
@@ -255,7 +286,7 @@ namespace ElraTro.Desktop.Core.Reports
                 // A zero quantity shows as a plain "0", and a reorder level that is zero or
                 // negative shows as a blank.
                 tb.Row([J.S(l, "name"), J.S(l, "itemGroupName"), q == 0 ? "0" : Fmt.Qty(q), rol > 0 ? Fmt.Qty(rol) : "", J.S(l, "unitSymbol"), J.D(l, "salesRate"), J.D(l, "purchaseRate")],
-                    ReportRowKind.Detail, item: new ReportRowMetadata { StockItemId = J.G(l, "id"), StockItemName = J.S(l, "name") }, loss: q < 0);
+                    ReportRowKind.Detail, meta: new ReportRowMetadata { StockItemId = J.G(l, "id"), StockItemName = J.S(l, "name") }, alert: q < 0);
             }
             return One(tb.Done(tb.Count == 0 ? empty : null), Card("Items", Fmt.Cnt(tb.Count)));
         }
@@ -274,7 +305,7 @@ namespace ElraTro.Desktop.Core.Reports
             var ledgers = new TB("Stock Ledgers").Text("Ledger").Text("Group").Bal("Opening").Amt("Current Balance").Cnt("Entries");
             foreach (JsonElement l in J.A(r, "stockLedgers"))
                 ledgers.Row([J.S(l, "ledgerName"), J.S(l, "accountGroupName"), Fmt.Bal(J.D(l, "openingBalance"), J.Side(l, "openingBalanceType")), J.D(l, "currentBalance"), J.I(l, "entryCount")],
-                    ReportRowKind.Detail, item: M.Ledger(l, "ledgerId", "ledgerName"));
+                    ReportRowKind.Detail, meta: M.Ledger(l, "ledgerId", "ledgerName"));
             return Many([hist.Done(), ledgers.Done()],
                 Card("Stock Basis", J.B(r, "effectiveUseLedger") ? "Stock-in-Hand ledger" : "Item-wise stock valuation"));
         }
@@ -384,7 +415,7 @@ namespace ElraTro.Desktop.Core.Reports
                 // is shorter than the branch list shows 0 for the missing branches.
                 foreach ((_, int i) in columns) row.Add(i < quantities.Count ? quantities[i] : 0m);
                 row.Add(J.D(l, "salesRate"));
-                items.Row([.. row], ReportRowKind.Detail, item: M.Item(l, "stockItemId", "name"), loss: trap);
+                items.Row([.. row], ReportRowKind.Detail, meta: M.Item(l, "stockItemId", "name"), alert: trap);
             }
 
             var coverage = new TB("Branches")
@@ -412,7 +443,7 @@ namespace ElraTro.Desktop.Core.Reports
             // one, the message replaces the default text, and the default shows only when the
             // message is empty.
             report.Banner = J.B(r, "hasSnapshot")
-                ? $"From HQ: worked out {Local(J.S(r, "generatedAtUtc"))}, received here {Local(J.S(r, "receivedAtUtc"))}. " +
+                ? $"From HQ: worked out {LocalStamp(J.S(r, "generatedAtUtc"))}, received here {LocalStamp(J.S(r, "receivedAtUtc"))}. " +
                   $"Vouchers a branch has not synced to HQ yet are not in these figures.{(message.Length > 0 ? " " + message : "")}"
                 : (message.Length > 0 ? message : "No stock figures from HQ yet.");
             return report;

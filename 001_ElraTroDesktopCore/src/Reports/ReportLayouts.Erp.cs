@@ -74,7 +74,7 @@ public static partial class ReportLayouts
                 cells.Add(item.D("currentStock"));
 
                 // The metadata carries the stock item id that drives the double-click Stock Query.
-                tb.Row(cells.ToArray(), metadata: M.Item(item, "stockItemId", "itemName"));
+                tb.Row(cells.ToArray(), meta: M.Item(item, "stockItemId", "itemName"));
             }
 
             var totals = r.O(totalsProp);
@@ -165,9 +165,9 @@ public static partial class ReportLayouts
         // Quantities are pre-formatted with Fmt.Qty because the columns are Amt-typed. Raw
         // decimals would render as money.
         perf.Row(["Sales Qty Wise", Fmt.Qty(summary.D("monthlyTargetQty")), Fmt.Qty(summary.D("targetQtyTillDate")), Fmt.Qty(summary.D("achievedQtyTillDate")), Fmt.Qty(summary.D("expectedMonthEndQty")), summary.D("qtyPerformanceRatioPercent")],
-                 flagged: summary.D("qtyPerformanceRatioPercent") < 100);
+                 alert: summary.D("qtyPerformanceRatioPercent") < 100);
         perf.Row(["Sales Value Wise", summary.D("monthlyTargetValue"), summary.D("targetValueTillDate"), summary.D("achievedValueTillDate"), summary.D("expectedMonthEndValue"), summary.D("valuePerformanceRatioPercent")],
-                 flagged: summary.D("valuePerformanceRatioPercent") < 100);
+                 alert: summary.D("valuePerformanceRatioPercent") < 100);
 
         // The profit rows are added only when the server sends a gross-profit target. Without one,
         // both Gross Profit and Net Profit rows are omitted.
@@ -179,7 +179,7 @@ public static partial class ReportLayouts
             // The Target Till Date cell is left empty because the gross-profit JSON carries no
             // till-date target.
             perf.Row(["Gross Profit", gpTarget, null, gp.D("actualGrossProfitTillDate"), gpProjected, gpRatio],
-                     flagged: gpRatio is < 100);
+                     alert: gpRatio is < 100);
 
             var npTarget = gp.D("expectedNetProfit");
             var npProjectedMonthEnd = gp.D("projectedMonthEndNetProfit");
@@ -190,7 +190,7 @@ public static partial class ReportLayouts
             // than showing 0.
             perf.Row(["Net Profit", npTarget, summary.DN("targetPlTillDate"),
                       gp.D("actualNetProfitTillDate"), npProjectedMonthEnd, npRatio],
-                     flagged: npProjectedMonthEnd < 0 || npRatio is < 100);
+                     alert: npProjectedMonthEnd < 0 || npRatio is < 100);
         }
 
         tables.Add(perf.Done(
@@ -218,10 +218,10 @@ public static partial class ReportLayouts
             sales.Row([row.S("itemCategoryName"), row.D("monthTargetQty"), row.D("lastYearQty"), row.D("lastMonthQty"),
                        row.D("reqSaleAvgPerDay"), row.D("saleQtyTillDate"), row.D("avgRate"), row.D("saleValueWithoutTax"),
                        row.D("expectedQtyPerMonth"), row.D("presentSaleQtyAvg"), row.D("reqDailyQtySalePerDay"), row.D("performancePercent")],
-                metadata: row.G("stockItemId") is { } saleItemId
+                meta: row.G("stockItemId") is { } saleItemId
                     ? new ReportRowMetadata { StockItemId = saleItemId, StockItemName = row.S("itemCategoryName") }
                     : null,
-                flagged: row.D("performancePercent") < 100);
+                alert: row.D("performancePercent") < 100);
         }
         if (salesRows.Count > 0)
         {
@@ -255,10 +255,10 @@ public static partial class ReportLayouts
             prod.Row([row.S("itemCategoryName"), row.D("monthTargetQty"), row.D("lastYearQty"), row.D("lastMonthQty"),
                       row.D("reqPerDayProduction"), row.D("productionTillDate"), row.D("finishedStockQty"), row.D("finishedStockValue"),
                       row.D("expectedProdForMonth"), row.D("presentDailyAvg"), row.D("reqAvgForTarget"), row.D("performancePercent")],
-                metadata: row.G("stockItemId") is { } prodItemId
+                meta: row.G("stockItemId") is { } prodItemId
                     ? new ReportRowMetadata { StockItemId = prodItemId, StockItemName = row.S("itemCategoryName") }
                     : null,
-                flagged: row.D("performancePercent") < 100);
+                alert: row.D("performancePercent") < 100);
         }
         if (prodRows.Count > 0)
         {
@@ -278,13 +278,13 @@ public static partial class ReportLayouts
         gpTable.Row(["Gross Profit", gp.D("targetGrossProfit"), gp.D("actualGrossProfitTillDate"), gp.D("projectedMonthEndGrossProfit")], ReportRowKind.Subtotal);
         // DN leaves actual expense cells blank until they are entered, as the table footnote
         // explains. A blank differs from an entered 0.
-        gpTable.Row(["Labour Cost", gp.D("expectedLabourCost"), gp.DN("actualLabourCost"), null], indent: 1);
-        gpTable.Row(["Electricity / Power", gp.D("expectedElectricityCost"), gp.DN("actualElectricityCost"), null], indent: 1);
-        gpTable.Row(["Other Expenses", gp.D("expectedOtherExpenses"), gp.DN("actualOtherExpenses"), null], indent: 1);
-        gpTable.Row(["Group Expenses", gp.D("expectedGroupExpenses"), gp.DN("actualGroupExpenses"), null], indent: 1);
+        gpTable.Row(["Labour Cost", gp.D("expectedLabourCost"), gp.DN("actualLabourCost"), null], level: 1);
+        gpTable.Row(["Electricity / Power", gp.D("expectedElectricityCost"), gp.DN("actualElectricityCost"), null], level: 1);
+        gpTable.Row(["Other Expenses", gp.D("expectedOtherExpenses"), gp.DN("actualOtherExpenses"), null], level: 1);
+        gpTable.Row(["Group Expenses", gp.D("expectedGroupExpenses"), gp.DN("actualGroupExpenses"), null], level: 1);
         gpTable.Row(["Total Expenses", gp.D("totalExpectedExpenses"), gp.D("totalActualExpensesTillDate"), gp.D("projectedMonthEndExpenses")], ReportRowKind.Subtotal);
         gpTable.Row(["Net Profit", gp.D("expectedNetProfit"), gp.D("actualNetProfitTillDate"), gp.D("projectedMonthEndNetProfit")],
-                    ReportRowKind.Total, flagged: gp.D("projectedMonthEndNetProfit") < 0);
+                    ReportRowKind.Total, alert: gp.D("projectedMonthEndNetProfit") < 0);
         tables.Add(gpTable.Done("Actual expenses are entered on the Monthly Target Setup screen; blank means not entered yet."));
 
         // --- Yearly Trend ---------------------------------------------------------------

@@ -134,7 +134,7 @@ public static partial class ReportLayouts
             t.Row([J.I(p, "rank"), J.S(p, "itemName"), J.S(p, "itemGroupName"),
                    Fmt.Qty(J.D(p, "quantitySold"), J.S(p, "unitSymbol")), J.D(p, "salesValue"),
                    J.D(p, "cogs"), J.D(p, "grossProfit"), J.D(p, "grossProfitPercent")],
-                meta: M.Item(p, "stockItemId"), highlight: J.D(p, "grossProfit") < 0);
+                meta: M.Item(p, "stockItemId"), alert: J.D(p, "grossProfit") < 0);
         t.Total(null, "Total", null, null, J.D(r, "totalSalesValue"), J.D(r, "totalCogs"),
             J.D(r, "totalGrossProfit"), J.D(r, "grossProfitPercent"));
         return One(t.Done(),
@@ -199,7 +199,7 @@ public static partial class ReportLayouts
         foreach (var p in J.A(r, "lines"))
             t.Row([J.I(p, "rank"), J.S(p, "customerName"), J.S(p, "accountGroupName"),
                    J.D(p, "salesValue"), J.D(p, "cogs"), J.D(p, "grossProfit"), J.D(p, "grossProfitPercent")],
-                meta: M.Ledger(p, "ledgerId", "customerName"), highlight: J.D(p, "grossProfit") < 0);
+                meta: M.Ledger(p, "ledgerId", "customerName"), alert: J.D(p, "grossProfit") < 0);
         t.Total(null, "Total", null, J.D(r, "totalSalesValue"), J.D(r, "totalCogs"),
             J.D(r, "totalGrossProfit"), J.D(r, "grossProfitPercent"));
         return One(t.Done(),
@@ -226,7 +226,7 @@ public static partial class ReportLayouts
             var cheapest = J.A(p, "topSuppliers").Select(s => J.D(s, "avgRate")).Where(x => x > 0).DefaultIfEmpty(0).Min();
             t.Row([J.S(p, "itemName"), J.S(p, "itemGroupName"), Fmt.Qty(J.D(p, "totalQty"), unit),
                    J.D(p, "totalPurchaseValue"), J.I(p, "supplierCount"), cheapest, null, null, null],
-                ReportRowKind.Group, groupKey: key);
+                ReportRowKind.Group, key: key);
             // Supplier rows reuse the item's unit, and their metadata carries both the supplier
             // ledger and the parent item.
             foreach (var s in J.A(p, "topSuppliers"))
@@ -234,7 +234,7 @@ public static partial class ReportLayouts
                        J.D(s, "totalValue"), null, J.D(s, "avgRate"), J.D(s, "latestMonthRate"),
                        Fmt.Amt(J.D(s, "minMonthlyRate")) + " / " + Fmt.Amt(J.D(s, "maxMonthlyRate")),
                        $"{J.I(s, "monthsWon")} of {J.I(s, "monthsSupplied")}"],
-                    ReportRowKind.Detail, 1, WithItem(M.Ledger(s, "ledgerId", "supplierName"), p), parentKey: key);
+                    ReportRowKind.Detail, 1, WithItem(M.Ledger(s, "ledgerId", "supplierName"), p), parent: key);
         }
         // Only the purchase value column is totalled. Quantities and rates are not summed across
         // items.
@@ -317,7 +317,7 @@ public static partial class ReportLayouts
             row.Add(J.DN(p, "achievementPercent") is decimal a ? Fmt.Pct(a) : "—");
             var s = J.S(p, "status");
             row.Add(s == "OnTrack" ? "On Track" : s == "Behind" ? "Behind" : "Not Rated");
-            t.Row([.. row], meta: M.Ledger(p, "ledgerId", "dealerName"), highlight: s == "Behind");
+            t.Row([.. row], meta: M.Ledger(p, "ledgerId", "dealerName"), alert: s == "Behind");
         }
         // The total row is built by hand because its width depends on the month count. It is
         // padded the same way as a dealer row.
@@ -421,7 +421,7 @@ public static partial class ReportLayouts
             var purchase = J.D(p, "purchaseAmount");
             sSales += sales; sPurchase += purchase;
             t.Row([J.S(p, "monthLabel"), sales, purchase, sales - purchase, Margin(sales, sales - purchase)],
-                highlight: sales - purchase < 0);
+                alert: sales - purchase < 0);
         }
         // The months count is taken before the total row is added. The cards use the response
         // totals, while this row uses sums of the rows.
@@ -456,7 +456,7 @@ public static partial class ReportLayouts
                       total > 0 ? Math.Round(sales / total * 100, 1, MidpointRounding.AwayFromZero) : 0m,
                       invoices, J.I(p, "customerCount"),
                       invoices > 0 ? Math.Round(sales / invoices, 2, MidpointRounding.AwayFromZero) : 0m],
-                ReportRowKind.Group, groupKey: gk);
+                ReportRowKind.Group, key: gk);
             foreach (var c in J.A(p, "coreCustomers"))
             {
                 var cs = J.D(c, "salesAmount");
@@ -464,13 +464,13 @@ public static partial class ReportLayouts
                           sales > 0 ? Math.Round(cs / sales * 100, 1, MidpointRounding.AwayFromZero) : 0m,
                           J.I(c, "invoiceCount"), null, null],
                     meta: new ReportRowMetadata { LedgerId = J.G(c, "customerLedgerId"), LedgerName = J.S(c, "customerName") },
-                    indentLevel: 1, parentKey: gk);
+                    level: 1, parent: gk);
             }
 
             var tk = "t:" + rank;
-            trend.Row([J.S(p, "salesmanName"), invoices, sales], ReportRowKind.Group, groupKey: tk);
+            trend.Row([J.S(p, "salesmanName"), invoices, sales], ReportRowKind.Group, key: tk);
             foreach (var m in J.A(p, "monthlyTrend"))
-                trend.Row([J.S(m, "monthYear"), J.I(m, "invoiceCount"), J.D(m, "salesAmount")], indentLevel: 1, parentKey: tk);
+                trend.Row([J.S(m, "monthYear"), J.I(m, "invoiceCount"), J.D(m, "salesAmount")], level: 1, parent: tk);
         }
         main.Total(null, $"Total ({rank} Salesmen)", total, total > 0 ? 100m : 0m, invoiceTotal, null,
             invoiceTotal > 0 ? Math.Round(total / invoiceTotal, 2, MidpointRounding.AwayFromZero) : 0m);

@@ -78,7 +78,7 @@ public static class TradingPlStatement
             // A head with no lines in any column is never expanded, so isExpanded is only asked
             // about heads that can open.
             var expanded = hasChildren && isExpanded(headId, 0);
-            rows.Add(new TradingPlRow(key, label, TradingPlRowKind.Head, 0, Col(total), TailId: null, GroupId: headId, HasChildren: hasChildren, Expanded: expanded));
+            rows.Add(new TradingPlRow(key, label, TradingPlRowKind.Head, 0, Col(total), LedgerId: null, GroupId: headId, CanExpand: hasChildren, IsExpanded: expanded));
             if (!expanded) return;
 
             // Lines merge by ledger and group across columns: a ledger under one group in every
@@ -128,7 +128,7 @@ public static class TradingPlStatement
                 var hasKids = node.Children.Count + node.Ledgers.Count > 0;
                 var exp = hasKids && isExpanded(node.GroupId, level);
                 rows.Add(new TradingPlRow($"{key}:g:{node.GroupId}", node.GroupName,
-                    TradingPlRowKind.Group, level, node.Values.Select(v => (decimal?)v).ToArray(), TailId: null, GroupId: node.GroupId, HasChildren: hasKids, Expanded: exp));
+                    TradingPlRowKind.Group, level, node.Values.Select(v => (decimal?)v).ToArray(), LedgerId: null, GroupId: node.GroupId, CanExpand: hasKids, IsExpanded: exp));
                 if (!exp) return;
                 foreach (var child in node.Children) Walk(child, level + 1);
                 foreach (var l in node.Ledgers) Ledger(l, node.GroupId, level + 1);
@@ -164,7 +164,7 @@ public static class TradingPlStatement
         rows.Add(new TradingPlRow("stock:closing", "Closing Stock", TradingPlRowKind.Stock, 0,
             Col(c => c.ClosingStock)));
         rows.Add(new TradingPlRow("gp", "Gross Profit / (Loss)", TradingPlRowKind.Result, 0,
-            Col(c => c.GrossProfit), TailId: null, GroupId: null));
+            Col(c => c.GrossProfit), LedgerId: null, GroupId: null));
 
         Section("ii", "Indirect Incomes", IndirectIncomeHead, c => c.IndirectIncomes, c => c.IndirectIncomeTotal);
         Section("ie", "Indirect Expenses", IndirectExpenseHead, IndirectMateriallyLines, MateriallyOf);

@@ -9,6 +9,6 @@ public record UpdateCheckResult(
     string LatestVersion,
     string ReleaseNotes,
     DateTime? ReleaseDate,
-    string InstallerPathOrUrl,
-    bool IsLocalFile,
+    string InstallerPathOrUrl = null!,
+    bool IsLocalFile = false,
     string? Sha256 = null);
