@@ -27,10 +27,10 @@ public class GetBankLinesQueryHandler : IRequestHandler<GetBankLinesQuery, IRead
         // still to do. Case and surrounding spaces are ignored.
         query = (request.Status ?? "unmatched").Trim().ToLowerInvariant() switch
         {
-            "matched" => query.Where(l => l.Status == BankStatementLineStatus.Matched),
-            "ignored" => query.Where(l => l.Status == BankStatementLineStatus.Ignored),
+            "matched" => query.Where(l => l.Status == BankLineStatus.Matched),
+            "ignored" => query.Where(l => l.Status == BankLineStatus.Ignored),
             "all" => query,
-            _ => query.Where(l => l.Status == BankStatementLineStatus.Unmatched),
+            _ => query.Where(l => l.Status == BankLineStatus.Unmatched),
         };
 
         // A search of only spaces trims to empty and applies no text filter.

@@ -21,7 +21,7 @@ public class GetReconPaymentsQueryHandler : IRequestHandler<GetReconPaymentsQuer
 
         // Summary counts and amounts across the company's active payments (header stat strip).
         var active = _db.OrderPayments.AsNoTracking()
-            .Where(p => p.CompanyId == companyId && p.Status == PaymentStatus.Active);
+            .Where(p => p.CompanyId == companyId && p.Status == OrderPaymentStatus.Received);
         var counts = await active
             .GroupBy(p => p.ReconStatus)
             .Select(g => new { Status = g.Key, Count = g.Count(), Amount = g.Sum(x => x.Amount) })

@@ -52,7 +52,7 @@ public class MarkPaymentNotCreditedCommandHandler : IRequestHandler<MarkPaymentN
 
         // Only a payment still awaiting bank confirmation can be marked, so running this twice
         // fails with a conflict on the second call.
-        if (payment.ReconStatus != PaymentReconStatus.PendingBankConfirmation)
+        if (payment.ReconStatus != PaymentReconStatus.Awaiting)
             throw new ConflictException("Only a payment that is awaiting bank confirmation can be marked as not credited.");
 
         // The handler checks Reason again on its own, so a request that skips the validator still

@@ -14,7 +14,7 @@ namespace BranoRel.Application.Features.BankReconciliation;
 /// Confirms a paid order's payment against a bank statement line. The real world moved money
 /// into a clearing ledger — the cashier's UPI box, the payment gateway's nodal account — and
 /// only the bank knows when the cheque actually left it. Until that day the payment stays
-/// <see cref="PaymentReconStatus.Pending"/>; on it, the clearing balance is contra'd into the
+/// <see cref="PaymentReconStatus.Awaiting"/>; on it, the clearing balance is contra'd into the
 /// bank account (Dr Bank / Cr Clearing) and the settlement date becomes the bank's, not the
 /// counter's.
 /// </summary>
@@ -78,7 +78,7 @@ internal static class ReconciliationPosting
         IApplicationDbContext db, ISender sender, IDateTimeProvider clock, OrderPayment payment,
         BankStatementLine? line, Guid? bankLedgerId, Guid? userId, string? note, CancellationToken ct)
     {
-        if (payment.ReconStatus != PaymentReconStatus.Pending)
+        if (payment.ReconStatus != PaymentReconStatus.Awaiting)
             throw new ConflictException(payment.ReconStatus == PaymentReconStatus.Credited
                 ? "This payment is already marked as credited."
                 : "This payment is not waiting for bank confirmation.");
@@ -166,8 +166,8 @@ internal static class ReconciliationPosting
         Guid? bankLedgerId, Guid? userId, CancellationToken ct)
     {
         var payments = await db.OrderPayments
-            .Where(p => p.CompanyId == companyId && p.Status == PaymentStatus.Paid
-                     && p.ReconStatus == PaymentReconStatus.Pending && p.Reference != null)
+            .Where(p => p.CompanyId == companyId && p.Status == OrderPaymentStatus.Received
+                     && p.ReconStatus == PaymentReconStatus.Awaiting && p.Reference != null)
             .ToListAsync(ct);
         if (payments.Count == 0) return 0;
 

@@ -8,9 +8,6 @@ namespace BranoRel.Application.Features.BranchSync;
 public record GetBranchRecoverySummaryQuery(Guid CompanyId, Guid BranchId)
     : IRequest<BranchRecoverySummaryDto>, ICompanyScopedRequest;
 
-public record GetBranchRecoveriesQuery(Guid CompanyId, Guid BranchId)
-    : IRequest<List<BranchRecoveryAuthorizationDto>>, ICompanyScopedRequest;
-
 public class GetBranchRecoveriesQueryHandler
     : IRequestHandler<GetBranchRecoveriesQuery, List<BranchRecoveryAuthorizationDto>>
 {

@@ -38,7 +38,7 @@ public class GetBranchRecoveryMastersQueryHandler : IRequestHandler<GetBranchRec
         return await _db.MasterDistributionPackages
             .AsNoTracking()
             .Where(p => p.CompanyId == request.CompanyId
-                        && p.Status != MasterDistributionPackageStatus.Archived
+                        && p.Status != BranoRel.Domain.Enums.MasterPackageStatus.Superseded
                         && (p.TargetBranchId == null || p.TargetBranchId == request.BranchId))
             .OrderBy(p => p.PackageNumber)
             .Select(p => p.PayloadJson)

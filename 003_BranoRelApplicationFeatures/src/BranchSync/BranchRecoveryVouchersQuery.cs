@@ -61,7 +61,7 @@ public class GetBranchRecoveryVouchersQueryHandler : IRequestHandler<GetBranchRe
         // range again.
         return new BranchRecoveryPageDto(
             Items: rows,
-            NextAfterSequence: rows.Count > 0 ? rows[^1].Sequence : request.AfterSequence,
+            LastSequence: rows.Count > 0 ? rows[^1].Sequence : request.AfterSequence,
             HasMore: hasMore
         );
     }

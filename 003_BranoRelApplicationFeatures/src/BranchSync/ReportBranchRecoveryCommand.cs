@@ -1,4 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Features.BranchSync.Services;
 using BranoRel.Domain.Entities.MultiBranch;
 using BranoRel.Shared.Exceptions;
 using MediatR;

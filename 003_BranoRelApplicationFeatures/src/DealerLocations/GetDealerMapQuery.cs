@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain;
 using BranoRel.Domain.Enums;
-using BranoRel.Shared.Models;
 using MediatR;
 
 namespace BranoRel.Application.Features.DealerLocations;

@@ -22,40 +22,6 @@ namespace BranoRel.Application.Features.EntryAlerts;
 /// Prior transactions are judged as of the entered date, and the editing voucher never
 /// alerts against itself.
 /// </summary>
-public sealed record CheckEntryAlertsQuery : IRequest<EntryAlertsResult>
-{
-    /// <summary>The company the entry belongs to.</summary>
-    public Guid CompanyId { get; init; }
-
-    /// <summary>"Purchase" runs the purchase checks (the party is the supplier); anything else runs the sale checks (the party is the buyer).</summary>
-    public string Side { get; init; } = null!;
-
-    /// <summary>The entry date; null means "as of today" (BusinessClock.Today). Rate alerts use vouchers on or before this date so editing an old voucher judges it as of then.</summary>
-    public DateOnly? VoucherDate { get; init; }
-
-    /// <summary>The entry screen's party ledger id. Null = e.g. a cash sale/purchase; the supplier/party-scoped checks are skipped.</summary>
-    public Guid? PartyLedgerId { get; init; }
-
-    /// <summary>Purchase only: the entered supplier bill number, for the duplicate-bill check. Ignored on the sale side.</summary>
-    public string? SupplierBillNumber { get; init; }
-
-    /// <summary>Sale only: the bill total being entered, for the credit-limit check.</summary>
-    public decimal BillAmount { get; init; }
-
-    /// <summary>The entry's item lines as being typed: item, quantity, rate, discount. An alert points at its line by index.</summary>
-    public IReadOnlyList<EntryAlertLine>? Lines { get; init; }
-
-    /// <summary>When editing, that voucher's id - it never counts against itself.</summary>
-    public Guid? EditingVoucherId { get; init; }
-}
-
-/// <summary>One line as typed on the entry screen. Sent by the screen; never returned.</summary>
-public sealed record EntryAlertLine(
-    Guid StockItemId,
-    decimal Quantity,
-    decimal Rate,
-    decimal DiscountPercent);
-
 public sealed class CheckEntryAlertsQueryHandler : IRequestHandler<CheckEntryAlertsQuery, EntryAlertsResult>
 {
     private readonly IApplicationDbContext _db;

@@ -1,5 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Features.GroupReports.Dtos;
 using FluentValidation;
 using MediatR;
 

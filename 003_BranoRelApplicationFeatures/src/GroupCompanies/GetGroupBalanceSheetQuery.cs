@@ -6,13 +6,6 @@ using MediatR;
 
 namespace BranoRel.Application.Features.GroupCompanies;
 
-/// <summary>
-/// Combined balance sheet for a group: one column per member company plus a group total, taken as
-/// of AsOfDate, or today when no date is given.
-/// </summary>
-public record GetGroupBalanceSheetQuery(Guid GroupId, DateOnly? AsOfDate)
-    : IRequest<GroupStatementDto>, IGroupReportRequest;
-
 public class GetGroupBalanceSheetQueryHandler : IRequestHandler<GetGroupBalanceSheetQuery, GroupStatementDto>
 {
     private const string ProfitLossName = "Profit & Loss A/c";

@@ -76,6 +76,6 @@ public class GetGroupCashBankQueryHandler : IRequestHandler<GetGroupCashBankQuer
         // than being split apart.
         return new GroupCashBankDto(
             GroupReportMath.Header(group, results, null, asOf),
-            merger.ToLines(grossSections: false), totals, totals.Sum());
+            merger.ToLines(false), totals, totals.Sum());
     }
 }

@@ -56,7 +56,7 @@ public class GetGroupPaymentProposalsQueryHandler
             // A failed member contributes zero pending items and zero amount rather than being
             // dropped, so it still appears in the company list with Ok false.
             var pending = r.Ok
-                ? r.Data.Where(p => p.Status == PaymentProposalStatus.Pending).ToList()
+                ? r.Data.Where(p => p.Status == PaymentProposalStatus.PendingApproval).ToList()
                 : new List<PaymentProposalDto>();
             companies.Add(new GroupPaymentCompanyDto(
                 r.Member.CompanyId, r.Member.Name, r.Ok, canAct,
@@ -90,12 +90,12 @@ public class GetGroupPaymentProposalsQueryHandler
         var all = rows.ToList();
         // Company name is the last tie-break so rows from different members with equal date and
         // creation time keep a stable order.
-        var pending = all.Where(r => r.Proposal.Status == PaymentProposalStatus.Pending)
+        var pending = all.Where(r => r.Proposal.Status == PaymentProposalStatus.PendingApproval)
             .OrderBy(r => r.Proposal.ProposedPaymentDate)
             .ThenBy(r => r.Proposal.ProposedAtUtc)
             .ThenBy(r => r.CompanyName, StringComparer.OrdinalIgnoreCase);
         // Anything not Pending counts as decided here, whatever its exact status.
-        var decided = all.Where(r => r.Proposal.Status != PaymentProposalStatus.Pending)
+        var decided = all.Where(r => r.Proposal.Status != PaymentProposalStatus.PendingApproval)
             .OrderByDescending(r => r.Proposal.ProposedAtUtc)
             .ThenBy(r => r.CompanyName, StringComparer.OrdinalIgnoreCase);
         // Pending rows always precede decided ones, whatever their dates.

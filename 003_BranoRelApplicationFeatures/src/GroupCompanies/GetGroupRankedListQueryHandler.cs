@@ -135,7 +135,7 @@ public class GetGroupRankedListQueryHandler : IRequestHandler<GetGroupRankedList
                 foreach (var line in results[i].Data!.Receivables)
                     merger.Add(i, line.Name, null, line.Amount, []);
 
-        return Finish(GroupReportMath.Header(group, results, toDate: asOf),
+        return Finish(GroupReportMath.Header(group, results, null, asOf),
             "Top Receivables", "Receivable", "amount", NoExtras, merger, results.Count);
     }
 
@@ -322,7 +322,7 @@ public class GetGroupRankedListQueryHandler : IRequestHandler<GetGroupRankedList
         IReadOnlyList<decimal> BadDebtorRow(RankedMerger.Row r) =>
             [daysSince.TryGetValue(r.Key, out var d) ? d : -1];
 
-        return Finish(GroupReportMath.Header(group, results, toDate: asOf),
+        return Finish(GroupReportMath.Header(group, results, null, asOf),
             "Bad Debtors", "Outstanding", "amount",
             [new GroupListExtraColumnDto("daysSinceTransaction", "Days Since Last Transaction", "days")],
             merger, results.Count, BadDebtorRow);
@@ -387,7 +387,7 @@ public class GetGroupRankedListQueryHandler : IRequestHandler<GetGroupRankedList
         // As of = the latest anchor across the members that resolved (§6.14).
         var asOf = results.Where(r => r.Ok).Select(r => r.Data!.YearToDate).DefaultIfEmpty(BusinessClock.Today).Max();
 
-        return Finish(GroupReportMath.Header(group, results, toDate: asOf),
+        return Finish(GroupReportMath.Header(group, results, null, asOf),
             "Top Customers (This Month and Year)", "Sales this financial year", "amount",
             [new GroupListExtraColumnDto("month", "Sales This Month", "amount"),
              new GroupListExtraColumnDto("invoices", "Invoices This Year", "count")],
@@ -432,7 +432,7 @@ public class GetGroupRankedListQueryHandler : IRequestHandler<GetGroupRankedList
         // month check, falling back to today when there are none.
         var asOf = yearP.Where(r => r.Ok).Select(r => r.Data!.ToDate).DefaultIfEmpty(BusinessClock.Today).Max();
 
-        return Finish(GroupReportMath.Header(group, yearP, toDate: asOf),
+        return Finish(GroupReportMath.Header(group, yearP, null, asOf),
             "Top Moving Products (This Month and Year)", "Sales this financial year", "amount",
             [new GroupListExtraColumnDto("qtyYear", "Quantity This Year", "qty"),
              new GroupListExtraColumnDto("month", "Sales This Month", "amount"),

@@ -6,14 +6,6 @@ using MediatR;
 namespace BranoRel.Application.Features.GroupCompanies;
 
 /// <summary>
-/// Consolidated ratio analysis — each ratio summed over members and divided together.
-/// </summary>
-public record GetGroupRatiosQuery(
-    Guid GroupId,
-    DateOnly? FromDate,
-    DateOnly? AsOnDate) : IRequest<GroupRatiosDto>, IGroupReportRequest;
-
-/// <summary>
 /// Reuses each member company's ratio analysis and combines the raw balances. Every ratio is
 /// recomputed from the summed balances, never averaged.
 /// </summary>

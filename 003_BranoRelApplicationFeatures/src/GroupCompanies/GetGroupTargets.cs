@@ -15,29 +15,6 @@ namespace BranoRel.Application.Features.GroupCompanies;
 // are NOT forwarded — they're derived inside the dashboard handler.
 // ─────────────────────────────────────────────────────────────────────────────
 
-public record GroupTargetCompanyDto(
-    Guid CompanyId, string CompanyName, bool Included, string? Error, bool HasTarget,
-    decimal MonthlyTargetQty, decimal AchievedQtyTillDate, decimal QtyPerfPct,
-    decimal MonthlyTargetValue, decimal TargetValueTillDate, decimal AchievedValueTillDate,
-    decimal ExpectedMonthEndValue, decimal ValuePerfPct,
-    decimal TargetGrossProfit, decimal ActualGrossProfitTillDate, decimal ExpectedNetProfit,
-    decimal ActualNetProfitTillDate, decimal ProjectedMonthEndNetProfit);
-
-public record GroupTargetsDto(
-    GroupReportHeaderDto Header,
-    IReadOnlyList<GroupTargetCompanyDto> Companies,
-    int IncludedCompanies,
-    decimal TotalMonthlyTargetValue,
-    decimal TotalValueTargetTillDate,
-    decimal TotalAchievedValue,
-    decimal TotalExpectedMonthEnd,
-    decimal ValuePerfPct,
-    decimal TotalTargetGrossProfit,
-    decimal TotalActualGrossProfit,
-    decimal TotalExpectedNetProfit,
-    decimal TotalActualNetProfit,
-    decimal TotalProjectedNetProfit);
-
 public class GetGroupTargetsQueryHandler(IGroupReportRunner runner, IMediator mediator)
     : IRequestHandler<GetGroupTargetsQuery, GroupTargetsDto>
 {

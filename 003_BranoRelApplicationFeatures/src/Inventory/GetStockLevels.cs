@@ -27,12 +27,6 @@ public record StockLevelDto(
 public record GetStockLevelsQuery(Guid CompanyId, bool IncludeInactive = false)
     : IRequest<IReadOnlyList<StockLevelDto>>, ICompanyScopedRequest;
 
-public record StockLevelUpdate(
-    Guid StockItemId,
-    decimal ReorderLevel,
-    decimal MinimumStock,
-    decimal ReorderQuantity);
-
 /// <summary>
 /// Minimum is tested strictly (below), reorder inclusively (at or below); a threshold of zero or
 /// less counts as unset.

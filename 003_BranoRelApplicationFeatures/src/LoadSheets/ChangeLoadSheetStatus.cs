@@ -1,7 +1,6 @@
 using MediatR;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
-using BranoRel.Shared.DTOs.Accounting;
 using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 

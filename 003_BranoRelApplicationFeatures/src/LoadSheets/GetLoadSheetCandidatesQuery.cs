@@ -27,7 +27,7 @@ public class GetLoadSheetCandidatesQueryHandler : IRequestHandler<GetLoadSheetCa
         {
             "invoices" => LoadSheetBuilder.InvoiceCategories,
             "all" => LoadSheetBuilder.Categories,
-            _ => new[] { VoucherCategory.Order },
+            _ => new[] { VoucherCategory.SalesOrder },
         };
         // When no voucher type matches the categories, typeIds is empty and the query returns no
         // bills.
@@ -38,14 +38,14 @@ public class GetLoadSheetCandidatesQueryHandler : IRequestHandler<GetLoadSheetCa
         var q = _db.Vouchers.AsNoTracking().Where(v => v.CompanyId == request.CompanyId
             && typeIds.Contains(v.VoucherTypeId)
             && v.VoucherDate >= request.From && v.VoucherDate <= request.To
-            && v.Status != VoucherStatus.Cancelled && v.Status != VoucherStatus.Paid);
+            && v.Status != VoucherStatus.Cancelled);
         if (request.OnlyPending)
             q = q.Where(v => v.ConvertedToInvoiceVoucherId == null); // iptal/paid zaten hariç
 
         // Converted invoices are dropped after loading, but orders stay even when converted;
         // whether a converted order remains depends only on OnlyPending.
         var bills = (await LoadSheetBuilder.LoadBillsAsync(_db, request.CompanyId, q, ct))
-            .Where(b => b.Category == VoucherCategory.Order || b.Status != VoucherStatus.Converted).ToList();
+            .Where(b => b.Category == VoucherCategory.SalesOrder || b.ConvertedToInvoiceVoucherId == null).ToList();
 
         // RouteId and NoRouteOnly together leave nothing, since a bill cannot both have that route
         // and have none.

@@ -1,6 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
-using BranoRel.Shared.DTOs.Accounting;
 using BranoRel.Shared.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -24,6 +23,6 @@ public sealed class GetLoadSheetQueryHandler(IApplicationDbContext db) : IReques
         // Bills are sorted by their stored sequence so the result follows route order.
         List<Guid> voucherOrder = sheet.Vouchers.OrderBy(v => v.Sequence).Select(v => v.VoucherId).ToList();
 
-        return await LoadSheetQueries.ToDtoAsync(db, sheet, request.CompanyId, voucherOrder, userId: null, ct);
+        return await LoadSheetQueries.ToDtoAsync(db, sheet, request.CompanyId, voucherOrder, header: null, ct);
     }
 }

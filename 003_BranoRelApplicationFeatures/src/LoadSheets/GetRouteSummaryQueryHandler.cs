@@ -47,9 +47,9 @@ public class GetRouteSummaryQueryHandler : IRequestHandler<GetRouteSummaryQuery,
             .Where(t => t.CompanyId == request.CompanyId)
             .Select(t => new { t.Id, t.Category })
             .ToListAsync(ct);
-        var orderTypes = voucherTypes.Where(t => t.Category == VoucherCategory.Order).Select(t => t.Id).ToList();
+        var orderTypes = voucherTypes.Where(t => t.Category == VoucherCategory.SalesOrder).Select(t => t.Id).ToList();
         var invoiceTypes = voucherTypes
-            .Where(t => t.Category is VoucherCategory.SystemInvoice or VoucherCategory.SalesReturn)
+            .Where(t => t.Category is VoucherCategory.Sales or VoucherCategory.CreditNote)
             .Select(t => t.Id).ToList();
 
         // Orders in the period, neither converted nor cancelled
@@ -57,12 +57,12 @@ public class GetRouteSummaryQueryHandler : IRequestHandler<GetRouteSummaryQuery,
             .Where(v => v.CompanyId == request.CompanyId
                 && orderTypes.Contains(v.VoucherTypeId) && v.PartyLedgerId != null
                 && v.VoucherDate >= request.From && v.VoucherDate <= request.To
-                && v.Status != (int)VoucherStatus.Converted
-                && v.Status != (int)VoucherStatus.Cancelled)
+                && v.ConvertedToInvoiceVoucherId == null
+                && v.Status != VoucherStatus.Cancelled)
             .Select(v => new
             {
                 PartyLedgerId = v.PartyLedgerId,
-                Value = _db.VoucherItemLines.Where(i => i.VoucherId == v.Id).Sum(i => i.Amount) ?? 0m
+                Value = _db.VoucherItemLines.Where(i => i.VoucherId == v.Id).Sum(i => i.Amount)
             })
             .ToListAsync(ct);
 
@@ -74,7 +74,7 @@ public class GetRouteSummaryQueryHandler : IRequestHandler<GetRouteSummaryQuery,
                         .Where(v => v.CompanyId == request.CompanyId
                                  && invoiceTypes.Contains(v.VoucherTypeId)
                                  && v.VoucherDate >= request.From && v.VoucherDate <= request.To
-                                 && v.Status == (int)VoucherStatus.Posted)
+                                 && v.Status == VoucherStatus.Posted)
                         .Select(v => v.Id);
 
         var salesRows = await _db.VoucherLines.AsNoTracking()
@@ -83,9 +83,9 @@ public class GetRouteSummaryQueryHandler : IRequestHandler<GetRouteSummaryQuery,
             .Select(g => new
             {
                 LedgerId = g.Key,
-                Bills = g.Where(x => (int)x.Side == (int)LedgerSide.Debit).Select(x => x.VoucherId).Distinct().Count(),
-                Value = g.Where(x => (int)x.Side == (int)LedgerSide.Debit).Sum(x => x.Amount)
-                      - g.Where(x => (int)x.Side == (int)LedgerSide.Credit).Sum(x => x.Amount)
+                Bills = g.Where(x => (int)x.Side == (int)BalanceType.Debit).Select(x => x.VoucherId).Distinct().Count(),
+                Value = g.Where(x => (int)x.Side == (int)BalanceType.Debit).Sum(x => x.Amount)
+                      - g.Where(x => (int)x.Side == (int)BalanceType.Credit).Sum(x => x.Amount)
             })
             .ToListAsync(ct);
 
@@ -95,7 +95,7 @@ public class GetRouteSummaryQueryHandler : IRequestHandler<GetRouteSummaryQuery,
         var sheets = await _db.LoadSheets.AsNoTracking()
             .Where(s => s.CompanyId == request.CompanyId
                 && s.SheetDate >= request.From && s.SheetDate <= request.To
-                && s.Status != (int)LoadSheetStatus.Archived)
+                && s.Status != LoadSheetStatus.Cancelled)
             .Select(s => s.RouteId).ToListAsync(ct);
         // Load sheets on an unknown or missing route are counted under "(No route)" by the same
         // rule as parties.

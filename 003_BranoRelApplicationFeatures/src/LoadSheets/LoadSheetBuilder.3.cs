@@ -11,8 +11,8 @@ public static partial class LoadSheetBuilder
     /// of this company's posted vouchers, leaving out the non-posting order categories. An empty id set
     /// yields an empty map.
     /// </summary>
-    private static async Task<Dictionary<Guid, decimal>> LedgerBalancesAsync(Guid companyId,
-        IReadOnlyCollection<Guid> ledgerIds, IApplicationDbContext db, CancellationToken ct)
+    public static async Task<Dictionary<Guid, decimal>> BalancesAsync(IApplicationDbContext db, Guid companyId,
+        IReadOnlyCollection<Guid> ledgerIds, CancellationToken ct)
     {
         // Distinct keeps the IN list free of repeats.
         var ids = ledgerIds.Distinct().ToList();
@@ -36,8 +36,8 @@ public static partial class LoadSheetBuilder
             .Select(g => new
             {
                 LedgerId = g.Key,
-                Dr = g.Where(x => x.Side == EntrySide.Debit).Sum(x => x.Amount),
-                Cr = g.Where(x => x.Side == EntrySide.Credit).Sum(x => x.Amount),
+                Dr = g.Where(x => x.Side == BalanceType.Debit).Sum(x => x.Amount),
+                Cr = g.Where(x => x.Side == BalanceType.Credit).Sum(x => x.Amount),
             })
             .ToListAsync(ct);
 

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Routes;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
@@ -21,14 +22,11 @@ namespace BranoRel.Application.Features.LoadSheets;
 public static partial class LoadSheetBuilder
 {
     /// <summary>
-    /// Only these three categories reach the load sheet. Every voucher type of the company in any
-    /// of them is kept, not just the first match.
+    /// Shared tail: project an ACTIVE-filtered voucher scope into
+    /// bills (+ resolved item header).
     /// </summary>
-    private static readonly VoucherCategory[] Categories =
-        [VoucherCategory.Sales, VoucherCategory.SalesAfterOrder, VoucherCategory.DebtCollectionAfterOrder];
-
-    public static async Task<List<Bill>> BuildAsync(
-        ElraTroDbContext db, Guid companyId, IQueryable<Voucher> vouchers, CancellationToken ct)
+    public static async Task<List<Bill>> LoadBillsAsync(
+        IApplicationDbContext db, Guid companyId, IQueryable<Voucher> vouchers, CancellationToken ct)
     {
         // voucher type -> category (all types in one small query, filtered client-side).
         var typeCategories = await db.VoucherTypes.AsNoTracking()
@@ -152,7 +150,7 @@ public static partial class LoadSheetBuilder
             else if (rowLines.Count > 0)
                 total = rowLines
                     .Where(l => l.Side == BalanceType.Debit && lineLedgerGroups.TryGetValue(l.LedgerId, out var gid)
-                        && (groupNatures.TryGetValue(gid, out var n) ? n != GroupNature.Assets && n != GroupNature.Liability : true))
+                        && (groupNatures.TryGetValue(gid, out var n) ? n != GroupNature.Assets && n != GroupNature.Liabilities : true))
                     .Sum(l => l.Amount);
             else
             {
@@ -177,20 +175,4 @@ public static partial class LoadSheetBuilder
         }
         return result;
     }
-
-    /// <summary>
-    /// Holds one stock item's summed quantity and amount within a single bill.
-    /// </summary>
-    public sealed record BillItem(Guid StockItemId, decimal Quantity, decimal Amount);
-
-    /// <summary>
-    /// Holds one load-sheet row. Total is the rounded grand total. NoParty marks a total taken from
-    /// item amounts.
-    /// </summary>
-    public sealed record Bill(
-        Guid Id, string VoucherNumber, DateOnly VoucherDate,
-        VoucherCategory Category, VoucherStatus Status,
-        Guid? PartyLedgerId, string? PartyName, string? Address, string? Phone, Guid? RouteId,
-        decimal Total, string? DeliveryStatus, Guid? ConvertedToInvoiceVoucherId,
-        List<BillItem> Items, bool NoParty = false);
 }

@@ -5,7 +5,12 @@ namespace BranoRel.Application.Features.LoadSheets;
 
 public static partial class LoadSheetBuilder
 {
-    private static async Task<Dictionary<Guid, ItemInfo>> LoadItemInfosAsync(
+    /// <summary>
+    /// Item header (name, code, group, units, pack factor, weight, GST
+    /// rate) for the given stock items. Unknown stock items are ABSENT
+    /// from the dictionary. Presentation falls back to "(item removed)".
+    /// </summary>
+    public static async Task<Dictionary<Guid, ItemInfo>> LoadItemsAsync(
         IApplicationDbContext db, Guid companyId, IEnumerable<Guid> stockItemIds, CancellationToken ct)
     {
         var ids = stockItemIds.Distinct().ToList();
@@ -35,15 +40,12 @@ public static partial class LoadSheetBuilder
 
         // A unit id with no matching row falls back to "PCS" for the main unit but to null for the
         // alternate unit; a missing group gives a null name.
-        return items.ToDictionary(i => i.Id, i => new ItemInfo
-        {
-            Id = i.Id, Name = i.Name, PartNumber = i.PartNumber, ItemGroupId = i.ItemGroupId,
-            ItemGroupName = i.ItemGroupId.HasValue ? groups.GetValueOrDefault(i.ItemGroupId.Value) : null,
-            UnitId = i.UnitId, Unit = units.GetValueOrDefault(i.UnitId, "PCS"),
-            AlternateUnitId = i.AlternateUnitId,
-            AlternateUnit = i.AlternateUnitId.HasValue ? units.GetValueOrDefault(i.AlternateUnitId.Value) : null,
-            AlternateUnitConversionFactor = i.AlternateUnitConversionFactor,
-            GrossWeight = i.GrossWeight, NetWeight = i.NetWeight, GstRatePercent = i.GstRatePercent,
-        });
+        return items.ToDictionary(i => i.Id, i => new ItemInfo(
+            i.Id, i.Name, i.PartNumber,
+            i.ItemGroupId.HasValue ? groups.GetValueOrDefault(i.ItemGroupId.Value) : null,
+            units.GetValueOrDefault(i.UnitId, "PCS"),
+            i.AlternateUnitId.HasValue ? units.GetValueOrDefault(i.AlternateUnitId.Value) : null,
+            i.AlternateUnitConversionFactor,
+            i.GrossWeight ?? i.NetWeight ?? 0m, i.GstRatePercent ?? 0m));
     }
 }

@@ -19,19 +19,19 @@ namespace BranoRel.Application.Features.LoadSheets;
 public static partial class LoadSheetBuilder
 {
     public static readonly VoucherCategory[] Categories =
-        { VoucherCategory.SalesOrder, VoucherCategory.DeliveryNote, VoucherCategory.SalesInvoice, VoucherCategory.PosInvoice };
+        { VoucherCategory.SalesOrder, VoucherCategory.DeliveryNote, VoucherCategory.Sales, VoucherCategory.PosInvoice };
 
     /// <summary>
     /// This is the subset of Categories that counts as invoices.
     /// </summary>
     public static readonly VoucherCategory[] InvoiceCategories =
-        { VoucherCategory.SalesInvoice, VoucherCategory.PosInvoice };
+        { VoucherCategory.Sales, VoucherCategory.PosInvoice };
 
     public static string KindOf(VoucherCategory c) => c switch
     {
         VoucherCategory.SalesOrder => "Sales Order",
         VoucherCategory.DeliveryNote => "Delivery Note",
-        VoucherCategory.SalesInvoice => "Sales Invoice",
+        VoucherCategory.Sales => "Sales Invoice",
         VoucherCategory.PosInvoice => "POS Invoice",
         _ => c.ToString()
     };
@@ -52,133 +52,6 @@ public static partial class LoadSheetBuilder
             db.Vouchers.AsNoTracking()
                 .Where(v => v.CompanyId == companyId && ids.Contains(v.Id)), ct);
     }
-
-    /// <summary>
-    /// Shared tail: project an ACTIVE-filtered voucher scope into
-    /// bills (+ resolved item header).
-    /// </summary>
-    public static async Task<List<Bill>> LoadBillsAsync(
-        IApplicationDbContext db, Guid companyId,
-        IQueryable<Voucher> vouchers, CancellationToken ct)
-    {
-        // Inactive vouchers are always dropped, whichever overload supplied the scope.
-        var scoped = vouchers
-            .Where(v => v.IsActive);
-        var rows = await scoped
-            .OrderBy(v => v.RouteId)
-            .ThenBy(v => v.VoucherDate)
-            .ThenBy(v => v.VoucherNumber)
-            .Select(v => new
-            {
-                v.Id,
-                v.VoucherNumber,
-                v.VoucherDate,
-                v.Category,
-                v.Status,
-                v.PartyLedgerId,
-                // The route comes from the party ledger first, else
-                // from the voucher head.
-                RouteId = (Guid?)(db.Ledgers.Where(l => l.Id == v.PartyLedgerId)
-                    .Select(l => (Guid?)l.RouteId).FirstOrDefault() ?? v.RouteId),
-                v.Amount,
-                v.LoadDeliveryStatus,
-                v.ConvertedToInvoiceVoucherId,
-                // Party snapshot from the ledger, with the narration
-                // as the last resort.
-                Party = FirstText(
-                    (from l in db.Ledgers where l.Id == v.PartyLedgerId
-                        select l.Name).FirstOrDefault(),
-                    (from l2 in db.Ledgers where l2.Id == v.PartyLedgerId
-                        select l2.NameLedgers).FirstOrDefault(),
-                    v.NarrationText, "—"),
-                Address = (from l in db.Ledgers where l.Id == v.PartyLedgerId
-                        select (string?)(l.Address_1 ?? l.Address)).FirstOrDefault()
-                    ?? v.NarrationText ?? string.Empty,
-                Phone = (from l in db.Ledgers where l.Id == v.PartyLedgerId
-                        select l.Phone).FirstOrDefault() ?? string.Empty,
-                Lines = v.Items.Select(vi => new
-                {
-                    vi.StockItemId,
-                    vi.Quantity,
-                    vi.Amount,
-                    // Stock-unit dispatched quantity. The Load Sheet uses
-                    // it for both eligibility and quantity.
-                    vi.DispatchQty
-                }).ToList()
-            })
-            .ToListAsync(ct);
-
-        // Item headers are loaded for every line, including lines that the dispatch filter later
-        // removes.
-        var itemIds = rows.SelectMany(r => r.Lines).Select(l => l.StockItemId).Distinct().ToList();
-        var itemInfo = await LoadItemsAsync(db, companyId, itemIds, ct);
-
-        // Party is never null here, because FirstText ends with "—". Trim is therefore safe.
-        return rows.Select(r => new Bill(
-            r.Id, r.VoucherNumber, r.VoucherDate, r.Category, r.Status, r.PartyLedgerId,
-            r.Party.Trim(), r.Address, r.Phone, r.RouteId, r.Amount,
-            r.LoadDeliveryStatus, r.ConvertedToInvoiceVoucherId,
-            r.Lines
-                // Eligibility = dispatched quantity > 0.
-                // A NULL dispatch_qty counts as nothing shipped → excluded.
-                .Where(l => l.DispatchQty is > 0)
-                .Select(l => new BillItem(
-                    l.StockItemId,
-                    l.DispatchQty!.Value,
-                    l.Amount))
-                .ToList())).ToList();
-    }
-
-    /// <summary>
-    /// Item header (name, code, group, units, pack factor, weight, GST
-    /// rate) for the given stock items. Unknown stock items are ABSENT
-    /// from the dictionary. Presentation falls back to "(item removed)".
-    /// </summary>
-    public static async Task<Dictionary<Guid, ItemInfo>> LoadItemsAsync(
-        IApplicationDbContext db, Guid companyId,
-        IEnumerable<Guid> stockItemIds, CancellationToken ct) => await db.StockItems
-            .Where(s => s.CompanyId == companyId && stockItemIds.Contains(s.Id))
-            .Select(s => new
-            {
-                s.Id,
-                s.Name,
-                s.Code,
-                s.WeightPerUnit,
-                s.AltFactor,
-                GroupName = s.StockGroup != null ? s.StockGroup.Name : null,
-                s.Classification,
-                UnitName = s.BaseUnit != null ? s.BaseUnit.Name : null,
-                AltUnitName = s.AltUnit != null ? s.AltUnit.Name : null,
-                // The rate lives only in detail rows: latest active
-                // slab, IGST tier.
-                GstRate = s.StockItemGstDetails
-                    .Where(d => d.IsActive)
-                    .OrderByDescending(d => d.EffectiveFrom)
-                    .Select(d => (decimal?)d.IgstRate).FirstOrDefault() ?? 0m
-            })
-            .ToDictionaryAsync(s => s.Id,
-                s => new ItemInfo(s.Name, s.Code, s.GroupName, s.Classification,
-                    s.WeightPerUnit, s.UnitName, s.AltFactor, s.AltUnitName, s.GstRate),
-                ct);
-
-    /// <summary>
-    /// Outstanding balances for party ledgers: debit postings
-    /// (DebitCredit = "D") minus credit postings, cancelled postings
-    /// excluded.
-    /// </summary>
-    public static async Task<Dictionary<Guid, decimal>> BalancesAsync(
-        IApplicationDbContext db, Guid companyId,
-        IReadOnlyCollection<Guid> ledgerIds, CancellationToken ct) => await db.LedgerPostings
-            .Where(lp => lp.CompanyId == companyId && !lp.IsCancelled
-                && ledgerIds.Contains(lp.LedgerId))
-            .GroupBy(lp => lp.LedgerId)
-            .Select(g => new
-            {
-                g.Key,
-                Debit = g.Sum(lp => lp.DebitCredit == "D" ? lp.Amount : 0m),
-                Credit = g.Sum(lp => lp.DebitCredit != "D" ? lp.Amount : 0m)
-            })
-            .ToDictionaryAsync(x => x.Key, x => x.Debit - x.Credit, ct);
 
     /// <summary>
     /// PURE core: bills (in the order given) + item header + route
@@ -353,7 +226,7 @@ public static partial class LoadSheetBuilder
     private static string? FirstText(params string?[] values) =>
         values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim();
 
-    public sealed record Bill(
+    public sealed partial record Bill(
         Guid VoucherId, string VoucherNumber, DateOnly VoucherDate, VoucherCategory Category,
         VoucherStatus Status, Guid? PartyLedgerId, string PartyName, string Address, string Phone,
         Guid? RouteId, decimal Amount, string DeliveryStatus, Guid? ConvertedToInvoiceVoucherId,

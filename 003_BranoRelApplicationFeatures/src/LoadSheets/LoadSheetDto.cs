@@ -6,9 +6,7 @@ using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 
 using BranoRel.Domain.Entities;
-using BranoRel.Domain.Interfaces;
 using BranoRel.Application.Common;
-using BranoRel.Application.Interfaces;
 #nullable enable
 
 namespace BranoRel.Application.Features.LoadSheets;

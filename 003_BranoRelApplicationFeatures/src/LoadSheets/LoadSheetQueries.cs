@@ -59,7 +59,7 @@ public static class LoadSheetQueries
                 else warnings.Add("A bill on this load sheet no longer exists or is not a sales order / invoice; it is left out.");
 
             // A void bill or one already collected is flagged - it would print values that are not due.
-            foreach (var b in found.Where(b => b.Status is VoucherStatus.Void or VoucherStatus.Collected))
+            foreach (var b in found.Where(b => b.Status is VoucherStatus.Cancelled or VoucherStatus.Rejected))
                 warnings.Add(LoadSheetBuilder.KindOf(b.Category) + " " + b.VoucherNumber + " is " + b.Status.ToString().ToLowerInvariant() + ".");
             // An empty bill would print a blank row and a zero that looks like a delivery.
             foreach (var b in found.Where(b => b.Items.Count == 0))
@@ -122,7 +122,7 @@ public static class LoadSheetQueries
             var h = header;
             // An unsaved sheet has no id or number, is always shown as Open and editable, and
             // takes today's business date when none is given.
-            return new LoadSheetDto(null, null, h?.SheetDate ?? BusinessClock.Today, LoadSheetStatus.Open.ToString(),
+            return new LoadSheetDto(null, null, h?.SheetDate ?? BusinessClock.Today, LoadSheetStatus.Draft.ToString(),
                 h?.RouteId, h?.RouteId is Guid rr && routeNames.TryGetValue(rr, out var n) ? n : null, h?.VehicleId, h?.VehicleNumber,
                 h?.DriverId, h?.DriverName, h?.DriverPhone, h?.HelperName, h?.Remarks, null, null, null, true,
                 content.Bills, content.Items, content.Totals, warnings.Distinct().ToList(), sm);

@@ -2,7 +2,6 @@ using FluentValidation;
 using MediatR;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
-using BranoRel.Shared.DTOs.Accounting;
 using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
@@ -41,6 +40,49 @@ public class SaveLoadSheetCommandValidator : AbstractValidator<SaveLoadSheetComm
 
 public partial class SaveLoadSheetCommandHandler(IApplicationDbContext db) : IRequestHandler<SaveLoadSheetCommand, LoadSheetDto>
 {
+    public async Task<LoadSheetDto> Handle(SaveLoadSheetCommand request, CancellationToken ct)
+    {
+        var h = request.Sheet;
+        // A bill listed twice is carried once, at its first position.
+        var voucherIds = h.VoucherIds.Distinct().ToList();
+
+        LoadSheet sheet;
+        if (request.LoadSheetId is { } id)
+        {
+            sheet = await db.LoadSheets.Include(s => s.Vouchers)
+                        .FirstOrDefaultAsync(s => s.Id == id && s.CompanyId == request.CompanyId, ct)
+                    ?? throw new NotFoundException(nameof(LoadSheet), id);
+        }
+        else
+        {
+            sheet = new LoadSheet(request.CompanyId, await NextNumberAsync(request.CompanyId, ct), h.SheetDate);
+            db.LoadSheets.Add(sheet);
+        }
+
+        var routeName = h.RouteId is { } rid
+            ? await db.SalesRoutes.AsNoTracking().Where(r => r.Id == rid && r.CompanyId == request.CompanyId)
+                .Select(r => r.Name).FirstOrDefaultAsync(ct)
+            : null;
+
+        try
+        {
+            sheet.SetHeader(h.SheetDate, h.RouteId, routeName, h.VehicleId, h.VehicleNumber,
+                h.DriverId, h.DriverName, h.DriverPhone, h.HelperName, h.Remarks);
+            sheet.SetBills(voucherIds);
+        }
+        catch (InvalidOperationException e)
+        {
+            throw new ConflictException(e.Message);
+        }
+
+        // The stored totals are the ones the read model computes for the same bills.
+        var dto = await LoadSheetQueries.ToDtoAsync(db, sheet, request.CompanyId, voucherIds, h, ct);
+        sheet.SetTotals(dto.Totals.Parties, dto.Totals.Bills, dto.Totals.Quantity, dto.Totals.Amount, dto.Totals.Weight);
+
+        await db.SaveChangesAsync(ct);
+        return dto;
+    }
+
     /// <summary>
     /// Numbers follow the highest existing "LS-" number, padded to five digits: with LS-00041 as
     /// the highest, bump 0 gives LS-00042 and bump 2 gives LS-00044.

@@ -1,3 +1,4 @@
+using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Application.Common.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
@@ -125,7 +126,7 @@ public static class OrderChangeSummary
         IApplicationDbContext db, Guid orderVoucherId, CancellationToken ct) => OrderValueMath.Round2(
         (await db.OrderPayments.AsNoTracking()
             .Where(p => p.SalesOrderVoucherId == orderVoucherId
-                     && p.Status == PaymentPlanStatus.Posted)
+                     && p.Status == OrderPaymentStatus.Received)
             .ToListAsync(ct))
         .Where(p => p.CountsAsPaid)
         .Sum(p => p.Amount));

@@ -74,7 +74,7 @@ public static class OrderPaymentSummaryBuilder
 
         var payments = await db.OrderPayments.AsNoTracking()
             .Where(p => p.SalesOrderVoucherId == voucherId && p.CompanyId == companyId
-                        && p.Status == OrderPaymentStatus.Completed)
+                        && p.Status == OrderPaymentStatus.Received)
             .OrderBy(p => p.ReceivedAtUtc)
             .ToListAsync(ct);
 
@@ -105,7 +105,7 @@ public static class OrderPaymentSummaryBuilder
         string? cannotPayReason = null;
         // The checks run in order and only the first reason is kept, so a cancelled order that is
         // also fully paid reports as cancelled.
-        if (order.Status is VoucherStatus.Cancelled or VoucherStatus.Deleted)
+        if (order.Status is VoucherStatus.Cancelled)
             cannotPayReason = "This order is cancelled.";
         else if (order.PartyLedgerId is null)
             cannotPayReason = "This order is not linked to a customer account.";

@@ -106,7 +106,7 @@ internal static class UpiPaymentRecorder
             .Where(p => p.CompanyId == loaded.CompanyId
                 && p.Reference != null
                 && p.Status == OrderPaymentStatus.Received
-                && p.ReconStatus != OrderPaymentReconStatus.Unreconciled)
+                && p.ReconStatus != PaymentReconStatus.NotCredited)
             .Select(p => new { p.Reference })
             .ToListAsync(ct);
         // Comparison is on normalised references, so the same UTR typed with different separators
@@ -115,7 +115,7 @@ internal static class UpiPaymentRecorder
         if (duplicate.Any(p => OrderPaymentPosting.NormaliseReference(p.Reference) == key))
             throw new ConflictException("This UPI reference has already been recorded against a payment.");
 
-        var payment = new OrderPayment(loaded.CompanyId, summary.VoucherId, ledgerId, amount, OrderPaymentMethod.DirectUpi, recordedBy);
+        var payment = new OrderPayment(loaded.CompanyId, summary.VoucherId, ledgerId, amount, OrderPaymentMethod.Upi, recordedBy);
         db.OrderPayments.Add(payment);
         // Saved before posting so the payment has an Id to pass to the receipt, and so a failed
         // posting still leaves a row that can be marked failed.

@@ -1,5 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Common.Results;
 using BranoRel.Application.Features.RecycleBin.Commands;
 using BranoRel.Application.Features.RecycleBin.Dtos;
 using BranoRel.Domain.Entities;

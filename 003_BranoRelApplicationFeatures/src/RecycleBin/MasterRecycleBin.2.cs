@@ -6,7 +6,6 @@ using BranoRel.Domain.Entities.Identity;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Enums;
 using BranoRel.Domain.Events;
-using BranoRel.Domain.Exceptions;
 using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,3 +1,4 @@
+using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.RecycleBin.Dtos;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.Inventory;

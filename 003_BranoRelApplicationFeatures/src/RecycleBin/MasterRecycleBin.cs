@@ -14,7 +14,7 @@ namespace BranoRel.Application.Features.RecycleBin;
 /// them for good. Queries are company-scoped and ignore the query filters so
 /// they reach soft-deleted rows.
 /// </summary>
-internal static class MasterRecycleBin
+internal static partial class MasterRecycleBin
 {
     // ---------- deleted lists ----------
 

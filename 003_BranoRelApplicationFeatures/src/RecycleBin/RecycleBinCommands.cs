@@ -1,6 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Common.Models;
-using BranoRel.Application.Common.Services;
 using BranoRel.Application.Features.RecycleBin.Dtos;
 using BranoRel.Shared.Exceptions;
 using MediatR;

@@ -1,6 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Shared.Abstractions.Data;
-using BranoRel.Shared.TenantDomain.Data.Common;
 using FluentValidation;
 using MediatR;
 

@@ -3,7 +3,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Features.Accounting.Ledgers;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Shared.Exceptions;
 

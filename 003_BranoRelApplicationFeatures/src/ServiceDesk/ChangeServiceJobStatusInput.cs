@@ -1,10 +1,7 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Common.Models;
-using BranoRel.Application.Features.Vaults;
-using BranoRel.Domain.Attributes;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Entities.Service;
-using BranoRel.Domain.Primitives;
 using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

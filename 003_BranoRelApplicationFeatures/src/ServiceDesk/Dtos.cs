@@ -5,15 +5,6 @@ namespace BranoRel.Application.Features.ServiceDesk;
 /// estimate, an invoice, both or neither, and separately be open to discount or not.
 /// </summary>
 public sealed record ServiceMoneyConfigLineDto(Guid Id, string ValueKey, string Name, string Hint, bool InEstimate, bool InInvoice, bool Discountable);
-/// <summary>
-/// A charge ledger with its lines nested, so the Bill page gets everything in one response.
-/// DisplayOrder is carried for the client to sort by.
-/// </summary>
-public sealed record ServiceMoneyLedgerDto(Guid Id, string LedgerKey, string Name, string PostsTo, string Hint, bool IsSystemLine, int DisplayOrder, IReadOnlyList<ServiceMoneyConfigLineDto> Lines);
-/// <summary>
-/// When GST is off, GstTiers holds the single rate 0 and DefaultGstPercent is 0.
-/// </summary>
-public sealed record ServiceBillingSetupDto(IReadOnlyList<ServiceMoneyLedgerDto> MoneyLedgers, bool IsGstEnabled, decimal DefaultGstPercent, IReadOnlyList<decimal> GstTiers);
 
 /// <summary>One row of the desk list. Read-side only — no tracking, no navigation properties.</summary>
 public sealed record ServiceJobListItemDto(

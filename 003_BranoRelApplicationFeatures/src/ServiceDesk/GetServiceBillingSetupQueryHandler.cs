@@ -24,6 +24,6 @@ public sealed class GetServiceBillingSetupQueryHandler : IRequestHandler<GetServ
         // With GST off the tier list is { 0 }, not empty, so a rate picker always has one choice.
         return new ServiceBillingSetupDto(ledgers, gst,
             DefaultGstPercent: gst ? 18m : 0m,
-            GstTiers: gst ? ServiceBilling.GstRates : new List<decimal> { 0m });
+            GstRates: gst ? ServiceBilling.GstRates : new List<decimal> { 0m });
     }
 }

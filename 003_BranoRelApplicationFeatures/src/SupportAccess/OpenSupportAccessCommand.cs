@@ -16,14 +16,6 @@ namespace BranoRel.Application.Features.SupportAccess;
 /// </summary>
 public sealed record OpenSupportAccessCommand(int Hours) : IRequest<SupportAccessGrantDto>;
 
-/// <summary>
-/// What the one response that ever carries the key holds.
-/// </summary>
-public sealed record SupportAccessGrantDto(
-    string Username,
-    string Password,    // plaintext, returned once
-    DateTimeOffset UntilUtc);
-
 public sealed class OpenSupportAccessCommandHandler(
     IApplicationDbContext db, ICurrentUserService current, IPasswordHasher hasher)
     : IRequestHandler<OpenSupportAccessCommand, SupportAccessGrantDto>

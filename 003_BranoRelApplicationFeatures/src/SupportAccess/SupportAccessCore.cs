@@ -118,14 +118,3 @@ internal static class SupportAccessCore
             token.Revoke(ip, null);
     }
 }
-
-/// <summary>
-/// Whether ElraTro support access is open, until when, and the last login
-/// as that account.
-/// </summary>
-public sealed record SupportAccessStatusDto(
-    bool IsOpen,
-    DateTimeOffset? UntilUtc,   // null once access has lapsed or been closed
-    string Username,
-    DateTimeOffset? LastLoginAtUtc,
-    string? LastLoginIp);

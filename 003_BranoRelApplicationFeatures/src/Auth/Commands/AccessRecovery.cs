@@ -178,9 +178,9 @@ public sealed class RecoverOwnerPasswordCommandHandler : IRequestHandler<Recover
         // This history row is what marks the grant as used, and it is saved in the same
         // SaveChanges as the password change.
         _db.LoginHistories.Add(new LoginHistory(
-            owner.Id, owner.Email, success: true,
+            owner.Id, owner.Email, wasSuccessful: true,
             failureReason: AccessRecovery.Reason(check, "owner password reset"),
-            ipAddress: _current.IpAddress));
+            ipAddress: _current.IpAddress, userAgent: null));
         await _db.SaveChangesAsync(ct);
 
         return new RecoveryOwnerDto(owner.Id, owner.FullName, owner.Email, owner.IsActive);
@@ -231,9 +231,9 @@ public sealed class RecoverSupportAccessCommandHandler : IRequestHandler<Recover
         await Features.SupportAccess.SupportAccessCore.RevokeSessionsAsync(_db, support.Id, _current.IpAddress, ct);
 
         _db.LoginHistories.Add(new LoginHistory(
-            support.Id, support.Email, success: true,
+            support.Id, support.Email, wasSuccessful: true,
             failureReason: AccessRecovery.Reason(check, $"support access opened for {request.Hours} hour(s)"),
-            ipAddress: _current.IpAddress));
+            ipAddress: _current.IpAddress, userAgent: null));
         await _db.SaveChangesAsync(ct);
 
         return new Features.SupportAccess.SupportAccessGrantDto("connect", oneTimePassword, until);

@@ -326,7 +326,7 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, AuthResultDto>
 
     private void LogAttempt(Guid? userId, string email, bool success, string? reason)
     {
-        _db.LoginHistories.Add(new LoginHistory(userId, email, success, reason, _currentUser.IpAddress));
+        _db.LoginHistories.Add(new LoginHistory(userId, email, success, reason, _currentUser.IpAddress, null));
     }
 
     /// <summary>
@@ -401,7 +401,7 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, AuthResultDto>
         role = new ApplicationRole(
             roleName,
             isVendor ? "Vendor self-service portal role" : "Customer self-service portal role",
-            isSystem: false);
+            isSystemDefined: false);
         role.GrantPermission("Party.Portal.View");
         role.GrantPermission("Party.Portal.ViewLedger");
         role.GrantPermission("Party.Portal.MakePayment");

@@ -124,7 +124,7 @@ public class RefreshTokenCommandHandler : IRequestHandler<RefreshTokenCommand, A
                     healRole = new ApplicationRole(
                         healRoleName,
                         healType == "Vendor" ? "Vendor self-service portal role" : "Customer self-service portal role",
-                        isSystem: false);
+                        isSystemDefined: false);
                     healRole.GrantPermission("Party.Portal.View");
                     healRole.GrantPermission("Party.Portal.ViewLedger");
                     healRole.GrantPermission("Party.Portal.MakePayment");

@@ -82,12 +82,12 @@ public class RegisterCommandHandler : IRequestHandler<RegisterCommand, AuthResul
         var pair = _tokenService.GenerateTokenPair(
             userId: user.Id,
             email: user.Email,
-            roles: Array.Empty<string>(),
-            activeCompanyId: null,
-            companyIds: Array.Empty<Guid>(),
-            isSuperAdmin: false,
-            founderCode: null,
-            clientIp: _currentUser.IpAddress);
+            permissions: Array.Empty<string>(),
+            companyId: null,
+            accessibleCompanyIds: Array.Empty<Guid>(),
+            hasAllCompanyAccess: false,
+            deviceInfo: string.Empty,
+            ipAddress: _currentUser.IpAddress);
 
         // Only the refresh token's hash is stored; the raw value goes back to the client once and
         // cannot be rebuilt from the row.
@@ -95,7 +95,8 @@ public class RegisterCommandHandler : IRequestHandler<RegisterCommand, AuthResul
             userId: user.Id,
             tokenHash: _tokenService.HashToken(pair.RefreshToken),
             expiresAtUtc: DateTimeOffset.UtcNow.AddDays(30),
-            createdByIp: _currentUser.IpAddress));
+            createdByIp: _currentUser.IpAddress,
+            deviceInfo: null));
         await _db.SaveChangesAsync(cancellationToken);
 
         return new AuthResultDto(

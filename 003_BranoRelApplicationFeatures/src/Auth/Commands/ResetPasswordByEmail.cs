@@ -85,7 +85,7 @@ public class ResetPasswordBySecurityQuestionCommandHandler : IRequestHandler<Res
                      .Where(t => t.UserId == user.Id && t.RevokedAtUtc == null)
                      .ToListAsync(cancellationToken))
         {
-            token.Revoke();
+            token.Revoke(null);
         }
 
         // The new hash, the unlock and every token revocation are saved in one call.

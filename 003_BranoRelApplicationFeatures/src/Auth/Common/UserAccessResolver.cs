@@ -61,11 +61,11 @@ public static class UserAccessResolver
         {
             return new UserAccess(
                 Permissions: Permissions.All.ToList(),
-                ReportKeys: null,
-                IsOwner: true,
+                AllowedReportKeys: null,
+                IsSuperUser: true,
                 Policies: RolePolicies.Unrestricted,
                 RoleNames: roles.Select(r => r.Name).ToList(),
-                VoucherCategories: null);
+                AllowedVoucherCategories: null);
         }
 
         // A permission granted by several roles appears only once, compared by ordinal string
@@ -84,10 +84,10 @@ public static class UserAccessResolver
         return new UserAccess(
             effectivePermissions,
             effectiveReports,
-            IsOwner: false,
+            IsSuperUser: false,
             Policies: ResolvePolicies(roles.Select(r => r.Id), rolesById),
             RoleNames: roles.Select(r => r.Name).ToList(),
-            VoucherCategories: ResolveVoucherCategories(roleIds, rolesById));
+            AllowedVoucherCategories: ResolveVoucherCategories(roleIds, rolesById));
     }
 
     /// <summary>
@@ -134,13 +134,13 @@ public static class UserAccessResolver
         // every role to allow it, so a single role denying balances hides them even when another
         // role shows them.
         return new RolePolicies(
-            CanViewUnitCost: policies.Any(p => p.Item1),
-            CanViewSalesPrice: policies.Any(p => p.Item2),
-            CanViewProfit: policies.Any(p => p.Item3),
-            CanOverrideDiscount: policies.Any(p => p.Item4),
-            CanViewMultiUnits: policies.Any(p => p.Item5),
-            CanViewBalances: policies.All(p => p.Item6),
-            CanViewMoney: policies.Any(p => p.Item7),
-            CanViewDailyBalances: policies.Any(p => p.Rest.Item1));
+            AllowSaveReportViews: policies.Any(p => p.Item1),
+            AllowDeleteReportViews: policies.Any(p => p.Item2),
+            AllowManageWhatsAppNumbers: policies.Any(p => p.Item3),
+            SetPrintVoucherBeforeSaving: policies.Any(p => p.Item4),
+            AllowOverrideTaxDetails: policies.Any(p => p.Item5),
+            ExcludeOnAccountBillAllocations: policies.All(p => p.Item6),
+            AllowCompanyConnect: policies.Any(p => p.Item7),
+            UseRemoteAuth: policies.Any(p => p.Rest.Item1));
     }
 }

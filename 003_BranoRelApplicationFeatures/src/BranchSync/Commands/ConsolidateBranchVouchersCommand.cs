@@ -1,4 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
+using MediatR;
 
 namespace BranoRel.Application.Features.BranchSync.Commands;
 

@@ -120,7 +120,7 @@ public class IngestBranchSyncEventsCommandHandler
         // Acking the batch counts as a sync from this branch.
         var sourceBranch = await _db.Branches.FirstAsync(b => b.Id == request.BranchId,
             cancellationToken);
-        sourceBranch.RecordSync(now, BranchSyncStatus.Synced);
+        sourceBranch.RecordSync(now, sourceBranch.SyncSchemaVersion);
 
         await _db.SaveChangesAsync(cancellationToken);
 

@@ -1,35 +1,9 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.MultiBranch;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.BranchSync.DataSafe;
-
-/// <summary>One backup in the branch's own Data Safe, as its screen lists it.
-/// The size and the digest are shown — a count alone does not say a
-/// database-sized file was kept.</summary>
-public sealed record DataSafeBackupDto(
-    Guid Id, DateTimeOffset TakenAtUtc, string Status,
-    long? SizeBytes, string? ContentSha256, string? FailureReason);
-
-/// <summary>The branch's Data Safe as one screen reads it: the latest backups,
-/// whether the machine is overdue, how much room the media has, and where it
-/// lies. The location is offered only to someone allowed to manage the branch.</summary>
-public sealed record BranchDataSafeStatusDto(
-    Guid BranchId,
-    IReadOnlyList<DataSafeBackupDto> Recent,
-    DateTimeOffset? LastSuccessfulBackupUtc,
-    bool IsOverdue,
-    long? FreeBytes,
-    string? Location);
-
-/// <summary>One machine's standing for the consolidating desktop's overview.</summary>
-public sealed record DataSafeOverviewRowDto(
-    Guid BranchId, DateTimeOffset? LastTakenAtUtc, long? LastSizeBytes,
-    int SuccessfulCount, bool Overdue, string? LastFailureReason);
-
-/// <summary>What this machine's own Data Safe holds, and whether it is due.
-/// The hub's overview of the same table is <c>GetDataSafeOverviewQuery</c>.</summary>
-public record GetBranchDataSafeQuery(Guid CompanyId, Guid BranchId)
-    : IRequest<BranchDataSafeStatusDto>, ICompanyScopedRequest;
 
 /// <summary>
 /// Answers one branch's own screen, always for the company and branch in the request.

@@ -1,4 +1,3 @@
-using BranoRel.Domain.Entities.BranchSync;
 
 namespace BranoRel.Application.Features.BranchSync.HqDashboard;
 

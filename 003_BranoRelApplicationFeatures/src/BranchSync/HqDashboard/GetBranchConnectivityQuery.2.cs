@@ -7,43 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.BranchSync.HqDashboard;
 
-/// <summary>Bir şubenin tek cihazının bağlantı ve gönderim durumu özeti.</summary>
-public sealed record BranchDeviceConnectivityDto(
-    Guid Id,
-    string DeviceLabel,
-    string? MachineName,
-    string? AppVersion,
-    // Şirketteki cihazların bildirdiği en güncel sürümün gerisinde mi.
-    bool IsOutdated,
-    string? OsDescription,
-    DateTimeOffset? LastSeenAtUtc,
-    DateTimeOffset? ReportedAtUtc,
-    DateTimeOffset? LastSentAtUtc,
-    int PendingToSend,
-    int FailedToSend,
-    int StoppedToSend,
-    bool OnHold,
-    string? LastProblem,
-    string State);
-
-/// <summary>Bir şubeyle bağlılık ağacındaki tek satır.</summary>
-public sealed record BranchConnectivityDto(
-    Guid BranchId,
-    string BranchCode,
-    string BranchName,
-    bool IsHeadquarters,
-    string ActivationStatus,
-    string State,
-    DateTimeOffset? LastSeenAtUtc,
-    IReadOnlyList<BranchDeviceConnectivityDto> Devices,
-    int NotAcceptedAtHq,
-    int MasterPackagesPending,
-    int MasterPackagesFailed,
-    int HqVouchersPending,
-    int HqVouchersFailed,
-    int OutgoingTransfersPending,
-    int IncomingTransfersPending);
-
 /// <summary>
 /// Merkez ekranı için her aktif şubenin ve cihazlarının bağlantı durumunu, merkezde
 /// reddedilen/bekleyen paket, pusula ve transfer sayılarıyla birlikte döndürür.
@@ -154,8 +117,8 @@ public sealed class GetBranchConnectivityQueryHandler
         // Every delivery not yet Applied is counted, split into Failed and everything else, which
         // counts as pending.
         var masterDeliveries = await _db.MasterBranchDeliveries.AsNoTracking()
-            .Where(d => d.CompanyId == companyId && d.Status != MasterBranchDeliveryStatus.Applied)
-            .GroupBy(d => new { d.BranchId, Failed = d.Status == MasterBranchDeliveryStatus.Failed })
+            .Where(d => d.CompanyId == companyId && d.Status != MasterDeliveryStatus.Acknowledged)
+            .GroupBy(d => new { d.BranchId, Failed = d.Status == MasterDeliveryStatus.Failed })
             .Select(g => new { g.Key.BranchId, g.Key.Failed, Count = g.Count() })
             .ToListAsync(ct);
 
@@ -176,7 +139,7 @@ public sealed class GetBranchConnectivityQueryHandler
 
         var incomingTransfers = await _db.InterBranchTransfers.AsNoTracking()
             .Where(t => t.CompanyId == companyId
-                && (t.Status == InterBranchTransferStatus.InTransit || t.Status == InterBranchTransferStatus.PartiallyReceived))
+                && (t.Status == InterBranchTransferStatus.InTransit || t.Status == InterBranchTransferStatus.Dispatched))
             .GroupBy(t => t.DestinationBranchId)
             .Select(g => new { g.Key, Count = g.Count() })
             .ToDictionaryAsync(x => x.Key, x => x.Count, ct);

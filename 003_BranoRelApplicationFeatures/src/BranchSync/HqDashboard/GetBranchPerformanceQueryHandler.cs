@@ -1,4 +1,3 @@
-using BranoRel.Shared.Contracts.BranchSync;
 using MediatR;
 
 namespace BranoRel.Application.Features.BranchSync.HqDashboard;

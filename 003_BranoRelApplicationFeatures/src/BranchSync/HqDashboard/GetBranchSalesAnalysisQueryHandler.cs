@@ -1,8 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Features.Dashboard;
-using BranoRel.Application.Features.StockItems;
 using BranoRel.Domain.Entities.Accounting;
-using BranoRel.Domain.Entities.Branches;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Enums;
 using MediatR;

@@ -33,7 +33,7 @@ public sealed class GetOwnerAgingQueryHandler : IRequestHandler<GetOwnerAgingQue
     {
         // Receivable is the debit-normal class (customers owe us).
         var isPayables = string.Equals(request.Kind, "payables", StringComparison.OrdinalIgnoreCase);
-        var cls = isPayables ? OwnerLedgerClass.AccountsPayable : OwnerLedgerClass.AccountsReceivable;
+        var cls = isPayables ? OwnerLedgerClass.Payable : OwnerLedgerClass.Receivable;
         var today = request.AsOf ?? GetBranchSalesPulseQueryHandler.IndiaToday();
 
         // Bucket edges in days; defaults to 30/60/90/120, at most eight.

@@ -116,7 +116,7 @@ public sealed class GetOwnerBalancesQueryHandler : IRequestHandler<GetOwnerBalan
             // Only confirmed vouchers up to the as-on date count; cancelled or
             // draft ones never settled anything.
             .Where(x => x.v.CompanyId == request.CompanyId &&
-                        x.v.Status == BranoRel.Domain.Enums.VoucherStatus.Confirmed &&
+                        x.v.Status == BranoRel.Domain.Enums.VoucherStatus.Posted &&
                         x.v.VoucherDate <= today &&
                         wanted.Contains(x.line.LedgerId))
             .Select(x => new { x.v.BranchId, x.line.LedgerId, x.line.Side, x.line.Amount, x.v.VoucherDate })

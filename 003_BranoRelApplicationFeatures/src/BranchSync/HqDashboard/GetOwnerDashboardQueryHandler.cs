@@ -1,11 +1,9 @@
 using BranoRel.Application.Common.Exceptions;
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Features.BranchSync.HqSync;
 using BranoRel.Application.Features.Reports;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Accounting;
-using BranoRel.Domain.Entities.BranchSync;
 using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

@@ -66,7 +66,7 @@ public static class OwnerLedgerClassifier
                     result = g.Nature switch
                     {
                         GroupNature.Income => g.AffectsGrossProfit ? OwnerLedgerClass.DirectIncome : OwnerLedgerClass.IndirectIncome,
-                        GroupNature.Expense => g.AffectsGrossProfit ? OwnerLedgerClass.DirectExpense : OwnerLedgerClass.IndirectExpense,
+                        GroupNature.Expenses => g.AffectsGrossProfit ? OwnerLedgerClass.DirectExpense : OwnerLedgerClass.IndirectExpense,
                         _ => OwnerLedgerClass.Other,
                     };
                 }

@@ -79,7 +79,7 @@ public sealed class SendVoucherToBranchCommandHandler : IRequestHandler<SendVouc
         var checksum = SyncJson.Sha256(json);
         // Amount is the debit total only, so a balanced voucher with debits 100 and 50 against a
         // credit of 150 records 150, not 300.
-        var amount = payload.Lines.Where(l => l.Side == BalanceType.Dr).Sum(l => l.Amount);
+        var amount = payload.Lines.Where(l => l.Side == BalanceType.Debit).Sum(l => l.Amount);
         var typeName = voucher.VoucherType?.Name ?? payload.VoucherTypeName;
 
         // Whatever happens on the branch later, the voucher now belongs there.
@@ -150,4 +150,3 @@ public sealed class GetHqBranchVouchersQueryHandler : IRequestHandler<GetHqBranc
     }
 }
 
-public sealed record GetPendingHqVouchersQuery(Guid CompanyId, Guid BranchId) : IRequest<List<BranchHqVoucherDto>>;

@@ -81,9 +81,3 @@ public class GetSyncInboxVouchersQueryHandler
     }
 }
 
-// ---- COMPLETE COMMAND --------------------------------------------------
-
-public record CompleteSyncInboxVoucherCommand(
-    Guid CompanyId,
-    Guid InboxId,
-    Guid VoucherId) : IRequest<bool>, ICompanyScopedRequest;

@@ -63,7 +63,7 @@ public sealed class GetNetworkStockPackageQueryHandler
         do
         {
             var res = await live.Handle(
-                new GetBranchStockQuery(request.CompanyId, null, NoStockOnly: true, NegativeOnly: false,
+                new GetBranchStockQuery(request.CompanyId, null, OnlyWithStock: true, OnlyShortages: false,
                     Page: page, PageSize: pageSize), ct);
             // Branch columns and the as-of date are taken from the first page only. Later pages
             // are assumed to carry the same branch order that each item's Quantities list follows.

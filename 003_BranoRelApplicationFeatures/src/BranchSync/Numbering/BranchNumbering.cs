@@ -42,7 +42,7 @@ public static class BranchNumbering
     /// <summary>The categories a legal number is printed against — the rest are internal.</summary>
     private static readonly VoucherCategory[] StatutoryCategories =
     [
-        VoucherCategory.SalesInvoice, VoucherCategory.ReceiptVoucher, VoucherCategory.DeliveryNote
+        VoucherCategory.Sales, VoucherCategory.Receipt, VoucherCategory.DeliveryNote
     ];
 
     /// <summary>The company's branch identity, or null when branch-sync isn't set up.</summary>

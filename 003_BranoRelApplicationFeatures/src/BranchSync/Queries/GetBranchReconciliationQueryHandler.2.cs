@@ -1,4 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Domain.Entities.MultiBranch;
 using BranoRel.Shared.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -35,11 +36,11 @@ public class GetBranchReconciliationQueryHandler
             .Where(e => e.CompanyId == request.CompanyId && e.SourceBranchId == request.BranchId);
 
         var pendingCount = await envelopes
-            .CountAsync(e => e.Status == SyncIngestionStatus.Pending, cancellationToken);
+            .CountAsync(e => e.Status == SyncEnvelopeStatus.Committed, cancellationToken);
         var committedCount = await envelopes
-            .CountAsync(e => e.Status == SyncIngestionStatus.Committed, cancellationToken);
+            .CountAsync(e => e.Status == SyncEnvelopeStatus.Applied, cancellationToken);
         var failedCount = await envelopes
-            .CountAsync(e => e.Status == SyncIngestionStatus.Failed, cancellationToken);
+            .CountAsync(e => e.Status == SyncEnvelopeStatus.Failed, cancellationToken);
 
         var localVouchersCount = await _db.Vouchers
             .AsNoTracking()
@@ -49,7 +50,7 @@ public class GetBranchReconciliationQueryHandler
         // Ordered by ServerSequence ascending, so the 200 rows are the earliest committed or
         // failed submissions, not the latest.
         var issueRows = await envelopes
-            .Where(e => e.Status == SyncIngestionStatus.Committed || e.Status == SyncIngestionStatus.Failed)
+            .Where(e => e.Status == SyncEnvelopeStatus.Committed || e.Status == SyncEnvelopeStatus.Failed)
             .OrderBy(e => e.ServerSequence)
             .Take(200)
             .Select(e => new { e.Id, e.Status, e.ErrorMessage, e.IngestedAtUtc, e.ApplyAttempts, PayloadJson = e.PayloadJson })
@@ -89,12 +90,12 @@ public class GetBranchReconciliationQueryHandler
             BranchId: branch.Id,
             BranchCode: branch.BranchCode,
             BranchName: branch.BranchName,
-            LocalVouchersCount: localVouchersCount,
-            CloudVouchersCount: committedCount,
-            FailedSyncCount: failedCount,
+            TotalIngestedEnvelopes: committedCount,
+            TotalConsolidatedVouchers: localVouchersCount,
+            PendingEnvelopes: pendingCount,
             LastSyncAtUtc: branch.LastSyncAtUtc,
-            IsFullyReconciled: failedCount == 0 && pendingCount == 0,
-            PendingApplyCount: pendingCount,
-            RecentIssues: recentIssues);
+            IsInSync: failedCount == 0 && pendingCount == 0,
+            FailedEnvelopes: failedCount,
+            Issues: recentIssues);
     }
 }

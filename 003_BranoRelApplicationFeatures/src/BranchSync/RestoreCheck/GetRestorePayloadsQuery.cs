@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BranoRel.Application.Common.Integrity;
 using BranoRel.Application.Common.Interfaces;
 using MediatR;
 

@@ -28,7 +28,7 @@ public class GetRestoreMastersQueryHandler : IRequestHandler<GetRestoreMastersQu
         // This is only a query expression and runs nowhere on its own. It becomes a subquery of
         // the package query below, so the whole lookup is a single database round trip.
         var imported = _db.MasterBranchDeliveries.AsNoTracking()
-            .Where(d => d.CompanyId == request.CompanyId && d.BranchId == request.BranchId && d.Status == MasterBranchDeliveryStatus.Imported)
+            .Where(d => d.CompanyId == request.CompanyId && d.BranchId == request.BranchId && d.Status == BranoRel.Domain.Enums.MasterDeliveryStatus.Acknowledged)
             .Select(d => d.PackageId);
         // A package is returned only if it belongs to this company and has an Imported delivery to
         // this branch. Results are ordered by PackageNumber so the branch gets the raw payloads in

@@ -1,4 +1,3 @@
-using BranoRel.Shared.Contracts.BranchSync;
 
 namespace BranoRel.Application.Features.BranchSync.Services;
 

@@ -1,11 +1,3 @@
-using BranoRel.Domain.BranchSync.Entities;
-using BranoRel.Domain.Common.Entities;
-using BranoRel.Domain.Common.Enums;
-using BranoRel.Domain.Identity.Entities;
-using BranoRel.Domain.Inventory.Entities;
-using BranoRel.Domain.Sales.Entities;
-using BranoRel.Domain.Sales.Enums;
-
 namespace BranoRel.Application.Features.BranchSync.Services;
 
 /// <summary>

@@ -67,7 +67,7 @@ public sealed class MasterPackageImporter
             // the row is reported as updated with the change as its reason.
             var codeChange = CodeChange(existing.Code, m.Code);
             rows.Add(new MasterImportPreviewRow("Stock group", m.Name,
-                codeChange is null ? MasterImportAction.Unchanged : MasterImportAction.Updated,
+                codeChange is null ? MasterImportAction.Unchanged : MasterImportAction.Update,
                 codeChange ?? where));
         }
 
@@ -82,7 +82,7 @@ public sealed class MasterPackageImporter
             }
             var codeChange = CodeChange(existing.Code, m.Code);
             rows.Add(new MasterImportPreviewRow("Stock category", m.Name,
-                codeChange is null ? MasterImportAction.Unchanged : MasterImportAction.Updated,
+                codeChange is null ? MasterImportAction.Unchanged : MasterImportAction.Update,
                 codeChange ?? where));
         }
 
@@ -97,7 +97,7 @@ public sealed class MasterPackageImporter
             }
             var changes = ItemChanges(existing, m, state);
             rows.Add(new MasterImportPreviewRow("Stock item", m.Name,
-                changes.Count == 0 ? MasterImportAction.Unchanged : MasterImportAction.Updated,
+                changes.Count == 0 ? MasterImportAction.Unchanged : MasterImportAction.Update,
                 string.Join("; ", changes)));
         }
 
@@ -119,7 +119,7 @@ public sealed class MasterPackageImporter
             }
             var changes = LedgerChanges(existing, m, state);
             rows.Add(new MasterImportPreviewRow("Ledger", m.Name,
-                changes.Count == 0 ? MasterImportAction.Unchanged : MasterImportAction.Updated,
+                changes.Count == 0 ? MasterImportAction.Unchanged : MasterImportAction.Update,
                 string.Join("; ", changes)));
         }
 

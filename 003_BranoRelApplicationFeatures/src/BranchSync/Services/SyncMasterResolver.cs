@@ -132,8 +132,8 @@ public sealed class SyncMasterResolver
         var unitId = await UnitAsync(line.UnitSymbol, ct);
         var item = new StockItem(
             _companyId, line.ItemName.Trim(), unitId,
-            openingQty: 0m, openingRate: 0m, reorderLevel: 0m,
-            openingCaseQty: 0m, hsnCode: line.HsnCode, gstRatePercent: line.GstRatePercent,
+            salesRate: 0m, purchaseRate: 0m, openingStockQty: 0m, openingStockRate: 0m,
+            hsnCode: line.HsnCode, gstRatePercent: line.GstRatePercent,
             partNumber: string.IsNullOrWhiteSpace(line.PartNumber) ? null : line.PartNumber.Trim());
         _db.StockItems.Add(item);
         _itemsByName[key] = item;

@@ -442,10 +442,10 @@ public sealed class SyncVoucherApplier
 
             if (existing is null)
             {
-                existing = new EInvoiceRecord(_companyId, voucher.Id, $"{{\"source\":\"branch\"}}", isAcknowledged: true);
+                existing = new EInvoiceRecord(_companyId, voucher.Id, $"{{\"source\":\"branch\"}}", alreadyAcknowledged: true);
                 _db.EInvoiceRecords.Add(existing);
             }
-            else if (existing.Status == EInvoiceRecordStatus.Draft && !s.IrnCancelled)
+            else if (existing.Status == EInvoiceRecordStatus.ReadyToFile && !s.IrnCancelled)
             {
                 existing.MarkAcknowledged();
             }
@@ -529,17 +529,17 @@ public sealed class SyncVoucherApplier
             switch (branchStatus)
             {
                 case VoucherStatus.Posted:
-                    voucher.Post(requirePosted: false, category);
+                    voucher.Post(requiresApproval: false, category);
                     break;
                 case VoucherStatus.PendingApproval:
-                    voucher.Post(requirePosted: true, category);
+                    voucher.Post(requiresApproval: true, category);
                     break;
                 case VoucherStatus.Approved:
-                    voucher.Post(requirePosted: true, category);
+                    voucher.Post(requiresApproval: true, category);
                     voucher.Approve();
                     break;
                 case VoucherStatus.Rejected:
-                    voucher.Post(requirePosted: true, category);
+                    voucher.Post(requiresApproval: true, category);
                     voucher.Reject("Rejected at branch");
                     break;
                 // Cancelled here is reached from the new-voucher path, and only if a branch

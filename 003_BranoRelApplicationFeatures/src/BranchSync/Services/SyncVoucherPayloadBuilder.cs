@@ -84,7 +84,7 @@ public static class SyncVoucherPayloadBuilder
             VoucherNumber   = voucher.VoucherNumber,
             VoucherDate     = voucher.VoucherDate,
             VoucherTypeName = voucher.VoucherType?.Name ?? string.Empty,
-            Category        = voucher.VoucherType?.Category ?? VoucherCategory.Other,
+            Category        = voucher.VoucherType?.Category ?? default,
             Status          = voucher.Status,
             IsDeleted       = voucher.IsDeleted,
             ReferenceNumber = voucher.ReferenceNumber,
@@ -200,7 +200,7 @@ public static class SyncVoucherPayloadBuilder
                     VoucherNumber   = voucher.VoucherNumber,
                     VoucherDate     = voucher.VoucherDate,
                     VoucherTypeName = voucher.VoucherType?.Name ?? string.Empty,
-                    Category        = voucher.VoucherType?.Category ?? VoucherCategory.Other,
+                    Category        = voucher.VoucherType?.Category ?? default,
                     Status          = voucher.Status,
                     IsDeleted       = voucher.IsDeleted,
                     ReferenceNumber = voucher.ReferenceNumber,
@@ -241,7 +241,7 @@ public static class SyncVoucherPayloadBuilder
         // presence matters.
         var irnCancelled = (await db.EInvoiceRecords.AsNoTracking().IgnoreQueryFilters()
             .Where(r => ids.Contains(r.VoucherId)
-                && r.Status == EInvoiceRecordStatus.CancelledRemotely)
+                && r.Status == EInvoiceRecordStatus.Cancelled)
             .Select(r => r.VoucherId)
             .ToListAsync(ct))
             .ToHashSet();
@@ -281,7 +281,7 @@ public static class SyncVoucherPayloadBuilder
                 e?.EwbNumber,
                 e?.EwbDate,
                 e?.ValidUpto,
-                e is not null && e.Status == EWayBillRecordStatus.Extended);
+                e is not null && e.Status == EWayBillRecordStatus.Cancelled);
         }
 
         return result;

@@ -9,9 +9,6 @@ using BranoRel.Shared.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
-/// The user's branch logins - what a PUT sets.
-public sealed record SetUserBranchLoginsCommand(Guid CompanyId, Guid UserId, List<BranchLoginInput> Logins) : IRequest<List<BranchLoginDto>>;
-
 public sealed class SetUserBranchLoginsCommandHandler : IRequestHandler<SetUserBranchLoginsCommand, List<BranchLoginDto>>
 {
     private readonly IApplicationDbContext _db;

@@ -1,6 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.BranchSync.Services;
-using BranoRel.Domain.Entities.BranchSync;
 using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

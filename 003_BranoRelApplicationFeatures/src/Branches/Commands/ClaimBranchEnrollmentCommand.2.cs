@@ -12,13 +12,6 @@ namespace BranoRel.Application.Features.Branches.Commands;
 /// for permanent synchronisation credentials bound to this branch's company / branch —
 /// the operator never enters those GUIDs directly.
 /// </summary>
-public record ClaimBranchEnrollmentCommand(
-    Guid CompanyId,
-    string BranchCode,
-    string OtpCode,
-    string? DeviceIdentifier,
-    string? DeviceLabel) : IRequest<BranchEnrollmentResultDto>;
-
 public class ClaimBranchEnrollmentCommandHandler : IRequestHandler<ClaimBranchEnrollmentCommand, BranchEnrollmentResultDto>
 {
     private readonly IApplicationDbContext _db;

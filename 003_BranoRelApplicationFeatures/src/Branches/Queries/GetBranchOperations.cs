@@ -6,9 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using BranoRel.Shared.Exceptions;
 using BranoRel.Domain.Entities.Accounting;
 namespace BranoRel.Application.Features.Branches.Queries;
-/// <summary>Returns operational health information for all branches of a company.</summary>
-public sealed record GetBranchOperationsDashboardQuery(Guid CompanyId) : IRequest<BranchOperationsDashboardDto>;
-
 /// <summary>
 /// Builds one read-only snapshot per call. Branch rows, delivery counts and envelope counts come
 /// from separate queries, so the figures are not guaranteed to be mutually consistent under

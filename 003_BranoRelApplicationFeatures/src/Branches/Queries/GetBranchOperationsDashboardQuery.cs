@@ -4,7 +4,8 @@ using MediatR;
 namespace BranoRel.Application.Features.Branches.Queries;
 
 // Operasyon Merkezi İzleme Paneli Sorgulaması
-public record GetBranchOperationsDashboardQuery(Guid CompanyId) : IRequest<BranchOperationsDashboardDto>, ICompanyScopedRequest;
+/// <summary>Returns operational health information for all branches of a company.</summary>
+public sealed record GetBranchOperationsDashboardQuery(Guid CompanyId) : IRequest<BranchOperationsDashboardDto>, ICompanyScopedRequest;
 
 /// <summary>
 /// Result of the dashboard query; the counts are totals for the CompanyId it carries, and

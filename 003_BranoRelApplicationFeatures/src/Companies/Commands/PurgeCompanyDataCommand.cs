@@ -6,6 +6,25 @@ using BranoRel.Application.Features.Companies.Dtos;
 
 namespace BranoRel.Application.Features.Companies.Commands;
 
+/// <summary>
+/// Command to purge/close historical transactions (vouchers) prior to a specified cut-off date.
+/// 
+/// <para>
+/// <b>Data Optimization Strategy:</b><br/>
+/// To keep your operational database high-performing and light, year-end closing supports custom purging.
+/// Transactions prior to the cut-off date are permanently erased, but audit-consistent closing balances
+/// and inventory stock/average rates are computed and bound as opening balances for the new active period.
+/// </para>
+/// <para>
+/// <b>Data Safety Guarantee:</b><br/>
+/// To prevent accidental major loss, the command verifies secondary confirmation verification (tenant company name match)
+/// inside the server CQRS domain.
+/// </para>
+/// </summary>
+/// <param name="CompanyId">Target tenant company unique identifier.</param>
+/// <param name="CutOffDate">Purge cut-off date (starting boundary of active data).
+/// Vouchers and transaction subledger allocations dated prior to this date will be fully removed.</param>
+/// <param name="ConfirmationCompanyName">Secondary safety verification string (must exactly match target company's entity Name).</param>
 public record PurgeCompanyDataCommand(Guid CompanyId, DateOnly CutOffDate, string ConfirmationCompanyName) : IRequest<PurgeCompanyDataResultDto>, ICompanyScopedRequest;
 
 public class PurgeCompanyDataCommandValidator : AbstractValidator<PurgeCompanyDataCommand>

@@ -10,6 +10,12 @@ namespace BranoRel.Application.Features.Companies.Commands;
 /// <paramref name="SplitFromDate"/>, using <paramref name="RetainedEarningsLedgerName"/>
 /// as the retained earnings ledger.
 /// </summary>
+/// <remarks>
+/// SplitFromDate is the first day of the new year. BooksBeginningFrom defaults to SplitFromDate
+/// when null. RetainedEarningsLedgerName is matched case-insensitively against the source ledgers,
+/// and it also names the ledger created when none matches. CopyMasterPreferences controls whether
+/// price lists and BOMs are copied.
+/// </remarks>
 public record SplitCompanyYearEndCommand(
     Guid SourceCompanyId,
     string NewCompanyName,

@@ -16,20 +16,6 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Companies.Commands;
 
 /// <summary>
-/// Input for the year-end split. SplitFromDate is the first day of the new year. BooksBeginningFrom
-/// defaults to SplitFromDate when null. RetainedEarningsLedgerName is matched case-insensitively
-/// against the source ledgers, and it also names the ledger created when none matches.
-/// CopyMasterPreferences controls whether price lists and BOMs are copied.
-/// </summary>
-public record SplitCompanyYearEndCommand(
-    Guid SourceCompanyId,
-    string NewCompanyName,
-    DateOnly SplitFromDate,
-    DateOnly? BooksBeginningFrom = null,
-    string? RetainedEarningsLedgerName = null,
-    bool CopyMasterPreferences = true) : IRequest<SplitCompanyYearEndResultDto>;
-
-/// <summary>
 /// Builds the new-year company in one unit of work. Every row is only added to the context, and a
 /// single SaveChangesAsync at the end writes them all. An exception before that point therefore
 /// stores nothing.

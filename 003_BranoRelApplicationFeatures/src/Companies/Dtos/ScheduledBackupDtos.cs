@@ -1,7 +1,5 @@
 namespace BranoRel.Application.Features.Companies.Dtos;
 
-public record ScheduledBackupConfigDto(bool IsEnabled, string BackupTime, int RetentionDays);
-
 /// <summary>
 /// The backup password is only sent on update; the read model never returns it.
 /// </summary>

@@ -10,8 +10,6 @@ namespace BranoRel.Application.Features.Companies.Queries;
 /// Previews a purge without changing data: only vouchers dated strictly before CutOffDate are
 /// counted, so a voucher on the cut-off date itself is kept.
 /// </summary>
-public record GetPurgePreviewQuery(Guid CompanyId, DateOnly CutOffDate) : IRequest<PurgePreviewDto>;
-
 public class GetPurgePreviewQueryHandler : IRequestHandler<GetPurgePreviewQuery, PurgePreviewDto>
 {
     private readonly IApplicationDbContext _db;

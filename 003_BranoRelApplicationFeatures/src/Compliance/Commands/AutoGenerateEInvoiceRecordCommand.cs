@@ -64,7 +64,7 @@ public class AutoGenerateEInvoiceRecordCommandHandler : IRequestHandler<AutoGene
                 await _db.SaveChangesAsync(ct);
                 return true;
             }
-            else if (existing.Status == EInvoiceRecordStatus.Pending)
+            else if (existing.Status == EInvoiceRecordStatus.ReadyToFile)
             {
                 existing.MarkAcknowledged();
                 await _db.SaveChangesAsync(ct);

@@ -1,5 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

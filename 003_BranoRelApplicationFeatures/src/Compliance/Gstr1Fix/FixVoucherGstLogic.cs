@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.EntityFrameworkCore;
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Domain.Entities.Audit;
 using BranoRel.Domain.Entities.Identity;
 using BranoRel.Domain.Enums;
 using BranoRel.Domain.Entities.Accounting;

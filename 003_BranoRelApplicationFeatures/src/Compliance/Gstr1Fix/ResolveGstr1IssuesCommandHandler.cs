@@ -217,7 +217,7 @@ public class ResolveGstr1IssuesCommandHandler : IRequestHandler<ResolveGstr1Issu
                         // Only a missing, Unregistered or Other type is raised to Regular. Any
                         // other type the ledger already has is left as it is.
                         if (!string.IsNullOrWhiteSpace(ledgerGstin) &&
-                            (regType is null or GstRegistrationType.Unregistered or GstRegistrationType.Other))
+                            (regType is null or GstRegistrationType.Unregistered))
                         {
                             regType = GstRegistrationType.Regular;
                         }

@@ -1,6 +1,7 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Compliance.Dtos;
 using BranoRel.Domain.Entities.Accounting;
+using MediatR;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Compliance.Queries;

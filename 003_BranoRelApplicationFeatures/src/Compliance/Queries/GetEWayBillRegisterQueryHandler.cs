@@ -37,8 +37,8 @@ public class GetEWayBillRegisterQueryHandler : IRequestHandler<GetEWayBillRegist
                 // Amount is the larger of the debit and credit totals, so an unbalanced voucher
                 // still reports a figure: Dr 1180 against Cr 1000 gives 1180.
                 var amount = Math.Max(
-                    v.Lines.Where(l => l.Side == Domain.Enums.BalanceType.Dr).Sum(l => l.Amount),
-                    v.Lines.Where(l => l.Side == Domain.Enums.BalanceType.Cr).Sum(l => l.Amount));
+                    v.Lines.Where(l => l.Side == Domain.Enums.BalanceType.Debit).Sum(l => l.Amount),
+                    v.Lines.Where(l => l.Side == Domain.Enums.BalanceType.Credit).Sum(l => l.Amount));
                 return new EWayBillRecordDto(
                     r.Id, v.Id, v.VoucherNumber, v.VoucherDate,
                     partyLine?.Ledger?.Name, amount, r.Status.ToString(),

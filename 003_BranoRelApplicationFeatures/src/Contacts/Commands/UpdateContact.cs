@@ -3,6 +3,7 @@ using BranoRel.Application.Features.Contacts.Dtos;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Shared.Exceptions;
 using FluentValidation;
+using MediatR;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Contacts.Commands;

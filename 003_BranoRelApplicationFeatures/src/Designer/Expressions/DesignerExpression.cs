@@ -821,9 +821,3 @@ public sealed class DesignerExpression
         }
     }
 }
-
-public sealed class DesignerExpressionException : Exception
-{
-    public int Position { get; }
-    public DesignerExpressionException(string message, int position = 0) : base(message) => Position = position;
-}

@@ -6,7 +6,7 @@ namespace BranoRel.Application.Features.Designer.Expressions;
 /// </summary>
 public sealed class DesignerExpressionException : Exception
 {
-    public DesignerExpressionException(string message, int position) : base(message)
+    public DesignerExpressionException(string message, int position = 0) : base(message)
     {
         Position = position;
     }

@@ -1,4 +1,3 @@
-using BranoRel.Application.Common.Data;
 using BranoRel.Shared.Exceptions;
 
 namespace BranoRel.Application.Features.Designer.Layouts;

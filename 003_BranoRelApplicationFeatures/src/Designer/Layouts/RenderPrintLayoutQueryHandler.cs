@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Application.Features.Vouchers.Queries;
-using BranoRel.Application.Services.Printing;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.Inventory;
 using Microsoft.EntityFrameworkCore;

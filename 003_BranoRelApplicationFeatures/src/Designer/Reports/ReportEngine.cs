@@ -1,6 +1,5 @@
 using System.Globalization;
 using BranoRel.Application.Features.Designer.Expressions;
-using BranoRel.Shared.Features.Designer;
 
 
 namespace BranoRel.Application.Features.Designer.Reports;

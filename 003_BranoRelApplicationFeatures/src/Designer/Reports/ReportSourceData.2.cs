@@ -1,10 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Queries;
-using BranoRel.Application.PurchaseReports;
-using BranoRel.Application.SalesReports;
-using BranoRel.Application.Reports;
-using BranoRel.Application.SettingsPlatform;
-using BranoRel.Application.Features.Purchases.Queries;
 using BranoRel.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 

@@ -3,7 +3,6 @@ using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Application.Features.Reports.Queries;
 using BranoRel.Domain.Entities.Identity;
 using BranoRel.Domain.Entities.Inventory;
-using BranoRel.Domain.Entities.Payroll;
 using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

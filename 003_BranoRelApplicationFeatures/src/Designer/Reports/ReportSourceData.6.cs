@@ -1,9 +1,5 @@
 using System.Text.Json;
-using BranoRel.Application.Features.Accounting.ChartOfAccounts;
-using BranoRel.Application.Features.Designer.Data;
-using BranoRel.Application.Modeling.Host;
 using BranoRel.Domain.Entities;
-using BranoRel.Domain.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Designer.Reports;

@@ -48,9 +48,9 @@ public class BranchTransferActionCommandHandler : IRequestHandler<BranchTransfer
                 // Any state at or after dispatch counts as already done, so a dispatch that
                 // arrives after receipt does not go back through Dispatch.
                 if (transfer.Status is InterBranchTransferStatus.Dispatched
-                    or InterBranchTransferStatus.PendingReconciliation or InterBranchTransferStatus.Received)
+                    or InterBranchTransferStatus.InTransit or InterBranchTransferStatus.Received)
                     break; // idempotent repeat
-                transfer.Dispatch(voucherNumber: request.VoucherNumber);
+                transfer.Dispatch(null, dispatchVoucherNumber: request.VoucherNumber);
                 break;
 
             case "receive":
@@ -59,9 +59,9 @@ public class BranchTransferActionCommandHandler : IRequestHandler<BranchTransfer
                 // Dispatched is not in this list, so a first receive goes on to Receive; only
                 // later states are treated as repeats.
                 if (transfer.Status is InterBranchTransferStatus.Received
-                    or InterBranchTransferStatus.PendingReconciliation)
+                    or InterBranchTransferStatus.Reconciled)
                     break;
-                transfer.Receive(notes: request.Notes, voucherNumber: request.VoucherNumber);
+                transfer.Receive(null, discrepancyNotes: request.Notes, receiptVoucherNumber: request.VoucherNumber);
                 break;
 
             default:

@@ -1,5 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.BranchSync.Services;
+using BranoRel.Application.Features.InterBranchTransfers.Commands;
 using BranoRel.Application.Features.InterBranchTransfers.Dtos;
 using BranoRel.Domain.Enums;
 using MediatR;

@@ -1,5 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Inventory;
+using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 

@@ -59,7 +59,7 @@ public class GetCrossBranchStockQueryHandler
         // Mapping: DestinationBranchId -> SumQty
         var transitDispatches = await _db.InterBranchTransfers
             .AsNoTracking()
-            .Where(t => t.CompanyId == request.CompanyId && t.Status == TransferStatus.Dispatched)
+            .Where(t => t.CompanyId == request.CompanyId && t.Status == InterBranchTransferStatus.Dispatched)
             .Select(t => new { t.DestinationBranchId, t.ItemsJson })
             .ToListAsync(cancellationToken);
 

@@ -12,7 +12,7 @@ namespace BranoRel.Application.Features.Inventory.Queries;
 public static class ItemCostRateResolver
 {
     private static readonly VoucherCategory[] ProductionCategories =
-        { VoucherCategory.ManufacturingVoucher, VoucherCategory.ProductOutTurn };
+        { VoucherCategory.ManufacturingJournal, VoucherCategory.StockJournal };
 
     /// <summary>The rate for one item over an optional period. Loads the item's posted
     /// purchase, return and production vouchers up to the period's end in one query and
@@ -30,8 +30,8 @@ public static class ItemCostRateResolver
                      && v.VoucherDate <= upTo
                      && (v.VoucherType!.Category == VoucherCategory.Purchase
                          || v.VoucherType!.Category == VoucherCategory.DebitNote
-                         || v.VoucherType!.Category == VoucherCategory.ManufacturingVoucher
-                         || v.VoucherType!.Category == VoucherCategory.ProductOutTurn)
+                         || v.VoucherType!.Category == VoucherCategory.ManufacturingJournal
+                         || v.VoucherType!.Category == VoucherCategory.StockJournal)
                      && v.ItemLines.Any(il => il.StockItemId == item.Id))
             .Select(v => new
             {
@@ -163,7 +163,7 @@ public static class ItemCostRateResolver
             .Where(v => v.CompanyId == companyId && v.Status == VoucherStatus.Posted
                      && v.VoucherDate <= upTo
                      && (v.VoucherType!.Category == VoucherCategory.Purchase
-                         || v.VoucherType!.Category == VoucherCategory.ManufacturingVoucher))
+                         || v.VoucherType!.Category == VoucherCategory.ManufacturingJournal))
             .Select(v => new
             {
                 v.VoucherDate, v.CreatedAtUtc, Category = v.VoucherType!.Category,

@@ -1,6 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Common.Mappings;
-using BranoRel.Application.Features.AccountingMasters.Services;
 using BranoRel.Application.Features.Ledgers.Dtos;
 using BranoRel.Domain.Entities.Accounting;
 using MediatR;

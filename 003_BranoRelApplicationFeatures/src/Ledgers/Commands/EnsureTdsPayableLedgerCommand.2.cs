@@ -10,14 +10,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Ledgers.Commands;
 
-public record EnsureTdsPayableLedgerCommand(Guid CompanyId) : IRequest<LedgerDto>, ICompanyScopedRequest;
-
-public class EnsureTdsPayableLedgerCommandValidator : AbstractValidator<EnsureTdsPayableLedgerCommand>
-{
-    public EnsureTdsPayableLedgerCommandValidator() =>
-        RuleFor(x => x.CompanyId).NotEmpty();
-}
-
 public class EnsureTdsPayableLedgerCommandHandler(IApplicationDbContext db, ILedgerMapper mapper)
     : IRequestHandler<EnsureTdsPayableLedgerCommand, LedgerDto>
 {

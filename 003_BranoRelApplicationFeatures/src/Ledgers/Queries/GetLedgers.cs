@@ -7,10 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Ledgers.Queries;
 
-public record GetLedgersQuery(
-    PaginationParams Pagination,
-    Guid CompanyId) : IRequest<PagedList<LedgerDto>>, ICompanyScopedRequest;
-
 public class GetLedgersQueryHandler : IRequestHandler<GetLedgersQuery, PagedList<LedgerDto>>
 {
     private readonly IApplicationDbContext _db;

@@ -9,13 +9,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Loyalty.Commands;
 
-public record UpsertRewardPointsGpTierBandCommand(
-    Guid CompanyId,
-    Guid? Id,
-    Guid StockItemGroupId,
-    decimal MinGpPercent,
-    decimal PointsPerThousandRupees) : IRequest<RewardPointsGpTierBandDto>, ICompanyScopedRequest;
-
 /// <summary>
 /// Creates a band when Id is null, otherwise edits the existing band; the stock group and the band
 /// must both belong to the requesting company or NotFoundException is thrown.

@@ -1,5 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Features.Masters.StockGroups;
 using BranoRel.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 

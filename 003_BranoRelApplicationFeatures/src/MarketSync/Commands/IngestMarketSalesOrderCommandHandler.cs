@@ -61,7 +61,7 @@ public class IngestMarketSalesOrderCommandHandler : IRequestHandler<IngestMarket
 
         // Idempotency guard.
         var salesOrderTypeIds = await _db.VoucherTypes.AsNoTracking()
-            .Where(vt => vt.CompanyId == request.CompanyId && vt.Category == VoucherCategory.Order)
+            .Where(vt => vt.CompanyId == request.CompanyId && vt.Category == VoucherCategory.SalesOrder)
             .Select(vt => vt.Id)
             .ToListAsync(cancellationToken);
 
@@ -178,12 +178,12 @@ public class IngestMarketSalesOrderCommandHandler : IRequestHandler<IngestMarket
 
         // 4. Ensure Sales Order Voucher Type exists
         var salesOrderVoucherType = await _db.VoucherTypes.FirstOrDefaultAsync(
-            vt => vt.CompanyId == request.CompanyId && (vt.Category == VoucherCategory.Order || vt.Name == "Sales Order"),
+            vt => vt.CompanyId == request.CompanyId && (vt.Category == VoucherCategory.SalesOrder || vt.Name == "Sales Order"),
             cancellationToken);
 
         if (salesOrderVoucherType == null)
         {
-            salesOrderVoucherType = new VoucherType(request.CompanyId, "Sales Order", VoucherCategory.Order, false, false);
+            salesOrderVoucherType = new VoucherType(request.CompanyId, "Sales Order", VoucherCategory.SalesOrder, false, false);
             _db.VoucherTypes.Add(salesOrderVoucherType);
             await _db.SaveChangesAsync(cancellationToken);
         }

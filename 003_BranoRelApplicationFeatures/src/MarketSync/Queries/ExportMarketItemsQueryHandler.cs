@@ -65,7 +65,7 @@ public class ExportMarketItemsQueryHandler
                 _db.Vouchers.AsNoTracking()
                     .Include(v => v.VoucherType)
                     .Where(v => v.CompanyId == request.CompanyId
-                                && v.Status == DocumentStatus.Posted
+                                && v.Status == VoucherStatus.Posted
                                 && v.VoucherType != null),
                 il => il.VoucherId,
                 v => v.Id,

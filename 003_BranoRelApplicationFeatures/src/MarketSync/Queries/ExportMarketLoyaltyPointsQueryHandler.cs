@@ -108,9 +108,9 @@ public class ExportMarketLoyaltyPointsQueryHandler : IRequestHandler<ExportMarke
                 // Any other transaction type falls through to the plain "Adjustment" label.
                 string type = t.TransactionType switch
                 {
-                    RewardPointTransactionType.Earned => "Earn",
-                    RewardPointTransactionType.Redeemed => "Redeem",
-                    RewardPointTransactionType.Adjustment => t.Points >= 0 ? "BonusAdjustment" : "DebitAdjustment",
+                    RewardPointTransactionType.Accrual => "Earn",
+                    RewardPointTransactionType.Redemption => "Redeem",
+                    RewardPointTransactionType.ManualAdjustment => t.Points >= 0 ? "BonusAdjustment" : "DebitAdjustment",
                     _ => "Adjustment"
                 };
                 

@@ -1,6 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.MarketSync.Dtos;
-using BranoRel.Application.Features.LoadSheets.LoadSheetQueries;
+using BranoRel.Domain.Entities.Accounting;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -112,13 +112,13 @@ public class ExportMarketSalesOrdersQueryHandler : IRequestHandler<ExportMarketS
             .ToDictionary(v => v.Id, v => (v.VoucherNumber, v.VoucherDate, v.Status, v.DeliveryStatus,
                 Vehicle: v.DeliveryVehicleNumber ?? v.VehicleNumber, v.DriverName, v.DriverPhoneNumber));
 
-        var sheetIds = await _db.LoadSheetInvoices.AsNoTracking()
-            .Where(s => invoiceIds.Contains(s.InvoiceVoucherId))
+        var sheetIds = await _db.LoadSheetVouchers.AsNoTracking()
+            .Where(s => invoiceIds.Contains(s.VoucherId))
             .Select(s => s.LoadSheetId).ToListAsync(ct);
 
         var sheets = await _db.LoadSheets.AsNoTracking()
             .Where(s => sheetIds.Contains(s.Id))
-            .Select(s => new OpenSheet(s.Id, s.SheetNo, s.LoadingDate, s.Status, s.VehicleNumber, s.DriverName))
+            .Select(s => new OpenSheet(s.Id, s.Number, s.SheetDate, s.Status, s.VehicleNumber, s.DriverName))
             .ToDictionaryAsync(s => s.Id, ct);
 
         // Status is read as text in a separate query so the output uses the enum name.
@@ -135,7 +135,7 @@ public class ExportMarketSalesOrdersQueryHandler : IRequestHandler<ExportMarketS
             var inv = hasInvoice ? invoices[o.ConvertedToInvoiceVoucherId!.Value] : default;
             // This issues one database query per invoiced order; if an invoice sits on several
             // sheets, whichever row comes first is used.
-            var sheetInfo = hasInvoice ? _db.LoadSheetInvoices.AsNoTracking().FirstOrDefault(s => s.InvoiceVoucherId == o.ConvertedToInvoiceVoucherId) : null;
+            var sheetInfo = hasInvoice ? _db.LoadSheetVouchers.AsNoTracking().FirstOrDefault(s => s.VoucherId == o.ConvertedToInvoiceVoucherId) : null;
             var sheet = sheetInfo != null && sheets.TryGetValue(sheetInfo.LoadSheetId, out var s) ? s : null;
             var orderLines = linesList.Where(l => l.VoucherId == o.Id)
                 .Select(l => new MarketSalesOrderLineDto(
@@ -161,4 +161,7 @@ public class ExportMarketSalesOrdersQueryHandler : IRequestHandler<ExportMarketS
             );
         }).ToList();
     }
+
+    private sealed record OpenSheet(
+        Guid Id, string SheetNo, DateOnly LoadingDate, LoadSheetStatus Status, string? VehicleNumber, string? DriverName);
 }

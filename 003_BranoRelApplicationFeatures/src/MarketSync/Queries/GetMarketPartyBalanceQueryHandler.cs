@@ -101,9 +101,9 @@ public class GetMarketPartyBalanceQueryHandler : IRequestHandler<GetMarketPartyB
             .Where(t => t.CompanyId == request.CompanyId)
             .Select(t => new { t.Id, t.Category })
             .ToListAsync(ct);
-        var orderTypes      = voucherTypes.Where(t => t.Category == VoucherCategory.Order).Select(t => t.Id).ToList();
+        var orderTypes      = voucherTypes.Where(t => t.Category == VoucherCategory.SalesOrder).Select(t => t.Id).ToList();
         // Delivery challans are counted with sales so the last invoice can also be a challan.
-        var salesTypes      = voucherTypes.Where(t => t.Category == VoucherCategory.Sales || t.Category == VoucherCategory.DeliveryChallan).Select(t => t.Id).ToList();
+        var salesTypes      = voucherTypes.Where(t => t.Category == VoucherCategory.Sales || t.Category == VoucherCategory.DeliveryNote).Select(t => t.Id).ToList();
         var receiptTypes    = voucherTypes.Where(t => t.Category == VoucherCategory.Receipt).Select(t => t.Id).ToList();
 
         // Open orders not yet converted to an invoice, one total per order
@@ -111,8 +111,8 @@ public class GetMarketPartyBalanceQueryHandler : IRequestHandler<GetMarketPartyB
             .Where(v => v.CompanyId == request.CompanyId && orderTypes.Contains(v.VoucherTypeId)
                         && v.PartyLedgerId == ledger.Id
                         && v.ConvertedToInvoiceVoucherId == null
-                        && v.Status != DocumentStatus.Cancelled
-                        && v.Status != DocumentStatus.Closed)
+                        && v.Status != VoucherStatus.Cancelled
+                        && v.Status != VoucherStatus.Rejected)
             .Select(v => _db.VoucherItemLines.Where(i => i.VoucherId == v.Id).Sum(i => (decimal?)i.Amount) ?? 0m)
             .ToListAsync(ct);
 
@@ -159,7 +159,7 @@ public class GetMarketPartyBalanceQueryHandler : IRequestHandler<GetMarketPartyB
                               on l.VoucherId equals v.Id
                           where v.CompanyId == companyId
                                 && typeIds.Contains(v.VoucherTypeId)
-                                && v.Status == DocumentStatus.Approved
+                                && v.Status == VoucherStatus.Approved
                                 && l.LedgerId == ledgerId
                                 && l.Side == side
                           orderby v.VoucherDate descending, v.CreatedAtUtc descending

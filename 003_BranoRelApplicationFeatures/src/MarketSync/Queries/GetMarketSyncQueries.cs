@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.MarketSync.Dtos;
 
@@ -33,9 +34,9 @@ public class ExportMarketDispatchTrackingQueryHandler(IApplicationDbContext db) 
             .Where(v => v.CompanyId == request.CompanyId);
 
         query = query.Where(v => v.VoucherType != null 
-            && (v.VoucherType.Category == VoucherTypeEnum.Sales 
-                || v.VoucherType.Category == VoucherTypeEnum.Delivery
-                || v.VoucherType.Category == VoucherTypeEnum.Invoice)
+            && (v.VoucherType.Category == VoucherCategory.Sales 
+                || v.VoucherType.Category == VoucherCategory.DeliveryNote
+                || v.VoucherType.Category == VoucherCategory.PosInvoice)
             && v.Status != VoucherStatus.Cancelled);
 
         if (request.FromDate.HasValue)
@@ -62,15 +63,15 @@ public class ExportMarketDispatchTrackingQueryHandler(IApplicationDbContext db) 
                     StockItemId: line.StockItemId,
                     ItemName: line.StockItem?.Name ?? "Item",
                     ItemCode: line.StockItem?.PartNumber ?? line.StockItemId.ToString().Substring(0, 8).ToUpperInvariant(),
-                    ItemType: line.StockItem?.ItemGroup?.Name,
-                    Price: null,
-                    GPerPcs: line.Quantity, // Reusing field as Qty
-                    GPerKg: 0m,
-                    Unit: line.StockItem?.Unit?.Symbol ?? "Units",
-                    OrderRef: null,
-                    ClientRefName: null,
-                    ErpRefNo: v.VoucherNumber,
-                    IsDispatched: v.Status.ToString(),
+                    GroupName: line.StockItem?.ItemGroup?.Name,
+                    BatchNumber: null,
+                    DispatchedQuantity: line.Quantity,
+                    PendingQuantity: null,
+                    UnitName: line.StockItem?.Unit?.Symbol ?? "Units",
+                    TransporterName: null,
+                    VehicleNumber: null,
+                    TrackingNumber: v.VoucherNumber,
+                    Status: v.Status.ToString(),
                     Remarks: v.Narration ?? v.ReferenceNumber
                 ));
             }

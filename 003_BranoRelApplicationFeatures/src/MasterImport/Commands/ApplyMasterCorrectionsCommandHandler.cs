@@ -528,7 +528,7 @@ public class ApplyMasterCorrectionsCommandHandler : IRequestHandler<ApplyMasterC
 
         // Look up Sundry Debtors or any fallback debtor group for auto-creating customer groups
         var debtorsRoot = groups.FirstOrDefault(g => g.Name.Equals("Sundry Debtors", StringComparison.OrdinalIgnoreCase)) ??
-                          groups.FirstOrDefault(g => g.Nature == GroupNature.Asset);
+                          groups.FirstOrDefault(g => g.Nature == GroupNature.Assets);
 
         var processedIds = new HashSet<Guid>();
 
@@ -555,7 +555,7 @@ public class ApplyMasterCorrectionsCommandHandler : IRequestHandler<ApplyMasterC
                     // asset group under that parent and cached for later rows.
                     if (!groupByName.TryGetValue(catName, out var grpMaster))
                     {
-                        grpMaster = new Domain.Entities.Accounting.AccountGroup(companyId, catName, GroupNature.Asset, BalanceType.Debit, debtorsRoot?.Id);
+                        grpMaster = new Domain.Entities.Accounting.AccountGroup(companyId, catName, GroupNature.Assets, BalanceType.Debit, debtorsRoot?.Id);
                         _db.AccountGroups.Add(grpMaster);
                         groupByName[catName] = grpMaster;
                         result.MastersCreated++;

@@ -306,13 +306,12 @@ public class ImportNewMastersCommandHandler : IRequestHandler<ImportNewMastersCo
                 purchaseRate,
                 qty,
                 valRate,
-                hsn: Blank(hsn),
-                gstRate: gstRate,
+                hsnCode: Blank(hsn),
+                gstRatePercent: gstRate,
                 aliases: Blank(aliases),
                 partNumber: Blank(partNumber),
                 barcode: Blank(barcode),
-                categoryId: null,
-                groupId: groupId
+                itemGroupId: groupId
             );
             // A barcode from the sheet is never replaced by a generated one, even when it is not
             // in the reserved set.
@@ -492,7 +491,7 @@ public class ImportNewMastersCommandHandler : IRequestHandler<ImportNewMastersCo
             var subgroup = GetVal(row, "Customer Subgroup", "Subgroup", "CustomerSubgroup");
             var executive = GetVal(row, "Assigned Executive", "Sales Executive", "AssignedExecutive");
             ledger.SetCrmAndMarketFields(contactPerson, country, website, industry, crmStatus,
-                subgroup, executive, executiveUserId: null);
+                subgroup, executive, assignedExecutiveId: null);
 
             var creditLimit = ParseDecimal(GetVal(row, "Credit Limit", "CreditLimit"));
             // The cast to int? drops any fraction, so 30.9 days becomes 30.

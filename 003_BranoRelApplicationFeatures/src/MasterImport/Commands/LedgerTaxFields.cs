@@ -1,5 +1,4 @@
 using BranoRel.Domain.Entities.Accounting;
-using BranoRel.Shared.DTOs.Accounting;
 
 namespace BranoRel.Application.Features.MasterImport.Commands;
 

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using BranoRel.Shared.DTOs.MasterImport;
 
 namespace BranoRel.Application.Features.MasterImport.Commands;
 

@@ -511,10 +511,10 @@ public class ValidateNewMastersCommandHandler : IRequestHandler<ValidateNewMaste
         switch (v.Replace(" ", "").Replace(".", "").ToLowerInvariant())
         {
             case "average" or "movingaverage" or "weightedaverage": return StockCostingMethod.MovingAverage;
-            case "avgcost" or "averagecost": return StockCostingMethod.AverageCost;
-            case "fifo": return StockCostingMethod.FIFO;
+            case "avgcost" or "averagecost": return StockCostingMethod.AvgCost;
+            case "fifo": return StockCostingMethod.Fifo;
             case "lastpurchase" or "lastpurchasecost": return StockCostingMethod.LastPurchaseCost;
-            case "standardcost" or "stdcost": return StockCostingMethod.StandardCost;
+            case "standardcost" or "stdcost": return StockCostingMethod.StdCost;
         }
 
         // A fallback to enum names. Plain integers are refused even when they match an enum value,
@@ -548,9 +548,9 @@ public class ValidateNewMastersCommandHandler : IRequestHandler<ValidateNewMaste
         "regular" => GstRegistrationType.Regular,
         "composition" => GstRegistrationType.Composition,
         "unregistered" => GstRegistrationType.Unregistered,
-        "enduser" or "consumer" or "consumerenduser" => GstRegistrationType.Consumer,
-        "sez" => GstRegistrationType.SEZ,
-        "overseas" or "overseasexport" or "export" => GstRegistrationType.Overseas,
+        "enduser" or "consumer" or "consumerenduser" => GstRegistrationType.ConsumerEndUser,
+        "sez" => GstRegistrationType.Sez,
+        "overseas" or "overseasexport" or "export" => GstRegistrationType.OverseasExport,
         "deemedexport" => GstRegistrationType.DeemedExport,
         _ => null,
     };

@@ -230,7 +230,7 @@ public static class OrderNotifications
     public static async Task<int> AddOfficeOrderAlertsAsync(
         IApplicationDbContext db, Guid companyId, Guid orderVoucherId,
         string title, string message, Guid? excludeUserId, CancellationToken ct,
-        StaffNotificationKind kind = StaffNotificationKind.NewOrder)
+        StaffNotificationKind kind = StaffNotificationKind.OrderPlaced)
     {
         // Rows are only added to the context, so nothing is stored until the caller saves. The
         // returned count may be zero when no one qualifies or the excluded user was the only

@@ -1,5 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Exceptions;
 using BranoRel.Application.Features.PartyPortal.Dtos;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;

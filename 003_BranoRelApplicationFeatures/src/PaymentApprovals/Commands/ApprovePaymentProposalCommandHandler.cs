@@ -51,13 +51,13 @@ public class ApprovePaymentProposalCommandHandler : IRequestHandler<ApprovePayme
 
         // Only a Submitted proposal can be approved; a second approval after the first has saved
         // is rejected here before any voucher is posted.
-        if (proposal.Status != PaymentProposalStatus.Submitted)
+        if (proposal.Status != PaymentProposalStatus.PendingApproval)
             throw new ConflictException($"This payment proposal is already {proposal.Status} and cannot be approved again.");
 
         // When several active payment voucher types exist, the default one wins, then the oldest;
         // with none the approval fails before posting.
         var paymentVoucherType = await _db.VoucherTypes.AsNoTracking()
-                                     .Where(vt => vt.CompanyId == request.CompanyId && vt.Category == VoucherTypeCategory.Payment && vt.IsActive)
+                                     .Where(vt => vt.CompanyId == request.CompanyId && vt.Category == VoucherCategory.Payment && vt.IsActive)
                                      .OrderByDescending(vt => vt.IsDefault)
                                      .ThenBy(vt => vt.CreatedAtUtc)
                                      .FirstOrDefaultAsync(cancellationToken)

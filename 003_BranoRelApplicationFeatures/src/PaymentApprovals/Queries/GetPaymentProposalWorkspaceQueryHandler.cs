@@ -109,7 +109,7 @@ public class GetPaymentProposalWorkspaceQueryHandler : IRequestHandler<GetPaymen
         var outstanding = await BillOutstandingCalculator.ComputeAsync(_db, request.CompanyId, asOfDate, ledgerFilter, ledgerIds, cancellationToken, UnreferencedSettlementMethod.Fifo, null);
         // Only bills still pending on the Dr side are kept; Cr-side pending rows never reach the
         // supplier list or its totals.
-        var allRows = outstanding.Where(b => b.PendingBalanceType == BranoRel.Domain.Enums.BalanceType.Dr).ToList();
+        var allRows = outstanding.Where(b => b.PendingBalanceType == BranoRel.Domain.Enums.BalanceType.Debit).ToList();
 
         // For ledgers that only surface a fallback balance row, recompute the opening-balance FIFO
         // split from their transactions to find the oldest bill date.

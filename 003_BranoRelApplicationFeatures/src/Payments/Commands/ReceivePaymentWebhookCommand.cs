@@ -73,7 +73,7 @@ public class EnsureOnlinePaymentsGatewayLedgerCommandHandler : IRequestHandler<E
         var bankGroup = await _db.AccountGroups
             .Where(g => g.CompanyId == request.CompanyId && (
                 g.Name == BankAccountsGroupName ||
-                (g.Nature == GroupNature.Asset && g.Name.ToLower().Contains("bank"))))
+                (g.Nature == GroupNature.Assets && g.Name.ToLower().Contains("bank"))))
             .OrderBy(g => g.Name == BankAccountsGroupName ? 0 : 1)
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -82,8 +82,8 @@ public class EnsureOnlinePaymentsGatewayLedgerCommandHandler : IRequestHandler<E
             bankGroup = new AccountGroup(
                 request.CompanyId,
                 BankAccountsGroupName,
-                GroupNature.Asset,
-                BalanceType.Asset,
+                GroupNature.Assets,
+                BalanceType.Debit,
                 null,
                 true,
                 false);
@@ -93,7 +93,7 @@ public class EnsureOnlinePaymentsGatewayLedgerCommandHandler : IRequestHandler<E
         }
 
         // A new gateway ledger starts with a zero opening balance.
-        var newLedger = new Ledger(request.CompanyId, OnlinePaymentsGatewayLedgerName, bankGroup.Id, 0m, BalanceType.Asset);
+        var newLedger = new Ledger(request.CompanyId, OnlinePaymentsGatewayLedgerName, bankGroup.Id, 0m, BalanceType.Debit);
         _db.Ledgers.Add(newLedger);
         await _db.SaveChangesAsync(cancellationToken);
 

@@ -115,11 +115,11 @@ public class VerifyPartyPaymentCommandHandler : IRequestHandler<VerifyPartyPayme
             // Prefers the company's default receipt type, then the oldest one; a company with no
             // receipt type throws here and falls into the catch below.
             var receiptVoucherType = await _db.VoucherTypes.AsNoTracking()
-                    .Where(vt => vt.CompanyId == pgOrder.CompanyId && vt.Category == VoucherTypeCategory.Receipt)
+                    .Where(vt => vt.CompanyId == pgOrder.CompanyId && vt.Category == VoucherCategory.Receipt)
                     .OrderByDescending(vt => vt.IsDefault)
                     .ThenBy(vt => vt.CreatedAtUtc)
                     .FirstOrDefaultAsync(cancellationToken)
-                ?? throw new NotFoundException(nameof(VoucherType), nameof(VoucherTypeCategory.Receipt));
+                ?? throw new NotFoundException(nameof(VoucherType), nameof(VoucherCategory.Receipt));
 
             var narration = salesOrderReference is null
                 ? $"Online payment received via Razorpay (Payment ID {request.RazorpayPaymentId})"

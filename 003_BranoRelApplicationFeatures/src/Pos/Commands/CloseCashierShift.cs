@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Pos.Common;
 using BranoRel.Application.Features.Pos.Dtos;
-using BranoRel.Domain.Constants;
 using BranoRel.Shared.Exceptions;
 using FluentValidation;
 using MediatR;

@@ -3,7 +3,6 @@ using BranoRel.Application.Features.Pos.Common;
 using BranoRel.Application.Features.Pos.Dtos;
 using BranoRel.Domain.Entities.Pos;
 using BranoRel.Domain.Entities.Accounting;
-using BranoRel.Domain.Constants;
 using BranoRel.Shared.Exceptions;
 using FluentValidation;
 using MediatR;

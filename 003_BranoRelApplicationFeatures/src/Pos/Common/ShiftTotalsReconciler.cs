@@ -47,7 +47,7 @@ internal static class ShiftTotalsReconciler
         // Only non-cash debit lines of non-return vouchers need names, so ledger names are fetched
         // for those alone, in one query.
         var tenderLedgerIds = sales
-            .Where(v => v.VoucherType?.Category != VoucherCategory.PosReturn)
+            .Where(v => v.VoucherType?.Category != VoucherCategory.CreditNote)
             .SelectMany(v => v.Lines)
             .Where(l => l.Side == BalanceType.Debit && !cashLedgerIds.Contains(l.LedgerId))
             .Select(l => l.LedgerId)
@@ -66,7 +66,7 @@ internal static class ShiftTotalsReconciler
         foreach (var sale in sales)
         {
             // A voucher with no loaded type counts as an invoice, not a return.
-            if (sale.VoucherType?.Category == VoucherCategory.PosReturn)
+            if (sale.VoucherType?.Category == VoucherCategory.CreditNote)
             {
                 // Returns count only cash credit lines as refunds; non-cash refund lines are not
                 // totalled anywhere and returns never reduce invoiceCount.

@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Pos.Common;
 using BranoRel.Application.Features.Pos.Dtos;
-using BranoRel.Domain.Enums.Pos;
 using MediatR;
 
 namespace BranoRel.Application.Features.Pos.Queries;

@@ -52,7 +52,6 @@ public class GetCustomerLastBilledRatesQueryHandler
                 && (x.v.VoucherType.Category == VoucherCategory.Sales
                     || x.v.VoucherType.Category == VoucherCategory.SalesOrder)
                 && x.v.Status != VoucherStatus.Cancelled
-                && x.v.Status != VoucherStatus.Deleted
                 && x.v.Status != VoucherStatus.Rejected
                 && x.v.VoucherDate <= cutoff
                 && x.il.Rate > 0

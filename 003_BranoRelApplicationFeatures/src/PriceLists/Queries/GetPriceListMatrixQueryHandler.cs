@@ -56,7 +56,7 @@ public class GetPriceListMatrixQueryHandler : IRequestHandler<GetPriceListMatrix
         // this dictionary and count as zero movement.
         var itemLineBalances = await _context.Vouchers
             .AsNoTracking()
-            .Where(v => v.CompanyId == request.CompanyId && (int)v.Status != (int)Domain.Enums.TransactionStatus.Cancelled)
+            .Where(v => v.CompanyId == request.CompanyId && (int)v.Status != (int)Domain.Enums.VoucherStatus.Cancelled)
             .SelectMany(v => v.ItemLines.Select(il => new { il.StockItemId, il.Quantity, IsInward = il.IsInward }))
             .GroupBy(m => m.StockItemId)
             .Select(g => new {

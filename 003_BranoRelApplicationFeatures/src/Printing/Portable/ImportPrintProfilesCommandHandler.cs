@@ -18,6 +18,91 @@ public partial class ImportPrintProfilesCommandHandler : IRequestHandler<ImportP
 
     public ImportPrintProfilesCommandHandler(IApplicationDbContext db) => _db = db;
 
+    public async Task<PrintProfileImportResultDto> Handle(ImportPrintProfilesCommand request, CancellationToken ct)
+    {
+        var scope = PrintProfileFiles.NormaliseScope(request.Scope);
+        var file = PrintProfileFiles.Parse(request.FileText);
+        var names = await ImportNames.LoadAsync(_db, request.CompanyId, ct);
+        // With no ticks every profile of the file is taken.
+        var only = request.Only is { Count: > 0 }
+            ? new HashSet<string>(request.Only.Select(n => n.Trim()), StringComparer.OrdinalIgnoreCase)
+            : null;
+        var decisions = (request.Decisions ?? [])
+            .GroupBy(d => d.Index).ToDictionary(g => g.Key, g => g.Last());
+
+        var imported = new List<string>();
+        var skipped = new List<string>();
+        var updated = new List<string>();
+        for (int i = 0; i < file.Profiles.Count; i++)
+        {
+            var item = file.Profiles[i];
+            var (type, kind, name, problem) = ImportNames.Check(item, scope);
+            if (only is not null && !only.Contains(name)) continue;
+            if (problem is not null)
+            {
+                skipped.Add($"{name} - {problem}");
+                continue;
+            }
+
+            var taken = names.For(type, kind);
+            var target = name;
+            if (taken.Contains(name, StringComparer.OrdinalIgnoreCase))
+            {
+                // A clash nobody decided on is left alone.
+                var decision = decisions.GetValueOrDefault(i);
+                var action = decision?.Action?.Trim().ToLowerInvariant() ?? PrintProfileImportActions.Skip;
+                if (action == PrintProfileImportActions.Replace)
+                {
+                    if (await ReplaceAsync(request.CompanyId, type, kind ?? "Document", name, item.Config, ct, item.Description))
+                    {
+                        updated.Add(name);
+                        continue;
+                    }
+                }
+                else if (action != PrintProfileImportActions.Copy)
+                {
+                    skipped.Add($"{name} - already exists");
+                    continue;
+                }
+                target = DesignerSaveRules.NextFreeName(
+                    string.IsNullOrWhiteSpace(decision?.Name) ? name : decision.Name, taken, ImportNames.MaxName(type));
+            }
+
+            Add(request.CompanyId, type, kind ?? "Document", target, item);
+            taken.Add(target);
+            imported.Add(target);
+        }
+
+        await _db.SaveChangesAsync(ct);
+        return new PrintProfileImportResultDto(imported.Count, imported, skipped, updated.Count, updated);
+    }
+
+    /// <summary>Adds the profile as a new one of this company under <paramref name="name"/>.</summary>
+    private void Add(Guid c, string type, string kind, string name, PrintProfileFileItem item)
+    {
+        switch (type)
+        {
+            case "invoice-profile":
+                _db.InvoicePrintTemplates.Add(new InvoicePrintTemplate(c, name, PrintProfileFiles.ForImport(type, item.Config)));
+                break;
+            case "barcode-label-profile":
+                _db.BarcodeLabelProfiles.Add(new BarcodeLabelProfile(c, name, PrintProfileFiles.ForImport(type, item.Config)));
+                break;
+            case "barcode-printer-profile":
+                _db.BarcodePrinterProfiles.Add(new BarcodePrinterProfile(c, name, PrintProfileFiles.ForImport(type, item.Config)));
+                break;
+            case "report":
+            {
+                var def = CustomReportRules.Checked(item.Config);
+                _db.CustomReports.Add(new CustomReport(c, name, def.Source, Description(item.Description), def.ToJson()));
+                break;
+            }
+            default:
+                _db.PrintLayouts.Add(new PrintLayout(c, name, kind, PrintLayoutRules.CheckedLayout(item.Config, kind).ToJson()));
+                break;
+        }
+    }
+
     /// <summary>Replaces the profile under the same name, or returns false when the target cannot be found.</summary>
     private async Task<bool> ReplaceAsync(
         Guid c, string type, string kind, string name, string config, CancellationToken ct, string? description = null)

@@ -5,8 +5,6 @@ using BranoRel.Application.Features.RecycleBin.Dtos;
 
 namespace BranoRel.Application.Features.RecycleBin.Queries;
 
-public record GetRecycleBinQuery(Guid CompanyId) : IRequest<RecycleBinDto>;
-
 public class GetRecycleBinQueryHandler : IRequestHandler<GetRecycleBinQuery, RecycleBinDto>
 {
     private readonly IApplicationDbContext _db;

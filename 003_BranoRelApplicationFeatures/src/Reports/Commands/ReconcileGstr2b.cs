@@ -52,7 +52,7 @@ public class ReconcileGstr2bCommandHandler : IRequestHandler<ReconcileGstr2bComm
                 .Include(v => v.Lines).ThenInclude(l => l.Ledger)
                 .Include(v => v.ItemLines).ThenInclude(l => l.StockItem)
             .Where(v => v.CompanyId == request.CompanyId
-                        && v.Status == Domain.Enums.VoucherStatus.Active
+                        && v.Status == Domain.Enums.VoucherStatus.Posted
                         && v.VoucherDate >= request.FromDate
                         && v.VoucherDate <= request.ToDate
                         && v.ItemLines.Count > 0
@@ -143,8 +143,8 @@ public class ReconcileGstr2bCommandHandler : IRequestHandler<ReconcileGstr2bComm
             mismatches.OrderBy(m => m.SupplierGstin).ToList(),
             missingInBooks.OrderBy(m => m.SupplierGstin).ToList(),
             missingInPortal.OrderBy(m => m.SupplierGstin).ToList(),
-            TotalBooksTax: book.Sum(b => b.Tax),
-            TotalPortalTax: request.PortalEntries.Sum(e => e.IgstAmount + e.CgstAmount + e.SgstAmount));
+            TotalBooksItc: book.Sum(b => b.Tax),
+            TotalPortalItc: request.PortalEntries.Sum(e => e.IgstAmount + e.CgstAmount + e.SgstAmount));
     }
 
     // One-rupee band absorbs the portal's per-invoice decimal rounding.

@@ -63,7 +63,7 @@ public class UpsertReportConfigurationCommandHandler : IRequestHandler<UpsertRep
     {
         // The catalog definition drives which fields the key actually carries.
         var catalogEntry = GetReportConfigurationsQueryHandler
-            .Catalog.First(c => c.Key == request.ReportKey);
+            .Catalog.First(c => c.ReportKey == request.ReportKey);
 
         // One row per company and report key: an existing row is updated, otherwise a new one is
         // added.
@@ -76,15 +76,15 @@ public class UpsertReportConfigurationCommandHandler : IRequestHandler<UpsertRep
         }
 
         // Fields this key does not support are passed as null.
-        bool hasGroups = catalogEntry.Kind is "AccountGroup" or "AccountGroupAndDays" or "AccountGroupItemGroupAndGrowth";
+        bool hasGroups = catalogEntry.ScopeKind is "AccountGroup" or "AccountGroupAndDays" or "AccountGroupItemGroupAndGrowth";
         // Values for fields the key's kind does not carry become null, so a save clears any value
         // stored there earlier.
         Guid? accountGroupId = hasGroups ? request.AccountGroupId : null;
-        Guid? itemGroupId = (catalogEntry.Kind == "ItemGroup" || catalogEntry.Kind == "AccountGroupItemGroupAndGrowth") ? request.ItemGroupId : null;
-        int? daysThreshold = (catalogEntry.Kind == "Days" || catalogEntry.Kind == "AccountGroupAndDays") ? request.DaysThreshold : null;
-        decimal? growthPercent = catalogEntry.Kind == "AccountGroupItemGroupAndGrowth" ? request.GrowthPercent : null;
+        Guid? itemGroupId = (catalogEntry.ScopeKind == "ItemGroup" || catalogEntry.ScopeKind == "AccountGroupItemGroupAndGrowth") ? request.ItemGroupId : null;
+        int? daysThreshold = (catalogEntry.ScopeKind == "Days" || catalogEntry.ScopeKind == "AccountGroupAndDays") ? request.DaysThreshold : null;
+        decimal? growthPercent = catalogEntry.ScopeKind == "AccountGroupItemGroupAndGrowth" ? request.GrowthPercent : null;
         // "Exclude Debtors Up To" — money-carrying keys only.
-        decimal? minAmount = GetReportConfigurationsQueryHandler.DefaultMinAmounts.ContainsKey(catalogEntry.Key)
+        decimal? minAmount = GetReportConfigurationsQueryHandler.DefaultMinAmounts.ContainsKey(catalogEntry.ReportKey)
             ? (request.MinAmount.HasValue ? Math.Round(request.MinAmount.Value, 2, MidpointRounding.AwayFromZero) : null)
             : null;
 
@@ -115,11 +115,11 @@ public class UpsertReportConfigurationCommandHandler : IRequestHandler<UpsertRep
         }
 
         return new ReportConfigurationLineDto(
-            catalogEntry.Key, catalogEntry.Label, catalogEntry.Kind, catalogEntry.Description,
+            catalogEntry.ReportKey, catalogEntry.ReportName, catalogEntry.ScopeKind, catalogEntry.ScopeNote,
             config.AccountGroupId, config.ItemGroupId, accountGroupName, itemGroupName,
-            config.DaysThreshold, catalogEntry.DefaultDaysThreshold,
-            config.GrowthPercent, catalogEntry.DefaultGrowthPercent,
+            config.DaysThreshold, catalogEntry.DaysThreshold,
+            config.GrowthPercent, catalogEntry.GrowthPercent,
             config.MinAmount,
-            GetReportConfigurationsQueryHandler.DefaultMinAmounts.TryGetValue(catalogEntry.Key, out decimal defMin) ? defMin : null);
+            GetReportConfigurationsQueryHandler.DefaultMinAmounts.TryGetValue(catalogEntry.ReportKey, out decimal defMin) ? defMin : null);
     }
 }

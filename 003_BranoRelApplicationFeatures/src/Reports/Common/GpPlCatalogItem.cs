@@ -11,4 +11,4 @@ public record GpPlCatalogItem(
     bool IsCalculated,
     bool IsSubtotalOrTotal,
     int DisplayOrder,
-    string[] DefaultSearchKeywords);
+    string[]? DefaultSearchKeywords = null);

@@ -6,11 +6,6 @@ using BranoRel.Domain.Enums;
 namespace BranoRel.Application.Features.Reports.Common;
 
 /// <summary>The P&amp;L/BS head for every ledger - a ledger with no mapping falls through and goes unreported.</summary>
-public record GpPlHeadMapping(
-    Dictionary<string, HashSet<Guid>> Ledgers,
-    Dictionary<string, List<Guid>> Groups,
-    Dictionary<string, string> Notes);
-
 public static class GpPlHeadMapper
 {
     // A ledger normally goes to one head. Explicit choices beat defaults, a specific

@@ -452,7 +452,7 @@ public static class GpPlVarianceAnalyzer
         return m.Nature switch
         {
             GroupNature.Income => m.AffectsGrossProfit ? "Direct Income" : "Indirect Income",
-            GroupNature.Expense => m.AffectsGrossProfit ? "Direct Expense" : "Indirect Expense",
+            GroupNature.Expenses => m.AffectsGrossProfit ? "Direct Expense" : "Indirect Expense",
             _ => null,
         };
     }

@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
-using BranoRel.Domain.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Reports.Common;
@@ -84,8 +83,8 @@ public static class LedgerBalanceCalculator
                     LedgerId: ledger.Id,
                     LedgerName: ledger.Name,
                     AccountGroupId: ledger.AccountGroupId,
-                    AccountGroupName: ledger.AccountGroup?.Name ?? "(no group)",
-                    Nature: ledger.AccountGroup?.Nature ?? GroupNature.Asset,
+                    GroupName: ledger.AccountGroup?.Name ?? "(no group)",
+                    Nature: ledger.AccountGroup?.Nature ?? GroupNature.Assets,
                     AffectsGrossProfit: ledger.AccountGroup?.AffectsGrossProfit ?? false,
                     Debit: openingDebit + debit,
                     Credit: openingCredit + credit);
@@ -131,8 +130,8 @@ public static class LedgerBalanceCalculator
                     LedgerId: ledger.Id,
                     LedgerName: ledger.Name,
                     AccountGroupId: ledger.AccountGroupId,
-                    AccountGroupName: ledger.AccountGroup?.Name ?? "(no group)",
-                    Nature: ledger.AccountGroup?.Nature ?? GroupNature.Asset,
+                    GroupName: ledger.AccountGroup?.Name ?? "(no group)",
+                    Nature: ledger.AccountGroup?.Nature ?? GroupNature.Assets,
                     AffectsGrossProfit: ledger.AccountGroup?.AffectsGrossProfit ?? false,
                     Debit: openingDebit + debit,
                     Credit: openingCredit + credit);
@@ -184,8 +183,8 @@ public static class LedgerBalanceCalculator
                     LedgerId: ledger.Id,
                     LedgerName: ledger.Name,
                     AccountGroupId: ledger.AccountGroupId,
-                    AccountGroupName: ledger.AccountGroup?.Name ?? "(no group)",
-                    Nature: ledger.AccountGroup?.Nature ?? GroupNature.Asset,
+                    GroupName: ledger.AccountGroup?.Name ?? "(no group)",
+                    Nature: ledger.AccountGroup?.Nature ?? GroupNature.Assets,
                     AffectsGrossProfit: ledger.AccountGroup?.AffectsGrossProfit ?? false,
                     Debit: openingDebit + debit,
                     Credit: openingCredit + credit);
@@ -210,8 +209,7 @@ public static class LedgerBalanceCalculator
             from line in db.VoucherLines.AsNoTracking()
             join voucher in db.Vouchers on line.VoucherId equals voucher.Id
             where voucher.CompanyId == companyId && voucher.Status == VoucherStatus.Approved
-                  && voucher.VoucherType.Category != VoucherCategory.OpeningBalance
-                  && voucher.VoucherType.Category != VoucherCategory.MemorandumOperational
+                  && voucher.VoucherType.Category != VoucherCategory.Memorandum
             select new { line, voucher };
 
         if (fromDate.HasValue)
@@ -241,8 +239,8 @@ public static class LedgerBalanceCalculator
             .Select(g => new
             {
                 LedgerId = g.Key,
-                Debit = g.Where(x => x.line.Side == EntrySide.Debit).Sum(x => x.line.Amount),
-                Credit = g.Where(x => x.line.Side == EntrySide.Credit).Sum(x => x.line.Amount)
+                Debit = g.Where(x => x.line.Side == BalanceType.Debit).Sum(x => x.line.Amount),
+                Credit = g.Where(x => x.line.Side == BalanceType.Credit).Sum(x => x.line.Amount)
             })
             .ToListAsync(cancellationToken);
 

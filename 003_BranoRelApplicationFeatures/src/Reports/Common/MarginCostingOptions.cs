@@ -16,8 +16,8 @@ public sealed record MarginCostingOptions(
     /// Fallback used when no company is known.
     /// </summary>
     public static readonly MarginCostingOptions Default = new(
-        MarginCostingMethod.FullAbsorption,
-        ProductionCostBasis.ActualCost);
+        MarginCostingMethod.Fifo,
+        ProductionCostBasis.ActualMaterialCost);
 
     public static async Task<MarginCostingOptions> ForCompanyAsync(
         IApplicationDbContext db,
@@ -36,7 +36,7 @@ public sealed record MarginCostingOptions(
         // and ActualCost, matching Default. If Default changes, these literals must change with
         // it.
         return new MarginCostingOptions(
-            company?.MarginCostingMethod ?? MarginCostingMethod.FullAbsorption,
-            company?.ProductionCostBasis ?? ProductionCostBasis.ActualCost);
+            company?.MarginCostingMethod ?? MarginCostingMethod.Fifo,
+            company?.ProductionCostBasis ?? ProductionCostBasis.ActualMaterialCost);
     }
 }

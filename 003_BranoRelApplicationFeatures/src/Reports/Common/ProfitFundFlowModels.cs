@@ -1,16 +1,6 @@
 namespace BranoRel.Application.Features.Reports.Common;
 
 /// <summary>
-/// Minimal, transport-friendly projection of an <c>AccountGroup</c> row, used
-/// by the Profit-Fund-Flow report so the frontend can resolve a ledger's
-/// parent group without pulling in the full group entity.
-/// </summary>
-public record ProfitFundGroupRef(
-    Guid Id,
-    string Name,
-    Guid? ParentGroupId);
-
-/// <summary>
 /// One entry in the Profit-Fund-Flow report's Net-Profit add-back chain:
 /// an expense ledger, the counter ledger on the other side of its voucher
 /// entries, and the amount attributed to that counter ledger.

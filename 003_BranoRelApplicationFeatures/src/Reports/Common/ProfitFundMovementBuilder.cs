@@ -161,7 +161,7 @@ public static class ProfitFundMovementBuilder
             || name.Equals("Stock in Trade", StringComparison.OrdinalIgnoreCase))
             return Stock;
 
-        return nature == GroupNature.Credit ? OtherLiabilities : OtherAssets;
+        return nature == GroupNature.Liabilities ? OtherLiabilities : OtherAssets;
     }
 
     /// <summary>
@@ -206,7 +206,7 @@ public static class ProfitFundMovementBuilder
             var sample = close ?? open!;                 // identity (name / nature / group) for both
             // Ledgers whose nature is neither Debit nor Credit carry no balance-sheet home and are
             // left out of both the movement and the add-backs.
-            if (sample.Nature is not (GroupNature.Debit or GroupNature.Credit)) continue;
+            if (sample.Nature is not (GroupNature.Assets or GroupNature.Liabilities)) continue;
             var kind = Classify(sample.LedgerName, sample.AccountGroupId, sample.Nature, groupsById);
             if (kind.Key == Stock.Key) continue;         // Stock uses the genuine valuation, not net balances
             var openingNet = open?.Net ?? 0m;
@@ -256,7 +256,7 @@ public static class ProfitFundMovementBuilder
             // An add-back whose counter ledger has no balance on either date cannot be placed in a
             // category and is skipped.
             if (owner is null) continue;
-            if (owner.Nature is not (GroupNature.Debit or GroupNature.Credit)) continue;
+            if (owner.Nature is not (GroupNature.Assets or GroupNature.Liabilities)) continue;
             var kind = Classify(owner.LedgerName, owner.AccountGroupId, owner.Nature, groupsById);
 
             // There are three paths. An asset contra needs an asset home and any non-cash expense

@@ -9,7 +9,8 @@ public sealed record StockMovementEvent(
     bool IsInward,
     decimal Quantity,
     decimal Rate,
-    decimal Amount);
+    decimal Amount,
+    Guid VoucherId = default);
 
 /// <summary>An administrator-defined standard rate, effective from a given date.</summary>
 public sealed record StandardRate(DateOnly EffectiveFrom, decimal Rate);

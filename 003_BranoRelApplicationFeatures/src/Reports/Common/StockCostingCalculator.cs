@@ -14,9 +14,9 @@ namespace BranoRel.Application.Features.Reports.Common;
 /// physical count. What remains recorded on a layer when the date runs out is the COST OF CLOSING STOCK; what
 /// was taken off the fronts of the layers is the COST OF GOODS SOLD, and so forth.
 ///
-/// ─ <b>Production</b>. Under <see cref="ProductionCostBasis.MaterialValue"/> (the default) a manufacturing
+/// ─ <b>Production</b>. Under <see cref="ProductionCostBasis.ActualMaterialCost"/> (the default) a manufacturing
 ///   journal's materials cost what they really cost when they went in, and its mfg / packing / forwarding /
-///   wastage get spread over the units it made. Under <see cref="ProductionCostBasis.JournalRates"/> the
+///   wastage get spread over the units it made. Under <see cref="ProductionCostBasis.JournalRate"/> the
 ///   journal's own output values are used exactly as keyed.
 /// ─ <b>Methods</b>. FIFO consumes layers from the front. Weighted average keeps a stock-wide average of the
 ///   stock ON HAND and re-prices every unit taken out at that day's average — so a sudden big receipt moves
@@ -51,7 +51,7 @@ public static class StockCostingCalculator
         var walkScope = scope;
         // The scope is widened only under material-value costing. Under journal rates the outputs
         // take their keyed values, so the inputs' costs are never needed.
-        if (scope is not null && options.ProductionCost == ProductionCostBasis.MaterialValue)
+        if (scope is not null && options.ProductionCost == ProductionCostBasis.ActualMaterialCost)
             walkScope = await WithProductionInputsAsync(db, companyId, asOfDate, scope, cancellationToken);
 
         var scopeList = walkScope?.ToList();
@@ -167,7 +167,7 @@ public static class StockCostingCalculator
     internal static string MethodLabel(MarginCostingMethod method) => method switch
     {
         MarginCostingMethod.WeightedAverage => "weighted average",
-        MarginCostingMethod.LastPurchaseCost => "last purchase cost",
+        MarginCostingMethod.LastPurchase => "last purchase cost",
         MarginCostingMethod.ItemMasterRate => "item master rate",
         _ => "FIFO"
     };
@@ -219,7 +219,7 @@ public static class StockCostingCalculator
             // A voucher's lines are treated as one production only when its first line is a stock
             // journal and material-value costing is on; otherwise each line is costed on its own.
             if (lines[0].Category == VoucherCategory.StockJournal
-                && _options.ProductionCost == ProductionCostBasis.MaterialValue)
+                && _options.ProductionCost == ProductionCostBasis.ActualMaterialCost)
                 ApplyProduction(lines);
             else
                 foreach (var line in lines) ApplyOne(line);
@@ -231,7 +231,7 @@ public static class StockCostingCalculator
 
             switch (ev.Category)
             {
-                case VoucherCategory.OpeningBalance:
+                case VoucherCategory.Purchase:
                 {
                     var rate = EffectiveLayerRate(ev.Quantity, ev.Rate, ev.Amount);
                     state.Receive(ev, rate, isPurchaseOrProduction: true);
@@ -250,17 +250,17 @@ public static class StockCostingCalculator
                     state.Issue(ev.Quantity, _options.Method, ev.VoucherDate, out _);
                     break;
                 }
-                case VoucherCategory.SalesInvoice or VoucherCategory.DeliveryNote:
+                case VoucherCategory.Sales or VoucherCategory.DeliveryNote:
                 {
                     var cost = state.Issue(ev.Quantity, _options.Method, ev.VoucherDate, out var sources);
                     state.CogsEvents.Add(new CogsEvent(ev.StockItemId, ev.VoucherId, ev.VoucherDate, ev.VoucherNumber, ev.Category,
                         ev.Quantity, ev.Amount, cost, sources));
                     break;
                 }
-                case VoucherCategory.PurchaseReturn:
+                case VoucherCategory.DebitNote:
                     state.PurchaseReturn(ev.Quantity, LineValue(ev.Quantity, ev.Rate, ev.Amount));
                     break;
-                case VoucherCategory.SalesReturn:
+                case VoucherCategory.CreditNote:
                 {
                     // Put back at what it really cost the company, and its COGS taken back too — so a customer's
                     // return is NOT counted as a loss on that sale.
@@ -274,7 +274,7 @@ public static class StockCostingCalculator
                         -ev.Quantity, -ev.Amount, -(ev.Quantity * cost), [announce]));
                     break;
                 }
-                case VoucherCategory.DeliveryReturn or VoucherCategory.ManufacturingJournal or VoucherCategory.StockTransfer:
+                case VoucherCategory.ManufacturingJournal:
                     if (ev.IsInward)
                     {
                         // Transfers and delivery returns with no value of their own fall back to
@@ -288,7 +288,7 @@ public static class StockCostingCalculator
                         state.Issue(ev.Quantity, _options.Method, ev.VoucherDate, out _);
                     }
                     break;
-                case VoucherCategory.StockAdjustment:
+                case VoucherCategory.PhysicalStock:
                     state.Count(ev);
                     break;
             }
@@ -464,7 +464,7 @@ public static class StockCostingCalculator
         public decimal ReturnRate(MarginCostingMethod method) => method switch
         {
             MarginCostingMethod.WeightedAverage => AverageRate,
-            MarginCostingMethod.LastPurchaseCost => _lastReceiptRate > 0m ? _lastReceiptRate : _baseRate,
+            MarginCostingMethod.LastPurchase => _lastReceiptRate > 0m ? _lastReceiptRate : _baseRate,
             MarginCostingMethod.ItemMasterRate => _masterRate > 0m ? _masterRate : LastKnownRate,
             _ => LastKnownRate
         };
@@ -524,7 +524,7 @@ public static class StockCostingCalculator
                             ? $"Average cost of the {Qty(avgQty)} units in stock on {date:dd-MMM-yyyy}: {Money(avgValue)} / {Qty(avgQty)} = {Money(averageRate)} per unit."
                             : $"No stock on hand to average - the last average cost known ({Money(averageRate)}) is used.")];
                     break;
-                case MarginCostingMethod.LastPurchaseCost:
+                case MarginCostingMethod.LastPurchase:
                     var purchaseRate = _lastReceiptRate > 0m ? _lastReceiptRate : _baseRate;
                     cost = quantity * purchaseRate;
                     sources =

@@ -38,21 +38,28 @@ public static class StockCostingEngine
         return method switch
         {
             StockCostingMethod.MovingAverage => MovingAverage(item, movements, asOf),
-            StockCostingMethod.PeriodicAverageFy =>
+            StockCostingMethod.AvgCost =>
                 PeriodicAverage(item, movements, asOf, d => FinancialYearKey(d, fyStartMonth)),
-            StockCostingMethod.PeriodicAverageMonth =>
+            StockCostingMethod.MonthlyAvgCost =>
                 PeriodicAverage(item, movements, asOf, d => d.Year * 12 + d.Month),
-            StockCostingMethod.PeriodicFifoFy => AnnualLayers(item, movements, asOf, fyStartMonth, lifo: false),
-            StockCostingMethod.PeriodicLifoFy => AnnualLayers(item, movements, asOf, fyStartMonth, lifo: true),
-            StockCostingMethod.PerpetualFifo => PerpetualLayers(item, movements, asOf, lifo: false),
-            StockCostingMethod.PerpetualLifo => PerpetualLayers(item, movements, asOf, lifo: true),
-            StockCostingMethod.LastPurchase => LastPurchase(item, movements, asOf),
-            StockCostingMethod.StandardCost => Standard(item, movements, asOf, fyStartMonth),
-            StockCostingMethod.NoValuation =>
+            StockCostingMethod.Fifo => AnnualLayers(item, movements, asOf, fyStartMonth, lifo: false),
+            StockCostingMethod.LifoAnnual => AnnualLayers(item, movements, asOf, fyStartMonth, lifo: true),
+            StockCostingMethod.FifoPerpetual => PerpetualLayers(item, movements, asOf, lifo: false),
+            StockCostingMethod.LifoPerpetual => PerpetualLayers(item, movements, asOf, lifo: true),
+            StockCostingMethod.LastPurchaseCost => LastPurchase(item, movements, asOf),
+            StockCostingMethod.StdCost => Standard(item, movements, asOf, fyStartMonth),
+            StockCostingMethod.AtZeroCost =>
                 new StockCostResult(Quantity(item, movements, asOf), 0m),
             _ => MovingAverage(item, movements, asOf),
         };
     }
+
+    /// <summary>
+    /// Starts a forward walk over one item's movements: events are applied in date order and the
+    /// value can be read at any cut without reloading them.
+    /// </summary>
+    public static StockCostingRun Begin(StockCostingMethod method, StockCostInput item, int fyStartMonth = 4)
+        => new(method, item, fyStartMonth);
 
     /// <summary>
     /// Rate at which a shortage is charged out as of a date: the standard rate in
@@ -64,12 +71,12 @@ public static class StockCostingEngine
         IReadOnlyList<StockMovementEvent> movements,
         DateOnly asOf)
     {
-        if (method == StockCostingMethod.NoValuation)
+        if (method == StockCostingMethod.AtZeroCost)
         {
             return 0m;
         }
 
-        if (method == StockCostingMethod.StandardCost)
+        if (method == StockCostingMethod.StdCost)
         {
             // The latest standard effective on or before the cut-off applies. If there is none,
             // the shortage falls through to the last purchase rate.
@@ -133,11 +140,10 @@ public static class StockCostingEngine
         return m.Category switch
         {
             VoucherCategory.Receipt => Kind.Receipt,
-            VoucherCategory.PurchaseReturn => Kind.PurchaseReturn,
-            VoucherCategory.SalesReturn => Kind.SalesReturn,
-            VoucherCategory.Delivery or VoucherCategory.JobWorkOut => Kind.Issue,
-            VoucherCategory.Reconciliation or VoucherCategory.Opening or VoucherCategory.JournalVoucher
-                or VoucherCategory.PurchaseVoucher
+            VoucherCategory.DebitNote => Kind.PurchaseReturn,
+            VoucherCategory.CreditNote => Kind.SalesReturn,
+            VoucherCategory.DeliveryNote or VoucherCategory.JobWorkOut => Kind.Issue,
+            VoucherCategory.Journal or VoucherCategory.Purchase
                 => m.IsInward ? Kind.Receipt : Kind.Issue,
             VoucherCategory.PhysicalStock => Kind.Count,
             _ => Kind.None,
@@ -644,7 +650,7 @@ public static class StockCostingEngine
             // Only true receipts and opening entries set the rate. Inward journal, reconciliation
             // and purchase-voucher movements count toward quantity here, but their rate is
             // ignored.
-            if (kind == Kind.Receipt && m.Category is VoucherCategory.Receipt or VoucherCategory.Opening)
+            if (kind == Kind.Receipt && m.Category is VoucherCategory.Receipt)
             {
                 var arrived = UnitCost(m);
                 if (arrived > 0m)
@@ -688,7 +694,7 @@ public static class StockCostingEngine
         {
             // With no standard in force, the item is valued at the financial-year periodic
             // average.
-            return Compute(StockCostingMethod.PeriodicAverageFy, item, movements, asOf, fyStartMonth);
+            return Compute(StockCostingMethod.AvgCost, item, movements, asOf, fyStartMonth);
         }
 
         return Priced(Quantity(item, movements, asOf), rate);
@@ -783,4 +789,30 @@ public static class StockCostingEngine
         SalesReturn,
         Count,
     }
+}
+
+/// <summary>
+/// One item's position during a forward walk (<see cref="StockCostingEngine.Begin"/>): the events
+/// applied so far, priced under the method when read.
+/// </summary>
+public sealed class StockCostingRun
+{
+    private readonly StockCostingMethod _method;
+    private readonly StockCostInput _item;
+    private readonly int _fyStartMonth;
+    private readonly List<StockMovementEvent> _applied = new();
+
+    internal StockCostingRun(StockCostingMethod method, StockCostInput item, int fyStartMonth)
+    {
+        _method = method;
+        _item = item;
+        _fyStartMonth = fyStartMonth;
+    }
+
+    /// <summary>Folds in the next event; events must arrive in date order.</summary>
+    public void Apply(StockMovementEvent movement) => _applied.Add(movement);
+
+    /// <summary>Value of the position as at the end of <paramref name="asOf"/>.</summary>
+    public decimal CloseValue(DateOnly asOf)
+        => StockCostingEngine.Compute(_method, _item, _applied, asOf, _fyStartMonth).Value;
 }

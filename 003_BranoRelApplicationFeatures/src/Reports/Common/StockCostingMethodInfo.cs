@@ -22,15 +22,15 @@ public static class StockCostingMethodInfo
     public static string DisplayName(StockCostingMethod method) => method switch
     {
         StockCostingMethod.MovingAverage  => "Moving Average (ConnectERP)",
-        StockCostingMethod.AverageCost    => "Avg. Cost",
-        StockCostingMethod.MonthlyAverage => "Monthly Avg. Cost",
+        StockCostingMethod.AvgCost    => "Avg. Cost",
+        StockCostingMethod.MonthlyAvgCost => "Monthly Avg. Cost",
         StockCostingMethod.Fifo           => "FIFO",
         StockCostingMethod.FifoPerpetual  => "FIFO Perpetual",
         StockCostingMethod.LifoAnnual     => "LIFO Annual",
         StockCostingMethod.LifoPerpetual  => "LIFO Perpetual",
-        StockCostingMethod.LastPurchase   => "Last Purchase Cost",
-        StockCostingMethod.StandardCost   => "Std. Cost",
-        StockCostingMethod.ZeroCost       => "At Zero Cost",
+        StockCostingMethod.LastPurchaseCost   => "Last Purchase Cost",
+        StockCostingMethod.StdCost   => "Std. Cost",
+        StockCostingMethod.AtZeroCost       => "At Zero Cost",
         _ => method.ToString(),
     };
 
@@ -41,9 +41,9 @@ public static class StockCostingMethodInfo
     {
         StockCostingMethod.MovingAverage  =>
             "Running weighted average after every purchase; sales leave at the average of that moment.",
-        StockCostingMethod.AverageCost    =>
+        StockCostingMethod.AvgCost    =>
             "Yearly weighted average of opening stock and purchases; the closing quantity is valued at that one rate.",
-        StockCostingMethod.MonthlyAverage =>
+        StockCostingMethod.MonthlyAvgCost =>
             "The same weighted average, struck for each calendar month.",
         StockCostingMethod.Fifo           =>
             "Closing stock is made up of the latest purchases of the year (the oldest are treated as sold).",
@@ -53,11 +53,11 @@ public static class StockCostingMethodInfo
             "Closing stock is made up of the oldest purchases of the year (the newest are treated as sold).",
         StockCostingMethod.LifoPerpetual  =>
             "Newest purchase layers are consumed first, in the order the sales really happened.",
-        StockCostingMethod.LastPurchase   =>
+        StockCostingMethod.LastPurchaseCost   =>
             "The whole closing quantity at the rate of the latest purchase.",
-        StockCostingMethod.StandardCost   =>
+        StockCostingMethod.StdCost   =>
             "The closing quantity at the standard cost in force on the date (falls back to Avg. Cost until one is set).",
-        StockCostingMethod.ZeroCost       =>
+        StockCostingMethod.AtZeroCost       =>
             "Closing stock carries no value.",
         _ => "",
     };
@@ -71,18 +71,18 @@ public static class StockCostingMethodInfo
     /// </summary>
     private static readonly Dictionary<string, StockCostingMethod> TallyNames = new()
     {
-        ["avgcost"] = StockCostingMethod.AverageCost,    ["averagecost"] = StockCostingMethod.AverageCost,
-        ["monthlyavgcost"] = StockCostingMethod.MonthlyAverage,
-        ["monthlyaveragecost"] = StockCostingMethod.MonthlyAverage,
+        ["avgcost"] = StockCostingMethod.AvgCost,    ["averagecost"] = StockCostingMethod.AvgCost,
+        ["monthlyavgcost"] = StockCostingMethod.MonthlyAvgCost,
+        ["monthlyaveragecost"] = StockCostingMethod.MonthlyAvgCost,
         ["fifo"] = StockCostingMethod.Fifo,              ["fifoannual"] = StockCostingMethod.Fifo,
         ["fifoperpetual"] = StockCostingMethod.FifoPerpetual,
         ["lifo"] = StockCostingMethod.LifoAnnual,        ["lifoannual"] = StockCostingMethod.LifoAnnual,
         ["lifoperpetual"] = StockCostingMethod.LifoPerpetual,
-        ["lastpurchasecost"] = StockCostingMethod.LastPurchase,
-        ["lastpurchase"] = StockCostingMethod.LastPurchase,
-        ["lastpurchaserate"] = StockCostingMethod.LastPurchase,
-        ["stdcost"] = StockCostingMethod.StandardCost,   ["standardcost"] = StockCostingMethod.StandardCost,
-        ["zerocost"] = StockCostingMethod.ZeroCost,      ["atzerocost"] = StockCostingMethod.ZeroCost,
+        ["lastpurchasecost"] = StockCostingMethod.LastPurchaseCost,
+        ["lastpurchase"] = StockCostingMethod.LastPurchaseCost,
+        ["lastpurchaserate"] = StockCostingMethod.LastPurchaseCost,
+        ["stdcost"] = StockCostingMethod.StdCost,   ["standardcost"] = StockCostingMethod.StdCost,
+        ["zerocost"] = StockCostingMethod.AtZeroCost,      ["atzerocost"] = StockCostingMethod.AtZeroCost,
         ["movingaverage"] = StockCostingMethod.MovingAverage,
         ["weightedaverage"] = StockCostingMethod.MovingAverage,
     };

@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using BranoRel.Application.Interfaces;
+using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Enums;
 
 namespace BranoRel.Application.Features.Reports.Common;
@@ -88,7 +88,7 @@ public static partial class StockValuationCalculator
                 // With no voucher list, only stock journals, material outs and transfer outs are
                 // costed.
                 var listed = voucherFilter == null
-                    ? m.Category is VoucherCategory.StockJournal or VoucherCategory.MaterialOut or VoucherCategory.TransferOut
+                    ? m.Category is VoucherCategory.StockJournal or VoucherCategory.MaterialOut
                     : voucherFilter.Contains(m.VoucherId);
                 // The cost is recorded before this movement is applied, so it is the average as it
                 // stood when the voucher arrived. A voucher with several lines for one item

@@ -63,6 +63,11 @@ public static partial class StockValuationCalculator
             .Where(g => g.CompanyId == companyId)
             .ToListAsync(cancellationToken)).ToDictionary(g => g.Id);
 
+        string GroupKey(Guid? groupId) =>
+            groupId is { } id && groupById.TryGetValue(id, out var g) ? g.Name : "(Ungrouped)";
+        Guid GroupIdOrEmpty(Guid? groupId) =>
+            groupId is { } id && groupById.ContainsKey(id) ? id : Guid.Empty;
+
         var (defaultMethod, defaultDecimals) = await LoadCostingSettingsAsync(db, companyId, cancellationToken);
         // Movements up to the closing date cover both cut-offs, since the opening is read at the
         // day before the start date, which is earlier.
@@ -209,7 +214,7 @@ public static partial class StockValuationCalculator
                         eventIndex++;
                     }
                     // The state is read, not reset, so later cuts include every earlier event.
-                    totals[cut] += state.CloseValue();
+                    totals[cut] += state.CloseValue(cut);
                 }
             }
 
@@ -232,7 +237,7 @@ public static partial class StockValuationCalculator
                 // No start date is passed, so an override is looked for at each cut on its own.
                 // Where one resolves, it replaces that cut's computed total outright.
                 var over = await StockValueOverrideResolver.TryResolveTallySyncClosingAsync(
-                    db, ledgerIds, null, cut, cancellationToken);
+                    db, ledgerIds, cut, cut, cancellationToken);
                 if (over.HasValue)
                     totals[cut] = Math.Round(over.Value, 2, MidpointRounding.AwayFromZero);
             }

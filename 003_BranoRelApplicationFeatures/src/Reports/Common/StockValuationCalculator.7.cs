@@ -1,5 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Domain.Accounting.Ledger;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Enums;
@@ -15,7 +14,7 @@ namespace BranoRel.Application.Features.Reports.Common;
 /// The replay uses <see cref="StockCostingEngine" /> and works on-the-fly from the entries, so it does not
 /// depend on the item's stored running quantity, rate or value fields.
 /// </summary>
-public static class StockValuationCalculator
+public static partial class StockValuationCalculator
 {
     public static async Task<Dictionary<DateOnly, decimal>> ComputeAsync(
         IApplicationDbContext db,
@@ -84,27 +83,6 @@ public static class StockValuationCalculator
         return result.ToDictionary(kv => kv.Key, kv => decimal.Round(kv.Value, 2, MidpointRounding.AwayFromZero));
     }
 
-    /// <summary>
-    /// Projects an item onto the engine's <see cref="StockCostInput" />. The standard rate is the
-    /// FIFO/LIFO fallback when the item has no opening rate.
-    /// </summary>
-    public static StockCostInput ToCostInput(
-        decimal openingStockQty,
-        decimal? openingStockRate,
-        decimal? purchaseRate,
-        string? standardCostsJson)
-    {
-        // The standard rate is read as active at the current UTC time, not at any cut date, so
-        // every cut date shares one standard rate.
-        var standard = StandardCostParser.TryGetActiveRate(standardCostsJson!, DateTimeOffset.UtcNow);
-        // An opening rate of zero or null falls through to standard, then purchase rate, then 0.
-        var fifoOpeningRate = (openingStockRate ?? 0m) > 0m
-            ? openingStockRate!.Value
-            : standard ?? purchaseRate ?? 0m;
-
-        return new StockCostInput(openingStockQty, fifoOpeningRate, purchaseRate ?? 0m, standard ?? 0m);
-    }
-
     /// <summary>The company's global stock costing method, plus its financial-year start month.</summary>
     public static async Task<(StockCostingMethod? Method, int FinancialYearStartMonth)> LoadCostingSettingsAsync(
         IApplicationDbContext db,
@@ -125,62 +103,5 @@ public static class StockValuationCalculator
             : settings.CurrentFinancialYearFrom.Month;
 
         return (settings.StockCostingMethod, startMonth);
-    }
-
-    /// <summary>
-    /// Every stock movement (account = stock account, line has quantity) on/before <paramref name="upTo" />,
-    /// grouped by stock item and ordered chronologically — the input the costing engine replays.
-    /// </summary>
-    public static async Task<Dictionary<Guid, List<StockMovementEvent>>> LoadMovementsAsync(
-        IApplicationDbContext db,
-        Guid companyId,
-        DateOnly? upTo,
-        CancellationToken cancellationToken)
-    {
-        // Zero-quantity lines and lines without a positive total amount are excluded, as are
-        // archived vouchers; a null upTo loads all dates.
-        var rows = await db.JournalLines.AsNoTracking()
-            .Where(l => l.AccountId != null
-                        && l.StockItemId != null
-                        && l.Quantity != null
-                        && l.Quantity != 0
-                        && l.TotalAmount > 0
-                        && l.Voucher.CompanyId == companyId
-                        && !l.Voucher.IsArchived
-                        && (upTo == null || l.Voucher.Date <= upTo))
-            .Select(l => new
-            {
-                StockItemId = l.StockItemId!.Value,
-                l.Voucher.Date,
-                l.Voucher.CreatedAtTime,
-                l.Voucher.VoucherNumber,
-                l.Voucher.VoucherCategory,
-                l.Quantity,
-                l.TotalAmount,
-                l.RateOverride,
-                l.RateSignOverride,
-            })
-            .ToListAsync(cancellationToken);
-
-        // Ties on date are broken by creation time, then voucher number, so the replay order is
-        // deterministic for same-day movements.
-        return rows
-            .GroupBy(r => r.StockItemId)
-            .ToDictionary(
-                g => g.Key,
-                g => g
-                    .OrderBy(r => r.Date)
-                    .ThenBy(r => r.CreatedAtTime)
-                    .ThenBy(r => r.VoucherNumber)
-                    .Select(r => StockValuationReplay.ToEvent(
-                        r.Date,
-                        r.CreatedAtTime,
-                        r.VoucherNumber,
-                        r.VoucherCategory,
-                        r.Quantity,
-                        r.TotalAmount,
-                        r.RateOverride,
-                        r.RateSignOverride))
-                    .ToList());
     }
 }

@@ -1,6 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Dtos;
-using BranoRel.Domain.Entities.Admin;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -41,15 +40,6 @@ public static partial class StockValuationCalculator
         decimal Amount,
         bool IsInward);
 
-    internal static async Task<(StockCostingMethod? method, int fyStartMonth)> LoadCostingSettingsAsync(
-        IApplicationDbContext db, Guid companyId, CancellationToken cancellationToken)
-    {
-        var settings = await db.CompanySettings.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.CompanyId == companyId, cancellationToken);
-        // With no settings row the method is null and the financial year starts in month 4.
-        return (settings?.ParsedStockCostingMethod, settings?.FinancialYearStartMonth ?? 4);
-    }
-
     private static StockCostInput ToCostInput(decimal openingQty, decimal openingRate, decimal purchaseRate, string? standardCostsJson) =>
         new(openingQty, openingRate, purchaseRate, StockCostingMethodInfo.ParseStandardRates(standardCostsJson));
 
@@ -61,32 +51,30 @@ public static partial class StockValuationCalculator
     private static async Task<Dictionary<Guid, List<StockMovementEvent>>> LoadMovementsAsync(
         IApplicationDbContext db, Guid companyId, DateOnly? upTo, CancellationToken cancellationToken)
     {
-        var baseQuery = db.VoucherStockEntries.AsNoTracking()
-            .Where(e => e.Voucher!.CompanyId == companyId && !e.Voucher.IsCancelled);
+        var baseQuery = db.Vouchers.AsNoTracking()
+            .Where(v => v.CompanyId == companyId && v.Status == VoucherStatus.Posted);
         if (upTo.HasValue)
-            baseQuery = baseQuery.Where(e => e.Voucher!.VoucherDate <= upTo.Value);
+            baseQuery = baseQuery.Where(v => v.VoucherDate <= upTo.Value);
 
-        // Ordering by voucher date, then creation time, then line order fixes the replay sequence;
+        // Ordering by voucher date, then creation time, then voucher number fixes the replay sequence;
         // running averages depend on it, so changing the order changes values.
         var split = await baseQuery
-            .OrderBy(e => e.Voucher!.VoucherDate)
-            .ThenBy(e => e.Voucher!.CreatedAtUtc)
-            .ThenBy(e => e.SortOrder)
-            .Select(e => new
+            .SelectMany(v => v.ItemLines.Select(il => new
             {
-                e.StockItemId,
-                e.Quantity,
-                e.Rate,
-                e.Amount,
-                e.VoucherId,
-                e.Voucher!.VoucherDate,
-                e.Voucher.CreatedAtUtc,
-                VoucherNumber = e.Voucher.FullNumber ?? e.Voucher.VoucherNo,
-                VoucherType = e.Voucher.VoucherType ?? e.Voucher.VoucherTypeRef!.VoucherType,
-                ResolvedCategory = e.Voucher.VoucherCategory
-                    ?? e.Voucher.VoucherTypeRef!.ParentReserved
-                    ?? e.Voucher.VoucherTypeRef!.ReservedType
-            })
+                il.StockItemId,
+                il.Quantity,
+                il.Rate,
+                il.Amount,
+                il.IsInward,
+                il.VoucherId,
+                v.VoucherDate,
+                v.CreatedAtUtc,
+                v.VoucherNumber,
+                ResolvedCategory = (VoucherCategory?)v.VoucherType.Category
+            }))
+            .OrderBy(e => e.VoucherDate)
+            .ThenBy(e => e.CreatedAtUtc)
+            .ThenBy(e => e.VoucherNumber)
             .ToListAsync(cancellationToken);
 
         var rows = new List<CostMovement>(split.Count);
@@ -96,9 +84,9 @@ public static partial class StockValuationCalculator
             // never affect quantity or value.
             if (e.ResolvedCategory is not { } category)
                 continue;
-            // Direction is resolved per line from the voucher type and category; the categories
-            // handled in ApplyMovement that switch on direction rely on it.
-            var isInward = VoucherStockMove.ResolvePerLine(e.VoucherType, e.ResolvedCategory);
+            // Direction is carried per line; the categories handled in ApplyMovement that switch on
+            // direction rely on it.
+            var isInward = e.IsInward;
             rows.Add(new CostMovement(e.StockItemId, e.VoucherId, e.VoucherDate, e.CreatedAtUtc,
                 e.VoucherNumber ?? string.Empty, category, e.Quantity, e.Rate, e.Amount, isInward));
         }
@@ -108,8 +96,8 @@ public static partial class StockValuationCalculator
             .GroupBy(r => r.StockItemId)
             .ToDictionary(
                 g => g.Key,
-                g => g.Select(r => new StockMovementEvent(r.StockItemId, r.VoucherId, r.VoucherDate, r.CreatedAtUtc,
-                    r.VoucherNumber, r.Category, r.Quantity, r.Rate, r.Amount, r.IsInward)).ToList());
+                g => g.Select(r => new StockMovementEvent(r.VoucherDate, r.Category, r.IsInward,
+                    r.Quantity, r.Rate, r.Amount, r.VoucherId)).ToList());
     }
 
     /// <summary>
@@ -130,7 +118,7 @@ public static partial class StockValuationCalculator
         CancellationToken cancellationToken)
     {
         var items = await db.StockItems.AsNoTracking()
-            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.MaintainInventory)
+            .Where(i => i.CompanyId == companyId && !i.IsDeleted)
             .Select(i => new
             {
                 i.Id,
@@ -149,9 +137,7 @@ public static partial class StockValuationCalculator
         if (methodOverride.HasValue)
         {
             companyMethod = methodOverride;
-            var settings = await db.CompanySettings.AsNoTracking()
-                .FirstOrDefaultAsync(s => s.CompanyId == companyId, cancellationToken);
-            fyStartMonth = settings?.FinancialYearStartMonth ?? 4;
+            (_, fyStartMonth) = await LoadCostingSettingsAsync(db, companyId, cancellationToken);
         }
         else
         {
@@ -172,7 +158,7 @@ public static partial class StockValuationCalculator
             var mov = movByItem.GetValueOrDefault(item.Id) ?? new List<StockMovementEvent>();
 
             decimal qty, value;
-            if (method == StockCostingMethod.WeightedAverage)
+            if (method == StockCostingMethod.MovingAverage)
             {
                 qty = item.OpeningStockQty;
                 value = qty * baseRate;
@@ -201,7 +187,7 @@ public static partial class StockValuationCalculator
         CancellationToken cancellationToken)
     {
         var items = await db.StockItems.AsNoTracking()
-            .Where(i => i.CompanyId == companyId && !i.IsDeleted && i.MaintainInventory
+            .Where(i => i.CompanyId == companyId && !i.IsDeleted
                 && itemIds.Contains(i.Id))
             .Select(i => new
             {
@@ -231,7 +217,7 @@ public static partial class StockValuationCalculator
             foreach (var method in Enum.GetValues<StockCostingMethod>())
             {
                 decimal qty, value;
-                if (method == StockCostingMethod.WeightedAverage)
+                if (method == StockCostingMethod.MovingAverage)
                 {
                     qty = item.OpeningStockQty;
                     value = qty * baseRate;
@@ -387,7 +373,7 @@ public static partial class StockValuationCalculator
             var lastInwardRate = rateSettingMov?.Rate ?? baseRate;
 
             decimal qty, val;
-            if (method == StockCostingMethod.WeightedAverage)
+            if (method == StockCostingMethod.MovingAverage)
             {
                 qty = item.OpeningStockQty;
                 val = qty * baseRate;

@@ -3,30 +3,6 @@ using BranoRel.Domain.Enums;
 namespace BranoRel.Application.Features.Reports.Dtos;
 
 /// <summary>
-/// One voucher line of a customer's point activity. ResultantBalance is an int point balance after
-/// this line, separate from the decimal money fields; VoucherId is nullable, so a line can exist
-/// without a voucher.
-/// </summary>
-public record RewardPointsVoucherLineDto(
-    Guid TransactionId,
-    Guid? VoucherId,
-    DateOnly Date,
-    string VoucherNumber,
-    string VoucherTypeName,
-    PointTransactionType TransactionType,
-    PointCalculationBasis CalculationBasis,
-    string StockItemName,
-    string StockGroupName,
-    decimal InvoiceValue,
-    decimal GrossProfitAmount,
-    decimal SellingPrice,
-    decimal Rate,
-    decimal Qty,
-    decimal RelevantValue,
-    int Points,
-    int ResultantBalance);
-
-/// <summary>
 /// Per-kind totals and OutOfSyncCount default to zero, so callers can omit them.
 /// </summary>
 public record RewardPointsCustomerVouchersDto(

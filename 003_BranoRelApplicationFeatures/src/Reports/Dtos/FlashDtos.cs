@@ -1,4 +1,3 @@
-using BranoRel.Shared.Vouchers;
 
 namespace BranoRel.Application.Features.Reports.Dtos;
 

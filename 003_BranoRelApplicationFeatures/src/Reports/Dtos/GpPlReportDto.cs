@@ -1,4 +1,3 @@
-using BranoRel.Application.Features.Reports.Queries.GetGpPlReport;
 
 namespace BranoRel.Application.Features.Reports.Dtos;
 

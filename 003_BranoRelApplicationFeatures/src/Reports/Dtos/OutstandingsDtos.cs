@@ -26,7 +26,7 @@ public record OutstandingBillDto(
     string? AccountGroupName = null,
     DateOnly? BillDate = null,
     decimal ClosingBalance = 0m,
-    BalanceType ClosingBalanceType = BalanceType.None,
+    BalanceType ClosingBalanceType = default,
     string? InvoiceNumber = null,
     string? PartyPhone = null);
 

@@ -11,8 +11,3 @@ public record CashierTimeReportDto(List<CashierPerformanceDto> cashierPerformanc
 public record CashierPerformanceDto(string cashierName, int refundCount, decimal avgDurationSeconds);
 public record PersonnelSalesReportDto(List<PersonnelSalesLineDto> items);
 public record PersonnelSalesLineDto(string cashierName, decimal toplamTutar, int islemAdedi);
-/// <summary>
-/// Holds one customer's points, yet the query below returns this single record rather than a list.
-/// The expiry date is a nullable string, so callers must handle null.
-/// </summary>
-public record RewardPointsReportDto(string cariKod, string cariUnvan, decimal toplamPuan, string? sonKullanimTarihi);

@@ -1,9 +1,5 @@
 namespace BranoRel.Application.Features.Reports.Dtos;
 
-/// <summary>
-/// Shape of a trial balance report: one row per account plus the summed debit and credit columns.
-/// </summary>
-public record TrialBalanceDto(IReadOnlyCollection<TrialBalanceRowDto> Rows, decimal TotalDebit, decimal TotalCredit);
 public record TrialBalanceRowDto(string AccountCode, string AccountName, string AccountType, decimal DebitBalance, decimal CreditBalance);
 
 public record AgingReportDto(
@@ -15,8 +11,3 @@ public record AgingReportDto(
     decimal Over90);
 
 public record SalesReportRowDto(string Period, decimal SalesAmount, decimal Vat, int InvoicesCount);
-
-/// <summary>
-/// Summary of one company's cash movement; amounts come from the query handler, not computed here.
-/// </summary>
-public record CashFlowDto(decimal OpeningBalance, decimal TotalReceipts, decimal TotalPayments, decimal ClosingBalance);

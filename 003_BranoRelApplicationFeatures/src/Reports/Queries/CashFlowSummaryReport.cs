@@ -1,4 +1,3 @@
-using BranoRel.Application.Common.Constants;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Enums;
@@ -13,10 +12,7 @@ namespace BranoRel.Application.Features.Reports.Queries;
 /// credit = outflow). The voucher's non-cash lines are then totalled per
 /// account group name.
 /// </summary>
-public sealed record GetCashFlowSummaryQuery(
-    Guid CompanyId,
-    DateOnly FromDate,
-    DateOnly ToDate) : IRequest<CashFlowSummaryDto>;
+// The query record (GetCashFlowSummaryQuery) stands in GetCashFlowSummaryQuery.cs.
 
 /// <summary>
 /// Read-only query: every source is loaded with AsNoTracking, and nothing is written back.
@@ -107,7 +103,7 @@ public class GetCashFlowSummaryQueryHandler : IRequestHandler<GetCashFlowSummary
 
             // Debits count positive, credits negative: a 500 Dr and a 200 Cr on two bank ledgers
             // give a net of 300, an inflow.
-            var net = cashLines.Sum(l => l.Side == BalanceType.Dr ? l.Amount : -l.Amount);
+            var net = cashLines.Sum(l => l.Side == BalanceType.Debit ? l.Amount : -l.Amount);
 
             // No net cash movement, or nothing to attribute it to: skip.
             if (net == 0m || otherLines.Count == 0)

@@ -1,3 +1,4 @@
+using BranoRel.Application.Common;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;

@@ -51,7 +51,7 @@ public class GetAccountMovementAnalysisQueryHandler : IRequestHandler<GetAccount
         // Only posted vouchers dated inside the range are counted. Memorandum and
         // provisional-receipt vouchers are left out, so they never add to the volumes, months,
         // counter-ledgers or items.
-        var voucherScope = _db.Vouchers.AsNoTracking().Where(v => v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Posted && v.VoucherDate >= request.FromDate && v.VoucherDate <= request.ToDate && v.VoucherType.Category != VoucherCategory.Memorandum && v.VoucherType.Category != VoucherCategory.ProvisionalReceipt);
+        var voucherScope = _db.Vouchers.AsNoTracking().Where(v => v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Posted && v.VoucherDate >= request.FromDate && v.VoucherDate <= request.ToDate && v.VoucherType.Category != VoucherCategory.Memorandum);
         var lines = ledgerIds.Count == 0 ? [] : await _db.VoucherLines.AsNoTracking().Join(voucherScope, x => x.VoucherId, v => v.Id, (x, v) => new { x.VoucherId, x.LedgerId, x.Side, x.Amount, v.VoucherDate, TypeName = v.VoucherType.Name, v.VoucherType.Category }).Where(x => ledgerIds.Contains(x.LedgerId)).ToListAsync(cancellationToken);
 
         // Summary

@@ -19,13 +19,7 @@ namespace BranoRel.Application.Features.Reports.Queries;
 /// <paramref name="MinAmount"/> is an optional balance floor (default 100).
 /// AccountGroupId optionally narrows to a root group + descendants.
 /// </summary>
-public record GetBadDebtorReportQuery(
-    Guid               CompanyId,
-    DateOnly?          AsOfDate        = null,
-    int?               DaysThreshold   = null,
-    decimal?           MinAmount       = null,
-    Guid?              AccountGroupId  = null
-) : IRequest<BadDebtorReportDto>;
+// The query record stands in GetBadDebtorReportQuery.cs.
 
 // ── Handler ────────────────────────────────────────────────────────────────────
 
@@ -154,7 +148,7 @@ public class GetBadDebtorReportQueryHandler
 
         // Only debit-balance (Dr) ledgers are actual receivables
         var drLedgers = closingBalances
-            .Where(r => r.ClosingBalanceType == BalanceType.Dr
+            .Where(r => r.ClosingBalanceType == BalanceType.Debit
                         && r.ClosingBalance > 0
                         && Math.Round(r.ClosingBalance, 2, MidpointRounding.AwayFromZero) >= minAmount)
             .ToList();

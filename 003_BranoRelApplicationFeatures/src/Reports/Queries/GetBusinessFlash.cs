@@ -10,12 +10,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Reports.Queries;
 
-/// <summary>
-/// <b>Business-flash email digest</b>: the actual figures of a period in one read.
-/// </summary>
-public record GetBusinessFlashQuery(Guid CompanyId, DateOnly? FromDate = null, DateOnly? ToDate = null, bool ShowCosts = true)
-    : IRequest<BusinessFlashDto>;
-
 public partial class GetBusinessFlashQueryHandler
     : IRequestHandler<GetBusinessFlashQuery, BusinessFlashDto>
 {
@@ -85,7 +79,7 @@ public partial class GetBusinessFlashQueryHandler
             .Include(v => v.VoucherType).Include(v => v.Lines).Include(v => v.ItemLines)
             .Where(v => v.CompanyId == request.CompanyId
                         && v.VoucherDate >= loadFrom && v.VoucherDate <= toDate
-                        && (v.Status == VoucherStatus.Approved || v.Status == VoucherStatus.WillChangeInTally)
+                        && (v.Status == VoucherStatus.Approved || v.Status == VoucherStatus.Draft)
                         && v.VoucherType != null
                         && Loaded.Contains(v.VoucherType.Category))
             .AsSplitQuery()
@@ -189,7 +183,7 @@ public partial class GetBusinessFlashQueryHandler
             R(invAmc), returns.Count, R(retValueTotal), R(invAmc - retValueTotal),
             sales.Count == 0 ? 0 : R(invAmc / sales.Count),
             qtyTotal, lineCount, custPhones.Count,
-            all.Count(v => v.Status == VoucherStatus.WillChangeInTally && IsSales(v)));
+            all.Count(v => v.Status == VoucherStatus.Draft && IsSales(v)));
 
         // ── Cash ───────────────────────────────────────────────────────────────
         var tenderTotal = tenders.Values.Sum(t => t.Amount);

@@ -21,9 +21,7 @@ public partial class GetBusinessFlashQueryHandler : IRequestHandler<GetBusinessF
 
     private static readonly VoucherCategory[] Loaded =
     [
-        VoucherCategory.CashReceipt, VoucherCategory.CashPayment,
-        VoucherCategory.BankStatement, VoucherCategory.BankReconciliation,
-        VoucherCategory.CardUpload, VoucherCategory.WalletUpload,
+        VoucherCategory.Receipt, VoucherCategory.Payment,
         VoucherCategory.Contra
     ];
 

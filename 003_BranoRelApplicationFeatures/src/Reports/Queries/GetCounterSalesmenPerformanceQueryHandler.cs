@@ -19,7 +19,7 @@ public class GetCounterSalesmenPerformanceQueryHandler : IRequestHandler<GetCoun
         _db = db;
     }
 
-    private static readonly VoucherCategory[] RetailCategories = { VoucherCategory.Sales, VoucherCategory.DueSales };
+    private static readonly VoucherCategory[] RetailCategories = { VoucherCategory.Sales, VoucherCategory.PosInvoice };
 
     public async Task<CounterSalesmanPerformanceReportDto> Handle(GetCounterSalesmenPerformanceQuery request, CancellationToken cancellationToken)
     {
@@ -46,7 +46,7 @@ public class GetCounterSalesmenPerformanceQueryHandler : IRequestHandler<GetCoun
                 CashierName = v.CashierName,
                 PartyExecutive = v.PartyLedgerId != null ? _db.Ledgers.Where(l => l.Id == v.PartyLedgerId).Select(l => l.AssignedExecutive).FirstOrDefault() : null,
                 PartyExecutiveId = v.PartyLedgerId != null ? _db.Ledgers.Where(l => l.Id == v.PartyLedgerId).Select(l => l.AssignedExecutiveId).FirstOrDefault() : null,
-                TotalAmount = _db.VoucherLines.Where(vl => vl.VoucherId == v.Id && vl.Side == 2 && vl.Narration != "Tax").Sum(vl => vl.Amount),
+                TotalAmount = _db.VoucherLines.Where(vl => vl.VoucherId == v.Id && vl.Side == BalanceType.Credit && vl.Narration != "Tax").Sum(vl => vl.Amount),
                 TotalQty = _db.VoucherItemLines.Where(vil => vil.VoucherId == v.Id).Sum(vil => vil.Quantity)
             })
             .ToListAsync(cancellationToken);

@@ -22,8 +22,8 @@ public class GetDetailedDashboardSummaryQueryHandler
 
     private static readonly VoucherCategory[] SalesCategoriesForTopCustomers = [
         VoucherCategory.Sales,
-        VoucherCategory.SalesReturn,
-        VoucherCategory.RetailSales,
+        VoucherCategory.CreditNote,
+        VoucherCategory.PosInvoice,
     ];
 
     public GetDetailedDashboardSummaryQueryHandler(IApplicationDbContext db)
@@ -265,7 +265,7 @@ public class GetDetailedDashboardSummaryQueryHandler
                         (i.StockItem.CostingMethod == StockCostingMethod.FIFO || i.StockItem.CostingMethod == StockCostingMethod.AVCO) &&
                         i.StockItem.Adjustment != null && i.StockItem.Adjustment.UnitValue > 0 &&
                         i.Voucher.VoucherDate >= minPeriodDate &&
-                        (i.Voucher.Category == VoucherCategory.Sales || i.Voucher.Category == VoucherCategory.SalesReturn || i.Voucher.Category == VoucherCategory.RetailSales))
+                        (i.Voucher.Category == VoucherCategory.Sales || i.Voucher.Category == VoucherCategory.CreditNote || i.Voucher.Category == VoucherCategory.PosInvoice))
             .Select(i => new { VoucherId = i.VoucherId, StockItemId = i.StockItemId, CostRate = i.StockItem.Adjustment!.UnitValue!.Value })
             .Distinct()
             .ToDictionaryAsync(x => (x.VoucherId, x.StockItemId), x => x.CostRate, cancellationToken);
@@ -346,26 +346,26 @@ public class GetDetailedDashboardSummaryQueryHandler
                     itemTotalByVoucher.GetValueOrDefault(vd.VoucherId, 0m));
                 // Returns count as negative sales or purchases in the same period. Categories
                 // other than these four add nothing.
-                if (vd.Category == VoucherCategory.Sales || vd.Category == VoucherCategory.RetailSales)
+                if (vd.Category == VoucherCategory.Sales || vd.Category == VoucherCategory.PosInvoice)
                     AddRange(firstIndex, lastIndex, vd.VoucherDate, amount, 0m, 0m, 0m, 0m);
-                else if (vd.Category == VoucherCategory.SalesReturn)
+                else if (vd.Category == VoucherCategory.CreditNote)
                     AddRange(firstIndex, lastIndex, vd.VoucherDate, -amount, 0m, 0m, 0m, 0m);
                 else if (vd.Category == VoucherCategory.Purchase)
                     AddRange(firstIndex, lastIndex, vd.VoucherDate, 0m, amount, 0m, 0m, 0m);
-                else if (vd.Category == VoucherCategory.PurchaseReturn)
+                else if (vd.Category == VoucherCategory.DebitNote)
                     AddRange(firstIndex, lastIndex, vd.VoucherDate, 0m, -amount, 0m, 0m, 0m);
             }
 
             foreach (var iv in itemSummaries)
             {
                 var costRate = CostAt(iv.VoucherId, iv.StockItemId);
-                if (iv.Category == VoucherCategory.Sales || iv.Category == VoucherCategory.RetailSales)
+                if (iv.Category == VoucherCategory.Sales || iv.Category == VoucherCategory.PosInvoice)
                     AddRange(firstIndex, lastIndex, iv.VoucherDate, 0m, 0m, iv.Quantity, 0m, iv.Quantity * costRate);
-                else if (iv.Category == VoucherCategory.SalesReturn)
+                else if (iv.Category == VoucherCategory.CreditNote)
                     AddRange(firstIndex, lastIndex, iv.VoucherDate, 0m, 0m, -iv.Quantity, 0m, -(iv.Quantity * costRate));
                 else if (iv.Category == VoucherCategory.Purchase)
                     AddRange(firstIndex, lastIndex, iv.VoucherDate, 0m, 0m, 0m, iv.Quantity, 0m);
-                else if (iv.Category == VoucherCategory.PurchaseReturn)
+                else if (iv.Category == VoucherCategory.DebitNote)
                     AddRange(firstIndex, lastIndex, iv.VoucherDate, 0m, 0m, 0m, -iv.Quantity, 0m);
             }
         }
@@ -422,9 +422,9 @@ public class GetDetailedDashboardSummaryQueryHandler
                     // Net sales are debits on any non-return voucher less credits on returns.
                     // Credits on sales vouchers, such as receipts entered inside an invoice, are
                     // not subtracted.
-                    decimal dr = g.Where(x => x.Category != VoucherCategory.SalesReturn && x.Side == BalanceType.Debit)
+                    decimal dr = g.Where(x => x.Category != VoucherCategory.CreditNote && x.Side == BalanceType.Debit)
                         .Sum(x => x.Amount);
-                    decimal cr = g.Where(x => x.Category == VoucherCategory.SalesReturn && x.Side == BalanceType.Credit)
+                    decimal cr = g.Where(x => x.Category == VoucherCategory.CreditNote && x.Side == BalanceType.Credit)
                         .Sum(x => x.Amount);
                     var net = dr - cr;
                     return new TopCustomerDto(
@@ -455,7 +455,7 @@ public class GetDetailedDashboardSummaryQueryHandler
         var supplierLines = await _db.LedgerEntries.AsNoTracking()
             .Where(e => !e.IsDeleted && !e.Voucher.IsDeleted &&
                         e.Voucher.VoucherDate >= thisFinYearRange.Item1 && e.Voucher.VoucherDate <= thisFinYearRange.Item2 &&
-                        (e.Voucher.Category == VoucherCategory.Purchase || e.Voucher.Category == VoucherCategory.PurchaseReturn) &&
+                        (e.Voucher.Category == VoucherCategory.Purchase || e.Voucher.Category == VoucherCategory.DebitNote) &&
                         topSuppliersLedgerIds.Contains(e.LedgerId))
             .Select(e => new LineDto(e.LedgerId, e.BalanceType, e.Amount, e.VoucherId, e.Voucher.Category, e.Voucher.VoucherDate))
             .ToListAsync(cancellationToken);
@@ -463,9 +463,9 @@ public class GetDetailedDashboardSummaryQueryHandler
         var topSuppliers = supplierLines.GroupBy(l => l.LedgerId)
             .Select(g =>
             {
-                decimal cr = g.Where(x => x.Category != VoucherCategory.PurchaseReturn && x.Side == BalanceType.Credit)
+                decimal cr = g.Where(x => x.Category != VoucherCategory.DebitNote && x.Side == BalanceType.Credit)
                     .Sum(x => x.Amount);
-                decimal dr = g.Where(x => x.Category == VoucherCategory.PurchaseReturn && x.Side == BalanceType.Debit)
+                decimal dr = g.Where(x => x.Category == VoucherCategory.DebitNote && x.Side == BalanceType.Debit)
                     .Sum(x => x.Amount);
                 var net = cr - dr;
                 return new TopCustomerDto(
@@ -506,16 +506,16 @@ public class GetDetailedDashboardSummaryQueryHandler
         var topMovingLines = await _db.VoucherItems.AsNoTracking()
             .Where(i => !i.IsDeleted && !i.Voucher.IsDeleted &&
                         i.Voucher.VoucherDate >= thisMonthRange.Item1 && i.Voucher.VoucherDate <= thisMonthRange.Item2 &&
-                        (i.Voucher.Category == VoucherCategory.Sales || i.Voucher.Category == VoucherCategory.SalesReturn || i.Voucher.Category == VoucherCategory.RetailSales) &&
+                        (i.Voucher.Category == VoucherCategory.Sales || i.Voucher.Category == VoucherCategory.CreditNote || i.Voucher.Category == VoucherCategory.PosInvoice) &&
                         topMovingAllowedItemIds.Contains(i.StockItemId))
             .GroupBy(i => i.StockItemId)
             .Select(g => new
             {
                 StockItemId = g.Key,
-                QuantitySold = g.Sum(i => i.Voucher.Category == VoucherCategory.SalesReturn
+                QuantitySold = g.Sum(i => i.Voucher.Category == VoucherCategory.CreditNote
                     ? -(i.BilledQty + i.IgnoreInAmountQty + i.ErrorQty)
                     : i.BilledQty + i.IgnoreInAmountQty + i.ErrorQty),
-                SalesValue = g.Sum(i => i.Voucher.Category == VoucherCategory.SalesReturn ? -(i.Amount ?? 0m) : (i.Amount ?? 0m)),
+                SalesValue = g.Sum(i => i.Voucher.Category == VoucherCategory.CreditNote ? -(i.Amount ?? 0m) : (i.Amount ?? 0m)),
             })
             .OrderByDescending(r => r.QuantitySold)
             .Take(topCount)

@@ -148,7 +148,7 @@ public class GetGpPlDrillDownQueryHandler : IRequestHandler<GetGpPlDrillDownQuer
             if (headKey == "TotalSales" || headKey == "PrimarySales")
                 return ledgers.Where(l => IsUnderGroup(l.AccountGroupId, "sales", GroupNature.Income)).ToList();
             if (headKey == "Purchases")
-                return ledgers.Where(l => IsUnderGroup(l.AccountGroupId, "purchase", GroupNature.Expense)).ToList();
+                return ledgers.Where(l => IsUnderGroup(l.AccountGroupId, "purchase", GroupNature.Expenses)).ToList();
             // A head with no mapping, or with an empty mapping, yields no ledgers rather than all
             // ledgers.
             if (headLedgerMap.TryGetValue(headKey, out var mappedIds) && mappedIds.Count > 0)
@@ -175,7 +175,7 @@ public class GetGpPlDrillDownQueryHandler : IRequestHandler<GetGpPlDrillDownQuer
         {
             var incomeExpenseScope = ledgers.Where(l =>
                 l.AccountGroup != null &&
-                (l.AccountGroup.Nature == GroupNature.Income || l.AccountGroup.Nature == GroupNature.Expense));
+                (l.AccountGroup.Nature == GroupNature.Income || l.AccountGroup.Nature == GroupNature.Expenses));
             scope = incomeExpenseScope.DistinctBy(l => l.Id).ToList();
 
             if (request.HeadKey == "NetEffect")
@@ -253,8 +253,7 @@ public class GetGpPlDrillDownQueryHandler : IRequestHandler<GetGpPlDrillDownQuer
                         v.Status == VoucherStatus.Posted &&
                         v.VoucherDate >= request.FromDate && v.VoucherDate <= request.ToDate &&
                         // Match the P&L calculator: skip non-postable vouchers (memorandum, budget).
-                        (int)v.VoucherType.Category != (int)VoucherCategory.MemorandumVoucher &&
-                        (int)v.VoucherType.Category != (int)VoucherCategory.BudgetVoucher)
+                        (int)v.VoucherType.Category != (int)VoucherCategory.Memorandum)
             .Select(v => new
             {
                 v.Id,
@@ -344,7 +343,7 @@ public class GetGpPlDrillDownQueryHandler : IRequestHandler<GetGpPlDrillDownQuer
                 displayNet = debit;
             }
             else if (request.HeadKey == "NetEffect"
-                     && l.AccountGroup?.Nature != GroupNature.Income && l.AccountGroup?.Nature != GroupNature.Expense)
+                     && l.AccountGroup?.Nature != GroupNature.Income && l.AccountGroup?.Nature != GroupNature.Expenses)
             {
                 displayNet = -debit;
             }

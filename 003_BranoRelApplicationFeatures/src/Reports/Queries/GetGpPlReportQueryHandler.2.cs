@@ -166,7 +166,7 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
         var unmapped = new List<GpPlUnmappedLedgerDto>();
         foreach (var mov in movements)
         {
-            if (mov.Nature != GroupNature.Income && mov.Nature != GroupNature.Expense) continue;
+            if (mov.Nature != GroupNature.Income && mov.Nature != GroupNature.Expenses) continue;
             // Only positive closing balances are reported; zero and negative balances never appear
             // as unmapped.
             if (mov.ClosingBalance <= 0) continue;

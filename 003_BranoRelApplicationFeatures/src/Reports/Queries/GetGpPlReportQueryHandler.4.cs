@@ -264,7 +264,7 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
             var salesWithoutLedgerBefore = salesWithoutLedger;
 
             foreach (var sale in periodVouchers
-                .Where(v => v.Category == VoucherCategory.Sales || v.Category == VoucherCategory.NonTradingIndirectIncome)
+                .Where(v => v.Category == VoucherCategory.Sales)
                 .ToList())
             {
                 bool isBranchTransfer = (sale.BuyerName?.Contains("branch", StringComparison.OrdinalIgnoreCase) ?? false)
@@ -456,7 +456,7 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
             rowValues["PrimarySales"][period.Key] = Math.Round(periodPrimarySales, 2, MidpointRounding.AwayFromZero);
 
             // ── Purchases ──
-            var purchaseVouchers = periodVouchers.Where(v => v.Category == VoucherCategory.Purchases).ToList();
+            var purchaseVouchers = periodVouchers.Where(v => v.Category == VoucherCategory.Purchase).ToList();
             decimal periodPurchase;
             if (tradingPurchaseLedgerIds.Count > 0)
             {

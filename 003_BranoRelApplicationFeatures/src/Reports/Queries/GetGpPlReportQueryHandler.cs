@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
-using BranoRel.Application.Features.Tally.LedgerStatement.Query;
 using BranoRel.Domain.Entities.Accounting;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -23,98 +22,6 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
         _db = db;
         _mediator = mediator;
         _logger = logger;
-    }
-
-    public async Task<GpPlReportDto> Handle(GetGpPlReportQuery request, CancellationToken cancellationToken)
-    {
-        var coId = request.CoId;
-        var periods = BuildPeriods(request.FromDate, request.ToDate);
-        // A from date in a later month than the to date yields no columns, and the report comes
-        // back empty with a null trade profit.
-        if (periods.Count == 0)
-            return new GpPlReportDto(new List<GpPlPeriodColumnDto>(), new List<GpPlRowDto>(), null);
-
-        var mapping = await GpPlHeadMapping.BuildAsync(_db, coId, cancellationToken);
-        var sid = await StatementContextResolver.ResolveSysIdAsync(_db, coId, cancellationToken);
-
-        var rowDefs = new[]
-        {
-            ("sales", "Net Sales", "Income", 0,
-                "Gross revenue from sales of goods/services (same definition as Statement of Profit & Loss Sales Accounts), shown net of Sales Returns / credit notes. Sales Discounts and Scheme / Special Discount Expenses are NOT deducted here."),
-            ("sales_discount", "Sales Discount", "Expenses", 5,
-                "Discounts allowed on sales (contra sales revenue) for the chosen company."),
-            ("scheme_costs", "Scheme / Special Discount Expenses", "Expenses", 10,
-                "'Scheme Exp' (Scheme / Special Discount Expenses group). Expense side only; incentives received are not shown here."),
-            ("sales_return", "Sales Return", "Expenses", 15,
-                "Returns of sold goods (credit notes) recorded against the Sales groups."),
-            ("cogs", "Cost of Goods Sold (COGS)", "Expenses", 20,
-                "Cost of goods sold.")
-        };
-
-        var rows = new List<GpPlRowDto>();
-        // Each head is computed in turn, one ledger query per head, and sub-rows are bucketed
-        // under that head's own root groups.
-        foreach (var (key, label, section, order, comment) in rowDefs)
-        {
-            var monthly = await GpPlLedgerQueryHelper.ComputeMonthlyMapForKeyAsync(
-                _db, _mediator, coId, sid, key, request.FromDate, request.ToDate, periods, cancellationToken);
-            var totals = GpPlMonthlyMath.MapRowTotals(monthly, periods);
-            var children = BuildChildren(key, mapping, monthly, mapping.AllGroups, mapping.AllLedgers, periods);
-            rows.Add(new GpPlRowDto(key, label, section, order, totals, comment, "row", children));
-        }
-
-        // A head row that is somehow missing makes the dependent computed rows all zero rather
-        // than failing.
-        var salesRow = rows.FirstOrDefault(r => r.RowKey == "sales");
-        var salesDiscountRow = rows.FirstOrDefault(r => r.RowKey == "sales_discount");
-        // Net Sales less Sales Discount, period by period.
-        var afterDiscount = new GpPlRowDto(
-            RowKey: "net_sales_ex_disc",
-            Label: "Net Sales (Excl Sales Discount)",
-            Section: "",
-            DisplayOrder: 8,
-            Values: salesRow is null || salesDiscountRow is null
-                ? GpPlReportBuilder.ZeroMapPeriods(periods)
-                : GpPlReportBuilder.RowResultMinusMap(salesRow!.Values, salesDiscountRow.Values, periods),
-            Comment: null,
-            RowType: "computed");
-
-        var scsRow = rows.FirstOrDefault(r => r.RowKey == "scheme_costs");
-        // Subtracts scheme costs from the discount-adjusted figure, so display order 9 follows
-        // order 8.
-        var beforeTradeProfit = new GpPlRowDto(
-            RowKey: "net_sales_ex_disc_scs",
-            Label: "Net Sales (Excl Sales Discount & Scheme Costs)",
-            Section: "",
-            DisplayOrder: 9,
-            Values: afterDiscount.Values is null || scsRow is null
-                ? GpPlReportBuilder.ZeroMapPeriods(periods)
-                : GpPlReportBuilder.RowResultMinusMap(afterDiscount.Values, scsRow.Values, periods),
-            Comment: null,
-            RowType: "computed");
-
-        var srRow = rows.FirstOrDefault(r => r.RowKey == "sales_return");
-        var cogsRow = rows.FirstOrDefault(r => r.RowKey == "cogs");
-        var tradeProfit = new GpPlRowDto(
-            RowKey: "trade_profit",
-            Label: "Trade Profit",
-            Section: "",
-            DisplayOrder: 30,
-            Values: beforeTradeProfit.Values is null || srRow is null || cogsRow is null
-                ? GpPlReportBuilder.ZeroMapPeriods(periods)
-                : GpPlReportBuilder.TradeProfitMap(beforeTradeProfit.Values, srRow.Values, cogsRow.Values, periods),
-            Comment: null,
-            RowType: "computed");
-
-        // The raw head rows are dropped only after all three computed rows have read their values;
-        // only the computed rows reach the output.
-        rows.RemoveAll(r => r.RowKey is "sales" or "sales_discount" or "scheme_costs" or "cogs" or "sales_return");
-        rows.Add(afterDiscount);
-        rows.Add(beforeTradeProfit);
-        rows.Add(tradeProfit);
-
-        // The trade profit values are returned separately as the report's bottom line.
-        return new GpPlReportDto(periods, rows, tradeProfit.Values);
     }
 
     private static List<GpPlPeriodColumnDto> BuildPeriods(DateOnly fromDate, DateOnly toDate)

@@ -1,6 +1,7 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using BranoRel.Shared.Exceptions;

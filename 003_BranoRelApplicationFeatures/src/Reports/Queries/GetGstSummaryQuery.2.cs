@@ -9,9 +9,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Reports.Queries;
 
-public record GetGstSummaryQuery(DateOnly FromDate, DateOnly ToDate, Guid CompanyId, string? Gstin)
-    : IRequest<GstSummaryDto>;
-
 public class GetGstSummaryQueryHandler(IApplicationDbContext db) : IRequestHandler<GetGstSummaryQuery, GstSummaryDto>
 {
     public async Task<GstSummaryDto> Handle(GetGstSummaryQuery request, CancellationToken cancellationToken)
@@ -26,13 +23,13 @@ public class GetGstSummaryQueryHandler(IApplicationDbContext db) : IRequestHandl
             .Include(v => v.ItemLines)
                 .ThenInclude(l => l.StockItem)
             .Where(v => v.CompanyId == request.CompanyId &&
-                        v.Status == VoucherStatus.Active &&
+                        v.Status == VoucherStatus.Posted &&
                         v.VoucherDate >= request.FromDate &&
                         v.VoucherDate <= request.ToDate &&
                         v.ItemLines.Count > 0 &&
                         v.VoucherType != null &&
                         (v.VoucherType.Category == VoucherCategory.Sales ||
-                         v.VoucherType.Category == VoucherCategory.PointOfSale ||
+                         v.VoucherType.Category == VoucherCategory.PosInvoice ||
                          v.VoucherType.Category == VoucherCategory.CreditNote ||
                          v.VoucherType.Category == VoucherCategory.Purchase ||
                          v.VoucherType.Category == VoucherCategory.DebitNote))
@@ -47,7 +44,7 @@ public class GetGstSummaryQueryHandler(IApplicationDbContext db) : IRequestHandl
             // Credit notes count as outward and debit notes as inward, matching the side each
             // adjusts.
             var isOutward = cat == VoucherCategory.Sales || cat == VoucherCategory.CreditNote ||
-                            cat == VoucherCategory.PointOfSale;
+                            cat == VoucherCategory.PosInvoice;
             // Credit and debit notes reduce their side's totals, so their taxable value and tax
             // enter negated.
             var sign = cat is VoucherCategory.CreditNote or VoucherCategory.DebitNote

@@ -103,7 +103,7 @@ public class GetGstr1ReturnQueryHandler
 
         var isDeemed = regType == GstRegistrationType.DeemedExport;
         var isSez    = regType == GstRegistrationType.Sez;
-        var isExport = regType == GstRegistrationType.Export;
+        var isExport = regType == GstRegistrationType.OverseasExport;
 
         // Export and SEZ parties are always inter-state. Otherwise state codes are compared when
         // both sides have one, and state names are compared only as a fallback. If either side's
@@ -226,7 +226,7 @@ public class GetGstr1ReturnQueryHandler
         // Posted sales, debit notes and credit notes with item lines are reported; credit notes
         // become negative rows in the same buckets.
         var invoices = vouchers
-            .Where(v => v.Status == VoucherStatus.POSTED
+            .Where(v => v.Status == VoucherStatus.Posted
                       && (v.VoucherType.Category == VoucherCategory.Sales
                        || v.VoucherType.Category == VoucherCategory.CreditNote
                        || v.VoucherType.Category == VoucherCategory.DebitNote)
@@ -539,7 +539,7 @@ public class GetGstr1ReturnQueryHandler
         // Per voucher type: first and last number, count and cancelled count. Document type
         // numbers follow the return: 1 = invoices for outward supply, 5 = credit notes.
         var docSummary = vouchers
-            .Where(v => (v.Status == VoucherStatus.POSTED || v.Status == VoucherStatus.CANCELLED)
+            .Where(v => (v.Status == VoucherStatus.Posted || v.Status == VoucherStatus.Cancelled)
                      && v.VoucherType.Category != VoucherCategory.SalesOrder)
             .GroupBy(v => (Name: v.VoucherType.Name,
                            DocNum: v.VoucherType.Category == VoucherCategory.CreditNote ? 5 : 1))
@@ -554,7 +554,7 @@ public class GetGstr1ReturnQueryHandler
                     items.FirstOrDefault()?.VoucherNumber,
                     items.LastOrDefault()?.VoucherNumber,
                     items.Count,
-                    items.Count(v => v.Status == VoucherStatus.CANCELLED),
+                    items.Count(v => v.Status == VoucherStatus.Cancelled),
                     g.Key.DocNum);
             })
             .OrderBy(d => d.DocNum).ThenBy(d => d.VoucherTypeName)

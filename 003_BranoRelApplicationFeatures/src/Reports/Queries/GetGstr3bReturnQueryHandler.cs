@@ -52,7 +52,7 @@ public class GetGstr3bReturnQueryHandler : IRequestHandler<GetGstr3bReturnQuery,
                 && v.VoucherDate <= request.ToDate
                 && v.ItemLines.Count > 0
                 && v.VoucherType != null
-                && (v.VoucherType.Category == VoucherCategory.Sales || v.VoucherType.Category == VoucherCategory.PosSale
+                && (v.VoucherType.Category == VoucherCategory.Sales || v.VoucherType.Category == VoucherCategory.PosInvoice
                     || v.VoucherType.Category == VoucherCategory.CreditNote || v.VoucherType.Category == VoucherCategory.Purchase
                     || v.VoucherType.Category == VoucherCategory.DebitNote))
             .ToListAsync(cancellationToken);
@@ -71,7 +71,7 @@ public class GetGstr3bReturnQueryHandler : IRequestHandler<GetGstr3bReturnQuery,
         foreach (var voucher in vouchers)
         {
             var category = voucher.VoucherType.Category;
-            var isSales = category == VoucherCategory.Sales || category == VoucherCategory.CreditNote || category == VoucherCategory.PosSale;
+            var isSales = category == VoucherCategory.Sales || category == VoucherCategory.CreditNote || category == VoucherCategory.PosInvoice;
 
             // A credit or debit note reverses the supply it refers to.
             var sign = category == VoucherCategory.DebitNote || category == VoucherCategory.CreditNote ? -1m : 1m;
@@ -99,8 +99,8 @@ public class GetGstr3bReturnQueryHandler : IRequestHandler<GetGstr3bReturnQuery,
             var registrationType = otherSide?.GstRegistrationType;
 
             // Supplies to a SEZ or to an overseas buyer are zero-rated; a purchase from overseas is an import.
-            var zeroRated = isSales && registrationType is GstRegistrationType.SezUnit or GstRegistrationType.Overseas;
-            var isImport = !isSales && registrationType == GstRegistrationType.Overseas;
+            var zeroRated = isSales && registrationType is GstRegistrationType.Sez or GstRegistrationType.OverseasExport;
+            var isImport = !isSales && registrationType == GstRegistrationType.OverseasExport;
 
             // Zero-rated supplies and imports are always inter-state; otherwise compare the state code,
             // falling back to the state name.
@@ -142,7 +142,7 @@ public class GetGstr3bReturnQueryHandler : IRequestHandler<GetGstr3bReturnQuery,
 
             // Purchases from a composition dealer, an unregistered or unidentified supplier carry no credit.
             var nonTaxableInward = !isSales && !isImport
-                && (registrationType is GstRegistrationType.Composition or GstRegistrationType.Unregistered or GstRegistrationType.Consumer
+                && (registrationType is GstRegistrationType.Composition or GstRegistrationType.Unregistered or GstRegistrationType.ConsumerEndUser
                     || string.IsNullOrWhiteSpace(gstin));
 
             foreach (var l in voucher.ItemLines)

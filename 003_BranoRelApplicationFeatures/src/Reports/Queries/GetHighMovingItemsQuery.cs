@@ -4,6 +4,8 @@ using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Inventory;
+using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -24,81 +26,107 @@ public record GetHighMovingItemsQuery(
 public class GetHighMovingItemsQueryHandler : IRequestHandler<GetHighMovingItemsQuery, HighMovingItemsDto>
 {
     private readonly IApplicationDbContext _db;
+
     public GetHighMovingItemsQueryHandler(IApplicationDbContext db) => _db = db;
 
     public async Task<HighMovingItemsDto> Handle(GetHighMovingItemsQuery request, CancellationToken cancellationToken)
     {
-        // Unlike the margin report, From defaults to the first day of To's month, so ToDate 15
-        // March alone gives 1 to 15 March.
-        var to   = request.ToDate ?? BusinessClock.Today;
-        var from = request.FromDate ?? new DateOnly(to.Year, to.Month, 1);
+        var today = BusinessClock.Today;
+        // Default period is month to date: 1st of the current business month through today. A
+        // FromDate later than ToDate matches no vouchers and returns an empty report.
+        var fromDate = request.FromDate ?? new DateOnly(today.Year, today.Month, 1);
+        var toDate = request.ToDate ?? today;
 
-        // Optional item-group scope (subtree), resolved up front.
+        // Optional stock-group filter (includes nested sub-groups).
         HashSet<Guid>? targetItemIds = null;
-        if (request.StockGroupId is { } groupId)
+        // Groups are loaded per company so descendants can be resolved in memory. Items with no
+        // group never match a group filter.
+        if (request.StockGroupId.HasValue)
         {
             var groups = await _db.StockItemGroups.AsNoTracking()
                 .Where(g => g.CompanyId == request.CompanyId)
                 .ToListAsync(cancellationToken);
-            var targetGroupIds = GroupHierarchyHelper.StockGroupAndDescendants(groups, groupId);
-            var ids = await _db.StockItems.AsNoTracking()
-                .Where(s => s.CompanyId == request.CompanyId && s.ItemGroupId.HasValue && targetGroupIds.Contains(s.ItemGroupId.Value))
+            var targetGroupIds = GroupHierarchyHelper.StockGroupAndDescendants(groups, request.StockGroupId.Value);
+
+            targetItemIds = (await _db.StockItems.AsNoTracking()
+                .Where(s => s.CompanyId == request.CompanyId
+                         && s.ItemGroupId.HasValue
+                         && targetGroupIds.Contains(s.ItemGroupId.Value))
                 .Select(s => s.Id)
-                .ToListAsync(cancellationToken);
-            targetItemIds = ids.ToHashSet();
+                .ToListAsync(cancellationToken)).ToHashSet();
         }
 
-        // FIFO needs all movements up to To; earlier receipts and sales set the cost layers used
-        // by sales within the period.
-        var fifoByItem = await StockCostingCalculator.ComputeAsync(
-            _db, request.CompanyId, to, cancellationToken, targetItemIds);
+        // Signed quantity/value across every item line of every posted sale-category voucher in the
+        // period (incl. Delivery Note and Credit Note). A negative signed qty is a credit
+        // (sales-return) line and must net the item's sold quantity down.
+        var movedItems = (await _db.Vouchers.AsNoTracking()
+            .Where(v => v.CompanyId == request.CompanyId
+                     && v.Status == VoucherStatus.Posted
+                     && v.VoucherDate >= fromDate
+                     && v.VoucherDate <= toDate
+                     && v.VoucherType != null
+                     && (v.VoucherType.Category == VoucherCategory.Sales
+                      || v.VoucherType.Category == VoucherCategory.DeliveryNote
+                      || v.VoucherType.Category == VoucherCategory.CreditNote))
+            .SelectMany(v => v.ItemLines.Select(il => new
+            {
+                il.StockItemId,
+                SignedQty = (v.VoucherType!.Category == VoucherCategory.CreditNote ? -il.Quantity : il.Quantity),
+                SignedValue = (v.VoucherType!.Category == VoucherCategory.CreditNote
+                    ? -(il.Amount > 0 ? il.Amount : il.Quantity * il.Rate)
+                    :    (il.Amount > 0 ? il.Amount : il.Quantity * il.Rate))
+            }))
+            .ToListAsync(cancellationToken));
 
-        var stockItems = await _db.StockItems.AsNoTracking()
+        // Group narrowing runs in memory after the voucher lines are loaded, so every
+        // sale-category line in the period is fetched even when a group is chosen. An empty set
+        // means no item qualified and yields an empty report.
+        if (targetItemIds is not null)
+            movedItems = movedItems.Where(m => targetItemIds.Contains(m.StockItemId)).ToList();
+
+        // Net per item: credits cancel the sold position, so the ranking reflects the quantity actually sold.
+        var ranked = movedItems
+            .GroupBy(x => x.StockItemId)
+            .Select(g => new { StockItemId = g.Key, QuantitySold = g.Sum(x => x.SignedQty), SalesValue = g.Sum(x => x.SignedValue) })
+            .Where(x => x.QuantitySold > 0)
+            .OrderByDescending(x => x.QuantitySold)
+            .ToList();
+
+        // Only ranked items are looked up, so the dictionary holds at most one entry per report
+        // line.
+        var itemIds = ranked.Select(r => r.StockItemId).ToList();
+
+        var items = await _db.StockItems.AsNoTracking()
             .Include(s => s.Unit)
             .Include(s => s.ItemGroup)
-            .Where(s => s.CompanyId == request.CompanyId)
+            .Where(s => itemIds.Contains(s.Id))
             .ToDictionaryAsync(s => s.Id, cancellationToken);
 
         var lines = new List<HighMovingItemLineDto>();
-        foreach (var (itemId, fifo) in fifoByItem)
+        var rank = 0;
+        // Rank follows the descending quantity order. Ties get consecutive ranks in whatever order
+        // the sort left them.
+        foreach (var r in ranked)
         {
-            // Items the costing returns outside the group scope are dropped here as well.
-            if (targetItemIds is not null && !targetItemIds.Contains(itemId)) continue;
-
-            var inPeriod = fifo.CogsEvents
-                .Where(e => e.VoucherDate >= from && e.VoucherDate <= to)
-                .ToList();
-            // Items with no sales in the period are left out entirely rather than listed with zero
-            // quantity.
-            if (inPeriod.Count == 0) continue;
-
-            // When the item record is absent, the line keeps a placeholder name and null unit and
-            // group.
-            stockItems.TryGetValue(itemId, out var s);
-            decimal qty   = inPeriod.Sum(e => e.Quantity);
-            decimal sales = inPeriod.Sum(e => e.SalesValue);
-            decimal cogs  = inPeriod.Sum(e => e.Cogs);
+            rank++;
+            // A missing item still gets a line, with placeholder name and null unit and group, so
+            // rank and totals stay complete.
+            items.TryGetValue(r.StockItemId, out var item);
 
             lines.Add(new HighMovingItemLineDto(
-                itemId,
-                s?.Name ?? "(unknown item)",
-                s?.Unit?.Symbol,
-                s?.ItemGroup?.Name,
-                qty, sales, cogs,
-                sales - cogs,   // Gross Profit per item
-                0));
+                r.StockItemId,
+                item?.Name ?? "(unknown item)",
+                item?.Unit?.Symbol,
+                item?.ItemGroup?.Name,
+                r.QuantitySold,
+                decimal.Round(r.SalesValue, 2, MidpointRounding.AwayFromZero),
+                rank));
         }
 
-        // Rank by Qty sold, highest first.
-        lines = lines
-            .OrderByDescending(l => l.Qty)
-            .Select((l, i) => l with { Rank = i + 1 })
-            .ToList();
-
-        // Totals are summed over ranked lines only, so they match exactly what the report lists.
-        return new HighMovingItemsDto(
-            from, to, lines,
-            lines.Sum(l => l.Qty), lines.Sum(l => l.SalesValue),
-            lines.Sum(l => l.Cogs), lines.Sum(l => l.GrossProfit));
+        // Totals are summed from the line DTOs, so the value total adds already-rounded line
+        // values. For example, 1.005 and 1.005 round to 1.01 each and total 2.02.
+        return new HighMovingItemsDto(fromDate, toDate, lines,
+            TotalQuantitySold: lines.Sum(l => l.QuantitySold),
+            TotalSalesValue:   lines.Sum(l => l.SalesValue));
     }
 }

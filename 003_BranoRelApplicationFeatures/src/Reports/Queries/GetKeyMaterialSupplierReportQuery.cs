@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Inventory;
-using BranoRel.Domain.Entities.Vouchers;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 

@@ -48,7 +48,7 @@ public class GetKeyMaterialSupplierReportQueryHandler
         var currentFyStart = FinancialYearHelper.GetCurrentFinancialYearStart(
             await _db.Vouchers.AsNoTracking()
                 .Where(v => v.CompanyId == request.CompanyId
-                         && v.Status == Domain.Enums.VoucherStatus.Confirmed
+                         && v.Status == Domain.Enums.VoucherStatus.Posted
                          && v.VoucherType != null
                          && v.VoucherType.Category == Domain.Enums.VoucherCategory.Purchase)
                 .MaxAsync(v => (DateOnly?)v.VoucherDate, cancellationToken)

@@ -111,9 +111,8 @@ public class GetLedgerStatementQueryHandler : IRequestHandler<GetLedgerStatement
         if (request.IncludeGrossProfit)
         {
             var salesVoucherIds = creditRows
-                .Where(l => l.Category is VoucherCategory.Invoice
-                              or VoucherCategory.DeliveryChallanOut
-                              or VoucherCategory.DeliveryChallanIn)
+                .Where(l => l.Category is VoucherCategory.Sales
+                              or VoucherCategory.DeliveryNote)
                 .Select(l => l.Id)
                 .ToHashSet();
 

@@ -52,7 +52,7 @@ public class GetLoanDetailsReportQueryHandler : IRequestHandler<GetLoanDetailsRe
                     g.Name.Equals("Loans (Liability)", StringComparison.OrdinalIgnoreCase) ||
                     g.Name.Equals("Loans Liability", StringComparison.OrdinalIgnoreCase) ||
                     g.Name.Equals("Loans", StringComparison.OrdinalIgnoreCase)
-                    || (g.Nature == Domain.Enums.GroupNature.Liability && g.Name.Contains("Loan", StringComparison.OrdinalIgnoreCase))
+                    || (g.Nature == Domain.Enums.GroupNature.Liabilities && g.Name.Contains("Loan", StringComparison.OrdinalIgnoreCase))
                 )
                 .ToList();
 

@@ -42,7 +42,7 @@ public class GetMarginExplainQueryHandler : IRequestHandler<GetMarginExplainQuer
         // date check has no lower bound, so production before `from` also counts.
         var used = await _db.Vouchers.AsNoTracking().AnyAsync(v => v.CompanyId == request.CompanyId
             && v.Status == VoucherStatus.Posted && v.VoucherDate <= to
-            && v.VoucherType!.Category == VoucherCategory.Production
+            && v.VoucherType!.Category == VoucherCategory.ManufacturingJournal
             && v.ItemLines.Any(il => il.IsInward && il.StockItemId == item.Id), cancellationToken);
         // The costing run starts from the beginning of history up to `to`, not from `from`,
         // because costs for sales in the range depend on earlier purchases and production. Sales

@@ -140,11 +140,11 @@ public class GetMonthwiseBusinessTrendQueryHandler : IRequestHandler<GetMonthwis
 
     private static bool IsSales(VoucherCategory category, string name)
     {
-        if (category == VoucherCategory.Sales || category == VoucherCategory.POS) return true;
+        if (category == VoucherCategory.Sales || category == VoucherCategory.PosInvoice) return true;
         // Order and debit-note categories are excluded before the name check, so their names can't
         // make them count as sales.
         if (category is VoucherCategory.Purchase or VoucherCategory.DebitNote or VoucherCategory.CreditNote
-            or VoucherCategory.SalesOrder or VoucherCategory.PurchaseOrder or VoucherCategory.GRN) return false;
+            or VoucherCategory.SalesOrder or VoucherCategory.PurchaseOrder or VoucherCategory.ReceiptNote) return false;
         // For other categories the decision rests on the type name. "sale" already covers "sales",
         // and "pos" also matches any word that contains it.
         var n = name.ToLowerInvariant();
@@ -165,7 +165,7 @@ public class GetMonthwiseBusinessTrendQueryHandler : IRequestHandler<GetMonthwis
     private static bool IsPurchase(VoucherCategory category, string name)
     {
         // A GRN counts as a purchase here, so goods-receipt vouchers add to purchase totals.
-        if (category == VoucherCategory.Purchase || category == VoucherCategory.GRN) return true;
+        if (category == VoucherCategory.Purchase || category == VoucherCategory.ReceiptNote) return true;
         if (category is VoucherCategory.Sales or VoucherCategory.DebitNote or VoucherCategory.CreditNote
             or VoucherCategory.SalesOrder or VoucherCategory.PurchaseOrder) return false;
         var n = name.ToLowerInvariant();

@@ -164,10 +164,10 @@ public class GetMovementAnalysisQueryHandler
             // rather than party-oriented.
             var category = v.VoucherType?.Category ?? VoucherCategory.Journal;
             var typeName = v.VoucherType?.Name ?? category.ToString();
-            bool partyOriented = category is VoucherCategory.Sales or VoucherCategory.PurchaseRegister
-                                               or VoucherCategory.SalesReturn
-                                               or VoucherCategory.PurchaseReturn
-                                               or VoucherCategory.CounterSales;
+            bool partyOriented = category is VoucherCategory.Sales or VoucherCategory.Purchase
+                                               or VoucherCategory.CreditNote
+                                               or VoucherCategory.DebitNote
+                                               or VoucherCategory.PosInvoice;
 
             Guid? partyLedgerId = null;
             string partyName;
@@ -183,7 +183,7 @@ public class GetMovementAnalysisQueryHandler
                 // by the recorded party even when its name came from another line.
                 partyLedgerId = v.PartyLedgerId ?? party?.LedgerId;
                 partyName = party?.Ledger?.Name
-                            ?? (category == VoucherCategory.CounterSales ? "Counter sales" : "(No party)");
+                            ?? (category == VoucherCategory.PosInvoice ? "Counter sales" : "(No party)");
             }
             else
             {
@@ -205,7 +205,7 @@ public class GetMovementAnalysisQueryHandler
                 // Returns carry a negative gross so they reduce a party's gross rate instead of
                 // inflating it. This applies even though they still count as inward or outward
                 // quantity.
-                var signed = (category is VoucherCategory.SalesReturn or VoucherCategory.PurchaseReturn ? -1m : 1m)
+                var signed = (category is VoucherCategory.CreditNote or VoucherCategory.DebitNote ? -1m : 1m)
                              * il.Quantity * il.Rate;
 
                 if (inwardQty != 0 || inwardValue != 0)

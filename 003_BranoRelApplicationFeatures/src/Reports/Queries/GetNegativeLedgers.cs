@@ -42,13 +42,13 @@ public class GetNegativeLedgersQueryHandler
         // Liability/Income  expect Credit → flag Debit-balanced.
         var flagged = bsBalances
             .Where(b => b.Net != 0)
-            .Where(b => ((b.Nature == GroupNature.Asset || b.Nature == GroupNature.Expense) && b.ClosingBalanceType == BalanceType.Credit)
-                     || ((b.Nature == GroupNature.Liability || b.Nature == GroupNature.Income) && b.ClosingBalanceType == BalanceType.Debit))
+            .Where(b => ((b.Nature == GroupNature.Assets || b.Nature == GroupNature.Expenses) && b.ClosingBalanceType == BalanceType.Credit)
+                     || ((b.Nature == GroupNature.Liabilities || b.Nature == GroupNature.Income) && b.ClosingBalanceType == BalanceType.Debit))
             .Select(b =>
             {
                 // Only two expected sides exist: Asset and Expense expect Debit, every other
                 // nature is treated as expecting Credit.
-                var expectedSide = b.Nature == GroupNature.Asset || b.Nature == GroupNature.Expense ? BalanceType.Debit : BalanceType.Credit;
+                var expectedSide = b.Nature == GroupNature.Assets || b.Nature == GroupNature.Expenses ? BalanceType.Debit : BalanceType.Credit;
                 return new NegativeLedgerLineDto(
                     b.LedgerId, b.LedgerName, b.GroupName, b.Nature,
                     expectedSide, b.ClosingBalanceType, b.ClosingBalance);

@@ -73,11 +73,11 @@ public class GetNonMovingItemsQueryHandler
             var onHand = fifo.RemainingLayers.Sum(l => l.Quantity);
             if (onHand <= 0) continue;
 
-            var allCogs = fifo.CogsEvents.Where(e => e.Category == VoucherCategory.StockOut || e.Category == VoucherCategory.DeliveryNote).ToList();
+            var allCogs = fifo.CogsEvents.Where(e => e.Category == VoucherCategory.Sales || e.Category == VoucherCategory.DeliveryNote).ToList();
             var sold = allCogs.Where(e => e.VoucherDate >= fromDate && e.VoucherDate <= toDate).Sum(e => e.Quantity);
             // StockIn COGS events count as returns and are negated. For example, sold 5 and
             // returned 5 nets to 0, so the item still counts as non-moving.
-            var returned = fifo.CogsEvents.Where(e => e.Category == VoucherCategory.StockIn && e.VoucherDate >= fromDate && e.VoucherDate <= toDate).Sum(e => -e.Quantity);
+            var returned = fifo.CogsEvents.Where(e => e.Category == VoucherCategory.CreditNote && e.VoucherDate >= fromDate && e.VoucherDate <= toDate).Sum(e => -e.Quantity);
             var netSold = sold - returned;
 
             if (netSold > 0) continue; // Skip item if sold in date range (moving)

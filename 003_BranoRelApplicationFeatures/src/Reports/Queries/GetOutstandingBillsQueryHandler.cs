@@ -119,8 +119,6 @@ public class GetOutstandingBillsQueryHandler : IRequestHandler<GetOutstandingBil
             .Where(x => x.v.CompanyId == request.CompanyId
                         && x.v.Status == VoucherStatus.Posted
                         && x.v.VoucherDate <= asOfDate
-                        && x.v.VoucherType.Category != VoucherCategory.ItemInvoice
-                        && x.v.VoucherType.Category != VoucherCategory.OrderInvoice
                         && partyIds.Contains(x.line.LedgerId))
             .GroupBy(x => x.line.LedgerId, x => x.line)
             .Select(g => new

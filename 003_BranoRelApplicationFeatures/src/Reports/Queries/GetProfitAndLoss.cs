@@ -118,7 +118,7 @@ public class GetProfitAndLossQueryHandler
             .ToList();
 
         var expenseLedgers = movements
-            .Where(m => m.Nature == BranoRel.Domain.Enums.GroupNature.Expense && m.Net != 0)
+            .Where(m => m.Nature == BranoRel.Domain.Enums.GroupNature.Expenses && m.Net != 0)
             .Select(m => new ProfitAndLossLineDto(m.LedgerId, m.LedgerName, m.AccountGroupId, m.Debit - m.Credit))
             .Where(l => l.Amount != 0)
             .ToList();
@@ -132,7 +132,7 @@ public class GetProfitAndLossQueryHandler
             .ToList();
 
         var directExpenses = movements
-            .Where(m => m.Nature == BranoRel.Domain.Enums.GroupNature.Expense && m.AffectsGrossProfit)
+            .Where(m => m.Nature == BranoRel.Domain.Enums.GroupNature.Expenses && m.AffectsGrossProfit)
             .Select(m => new ProfitAndLossLineDto(m.LedgerId, m.LedgerName, m.AccountGroupId, m.Debit - m.Credit))
             .Where(l => l.Amount != 0)
             .ToList();

@@ -82,7 +82,7 @@ public class GetProfitFundMovementQueryHandler
             .Where(l => l.CompanyId == companyId
                         && l.OpeningBalance != 0
                         && l.AccountGroup != null
-                        && (l.AccountGroup.Nature == GroupNature.Income || l.AccountGroup.Nature == GroupNature.Expense))
+                        && (l.AccountGroup.Nature == GroupNature.Income || l.AccountGroup.Nature == GroupNature.Expenses))
             .Select(l => new
             {
                 l.OpeningBalance,

@@ -30,8 +30,8 @@ public class GetSalesStudyQueryHandler : IRequestHandler<GetSalesStudyQuery, Sal
                 v.VoucherDate <= request.ToDate &&
                 v.VoucherType != null &&
                 (v.VoucherType.Category == VoucherCategory.Sales
-                 || v.VoucherType.Category == VoucherCategory.Retail
-                 || v.VoucherType.Category == VoucherCategory.Credit))
+                 || v.VoucherType.Category == VoucherCategory.PosInvoice
+                 || v.VoucherType.Category == VoucherCategory.CreditNote))
             .ToListAsync(cancellationToken);
 
         var ledgers = new Dictionary<Guid, LedgerAccumulator>();
@@ -44,7 +44,7 @@ public class GetSalesStudyQueryHandler : IRequestHandler<GetSalesStudyQuery, Sal
             // month has no column.
             if (!monthIndex.TryGetValue((v.VoucherDate.Year, v.VoucherDate.Month), out var mIdx)) continue;
             // Credit notes reduce sales, so their amount is negated before it reaches any total.
-            var sign = v.VoucherType!.Category == VoucherCategory.Credit ? -1m : 1m;
+            var sign = v.VoucherType!.Category == VoucherCategory.CreditNote ? -1m : 1m;
 
             // Each voucher is classified on its single largest line, so a multi-entry
             // voucher (e.g. Sales + GST) contributes its amount ONCE, not split per tax.

@@ -21,7 +21,7 @@ public class GetSalesmenPerformanceQueryHandler
     // the voucher Category. The sales amount is the Debits of all
     // non-CreditNote lines MINUS the Credits of CreditNote lines.
     private static readonly VoucherCategory[] SalesCategories =
-        { VoucherCategory.Sales, VoucherCategory.DirectSales };
+        { VoucherCategory.Sales, VoucherCategory.PosInvoice };
 
     public GetSalesmenPerformanceQueryHandler(IApplicationDbContext db) => _db = db;
 

@@ -85,7 +85,7 @@ public class GetStatisticsQueryHandler : IRequestHandler<GetStatisticsQuery, Sta
                 voucherTypeStats.Add(new VoucherTypeStatDto(
                     kvp.Key,
                     unknownType?.Name ?? "Other",
-                    unknownType?.Category ?? VoucherCategory.Other,
+                    unknownType?.Category ?? VoucherCategory.Journal,
                     kvp.Value
                 ));
             }

@@ -1,5 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Features.Masters.Products.StockItems.Commands.ImportStockItems;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Accounting;

@@ -204,7 +204,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
                 // Adjustments only show as a net change in quantity and value. Taking the
                 // difference across ApplyMovement lets a gain count as inward and a loss as
                 // outward. Example: balance 10 → 7 adds 3 to shortQ.
-                if (m.Category == VoucherCategory.Adjustment && m.VoucherDate >= fromDate)
+                if (m.Category == VoucherCategory.PhysicalStock && m.VoucherDate >= fromDate)
                 {
                     var dq = qty - qBefore;
                     var dv = value - vBefore;
@@ -214,10 +214,10 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
 
                 // Purchase returns go through IsInwardMovement but are kept out of the last-inward
                 // date. In the same way, sales returns are kept out of the last-outward date.
-                if (m.Category != VoucherCategory.PurchaseReturn
+                if (m.Category != VoucherCategory.DebitNote
                     && IsInwardMovement(m.Category, m.IsInward))
                     lastIn = m.VoucherDate;
-                if (m.Category != VoucherCategory.SalesReturn
+                if (m.Category != VoucherCategory.CreditNote
                     && IsOutwardMovement(m.Category, m.IsInward))
                     lastOut = m.VoucherDate;
             }
@@ -421,10 +421,10 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     public static decimal GetInwardQuantity(VoucherCategory category, bool isInward, decimal quantity) => category switch
     {
         VoucherCategory.Receipt => quantity,
-        VoucherCategory.PurchaseReturn => -quantity,
-        VoucherCategory.StockTransfer => isInward ? quantity : 0,
+        VoucherCategory.DebitNote => -quantity,
+        VoucherCategory.StockJournal => isInward ? quantity : 0,
         VoucherCategory.Shortage => isInward ? quantity : 0,
-        VoucherCategory.Transfer => isInward ? quantity : 0,
+        VoucherCategory.StockJournal => isInward ? quantity : 0,
         VoucherCategory.MergeSplit => isInward ? quantity : 0,
         _ => 0
     };
@@ -436,10 +436,10 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
         return category switch
         {
             VoucherCategory.Receipt => postedAmount,
-            VoucherCategory.PurchaseReturn => -postedAmount,
-            VoucherCategory.StockTransfer => isInward ? postedAmount : 0,
+            VoucherCategory.DebitNote => -postedAmount,
+            VoucherCategory.StockJournal => isInward ? postedAmount : 0,
             VoucherCategory.Shortage => isInward ? postedAmount : 0,
-            VoucherCategory.Transfer => isInward ? postedAmount : 0,
+            VoucherCategory.StockJournal => isInward ? postedAmount : 0,
             VoucherCategory.MergeSplit => isInward ? postedAmount : 0,
             _ => 0
         };
@@ -449,10 +449,10 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     {
         VoucherCategory.Sales => quantity,
         VoucherCategory.CreditNote => quantity,
-        VoucherCategory.SalesReturn => -quantity,
-        VoucherCategory.StockTransfer => !isInward ? quantity : 0,
+        VoucherCategory.CreditNote => -quantity,
+        VoucherCategory.StockJournal => !isInward ? quantity : 0,
         VoucherCategory.Shortage => !isInward ? quantity : 0,
-        VoucherCategory.Transfer => !isInward ? quantity : 0,
+        VoucherCategory.StockJournal => !isInward ? quantity : 0,
         VoucherCategory.MergeSplit => !isInward ? quantity : 0,
         _ => 0
     };
@@ -464,10 +464,10 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
         {
             VoucherCategory.Sales => postedAmount,
             VoucherCategory.CreditNote => postedAmount,
-            VoucherCategory.SalesReturn => -postedAmount,
-            VoucherCategory.StockTransfer => !isInward ? postedAmount : 0,
+            VoucherCategory.CreditNote => -postedAmount,
+            VoucherCategory.StockJournal => !isInward ? postedAmount : 0,
             VoucherCategory.Shortage => !isInward ? postedAmount : 0,
-            VoucherCategory.Transfer => !isInward ? postedAmount : 0,
+            VoucherCategory.StockJournal => !isInward ? postedAmount : 0,
             VoucherCategory.MergeSplit => !isInward ? postedAmount : 0,
             _ => 0
         };
@@ -476,10 +476,10 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     public static bool IsInwardMovement(VoucherCategory category, bool isInward) => category switch
     {
         VoucherCategory.Receipt => true,
-        VoucherCategory.PurchaseReturn => true,
-        VoucherCategory.StockTransfer => isInward,
+        VoucherCategory.DebitNote => true,
+        VoucherCategory.StockJournal => isInward,
         VoucherCategory.Shortage => isInward,
-        VoucherCategory.Transfer => isInward,
+        VoucherCategory.StockJournal => isInward,
         VoucherCategory.MergeSplit => isInward,
         _ => false
     };
@@ -488,10 +488,10 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     {
         VoucherCategory.Sales => true,
         VoucherCategory.CreditNote => true,
-        VoucherCategory.SalesReturn => true,
-        VoucherCategory.StockTransfer => !isInward,
+        VoucherCategory.CreditNote => true,
+        VoucherCategory.StockJournal => !isInward,
         VoucherCategory.Shortage => !isInward,
-        VoucherCategory.Transfer => !isInward,
+        VoucherCategory.StockJournal => !isInward,
         VoucherCategory.MergeSplit => !isInward,
         _ => false
     };

@@ -17,7 +17,7 @@ public class GetTopCustomerListQueryHandler
 
     private static readonly VoucherCategory[] SalesCategories =
     {
-        VoucherCategory.Sales, VoucherCategory.CreditNote, VoucherCategory.SalesExport
+        VoucherCategory.Sales, VoucherCategory.CreditNote, VoucherCategory.PosInvoice
     };
 
     public GetTopCustomerListQueryHandler(IApplicationDbContext db) => _db = db;

@@ -175,9 +175,9 @@ public class GetTopCustomersMonthAndYearQueryHandler
             {
                 // Debit lines on non-return vouchers count as sales. Credit lines of the
                 // SalesReturn category are subtracted from them, and other lines add nothing.
-                decimal debit = g.Where(x => x.Category != VoucherCategory.SalesReturn && x.Side == BalanceType.Debit)
+                decimal debit = g.Where(x => x.Category != VoucherCategory.CreditNote && x.Side == BalanceType.Debit)
                                  .Sum(x => x.Amount);
-                decimal credit = g.Where(x => x.Category == VoucherCategory.SalesReturn && x.Side == BalanceType.Credit)
+                decimal credit = g.Where(x => x.Category == VoucherCategory.CreditNote && x.Side == BalanceType.Credit)
                                   .Sum(x => x.Amount);
                 decimal netAmount = debit - credit;
 

@@ -216,7 +216,7 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
     private static readonly VoucherCategory[] SalesCategories =
     {
         VoucherCategory.Sales,
-        VoucherCategory.DeliveryChallan,
+        VoucherCategory.DeliveryNote,
     };
 
     private record LineDto(Guid LedgerId, BalanceType Side, decimal Amount, Guid VoucherId, VoucherCategory Category);

@@ -107,7 +107,7 @@ public class GetTopGpCustomersQueryHandler
                 voucher => voucher.Id,
                 (line, voucher) => new { line, voucher })
             .Where(x => x.voucher.CompanyId == request.CompanyId
-                && x.voucher.Status == BranoRel.Domain.Enums.VoucherStatus.Submitted
+                && x.voucher.Status == BranoRel.Domain.Enums.VoucherStatus.Posted
                 && x.voucher.VoucherDate >= fromDate
                 && x.voucher.VoucherDate <= toDate
                 && debtorIds.Contains(x.line.LedgerId)
@@ -115,7 +115,7 @@ public class GetTopGpCustomersQueryHandler
                 && (
                     // Sales Invoice / Sales Return — customer line on the debit side
                     ((x.voucher.VoucherType.Category == BranoRel.Domain.Enums.VoucherCategory.Sales
-                      || x.voucher.VoucherType.Category == BranoRel.Domain.Enums.VoucherCategory.SalesReturn)
+                      || x.voucher.VoucherType.Category == BranoRel.Domain.Enums.VoucherCategory.CreditNote)
                      && x.line.Side == BranoRel.Domain.Enums.DebitCredit.Debit)
                     // Credit Note — customer line on the credit side
                     || (x.voucher.VoucherType.Category == BranoRel.Domain.Enums.VoucherCategory.CreditNote
@@ -152,7 +152,7 @@ public class GetTopGpCustomersQueryHandler
             foreach (var ev in item.CogsEvents)
             {
                 if (ev.Category != BranoRel.Domain.Enums.VoucherCategory.Sales
-                    && ev.Category != BranoRel.Domain.Enums.VoucherCategory.SalesReturn
+                    && ev.Category != BranoRel.Domain.Enums.VoucherCategory.CreditNote
                     && ev.Category != BranoRel.Domain.Enums.VoucherCategory.CreditNote)
                     continue;
                 // The snapshot covers history up to toDate, so events before fromDate must be

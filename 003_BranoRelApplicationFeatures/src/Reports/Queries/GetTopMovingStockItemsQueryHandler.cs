@@ -102,9 +102,8 @@ public class GetTopMovingStockItemsQueryHandler
                         && v.Status == VoucherStatus.Posted
                         && v.VoucherDate >= fromDate && v.VoucherDate <= toDate
                         && v.VoucherType != null
-                        && (v.VoucherType.Category == (byte)VoucherCategory.Sales
-                            || v.VoucherType.Category == (byte)VoucherCategory.Retailing
-                            || v.VoucherType.Category == (byte)VoucherCategory.Billing));
+                        && (v.VoucherType.Category == VoucherCategory.Sales
+                            || v.VoucherType.Category == VoucherCategory.PosInvoice));
 
         // Per-line signed deltas: Sales voucher lines are negated, the other categories count as stored.
         var movement = await sourceVouchers

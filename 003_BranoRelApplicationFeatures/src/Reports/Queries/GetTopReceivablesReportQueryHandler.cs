@@ -110,7 +110,7 @@ public class GetTopReceivablesReportQueryHandler
                         && x.v.Status == VoucherStatus.Posted
                         && x.v.VoucherDate <= today
                         && x.v.VoucherType.Category != VoucherCategory.Purchase
-                        && x.v.VoucherType.Category != VoucherCategory.PurchaseReturn
+                        && x.v.VoucherType.Category != VoucherCategory.DebitNote
                         && debtorLedgerIds.Contains(x.vl.LedgerId))
             .GroupBy(x => x.vl.LedgerId, x => x.vl)
             .Select(g => new

@@ -5,29 +5,6 @@ using MediatR;
 
 namespace BranoRel.Application.Features.Reports.Queries;
 
-/// <summary>One sale line of a stock item, valued under the chosen costing method.</summary>
-public record MarginExplainSaleDto(
-    Guid SaleDocumentId,
-    Guid SaleLineId,
-    DateOnly Date,
-    string DocumentNo,
-    Guid? LocationId,
-    string LocationName,
-    decimal Quantity,
-    decimal SalesValue,
-    decimal Cost,
-    decimal GrossProfit,
-    bool CostedFromPeriod,
-    string UnitSymbol);
-
-/// <summary>Sales and cost of an item booked under one costing method.</summary>
-public record MarginMethodTotalDto(
-    MarginCostingMethod Method,
-    string MethodName,
-    decimal SalesValue,
-    decimal Cost,
-    decimal GrossProfit);
-
 /// <summary>
 /// Full workings behind one item's margin: every sale row
 /// with its cost and GP under the chosen method, the by-method totals and the item's

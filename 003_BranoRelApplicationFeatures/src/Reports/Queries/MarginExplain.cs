@@ -1,8 +1,6 @@
 namespace BranoRel.Application.Features.Reports.Queries;
 
-using BranoRel.Domain.Entidades;
 using BranoRel.Domain.Enums;
-using BranoRel.Shared;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;

@@ -14,7 +14,7 @@ public static class MarginCostingInfo
     public static string Name(MarginCostingMethod method) => method switch
     {
         MarginCostingMethod.WeightedAverage => "Weighted average",
-        MarginCostingMethod.LastPurchaseCost => "Last purchase cost",
+        MarginCostingMethod.LastPurchase => "Last purchase cost",
         MarginCostingMethod.ItemMasterRate => "Item master purchase rate",
         _ => "FIFO (first in, first out)"
     };
@@ -23,7 +23,7 @@ public static class MarginCostingInfo
     public static string Description(MarginCostingMethod method) => method switch
     {
         MarginCostingMethod.WeightedAverage => "Each sale is costed at the average cost of the stock on hand at that moment (recomputed after every purchase or production).",
-        MarginCostingMethod.LastPurchaseCost => "Each sale is costed at the rate of the latest purchase (or production) on or before the sale date.",
+        MarginCostingMethod.LastPurchase => "Each sale is costed at the rate of the latest purchase (or production) on or before the sale date.",
         MarginCostingMethod.ItemMasterRate => "Each sale is costed at the purchase rate typed in the stock item master - a planning figure, not what the stock really cost. Items with no master purchase rate use FIFO.",
         _ => "Each sale uses up the oldest stock first, at what that stock really cost on its purchase invoice, manufacturing journal or opening balance. Recommended (AS-2 / Ind AS 2)."
     };
@@ -31,14 +31,14 @@ public static class MarginCostingInfo
     /// <summary>Readable name of a manufactured-item cost basis.</summary>
     public static string Name(ProductionCostBasis basis) => basis switch
     {
-        ProductionCostBasis.StampedRate => "Rate saved on the manufacturing journal",
+        ProductionCostBasis.JournalRate => "Rate saved on the manufacturing journal",
         _ => "Actual cost of the materials used"
     };
 
     /// <summary>Readable description of a manufactured-item cost basis.</summary>
     public static string Description(ProductionCostBasis basis) => basis switch
     {
-        ProductionCostBasis.StampedRate => "A manufactured item costs what the manufacturing journal saved for it. The journal prices raw materials at the rate shown when it was entered (usually the item master purchase rate).",
+        ProductionCostBasis.JournalRate => "A manufactured item costs what the manufacturing journal saved for it. The journal prices raw materials at the rate shown when it was entered (usually the item master purchase rate).",
         _ => "A manufactured item costs what its raw materials really cost (taken from their purchases with the method above) plus the overheads and by-product adjustments entered on the manufacturing journal."
     };
 
@@ -50,7 +50,7 @@ public static class MarginCostingInfo
         // A null setting means the company default, which resolves to FIFO for the cost method and
         // to actual production cost for manufactured items.
         var activeMethod = method ?? MarginCostingMethod.Fifo;
-        var activeBasis = production ?? ProductionCostBasis.ActualProduction;
+        var activeBasis = production ?? ProductionCostBasis.ActualMaterialCost;
 
         // The last sentence depends on the active method: only ItemMasterRate says master purchase
         // rates are the cost; every other method says they serve only as a fallback.

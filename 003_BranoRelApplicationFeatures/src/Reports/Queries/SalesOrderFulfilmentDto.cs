@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BranoRel.Domain.Enums.Reporting;
 using MediatR;
 using BranoRel.Application.Common.Interfaces;
 

@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.BranchSync.Services;
-using BranoRel.Application.Features.Customers.Dtos;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Enums;

@@ -96,7 +96,7 @@ public class GetSalesTaxRegisterQueryHandler : IRequestHandler<GetSalesTaxRegist
         var billQuery = scope.Apply(_db.Vouchers)
             .AsNoTracking()
             .Where(v => v.CompanyId == request.CompanyId
-                     && v.Status == VoucherStatus.Confirmed
+                     && v.Status == VoucherStatus.Posted
                      && v.VoucherDate >= request.FromDate && v.VoucherDate <= request.ToDate
                      && v.VoucherType != null
                      && (v.VoucherType.Category == VoucherCategory.Sales

@@ -1,3 +1,5 @@
+using BranoRel.Application.Features.Roles.Security;
+
 namespace BranoRel.Application.Features.Roles.Common;
 
 public static class SecurityFacilitiesCatalog

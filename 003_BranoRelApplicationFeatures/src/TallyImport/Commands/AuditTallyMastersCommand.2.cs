@@ -1,21 +1,10 @@
 using BranoRel.Application.Features.TallyImport.Dtos;
-using BranoRel.Application.Features.TallyImport.Services;
-using BranoRel.Application.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.Inventory;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.TallyImport.Commands;
-
-// ───────────────────────── Command ─────────────────────────
-
-/// <summary>
-/// Read-only comparison of the ledgers / groups / stock-items in a Tally export against what exists in
-/// ElraTro. Matches by trimmed name (<see cref="StringComparison.OrdinalIgnoreCase"/>).
-/// Name-only — no parent check. Never writes.
-/// </summary>
-public record AuditTallyMastersCommand(IReadOnlyList<TallyLedgerXmlRequest> LedgerExportXmlFiles) : IRequest<TallyMastersAuditDto>;
 
 // ───────────────────────── Handler ─────────────────────────
 

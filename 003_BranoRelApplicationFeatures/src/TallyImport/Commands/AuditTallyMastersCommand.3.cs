@@ -1,4 +1,3 @@
-using BranoRel.Application.Common.Data;
 using BranoRel.Application.Features.TallyImport.Dtos;
 using BranoRel.Domain.Enums;
 using BranoRel.Shared.Exceptions;
@@ -7,14 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
 namespace BranoRel.Application.Features.TallyImport.Commands;
-
-/// <summary>
-/// Compares the Tally Masters export (chart of accounts + inventory master) with the live
-/// books and reports what the books hold that the file does not. With <c>Apply</c> set, the
-/// unmatched masters that nothing still uses are removed. When <c>LedgerOnly</c> is not given,
-/// the company's ledger-only setting decides whether inventory masters take part.
-/// </summary>
-public record AuditTallyMastersCommand(Guid CompanyId, string FilePath, bool Apply = false, bool? LedgerOnly = null) : IRequest<TallyMastersAuditDto>;
 
 /// <summary>
 /// Parses the file once, classifies every unmatched master as removable or in use, optionally

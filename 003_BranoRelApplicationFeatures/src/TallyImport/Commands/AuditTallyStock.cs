@@ -2,7 +2,6 @@ using FluentValidation;
 using MediatR;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.TallyImport.Dtos;
-using BranoRel.Domain.Entities.TallyEntities;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.TallyImport.Commands;

@@ -2,7 +2,6 @@ using BranoRel.Application.Features.AccountGroups.Commands;
 using BranoRel.Application.Features.Inventory.Commands;
 using BranoRel.Application.Features.Ledgers.Commands;
 using BranoRel.Application.Features.TallyImport.Dtos;
-using BranoRel.Application.Features.Units.Commands;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
 using BranoRel.Shared.Exceptions;
@@ -12,24 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
 namespace BranoRel.Application.Features.TallyImport.Commands;
-
-/// <summary>
-/// Creates account groups, ledgers, units and stock items from a parsed Tally master export —
-/// idempotently: anything whose name already exists in this company is left untouched, so the
-/// import can be run more than once (e.g. to sync a newer Tally export) without ever duplicating
-/// or overwriting. See <see cref="ParseTallyMastersXmlCommand"/> for how (and how much) ERP data
-/// lives inside the exported XML.
-/// </summary>
-public record ImportTallyMastersCommand(
-    Guid CompanyId,
-    Guid? FinancialYearId,
-    IReadOnlyList<ParsedTallyGroup> Groups,
-    IReadOnlyList<ParsedTallyLedger> Ledgers,
-    IReadOnlyList<ParsedTallyUnit> Units,
-    IReadOnlyList<ParsedTallyStockItem> StockItems,
-    // Tally's own per-godown rows for StockItems above, keyed by item name. Optional
-    // — omit/empty to behave exactly as before.
-    IReadOnlyList<ParsedTallyStockItemGodownValue>? StockItemGodownValues = null) : IRequest<TallyMastersImportResultDto>;
 
 public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTallyMastersCommand, TallyMastersImportResultDto>
 {
@@ -91,131 +72,6 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
         _db = db;
         _sender = sender;
         _logger = logger;
-    }
-
-    public async Task<TallyMastersImportResultDto> Handle(ImportTallyMastersCommand request, CancellationToken ct)
-    {
-        var groupResult = new TallyMasterImportPartDto();
-        var ledgerResult = new TallyMasterImportPartDto();
-        var unitResult = new TallyMasterImportPartDto();
-        var stockItemResult = new TallyMasterImportPartDto();
-
-        // 1) Account groups first (ledgers/stock items are classified through their group's
-        //    Nature/NormalBalance/AffectsGrossProfit).
-        _deletedInErp = await LoadDeletedInErpNamesAsync(request.CompanyId, ct);
-        // Names are compared ignoring case throughout, so "Sundry debtors" and "Sundry Debtors"
-        // count as the same group.
-        var existingGroups = await _db.AccountGroups.Where(g => g.CompanyId == request.CompanyId)
-            .Select(g => new { g.Id, g.Name }).ToDictionaryAsync(g => g.Name, g => g.Id, StringComparer.OrdinalIgnoreCase, ct);
-        // Rows hidden by the query filters are read too, so groupInfoById also covers groups that
-        // existingGroups leaves out.
-        var groupInfo = await _db.AccountGroups.IgnoreQueryFilters() // translators can't use query filters
-            .Where(g => g.CompanyId == request.CompanyId)
-            .Select(g => new { g.Id, g.Name, g.Nature, g.NormalBalance, g.AffectsGrossProfit, g.ParentGroupId })
-            .ToListAsync(ct);
-        // Also self-heal wrong *seed-baked* parent→child assignments before the normal
-        // CreateGroupAsync pass below (never clobbers an already-matching group).
-        var healedNames = await HealSeedGroupHierarchyAsync(existingGroups, ct);
-        var groupInfoById = groupInfo.ToDictionary(
-            gi => gi.Id, gi => new GroupInfo(gi.Nature, gi.NormalBalance, gi.AffectsGrossProfit));
-        var (gCreated, gSkipped, gHealed) = await ImportGroupsAsync(
-            request.CompanyId, request.Groups, existingGroups, groupInfoById, groupResult.Warnings, ct);
-        groupResult.Created = gCreated;
-        groupResult.Skipped += gSkipped;
-        // Reported separately from `Created` so the user can see at a glance that a
-        // re-import actually picked up corrections to already-existing groups, not just new ones.
-        groupResult.Healed = gHealed + healedNames.Count;
-        groupResult.HealedGroups = healedNames.Select(h => $"{h.child} → under {h.parent}").ToList();
-
-        // `groupInfoById.TryAdd` — never *replaces* a group already resolved above from the
-        // authoritative DB query, only fills in a newly-seen one.
-        foreach (var g in request.Groups)
-        {
-            if (string.IsNullOrWhiteSpace(g.Name)) continue;
-            // GuidOf returns Guid.Empty for a name that is not a seed group, so all such names
-            // share one Empty key. TryAdd keeps only the first of them, and none of them ever
-            // replaces a row loaded from the database.
-            groupInfoById.TryAdd(GuidOf(g.Name), new GroupInfo(InferGroupNature(g), DefaultBalance(g), false));
-        }
-
-        // Resolves a Tally GROUP name to this import's own classification; an unknown name is
-        // never an error here.
-        GroupInfo? FindGroupInfo(string groupName) =>
-            existingGroups.TryGetValue(groupName, out var id) && groupInfoById.TryGetValue(id, out var info) ? info : null;
-
-        // Resolves a group's full ancestor chain (including itself) from the parsed export.
-        IReadOnlyList<string> AncestorChain(string groupName)
-        {
-            var chain = new List<string>();
-            var current = request.Groups.FirstOrDefault(g => string.Equals(g.Name, groupName, StringComparison.OrdinalIgnoreCase));
-            // There is no visited set, so this loop depends on the parsed export having no parent
-            // cycle; a cycle in the export would never end the walk.
-            while (current is not null && !string.IsNullOrWhiteSpace(current.Name))
-            {
-                chain.Add(current.Name);
-                if (string.IsNullOrWhiteSpace(current.ParentName)) break;
-                current = request.Groups.FirstOrDefault(g => string.Equals(g.Name, current.ParentName, StringComparison.OrdinalIgnoreCase));
-            }
-            return chain;
-        }
-
-        // FirstOrDefault on a struct sequence yields default, so a non-seed name maps to
-        // Guid.Empty rather than throwing.
-        static Guid GuidOf(string name) => AccountGroup.MasterGroups.FirstOrDefault(d =>
-            string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase)).Id;
-
-        BalanceType DefaultBalance(ParsedTallyGroup g) => InferGroupNature(g) is GroupNature.Assets or GroupNature.Expenses
-            ? BalanceType.Debit : BalanceType.Credit;
-
-        // 2) Stock groups — a Tally *stock* group, distinct from the account groups above, used as
-        //    a stock item's own PARENT/CATEGORY — a flat categorisation, never a hierarchy,
-        //    exactly like ERP's existing `StockItem.CategoryId`. Imported into the
-        //    `StockCategories` table.
-        var existingCategories = await _db.StockCategories.Where(c => c.CompanyId == request.CompanyId)
-            .Select(c => new { c.Id, c.Name }).ToDictionaryAsync(c => c.Name, c => c.Id, StringComparer.OrdinalIgnoreCase, ct);
-        var (catCreated, catSkipped) = await ImportStockGroupsAsync(
-            request.CompanyId, request.StockItems, existingCategories, stockItemResult.Warnings, ct);
-        stockItemResult.Created += catCreated;
-        stockItemResult.Skipped += catSkipped;
-
-        // 3) Units.
-        var existingUnits = await _db.UnitsOfMeasure.Where(u => u.CompanyId == request.CompanyId)
-            .Select(u => new { u.Id, u.Symbol }).ToDictionaryAsync(u => u.Symbol, u => u.Id, StringComparer.OrdinalIgnoreCase, ct);
-        var importedUnitIds = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
-        // importedUnitIds is filled here and read again by the stock-item step, so units have to
-        // be imported before stock items.
-        var unitResults = await ImportUnitsAsync(request.CompanyId, request.Units, existingUnits, importedUnitIds, unitResult.Warnings, ct);
-
-        // 4) Ledgers.
-        var existingLedgers = await _db.Ledgers.Where(l => l.CompanyId == request.CompanyId)
-            .Select(l => new { l.Id, l.Name }).ToDictionaryAsync(l => l.Name, l => l.Id, StringComparer.OrdinalIgnoreCase, ct);
-        var ledgerResults = await ImportLedgersAsync(
-            request.CompanyId, request.FinancialYearId, request.Ledgers, existingLedgers, FindGroupInfo, AncestorChain,
-            ledgerResult.Warnings, ct);
-        ledgerResult.Created = ledgerResults.Created;
-        ledgerResult.Skipped += ledgerResults.Skipped;
-        ledgerResult.Conflicted = ledgerResults.Conflicted;
-
-        // 5) Stock items last — they reference units (by base unit symbol) and, optionally,
-        //    categories (i.e. Tally stock groups).
-        var existingItems = await _db.StockItems.IgnoreQueryFilters()
-            .Where(i => i.CompanyId == request.CompanyId)
-            .Select(i => new { i.Id, i.Name }).ToDictionaryAsync(i => i.Name, i => i.Id, StringComparer.OrdinalIgnoreCase, ct);
-        var (siCreated, siSkipped, siConflicted) = await ImportStockItemsAsync(
-            request.CompanyId, request.StockItems, existingItems, existingCategories, importedUnitIds,
-            stockItemResult.Warnings, ct);
-        stockItemResult.Created += siCreated;
-        stockItemResult.Skipped += siSkipped;
-        stockItemResult.Conflicted = siConflicted;
-
-        return new TallyMastersImportResultDto
-        {
-            Groups = groupResult,
-            Ledgers = ledgerResult,
-            Units = unitResult,
-            StockItems = stockItemResult,
-            DeletedInErpSkipped = _deletedInErpSkipped.AsReadOnly()
-        };
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using MediatR;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.AccountGroups.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.TallyImport.Common;
 using BranoRel.Application.Features.TallyImport.Dtos;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

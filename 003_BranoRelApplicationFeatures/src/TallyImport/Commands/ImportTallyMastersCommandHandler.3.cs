@@ -12,20 +12,6 @@ namespace BranoRel.Application.Features.TallyImport.Commands;
 public partial class ImportTallyMastersCommandHandler
     : IRequestHandler<ImportTallyMastersCommand, TallyMastersImportResultDto>
 {
-    /// <summary>
-    /// Well-known seeded groups and the group they nest under in Tally.
-    /// </summary>
-    private static readonly (string Name, string UnderName)[] KnownSeedNestingFixes =
-    {
-        ("Sundry Debtors",  "Current Assets"),
-        ("Cash-in-Hand",    "Current Assets"),
-        ("Bank Accounts",   "Current Assets"),
-        ("Stock-in-Hand",   "Current Assets"),
-        ("Sundry Creditors","Current Liabilities"),
-        ("Duties & Taxes",  "Current Liabilities"),
-        ("Provisions",      "Current Liabilities")
-    };
-
     // ── Single source of truth for "voucher type name → VoucherCategory" ─────
     // More specific keywords first so e.g. "Sales Order" matches before
     // "Sales" would catch it via CONTAINS.

@@ -134,7 +134,7 @@ public partial class ImportTallyMastersCommandHandler
 
         // Groups must be imported before ledgers. ImportLedgersAsync resolves parents through
         // groupsByName, which this call is given to work from.
-        var (groupsCreated, groupsUpdated, groupsSkippedSeeded) = await ImportGroupsAsync(
+        var (groupsCreated, groupsSkipped, groupsHealed) = await ImportGroupsAsync(
             request.CompanyId, parsed.Groups, groupsByName, groupSnapshot, warnings, ct);
 
         // ---- Units (must exist before stock items reference them) ----------------------
@@ -147,7 +147,7 @@ public partial class ImportTallyMastersCommandHandler
 
         // existingUnitNames is shared with ImportStockItemsAsync. Units created here must be
         // visible there for items to find their unit.
-        var (unitsCreated, unitsUpdated) = await ImportUnitsAsync(
+        var (unitsCreated, unitsSkipped) = await ImportUnitsAsync(
             request.CompanyId, parsed.Units, existingUnitNames, warnings, ct);
 
         // ---- Ledgers (now that groups exist) -------------------------------------------
@@ -166,7 +166,7 @@ public partial class ImportTallyMastersCommandHandler
             .GroupBy(l => l.Id)
             .ToDictionary(g => g.Key, g => g.First());
 
-        var (ledgersCreated, ledgersUpdated, ledgersSkippedSeeded, ledgersSkippedDependency) = await ImportLedgersAsync(
+        var (ledgersCreated, ledgersSkipped, ledgersHealed, ledgersUpdated) = await ImportLedgersAsync(
             request.CompanyId, parsed.Ledgers, groupsByName, existingLedgers, existingLedgerRows,
             warnings, ct);
 
@@ -180,7 +180,7 @@ public partial class ImportTallyMastersCommandHandler
 
         // The existing names passed here are later used by the stock item pass to resolve item
         // groups.
-        var (stockGroupsCreated, stockGroupsUpdated, stockGroupsSkippedSeeded) =
+        var (stockGroupsCreated, stockGroupsSkipped, stockGroupsHealed) =
             await ImportStockItemGroupsAsync(
                 request.CompanyId, parsed.StockGroups ?? [], existingStockItemGroupNames, warnings, ct);
 
@@ -200,7 +200,7 @@ public partial class ImportTallyMastersCommandHandler
             .GroupBy(s => s.Id)
             .ToDictionary(g => g.Key, g => g.First());
 
-        var (stockCreated, stockUpdated, stockSkippedSeeded, stockSkippedDependency, stockSkippedDupe) = await ImportStockItemsAsync(
+        var (stockCreated, stockSkipped, bomsCreated, stockUpdated, bomsUpdated) = await ImportStockItemsAsync(
             request.CompanyId, parsed.StockItems, existingUnitNames,
             existingStockItemGroupNames, existingStockItems, existingStockItemRows,
             warnings, ct);
@@ -214,7 +214,7 @@ public partial class ImportTallyMastersCommandHandler
 
         // Voucher types are keyed to the whole entity rather than an id, so the import can update
         // matched types directly.
-        var (voucherTypesCreated, voucherTypesUpdated) = await ImportVoucherTypesAsync(
+        var (voucherTypesCreated, voucherTypesSkipped) = await ImportVoucherTypesAsync(
             request.CompanyId, parsed.VoucherTypes ?? [], existingVoucherTypes, warnings, ct);
 
         // Reconcile-first has now done its work: adopted rows carry the new names,
@@ -229,25 +229,25 @@ public partial class ImportTallyMastersCommandHandler
         // instance field that the next run clears.
         return new TallyMastersImportResultDto(
             GroupsCreated: groupsCreated,
-            GroupsUpdated: groupsUpdated,
-            GroupsSkippedSeededStandard: groupsSkippedSeeded,
+            GroupsSkipped: groupsSkipped,
+            GroupsHealed: groupsHealed,
             UnitsCreated: unitsCreated,
-            UnitsUpdated: unitsUpdated,
+            UnitsSkipped: unitsSkipped,
             LedgersCreated: ledgersCreated,
+            LedgersSkipped: ledgersSkipped,
+            LedgersHealed: ledgersHealed,
             LedgersUpdated: ledgersUpdated,
-            LedgersSkippedSeededStandard: ledgersSkippedSeeded,
             StockItemGroupsCreated: stockGroupsCreated,
-            StockItemGroupsUpdated: stockGroupsUpdated,
-            StockItemGroupsSkippedSeededStandard: stockGroupsSkippedSeeded,
+            StockItemGroupsSkipped: stockGroupsSkipped,
+            StockItemGroupsHealed: stockGroupsHealed,
             StockItemsCreated: stockCreated,
+            StockItemsSkipped: stockSkipped,
             StockItemsUpdated: stockUpdated,
-            StockItemsSkippedSeededStandard: stockSkippedSeeded,
-            StockItemsSkippedDuplicateSku: stockSkippedDupe,
-            LedgersSkippedMissingDependency: ledgersSkippedDependency,
-            StockItemsSkippedMissingDependency: stockSkippedDependency,
+            BomsCreated: bomsCreated,
+            BomsUpdated: bomsUpdated,
             Warnings: warnings,
             VoucherTypesCreated: voucherTypesCreated,
-            VoucherTypesUpdated: voucherTypesUpdated,
+            VoucherTypesSkipped: voucherTypesSkipped,
             SkippedDeletedInErp: _deletedInErpSkipped.ToList(),
             RenamesApplied: renamesForAlias,
             GuidsImported: importDecisionCount,

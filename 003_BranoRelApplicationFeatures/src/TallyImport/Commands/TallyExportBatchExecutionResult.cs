@@ -1,6 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.TallyImport.Dtos;
-using BranoRel.Application.Features.Vouchers.Services;
 using FluentValidation;
 using MediatR;
 

@@ -20,19 +20,6 @@ public record TallyStockAuditDto(
     string Note,                            // why the comparison was/wasn't possible (import targets, or a summary reconstructed from live transactions)
     List<TallyStockMismatchDto> Items);
 
-/// <summary>
-/// Only one side may be null at a time; a row with both quantities and values present carries a
-/// mismatch status, and the two nullable pairs tell MissingInErp from MissingInTally.
-/// </summary>
-public record TallyStockMismatchDto(
-    string ItemName,
-    string Unit,
-    decimal? ErpQuantity,                   // null if missing from ERP (a "phantom" row in Tally itself)
-    decimal? ErpValue,
-    decimal? TallyQuantity,                 // null if missing from Tally
-    decimal? TallyValue,
-    string Status);                         // MissingInErp | MissingInTally | QuantityMismatch | ValueMismatch
-
 /// <summary>One Stock Summary upload's contents, for the manual-snapshot override picker.</summary>
 public record TallyStockSummaryImportedDataDto(
     DateOnly AsOfDate,

@@ -24,20 +24,6 @@ namespace BranoRel.Application.Features.TallyImport.Queries;
 //  chosen branches.
 // =====================================================================
 
-public record DownloadBranchTallyExportQuery(
-    Guid CompanyId,
-    /// <summary>"All" | "Masters" | "Vouchers" - what to include.</summary>
-    string? ExportType,
-    /// <summary>For voucher exports - restrict to these branches. Empty/null = all.</summary>
-    List<Guid>? BranchIds,
-    DateTimeOffset? FromDate,
-    DateTimeOffset? ToDate,
-    string? ExportMode,
-    /// <summary>One file per branch (zip) instead of a single combined file.</summary>
-    bool Separate,
-    bool WithoutInventory = false,
-    string? TallyCompanyName = null) : IRequest<TallyExportFileDto>;
-
 public sealed class DownloadBranchTallyExportQueryHandler
     : IRequestHandler<DownloadBranchTallyExportQuery, TallyExportFileDto>
 {

@@ -16,9 +16,6 @@ namespace BranoRel.Application.Features.TallyImport.Queries;
 //  of the newest user-posted voucher.
 // =====================================================================================
 
-public record GetTallyExportSummaryQuery(Guid CompanyId)
-    : IRequest<TallyExportSummaryDto>;
-
 public class GetTallyExportSummaryQueryHandler
     : IRequestHandler<GetTallyExportSummaryQuery, TallyExportSummaryDto>
 {

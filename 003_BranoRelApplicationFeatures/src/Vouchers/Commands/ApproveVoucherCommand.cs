@@ -25,7 +25,7 @@ public class ApproveVoucherCommandValidator : AbstractValidator<ApproveVoucherCo
 
 /// <summary>
 /// Approves ONE voucher. A voucher can only be approved while it is
-/// <see cref="VoucherStatus.Pending"/>; a row that has already moved on comes back as a
+/// <see cref="VoucherStatus.PendingApproval"/>; a row that has already moved on comes back as a
 /// <see cref="FluentValidation.ValidationException"/> so its message can be shown as is.
 /// </summary>
 public class ApproveVoucherCommandHandler : IRequestHandler<ApproveVoucherCommand>
@@ -72,7 +72,7 @@ public class ApproveVoucherCommandHandler : IRequestHandler<ApproveVoucherComman
 
                 // The status test runs after the ownership check, so a caller who may not change
                 // the voucher is refused before its status is reported.
-                if (voucher.Status != VoucherStatus.Pending)
+                if (voucher.Status != VoucherStatus.PendingApproval)
                     throw new FluentValidation.ValidationException($"Only vouchers pending approval can be approved (this voucher is {voucher.Status}).");
 
                 voucher.Approve();
@@ -86,7 +86,7 @@ public class ApproveVoucherCommandHandler : IRequestHandler<ApproveVoucherComman
                 await transaction.CommitAsync(cancellationToken);
 
                 // Loyalty accrual is best-effort and runs after the commit.
-                if (voucher.VoucherType?.Category is VoucherCategory.Sales or VoucherCategory.Retail or VoucherCategory.DebitNote)
+                if (voucher.VoucherType?.Category is VoucherCategory.Sales or VoucherCategory.PosInvoice or VoucherCategory.DebitNote)
                 {
                     try
                     {

@@ -10,4 +10,4 @@ public record CancelEInvoiceViaGspCommand(
     Guid CompanyId,
     Guid VoucherId,
     string CancelReasonCode,
-    string? Remarks) : IRequest, ICompanyScopedRequest;
+    string? Remarks) : IRequest<Unit>, ICompanyScopedRequest;

@@ -69,11 +69,11 @@ public class CancelVoucherCommandHandler : IRequestHandler<CancelVoucherCommand>
 
         // Redeemed points go back on the same unsaved context, so they commit together with the
         // cancellation.
-        if (category == VoucherCategory.Order)
+        if (category == VoucherCategory.SalesOrder)
             await SalesOrderCancellation.ReturnRedeemedPointsAsync(_db, voucher, cancellationToken);
 
         // Alert the ordering dealer (best-effort, same transaction).
-        if (category == VoucherCategory.Order && voucher.PartyLedgerId is { } dealerLedger)
+        if (category == VoucherCategory.SalesOrder && voucher.PartyLedgerId is { } dealerLedger)
         {
             // A failure building the dealer alert is logged and swallowed so the cancellation
             // still saves; cancellation requests are not swallowed.
@@ -94,7 +94,7 @@ public class CancelVoucherCommandHandler : IRequestHandler<CancelVoucherCommand>
         await _db.SaveChangesAsync(cancellationToken);
 
         // Recalculate reward points — SAMPLE, SALES and CN cancel (type 8/19/5).
-        if (category is VoucherCategory.Sample or VoucherCategory.Sales or VoucherCategory.CreditNote)
+        if (category is VoucherCategory.PosInvoice or VoucherCategory.Sales or VoucherCategory.CreditNote)
         {
             // Runs after the save so the recalculation sees the cancelled voucher; a failure here
             // is only logged and does not undo the committed cancellation.

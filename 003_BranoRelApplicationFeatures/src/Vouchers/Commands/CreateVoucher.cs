@@ -16,10 +16,10 @@ public record BillAllocationInput(
     BillRefType RefType,
     string BillReference,
     decimal Amount,
-    DateOnly? DueDate);
+    DateOnly? DueDate = null);
 
 /// <summary>
 /// BillAllocations defaults to null when a line has no bill-wise breakdown.
 /// </summary>
-public record VoucherLineInput(Guid LedgerId, BalanceType Side, decimal Amount, string? Narration, Guid? CostCentreId,
+public record VoucherLineInput(Guid LedgerId, BalanceType Side, decimal Amount, string? Narration, Guid? CostCentreId = null,
     List<BillAllocationInput>? BillAllocations = null);

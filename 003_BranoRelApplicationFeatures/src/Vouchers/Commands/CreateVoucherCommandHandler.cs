@@ -187,7 +187,7 @@ public class CreateVoucherCommandHandler : IRequestHandler<CreateVoucherCommand,
                     ["Narration"] = new[] { "Narration is mandatory for this voucher type." }
                 });
             }
-            if (voucherType.Category == VoucherCategory.Reversing)
+            if (voucherType.Category == VoucherCategory.ReversingJournal)
             {
                 // ApplicableDate must be strictly later; the same day as the voucher date is
                 // rejected.
@@ -206,7 +206,7 @@ public class CreateVoucherCommandHandler : IRequestHandler<CreateVoucherCommand,
             var createdByUserId = _currentUser.UserId ?? request.CreatedByUserId;
             if (createdByUserId.HasValue) voucher.CreatedByUserId = createdByUserId.Value;
             // Applicable Date is a Reversing-only concept.
-            if (voucherType.Category == VoucherCategory.Reversing)
+            if (voucherType.Category == VoucherCategory.ReversingJournal)
             {
                 voucher.SetApplicableDate(request.ApplicableDate);
             }
@@ -270,12 +270,12 @@ public class CreateVoucherCommandHandler : IRequestHandler<CreateVoucherCommand,
             // Record the voucher on the active shift's running totals: tender
             // on a cash ledger counts as liquid, other sale tender as deferred.
             // A credit note's tender legs sit on the credit side.
-            if (request.CashierShiftId.HasValue && voucherType.Category is VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.Counter)
+            if (request.CashierShiftId.HasValue && voucherType.Category is VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.PosInvoice)
             {
                 var shift = await _db.CashierShifts.FirstOrDefaultAsync(s => s.Id == request.CashierShiftId.Value && s.CompanyId == request.CompanyId, cancellationToken);
                 // A missing shift or one that is not Active is skipped without error; the voucher
                 // still posts.
-                if (shift is { Status: ShiftStatus.Active })
+                if (shift is { Status: ShiftStatus.Open })
                 {
                     var cashLedgerIds = await CashFlowHelper.GetCashLedgerIdsAsync(_db, request.CompanyId, cancellationToken);
                     var isReturn = voucherType.Category == VoucherCategory.CreditNote;
@@ -335,7 +335,7 @@ public class CreateVoucherCommandHandler : IRequestHandler<CreateVoucherCommand,
         }
 
         // e-Invoice record provisioning: post-save and best-effort.
-        if (voucherType.Category is VoucherCategory.Sales or VoucherCategory.Counter)
+        if (voucherType.Category is VoucherCategory.Sales or VoucherCategory.PosInvoice)
         {
             try
             {
@@ -350,7 +350,7 @@ public class CreateVoucherCommandHandler : IRequestHandler<CreateVoucherCommand,
         // Loyalty accrual: post-save and best-effort -- a loyalty hiccup must
         // never cost a saved invoice.
         if (voucherType.Category is
-            VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.Counter)
+            VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.PosInvoice)
         {
             try
             {
@@ -418,7 +418,7 @@ public class CreateVoucherCommandHandler : IRequestHandler<CreateVoucherCommand,
                     _db, request.CompanyId, voucher.Id, staffTitle, staffBody,
                     actorIsDealer ? null : actorId, ct);
             }
-            else if (voucherType.Category is VoucherCategory.Sales or VoucherCategory.Counter)
+            else if (voucherType.Category is VoucherCategory.Sales or VoucherCategory.PosInvoice)
             {
                 // An order-converted invoice pings the dealer its order
                 // belonged to; others consider the debit-side ledgers. Only

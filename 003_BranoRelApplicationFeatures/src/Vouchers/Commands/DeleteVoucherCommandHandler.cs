@@ -72,7 +72,7 @@ public class DeleteVoucherCommandHandler : IRequestHandler<DeleteVoucherCommand>
         // If this was a points-earning or points-redeeming voucher, recompute balances. Best-effort: the
         // delete above already committed, so a reconciliation fault is logged, never surfaced as a 500
         // that would make a successful delete look like it failed.
-        if (category is VoucherCategory.Sales or VoucherCategory.CashSales or VoucherCategory.CreditCashMemo)
+        if (category is VoucherCategory.Sales or VoucherCategory.PosInvoice)
         {
             // Sent with the deleted voucher's id so the loyalty side can recompute without the
             // row; cancellation still propagates because the filter excludes

@@ -14,7 +14,7 @@ public static class SalesOrderBillingGuard
     {
         // The invoice kind is checked first, so a wrong invoice type is reported even when the
         // order itself would also fail.
-        if (invoiceCategory is not (VoucherCategory.Sales or VoucherCategory.PosSales))
+        if (invoiceCategory is not (VoucherCategory.Sales or VoucherCategory.PosInvoice))
             throw new ValidationException("A Sales Order can only be billed through a Sales or POS invoice.");
         if (order.VoucherType?.Category != VoucherCategory.SalesOrder)
             throw new ValidationException("Only a Sales Order or Quotation can be billed into an invoice.");

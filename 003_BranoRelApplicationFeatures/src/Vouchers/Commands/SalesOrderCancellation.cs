@@ -62,7 +62,7 @@ public static class SalesOrderCancellation
 
         // Without a redemption line there is nothing to return, and no query result can create a
         // SaleReturn.
-        var redemptions = movements.Where(m => m.TransactionType == RewardPointTransactionType.SaleRedeem).ToList();
+        var redemptions = movements.Where(m => m.TransactionType == RewardPointTransactionType.Redemption).ToList();
         if (redemptions.Count == 0) return 0;
 
         // Redemption lines carry negative points, so negating their sum gives a positive total:
@@ -71,7 +71,7 @@ public static class SalesOrderCancellation
         // Only positive non-redemption lines count as already returned; any earlier SaleReturn for
         // this order lands here, which keeps a second run from writing again.
         var returned = movements
-            .Where(m => m.TransactionType != RewardPointTransactionType.SaleRedeem && m.Points > 0)
+            .Where(m => m.TransactionType != RewardPointTransactionType.Redemption && m.Points > 0)
             .Sum(m => m.Points);
         // With 50 redeemed and 50 already returned, net is 0 and nothing is added.
         var net = redeemed - returned;
@@ -83,7 +83,7 @@ public static class SalesOrderCancellation
             order.CompanyId,
             redemptions[0].LedgerId,
             net,
-            RewardPointTransactionType.SaleReturn,
+            RewardPointTransactionType.CreditNoteReversal,
             sourceVoucherId: order.Id,
             notes: $"Points returned: order {order.VoucherNumber} was cancelled"));
         return net;
@@ -103,7 +103,7 @@ public static class SalesOrderCancellation
             .Where(p => p.CompanyId == order.CompanyId
                 && p.SalesOrderVoucherId == order.Id
                 && p.Status == OrderPaymentStatus.Received
-                && p.ReconStatus != OrderPaymentReconStatus.Cancelled)
+                && p.ReconStatus != PaymentReconStatus.NotCredited)
             .SumAsync(p => (decimal?)p.Amount, ct);
         // A null sum means no matching rows; zero or a negative total still allows the delete.
         if ((paid ?? 0m) > 0m)

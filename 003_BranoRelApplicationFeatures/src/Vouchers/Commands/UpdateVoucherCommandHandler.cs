@@ -47,7 +47,7 @@ public class UpdateVoucherCommandHandler(
             // A voucher transitioning to Posted accrues Reward Points — done AFTER the
             // commit, and only for Sales / POS / Cash Counter vouchers. Best-effort — a
             // rewards-accrual failure never fails a voucher save that already committed.
-            if (justPosted && voucher.VoucherType?.Category is VoucherCategory.Sales or VoucherCategory.Pos or VoucherCategory.CashCounter)
+            if (justPosted && voucher.VoucherType?.Category is VoucherCategory.Sales or VoucherCategory.PosInvoice)
             {
                 // At this point the transaction has already committed, so a failure here can no
                 // longer roll anything back. It is only logged. A cancellation still propagates,
@@ -67,7 +67,7 @@ public class UpdateVoucherCommandHandler(
             // the company. Same best-effort policy as accrual.
             else if (!justPosted
                 && voucher.Status == VoucherStatus.Posted
-                && voucher.VoucherType?.Category is VoucherCategory.Sales or VoucherCategory.Pos or VoucherCategory.CashCounter)
+                && voucher.VoucherType?.Category is VoucherCategory.Sales or VoucherCategory.PosInvoice)
             {
                 try
                 {
@@ -221,14 +221,14 @@ public class UpdateVoucherCommandHandler(
         // Fail loud BEFORE any mutation/SaveChanges runs, using the voucher's current
         // persisted category.
         VoucherIntegrityValidator.Ensure(
-            voucher.VoucherType?.Category ?? VoucherCategory.Accounting,
+            voucher.VoucherType?.Category ?? VoucherCategory.Journal,
             request.Lines,
             request.ItemLines);
 
         // Dispatch-from + statutory/goods details - same fail-before-any-write
         // placement as the integrity validator above.
         await VoucherComplianceValidator.EnsureDispatchAndStatutoryDetailsAsync(
-            _db, voucher.VoucherType?.Category ?? VoucherCategory.Accounting, request.CompanyId,
+            _db, voucher.VoucherType?.Category ?? VoucherCategory.Journal, request.CompanyId,
             request.Lines, request.PartyLedgerId, request.BuyerGstin, request.BuyerPincode,
             request.ConsigneePincode, request.TransportMode, request.VehicleNumber, request.TransportDocNo,
             request.DistanceKm, cancellationToken);
@@ -408,8 +408,8 @@ public class UpdateVoucherCommandHandler(
 
         // Totals come from the rounded stored amounts, so the debit and credit figures match what
         // was saved.
-        var totalDebit = lineDtos.Where(l => l.Side == BalanceType.Dr).Sum(l => l.Amount);
-        var totalCredit = lineDtos.Where(l => l.Side == BalanceType.Cr).Sum(l => l.Amount);
+        var totalDebit = lineDtos.Where(l => l.Side == BalanceType.Debit).Sum(l => l.Amount);
+        var totalCredit = lineDtos.Where(l => l.Side == BalanceType.Credit).Sum(l => l.Amount);
 
         var stockItemIds = voucher.ItemLines.Select(l => l.StockItemId).Distinct().ToList();
         var stockItems = await _db.StockItems.Include(s => s.Unit)

@@ -87,7 +87,7 @@ public class UpdateVoucherDeliveryCommandHandler : IRequestHandler<UpdateVoucher
 
         // Delivery tracking has meaning only for outbound (sales) documents.
         if (voucher.VoucherType?.Category is not
-            (VoucherCategory.Sales or VoucherCategory.SalesOrder or VoucherCategory.POSInvoice))
+            (VoucherCategory.Sales or VoucherCategory.SalesOrder or VoucherCategory.PosInvoice))
         {
             throw new ValidationAppException(new Dictionary<string, string[]>
             {
@@ -96,7 +96,7 @@ public class UpdateVoucherDeliveryCommandHandler : IRequestHandler<UpdateVoucher
         }
 
         // Cancelled and deleted vouchers are refused outright, even for notes-only edits.
-        if (voucher.Status is VoucherStatus.Cancelled or VoucherStatus.Deleted)
+        if (voucher.Status is VoucherStatus.Cancelled)
             throw new ConflictException($"{voucher.VoucherNumber} is {voucher.Status.ToString().ToLowerInvariant()} - its delivery cannot be updated.");
 
         // Resolve the optional layer-2 references into their captured human-readable snapshot (so a

@@ -108,7 +108,7 @@ public static class BillAutoAllocator
                     if (apply <= Tolerance)
                         continue;
                     // Settle against the known pending bill by its reference.
-                    allocations.Add(new BillAllocationInput(BillRefType.Bill, refNo, apply));
+                    allocations.Add(new BillAllocationInput(BillRefType.AgainstReference, refNo, apply));
                     // Writing the reduced pending back into the shared list means a second line
                     // for the same party starts where the first stopped. With bills of 100 and 50,
                     // lines of 120 and 40 give 100+20, then 30 plus 10 on account.

@@ -190,7 +190,7 @@ public sealed class SalesOrderAlteration
             // reversal against the order so the credit carries its reason.
             _db.RewardPointTransactions.Add(new RewardPointTransaction(
                 _order.CompanyId, ledgerId, heldPoints - keptPoints,
-                RewardPointTransactionType.Reversal, _order.Id,
+                RewardPointTransactionType.CreditNoteReversal, _order.Id,
                 $"Points returned: order {_order.VoucherNumber} was altered and now costs less"));
         }
     }

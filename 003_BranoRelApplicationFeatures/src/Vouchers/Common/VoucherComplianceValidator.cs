@@ -44,7 +44,7 @@ public static class VoucherComplianceValidator
     {
         // Only the two invoice categories are checked; every other voucher saves without these
         // rules.
-        if (category != VoucherCategory.InvoiceBillGstPlus && category != VoucherCategory.InvoiceBillNonGstPlus)
+        if (category != VoucherCategory.Sales && category != VoucherCategory.PosInvoice)
             return;
 
         var company = await db.Companies.AsNoTracking()

@@ -93,7 +93,7 @@ public static class VoucherDtoBuilder
             : null;
 
         // Cashier name: the route collection's collector for cash-collection receipts, else the name saved on the voucher.
-        var cashierFromShift = vt.Category == BranoRel.Domain.Enums.VoucherCategory.CashCollection
+        var cashierFromShift = vt.Category == BranoRel.Domain.Enums.VoucherCategory.Receipt
             ? await db.RouteCollections.AsNoTracking()
                 .Where(c => c.CompanyId == companyId && c.ReceiptVoucherId == (Guid?)voucher.Id)
                 .Select(c => (string?)c.CollectorName)

@@ -45,14 +45,14 @@ public static class VoucherEditLock
         // Lock once an IRN exists that has not been cancelled (transport stays editable).
         if (!string.IsNullOrWhiteSpace(voucher.Irn) &&
             !await db.EInvoiceRecords.AsNoTracking().AnyAsync(
-                r => r.VoucherId == voucher.Id && r.Status == EInvoiceStatus.Cancelled, ct))
+                r => r.VoucherId == voucher.Id && r.Status == EInvoiceRecordStatus.Cancelled, ct))
             return true;
 
         // An ACTIVE e-way bill describes the consignment carried against this invoice.
         // Until it is cancelled, the invoice must not be edited, or the two documents on
         // the goods movement would disagree.
         return await db.EWayBillRecords.AsNoTracking().AnyAsync(
-            r => r.VoucherId == voucher.Id && r.Status == EWayBillStatus.Active, ct);
+            r => r.VoucherId == voucher.Id && r.Status == EWayBillRecordStatus.Acknowledged, ct);
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ public static class VoucherIntegrityValidator
     private static readonly HashSet<VoucherCategory> Covered =
     [
         VoucherCategory.Sales,
-        VoucherCategory.Retail,
+        VoucherCategory.PosInvoice,
         VoucherCategory.Purchase,
         VoucherCategory.DebitNote,
         VoucherCategory.CreditNote,

@@ -56,8 +56,8 @@ public sealed class InvoiceEditApprovalBehavior<TRequest, TResponse> : IPipeline
             string text =
                 $"Invoice {target.Voucher.VoucherNumber} is saved - to {valueOrDefault.Action} it you need a manager's approval " + target.Mode switch
                 {
-                    InvoiceEditApprovalMode.ManagerSignsIn => "(the manager signs in here).",
-                    InvoiceEditApprovalMode.ManagerAppConfirms => "(a one-time code sent to the manager's mobile).",
+                    InvoiceEditApprovalMode.ManagerPassword => "(the manager signs in here).",
+                    InvoiceEditApprovalMode.ManagerOtp => "(a one-time code sent to the manager's mobile).",
                     _ => "(the manager signs in here, or a one-time code sent to the manager's mobile).",
                 };
             // The error code lets the client tell this apart from an ordinary permission failure

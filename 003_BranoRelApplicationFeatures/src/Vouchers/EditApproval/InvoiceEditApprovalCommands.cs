@@ -39,8 +39,8 @@ public sealed class ApproveInvoiceEditByManagerCommandHandler(
 		// audited.
 		if (!target.Required) return await gate.StatusAsync(request.CompanyId, request.VoucherId, store, ct);
 
-		if (target.Mode is not (InvoiceEditApprovalMode.ApproverPasswordOnly
-			or InvoiceEditApprovalMode.ApproverOtpPasswordOrBoth))
+		if (target.Mode is not (InvoiceEditApprovalMode.ManagerPassword
+			or InvoiceEditApprovalMode.ManagerPasswordOrOtp))
 			throw new ForbiddenException(
 				"This company approves invoice changes by a one-time code to the manager's mobile only.");
 
@@ -101,8 +101,8 @@ public sealed class SendInvoiceEditOtpCommandHandler(
 		var userId = user.UserId ?? throw new ForbiddenException("Sign in first.");
 		var target = await gate.CheckAsync(request.CompanyId, request.VoucherId, ct);
 		if (!target.Required) throw new ValidationException("This invoice can be changed without approval.");
-		if (target.Mode is not (InvoiceEditApprovalMode.ApproverOnlySmsOrEmail
-			or InvoiceEditApprovalMode.ApproverOtpPasswordOrBoth))
+		if (target.Mode is not (InvoiceEditApprovalMode.ManagerOtp
+			or InvoiceEditApprovalMode.ManagerPasswordOrOtp))
 			throw new ForbiddenException(
 				"This company approves invoice changes by the manager signing in, not by a one-time code.");
 

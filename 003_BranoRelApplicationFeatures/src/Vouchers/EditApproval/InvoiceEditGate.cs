@@ -169,7 +169,7 @@ public sealed class InvoiceEditGate
     {
         VoucherCategory.Sales,
         VoucherCategory.Receipt,
-        VoucherCategory.Credit
+        VoucherCategory.CreditNote
     };
 
     /// <summary>

@@ -39,7 +39,7 @@ public class GetEInvoiceJsonQueryHandler : IRequestHandler<GetEInvoiceJsonQuery,
 
         // A voucher with no loaded type has a null category and is rejected here too, along with
         // every non-Sales, non-POS category.
-        if (voucher.VoucherType?.Category is not (BranoRel.Domain.Enums.VoucherCategory.Sales or BranoRel.Domain.Enums.VoucherCategory.Pos))
+        if (voucher.VoucherType?.Category is not (BranoRel.Domain.Enums.VoucherCategory.Sales or BranoRel.Domain.Enums.VoucherCategory.PosInvoice))
         {
             throw new ConflictException("e-Invoice JSON can only be generated for a Sales or POS Invoice voucher.");
         }

@@ -38,7 +38,7 @@ public class GetLastVoucherQueryHandler : IRequestHandler<GetLastVoucherQuery, V
     {
         var query = vouchers
             .Where(v => v.CompanyId == companyId
-                        && v.Status != VoucherStatus.Cancelled && v.Status != VoucherStatus.Deleted
+                        && v.Status != VoucherStatus.Cancelled
                         && v.Status != VoucherStatus.Draft);
 
         // A null type id means every voucher type is considered.

@@ -15,7 +15,7 @@ public static class VoucherParticulars
     public static BalanceType? PartySide(VoucherCategory category) => category switch
     {
         VoucherCategory.Sales or VoucherCategory.CreditNote
-            or VoucherCategory.JobWorkOutward => BalanceType.Debit, // Dr customer / Cr "by" ledgers
+            or VoucherCategory.JobWorkOut => BalanceType.Debit, // Dr customer / Cr "by" ledgers
         VoucherCategory.Purchase or VoucherCategory.DebitNote => BalanceType.Credit, // Cr supplier / Dr "to" ledgers
         _ => null, // Payment/Receipt/Contra/Journal stay with the main ledger
     };
@@ -72,10 +72,10 @@ public static class VoucherParticulars
         var chosen = category switch
         {
             VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.SalesOrder
-                or VoucherCategory.DeliveryNote or VoucherCategory.SalesReturn or VoucherCategory.SalesQuotation
-                or VoucherCategory.JobWorkOutward => mainDebit,
+                or VoucherCategory.DeliveryNote or VoucherCategory.Quotation
+                or VoucherCategory.JobWorkOut => mainDebit,
             VoucherCategory.Purchase or VoucherCategory.DebitNote or VoucherCategory.PurchaseOrder
-                or VoucherCategory.ReceiptNote or VoucherCategory.PurchaseReturn => mainCredit,
+                or VoucherCategory.ReceiptNote => mainCredit,
             VoucherCategory.Contra => mainCredit, // "by Cash"
             _ => mainDebit ?? mainCredit,
         };

@@ -34,8 +34,8 @@ public class GetLastSaleRatesQueryHandler : IRequestHandler<GetLastSaleRatesQuer
             join v in _db.Vouchers.AsNoTracking() on il.VoucherId equals v.Id
             where ids.Contains(il.StockItemId)
                   && v.CompanyId == request.CompanyId
-                  && v.Status == VoucherStatus.Final
-                  && (v.VoucherType.Category == VoucherCategory.Sales || v.VoucherType.Category == VoucherCategory.RetailSales)
+                  && v.Status == VoucherStatus.Posted
+                  && (v.VoucherType.Category == VoucherCategory.Sales || v.VoucherType.Category == VoucherCategory.PosInvoice)
                   && il.Rate > 0
             select new
             {

@@ -79,7 +79,7 @@ public class GetQuotationsQueryHandler : IRequestHandler<GetQuotationsQuery, IRe
     {
         // Status precedence: a cancelled or voided voucher reads "Cancelled" even if it was
         // converted or has expired, and conversion outranks expiry.
-        if (status is VoucherStatus.Cancelled or VoucherStatus.Voided) return "Cancelled";
+        if (status is VoucherStatus.Cancelled) return "Cancelled";
         if (convertedTo.HasValue) return "Converted";
         // Expiry is strict: a quotation valid until today is still "Open"; with no validity date
         // it never expires.

@@ -63,7 +63,7 @@ namespace BranoRel.Application.Features.Vouchers.Returns
             // ledger.
             var purchase = await CreditReferenceLedgers.EnsureAsync(
                 _db, request.CompanyId, "Exchange Purchase", "Purchase Accounts",
-                GroupNature.Expense, isDefault: false, ct);
+                GroupNature.Expenses, isDefault: false, ct);
 
             // The ledgers are committed first because the voucher's lines below reference their Ids.
             await _db.SaveChangesAsync(ct);
@@ -131,7 +131,7 @@ namespace BranoRel.Application.Features.Vouchers.Returns
             {
                 new(purchase.Id, BalanceType.Debit, total, "Old goods bought in exchange"),
                 new(holding.Id, BalanceType.Credit, total, "Exchange value due to " + customer, null,
-                    [new BillAllocationInput(BillRefType.New, "@VOUCHER", total)]),
+                    [new BillAllocationInput(BillRefType.NewReference, "@VOUCHER", total)]),
             };
 
             // The shared voucher path does the posting. Its idempotency key ties a retry to this

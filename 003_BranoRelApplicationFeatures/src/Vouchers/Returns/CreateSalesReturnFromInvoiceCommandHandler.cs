@@ -111,7 +111,7 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
                 settlementLedgerId = holding.Id;
                 // "@VOUCHER" is passed as the bill name for a new reference, standing for the
                 // voucher number that the posting assigns.
-                settlementAllocations = [new BillAllocationInput(BillRefType.New, "@VOUCHER", plan.Total)];
+                settlementAllocations = [new BillAllocationInput(BillRefType.NewReference, "@VOUCHER", plan.Total)];
                 break;
             }
             case SalesReturnSettlement.Refund:
@@ -141,7 +141,7 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
                     settlementAllocations =
                     [
                         bill.PartyBillReference is { } partyBill
-                            ? new BillAllocationInput(BillRefType.AgainstRef, partyBill, plan.Total)
+                            ? new BillAllocationInput(BillRefType.AgainstReference, partyBill, plan.Total)
                             : new BillAllocationInput(BillRefType.OnAccount, invoice.VoucherNumber, plan.Total),
                     ];
                 }
@@ -159,9 +159,9 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
             _ => "Goods returned from bill " + invoice.VoucherNumber,
         };
 
-        // The settlement line is the only debit added here and carries the full plan total, so it
+        // The settlement line is the only credit added here and carries the full plan total, so it
         // balances the return lines taken from the plan.
-        lines.Add(new VoucherLineInput(settlementSide, BalanceType.Debit, settlementAmount, settlementNarration, Allocations: settlementAllocations));
+        lines.Add(new VoucherLineInput(settlementSide, BalanceType.Credit, settlementAmount, settlementNarration, BillAllocations: settlementAllocations));
 
         // A blank or whitespace-only narration falls back to one built from the bill. For example,
         // an invoice INV-12 of type "Sales" dated 05-03-2024 gives "Sales return against Sales
@@ -242,10 +242,10 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
         // leaves it untouched.
         if (await _db.CreditNoteReferences.AnyAsync(r => r.VoucherId == voucherId, ct)) return;
 
-        // The settlement line is rebuilt from the stored voucher by taking its largest debit line,
+        // The settlement line is rebuilt from the stored voucher by taking its largest credit line,
         // since the request's settlement choice cannot be trusted to match what the first attempt
-        // posted. If the voucher has no debit lines, no reference is written.
-        var credited = dto.Lines.Where(l => l.Side == BalanceType.Debit).OrderByDescending(l => l.Amount).FirstOrDefault();
+        // posted. If the voucher has no credit lines, no reference is written.
+        var credited = dto.Lines.Where(l => l.Side == BalanceType.Credit).OrderByDescending(l => l.Amount).FirstOrDefault();
         if (credited is null) return;
 
         // Redeemability is inferred from the ledger name, so it only matches the first attempt

@@ -1,7 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
-using BranoRel.Domain.Voucher;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Features.Vouchers.Returns;

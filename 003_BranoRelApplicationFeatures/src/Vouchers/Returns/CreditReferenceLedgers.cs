@@ -67,7 +67,7 @@ public static class CreditReferenceLedgers
         // Opening balance is zero; liability holding ledgers keep a credit balance, anything else
         // a debit one.
         var fresh = new Ledger(companyId, name, parent.Id, 0m,
-            nature == GroupNature.Liability ? BalanceType.Credit : BalanceType.Debit);
+            nature == GroupNature.Liabilities ? BalanceType.Credit : BalanceType.Debit);
         fresh.ConfigureBehaviour(billWise: billWise, costCentreApplicable: false,
             interestApplicable: false, creditLimit: null, creditPeriodDays: null);
 
@@ -84,5 +84,5 @@ public static class CreditReferenceLedgers
     public static Task<Ledger> EnsureHoldingAsync(IApplicationDbContext db, Guid companyId,
         CreditReferenceKind kind, CancellationToken ct) =>
         EnsureAsync(db, companyId, HoldingLedgerName(kind), "Current Liabilities",
-            GroupNature.Liability, billWise: true, ct);
+            GroupNature.Liabilities, billWise: true, ct);
 }

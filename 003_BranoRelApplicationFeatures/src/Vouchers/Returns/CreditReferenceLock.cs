@@ -125,7 +125,7 @@ public static class CreditReferenceLock
                     BillAllocations =
                     [
                         new BillAllocationInput(
-                            BillRefType.Agst, "@VOUCHER", l.Amount, null)
+                            BillRefType.AgainstReference, "@VOUCHER", l.Amount, null)
                     ]
                 }
                 : l)

@@ -99,8 +99,8 @@ internal static class CreditReferenceReader
                 .ToList();
             // Debit entries against the note's bill are the amounts already used. Credit entries
             // are the note's own amount. Entries on any other side fall into neither total.
-            var debits = matches.Where(a => a.Side == BalanceType.Dr).ToList();
-            var credits = matches.Where(a => a.Side == BalanceType.Cr).ToList();
+            var debits = matches.Where(a => a.Side == BalanceType.Debit).ToList();
+            var credits = matches.Where(a => a.Side == BalanceType.Credit).ToList();
             var usedAmount = debits.Sum(a => a.Amount);
             var creditAmount = credits.Sum(a => a.Amount);
 

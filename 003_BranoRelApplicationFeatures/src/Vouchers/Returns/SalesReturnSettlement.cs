@@ -2,7 +2,6 @@ using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Common.Mappings;
 using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.BranchSync.Services;
-using BranoRel.Domain.Entities.BranchSync;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Enums;
 using FluentValidation;

@@ -1,5 +1,4 @@
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Shared.Enums;
 using FluentValidation;
 using MediatR;
 

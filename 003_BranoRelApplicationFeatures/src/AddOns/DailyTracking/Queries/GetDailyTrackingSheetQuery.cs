@@ -1,8 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.AddOns.DailyTracking.Dtos;
-using BranoRel.Application.Features.Stocks.Queries;
 using BranoRel.Domain.Entities.AddOns;
-using BranoRel.Shared.Reporting.Models;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,5 +1,8 @@
+using System.Text.Json;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.AddOns.Targets.Dtos;
+using BranoRel.Domain.Entities.AddOns;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using System.Text.RegularExpressions;
@@ -17,94 +20,269 @@ namespace BranoRel.Application.Features.AddOns.Targets.Queries
 
         public async Task<MonthlyTargetSetupDto> Handle(GetMonthlyTargetSetupQuery request, CancellationToken cancellationToken)
         {
-            // Loads the saved plan for the month with its lines; stock items and groups are then
-            // read in full once so every cost lookup below works in memory with no further
-            // queries.
-            var handler = await _db.MonthlyTargetSetups
-                .Include(h => h.Lines)
-                .FirstOrDefaultAsync(x => x.Year == request.Year && x.Month == request.Month, cancellationToken);
+            var target = await _db.MonthlyTargets
+                .AsNoTracking()
+                .Include(x => x.Items)
+                .FirstOrDefaultAsync(x => x.CompanyId == request.CompanyId && x.Year == request.Year && x.Month == request.Month, cancellationToken);
 
-            var stockItems = await _db.StockItems.ToListAsync(cancellationToken);
-            var stockGroups = await _db.StockItemGroups.ToListAsync(cancellationToken);
+            // DateOnly throws if Month is outside 1 to 12 or Year is out of range, so the request must
+            // already be valid.
+            var currentMonthStart = new DateOnly(request.Year, request.Month, 1);
+            // Adding a month and stepping back a day gives the true last day, for example 2024-02-01
+            // gives 2024-02-29.
+            var currentMonthEnd = currentMonthStart.AddMonths(1).AddDays(-1);
 
-            if (handler != null)
+            var lastYearStart = currentMonthStart.AddYears(-1);
+            // Taking the end from the shifted start keeps leap years right: last year's February ends
+            // on its own 28th or 29th.
+            var lastYearEnd = lastYearStart.AddMonths(1).AddDays(-1);
+
+            var lastMonthStart = currentMonthStart.AddMonths(-1);
+            var lastMonthEnd = lastMonthStart.AddMonths(1).AddDays(-1);
+
+            var stockItems = await _db.StockItems.AsNoTracking()
+                .Where(s => s.CompanyId == request.CompanyId)
+                .ToListAsync(cancellationToken);
+
+            var stockGroups = await _db.StockItemGroups.AsNoTracking()
+                .Where(g => g.CompanyId == request.CompanyId)
+                .ToListAsync(cancellationToken);
+
+            // ToDictionary throws on a repeated group id; ids are expected unique per company.
+            var stockGroupNamesById = stockGroups.ToDictionary(g => g.Id, g => g.Name);
+            var minDate = lastYearStart < lastMonthStart ? lastYearStart : lastMonthStart;
+            var maxDate = lastYearEnd > lastMonthEnd ? lastYearEnd : lastMonthEnd;
+
+            // One query covers both history windows; the range runs from the earlier start to the
+            // later end. For January both windows fall in the previous year, for other months last
+            // year's month comes first.
+            var historicalVchs = await _db.Vouchers.AsNoTracking()
+                .Include(v => v.VoucherType)
+                .Include(v => v.ItemLines)
+                .Where(v => v.CompanyId == request.CompanyId
+                         && v.Status == VoucherStatus.Posted
+                         && v.VoucherDate >= minDate && v.VoucherDate <= maxDate
+                         && v.ItemLines.Any())
+                .SelectMany(v => v.ItemLines.Select(il => new { 
+                    StockItemId = il.StockItemId, 
+                    VoucherDate = v.VoucherDate, 
+                    Category = v.VoucherType.Category,
+                    Quantity = il.Quantity,
+                    Rate = il.Rate,
+                    Amount = il.Amount,
+                    IsInward = il.IsInward
+                }))
+                .ToListAsync(cancellationToken);
+
+            var itemDetails = new List<MonthlyTargetItemDetailDto>();
+            if (request.Granularity == TargetGranularity.Group)
             {
-                var linesDto = new List<MonthlyTargetLineDto>();
-                foreach (var line in handler.Lines)
+                // Find all Stock Groups in Master
+                var groupNames = stockGroups.Select(g => g.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            
+                // If no master groups, fallback to extracting unique item categories from stock items
+                if (groupNames.Count == 0)
                 {
-                    var historicCost = line.HistoricalProductionCost;
-                    // A stored cost of zero or less counts as unset and is re-estimated from
-                    // current stock rates, so the returned cost can differ from what was saved.
-                    if (historicCost <= decimal.Zero)
-                    {
-                        historicCost = GetPresentCostFromCoreDb(line.Category, line.StockItemId, line.StockItemGroupId, stockItems, stockGroups);
-                    }
-
-                    linesDto.Add(new MonthlyTargetLineDto(
-                        line.Id,
-                        line.Category,
-                        line.StockItemId,
-                        line.StockItemGroupId,
-                        line.YarnQty,
-                        line.WagesQty,
-                        line.TargetProductionValue,
-                        line.TargetProfit,
-                        historicCost
-                    ));
+                    groupNames = stockItems.Select(GetFallbackGroup).Distinct().ToList();
                 }
 
-                return new MonthlyTargetSetupDto(
-                    handler.Id,
-                    handler.Year,
-                    handler.Month,
-                    handler.TargetProductionValue,
-                    handler.TargetProfit,
-                    handler.IsDisabled,
-                    handler.CreatedAt,
-                    handler.OwnerId,
-                    linesDto
-                );
+                // A single General row keeps the group sheet from being empty when there are no master
+                // groups and no stock items.
+                if (groupNames.Count == 0) groupNames.Add("General");
+            
+                // Include any groups already assigned to saved target items
+                if (target != null) {
+                    // Saved lines whose category is not among the master or fallback groups still get
+                    // a row, so saved targets are never dropped from the sheet.
+                    foreach (var it in target.Items) {
+                        if (!groupNames.Contains(it.ItemCategoryName, StringComparer.OrdinalIgnoreCase)) groupNames.Add(it.ItemCategoryName);
+                    }
+                }
+
+                foreach (var groupName in groupNames)
+                {
+                    // An item joins the group when its fallback group name matches or its ItemGroupId
+                    // is the master group of that name, so items can count in more than one group.
+                    var stockIdsInGroup = stockItems.Where(s => GetFallbackGroup(s).Equals(groupName, StringComparison.OrdinalIgnoreCase) || 
+                                                               (stockGroups.FirstOrDefault(sg => sg.Name.Equals(groupName, StringComparison.OrdinalIgnoreCase))?.Id == s.ItemGroupId))
+                                                    .Select(s => s.Id)
+                                                    .ToHashSet();
+                
+                    var groupEntity = stockGroups.FirstOrDefault(g => g.Name.Equals(groupName, StringComparison.OrdinalIgnoreCase));
+                    var hData = ComputeHistorical(groupName, null, groupEntity?.Id, stockIdsInGroup, historicalVchs, lastYearStart, lastYearEnd, lastMonthStart, lastMonthEnd);
+                
+                    // Find saved details targeting this group category name
+                    var savedItem = target?.Items.FirstOrDefault(i => i.ItemCategoryName.Equals(groupName, StringComparison.OrdinalIgnoreCase));
+                
+                    // Present Cost from Core DB
+                    var presentCost = GetPresentCostFromCoreDb(groupName, null, groupEntity?.Id, stockItems, stockGroups);
+
+                    itemDetails.Add(new MonthlyTargetItemDetailDto(
+                        savedItem?.Id,
+                        groupName,
+                        null,
+                        groupEntity?.Id,
+                        savedItem?.TargetSalesQuantity ?? 0m,
+                        savedItem?.AvgSellingPrice ?? 0m,
+                        savedItem?.AvgCostRate ?? 0m,
+                        savedItem?.ExpectedSalesValue ?? 0m,
+                        savedItem?.ExpectedGpPercent ?? 25m,
+                        savedItem?.ExpectedGpAmount ?? 0m,
+                        savedItem?.TargetProductionQuantity ?? 0m,
+                        hData,
+                        Math.Round(presentCost, 2, MidpointRounding.AwayFromZero)
+                    ));
+                }
             }
             else
             {
-                // With no saved plan, the default lines carry no ids, and the header has no id or
-                // owner, so the caller can tell the plan has never been saved.
-                var linesDto = new List<MonthlyTargetLineDto>();
-                var categories = new[] { "Cotton 20 Count", "Cotton 24 Count", "Poly Yarn", "AC Yarn", "Blended Yarn" };
-
-                foreach (var cat in categories)
+                // One line per stock item
+                foreach (var stockItem in stockItems)
                 {
-                    var presentCost = GetPresentCostFromCoreDb(cat, null, null, stockItems, stockGroups);
-                    // Default target value is 1000 units at the estimated cost, e.g. a cost of 250
-                    // gives 250000; it is 0 when no cost can be found.
-                    var targetProdVal = 1000m * presentCost;
-
-                    linesDto.Add(new MonthlyTargetLineDto(
-                        null,
-                        cat,
-                        null,
-                        null,
-                        1000m,
-                        0m,
-                        targetProdVal,
-                        0m,
-                        presentCost
+                    var stockIdsInGroup = new HashSet<Guid> { stockItem.Id };
+                    var hData = ComputeHistorical(stockItem.Name, stockItem.Id, stockItem.ItemGroupId, stockIdsInGroup, historicalVchs, lastYearStart, lastYearEnd, lastMonthStart, lastMonthEnd);
+                    // A saved line matches by stock item id or by a case-insensitive name match, so a
+                    // renamed item can still pick up an old target by name; the first match wins.
+                    var savedItem = target?.Items.FirstOrDefault(i => (i.StockItemId == stockItem.Id) || i.ItemCategoryName.Equals(stockItem.Name, StringComparison.OrdinalIgnoreCase));
+                
+                    // Present Cost from Core DB
+                    var presentCost = GetPresentCostFromCoreDb(stockItem.Name, stockItem.Id, stockItem.ItemGroupId, stockItems, stockGroups);
+                
+                    itemDetails.Add(new MonthlyTargetItemDetailDto(
+                        savedItem?.Id,
+                        stockItem.Name,
+                        stockItem.Id,
+                        stockItem.ItemGroupId,
+                        savedItem?.TargetSalesQuantity ?? 0m,
+                        savedItem?.AvgSellingPrice ?? 0m,
+                        savedItem?.AvgCostRate ?? 0m,
+                        savedItem?.ExpectedSalesValue ?? 0m,
+                        savedItem?.ExpectedGpPercent ?? 25m,
+                        savedItem?.ExpectedGpAmount ?? 0m,
+                        savedItem?.TargetProductionQuantity ?? 0m,
+                        hData,
+                        Math.Round(presentCost, 2, MidpointRounding.AwayFromZero)
                     ));
                 }
-
-                return new MonthlyTargetSetupDto(
-                    null,
-                    request.Year,
-                    request.Month,
-                    0m,
-                    0m,
-                    false,
-                    DateTime.Now,
-                    null,
-                    linesDto
-                );
             }
+
+            // Dynamic Custom Overheads
+            Dictionary<string, decimal>? customOverheads = null;
+            decimal customOverheadsSum = 0m;
+        
+            if (!string.IsNullOrWhiteSpace(target?.CustomOverheadsJson))
+            {
+                try {
+                    // Invalid overhead JSON is swallowed, leaving the map null and the sum zero, so
+                    // one bad value cannot block the sheet.
+                    customOverheads = JsonSerializer.Deserialize<Dictionary<string, decimal>>(target.CustomOverheadsJson);
+                    if (customOverheads != null) customOverheadsSum = customOverheads.Values.Sum();
+                } catch { /* ignore invalid JSON */ }
+            }
+            // Missing headings count as zero; with no saved target every total and the net profit are
+            // zero.
+            var totalExpenses = (target?.ExpectedLabourCost ?? 0m) + (target?.ExpectedElectricityCost ?? 0m) + (target?.ExpectedOtherExpenses ?? 0m)
+                                + (target?.ExpectedGroupExpenses ?? 0m) + customOverheadsSum;
+
+            // Totals come from the saved per-line values, not recomputed from quantity and price, so
+            // they show what was stored.
+            var totalSalesValue = itemDetails.Sum(i => i.ExpectedSalesValue);
+            var totalGpAmount = itemDetails.Sum(i => i.ExpectedGpAmount);
+            // Net profit can be negative when overheads exceed gross profit, for example 1000 gross
+            // profit less 1500 overheads gives -500.
+            var netProfit = totalGpAmount - totalExpenses;
+
+            string? elecLedgerName = null;
+            if (target?.ElectricityLedgerId != null)
+            {
+                var ledger = await _db.Ledgers.AsNoTracking().FirstOrDefaultAsync(l => l.Id == target.ElectricityLedgerId.Value, cancellationToken);
+                // A ledger id that no longer matches a row leaves the name null while the id is still
+                // returned.
+                elecLedgerName = ledger?.Name;
+            }
+
+            return new MonthlyTargetSetupDto(
+                target?.Id,
+                request.CompanyId,
+                request.Year,
+                request.Month,
+                request.Granularity,
+                target?.ExpectedLabourCost ?? 0m,
+                target?.ExpectedElectricityCost ?? 0m,
+                target?.ExpectedOtherExpenses ?? 0m,
+                target?.ExpectedGroupExpenses ?? 0m,
+                totalExpenses,
+                totalSalesValue,
+                totalGpAmount,
+                netProfit,
+                target?.ActualLabourCost,
+                target?.ActualElectricityCost,
+                target?.ActualOtherExpenses,
+                target?.ActualGroupExpenses,
+                itemDetails,
+                target?.CustomOverheadsJson,
+                customOverheads,
+                target?.ElectricityLedgerId,
+                elecLedgerName
+            );
         }
+
+        /// <summary>
+        /// Totals one item or item group over two inclusive date windows; only movements whose
+        /// StockItemId is in itemIds count, and an empty set or empty movements yields all zeros except
+        /// the fixed 25 estimate rates.
+        /// </summary>
+        private static HistoricalItemDataDto ComputeHistorical(
+            string categoryName,
+            Guid? stockItemId,
+            Guid? stockItemGroupId,
+            HashSet<Guid> itemIds,
+            IEnumerable<dynamic> movements,
+            DateOnly lyStart, DateOnly lyEnd,
+            DateOnly lmStart, DateOnly lmEnd)
+        {
+            var lyBilled = movements.Where(m => itemIds.Contains(m.StockItemId) && m.VoucherDate >= lyStart && m.VoucherDate <= lyEnd && (m.Category == VoucherCategory.Sales || m.Category == VoucherCategory.DeliveryNote)).ToList();
+            // Only inward ReceiptNote and StockJournal rows count as received; outward ones of either
+            // category are left out.
+            var lyReceived = movements.Where(m => itemIds.Contains(m.StockItemId) && m.VoucherDate >= lyStart && m.VoucherDate <= lyEnd && ((m.Category == VoucherCategory.ReceiptNote && m.IsInward) || (m.Category == VoucherCategory.StockJournal && m.IsInward))).ToList();
+            var lmBilled = movements.Where(m => itemIds.Contains(m.StockItemId) && m.VoucherDate >= lmStart && m.VoucherDate <= lmEnd && (m.Category == VoucherCategory.Sales || m.Category == VoucherCategory.DeliveryNote)).ToList();
+            var lmReceived = movements.Where(m => itemIds.Contains(m.StockItemId) && m.VoucherDate >= lmStart && m.VoucherDate <= lmEnd && ((m.Category == VoucherCategory.ReceiptNote && m.IsInward) || (m.Category == VoucherCategory.StockJournal && m.IsInward))).ToList();
+
+            // Values are dynamic, so each is cast to decimal before summing to keep the Sum overload
+            // and the arithmetic in decimal.
+            var lyBilledQty = lyBilled.Sum(s => (decimal)s.Quantity);
+            var lyBilledAmt = lyBilled.Sum(s => (decimal)s.Amount);
+            // Rate is value per unit, guarded against division by zero; 1000 over 3 units gives
+            // 333.33.
+            var lyFillRate = lyBilledQty > 0 ? Math.Round(lyBilledAmt / lyBilledQty, 2, MidpointRounding.AwayFromZero) : 0;
+
+            var lyEstDrr = 25m;
+            // Estimate is 25% of billed value: 1234.50 gives 308.625, rounded away from zero to
+            // 308.63.
+            var lyEstAmt = Math.Round(lyBilledAmt * (lyEstDrr / 100m), 2, MidpointRounding.AwayFromZero);
+            var lyReceivedQty = lyReceived.Sum(p => (decimal)p.Quantity);
+
+            var lmBilledQty = lmBilled.Sum(s => (decimal)s.Quantity);
+            var lmBilledAmt = lmBilled.Sum(s => (decimal)s.Amount);
+            var lmFillRate = lmBilledQty > 0 ? Math.Round(lmBilledAmt / lmBilledQty, 2, MidpointRounding.AwayFromZero) : 0;
+
+            var lmEstDrr = 25m;
+            var lmEstAmt = Math.Round(lmBilledAmt * (lmEstDrr / 100m), 2, MidpointRounding.AwayFromZero);
+            var lmReceivedQty = lmReceived.Sum(p => (decimal)p.Quantity);
+
+            return new HistoricalItemDataDto(
+                categoryName, stockItemId, stockItemGroupId,
+                lyBilledQty, lyFillRate, lyBilledAmt,
+                lyEstDrr, lyEstAmt,
+                lmBilledQty, lmFillRate, lmBilledAmt,
+                lmEstDrr, lmEstAmt,
+                lyReceivedQty,
+                lmReceivedQty);
+        }
+
+        /// <summary>Item category of a stock item, "General" when it has none.</summary>
+        private static string GetFallbackGroup(Domain.Entities.Inventory.StockItem s) =>
+            string.IsNullOrWhiteSpace(s.Category) ? "General" : s.Category.Trim();
 
         /// <summary>
         /// Tries sources in a fixed order and returns the first positive rate, purchase rate before

@@ -2,6 +2,7 @@ using BranoRel.Application.Common.Exceptions;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.AddOns.Targets.Dtos;
 using BranoRel.Domain.Enums;
+using MediatR;
 
 namespace BranoRel.Application.Features.AddOns.Targets.Queries;
 

@@ -30,6 +30,8 @@ public static class ApplicationServiceExtensions
         services.AddSingleton<ICompanyMapper, CompanyMapper>();
         services.AddSingleton<IAccountGroupMapper, AccountGroupMapper>();
         services.AddSingleton<ILedgerMapper, LedgerMapper>();
+        // The MarketConnect feeds read through IErpDbContext, which the application context provides.
+        services.AddScoped<BranoRel.Application.Common.Interfaces.IErpDbContext>(sp => sp.GetRequiredService<BranoRel.Application.Common.Interfaces.IApplicationDbContext>());
         // Group Reports — per-company query context + report dispatcher.
         services.AddScoped<BranoRel.Application.Common.Interfaces.IGroupReportScope, BranoRel.Application.Common.Interfaces.GroupReportScope>();
         // Scoped so the report runner and the scope it reads share one per-company context within

@@ -14,9 +14,34 @@ public enum SecurityAccessType
     DisplayPrintExportShare = 6,
     Preview = 7,
     PrintExportShare = 8,
-    Delete = 9
+    Delete = 9,
+    // Names the application layer uses for the same tiers.
+    View = Display,
+    Read = Display,
+    Modify = Alter,
+    Update = Alter,
+    ViewWithRights = FullAccess,
+    ViewAndModify = CreateAlter,
+    ViewAndPrint = DisplayPrintExportShare,
+    DisplayPrintExport = DisplayPrintExportShare,
+    Print = PrintExportShare,
+    Export = PrintExportShare,
+    PrintExport = PrintExportShare,
+    DeleteCancel = Delete,
+    Hide = 10,
+    OpenExistingVoucher = 11,
+    Voucher = 12
 }
-public enum SecurityRuleType { Disallow = 1, Allow = 2 }
+public enum SecurityRuleType
+{
+    Disallow = 1,
+    Allow = 2,
+    Deny = Disallow,
+    Grant = Allow,
+    Facility = 3,
+    VoucherTypeLevel = 4,
+    VoucherSecurityLevel = 5
+}
 
 /// <summary>
 /// The default in VoucherType is Automatic. Only the counter methods are implemented there, and the
@@ -77,7 +102,10 @@ public enum GroupNature
     Assets = 1,
     Liabilities = 2,
     Income = 3,
-    Expenses = 4
+    Expenses = 4,
+    Asset = Assets,
+    Liability = Liabilities,
+    Expense = Expenses
 }
 
 /// <summary>

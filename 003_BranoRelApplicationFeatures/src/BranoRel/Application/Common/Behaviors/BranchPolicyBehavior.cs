@@ -145,7 +145,7 @@ public class BranchPolicyBehavior<TRequest, TResponse> : IPipelineBehavior<TRequ
         {
             var groupId = await _db.Ledgers.AsNoTracking()
                 .Where(l => l.Id == lid && l.CompanyId == companyId)
-                .Select(l => l.AccountGroupId)
+                .Select(l => (Guid?)l.AccountGroupId)
                 .FirstOrDefaultAsync(ct);
             // A ledger that is missing, belongs to another company or has no group yields null
             // here and is refused, so deleting or updating an unknown ledger never passes as a

@@ -8,7 +8,7 @@ public sealed record AccessRecoveryCheck(
     bool Ok,
     string? GrantId,
     string? Method,
-    string? Problem)
+    string? Problem = null)
 {
     /// <summary>
     /// A refusal carries only the problem; grant and method are always null.

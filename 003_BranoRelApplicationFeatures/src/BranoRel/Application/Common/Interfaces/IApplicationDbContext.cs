@@ -23,7 +23,7 @@ namespace BranoRel.Application.Common.Interfaces;
 /// referencing the infrastructure project. Each DbSet maps one domain entity; adding an entity here
 /// requires the implementing context to expose a matching set.
 /// </summary>
-public interface IApplicationDbContext
+public interface IApplicationDbContext : IErpDbContext
 {
     DbSet<Company> Companies { get; }
     DbSet<AccountGroup> AccountGroups { get; }

@@ -41,7 +41,7 @@ public enum RewardPointsBackfillStatus
     Running,
 
     /// <summary>Finished cleanly.</summary>
-    Completed,
+    Succeeded,
 
     /// <summary>Aborted with an error — inspect ErrorMessage.</summary>
     Failed,

@@ -14,7 +14,7 @@ public enum RewardPointsRecalculationStatus
 
     /// <summary>Finished cleanly. <see cref="RewardPointsRecalculationProgress.Adjusted"/>
     /// carries the count of adjusted customers.</summary>
-    Completed,
+    Succeeded,
 
     /// <summary>Aborted with an error — inspect ErrorMessage.</summary>
     Failed,
