@@ -129,12 +129,12 @@ public class GetReconPaymentsQueryHandler : IRequestHandler<GetReconPaymentsQuer
                 Amount: p.Amount,
                 Reference: p.Reference,
                 ReceivedAtUtc: p.ReceivedAtUtc,
-                Status: ReconName(p.ReconStatus),
+                ReconStatus: ReconName(p.ReconStatus),
                 ReceiptVoucherId: p.ReceiptVoucherId,
-                ReceiptNumber: receiptNumber,
-                Note: p.ReconNote,
+                ReceiptVoucherNumber: receiptNumber,
+                ReconNote: p.ReconNote,
                 ReconciledAtUtc: p.ReconciledAtUtc,
-                Matched: matched,
+                MatchedLine: matched,
                 Suggestions: suggestions);
         }).ToList();
 

@@ -70,7 +70,7 @@ public static class TallyVoucherFingerprint
                 v.VoucherDate,
                 v.Status,
                 v.CreatedAtUtc,
-                Debit = v.Lines.Where(l => l.Side == JournalSide.Debit).Sum(l => l.Amount),
+                Debit = v.Lines.Where(l => l.Side == BalanceType.Debit).Sum(l => l.Amount),
                 Ledgers = v.Lines.Select(l => l.LedgerId).ToList()
             })
             .ToListAsync(ct);

@@ -24,7 +24,6 @@ public static class TallyLedgerBase
     [
         VoucherCategory.StockJournal,
         VoucherCategory.ManufacturingJournal,
-        VoucherCategory.ConsumptionVoucher,
     ];
 
     /// <summary>

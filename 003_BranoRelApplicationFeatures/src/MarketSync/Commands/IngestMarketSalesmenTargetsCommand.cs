@@ -119,7 +119,7 @@ public class IngestMarketSalesmenTargetsCommandHandler : IRequestHandler<IngestM
 
                     if (monthlyTarget == null)
                     {
-                        monthlyTarget = new MonthlyTarget(request.CompanyId, targetYear, targetMonth);
+                        monthlyTarget = new MonthlyTarget(request.CompanyId, targetYear, targetMonth, TargetGranularity.StockGroupWise);
                         _db.MonthlyTargets.Add(monthlyTarget);
                         await _db.SaveChangesAsync(cancellationToken);
                     }
@@ -134,12 +134,12 @@ public class IngestMarketSalesmenTargetsCommandHandler : IRequestHandler<IngestM
                     decimal rate = qty > 0 ? Math.Round(amount / qty, 2, MidpointRounding.AwayFromZero) : 100;
 
                     monthlyTarget.UpsertItem(
-                        stockGroupName: groupName,
-                        targetQty: qty,
-                        rate: rate,
-                        targetAmount: rate * 0.8m,
-                        commissionPercentage: 20,
-                        stockGroupId: group?.Id
+                        itemCategoryName: groupName,
+                        targetSalesQuantity: qty,
+                        avgSellingPrice: rate,
+                        avgCostRate: rate * 0.8m,
+                        expectedGpPercent: 20,
+                        stockItemGroupId: group?.Id
                     );
                     succeeded++;
                 }
@@ -165,14 +165,15 @@ public class IngestMarketSalesmenTargetsCommandHandler : IRequestHandler<IngestM
 
         return new MarketSyncExecutionResultDto(
             LogId: log.Id,
-            IsSuccessful: failed == 0,
+            Success: failed == 0,
             Status: log.Status,
-            SyncType: "SalesmenTargets",
+            Module: "SalesmenTargets",
             Direction: "MarketToErp",
-            TotalProcessed: processed,
-            TotalSucceeded: succeeded,
-            TotalFailed: failed,
-            Message: $"Processed {processed} items ({succeeded} succeeded, {failed} failed)."
+            RecordsProcessed: processed,
+            RecordsSucceeded: succeeded,
+            RecordsFailed: failed,
+            Message: $"Processed {processed} items ({succeeded} succeeded, {failed} failed).",
+            DetailsJson: null
         );
     }
 }

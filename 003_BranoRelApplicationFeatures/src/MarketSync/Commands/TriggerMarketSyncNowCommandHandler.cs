@@ -41,12 +41,12 @@ public class TriggerMarketSyncNowCommandHandler : IRequestHandler<TriggerMarketS
     {
         // A null handle means another caller already holds this company's lock. The run returns
         // "Skipped" with Guid.Empty as the log id, and no log row is written.
-        var syncLock = await SqlAppLock.TryAcquireAsync(_db.Database, MarketSyncLockName(request.CompanyId), cancellationToken: cancellationToken);
+        var syncLock = await SqlAppLock.TryAcquireAsync(_db.Database, MarketSyncLockName(request.CompanyId), 0, cancellationToken);
         if (syncLock is null)
         {
             return new MarketSyncExecutionResultDto(
                 Guid.Empty, false, "Skipped", request.SyncModule, "Bidirectional", 0, 0, 0,
-                "A MarketConnect sync for this company is already running (on this or another ElraTro server). Try again when it finishes.");
+                "A MarketConnect sync for this company is already running (on this or another ElraTro server). Try again when it finishes.", null);
         }
 
         // Disposing the handle releases the lock on every exit path, including the catch branch
@@ -84,7 +84,7 @@ public class TriggerMarketSyncNowCommandHandler : IRequestHandler<TriggerMarketS
                 // 1. Customers
                 if (config.SyncCustomersEnabled && (syncAll || string.Equals(request.SyncModule, "Customers", StringComparison.OrdinalIgnoreCase)))
                 {
-                    var customersDto = await _mediator.Send(new ExportMarketCustomersQuery(request.CompanyId, IsActive: true), cancellationToken);
+                    var customersDto = await _mediator.Send(new ExportMarketCustomersQuery(request.CompanyId, OnlyActive: true), cancellationToken);
                     // Push stages are all-or-nothing in the counts: a single bool from the client
                     // marks the whole batch as succeeded or as failed.
                     var res = await _client.PushCustomersAsync(config.MarketApiUrl, config.MarketApiKey, customersDto, cancellationToken);
@@ -113,7 +113,7 @@ public class TriggerMarketSyncNowCommandHandler : IRequestHandler<TriggerMarketS
                 if (config.SyncSalesOrdersEnabled && (syncAll || string.Equals(request.SyncModule, "SalesOrders", StringComparison.OrdinalIgnoreCase)))
                 {
                     // With since set to null, no lower time bound is passed to the pull.
-                    var ordersDto = await _client.PullSalesOrdersAsync(config.MarketApiUrl, config.MarketApiKey, since: null, cancellationToken: cancellationToken);
+                    var ordersDto = await _client.PullSalesOrdersAsync(config.MarketApiUrl, config.MarketApiKey, since: null, ct: cancellationToken);
                     int orderSucceeded = 0;
                     int orderFailed = 0;
                     
@@ -166,7 +166,7 @@ public class TriggerMarketSyncNowCommandHandler : IRequestHandler<TriggerMarketS
                 // 6. Items (Stock Master)
                 if (config.SyncItemMasterEnabled && (syncAll || string.Equals(request.SyncModule, "Items", StringComparison.OrdinalIgnoreCase)))
                 {
-                    var itemsDto = await _mediator.Send(new ExportMarketItemsQuery(request.CompanyId, ActiveOnly: true), cancellationToken);
+                    var itemsDto = await _mediator.Send(new ExportMarketItemsQuery(request.CompanyId, OnlyActive: true), cancellationToken);
                     var res = await _client.PushItemsAsync(config.MarketApiUrl, config.MarketApiKey, itemsDto, cancellationToken);
                     totalProcessed += itemsDto.Count;
                     if (res) totalSucceeded += itemsDto.Count; else totalFailed += itemsDto.Count;
@@ -176,7 +176,7 @@ public class TriggerMarketSyncNowCommandHandler : IRequestHandler<TriggerMarketS
                 // 7. Price Lists
                 if (config.SyncPriceListsEnabled && (syncAll || string.Equals(request.SyncModule, "PriceLists", StringComparison.OrdinalIgnoreCase)))
                 {
-                    var pricesDto = await _mediator.Send(new ExportMarketPriceListsQuery(request.CompanyId, IncludeItems: true), cancellationToken);
+                    var pricesDto = await _mediator.Send(new ExportMarketPriceListsQuery(request.CompanyId), cancellationToken);
                     var res = await _client.PushPriceListsAsync(config.MarketApiUrl, config.MarketApiKey, pricesDto, cancellationToken);
                     totalProcessed += pricesDto.Count;
                     if (res) totalSucceeded += pricesDto.Count; else totalFailed += pricesDto.Count;

@@ -108,20 +108,20 @@ public class ExportMarketItemsQueryHandler
             // A blank part number falls back to the first eight characters of the item id in upper
             // case, so every exported item has a non-empty part number.
             result.Add(new MarketStockItemDto(
-                CloudId: item.Id,
-                PartNumber: string.IsNullOrWhiteSpace(item.PartNumber) ? item.Id.ToString().Substring(0, 8).ToUpperInvariant() : item.PartNumber,
+                Id: item.Id,
+                Code: string.IsNullOrWhiteSpace(item.PartNumber) ? item.Id.ToString().Substring(0, 8).ToUpperInvariant() : item.PartNumber,
                 Name: item.Name,
-                AliasId: item.ItemGroupId,
-                AliasName: item.ItemGroup?.Name,
-                BaseUnitId: item.UnitId,
-                BaseUnitSymbol: item.Unit?.Symbol ?? item.Unit?.Name ?? "Units",
+                GroupId: item.ItemGroupId,
+                GroupName: item.ItemGroup?.Name,
+                UnitId: item.UnitId,
+                UnitName: item.Unit?.Symbol ?? item.Unit?.Name ?? "Units",
                 HsnCode: item.HsnCode,
-                GstRatePercent: item.GstRatePercent ?? 0m,
-                PurchaseRate: item.PurchaseRate,
-                SellingRate: item.SalesRate,
-                OpeningStock: item.OpeningStockQty,
-                CurrentStock: currentStock,
-                ReservedStock: 0,
+                GstRate: item.GstRatePercent ?? 0m,
+                StandardCost: item.PurchaseRate,
+                StandardSellingPrice: item.SalesRate,
+                OpeningStockQuantity: item.OpeningStockQty,
+                CurrentStockQuantity: currentStock,
+                ReorderLevel: 0,
                 IsActive: item.IsActive
             ));
         }

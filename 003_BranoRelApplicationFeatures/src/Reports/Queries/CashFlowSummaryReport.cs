@@ -37,9 +37,9 @@ public class GetCashFlowSummaryQueryHandler : IRequestHandler<GetCashFlowSummary
             return new CashFlowSummaryDto(
                 request.FromDate,
                 request.ToDate,
-                InflowByGroup: new List<CashFlowSummaryLineDto>(),
+                InflowLines: new List<CashFlowSummaryLineDto>(),
                 TotalInflow: 0m,
-                OutflowByGroup: new List<CashFlowSummaryLineDto>(),
+                OutflowLines: new List<CashFlowSummaryLineDto>(),
                 TotalOutflow: 0m);
         }
 
@@ -63,9 +63,9 @@ public class GetCashFlowSummaryQueryHandler : IRequestHandler<GetCashFlowSummary
             return new CashFlowSummaryDto(
                 request.FromDate,
                 request.ToDate,
-                InflowByGroup: new List<CashFlowSummaryLineDto>(),
+                InflowLines: new List<CashFlowSummaryLineDto>(),
                 TotalInflow: 0m,
-                OutflowByGroup: new List<CashFlowSummaryLineDto>(),
+                OutflowLines: new List<CashFlowSummaryLineDto>(),
                 TotalOutflow: 0m);
         }
 
@@ -136,9 +136,9 @@ public class GetCashFlowSummaryQueryHandler : IRequestHandler<GetCashFlowSummary
         return new CashFlowSummaryDto(
             request.FromDate,
             request.ToDate,
-            InflowByGroup: inflowLines,
+            InflowLines: inflowLines,
             TotalInflow: inflowLines.Sum(l => l.Amount),
-            OutflowByGroup: outflowLines,
+            OutflowLines: outflowLines,
             TotalOutflow: outflowLines.Sum(l => l.Amount));
     }
 }

@@ -423,9 +423,6 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
         VoucherCategory.Receipt => quantity,
         VoucherCategory.DebitNote => -quantity,
         VoucherCategory.StockJournal => isInward ? quantity : 0,
-        VoucherCategory.Shortage => isInward ? quantity : 0,
-        VoucherCategory.StockJournal => isInward ? quantity : 0,
-        VoucherCategory.MergeSplit => isInward ? quantity : 0,
         _ => 0
     };
 
@@ -438,9 +435,6 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
             VoucherCategory.Receipt => postedAmount,
             VoucherCategory.DebitNote => -postedAmount,
             VoucherCategory.StockJournal => isInward ? postedAmount : 0,
-            VoucherCategory.Shortage => isInward ? postedAmount : 0,
-            VoucherCategory.StockJournal => isInward ? postedAmount : 0,
-            VoucherCategory.MergeSplit => isInward ? postedAmount : 0,
             _ => 0
         };
     }
@@ -449,11 +443,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     {
         VoucherCategory.Sales => quantity,
         VoucherCategory.CreditNote => quantity,
-        VoucherCategory.CreditNote => -quantity,
         VoucherCategory.StockJournal => !isInward ? quantity : 0,
-        VoucherCategory.Shortage => !isInward ? quantity : 0,
-        VoucherCategory.StockJournal => !isInward ? quantity : 0,
-        VoucherCategory.MergeSplit => !isInward ? quantity : 0,
         _ => 0
     };
 
@@ -464,11 +454,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
         {
             VoucherCategory.Sales => postedAmount,
             VoucherCategory.CreditNote => postedAmount,
-            VoucherCategory.CreditNote => -postedAmount,
             VoucherCategory.StockJournal => !isInward ? postedAmount : 0,
-            VoucherCategory.Shortage => !isInward ? postedAmount : 0,
-            VoucherCategory.StockJournal => !isInward ? postedAmount : 0,
-            VoucherCategory.MergeSplit => !isInward ? postedAmount : 0,
             _ => 0
         };
     }
@@ -478,9 +464,6 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
         VoucherCategory.Receipt => true,
         VoucherCategory.DebitNote => true,
         VoucherCategory.StockJournal => isInward,
-        VoucherCategory.Shortage => isInward,
-        VoucherCategory.StockJournal => isInward,
-        VoucherCategory.MergeSplit => isInward,
         _ => false
     };
 
@@ -488,11 +471,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     {
         VoucherCategory.Sales => true,
         VoucherCategory.CreditNote => true,
-        VoucherCategory.CreditNote => true,
         VoucherCategory.StockJournal => !isInward,
-        VoucherCategory.Shortage => !isInward,
-        VoucherCategory.StockJournal => !isInward,
-        VoucherCategory.MergeSplit => !isInward,
         _ => false
     };
 }

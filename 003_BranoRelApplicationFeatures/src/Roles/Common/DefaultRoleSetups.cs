@@ -95,7 +95,7 @@ public static class DefaultRoleSetups
     {
         // Seeded roles are always non-system, so they can be edited or removed like any role a
         // company creates itself.
-        var role = new ApplicationRole(setup.Name, setup.Description, isSystemRole: false);
+        var role = new ApplicationRole(setup.Name, setup.Description, isSystemDefined: false);
         // Permissions and report keys are granted one by one in array order; whether a duplicate
         // key is ignored is left to the role's own methods.
         foreach (var key in setup.Permissions) role.GrantPermission(key);
@@ -105,11 +105,16 @@ public static class DefaultRoleSetups
         role.SetSecurityRules(setup.Rules.Select((r, i) => new RoleSecurityRule(role.Id, r.Type, r.Access, r.Value, i + 1)));
         // Null passes through unchanged; BillingStaff and Salesman pass 0 for today only,
         // StoreManager 7 and DispatchManager 3.
-        role.SetBackdatedVoucherPolicy(setup.MaxBackdatedDays);
+        role.SetBackdatedVoucherPolicy(setup.MaxBackdatedDays, null);
         role.SetSecurityPolicies(
             allowSaveReportViews: setup.AllowSaveReportViews,
             allowDeleteReportViews: setup.AllowDeleteReportViews,
-            setPrintVoucherBeforeSaving: setup.SetPrintVoucherBeforeSaving);
+            allowManageWhatsAppNumbers: role.AllowManageWhatsAppNumbers,
+            setPrintVoucherBeforeSaving: setup.SetPrintVoucherBeforeSaving,
+            allowOverrideTaxDetails: role.AllowOverrideTaxDetails,
+            excludeOnAccountBillAllocations: role.ExcludeOnAccountBillAllocations,
+            allowCompanyConnect: role.AllowCompanyConnect,
+            useRemoteAuth: role.UseRemoteAuth);
         // The role is returned unsaved; persisting it is up to the caller.
         return role;
     }

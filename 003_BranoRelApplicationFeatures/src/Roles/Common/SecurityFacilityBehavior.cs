@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Companies.Commands;
+using BranoRel.Application.Features.Vouchers;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Common;
 using BranoRel.Domain.Entities.Accounting;

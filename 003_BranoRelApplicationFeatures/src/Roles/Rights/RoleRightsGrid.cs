@@ -262,14 +262,14 @@ public static class RoleRightsGrid
                 case Kind.Policy:
                     return cell.Policy switch
                     {
-                        "SetPrintVoucherBeforeSaving" => policies.PrintBeforeSaving,
-                        "AllowOverrideTaxDetails" => policies.OverrideTax,
+                        "SetPrintVoucherBeforeSaving" => policies.SetPrintVoucherBeforeSaving,
+                        "AllowOverrideTaxDetails" => policies.AllowOverrideTaxDetails,
                         // The switch is shown as "may leave on account", the stored policy the other way round.
-                        "ExcludeOnAccountBillAllocations" => !policies.AllowOnAccount,
-                        "AllowSaveReportViews" => policies.SaveViews,
-                        "AllowDeleteReportViews" => policies.DeleteViews,
-                        "AllowManageWhatsAppNumbers" => policies.ChangeWhatsApp,
-                        "AllowCompanyConnect" => policies.CompanyConnect,
+                        "ExcludeOnAccountBillAllocations" => !policies.ExcludeOnAccountBillAllocations,
+                        "AllowSaveReportViews" => policies.AllowSaveReportViews,
+                        "AllowDeleteReportViews" => policies.AllowDeleteReportViews,
+                        "AllowManageWhatsAppNumbers" => policies.AllowManageWhatsAppNumbers,
+                        "AllowCompanyConnect" => policies.AllowCompanyConnect,
                         _ => false,
                     };
                 default:
@@ -509,14 +509,14 @@ public static class RoleRightsGrid
         // none.
         role.SetBaseRole(null);
         role.SetSecurityPolicies(
-            saveViews: Holds(Lines.First(l => l.Policy == "AllowSaveReportViews"), Allow),
-            deleteViews: Holds(Lines.First(l => l.Policy == "AllowDeleteReportViews"), Allow),
-            changeWhatsApp: Holds(Lines.First(l => l.Policy == "AllowManageWhatsAppNumbers"), Allow),
-            printBeforeSaving: Holds(Lines.First(l => l.Policy == "SetPrintVoucherBeforeSaving"), Allow),
-            overrideTax: Holds(Lines.First(l => l.Policy == "AllowOverrideTaxDetails"), Allow),
+            allowSaveReportViews: Holds(Lines.First(l => l.Policy == "AllowSaveReportViews"), Allow),
+            allowDeleteReportViews: Holds(Lines.First(l => l.Policy == "AllowDeleteReportViews"), Allow),
+            allowManageWhatsAppNumbers: Holds(Lines.First(l => l.Policy == "AllowManageWhatsAppNumbers"), Allow),
+            setPrintVoucherBeforeSaving: Holds(Lines.First(l => l.Policy == "SetPrintVoucherBeforeSaving"), Allow),
+            allowOverrideTaxDetails: Holds(Lines.First(l => l.Policy == "AllowOverrideTaxDetails"), Allow),
             // The stored policy excludes on-account amounts; the screen asks whether they are allowed.
-            allowOnAccount: !Holds(Lines.First(l => l.Policy == "ExcludeOnAccountBillAllocations"), Allow),
-            companyConnect: Holds(Lines.First(l => l.Policy == "AllowCompanyConnect"), Allow),
+            excludeOnAccountBillAllocations: !Holds(Lines.First(l => l.Policy == "ExcludeOnAccountBillAllocations"), Allow),
+            allowCompanyConnect: Holds(Lines.First(l => l.Policy == "AllowCompanyConnect"), Allow),
             useRemoteAuth: role.UseRemoteAuth);
     }
 

@@ -84,10 +84,10 @@ public sealed class RoleRightsHandlers :
     {
         var starts = new List<RightsStartDto>
         {
-            new(Blank, "Blank - tick what it can do", "Nothing ticked.", Builtin: true),
+            new(Blank, "Blank - tick what it can do", "Nothing ticked.", IsReadyMade: true),
         };
         starts.AddRange(DefaultRoleSetups.SupermarketRoles.Select(s => new RightsStartDto(
-            $"ready:{s.Name}", $"{s.Name} (ready-made)", s.Description, Builtin: true)));
+            $"ready:{s.Name}", $"{s.Name} (ready-made)", s.Description, IsReadyMade: true)));
         // Copies are listed after the built-in starts, ordered by name, with a null description
         // shown as empty text.
         var existing = await _db.Roles.AsNoTracking().OrderBy(r => r.Name)

@@ -112,7 +112,7 @@ public partial class AuditTallyMastersCommandHandler : IRequestHandler<AuditTall
         var unmatchedTypes = types.Where(t => cmpTypes && !tallyTypes.Contains(Norm(t.Name))).ToList();
 
         var liveVouchersQ = _db.Vouchers
-            .Where(v => v.CompanyId == cid && v.Status != VoucherStatus.Deleted);
+            .Where(v => v.CompanyId == cid && !v.IsDeleted);
 
         // Every foreign-key column a live voucher, or any other record, can point at — a
         // ledger reached through ANY of these is "in use" and therefore never offered for deletion.

@@ -230,7 +230,7 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
             // An existing company default is never overwritten; this only fills in a missing one.
             if (costingCompany is not null && costingCompany.StockCostingMethod is null)
             {
-                costingCompany.SetStockCostingMethod(StockCostingMethod.AverageCost);
+                costingCompany.SetStockCostingMethod(StockCostingMethod.AvgCost);
                 warnings.Add("Stock valuation: the company default costing method was set to 'Avg. Cost' (Tally's own default) - change it under the reports' Stock valuation setting if needed.");
                 costingDefaultChanged = true;
             }

@@ -31,7 +31,7 @@ public partial class ImportTallyMastersCommandHandler
         ("manufacturing",        VoucherCategory.ManufacturingJournal),
         ("stock journal",        VoucherCategory.StockJournal),
         ("physical stock",       VoucherCategory.PhysicalStock),
-        ("pos",                  VoucherCategory.PointOfSale),
+        ("pos",                  VoucherCategory.PosInvoice),
         ("job work in",          VoucherCategory.JobWorkIn),
         ("job work out",         VoucherCategory.JobWorkOut),
         ("material in",          VoucherCategory.MaterialIn),
@@ -120,8 +120,8 @@ public partial class ImportTallyMastersCommandHandler
         // "manual" is checked before "multi" and "advance", so a value mentioning both is read as
         // Manual. Empty or unrecognised values become Automatic.
         if (r.Contains("manual")) return VoucherNumberingMethod.Manual;
-        if (r.Contains("multi")) return VoucherNumberingMethod.AutomaticMulti;
-        if (r.Contains("auto advance") || r.Contains("advance")) return VoucherNumberingMethod.AutomaticAdvance;
+        if (r.Contains("multi")) return VoucherNumberingMethod.MultiUserAutomatic;
+        if (r.Contains("auto advance") || r.Contains("advance")) return VoucherNumberingMethod.AutomaticAutoAdvance;
         return VoucherNumberingMethod.Automatic;
     }
 
@@ -138,13 +138,13 @@ public partial class ImportTallyMastersCommandHandler
         // Composition and never reaches ConsumerComposition.
         if (r.Contains("composition")) return GstRegistrationType.Composition;
         if (r.Contains("unregistered")) return GstRegistrationType.Unregistered;
-        if (r.Contains("consumer")) return GstRegistrationType.ConsumerComposition;
-        if (r.Contains("sez")) return GstRegistrationType.SEZUnit;
+        if (r.Contains("consumer")) return GstRegistrationType.ConsumerEndUser;
+        if (r.Contains("sez")) return GstRegistrationType.Sez;
         if (r.Contains("deemed")) return GstRegistrationType.DeemedExport;
         // Tested after "deemed", so "Deemed Export" stays DeemedExport while other text containing
         // "export" maps to Overseas.
-        if (r.Contains("overseas") || r.Contains("export")) return GstRegistrationType.Overseas;
-        if (r.Contains("uin")) return GstRegistrationType.UIN;
+        if (r.Contains("overseas") || r.Contains("export")) return GstRegistrationType.OverseasExport;
+        if (r.Contains("uin")) return GstRegistrationType.UinHolder;
         return null;
     }
 

@@ -322,7 +322,7 @@ public partial class ImportTallyVouchersCommandHandler
         // Ref.
         if (refType.Contains("Agst", StringComparison.OrdinalIgnoreCase))
         {
-            return (BillRefType.AgainstRef, reference);
+            return (BillRefType.AgainstReference, reference);
         }
 
         if (refType.Contains("Adv", StringComparison.OrdinalIgnoreCase))
@@ -331,7 +331,7 @@ public partial class ImportTallyVouchersCommandHandler
         }
 
         // "New Ref" / "New Reference" (and anything unrecognized) - the bill itself.
-        return (BillRefType.New, reference);
+        return (BillRefType.NewReference, reference);
     }
 
     /// <summary>Clip the warning list to 500 entries.</summary>
@@ -362,7 +362,7 @@ public partial class ImportTallyVouchersCommandHandler
         // once.
         foreach (var voucherType in voucherTypesByName.Values.Distinct())
         {
-            if (voucherType.NumberingMethod != VoucherNumberingMethod.Auto)
+            if (voucherType.NumberingMethod != VoucherNumberingMethod.Automatic)
             {
                 continue;
             }
@@ -437,7 +437,7 @@ public partial class ImportTallyVouchersCommandHandler
         // SyncVoucherNumberingCountersAsync can later advance their counter.
         var created = new VoucherType(companyId, typeName, inferredCategory, false, false);
         created.ConfigureNumbering(
-            VoucherNumberingMethod.Auto, prefix: null, suffix: null,
+            VoucherNumberingMethod.Automatic, prefix: null, suffix: null,
             resetNumberingEachFinancialYear: true, numberingStartNumber: 1,
             numberLength: 0, allowManualNumberOverride: false);
         _db.VoucherTypes.Add(created);
@@ -465,7 +465,7 @@ public partial class ImportTallyVouchersCommandHandler
             }
         }
 
-        return VoucherCategory.General;
+        return VoucherCategory.Journal;
     }
 
     /// <summary>

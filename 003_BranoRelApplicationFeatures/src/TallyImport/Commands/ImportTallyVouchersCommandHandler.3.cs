@@ -42,7 +42,7 @@ public partial class ImportTallyVouchersCommandHandler
         ("manufacturing",    VoucherCategory.ManufacturingJournal),
         ("stock journal",    VoucherCategory.StockJournal),
         ("physical stock",   VoucherCategory.PhysicalStock),
-        ("pos",              VoucherCategory.Pos),
+        ("pos",              VoucherCategory.PosInvoice),
         ("job work in",      VoucherCategory.JobWorkIn),
         ("job work out",     VoucherCategory.JobWorkOut),
         ("material in",      VoucherCategory.MaterialIn),

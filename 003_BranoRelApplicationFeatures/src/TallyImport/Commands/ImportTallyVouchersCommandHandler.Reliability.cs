@@ -22,7 +22,7 @@ public partial class ImportTallyVouchersCommandHandler
     {
         // The audit runs only when it is requested and both bounds are set with To not before
         // From; otherwise it returns null without touching the database.
-        if (!request.Audit || request.AuditFrom is null || request.AuditTo is null ||
+        if (request.Audit == TallyAuditMode.Off || request.AuditFrom is null || request.AuditTo is null ||
             request.AuditTo.Value < request.AuditFrom.Value) return null;
 
         try
@@ -98,8 +98,8 @@ public partial class ImportTallyVouchersCommandHandler
                 .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
                 .Select(n => new TallyAuditTypeRowDto(
                     n,
-                    erpByType.GetValueOrDefault(n),
                     tallyByType.GetValueOrDefault(n),
+                    erpByType.GetValueOrDefault(n),
                     extraByType.GetValueOrDefault(n)))
                 .ToList();
 
@@ -115,8 +115,8 @@ public partial class ImportTallyVouchersCommandHandler
                 extraRows.Count(e => e.Category == "ErpOnly"),
                 typeRows,
                 extraRows.OrderBy(e => e.Date).Take(auditExtraCap).Select(e => new TallyErpExtraDto(
-                    e.Id, e.Key, e.Number, e.Date,
-                    TypeName(typeNames, e.TypeId), e.Category, e.TallySystem, e.Created)).ToList(),
+                    e.Id, e.Key, TypeName(typeNames, e.TypeId), e.Number, e.Date,
+                    e.Category, e.TallySystem, e.Created)).ToList(),
                 extraRows.Count > auditExtraCap);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -125,4 +125,14 @@ public partial class ImportTallyVouchersCommandHandler
             return null;
         }
     }
+
+    private static string TypeName(IReadOnlyDictionary<Guid, string> typeNames, Guid typeId) =>
+        typeNames.TryGetValue(typeId, out var name) ? name : "(unknown type)";
+
+    /// <summary>
+    /// Type, number and date of a voucher whose number carries digits; null for a blank or
+    /// digit-less number, which cannot identify a voucher reliably.
+    /// </summary>
+    private static (Guid Type, string Number, DateOnly Date)? GetNumericVoucherKey(Guid typeId, string? number, DateOnly date) =>
+        number is not null && number.Any(char.IsDigit) ? IdentityKey(typeId, number, date) : null;
 }

@@ -11,6 +11,7 @@ using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.TallyImport.Dtos;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using BranoRel.Shared.Constants;
 using BranoRel.Shared.Exceptions;
 

@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
+using BranoRel.Shared.Constants;
 using BranoRel.Shared.Exceptions;
 
 namespace BranoRel.Application.Features.TallyImport.Commands;

@@ -19,4 +19,4 @@ public record TallyVoucherParseResult(
 public record TallyVoucherParseProblem(
     string TallyGuid,
     string Description,
-    bool IsDocumentLevel = false);
+    bool TruncatedXml = false);

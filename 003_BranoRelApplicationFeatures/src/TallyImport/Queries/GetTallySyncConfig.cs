@@ -29,7 +29,7 @@ public class GetTallySyncConfigQueryHandler : IRequestHandler<GetTallySyncConfig
             return new TallySyncConfigurationDto(
                 request.CompanyId, 
                 false, 
-                Domain.Entities.Accounting.TallySyncMethod.HttpServer,
+                Domain.Entities.Accounting.TallySyncMethod.DirectHttp,
                 "http://localhost:9009", 
                 null, 
                 15, 

@@ -139,7 +139,7 @@ internal sealed class BillAnalysis
         var returnItems = picked
             .Select(p => new VoucherItemLineInput(p.Item.Line.StockItemId, p.Qty, p.Item.Line.Rate,
                 Math.Round(p.Item.Line.Amount * p.Qty / p.Item.Line.Quantity * netRatio, 2, MidpointRounding.AwayFromZero),
-                "Returned from bill " + Invoice.VoucherNumber, ReturnsStock: true))
+                "Returned from bill " + Invoice.VoucherNumber, IsInward: true))
             .ToList();
 
         // The plan carries the reversal lines, the returned items that put stock back, and the net

@@ -63,7 +63,7 @@ namespace BranoRel.Application.Features.Vouchers.Returns
             // ledger.
             var purchase = await CreditReferenceLedgers.EnsureAsync(
                 _db, request.CompanyId, "Exchange Purchase", "Purchase Accounts",
-                GroupNature.Expenses, isDefault: false, ct);
+                GroupNature.Expenses, billWise: false, ct);
 
             // The ledgers are committed first because the voucher's lines below reference their Ids.
             await _db.SaveChangesAsync(ct);
@@ -94,7 +94,7 @@ namespace BranoRel.Application.Features.Vouchers.Returns
                     itemLines.Add(new VoucherItemLineInput(
                         sid, item.Quantity, item.Rate, amount,
                         string.IsNullOrWhiteSpace(item.Description) ? "Taken in exchange" : item.Description.Trim(),
-                        BringIntoStock: true));
+                        IsInward: true));
                     continue;
                 }
                 described.Add($"{name} x {item.Quantity:0.###} @ {item.Rate:N2}");
@@ -145,10 +145,9 @@ namespace BranoRel.Application.Features.Vouchers.Returns
                 null,
                 request.IdempotencyKey,
                 costLines,
-                ReturnsRelated: true,
                 ItemLines: itemLines.Count > 0 ? itemLines : null,
-                PartyName: customer,
-                PartyPhone: request.CustomerPhone?.Trim(),
+                BuyerName: customer,
+                BuyerPhoneNumber: request.CustomerPhone?.Trim(),
                 PartyLedgerId: request.PartyLedgerId), ct);
 
             // This reference marks the exchange as complete for replay purposes, since the retry
@@ -156,7 +155,7 @@ namespace BranoRel.Application.Features.Vouchers.Returns
             _db.CreditNoteReferences.Add(CreditNoteReference.Create(
                 request.CompanyId, CreditReferenceKind.Exchange, created.Id, holding.Id, null,
                 request.PartyLedgerId, customer, request.CustomerPhone,
-                stockRelated: true, _clock.UtcNow.UtcDateTime));
+                isRedeemable: true, _clock.UtcNow.UtcDateTime));
             await _db.SaveChangesAsync(ct);
 
             return (await CreditReferenceReader.ReadAsync(
@@ -193,7 +192,7 @@ namespace BranoRel.Application.Features.Vouchers.Returns
 
             // The Exchange type is created with automatic numbering and the prefix "EXC/".
             var type = new VoucherType(request.CompanyId, ExchangeVoucherTypeName, VoucherCategory.Purchase,
-                affectsInventory: false, affectsLedger: false);
+                isSystemDefined: false, isDefault: false);
             type.ConfigureNumbering(VoucherNumberingMethod.Automatic, "EXC/", null, true, 1, 0, false);
             _db.VoucherTypes.Add(type);
             await _db.SaveChangesAsync(ct);

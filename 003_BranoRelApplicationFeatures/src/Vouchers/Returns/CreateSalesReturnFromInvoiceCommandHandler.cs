@@ -178,7 +178,7 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
             VoucherDate: request.VoucherDate,
             Narration: narration,
             ReferenceNumber: invoice.VoucherNumber,
-            EffectiveDate: null,
+            ManualVoucherNumber: null,
             IdempotencyKey: request.IdempotencyKey,
             Lines: lines,
             ItemLines: plan.ItemLines,
@@ -187,30 +187,10 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
             BuyerState: invoice.BuyerState,
             BuyerGstin: invoice.BuyerGstin,
             BuyerPincode: invoice.BuyerPincode,
-            BuyerEmail: null,
             BuyerPhoneNumber: invoice.BuyerPhoneNumber,
-            BillingAddressLine1: null,
-            BillingAddressLine2: null,
-            BillingCity: null,
-            BillingGstRegistrationType: null,
-            BillingPanNumber: null,
-            BillingCountryCode: null,
-            ShippingGstin: null,
-            ShippingState: null,
-            ShippingCity: null,
-            BuyerLegalName: null,
-            PlaceOfSupplyStateCode: null,
-            PlaceOfSupply: null,
-            PlaceOfSupplyCountryCode: null,
-            PosEvidenceKind: null,
-            DeliveryDate: null,
-            ExchangeRate: null,
-            ExchangeRateDate: null,
             PartyLedgerId: invoice.PartyLedgerId,
-            EquipmentSerialNumberId: null,
             CashierShiftId: request.CashierShiftId,
-            CashierName: request.CashierName,
-            IsSalesReturn: true));
+            CashierName: request.CashierName));
 
         // ---- the credit reference, keyed by the voucher the return created --------
         _db.CreditNoteReferences.Add(CreditNoteReference.Create(
@@ -218,12 +198,12 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
             CreditReferenceKind.SalesReturn,
             created.Id,
             settlementLedgerId,
-            sourceVoucherId: invoice.Id,
+            sourceInvoiceVoucherId: invoice.Id,
             partyLedgerId: invoice.PartyLedgerId,
-            partyName: invoice.BuyerName ?? bill.PartyName,
-            phone: invoice.BuyerPhoneNumber,
-            redeemable: request.Settlement == SalesReturnSettlement.CreditNote,
-            now: _clock.UtcNow.UtcDateTime));
+            customerName: invoice.BuyerName ?? bill.PartyName,
+            customerPhone: invoice.BuyerPhoneNumber,
+            isRedeemable: request.Settlement == SalesReturnSettlement.CreditNote,
+            nowUtc: _clock.UtcNow.UtcDateTime));
 
         // The voucher and this reference are saved separately, so a failure here leaves a voucher
         // without its reference. A retry repairs that through EnsureReferenceAsync.
@@ -257,12 +237,12 @@ public sealed class CreateSalesReturnFromInvoiceCommandHandler : IRequestHandler
             CreditReferenceKind.SalesReturn,
             voucherId,
             credited.LedgerId,
-            sourceVoucherId: request.InvoiceVoucherId,
+            sourceInvoiceVoucherId: request.InvoiceVoucherId,
             partyLedgerId: dto.PartyLedgerId,
-            partyName: dto.BuyerName,
-            phone: dto.BuyerPhoneNumber,
-            redeemable: holdingIsCreditor,
-            now: _clock.UtcNow.UtcDateTime));
+            customerName: dto.BuyerName,
+            customerPhone: dto.BuyerPhoneNumber,
+            isRedeemable: holdingIsCreditor,
+            nowUtc: _clock.UtcNow.UtcDateTime));
         await _db.SaveChangesAsync(ct);
     }
 }

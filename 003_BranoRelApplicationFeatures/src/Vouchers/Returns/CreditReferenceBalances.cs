@@ -22,15 +22,19 @@ public static class CreditReferenceBalances
     {
         // Order documents are left out because they post no money; excludeVoucherId drops the
         // voucher being edited so its own old lines are not counted against it.
-        var allocations = await db.BillAllocations.AsNoTracking()
-            .Where(a => a.CompanyId == companyId
-                        && a.LedgerId == ledgerId
-                        && a.Type == BillAllocationType.AgainstReference
-                        && a.BillReference != null
-                        && references.Contains(a.BillReference!)
-                        && !a.VoucherLine.Voucher.IsOrderDocument
-                        && (excludeVoucherId == null || a.VoucherLine.VoucherId != excludeVoucherId))
-            .Select(a => new { BillReference = a.BillReference!, a.Amount, a.VoucherLine.Side })
+        var allocations = await (
+                from a in db.BillAllocations.AsNoTracking()
+                join l in db.VoucherLines.AsNoTracking() on a.VoucherLineId equals l.Id
+                join v in db.Vouchers.AsNoTracking() on l.VoucherId equals v.Id
+                where v.CompanyId == companyId
+                      && l.LedgerId == ledgerId
+                      && a.RefType == BillRefType.AgainstReference
+                      && references.Contains(a.BillReference)
+                      && v.VoucherType.Category != VoucherCategory.SalesOrder
+                      && v.VoucherType.Category != VoucherCategory.PurchaseOrder
+                      && v.VoucherType.Category != VoucherCategory.Quotation
+                      && (excludeVoucherId == null || l.VoucherId != excludeVoucherId)
+                select new { a.BillReference, a.Amount, l.Side })
             .ToListAsync(ct);
 
         // A reference with no allocations gets no key, so callers must treat a missing entry as

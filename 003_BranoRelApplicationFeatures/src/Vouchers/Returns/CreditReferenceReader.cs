@@ -1,4 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
@@ -58,14 +59,17 @@ internal static class CreditReferenceReader
         // in-memory match below would accept it.
         var numbers = refs.Select(x => x.VoucherNumber.Trim()).Distinct().ToList();
 
-        // Existing bill references in the rows' ledgers matching each row's voucher number.
-        var existing = await db.BillReferences.AsNoTracking()
-            .Where(a => a.CompanyId == companyId && !a.IsDeleted && ledgerIds.Contains(a.LedgerId) && numbers.Contains(a.BillReference))
-            .Select(a => new
-            {
-                a.VoucherId, a.VoucherNumber, a.BillRefType, a.Amount, a.Side,
-                a.LedgerId, a.BillReference, a.VoucherDate, a.VoucherTypeId, a.IsReference
-            })
+        // Existing bill allocations in the rows' ledgers matching each row's voucher number.
+        var existing = await (
+                from a in db.BillAllocations.AsNoTracking()
+                join l in db.VoucherLines.AsNoTracking() on a.VoucherLineId equals l.Id
+                join v in db.Vouchers.AsNoTracking() on l.VoucherId equals v.Id
+                where v.CompanyId == companyId && ledgerIds.Contains(l.LedgerId) && numbers.Contains(a.BillReference)
+                select new
+                {
+                    VoucherId = v.Id, v.VoucherNumber, BillRefType = a.RefType, a.Amount, l.Side,
+                    l.LedgerId, a.BillReference, v.VoucherDate, v.VoucherTypeId, v.Status
+                })
             .ToListAsync(ct);
 
         var typeIds = existing.Select(a => a.VoucherTypeId).Distinct().ToList();
@@ -76,30 +80,22 @@ internal static class CreditReferenceReader
                 .Where(t => typeIds.Contains(t.Id))
                 .ToDictionaryAsync(t => t.Id, t => t.Name, ct);
 
-        // Held amounts of the notes' own allocation lines.
-        var heldRows = await db.BillAllocationLines.AsNoTracking()
-            .Where(l => !l.IsDeleted
-                     && ownIds.Contains(l.VoucherId) && ledgerIds.Contains(l.LedgerId)
-                     && l.Voucher!.Status != VoucherStatus.Cancelled)
-            .Where(l => excludeVoucherId == null || l.VoucherId != excludeVoucherId)
-            .Select(l => new { l.VoucherId, l.LedgerId, l.Amount })
-            .ToListAsync(ct);
-
         var result = new List<CreditReferenceDto>();
         // Rows are grouped by ledger and by voucher number trimmed and upper-cased, so notes whose
         // numbers differ only in case or surrounding spaces share one set of bill figures.
         foreach (var group in refs.GroupBy(x => new ValueTuple<Guid, string>(x.r.LedgerId, x.VoucherNumber.Trim().ToUpperInvariant())))
         {
-            // Rows flagged as references are left out, so only the bill's own entries count. The
-            // match on bill reference ignores case and outer spaces, to agree with the grouping
+            // The match on bill reference ignores case and outer spaces, to agree with the grouping
             // key.
             var matches = existing
-                .Where(a => a.LedgerId == group.Key.Item1 && !a.IsReference
+                .Where(a => a.LedgerId == group.Key.Item1
                     && string.Equals(a.BillReference.Trim(), group.Key.Item2, StringComparison.OrdinalIgnoreCase))
                 .ToList();
             // Debit entries against the note's bill are the amounts already used. Credit entries
             // are the note's own amount. Entries on any other side fall into neither total.
-            var debits = matches.Where(a => a.Side == BalanceType.Debit).ToList();
+            // Cancelled vouchers and the voucher being edited (excludeVoucherId) use nothing.
+            var debits = matches.Where(a => a.Side == BalanceType.Debit && a.Status != VoucherStatus.Cancelled
+                                            && (excludeVoucherId == null || a.VoucherId != excludeVoucherId)).ToList();
             var credits = matches.Where(a => a.Side == BalanceType.Credit).ToList();
             var usedAmount = debits.Sum(a => a.Amount);
             var creditAmount = credits.Sum(a => a.Amount);
@@ -116,37 +112,37 @@ internal static class CreditReferenceReader
                 .OrderBy(u => u.VoucherDate).ThenBy(u => u.VoucherNumber)
                 .ToList();
 
-            // Every row in a group gets the same credit, used and usage figures. Only the held
-            // amount is worked out per row.
+            // Every row in a group gets the same credit, used and usage figures.
             foreach (var x in group.OrderBy(n => n.VoucherDate).ThenBy(n => n.r.CreatedAtUtc))
             {
-                // Held is summed per voucher and ledger. If a voucher has two rows in the same
-                // ledger, both show the same total.
-                var held = heldRows
-                    .Where(l => l.VoucherId == x.r.VoucherId && l.LedgerId == x.r.LedgerId)
-                    .Sum(l => l.Amount);
                 var partyName = x.r.PartyLedgerId is { } partyId ? ledgerNames.GetValueOrDefault(partyId) : null;
                 var invoiceNumber = x.r.SourceInvoiceVoucherId is { } invoiceId ? invoiceNumbers.GetValueOrDefault(invoiceId) : null;
+                var number = x.VoucherNumber.Trim();
+                var label = x.r.Kind == CreditReferenceKind.Exchange ? "Exchange" : "Sales return";
 
-                // The summary text lists each usage as its number and date, for example "CN-5 of
-                // 03-04-2024, CN-9 of 10-04-2024".
+                // Only a posted, redeemable note has anything left to use; the others say why not.
+                var problem = x.Status == VoucherStatus.Cancelled ? $"{label} {number} was cancelled."
+                    : !x.r.IsRedeemable ? $"{label} {number} was settled when it was made - it cannot be used on a bill."
+                    : x.Status != VoucherStatus.Posted ? $"{label} {number} is not posted yet."
+                    : null;
+                var available = problem is null ? Math.Max(0m, creditAmount - usedAmount) : 0m;
+
                 result.Add(new CreditReferenceDto(
-                    x.r.Id,
                     x.r.VoucherId,
-                    x.VoucherNumber.Trim(),
+                    x.r.Kind,
+                    number,
                     x.VoucherDate,
-                    x.Status,
-                    x.r.LedgerId,
-                    ledgerNames.GetValueOrDefault(x.r.LedgerId) ?? string.Empty,
+                    x.r.CustomerName ?? partyName ?? string.Empty,
                     x.r.PartyLedgerId,
-                    partyName,
-                    x.r.SourceInvoiceVoucherId,
-                    invoiceNumber,
+                    x.r.LedgerId,
                     creditAmount,
                     usedAmount,
-                    held,
+                    available,
+                    x.r.IsRedeemable,
+                    invoiceNumber ?? string.Empty,
                     usages,
-                    string.Join(", ", usages.Select(u => $"{u.VoucherNumber} of {u.VoucherDate:dd-MM-yyyy}"))));
+                    x.r.CustomerPhone,
+                    problem));
             }
         }
 
