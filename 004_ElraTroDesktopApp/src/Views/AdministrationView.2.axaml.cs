@@ -9,11 +9,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class AdministrationView : UserControl
 {
-    public AdministrationView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Returns null when the key is missing or the resource is not a brush, leaving that property
     /// unset so the control falls back to its inherited or default color.

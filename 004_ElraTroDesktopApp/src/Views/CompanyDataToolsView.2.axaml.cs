@@ -9,8 +9,6 @@ namespace ElraTro.Desktop.App.Views;
 /// <summary>The per-company tools for safeguarding data and managing its backups.</summary>
 public partial class CompanyDataToolsView : UserControl
 {
-    public CompanyDataToolsView() => InitializeComponent();
-
     /// <summary>One row of the backup list: what, when, where, size and path, with the check and
     /// open actions and the outcome of the last check underneath.</summary>
     private Grid BuildBackupRow()

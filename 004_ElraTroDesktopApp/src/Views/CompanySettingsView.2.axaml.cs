@@ -48,8 +48,4 @@ public partial class CompanySettingsView : UserControl
         return button;
     });
 
-    public CompanySettingsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 }

@@ -9,8 +9,6 @@ public partial class ContactsView : UserControl
     /// Parameterless constructor keeps the view creatable without a view model; DataContext stays
     /// unset until one is assigned.
     /// </summary>
-    public ContactsView() => InitializeComponent();
-
     /// <summary>
     /// Chains to this() so the XAML is loaded before the view model becomes the DataContext.
     /// </summary>

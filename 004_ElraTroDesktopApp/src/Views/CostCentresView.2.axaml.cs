@@ -9,8 +9,6 @@ public partial class CostCentresView : UserControl
     /// Parameterless constructor keeps the view creatable without a view model; DataContext stays
     /// unset.
     /// </summary>
-    public CostCentresView() => InitializeComponent();
-
     /// <summary>
     /// Chains to this() so InitializeComponent runs before the DataContext is set.
     /// </summary>

@@ -8,8 +8,6 @@ public partial class DailyProductionView : UserControl
     /// <summary>
     /// Parameterless constructor leaves DataContext unset until a view model is assigned.
     /// </summary>
-    public DailyProductionView() => InitializeComponent();
-
     /// <summary>
     /// Chains to this() so InitializeComponent runs before the view model is bound.
     /// </summary>

@@ -9,11 +9,6 @@ namespace ElraTro.Desktop.App.Views
 {
     public partial class FinancialStatementView : UserControl
     {
-        public FinancialStatementView()
-        {
-            InitializeComponent();
-        }
-
         // Row template of the statement: indented label with expand chevrons and four amount cells.
         private static Control BuildStatementRow()
         {

@@ -11,6 +11,26 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class GenericReportView : UserControl
 {
+    private GenericReportViewModel? _vm;
+
+    public GenericReportView()
+    {
+        InitializeComponent();
+        // The grid is rebuilt for the selected table whenever the view model or its table changes.
+        DataContextChanged += (_, _) =>
+        {
+            if (_vm is not null) _vm.PropertyChanged -= OnVmChanged;
+            _vm = DataContext as GenericReportViewModel;
+            if (_vm is not null) _vm.PropertyChanged += OnVmChanged;
+            BuildGrid(_vm?.SelectedTable);
+        };
+    }
+
+    private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(GenericReportViewModel.SelectedTable)) BuildGrid(_vm?.SelectedTable);
+    }
+
     private static readonly ITemplate<Panel?> TitlesPanelTemplate =
         new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
 

@@ -11,8 +11,6 @@ using ElraTro.Desktop.App.ViewModels;
 
 public partial class LedgerStatementView : UserControl
 {
-    public LedgerStatementView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Builds one statement row. Entry rows show the date, document and description cells in
     /// columns 0 to 2. Summary rows (opening and closing) instead show one label spanning those

@@ -14,9 +14,6 @@ namespace ElraTro.Desktop.App.Views
 
     public partial class LedgerStatementView : UserControl
     {
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.3.0")]
-        internal ListBox? Rows;
-
         public LedgerStatementView()
         {
             InitializeComponent();
@@ -47,14 +44,5 @@ namespace ElraTro.Desktop.App.Views
             }
         }
 
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.3.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            var scope = NameScopeExtensions.FindNameScope(this);
-            Rows = scope?.Find<ListBox>("Rows");
-        }
     }
 }

@@ -8,6 +8,9 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class LicenseView : UserControl
 {
+	// The layout is built in code (LicenseView.g.cs); no markup is loaded.
+	public LicenseView() => BuildContent();
+
 	private static Control BuildActivationRow()
 	{
 		// The star column lets the text take the spare width, and the auto column keeps the

@@ -15,8 +15,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class LoadSheetView : UserControl
 {
-    public LoadSheetView() => InitializeComponent();
-
     /// <summary>
     /// Builds one load-sheet line whose text comes from bindings, so it shows data only once a
     /// DataContext with Title, Subtitle, Value and Caption is set.

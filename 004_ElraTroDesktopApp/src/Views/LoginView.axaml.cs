@@ -7,6 +7,8 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class LoginView : UserControl
 {
+    public LoginView() => InitializeComponent();
+
     /// <summary>
     /// Loads the paired markup into this control; must run before named controls are accessed.
     /// </summary>

@@ -94,16 +94,6 @@ public partial class MainWindow : Window
     };
 
     /// <summary>
-    /// Default constructor.
-    /// </summary>
-    public MainWindow()
-    {
-        // This constructor sets no DataContext and wires no Opened handler, so theme, logo,
-        // database and module initialisation never run.
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// Sets DataContext and wires the Opened event when a module view factory is supplied.
     /// </summary>
     public MainWindow(IModuleViewFactory? moduleViewFactory = null)

@@ -35,16 +35,4 @@ public partial class MainWindow : Window
 
         return row;
     }
-
-    /// <summary>
-    /// Identifies which top-level window is showing; None means no window.
-    /// </summary>
-    private enum WindowKind
-    {
-        None,
-        SignIn,
-        Setup,
-        ChangeDatabase,
-        Shell
-    }
 }

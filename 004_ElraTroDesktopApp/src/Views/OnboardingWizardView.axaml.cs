@@ -12,16 +12,4 @@ public partial class OnboardingWizardView : UserControl
     {
         InitializeComponent(true);
     }
-
-    /// <summary>
-    /// Passing false skips loading the markup, leaving the control empty.
-    /// </summary>
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

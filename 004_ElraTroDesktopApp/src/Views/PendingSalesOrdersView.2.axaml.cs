@@ -21,11 +21,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class PendingSalesOrdersView : UserControl
 {
-    public PendingSalesOrdersView()
-    {
-        this.InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row's action buttons, dispatch first and invoice conversion second.
     /// </summary>

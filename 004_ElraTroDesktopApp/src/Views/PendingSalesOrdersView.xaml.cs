@@ -7,11 +7,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class PendingSalesOrdersView : UserControl
 {
-    public PendingSalesOrdersView()
-    {
-        InitializeComponent();
-    }
-
     private void OnDataGridDoubleTapped(object? sender, TappedEventArgs e)
     {
         // Double-taps with no selected order, or when the DataContext is another type, are ignored

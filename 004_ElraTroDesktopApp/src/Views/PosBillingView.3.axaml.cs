@@ -11,15 +11,6 @@ namespace ElraTro.Desktop.App.Views;
 /// <summary>Code-behind: binds keyboard shortcuts (F8 = focus search, Ctrl+Enter = checkout).</summary>
 public partial class PosBillingView : UserControl
 {
-    public PosBillingView()
-    {
-        InitializeComponent();
-
-        // F8 / Ctrl+F  → focus the product-search box
-        // Ctrl+Enter   → trigger Checkout by raising the Click event of the checkout button.
-        KeyDown += OnKeyDown;
-    }
-
     private void OnKeyDown(object? _, KeyEventArgs e)
     {
         switch (e.Key)
@@ -28,7 +19,7 @@ public partial class PosBillingView : UserControl
             // The mask test matches whenever Control is held, so Ctrl+Shift+F also focuses the
             // search box.
             case Key.F when (e.KeyModifiers & KeyModifiers.Control) != 0:
-                SearchBoxControl.Focus();
+                this.FindControl<TextBox>("ScanBox")?.Focus();
                 break;
 
             case Key.Enter when (e.KeyModifiers & KeyModifiers.Control) != 0:

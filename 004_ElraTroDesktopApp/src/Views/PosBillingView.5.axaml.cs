@@ -11,11 +11,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class PosBillingView : UserControl
 {
-    public PosBillingView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one cart row in code; every cell gets a fixed width so columns line up across rows.
     /// </summary>

@@ -8,8 +8,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class PosBillingView : UserControl
 {
-    public PosBillingView() => InitializeComponent();
-
     private static Control BuildItemTile()
     {
         var button = new Button { Margin = new Thickness(0, 0, 0, 8) };

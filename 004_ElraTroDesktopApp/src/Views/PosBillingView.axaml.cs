@@ -32,6 +32,10 @@ public partial class PosBillingView : UserControl
         // Tunnel so we see the key before any control focused inside the view (DataGrid,
         // TextBox, etc.) gets a chance to swallow it.
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+
+        // F8 / Ctrl+F  → focus the product-search box
+        // Ctrl+Enter   → trigger Checkout by raising the Click event of the checkout button.
+        KeyDown += OnKeyDown;
     }
 
     private void OnPreviewKeyDown(object? sender, KeyEventArgs e)

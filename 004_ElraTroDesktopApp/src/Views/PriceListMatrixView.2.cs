@@ -16,11 +16,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class PriceListMatrixView : UserControl
 {
-    public PriceListMatrixView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The whole tree is built in code instead of being loaded from markup. Every binding uses a
     /// relative path, so each one resolves against whatever DataContext this control inherits. The

@@ -13,5 +13,4 @@ public partial class PriceListMatrixView : UserControl
     /// <summary>
     /// Markup is built from the paired axaml file; this view has no code-behind logic of its own.
     /// </summary>
-    public PriceListMatrixView() => InitializeComponent();
 }

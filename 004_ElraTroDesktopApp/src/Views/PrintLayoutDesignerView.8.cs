@@ -13,8 +13,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public sealed partial class PrintLayoutDesignerView : UserControl
 {
-    internal enum SaveChoice { Cancel, Replace, Copy }
-
     private async System.Threading.Tasks.Task DeleteLayoutAsync()
     {
         // Nothing is deleted for a layout that has no id yet.

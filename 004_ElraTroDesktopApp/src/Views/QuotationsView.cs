@@ -7,12 +7,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class QuotationsView : UserControl
 {
-    public QuotationsView()
-    {
-        // Loads the paired XAML layout.
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static TextBlock CreateTitleTextBlock()
     {
         var textBlock = new TextBlock();

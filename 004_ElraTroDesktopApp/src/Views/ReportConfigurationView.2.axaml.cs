@@ -12,11 +12,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class ReportConfigurationView : UserControl
 {
-    public ReportConfigurationView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The layout is built in code rather than loaded from markup. Each section picks its own row
     /// with Grid.SetRow, so the order of the Add calls below does not affect placement.

@@ -14,11 +14,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class RoutesView : UserControl
 {
-    public RoutesView()
-    {
-        InitializeComponent();
-    }
-
     private static ITemplate<Panel?> CreateFilterPanelTemplate()
     {
         return new FuncTemplate<Panel?>(() => new StackPanel

@@ -11,20 +11,11 @@ namespace ElraTro.Desktop.App.Views;
 /// Code-behind only loads the XAML; fields and actions are bound to SimpleMasterFormViewModel via
 /// x:DataType.
 /// </summary>
-public class SimpleMasterFormView : UserControl
+public partial class SimpleMasterFormView : UserControl
 {
     public SimpleMasterFormView()
     {
         InitializeComponent();
     }
 
-    /// <summary>
-    /// Passing false skips loading the XAML.
-    /// </summary>
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if(loadXaml)
-            AvaloniaXamlLoader.Load(this);
-    }
 }

@@ -17,21 +17,11 @@ namespace ElraTro.Desktop.App.Views;
 /// Code-behind for the stock levels screen; layout and bindings come from the matching AXAML, which
 /// is typed against StockLevelsViewModel.
 /// </summary>
-public class StockLevelsView : UserControl
+public partial class StockLevelsView : UserControl
 {
     public StockLevelsView()
     {
         InitializeComponent();
     }
 
-    /// <summary>
-    /// Passing false skips loading the markup, leaving the control empty.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-    }
 };

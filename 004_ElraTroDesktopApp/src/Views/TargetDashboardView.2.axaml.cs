@@ -8,11 +8,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class TargetDashboardView : UserControl
 {
-    public TargetDashboardView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildChipPanel()
     {
         return new WrapPanel();

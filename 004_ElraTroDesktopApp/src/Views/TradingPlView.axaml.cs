@@ -40,8 +40,6 @@ public partial class TradingPlView : UserControl
         if (e.Key == global::Avalonia.Input.Key.Return) vm.Execute.Execute(null);
         else if (e.Key == global::Avalonia.Input.Key.Back || e.Key == global::Avalonia.Input.Key.Escape) vm.Back.Execute(null);
     }
-    public TradingPlView() => InitializeComponent();
-
     /// <summary>
     /// Builds the view in code, so names are registered by hand below; HScroll and PlList must be
     /// in the scope before Complete, and the "PlList" name is what the frozen-cell styles select

@@ -11,11 +11,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class VoucherEntryView : UserControl
 {
-    public VoucherEntryView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     // One extra-charge row: ledger picker, amount, narration and a remove button.
     private static Control BuildChargeRow()
     {

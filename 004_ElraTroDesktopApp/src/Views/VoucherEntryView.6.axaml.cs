@@ -25,31 +25,6 @@ public partial class VoucherEntryView : UserControl
     internal static readonly FuncDataTemplate<VoucherLineModel> LineTemplate =
         new((_, scope) => BuildLineRow(scope));
 
-    public VoucherEntryView()
-    {
-        InitializeComponent();
-        // GotFocus bubbles, so this one handler covers every ComboBox in every line row, including
-        // rows added later; checking e.Source rather than the sender targets the control that
-        // actually took focus.
-        GotFocus += (_, e) =>
-        {
-            // An empty list is skipped so no blank popup opens, and an already open dropdown is
-            // left alone so refocusing doesn't reset it.
-            if (e.Source is ComboBox cb && cb.ItemCount > 0 && !cb.IsDropDownOpen)
-                cb.IsDropDownOpen = true;
-        };
-    }
-
-    /// <summary>
-    /// Row controls have the line as DataContext, so commands that act on the whole voucher, such
-    /// as creating a ledger or removing a line, are reached through the nearest UserControl's
-    /// DataContext.
-    /// </summary>
-    private static Binding ViewModelBinding(string path) => new($"DataContext.{path}")
-    {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
-    };
-
     private static Control BuildLineRow(INameScope scope)
     {
         var root = new StackPanel { Margin = new Thickness(0, 4, 0, 4), Spacing = 4 };

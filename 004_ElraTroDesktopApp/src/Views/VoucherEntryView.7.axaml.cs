@@ -10,8 +10,6 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class VoucherEntryView : UserControl
 {
-    public VoucherEntryView() => InitializeComponent();
-
     private static readonly FuncDataTemplate<object> CaptionTemplate = new((_, _) =>
         new TextBlock { [!TextBlock.TextProperty] = new Binding("Caption") });
 

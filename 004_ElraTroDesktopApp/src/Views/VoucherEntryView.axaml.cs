@@ -17,6 +17,16 @@ public partial class VoucherEntryView : UserControl
     public VoucherEntryView()
     {
         InitializeComponent();
+        // GotFocus bubbles, so this one handler covers every ComboBox in every line row, including
+        // rows added later; checking e.Source rather than the sender targets the control that
+        // actually took focus.
+        GotFocus += (_, e) =>
+        {
+            // An empty list is skipped so no blank popup opens, and an already open dropdown is
+            // left alone so refocusing doesn't reset it.
+            if (e.Source is ComboBox cb && cb.ItemCount > 0 && !cb.IsDropDownOpen)
+                cb.IsDropDownOpen = true;
+        };
 
         // Tunnel handlers that also see handled events: every click and key press counts as user input.
         AddHandler(PointerPressedEvent, (_, _) => (DataContext as VoucherEntryViewModel)?.NoteUserInput(),
