@@ -36,7 +36,7 @@ public class RecordBalanceConfirmationCommandValidator : AbstractValidator<Recor
 
         // "Differs" without a figure from the books is just a complaint. Insist on both sides.
         RuleFor(x => x.PartyBalance).NotNull().GreaterThanOrEqualTo(0)
-            .When(x => x.Status == BalanceConfirmationStatus.Differs)
+            .When(x => x.Status == BalanceConfirmationStatus.Disputed)
             .WithMessage("Enter the balance the party's books show.");
 
         // The limit is tomorrow rather than today, so a date one day past the server's local date

@@ -62,9 +62,9 @@ public class GetPartyPortalControlsQueryHandler : IRequestHandler<GetPartyPortal
         // InvoicePdfLink is not copied into this DTO; only the four portal flags are exposed to
         // the party.
         return new PartyPortalControlsDto(
-            PortalInvoiceDownload: settings.PortalInvoiceDownload,
-            PortalStatementDownload: settings.PortalStatementDownload,
-            PortalSharing: settings.PortalSharing,
-            PortalBlockScreenshots: settings.PortalBlockScreenshots);
+            InvoiceDownload: settings.PortalInvoiceDownload,
+            StatementDownload: settings.PortalStatementDownload,
+            Sharing: settings.PortalSharing,
+            BlockScreenshots: settings.PortalBlockScreenshots);
     }
 }

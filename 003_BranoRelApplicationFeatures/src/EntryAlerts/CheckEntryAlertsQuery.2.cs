@@ -105,12 +105,12 @@ public sealed class CheckEntryAlertsQueryHandler : IRequestHandler<CheckEntryAle
             // Cost base: the item's last purchase. Customer base: the item's last sale or
             // credit note, matched to this customer below.
             var costBase = s.SaleBelowCost
-                ? await Trades(VoucherCategory.PurchaseInvoice)
+                ? await Trades(VoucherCategory.Purchase)
                 : new List<(Guid StockItemId, decimal rate, DateOnly date, string number, Guid? party, Guid id)>();
             // The customer base is fetched only when there is a party, since without one nothing
             // could match it.
             var custBase = s.SaleRateChange && q.PartyLedgerId.HasValue
-                ? await Trades(VoucherCategory.Sale, VoucherCategory.CreditNote)
+                ? await Trades(VoucherCategory.Sales, VoucherCategory.CreditNote)
                 : new List<(Guid StockItemId, decimal rate, DateOnly date, string number, Guid? party, Guid id)>();
             // Only trades whose voucher has no party of its own need the ledger-line lookup.
             // Trades with a party are matched directly by id.
@@ -179,7 +179,7 @@ public sealed class CheckEntryAlertsQueryHandler : IRequestHandler<CheckEntryAle
                         .Join(_db.Vouchers.AsNoTracking(), vl => vl.VoucherId, v => v.Id, (vl, v) => new { vl, v })
                         .Where(h => h.v.CompanyId == q.CompanyId && h.v.Status == VoucherStatus.Posted && h.vl.LedgerId == party
                             && (q.EditingVoucherId == null || h.v.Id != q.EditingVoucherId))
-                        .GroupBy(h => 1, h => h.vl).Select(g => new { Dr = g.Sum(x => x.Side == LineSide.Debit ? x.Amount : 0), Cr = g.Sum(x => x.Side == LineSide.Credit ? x.Amount : 0) })
+                        .GroupBy(h => 1, h => h.vl).Select(g => new { Dr = g.Sum(x => x.Side == BalanceType.Debit ? x.Amount : 0), Cr = g.Sum(x => x.Side == BalanceType.Credit ? x.Amount : 0) })
                         .FirstOrDefaultAsync(ct);
                     // The opening balance is signed so that a debit means the customer owes. For
                     // example, an opening Cr 5,000 with posted Dr 20,000 and Cr 8,000 gives owed
@@ -211,7 +211,7 @@ public sealed class CheckEntryAlertsQueryHandler : IRequestHandler<CheckEntryAle
             // The item's purchases, newest first - for this supplier's last rate and for the
             // last rate from anyone else.
             var purchases = s.PurchaseRateChange || s.PurchaseCheaperElsewhere
-                ? await Trades(VoucherCategory.PurchaseInvoice)
+                ? await Trades(VoucherCategory.Purchase)
                 : new List<(Guid StockItemId, decimal rate, DateOnly date, string number, Guid? party, Guid id)>();
             // The cheaper-elsewhere check does not look at ledger lines, so the lookup runs only
             // for the rate-change check.
@@ -271,7 +271,7 @@ public sealed class CheckEntryAlertsQueryHandler : IRequestHandler<CheckEntryAle
                 // Any status except Canceled counts here, so unposted vouchers are caught too. The
                 // rate checks, by contrast, read only Posted vouchers.
                 var dup = await _db.Vouchers.AsNoTracking()
-                    .Where(v => v.CompanyId == q.CompanyId && v.Status != VoucherStatus.Canceled && v.VoucherType != null && v.VoucherType.Category == VoucherCategory.PurchaseInvoice
+                    .Where(v => v.CompanyId == q.CompanyId && v.Status != VoucherStatus.Cancelled && v.VoucherType != null && v.VoucherType.Category == VoucherCategory.Purchase
                         && v.ReferenceNumber == bill && (q.EditingVoucherId == null || v.Id != q.EditingVoucherId)
                         && (v.PartyLedgerId == dSup || _db.VoucherLines.Any(vl => vl.VoucherId == v.Id && vl.LedgerId == dSup)))
                     .Select(v => new { v.VoucherNumber, v.VoucherDate })

@@ -36,8 +36,8 @@ public static class WhatsAppDeliverySettingsView
     /// </summary>
     public static WhatsAppDeliverySettingsDto ToDto(Guid companyId, WhatsAppDeliverySettings s)
         => new(s.TextTemplateName, s.DocumentTemplateName, s.Language, s.WebhookVerifyToken,
-            AppSecretConfigured: !string.IsNullOrWhiteSpace(s.AppSecret),
-            WebhookUrlPath: WebhookPath(companyId));
+            HasAppSecret: !string.IsNullOrWhiteSpace(s.AppSecret),
+            WebhookPath: WebhookPath(companyId));
 
     /// <summary>Delivery reports are on only when both the verify token and the app secret are set.</summary>
     public static bool ReportsOn(WhatsAppDeliverySettings s)

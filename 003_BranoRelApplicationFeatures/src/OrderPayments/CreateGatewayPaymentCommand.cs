@@ -109,10 +109,10 @@ public static class OrderPaymentPosting
             VoucherTypeId: receiptType.Id,
             VoucherDate: date,
             ReferenceNumber: narration,
-            Reference: reference,
+            Narration: reference,
             ManualVoucherNumber: null,
             Lines: lines,
-            AutoAllocateParty: true,
+            AutoAllocateBills: true,
             IdempotencyKey: idempotencyKey), ct);
         return (voucher.Id, voucher.VoucherNumber);
     }

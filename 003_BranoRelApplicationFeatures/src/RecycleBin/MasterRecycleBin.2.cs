@@ -47,7 +47,7 @@ internal static partial class MasterRecycleBin
             raw.Add(("ledger", g.Id, g.Name, g.ParentLabel, g.DeletedAtUtc, g.DeletedByUserId));
 
         foreach (var g in await db.StockItems.AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
-            .Select(s => new { s.Id, Name = s.Name ?? "", ParentLabel = s.Code ?? "", DeletedAtUtc = s.DeletedAtUtc, DeletedByUserId = s.DeletedByUserId })
+            .Select(s => new { s.Id, Name = s.Name ?? "", ParentLabel = s.PartNumber ?? "", DeletedAtUtc = s.DeletedAtUtc, DeletedByUserId = s.DeletedByUserId })
             .ToListAsync(ct))
             raw.Add(("stockItem", g.Id, g.Name, g.ParentLabel, g.DeletedAtUtc, g.DeletedByUserId));
 
@@ -93,7 +93,7 @@ internal static partial class MasterRecycleBin
             KindLabel: RecycleKinds.Label(r.Kind),
             Id: r.Id,
             Name: r.Name,
-            ParentLabel: r.ParentLabel,
+            Detail: r.ParentLabel,
             DeletedAtUtc: r.DeletedAtUtc ?? DateTimeOffset.MinValue,
             DeletedByUserName: r.DeletedByUserId.HasValue && users.TryGetValue(r.DeletedByUserId.Value, out var name) ? name : null)).ToList();
     }
@@ -144,12 +144,9 @@ internal static partial class MasterRecycleBin
             // The deletion time comes from the client clock, while UpdatedAtUtc uses server time.
             u.DeletedAtUtc = clientNowUtc;
             u.DeletedByUserId = user.UserId;
-            u.DeleteNote = note;
-            u.UpdatedByUserId = user.UserId;
-            u.UpdatedAtUtc = DateTimeOffset.UtcNow;
-            // The client's row version is assigned so the save compares it with the stored one; a
-            // null version becomes an empty array.
-            u.RowVersion = clientRowVersion ?? Array.Empty<byte>();
+            u.IsDeleted = true;
+            u.LastModifiedByUserId = user.UserId;
+            u.LastModifiedAtUtc = DateTimeOffset.UtcNow;
             // Changes are only tracked here; the caller must save them.
             return;
         }
@@ -161,10 +158,9 @@ internal static partial class MasterRecycleBin
             EnsureNotAlreadyDeleted(a.IsDeleted, "Account Group");
             a.DeletedAtUtc = clientNowUtc;
             a.DeletedByUserId = user.UserId;
-            a.DeleteNote = note;
-            a.UpdatedByUserId = user.UserId;
-            a.UpdatedAtUtc = DateTimeOffset.UtcNow;
-            a.RowVersion = clientRowVersion ?? Array.Empty<byte>();
+            a.IsDeleted = true;
+            a.LastModifiedByUserId = user.UserId;
+            a.LastModifiedAtUtc = DateTimeOffset.UtcNow;
             return;
         }
 
@@ -198,8 +194,8 @@ internal static partial class MasterRecycleBin
                     entityName: KindEntityName(kind),
                     entityId: id.ToString(),
                     action: "PermanentlyPurged",
-                    oldValues: null,
-                    newValues: System.Text.Json.JsonSerializer.Serialize(new { kind, name }),
+                    beforeJson: null,
+                    afterJson: System.Text.Json.JsonSerializer.Serialize(new { kind, name }),
                     ipAddress: user.IpAddress));
                 // The audit row is saved before the delete so both commit or roll back together
                 // inside this transaction; ExecuteDeleteAsync runs straight against the database

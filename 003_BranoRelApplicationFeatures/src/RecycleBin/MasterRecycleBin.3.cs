@@ -134,10 +134,11 @@ internal static partial class MasterRecycleBin
             .OrderByDescending(r => r.DeletedAtUtc)
             .Select(r => new RecycleBinMasterDto(
                 r.EntityType,
+                RecycleKinds.Label(r.EntityType),
                 r.Id,
                 r.Name,
                 r.CodeOrSymbol,
-                r.DeletedAtUtc,
+                r.DeletedAtUtc ?? DateTimeOffset.MinValue,
                 r.DeletedByUserId is { } id && users.TryGetValue(id, out var n) ? n : null))
             .ToList();
     }

@@ -51,7 +51,7 @@ internal static partial class MasterRecycleBin
                 .FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == companyId, ct) ??
             await (track ? db.StockCategories : db.StockCategories.AsNoTracking())
                 .FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == companyId, ct) ??
-            await (track ? db.UnitsOfMeasure : db.UnitsOfMeasure.AsNoTracking())
+            await (track ? db.Units : db.Units.AsNoTracking())
                 .FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == companyId, ct) ??
             (BaseAuditableEntity?)await (track ? db.AccountGroups : db.AccountGroups.AsNoTracking())
                 .FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == companyId, ct);
@@ -65,13 +65,13 @@ internal static partial class MasterRecycleBin
         // Any unlisted subtype falls back to account group.
         var kind = e switch
         {
-            Ledger => MasterKind.Ledger,
-            StockItem => MasterKind.StockItem,
-            StockItemGroup => MasterKind.ItemGroup,
-            StockCategory => MasterKind.StockCategory,
-            AccountGroup => MasterKind.AccountGroup,
-            UnitOfMeasure => MasterKind.UnitOfMeasure,
-            _ => MasterKind.AccountGroup
+            Ledger => RecycleKinds.Ledger,
+            StockItem => RecycleKinds.StockItem,
+            StockItemGroup => RecycleKinds.StockGroup,
+            StockCategory => RecycleKinds.StockCategory,
+            AccountGroup => RecycleKinds.AccountGroup,
+            UnitOfMeasure => RecycleKinds.Unit,
+            _ => RecycleKinds.AccountGroup
         };
 
         return (e, kind);

@@ -27,8 +27,8 @@ internal static partial class MasterRecycleBin
         var rows = new List<(string Kind, Guid Id, string Name, string? Detail, DateTimeOffset? DeletedAtUtc, Guid? DeletedByUserId)>();
 
         rows.AddRange((await db.Ledgers.IgnoreQueryFilters().AsNoTracking().Where(x => x.CompanyId == companyId && x.IsDeleted)
-                .Select(x => new { x.Id, x.Name, x.Code, x.DeletedAtUtc, x.DeletedByUserId }).ToListAsync(ct))
-            .Select(x => (Kind: "ledger", x.Id, x.Name, x.Code, x.DeletedAtUtc, x.DeletedByUserId)));
+                .Select(x => new { x.Id, x.Name, x.Alias, x.DeletedAtUtc, x.DeletedByUserId }).ToListAsync(ct))
+            .Select(x => (Kind: "ledger", x.Id, x.Name, x.Alias, x.DeletedAtUtc, x.DeletedByUserId)));
         rows.AddRange((await db.StockItems.IgnoreQueryFilters().AsNoTracking().Where(x => x.CompanyId == companyId && x.IsDeleted)
                 .Select(x => new { x.Id, x.Name, x.PartNumber, x.Barcode, x.DeletedAtUtc, x.DeletedByUserId }).ToListAsync(ct))
             .Select(x => (Kind: "stockItem", x.Id, x.Name, string.Join("  ", new[] { x.PartNumber, x.Barcode }.Where(s => !string.IsNullOrWhiteSpace(s))) is { Length: > 0 } parts ? parts : null, x.DeletedAtUtc, x.DeletedByUserId)));
@@ -38,7 +38,7 @@ internal static partial class MasterRecycleBin
         rows.AddRange((await db.StockCategories.IgnoreQueryFilters().AsNoTracking().Where(x => x.CompanyId == companyId && x.IsDeleted)
                 .Select(x => new { x.Id, x.Name, x.Code, x.DeletedAtUtc, x.DeletedByUserId }).ToListAsync(ct))
             .Select(c => (Kind: "stockCategory", c.Id, c.Name, c.Code, c.DeletedAtUtc, c.DeletedByUserId)));
-        rows.AddRange((await db.UnitsOfMeasure.IgnoreQueryFilters().AsNoTracking().Where(x => x.CompanyId == companyId && x.IsDeleted)
+        rows.AddRange((await db.Units.IgnoreQueryFilters().AsNoTracking().Where(x => x.CompanyId == companyId && x.IsDeleted)
                 .Select(x => new { x.Id, x.Symbol, x.Name, x.DeletedAtUtc, x.DeletedByUserId }).ToListAsync(ct))
             .Select(u => (Kind: "unit", u.Id, u.Symbol, u.Name, u.DeletedAtUtc, u.DeletedByUserId)));
         rows.AddRange((await db.AccountGroups.IgnoreQueryFilters().AsNoTracking().Where(x => x.CompanyId == companyId && x.IsDeleted)
@@ -52,16 +52,16 @@ internal static partial class MasterRecycleBin
         // with no matching user gives a null DeletedBy in the DTO rather than an error.
         var users = await db.Users.AsNoTracking().Where(u => userIds.Contains(u.Id))
             .ToDictionaryAsync(u => u.Id,
-                u => string.IsNullOrWhiteSpace($"{u.FirstName} {u.LastName}".Trim()) ? u.UserName : $"{u.FirstName} {u.LastName}".Trim(), ct);
+                u => string.IsNullOrWhiteSpace(u.FullName) ? u.Email : u.FullName.Trim(), ct);
 
         // OrderByDescending on a nullable date puts rows with no DeletedAtUtc last, because null
         // sorts lowest. Rows with the same time keep the order in which the kinds were added
         // above.
         return rows
             .OrderByDescending(x => x.DeletedAtUtc)
-            .Select(x => new RecycleBinMasterDto(x.Kind, x.Id, x.Name,
-                x.DeletedByUserId is { } uid && users.TryGetValue(uid, out var by) ? by : null,
-                x.DeletedAtUtc, x.Detail))
+            .Select(x => new RecycleBinMasterDto(x.Kind, RecycleKinds.Label(x.Kind), x.Id, x.Name, x.Detail,
+                x.DeletedAtUtc ?? DateTimeOffset.MinValue,
+                x.DeletedByUserId is { } uid && users.TryGetValue(uid, out var by) ? by : null))
             .ToList();
     }
 
@@ -107,7 +107,7 @@ internal static partial class MasterRecycleBin
             }
             case "unit":
             {
-                var query = db.UnitsOfMeasure.IgnoreQueryFilters().Where(u => u.CompanyId == companyId && u.Id == id);
+                var query = db.Units.IgnoreQueryFilters().Where(u => u.CompanyId == companyId && u.Id == id);
                 var row = await (track ? query : query.AsNoTracking()).FirstOrDefaultAsync(ct);
                 if (row is null) throw new NotFoundException(nameof(UnitOfMeasure), id);
                 return (row, row.Symbol);
@@ -122,7 +122,7 @@ internal static partial class MasterRecycleBin
             default:
                 // Every public entry point goes through LoadAsync, so an unknown kind string is
                 // rejected here before any other work.
-                throw new ValidationException($"Unknown master type '{kind}'.");
+                throw new FluentValidation.ValidationException($"Unknown master type '{kind}'.");
         }
     }
 
@@ -135,7 +135,7 @@ internal static partial class MasterRecycleBin
     {
         // LoadAsync throws NotFoundException when the row is not in this company. An id from
         // another company therefore never yields warnings.
-        var (row, _) = await LoadAsync(db, companyId, kind, id, track: false, ct);
+        var (row, rowName) = await LoadAsync(db, companyId, kind, id, track: false, ct);
 
         var warnings = new List<RestoreImpactWarningDto>();
         if (row is Ledger l)
@@ -179,7 +179,7 @@ internal static partial class MasterRecycleBin
             }
         }
 
-        return new MasterRestoreImpactDto(warnings);
+        return new MasterRestoreImpactDto(kind, id, rowName, warnings.Any(w => w.Severity == "Danger"), warnings);
     }
 
     // Number of voucher lines that use a ledger / stock item, used by
@@ -331,7 +331,7 @@ internal static partial class MasterRecycleBin
                 var logOldValues = System.Text.Json.JsonSerializer.Serialize(row,
                     new System.Text.Json.JsonSerializerOptions { ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles });
 
-                db.DbContext.Remove(row);
+                RemoveRow(db, row);
                 await db.SaveChangesAsync(ct);
                 // The log is written only after SaveChangesAsync succeeds, so a refused delete is
                 // never logged as done.
@@ -350,6 +350,35 @@ internal static partial class MasterRecycleBin
     }
 
     // ---------- helpers ----------
+
+    private static void RemoveRow(IApplicationDbContext db, BaseAuditableEntity row)
+    {
+        switch (row)
+        {
+            case Ledger l: db.Ledgers.Remove(l); break;
+            case StockItem s: db.StockItems.Remove(s); break;
+            case StockItemGroup g: db.StockItemGroups.Remove(g); break;
+            case StockCategory c: db.StockCategories.Remove(c); break;
+            case UnitOfMeasure u: db.Units.Remove(u); break;
+            case AccountGroup a: db.AccountGroups.Remove(a); break;
+        }
+    }
+
+    /// <summary>Writes one audit row for a Recycle Bin operation and saves it.</summary>
+    private static async Task LogRecycleBinOperationAsync(this IApplicationDbContext db, Guid companyId, Guid? userId,
+        string action, string entityName, string entityId, Guid id, string name, string description,
+        string detailTableName, string? oldValues, CancellationToken ct)
+    {
+        db.AuditLogs.Add(new BranoRel.Domain.Entities.Identity.AuditLog(userId, companyId, entityName, entityId, action,
+            oldValues, System.Text.Json.JsonSerializer.Serialize(new { id, name, description, table = detailTableName }), null));
+        await db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>A row already in the Recycle Bin cannot be deleted again.</summary>
+    private static void EnsureNotAlreadyDeleted(bool isDeleted, string label)
+    {
+        if (isDeleted) throw new ConflictException($"This {label} is already in the Recycle Bin.");
+    }
 
     // Maps the client `kind` strings to the entity name used in messages and logs.
     private static string KindEntityName(string kind) => kind switch

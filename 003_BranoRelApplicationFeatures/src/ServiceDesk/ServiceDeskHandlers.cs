@@ -100,7 +100,7 @@ public sealed class ServiceDeskHandlers :
             [
                 new VoucherLineInput(money, BalanceType.Debit, job.AdvanceAmount, narration, null, null),
                 new VoucherLineInput(advances, BalanceType.Credit, job.AdvanceAmount, narration, null, null)
-            ], IsGstRegistered: true), ct);
+            ]), ct);
         // The domain method's ArgumentException becomes a validation error rather than a server
         // error.
         Rule(() =>
@@ -217,8 +217,8 @@ public sealed class ServiceDeskHandlers :
             var type = await ServiceBilling.VoucherTypeAsync(_db, job.CompanyId, VoucherCategory.Sales, ct);
             var bill = await _sender.Send(new CreateVoucherCommand(job.CompanyId, type, date, narration,
                 job.Number, null, Guid.NewGuid(), lines, items,
-                job.CustomerName, job.CustomerAddress, IsGstRegistered: true,
-                CustomerPhoneNumber: job.CustomerPhone, PartyLedgerId: b.Customer), ct);
+                job.CustomerName, job.CustomerAddress,
+                BuyerPhoneNumber: job.CustomerPhone, PartyLedgerId: b.Customer), ct);
             billId = bill.Id;
             billNumber = bill.VoucherNumber;
         }
@@ -255,7 +255,7 @@ public sealed class ServiceDeskHandlers :
             [
                 new VoucherLineInput(advances, BalanceType.Debit, amount, narration, null, null),
                 new VoucherLineInput(money, BalanceType.Credit, amount, narration, null, null)
-            ], IsGstRegistered: true), ct);
+            ]), ct);
         return (voucher.Id, voucher.VoucherNumber);
     }
 
@@ -557,7 +557,7 @@ public sealed class ServiceDeskHandlers :
             .Include(v => v.VoucherType)
             .Include(v => v.ItemLines).ThenInclude(l => l.StockItem)
             .Where(v => v.CompanyId == q.CompanyId && v.Status != VoucherStatus.Draft
-                && v.Status != VoucherStatus.Voided && v.VoucherType != null
+                && v.Status != VoucherStatus.Cancelled && v.VoucherType != null
                 && (v.VoucherType.Category == VoucherCategory.Sales
                     || v.VoucherType.Category == VoucherCategory.DeliveryNote)
                 && v.VoucherNumber.Contains(number))

@@ -33,8 +33,8 @@ public static class ServiceDeskRules
         "received" => j.Status == ServiceJobStatus.Received,
         "inrepair" => j.Status == ServiceJobStatus.InRepair,
         "parts" => j.Status == ServiceJobStatus.WaitingForParts,
-        "sentout" => j.Status == ServiceJobStatus.SentToManufacturer,
-        "ready" => j.Status == ServiceJobStatus.ReadyForCollection,
+        "sentout" => j.Status == ServiceJobStatus.SentOut,
+        "ready" => j.Status == ServiceJobStatus.Ready,
         "overdue" => j.IsOverdue(today),
         "warranty" => !j.IsClosed && j.Kind == ServiceJobKind.Warranty,
         _ => !j.IsClosed
@@ -76,11 +76,11 @@ public static class ServiceDeskRules
             open.Count(j => j.Status == ServiceJobStatus.Received),
             open.Count(j => j.Status == ServiceJobStatus.InRepair),
             open.Count(j => j.Status == ServiceJobStatus.WaitingForParts),
-            open.Count(j => j.Status == ServiceJobStatus.SentToManufacturer),
-            open.Count(j => j.Status == ServiceJobStatus.ReadyForCollection),
+            open.Count(j => j.Status == ServiceJobStatus.SentOut),
+            open.Count(j => j.Status == ServiceJobStatus.Ready),
             open.Count(j => j.IsOverdue(today)),
             open.Count(j => j.Kind == ServiceJobKind.Warranty),
             jobs.Count(j => j.Status == ServiceJobStatus.Delivered && j.DeliveredOnDate >= monthStart),
-            open.Where(j => j.Status == ServiceJobStatus.ReadyForCollection).Sum(j => j.BalanceDue));
+            open.Where(j => j.Status == ServiceJobStatus.Ready).Sum(j => j.BalanceDue));
     }
 }

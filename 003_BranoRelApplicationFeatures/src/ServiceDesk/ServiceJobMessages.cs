@@ -35,7 +35,7 @@ public static class ServiceJobMessages
         {
             ServiceJobStatus.Received =>
                 $"Dear {j.CustomerName}, we have received your {item} for "
-                + (j.Kind == ServiceJobKind.WarrantyClaim ? "a warranty claim" : "repair")
+                + (j.Kind == ServiceJobKind.Warranty ? "a warranty claim" : "repair")
                 + $". Job no. {j.Number}."
                 + (j.PromisedDate.HasValue ? $" Expected by {D(j.PromisedDate.Value)}." : string.Empty)
                 + (j.AdvanceAmount > 0 ? $" Advance received {Rs(j.AdvanceAmount)}." : string.Empty)

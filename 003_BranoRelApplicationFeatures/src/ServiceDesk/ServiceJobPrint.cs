@@ -34,7 +34,7 @@ public static class ServiceJobPrint
     private static string M(decimal v) => "₹ " + v.ToString("N2", IN);
 
     public static string Kind(ServiceJobKind k) =>
-        k == ServiceJobKind.WarrantyClaim ? "Warranty claim" : "Repair";
+        k == ServiceJobKind.Warranty ? "Warranty claim" : "Repair";
 
     public static string RepairBy(ServiceRepairBy r) => r switch
     {
@@ -50,7 +50,7 @@ public static class ServiceJobPrint
         ServiceResolution.Replaced => "Replaced",
         ServiceResolution.ReturnedUnrepaired => "Returned unrepaired",
         ServiceResolution.Refunded => "Refunded",
-        ServiceResolution.Rejected => "Rejected by the brand",
+        ServiceResolution.RejectedByBrand => "Rejected by the brand",
         _ => "-",
     };
 
@@ -68,7 +68,7 @@ public static class ServiceJobPrint
         {
             true => $"Under warranty (till {D(j.WarrantyUntil)})",
             false => $"Out of warranty (ended {D(j.WarrantyUntil)})",
-            null => j.Kind == ServiceJobKind.WarrantyClaim ? "To be checked" : null,
+            null => j.Kind == ServiceJobKind.Warranty ? "To be checked" : null,
         };
 
         var sb = new StringBuilder();

@@ -10,6 +10,8 @@ namespace BranoRel.Domain.Entities.Accounting;
 /// </summary>
 public class AccountGroup : BaseAuditableEntity, ICompanyScoped
 {
+    public const int NameMaxLength = 200;
+
     public Guid CompanyId { get; private set; }
     public string Name { get; private set; } = null!;
 

@@ -21,6 +21,8 @@ public class Ledger : BaseAuditableEntity, ICompanyScoped
 
     public decimal OpeningBalance { get; private set; }
     public BalanceType OpeningBalanceType { get; private set; }
+    /// <summary>Trading role in the GP &amp; P&amp;L statement; None for ordinary ledgers.</summary>
+    public LedgerClassification LedgerClassification { get; private set; }
 
     public bool IsBillWiseTrackingEnabled { get; private set; }
     public bool IsCostCentresApplicable { get; private set; }

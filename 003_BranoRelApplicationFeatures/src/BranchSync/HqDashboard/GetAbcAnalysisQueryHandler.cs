@@ -110,21 +110,20 @@ public sealed class GetAbcAnalysisQueryHandler : IRequestHandler<GetAbcAnalysisQ
         Guid companyId, DateOnly fromDate, DateOnly toDate, string measure,
         Guid? branchId, Guid? hqId, HashSet<Guid> allowed, CancellationToken ct)
     {
-        var lines = await _db.InventoryVoucherLines
-            .Join(_db.InventoryVouchers, l => l.VoucherId, v => v.Id, (l, v) => new { l, v })
-            .Where(x => x.v.CompanyId == companyId
-                     && x.v.Date >= fromDate && x.v.Date <= toDate
-                     && ApplicationDbContextExtensions.OperationalCategories.Contains(x.v.VoucherCategory)
-                     && x.v.IsActive)
-            .Select(x => new
+        var lines = await _db.Vouchers
+            .Where(v => v.CompanyId == companyId
+                     && v.VoucherDate >= fromDate && v.VoucherDate <= toDate
+                     && SalesCategories.Contains(v.VoucherType.Category)
+                     && v.Status == VoucherStatus.Posted)
+            .SelectMany(v => v.ItemLines.Select(l => new
             {
-                x.v.VoucherId,
-                x.l.StockItemId,
-                Amount = x.l.NetAmount,
-                Quantity = x.l.NetQuantity,
-                x.v.BranchId,
-                Category = x.v.VoucherCategory,
-            })
+                VoucherId = v.Id,
+                l.StockItemId,
+                l.Amount,
+                l.Quantity,
+                v.BranchId,
+                Category = v.VoucherType.Category,
+            }))
             .ToListAsync(ct);
         // Branch scope is applied in memory after loading, because the check goes through
         // DecisionScope.Counts and cannot be translated to SQL.
@@ -138,13 +137,8 @@ public sealed class GetAbcAnalysisQueryHandler : IRequestHandler<GetAbcAnalysisQ
         {
             // Cost at date is looked up only for vouchers that survived the scope filter.
             List<Guid> voucherIds = lines.Select(l => l.VoucherId).Distinct().ToList();
-            costAt = await StockValuationCalculator.CostPerLotRateAsync(_db, companyId, voucherIds, ct);
-            var seeds = await _db.Set<BranoRel.Domain.Entities.Inventory.StockItem>()
-                .AsNoTracking()
-                .Where(s => s.CompanyId == companyId && s.IsActive)
-                .Select(s => new StockValuationCalculator.StockCostSeed(
-                    s.Id, s.PurchaseRate, s.OpeningStockRate))
-                .ToListAsync(ct);
+            var seeds = await HqCostSeeds.LoadAsync(_db, companyId, true, ct);
+            costAt = await HqCostSeeds.CostAtAsync(_db, companyId, seeds, voucherIds, ct);
             // The purchase rate is used when it is positive, otherwise the opening rate. Only
             // active items are seeded, so inactive items fall through to a cost of 0.
             fallback = seeds
@@ -153,12 +147,12 @@ public sealed class GetAbcAnalysisQueryHandler : IRequestHandler<GetAbcAnalysisQ
 
         // Inactive items are also loaded here so that their names and groups still resolve. Only
         // ids absent from this table get the "(deleted item)" placeholder.
-        var items = await _db.Set<BranoRel.Domain.Entities.Inventory.StockItem>()
+        var items = await _db.StockItems
             .AsNoTracking()
             .Where(s => s.CompanyId == companyId)
             .Select(s => new { s.Id, s.Name, s.ItemGroupId })
             .ToListAsync(ct);
-        Dictionary<Guid, string> groups = await _db.Set<BranoRel.Domain.Entities.Inventory.StockItemGroup>()
+        Dictionary<Guid, string> groups = await _db.StockItemGroups
             .AsNoTracking()
             .Where(g => g.CompanyId == companyId)
             .ToDictionaryAsync(g => g.Id, g => g.Name, ct);
@@ -209,9 +203,9 @@ public sealed class GetAbcAnalysisQueryHandler : IRequestHandler<GetAbcAnalysisQ
         Guid? branchId, Guid? hqId, HashSet<Guid> allowed, CancellationToken ct)
     {
         var vouchers = await _db.Vouchers.AsNoTracking()
-            .Where(v => v.CompanyId == companyId && v.Date >= fromDate && v.Date <= toDate
-                     && ApplicationDbContextExtensions.OperationalCategories.Contains(v.VoucherCategory)
-                     && !v.IsOptional && v.IsActive)
+            .Where(v => v.CompanyId == companyId && v.VoucherDate >= fromDate && v.VoucherDate <= toDate
+                     && OperationalCategories.Contains(v.VoucherType.Category)
+                     && v.Status == VoucherStatus.Posted)
             .Select(v => new { v.Id, v.BranchId }).ToListAsync(ct);
         List<Guid> ids = vouchers
             .Where(v => DecisionScope.Counts(v.BranchId, branchId, hqId, allowed))
@@ -224,19 +218,19 @@ public sealed class GetAbcAnalysisQueryHandler : IRequestHandler<GetAbcAnalysisQ
             return [];
         }
 
-        OwnerLedgerClass[] partyClasses = suppliers ? [OwnerLedgerClass.Sales] : [OwnerLedgerClass.Purchase, OwnerLedgerClass.Expense];
-        var entryLines = await _db.VoucherLedgerEntries.AsNoTracking()
+        OwnerLedgerClass[] partyClasses = suppliers ? [OwnerLedgerClass.Sales] : [OwnerLedgerClass.Purchase, OwnerLedgerClass.DirectExpense, OwnerLedgerClass.IndirectExpense];
+        var entryLines = await _db.VoucherLines.AsNoTracking()
             .Where(l => l.Amount > 0m && ids.Contains(l.VoucherId))
             .Select(l => new { l.VoucherId, l.LedgerId, l.Side, l.Amount }).ToListAsync(ct);
 
-        var ledgers = await _db.AccountLedgers.AsNoTracking()
+        var ledgers = await _db.Ledgers.AsNoTracking()
             .Where(l => l.CompanyId == companyId)
             .Select(l => new { l.Id, l.AccountGroupId, l.Name }).ToListAsync(ct);
         var groups = await _db.AccountGroups.AsNoTracking()
             .Where(g => g.CompanyId == companyId)
             .ToListAsync(ct);
         Dictionary<Guid, OwnerLedgerClass> cls = OwnerLedgerClassifier.Classify(
-            ledgers.Select(l => (l.Id, l.AccountGroupId, l.Name)), groups);
+            groups, ledgers.Select(l => (l.Id, l.AccountGroupId, l.Name)));
         var names = ledgers.ToDictionary(l => l.Id, l => l.Name);
         var groupNames = groups.ToDictionary(g => g.Id, g => g.Name);
         var ledgerGroup = ledgers.ToDictionary(l => l.Id, l => l.AccountGroupId);
@@ -262,4 +256,15 @@ public sealed class GetAbcAnalysisQueryHandler : IRequestHandler<GetAbcAnalysisQ
     }
 
     private sealed record Entry(Guid Id, string Name, string? Group, decimal Value, decimal Quantity);
+
+    // Items are ranked on sales bills, with credit notes taking share back.
+    private static readonly VoucherCategory[] SalesCategories =
+        { VoucherCategory.Sales, VoucherCategory.PosInvoice, VoucherCategory.CreditNote };
+
+    // Parties are ranked on trading vouchers: sales and purchases with their returns.
+    private static readonly VoucherCategory[] OperationalCategories =
+    {
+        VoucherCategory.Sales, VoucherCategory.PosInvoice, VoucherCategory.CreditNote,
+        VoucherCategory.Purchase, VoucherCategory.DebitNote
+    };
 }

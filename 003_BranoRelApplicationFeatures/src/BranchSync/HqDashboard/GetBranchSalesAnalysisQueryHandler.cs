@@ -1,4 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Features.BranchSync.Policy;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Enums;
@@ -31,14 +32,20 @@ public sealed class GetBranchSalesAnalysisQueryHandler
             ? Views.First(v => v.Equals(request.By, StringComparison.OrdinalIgnoreCase))
             : "Item";
 
-        // Branch columns = those with an aggregate sync, limited to the user's branch scope.
-        var allowed = _user is { IsAdmin: true }
-            ? null : await _db.GetShownBranchScopeAsync(_user, ct);
-        var branches = await _db.BranchAggregateSyncStates.AsNoTracking()
-            .Join(_db.Branches.AsNoTracking(), s => s.BranchId, b => b.Id, (s, b) => b)
-            .OrderBy(b => b.Name)
-            .Select(b => new BranchColumnDto(b.Id, b.Name, b.IsHeadquarters))
+        // Branch columns = the company's active branches, limited to the user's branch scope.
+        var allowed = _user is null
+            ? null : await BranchScope.AllowedAsync(_db, _user, request.CompanyId, ct);
+        var branches = await _db.Branches.AsNoTracking()
+            .Where(b => b.CompanyId == request.CompanyId && b.IsActive)
+            .OrderBy(b => b.BranchName)
+            .Select(b => new BranchColumnDto(b.Id, b.BranchCode, b.BranchName, b.IsHeadquarters))
             .ToListAsync(ct);
+
+        // Without dates the analysis covers the month to date.
+        var toDate = request.ToDate ?? BranchSalesPulseHelpers.Today();
+        var fromDate = request.FromDate ?? new DateOnly(toDate.Year, toDate.Month, 1);
+        // Item views count units; the others count bills.
+        var quantityLabel = by is "Item" or "Group" or "Category" ? "Qty" : "Bills";
 
         // Scope filtering is done in memory after the query. A null scope (admin) keeps every
         // synced branch.
@@ -47,12 +54,12 @@ public sealed class GetBranchSalesAnalysisQueryHandler
 
         // An empty HQ scope: show nothing rather than everything.
         if (allowed is { Count: 0 })
-            return new BranchSalesAnalysisDto(by, Array.Empty<BranchColumnDto>(),
-                Array.Empty<BranchSplitRowDto>(), Array.Empty<BranchCellDto>(),
-                new BranchCellDto(Guid.Empty, 0m, 0m));
+            return new BranchSalesAnalysisDto(fromDate, toDate, request.Measure, by, quantityLabel,
+                Array.Empty<BranchColumnDto>(), Array.Empty<BranchSplitRowDto>(), Array.Empty<BranchCellDto>(),
+                0m, 0m, 0, false);
 
         // An empty selection means every column.
-        var chosen = request.BranchIds is { Length: > 0 }
+        var chosen = request.BranchIds is { Count: > 0 }
             ? request.BranchIds.ToList() : null;
         var branchList = (chosen is null
                 ? branches : branches.Where(b => chosen.Contains(b.BranchId)))
@@ -66,21 +73,26 @@ public sealed class GetBranchSalesAnalysisQueryHandler
         // HQ, they resolve to null and the filter below drops them.
         Guid? Resolve(Guid? branchId) => branchId ?? hqId;
 
-        var fromDate = DateOnly.FromDateTime(request.FromDate);
-        var toDate = DateOnly.FromDateTime(request.ToDate);
-        const VoucherCategory plus = VoucherCategory.KOT;
-        const VoucherCategory plus2 = VoucherCategory.SaleInvoice;
-        const VoucherCategory minus = VoucherCategory.SaleReturn;
+        const VoucherCategory plus = VoucherCategory.PosInvoice;
+        const VoucherCategory plus2 = VoucherCategory.Sales;
+        const VoucherCategory minus = VoucherCategory.CreditNote;
 
         // One fact per branch and key: who sold what, where, when.
         List<Fact> facts;
         Dictionary<string, (string Name, string? Detail)> names;
         if (by is "Item" or "Group" or "Category")
         {
-            var stockMove = await _db.StockItemMoves.AsNoTracking()
-                .Where(l => l.BranchId != null && l.Date >= fromDate && l.Date <= toDate
-                    && (l.Category == plus || l.Category == plus2 || l.Category == minus))
-                .Select(l => new { l.BranchId, l.StockItemId, l.Quantity, l.Value })
+            var stockMove = await _db.Vouchers.AsNoTracking()
+                .Where(v => v.CompanyId == request.CompanyId
+                    && v.BranchId != null && v.VoucherDate >= fromDate && v.VoucherDate <= toDate
+                    && (v.VoucherType.Category == plus || v.VoucherType.Category == plus2 || v.VoucherType.Category == minus))
+                // Returns take their quantity and value back out.
+                .SelectMany(v => v.ItemLines.Select(l => new
+                {
+                    v.BranchId, l.StockItemId,
+                    Quantity = v.VoucherType.Category == minus ? -l.Quantity : l.Quantity,
+                    Value = v.VoucherType.Category == minus ? -l.Amount : l.Amount,
+                }))
                 .ToListAsync(ct);
 
             var itemIds = stockMove.Select(l => l.StockItemId).Distinct().ToList();
@@ -133,12 +145,15 @@ public sealed class GetBranchSalesAnalysisQueryHandler
         else
         {
             // Day / Month / Party bucket the vouchers of a light projection.
-            var vouchers = await _db.SaleVouchers.AsNoTracking()
-                .Where(s => !s.IsVoid && s.VoucherDate >= fromDate && s.VoucherDate <= toDate)
+            var vouchers = await _db.Vouchers.AsNoTracking()
+                .Where(s => s.CompanyId == request.CompanyId
+                    && (s.VoucherType.Category == plus || s.VoucherType.Category == plus2)
+                    && s.Status != VoucherStatus.Cancelled && s.VoucherDate >= fromDate && s.VoucherDate <= toDate)
                 .Select(s => new
                 {
                     s.Id, s.BranchId, s.VoucherDate, PartyLedgerId = (Guid?)s.PartyLedgerId,
-                    Value = s.TotalValue, IsReturn = false,
+                    // The bill total is the debit side of its ledger lines.
+                    Value = s.Lines.Where(l => l.Side == BalanceType.Debit).Sum(l => l.Amount), IsReturn = false,
                 })
                 .ToListAsync(ct);
 
@@ -208,8 +223,11 @@ public sealed class GetBranchSalesAnalysisQueryHandler
         var totals = branchList.Select(b => new BranchCellDto(b.BranchId,
             all.Sum(r => r.Cells.First(c => c.BranchId == b.BranchId).Quantity),
             all.Sum(r => r.Cells.First(c => c.BranchId == b.BranchId).Value))).ToList();
-        return new BranchSalesAnalysisDto(by, branchList, all, totals,
-            new BranchCellDto(Guid.Empty, totals.Sum(t => t.Quantity), totals.Sum(t => t.Value)));
+        // Rows beyond Top are cut off; the totals still cover every matching row.
+        var shown = all.Take(Math.Max(request.Top, 0)).ToList();
+        return new BranchSalesAnalysisDto(fromDate, toDate, request.Measure, by, quantityLabel,
+            branchList, shown, totals, totals.Sum(t => t.Quantity), totals.Sum(t => t.Value),
+            all.Count, shown.Count < all.Count);
     }
 
     /// <summary>

@@ -1,7 +1,9 @@
 using System.Globalization;
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Features.BranchSync.Policy;
 using BranoRel.Application.Features.Reports;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -61,18 +63,12 @@ public sealed class GetBranchSalesPulseQueryHandler(
             .ToListAsync(ct);
 
         // Per-branch scope guard mirroring GetBranchStockQueryHandler / GetSyncHealthQueryHandler.
-        if (user is not null && !user.IsHeadquarters)
+        if (user is not null)
         {
-            // The user's branch is the first branch in the company with a user account matching
-            // the current user id.
-            var myBranch = await db.Branches.AsNoTracking()
-                .Where(b => b.CompanyId == request.CompanyId && b.UserAccounts.Any(ua => ua.Id == user.UserId))
-                .Select(b => b.Id)
-                .FirstOrDefaultAsync(ct);
-            // A non-HQ user with no linked branch sees no rows at all rather than every branch.
-            branches = myBranch != default
-                ? branches.Where(b => b.Id == myBranch).ToList()
-                : [];
+            // A user with branch grants sees only those branches; no grants means every branch.
+            var granted = await BranchScope.AllowedAsync(db, user, request.CompanyId, ct);
+            if (granted is not null)
+                branches = branches.Where(b => granted.Contains(b.Id)).ToList();
         }
         // Membership set of the branches that survived the scope guard; every row is built only
         // from this list.
@@ -126,25 +122,26 @@ public sealed class GetBranchSalesPulseQueryHandler(
         var fromDate = prevFyStart < prevCalStart ? prevFyStart : prevCalStart;
 
         // Net sales per branch per date, returns tallied from the same set.
-        var daily = await db.VoucherHeaders.AsNoTracking()
-            .Include(v => v.Voucher)
+        var daily = await db.Vouchers.AsNoTracking()
             .Where(v => v.CompanyId == request.CompanyId
-                && (v.Voucher.VoucherType == VoucherType.Invoice
-                    || v.Voucher.VoucherType == VoucherType.CreditNote)
+                && (v.VoucherType.Category == VoucherCategory.Sales
+                    || v.VoucherType.Category == VoucherCategory.PosInvoice
+                    || v.VoucherType.Category == VoucherCategory.CreditNote)
                 && v.VoucherDate >= fromDate && v.VoucherDate <= today)
             .Select(v => new
             {
                 v.BranchId,
                 v.VoucherDate,
-                Net = v.Voucher.VoucherType == VoucherType.Invoice ? v.NetAmount : -v.NetAmount,
-                Returns = v.Voucher.VoucherType == VoucherType.CreditNote ? v.NetAmount : 0m,
+                Net = v.VoucherType.Category != VoucherCategory.CreditNote ? v.ItemLines.Sum(l => l.Amount) : -v.ItemLines.Sum(l => l.Amount),
+                Returns = v.VoucherType.Category == VoucherCategory.CreditNote ? v.ItemLines.Sum(l => l.Amount) : 0m,
             })
             .ToListAsync(ct);
 
         // Bills issued this month, per branch.
-        var bills = await db.VoucherHeaders.AsNoTracking()
+        var bills = await db.Vouchers.AsNoTracking()
             .Where(v => v.CompanyId == request.CompanyId
-                && v.Voucher.VoucherType == VoucherType.Invoice
+                && (v.VoucherType.Category == VoucherCategory.Sales
+                    || v.VoucherType.Category == VoucherCategory.PosInvoice)
                 && v.VoucherDate >= monthStart && v.VoucherDate <= today)
             .GroupBy(v => v.BranchId)
             .Select(g => new { BranchId = g.Key, Count = g.Count() })
@@ -172,7 +169,7 @@ public sealed class GetBranchSalesPulseQueryHandler(
             // The hub OWNS HQ: HQ's own sales (its walk-in POS) were just aggregated straight from this
             // DB above, so HQ's figures are always current — its LastSyncAtUtc is None by DESIGN (nothing
             // uploads from HQ). "Right now" = stamping it now rather than a misleading "never synced".
-            LastSyncAtUtc: b.IsHeadquarters ? DateTimeOffset.UtcNow : b.LastSyncAtUtc,
+            DataAsOfUtc: b.IsHeadquarters ? DateTimeOffset.UtcNow : b.LastSyncAtUtc,
             Today: SumRange(b.Id, today, today),
             Yesterday: SumRange(b.Id, yesterday, yesterday),
             ThisWeek: SumRange(b.Id, weekStart, today),
@@ -191,6 +188,14 @@ public sealed class GetBranchSalesPulseQueryHandler(
 
         // Echoes the date actually used, so the caller can label the windows even when AsOf was
         // omitted.
-        return new BranchSalesPulseDto(rows, today);
+        var total = new BranchSalesPulseRowDto(Guid.Empty, string.Empty, "All branches", false, null,
+            rows.Sum(r => r.Today), rows.Sum(r => r.Yesterday), rows.Sum(r => r.ThisWeek), rows.Sum(r => r.PreviousWeek),
+            rows.Sum(r => r.ThisMonth), rows.Sum(r => r.PreviousMonth),
+            rows.Sum(r => r.ThisFinancialYear), rows.Sum(r => r.PreviousFinancialYear),
+            rows.Sum(r => r.ThisCalendarYear), rows.Sum(r => r.PreviousCalendarYear),
+            rows.Sum(r => r.BillsThisMonth), rows.Sum(r => r.ReturnsThisMonth),
+            rows.Sum(r => r.PreviousWeekToDate), rows.Sum(r => r.PreviousMonthToDate),
+            rows.Sum(r => r.PreviousFinancialYearToDate));
+        return new BranchSalesPulseDto(today, weekStart, monthStart, fyStart, rows, total);
     }
 }

@@ -27,11 +27,11 @@ public sealed class GetBranchStockQueryHandler : IRequestHandler<GetBranchStockQ
     // Movement vouchers that change an item's stock, and which way: +1 incoming, −1 outgoing.
     private static readonly VoucherCategory[] Moving =
     {
-        VoucherCategory.Purchase, VoucherCategory.PurchaseReturn,
-        VoucherCategory.Sale, VoucherCategory.SalesReturn,
+        VoucherCategory.Purchase, VoucherCategory.DebitNote,
+        VoucherCategory.Sales, VoucherCategory.PosInvoice,
         VoucherCategory.CreditNote,
-        VoucherCategory.TransferInward, VoucherCategory.TransferOutward,
-        VoucherCategory.RepairJobOpen, VoucherCategory.RepairJobDelivery
+        VoucherCategory.StockJournal,
+        VoucherCategory.MaterialIn, VoucherCategory.MaterialOut
     };
 
     /// <summary>
@@ -40,10 +40,10 @@ public sealed class GetBranchStockQueryHandler : IRequestHandler<GetBranchStockQ
     /// </summary>
     public static int Direction(VoucherCategory category, bool isInward) => category switch
     {
-        VoucherCategory.Purchase or VoucherCategory.SalesReturn => 1,
-        VoucherCategory.Sale or VoucherCategory.PurchaseReturn or VoucherCategory.CreditNote => -1,
-        VoucherCategory.TransferInward or VoucherCategory.TransferOutward
-            or VoucherCategory.RepairJobOpen or VoucherCategory.RepairJobDelivery => isInward ? 1 : -1,
+        VoucherCategory.Purchase or VoucherCategory.CreditNote => 1,
+        VoucherCategory.Sales or VoucherCategory.PosInvoice or VoucherCategory.DebitNote => -1,
+        VoucherCategory.StockJournal
+            or VoucherCategory.MaterialIn or VoucherCategory.MaterialOut => isInward ? 1 : -1,
         _ => 0
     };
 
@@ -53,8 +53,8 @@ public sealed class GetBranchStockQueryHandler : IRequestHandler<GetBranchStockQ
         // 0 whenever HQ is visible.
         var branches = await _db.Branches.AsNoTracking()
             .Where(b => b.CompanyId == request.CompanyId)
-            .OrderByDescending(b => b.IsHeadquarters).ThenBy(b => b.Name)
-            .Select(b => new BranchStockBranchDto(b.Id, b.Code, b.Name, b.IsHeadquarters)).ToListAsync(ct);
+            .OrderByDescending(b => b.IsHeadquarters).ThenBy(b => b.BranchName)
+            .Select(b => new BranchStockBranchDto(b.Id, b.BranchCode, b.BranchName, b.IsHeadquarters)).ToListAsync(ct);
 
         // Null means no restriction. Filtering happens before columns are numbered, so column
         // indexes match the returned branch list.
@@ -83,25 +83,26 @@ public sealed class GetBranchStockQueryHandler : IRequestHandler<GetBranchStockQ
 
         var persisted = await _db.StockItems.AsNoTracking()
             .Where(i => i.CompanyId == request.CompanyId && !i.IsDeleted && i.IsActive)
-            .Select(i => new { i.Id, Name = (string)i.Name, i.PartNumber, Group = (string)i.Group,
-                               i.Unit, SalesRate = (decimal)i.SalesRate, i.OpeningStockQty })
+            .Select(i => new { i.Id, Name = (string)i.Name, PartNumber = i.PartNumber ?? string.Empty,
+                               Group = i.ItemGroup != null ? i.ItemGroup.Name : string.Empty,
+                               Unit = i.Unit.Symbol, SalesRate = (decimal)i.SalesRate, i.OpeningStockQty })
             .ToListAsync(ct);
         var itemIds = persisted.Select(i => i.Id).ToHashSet();
 
-        var lines = await _db.VoucherLineItems.AsNoTracking()
-            .Where(l => l.Voucher.CompanyId == request.CompanyId && !l.Voucher.IsDeleted &&
-                        l.Voucher.VoucherDate <= asOf && l.StockItemId != null &&
-                        Moving.Contains(l.Voucher.Category))
-            .Select(l => new { StockItemId = l.StockItemId!.Value, l.Voucher.BranchId, l.Voucher.Category,
-                               l.IsInward, l.Quantity })
+        var lines = await _db.Vouchers.AsNoTracking()
+            .Where(v => v.CompanyId == request.CompanyId && !v.IsDeleted &&
+                        v.VoucherDate <= asOf &&
+                        Moving.Contains(v.VoucherType.Category))
+            .SelectMany(v => v.ItemLines.Select(l => new { l.StockItemId, v.BranchId, v.VoucherType.Category,
+                               l.IsInward, l.Quantity }))
             .ToListAsync(ct);
 
-        var counts = await _db.VoucherLineItems.AsNoTracking()
-            .Where(l => l.Voucher.CompanyId == request.CompanyId && !l.Voucher.IsDeleted &&
-                        l.Voucher.VoucherDate <= asOf && l.StockItemId != null &&
-                        l.Voucher.Category == VoucherCategory.PhysicalStock)
-            .Select(l => new { StockItemId = l.StockItemId!.Value, l.Voucher.BranchId, l.Voucher.VoucherDate,
-                               l.Voucher.CreatedAtUtc, l.Quantity })
+        var counts = await _db.Vouchers.AsNoTracking()
+            .Where(v => v.CompanyId == request.CompanyId && !v.IsDeleted &&
+                        v.VoucherDate <= asOf &&
+                        v.VoucherType.Category == VoucherCategory.PhysicalStock)
+            .SelectMany(v => v.ItemLines.Select(l => new { l.StockItemId, v.BranchId, v.VoucherDate,
+                               v.CreatedAtUtc, l.Quantity }))
             .ToListAsync(ct);
         // Latest count per item and column. Counts on the same date are ordered by creation time.
         // Counts in branches outside the matrix are dropped.
@@ -113,13 +114,14 @@ public sealed class GetBranchStockQueryHandler : IRequestHandler<GetBranchStockQ
         var countedItems = lastCount.Keys.Select(k => k.Item1).Distinct().ToList();
 
         // Fetched only for items that have a count, since only counted cells need dated movements.
-        var movements = await _db.VoucherLineItems.AsNoTracking()
-            .Where(l => l.Voucher.CompanyId == request.CompanyId && !l.Voucher.IsDeleted &&
-                        l.Voucher.VoucherDate <= asOf && l.StockItemId != null &&
-                        countedItems.Contains(l.StockItemId.Value) &&
-                        Moving.Contains(l.Voucher.Category))
-            .Select(l => new { StockItemId = l.StockItemId!.Value, l.Voucher.BranchId, l.Voucher.VoucherDate,
-                               l.Voucher.CreatedAtUtc, l.Voucher.Category, l.IsInward, l.Quantity })
+        var movements = await _db.Vouchers.AsNoTracking()
+            .Where(v => v.CompanyId == request.CompanyId && !v.IsDeleted &&
+                        v.VoucherDate <= asOf &&
+                        Moving.Contains(v.VoucherType.Category))
+            .SelectMany(v => v.ItemLines
+                .Where(l => countedItems.Contains(l.StockItemId))
+                .Select(l => new { l.StockItemId, v.BranchId, v.VoucherDate,
+                               v.CreatedAtUtc, v.VoucherType.Category, l.IsInward, l.Quantity }))
             .ToListAsync(ct);
 
         var qty = new Dictionary<Guid, decimal[]>();
@@ -170,9 +172,14 @@ public sealed class GetBranchStockQueryHandler : IRequestHandler<GetBranchStockQ
             })
             .Where(r => !request.OnlyWithStock || r.Quantities.Any(x => x != 0))
             .Where(r => !request.OnlyShortages || r.Quantities.Any(x => x <= 0))
+            .Where(r => string.IsNullOrWhiteSpace(request.Search)
+                        || r.Name.Contains(request.Search.Trim(), StringComparison.OrdinalIgnoreCase)
+                        || r.PartNumber.Contains(request.Search.Trim(), StringComparison.OrdinalIgnoreCase))
             .OrderBy(r => r.Name)
             .ToList();
 
-        return new BranchStockDto(request.CompanyId, asOf, branches, rows);
+        // TotalItems counts every matching row; Items holds only the requested page.
+        var page = rows.Skip((request.Page - 1) * request.PageSize).Take(request.PageSize).ToList();
+        return new BranchStockDto(asOf, branches, page, rows.Count, request.Page, request.PageSize);
     }
 }

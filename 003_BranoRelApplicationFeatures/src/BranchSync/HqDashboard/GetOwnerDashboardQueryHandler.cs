@@ -1,10 +1,12 @@
 using BranoRel.Application.Common.Exceptions;
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Features.BranchSync.Policy;
 using BranoRel.Application.Features.Reports;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
+using BranoRel.Shared.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -37,6 +39,12 @@ public sealed class GetOwnerDashboardQueryHandler
         _sender = sender;
         _user = user;
     }
+
+    // Days after which an unpaid receivable counts as a bad debt.
+    private const int BadDebtDays = 180;
+
+    private const string StockValueBasis =
+        "Stock at each item's purchase rate (opening stock rate where no purchase rate is set).";
 
     private sealed class Acc
     {
@@ -74,24 +82,33 @@ public sealed class GetOwnerDashboardQueryHandler
 
     public async Task<OwnerDashboardDto> Handle(GetOwnerDashboardQuery request, CancellationToken ct)
     {
-        var cid = _user?.CompanyId;
+        var cid = (Guid?)request.CompanyId;
         var company = await _db.Companies.FirstOrDefaultAsync(c => c.Id == cid, ct)
-            ?? throw new NotFoundException(nameof(Company), cid);
-        // cid is assumed present here, since a null cid would already have failed to find a
-        // company.
-        var head = await HqSyncService.LoadBranchColumnsAsync(_db, cid!.Value, ct);
-        var allowed = await Reports.Ownership.LoadAllowedRootsAsync(
-            _sender, _user!.UserId!.Value, company.EnvelopeId!.Value, ct);
+            ?? throw new NotFoundException(nameof(Company), cid!);
+        // Branch columns: the company's active branches, headquarters first.
+        var head = await _db.Branches.AsNoTracking()
+            .Where(b => b.CompanyId == cid && b.IsActive)
+            .OrderByDescending(b => b.IsHeadquarters).ThenBy(b => b.BranchCode)
+            .Select(b => new BranchColumnDto(b.Id, b.BranchCode, b.BranchName, b.IsHeadquarters))
+            .ToListAsync(ct);
+        // The branches the user may see; a user without branch grants sees them all.
+        var scope = _user is null ? null : await BranchScope.AllowedAsync(_db, _user, cid!.Value, ct);
+        var allowed = scope ?? head.Select(b => b.BranchId).ToHashSet();
 
         var hqId = head.Where(b => b.IsHeadquarters)
             .Select(b => (Guid?)b.BranchId).FirstOrDefault();
 
-        var chosen = ReportScope.Resolve(request.BranchIds, allowed);
+        // The picker narrows within the allowed branches; without a pick a restricted user gets
+        // exactly their branches and an unrestricted one everything.
+        var chosen = request.BranchIds is { Count: > 0 }
+            ? request.BranchIds.Where(allowed.Contains).ToList()
+            : scope?.ToList() ?? new List<Guid>();
         var noBranches = chosen.Count == 0;
         var branchSet = chosen.ToHashSet();
 
-        var fromDate = request.FromDate.ToDateOnly();
-        var today = request.ToDate.ToDateOnly();
+        var today = request.AsOf ?? BranchSalesPulseHelpers.Today();
+        // Without a start the headline period is the financial year (April to March) to date.
+        var fromDate = request.From ?? (today.Month >= 4 ? new DateOnly(today.Year, 4, 1) : new DateOnly(today.Year - 1, 4, 1));
         // Day of month of the end date, never zero, so the projection division is defined.
         var elapsed = today.Day;
         var daysInMonth = DateTime.DaysInMonth(today.Year, today.Month);
@@ -117,13 +134,16 @@ public sealed class GetOwnerDashboardQueryHandler
 
         var periods = new[]
         {
-            (Key: "owner", Name: "", From: fromDate, To: today),
-            (Key: "yoy", Name: $"· {request.FromDate:MMM d} – {request.ToDate:MMM d, yyyy}",
+            (Key: "custom", Name: "", From: fromDate, To: today),
+            (Key: "yoy", Name: $"· {fromDate:MMM d} – {today:MMM d, yyyy}",
                 From: lastFromDate, To: lastToDate),
             (Key: "today", Name: "Today", From: today, To: today),
             (Key: "yesterday", Name: "Yesterday", From: today.AddDays(-1), To: today.AddDays(-1)),
             (Key: "mtd", Name: "Month to date", From: monthStart, To: today),
             (Key: "lastMonth", Name: "Last month to date", From: lastMonthStart, To: lastMonthEnd),
+            // The same number of days right before the headline period.
+            (Key: "customPrev", Name: "Previous period", From: fromDate.AddDays(fromDate.DayNumber - today.DayNumber - 1),
+                To: fromDate.AddDays(-1)),
         };
         // Earliest start across all periods, normally a year back, so one query covers every
         // period.
@@ -134,9 +154,9 @@ public sealed class GetOwnerDashboardQueryHandler
             .Where(g => g.CompanyId == cid)
             .ToListAsync(ct);
 
-        var ledgerRows = await (from l in _db.Accounts
-                where l.CompanyId == cid && l.AccountGroupId != null
-                select new { l.Id, AccountGroupId = l.AccountGroupId!.Value, l.Name, l.OpeningBalance, l.OpeningBalanceType })
+        var ledgerRows = await (from l in _db.Ledgers
+                where l.CompanyId == cid
+                select new { l.Id, l.AccountGroupId, l.Name, l.OpeningBalance, l.OpeningBalanceType })
             .ToListAsync(ct);
 
         var cls = OwnerLedgerClassifier.Classify(
@@ -156,42 +176,46 @@ public sealed class GetOwnerDashboardQueryHandler
 
         // Only profit and loss ledgers are loaded for periods; balance ledgers are summed from the
         // start of the books in a separate query.
-        var lines = await (from e in _db.AccountingVoucherEntries
-                join v in _db.AccountingVouchers on e.VoucherId equals v.Id
-                where v.CompanyId == cid
+        var lines = await (from e in _db.VoucherLines
+                join v in _db.Vouchers on e.VoucherId equals v.Id
+                where v.CompanyId == cid && v.Status == VoucherStatus.Posted
                       && pnlLedgers.Contains(e.LedgerId)
-                      && v.Date >= earliest && v.Date <= today
-                select new { v.BranchId, v.Date, v.Category, e.LedgerId, e.Side, e.Amount })
+                      && v.VoucherDate >= earliest && v.VoucherDate <= today
+                select new { v.BranchId, Date = v.VoucherDate, v.VoucherType.Category, e.LedgerId, e.Side, e.Amount })
             .ToListAsync(ct);
 
         // Sales bills and their returns. Counted by header so a bill with several items is
         // not counted several times.
-        var salesBillOf = await _db.AccountingVouchers.AsNoTracking()
-            .Where(v => v.CompanyId == cid
-                        && (v.Category == VoucherCategory.Sales || v.Category == VoucherCategory.SalesReturn)
-                        && v.Date >= earliest && v.Date <= today)
-            .Select(v => new { v.Id, v.BranchId, v.Date, v.Category })
+        var salesBillOf = await _db.Vouchers.AsNoTracking()
+            .Where(v => v.CompanyId == cid && v.Status == VoucherStatus.Posted
+                        && (v.VoucherType.Category == VoucherCategory.Sales || v.VoucherType.Category == VoucherCategory.PosInvoice
+                            || v.VoucherType.Category == VoucherCategory.CreditNote)
+                        && v.VoucherDate >= earliest && v.VoucherDate <= today)
+            .Select(v => new { v.Id, v.BranchId, Date = v.VoucherDate, v.VoucherType.Category })
             .ToListAsync(ct);
         var billIds = salesBillOf.Select(b => b.Id).ToList();
 
-        var billItems = await (from i in _db.AccountingVoucherItems
-                join v in _db.AccountingVouchers on i.VoucherId equals v.Id
+        var billItems = await (from i in _db.VoucherItemLines
+                join v in _db.Vouchers on i.VoucherId equals v.Id
                 where billIds.Contains(i.VoucherId)
-                select new { i.VoucherId, i.ItemId, i.Quantity, v.BranchId, v.Date, v.Category })
+                select new { i.VoucherId, ItemId = i.StockItemId, i.Quantity, v.BranchId, Date = v.VoucherDate, v.VoucherType.Category })
             .ToListAsync(ct);
 
         // Actual inventory, valued at each SKU's snapshotted purchase rate — read only once,
         // for the end of the window.
-        var skus = await (from s in _db.Items
+        var skus = await (from s in _db.StockItems
                 where s.CompanyId == cid
-                      && s.ItemKind == ItemKind.Sku
-                      && s.Status == Status.Active
+                      && s.IsActive
                 select new { s.Id, s.PurchaseRate, s.OpeningStockRate }).ToListAsync(ct);
 
         var costById = skus.ToDictionary(
             s => s.Id, s => s.PurchaseRate > 0 ? s.PurchaseRate : s.OpeningStockRate);
 
-        var invq = await HqBranchStockService.Stock(_db, cid!.Value, null, allowed, today, ct);
+        // Quantities per item and branch as of the end of the window, in the user's branch scope.
+        var stock = await new GetBranchStockQueryHandler(_db, _user).Handle(
+            new GetBranchStockQuery(cid!.Value, PageSize: int.MaxValue, AsOf: today), ct);
+        var invq = stock.Items.SelectMany(i => stock.Branches.Select((b, k) =>
+            (b.BranchId, ItemId: i.StockItemId, Qty: i.Quantities[k])));
         var stockByBranch = new Dictionary<Guid, decimal>();
         foreach (var z in invq)
         {
@@ -201,11 +225,11 @@ public sealed class GetOwnerDashboardQueryHandler
             stockByBranch[z.BranchId] = v + z.Qty * (costById.TryGetValue(z.ItemId, out var c) ? c : 0);
         }
 
-        var balances = await (from e in _db.AccountingVoucherEntries
-                join v in _db.AccountingVouchers on e.VoucherId equals v.Id
-                where v.CompanyId == cid
+        var balances = await (from e in _db.VoucherLines
+                join v in _db.Vouchers on e.VoucherId equals v.Id
+                where v.CompanyId == cid && v.Status == VoucherStatus.Posted
                       && balLedgers.Contains(e.LedgerId)
-                      && v.Date <= today
+                      && v.VoucherDate <= today
                 group e by new { v.BranchId, e.LedgerId } into g
                 select new
                 {
@@ -251,7 +275,7 @@ public sealed class GetOwnerDashboardQueryHandler
             // Every loaded ledger comes from cls, so this guard only protects against a mismatch.
             if (!cls.TryGetValue(l.LedgerId, out var c)) continue;
             var dr = l.Side == BalanceType.Debit ? l.Amount : -l.Amount;
-            var salesBill = l.Category == VoucherCategory.Sales;
+            var salesBill = l.Category is VoucherCategory.Sales or VoucherCategory.PosInvoice;
             var purchaseBill = l.Category == VoucherCategory.Purchase;
 
             void Apply(Acc a)
@@ -263,7 +287,7 @@ public sealed class GetOwnerDashboardQueryHandler
                         // return's debit lowers sales here and is also tallied separately in
                         // SalesReturns.
                         a.SalesExTax -= dr;
-                        if (l.Category == VoucherCategory.SalesReturn && l.Side == BalanceType.Debit)
+                        if (l.Category == VoucherCategory.CreditNote && l.Side == BalanceType.Debit)
                             a.SalesReturns += l.Amount;
                         break;
                     case OwnerLedgerClass.Purchase: a.PurchaseExTax += dr; break;
@@ -284,7 +308,7 @@ public sealed class GetOwnerDashboardQueryHandler
         }
 
         // Only sales headers count as bills; returns are left out of the count.
-        foreach (var b in salesBillOf.Where(b => b.Category != VoucherCategory.SalesReturn))
+        foreach (var b in salesBillOf.Where(b => b.Category != VoucherCategory.CreditNote))
         {
             Each(b.BranchId, b.Date, a => a.Bills.Add(b.Id));
         }
@@ -296,7 +320,7 @@ public sealed class GetOwnerDashboardQueryHandler
             var cost = b.Quantity * (costById.TryGetValue(b.ItemId, out var c) ? c : 0);
             // A returned item puts its cost back, so cost of goods drops by the returned quantity
             // times the unit cost.
-            if (b.Category == VoucherCategory.SalesReturn) cost = -cost;
+            if (b.Category == VoucherCategory.CreditNote) cost = -cost;
 
             Each(b.BranchId, b.Date, a => a.Cogs += cost);
         }
@@ -350,7 +374,7 @@ public sealed class GetOwnerDashboardQueryHandler
         // Opening balances carry no branch, so they land on the headquarters branch through Owner.
         foreach (var l in ledgerRows.Where(l => balLedgers.Contains(l.Id) && l.OpeningBalance != 0))
         {
-            Add(null, l.Id, DailyReportsHandler.SignedOpening(l.OpeningBalance, l.OpeningBalanceType));
+            Add(null, l.Id, l.OpeningBalanceType == BalanceType.Debit ? l.OpeningBalance : -l.OpeningBalance);
         }
 
         static decimal Round(decimal v) => decimal.Round(v, 2, MidpointRounding.AwayFromZero);
@@ -375,13 +399,19 @@ public sealed class GetOwnerDashboardQueryHandler
         var hqMonthEnd = MonthEndFor(null);
 
         // --- Bad debtors (point-in-time) ------------------------------------------------
-        var badDebtors = await _sender.Send(new BadDebtorReportQuery(
-            ThresholdDays: BadDebtorReportHandler.DefaultThresholdDays, AsOf: request.ToDate.ToDateOnly(),
-            BranchIds: noBranches ? null : chosen), ct);
+        // Receivables outstanding beyond the threshold, from the ageing's last bucket.
+        var aging = await _sender.Send(new GetOwnerAgingQuery(cid!.Value, "receivables", today,
+            noBranches ? null : chosen, null, new List<int> { BadDebtDays }), ct);
+        var badDebtors = new OwnerBadDebtsDto(
+            aging.Rows.Count(r => r.Buckets[^1] > 0), aging.TotalBuckets[^1], BadDebtDays, 0m);
 
         // --- HQ's lag from each branch via each device's last sync -----------------------------
-        var statusCols = branches.Where(b => !b.IsHeadquarters).ToList();
-        var syncTimes = await HqSyncService.ResolveSyncTimesAsync(_db, cid!.Value, ct);
+        // One entry per listed branch, so the lists line up with Branches.
+        var statusCols = branches.ToList();
+        var syncTimes = await _db.Branches.AsNoTracking()
+            .Where(b => b.CompanyId == cid)
+            .Select(b => new { b.Id, b.IsHeadquarters, b.LastSyncAtUtc })
+            .ToListAsync(ct);
 
         var syncStatus = statusCols
             .Select(b =>
@@ -393,9 +423,9 @@ public sealed class GetOwnerDashboardQueryHandler
             .ToList();
 
         return new OwnerDashboardDto(
-            openSlug, dashboardPeriods, owner, hqPosition, positions,
+            company.Name, today, branches, dashboardPeriods, hqPosition, positions,
             hqMonthEnd, statusCols.Select(b => MonthEndFor(b.BranchId)).ToList(),
-            syncStatus, badDebtors);
+            badDebtors, StockValueBasis, syncStatus);
 
         OwnerMonthEndDto MonthEndFor(Guid? branchId)
         {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Features.BranchSync.Policy;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Domain.Enums;
 using MediatR;
@@ -27,57 +28,65 @@ public sealed class GetOwnerVouchersQueryHandler : IRequestHandler<GetOwnerVouch
 
     public async Task<OwnerVouchersDto> Handle(GetOwnerVouchersQuery request, CancellationToken ct)
     {
-        var fromDate = BranchSyncVoucherClassifier.VoucherDateBound(request.From);
-        var toDate = BranchSyncVoucherClassifier.VoucherDateBound(request.To);
-        var cats = BranchSyncVoucherClassifier.CategoriesFor(request.Kind);
+        // The upper bound is exclusive, so the day after ToDate.
+        var fromDate = request.FromDate;
+        var toDate = request.ToDate.AddDays(1);
+        // Purchase measures drill into purchases and their debit notes; every other measure into
+        // sales bills and their credit notes.
+        var purchase = request.Measure?.StartsWith("Purchase", StringComparison.OrdinalIgnoreCase) == true;
+        var cats = purchase
+            ? new[] { VoucherCategory.Purchase, VoucherCategory.DebitNote }
+            : new[] { VoucherCategory.Sales, VoucherCategory.PosInvoice, VoucherCategory.CreditNote };
         var bid = request.BranchId;
 
         var branches = await _db.Branches.AsNoTracking()
-            .Where(b => !b.IsDeleted && b.IsActive && !b.IsRemovedFromWork)
-            .Select(b => new { b.Id, b.Name, b.IsHeadquarters, b.IsActive }).ToListAsync(ct);
+            .Where(b => b.CompanyId == request.CompanyId && !b.IsDeleted && b.IsActive
+                        && b.ActivationStatus != BranchActivationStatus.Decommissioned)
+            .Select(b => new { b.Id, Name = b.BranchName, b.IsHeadquarters, b.IsActive }).ToListAsync(ct);
         var hqId = branches.FirstOrDefault(b => b.IsHeadquarters)?.Id;
-        var allowed = await BranchSyncVoucherClassifier.AllowedBranchIdsAsync(_db, _user, ct);
+        // Null means the user may see every branch.
+        var allowed = _user is null ? null : await BranchScope.AllowedAsync(_db, _user, request.CompanyId, ct);
 
-        var vouchers = await _db.SyncedVouchers.AsNoTracking()
-            .Where(v => v.VoucherDate >= fromDate && v.VoucherDate < toDate && cats.Contains(v.Category)
+        var vouchers = await _db.Vouchers.AsNoTracking()
+            .Where(v => v.CompanyId == request.CompanyId
+                        && v.VoucherDate >= fromDate && v.VoucherDate < toDate && cats.Contains(v.VoucherType.Category)
                         && (v.BranchId ?? hqId) == bid)
-            .Select(v => new { v.Id, v.VoucherDate, v.VoucherNumber, v.TypeName, v.Category, v.BranchId, v.PartyLedgerId })
+            .Select(v => new { v.Id, v.VoucherDate, v.VoucherNumber, TypeName = v.VoucherType.Name, v.VoucherType.Category, v.BranchId, v.PartyLedgerId })
             .ToListAsync(ct);
         // Branch visibility is applied in memory after the load. This keeps the request's BranchId
         // from widening what the user may see.
-        vouchers = vouchers.Where(v => (v.BranchId ?? hqId) is Guid g && allowed.Contains(g)).ToList();
+        vouchers = vouchers.Where(v => (v.BranchId ?? hqId) is Guid g && (allowed is null || allowed.Contains(g))).ToList();
 
         var ids = vouchers.Select(v => v.Id).ToList();
 
-        // Classify the branch's accounts once from its account groups and ledgers.
+        // Classify the company's accounts once from its account groups and ledgers.
         var b2 = bid;
         var groups = await _db.AccountGroups.AsNoTracking()
-            .Where(g => g.BranchId == b2).ToListAsync(ct);
-        var ledgers = await _db.SyncedLedgers.AsNoTracking()
-            .Where(l => l.BranchId == b2)
+            .Where(g => g.CompanyId == request.CompanyId).ToListAsync(ct);
+        var ledgers = await _db.Ledgers.AsNoTracking()
+            .Where(l => l.CompanyId == request.CompanyId)
             .Select(l => new { l.Id, l.AccountGroupId, l.Name }).ToListAsync(ct);
-        var cls = BranchSyncVoucherClassifier.ClassifyLedgers(groups,
+        var cls = OwnerLedgerClassifier.Classify(groups,
             ledgers.Select(l => (l.Id, l.AccountGroupId, l.Name)).ToList());
         var names = ledgers.ToDictionary(l => l.Id, l => l.Name);
 
-        var lines = await _db.SyncedVoucherLines.AsNoTracking()
+        var lines = await _db.VoucherLines.AsNoTracking()
             .Where(l => ids.Contains(l.VoucherId))
             .Select(l => new { l.VoucherId, l.LedgerId, l.Side, l.Amount }).ToListAsync(ct);
-        var items = await _db.SyncedVoucherItems.AsNoTracking()
+        var items = await _db.VoucherItemLines.AsNoTracking()
             .Where(i => ids.Contains(i.VoucherId))
             .Select(i => new { i.VoucherId, i.StockItemId, i.Quantity }).ToListAsync(ct);
 
-        var purchase = request.Kind == OwnerVoucherKind.Purchase;
         var mainClass = purchase ? OwnerLedgerClass.Purchase : OwnerLedgerClass.Sales;
-        VoucherCategory minus = purchase ? VoucherCategory.PurchaseReturn : VoucherCategory.SalesReturn;
+        VoucherCategory minus = purchase ? VoucherCategory.DebitNote : VoucherCategory.CreditNote;
 
         // COGS = Σ (Sale lines) Qty × unit cost at the bill date, else the item's purchase / opening rate.
         var costAt = new Dictionary<(Guid Voucher, Guid StockItem), decimal>();
         var fallback = new Dictionary<Guid, decimal>();
         if (!purchase)
         {
-            var seeds = await StockValuationCalculator.LoadSeedsAsync(_db, ct);
-            costAt = await StockValuationCalculator.CostAtAsync(_db, seeds,
+            var seeds = await HqCostSeeds.LoadAsync(_db, request.CompanyId, false, ct);
+            costAt = await HqCostSeeds.CostAtAsync(_db, request.CompanyId, seeds,
                 items.Select(i => i.VoucherId).Distinct().ToList(), ct);
             fallback = seeds.ToDictionary(s => s.Id,
                 s => s.PurchaseRate > 0 ? s.PurchaseRate : s.OpeningStockRate);
@@ -86,7 +95,7 @@ public sealed class GetOwnerVouchersQueryHandler : IRequestHandler<GetOwnerVouch
         var linesBy = lines.ToLookup(l => l.VoucherId);
         var itemsBy = items.ToLookup(i => i.VoucherId);
 
-        var partyClasses = new[] { OwnerLedgerClass.Party, OwnerLedgerClass.Cash };
+        var partyClasses = new[] { OwnerLedgerClass.Receivable, OwnerLedgerClass.Payable, OwnerLedgerClass.Cash };
 
         var rows = vouchers.Select(v =>
         {
@@ -121,10 +130,13 @@ public sealed class GetOwnerVouchersQueryHandler : IRequestHandler<GetOwnerVouch
         }).OrderBy(r => r.VoucherDate).ThenBy(r => r.VoucherNumber).ToList();
 
         var brName = branches.FirstOrDefault(x => x.Id == b2)?.Name ?? string.Empty;
+        // At most Top rows are returned; TotalRows and Truncated tell how many there were.
+        var shown = rows.Take(Math.Max(request.Top, 0)).ToList();
         // Totals add up the already-rounded row figures, so they always match the sum of the
         // displayed rows.
-        return new OwnerVouchersDto(request.From, request.To, request.Kind.ToString(), bid, brName,
-            rows, rows.Sum(r => r.ExTax), rows.Sum(r => r.Tax), rows.Sum(r => r.InclTax), rows.Sum(r => r.Cogs), rows.Sum(r => r.GrossProfit));
+        return new OwnerVouchersDto(request.Measure ?? string.Empty, bid, brName, request.FromDate, request.ToDate,
+            shown, shown.Sum(r => r.ExTax), shown.Sum(r => r.Tax), shown.Sum(r => r.InclTax), shown.Sum(r => r.Cogs), shown.Sum(r => r.GrossProfit),
+            rows.Count, shown.Count < rows.Count);
     }
 
     /// <summary>

@@ -17,17 +17,15 @@ public sealed class GetStockTurnoverQueryHandler
 
     public async Task<StockTurnoverDto> Handle(GetStockTurnoverQuery request, CancellationToken ct)
     {
-        var toDate = request.ToDate ?? DateOnlyClock.Today;
-        // With no start date the period is 90 days ending on toDate, since toDate itself is
-        // counted.
-        var fromDate = request.FromDate ?? toDate.AddDays(-89);
+        var toDate = request.ToDate;
+        var fromDate = request.FromDate;
         // Both ends of the period are inclusive; 1 to 90 gives 90 days. A reversed range gives
         // zero days, so every cover figure comes out as zero.
         var days = fromDate.DayNumber > toDate.DayNumber
             ? 0
             : toDate.DayNumber - fromDate.DayNumber + 1;
 
-        var (hqId, allowed) = await DecisionScope.LoadAsync(_db, _user, ct);
+        var (hqId, allowed) = await DecisionScope.LoadAsync(_db, _user, request.CompanyId, request.BranchId, ct);
         // Opening stock is valued as of the day before fromDate, so a movement on fromDate itself
         // falls inside the period rather than in the opening figure.
         var opening = await StockValueAsync(request.CompanyId,
@@ -35,20 +33,23 @@ public sealed class GetStockTurnoverQueryHandler
         var closing = await StockValueAsync(request.CompanyId,
             toDate, request.BranchId, ct);
 
-        var lines = (await (from r in _db.VoucherInventoryEntries.AsNoTracking()
-                            join v in _db.Vouchers.AsNoTracking() on r.VoucherId equals v.Id
-                            where r.CompanyId == request.CompanyId && !r.IsDeleted && r.IsActive
-                                  && v.CompanyId == request.CompanyId && !v.IsDeleted && v.IsActive
-                                  && r.StockItemId != null && r.BilledQty > 0
+        // Billed lines are the item lines of posted sales bills.
+        var lines = (await (from v in _db.Vouchers.AsNoTracking()
+                            from r in v.ItemLines
+                            where v.CompanyId == request.CompanyId && !v.IsDeleted && v.Status == VoucherStatus.Posted
+                                  && (v.VoucherType.Category == VoucherCategory.Sales
+                                      || v.VoucherType.Category == VoucherCategory.PosInvoice)
+                                  && r.Quantity > 0
                                   && v.VoucherDate <= toDate
                             select new
                             {
                                 r.VoucherId,
-                                StockItemId = r.StockItemId!.Value,
-                                r.BilledQty,
+                                r.StockItemId,
+                                BilledQty = r.Quantity,
+                                r.Amount,
                                 v.BranchId,
                                 v.VoucherDate,
-                                v.Category
+                                v.VoucherType.Category
                             })
                 .ToListAsync(ct))
             .Where(l => DecisionScope.Counts(l.BranchId, request.BranchId, hqId, allowed))
@@ -65,12 +66,13 @@ public sealed class GetStockTurnoverQueryHandler
 
         // GST-exclusive COST basis: prefer the actual purchase rate;
         // opening items fall back to the as-of average.
-        var sv = await StockValuationCalculator.GetCostSeedAsync(_db, request.CompanyId, ct);
+        var sv = await HqCostSeeds.LoadAsync(_db, request.CompanyId, false, ct);
         var seedRate = sv.ToDictionary(s => s.Id,
             s => s.PurchaseRate > 0m ? s.PurchaseRate : s.OpeningStockRate);
 
         var qtyOut = new Dictionary<Guid, decimal>();
         var cogsOut = new Dictionary<Guid, decimal>();
+        var salesOut = new Dictionary<Guid, decimal>();
         foreach (var l in inPeriod)
         {
             // Cost rate per unit: the seed rate when it is positive, otherwise closing value over
@@ -82,11 +84,12 @@ public sealed class GetStockTurnoverQueryHandler
                     ? co.Value / co.Qty : 0m;
             qtyOut[l.StockItemId] = qtyOut.GetValueOrDefault(l.StockItemId) + l.BilledQty;
             cogsOut[l.StockItemId] = cogsOut.GetValueOrDefault(l.StockItemId) + l.BilledQty * rate;
+            salesOut[l.StockItemId] = salesOut.GetValueOrDefault(l.StockItemId) + l.Amount;
         }
 
         var items = await _db.StockItems.AsNoTracking()
             .Where(x => x.CompanyId == request.CompanyId && !x.IsDeleted && x.IsActive)
-            .Select(x => new { x.Id, x.Name, x.StockItemGroupId })
+            .Select(x => new { x.Id, x.Name, x.ItemGroupId, Unit = x.Unit.Symbol })
             .ToListAsync(ct);
 
         var gname = await _db.StockItemGroups.AsNoTracking()
@@ -119,11 +122,13 @@ public sealed class GetStockTurnoverQueryHandler
                 : cover <= 30 ? "Fast"
                 : cover <= 90 ? "Normal"
                 : "Slow";
-            string? group = item.StockItemGroupId is Guid gid && gname.TryGetValue(gid, out var gn)
+            string? group = item.ItemGroupId is Guid gid && gname.TryGetValue(gid, out var gn)
                 ? gn : null;
 
-            rows.Add(new StockTurnoverRowDto(item.Id, item.Name, group,
-                close, avg, itemCogs, turnover, cover, last, status));
+            rows.Add(new StockTurnoverRowDto(item.Id, item.Name, group!, item.Unit,
+                open, close, closing.GetValueOrDefault(item.Id).Qty, avg,
+                salesOut.GetValueOrDefault(item.Id), itemCogs, turnover, Annual(turnover), cover, last,
+                last is { } d ? toDate.DayNumber - d.DayNumber : null, status));
         }
 
         // Rows are ordered Non-moving, Slow, Normal, then Fast, and within each status by the
@@ -168,11 +173,20 @@ public sealed class GetStockTurnoverQueryHandler
             .OrderByDescending(g => g.ClosingValue)
             .ToList();
 
-        return new StockTurnoverDto(fromDate, toDate,
-            DecisionScope.R(totalClose),
-            StatusRow("Fast"), StatusRow("Normal"),
-            StatusRow("Slow"), StatusRow("Non-moving"),
+        var totalAvg = rows.Sum(r => r.AverageValue);
+        var totalCogs = rows.Sum(r => r.Cogs);
+        var totalTurnover = totalAvg > 0 ? Math.Round(totalCogs / totalAvg, 2, MidpointRounding.AwayFromZero) : 0m;
+        return new StockTurnoverDto(fromDate, toDate, days, request.BranchId, request.FastDays, request.SlowDays,
+            DecisionScope.R(totalClose), DecisionScope.R(totalAvg), DecisionScope.R(totalCogs),
+            totalTurnover, Annual(totalTurnover),
+            totalCogs > 0 ? Math.Round(totalAvg / totalCogs * days, 1, MidpointRounding.AwayFromZero) : null,
+            new[] { StatusRow("Fast"), StatusRow("Normal"),
+            StatusRow("Slow"), StatusRow("Non-moving") },
             groups, rows);
+
+        // The period's turnover scaled to a 365-day year.
+        decimal Annual(decimal turnover) =>
+            days > 0 ? Math.Round(turnover * 365m / days, 2, MidpointRounding.AwayFromZero) : 0m;
     }
 
     /// <summary>As-of base list, already branch-partitioned: company-wide
@@ -192,7 +206,7 @@ public sealed class GetStockTurnoverQueryHandler
         do
         {
             chunk = await _sender.Send(new GetBranchStockQuery(
-                companyId, PageNumber: page, PageSize: 500, AsOf: asOf), ct);
+                companyId, Page: page, PageSize: 500, AsOf: asOf), ct);
             var branchIndex = chunk.Branches.ToList().FindIndex(x => x.BranchId == wanted);
             if (branchIndex < 0) break;
 
@@ -204,8 +218,8 @@ public sealed class GetStockTurnoverQueryHandler
                 var qty = item.Quantities[branchIndex];
                 if (qty <= 0m) continue;
                 // Branch quantities are priced on the company valuation basis.
-                var rate = company.TryGetValue(item.StockItemId, out var co) && co.Qty != 0m
-                    ? co.Value / co.Qty : 0m;
+                var rate = company.TryGetValue(item.StockItemId, out var co) && co.Quantity != 0m
+                    ? co.Value / co.Quantity : 0m;
                 result[item.StockItemId] = (qty, qty * rate);
             }
             page++;

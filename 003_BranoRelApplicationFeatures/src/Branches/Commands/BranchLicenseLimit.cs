@@ -1,5 +1,6 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.MultiBranch;
+using BranoRel.Domain.Enums;
 using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 

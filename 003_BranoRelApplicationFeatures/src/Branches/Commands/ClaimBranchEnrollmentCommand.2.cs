@@ -4,6 +4,7 @@ using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using BranoRel.Domain.Entities.MultiBranch;
+using BranoRel.Domain.Enums;
 
 namespace BranoRel.Application.Features.Branches.Commands;
 
@@ -70,7 +71,7 @@ public class ClaimBranchEnrollmentCommandHandler : IRequestHandler<ClaimBranchEn
         // master package (company-wide or targeted at this branch) that this branch hasn't been
         // delivered yet.
         var published = await _db.MasterDistributionPackages
-            .Where(p => p.CompanyId == request.CompanyId && p.Status == MasterDistributionPackageStatus.Published &&
+            .Where(p => p.CompanyId == request.CompanyId && p.Status == MasterPackageStatus.Published &&
                         (p.TargetBranchId == null || p.TargetBranchId == branch.Id))
             .Select(p => p.Id)
             .ToListAsync(cancellationToken);
@@ -100,6 +101,6 @@ public class ClaimBranchEnrollmentCommandHandler : IRequestHandler<ClaimBranchEn
             request.CompanyId, companyName,
             branch.Id, branch.BranchCode, branch.BranchName,
             credential.Id, installSecret, credential.DeviceIdentifier, credential.DeviceLabel,
-            branch.EffectiveNumberSeries.Sales, branch.EffectiveNumberSeries.Purchase);
+            branch.EffectiveNumberSeries.Prefix, branch.EffectiveNumberSeries.Suffix);
     }
 }

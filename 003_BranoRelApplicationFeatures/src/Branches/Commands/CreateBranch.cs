@@ -90,7 +90,7 @@ public class CreateBranchCommandHandler : IRequestHandler<CreateBranchCommand, B
                 _db, request.CompanyId, branchId: null,
                 branchCode: code, isHeadquarters: request.IsHeadquarters,
                 request.NumberPrefix, request.NumberSuffix, cancellationToken,
-                gstin: request.Gstin);
+                branchGstin: request.Gstin);
             // The raw override is stored, not the effective series, so a null part keeps
             // inheriting later changes to the HQ value.
             branch.SetNumberSeries(request.NumberPrefix, request.NumberSuffix);
@@ -108,7 +108,7 @@ public class CreateBranchCommandHandler : IRequestHandler<CreateBranchCommand, B
                 _db, request.CompanyId, branchId: null,
                 branchCode: code, isHeadquarters: request.IsHeadquarters,
                 effPrefix, effSuffix, cancellationToken,
-                gstin: request.Gstin);
+                branchGstin: request.Gstin);
         }
 
         // This is reached only after the code, licence and series checks have passed, so a
@@ -126,10 +126,10 @@ public class CreateBranchCommandHandler : IRequestHandler<CreateBranchCommand, B
             // AttachedDevicesCount is a runtime aggregate, not a persisted property. A freshly
             // created branch has, by definition, no attached devices yet — pass 0 explicitly
             // rather than relying on the record's default parameter value.
-            AttachedDevicesCount: 0,
+            SiteCount: 0,
             // Effective (resolved) number series — same fallback the print layer uses,
             // so the FE always displays the actual series in effect, not the raw override.
-            EffectiveNumberPrefix: branch.EffectiveNumberSeries.Prefix,
-            EffectiveNumberSuffix: branch.EffectiveNumberSeries.Suffix);
+            NumberPrefix: branch.EffectiveNumberSeries.Prefix,
+            NumberSuffix: branch.EffectiveNumberSeries.Suffix);
     }
 }

@@ -67,7 +67,7 @@ public class IssueBranchTokenCommandHandler : IRequestHandler<IssueBranchTokenCo
             credential.Id, branch.BranchCode.ToLowerInvariant() + "@branch.elratro",
             new[] { "Branches.Sync" },
             request.CompanyId, new[] { request.CompanyId },
-            deviceIdentifier: credential.DeviceIdentifier, ipAddress: request.IpAddress);
+            hasAllCompanyAccess: false, deviceInfo: credential.DeviceIdentifier, ipAddress: request.IpAddress);
 
         // The last-seen time is saved after the token is built. If the save throws, no token is
         // returned.

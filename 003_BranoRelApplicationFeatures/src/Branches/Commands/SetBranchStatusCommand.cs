@@ -32,8 +32,8 @@ public class SetBranchStatusCommandHandler : IRequestHandler<SetBranchStatusComm
 
         // Bringing an inactive non-HQ branch back into use consumes a license seat.
         if (!branch.IsHeadquarters
-            && branch.ActivationStatus == BranchActivationStatus.Inactive
-            && request.Status != BranchActivationStatus.Inactive)
+            && branch.ActivationStatus == BranchActivationStatus.Decommissioned
+            && request.Status != BranchActivationStatus.Decommissioned)
         {
             // The branch itself is excluded from the count so it is not weighed against its own
             // seat.

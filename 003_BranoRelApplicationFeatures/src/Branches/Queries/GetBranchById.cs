@@ -48,6 +48,6 @@ public class GetBranchByIdQueryHandler : IRequestHandler<GetBranchByIdQuery, Bra
         return new BranchDto(b.Id, b.CompanyId, b.BranchCode, b.BranchName, b.Address, b.City, b.State, b.Pincode,
             b.PhoneNumber, b.Email, b.Gstin, b.IsHeadquarters, b.IsActive, b.ActivationStatus,
             b.LastSyncAtUtc, b.SyncSchemaVersion, b.InstallationId, b.Sites.Count,
-            b.EffectiveNumberSeries.InvoiceSeries, b.EffectiveNumberSeries.PurchaseSeries);
+            b.EffectiveNumberSeries.Prefix, b.EffectiveNumberSeries.Suffix);
     }
 }

@@ -39,7 +39,7 @@ public class GetBranchOperationsDashboardQueryHandler : IRequestHandler<GetBranc
 
         // Non-superseded master data deliveries per branch
         var hqCountByBranch = await _db.MasterBranchDeliveries.AsNoTracking()
-            .Where(d => branchIds.Contains(d.BranchId) && d.Status != MasterDataDeliveryStatus.Superseded)
+            .Where(d => branchIds.Contains(d.BranchId) && d.Package!.Status != MasterPackageStatus.Superseded)
             .GroupBy(d => d.BranchId)
             .Select(g => new
             {
@@ -176,14 +176,14 @@ public class GetBranchOperationsDashboardQueryHandler : IRequestHandler<GetBranc
         return new BranchOperationsDashboardDto(
             request.CompanyId,
             branches.Count,
-            Active: branches.Count(b => b.ActivationStatus == BranchActivationStatus.Active),
-            Suspended: branches.Count(b => b.ActivationStatus == BranchActivationStatus.Suspended),
-            HealthyCount: healthyCount,
-            WarningCount: warningCount,
-            CriticalCount: criticalCount,
-            TotalHqDataPending: totalHqDataPending,
-            TotalOutboxPending: totalOutboxPending,
-            TotalOutboxErrors: totalOutboxErrors,
+            ActiveBranchesCount: branches.Count(b => b.ActivationStatus == BranchActivationStatus.Active),
+            SuspendedBranchesCount: branches.Count(b => b.ActivationStatus == BranchActivationStatus.Suspended),
+            HealthyAgentsCount: healthyCount,
+            WarningAgentsCount: warningCount,
+            CriticalAgentsCount: criticalCount,
+            TotalPendingMasterPackages: totalHqDataPending,
+            TotalIngestedTransactions: totalOutboxPending,
+            TotalSyncErrors: totalOutboxErrors,
             CurrentSupportedSchemaVersion,
             health);
     }

@@ -51,6 +51,6 @@ public class GetBranchesQueryHandler : IRequestHandler<GetBranchesQuery, IReadOn
             b.Id, b.CompanyId, b.BranchCode, b.BranchName, b.Address, b.City, b.State, b.Pincode,
             b.PhoneNumber, b.Email, b.Gstin, b.IsHeadquarters, b.IsActive, b.ActivationStatus,
             b.LastSyncAtUtc, b.SyncSchemaVersion, b.InstallationId, b.Sites.Count,
-            b.EffectiveNumberSeries.InvoiceSeries, b.EffectiveNumberSeries.PurchaseSeries)).ToList();
+            b.EffectiveNumberSeries.Prefix, b.EffectiveNumberSeries.Suffix)).ToList();
     }
 }

@@ -217,8 +217,8 @@ public class CreateCompanyCommandHandler : IRequestHandler<CreateCompanyCommand,
                 nature,
                 normalBalance,
                 parentGroupId: parentName is null ? (Guid?)null : byName[parentName].Id,
-                isSystem: true,
-                canBeSubGrouped: canSubGroup);
+                isSystemDefined: true,
+                affectsGrossProfit: canSubGroup);
 
             _db.AccountGroups.Add(group);
             // Stored after creation so that later rows can look up this group as their parent.
@@ -277,10 +277,10 @@ public class CreateCompanyCommandHandler : IRequestHandler<CreateCompanyCommand,
             ("Stock Journal", VoucherCategory.StockJournal, "STK/"),
             ("Manufacturing Journal", VoucherCategory.ManufacturingJournal, "MFG/"),
             ("Physical Stock", VoucherCategory.PhysicalStock, "PHY/"),
-            ("Job Work In Order", VoucherCategory.JobWorkInOrder, "JWI/"),
-            ("Job Work Out Order", VoucherCategory.JobWorkOutOrder, "JWO/"),
-            ("Rejections In", VoucherCategory.RejectionsIn, "RJI/"),
-            ("Rejections Out", VoucherCategory.RejectionsOut, "RJO/"),
+            ("Job Work In Order", VoucherCategory.JobWorkIn, "JWI/"),
+            ("Job Work Out Order", VoucherCategory.JobWorkOut, "JWO/"),
+            ("Rejections In", VoucherCategory.RejectionIn, "RJI/"),
+            ("Rejections Out", VoucherCategory.RejectionOut, "RJO/"),
             ("Material In", VoucherCategory.MaterialIn, "MATIN/"),
             ("Material Out", VoucherCategory.MaterialOut, "MATOUT/"),
             ("Reversing Journal", VoucherCategory.ReversingJournal, "RJ/"),
@@ -291,10 +291,10 @@ public class CreateCompanyCommandHandler : IRequestHandler<CreateCompanyCommand,
         {
             // seedDefaultNumbering is passed as true, and ConfigureNumbering then sets the final
             // numbering explicitly.
-            var vt = new VoucherType(companyId, name, baseType, isSystem: true, seedDefaultNumbering: true);
+            var vt = new VoucherType(companyId, name, baseType, isSystemDefined: true);
             // Automatic numbering from 1, four digits, with the type's own prefix.
             vt.ConfigureNumbering(VoucherNumberingMethod.Automatic, prefix, null, true,
-                autoNumberFrom: 1, numberOfDigits: 4, overrideAllowed: true);
+                startingNumber: 1, numberWidth: 4, fillWithZero: true);
             // Each of the 23 entries becomes one system voucher type per company, so the names
             // must stay unique within the table.
             _db.VoucherTypes.Add(vt);

@@ -96,9 +96,9 @@ public class CreateInstantBackupCommandHandler : IRequestHandler<CreateInstantBa
 
             return new ScheduledBackupFileDto(
                 FileName: fileName,
-                SizeBytes: sizeBytes,
-                ModifiedUtc: DateTime.UtcNow,
-                Kind: "Manual");
+                FileSizeBytes: sizeBytes,
+                CreatedAtUtc: DateTime.UtcNow,
+                TriggerType: "Manual");
         }
         catch (Exception ex)
         {

@@ -207,13 +207,13 @@ public class PurgeCompanyDataCommandHandler
             CompanyId: company.Id,
             CompanyName: company.Name,
             CutOffDate: cutOffDate,
-            VouchersPurged: vouchersPurged,
-            VoucherLinesPurged: voucherLinesPurged,
-            BillAllocationsPurged: allocsPurged,
-            ItemLinesPurged: billsPurged,
-            LedgersProcessed: ledgersUpdated,
-            StockItemsProcessed: itemsUpdated,
-            NewOpeningDate: cutOffDate,
+            VouchersPurgedCount: vouchersPurged,
+            VoucherLinesPurgedCount: voucherLinesPurged,
+            VoucherItemLinesPurgedCount: billsPurged,
+            BillAllocationsPurgedCount: allocsPurged,
+            LedgerBalancesUpdatedCount: ledgersUpdated,
+            StockOpeningBalancesUpdatedCount: itemsUpdated,
+            NewBooksBeginningFrom: cutOffDate,
             Message: $"Successfully purged {vouchersPurged} historical vouchers prior to {cutOffDate:dd-MMM-yyyy}. Financial opening balances and stock carry-forwards have been preserved."
         );
     }

@@ -87,13 +87,13 @@ public class RestoreCompanyCommandHandler : IRequestHandler<RestoreCompanyComman
             cin: backup.Company.Cin);
 
         company.ConfigureFeatures(
-            isGstEnabled: backup.Company.IsGstEnabled,
-            isTdsEnabled: backup.Company.IsTdsEnabled,
-            isTcsEnabled: backup.Company.IsTcsEnabled,
-            isPayrollEnabled: backup.Company.IsPayrollEnabled,
-            isCostCentresEnabled: backup.Company.IsCostCentresEnabled,
-            isBatchTrackingEnabled: backup.Company.IsBatchTrackingEnabled,
-            isMultiCurrencyEnabled: backup.Company.IsMultiCurrencyEnabled);
+            gst: backup.Company.IsGstEnabled,
+            tds: backup.Company.IsTdsEnabled,
+            tcs: backup.Company.IsTcsEnabled,
+            payroll: backup.Company.IsPayrollEnabled,
+            costCentres: backup.Company.IsCostCentresEnabled,
+            batchTracking: backup.Company.IsBatchTrackingEnabled,
+            multiCurrency: backup.Company.IsMultiCurrencyEnabled);
 
         _db.Companies.Add(company);
 
@@ -387,7 +387,7 @@ public class RestoreCompanyCommandHandler : IRequestHandler<RestoreCompanyComman
                     vt.NumberingMethod,
                     vt.Prefix,
                     vt.Suffix,
-                    vt.ResetNumberingEachFinancialYear ?? true,
+                    vt.ResetNumberingEachFinancialYear,
                     vt.StartingNumber,
                     vt.NumberWidth,
                     vt.FillWithZero);

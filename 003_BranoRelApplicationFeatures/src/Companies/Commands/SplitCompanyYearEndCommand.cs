@@ -78,18 +78,18 @@ public class SplitCompanyYearEndCommandHandler : IRequestHandler<SplitCompanyYea
             cin: sourceCompany.Cin);
 
         newCompany.ConfigureFeatures(
-            isGstEnabled: sourceCompany.IsGstEnabled,
-            isTdsEnabled: sourceCompany.IsTdsEnabled,
-            isTcsEnabled: sourceCompany.IsTcsEnabled,
-            isPayrollEnabled: sourceCompany.IsPayrollEnabled,
-            isCostCentresEnabled: sourceCompany.IsCostCentresEnabled,
-            isBatchTrackingEnabled: sourceCompany.IsBatchTrackingEnabled,
-            isMultiCurrencyEnabled: sourceCompany.IsMultiCurrencyEnabled);
+            gst: sourceCompany.IsGstEnabled,
+            tds: sourceCompany.IsTdsEnabled,
+            tcs: sourceCompany.IsTcsEnabled,
+            payroll: sourceCompany.IsPayrollEnabled,
+            costCentres: sourceCompany.IsCostCentresEnabled,
+            batchTracking: sourceCompany.IsBatchTrackingEnabled,
+            multiCurrency: sourceCompany.IsMultiCurrencyEnabled);
 
         newCompany.ConfigureCompliance(
-            filingFrequency: sourceCompany.GstFilingFrequency,
-            isEInvoiceApplicable: sourceCompany.IsEInvoiceApplicable,
-            isEWayBillApplicable: sourceCompany.IsEWayBillApplicable,
+            gstFilingFrequency: sourceCompany.GstFilingFrequency,
+            eInvoiceApplicable: sourceCompany.IsEInvoiceApplicable,
+            eWayBillApplicable: sourceCompany.IsEWayBillApplicable,
             gspProviderName: sourceCompany.GspProviderName,
             gspApiKey: sourceCompany.GspApiKey);
 
@@ -465,7 +465,7 @@ public class SplitCompanyYearEndCommandHandler : IRequestHandler<SplitCompanyYea
             if (ledger.GstRatePercent.HasValue)
                 newL.SetGstRatePercent(ledger.GstRatePercent);
             newL.SetCrmAndMarketFields(ledger.ContactPerson, ledger.Country, ledger.Website,
-                ledger.Industry, ledger.CrmStatus, ledger.CustomerSubgroup, ledger.AssignedExecutive);
+                ledger.Industry, ledger.CrmStatus, ledger.CustomerSubgroup, ledger.AssignedExecutive, null);
             if (!string.IsNullOrWhiteSpace(ledger.TallyGuid))
                 newL.SetTallyGuid(ledger.TallyGuid);
             if (!ledger.IsActive) newL.Deactivate();
@@ -601,8 +601,8 @@ public class SplitCompanyYearEndCommandHandler : IRequestHandler<SplitCompanyYea
         // Jobs that are neither deleted, cancelled nor delivered move to the new company.
         var sourceOpenJobs = await _db.ServiceJobs.AsNoTracking()
             .Where(j => j.CompanyId == sourceCompany.Id && !j.IsDeleted
-                        && j.Status != BranoRel.Domain.Enums.ServiceJobStatus.Cancelled
-                        && j.Status != BranoRel.Domain.Enums.ServiceJobStatus.Delivered)
+                        && j.Status != ServiceJobStatus.Cancelled
+                        && j.Status != ServiceJobStatus.Delivered)
             .ToListAsync(cancellationToken);
         foreach (var job in sourceOpenJobs)
         {
@@ -613,7 +613,7 @@ public class SplitCompanyYearEndCommandHandler : IRequestHandler<SplitCompanyYea
                 MapOptionalGuid(newLedgerMap, job.CustomerLedgerId),
                 MapOptionalGuid(stockItemMap, job.StockItemId),
                 MapOptionalGuid(newLedgerMap, job.SentToLedgerId),
-                yearPrefix: "Year-end split"));
+                by: "Year-end split"));
         }
 
         // ── 9. Master preferences (price lists, BOM) ─────────────────────────

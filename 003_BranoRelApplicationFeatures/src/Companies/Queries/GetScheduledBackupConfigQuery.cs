@@ -52,26 +52,26 @@ public class GetScheduledBackupConfigQueryHandler
                 CompanyId: request.CompanyId,
                 IsEnabled: false,
                 BackupTime: "23:00",
-                HasPassword: false,
+                HasCustomPassword: false,
                 RetentionDays: 30,
                 LastBackupTime: null,
                 LastBackupStatus: null,
                 LastErrorMessage: null,
                 LastBackupFile: null,
                 LastBackupSizeBytes: null,
-                Files: files);
+                RecentBackups: files);
 
         return new ScheduledBackupConfigDto(
             CompanyId: config.CompanyId,
             IsEnabled: config.IsEnabled,
             BackupTime: config.BackupTime,
-            HasPassword: !string.IsNullOrWhiteSpace(config.BackupPassword),
+            HasCustomPassword: !string.IsNullOrWhiteSpace(config.BackupPassword),
             RetentionDays: config.RetentionDays,
             LastBackupTime: config.LastBackupTime,
             LastBackupStatus: config.LastBackupStatus,
             LastErrorMessage: config.LastErrorMessage,
             LastBackupFile: config.LastBackupFile,
             LastBackupSizeBytes: config.LastBackupSizeBytes,
-            Files: files);
+            RecentBackups: files);
     }
 }

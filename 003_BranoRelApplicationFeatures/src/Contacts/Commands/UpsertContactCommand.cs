@@ -74,6 +74,8 @@ public class UpsertContactCommandHandler : IRequestHandler<UpsertContactCommand,
                 request.Name,
                 request.PhoneNumber,
                 request.Email,
+                notes: null,
+                linkedLedgerId: null,
                 optInMarketing: request.OptInMarketing);
             _db.Contacts.Add(existing);
         }

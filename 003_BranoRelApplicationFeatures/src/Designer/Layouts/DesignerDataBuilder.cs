@@ -34,7 +34,7 @@ public static class DesignerDataBuilder
             ? type!.PrintTitle
             : v.VoucherCategory switch
             {
-                VoucherCategory.Sales or VoucherCategory.Pos => "Tax Invoice",
+                VoucherCategory.Sales or VoucherCategory.PosInvoice => "Tax Invoice",
                 VoucherCategory.CreditNote => "Credit Note",
                 VoucherCategory.DebitNote => "Debit Note",
                 VoucherCategory.Purchase => "Purchase Invoice",
@@ -384,8 +384,8 @@ public static class DesignerDataBuilder
     /// <summary>A posted bill reference in plain words.</summary>
     public static string BillRefLabel(BillRefType t) => t switch
     {
-        BillRefType.AgainstRef => "Agst Ref",
-        BillRefType.NewRef => "New Ref",
+        BillRefType.AgainstReference => "Agst Ref",
+        BillRefType.NewReference => "New Ref",
         BillRefType.Advance => "Advance",
         BillRefType.OnAccount => "On Account",
         var other => other.ToString(),
@@ -458,7 +458,7 @@ public static class DesignerDataBuilder
         d.Fields["Bill.ChangeReturned"] = null;
         d.Fields["Bill.Tenders"] = null;
         // Only sales and POS bills print payment modes.
-        if (v.VoucherCategory is not (VoucherCategory.Sales or VoucherCategory.Pos)) return;
+        if (v.VoucherCategory is not (VoucherCategory.Sales or VoucherCategory.PosInvoice)) return;
         // Tenders are the positive debit legs of the bill; round-off and discount ledgers are left
         // out so only payments remain.
         var legs = v.Lines.Where(l => l.Side == BalanceType.Debit && l.Amount > 0m
@@ -603,10 +603,10 @@ public static class DesignerDataBuilder
         var lines = new List<VoucherLineDto>();
         var items = new List<VoucherItemLineDto>();
         lines.Add(new VoucherLineDto(Guid.NewGuid(), party, "Ravi Enterprises", BalanceType.Debit, 14750m, null, null,
-            new List<BillAllocationDto> { new(Guid.NewGuid(), BillRefType.NewRef, "SA/2627/0042", 14750m, BusinessClock.Today.AddDays(30), false) }, null));
-        lines.Add(new VoucherLineDto(Guid.NewGuid(), Guid.NewGuid(), "Sales Account", BalanceType.Credit, 12500m));
-        lines.Add(new VoucherLineDto(Guid.NewGuid(), Guid.NewGuid(), "CGST", BalanceType.Credit, 1125m));
-        lines.Add(new VoucherLineDto(Guid.NewGuid(), Guid.NewGuid(), "SGST", BalanceType.Credit, 1125m));
+            new List<BillAllocationDto> { new(Guid.NewGuid(), BillRefType.NewReference, "SA/2627/0042", 14750m, BusinessClock.Today.AddDays(30), false) }, null));
+        lines.Add(new VoucherLineDto(Guid.NewGuid(), Guid.NewGuid(), "Sales Account", BalanceType.Credit, 12500m, null, null));
+        lines.Add(new VoucherLineDto(Guid.NewGuid(), Guid.NewGuid(), "CGST", BalanceType.Credit, 1125m, null, null));
+        lines.Add(new VoucherLineDto(Guid.NewGuid(), Guid.NewGuid(), "SGST", BalanceType.Credit, 1125m, null, null));
         items.Add(new VoucherItemLineDto(Guid.NewGuid(), rice, "Basmati Rice Premium 25 Kg", "Bag", 4m, 2250m, 9000m, "Lot 7", "10063020", 18m, true));
         items.Add(new VoucherItemLineDto(Guid.NewGuid(), oil, "Sunflower Oil 5 L", "Can", 5m, 750m, 3500m, null, "15121110", 18m, true));
         var v = new VoucherDto(

@@ -90,7 +90,7 @@ public class RenderPrintLayoutQueryHandler(
                 layout.Page.WidthMm,
                 layout.Page.HeightMm,
                 Copies: 1,
-                Name: name);
+                LayoutName: name);
         }
 
         var docs2 = new List<DesignerDocumentData>();
@@ -167,7 +167,7 @@ public class RenderPrintLayoutQueryHandler(
             layout.Page.WidthMm,
             layout.Page.HeightMm,
             Copies: Math.Clamp(layout.Page.Copies, 1, 5),
-            Name: name);
+            LayoutName: name);
         }
         catch (PrintLayoutException ex)
         {

@@ -209,19 +209,19 @@ public sealed partial class ReportSourceData
     [
         new("vouchers", "Vouchers (bills and entries)",
             "One row per posted voucher in the period: party, taxable value, CGST / SGST / IGST, total.",
-            VoucherFields, IsRange: true),
+            VoucherFields, UsesDateRange: true),
         new("itemLines", "Item lines (sales and purchases by item)",
             "One row per item line of every posted voucher in the period: item, group, HSN, quantity, rate, amount, tax.",
-            ItemLineFields, IsRange: true),
+            ItemLineFields, UsesDateRange: true),
         new("ledgerLines", "Ledger postings (every Dr / Cr line)",
             "One row per ledger line of every posted voucher in the period: ledger, group, debit, credit - for expense, income or party analysis by month.",
-            LedgerLineFields, IsRange: true),
+            LedgerLineFields, UsesDateRange: true),
         new("ledgers", "Ledger balances",
             "One row per ledger: opening, debits and credits in the period, closing balance (as in the Trial Balance).",
-            LedgerFields, IsRange: true),
+            LedgerFields, UsesDateRange: true),
         new("stockItems", "Stock items",
             "One row per stock item: opening, inward, outward and closing quantity and value in the period (as in Stock Movement).",
-            StockFields, IsRange: true),
+            StockFields, UsesDateRange: true),
     ];
 
     /// <summary>Returns the field set of a named source; throws on an unknown one.</summary>

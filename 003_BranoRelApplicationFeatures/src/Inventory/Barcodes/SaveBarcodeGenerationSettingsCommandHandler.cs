@@ -79,7 +79,7 @@ public class SaveBarcodeGenerationSettingsCommandHandler : IRequestHandler<SaveB
         // Settings, new barcodes and retired records are saved together in this one call, and only
         // when no exception was thrown first.
         await _db.SaveChangesAsync(ct);
-        return await BarcodeSettingsMapping.ToDtoAsync(_db, setting, changed: true, regenerated: regenerated, ct);
+        return await BarcodeSettingsMapping.ToDtoAsync(_db, setting, isSaved: true, regenerated: regenerated, ct);
     }
 
     /// <summary>

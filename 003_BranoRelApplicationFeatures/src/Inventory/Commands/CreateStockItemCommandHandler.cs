@@ -83,7 +83,7 @@ public class CreateStockItemCommandHandler : IRequestHandler<CreateStockItemComm
         // Normalize aliases server-side too — never trust a pre-joined client string. The
         // same parse+join pass de-duplicates repeats and drops blanks.
         var aliases = StockItemAliasHelper.Parse(StockItemAliasHelper.Format(request.Aliases));
-        await StockItemAliasConflictChecker.EnsureNoConflictAsync(_db, request.CompanyId, excludingItemId: null, aliases, cancellationToken);
+        await StockItemAliasConflictChecker.EnsureNoConflictAsync(_db, request.CompanyId, excludeStockItemId: null, aliases, cancellationToken);
 
         // No barcode typed but the rules generate one → issue the next in the serial now, before
         // the item is saved.

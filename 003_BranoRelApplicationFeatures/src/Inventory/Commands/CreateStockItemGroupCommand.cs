@@ -61,7 +61,7 @@ public class CreateStockItemGroupCommandHandler : IRequestHandler<CreateStockIte
 
         // Checked even for a generated code, so a code supplied by hand and one generated for an
         // earlier group cannot end up shared.
-        if (await MasterCodes.ItemGroupCodeTakenAsync(_db, request.CompanyId, code, excludeId: null, cancellationToken))
+        if (await MasterCodes.ItemGroupCodeTakenAsync(_db, request.CompanyId, code, exceptId: null, cancellationToken))
             throw new ConflictException($"The code '{code}' is already used by another item group.");
 
         string? parentGroupName = null;

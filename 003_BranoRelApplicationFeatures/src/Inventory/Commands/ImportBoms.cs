@@ -95,7 +95,7 @@ namespace BranoRel.Application.Features.Inventory.Commands
                     stockItemId: finishedGoodItem.Id,
                     name: group.Key.BomName,
                     outputQuantity: outputQuantity,
-                    outputUnitId: finishedGoodItem.UnitId,
+                    unitId: finishedGoodItem.UnitId,
                     isDefault: !existingBoms.Any(b => b.StockItemId == finishedGoodItem.Id && b.IsDefault));
 
                 // Validate every row's component once, before touching the BOM, so re-imports that keep no valid lines

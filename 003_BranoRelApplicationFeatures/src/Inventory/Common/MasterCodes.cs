@@ -42,6 +42,9 @@ public static class MasterCodes
         return number is >= 1 and <= MaxNumber ? number : null;
     }
 
+    /// <summary>Blank passes (a code is generated then); otherwise the code must be a valid number.</summary>
+    public static bool IsValidOrBlank(string? code) => string.IsNullOrWhiteSpace(code) || NumberOf(code) is not null;
+
     /// <summary>"015" or "15" is the same group, so a code counts as one number.</summary>
     public static string? Normalize(string? code)
     {

@@ -219,7 +219,7 @@ public class GetCrossBranchStockQueryHandler
                 InTransitQuantity: inTransit,
                 AvailableQuantity: displayAvailable,
                 LastSyncAtUtc: branch.LastSyncAtUtc,
-                FreshnessLabel: freshnessLabel,
+                Freshness: freshnessLabel,
                 IsStale: !isFresh));
         }
 
@@ -231,11 +231,11 @@ public class GetCrossBranchStockQueryHandler
         return new CrossBranchItemStockDto(
             StockItemId: item.Id,
             ItemName: item.Name,
-            PartNumber: item.PartNumber,
+            ItemCode: item.PartNumber,
             UnitSymbol: item.Unit?.Symbol,
-            TotalInHQ: totalInHQ,
+            TotalNetworkStock: totalInHQ,
             TotalInTransit: totalInTransit,
-            CompanyTotal: companyTotal,
-            BranchBreakdown: syntheticsByBranchId);
+            TotalAvailable: companyTotal,
+            BranchStocks: syntheticsByBranchId);
     }
 }

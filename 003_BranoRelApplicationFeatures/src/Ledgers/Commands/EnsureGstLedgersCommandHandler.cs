@@ -109,7 +109,7 @@ public class EnsureGstLedgersCommandHandler : IRequestHandler<EnsureGstLedgersCo
 
             var created = new AccountGroup(companyId, "Duties & Taxes",
                 Domain.Enums.GroupNature.Liabilities, Domain.Enums.BalanceType.Credit,
-                parentGroupId: liabilities?.Id, isReserved: true);
+                parentGroupId: liabilities?.Id, isSystemDefined: true);
             _db.AccountGroups.Add(created);
             target = new { created.Id, created.Name, created.ParentGroupId };
         }

@@ -87,7 +87,7 @@ public class EnsureProductionDamageLedgerCommandHandler : IRequestHandler<Ensure
                 BalanceType.Debit,
                 parentGroupId: null,
                 affectsGrossProfit: true,
-                isSystemGroup: true);
+                isSystemDefined: true);
             _db.AccountGroups.Add(group);
             // Saves the group first so its Id is populated before the ledger references it.
             await _db.SaveChangesAsync(cancellationToken);
@@ -98,7 +98,7 @@ public class EnsureProductionDamageLedgerCommandHandler : IRequestHandler<Ensure
             request.CompanyId,
             ProductionDamageLedgerName,
             group.Id,
-            openingAmount: 0m,
+            openingBalance: 0m,
             openingType: BalanceType.Debit);
 
         _db.Ledgers.Add(ledgerEntity);

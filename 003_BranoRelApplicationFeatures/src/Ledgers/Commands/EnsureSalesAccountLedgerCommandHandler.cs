@@ -69,7 +69,7 @@ public class EnsureSalesAccountLedgerCommandHandler : IRequestHandler<EnsureSale
                 GroupNature.Income,
                 BalanceType.Credit,
                 null,
-                isCustom: true,
+                isSystemDefined: false,
                 affectsGrossProfit: true);
             _db.AccountGroups.Add(group);
             // Saved before the ledger is built so the new group's id is set when passed to the

@@ -57,7 +57,7 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
                 // Net keeps the debit-positive sign convention, so a credit item reduces the
                 // balance of a debit bill.
                 explicitBill.Net += billType == BalanceType.Debit ? remaining : -remaining;
-                explicitBill.RefType = BillRefType.New;
+                explicitBill.RefType = BillRefType.NewReference;
                 explicitBill.BillDate = date ?? explicitBill.BillDate;
                 // A due date stored on the reference lines takes priority over one derived from
                 // the ledger's credit period.
@@ -72,22 +72,22 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
             int? overdueDays = dueDate is { } d && d < today ? today.DayNumber - d.DayNumber : null;
             results.Add(new LedgerPendingBillDto(
                 BillReference: reference,
-                RefType: BillRefType.New,
+                RefType: BillRefType.NewReference,
                 BillDate: date,
                 DueDate: dueDate,
                 OriginalAmount: Math.Round(original, 2, MidpointRounding.AwayFromZero),
                 PendingAmount: Math.Round(remaining, 2, MidpointRounding.AwayFromZero),
-                BillType: billType,
+                PendingBalanceType: billType,
                 VoucherNumber: reference,
                 Narration: narration,
                 OverdueDays: overdueDays));
         }
 
-        var billLines = await _db.VoucherLines
+        var billLines = await _db.BillAllocations
             .AsNoTracking()
-            .Where(l => l.LedgerId == request.LedgerId
-                     && l.BillReference != null && l.BillReference != "")
-            .Join(_db.Vouchers.Where(v => !v.IsDeleted && v.Date <= asOfDate),
+            .Join(_db.VoucherLines.Where(l => l.LedgerId == request.LedgerId), b => b.VoucherLineId, l => l.Id,
+                  (b, l) => new { l.Id, l.VoucherId, l.Side, b.BillReference, b.RefType, b.Amount, b.DueDate })
+            .Join(_db.Vouchers.Where(v => !v.IsDeleted && v.VoucherDate <= asOfDate),
                   l => l.VoucherId,
                   v => v.Id,
                   (l, v) => new
@@ -98,7 +98,7 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
                       l.RefType,
                       l.Amount,
                       l.DueDate,
-                      VoucherDate = v.Date,
+                      VoucherDate = v.VoucherDate,
                       v.VoucherNumber,
                       v.Narration
                   })
@@ -111,13 +111,13 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
             // Debit lines add and credit lines subtract, e.g. a 500 debit and a 200 credit give a
             // net of 300.
             decimal net = group.Sum(r => r.Side == BalanceType.Debit ? r.Amount : -r.Amount);
-            var newLines = group.Where(r => r.RefType == BillRefType.New).ToList();
+            var newLines = group.Where(r => r.RefType == BillRefType.NewReference).ToList();
             // The line on the side of the remaining balance names the bill.
             var origin = group.FirstOrDefault(r => r.Side == (net > decimal.Zero ? BalanceType.Debit : BalanceType.Credit));
             explicitBills[group.Key] = new ExplicitPendingBill
             {
                 Reference = group.Key,
-                RefType = newLines.Count > 0 ? BillRefType.New : group.First().RefType,
+                RefType = newLines.Count > 0 ? BillRefType.NewReference : group.First().RefType,
                 BillDate = newLines.Count > 0 ? newLines.Min(r => (DateOnly?)r.VoucherDate) : origin?.VoucherDate,
                 DueDate = group.Where(r => r.DueDate.HasValue).Select(r => r.DueDate).Min(d => d),
                 Original = newLines.Count > 0 ? newLines.Sum(r => r.Amount) : Math.Abs(net),
@@ -134,14 +134,14 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
         var unreferencedLines = await _db.VoucherLines
             .AsNoTracking()
             .Where(l => l.LedgerId == request.LedgerId && !allocatedLineIds.Contains(l.Id))
-            .Join(_db.Vouchers.Where(v => !v.IsDeleted && v.Date <= asOfDate),
+            .Join(_db.Vouchers.Where(v => !v.IsDeleted && v.VoucherDate <= asOfDate),
                   l => l.VoucherId,
                   v => v.Id,
                   (l, v) => new
                   {
                       l.Side,
                       l.Amount,
-                      v.Date,
+                      Date = v.VoucherDate,
                       v.VoucherNumber,
                       v.Narration
                   })
@@ -149,8 +149,8 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
             .ThenBy(x => x.VoucherNumber)
             .ToListAsync(cancellationToken);
 
-        var isCreditor = await IsCreditorLedgerAsync(request.CompanyId, ledger.GroupId, cancellationToken);
-        var creditDays = ledger.CreditPeriodDays;
+        var isCreditor = await IsCreditorLedgerAsync(request.CompanyId, ledger.AccountGroupId, cancellationToken);
+        var creditDays = ledger.CreditPeriodDays ?? 0;
 
         var debitBills = new List<(DateOnly? Date, string Reference, decimal Original, decimal Remaining, string? Narration)>();
         var creditBills = new List<(DateOnly? Date, string Reference, decimal Original, decimal Remaining, string? Narration)>();
@@ -208,7 +208,7 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
                 DueDate: eb.DueDate,
                 OriginalAmount: Math.Round(eb.Original, 2, MidpointRounding.AwayFromZero),
                 PendingAmount: Math.Round(Math.Abs(eb.Net), 2, MidpointRounding.AwayFromZero),
-                BillType: eb.Net > 0 ? BalanceType.Debit : BalanceType.Credit,
+                PendingBalanceType: eb.Net > 0 ? BalanceType.Debit : BalanceType.Credit,
                 VoucherNumber: eb.VoucherNumber,
                 Narration: eb.Narration,
                 OverdueDays: overdueDays));

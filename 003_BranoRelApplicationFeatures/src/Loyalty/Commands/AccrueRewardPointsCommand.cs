@@ -33,7 +33,7 @@ public class AccrueRewardPointsCommandHandler : IRequestHandler<AccrueRewardPoin
 
         // Narration depends only on the transaction type, so a Sales Return also reads "credit
         // note".
-        var narration = target.TransactionType == RewardPointTransactionType.Reversed
+        var narration = target.TransactionType == RewardPointTransactionType.CreditNoteReversal
             ? $"Reversed for credit note {target.VoucherNumber}"
             : $"Earned from invoice {target.VoucherNumber}";
 

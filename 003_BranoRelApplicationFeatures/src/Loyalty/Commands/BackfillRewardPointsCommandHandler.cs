@@ -36,7 +36,7 @@ public class BackfillRewardPointsCommandHandler : IRequestHandler<BackfillReward
         if (!s.IsEnabled)
         {
             // Nothing to accrue — a no-op, not a failure.
-            return new BackfillRewardPointsResultDto(EnabledAtSweep: false, Eligible: 0, Accrued: 0, Skipped: 0);
+            return new BackfillRewardPointsResultDto(IsEnabled: false, CandidateVouchers: 0, Accrued: 0, SkippedNoPoints: 0);
         }
 
         // Any transaction sourced from a voucher marks it as processed,
@@ -57,8 +57,8 @@ public class BackfillRewardPointsCommandHandler : IRequestHandler<BackfillReward
             .Where(v => v.CompanyId == request.CompanyId
                         && v.Status == Domain.Enums.VoucherStatus.Posted
                         && (v.VoucherType.Category == Domain.Enums.VoucherCategory.Receipt
-                            || v.VoucherType.Category == Domain.Enums.VoucherCategory.Invoice
-                            || v.VoucherType.Category == Domain.Enums.VoucherCategory.ReceiptReturn))
+                            || v.VoucherType.Category == Domain.Enums.VoucherCategory.Sales
+                            || v.VoucherType.Category == Domain.Enums.VoucherCategory.CreditNote))
             .Select(v => v.Id)
             .ToListAsync(cancellationToken);
 
@@ -85,6 +85,6 @@ public class BackfillRewardPointsCommandHandler : IRequestHandler<BackfillReward
 
         // Eligible always equals Accrued plus Skipped, since every pending voucher lands in
         // exactly one of the two.
-        return new BackfillRewardPointsResultDto(EnabledAtSweep: true, Eligible: pending.Count, Accrued: accrued, Skipped: skipped);
+        return new BackfillRewardPointsResultDto(IsEnabled: true, CandidateVouchers: pending.Count, Accrued: accrued, SkippedNoPoints: skipped);
     }
 }

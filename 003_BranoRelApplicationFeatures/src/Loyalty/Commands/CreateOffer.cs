@@ -28,7 +28,7 @@ public class CreateOfferCommandValidator : AbstractValidator<CreateOfferCommand>
         // non-negative floor.
         RuleFor(x => x.DiscountValue)
             .LessThanOrEqualTo(100)
-            .When(x => x.DiscountType == OfferDiscountType.PercentageOff)
+            .When(x => x.DiscountType == OfferDiscountType.Percentage)
             .WithMessage("A percentage discount cannot exceed 100.");
         RuleFor(x => x.MiselvaVanmount)
             .GreaterThanOrEqualTo(0)

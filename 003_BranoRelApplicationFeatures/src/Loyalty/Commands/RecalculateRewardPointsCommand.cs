@@ -8,12 +8,12 @@ namespace BranoRel.Application.Features.Loyalty.Commands;
 
 /// <summary>
 /// Idempotent reward-point recalculation for a Sales Invoice. Compares the
-/// already-posted <see cref="RewardPointTransactionType.Earned"/> /
-/// <see cref="RewardPointTransactionType.Refund"/> /
-/// <see cref="RewardPointTransactionType.Adjustment"/> rows for the voucher with
+/// already-posted <see cref="RewardPointTransactionType.Accrual"/> /
+/// <see cref="RewardPointTransactionType.CreditNoteReversal"/> /
+/// <see cref="RewardPointTransactionType.Recalculation"/> rows for the voucher with
 /// what <see cref="RewardPointsCalculator.ComputeAsync"/> produces against the
 /// current settings, and posts only the delta as
-/// <see cref="RewardPointTransactionType.Adjustment"/> rows. The ledger remains
+/// <see cref="RewardPointTransactionType.Recalculation"/> rows. The ledger remains
 /// append-only — every reversal / re-credit is its own row. Safe to run
 /// repeatedly: a second invocation finds no delta and writes nothing.
 /// </summary>
@@ -48,9 +48,9 @@ public class RecalculateRewardPointsCommandHandler
         var existingRows = await _db.RewardPointTransactions
             .Where(t => t.CompanyId == request.CompanyId
                      && t.SourceVoucherId == request.VoucherId
-                     && (t.TransactionType == RewardPointTransactionType.Earned
-                      || t.TransactionType == RewardPointTransactionType.Refund
-                      || t.TransactionType == RewardPointTransactionType.Adjustment))
+                     && (t.TransactionType == RewardPointTransactionType.Accrual
+                      || t.TransactionType == RewardPointTransactionType.CreditNoteReversal
+                      || t.TransactionType == RewardPointTransactionType.Recalculation))
             .ToListAsync(cancellationToken);
 
         // Returning here skips the voucher lookup and writes nothing when there is neither a
@@ -95,7 +95,7 @@ public class RecalculateRewardPointsCommandHandler
                     request.CompanyId,
                     target.LedgerId,
                     delta,
-                    RewardPointTransactionType.Adjustment,
+                    RewardPointTransactionType.Recalculation,
                     request.VoucherId,
                     $"Recalculated for invoice {voucherNumber}: adjusted by {sign} point(s) to match current reward points settings"));
                 transactionsPosted++;
@@ -119,7 +119,7 @@ public class RecalculateRewardPointsCommandHandler
                 request.CompanyId,
                 ledgerId,
                 removal,
-                RewardPointTransactionType.Adjustment,
+                RewardPointTransactionType.Recalculation,
                 request.VoucherId,
                 $"Recalculated for invoice {voucherNumber}: removed {net} point(s) no longer attributable to this ledger (reattributed or no longer eligible)"));
             transactionsPosted++;

@@ -50,7 +50,7 @@ public static class RewardPointsCalculator
             // A parent of Guid.Empty is treated the same as no parent, so the group is taken as
             // the root.
             if (group.ParentGroupId is null || group.ParentGroupId == Guid.Empty)
-                return group.Nature is GroupNature.Revenue or GroupNature.Expense;
+                return group.Nature is GroupNature.Income or GroupNature.Expense;
 
             currentId = group.ParentGroupId.Value;
         }
@@ -109,12 +109,12 @@ public static class RewardPointsCalculator
         // A voucher whose type failed to load is treated as a sale rather than a return.
         var isSalesReturn = voucher.VoucherType is
         {
-            Category: VoucherCategory.SalesReturn
+            Category: VoucherCategory.CreditNote
         };
 
         var transactionType = isSalesReturn
-            ? RewardPointTransactionType.Reversal
-            : RewardPointTransactionType.Earn;
+            ? RewardPointTransactionType.CreditNoteReversal
+            : RewardPointTransactionType.Accrual;
 
         var voucherLines = await db.VoucherLines
             .AsNoTracking()
@@ -154,7 +154,7 @@ public static class RewardPointsCalculator
         var ledgerId = eligiblePartyLines[0].LedgerId;
 
         int points;
-        if (settings.CalculationBasis == PointCalculationBasis.GpPercentTier)
+        if (settings.CalculationBasis == PointCalculationBasis.GpPercentTierByItemGroup)
         {
             points = await ComputeGpPercentTierPointsAsync(
                 db, companyId, voucherId, cancellationToken);
@@ -547,7 +547,7 @@ public static class RewardPointsCalculator
     {
         // For the GP% tier bases the breakdown does not depend on the ledger, and voucher status
         // is not checked here.
-        if (settings.CalculationBasis == PointCalculationBasis.GpPercentTier)
+        if (settings.CalculationBasis == PointCalculationBasis.GpPercentTierByItemGroup)
         {
             var (_, tierBuckets) = await ComputeGpPercentTierPointsWithBreakdownAsync(
                 db, companyId, voucherId, cancellationToken);
@@ -567,7 +567,7 @@ public static class RewardPointsCalculator
             .FirstOrDefaultAsync(v => v.Id == voucherId && v.CompanyId == companyId, cancellationToken);
         if (voucher is null) return null;
 
-        var partySide = voucher.VoucherType is { Category: VoucherCategory.SalesReturn }
+        var partySide = voucher.VoucherType is { Category: VoucherCategory.CreditNote }
             ? BalanceType.Credit
             : BalanceType.Debit;
 

@@ -54,9 +54,9 @@ public class GetPartyRewardPointsBalanceQueryHandler : IRequestHandler<GetPartyR
 
         var invoiceEarningTypes = new HashSet<RewardPointTransactionType>
         {
-            RewardPointTransactionType.InvoicePrinted,
-            RewardPointTransactionType.InvoiceRecalculated,
-            RewardPointTransactionType.AddOnEarned
+            RewardPointTransactionType.Accrual,
+            RewardPointTransactionType.Recalculation,
+            RewardPointTransactionType.Accrual
         };
 
         // Points earned on the SAME Sales invoice collapse into one row with their net.
@@ -92,7 +92,7 @@ public class GetPartyRewardPointsBalanceQueryHandler : IRequestHandler<GetPartyR
                 latest.Id,
                 latest.CreatedAtUtc.UtcDateTime,
                 netPoints,
-                RewardPointTransactionType.InvoicePrinted,
+                RewardPointTransactionType.Accrual,
                 group.Count() > 1
                     ? $"Net points earned on Invoice #{voucherNumber} (includes a later recalculation)"
                     : $"Points earned on Invoice #{voucherNumber}",

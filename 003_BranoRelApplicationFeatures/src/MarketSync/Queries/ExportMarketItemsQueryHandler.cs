@@ -56,15 +56,59 @@ public class ExportMarketItemsQueryHandler
 
         var itemIds = items.Select(i => i.Id).ToList();
 
+        var runningBalances = await LoadRunningBalancesAsync(_db, request.CompanyId, itemIds, cancellationToken);
+
+        var result = new List<MarketStockItemDto>();
+        foreach (var item in items)
+        {
+            // Items with no posted movements have no dictionary entry, so their balance falls back
+            // to zero and current stock equals opening stock.
+            var runningBalance = runningBalances.TryGetValue(item.Id, out var bal) ? bal : 0m;
+            var currentStock = item.OpeningStockQty + runningBalance;
+
+            // A blank part number falls back to the first eight characters of the item id in upper
+            // case, so every exported item has a non-empty part number.
+            result.Add(new MarketStockItemDto(
+                Id: item.Id,
+                Code: string.IsNullOrWhiteSpace(item.PartNumber) ? item.Id.ToString().Substring(0, 8).ToUpperInvariant() : item.PartNumber,
+                Name: item.Name,
+                GroupId: item.ItemGroupId,
+                GroupName: item.ItemGroup?.Name,
+                UnitId: item.UnitId,
+                UnitName: item.Unit?.Symbol ?? item.Unit?.Name ?? "Units",
+                HsnCode: item.HsnCode,
+                GstRate: item.GstRatePercent ?? 0m,
+                StandardCost: item.PurchaseRate,
+                StandardSellingPrice: item.SalesRate,
+                OpeningStockQuantity: item.OpeningStockQty,
+                CurrentStockQuantity: currentStock,
+                ReorderLevel: 0,
+                IsActive: item.IsActive
+            ));
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// The net posted movement of each item (inward minus outward quantity) over the company's
+    /// vouchers; items without movements have no entry. Current stock is opening stock plus this.
+    /// </summary>
+    internal static async Task<Dictionary<Guid, decimal>> LoadRunningBalancesAsync(
+        IApplicationDbContext db,
+        Guid companyId,
+        List<Guid> itemIds,
+        CancellationToken cancellationToken)
+    {
         // Only posted vouchers of the same company that have a voucher type are counted; lines on
         // drafts or on other companies' vouchers never change the balance.
-        var movements = await _db.VoucherItemLines
+        var movements = await db.VoucherItemLines
             .AsNoTracking()
             .Where(il => itemIds.Contains(il.StockItemId))
             .Join(
-                _db.Vouchers.AsNoTracking()
+                db.Vouchers.AsNoTracking()
                     .Include(v => v.VoucherType)
-                    .Where(v => v.CompanyId == request.CompanyId
+                    .Where(v => v.CompanyId == companyId
                                 && v.Status == VoucherStatus.Posted
                                 && v.VoucherType != null),
                 il => il.VoucherId,
@@ -97,33 +141,26 @@ public class ExportMarketItemsQueryHandler
             }
         }
 
-        var result = new List<MarketStockItemDto>();
-        foreach (var item in items)
-        {
-            // Items with no posted movements have no dictionary entry, so their balance falls back
-            // to zero and current stock equals opening stock.
-            var runningBalance = runningBalances.TryGetValue(item.Id, out var bal) ? bal : 0m;
-            var currentStock = item.OpeningStockQty + runningBalance;
+        return runningBalances;
+    }
 
-            // A blank part number falls back to the first eight characters of the item id in upper
-            // case, so every exported item has a non-empty part number.
-            result.Add(new MarketStockItemDto(
-                Id: item.Id,
-                Code: string.IsNullOrWhiteSpace(item.PartNumber) ? item.Id.ToString().Substring(0, 8).ToUpperInvariant() : item.PartNumber,
-                Name: item.Name,
-                GroupId: item.ItemGroupId,
-                GroupName: item.ItemGroup?.Name,
-                UnitId: item.UnitId,
-                UnitName: item.Unit?.Symbol ?? item.Unit?.Name ?? "Units",
-                HsnCode: item.HsnCode,
-                GstRate: item.GstRatePercent ?? 0m,
-                StandardCost: item.PurchaseRate,
-                StandardSellingPrice: item.SalesRate,
-                OpeningStockQuantity: item.OpeningStockQty,
-                CurrentStockQuantity: currentStock,
-                ReorderLevel: 0,
-                IsActive: item.IsActive
-            ));
+    /// <summary>
+    /// Sets the current stock of items that may belong to several companies: each item's opening
+    /// stock plus its posted movements on its own company's vouchers.
+    /// </summary>
+    internal static async Task<List<MarketStockItemDto>> WithCurrentStockAsync(
+        IApplicationDbContext db,
+        IEnumerable<(Guid CompanyId, MarketStockItemDto Item)> rows,
+        CancellationToken cancellationToken)
+    {
+        var result = new List<MarketStockItemDto>();
+        foreach (var company in rows.GroupBy(r => r.CompanyId))
+        {
+            var balances = await LoadRunningBalancesAsync(db, company.Key, company.Select(r => r.Item.Id).ToList(), cancellationToken);
+            result.AddRange(company.Select(r => r.Item with
+            {
+                CurrentStockQuantity = r.Item.OpeningStockQuantity + (balances.TryGetValue(r.Item.Id, out var bal) ? bal : 0m)
+            }));
         }
 
         return result;

@@ -1,6 +1,7 @@
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.MarketSync.Dtos;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -25,8 +26,7 @@ public class ExportMarketSalesOrdersQueryHandler : IRequestHandler<ExportMarketS
     {
         // Sales/Order voucher types
         var orderTypeIds = await _db.VoucherTypes.AsNoTracking()
-            .Where(vt => vt.Category == Domain.Enums.VoucherCategory.SalesOrder
-                         || vt.NumberingCode == "ORD")
+            .Where(vt => vt.Category == Domain.Enums.VoucherCategory.SalesOrder)
             .Select(vt => vt.Id)
             .ToListAsync(ct);
 
@@ -35,30 +35,51 @@ public class ExportMarketSalesOrdersQueryHandler : IRequestHandler<ExportMarketS
             .Where(v => orderTypeIds.Contains(v.VoucherTypeId)
                         && v.CompanyId == cid);
 
-        // Phone or GSTIN takes precedence: when either is present, CustomerLedgerId is ignored.
-        // Values are compared after trimming both sides.
-        if (!string.IsNullOrWhiteSpace(request.Phone) || !string.IsNullOrWhiteSpace(request.Gstin))
+        // Without either date only the last 30 days are listed; one date alone leaves the other
+        // end open.
+        if (request.FromDate is null && request.ToDate is null)
         {
-            // Several ledgers can share a phone or GSTIN, so every matching party's orders are
-            // included; no match yields an empty list of orders.
-            var partyIds = await _db.Ledgers.AsNoTracking()
-                .Where(l => l.CompanyId == cid
-                            && ((request.Phone != null && l.Phone != null && l.Phone.Trim() == request.Phone.Trim()) ||
-                                (request.Gstin != null && l.Gstin != null && l.Gstin.Trim() == request.Gstin.Trim())))
-                .Select(l => l.Id).ToListAsync(ct);
-            vQuery = vQuery.Where(v => v.PartyLedgerId != null && partyIds.Contains(v.PartyLedgerId!.Value));
+            var since = Common.BusinessClock.Today.AddDays(-30);
+            vQuery = vQuery.Where(v => v.VoucherDate >= since);
         }
-        else if (request.CustomerLedgerId.HasValue)
+        if (request.FromDate is DateOnly from)
+            vQuery = vQuery.Where(v => v.VoucherDate >= from);
+        if (request.ToDate is DateOnly to)
+            vQuery = vQuery.Where(v => v.VoucherDate <= to);
+
+        // Status is pending, billed or cancelled in any case; "all", blank or another word lists
+        // every order.
+        switch (request.Status?.Trim().ToLowerInvariant())
+        {
+            case "pending":
+                vQuery = vQuery.Where(v => v.Status != VoucherStatus.Cancelled && v.ConvertedToInvoiceVoucherId == null);
+                break;
+            case "billed":
+                vQuery = vQuery.Where(v => v.Status != VoucherStatus.Cancelled && v.ConvertedToInvoiceVoucherId != null);
+                break;
+            case "cancelled":
+                vQuery = vQuery.Where(v => v.Status == VoucherStatus.Cancelled);
+                break;
+        }
+
+        if (request.CustomerLedgerId.HasValue)
             vQuery = vQuery.Where(v => v.PartyLedgerId == request.CustomerLedgerId.Value);
 
-        // Shipping address line falls back to the bill-to line when the shipping line is null.
+        // An order booked from the app keeps the app's order number as its reference number.
+        if (!string.IsNullOrWhiteSpace(request.OrderNumber))
+        {
+            var orderNumber = request.OrderNumber.Trim();
+            vQuery = vQuery.Where(v => v.ReferenceNumber == orderNumber);
+        }
+
+        // Newest first, so the limit applied below keeps the most recent orders.
         var orders = await vQuery
+            .OrderByDescending(v => v.VoucherDate)
+            .ThenByDescending(v => v.CreatedAtUtc)
             .Select(v => new { v.Id, v.VoucherNumber, v.ReferenceNumber, v.VoucherDate, v.PartyLedgerId,
-                v.PartyLedgerName, v.Status, v.Narration,
+                v.BuyerName, v.Status, v.Narration,
                 ConvertedToInvoiceVoucherId = v.ConvertedToInvoiceVoucherId,
-                DeliveryStatus = (Domain.Enums.DeliveryStatus?)v.DeliveryStatus,
-                Address = v.PartyShippingAddressLine1 ?? v.BillToAddressLine1,
-                v.PartyShippingCity, v.PartyShippingState, v.PartyShippingPincode })
+                DeliveryStatus = (Domain.Enums.DeliveryStatus?)v.DeliveryStatus })
             .ToListAsync(ct);
 
         // Route is resolved live from the party ledger's current RouteId.
@@ -83,18 +104,20 @@ public class ExportMarketSalesOrdersQueryHandler : IRequestHandler<ExportMarketS
                 .Where(o => o.PartyLedgerId is Guid pid && parties.TryGetValue(pid, out var p) && p.RouteId == rid)
                 .ToList();
 
+        // The limit counts the orders left after the route filter; null, zero or less keeps all.
+        if (request.Limit is int limit && limit > 0)
+            orders = orders.Take(limit).ToList();
+
         var orderIds = orders.Select(o => o.Id).ToList();
-        // Inner joins mean a line without a stock item row, or whose stock item is missing, is
-        // left out of the lines and of the totals.
-        var lines = from l in _db.VoucherLines
-                    join w in _db.VoucherStockItems on new { VoucherId = l.VoucherId, LineId = l.Id }
-                        equals new { VoucherId = w.VoucherId, LineId = w.VoucherLineId }
+        // The inner join means a line whose stock item is missing is left out of the lines and of
+        // the totals.
+        var lines = from w in _db.VoucherItemLines
                     join i in _db.StockItems on w.StockItemId equals i.Id
-                    where orderIds.Contains(l.VoucherId)
+                    where orderIds.Contains(w.VoucherId)
                     select new
                     {
-                        l.VoucherId, w.StockItemId, i.Name, i.PartNumber,
-                        i.Unit, w.Quantity, w.Rate, l.Amount, w.Narration
+                        w.VoucherId, w.StockItemId, i.Name, i.PartNumber,
+                        Unit = i.Unit.Symbol, w.Quantity, w.Rate, w.Amount, w.Narration
                     };
         var linesList = await lines.ToListAsync(ct);
 
@@ -143,21 +166,25 @@ public class ExportMarketSalesOrdersQueryHandler : IRequestHandler<ExportMarketS
                     l.Quantity, l.Unit, l.Rate, l.Amount, l.Narration))
                 .ToList();
 
+            // Progress is Cancelled, Billed once converted to an invoice, or else Pending; the
+            // voucher's own status is sent as the approval status.
+            var progress = o.Status == VoucherStatus.Cancelled ? "Cancelled"
+                : o.ConvertedToInvoiceVoucherId != null ? "Billed" : "Pending";
+
             // Orders without a party are emitted with Guid.Empty as the party id. Delivery status
             // prefers the invoice's over the order's.
             return new MarketSalesOrderDto(
-                o.Id, o.VoucherNumber, o.VoucherDate, o.PartyLedgerId ?? Guid.Empty,
-                party.Name ?? o.PartyLedgerName, o.Status.ToString(), o.Narration, o.ReferenceNumber,
-                o.Address, o.PartyShippingCity, o.PartyShippingState, o.PartyShippingPincode,
-                party.RouteId, party.RouteId != null && routes.TryGetValue(party.RouteId.Value, out var rn) ? rn : null,
+                o.Id, o.VoucherNumber, o.ReferenceNumber, o.VoucherDate, o.PartyLedgerId ?? Guid.Empty,
+                party.Name ?? o.BuyerName,
+                party.RouteId != null && routes.TryGetValue(party.RouteId.Value, out var rn) ? rn : null,
+                progress, o.Status.ToString(),
                 hasInvoice ? o.ConvertedToInvoiceVoucherId : null, inv.VoucherNumber,
                 hasInvoice ? inv.VoucherDate : (DateOnly?)null, hasInvoice ? inv.Status.ToString() : null,
                 inv.DeliveryStatus?.ToString() ?? o.DeliveryStatus?.ToString(), inv.Vehicle,
                 inv.DriverName, inv.DriverPhoneNumber,
-                sheet?.Id, sheet?.SheetNo, sheet?.LoadingDate,
+                sheet?.SheetNo,
                 sheet != null && sheetStatuses.TryGetValue(sheet.Id, out var st) ? st : null,
-                sheet?.VehicleNumber, sheet?.DriverName,
-                orderLines.Sum(l => l.Quantity), orderLines.Sum(l => l.Amount), orderLines
+                orderLines.Sum(l => l.Quantity), orderLines.Sum(l => l.Amount), o.Narration, orderLines
             );
         }).ToList();
     }

@@ -178,7 +178,7 @@ public static class OrderNotifications
         // save changes.
         if ((await PortalLedgersAsync(db, [partyLedgerId], ct)).Count == 0) return false;
         db.Notifications.Add(new Notification(
-            companyId, partyLedgerId, voucherId, title, message, NotificationChannel.Whatsapp));
+            companyId, partyLedgerId, voucherId, title, message, NotificationChannel.InApp, NotificationStatus.Sent));
         return true;
     }
 

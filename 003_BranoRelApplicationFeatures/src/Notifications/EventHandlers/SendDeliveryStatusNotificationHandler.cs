@@ -55,7 +55,7 @@ public class SendDeliveryStatusNotificationHandler : INotificationHandler<Domain
 
         // When the order is actually out for delivery, pass along whatever dispatch details the
         // admin entered (vehicle, driver, expected date, integrated GPS tracking).
-        if (evt.NewStatus is DeliveryStatus.Shipped or DeliveryStatus.OutForDelivery)
+        if (evt.NewStatus is DeliveryStatus.Dispatched or DeliveryStatus.OutForDelivery)
         {
             var dispatchSummary = OrderNotifications.DispatchSummary(
                 voucher.DeliveryVehicleNumber, voucher.DriverName, voucher.DriverPhoneNumber, voucher.ExpectedDeliveryDate);
@@ -125,9 +125,9 @@ public class SendDeliveryStatusNotificationHandler : INotificationHandler<Domain
     private static (string Title, string Message) BuildMessage(string voucherNumber, DeliveryStatus status) =>
         status switch
         {
-            DeliveryStatus.New => ("Order received", $"Your order #{voucherNumber} has been received and is pending processing."),
-            DeliveryStatus.PickingAndPacking => ("Order is being processed", $"Your order #{voucherNumber} is now being processed."),
-            DeliveryStatus.Shipped => ("Order dispatched", $"Good news! Your order #{voucherNumber} has been dispatched."),
+            DeliveryStatus.Pending => ("Order received", $"Your order #{voucherNumber} has been received and is pending processing."),
+            DeliveryStatus.Processing => ("Order is being processed", $"Your order #{voucherNumber} is now being processed."),
+            DeliveryStatus.Dispatched => ("Order dispatched", $"Good news! Your order #{voucherNumber} has been dispatched."),
             DeliveryStatus.OutForDelivery => ("Out for delivery", $"Your order #{voucherNumber} is out for delivery today."),
             DeliveryStatus.Delivered => ("Order delivered", $"Your order #{voucherNumber} has been delivered. Thank you for shopping with us!"),
             DeliveryStatus.Cancelled => ("Order delivery cancelled", $"The delivery for your order #{voucherNumber} has been cancelled. Please contact us for details."),

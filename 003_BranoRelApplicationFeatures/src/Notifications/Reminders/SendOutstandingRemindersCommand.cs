@@ -111,6 +111,6 @@ public class SendOutstandingRemindersCommandHandler
             Skipped: results.Count(x => x.Status == "skipped"),
             Failed:  results.Count(x => x.Status == "failed"),
             Results: results,
-            StoppedReason: stop);
+            StopReason: stop);
     }
 }

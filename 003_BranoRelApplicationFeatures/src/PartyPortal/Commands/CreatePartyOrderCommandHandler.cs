@@ -5,6 +5,7 @@ using BranoRel.Application.Features.PartyPortal.Common;
 using BranoRel.Application.Features.PartyPortal.Dtos;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -127,11 +128,11 @@ public class CreatePartyOrderCommandHandler : IRequestHandler<CreatePartyOrderCo
             VoucherTypeId: salesOrderType.Id,
             VoucherDate: BusinessClock.Today,
             Narration: request.Narration,
+            ReferenceNumber: null,
+            ManualVoucherNumber: null,
             IdempotencyKey: idempotencyKey,
-            ItemLines: new List<VoucherLineInput>(),
-            ItemLineInputs: lines,
-            PartyLedgerName: ledger.Name,
-            AutoApprove: true,
+            Lines: new List<VoucherLineInput>(),
+            ItemLines: lines,
             PartyLedgerId: ledger.Id), cancellationToken);
 
         var savedLines = voucher.ItemLines
@@ -178,7 +179,7 @@ public class CreatePartyOrderCommandHandler : IRequestHandler<CreatePartyOrderCo
                             // Negative — removes from the customer's balance (rides the outer save below).
                             _db.RewardPointTransactions.Add(new BranoRel.Domain.Entities.Loyalty.RewardPointTransaction(
                                 ledger.CompanyId, ledger.Id, -pointsRedeemed,
-                                BranoRel.Domain.Entities.Loyalty.RewardPointTransactionType.Redeemed,
+                                BranoRel.Domain.Entities.Loyalty.RewardPointTransactionType.Redemption,
                                 voucher.Id, "Redeemed at checkout for order " + voucher.VoucherNumber));
                         }
                     }

@@ -119,4 +119,42 @@ public partial class UpdatePartyOrderCommandHandler : IRequestHandler<UpdatePart
         // The id comes from the strategy result, so the response reflects what was committed.
         return await _sender.Send(new GetPartyOrderByIdQuery(newOrderId), ct);
     }
+
+    /// <summary>
+    /// Re-prices the wanted items (items already on the order keep their rate), replaces the
+    /// order's item lines and note, and saves. Returns the id of the order that now holds them.
+    /// </summary>
+    private async Task<Guid> ApplyAsync(UpdatePartyOrderCommand request, Ledger ledger, ApplicationUser user,
+        List<PartyOrderItemInput> wanted, Dictionary<Guid, StockItem> stockItems, bool relational, CancellationToken ct)
+    {
+        var order = await _db.Vouchers
+            .FirstOrDefaultAsync(v => v.Id == request.VoucherId && v.CompanyId == ledger.CompanyId
+                && v.PartyLedgerId == ledger.Id
+                && v.VoucherType.Category == Domain.Enums.VoucherCategory.SalesOrder, ct)
+            ?? throw new NotFoundException(nameof(Voucher), request.VoucherId);
+        if (PartyOrderEditRule.BlockedReason(order) is { } reason)
+            throw new FluentValidation.ValidationException(reason);
+
+        var oldLines = await _db.VoucherItemLines.Where(l => l.VoucherId == order.Id).ToListAsync(ct);
+        var keepRates = oldLines.GroupBy(l => l.StockItemId).ToDictionary(g => g.Key, g => g.First().Rate);
+        var lines = await PartyOrderRules.PriceLinesAsync(_sender, ledger, stockItems, wanted, keepRates, ct);
+
+        // ExecuteDelete needs a relational provider; elsewhere the tracked rows are removed.
+        if (relational)
+        {
+            foreach (var old in oldLines) _db.ChangeTracker.Entries().First(e => e.Entity == old).State = EntityState.Detached;
+            await _db.VoucherItemLines.Where(l => l.VoucherId == order.Id).ExecuteDeleteAsync(ct);
+        }
+        else
+        {
+            _db.VoucherItemLines.RemoveRange(oldLines);
+        }
+        order.ClearItemLines();
+        foreach (var line in lines)
+            order.AddItemLine(line.StockItemId, line.Quantity, line.Rate, line.Amount, line.Narration, line.IsInward);
+        _db.VoucherItemLines.AddRange(order.ItemLines);
+        order.UpdateDetails(order.VoucherDate, request.Narration ?? order.Narration, order.ReferenceNumber);
+        await _db.SaveChangesAsync(ct);
+        return order.Id;
+    }
 }

@@ -10,7 +10,7 @@ public static class PartyOrderEditRule
     /// </summary>
     public static string? BlockedReason(Voucher order)
     {
-        if (order.Status == Domain.Enums.VoucherStatus.Cancelled || order.Status == Domain.Enums.VoucherStatus.Refunded)
+        if (order.Status == Domain.Enums.VoucherStatus.Cancelled)
             return "This order has been cancelled, so it can no longer be changed.";
 
         if (order.ConvertedToInvoiceVoucherId != null)

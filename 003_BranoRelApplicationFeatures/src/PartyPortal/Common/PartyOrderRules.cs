@@ -82,7 +82,7 @@ public static class PartyOrderRules
             // Each line is rounded to paise, halves away from zero. For example, 3 × 33.335 =
             // 100.005 becomes 100.01.
             var amount = Math.Round(rate * item.Quantity, 2, MidpointRounding.AwayFromZero);
-            return new VoucherItemLineInput(item.StockItemId, item.Quantity, rate, amount);
+            return new VoucherItemLineInput(item.StockItemId, item.Quantity, rate, amount, null);
         }).ToList();
     }
 
@@ -213,13 +213,13 @@ public static class PartyOrderRules
 
         // Redeemed rows are stored as negatives, so negating their sum gives the points held.
         var held = -rows
-            .Where(m => m.TransactionType == RewardPointTransactionType.Redeemed)
+            .Where(m => m.TransactionType == RewardPointTransactionType.Redemption)
             .Sum(m => m.Points);
 
         // Positive non-redeem rows on the same voucher finalise or return held points and are
         // netted off.
         var final = rows
-            .Where(m => m.TransactionType != RewardPointTransactionType.Redeemed && m.Points > 0)
+            .Where(m => m.TransactionType != RewardPointTransactionType.Redemption && m.Points > 0)
             .Sum(m => m.Points);
 
         // The result is clamped at zero so that over-settled rows never report negative held

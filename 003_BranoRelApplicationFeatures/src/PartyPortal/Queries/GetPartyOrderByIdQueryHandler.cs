@@ -108,7 +108,7 @@ public class GetPartyOrderByIdQueryHandler : IRequestHandler<GetPartyOrderByIdQu
 
         // CANCELLED is a TERMINAL display state. Even when a verified payment is later recorded
         // on the order, the status stays Cancelled rather than flipping back to Unpaid/Paid.
-        var isCancelled = order.Status is VoucherStatus.Cancelled or VoucherStatus.Void;
+        var isCancelled = order.Status is VoucherStatus.Cancelled;
 
         // Stays null when the order has not been converted, or when the invoice is not on the
         // caller's ledger.
@@ -125,7 +125,7 @@ public class GetPartyOrderByIdQueryHandler : IRequestHandler<GetPartyOrderByIdQu
         // notifications carrying their own PartyLedgerId.
         var updates = await _db.Notifications.AsNoTracking()
             .Where(n => n.PartyLedgerId == ledgerId && n.VoucherId == order.Id
-                        && n.Channel == Domain.Enums.NotificationChannel.OrderChat)
+                        && n.Channel == Domain.Entities.Notifications.NotificationChannel.InApp)
             .OrderBy(n => n.CreatedAtUtc)
             .Select(n => new PartyOrderUpdateDto(n.Title, n.Message, n.CreatedAtUtc))
             .ToListAsync(cancellationToken);

@@ -72,7 +72,7 @@ public class GetPartyOrdersQueryHandler
 
         // Only payments that actually count against the order.
         var payments = await _db.OrderPayments.AsNoTracking()
-            .Where(p => p.LedgerId == ledgerId && p.Status == OrderPaymentStatus.Approved)
+            .Where(p => p.LedgerId == ledgerId && p.Status == OrderPaymentStatus.Received)
             .ToListAsync(cancellationToken);
         var paymentsByOrder = payments.GroupBy(p => p.SalesOrderVoucherId).ToDictionary(g => g.Key, g => g.ToList());
 
@@ -80,7 +80,7 @@ public class GetPartyOrdersQueryHandler
         {
             // A cancelled order skips payment-status derivation and reports "Cancelled" with the
             // reason read from its narration; value and paid figures are still returned.
-            var cancelled = o.Status is VoucherStatus.Cancelled or VoucherStatus.ClosedCancelled;
+            var cancelled = o.Status is VoucherStatus.Cancelled;
             checkoutByOrder.TryGetValue(o.Id, out var checkout);
             // Order value is recomputed from line amounts with each item's GST rate and the
             // checkout discounts; a line whose stock item has no rate or no row passes null, and

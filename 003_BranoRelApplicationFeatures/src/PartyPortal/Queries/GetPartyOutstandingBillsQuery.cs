@@ -5,6 +5,7 @@ using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using BranoRel.Shared.Exceptions;
 
 #nullable enable
 namespace BranoRel.Application.Features.PartyPortal.Queries;
@@ -21,7 +22,7 @@ public class GetPartyOutstandingBillsQueryHandler(
         GetPartyOutstandingBillsQuery request, CancellationToken cancellationToken)
     {
         var userId = currentUser.UserId
-            ?? throw new PortalAccessDeniedException("No tenant context.");
+            ?? throw new UnauthorizedAccessException("No tenant context.");
 
         Guid ledgerId;
         if (request.LedgerId.HasValue)
@@ -30,11 +31,10 @@ public class GetPartyOutstandingBillsQueryHandler(
         }
         else
         {
-            var user = await db.ApplicationUsers
+            var user = await db.Users
                 .FirstOrDefaultAsync(u => u.Id == userId, cancellationToken);
-            ledgerId = user?.BoundCustomerId
-                ?? user?.BoundSupplierId
-                ?? throw new PortalAccessDeniedException("No party is bound to this account.");
+            ledgerId = user?.PartyLedgerId
+                ?? throw new UnauthorizedAccessException("No party is bound to this account.");
         }
 
         var ledger = await db.Ledgers
@@ -53,32 +53,34 @@ public class GetPartyOutstandingBillsQueryHandler(
         // Original sale bill   (Dr ref)  →  Ledger Debit  +X
         // Original credit note (Cr ref)  →  Ledger Credit +X
         // Therefore original sign = -(OnAccount sign) for both balance types.
+        // Bill allocations sit on the party's own ledger line, so their side is the line's side.
         var refs = await (
-            from l in db.VoucherLines
+            from b in db.BillAllocations
+            join l in db.VoucherLines on b.VoucherLineId equals l.Id
+            join v in db.Vouchers on l.VoucherId equals v.Id
             where l.LedgerId == ledgerId
-                && l.IsActive
-                && l.OnAccountBillRefType != null
-                && !string.IsNullOrWhiteSpace(l.OnAccountBillReference)
-                && (l.DebitAmount != 0 || l.CreditAmount != 0)
+                && v.Status == VoucherStatus.Posted
+                && b.RefType != BillRefType.OnAccount
+                && b.BillReference != ""
+                && b.Amount != 0
             select new
             {
                 LineId        = l.Id,
-                BillReference = l.OnAccountBillReference!,
-                RefType       = l.OnAccountBillRefType!.Value,
-                Amount        = l.DebitAmount != 0 ? l.DebitAmount : l.CreditAmount,
-                DueDate       = l.OnAccountDueDate,
-                Side = l.DebitAmount != 0 ? BalanceType.Credit  // OnAccount Dr X → orig Cr X
-                    : BalanceType.Debit, // OnAccount Cr X → orig Dr X
-                VoucherDate   = l.Header!.VoucherDate
+                BillReference = b.BillReference,
+                RefType       = b.RefType,
+                Amount        = b.Amount,
+                DueDate       = b.DueDate,
+                Side          = l.Side,
+                VoucherDate   = v.VoucherDate
             })
             .ToListAsync(cancellationToken);
 
         // ── 2. Net balance per bill reference ──────────────────────────────
-        var pending = new List<(DateOnly? DueDate, string BillReference, decimal Balance)>();
+        var pending = new List<(DateOnly? DueDate, string BillReference, decimal Balance, DateOnly? InvoiceDate)>();
 
         foreach (var g in refs.GroupBy(r => r.BillReference))
         {
-            var origin = g.FirstOrDefault(r => r.RefType == BillRefType.New);
+            var origin = g.FirstOrDefault(r => r.RefType == BillRefType.NewReference);
             var billValue = g.Where(r => r.Side == BalanceType.Debit).Sum(r => r.Amount);
             var creditApplied = g
                 .Where(r => r.RefType == BillRefType.AgainstReference || r.Side == BalanceType.Credit)
@@ -90,7 +92,7 @@ public class GetPartyOutstandingBillsQueryHandler(
             var dueDate = origin?.DueDate
                 ?? g.OrderByDescending(r => r.VoucherDate).First().DueDate;
 
-            pending.Add((dueDate, g.Key, balance));
+            pending.Add((dueDate, g.Key, balance, origin?.VoucherDate));
         }
 
         // ── 3. Lines allocated to a bill reference ─────────────────────────
@@ -101,14 +103,15 @@ public class GetPartyOutstandingBillsQueryHandler(
         // matched against the open Dr-side references in sequence.
         var ledgerLines = await (
             from l in db.VoucherLines
+            join v in db.Vouchers on l.VoucherId equals v.Id
             where l.LedgerId == ledgerId
-                && l.IsActive
-                && (l.DebitAmount != 0 || l.CreditAmount != 0)
+                && v.Status == VoucherStatus.Posted
+                && l.Amount != 0
             select new
             {
                 Id     = l.Id,
-                Side   = l.DebitAmount != 0 ? BalanceType.Debit : BalanceType.Credit,
-                Amount = l.DebitAmount != 0 ? l.DebitAmount : l.CreditAmount
+                Side   = l.Side,
+                Amount = l.Amount
             })
             .ToListAsync(cancellationToken);
 
@@ -119,7 +122,7 @@ public class GetPartyOutstandingBillsQueryHandler(
         // ── 5. Build combined list, oldest due first ───────────────────────
         var bills = new List<PartyBillDto>();
 
-        foreach (var (dueDate, billReference, balance) in pending
+        foreach (var (dueDate, billReference, balance, invoiceDate) in pending
             .OrderBy(d => d.DueDate ?? DateOnly.MinValue)
             .ThenBy(d => d.BillReference))
         {
@@ -131,19 +134,17 @@ public class GetPartyOutstandingBillsQueryHandler(
 
             var isOverdue = dueDate.HasValue && dueDate.Value < today;
 
-            bills.Add(new PartyBillDto
-            {
-                BillReference = billReference,
-                NetBillValue = balance,
-                NetCreditApplied = applied,
-                PendingBalance = remaining,
-                Source = BalanceType.Debit,
-                BalanceType = BalanceType.Debit,
-                DueDate = dueDate,
-                IsCredit = false,
-                IsOverdue = isOverdue,
-                DaysOverdue = isOverdue ? today.DayNumber - dueDate!.Value.DayNumber : 0
-            });
+            bills.Add(new PartyBillDto(
+                ledgerId,
+                billReference,
+                invoiceDate,
+                dueDate,
+                OriginalAmount: balance,
+                PaidAmount: applied,
+                PendingAmount: remaining,
+                DaysOverdue: isOverdue ? today.DayNumber - dueDate!.Value.DayNumber : 0,
+                IsOverdue: isOverdue,
+                Side: BalanceType.Debit));
         }
 
         return bills

@@ -139,13 +139,13 @@ public class VerifyPartyPaymentCommandHandler : IRequestHandler<VerifyPartyPayme
             var voucher = await _sender.Send(new CreateVoucherCommand(
                                  CompanyId: pgOrder.CompanyId,
                                  VoucherTypeId: receiptVoucherType.Id,
-                                 Date: BusinessClock.Today,
+                                 VoucherDate: BusinessClock.Today,
                                  Narration: narration,
                                  ReferenceNumber: request.RazorpayPaymentId,
-                                 Attachment: null,
-                                 Idempotency: orderPayment?.Id ?? Guid.NewGuid(),
+                                 ManualVoucherNumber: null,
+                                 IdempotencyKey: orderPayment?.Id ?? Guid.NewGuid(),
                                  Lines: lines,
-                                 AutoPostBasicSettlement: true),
+                                 AutoAllocateBills: true),
                              cancellationToken);
 
             receiptVoucherId = voucher.Id;

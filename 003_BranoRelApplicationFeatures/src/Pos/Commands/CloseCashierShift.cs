@@ -75,7 +75,7 @@ public class CloseCashierShiftCommandHandler : IRequestHandler<CloseCashierShift
             coins2: request.Coins2,
             coins1: request.Coins1,
             supervisorName: request.SupervisorName,
-            remarks: request.ClosingRemarks);
+            closingRemarks: request.ClosingRemarks);
 
         // Nothing is persisted until this single save, so the reconciled totals and the close are
         // stored together.

@@ -88,8 +88,8 @@ public class GetDayCloseSummaryQueryHandler
             totalExpectedCash,
             totalActualCash,
             totalDifference,
-            AlreadyClosed: existingClose is not null,
-            DayClose: existingClose?.ToDto(),
+            IsAlreadyClosed: existingClose is not null,
+            ExistingClose: existingClose?.ToDto(),
             Shifts: shiftDtos
         );
     }

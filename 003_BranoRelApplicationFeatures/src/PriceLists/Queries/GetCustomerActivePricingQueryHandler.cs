@@ -60,13 +60,13 @@ public class GetCustomerActivePricingQueryHandler : IRequestHandler<GetCustomerA
         if (assignment is null)
         {
             return new CustomerActivePricingSlabDto(
-                IsPresent: false,
+                HasActiveSlab: false,
                 SlabName: null,
                 PriceListId: null,
                 PriceListName: null,
                 StartDate: null,
                 EndDate: null,
-                RatesByStockItemId: new Dictionary<Guid, decimal>(),
+                ItemRates: new Dictionary<Guid, decimal>(),
                 LastBilledRates: lastBilledRates);
         }
 
@@ -91,13 +91,13 @@ public class GetCustomerActivePricingQueryHandler : IRequestHandler<GetCustomerA
         if (!priceListId.HasValue)
         {
             return new CustomerActivePricingSlabDto(
-                IsPresent: true,
+                HasActiveSlab: true,
                 SlabName: assignment.SlabName,
                 PriceListId: null,
                 PriceListName: null,
                 StartDate: assignment.StartDate,
                 EndDate: assignment.EndDate,
-                RatesByStockItemId: new Dictionary<Guid, decimal>(),
+                ItemRates: new Dictionary<Guid, decimal>(),
                 LastBilledRates: lastBilledRates);
         }
 
@@ -122,13 +122,13 @@ public class GetCustomerActivePricingQueryHandler : IRequestHandler<GetCustomerA
                                .FirstOrDefaultAsync(cancellationToken);
 
         return new CustomerActivePricingSlabDto(
-            IsPresent: true,
+            HasActiveSlab: true,
             SlabName: assignment.SlabName,
             PriceListId: priceListId,
             PriceListName: priceListName,
             StartDate: assignment.StartDate,
             EndDate: assignment.EndDate,
-            RatesByStockItemId: ratesByStock,
+            ItemRates: ratesByStock,
             LastBilledRates: lastBilledRates);
     }
 }

@@ -96,10 +96,10 @@ public class ExportPrintProfilesQueryHandler : IRequestHandler<ExportPrintProfil
         // FormatId and Version identify the file layout for import; change them only together with
         // the reader.
         return new PrintProfileFile(
-            FormatId: "ElraTro.PrintProfiles",
+            Format: "ElraTro.PrintProfiles",
             Version: 1,
-            ExportedAt: DateTimeOffset.UtcNow,
-            ExportedBy: "ElraTro",
-            Items: items);
+            ExportedAtUtc: DateTimeOffset.UtcNow,
+            Source: "ElraTro",
+            Profiles: items);
     }
 }

@@ -139,7 +139,7 @@ public static class PrintProfileFiles
     /// <summary>The built-in profiles, as file items ready to offer in a picker.</summary>
     public static List<PrintProfileFileItem> BuiltIns(string scope) =>
         BuiltInPrintProfiles.All
-            .Select(p => new PrintProfileFileItem("invoice-profile", p.Name, null, Compact(p.ConfigJson), BuiltIn: true))
+            .Select(p => new PrintProfileFileItem("invoice-profile", p.Name, null, Compact(p.Json), BuiltIn: true))
             .Concat(PrintLayoutTemplates.All().Select(t => new PrintProfileFileItem("layout", t.Name, t.Kind, t.LayoutJson, BuiltIn: true, Description: t.Description)))
             .Concat(ReportTemplates.All().Select(t => new PrintProfileFileItem("report", t.Name, null, t.DefinitionJson, BuiltIn: true, Description: t.Description)))
             .Where(i => PrintProfileScopes.Includes(scope, i.Type, i.Kind))

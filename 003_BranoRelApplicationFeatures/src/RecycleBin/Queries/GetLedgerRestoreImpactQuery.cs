@@ -59,7 +59,7 @@ public class GetLedgerRestoreImpactQueryHandler
         // filtered queries no longer return.
         return new LedgerRestoreImpactDto(
             LedgerId: ledger.Id,
-            LedgerName: ledger.Name,
+            Name: ledger.Name,
             HasBlockingCollision: impact.HasBlockingCollision,
             Warnings: impact.Warnings);
     }

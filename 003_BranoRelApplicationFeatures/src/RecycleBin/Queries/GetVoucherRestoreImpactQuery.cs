@@ -157,7 +157,7 @@ public class GetVoucherRestoreImpactQueryHandler : IRequestHandler<GetVoucherRes
         return new VoucherRestoreImpactDto(
             voucher.Id,
             voucher.VoucherNumber,
-            HasBlockingIssue: numberTaken || usedLedgerNames.Count > 0 || usedStockItemNames.Count > 0 || voucherTypeGone,
+            HasBlockingCollision: numberTaken || usedLedgerNames.Count > 0 || usedStockItemNames.Count > 0 || voucherTypeGone,
             warnings);
     }
 }

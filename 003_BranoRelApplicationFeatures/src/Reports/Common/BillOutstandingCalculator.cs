@@ -6,7 +6,7 @@ namespace BranoRel.Application.Features.Reports.Common;
 /// Shared FIFO settlement engine for the Tally-style Bills Outstanding / Payable family of
 /// reports (Bills Receivable, Bills Payable, Ageing Analysis).
 /// </summary>
-public static class BillOutstandingCalculator
+public static partial class BillOutstandingCalculator
 {
     /// <summary>Bucket label for payments/credits that never settled any bill nor reference one.</summary>
     public const string OnAccountReference = "On Account (unreferenced)";

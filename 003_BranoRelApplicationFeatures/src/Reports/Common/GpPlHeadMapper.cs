@@ -111,7 +111,13 @@ public static class GpPlHeadMapper
             if (best is not null) ledgerHeads[best].Add(ledger.Id);
         }
 
-        return new GpPlHeadMapping(ledgerHeads, groupHeads, notes);
+        return new GpPlHeadMapping(ledgerHeads, groupHeads, notes)
+        {
+            TradingIncomeLedgerIds = ledgers
+                .Where(l => groupById.TryGetValue(l.AccountGroupId, out var g)
+                    && g.Nature == GroupNature.Income && g.AffectsGrossProfit)
+                .Select(l => l.Id).ToHashSet()
+        };
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BranoRel.Domain.Entities.Accounting;
 
 namespace BranoRel.Application.Features.Reports.Common;
 
@@ -11,4 +12,14 @@ namespace BranoRel.Application.Features.Reports.Common;
 public sealed record GpPlHeadMapping(
     Dictionary<string, HashSet<Guid>> Ledgers,
     Dictionary<string, List<Guid>> RootGroups,
-    Dictionary<string, string> DefaultNotes);
+    Dictionary<string, string> DefaultNotes)
+{
+    /// <summary>
+    /// Ledgers of the trading credit side: those under an Income group that affects gross profit,
+    /// as the Standard P&amp;L counts its direct incomes.
+    /// </summary>
+    public HashSet<Guid> TradingIncomeLedgerIds { get; init; } = [];
+
+    /// <summary>True when the ledger is a books' sales ledger of the trading credit side.</summary>
+    public bool IsLedger(Ledger ledger) => TradingIncomeLedgerIds.Contains(ledger.Id);
+}

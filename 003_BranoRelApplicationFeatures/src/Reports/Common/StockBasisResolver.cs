@@ -106,7 +106,7 @@ public static class StockBasisResolver
     /// closing = balance at the end date, or its closing override.
     /// Zero-both groups are dropped.
     /// </summary>
-    public static async Task<(decimal Opening, decimal Closing, List<StockGroupValuationDto> Groups)> GetLedgerStockAsync(
+    public static async Task<(decimal Opening, decimal Closing, List<StockGroupValuationDto> ByGroup)> GetLedgerStockAsync(
         IApplicationDbContext db, Guid companyId, StockBasis basis,
         DateOnly fromDate, DateOnly toDate, CancellationToken ct)
     {

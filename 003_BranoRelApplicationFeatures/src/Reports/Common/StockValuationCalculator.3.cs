@@ -70,4 +70,12 @@ public static partial class StockValuationCalculator
         return (Math.Round(total, 2, MidpointRounding.AwayFromZero),
             methodTotals.ToDictionary(kv => kv.Key, kv => Math.Round(kv.Value, 2, MidpointRounding.AwayFromZero)));
     }
+
+    /// <summary>
+    /// Closing value as at <paramref name="asOf"/> under the company's current costing, and the
+    /// value every costing method would give, for the method comparison.
+    /// </summary>
+    public static Task<(decimal Total, Dictionary<StockCostingMethod, decimal> MethodTotals)> CompareMethodsAsync(
+        IApplicationDbContext db, Guid companyId, DateOnly asOf, CancellationToken cancellationToken)
+        => ComputeTotalAsync(db, companyId, asOf, cancellationToken);
 }

@@ -141,6 +141,17 @@ public static partial class StockValuationCalculator
     }
 
     /// <summary>
+    /// Opening (day before <paramref name="fromDate"/>) and closing (<paramref name="toDate"/>)
+    /// stock of a period with the per-group breakdown, as <see cref="CalculateAsync"/> values it.
+    /// </summary>
+    public static async Task<(decimal Opening, decimal Closing, List<StockGroupValuationDto> ByGroup)> GetPeriodStockValuationAsync(
+        IApplicationDbContext db, Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken cancellationToken)
+    {
+        var (opening, closing, groups) = await CalculateAsync(db, companyId, fromDate, toDate, cancellationToken);
+        return (opening, closing, groups);
+    }
+
+    /// <summary>
     /// ALY-962: the company's stock valuation as at each of a run of dates, in ONE pass. A
     /// monthly valuation trend (the Graph Report) reads the valuation at every cut-off; computing
     /// <see cref="CalculateAsync"/> per period would re-read every stock item and re-walk every

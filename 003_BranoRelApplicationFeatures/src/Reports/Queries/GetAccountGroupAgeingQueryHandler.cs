@@ -72,7 +72,7 @@ public class GetAccountGroupAgeingQueryHandler : IRequestHandler<GetAccountGroup
 
         var lines = await BillOutstandingCalculator.ComputeAsync(
             _db, request.CompanyId, asOf, ledgerIds, ledgerIds,
-            cancellationToken, UnreferencedSettlementMethod.Unpaid);
+            cancellationToken, UnreferencedSettlementMethod.OnAccount);
 
         // per-ledger × bucket accumulation (debit positive, credit negative)
         var byLedger = new Dictionary<Guid, (string LedgerName, string GroupName, decimal[] Amounts)>();

@@ -102,7 +102,7 @@ public class GetAccountGroupSummaryQueryHandler
             var net = rolledUpNet.GetValueOrDefault(group.Id);
             lines.Add(new AccountGroupSummaryLineDto(
                 GroupId:        group.Id,
-                Name:           group.Name,
+                GroupName:      group.Name,
                 ParentGroupId:  group.ParentGroupId,
                 Depth:          depth,
                 Nature:         group.Nature,
@@ -129,7 +129,7 @@ public class GetAccountGroupSummaryQueryHandler
         // Using the roots above, a single root with 70 gives TotalDebit 70 and TotalCredit 0,
         // whatever its children show.
         var result = new AccountGroupSummaryDto(
-            AsOf:        asOf,
+            AsOfDate:    asOf,
             Lines:       lines,
             TotalDebit:  topLevel.Sum(l => l.Debit),
             TotalCredit: topLevel.Sum(l => l.Credit));

@@ -224,8 +224,8 @@ public class GetBadDebtorReportQueryHandler
             AsOfDate:            today,
             DaysThreshold:       daysThreshold,
             FromDate:            fromDate,
-            ScopeLabel:          scopeLabel,
-            Ledgers:             lines,
+            AccountGroupScopeName: scopeLabel,
+            Lines:               lines,
             TotalOutstanding:    Math.Round(lines.Sum(l => l.OutstandingBalance), 2, MidpointRounding.AwayFromZero),
             MinAmount:           minAmount);
     }

@@ -64,14 +64,20 @@ public partial class GetBusinessFlashQueryHandler
         var ledgerName = ledgers.ToDictionary(l => l.Id, l => l.Name);
 
         string? LedgerName(Guid id) => ledgerName.TryGetValue(id, out var name) ? name : null;
-        // A group that is missing from the map counts as not matching any nature rather than
-        // throwing.
-        bool GroupIs(Guid groupId, GroupNature nature) => groupById.TryGetValue(groupId, out var g) && g.Nature == nature;
+        // A group that is missing from the map counts as not matching rather than throwing. A
+        // group matches when it or one of its parents carries the reserved group's name.
+        bool GroupIs(Guid groupId, string groupName)
+        {
+            var seen = new HashSet<Guid>();
+            for (Guid? id = groupId; id is { } gid && seen.Add(gid) && groupById.TryGetValue(gid, out var g); id = g.ParentGroupId)
+                if (string.Equals(g.Name, groupName, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
 
-        var cashIds = ledgers.Where(l => GroupIs(l.AccountGroupId, GroupNature.CashInHand)).Select(l => l.Id).ToHashSet();
-        var bankIds = ledgers.Where(l => GroupIs(l.AccountGroupId, GroupNature.BankAccounts)).Select(l => l.Id).ToHashSet();
-        var expenseIds = ledgers.Where(l => GroupIs(l.AccountGroupId, GroupNature.DirectExpense)
-                                            || GroupIs(l.AccountGroupId, GroupNature.IndirectExpense))
+        var cashIds = ledgers.Where(l => GroupIs(l.AccountGroupId, "Cash-in-Hand")).Select(l => l.Id).ToHashSet();
+        var bankIds = ledgers.Where(l => GroupIs(l.AccountGroupId, "Bank Accounts")).Select(l => l.Id).ToHashSet();
+        var expenseIds = ledgers.Where(l => GroupIs(l.AccountGroupId, "Direct Expenses")
+                                            || GroupIs(l.AccountGroupId, "Indirect Expenses"))
             .Select(l => l.Id).ToHashSet();
 
         // ── Vouchers ───────────────────────────────────────────────────────────
@@ -285,7 +291,7 @@ public partial class GetBusinessFlashQueryHandler
         var hourly = sales
             .GroupBy(v => v.CreatedAtUtc == default ? -1 : v.CreatedAtUtc.ToOffset(Ist).Hour)
             .Where(g => g.Key >= 0)
-            .Select(g => new FlashHourDto(g.Key, g.Count(), R(g.Sum(v => billValue[v.Id]))))
+            .Select(g => new FlashHourDto(g.Key, HourLabel(g.Key), g.Count(), R(g.Sum(v => billValue[v.Id]))))
             .OrderBy(h => h.Hour).ToList();
 
         var creatorIds = sales.Concat(returns).Select(v => v.CreatedByUserId).OfType<Guid>().Distinct().ToList();
@@ -387,8 +393,8 @@ public partial class GetBusinessFlashQueryHandler
             R(mPur - mDbn), R((mGross - mRet) / dayPart));
 
         // ── Position ───────────────────────────────────────────────────────────
-        var debtorIds = ledgers.Where(l => GroupIs(l.AccountGroupId, GroupNature.SundryDebtors)).Select(l => l.Id).ToList();
-        var creditorIds = ledgers.Where(l => GroupIs(l.AccountGroupId, GroupNature.SundryCreditors)).Select(l => l.Id).ToList();
+        var debtorIds = ledgers.Where(l => GroupIs(l.AccountGroupId, "Sundry Debtors")).Select(l => l.Id).ToList();
+        var creditorIds = ledgers.Where(l => GroupIs(l.AccountGroupId, "Sundry Creditors")).Select(l => l.Id).ToList();
         var debtorBalances = await LedgerBalanceCalculator.GetClosingBalancesForLedgersAsync(
             _db, request.CompanyId, debtorIds, toDate, ct);
         var creditorBalances = await LedgerBalanceCalculator.GetClosingBalancesForLedgersAsync(
@@ -423,6 +429,17 @@ public partial class GetBusinessFlashQueryHandler
             .Take(50)
             .AsSplitQuery()
             .ToListAsync(ct);
+        // A receipt is money in: its cash/bank debit is the bank, its other lines the party.
+        FlashPostDatedDto ToPostDatedDto(Voucher v)
+        {
+            var moneyIn = v.VoucherType.Category == VoucherCategory.Receipt;
+            var moneySide = moneyIn ? BalanceType.Debit : BalanceType.Credit;
+            var bank = v.Lines.Where(l => l.Side == moneySide && (bankIds.Contains(l.LedgerId) || cashIds.Contains(l.LedgerId)))
+                .Select(l => LedgerName(l.LedgerId)).FirstOrDefault();
+            var party = v.Lines.Where(l => l.Side != moneySide).Select(l => LedgerName(l.LedgerId)).FirstOrDefault();
+            return new FlashPostDatedDto(v.VoucherDate, v.VoucherType.Name, v.VoucherNumber, party ?? string.Empty,
+                bank, R(InvoiceValue(v, moneySide)), moneyIn);
+        }
         var postDated = pdcVouchers.Select(v => ToPostDatedDto(v)).ToList();
 
         // ── Stock and margin ───────────────────────────────────────────────────
@@ -444,14 +461,14 @@ public partial class GetBusinessFlashQueryHandler
                 if (!asOf.TryGetValue(s.Id, out var pos)) continue;
                 // A negative on-hand quantity is counted as out of stock and kept out of the
                 // totals. Items with no valuation entry are skipped.
-                if (pos.Qty < 0) { outOfStock++; continue; }
-                if (pos.Qty == 0) continue;
+                if (pos.Quantity < 0) { outOfStock++; continue; }
+                if (pos.Quantity == 0) continue;
                 itemCount++;
-                onHand += pos.Qty;
+                onHand += pos.Quantity;
                 worth += pos.Value;
                 // Sale worth uses the sales rate, then the MRP, and 0 when neither is set.
                 var sell = s.SalesRate > 0 ? s.SalesRate : s.Mrp ?? 0;
-                worthAtSale += pos.Qty * sell;
+                worthAtSale += pos.Quantity * sell;
             }
 
             stockDto = new FlashStockDto(itemCount, Math.Round(onHand, 3, MidpointRounding.AwayFromZero), R(worthAtSale),
@@ -499,9 +516,9 @@ public partial class GetBusinessFlashQueryHandler
 
         // ── Route collections ──────────────────────────────────────────────────
         var collectorBils = await _db.RouteCollections.AsNoTracking()
-            .Where(c => c.CompanyId == request.CompanyId && c.Status != RouteCollectionStatus.Voided
+            .Where(c => c.CompanyId == request.CompanyId && c.Status != RouteCollectionStatus.Cancelled
                         && c.CollectionDate <= toDate
-                        && (c.CollectionDate >= fromDate || c.Status == RouteCollectionStatus.Pending))
+                        && (c.CollectionDate >= fromDate || c.Status == RouteCollectionStatus.Collected))
             .Select(c => new { c.CollectorName, c.CollectionDate, c.Status, c.TotalAmount, c.HandedOverAmount })
             .ToListAsync(ct);
         var collect = FlashCollections.Build(

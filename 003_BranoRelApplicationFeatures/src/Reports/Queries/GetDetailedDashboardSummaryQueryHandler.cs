@@ -85,9 +85,9 @@ public class GetDetailedDashboardSummaryQueryHandler
         GetDetailedDashboardSummaryQuery request,
         CancellationToken cancellationToken)
     {
-        var company = await _db.Companies.FirstAsync(cancellationToken);
-        var groups = await _db.AccountGroups.AsNoTracking().ToListAsync(cancellationToken);
-        var ledgers = await _db.Ledgers.AsNoTracking().ToListAsync(cancellationToken);
+        var company = await _db.Companies.FirstAsync(c => c.Id == request.CompanyId, cancellationToken);
+        var groups = await _db.AccountGroups.AsNoTracking().Where(g => g.CompanyId == request.CompanyId).ToListAsync(cancellationToken);
+        var ledgers = await _db.Ledgers.AsNoTracking().Where(l => l.CompanyId == request.CompanyId).ToListAsync(cancellationToken);
 
         // Customers: a group named "Sundry Debtors" / "Customer", or any group below one.
         var groupMap = groups.ToDictionary(g => g.Id);
@@ -171,19 +171,18 @@ public class GetDetailedDashboardSummaryQueryHandler
         var topSuppliersLedgerMap = ledgers.Where(l => topSuppliersLedgerIds.Contains(l.Id))
             .ToDictionary(l => l.Id, l => l.Name);
 
-        var topCount = 10;
+        var topCount = request.Top;
 
-        // Reference date: latest voucher activity, falling back to the current UTC date.
-        var today = await _db.Vouchers
-            .Where(v => !v.IsDeleted)
-            .MaxAsync(v => (DateTimeOffset?)v.CreatedAt, cancellationToken) is { } dbNow
+        // Reference date: the requested date, else latest voucher activity, falling back to the current UTC date.
+        var today = request.AsOfDate ?? (await _db.Vouchers
+            .Where(v => !v.IsDeleted && v.CompanyId == request.CompanyId)
+            .MaxAsync(v => (DateTimeOffset?)v.CreatedAtUtc, cancellationToken) is { } dbNow
             ? DateOnly.FromDateTime(dbNow.DateTime)
-            : DateOnly.FromDateTime(DateTime.UtcNow);
+            : DateOnly.FromDateTime(DateTime.UtcNow));
 
-        var (currentFyStart, currentFyEnd) = GetFinancialYearRange(today,
-            company?.FinancialYearStart ?? new(today.Year, 4, 1), isPreviousYear: false);
-        var (prevFyStart, prevFyEnd) = GetFinancialYearRange(today,
-            company?.FinancialYearStart ?? new(today.Year, 4, 1), isPreviousYear: true);
+        var fyStartSetting = company.CurrentFinancialYearFrom != default ? company.CurrentFinancialYearFrom : new(today.Year, 4, 1);
+        var (currentFyStart, currentFyEnd) = GetFinancialYearRange(today, fyStartSetting, isPreviousYear: false);
+        var (prevFyStart, prevFyEnd) = GetFinancialYearRange(today, fyStartSetting, isPreviousYear: true);
 
         var thisFinYearRange = (currentFyStart, currentFyEnd);
         var lastFinYearRange = (prevFyStart, prevFyEnd);
@@ -221,7 +220,7 @@ public class GetDetailedDashboardSummaryQueryHandler
 
         // ---- Stock items and their fallback cost (opening rate, else purchase rate) ----
         var stockItems = await _db.StockItems.AsNoTracking()
-            .Where(s => s.IsActive)
+            .Where(s => s.IsActive && s.CompanyId == request.CompanyId)
             .Select(s => new
             {
                 s.Id,
@@ -237,7 +236,7 @@ public class GetDetailedDashboardSummaryQueryHandler
 
         // Optional item-group restriction: only items under the "Sales" stock group.
         var itemGroups = await _db.StockItemGroups.AsNoTracking()
-            .Where(g => !g.IsDeleted)
+            .Where(g => !g.IsDeleted && g.CompanyId == request.CompanyId)
             .ToListAsync(cancellationToken);
         // Only the first stock group named "Sales", compared case-insensitively, is used. Items in
         // its subgroups are not included, because only that single group id goes into the set.
@@ -259,43 +258,44 @@ public class GetDetailedDashboardSummaryQueryHandler
         // exists, items outside it are left out both here and in the period units and COGS below.
         var topMovingAllowedItemIds = matrixItemIds ?? stockItems.Select(s => s.Id).ToHashSet();
 
-        // ---- Cost-at-voucher-date ----------------------------------------
-        var costAtVoucher = await _db.VoucherItems.AsNoTracking()
-            .Where(i => !i.IsDeleted && !i.Voucher.IsDeleted &&
-                        (i.StockItem.CostingMethod == StockCostingMethod.FIFO || i.StockItem.CostingMethod == StockCostingMethod.AVCO) &&
-                        i.StockItem.Adjustment != null && i.StockItem.Adjustment.UnitValue > 0 &&
-                        i.Voucher.VoucherDate >= minPeriodDate &&
-                        (i.Voucher.Category == VoucherCategory.Sales || i.Voucher.Category == VoucherCategory.CreditNote || i.Voucher.Category == VoucherCategory.PosInvoice))
-            .Select(i => new { VoucherId = i.VoucherId, StockItemId = i.StockItemId, CostRate = i.StockItem.Adjustment!.UnitValue!.Value })
-            .Distinct()
-            .ToDictionaryAsync(x => (x.VoucherId, x.StockItemId), x => x.CostRate, cancellationToken);
-
         // ---- Voucher totals per voucher ---------------------------------
-        var voucherSummaries = await _db.Vouchers.AsNoTracking()
-            .Where(v => !v.IsDeleted && v.VoucherDate >= minPeriodDate)
+        var postedVouchers = _db.Vouchers.AsNoTracking()
+            .Where(v => !v.IsDeleted && v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Posted);
+        var voucherSummaries = await postedVouchers
+            .Where(v => v.VoucherDate >= minPeriodDate)
             .Select(v => new
             {
                 VoucherId = v.Id,
                 v.VoucherDate,
-                v.Category,
-                DebitAmount = v.Entries.Where(e => !e.IsDeleted && e.BalanceType == BalanceType.Debit).Sum(e => e.Amount),
-                CreditAmount = v.Entries.Where(e => !e.IsDeleted && e.BalanceType == BalanceType.Credit).Sum(e => e.Amount),
+                v.VoucherType.Category,
+                DebitAmount = v.Lines.Where(e => e.Side == BalanceType.Debit).Sum(e => e.Amount),
+                CreditAmount = v.Lines.Where(e => e.Side == BalanceType.Credit).Sum(e => e.Amount),
             })
             .ToListAsync(cancellationToken);
 
         // ---- Inventory quantity + value per voucher line ----------------
-        var itemSummaries = await _db.VoucherItems.AsNoTracking()
-            .Where(i => !i.IsDeleted && !i.Voucher.IsDeleted && i.Voucher.VoucherDate >= minPeriodDate)
-            .Select(i => new
+        var itemSummaries = await postedVouchers
+            .Where(v => v.VoucherDate >= minPeriodDate)
+            .SelectMany(v => v.ItemLines, (v, i) => new
             {
-                i.VoucherId,
-                i.Voucher.VoucherDate,
-                i.Voucher.Category,
+                VoucherId = v.Id,
+                v.VoucherDate,
+                v.VoucherType.Category,
                 i.StockItemId,
-                Quantity = i.BilledQty + i.IgnoreInAmountQty + i.ErrorQty,
-                Amount = i.Amount ?? 0m,
+                i.Quantity,
+                i.Amount,
             })
             .ToListAsync(cancellationToken);
+
+        // ---- Cost-at-voucher-date ----------------------------------------
+        var stockSeeds = stockItems
+            .Select(si => new StockValuationCalculator.StockCostSeed(si.Id, si.OpeningStockQty, si.OpeningStockRate, si.PurchaseRate))
+            .ToList();
+        var saleVoucherIds = itemSummaries
+            .Where(i => i.Category == VoucherCategory.Sales || i.Category == VoucherCategory.CreditNote || i.Category == VoucherCategory.PosInvoice)
+            .Select(i => i.VoucherId).ToHashSet();
+        var costAtVoucher = await StockValuationCalculator.GetCostRatesAtVouchersAsync(
+            _db, request.CompanyId, stockSeeds, saleVoucherIds, cancellationToken);
 
         // This narrows the item lines to the "Sales" group before per-voucher item totals are
         // built. Item totals and units therefore ignore other items, while the voucher debit and
@@ -311,7 +311,7 @@ public class GetDetailedDashboardSummaryQueryHandler
             // A missing or non-positive cost at the voucher falls back to the item's general rate.
             // Items that are inactive, and so absent from stockCostMap, get a cost of 0 and add
             // nothing to COGS.
-            if (!costAtVoucher.TryGetValue((voucherId, stockItemId), out var cost) || !(cost > 0m))
+            if (!costAtVoucher.TryGetValue((stockItemId, voucherId), out var cost) || !(cost > 0m))
                 return stockCostMap.GetValueOrDefault(stockItemId, 0m);
             return cost;
         }
@@ -375,14 +375,14 @@ public class GetDetailedDashboardSummaryQueryHandler
         var periodMetrics = accumulators.Select(ToPeriodMetrics).ToList();
 
         // ---- Closing balance (debit minus credit) per ledger --------------
-        var ledgerBalances = await _db.LedgerEntries.AsNoTracking()
-            .Where(e => !e.IsDeleted && !e.Voucher.IsDeleted)
+        var ledgerBalances = await postedVouchers
+            .SelectMany(v => v.Lines)
             .GroupBy(e => e.LedgerId)
             .Select(g => new
             {
                 LedgerId = g.Key,
-                Debit = g.Where(e => e.BalanceType == BalanceType.Debit).Sum(e => e.Amount),
-                Credit = g.Where(e => e.BalanceType == BalanceType.Credit).Sum(e => e.Amount),
+                Debit = g.Sum(e => e.Side == BalanceType.Debit ? e.Amount : 0m),
+                Credit = g.Sum(e => e.Side == BalanceType.Credit ? e.Amount : 0m),
             })
             .ToListAsync(cancellationToken);
 
@@ -401,18 +401,26 @@ public class GetDetailedDashboardSummaryQueryHandler
         var totalReceivables = topCustomersLedgerIds.Sum(id => Math.Max(closingNetDebitByLedger.GetValueOrDefault(id, 0m), 0m));
         var totalPayables = topSuppliersLedgerIds.Sum(id => Math.Max(-closingNetDebitByLedger.GetValueOrDefault(id, 0m), 0m));
 
-        var stockSeeds = stockItems
-            .Select(si => new StockValuationCalculator.StockCostSeed(si.Id, si.OpeningStockQty, si.OpeningStockRate, si.PurchaseRate))
-            .ToList();
-        var stockBasis = await StockValuationCalculator.BuildStockBasisAsync(_db, stockSeeds, cancellationToken);
-        var (closingStockValue, _, _) = await StockValuationCalculator.ComputeGroupValuationAsync(_db, stockBasis, today, cancellationToken);
+        var (closingStockValue, _) = await StockValuationCalculator.ComputeTotalAsync(_db, request.CompanyId, today, cancellationToken);
 
+        var dataAsOn = DateTime.UtcNow;
         var executive = new ExecutiveDashboardSummaryDto(
+            company.Name, dataAsOn,
+            periodMetrics[0], periodMetrics[1], periodMetrics[2], periodMetrics[3],
+            periodMetrics[4], periodMetrics[5], periodMetrics[6], periodMetrics[7]);
+        var kpis = new DashboardKpisDto(
             Math.Round(cashBalance, 2, MidpointRounding.AwayFromZero),
             Math.Round(bankBalance, 2, MidpointRounding.AwayFromZero),
             Math.Round(totalReceivables, 2, MidpointRounding.AwayFromZero),
             Math.Round(totalPayables, 2, MidpointRounding.AwayFromZero),
-            Math.Round(closingStockValue, 2, MidpointRounding.AwayFromZero));
+            periodMetrics[4].Sales,
+            periodMetrics[6].Sales,
+            periodMetrics[0].Sales,
+            Math.Round(closingStockValue, 2, MidpointRounding.AwayFromZero),
+            Math.Round(cashBalance + bankBalance + totalReceivables + closingStockValue - totalPayables, 2, MidpointRounding.AwayFromZero),
+            topCustomersLedgerIds.Count,
+            topSuppliersLedgerIds.Count,
+            stockItems.Count);
 
         // ---- Top customers by net sales (debits less sales-return credits) ----
         List<TopCustomerDto> BuildTopCustomers(IEnumerable<LineDto> lines) =>
@@ -431,20 +439,21 @@ public class GetDetailedDashboardSummaryQueryHandler
                         LedgerId: g.Key,
                         Name: topCustomersLedgerMap.GetValueOrDefault(g.Key, "(unknown customer)"),
                         Amount: Math.Round(net, 2, MidpointRounding.AwayFromZero),
-                        InvoiceCount: g.Select(l => l.VoucherId).Distinct().Count());
+                        Count: g.Select(l => l.VoucherId).Distinct().Count());
                 })
                 .Where(c => c.Amount > 0)
                 .OrderByDescending(c => c.Amount)
                 .Take(topCount)
                 .ToList();
 
-        var customerLines = await _db.LedgerEntries.AsNoTracking()
-            .Where(e => !e.IsDeleted && !e.Voucher.IsDeleted &&
-                        e.Voucher.VoucherDate >= thisFinYearRange.Item1 && e.Voucher.VoucherDate <= thisFinYearRange.Item2 &&
-                        SalesCategoriesForTopCustomers.Contains(e.Voucher.Category) &&
-                        topCustomersLedgerIds.Contains(e.LedgerId))
-            .Select(e => new LineDto(e.LedgerId, e.BalanceType, e.Amount, e.VoucherId, e.Voucher.Category, e.Voucher.VoucherDate))
-            .ToListAsync(cancellationToken);
+        var customerLines = (await postedVouchers
+            .Where(v => v.VoucherDate >= thisFinYearRange.Item1 && v.VoucherDate <= thisFinYearRange.Item2 &&
+                        SalesCategoriesForTopCustomers.Contains(v.VoucherType.Category))
+            .SelectMany(v => v.Lines, (v, e) => new { e.LedgerId, e.Side, e.Amount, VoucherId = v.Id, v.VoucherType.Category, v.VoucherDate })
+            .Where(e => topCustomersLedgerIds.Contains(e.LedgerId))
+            .ToListAsync(cancellationToken))
+            .Select(e => new LineDto(e.LedgerId, e.Side, e.Amount, e.VoucherId, e.Category, e.VoucherDate))
+            .ToList();
 
         var topCustomers = BuildTopCustomers(customerLines);
         // The monthly list reuses the financial-year lines and needs only a lower bound, because
@@ -452,15 +461,17 @@ public class GetDetailedDashboardSummaryQueryHandler
         var monthlyTopCustomers = BuildTopCustomers(customerLines.Where(l => l.VoucherDate >= thisMonthRange.Item1));
 
         // ---- Top suppliers by net purchases (credits less purchase-return debits) ----
-        var supplierLines = await _db.LedgerEntries.AsNoTracking()
-            .Where(e => !e.IsDeleted && !e.Voucher.IsDeleted &&
-                        e.Voucher.VoucherDate >= thisFinYearRange.Item1 && e.Voucher.VoucherDate <= thisFinYearRange.Item2 &&
-                        (e.Voucher.Category == VoucherCategory.Purchase || e.Voucher.Category == VoucherCategory.DebitNote) &&
-                        topSuppliersLedgerIds.Contains(e.LedgerId))
-            .Select(e => new LineDto(e.LedgerId, e.BalanceType, e.Amount, e.VoucherId, e.Voucher.Category, e.Voucher.VoucherDate))
-            .ToListAsync(cancellationToken);
+        var supplierLines = (await postedVouchers
+            .Where(v => v.VoucherDate >= thisFinYearRange.Item1 && v.VoucherDate <= thisFinYearRange.Item2 &&
+                        (v.VoucherType.Category == VoucherCategory.Purchase || v.VoucherType.Category == VoucherCategory.DebitNote))
+            .SelectMany(v => v.Lines, (v, e) => new { e.LedgerId, e.Side, e.Amount, VoucherId = v.Id, v.VoucherType.Category, v.VoucherDate })
+            .Where(e => topSuppliersLedgerIds.Contains(e.LedgerId))
+            .ToListAsync(cancellationToken))
+            .Select(e => new LineDto(e.LedgerId, e.Side, e.Amount, e.VoucherId, e.Category, e.VoucherDate))
+            .ToList();
 
-        var topSuppliers = supplierLines.GroupBy(l => l.LedgerId)
+        // The dashboard shows this month's suppliers, from the financial-year lines.
+        var topSuppliers = supplierLines.Where(l => l.VoucherDate >= thisMonthRange.Item1).GroupBy(l => l.LedgerId)
             .Select(g =>
             {
                 decimal cr = g.Where(x => x.Category != VoucherCategory.DebitNote && x.Side == BalanceType.Credit)
@@ -472,7 +483,7 @@ public class GetDetailedDashboardSummaryQueryHandler
                     LedgerId: g.Key,
                     Name: topSuppliersLedgerMap.GetValueOrDefault(g.Key, "(unknown supplier)"),
                     Amount: Math.Round(net, 2, MidpointRounding.AwayFromZero),
-                    InvoiceCount: g.Select(l => l.VoucherId).Distinct().Count());
+                    Count: g.Select(l => l.VoucherId).Distinct().Count());
             })
             .Where(s => s.Amount > 0)
             .OrderByDescending(s => s.Amount)
@@ -503,19 +514,17 @@ public class GetDetailedDashboardSummaryQueryHandler
             .ToList();
 
         // ---- Inventory: top moving items this month ---------------------
-        var topMovingLines = await _db.VoucherItems.AsNoTracking()
-            .Where(i => !i.IsDeleted && !i.Voucher.IsDeleted &&
-                        i.Voucher.VoucherDate >= thisMonthRange.Item1 && i.Voucher.VoucherDate <= thisMonthRange.Item2 &&
-                        (i.Voucher.Category == VoucherCategory.Sales || i.Voucher.Category == VoucherCategory.CreditNote || i.Voucher.Category == VoucherCategory.PosInvoice) &&
-                        topMovingAllowedItemIds.Contains(i.StockItemId))
+        var topMovingLines = await postedVouchers
+            .Where(v => v.VoucherDate >= thisMonthRange.Item1 && v.VoucherDate <= thisMonthRange.Item2 &&
+                        (v.VoucherType.Category == VoucherCategory.Sales || v.VoucherType.Category == VoucherCategory.CreditNote || v.VoucherType.Category == VoucherCategory.PosInvoice))
+            .SelectMany(v => v.ItemLines, (v, i) => new { i.StockItemId, i.Quantity, i.Amount, v.VoucherType.Category })
+            .Where(i => topMovingAllowedItemIds.Contains(i.StockItemId))
             .GroupBy(i => i.StockItemId)
             .Select(g => new
             {
                 StockItemId = g.Key,
-                QuantitySold = g.Sum(i => i.Voucher.Category == VoucherCategory.CreditNote
-                    ? -(i.BilledQty + i.IgnoreInAmountQty + i.ErrorQty)
-                    : i.BilledQty + i.IgnoreInAmountQty + i.ErrorQty),
-                SalesValue = g.Sum(i => i.Voucher.Category == VoucherCategory.CreditNote ? -(i.Amount ?? 0m) : (i.Amount ?? 0m)),
+                QuantitySold = g.Sum(i => i.Category == VoucherCategory.CreditNote ? -i.Quantity : i.Quantity),
+                SalesValue = g.Sum(i => i.Category == VoucherCategory.CreditNote ? -i.Amount : i.Amount),
             })
             .OrderByDescending(r => r.QuantitySold)
             .Take(topCount)
@@ -540,18 +549,17 @@ public class GetDetailedDashboardSummaryQueryHandler
         }).ToList();
 
         // ---- Recent vouchers --------------------------------------------
-        var recent = await _db.Vouchers.AsNoTracking()
-            .Where(v => !v.IsDeleted)
-            .OrderByDescending(v => v.TransactionDate)
+        var recent = await postedVouchers
+            .OrderByDescending(v => v.VoucherDate)
             .ThenByDescending(v => v.VoucherNumber)
             .Take(topCount)
-            .Select(v => new { v.Id, v.VoucherNumber, v.VoucherDate, v.TypeName, v.Category, v.PartyLedgerId })
+            .Select(v => new { v.Id, v.VoucherNumber, v.VoucherDate, TypeName = v.VoucherType.Name, v.VoucherType.Category, v.PartyLedgerId })
             .ToListAsync(cancellationToken);
 
         var recentIds = recent.Select(v => v.Id).ToList();
-        var recentLines = await _db.LedgerEntries.AsNoTracking()
-            .Where(e => !e.IsDeleted && recentIds.Contains(e.VoucherId))
-            .Select(e => new { e.VoucherId, e.LedgerId, LedgerName = e.Ledger.Name, e.Amount })
+        var recentLines = await _db.Vouchers.AsNoTracking()
+            .Where(v => recentIds.Contains(v.Id))
+            .SelectMany(v => v.Lines, (v, e) => new { VoucherId = v.Id, e.LedgerId, LedgerName = e.Ledger.Name, e.Amount })
             .ToListAsync(cancellationToken);
 
         var debtorLedgerMap = ledgers.Where(l => topCustomersLedgerIds.Contains(l.Id)).ToDictionary(l => l.Id, l => l.Name);
@@ -574,16 +582,38 @@ public class GetDetailedDashboardSummaryQueryHandler
             return new RecentVoucherSummaryDto(v.Id, v.VoucherNumber, v.VoucherDate, v.TypeName, v.Category, name, amount);
         }).ToList();
 
+        // ---- Sales vs purchase per month of this financial year --------
+        var monthlyTrend = new List<MonthlyTrendPointDto>();
+        for (var m = new DateOnly(currentFyStart.Year, currentFyStart.Month, 1); m <= today; m = m.AddMonths(1))
+        {
+            var monthEnd = m.AddMonths(1).AddDays(-1);
+            decimal sales = 0m, purchase = 0m;
+            foreach (var vd in voucherSummaries.Where(v => v.VoucherDate >= m && v.VoucherDate <= monthEnd && v.VoucherDate <= today))
+            {
+                var amount = Math.Max(Math.Max(vd.DebitAmount, vd.CreditAmount), itemTotalByVoucher.GetValueOrDefault(vd.VoucherId, 0m));
+                if (vd.Category == VoucherCategory.Sales || vd.Category == VoucherCategory.PosInvoice) sales += amount;
+                else if (vd.Category == VoucherCategory.CreditNote) sales -= amount;
+                else if (vd.Category == VoucherCategory.Purchase) purchase += amount;
+                else if (vd.Category == VoucherCategory.DebitNote) purchase -= amount;
+            }
+            monthlyTrend.Add(new MonthlyTrendPointDto(m.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture), m.Year, m.Month,
+                Math.Round(sales, 2, MidpointRounding.AwayFromZero), Math.Round(purchase, 2, MidpointRounding.AwayFromZero)));
+        }
+
         return new DetailedDashboardSummaryDto(
+            company.Name,
+            dataAsOn,
+            today,
             executive,
-            periodMetrics,
-            topCustomers,
+            kpis,
             monthlyTopCustomers,
-            topSuppliers,
+            topCustomers,
+            topMovingItems,
             topReceivables,
             topPayables,
-            topMovingItems,
-            recentEnriched);
+            topSuppliers,
+            recentEnriched,
+            monthlyTrend);
     }
 
     private sealed class PeriodAccumulator

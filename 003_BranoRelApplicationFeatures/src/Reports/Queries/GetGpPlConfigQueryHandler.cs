@@ -141,7 +141,7 @@ public class GetGpPlConfigQueryHandler : IRequestHandler<GetGpPlConfigQuery, IRe
                 itemGroupNames,
                 excludedItemGroupIds,
                 excludedItemGroupNames,
-                SystemDefaultNote: isAssignable && !hasSavedAssignment
+                DefaultMappingNote: isAssignable && !hasSavedAssignment
                     && defaultAssignments.TryGetValue(catalogItem.Key, out var note) ? note : null));
         }
 

@@ -124,7 +124,7 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
         // attribute every non-zero variance to its ledgers.
         var movements = await LedgerBalanceCalculator.GetPeriodMovementsAsync(
             _db, companyId, fromDate, toDate, cancellationToken,
-            includeOpeningBalances: fromDate <= FinancialYearHelper.GetCurrentFinancialYearStart(fromDate));
+            includeOpeningBalance: fromDate <= FinancialYearHelper.GetCurrentFinancialYearStart(fromDate));
         var finalRowAmounts = finalRows.ToDictionary(r => r.RowKey, r => r.TotalValue);
 
         var analyzerInputs = new GpPlVarianceInputs(

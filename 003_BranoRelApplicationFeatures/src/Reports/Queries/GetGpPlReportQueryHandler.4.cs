@@ -616,6 +616,36 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
                 ? Math.Round(grossProfit / periodPrimarySales * 100m, 2, MidpointRounding.AwayFromZero) : 0m;
             rowValues["NpPercent"][period.Key] = periodPrimarySales > 0
                 ? Math.Round(netProfit / periodPrimarySales * 100m, 2, MidpointRounding.AwayFromZero) : 0m;
+
+            // Applied opening of the given ledgers, signed so the positive side counts plus; it
+            // applies only in the window that starts a financial year.
+            decimal OpeningAdjust(IEnumerable<Guid> ledgerIds, BalanceType positive)
+            {
+                if (!applyOpening) return 0m;
+                var debit = ledgerIds.Sum(id => openingSigned.TryGetValue(id, out var o) ? o : 0m);
+                return positive == BalanceType.Debit ? debit : -debit;
+            }
+
+            // Period net of a head's ledgers on its positive side, plus their applied opening.
+            decimal ComputeHead(string headKey, BalanceType positive)
+            {
+                if (!headLedgerMap.TryGetValue(headKey, out var ids) || ids.Count == 0) return 0m;
+                return periodLines.Where(l => ids.Contains(l.LedgerId))
+                    .Sum(l => l.Side == positive ? l.Amount : -l.Amount)
+                    + OpeningAdjust(ids, positive);
+            }
+
+            // Period net debit of an expense ledger set, plus its applied opening.
+            decimal ComputeSetHead(HashSet<Guid> ids)
+                => periodLines.Where(l => ids.Contains(l.LedgerId))
+                    .Sum(l => l.Side == BalanceType.Debit ? l.Amount : -l.Amount)
+                   + OpeningAdjust(ids, BalanceType.Debit);
+
+            // Cash paid out through a head's ledgers: their debits only.
+            decimal ComputeFlow(string headKey)
+                => headLedgerMap.TryGetValue(headKey, out var ids)
+                    ? periodLines.Where(l => l.Side == BalanceType.Debit && ids.Contains(l.LedgerId)).Sum(l => l.Amount)
+                    : 0m;
         }
 
         // ── Stage 2: assemble rows with the report-total column ────────────────
@@ -681,5 +711,31 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
             stockBasis.UseLedger,
             stockBasis.UseLedger ? "Stock-in-Hand ledger" : "Inventory valuation",
             salesScope);
+
+        // Spreads a sale (or, negative, a return) counted into Total Sales over the voucher's
+        // sales ledgers by their share of its positive-side net; a voucher posting to no sales
+        // ledger adds to the sale value without a ledger. Hidden windows are not counted.
+        void applyChange(IEnumerable<(Guid LedgerId, BalanceType Side, decimal Amount)> lines,
+            BalanceType positive, decimal amount, bool isHiddenWindow)
+        {
+            if (isHiddenWindow) return;
+            var salesIds = allLedgerIds.Count > 0 ? allLedgerIds : tradingSalesLedgerIds;
+            var shares = lines.Where(l => salesIds.Contains(l.LedgerId))
+                .GroupBy(l => l.LedgerId)
+                .Select(g => (LedgerId: g.Key, Net: g.Sum(l => l.Side == positive ? l.Amount : -l.Amount)))
+                .Where(x => x.Net != 0m)
+                .ToList();
+            var totalNet = shares.Sum(x => x.Net);
+            if (totalNet == 0m)
+            {
+                salesWithoutLedger += amount;
+                return;
+            }
+            foreach (var (ledgerId, net) in shares)
+                salesByLedger[ledgerId] = salesByLedger.GetValueOrDefault(ledgerId) + amount * net / totalNet;
+        }
+
+        // Report-total of a row over the visible periods.
+        decimal RowTotal(string rowKey) => periods.Sum(p => rowValues[rowKey][p.Key]);
     }
 }

@@ -137,4 +137,27 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
 
         return list;
     }
+
+    /// <summary>
+    /// One ledger's sub-row over the report periods; a period without an amount shows 0, and
+    /// values are rounded to 2 places with midpoints away from zero.
+    /// </summary>
+    private static GpPlSubRowDto BuildLedgerSubRow(
+        Ledger ledger, Dictionary<string, decimal> netByPeriod, List<GpPlPeriodColumnDto> periods)
+    {
+        var values = periods.ToDictionary(p => p.Key,
+            p => Math.Round(netByPeriod.TryGetValue(p.Key, out var v) ? v : 0m, 2, MidpointRounding.AwayFromZero));
+        return new GpPlSubRowDto("l:" + ledger.Id, ledger.Name, 2, "Ledger", ledger.Id, values, values.Values.Sum());
+    }
+
+    /// <summary>Per-period sums of the given sub-rows, keyed by every report period.</summary>
+    private static Dictionary<string, decimal> SumRowsWithPeriodKeys(
+        IEnumerable<GpPlSubRowDto> rows, List<GpPlPeriodColumnDto> periods)
+    {
+        var totals = periods.ToDictionary(p => p.Key, _ => 0m);
+        foreach (var row in rows)
+            foreach (var p in periods)
+                if (row.MonthlyValues.TryGetValue(p.Key, out var v)) totals[p.Key] += v;
+        return totals;
+    }
 }

@@ -506,17 +506,17 @@ public class GetGstr1ReturnQueryHandler
                         x.NeedsHsn && suggestedHsn.TryGetValue(x.Item.Id, out var sug) ? sug : null))
                     .ToList();
                 var fix = new Gstr1ExceptionFixDto(
-                    PartyId: ctx.Party?.Id,
-                    PartyName: ctx.Party?.Name,
-                    State: string.IsNullOrWhiteSpace(ctx.State) ? null : ctx.State,
-                    Gstin: ctx.Gstin,
-                    StateMissing: stateMissing,
+                    PartyLedgerId: ctx.Party?.Id,
+                    PartyLedgerName: ctx.Party?.Name,
+                    CurrentState: string.IsNullOrWhiteSpace(ctx.State) ? null : ctx.State,
+                    CurrentGstin: ctx.Gstin,
+                    NeedsState: stateMissing,
                     StateMismatch: stateMismatch,
-                    GstinInvalid: gstinInvalid,
-                    GstinFromState: gstinFromState,
+                    InvalidGstin: gstinInvalid,
+                    SuggestedState: gstinFromState,
                     SuggestedGstin: suggestedGstin,
                     AmountMismatch: amountMismatch,
-                    DocNumberUnsafe: docNumberUnsafe,
+                    DocNumberAutoCorrected: docNumberUnsafe,
                     Items: fixItems);
                 exceptions.Add(new Gstr1ExceptionDto(
                     voucher.Id, voucher.VoucherNumber, voucher.VoucherDate,
@@ -600,7 +600,7 @@ public class GetGstr1ReturnQueryHandler
                 var hsn  = string.IsNullOrWhiteSpace(il.StockItem?.HsnCode) ? "999999" : il.StockItem!.HsnCode.Trim();
                 var rate = billedRates[voucher.Id].RateOf(il);
                 var rawUnit = il.StockItem?.Unit?.Symbol ?? "NOS";
-                var uqc = GstUqcCodes.GetUqc(rawUnit, ref uqcFlag);
+                var uqc = GstUqcCodes.GetUqc(rawUnit, out uqcFlag);
                 var desc = il.StockItem?.Name ?? "Item";
 
                 var hsnKey  = (hsn, rate, uqc);
@@ -649,7 +649,7 @@ public class GetGstr1ReturnQueryHandler
                           UnitSymbol: h.UnitSymbol,
                           Uqc: isService ? "NA" : h.Uqc,
                           Quantity: isService ? 0 : h.Quantity,
-                          InvoiceValue: h.TaxableValue + h.IgstAmount + h.CgstAmount + h.SgstAmount,
+                          TotalValue: h.TaxableValue + h.IgstAmount + h.CgstAmount + h.SgstAmount,
                           TaxableValue: h.TaxableValue,
                           RatePercent: h.RatePercent,
                           IgstAmount: h.IgstAmount,

@@ -31,7 +31,7 @@ public class GetItemCategoryMovementQueryHandler
         // Loads through ToDate only; the FromDate window is applied when lines are built, so
         // opening balances still include earlier movement.
         var union = await GetStockMovementQueryHandler.LoadAsync(
-            _db, request.CompanyId, request.ToDate, itemFilter: null, warehouseFilter: null,
+            _db, request.CompanyId, request.ToDate, stockItemIds: null, stockGroupId: null,
             cancellationToken, categoryFilter);
 
         var lines = GetStockMovementQueryHandler.BuildLines(union, request.FromDate, request.ToDate);

@@ -32,7 +32,7 @@ public class GetItemGroupProfitabilityQueryHandler : IRequestHandler<GetItemGrou
         // Costing runs up to ToDate so that every receipt before the window feeds the FIFO layers,
         // and the window filter is applied afterwards.
         Dictionary<Guid, ItemFifoResult> fifoByItem = await StockCostingCalculator.ComputeAsync(
-            _db, request.CompanyId, asOf: request.ToDate, cancellationToken);
+            _db, request.CompanyId, asOfDate: request.ToDate, cancellationToken);
 
         // Load item → group map once and join in memory.
         var stockItemsById = await _db.StockItems
@@ -83,7 +83,7 @@ public class GetItemGroupProfitabilityQueryHandler : IRequestHandler<GetItemGrou
                 decimal grossProfit = kv.Value.SalesValue - kv.Value.Cogs;
                 return new ItemGroupProfitabilityLineDto(
                     ItemGroupId: kv.Key == Guid.Empty ? null : kv.Key,
-                    GroupName: kv.Value.Name,
+                    ItemGroupName: kv.Value.Name,
                     ItemCount: kv.Value.ItemIds.Count,
                     QuantitySold: kv.Value.QuantitySold,
                     SalesValue: kv.Value.SalesValue,
@@ -106,10 +106,10 @@ public class GetItemGroupProfitabilityQueryHandler : IRequestHandler<GetItemGrou
             FromDate: request.FromDate,
             ToDate: request.ToDate,
             Lines: lines,
-            TotalSales: totalSales,
+            TotalSalesValue: totalSales,
             TotalCogs: totalCogs,
             TotalGrossProfit: totalProfit,
-            TotalGrossProfitPercent: totalPct);
+            GrossProfitPercent: totalPct);
     }
 
     /// <summary>Mutable accumulator for a single group bucket — kept off the wire shape.</summary>

@@ -28,7 +28,7 @@ public class GetItemProfitabilityQueryHandler : IRequestHandler<GetItemProfitabi
         // Costing runs up to ToDate so that FIFO layers include every earlier receipt. Sales
         // before FromDate still use up stock, but they are filtered out below.
         Dictionary<Guid, ItemFifoResult> fifoByItem = await StockCostingCalculator.ComputeAsync(
-            _db, request.CompanyId, asOf: request.ToDate, cancellationToken);
+            _db, request.CompanyId, asOfDate: request.ToDate, cancellationToken);
 
         // Load item metadata for all of the company's items once and join in memory.
         var stockItemsById = await _db.StockItems
@@ -63,7 +63,7 @@ public class GetItemProfitabilityQueryHandler : IRequestHandler<GetItemProfitabi
             decimal profit = sales - cogs;
 
             lines.Add(new ItemProfitabilityLineDto(
-                ItemId: itemId,
+                StockItemId: itemId,
                 ItemName: stockItem?.Name ?? "(unknown item)",
                 UnitSymbol: stockItem?.Unit?.Symbol,
                 QuantitySold: qty,
@@ -89,9 +89,9 @@ public class GetItemProfitabilityQueryHandler : IRequestHandler<GetItemProfitabi
             FromDate: request.FromDate,
             ToDate: request.ToDate,
             Lines: lines,
-            TotalSales: totalSales,
+            TotalSalesValue: totalSales,
             TotalCogs: totalCogs,
             TotalGrossProfit: totalProfit,
-            TotalGrossProfitPercent: totalPct);
+            GrossProfitPercent: totalPct);
     }
 }

@@ -44,9 +44,9 @@ public class GetMonthwiseBusinessTrendQueryHandler : IRequestHandler<GetMonthwis
             // The end date stays at today even when the latest voucher is older, so the range
             // always reaches the current month.
             toDate = DateOnly.FromDateTime(now.Date);
-            var asOf = await _db.VoucherPostings
-                .Where(v => v.Voucher.CompanyId == request.CompanyId)
-                .Select(v => (DateOnly?)v.Voucher.Date)
+            var asOf = await _db.Vouchers
+                .Where(v => v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Posted && v.Lines.Any())
+                .Select(v => (DateOnly?)v.VoucherDate)
                 .OrderByDescending(d => d)
                 .FirstOrDefaultAsync(cancellationToken);
             // A company with no postings falls back to today as the anchor.
@@ -58,14 +58,16 @@ public class GetMonthwiseBusinessTrendQueryHandler : IRequestHandler<GetMonthwis
         }
 
         // Pull voucher postings per month/type/side AND voucher net amounts per month/type.
-        var byCategory = await _db.VoucherPostings
-            .Where(vp => vp.Voucher.CompanyId == request.CompanyId && vp.Voucher.Date >= fromDate && vp.Voucher.Date <= toDate)
-            .GroupBy(vp => new { vp.Voucher.Date.Year, vp.Voucher.Date.Month, vp.Voucher.VoucherType.Category, vp.Voucher.VoucherType.Name, vp.Side })
+        // Postings are the ledger lines of posted vouchers; a voucher's net amount is its item-line total.
+        var byCategory = await _db.Vouchers
+            .Where(v => v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Posted && v.VoucherDate >= fromDate && v.VoucherDate <= toDate)
+            .SelectMany(v => v.Lines, (v, vp) => new { v.VoucherDate.Year, v.VoucherDate.Month, v.VoucherType.Category, v.VoucherType.Name, vp.Side, vp.Amount })
+            .GroupBy(vp => new { vp.Year, vp.Month, vp.Category, vp.Name, vp.Side })
             .Select(g => new { g.Key.Year, g.Key.Month, g.Key.Category, TypeName = g.Key.Name, g.Key.Side, Amount = g.Sum(x => x.Amount) })
             .ToListAsync(cancellationToken);
         var monthSalesReturns = await _db.Vouchers
-            .Where(v => v.CompanyId == request.CompanyId && v.Date >= fromDate && v.Date <= toDate)
-            .Select(v => new { v.Date.Year, v.Date.Month, v.VoucherType.Category, TypeName = v.VoucherType.Name, Amount = v.NetAmount })
+            .Where(v => v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Posted && v.VoucherDate >= fromDate && v.VoucherDate <= toDate)
+            .Select(v => new { v.VoucherDate.Year, v.VoucherDate.Month, v.VoucherType.Category, TypeName = v.VoucherType.Name, Amount = v.ItemLines.Sum(i => i.Amount) })
             .ToListAsync(cancellationToken);
 
         var perMonth = new List<MonthwiseTrendPointDto>();
@@ -77,7 +79,7 @@ public class GetMonthwiseBusinessTrendQueryHandler : IRequestHandler<GetMonthwis
         {
             var year = cursor.Year;
             var month = cursor.Month;
-            var point = new MonthwiseTrendPointDto { Year = year, Month = month };
+            decimal salesAmount = 0, salesReturnAmount = 0, purchaseAmount = 0, purchaseReturnAmount = 0;
 
             // Voucher-net amounts per voucher type for the month.
             var netByType = new Dictionary<(VoucherCategory, string), decimal>();
@@ -102,15 +104,18 @@ public class GetMonthwiseBusinessTrendQueryHandler : IRequestHandler<GetMonthwis
                 // The checks run in order and the first match wins, so each type counts toward one
                 // figure at most. Without a net amount, sales and purchase returns fall back to
                 // the credit side, while purchases and sales returns fall back to the debit side.
-                if (IsSales(key.Item1, key.Item2)) point.SalesAmount += net != 0 ? net : credit;
-                else if (IsSalesReturn(key.Item1, key.Item2)) point.SalesReturnAmount += net != 0 ? net : debit;
-                else if (IsPurchase(key.Item1, key.Item2)) point.PurchaseAmount += net != 0 ? net : debit;
-                else if (IsPurchaseReturn(key.Item1, key.Item2)) point.PurchaseReturnAmount += net != 0 ? net : credit;
+                if (IsSales(key.Item1, key.Item2)) salesAmount += net != 0 ? net : credit;
+                else if (IsSalesReturn(key.Item1, key.Item2)) salesReturnAmount += net != 0 ? net : debit;
+                else if (IsPurchase(key.Item1, key.Item2)) purchaseAmount += net != 0 ? net : debit;
+                else if (IsPurchaseReturn(key.Item1, key.Item2)) purchaseReturnAmount += net != 0 ? net : credit;
             }
 
+            var point = new MonthwiseTrendPointDto(
+                cursor.ToString("MMM\\'yy", System.Globalization.CultureInfo.InvariantCulture), year, month,
+                salesAmount, purchaseAmount, salesAmount - purchaseAmount);
             perMonth.Add(point);
-            totalSalesReturn += point.SalesReturnAmount;
-            totalPurchaseReturn += point.PurchaseReturnAmount;
+            totalSalesReturn += salesReturnAmount;
+            totalPurchaseReturn += purchaseReturnAmount;
             // The strict less-than keeps the earliest month when several months tie for the lowest
             // value.
             if (lowestSales is null || point.SalesAmount < lowestSales.SalesAmount) lowestSales = point;
@@ -121,21 +126,9 @@ public class GetMonthwiseBusinessTrendQueryHandler : IRequestHandler<GetMonthwis
         var totalPurchase = perMonth.Sum(p => p.PurchaseAmount);
         // The averages divide by every month in the range, including empty ones. The lowest-month
         // results are copies that carry only the figure they rank on.
-        return new MonthwiseBusinessTrendDto
-        {
-            CompanyId = request.CompanyId,
-            FromDate = fromDate,
-            ToDate = toDate,
-            TotalSalesAmount = totalSales,
-            TotalSalesReturnAmount = totalSalesReturn,
-            TotalPurchaseAmount = totalPurchase,
-            TotalPurchaseReturnAmount = totalPurchaseReturn,
-            AverageMonthlySalesAmount = perMonth.Count == 0 ? 0 : totalSales / perMonth.Count,
-            AverageMonthlyPurchaseAmount = perMonth.Count == 0 ? 0 : totalPurchase / perMonth.Count,
-            LowestSellingMonth = lowestSales is null ? null : new MonthwiseTrendPointDto { Year = lowestSales.Year, Month = lowestSales.Month, SalesAmount = lowestSales.SalesAmount },
-            LowestPurchaseMonth = lowestPurchase is null ? null : new MonthwiseTrendPointDto { Year = lowestPurchase.Year, Month = lowestPurchase.Month, PurchaseAmount = lowestPurchase.PurchaseAmount },
-            Points = perMonth
-        };
+        return new MonthwiseBusinessTrendDto(
+            request.CompanyId, company.Name, fromDate, toDate, perMonth.Count,
+            perMonth, totalSales, totalPurchase, totalSales - totalPurchase);
     }
 
     private static bool IsSales(VoucherCategory category, string name)

@@ -92,15 +92,15 @@ public class GetNonMovingItemsQueryHandler
             var stockValue = fifo.RemainingLayers.Sum(l => l.Value);
 
             lines.Add(new NonMovingItemLineDto(
-                ItemId: itemId,
+                StockItemId: itemId,
                 ItemName: item?.Name ?? "(unknown item)",
-                Unit: item?.Unit?.Symbol,
-                Group: item?.ItemGroup?.Name,
-                OnHandQty: onHand,
+                UnitSymbol: item?.Unit?.Symbol,
+                ItemGroupName: item?.ItemGroup?.Name,
+                CurrentStockQty: onHand,
                 CurrentStockValue: Math.Round(stockValue, 2, MidpointRounding.AwayFromZero),
                 LastSaleDate: lastSale,
                 DaysSinceLastSale: days,
-                NeverMoved: lastSale is null
+                NeverSold: lastSale is null
             ));
         }
 

@@ -124,8 +124,8 @@ public class GetOutstandingBillsQueryHandler : IRequestHandler<GetOutstandingBil
             .Select(g => new
             {
                 LedgerId = g.Key,
-                DebitSum = g.Sum(l => l.Side == LedgerSide.Debit ? l.Amount : 0),
-                CreditSum = g.Sum(l => l.Side == LedgerSide.Credit ? l.Amount : 0)
+                DebitSum = g.Sum(l => l.Side == BalanceType.Debit ? l.Amount : 0),
+                CreditSum = g.Sum(l => l.Side == BalanceType.Credit ? l.Amount : 0)
             })
             .ToListAsync(cancellationToken);
         var linesByLedger = lineRows.ToDictionary(x => x.LedgerId);

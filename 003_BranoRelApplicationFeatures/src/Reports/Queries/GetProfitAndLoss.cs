@@ -54,7 +54,7 @@ public class GetProfitAndLossQueryHandler
         // Period movements per ledger
         var movements = await LedgerBalanceCalculator.GetPeriodMovementsAsync(
             _db, request.CompanyId, request.FromDate, request.ToDate, cancellationToken,
-            includeOpening: isFirstPeriod);
+            includeOpeningBalance: isFirstPeriod);
 
         // Stock valuation: Stock-in-Hand ledger when the resolved basis uses it,
         // item stock valuation otherwise.

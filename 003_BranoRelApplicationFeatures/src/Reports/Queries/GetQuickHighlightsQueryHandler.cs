@@ -46,14 +46,17 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
             .FirstAsync(c => c.Id == request.CompanyId, cancellationToken);
         // "Today" is the company's period end, not the clock date, so every date range below is
         // anchored to the books and not to when the dashboard is opened.
-        var today = company.CurrentPeriodEnd;
+        var today = BranoRel.Application.Common.BusinessClock.Today;
         // The first day of the period-end month. Every "this month" rule runs from here to today,
         // both ends included.
         var thisMonthStart = new DateOnly(today.Year, today.Month, 1);
 
         // Shared supporting data — each fetched once and reused by whichever rules need it,
         // instead of one rule re-querying what an earlier rule already loaded.
-        var bills = (await _mediator.Send(new GetOutstandingBillsQuery(request.CompanyId, "receivable"), cancellationToken)).Rows.ToList();
+        var bills = (await _mediator.Send(new GetOutstandingBillsQuery(request.CompanyId, today), cancellationToken)).Receivables.ToList();
+        // A bill's concentration is its share of all pending receivables, in percent.
+        var billsPendingTotal = bills.Sum(b => b.PendingAmount);
+        decimal ConcentrationPercent(OutstandingBillDto b) => billsPendingTotal == 0 ? 0 : b.PendingAmount * 100m / billsPendingTotal;
         var stocks = await _db.StockItems
             .Where(s => s.CompanyId == request.CompanyId)
             .Select(s => new { s.Id, s.Name })
@@ -168,19 +171,18 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
         var salesCategories = new[] { VoucherCategory.Sales, VoucherCategory.CreditNote };
         // When BooksBeginningDate is null, the current period start is used instead, so stock
         // rotation always has a start date.
-        var booksBeginning = company.BooksBeginningDate ?? ((DateOnly?)null ?? company.CurrentPeriodStart);
+        var booksBeginning = company.BooksBeginningFrom != default ? company.BooksBeginningFrom : company.CurrentFinancialYearFrom;
         // Only active vouchers of this company dated within this month count, and only their rows
         // that hit a customer ledger.
-        var periodSales = await _db.VoucherRows
+        var periodSales = await _db.Vouchers
             .AsNoTracking()
-            .Where(r => r.LedgerId != null
-                        && debtorLedgerIds.Contains(r.LedgerId!.Value)
-                        && salesCategories.Contains(r.Voucher.VoucherType.Category)
-                        && r.Voucher.IsActive
-                        && r.Voucher.CompanyId == request.CompanyId
-                        && r.Voucher.VoucherDate >= thisMonthStart
-                        && r.Voucher.VoucherDate <= today)
-            .Select(r => new { LedgerId = r.LedgerId!.Value, r.Amount, r.Side, r.Voucher.VoucherType.Category })
+            .Where(v => salesCategories.Contains(v.VoucherType.Category)
+                        && v.Status == VoucherStatus.Posted
+                        && v.CompanyId == request.CompanyId
+                        && v.VoucherDate >= thisMonthStart
+                        && v.VoucherDate <= today)
+            .SelectMany(v => v.Lines, (v, r) => new { r.LedgerId, r.Amount, r.Side, v.VoucherType.Category })
+            .Where(r => debtorLedgerIds.Contains(r.LedgerId))
             .ToListAsync(cancellationToken);
 
         // Net sales per customer: invoices debit the customer, credit notes credit it back.
@@ -277,12 +279,12 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
             candidates.Add(new Candidate(
                 Key: "top-receivable-dependent-customer",
                 Title: "Top Receivable Dependent Customer",
-                Summary: $"{top.LedgerName} contributes {top.ConcentrationPercent:0.00}% of the pending receivables",
+                Summary: $"{top.LedgerName} contributes {ConcentrationPercent(top):0.00}% of the pending receivables",
                 Sign: "-",
                 SuggestedAction: "Review dependency on this customer",
                 ReportKey: "outstanding-receivables",
                 ReportLabel: "Outstanding Receivables",
-                Score: (double)top.ConcentrationPercent,
+                Score: (double)ConcentrationPercent(top),
                 Details: bills
                     .Where(b =>
                     {
@@ -312,7 +314,7 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
             candidates.Add(new Candidate(
                 Key: "sell-at-a-loss",
                 Title: "Selling Some Items at a Loss",
-                Summary: $"{sellingAtLoss.Count} item(s) selling below cost — {sellingAtLoss[0].Item}, etc.",
+                Summary: $"{sellingAtLoss.Count} item(s) selling below cost — {sellingAtLoss[0].Name}, etc.",
                 Sign: "-",
                 SuggestedAction: "Renegotiate pricing / review sales mix",
             ReportKey: "daybook",
@@ -337,12 +339,13 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
 
         // E. Lowest gross profit margin — worst realised FIFO margin %
         var lowestMargin = fifoByItem
-            .Where(kv => kv.Value.TotalSalesValue != decimal.Zero)
+            .Where(kv => kv.Value.CogsEvents.Sum(e => e.SalesValue) != decimal.Zero)
             .Select(kv =>
             {
                 // Realised margin over each item's full costed history, not just this month.
                 // Example: sales 2000 and COGS 1900 give 5.00%.
-                var m = (kv.Value.TotalSalesValue - kv.Value.TotalCogs) / kv.Value.TotalSalesValue;
+                var sales = kv.Value.CogsEvents.Sum(e => e.SalesValue);
+                var m = (sales - kv.Value.CogsEvents.Sum(e => e.Cogs)) / sales;
                 var pct = Math.Round(m * 100, 2, MidpointRounding.AwayFromZero);
                 var name = stockNameMap.GetValueOrDefault(kv.Key);
                 return (pct, name);
@@ -491,12 +494,12 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
             candidates.Add(new Candidate(
                 Key: "highest-stock-in-days",
                 Title: "Highest Stock in Days",
-                Summary: $"{topDebtor.LedgerName} accounts for {topDebtor.ConcentrationPercent:0.00}% of pending receivables",
+                Summary: $"{topDebtor.LedgerName} accounts for {ConcentrationPercent(topDebtor):0.00}% of pending receivables",
                 Sign: "*",
                 SuggestedAction: "Consider diversifying — over-exposed to one debtor",
                 ReportKey: "outstanding-receivables",
                 ReportLabel: "Outstanding Receivables",
-                Score: (double)topDebtor.ConcentrationPercent,
+                Score: (double)ConcentrationPercent(topDebtor),
                 Details: bills
                     .GroupBy(b => new { b.LedgerId, b.LedgerName })
                     .Select(g => new QuickHighlightDetailDto(
@@ -512,7 +515,7 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
 
         // H. Closing stock value — sum of the closing FIFO layer values
         var closingStockValue = fifoByItem.Values
-            .SelectMany(r => r.ClosingLayers)
+            .SelectMany(r => r.RemainingLayers)
             .Sum(l => l.Value);
         // Scored by the rupee value itself, so a large closing stock tends to outrank the percent-
         // and day-based rules.
@@ -527,19 +530,19 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
             Score: (double)closingStockValue));
 
         // Cash/bank position: balance per ledger up to today and this month's outflow.
-        var cashBankRows = await _db.VoucherRows
+        var cashBankRows = await _db.Vouchers
             .AsNoTracking()
-            .Where(r => r.LedgerId != null
-                        && cashBankIds.Contains(r.LedgerId!.Value)
-                        && r.Voucher.IsActive
-                        && r.Voucher.CompanyId == request.CompanyId
-                        && r.Voucher.VoucherDate <= today)
-            .GroupBy(r => r.LedgerId!.Value)
+            .Where(v => v.Status == VoucherStatus.Posted
+                        && v.CompanyId == request.CompanyId
+                        && v.VoucherDate <= today)
+            .SelectMany(v => v.Lines, (v, r) => new { r.LedgerId, r.Side, r.Amount, v.VoucherDate })
+            .Where(r => cashBankIds.Contains(r.LedgerId))
+            .GroupBy(r => r.LedgerId)
             .Select(g => new
             {
                 LedgerId = g.Key,
                 Balance = g.Sum(r => r.Side == BalanceType.Debit ? r.Amount : -r.Amount),
-                MonthOutflow = g.Where(r => r.Side == BalanceType.Credit && r.Voucher.VoucherDate >= thisMonthStart).Sum(r => r.Amount)
+                MonthOutflow = g.Sum(r => r.Side == BalanceType.Credit && r.VoucherDate >= thisMonthStart ? r.Amount : 0m)
             })
             .ToListAsync(cancellationToken);
         // Balance is debits minus credits over all time up to today, so a ledger that is overdrawn
@@ -607,8 +610,11 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
         }
 
         // K. Stock rotation days — weighted average across all items
-        var totalOpeningValue = fifoByItem.Values.SelectMany(r => r.OpeningLayers).Sum(l => l.Value);
-        var totalClosingValue = fifoByItem.Values.SelectMany(r => r.ClosingLayers).Sum(l => l.Value);
+        // Opening layers are the items' opening stock at its opening rate.
+        var totalOpeningValue = await _db.StockItems.AsNoTracking()
+            .Where(s => s.CompanyId == request.CompanyId)
+            .SumAsync(s => s.OpeningStockQty * s.OpeningStockRate, cancellationToken);
+        var totalClosingValue = fifoByItem.Values.SelectMany(r => r.RemainingLayers).Sum(l => l.Value);
         var totalCogs = fifoByItem.Values
             .SelectMany(r => r.CogsEvents)
             .Where(e => e.VoucherDate >= booksBeginning && e.VoucherDate <= today)
@@ -696,14 +702,14 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
                 SuggestedAction: c.SuggestedAction,
                 ReportKey: c.ReportKey,
                 ReportLabel: c.ReportLabel,
-                From: c.From,
-                To: c.To,
+                FromDate: c.From,
+                ToDate: c.To,
                 Details: c.Details ?? Array.Empty<QuickHighlightDetailDto>(),
                 DetailsCaption: c.DetailsCaption))
             .ToList();
 
         // Candidates without details are returned with an empty list rather than null.
-        return new QuickHighlightsDto(ordered);
+        return new QuickHighlightsDto(today, ordered);
     }
 
     // ---- helpers ----

@@ -87,9 +87,9 @@ public class GetStockAgeingQueryHandler : IRequestHandler<GetStockAgeingQuery, S
             // Buckets are emitted in the array's order, and every bucket appears even when it is
             // zero, so each line matches the header labels.
             lines.Add(new StockAgeingLineDto(
-                ItemId: itemId,
+                StockItemId: itemId,
                 ItemName: meta?.Name ?? "(unknown item)",
-                Unit: meta?.Unit?.Symbol,
+                UnitSymbol: meta?.Unit?.Symbol,
                 TotalQuantity: totalQty,
                 TotalValue: totalValue,
                 Buckets: Buckets.Select(b => new StockAgeingBucketDto(

@@ -32,7 +32,7 @@ public class GetStockItemVouchersQueryHandler : IRequestHandler<GetStockItemVouc
     private static readonly VoucherCategory[] RelevantCategories =
     {
         VoucherCategory.Purchase, VoucherCategory.Sales, VoucherCategory.Receipt,
-        VoucherCategory.Payment, VoucherCategory.ManufacturingJournal, VoucherCategory.Opening
+        VoucherCategory.Payment, VoucherCategory.ManufacturingJournal
     };
 
     public async Task<StockItemVouchersDto> Handle(GetStockItemVouchersQuery request, CancellationToken cancellationToken)

@@ -85,8 +85,8 @@ public class GetStockValuationHistoryQueryHandler
             l.AccountGroup?.Name ?? "Stock-in-Hand",
             l.OpeningBalance,
             l.OpeningBalanceType,
-            AggregateClosingBalance: curBalMap.GetValueOrDefault(l.Id),
-            EntriesCount: entriesCountByLedger.GetValueOrDefault(l.Id, 0)
+            CurrentBalance: curBalMap.GetValueOrDefault(l.Id),
+            EntryCount: entriesCountByLedger.GetValueOrDefault(l.Id, 0)
         )).ToList();
 
         var ledgerNames = stockLedgers.ToDictionary(l => l.Id, l => l.Name);

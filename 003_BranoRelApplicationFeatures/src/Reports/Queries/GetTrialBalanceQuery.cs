@@ -79,8 +79,8 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
                     Credit: b.ClosingBalanceType == BalanceType.Credit ? b.ClosingBalance : 0m,
                     OpeningDebit: ledgerOpening?.ClosingBalanceType == BalanceType.Debit ? ledgerOpening.ClosingBalance : 0m,
                     OpeningCredit: ledgerOpening?.ClosingBalanceType == BalanceType.Credit ? ledgerOpening.ClosingBalance : 0m,
-                    PeriodDebit: ledgerMovements?.Debit ?? 0m,
-                    PeriodCredit: ledgerMovements?.Credit ?? 0m);
+                    TransactionDebit: ledgerMovements?.Debit ?? 0m,
+                    TransactionCredit: ledgerMovements?.Credit ?? 0m);
             })
             .ToList();
 
@@ -124,7 +124,7 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
                 {
                     stockGroup = await _db.AccountGroups.AsNoTracking()
                         .FirstOrDefaultAsync(g => g.CompanyId == request.CompanyId
-                                                  && g.Nature == AccountNature.Assets,
+                                                  && g.Nature == GroupNature.Assets,
                             cancellationToken);
                 }
 
@@ -137,7 +137,7 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
                     stockGroup?.Id ?? Guid.Empty, stockGroup?.Name ?? "Current Assets",
                     Debit: invClosingStock, Credit: 0m,
                     OpeningDebit: invOpeningStock, OpeningCredit: 0m,
-                    PeriodDebit: stockIncrease, PeriodCredit: stockDecrease));
+                    TransactionDebit: stockIncrease, TransactionCredit: stockDecrease));
             }
         }
 
@@ -158,7 +158,7 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
                 Guid.Empty, "Difference in opening balances",
                 Debit: diffDebit, Credit: diffCredit,
                 OpeningDebit: diffDebit, OpeningCredit: diffCredit,
-                PeriodDebit: 0m, PeriodCredit: 0m));
+                TransactionDebit: 0m, TransactionCredit: 0m));
         }
 
         // Totals include the Stock in Hand and difference lines added above.

@@ -96,20 +96,20 @@ public class GetVoucherItemProfitabilityQueryHandler
                         s.Note))
                     .ToList();
                 lines.Add(new VoucherItemProfitabilityLineDto(
-                    ItemId: itemId,
+                    StockItemId: itemId,
                     ItemName: item?.Name ?? "(unknown item)",
-                    Unit: item?.Unit?.Symbol,
+                    UnitSymbol: item?.Unit?.Symbol,
                     Quantity: e.Quantity,
-                    SellingRate: e.Quantity == 0 ? 0 : Math.Round(e.SalesValue / e.Quantity, 4, MidpointRounding.AwayFromZero),
+                    Rate: e.Quantity == 0 ? 0 : Math.Round(e.SalesValue / e.Quantity, 4, MidpointRounding.AwayFromZero),
                     SalesValue: e.SalesValue,
                     Cogs: e.Cogs,
                     GrossProfit: profit,
                     // Margin is a simple ratio: profit / selling value, ×100.
                     // Zero when there is no sales value (avoids division by zero).
-                    GrossMarginPercent: e.SalesValue == 0
+                    GrossProfitPercent: e.SalesValue == 0
                         ? 0
                         : Math.Round(profit / e.SalesValue * 100m, 2, MidpointRounding.AwayFromZero),
-                    Sources: sources));
+                    CostSources: sources));
             }
         }
 
@@ -132,10 +132,10 @@ public class GetVoucherItemProfitabilityQueryHandler
         return new VoucherItemProfitabilityDto(
             VoucherId: request.VoucherId,
             Lines: lines,
-            TotalSales: totalSales,
+            TotalSalesValue: totalSales,
             TotalCogs: totalCogs,
-            GrossProfit: totalSales - totalCogs,
-            MethodName: methodInfo.MethodName,
-            MethodSummary: methodInfo.Summary);
+            TotalGrossProfit: totalSales - totalCogs,
+            CostMethod: methodInfo.MethodName,
+            CostMethodDescription: methodInfo.Summary);
     }
 }

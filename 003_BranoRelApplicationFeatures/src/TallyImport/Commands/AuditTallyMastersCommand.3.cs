@@ -316,7 +316,22 @@ public partial class AuditTallyMastersCommandHandler : IRequestHandler<AuditTall
             // A row is an extra only when nothing the current file would import shares its name.
             extras.AddRange(live
                 .Where(x => free.Contains(id(x)) && !tallyNames.Contains(Norm(name(x))))
-                .Select(x => new TallyMasterExtraDto(category, id(x), name(x))));
+                .Select(x => new TallyMasterExtraDto(category, id(x), name(x), apply ? "Removed" : "Removable", null)));
+        }
+
+        // One summary row per category; the unmatched rows that must stay are listed as extras with
+        // the reason they stay.
+        void BuildRows<T>(string category, bool compare, HashSet<string> tallyNames, int totalInErp,
+            List<T> candidates, Func<T, Guid> id, Func<T, string> name, HashSet<Guid> free,
+            Func<T, bool>? isAuthoritative, Func<T, string>? reason)
+        {
+            var system = candidates.Where(x => !free.Contains(id(x)) && isAuthoritative?.Invoke(x) == true).ToList();
+            var inUse = candidates.Where(x => !free.Contains(id(x)) && isAuthoritative?.Invoke(x) != true).ToList();
+            rowsOut.Add(new TallyMasterAuditRowDto(category, compare, tallyNames.Count, totalInErp, candidates.Count,
+                candidates.Count(x => free.Contains(id(x))), inUse.Count, system.Count,
+                removedMap.GetValueOrDefault(category), failedMap.GetValueOrDefault(category)));
+            extras.AddRange(system.Select(x => new TallyMasterExtraDto(category, id(x), name(x), "SystemDefined", null)));
+            extras.AddRange(inUse.Select(x => new TallyMasterExtraDto(category, id(x), name(x), "InUse", reason?.Invoke(x))));
         }
 
         Compare("Groups", cmpGroups, tallyGroups, groups.Count, unmatchedGroups,
@@ -346,7 +361,7 @@ public partial class AuditTallyMastersCommandHandler : IRequestHandler<AuditTall
         {
             // On failure the list stays null in the result, and the remaining comparisons still
             // run.
-            try { (deletedInErpList, deletedInErp) = await FindDeletedInErpAsync(cid, parsed, ct); }
+            try { (deletedInErpList, deletedInErp) = await DeletedLedgerAuditAsync(cid, parsed, ct); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A secondary comparison — a failure here must not take the whole preview down with it.
@@ -360,7 +375,7 @@ public partial class AuditTallyMastersCommandHandler : IRequestHandler<AuditTall
         {
             // The apply flag is passed through, so the opening-balance step acts in the same mode
             // as the removal above.
-            try { openingBalances = await AuditOpeningBalancesAsync(cid, parsed.Ledgers, apply, deletedInErp, ct); }
+            try { openingBalances = await AuditLedgerOpeningsAsync(cid, parsed.Ledgers, deletedInErp, apply, ct); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogWarning(ex, "The ledger opening-balance comparison for company {CompanyId} failed", cid);
@@ -385,7 +400,7 @@ public partial class AuditTallyMastersCommandHandler : IRequestHandler<AuditTall
         // This runs only when stock items are compared, which never happens in ledger-only mode.
         if (cmpItems)
         {
-            try { stockOpening = await AuditStockOpeningQuantitiesAsync(cid, parsed.StockItems, ct); }
+            try { stockOpening = await AuditStockOpeningAsync(cid, parsed.StockItems, ct); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogWarning(ex, "The stock item opening quantity/rate comparison for company {CompanyId} failed", cid);

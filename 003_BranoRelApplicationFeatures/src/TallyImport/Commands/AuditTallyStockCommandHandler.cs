@@ -203,7 +203,7 @@ public class AuditTallyStockCommandHandler : IRequestHandler<AuditTallyStockComm
                     "ValueDiffers",
                     $"Same quantity, value differs by {tallyValue - rounded:N2}: ConnectERP valued this item by '{erpMethodName}' but Tally uses its own " +
                     "costing method for it (FIFO, last purchase cost, standard cost, monthly average ...).",
-                    ErpCostingMethod: erpMethodName,
+                    CurrentMethod: erpMethodName,
                     MatchingMethods: []));
             }
         }

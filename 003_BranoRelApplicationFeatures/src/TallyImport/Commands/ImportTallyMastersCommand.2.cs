@@ -81,6 +81,10 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
     /// silently ignore). Returned together because every caller needs the same
     /// `(CompanyId, IsDeleted)` scope.
     /// </summary>
+    /// <summary>Trimmed, non-blank names as a case-insensitive set.</summary>
+    private static HashSet<string> Normalize(IEnumerable<string> names) =>
+        names.Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
     private async Task<DeletedNames> LoadDeletedInErpNamesAsync(Guid companyId, CancellationToken ct)
     {
         var groups = await _db.AccountGroups.IgnoreQueryFilters().AsNoTracking()

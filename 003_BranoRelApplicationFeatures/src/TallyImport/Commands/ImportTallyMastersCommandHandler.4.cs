@@ -84,7 +84,7 @@ public partial class ImportTallyMastersCommandHandler
             _deletedInErp.Items.UnionWith(deletedItems);
 
             var (_, revivedNames) = await TallyMasterGuids.ReconcileAllAsync(
-                _db, request.CompanyId, parsed, reactivate: true, warnings: warnings, ct);
+                _db, request.CompanyId, parsed, allowRename: true, warnings: warnings, ct);
             // Revived names are returned as RenamesApplied. They are also repeated as warnings so
             // the user sees them in the warning list.
             renamesForAlias.AddRange(revivedNames);
@@ -223,7 +223,7 @@ public partial class ImportTallyMastersCommandHandler
         // pass skipped.
         if (importDecisionCount > 0)
             _ = await TallyMasterGuids.ReconcileAllAsync(
-                _db, request.CompanyId, parsed, reactivate: false, warnings: warnings, ct);
+                _db, request.CompanyId, parsed, allowRename: false, warnings: warnings, ct);
 
         // SkippedDeletedInErp is copied to a new list. The result therefore does not share the
         // instance field that the next run clears.

@@ -438,8 +438,8 @@ public partial class ImportTallyVouchersCommandHandler
         var created = new VoucherType(companyId, typeName, inferredCategory, false, false);
         created.ConfigureNumbering(
             VoucherNumberingMethod.Automatic, prefix: null, suffix: null,
-            resetNumberingEachFinancialYear: true, numberingStartNumber: 1,
-            numberLength: 0, allowManualNumberOverride: false);
+            resetEachFinancialYear: true, startingNumber: 1,
+            numberWidth: 0);
         _db.VoucherTypes.Add(created);
 
         // Saved immediately rather than relying on the main SaveChangesAsync call, so

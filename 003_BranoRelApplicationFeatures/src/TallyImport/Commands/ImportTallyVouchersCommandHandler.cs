@@ -168,6 +168,17 @@ public partial class ImportTallyVouchersCommandHandler
         return false;
     }
 
+    /// <summary>Quantity and amount totals per (stock item, direction).</summary>
+    private static Dictionary<(Guid StockItemId, bool IsInward), (decimal, decimal)> TotalItemLines<T>(
+        IEnumerable<T> lines, Func<T, (Guid StockItemId, bool IsInward, decimal Quantity, decimal Amount)> map) =>
+        lines.Select(map)
+            .GroupBy(x => (x.StockItemId, x.IsInward))
+            .ToDictionary(g => g.Key, g => (g.Sum(x => x.Quantity), g.Sum(x => x.Amount)));
+
+    /// <summary>Trimmed text with every run of whitespace collapsed to one space; null reads as empty.</summary>
+    private static string NormalizeText(string? text) =>
+        System.Text.RegularExpressions.Regex.Replace((text ?? string.Empty).Trim(), @"\s+", " ");
+
     internal static bool TextDiffers(string stored, string fromTally)
     {
         // Both texts pass through NormalizeText first, so differences it evens out do not count as
@@ -487,5 +498,277 @@ public partial class ImportTallyVouchersCommandHandler
         }
 
         return applied;
+    }
+
+    /// <summary>
+    /// The import itself: parses the file, creates the vouchers Tally has and ConnectERP lacks
+    /// (matched by idempotency key), rewrites the ones edited in Tally since, and then runs the
+    /// clean-ups, issue notes and audit of the handler's other parts.
+    /// </summary>
+    private async Task<TallyVouchersImportResultDto> HandleCoreAsync(ImportTallyVouchersCommand request, CancellationToken ct)
+    {
+        var companyId = request.CompanyId;
+        var importerId = SystemUsers.TallyImportUserId;
+        var warnings = new List<string>();
+        var skippedDetails = new List<TallySkippedVoucherDetailDto>();
+        TallyVoucherParseResult parse;
+        await using (var file = File.OpenRead(request.FilePath))
+        {
+            parse = TallyXmlParser.ParseVouchersTolerant(file);
+        }
+        foreach (var problem in parse.Problems)
+        {
+            warnings.Add(problem.Description);
+            skippedDetails.Add(new TallySkippedVoucherDetailDto(null, null, null, "ParseError", problem.Description));
+        }
+
+        var parsed = parse.Vouchers;
+        var ledgerOnly = request.LedgerOnly ?? await TallyLedgerBase.IsEnabledForCompanyAsync(_db, companyId, ct);
+
+        var typesByName = new Dictionary<string, VoucherType>(StringComparer.OrdinalIgnoreCase);
+        foreach (var t in await _db.VoucherTypes.Where(t => t.CompanyId == companyId).ToListAsync(ct))
+            typesByName.TryAdd(t.Name, t);
+        static Dictionary<string, Guid> ByName<T>(IEnumerable<T> rows, Func<T, string> name, Func<T, Guid> id)
+        {
+            var map = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+            foreach (var r in rows) map.TryAdd(name(r).Trim(), id(r));
+            return map;
+        }
+        var ledgersByName = ByName(await _db.Ledgers.AsNoTracking().Where(l => l.CompanyId == companyId)
+            .Select(l => new { l.Name, l.Id }).ToListAsync(ct), x => x.Name, x => x.Id);
+        var itemsByName = ByName(await _db.StockItems.AsNoTracking().Where(i => i.CompanyId == companyId)
+            .Select(i => new { i.Name, i.Id }).ToListAsync(ct), x => x.Name, x => x.Id);
+        var unitsBySymbol = ByName(await _db.Units.AsNoTracking().Where(u => u.CompanyId == companyId)
+            .Select(u => new { u.Symbol, u.Id }).ToListAsync(ct), x => x.Symbol, x => x.Id);
+        var stockGroupsByName = ByName(await _db.StockItemGroups.AsNoTracking().Where(g => g.CompanyId == companyId)
+            .Select(g => new { g.Name, g.Id }).ToListAsync(ct), x => x.Name, x => x.Id);
+        int ledgersBefore = ledgersByName.Count, itemsBefore = itemsByName.Count;
+        Dictionary<Guid, string> ledgerNamesById = new();
+
+        // Vouchers imported before, found by the same key (deleted ones too, so they are not re-created).
+        var keys = parsed.Select(v => BuildIdempotencyKey(companyId, v)).Distinct().ToList();
+        var existing = new Dictionary<Guid, Voucher>();
+        foreach (var chunk in keys.Chunk(500))
+        {
+            foreach (var ev in await _db.Vouchers.IgnoreQueryFilters().AsNoTracking()
+                         .Include(v => v.Lines).Include(v => v.ItemLines)
+                         .Where(v => v.CompanyId == companyId && chunk.Contains(v.IdempotencyKey)).ToListAsync(ct))
+                existing.TryAdd(ev.IdempotencyKey, ev);
+        }
+
+        var pending = new List<PendingVoucher>();
+        var alterations = new List<TallyAlteration>();
+        var claimed = new HashSet<Guid>();
+        var seenKeys = new HashSet<Guid>();
+        var typesUsed = new HashSet<Guid>();
+        int typesCreated = 0, already = 0, rejected = 0, notImported = 0, excludedLedgerOnly = 0, ignoredEmpty = 0, mfgJournals = 0;
+        void Skip(ParsedTallyVoucher v, string kind, string reason)
+        {
+            notImported++;
+            skippedDetails.Add(new TallySkippedVoucherDetailDto(v.VoucherNumber, v.VoucherTypeName, v.VoucherDate, kind, reason));
+        }
+
+        foreach (var v in parsed)
+        {
+            if (v.IsCancelled || v.IsOptional)
+            {
+                Skip(v, v.IsCancelled ? "Cancelled" : "Optional", v.IsCancelled ? "Cancelled in Tally" : "Optional (memo) voucher in Tally");
+                continue;
+            }
+            var key = BuildIdempotencyKey(companyId, v);
+            if (!seenKeys.Add(key))
+            {
+                Skip(v, "Duplicate", "The same voucher appears twice in the file");
+                continue;
+            }
+
+            var (type, wasCreated) = await ResolveOrCreateVoucherTypeAsync(companyId, v.VoucherTypeName.Trim(), typesByName, ct);
+            if (wasCreated) typesCreated++;
+            typesUsed.Add(type.Id);
+            if (ledgerOnly && TallyLedgerBase.IsInventoryOnly(type.Category))
+            {
+                excludedLedgerOnly++;
+                continue;
+            }
+
+            var snapped = SnapToPaise(v.LedgerEntries);
+            var lines = new List<VoucherLineInput>();
+            for (var i = 0; i < v.LedgerEntries.Count; i++)
+            {
+                var entry = v.LedgerEntries[i];
+                if (snapped[i] <= 0m || string.IsNullOrWhiteSpace(entry.LedgerName)) continue;
+                var ledgerId = await GetOrCreateLedgerAsync(companyId, entry.LedgerName.Trim(), "Suspense A/c", ledgersByName, ct);
+                lines.Add(new VoucherLineInput(ledgerId, entry.IsDebit ? BalanceType.Debit : BalanceType.Credit, snapped[i], null));
+            }
+            var items = new List<VoucherItemLineInput>();
+            if (!ledgerOnly)
+            {
+                foreach (var inv in v.InventoryEntries.Where(e => !string.IsNullOrWhiteSpace(e.StockItemName) && e.Quantity != 0m))
+                {
+                    var itemId = await GetOrCreateStockItemAsync(companyId, inv.StockItemName.Trim(), itemsByName, unitsBySymbol, stockGroupsByName, ct);
+                    items.Add(new VoucherItemLineInput(itemId, Math.Abs(inv.Quantity), inv.Rate, Math.Abs(inv.Amount), null!, inv.IsInward));
+                }
+            }
+            if (lines.Count == 0 && items.Count == 0)
+            {
+                ignoredEmpty++;
+                continue;
+            }
+
+            if (ledgerNamesById.Count != ledgersByName.Count)
+                ledgerNamesById = ledgersByName.GroupBy(kv => kv.Value).ToDictionary(g => g.Key, g => g.First().Key);
+            if (lines.Count > 0 && !TryBalance(lines, ledgerNamesById, out lines, out var imbalance))
+            {
+                rejected++;
+                Skip(v, "Rejected", $"Dr and Cr differ by {imbalance:0.00}: {DescribeEntries(v)}");
+                continue;
+            }
+
+            var number = string.IsNullOrWhiteSpace(v.VoucherNumber)
+                ? "T-" + key.ToString("N")[..8].ToUpperInvariant()
+                : FitText(v.VoucherNumber.Trim(), MaxVoucherNumberLength, out _);
+            var narration = FitText(v.Narration ?? string.Empty, MaxNarrationLength, out var narrationCut);
+            if (narrationCut) warnings.Add($"Voucher {DescribeVoucher(v)}: narration shortened to {MaxNarrationLength} characters.");
+            Guid? partyId = v.PartyLedgerName is { } pn && ledgersByName.TryGetValue(pn.Trim(), out var pid) ? pid : null;
+            var tallyDebit = Math.Round(v.LedgerEntries.Where(e => e.IsDebit).Sum(e => e.Amount), 2, MidpointRounding.AwayFromZero);
+            var newDebit = Math.Round(lines.Where(l => l.Side == BalanceType.Debit).Sum(l => l.Amount), 2, MidpointRounding.AwayFromZero);
+
+            if (existing.TryGetValue(key, out var ev))
+            {
+                if (ev.IsDeleted || ev.Status == VoucherStatus.Cancelled)
+                {
+                    Skip(v, "DeletedInErp", "Deleted or cancelled in ConnectERP - not imported again");
+                    continue;
+                }
+                claimed.Add(ev.Id);
+                var changed = ev.VoucherTypeId != type.Id || ev.VoucherDate != v.VoucherDate
+                    || LedgerLinesDiffer(ev.Lines, lines) || ItemLinesDiffer(ev.ItemLines, items)
+                    || TextDiffers(ev.Narration ?? string.Empty, narration)
+                    || (partyId.HasValue && ev.PartyLedgerId != partyId);
+                if (changed)
+                {
+                    alterations.Add(new TallyAlteration(ev.Id, v, v.VoucherDate, narration, v.ReferenceNumber, partyId,
+                        lines, items, true, DebitTotal(ev), newDebit, tallyDebit,
+                        ev.VoucherTypeId != type.Id ? type.Id : null, ev.VoucherTypeId != type.Id ? number : null,
+                        NewTypeName: type.Name, OldNumber: ev.VoucherNumber));
+                }
+                else
+                {
+                    already++;
+                    notImported++;
+                }
+                continue;
+            }
+
+            try
+            {
+                var voucher = new Voucher(companyId, type.Id, number, v.VoucherDate, key, narration, v.ReferenceNumber);
+                voucher.CreatedByUserId = importerId;
+                if (partyId.HasValue) voucher.SetPartyLedger(partyId);
+                AddVoucherLines(voucher, lines, v, ledgersByName);
+                foreach (var item in items)
+                    voucher.AddItemLine(item.StockItemId, item.Quantity, item.Rate, item.Amount, item.Narration, item.IsInward);
+                if (!string.IsNullOrWhiteSpace(v.Irn))
+                    voucher.SetEInvoiceDetails(v.Irn, v.IrnAckNo, v.IrnAckDate, v.IrnQrCode);
+                voucher.Post(type.IsApprovalRequired, type.Category);
+                pending.Add(new PendingVoucher(voucher, v, key, type.Id, number, tallyDebit, DebitTotal(voucher)));
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                rejected++;
+                Skip(v, "Rejected", ex.GetBaseException().Message);
+            }
+        }
+
+        // New vouchers are saved in chunks; a chunk that fails is retried one voucher at a time.
+        var saved = new List<PendingVoucher>();
+        foreach (var chunk in pending.Chunk(VoucherSaveChunkSize))
+        {
+            _db.Vouchers.AddRange(chunk.Select(p => p.Voucher));
+            try
+            {
+                await _db.SaveChangesAsync(ct);
+                saved.AddRange(chunk);
+                continue;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogWarning(ex, "Saving a chunk of {Count} Tally vouchers failed - retrying one by one", chunk.Length);
+                DiscardUnsavedChanges();
+            }
+            foreach (var p in chunk)
+            {
+                _db.Vouchers.Add(p.Voucher);
+                try
+                {
+                    await _db.SaveChangesAsync(ct);
+                    saved.Add(p);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    DiscardUnsavedChanges();
+                    rejected++;
+                    Skip(p.Source, "Rejected", ex.GetBaseException().Message);
+                }
+            }
+        }
+        claimed.UnionWith(saved.Select(p => p.Voucher.Id));
+        mfgJournals = saved.Count(p => p.Source.IsManufacturingJournal);
+        await SyncVoucherNumberingCountersAsync(companyId, typesByName, ct);
+        _db.ChangeTracker.Clear();
+
+        var failures = new List<(TallyAlteration, string)>();
+        var applied = await ApplyTallyAlterationsAsync(companyId, alterations, ledgersByName, warnings, failures, ct);
+        var notes = failures.Select(f => new TallyIssueNote("ModifiedInTally", f.Item1.VoucherId,
+            $"Voucher {DescribeVoucher(f.Item1.Source)} was edited in Tally but could not be updated here: {f.Item2}",
+            TallyAmount: f.Item1.TallyDebit, ErpAmount: f.Item1.OldDebit)).ToList();
+        notImported += failures.Count;
+
+        int ledgerBaseConverted = 0, ledgerBaseCancelled = 0;
+        if (parsed.Count > 0)
+        {
+            var from = parsed.Min(v => v.VoucherDate);
+            var to = parsed.Max(v => v.VoucherDate);
+            if (ledgerOnly)
+                (ledgerBaseConverted, ledgerBaseCancelled) = await HealToLedgerBaseAsync(companyId, from, to, warnings, ct);
+            var known = await _db.Vouchers.AsNoTracking()
+                .Where(v => v.CompanyId == companyId && v.VoucherDate >= from && v.VoucherDate <= to).ToListAsync(ct);
+            var typeNames = await _db.VoucherTypes.AsNoTracking().Where(t => t.CompanyId == companyId)
+                .ToDictionaryAsync(t => t.Id, t => t.Name, ct);
+            await ReplaceSupersededVouchersAsync(companyId, from, to, known, claimed, id => TypeName(typeNames, id),
+                notes, new List<Guid>(), warnings, ct);
+        }
+        await SaveIssueNotesAsync(companyId, notes, applied.Select(a => a.VoucherId).ToHashSet(), claimed, ct);
+
+        var reliable = parse.XmlComplete && parse.Problems.Count == 0;
+        var audit = await BuildAuditAsync(request, parsed, claimed, reliable, ct);
+        var differences = saved.Where(p => Math.Abs(p.Amount - p.DebitInErp) >= 0.005m)
+            .Select(p => new TallyValueDifferenceDto(p.Source.VoucherTypeName, p.Number, p.Source.VoucherDate, p.Amount, p.DebitInErp, p.Source.TallyGuid))
+            .ToList();
+        var skippedCount = notImported + parse.Problems.Count;
+
+        return new TallyVouchersImportResultDto(
+            saved.Count, skippedCount, typesCreated, typesUsed.Count - typesCreated,
+            ledgersByName.Count - ledgersBefore, itemsByName.Count - itemsBefore, CapWarnings(warnings),
+            ManufacturingJournalsCreated: mfgJournals,
+            VouchersModifiedInTallyNotSynced: failures.Count,
+            SkippedDetails: skippedDetails,
+            VouchersFound: parse.VoucherElementsSeen,
+            VouchersAlreadyImported: already,
+            VouchersRejected: rejected,
+            BatchComplete: reliable,
+            IncompleteReason: reliable ? null : $"{parse.Problems.Count} voucher element(s) could not be read{(parse.XmlComplete ? "" : " and the XML was cut off")}",
+            DebitTotalFound: parsed.Where(v => !v.IsCancelled).Sum(v => Math.Round(v.LedgerEntries.Where(e => e.IsDebit).Sum(e => e.Amount), 2, MidpointRounding.AwayFromZero)),
+            DebitTotalInErp: saved.Sum(p => p.DebitInErp) + applied.Sum(a => a.NewDebit),
+            VouchersIgnoredEmpty: parse.EmptyPlaceholders + ignoredEmpty,
+            ImportEngineLevel: ImportEngineLevel,
+            ValueDifferences: differences,
+            ValueDifferenceCount: differences.Count,
+            ErpAudit: audit,
+            LedgerOnlyApplied: ledgerOnly,
+            VouchersExcludedLedgerOnly: excludedLedgerOnly,
+            LedgerOnlyVouchersConverted: ledgerBaseConverted,
+            LedgerOnlyVouchersCancelled: ledgerBaseCancelled,
+            VouchersAlteredFromTally: applied.Count);
     }
 }

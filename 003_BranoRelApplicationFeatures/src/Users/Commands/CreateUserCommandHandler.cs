@@ -190,11 +190,11 @@ public class CreateUserCommandHandler(
             fullName,
             loginEmailFromNumber,
             passwordHasher.Hash(request.Password.Trim()),
-            PartyLedgerId: null,
-            PhoneNumber: normalizedPhone,
-            HasDefaultPassword: false,
-            SecurityQuestion: request.SecurityQuestion?.Trim(),
-            SecurityAnswerHash: string.IsNullOrWhiteSpace(request.SecurityAnswer)
+            partyLedgerId: null,
+            phoneNumber: normalizedPhone,
+            mustResetPassword: false,
+            securityQuestion: request.SecurityQuestion?.Trim(),
+            securityAnswer: string.IsNullOrWhiteSpace(request.SecurityAnswer)
                 ? null
                 : passwordHasher.Hash(request.SecurityAnswer.Trim().ToLowerInvariant()));
         // Counted as verified at once, since an admin creates it and a generated address cannot

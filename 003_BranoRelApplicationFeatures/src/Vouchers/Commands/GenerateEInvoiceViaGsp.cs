@@ -89,7 +89,7 @@ public class GenerateEInvoiceViaGspCommandHandler : IRequestHandler<GenerateEInv
             if (existingRecord is null)
             {
                 // First attempt — build the ledger row, then mark acknowledged immediately.
-                var record = new EInvoiceRecord(request.CompanyId, request.VoucherId, requestJson, isCancellation: false);
+                var record = new EInvoiceRecord(request.CompanyId, request.VoucherId, requestJson, alreadyAcknowledged: false);
                 record.MarkAcknowledgedViaGsp(result.SignedInvoice, result.SignedQrCode);
                 _db.EInvoiceRecords.Add(record);
             }
@@ -118,7 +118,7 @@ public class GenerateEInvoiceViaGspCommandHandler : IRequestHandler<GenerateEInv
 
             if (existingRecord is null)
             {
-                var record = new EInvoiceRecord(request.CompanyId, request.VoucherId, requestJson, isCancellation: false);
+                var record = new EInvoiceRecord(request.CompanyId, request.VoucherId, requestJson, alreadyAcknowledged: false);
                 record.RecordGspFailure(errorMessage);
                 _db.EInvoiceRecords.Add(record);
             }

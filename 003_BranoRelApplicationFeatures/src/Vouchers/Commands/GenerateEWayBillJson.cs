@@ -123,42 +123,42 @@ public class GenerateEWayBillJsonCommandHandler : IRequestHandler<GenerateEWayBi
         var toAddr = isPurchase ? company.Address : toAddr1;
 
         var result = new EWayBillDto(
-            FromTo: isPurchase ? "I" : "O",
-            SupplyType: "Supply",
-            DocumentType: "INV",
+            SupplyType: isPurchase ? "I" : "O",
+            SubSupplyType: "Supply",
+            DocType: "INV",
 
-            DocumentNumber: docNo,
-            DocumentDate: voucher.VoucherDate.ToString("dd/MM/yyyy"),
+            DocNo: docNo,
+            DocDate: voucher.VoucherDate.ToString("dd/MM/yyyy"),
 
             FromGstin: isPurchase ? counterparty?.Gstin : company.Gstin,
             FromTrdName: fromName,
             FromAddr1: fromAddr1,
             FromPincode: fromPincode,
-            FromPincodeStateCode: GstStateCodes.TryGetCode(isPurchase ? counterparty?.State : voucher.DispatchFromState ?? company.State),
+            FromStateCode: GstStateCodes.TryGetCode(isPurchase ? counterparty?.State : voucher.DispatchFromState ?? company.State),
 
             ToGstin: toGstinCell,
             ToTrdName: toName,
             ToAddr1: toAddr,
             ToPincode: toPincode,
-            ToPincodeStateCode: isPurchase ? GstStateCodes.TryGetCode(company.State) : GstStateCodes.TryGetCode(toStateName),
+            ToStateCode: isPurchase ? GstStateCodes.TryGetCode(company.State) : GstStateCodes.TryGetCode(toStateName),
 
-            Items: items,
-            TotalInvValue: totalInvValue,
-            TotalCgst: totalCgst,
-            TotalSgst: totalSgst,
-            TotalIgst: totalIgst,
-            NonAdvanceValue: nonAdvanceValue,
+            ItemList: items,
+            TotalValue: totalInvValue,
+            CgstValue: totalCgst,
+            SgstValue: totalSgst,
+            IgstValue: totalIgst,
+            TotInvValue: nonAdvanceValue,
 
             TransporterId: request.Transport.TransporterId,
             TransporterName: request.Transport.TransporterName,
             TransMode: request.Transport.TransMode,
-            DistanceKm: request.Transport.DistanceKm,
+            TransDistance: request.Transport.DistanceKm,
             VehicleNumber: request.Transport.VehicleNumber,
             VehicleType: request.Transport.VehicleType,
             TransDocNo: request.Transport.TransDocNo,
             TransDocDate: request.Transport.TransDocDate?.ToString("dd/MM/yyyy"),
 
-            GenerateValidWithoutElraTro: nonAdvanceValue >= 50000m);
+            IsMandatory: nonAdvanceValue >= 50000m);
 
         // The serialized result is stored as a record each time this runs, so repeated calls for
         // one voucher add further records.

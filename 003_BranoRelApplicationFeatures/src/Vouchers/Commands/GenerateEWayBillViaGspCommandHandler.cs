@@ -127,7 +127,7 @@ public class GenerateEWayBillViaGspCommandHandler : IRequestHandler<GenerateEWay
         {
             // This is evaluated per item, so the first item without a numeric HSN code throws a
             // ConflictException and no request is built.
-            var uqc = GstUqcCodes.GetUqc(i.QtyUnit, ref unmappedUnit);
+            var uqc = GstUqcCodes.GetUqc(i.QtyUnit, out unmappedUnit);
             items.Add(new JsonObject
             {
                 ["productName"] = i.ProductName,

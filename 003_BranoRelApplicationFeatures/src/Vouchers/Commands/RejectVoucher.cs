@@ -77,7 +77,7 @@ public class RejectVoucherCommandHandler : IRequestHandler<RejectVoucherCommand>
             try
             {
                 var (title, body) = OrderNotifications.OrderRejectedForDealer(voucher.VoucherNumber, request.Reason);
-                await _db.AddDealerAlertAsync(request.CompanyId, dealerLedgerId, voucher.Id, title, body, cancellationToken);
+                await OrderNotifications.AddDealerAlertAsync(_db, request.CompanyId, dealerLedgerId, voucher.Id, title, body, cancellationToken);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

@@ -85,7 +85,7 @@ public static class SalesOrderCancellation
             net,
             RewardPointTransactionType.CreditNoteReversal,
             sourceVoucherId: order.Id,
-            notes: $"Points returned: order {order.VoucherNumber} was cancelled"));
+            narration: $"Points returned: order {order.VoucherNumber} was cancelled"));
         return net;
     }
 

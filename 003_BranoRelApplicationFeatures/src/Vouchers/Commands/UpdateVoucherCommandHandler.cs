@@ -25,7 +25,7 @@ public class UpdateVoucherCommandHandler(
     {
         // Rejects a voucher date backdated past the user's permitted limit.
         // Doesn't depend on anything loaded below.
-        await Common.VoucherBackdatingPolicy.EnsureVoucherDateAllowedAsync(_db, _currentUser.UserId, request.VoucherDate, cancellationToken);
+        await VoucherBackdatingPolicy.EnsureVoucherDateAllowedAsync(_db, _currentUser.UserId, request.VoucherDate, cancellationToken);
 
         // The whole load/validate/mutate phase AND the SaveChanges run inside an
         // EF Core execution strategy with an explicit transaction, so a retry

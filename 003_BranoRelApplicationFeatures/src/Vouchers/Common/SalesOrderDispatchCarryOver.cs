@@ -92,7 +92,7 @@ public static class SalesOrderDispatchCarryOver
             order.DispatchedDate,
             order.DeliveredDate,
             order.DeliveryNotes,
-            vehicleNumber: order.DeliveryVehicleNumber,
+            deliveryVehicleNumber: order.DeliveryVehicleNumber,
             driverName: order.DriverName,
             driverPhoneNumber: order.DriverPhoneNumber,
             gpsTrackingId: order.GpsTrackingId);

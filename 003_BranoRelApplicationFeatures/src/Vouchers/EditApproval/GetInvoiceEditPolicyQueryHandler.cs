@@ -45,7 +45,7 @@ public sealed class GetInvoiceEditPolicyQueryHandler
             // Same phone normalisation as authentication.
             managers.Count(m =>
                 Features.Auth.PhoneNumbers.Last10(m.PhoneNumber).Length == 10),
-            channel.WhatsApp,
-            channel.Label);
+            channel.IsConfigured,
+            channel.Message);
     }
 }

@@ -64,15 +64,15 @@ public class GetPendingSalesOrdersQueryHandler
         // of line amounts, e.g. lines of 100 and 250.50 give 350.50; an order with no lines gives
         // a count of 0 and a total of 0.
         return soHasLines.Select(v => new PendingSalesOrderDto(
-            Id: v.Id,
+            VoucherId: v.Id,
             VoucherNumber: v.VoucherNumber,
             VoucherDate: v.VoucherDate,
             PartyLedgerId: v.PartyLedgerId,
-            PartyLedgerName: v.PartyLedgerId.HasValue
+            PartyName: v.PartyLedgerId.HasValue
                 ? partyNames.GetValueOrDefault(v.PartyLedgerId.Value, v.BuyerName ?? "(unknown party)")
                 : v.BuyerName ?? "(no party)",
-            ItemLineCount: v.ItemLines.Count,
-            GrandTotal: v.ItemLines.Sum(l => l.Amount),
+            ItemCount: v.ItemLines.Count,
+            TotalAmount: v.ItemLines.Sum(l => l.Amount),
             Narration: v.Narration,
             DeliveryStatus: v.DeliveryStatus,
             DeliveryVehicleNumber: v.DeliveryVehicleNumber,

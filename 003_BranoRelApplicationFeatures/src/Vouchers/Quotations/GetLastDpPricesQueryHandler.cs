@@ -30,7 +30,7 @@ public class GetLastDpPricesQueryHandler : IRequestHandler<GetLastDpPricesQuery,
         var rows = _db.VoucherItemLines.AsNoTracking()
             .Join(_db.Vouchers.AsNoTracking(), il => il.VoucherId, v => v.Id, (il, v) => new { il, v })
             .Where(x => ids.Contains(x.il.StockItemId) && x.v.CompanyId == request.CompanyId
-                        && (int)x.v.VoucherType.Category == (int)BranoRel.Domain.Entities.Inventory.SalesPurchaseVoucherType.Purchase
+                        && (int)x.v.VoucherType.Category == (int)BranoRel.Domain.Enums.VoucherCategory.Purchase
                         && (int)x.v.Status != (int)BranoRel.Shared.Enums.InvoiceStatus.Cancelled
                         && (int)x.v.Status != (int)BranoRel.Shared.Enums.InvoiceStatus.Draft
                         && (int)x.v.Status != (int)BranoRel.Shared.Enums.InvoiceStatus.Invalidated

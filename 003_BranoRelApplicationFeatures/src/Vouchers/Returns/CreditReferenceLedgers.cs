@@ -68,8 +68,8 @@ public static class CreditReferenceLedgers
         // a debit one.
         var fresh = new Ledger(companyId, name, parent.Id, 0m,
             nature == GroupNature.Liabilities ? BalanceType.Credit : BalanceType.Debit);
-        fresh.ConfigureBehaviour(billWise: billWise, costCentreApplicable: false,
-            interestApplicable: false, creditLimit: null, creditPeriodDays: null);
+        fresh.ConfigureBehaviour(isBillWiseTrackingEnabled: billWise, isCostCentresApplicable: false,
+            isInterestApplicable: false, creditLimit: null, creditPeriodDays: null);
 
         // Only tracked, not saved, so a second call before saving would not find it and would add
         // a duplicate.

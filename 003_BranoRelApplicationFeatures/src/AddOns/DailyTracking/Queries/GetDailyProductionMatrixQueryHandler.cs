@@ -54,7 +54,7 @@ namespace BranoRel.Application.Features.AddOns.DailyTracking.Queries;
                         {
                             return false;
                         }
-                        return pref.ItemType == AddOnItemType.Finished;
+                        return pref.ItemType == AddOnItemType.FinishedGood;
                     }
                     string name = s.Name.ToLowerInvariant();
                     bool isRaw = name.Contains("raw") || name.Contains("label") || name.Contains("lable")
@@ -120,7 +120,7 @@ namespace BranoRel.Application.Features.AddOns.DailyTracking.Queries;
                          && v.Status == Domain.Enums.VoucherStatus.Posted
                          && v.VoucherDate >= startDate
                          && v.VoucherDate <= endDate
-                         && (v.VoucherType.Category == VoucherCategory.StockJournal || v.VoucherType.Category == VoucherCategory.MaterialReceipt))
+                         && (v.VoucherType.Category == Domain.Enums.VoucherCategory.StockJournal || v.VoucherType.Category == Domain.Enums.VoucherCategory.MaterialIn))
                 .SelectMany(v => v.ItemLines
                     .Where(il => il.IsInward && columnItemIds.Contains(il.StockItemId))
                     .Select(il => new

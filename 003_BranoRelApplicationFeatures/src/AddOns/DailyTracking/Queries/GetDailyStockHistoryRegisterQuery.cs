@@ -106,7 +106,7 @@ public class GetDailyStockHistoryRegisterQueryHandler : IRequestHandler<GetDaily
                 }
                 itemValues[col.Date] = closing;
 
-                if (itemType == AddOnItemType.RawItem)
+                if (itemType == AddOnItemType.RawMaterial)
                 {
                     rawTotals[col.Date] += closing;
                 }
@@ -126,7 +126,7 @@ public class GetDailyStockHistoryRegisterQueryHandler : IRequestHandler<GetDaily
                 itemValues,
                 openingStock);
 
-            if (itemType == AddOnItemType.RawItem)
+            if (itemType == AddOnItemType.RawMaterial)
             {
                 rawItemRows.Add(row);
             }
@@ -157,8 +157,8 @@ public class GetDailyStockHistoryRegisterQueryHandler : IRequestHandler<GetDaily
             lower.Contains("preform") || lower.Contains("shrink") || lower.Contains("cap") ||
             lower.Contains("glue") || lower.Contains("roll"))
         {
-            return AddOnItemType.RawItem;
+            return AddOnItemType.RawMaterial;
         }
-        return AddOnItemType.PreformItem;
+        return AddOnItemType.Other;
     }
 }

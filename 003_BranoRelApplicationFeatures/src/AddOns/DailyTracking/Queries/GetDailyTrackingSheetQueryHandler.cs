@@ -1,3 +1,4 @@
+using BranoRel.Application.Common;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.AddOns.DailyTracking.Dtos;
 using BranoRel.Domain.Entities.AddOns;
@@ -62,7 +63,7 @@ public class GetDailyTrackingSheetQueryHandler : IRequestHandler<GetDailyTrackin
         var allVouchers = await _db.Vouchers.AsNoTracking()
             .Include(v => v.VoucherType)
             .Include(v => v.ItemLines)
-            .Where(v => v.CompanyId == request.CompanyId && v.Status == Domain.Enums.DocumentStatus.Posted && (v.VoucherType.Category == Domain.Enums.VoucherCategory.Purchase || v.VoucherType.Category == Domain.Enums.VoucherCategory.Sales))
+            .Where(v => v.CompanyId == request.CompanyId && v.Status == Domain.Enums.VoucherStatus.Posted && (v.VoucherType.Category == Domain.Enums.VoucherCategory.Purchase || v.VoucherType.Category == Domain.Enums.VoucherCategory.Sales))
             .SelectMany(v => v.ItemLines.Where(il => il.IsInward && il.Rate > 0).Select(il => new { il.StockItemId, v.VoucherDate, il.Rate }))
             .GroupBy(x => x.StockItemId)
             .Select(g => g.OrderByDescending(x => x.VoucherDate).First())
@@ -175,7 +176,7 @@ public class GetDailyTrackingSheetQueryHandler : IRequestHandler<GetDailyTrackin
             // consumables only when its preference sets that type.
             if (itemType == AddOnItemType.RawMaterial)
                 raws.Add(row);
-            else if (itemType == AddOnItemType.AquaFood)
+            else if (itemType == AddOnItemType.FinishedGood)
                 aquaFoods.Add(row);
             else
                 consumables.Add(row);
@@ -227,7 +228,7 @@ public class GetDailyTrackingSheetQueryHandler : IRequestHandler<GetDailyTrackin
             // material.
             if (groupLower.Contains("empty") || nameLower.Contains("empty") || nameLower.Contains("handle"))
                 return AddOnItemType.RawMaterial;
-            return AddOnItemType.AquaFood;
+            return AddOnItemType.FinishedGood;
         }
 
         // Check group name
@@ -245,7 +246,7 @@ public class GetDailyTrackingSheetQueryHandler : IRequestHandler<GetDailyTrackin
             // Empty bottles/cans are raw materials; filled bottles/finished goods are AquaFood
             if (nameLower.Contains("empty") || nameLower.Contains("handle"))
                 return AddOnItemType.RawMaterial;
-            return AddOnItemType.AquaFood;
+            return AddOnItemType.FinishedGood;
         }
 
         // Check item name
@@ -258,7 +259,7 @@ public class GetDailyTrackingSheetQueryHandler : IRequestHandler<GetDailyTrackin
             || nameLower.Contains("1000ml") || nameLower.Contains("500ml") || nameLower.Contains("300ml")
             || nameLower.Contains("200ml") || nameLower.Contains("2000ml") || nameLower.Contains("2 ltr")
             || nameLower.Contains("5 ltr") || nameLower.Contains("20 ltr"))
-            return AddOnItemType.AquaFood;
+            return AddOnItemType.FinishedGood;
 
         // Items matching no keyword fall back to raw material.
         return AddOnItemType.RawMaterial; // Default to raw material

@@ -214,8 +214,7 @@ public partial class GetTargetPerformanceDashboardQueryHandler
     // ---- helpers ----
 
     private static bool IsProductionMovement(VoucherCategory category, bool isInward) =>
-        (category == VoucherCategory.ProductionSale && isInward)
-        || (category == VoucherCategory.ProductionPurchase && isInward);
+        category == VoucherCategory.ManufacturingJournal && isInward;
 
     /// <summary>
     /// Categories not listed move stock by 0.
@@ -223,16 +222,15 @@ public partial class GetTargetPerformanceDashboardQueryHandler
     private static int StockMovementSign(VoucherCategory category, bool isInward) => category switch
     {
         VoucherCategory.Purchase              => +1,
-        VoucherCategory.PurchaseReturn        => +1,
-        VoucherCategory.StockAlignmentInward  => +1,
-        VoucherCategory.SalesReturn           => +1,
+        VoucherCategory.DebitNote             => +1,
+        VoucherCategory.CreditNote            => +1,
         VoucherCategory.Sales                 => -1,
-        VoucherCategory.Dispatch              => -1,
-        VoucherCategory.StockAlignmentOutward => -1,
-        VoucherCategory.Okta                  => -1,
+        VoucherCategory.DeliveryNote          => -1,
+        VoucherCategory.PosInvoice            => -1,
         VoucherCategory.SalesOrder            => -1,
-        VoucherCategory.ProductionSale        => isInward ? +1 : -1,
-        VoucherCategory.ProductionPurchase    => isInward ? +1 : -1,
+        VoucherCategory.StockJournal          => isInward ? +1 : -1,
+        VoucherCategory.PhysicalStock         => isInward ? +1 : -1,
+        VoucherCategory.ManufacturingJournal  => isInward ? +1 : -1,
         _                                     => 0,
     };
 
@@ -241,8 +239,8 @@ public partial class GetTargetPerformanceDashboardQueryHandler
     private static decimal NetSalesQty(VoucherCategory category, decimal quantity) => category switch
     {
         VoucherCategory.Sales                 => quantity,
-        VoucherCategory.Okta                  => quantity,
-        VoucherCategory.SalesReturn           => -quantity,
+        VoucherCategory.PosInvoice            => quantity,
+        VoucherCategory.CreditNote            => -quantity,
         _                                     => 0m, // ignored moves
     };
 
@@ -250,8 +248,8 @@ public partial class GetTargetPerformanceDashboardQueryHandler
     private static decimal NetSalesValue(VoucherCategory category, decimal amount) => category switch
     {
         VoucherCategory.Sales                 => amount,
-        VoucherCategory.Okta                  => amount,
-        VoucherCategory.SalesReturn           => -amount,
+        VoucherCategory.PosInvoice            => amount,
+        VoucherCategory.CreditNote            => -amount,
         _                                     => 0m,
     };
 

@@ -52,21 +52,23 @@ public class GetMarketPriceListsQueryHandler : IRequestHandler<GetMarketPriceLis
                 x.PriceListId,
                 x.StockItemId,
                 ItemName = x.StockItem != null ? x.StockItem.Name : "Unknown",
-                ItemCode = x.StockItem != null ? x.StockItem.Code : "Unknown",
-                x.FromQuantity,
-                x.ToQuantity,
+                ItemCode = x.StockItem != null ? x.StockItem.PartNumber ?? x.StockItemId.ToString().Substring(0, 8).ToUpperInvariant() : "Unknown",
+                // A rate applies from quantity 1 with no upper bound and no discount, as in the
+                // price-list export.
+                FromQuantity = 1m,
+                ToQuantity = (decimal?)null,
                 x.Rate,
-                x.DiscountPercent
+                DiscountPercent = (decimal?)null
             })
             .ToListAsync(cancellationToken);
 
         // 3. Fetch customer assignments joined with customer name
         var assignments = await _dbContext.CustomerPriceListAssignments
-            .Where(x => listIds.Contains(x.PriceListId))
+            .Where(x => listIds.Contains(x.PriceListId ?? Guid.Empty))
             .Select(x => new
             {
                 x.PriceListId,
-                CustomerName = x.Customer != null ? x.Customer.Name : "Unknown"
+                CustomerName = x.Ledger != null ? x.Ledger.Name : "Unknown"
             })
             .ToListAsync(cancellationToken);
 
@@ -100,8 +102,10 @@ public class GetMarketPriceListsQueryHandler : IRequestHandler<GetMarketPriceLis
             return new MarketPriceListDto(
                 list.Id,
                 list.Name,
-                list.ApplicableFrom,
-                list.ApplicableTo,
+                // A missing start date is sent as one year before today (UTC), as in the
+                // price-list export.
+                list.StartDate.HasValue ? DateOnly.FromDateTime(list.StartDate.Value) : DateOnly.FromDateTime(DateTime.UtcNow.AddYears(-1)),
+                list.EndDate.HasValue ? DateOnly.FromDateTime(list.EndDate.Value) : null,
                 list.IsActive,
                 itemsForList,
                 assignedCusts);

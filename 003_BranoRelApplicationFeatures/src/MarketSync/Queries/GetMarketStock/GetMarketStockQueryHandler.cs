@@ -15,9 +15,9 @@ namespace BranoRel.Application.Features.MarketSync.Queries.GetMarketStock;
 /// </summary>
 public class GetMarketStockQueryHandler : IRequestHandler<GetMarketStockQuery, Result<List<MarketStockItemDto>>>
 {
-    private readonly IErpDbContext _dbContext;
+    private readonly IApplicationDbContext _dbContext;
 
-    public GetMarketStockQueryHandler(IErpDbContext dbContext)
+    public GetMarketStockQueryHandler(IApplicationDbContext dbContext)
     {
         _dbContext = dbContext;
     }
@@ -31,24 +31,33 @@ public class GetMarketStockQueryHandler : IRequestHandler<GetMarketStockQuery, R
         // The projection picks only the fields of the transfer record, so columns outside it are
         // never read. Group and unit names come from the same query and are null when the link is
         // missing.
-        var items = await _dbContext.StockItems
-            .Select(x => new MarketStockItemDto(
-                x.Id,
-                x.Code,
-                x.Name,
-                x.GroupId,
-                x.Group != null ? x.Group.Name : null,
-                x.UnitId,
-                x.Unit != null ? x.Unit.UnitCode : null,
-                x.HsnCode,
-                x.GstRate,
-                x.StandardCost,
-                x.StandardSellingPrice,
-                x.OpeningStockQuantity,
-                x.CurrentStockQuantity,
-                x.ReorderLevel,
-                x.IsActive))
+        var rows = await _dbContext.StockItems
+            .Select(x => new
+            {
+                x.CompanyId,
+                Item = new MarketStockItemDto(
+                    x.Id,
+                    string.IsNullOrWhiteSpace(x.PartNumber) ? x.Id.ToString().Substring(0, 8).ToUpperInvariant() : x.PartNumber,
+                    x.Name,
+                    x.ItemGroupId,
+                    x.ItemGroup != null ? x.ItemGroup.Name : null,
+                    x.UnitId,
+                    x.Unit != null ? x.Unit.Symbol : null,
+                    x.HsnCode,
+                    x.GstRatePercent ?? 0m,
+                    x.PurchaseRate,
+                    x.SalesRate,
+                    x.OpeningStockQty,
+                    x.OpeningStockQty,
+                    x.ReorderLevel,
+                    x.IsActive)
+            })
             .ToListAsync(cancellationToken);
+
+        // The domain stores no current stock, so it is worked out from posted movements as the
+        // item export does.
+        var items = await ExportMarketItemsQueryHandler.WithCurrentStockAsync(
+            _dbContext, rows.Select(r => (r.CompanyId, r.Item)), cancellationToken);
 
         return Result<List<MarketStockItemDto>>.Success(items);
     }

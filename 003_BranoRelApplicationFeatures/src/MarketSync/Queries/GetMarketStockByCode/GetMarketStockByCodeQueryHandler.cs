@@ -13,9 +13,9 @@ namespace BranoRel.Application.Features.MarketSync.Queries.GetMarketStockByCode;
 /// </summary>
 public class GetMarketStockByCodeQueryHandler : IRequestHandler<GetMarketStockByCodeQuery, Result<MarketStockItemDto>>
 {
-    private readonly IErpDbContext _dbContext;
+    private readonly IApplicationDbContext _dbContext;
 
-    public GetMarketStockByCodeQueryHandler(IErpDbContext dbContext)
+    public GetMarketStockByCodeQueryHandler(IApplicationDbContext dbContext)
     {
         _dbContext = dbContext;
     }
@@ -29,32 +29,41 @@ public class GetMarketStockByCodeQueryHandler : IRequestHandler<GetMarketStockBy
     {
         // Group and unit names are read through the projection, so one query returns them and a
         // missing group or unit gives null instead of failing.
-        var item = await _dbContext.StockItems
-            .Where(x => x.Code == request.Code)
-            .Select(x => new MarketStockItemDto(
-                x.Id,
-                x.Code,
-                x.Name,
-                x.GroupId,
-                x.Group != null ? x.Group.Name : null,
-                x.UnitId,
-                x.Unit != null ? x.Unit.UnitCode : null,
-                x.HsnCode,
-                x.GstRate,
-                x.StandardCost,
-                x.StandardSellingPrice,
-                x.OpeningStockQuantity,
-                x.CurrentStockQuantity,
-                x.ReorderLevel,
-                x.IsActive))
+        var row = await _dbContext.StockItems
+            .Where(x => x.PartNumber == request.Code)
+            .Select(x => new
+            {
+                x.CompanyId,
+                Item = new MarketStockItemDto(
+                    x.Id,
+                    string.IsNullOrWhiteSpace(x.PartNumber) ? x.Id.ToString().Substring(0, 8).ToUpperInvariant() : x.PartNumber,
+                    x.Name,
+                    x.ItemGroupId,
+                    x.ItemGroup != null ? x.ItemGroup.Name : null,
+                    x.UnitId,
+                    x.Unit != null ? x.Unit.Symbol : null,
+                    x.HsnCode,
+                    x.GstRatePercent ?? 0m,
+                    x.PurchaseRate,
+                    x.SalesRate,
+                    x.OpeningStockQty,
+                    x.OpeningStockQty,
+                    x.ReorderLevel,
+                    x.IsActive)
+            })
             .FirstOrDefaultAsync(cancellationToken);
 
         // A missing code is reported as a failed result carrying the code in its message, never as
         // a thrown exception or a null success.
-        if (item is null)
+        if (row is null)
         {
             return Result<MarketStockItemDto>.Failure($"Stock item with code '{request.Code}' not found.");
         }
+
+        // The domain stores no current stock, so it is worked out from posted movements as the
+        // item export does.
+        var item = (await ExportMarketItemsQueryHandler.WithCurrentStockAsync(
+            _dbContext, [(row.CompanyId, row.Item)], cancellationToken))[0];
 
         return Result<MarketStockItemDto>.Success(item);
     }

@@ -11,9 +11,9 @@ namespace BranoRel.Application.Features.MarketSync.Queries.GetMarketStockDelta;
 /// </summary>
 public class GetMarketStockDeltaQueryHandler : IRequestHandler<GetMarketStockDeltaQuery, Result<List<MarketStockItemDto>>>
 {
-    private readonly IErpDbContext _dbContext;
+    private readonly IApplicationDbContext _dbContext;
 
-    public GetMarketStockDeltaQueryHandler(IErpDbContext dbContext)
+    public GetMarketStockDeltaQueryHandler(IApplicationDbContext dbContext)
     {
         _dbContext = dbContext;
     }
@@ -26,25 +26,34 @@ public class GetMarketStockDeltaQueryHandler : IRequestHandler<GetMarketStockDel
     {
         // LastSync is compared with UpdatedAt as given, with no conversion, so the caller must
         // pass it in the same time zone that UpdatedAt is stored in.
-        var items = await _dbContext.StockItems
-            .Where(x => x.UpdatedAt >= request.LastSync)
-            .Select(x => new MarketStockItemDto(
-                x.Id,
-                x.Code,
-                x.Name,
-                x.GroupId,
-                x.Group != null ? x.Group.Name : null,
-                x.UnitId,
-                x.Unit != null ? x.Unit.UnitCode : null,
-                x.HsnCode,
-                x.GstRate,
-                x.StandardCost,
-                x.StandardSellingPrice,
-                x.OpeningStockQuantity,
-                x.CurrentStockQuantity,
-                x.ReorderLevel,
-                x.IsActive))
+        var rows = await _dbContext.StockItems
+            .Where(x => (x.LastModifiedAtUtc ?? x.CreatedAtUtc) >= request.LastSync)
+            .Select(x => new
+            {
+                x.CompanyId,
+                Item = new MarketStockItemDto(
+                    x.Id,
+                    string.IsNullOrWhiteSpace(x.PartNumber) ? x.Id.ToString().Substring(0, 8).ToUpperInvariant() : x.PartNumber,
+                    x.Name,
+                    x.ItemGroupId,
+                    x.ItemGroup != null ? x.ItemGroup.Name : null,
+                    x.UnitId,
+                    x.Unit != null ? x.Unit.Symbol : null,
+                    x.HsnCode,
+                    x.GstRatePercent ?? 0m,
+                    x.PurchaseRate,
+                    x.SalesRate,
+                    x.OpeningStockQty,
+                    x.OpeningStockQty,
+                    x.ReorderLevel,
+                    x.IsActive)
+            })
             .ToListAsync(cancellationToken);
+
+        // The domain stores no current stock, so it is worked out from posted movements as the
+        // item export does.
+        var items = await ExportMarketItemsQueryHandler.WithCurrentStockAsync(
+            _dbContext, rows.Select(r => (r.CompanyId, r.Item)), cancellationToken);
 
         return Result<List<MarketStockItemDto>>.Success(items);
     }
