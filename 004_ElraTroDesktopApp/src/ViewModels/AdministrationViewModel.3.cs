@@ -31,92 +31,6 @@ public partial class AdministrationViewModel : ViewModelBase
         LoadSupportStateAsync().ConfigureAwait(false);
     }
 
-    public ObservableCollection<UserRow> Users { get; } = [];
-
-    [ObservableProperty]
-    public partial UserRow? SelectedUser { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsUserEditorOpen { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsNewUser { get; set; }
-
-    [ObservableProperty]
-    public partial string UserFullName { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial bool IsPartyUser { get; set; }
-
-    [ObservableProperty]
-    public partial string UserLogin { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string? UserMobile { get; set; }
-
-    [ObservableProperty]
-    public partial string? UserManagerNote { get; set; }
-
-    [ObservableProperty]
-    public partial bool UserIsActive { get; set; } = true;
-
-    [ObservableProperty]
-    public partial string UserPassword { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string UserSecurityQuestion { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string UserSecurityAnswer { get; set; } = string.Empty;
-
-    public ObservableCollection<RoleChoice> UserRoles { get; } = [];
-
-    public ObservableCollection<CompanyChoice> UserCompanies { get; } = [];
-
-    [ObservableProperty]
-    public partial string ResetPasswordValue { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string SupportStatusText { get; set; } = "Destek oturumu kapalı.";
-
-    [ObservableProperty]
-    public partial bool IsSupportOpen { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsSupportBusy { get; set; }
-
-    public IReadOnlyList<int> SupportHourChoices { get; } = [1, 4, 8, 24];
-
-    [ObservableProperty]
-    public partial int SupportHours { get; set; }
-
-    /// <summary>
-    /// Resets every editor field so nothing from a previously edited user carries into the new one.
-    /// </summary>
-    [RelayCommand(AllowConcurrentExecutions = false)]
-    private void NewUser()
-    {
-        SelectedUser = null;
-        IsNewUser = true;
-        UserFullName = "";
-        IsPartyUser = false;
-        UserLogin = "";
-        UserMobile = null;
-        UserManagerNote = null;
-        UserIsActive = true;
-        UserPassword = "";
-        UserSecurityQuestion = "";
-        UserSecurityAnswer = "";
-        ResetPasswordValue = "";
-        IsUserEditorOpen = true;
-        // The back button closes the editor instead of leaving the screen while it is open.
-        RegisterBackAction(() =>
-        {
-            CancelUserEdit();
-            return Task.CompletedTask;
-        });
-    }
-
     [RelayCommand(AllowConcurrentExecutions = false)]
     private async Task EditUserAsync(UserRow? u)
     {
@@ -197,15 +111,5 @@ public partial class AdministrationViewModel : ViewModelBase
         {
             IsUserBusy = false;
         }
-    }
-
-    /// <summary>
-    /// Also used as the registered back action, so closing always unregisters it.
-    /// </summary>
-    [RelayCommand(AllowConcurrentExecutions = false)]
-    private void CancelUserEdit()
-    {
-        IsUserEditorOpen = false;
-        UnregisterBackAction();
     }
 }

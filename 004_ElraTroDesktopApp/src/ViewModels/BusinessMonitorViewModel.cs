@@ -22,6 +22,10 @@ public partial class BusinessMonitorViewModel : ViewModelBase, IKeyboardScreen
     private readonly ISettingsStore _settings;
     private readonly IReportExportService _exportService;
 
+    /// <summary>
+    /// The date is taken once, when the view model is built, so it does not roll over at midnight
+    /// while the monitor stays open.
+    /// </summary>
     [ObservableProperty]
     private DateOnly _asOfDate = DateOnly.FromDateTime(DateTime.Today);
 

@@ -18,7 +18,6 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
 {
     [ObservableProperty] private string _whatsappProviderName = string.Empty;
     [ObservableProperty] private string _whatsappPhoneNumberId = string.Empty;
-    [ObservableProperty] private bool _whatsappNotificationsEnabled;
     /// <summary>
     /// Holds a newly typed key only. The stored key is shown through SmsApiKeyMasked, so an empty
     /// value here means no new key was typed.
@@ -41,32 +40,6 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
 
     [ObservableProperty] private bool _autoPrintOnPaymentApproval = true;
 
-    [ObservableProperty] private bool _restrictSaleBelowDpPrice;
-
-    /// <summary>
-    /// Turning the restriction on forces the costing choice to DP-inclusive-VAT, so the
-    /// dealer-price floor and the recorded item cost use the same basis. Turning it off leaves the
-    /// current choice as it is.
-    /// </summary>
-    partial void OnRestrictSaleBelowDpPriceChanged(bool value)
-    {
-        if (value)
-        {
-            SelectedCosting = CostingChoice.DpIncVat;
-        }
-        
-        // Runs on both on and off, so the costing text is refreshed even when the costing choice
-        // itself did not change.
-        UpdateCostingInfo();
-    }
-
-    [ObservableProperty] private bool _restrictSaleOnInsufficientStock;
-
-    [ObservableProperty] private bool _enableCashierShiftAndDayClose;
-
-    [ObservableProperty]
-    private bool _requireOpeningFloat;
-
     [ObservableProperty]
     private bool _requireBlindCountOnShiftClose;
 
@@ -80,18 +53,6 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     private decimal _maxAllowedCashDifference;
 
     [ObservableProperty]
-    private bool _invoicePdfLink;
-
-    [ObservableProperty]
-    private bool _portalInvoiceDownload;
-
-    [ObservableProperty]
-    private bool _portalStatementDownload;
-
-    [ObservableProperty]
-    private bool _portalSharing;
-
-    [ObservableProperty]
     private bool _portalBlockScreenshots;
 
     /// <summary>
@@ -102,28 +63,10 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     private string _invoiceLinkAvailability = "UntilPaid";
 
     [ObservableProperty]
-    private CostingChoice _selectedCosting = CostingChoice.DpIncVat;
-
-    [ObservableProperty]
     private string _costingInfo = "DP costing records SKU DP-Inc-VAT sums as the item's cost in CostingHistory.";
 
     [ObservableProperty]
     private string _costingComparisonInfo = string.Empty;
-
-    /// <summary>
-    /// The explicit values keep BelowDpOrMrp equal to BelowDp combined with BelowMrp, and None
-    /// stays 0 as the default.
-    /// </summary>
-    public enum EditApprovalChoice
-    {
-        None = 0,
-        BelowDp = 1,
-        BelowMrp = 2,
-        BelowDpOrMrp = 3,
-    }
-
-    [ObservableProperty]
-    private EditApprovalChoice _editApproval = EditApprovalChoice.None;
 
     [ObservableProperty]
     private string _editApprovalInfo = "No edit required.";

@@ -11,23 +11,6 @@ namespace ElraTro.Desktop.App.ViewModels;
 
 public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
 {
-    [ObservableProperty] private decimal _purchaseRateAlertPercent;
-    [ObservableProperty] private bool _purchaseCheaperElsewhere;
-    [ObservableProperty] private decimal _purchaseCheaperElsewherePercent;
-    [ObservableProperty] private bool _purchaseAboveMrp;
-    [ObservableProperty] private bool _purchaseLowMargin;
-    [ObservableProperty] private decimal _purchaseLowMarginPercent;
-    [ObservableProperty] private bool _purchaseDuplicateBill;
-
-    [ObservableProperty] private bool _saleBelowCost;
-    [ObservableProperty] private bool _saleAboveMrp;
-    [ObservableProperty] private bool _saleRateChange;
-    [ObservableProperty] private decimal _saleRateChangePercent;
-    [ObservableProperty] private bool _saleHighDiscount;
-    [ObservableProperty] private decimal _saleHighDiscountPercent;
-    [ObservableProperty] private bool _saleCreditLimit;
-    [ObservableProperty] private bool _saleOverdueBills;
-    [ObservableProperty] private decimal _saleOverdueDays;
 
     /// <summary>
     /// Both pickers start at code 0 until settings load.
@@ -35,35 +18,11 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     [ObservableProperty] private MarginCostingOption _selectedMargin = new(0, "Rate excluding tax");
     [ObservableProperty] private MarginCostingOption _selectedProductionCost = new(0, "Material cost only");
 
-    [ObservableProperty] private string? _marginInfo;
-
-    /// <summary>The template being edited - null while none is selected.</summary>
-    [ObservableProperty] private MessageTemplateDto? _selectedTemplate;
-
-    /// <summary>The editor is open - for a select or a create.</summary>
-    [ObservableProperty] private bool _isTemplateEditorOpen;
-
-    /// <summary>Null while creating a new template - set to the selected template's id when editing.</summary>
-    [ObservableProperty] private Guid? _editingTemplateId;
-
-    [ObservableProperty]
-    private string _templateName;
-
     [ObservableProperty]
     private CodeLabel? _templateChannel;
 
     [ObservableProperty]
     private CodeLabel? _templateCategory;
-
-    [ObservableProperty]
-    private string _templateText;
-
-    [ObservableProperty] private bool _templateIsDefault;
-
-    /// <summary>Result of the last template save/delete/default change.</summary>
-    [ObservableProperty] private string? _templateStatus;
-
-    [ObservableProperty] private string? _whatsappTestPhone;
 
     partial void OnSelectedBankLedgerChanged(LedgerDto? value)
     {

@@ -187,53 +187,21 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     // --- Уведомления: SMS + WhatsApp Business ---
     [ObservableProperty] private string? _smsProviderName;
     [ObservableProperty] private string? _smsSenderId;
-    [ObservableProperty] private string? _whatsappProviderName;
-    [ObservableProperty] private string? _whatsappPhoneNumberId;
     [ObservableProperty] private bool _whatsappNotificationsEnabled;
-    [ObservableProperty] private string? _newSmsApiKey;
-    [ObservableProperty] private string? _newWhatsappApiKey;
-    [ObservableProperty] private string? _smsApiKeyMasked;
-    [ObservableProperty] private string? _whatsappApiKeyMasked;
-
-    // --- Платёжный шлюз ---
-    [ObservableProperty] private string? _paymentGatewayProviderName;
-    [ObservableProperty] private string? _paymentGatewayKeyId;
-    [ObservableProperty] private string? _newPaymentGatewayKeySecret;
-    [ObservableProperty] private string? _newPaymentGatewayWebhookSecret;
-    [ObservableProperty] private string? _paymentGatewayKeySecretMasked;
-    [ObservableProperty] private string? _paymentGatewayWebhookSecretMasked;
-
-    // --- Payment Entry approval ---
-    [ObservableProperty] private bool _autoPrintOnPaymentApproval;
     [ObservableProperty] private bool _restrictSaleBelowDpPrice;
     [ObservableProperty] private bool _restrictSaleOnInsufficientStock;
 
     // --- Shifts & EOD ---
     [ObservableProperty] private bool _enableCashierShiftAndDayClose;
-    [ObservableProperty] private bool _requireBlindCountOnShiftClose;
-    [ObservableProperty] private bool _allowBillingOnlyInOpenShift;
-    [ObservableProperty] private decimal _defaultOpeningFloat;
-    [ObservableProperty] private decimal _maxAllowedCashDifference;
-
-    // --- Портал ---
-    [ObservableProperty] private bool _portalBlockScreenshots;
-    [ObservableProperty] private string? _invoiceLinkAvailability;
     private CustomerSharingSettingsDto? _loadedSharing;
 
     // ═══ Stock Costing / Valuation Method ═══════════════════════════════════
     [ObservableProperty] private CostingChoice _selectedCosting;
-    [ObservableProperty] private string? _costingInfo;
-    [ObservableProperty] private string? _costingComparisonInfo;
     private StockCostingMethod? _loadedCosting;
 
     // ═══ Do Not Edit After Invoice Approval ═════════════════════════════════
     [ObservableProperty] private EditApprovalChoice _editApproval;
-    [ObservableProperty] private string? _editApprovalInfo;
-    [ObservableProperty] private bool _editApprovalWarning;
     private InvoiceEditApprovalMode? _loadedEditApproval;
-
-    // ═══ Purchase Entry Alerts ══════════════════════════════════════════════
-    [ObservableProperty] private bool _purchaseRateAlertEnabled;
     [ObservableProperty] private decimal _purchaseRateAlertPercent;
     [ObservableProperty] private bool _purchaseCheaperElsewhere;
     [ObservableProperty] private bool _purchaseAboveMrp;
@@ -250,15 +218,9 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     [ObservableProperty] private MessageTemplateDto? _selectedTemplate;
     [ObservableProperty] private bool _isTemplateEditorOpen;
     [ObservableProperty] private Guid? _editingTemplateId;
-    [ObservableProperty] private CodeLabel? _templateChannel;
-    [ObservableProperty] private CodeLabel? _templateCategory;
     [ObservableProperty] private bool _templateIsDefault;
     [ObservableProperty] private string? _templateStatus;
     [ObservableProperty] private string? _whatsappTestPhone;
-
-    // ═══ Margin & Production Costing ════════════════════════════════════════
-    [ObservableProperty] private MarginCostingOption _selectedMargin = null!;
-    [ObservableProperty] private MarginCostingOption _selectedProductionCost = null!;
     [ObservableProperty] private string? _marginInfo;
     private string? _loadedMargin;
     private string? _loadedProductionCost;

@@ -8,9 +8,6 @@ using ElraTro.Desktop.Client;
 
 namespace ElraTro.Desktop.App.ViewModels;
 
-/// <summary>One picker choice: a label and its committed id.</summary>
-public record ChoiceItem<TId>(string Label, TId Id) where TId : notnull;
-
 /// <summary>
 /// The By Entry / By Item Matrix tabs that enter and review daily produced
 /// quantity &amp; value per entry group.
@@ -45,8 +42,8 @@ public partial class DailyProductionViewModel : ViewModelBase
             // Year 2000 only supplies a date for the month name; the name follows the current UI
             // culture.
             Months = Enumerable.Range(1, 12)
-                .Select(m => new ChoiceItem<int>(
-                    new DateTime(2000, m, 1).ToString("MMMM", CultureInfo.CurrentUICulture), m))
+                .Select(m => new ChoiceItem<int>(m,
+                    new DateTime(2000, m, 1).ToString("MMMM", CultureInfo.CurrentUICulture)))
                 .ToList();
             OnPropertyChanged(nameof(Months));
             // Months is indexed 0–11, so the 1-based month number is shifted down by one.
@@ -135,7 +132,7 @@ public partial class DailyProductionViewModel : ViewModelBase
         // Does nothing until InitAsync has set a month, so a key-only toggle before that loads
         // nothing.
         if (SelectedMonth == null) return;
-        var grid = await CloudCatalog.GetMatrixAsync(SelectedMonth.Id, Year, MatrixKeyOnly);
+        var grid = await CloudCatalog.GetMatrixAsync(SelectedMonth.Value, Year, MatrixKeyOnly);
         WebViewGridHelper.ApplyMansonGrid(grid, Avalonia.Media.Color.FromRgb(68,85,68), null);
         // The grand total is reset to 0 after every matrix load.
         MatrixGrandTotal = 0;

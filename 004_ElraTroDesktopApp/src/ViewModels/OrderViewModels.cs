@@ -77,7 +77,7 @@ public sealed class CustomerSlabRates
 /// plus an optional note. Quantity and note are two-way bound; OriginalQty/OriginalNotes are the
 /// loaded baseline the row is compared against to tell whether it needs saving.
 /// </summary>
-public class ProductionEntryRow : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class ProductionEntryRow : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ProductionValue))]

@@ -95,7 +95,6 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     private Dictionary<Guid, LedgerDto> _ledgerById = new();
     [ObservableProperty] private string _counterNumber = "01";
     [ObservableProperty] private string _statusMessage = "Scan a barcode or type an item name and press Enter.";
-    [ObservableProperty] private string _liveReceiptAscii = string.Empty;
     [ObservableProperty] private string _activeShiftInfo = "Checking shift...";
     [ObservableProperty] private string _cashierName = string.Empty;
     public ObservableCollection<PosCartLineItem> CartItems { get; } = new();

@@ -256,10 +256,6 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
 
     [ObservableProperty] private bool _isBillViewOpen;
     [ObservableProperty] private bool _isBillViewLoading;
-    [ObservableProperty] private string _billViewNumber = "";
-    [ObservableProperty] private string _billViewDate = "";
-    [ObservableProperty] private string _billViewType = "";
-    [ObservableProperty] private string _billViewCustomer = "";
     [ObservableProperty] private string _billViewCashier = "";
     [ObservableProperty] private string _billViewNarration = "";
     [ObservableProperty] private decimal _billViewTaxable;
@@ -268,12 +264,8 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     [ObservableProperty] private decimal _billViewTotal;
     [ObservableProperty] private string _billViewMessage = "";
     [ObservableProperty] private bool _billViewMessageIsError;
-
-    [ObservableProperty] private string _barcodeInput = "";
     [ObservableProperty] private bool _hasScanSuggestions;
     [ObservableProperty] private BranoRel.Application.Features.Inventory.Dtos.StockItemDto? _selectedScanSuggestion;
-    [ObservableProperty] private string _customerName = "";
-    [ObservableProperty] private string _customerPhone = "";
     [ObservableProperty] private decimal _billDiscountPercent;
     [ObservableProperty] private PosCartLineItem? _selectedLine;
     [ObservableProperty] private decimal _grossAmount;

@@ -28,14 +28,10 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     /// than null, so binding to the reference box never sees null.
     /// </summary>
     [ObservableProperty] private decimal _tenderCard;
-    [ObservableProperty] private string _cardReference = "";
     [ObservableProperty] private decimal _tenderUpi;
-    [ObservableProperty] private string _upiReference = "";
     [ObservableProperty] private decimal _tenderCash;
     [ObservableProperty] private decimal _tenderCheque;
-    [ObservableProperty] private string _chequeReference = "";
     [ObservableProperty] private decimal _tenderCoupon;
-    [ObservableProperty] private string _couponCode = "";
     [ObservableProperty] private decimal _tenderCredit;
     /// <summary>
     /// Cash received can be more than the cash tender; ChangeReturn is kept as its own field so the
@@ -79,20 +75,6 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     [ObservableProperty] private LedgerChoice _exchangeLedger;
     [ObservableProperty] private LedgerChoice _couponLedger;
     [ObservableProperty] private LedgerChoice _partyLedger;
-
-    /// <summary>The printer chosen in Settings, passed to the print call for the POS counter.</summary>
-    [ObservableProperty] private string? _receiptPrinter;
-
-    /// <summary>
-    /// Receipt-series counter number for this till (1, 2, 3...).
-    /// </summary>
-    [ObservableProperty] private string _counterNumber = "1";
-
-    /// <summary>
-    /// This is non-nullable but has no initializer here, so it must be set before the status line
-    /// is first bound.
-    /// </summary>
-    [ObservableProperty] private string _statusMessage;
     /// <summary>
     /// IsError tells whether StatusMessage is an error or ordinary status text, so the two should
     /// be set together.

@@ -21,39 +21,16 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     [ObservableProperty] private bool _isLoading;
     [ObservableProperty] private string _liveReceiptAscii = "Add items to build receipt";
     [ObservableProperty] private int _heldBillsCount;
-    [ObservableProperty] private string _activeShiftInfo = "No active shift";
     [ObservableProperty] private bool _hasActiveShift;
-    [ObservableProperty] private string _cashierName = string.Empty;
     [ObservableProperty] private string? _lastBillNumber = string.Empty;
     [ObservableProperty] private decimal _lastBillAmount;
-    [ObservableProperty] private string _lastBillCaption = string.Empty;
     [ObservableProperty] private bool _hasLastBill;
 
     // Daily transaction (today's running total, visible on the Today row).
     [ObservableProperty] private decimal _todayValue;
-    [ObservableProperty] private string _todayCaption = string.Empty;
 
     // Party slab display.
     [ObservableProperty] private string? _partySlabText = string.Empty;
-
-    // Item lookup search (text filter across all item columns)
-    [ObservableProperty] private string _lookupSearch = string.Empty;
-
-    // Column visibility toggles.
-    [ObservableProperty] private bool _showBarcodeColumn;
-    [ObservableProperty] private bool _showHsnColumn;
-    [ObservableProperty] private bool _showMrpColumn;
-    [ObservableProperty] private bool _showUnitColumn;
-    [ObservableProperty] private bool _showRateColumn;
-    [ObservableProperty] private bool _showDiscountColumn;
-    [ObservableProperty] private bool _showGstColumn;
-    [ObservableProperty] private bool _showDescriptionColumn;
-    [ObservableProperty] private bool _showStockColumn;
-    [ObservableProperty] private bool _showInclusiveRateColumn;
-    [ObservableProperty] private bool _showDiscountValueColumn;
-    [ObservableProperty] private bool _showTaxableColumn;
-    [ObservableProperty] private bool _showTaxAmountColumn;
-    [ObservableProperty] private bool _showAmountColumn;
 
     // Exit confirmation modal.
     [ObservableProperty] private bool _isExitConfirmOpen;

@@ -155,11 +155,6 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         _settings.Set(SettingKey("printer"), value);
     }
 
-    /// <summary>
-    /// The till's physical counter identity, persisted per install.
-    /// </summary>
-    [ObservableProperty] private string _counterNumber = "Counter 1";
-
     partial void OnCounterNumberChanged(string value)
     {
         // During load the counter is neither saved nor used to refresh the shift. Outside load any
@@ -168,12 +163,6 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         _settings.Set(SettingKey("counter"), value);
         RefreshShiftAsync();
     }
-
-    /// <summary>
-    /// "F3 → Find Items": the lookup's search text and commodity filter; the
-    /// list refills as the text changes.
-    /// </summary>
-    [ObservableProperty] private string _lookupSearch = "";
     [ObservableProperty] private LookupCommodity? _lookupCommodity;
 
     /// <summary>
@@ -189,10 +178,6 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     [ObservableProperty] private bool _showCategoryColumn = true;
     [ObservableProperty] private bool _showHsnColumn = true;
     [ObservableProperty] private bool _showMrpColumn = true;
-    [ObservableProperty] private bool _showUnitColumn = true;
-    [ObservableProperty] private bool _showRateColumn = true;
-    [ObservableProperty] private bool _showDiscountColumn = true;
-    [ObservableProperty] private bool _showGstColumn = true;
     [ObservableProperty] private bool _showDescriptionColumn = true;
     [ObservableProperty] private bool _showStockColumn = true;
     /// <summary>
@@ -202,7 +187,6 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     [ObservableProperty] private bool _showDiscountValueColumn = true;
     [ObservableProperty] private bool _showTaxableColumn = true;
     [ObservableProperty] private bool _showTaxAmountColumn = true;
-    [ObservableProperty] private bool _showAmountColumn = true;
 
     /// <summary>
     /// Each column's visibility is saved under its own name, for example "Barcode" with true or

@@ -4,19 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace ElraTro.Desktop.App.ViewModels;
 
-public sealed record UserDto(
-    [property: JsonPropertyName("id")] string Id,
-    [property: JsonPropertyName("name")] string Name,
-    [property: JsonPropertyName("email")] string? Email,
-    [property: JsonPropertyName("mobile")] string? Mobile,
-    [property: JsonPropertyName("managerSideNote")] string? ManagerSideNote,
-    [property: JsonPropertyName("isBlockedOrInActive")] bool IsBlockedOrInActive,
-    [property: JsonPropertyName("securityQuestion")] string? SecurityQuestion,
-    [property: JsonPropertyName("securityAnswer")] string? SecurityAnswer,
-    [property: JsonPropertyName("isUserLocal")] bool IsUserLocal,
-    [property: JsonPropertyName("roles")] IReadOnlyList<UserRoleLineDto> Roles,
-    [property: JsonPropertyName("companies")] IReadOnlyList<UserCompanyLineDto> Companies);
-
 public sealed record UserListRow(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("name")] string Name,
@@ -29,29 +16,6 @@ public sealed record UserListRow(
     [property: JsonPropertyName("roleIds")] IReadOnlyList<string> RoleIds,
     [property: JsonPropertyName("companyIds")] IReadOnlyList<string> CompanyIds,
     [property: JsonPropertyName("lastLoginAt")] DateTimeOffset? LastLoginAt);
-
-public sealed record UserRow(
-    [property: JsonPropertyName("id")] string Id,
-    [property: JsonPropertyName("name")] string FullName,
-    [property: JsonPropertyName("typeText")] string TypeText,
-    [property: JsonPropertyName("login")] string Login,
-    [property: JsonPropertyName("email")] string? Email,
-    [property: JsonPropertyName("mobile")] string? Mobile,
-    [property: JsonPropertyName("note")] string? Note,
-    [property: JsonPropertyName("isInactive")] bool IsInactive,
-    [property: JsonPropertyName("statusText")] string StatusText,
-    [property: JsonPropertyName("rolesText")] string RolesText,
-    [property: JsonPropertyName("companiesText")] string CompaniesText,
-    [property: JsonPropertyName("roleIds")] IReadOnlyList<string> RoleIds,
-    [property: JsonPropertyName("companyIds")] IReadOnlyList<string> CompanyIds,
-    [property: JsonPropertyName("lastLoginAt")] DateTimeOffset? LastLoginAt)
-{
-    /// <summary>
-    /// Formatted in local time with the current culture's short "g" pattern; a user who never
-    /// logged in shows empty.
-    /// </summary>
-    public string LastLoginText => LastLoginAt?.ToLocalTime().ToString("g") ?? "";
-}
 
 public sealed record UserListResult(
     [property: JsonPropertyName("items")] IReadOnlyList<UserRow> Items,
@@ -115,31 +79,5 @@ public sealed class JsonStringEnumConverter<TEnum>() : System.Text.Json.Serializ
         // Pascal-case isimlerini verir; round-trip "Membership"/"Management"/
         // "System".
         writer.WriteStringValue(Enum.GetName(value));
-    }
-}
-
-/// <summary>
-/// Wraps the primary-constructor parameter so checkbox changes raise PropertyChanged for the bound
-/// list.
-/// </summary>
-public sealed class RoleChoice(string id, string name, bool isChecked) : ObservableObject
-{
-    public string Id { get; } = id;
-    public string Name { get; } = name;
-    public bool IsChecked
-    {
-        get => isChecked;
-        set => SetProperty(ref isChecked, value);
-    }
-}
-
-public sealed class CompanyChoice(string id, string name, bool isChecked) : ObservableObject
-{
-    public string Id { get; } = id;
-    public string Name { get; } = name;
-    public bool IsChecked
-    {
-        get => isChecked;
-        set => SetProperty(ref isChecked, value);
     }
 }

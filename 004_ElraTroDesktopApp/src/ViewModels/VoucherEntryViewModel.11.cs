@@ -488,9 +488,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         }
     }
     public bool IsEditApprovalOpen => _editApproval?.IsOpen ?? false;
-
-    /// <summary>Branch-owned bill: HQ may open it (print) but not change it.</summary>
-    public bool HasBranchOwner => !string.IsNullOrEmpty(BranchOwner);
     public string BranchOwnerText =>
         $"This voucher came from branch {BranchOwner}. HQ can view and print it; change, cancel or delete it at the branch - HQ receives the change within a minute.";
 

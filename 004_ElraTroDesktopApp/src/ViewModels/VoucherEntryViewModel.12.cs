@@ -75,12 +75,6 @@ namespace ElraTro.Desktop.App.ViewModels
         [ObservableProperty]
         private LedgerDto? _selectedPartyLedger;
 
-        /// <summary>
-        /// The handler is fire-and-forget. The async method completes synchronously, so the buyer
-        /// fields are updated before the setter returns.
-        /// </summary>
-        partial void OnSelectedPartyLedgerChanged(LedgerDto? value) => _ = OnPartyLedgerChangedAsync(value);
-
         // Read-only buyer-block fields surfaced in the strip under the Party combo.
         [ObservableProperty] private string? _buyerName;
         [ObservableProperty] private string? _buyerAddress;
@@ -93,11 +87,6 @@ namespace ElraTro.Desktop.App.ViewModels
 
         // Difference between the Dr and Cr sides.
         [ObservableProperty] private decimal _difference;
-        /// <summary>
-        /// The Dr/Cr display state is derived from Difference and is refreshed on every change. The
-        /// sign decides the side: -25.50 shows "25.50" under Dr, and +25.50 shows it under Cr.
-        /// </summary>
-        partial void OnDifferenceChanged(decimal value) => RefreshBalanceState();
 
         // Negative Difference = DR excess → render DR + value; positive = CR excess → render CR + value.
         [ObservableProperty] private bool _hasDifference;
@@ -109,111 +98,18 @@ namespace ElraTro.Desktop.App.ViewModels
         // Item Invoice summary fields.
         [ObservableProperty] private int _itemCount;
         [ObservableProperty] private bool _isItemInvoiceMode;
-        /// <summary>
-        /// Each mode flag changes which lines count toward the totals, so toggling any of them
-        /// recomputes the totals right away.
-        /// </summary>
-        partial void OnIsItemInvoiceModeChanged(bool value) => RecalculateTotals();
         [ObservableProperty] private bool _isInventoryOnlyMode;
-        partial void OnIsInventoryOnlyModeChanged(bool value) => RecalculateTotals();
 
         // Manufacturing mode flag: these vouchers are pure inventory moves, no monetary value flows.
         [ObservableProperty] private bool _isManufacturingMode;
-        partial void OnIsManufacturingModeChanged(bool value) => RecalculateTotals();
         [ObservableProperty] private BranoRel.Application.Features.Inventory.Dtos.StockItemDto? _selectedManufacturedItem;
-        partial void OnSelectedManufacturedItemChanged(BranoRel.Application.Features.Inventory.Dtos.StockItemDto? value)
-        {
-            // When user picks an item header on Production, push the picked item into every
-            // Consume row that has no explicit Item set. If there are no Consume rows yet,
-            // auto-add a signed row so the user sees something to edit.
-            if (VoucherType == VoucherType.Production && value != null)
-            {
-                // Consume rows are the rows flagged NegativeQuantity; only these receive the
-                // picked item header, and output rows are left alone.
-                var consumeRows = Items.Where(r => r.NegativeQuantity).ToList();
-                if (consumeRows.Count == 0)
-                {
-                    // A new row copies the first existing row's defaults so the column-visibility
-                    // flags match the rows already shown. With an empty grid it is built from the
-                    // screen's current Show* flags instead.
-                    var sample = Items.FirstOrDefault();
-                    VoucherItemLineModel row;
-                    if (sample != null)
-                        row = sample.GetDefaults();
-                    else
-                        row = new VoucherItemLineModel
-                        {
-                            ShowItemUnit = ShowUnitColumn, ShowItemDiscount = ShowDiscountColumns,
-                            ShowBatchFields = ShowBatchFields, ShowHsnCode = ShowHsnCode,
-                            ShowReceiptStatus = ShowReceiptStatus, ShowWeighment = ShowWeighment,
-                            ShowTransportMode = ShowTransportMode, ShowEwayBillNumber = ShowEwayBillNumber,
-                        };
-                    // The copied defaults may carry another item, so the identity is cleared
-                    // before the row is added. This keeps the ItemID == 0 test below true for the
-                    // new row.
-                    row.NegativeQuantity = true;
-                    row.ItemName = null;
-                    row.ItemID = 0;
-                    // An empty item object is set so the row.Item?.ID == 0 check matches. With a
-                    // null Item the comparison is false and the row would be skipped.
-                    row.Item = new BranoRel.Application.Dtos.Inventory.StockItemDto();
-                    Items.Add(row);
-                    // The newly added row becomes the only target, so it receives the picked item
-                    // at once.
-                    consumeRows = new List<VoucherItemLineModel> { row };
-                }
-                foreach (var row in consumeRows)
-                {
-                    // Only rows with no item chosen are filled. A row the user already set keeps
-                    // its item, so picking a different header item later does not overwrite it.
-                    if (row.ItemID == 0 && row.Item?.ID == 0)
-                    {
-                        row.ItemName = value.Name;
-                        row.ItemID = value.ID;
-                        row.ItemCode = value.Code;
-                        if (row.Item != null)
-                        {
-                            row.Item.ID = value.ID;
-                            row.Item.Name = value.Name;
-                            row.Item.Code = value.Code;
-                            row.Item.CtlUnitsID = value.CtlUnitsID;
-                            // A fresh UnitDto is built from the picked item's unit fields because
-                            // the row's item uses a different DTO type. This line assumes
-                            // value.Unit is non-null.
-                            row.Item.Unit = new BranoRel.Application.Dtos.Inventory.UnitDto
-                            {
-                                CtlID = value.Unit.CtlID,
-                                Symbol = value.Unit.Symbol,
-                                PrimaryUnit = value.Unit.PrimaryUnit,
-                            };
-                        }
-                    }
-                }
-            }
-            // The two display properties are computed from SelectedManufacturedItem, so they must
-            // be raised by hand whenever it changes. This also happens when the voucher type is
-            // not Production or the value is null.
-            OnPropertyChanged(nameof(ProdSelectedItemName));
-            OnPropertyChanged(nameof(ProdSelectedItemUnit));
-        }
 
         // Display-friendly item label for the Production orientation area (avoids a converter).
         public string ProdSelectedItemName => SelectedManufacturedItem?.Name ?? "";
         public string ProdSelectedItemUnit => SelectedManufacturedItem?.Unit?.Symbol ?? "";
 
-        // Output quantity of the manufactured item.
-        [ObservableProperty] private decimal _manufacturingOutputQuantity = 1m;
-        /// <summary>
-        /// The output quantity feeds the production totals, so changing it forces a recalculation.
-        /// </summary>
-        partial void OnManufacturingOutputQuantityChanged(decimal value) => RecalculateTotals();
-
         // Manual numbering: the voucher number is typed by the user instead of being pre-filled.
         [ObservableProperty] private bool _isManualNumbering;
-        partial void OnIsManualNumberingChanged(bool value) => RecalculateTotals();
-
-        // Caption shown for the narration field.
-        [ObservableProperty] private string _narrationCaption = "Narration";
 
         [ObservableProperty] private string? _numberingHint;
         [ObservableProperty] private bool _approvalRequired;
@@ -221,29 +117,15 @@ namespace ElraTro.Desktop.App.ViewModels
         // Account-only layout flag.
         [ObservableProperty] private bool _isSingleAccountMode;
 
-        // Captions for the account and particulars columns. Never null after construction.
-        [ObservableProperty] private string _accountLabel = "Account";
-        [ObservableProperty] private string _particularsLabel = "Particulars";
-
         // Account-only mode (Payment, Receipt, Journal) — the dedicated single column's "current"
         // amount. Unlike <see cref="Difference"/> this never sums per-row balanced amounts.
         [ObservableProperty] private decimal _singleAccountTotal;
-
-        // Label overrides used by the Item grid header across modes.
-        // ItemsSubtotal feeds the "Total :" row under the grid.
-        [ObservableProperty] private string _itemLedgerLabel = "Item";
-        [ObservableProperty] private string _partyLabel = "Party";
         [ObservableProperty] private decimal _itemsSubtotal;
 
         // Tax, round-off and grand totals of the voucher.
         [ObservableProperty] private decimal _taxTotal;
         [ObservableProperty] private decimal _roundOffAmount;
         [ObservableProperty] private decimal _grandTotal;
-        /// <summary>
-        /// Mass-discount state depends on the grand total and is refreshed whenever the grand total
-        /// changes.
-        /// </summary>
-        partial void OnGrandTotalChanged(decimal value) => RefreshMassDiscountState();
 
         [ObservableProperty] private bool _noVoucherTypes;
 
@@ -308,10 +190,6 @@ namespace ElraTro.Desktop.App.ViewModels
             t == VoucherType.PurchaseOrder ||
             t == VoucherType.CreditNote ||
             t == VoucherType.DebitNote;
-
-        // Only prompt for the discard path.
-        public bool HasUnsavedChanges =>
-            UnsavedChangesIntent == UnsavedChangesIntent.DiscardForF1;
 
         private Task OnPartyLedgerChangedAsync(LedgerDto? party)
         {

@@ -26,28 +26,6 @@ namespace ElraTro.Desktop.App.ViewModels;
 
 public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUnsavedChanges, ISpotAlterHost
 {
-    #region Column-visibility properties
-
-    /// <summary>
-    /// The source generator turns each field in this region into a public property (here
-    /// ShowColUom) that raises PropertyChanged, so the view binds to the property and never to the
-    /// field. Every flag starts false, so a column stays hidden until code sets its flag.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showColUom;
-
-    /// <summary>
-    /// Generates ShowColAltQty; setting the field directly would skip the change notification and
-    /// the grid would not update.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showColAltQty;
-
-    /// <summary>
-    /// Generates ShowColFreeQty; false by default like the rest of this region.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showColFreeQty;
 
     /// <summary>
     /// Generates ShowColBaseRate.
@@ -63,23 +41,10 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     private bool _showInclusiveRate;
 
     /// <summary>
-    /// Generates ShowColRate.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showColRate;
-
-    /// <summary>
     /// Generates ShowColDpPrice.
     /// </summary>
     [ObservableProperty]
     private bool _showColDpPrice;
-
-    /// <summary>
-    /// Generates ShowColDiscount; it is separate from ShowColDiscountValue, so either discount
-    /// column can be shown without the other.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showColDiscount;
 
     /// <summary>
     /// Generates ShowColDiscountValue.
@@ -92,18 +57,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// </summary>
     [ObservableProperty]
     private bool _showColNetAmount;
-
-    /// <summary>
-    /// Generates ShowColTax. TaxHint, further down, is empty when no tax components are configured.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showColTax;
-
-    /// <summary>
-    /// Generates ShowColAmount.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showColAmount;
 
     /// <summary>
     /// Generates ShowColStock.
@@ -131,16 +84,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// <summary>The currently-highlighted suggestion in the dropdown (Up/Down navigation).</summary>
     [ObservableProperty]
     private BranoRel.Application.Features.Inventory.Dtos.StockItemDto? _selectedQuickSuggestion;
-
-    /// <summary>
-    /// Picked item group in the QUICK ITEM toolbar, used to filter the catalog search.
-    /// </summary>
-    [ObservableProperty]
-    private string _selectedQuickItemGroup;
-
-    /// <summary>Search text typed into the QUICK ITEM toolbar.</summary>
-    [ObservableProperty]
-    private string _quickItemSearchText;
 
     /// <summary>
     /// Quantity used by the quick-add scanner flow.
@@ -201,12 +144,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// </summary>
     [ObservableProperty]
     private string? _setupWarning = string.Empty;
-
-    /// <summary>
-    /// Cancel-button caption — <c>"Quit"</c> in ListMode and <c>"Cancel"</c> in EntryMode.
-    /// </summary>
-    [ObservableProperty]
-    private string _closeButtonText = "Cancel";
 
     /// <summary>True while the in-page Exit / Close confirm overlay is up.</summary>
     [ObservableProperty]

@@ -24,11 +24,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// </summary>
     [ObservableProperty] private string _buyerPincode = string.Empty;
     [ObservableProperty] private string _buyerPhone = string.Empty;
-    /// <summary>
-    /// Starts true, so the consignee fields below begin unused until the user separates ship-to
-    /// from buyer.
-    /// </summary>
-    [ObservableProperty] private bool _shipToSameAsBuyer = true;
     [ObservableProperty] private string _consigneeName = string.Empty;
     [ObservableProperty] private string _consigneeAddress = string.Empty;
     /// <summary>
@@ -69,16 +64,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     [ObservableProperty] private bool _showPartySection;
     [ObservableProperty] private bool _showQuickAdd;
     [ObservableProperty] private bool _isPrintPromptOpen;
-
-    /// <summary>
-    /// Has no initializer, so it is null until assigned despite its non-nullable type.
-    /// </summary>
-    [ObservableProperty] private string _mfgLocation;
-
-    /// <summary>
-    /// Starts at 100, so a new entry begins with the full cost allocated.
-    /// </summary>
-    [ObservableProperty] private decimal _costAllocationPercent = 100m;
     [ObservableProperty] private BomDto? _selectedMfgBom;
 
     [ObservableProperty] private string _partySlabText = string.Empty;

@@ -38,12 +38,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// <summary>True while a spot-alter add/remove is in flight — disables the Modifiy S.Alter buttons to prevent double-clicks.</summary>
     [ObservableProperty] private bool _spotBusy;
 
-    /// <summary>
-    /// The voucher number is editable only for a new voucher; once an existing bill is loaded it
-    /// stays locked.
-    /// </summary>
-    public bool CanEditVoucherNumber => !IsEditMode;
-
     // ── SYNCCENTRE import panel ──
     [ObservableProperty] private bool _isSyncCentreImportOpen;
     [ObservableProperty] private SyncInboxRow? _selectedStagedSyncVoucher;
@@ -65,10 +59,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     [ObservableProperty] private LedgerDto? _tenderCardLedger;
     [ObservableProperty] private LedgerDto? _tenderUpiLedger;
     [ObservableProperty] private decimal _tenderCheque;
-    [ObservableProperty] private string _tenderChequeNo = "";
     [ObservableProperty] private LedgerDto? _tenderChequeLedger;
     [ObservableProperty] private decimal _tenderCoupon;
-    [ObservableProperty] private string _tenderCouponCode = "";
     [ObservableProperty] private LedgerDto? _tenderCouponLedger;
 
     /// <summary>
@@ -77,11 +69,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     [ObservableProperty] private bool _hasLastBillSummary;
     [ObservableProperty] private string _lastBillSummaryNumber = "";
     [ObservableProperty] private decimal _lastBillSummaryAmount;
-
-    /// <summary>
-    /// Read-only mirror of ReturnFromBill, raised again whenever edit mode changes.
-    /// </summary>
-    public bool ShowReturnFromBill => ReturnFromBill;
 
     // Modification approval (legacy MDISALE.valdata == "Need to Authorised").
     // Shown as a red notice in the voucher header when the loaded bill needs sign-off.
@@ -93,19 +80,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasBranchOwner), nameof(BranchOwnerText))]
     private string _branchOwner;
-
-    // ── NEW SYNC MODEL — staged Sales/SyncCentre import ──
-
-    [ObservableProperty] private string _syncCentreSearchFilter = "";
-    [ObservableProperty] private string _syncCentreStatusInfo = "";
-
-    /// <summary>
-    /// Filter changes currently have no effect on the staged list; the hook exists only so the
-    /// generated setter has somewhere to call.
-    /// </summary>
-    partial void OnSyncCentreSearchFilterChanged(string value)
-    {
-    }
 
     /// <summary>
     /// Edit mode drives three derived values that the generator cannot track on its own, so each
@@ -124,5 +98,4 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// than showing a bare "BRANCH: ".
     /// </summary>
     public bool HasBranchOwner => !string.IsNullOrWhiteSpace(BranchOwner);
-    public string BranchOwnerText => HasBranchOwner ? $"BRANCH: {BranchOwner}" : "";
 }

@@ -17,7 +17,6 @@ namespace ElraTro.Desktop.App.ViewModels;
 
 public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUnsavedChanges, ISpotAlterHost
 {
-    [ObservableProperty] private bool showQuickAdd;
 
     /// <summary>
     /// QuickPickPanelVisible is derived from ShowQuickAdd and has no backing field, so the view
@@ -26,15 +25,10 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     partial void OnShowQuickAddChanged(bool value) =>
         OnPropertyChanged(nameof(QuickPickPanelVisible));
 
-    // Manufacturing: cost-allocation % and the chosen BOM.
-    [ObservableProperty] private decimal costAllocationPercent = 0m;
-
     /// <summary>
     /// Changing the cost share alone re-runs the manufacturing totals, even when no BOM is chosen.
     /// </summary>
     partial void OnCostAllocationPercentChanged(decimal value) => RefreshMfgTotals();
-
-    [ObservableProperty] private BomDto? selectedMfgBom;
 
     partial void OnSelectedMfgBomChanged(BomDto? value)
     {
@@ -44,24 +38,10 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         ApplyMfgBom();
     }
 
-    // --- Sync centre inbox filter ---
-    [ObservableProperty] private string syncCentreSearchFilter = "";
-
     /// <summary>
     /// Each keystroke re-filters the inbox. An empty string is a valid filter value.
     /// </summary>
     partial void OnSyncCentreSearchFilterChanged(string value) => ApplySyncInboxFilter();
-
-    // --- Tender split ---
-    [ObservableProperty] private decimal tenderCard;
-    [ObservableProperty] private decimal tenderUpi;
-    [ObservableProperty] private decimal tenderCashGiven;
-    [ObservableProperty] private LedgerDto? tenderCardLedger;
-    [ObservableProperty] private LedgerDto? tenderUpiLedger;
-    [ObservableProperty] private decimal tenderCheque;
-    [ObservableProperty] private LedgerDto? tenderChequeLedger;
-    [ObservableProperty] private decimal tenderCoupon;
-    [ObservableProperty] private LedgerDto? tenderCouponLedger;
 
     /// <summary>
     /// Every tender amount and ledger change re-runs RecalcTender, so choosing or clearing a ledger

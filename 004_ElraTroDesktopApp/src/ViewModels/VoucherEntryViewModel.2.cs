@@ -63,13 +63,10 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     public ObservableCollection<StockItemDto> QuickSuggestions { get; } = new();
     [ObservableProperty] private string _selectedQuickItemGroup = "FAVORITES";
     [ObservableProperty] private string _quickItemSearchText = string.Empty;
-    [ObservableProperty] private int _quickItemScanQty = 1;
 
     private readonly List<(LedgerDto Ledger, decimal Percent)> _splitTax = new();
     private readonly List<VoucherLineDto> _carryLines = new();
     private ItemHistoryRates _historyRates = ItemHistoryRates.Empty;
-
-    [ObservableProperty] private bool _showLedgerGrid = true;
 
     [ObservableProperty] private string _closeButtonText = "← Home (Esc)";
 

@@ -76,9 +76,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         // paired with rates cached for the previous one.
         lock (CacheLock) { _stockTask = null; _historyTask = null; }
     }
-
-    /// <summary>Company-wide recently-entered item rates per account side — loaded off-thread with the stock items, tolerated when the query is unavailable.</summary>
-    private ItemHistoryRates _historyRates = ItemHistoryRates.Empty;
     private static System.Threading.Tasks.Task<ItemHistoryRates>? _historyTask;
     private static System.Guid _historyCompany;
     private static System.DateTime _historyAt;
@@ -142,8 +139,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     private static System.Guid _stockCompany;
     private static System.DateTime _stockAt;
     private static readonly System.TimeSpan StockTtl = System.TimeSpan.FromSeconds(60);
-
-    public static readonly string[] TransportModes = ["", "Road", "Rail", "Air", "Ship"];
     public static readonly string[] VehicleTypes = ["", "Regular", "Over Dimensional Cargo"];
 
     private static readonly string[] TransportFields =
@@ -154,13 +149,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     private static readonly string[] PartyAddressFields =
         ["BuyerName", "BuyerAddress", "BuyerState", "BuyerGstin", "BuyerPincode", "BuyerPhoneNumber",
          "ConsigneeName", "ConsigneeAddress", "ConsigneeState", "ConsigneeGstin", "ConsigneePincode", "ConsigneePhoneNumber"];
-
-    /// <summary>
-    /// This set is static, so it is shared by every view model in the session. Access goes through
-    /// DefaultsAskedLock.
-    /// </summary>
-    private static readonly HashSet<string> DefaultsAsked = new();
-    private static readonly object DefaultsAskedLock = new();
 
     private static readonly string[] ImportNameHeaders = ["stock item name", "item name", "item description", "stock item description", "item", "description", "particulars", "product name", "product", "alias", "item code", "code", "item code / alias", "part number", "part no", "part no.", "barcode", "uan code", "uan"];
     private static readonly string[] ImportQtyHeaders = ["quantity", "qty", "qty.", "physical qty"];

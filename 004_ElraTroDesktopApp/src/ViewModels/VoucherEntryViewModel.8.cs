@@ -219,7 +219,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// The leading empty entry stands for no value chosen.
     /// </summary>
     public static IReadOnlyList<string> TransportModes { get; } = ["", "Road", "Rail", "Air", "Ship"];
-    public static IReadOnlyList<string> VehicleTypes { get; } = ["", "Regular", "ODC"];
 
     public bool HasCharges => ChargesTotal != 0m;
 
@@ -390,9 +389,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
 
     [RelayCommand]
     public void ToggleQuickPickPanel() => ShowQuickPickPanel = !ShowQuickPickPanel;
-
-    public static IReadOnlyList<string> AfterSaveChoices { get; } =
-        [ElraTro.Desktop.App.Resources.Strings.Voucher_AfterSave_PrintPreview, ElraTro.Desktop.App.Resources.Strings.Voucher_AfterSave_PrintDirectly, ElraTro.Desktop.App.Resources.Strings.Voucher_AfterSave_DoNothing, ElraTro.Desktop.App.Resources.Strings.Voucher_AfterSave_Ask];
 
     /// <summary>Raised after a save when print-after-save is on: (saved id, preview).</summary>
     public event Action<Guid, bool>? RequestAfterSavePrint;

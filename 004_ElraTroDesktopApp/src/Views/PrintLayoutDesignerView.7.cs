@@ -257,6 +257,10 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         if (ok) await _vm.SetDefaultsAsync(checks.Where(c => c.IsChecked == true).Select(c => (string)c.Tag!).ToList());
     }
 
+    /// <summary>
+    /// Captures a drag gesture: the pointer start, each element's original box in mm keyed by id,
+    /// and for band resizing the band index, part and its starting height.
+    /// </summary>
     private sealed partial record Drag(string Mode, Point Start,
         Dictionary<string, (decimal X, decimal Y, decimal W, decimal H)> Origin,
         List<LayoutElementRef> Refs, int Band, LayoutBandPart Part, decimal OriginHeight)

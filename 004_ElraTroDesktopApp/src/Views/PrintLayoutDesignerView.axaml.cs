@@ -20,19 +20,6 @@ namespace ElraTro.Desktop.App.Views;
 /// </summary>
 public sealed partial class PrintLayoutDesignerView : UserControl
 {
-    /// <summary>
-    /// Captures a drag gesture: the pointer start, each element's original box in mm keyed by id,
-    /// and for band resizing the band index, part and its starting height.
-    /// </summary>
-    private sealed record Drag(
-        string Mode,
-        Point Start,
-        Dictionary<string, (decimal X, decimal Y, decimal W, decimal H)> Origin,
-        List<LayoutElementRef> Refs,
-        int Band = -1,
-        LayoutBandPart Part = default,
-        decimal OriginHeight = 0);
-
     private sealed class DesignerHandlers
     {
         public PrintLayoutDesignerView View;

@@ -23,24 +23,6 @@ namespace ElraTro.Desktop.App.Views;
 public partial class TradingPlView : UserControl
 {
     /// <summary>
-    /// A tap anywhere in the list runs Execute on the current selection, so selection must already
-    /// have moved to the tapped row.
-    /// </summary>
-    private void OnTapped(object? sender, TappedEventArgs e) =>
-        (DataContext as ElraTro.Desktop.App.ViewModels.TradingPlViewModel)?.Execute.Execute(null);
-
-    /// <summary>
-    /// Return drills in like a tap; Back and Escape both go up one level. Without a
-    /// TradingPlViewModel as DataContext the key is ignored.
-    /// </summary>
-    private void OnKeyDown(object? sender, KeyEventArgs e)
-    {
-        var vm = DataContext as ElraTro.Desktop.App.ViewModels.TradingPlViewModel;
-        if (vm == null) return;
-        if (e.Key == global::Avalonia.Input.Key.Return) vm.Execute.Execute(null);
-        else if (e.Key == global::Avalonia.Input.Key.Back || e.Key == global::Avalonia.Input.Key.Escape) vm.Back.Execute(null);
-    }
-    /// <summary>
     /// Builds the view in code, so names are registered by hand below; HScroll and PlList must be
     /// in the scope before Complete, and the "PlList" name is what the frozen-cell styles select
     /// on.
