@@ -73,7 +73,7 @@ public sealed partial class ReportSourceData
         Guid? PartyOf(Guid voucherId, Guid? headerParty) =>
             headerParty ?? (derived.TryGetValue(voucherId, out var d) ? d : null);
         var partyIds = lines.Select(l => PartyOf(l.Id, l.PartyLedgerId)).Where(p => p.HasValue).Select(p => p!.Value).Distinct().ToList();
-        var masters = await GetVoucherRegisterQueryHandler.RegisterMasters.LoadAsync(_db, companyId, ct);
+        var masters = await SalesPeople.LoadAsync(_db, companyId, ct);
         var info = new Dictionary<Guid, PartyInfo>();
         // Ledger ids are loaded in batches of 2000 so the Contains list stays bounded in the
         // translated query; 4500 parties take three round trips.

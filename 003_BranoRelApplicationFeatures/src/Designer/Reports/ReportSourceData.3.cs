@@ -33,8 +33,7 @@ public sealed partial class ReportSourceData
             .ToDictionaryAsync(l => l.Id, ct);
 
         // Salesman and route names, loaded once for all rows.
-        GetVoucherRegisterQueryHandler.RegisterMasters reg =
-            await GetVoucherRegisterQueryHandler.RegisterMasters.LoadAsync(_db, companyId, ct);
+        SalesPeople reg = await SalesPeople.LoadAsync(_db, companyId, ct);
 
         // The list is sized to the line count because exactly one row is added per line.
         var rows = new List<Dictionary<string, object>>(dto.Lines.Count);

@@ -77,6 +77,7 @@ public sealed partial class ReportSourceData
             .ToListAsync(ct);
 
         var m = await GetVoucherRegisterQueryHandler.RegisterMasters.LoadAsync(_db, companyId, ct);
+        var people = await SalesPeople.LoadAsync(_db, companyId, ct);
         var groupNames = await _db.AccountGroups.AsNoTracking()
             .Where(g => g.CompanyId == companyId)
             .ToDictionaryAsync(g => g.Id, g => g.Name, ct);
@@ -104,7 +105,7 @@ public sealed partial class ReportSourceData
                 .ToListAsync(ct);
             foreach (var l in parties)
             {
-                var (salesman, route) = m.SalesmanAndRoute(l.AssignedExecutiveId, l.AssignedExecutive, l.RouteId);
+                var (salesman, route) = people.SalesmanAndRoute(l.AssignedExecutiveId, l.AssignedExecutive, l.RouteId);
                 partyInfo[l.Id] = new PartyInfo(l.Name, l.Gstin, l.State,
                     groupNames.GetValueOrDefault(l.AccountGroupId), salesman, route, l.CreditPeriodDays);
             }
@@ -121,7 +122,7 @@ public sealed partial class ReportSourceData
             // debit-positive, and the absolute difference taken. A ledger counts only if its name
             // classifies to the head and contains "output" or "input", so an unlabelled tax ledger
             // contributes nothing.
-            decimal Tax(string head) =>
+            decimal Tax(GstLedgerNames.Head head) =>
                 Math.Abs(
                     ledgers.Where(l => GstLedgerNames.Classify(l.LedgerName) == head && l.LedgerName.Contains("output", StringComparison.OrdinalIgnoreCase))
                          .Sum(l => l.Side == BalanceType.Credit ? l.Amount : -l.Amount)
@@ -153,6 +154,12 @@ public sealed partial class ReportSourceData
             // cannot land in Gross.
             var split = m.Split(
                 ledgers.Select(l => (l.LedgerId, l.LedgerName, l.Side, l.Amount)), partySide);
+            // Cess and TDS / TCS ledgers are duties of their own: their amounts off the bill side.
+            decimal Duty(params string[] words) => ledgers
+                .Where(l => l.Side != partySide && words.Any(w => l.LedgerName.Contains(w, StringComparison.OrdinalIgnoreCase)))
+                .Sum(l => l.Amount);
+            var splitCess = Duty("cess");
+            var splitTdsTcs = Duty("tds", "tcs");
 
             // Gross and item discount come from each item's quantity, rate and amount, so they
             // match the items and not whatever ledgers the voucher posted to.
@@ -199,12 +206,12 @@ public sealed partial class ReportSourceData
             row["CGST"] = cgst;
             row["SGST"] = sgst;
             row["IGST"] = igst;
-            row["Cess"] = Math.Round(split.Cess, 2, MidpointRounding.AwayFromZero);
+            row["Cess"] = Math.Round(splitCess, 2, MidpointRounding.AwayFromZero);
             // Tax adds the rounded split cess on top of the cess-ledger net, matching the separate
             // Cess column.
-            row["Tax"] = cgst + sgst + igst + cess + Math.Round(split.Cess, 2, MidpointRounding.AwayFromZero);
+            row["Tax"] = cgst + sgst + igst + cess + Math.Round(splitCess, 2, MidpointRounding.AwayFromZero);
             row["OtherCharges"] = Math.Round(split.Other, 2, MidpointRounding.AwayFromZero);
-            row["TdsTcs"] = Math.Round(split.TdsTcs, 2, MidpointRounding.AwayFromZero);
+            row["TdsTcs"] = Math.Round(splitTdsTcs, 2, MidpointRounding.AwayFromZero);
             // Round-off is any line whose ledger name contains "round", credit-positive, so a
             // credit of 0.40 gives 0.40 and a debit gives -0.40.
             row["RoundOff"] = ledgers

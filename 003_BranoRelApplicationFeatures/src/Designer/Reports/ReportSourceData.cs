@@ -261,10 +261,10 @@ public sealed partial class ReportSourceData
         return source switch
         {
             "vouchers" => await VouchersAsync(companyId, fromDate, toDate, ct),
-            "itemLines" => await ItemLinesAsync(companyId, fromDate, toDate, ct),
-            "ledgerLines" => await LedgerLinesAsync(companyId, fromDate, toDate, ct),
-            "ledgers" => await LedgersAsync(companyId, fromDate, toDate, ct),
-            "stockItems" => await StockAsync(companyId, fromDate, toDate, ct),
+            "itemLines" => await VoucherItemsAsync(companyId, fromDate, toDate, ct),
+            "ledgerLines" => await VoucherLedgerLinesAsync(companyId, fromDate, toDate, ct),
+            "ledgers" => (await TrialBalanceAsync(companyId, toDate, fromDate, ct))!,
+            "stockItems" => await BuildRowsAsync(companyId, fromDate, toDate, ct),
             _ => throw new ReportDesignException($"Unknown report source \"{source}\".")
         };
     }
@@ -307,165 +307,6 @@ public sealed partial class ReportSourceData
     static Dictionary<string, object?> Row() =>
         new(StringComparer.OrdinalIgnoreCase);
 
-    async Task<List<Dictionary<string, object?>>> ItemLinesAsync(
-        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
-    {
-        var items = await _db.VoucherItems.AsNoTracking()
-            .Include(vi => vi.Item)
-            .Include(vi => vi.Item!.ItemGroup)
-            .Include(vi => vi.Item!.Category)
-            .Include(vi => vi.Item!.Unit)
-            .Include(vi => vi.ItemUnit)
-            .Where(vi => vi.Voucher.CompanyId == companyId
-                         && vi.Voucher.Date >= fromDate && vi.Voucher.Date <= toDate
-                         && vi.Voucher.Status == VoucherStatus.Approved)
-            .Take(MaxSourceRows)
-            .ToListAsync(ct);
-        var vouchers = (await _db.Vouchers.AsNoTracking()
-                .Where(v => v.CompanyId == companyId && v.Date >= fromDate && v.Date <= toDate
-                            && v.Status == VoucherStatus.Approved)
-                .Select(v => new
-                {
-                    v.Id, v.Date, v.VoucherNumber, v.VoucherType, v.VoucherCategory,
-                    v.ReferenceNumber, PartyName = v.PartyLedger.Name, SalesmanName = v.Salesman!.Name,
-                    RouteName = v.Route!.Name,
-                    v.IsPartyLedgerDebit, StockDirection = v.InventoryAllocations.Select(a => a.IsDeemedPositive).Cast<bool?>().FirstOrDefault(),
-                })
-                .ToListAsync(ct))
-            .ToDictionary(v => v.Id);
-        // PartyGSTIN / GST% are GST-register, not invoice, fields: the voucher
-        // stores the GST percentage on the ledger line and the party GSTIN on
-        // the ledger master, so both are resolved here rather than left null.
-        var gstPercentByVoucher = (await _db.VoucherLedgerLines.AsNoTracking()
-                .Where(l => l.Voucher.CompanyId == companyId && l.Voucher.Date >= fromDate && l.Voucher.Date <= toDate
-                            && l.Voucher.Status == VoucherStatus.Approved && l.GSTRate != null)
-                .ToListAsync(ct))
-            .GroupBy(l => l.VoucherId)
-            .ToDictionary(g => g.Key, g => g.Max(l => l.GSTRate));
-        var partyGstinByVoucher = (await _db.VoucherLedgerLines.AsNoTracking()
-                .Where(l => l.Voucher.CompanyId == companyId && l.Voucher.Date >= fromDate && l.Voucher.Date <= toDate
-                            && l.Voucher.Status == VoucherStatus.Approved && l.Ledger.GSTIN != null)
-                .Select(l => new { l.VoucherId, l.Ledger.GSTIN })
-                .ToListAsync(ct))
-            .GroupBy(l => l.VoucherId)
-            .ToDictionary(g => g.Key, g => g.Select(l => l.GSTIN).FirstOrDefault());
-
-        var rows = new List<Dictionary<string, object?>>(items.Count);
-        foreach (var it in items)
-        {
-            var r = Row();
-            // A missing voucher date leaves the period columns empty, so the
-            // designer's grouped pivot shows the line under a "-" row.
-            DateOnly? grpDate = vouchers.TryGetValue(it.VoucherId, out var d0) ? d0.Date : null;
-            if (grpDate != null)
-                AddPeriod(r, grpDate.Value);
-            var v = vouchers.GetValueOrDefault(it.VoucherId);
-            r["Number"] = v?.VoucherNumber;
-            r["Type"] = v?.VoucherType.ToString();
-            r["Category"] = v?.VoucherCategory.ToString();
-            r["Reference"] = v?.ReferenceNumber;
-            r["Party"] = v?.PartyName;
-            r["PartyGSTIN"] = v != null && partyGstinByVoucher.TryGetValue(v.Id, out var g) ? g : null;
-            // The item-line source always leaves PartyState empty.
-            r["PartyState"] = null;
-            r["Salesman"] = v?.SalesmanName;
-            r["Route"] = v?.RouteName;
-            r["Item"] = it.ItemName;
-            r["ItemCode"] = it.Item?.Code;
-            r["ItemGroup"] = it.Item?.ItemGroup?.Name;
-            r["ItemCategory"] = it.Item?.Category?.Name;
-            r["HSN"] = it.Item?.HsnCode;
-            r["Unit"] = it.Item?.Unit?.Symbol ?? it.Unit;
-            // The XOR marks a line Outward when the first inventory allocation's IsDeemedPositive
-            // differs from the party-side direction. A voucher with no allocations falls back to
-            // IsPartyLedgerDebit, so the XOR is false and the line reads Inward.
-            r["Direction"] = v != null ? ((v.IsPartyLedgerDebit ^ (v.StockDirection ?? v.IsPartyLedgerDebit)) ? "Outward" : "Inward") : null;
-            r["IsFree"] = it.IsFreeQuantity ? "Yes" : "No";
-            r["LineNarration"] = it.LineNarration;
-            r["Qty"] = it.Quantity;
-            r["Rate"] = it.Rate;
-            // Gross is quantity times rate before discount. For example, 4 × 250 gives 1000.
-            r["Gross"] = it.Quantity * it.Rate;
-            r["DiscountPercent"] = it.DiscountPercent;
-            r["Discount"] = it.DiscountAmount;
-            r["NetRate"] = it.NetRate;
-            r["Amount"] = it.Amount;
-            r["GSTPercent"] = v != null && gstPercentByVoucher.TryGetValue(v.Id, out var gp) ? gp : null;
-            r["Tax"] = it.TaxAmount;
-            // The amount including GST is the taxable amount plus the line's tax. For example,
-            // 1000 plus 180 gives 1180.
-            r["AmountWithTax"] = it.Amount + it.TaxAmount;
-            r["MRP"] = it.MRP;
-            r["SalesRate"] = it.Item?.SellingPrice;
-            r["PurchaseRate"] = it.Item?.PurchasePrice;
-            rows.Add(r);
-        }
-        return rows;
-    }
-
-    async Task<List<Dictionary<string, object?>>> LedgerLinesAsync(
-        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
-    {
-        // One row per ledger line of a posted voucher in the period: the raw Dr/Cr
-        // postings, for month-wise expense/income/party analysis. The voucher header
-        // date is used (a voucher is dated as a whole), as in the other period sources.
-        var lines = await _db.VoucherLedgerLines.AsNoTracking()
-            .Join(_db.Vouchers.AsNoTracking(), l => l.VoucherId, v => v.Id,
-                (l, v) => new { l, v })
-            .Where(x => x.v.CompanyId == companyId
-                        && x.v.Date >= fromDate && x.v.Date <= toDate
-                        && x.v.Status == VoucherStatus.Approved)
-            .Select(x => new { x.l, x.v.Date, x.v.VoucherNumber, x.v.VoucherType,
-                x.v.VoucherCategory, x.v.ReferenceNumber, x.v.Narration,
-                Party = x.v.PartyLedger.Name,
-                LedgerName = x.l.Ledger.Name, GroupName = x.l.Ledger.LedgerGroup.Name })
-            .Take(MaxSourceRows)
-            .ToListAsync(ct);
-
-        var rows = new List<Dictionary<string, object?>>(lines.Count);
-        foreach (var x in lines)
-        {
-            var r = Row();
-            AddPeriod(r, x.Date);
-            r["Number"] = x.VoucherNumber;
-            r["Type"] = x.VoucherType.ToString();
-            r["Category"] = x.VoucherCategory.ToString();
-            r["Reference"] = x.ReferenceNumber;
-            r["Narration"] = x.Narration;
-            r["Party"] = x.Party;
-            r["Ledger"] = x.LedgerName;
-            r["Group"] = x.GroupName;
-            r["LineNarration"] = x.l.Narration;
-            r["DrCr"] = x.l.IsDebit ? "Dr" : "Cr";
-            // Debit and Credit are both always set, with zero on the other side, so column totals
-            // never meet a null.
-            r["Debit"] = x.l.IsDebit ? x.l.Amount : 0m;
-            r["Credit"] = x.l.IsDebit ? 0m : x.l.Amount;
-            // The signed amount is Dr positive and Cr negative, so summing it per ledger gives the
-            // net debit balance of the postings.
-            r["Amount"] = x.l.IsDebit ? x.l.Amount : -x.l.Amount;
-            rows.Add(r);
-        }
-        return rows;
-    }
-
-    Task<List<Dictionary<string, object?>>> LedgersAsync(
-        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
-    {
-        // The same figures the Trial Balance operates on: ledger master + balances.
-        return FromReportingAsync(
-            new TrialBalanceQuery(companyId, fromDate, toDate, false, false), ct);
-    }
-
-    Task<List<Dictionary<string, object?>>> StockAsync(
-        Guid companyId, DateOnly fromDate, DateOnly toDate, CancellationToken ct)
-    {
-        // The same figures the Stock Summary / Inventory Valuation operate on.
-        return FromReportingAsync(
-            new StockSummaryQuery(companyId, fromDate, toDate,
-                IncludeBelowReorder: true, ReorderOnly: false, Order: "itemName"), ct);
-    }
-
     async Task<List<Dictionary<string, object?>>> FromReportingAsync(
         IRequest<ReportingResult<List<Dictionary<string, object?>>>> query, CancellationToken ct)
     {
@@ -473,6 +314,25 @@ public sealed partial class ReportSourceData
         // A reporting query that returns no value yields an empty row list instead of null, so
         // callers can always enumerate the result.
         return result.Value ?? [];
+    }
+
+    /// <summary>Salesman and sales-route names of a company, loaded once for a report.</summary>
+    sealed class SalesPeople
+    {
+        private readonly Dictionary<Guid, string> _salesmen;
+        private readonly Dictionary<Guid, string> _routes;
+
+        private SalesPeople(Dictionary<Guid, string> salesmen, Dictionary<Guid, string> routes)
+            => (_salesmen, _routes) = (salesmen, routes);
+
+        public static async Task<SalesPeople> LoadAsync(IApplicationDbContext db, Guid companyId, CancellationToken ct) =>
+            new(await db.Salesmen.AsNoTracking().Where(s => s.CompanyId == companyId).ToDictionaryAsync(s => s.Id, s => s.Name, ct),
+                await db.SalesRoutes.AsNoTracking().Where(r => r.CompanyId == companyId).ToDictionaryAsync(r => r.Id, r => r.Name, ct));
+
+        /// <summary>The salesman master's name wins over the name typed on the ledger.</summary>
+        public (string? Salesman, string? Route) SalesmanAndRoute(Guid? executiveId, string? executiveName, Guid? routeId) =>
+            (executiveId is { } e && _salesmen.TryGetValue(e, out var s) ? s : string.IsNullOrWhiteSpace(executiveName) ? null : executiveName.Trim(),
+             routeId is { } r && _routes.TryGetValue(r, out var route) ? route : null);
     }
 
     sealed record PartyInfo(

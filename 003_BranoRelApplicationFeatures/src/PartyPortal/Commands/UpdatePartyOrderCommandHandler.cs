@@ -135,20 +135,15 @@ public partial class UpdatePartyOrderCommandHandler : IRequestHandler<UpdatePart
         if (PartyOrderEditRule.BlockedReason(order) is { } reason)
             throw new FluentValidation.ValidationException(reason);
 
-        var oldLines = await _db.VoucherItemLines.Where(l => l.VoucherId == order.Id).ToListAsync(ct);
+        var oldLines = await _db.VoucherItemLines.AsNoTracking().Where(l => l.VoucherId == order.Id).ToListAsync(ct);
         var keepRates = oldLines.GroupBy(l => l.StockItemId).ToDictionary(g => g.Key, g => g.First().Rate);
         var lines = await PartyOrderRules.PriceLinesAsync(_sender, ledger, stockItems, wanted, keepRates, ct);
 
         // ExecuteDelete needs a relational provider; elsewhere the tracked rows are removed.
         if (relational)
-        {
-            foreach (var old in oldLines) _db.ChangeTracker.Entries().First(e => e.Entity == old).State = EntityState.Detached;
             await _db.VoucherItemLines.Where(l => l.VoucherId == order.Id).ExecuteDeleteAsync(ct);
-        }
         else
-        {
             _db.VoucherItemLines.RemoveRange(oldLines);
-        }
         order.ClearItemLines();
         foreach (var line in lines)
             order.AddItemLine(line.StockItemId, line.Quantity, line.Rate, line.Amount, line.Narration, line.IsInward);

@@ -115,7 +115,7 @@ public class GetDealerQtySalesAnalysisQueryHandler : IRequestHandler<GetDealerQt
             .Include(v => v.Lines)
             .Include(v => v.ItemLines)
             .Where(v => v.CompanyId == request.CompanyId
-                        && v.Status == DocumentStatus.Posted
+                        && v.Status == VoucherStatus.Posted
                         && v.VoucherDate >= queryFrom
                         && v.VoucherDate <= toDate
                         && v.VoucherType != null && SalesCategories.Contains(v.VoucherType!.Category))

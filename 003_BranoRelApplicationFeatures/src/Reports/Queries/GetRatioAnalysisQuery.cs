@@ -158,7 +158,8 @@ public class GetRatioAnalysisQueryHandler : IRequestHandler<GetRatioAnalysisQuer
         var netInvestment   = capital - loans;
 
         // ── Aggregate the P&L ────────────────────────────────────────────────
-        var plLeaves = pnl.Income.Concat(pnl.Expenses).ToList();
+        var plLeaves = pnl.DirectIncomes.Concat(pnl.IndirectIncomes)
+            .Concat(pnl.DirectExpenses).Concat(pnl.IndirectExpenses).ToList();
         // Income and expense lines are pooled, so a ledger under "Sales Accounts" counts here
         // whichever side it appears on.
         var netSales = plLeaves.Where(l => IsUnderGroup(l.GroupId, "Sales Accounts")).Sum(l => l.Amount);
@@ -173,7 +174,7 @@ public class GetRatioAnalysisQueryHandler : IRequestHandler<GetRatioAnalysisQuer
 
         // Day multiplier for all day-count cards. When it is zero or negative, those cards report
         // 0 days.
-        var daysInFormat = pnl.EffectiveLedgerDays;
+        var daysInFormat = pnl.ToDate.DayNumber - pnl.FromDate.DayNumber + 1;
 
         var ratios = new List<RatioCardDto>();
         var advisoryNotes = new List<string>();
@@ -274,7 +275,7 @@ public class GetRatioAnalysisQueryHandler : IRequestHandler<GetRatioAnalysisQuer
             // ProfitAndLossLineDto exposes only a single `Amount`, so the
             // stock variance is taken as the absolute amount.
             var varianceLines = plLeaves.Where(l =>
-                l.GroupName.Contains("Stock-in-Trade") &&
+                groupById.TryGetValue(l.GroupId, out var lineGroup) && lineGroup.Name.Contains("Stock-in-Trade") &&
                 !IsUnderGroup(l.GroupId, "Sales Accounts") &&
                 !IsUnderGroup(l.GroupId, "Purchase Accounts"));
             // Each matching line's absolute value is summed, so debit and credit variance lines
@@ -359,9 +360,50 @@ public class GetRatioAnalysisQueryHandler : IRequestHandler<GetRatioAnalysisQuer
                 "(Inventory ÷ Cost of Goods Sold) × Days in Year"));
         }
 
-        // advisoryNotes is sent back as an empty list, since nothing above adds to it.
-        return new RatioAnalysisDto(ratios, advisoryNotes);
+        // ── The principal groups and ratios the report shows ─────────────────
+        // Liabilities, capital and loans were negated above; they are shown as positive balances.
+        var bills = await _mediator.Send(new GetOutstandingBillsQuery(request.CompanyId, asOf), cancellationToken);
+        var cashInHand  = assetLines.Where(l => IsUnderGroup(l.GroupId, "Cash-in-Hand")).Sum(l => l.Amount);
+        var bankBalance = assetLines.Where(l => IsUnderGroup(l.GroupId, "Bank Accounts")).Sum(l => l.Amount);
+        var bankOd      = -bsLeaves.Where(l => IsUnderGroup(l.GroupId, "Bank OD A/c")).Sum(l => l.Amount);
+        var currentLiabilities = -currentLiab;
+        var workingCapital = currentAssets - currentLiabilities;
+        var capitalAccount = -capital;
+        var loansBalance = -loans;
+        var netProfit = pnl.NetProfit;
+        static decimal? Pct(decimal? fraction) => fraction * 100m;
+
+        return new RatioAnalysisDto(
+            asOf, pnl.FromDate,
+            currentAssets, currentLiabilities, workingCapital,
+            SafeDivide(currentAssets, currentLiabilities),
+            SafeDivide(currentAssets - closeStk, currentLiabilities),
+            cashInHand, bankBalance, bankOd,
+            outstandingDebt,
+            bills.Receivables.Where(b => b.DueDate is null || b.DueDate <= asOf).Sum(b => b.PendingAmount),
+            -outstandingCred,
+            bills.Payables.Where(b => b.DueDate is null || b.DueDate <= asOf).Sum(b => b.PendingAmount),
+            netSales, netPurch, closeStk,
+            SafeDivide(netSales, workingCapital),
+            SafeDivide(netSales, avgInventory),
+            capitalAccount, loansBalance,
+            SafeDivide(loansBalance, capitalAccount + netProfit),
+            netSales, pnl.GrossProfit, netProfit,
+            Pct(SafeDivide(pnl.GrossProfit, netSales)),
+            Pct(SafeDivide(netProfit, netSales)),
+            Pct(SafeDivide(netSales - netProfit, netSales)),
+            SafeDivide(outstandingDebt, netSales) * daysInFormat,
+            Pct(SafeDivide(netProfit, capitalAccount + netProfit)),
+            Pct(SafeDivide(netProfit, workingCapital)),
+            closeStk,
+            SafeDivide(netSales - pnl.GrossProfit, avgInventory));
     }
+
+    /// <summary>One ratio as a card: value and unit, with the figures and formula behind it.</summary>
+    private sealed record RatioCardDto(
+        string Key, string Title, decimal Value, string Unit, string Explanation,
+        string NumeratorLabel, string NumeratorValue, string DenominatorLabel, string DenominatorValue,
+        string SourceGroup, string Formula);
 
     /// <summary>
     /// Buckets recognised by KindFor. Other covers every group with no bucket name in its chain.

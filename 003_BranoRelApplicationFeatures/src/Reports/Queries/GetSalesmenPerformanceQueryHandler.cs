@@ -38,7 +38,7 @@ public class GetSalesmenPerformanceQueryHandler
         // representative and not toward the total. All matching lines are loaded, and grouping
         // happens in memory.
         var rows = await _db.Vouchers.AsNoTracking()
-            .Where(v => v.VoucherDate >= fromDate && v.VoucherDate <= toDate && SalesCategories.Contains(v.Category))
+            .Where(v => v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Posted && v.VoucherDate >= fromDate && v.VoucherDate <= toDate && SalesCategories.Contains(v.VoucherType.Category))
             .SelectMany(v => v.Lines
                 .Where(l => l.Ledger.AssignedExecutiveId != null)
                 .Select(l => new
@@ -50,7 +50,7 @@ public class GetSalesmenPerformanceQueryHandler
                     l.Amount,
                     AssignedExecutiveId = l.Ledger.AssignedExecutiveId!.Value,
                     v.VoucherDate,
-                    v.Category
+                    v.VoucherType.Category
                 }))
             .ToListAsync(cancellationToken);
 
@@ -117,7 +117,7 @@ public class GetSalesmenPerformanceQueryHandler
         // per-representative amounts, so it can differ by a few cents from rounding the raw sum.
         return new SalesmanPerformanceReportDto(
             fromDate, toDate,
-            Reps: byRep,
-            TotalSales: Math.Round(byRep.Sum(i => i.SalesAmount), 2, MidpointRounding.AwayFromZero));
+            Items: byRep,
+            TotalSalesAmount: Math.Round(byRep.Sum(i => i.SalesAmount), 2, MidpointRounding.AwayFromZero));
     }
 }

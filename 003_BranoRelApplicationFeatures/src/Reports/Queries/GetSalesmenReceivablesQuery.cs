@@ -128,7 +128,7 @@ public class GetSalesmenReceivablesQueryHandler
                 SalesmanName: g.Key.HasValue
                     ? salesmanNames.GetValueOrDefault(g.Key.Value, "(unknown salesman)")
                     : "Unassigned",
-                RowCount: g.Count(),
+                BillCount: g.Count(),
                 PendingAmount: g.Sum(r => r.PendingAmount)))
             .OrderByDescending(x => x.PendingAmount)
             .ToList();

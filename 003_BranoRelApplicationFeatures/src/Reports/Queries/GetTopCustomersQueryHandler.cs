@@ -140,10 +140,10 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
                 // Rounds away from zero, so 10.005 becomes 10.01. InvoiceCount counts distinct
                 // vouchers, so several lines on one voucher count once.
                 return new TopCustomerDto(
-                    CustomerId: g.Key,
-                    CustomerName: debtorRootNames.GetValueOrDefault(g.Key, "(unknown customer)"),
+                    LedgerId: g.Key,
+                    Name: debtorRootNames.GetValueOrDefault(g.Key, "(unknown customer)"),
                     Amount: Math.Round(aggregate, 2, MidpointRounding.AwayFromZero),
-                    InvoiceCount: g.Select(l => l.VoucherId).Distinct().Count());
+                    Count: g.Select(l => l.VoucherId).Distinct().Count());
             })
             .Where(c => c.Amount > 0m)
             .OrderByDescending(c => c.Amount)

@@ -116,10 +116,10 @@ public class GetTopGpCustomersQueryHandler
                     // Sales Invoice / Sales Return — customer line on the debit side
                     ((x.voucher.VoucherType.Category == BranoRel.Domain.Enums.VoucherCategory.Sales
                       || x.voucher.VoucherType.Category == BranoRel.Domain.Enums.VoucherCategory.CreditNote)
-                     && x.line.Side == BranoRel.Domain.Enums.DebitCredit.Debit)
+                     && x.line.Side == BranoRel.Domain.Enums.BalanceType.Debit)
                     // Credit Note — customer line on the credit side
                     || (x.voucher.VoucherType.Category == BranoRel.Domain.Enums.VoucherCategory.CreditNote
-                        && x.line.Side == BranoRel.Domain.Enums.DebitCredit.Credit)
+                        && x.line.Side == BranoRel.Domain.Enums.BalanceType.Credit)
                 ))
             .Select(x => new { VoucherId = x.voucher.Id, x.line.LedgerId })
             .ToListAsync(cancellationToken);
@@ -189,12 +189,12 @@ public class GetTopGpCustomersQueryHandler
             debtorPairs.TryGetValue(r.LedgerId, out var pair);
             items.Add(new TopGpCustomerLineDto(
                 LedgerId:   r.LedgerId,
-                LedgerName: pair.Name ?? "(unknown customer)",
-                ParentGroupName: pair.ParentGroupName,
+                CustomerName: pair.Name ?? "(unknown customer)",
+                AccountGroupName: pair.ParentGroupName,
                 SalesValue: r.SalesValue,
                 Cogs:       r.Cogs,
                 GrossProfit: r.GrossProfit,
-                GpMarginPct: r.SalesValue == 0 ? 0 : Math.Round(r.GrossProfit / r.SalesValue * 100m, 2, MidpointRounding.AwayFromZero),
+                GrossProfitPercent: r.SalesValue == 0 ? 0 : Math.Round(r.GrossProfit / r.SalesValue * 100m, 2, MidpointRounding.AwayFromZero),
                 Rank: rank));
         }
 

@@ -6,6 +6,7 @@ using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.Inventory;
+using BranoRel.Domain.Enums;
 
 namespace BranoRel.Application.Features.Reports.Queries;
 
@@ -158,8 +159,8 @@ public class GetTopMovingStockItemsQueryHandler
                 item?.Unit?.Symbol,
                 QuantitySold: r.QuantitySold,
                 SalesValue: Math.Round(r.SalesValue, 2, MidpointRounding.AwayFromZero),
-                MovementPercent: movementPct,
-                ContributionPercent: contributionPct);
+                QtyOccupancyPercent: movementPct,
+                ValueOccupancyPercent: contributionPct);
         }).ToList();
 
         // Only the final sales-value total is rounded here; the per-item percentages were already

@@ -116,8 +116,8 @@ public class GetTopReceivablesReportQueryHandler
             .Select(g => new
             {
                 LedgerId = g.Key,
-                TotalDebit = g.Sum(x => x.Side == EntrySide.Debit ? x.Amount : 0m),
-                TotalCredit = g.Sum(x => x.Side == EntrySide.Credit ? x.Amount : 0m)
+                TotalDebit = g.Sum(x => x.Side == BalanceType.Debit ? x.Amount : 0m),
+                TotalCredit = g.Sum(x => x.Side == BalanceType.Credit ? x.Amount : 0m)
             })
             .ToListAsync(cancellationToken);
 
