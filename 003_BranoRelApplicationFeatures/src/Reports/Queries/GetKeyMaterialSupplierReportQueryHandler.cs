@@ -74,13 +74,13 @@ public class GetKeyMaterialSupplierReportQueryHandler
             return new KeyMaterialSupplierReportDto(
                 FromDate: fromDate,
                 ToDate: toDate,
-                ItemGroupResolved: false,
-                ItemGroupName: null,
+                IsConfigured: false,
+                ConfiguredGroupName: null,
                 Items: Array.Empty<KeyMaterialItemDto>(),
-                TotalPurchaseValue: 0m,
-                TotalItemCount: 0,
-                TotalPurchaseLines: 0,
-                TotalSuppliersFound: 0);
+                GrandTotalPurchaseValue: 0m,
+                ConfiguredItemCount: 0,
+                RawPurchaseLineCount: 0,
+                SupplierLedgerCount: 0);
         }
 
         // Load every stock group — needed for both the configured-group
@@ -113,13 +113,13 @@ public class GetKeyMaterialSupplierReportQueryHandler
             return new KeyMaterialSupplierReportDto(
                 FromDate: fromDate,
                 ToDate: toDate,
-                ItemGroupResolved: true,
-                ItemGroupName: configuredGroup?.Name,
+                IsConfigured: true,
+                ConfiguredGroupName: configuredGroup?.Name,
                 Items: Array.Empty<KeyMaterialItemDto>(),
-                TotalPurchaseValue: 0m,
-                TotalItemCount: 0,
-                TotalPurchaseLines: 0,
-                TotalSuppliersFound: 0);
+                GrandTotalPurchaseValue: 0m,
+                ConfiguredItemCount: 0,
+                RawPurchaseLineCount: 0,
+                SupplierLedgerCount: 0);
         }
 
         // A HashSet gives fast membership checks when it is passed on to the attribution query.
@@ -142,13 +142,13 @@ public class GetKeyMaterialSupplierReportQueryHandler
             return new KeyMaterialSupplierReportDto(
                 FromDate: fromDate,
                 ToDate: toDate,
-                ItemGroupResolved: true,
-                ItemGroupName: configuredGroup?.Name,
+                IsConfigured: true,
+                ConfiguredGroupName: configuredGroup?.Name,
                 Items: Array.Empty<KeyMaterialItemDto>(),
-                TotalPurchaseValue: 0m,
-                TotalItemCount: targetItems.Count,
-                TotalPurchaseLines: rawPurchaseLineCount,
-                TotalSuppliersFound: 0);
+                GrandTotalPurchaseValue: 0m,
+                ConfiguredItemCount: targetItems.Count,
+                RawPurchaseLineCount: rawPurchaseLineCount,
+                SupplierLedgerCount: 0);
         }
 
         // ---- Step 5: resolve supplier names in one batch.
@@ -283,13 +283,13 @@ public class GetKeyMaterialSupplierReportQueryHandler
                     SupplierName: supplierNames.TryGetValue(s.Id, out var nm) ? nm : "(unknown supplier)",
                     Rank: rank,
                     TotalQty: Math.Round(s.Qty, 2, MidpointRounding.AwayFromZero),
-                    TotalAmount: Math.Round(s.Amt, 2, MidpointRounding.AwayFromZero),
-                    WeightedAverageRate: Math.Round(s.WeightedRate, 2, MidpointRounding.AwayFromZero),
+                    TotalValue: Math.Round(s.Amt, 2, MidpointRounding.AwayFromZero),
+                    AvgRate: Math.Round(s.WeightedRate, 2, MidpointRounding.AwayFromZero),
                     LatestMonthRate: Math.Round(latestRate, 2, MidpointRounding.AwayFromZero),
                     LatestMonthLabel: latestLabel,
-                    MinRate: Math.Round(monthlyRates.Count > 0 ? monthlyRates.Min() : 0m, 2, MidpointRounding.AwayFromZero),
-                    MaxRate: Math.Round(monthlyRates.Count > 0 ? monthlyRates.Max() : 0m, 2, MidpointRounding.AwayFromZero),
-                    InvoiceCount: s.Monthly.Count,
+                    MinMonthlyRate: Math.Round(monthlyRates.Count > 0 ? monthlyRates.Min() : 0m, 2, MidpointRounding.AwayFromZero),
+                    MaxMonthlyRate: Math.Round(monthlyRates.Count > 0 ? monthlyRates.Max() : 0m, 2, MidpointRounding.AwayFromZero),
+                    MonthsSupplied: s.Monthly.Count,
                     MonthsWon: monthsWon));
             }
 
@@ -299,13 +299,13 @@ public class GetKeyMaterialSupplierReportQueryHandler
 
             items.Add(new KeyMaterialItemDto(
                 StockItemId: itemGrp.Key,
-                StockItemName: stockItem?.Name ?? "(unknown item)",
-                UnitSymbol: stockItem?.Unit?.Symbol,
+                ItemName: stockItem?.Name ?? "(unknown item)",
+                Unit: stockItem?.Unit?.Symbol,
                 ItemGroupName: stockItem?.ItemGroup?.Name,
-                TotalPurchaseQty: Math.Round(totalQty, 2, MidpointRounding.AwayFromZero),
+                TotalQty: Math.Round(totalQty, 2, MidpointRounding.AwayFromZero),
                 TotalPurchaseValue: Math.Round(totalAmt, 2, MidpointRounding.AwayFromZero),
                 SupplierCount: supplierBuckets.Count,
-                Suppliers: supplierOptions));
+                TopSuppliers: supplierOptions));
         }
 
         // Highest-spend items first.
@@ -316,12 +316,12 @@ public class GetKeyMaterialSupplierReportQueryHandler
         return new KeyMaterialSupplierReportDto(
             FromDate: fromDate,
             ToDate: toDate,
-            ItemGroupResolved: true,
-            ItemGroupName: configuredGroup?.Name,
+            IsConfigured: true,
+            ConfiguredGroupName: configuredGroup?.Name,
             Items: itemsSorted,
-            TotalPurchaseValue: itemsSorted.Sum(i => i.TotalPurchaseValue),
-            TotalItemCount: targetItems.Count,
-            TotalPurchaseLines: rawPurchaseLineCount,
-            TotalSuppliersFound: supplierNames.Count);
+            GrandTotalPurchaseValue: itemsSorted.Sum(i => i.TotalPurchaseValue),
+            ConfiguredItemCount: targetItems.Count,
+            RawPurchaseLineCount: rawPurchaseLineCount,
+            SupplierLedgerCount: supplierNames.Count);
     }
 }

@@ -154,8 +154,8 @@ public class GetRewardPointsCustomerVouchersQueryHandler
         // recalculation deltas folded into it.
         var byVoucher = windowed
             .Where(x => x.Transaction.SourceVoucherId.HasValue
-                && (x.Transaction.TransactionType is RewardPointTransactionType.Earned
-                    or RewardPointTransactionType.Reversed
+                && (x.Transaction.TransactionType is RewardPointTransactionType.Accrual
+                    or RewardPointTransactionType.CreditNoteReversal
                     or RewardPointTransactionType.Recalculation)
                 && (x.Bucket == RewardPointsBucketing.Bucket.Earned
                     || x.Bucket == RewardPointsBucketing.Bucket.Reversed))
@@ -220,8 +220,8 @@ public class GetRewardPointsCustomerVouchersQueryHandler
             // line shows one of those two types.
             var lineType = primary.Transaction.TransactionType == RewardPointTransactionType.Recalculation
                 ? (primary.Bucket == RewardPointsBucketing.Bucket.Reversed
-                    ? RewardPointTransactionType.Reversed
-                    : RewardPointTransactionType.Earned)
+                    ? RewardPointTransactionType.CreditNoteReversal
+                    : RewardPointTransactionType.Accrual)
                 : primary.Transaction.TransactionType;
 
             lines.Add(new RewardPointsVoucherLineDto(

@@ -129,7 +129,7 @@ public class GetRewardPointsReportQueryHandler : IRequestHandler<GetRewardPoints
             // Counts distinct source vouchers of Earn transactions only; earnings with no source
             // voucher add nothing to this count.
             var vouchersOfPoints = ledgerGroup
-                .Where(t => t.TransactionType == RewardPointTransactionType.Earn && t.SourceVoucherId.HasValue)
+                .Where(t => t.TransactionType == RewardPointTransactionType.Accrual && t.SourceVoucherId.HasValue)
                 .Select(t => t.SourceVoucherId!.Value)
                 .Distinct()
                 .Count();

@@ -30,8 +30,11 @@ public class GetMarketPriceListsDeltaQueryHandler : IRequestHandler<GetMarketPri
     public async Task<Result<List<MarketPriceListDto>>> Handle(GetMarketPriceListsDeltaQuery request, CancellationToken cancellationToken)
     {
         // 1. Fetch delta lists
+        // The last change, or the creation of a row never changed, is compared with LastSync read
+        // as a UTC time.
+        var lastSync = new DateTimeOffset(DateTime.SpecifyKind(request.LastSync, DateTimeKind.Utc));
         var deltaLists = await _dbContext.PriceLists
-            .Where(x => (x.LastModifiedAtUtc ?? x.CreatedAtUtc) >= request.LastSync)
+            .Where(x => (x.LastModifiedAtUtc ?? x.CreatedAtUtc) >= lastSync)
             .ToListAsync(cancellationToken);
 
         // When no list has changed, the slab and assignment queries are skipped and an empty

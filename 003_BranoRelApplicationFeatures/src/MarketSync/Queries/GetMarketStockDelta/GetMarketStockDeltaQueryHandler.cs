@@ -26,8 +26,11 @@ public class GetMarketStockDeltaQueryHandler : IRequestHandler<GetMarketStockDel
     {
         // LastSync is compared with UpdatedAt as given, with no conversion, so the caller must
         // pass it in the same time zone that UpdatedAt is stored in.
+        // The last change, or the creation of a row never changed, is compared with LastSync read
+        // as a UTC time.
+        var lastSync = new DateTimeOffset(DateTime.SpecifyKind(request.LastSync, DateTimeKind.Utc));
         var rows = await _dbContext.StockItems
-            .Where(x => (x.LastModifiedAtUtc ?? x.CreatedAtUtc) >= request.LastSync)
+            .Where(x => (x.LastModifiedAtUtc ?? x.CreatedAtUtc) >= lastSync)
             .Select(x => new
             {
                 x.CompanyId,
