@@ -18,7 +18,7 @@ public class PipelineBehaviorTests
         using var provider = Services().BuildServiceProvider();
         var mediator = provider.GetRequiredService<IMediator>();
 
-        var ex = await Assert.ThrowsAsync<ValidationException>(() => mediator.Send(
+        var ex = await Assert.ThrowsAsync<FluentValidation.ValidationException>(() => mediator.Send(
             new UpdateContactCommand(Guid.NewGuid(), Guid.NewGuid(), "", null, "not-an-email", null, null, false)));
 
         Assert.Contains(ex.Errors, e => e.PropertyName == nameof(UpdateContactCommand.Name));
