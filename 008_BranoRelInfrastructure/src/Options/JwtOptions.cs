@@ -21,10 +21,10 @@ public class JwtOptions
     /// <summary>
     /// Applied only when the section leaves this value out; 15 minutes.
     /// </summary>
-    public int AccessTokenExpiryMinutes { get; set; } = 15;
+    public int AccessTokenExpirationMinutes { get; set; } = 15;
 
     /// <summary>
     /// Default of 30 days when the section leaves this value out.
     /// </summary>
-    public int RefreshTokenExpiryDays { get; set; } = 30;
+    public int RefreshTokenExpirationDays { get; set; } = 30;
 }

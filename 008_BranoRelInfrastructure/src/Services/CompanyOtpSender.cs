@@ -38,7 +38,7 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
     private static bool WhatsAppReady(Company c) =>
         !string.IsNullOrWhiteSpace(c.WhatsappApiKey) && !string.IsNullOrWhiteSpace(c.WhatsappPhoneNumberId);
 
-    public (bool Configured, string Description) Describe(Company company)
+    public (bool IsConfigured, string Message) Describe(Company company)
     {
         if (SmsSupported(company))
         {
@@ -86,7 +86,7 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
             return OtpSendResult.Failed((smsError is not null ? "SMS: " + smsError + " WhatsApp: " : string.Empty) + (wa.ErrorMessage ?? "WhatsApp did not accept the message."));
         }
 
-        return OtpSendResult.Failed(smsError ?? Describe(company).Description);
+        return OtpSendResult.Failed(smsError ?? Describe(company).Message);
     }
 
     // ------------------------------------------------------------------ general SMS (bills, statements)
@@ -95,7 +95,7 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
     /// MSG91 is OTP-only - it sends its pre-approved OTP template, which takes the code as a
     /// template variable, so an ad-hoc sentence cannot be carried and we report it as such rather
     /// than failing at send time.</summary>
-    public (bool Configured, string Description) DescribeTextSms(Company company)
+    public (bool IsConfigured, string Message) DescribeTextSms(Company company)
     {
         if (string.IsNullOrWhiteSpace(company.SmsApiKey) || string.IsNullOrWhiteSpace(company.SmsProviderName))
         {

@@ -108,9 +108,9 @@ public class MetaWhatsAppNotificationSender : IWhatsAppNotificationSender
 
             if (response.IsSuccessStatusCode)
             {
-                // UsedTemplate tells the caller whether the message went out as a template or
+                // ViaTemplate tells the caller whether the message went out as a template or
                 // relied on an open 24-hour window.
-                return new WhatsAppSendResult(true, MessageId: MessageIdOf(responseBody), UsedTemplate: !string.IsNullOrWhiteSpace(templateName));
+                return new WhatsAppSendResult(true, null, MessageId: MessageIdOf(responseBody), ViaTemplate: !string.IsNullOrWhiteSpace(templateName));
             }
 
             _logger.LogWarning("WhatsApp send failed for company {CompanyId}: {StatusCode} {Body}", company.Id, response.StatusCode, responseBody);
@@ -222,7 +222,7 @@ public class MetaWhatsAppNotificationSender : IWhatsAppNotificationSender
 
             if (response.IsSuccessStatusCode)
             {
-                return new WhatsAppSendResult(true, MessageId: MessageIdOf(responseBody), UsedTemplate: !string.IsNullOrWhiteSpace(templateName));
+                return new WhatsAppSendResult(true, null, MessageId: MessageIdOf(responseBody), ViaTemplate: !string.IsNullOrWhiteSpace(templateName));
             }
 
             _logger.LogWarning("WhatsApp document send failed for company {CompanyId}: {StatusCode} {Body}", company.Id, response.StatusCode, responseBody);

@@ -38,11 +38,11 @@ public class SandboxGspClient : IGspClient
     }
 
     /// <summary>
-    /// The Live environment maps to the production host, and every other value maps to the test
+    /// The Production environment maps to the production host, and every other value maps to the test
     /// host.
     /// </summary>
     private static string BaseUrl(Company company)
-        => company.GstFilingEnvironment == GstFilingEnvironment.Live
+        => company.GstFilingEnvironment == GstFilingEnvironment.Production
             ? "https://api.sandbox.co.in"
             : "https://test-api.sandbox.co.in";
 
@@ -346,10 +346,10 @@ public class SandboxGspClient : IGspClient
         return new GspEInvoiceResult(
             Irn: GetString(result, "Irn") ?? throw new GspApiException("e-Invoice generated but no IRN was returned - please check the e-Invoice register on the government portal directly before retrying."),
             AckNo: GetString(result, "AckNo") ?? "",
-            AckDt: GetString(result, "AckDt") ?? "",
+            AckDate: GetString(result, "AckDt") ?? "",
             SignedInvoice: GetString(result, "SignedInvoice") ?? "",
             SignedQrCode: GetString(result, "SignedQRCode") ?? "",
-            EwbNo: GetString(result, "EwbNo"), EwbDt: GetString(result, "EwbDt"), EwbValidTill: GetString(result, "EwbValidTill"));
+            EwbNumber: GetString(result, "EwbNo"), EwbDate: GetString(result, "EwbDt"), EwbValidTill: GetString(result, "EwbValidTill"));
     }
 
     /// <summary>GET .../gst/compliance/e-invoice/tax-payer/invoice/{irn}, no request body. Response shape is the same
@@ -365,10 +365,10 @@ public class SandboxGspClient : IGspClient
         return new GspEInvoiceResult(
             Irn: GetString(result, "Irn") ?? irn,
             AckNo: GetString(result, "AckNo") ?? "",
-            AckDt: GetString(result, "AckDt") ?? "",
+            AckDate: GetString(result, "AckDt") ?? "",
             SignedInvoice: GetString(result, "SignedInvoice") ?? "",
             SignedQrCode: GetString(result, "SignedQRCode") ?? "",
-            EwbNo: GetString(result, "EwbNo"), EwbDt: GetString(result, "EwbDt"), EwbValidTill: GetString(result, "EwbValidTill"));
+            EwbNumber: GetString(result, "EwbNo"), EwbDate: GetString(result, "EwbDt"), EwbValidTill: GetString(result, "EwbValidTill"));
     }
 
     /// <summary>POST .../gst/compliance/e-invoice/tax-payer/invoice/{irn}/cancel with {Irn, CnlRsn, CnlRem}.</summary>
@@ -417,9 +417,9 @@ public class SandboxGspClient : IGspClient
             throw ExtractEInvoiceError(data, "The e-Way Bill could not be generated for this IRN.");
 
         return new GspEWayBillResult(
-            EwbNo: GetString(result, "EwbNo") ?? throw new GspApiException("e-Way Bill generated but no e-Way Bill number was returned - please check the e-Way Bill portal directly before retrying."),
-            EwbDt: GetString(result, "EwbDt") ?? "",
-            EwbValidTill: GetString(result, "EwbValidTill"));
+            EwbNumber: GetString(result, "EwbNo") ?? throw new GspApiException("e-Way Bill generated but no e-Way Bill number was returned - please check the e-Way Bill portal directly before retrying."),
+            EwbDate: GetString(result, "EwbDt") ?? "",
+            ValidUpto: GetString(result, "EwbValidTill"));
     }
 
     private static GspApiException ExtractEWayBillError(JsonElement data, string fallbackMessage)
@@ -476,9 +476,9 @@ public class SandboxGspClient : IGspClient
             throw ExtractEWayBillError(data, "The e-Way Bill portal rejected this request.");
 
         return new GspEWayBillResult(
-            EwbNo: GetString(result, "ewayBillNo") ?? throw new GspApiException("e-Way Bill generated but no e-Way Bill number was returned - please check the e-Way Bill portal directly before retrying."),
-            EwbDt: GetString(result, "ewayBillDate") ?? "",
-            EwbValidTill: GetString(result, "validUpto"));
+            EwbNumber: GetString(result, "ewayBillNo") ?? throw new GspApiException("e-Way Bill generated but no e-Way Bill number was returned - please check the e-Way Bill portal directly before retrying."),
+            EwbDate: GetString(result, "ewayBillDate") ?? "",
+            ValidUpto: GetString(result, "validUpto"));
     }
 
     /// <summary>POST .../gst/compliance/e-way-bill/consignor/bill/{ewbNo}/cancel - ewbNo is sent as a number, falling

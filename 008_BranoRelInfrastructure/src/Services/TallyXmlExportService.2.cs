@@ -9,16 +9,16 @@ namespace BranoRel.Infrastructure.Services;
 
 public partial class TallyXmlExportService : ITallyXmlExportService
 {
-    public async Task<(string CompanyName, List<string> MasterRecords)> GenerateMasterAndOpeningStockXmlAsync(Guid companyId, bool withoutInventory, CancellationToken ct = default)
+    public async Task<(string CompanyName, List<string> MasterRecords)> BuildMasterMessagesAsync(Guid companyId, bool withoutInventory, CancellationToken ct = default, TallyExportScope? exportScope = null)
     {
         var company = await _db.Companies.AsNoTracking().FirstOrDefaultAsync(c => c.Id == companyId, ct);
         var scope = await _db.TallySyncConfigurations.AsNoTracking().FirstOrDefaultAsync(c => c.CompanyId == companyId, ct);
 
-        // The configured importer company name wins after trimming; otherwise the company's own
-        // name is used, and "Company" if the company row is missing.
-        string importerCompanyName = string.IsNullOrWhiteSpace(scope?.TallyCompanyName)
+        // The export scope's company name wins, then the configured importer company name, after
+        // trimming; otherwise the company's own name is used, and "Company" if the row is missing.
+        string importerCompanyName = string.IsNullOrWhiteSpace(exportScope?.TallyCompanyName)
             ? (string.IsNullOrWhiteSpace(scope?.TallyCompanyName) ? (company?.Name ?? "Company") : scope.TallyCompanyName.Trim())
-            : scope.TallyCompanyName.Trim();
+            : exportScope.TallyCompanyName.Trim();
 
         // Load all groups so we can resolve parents
         var allGroups = await _db.AccountGroups.AsNoTracking()

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Enums;
-using BranoRel.Infrastructure.Persistence;
 using BranoRel.Shared.Constants;
 using Microsoft.EntityFrameworkCore;
 
@@ -19,16 +18,16 @@ public partial class TallyXmlExportService : ITallyXmlExportService
     /// withoutInventory is set, item lines and stock items are never loaded and stock-type vouchers
     /// are skipped.
     /// </summary>
-    public async Task<string> ExportVouchersToTallyXmlAsync(
+    public async Task<string> GenerateVouchersXmlAsync(
         Guid companyId,
         DateTime? fromDate = null,
         DateTime? toDate = null,
+        IReadOnlyList<Guid>? voucherIds = null,
         bool withoutInventory = false,
-        IReadOnlyCollection<Guid>? voucherIds = null,
-        bool includeTallyImported = false,
         DateTimeOffset? modifiedSince = null,
+        bool includeTallyImported = false,
         CancellationToken ct = default,
-        BranoRel.Domain.Entities.Accounting.TallySyncConfiguration? scope = null)
+        TallyExportScope? scope = null)
     {
         var company = await _db.Companies
             .AsNoTracking()
@@ -94,7 +93,7 @@ public partial class TallyXmlExportService : ITallyXmlExportService
                     v.CreatedByUserId != SystemUsers.TallyImportUserId
                     && (v.CreatedByUserId != null || v.BranchId != null));
             }
-            vouchersQuery = vouchersQuery.Where(v => v.Status == VoucherStatus.Confirmed);
+            vouchersQuery = vouchersQuery.Where(v => v.Status == VoucherStatus.Posted);
             if (modifiedSince.HasValue)
             {
                 // Incremental sync: match any voucher created or edited after the watermark.
@@ -570,6 +569,38 @@ public partial class TallyXmlExportService : ITallyXmlExportService
 
         return sb.ToString();
     }
+
+    /// <summary>
+    /// A line that can carry the voucher's items: not the party's own line, and on the side the
+    /// goods are booked - credit for Sales / Debit Note, debit for Purchase / Credit Note, either
+    /// side for other types.
+    /// </summary>
+    private static bool IsAllocationLine(VoucherExportContext context, VoucherLineExportDto line)
+    {
+        if (context.ledgerNameMap.TryGetValue(line.LedgerId, out var name)
+            && !string.IsNullOrEmpty(context.partyName)
+            && name.Equals(context.partyName, StringComparison.OrdinalIgnoreCase))
+            return false;
+        if (context.isSales || context.isDebitNote) return line.Side == BalanceType.Credit;
+        if (context.isPurchase || context.isCreditNote) return line.Side == BalanceType.Debit;
+        return true;
+    }
+
+    /// <summary>What is left of the line's amount after the items already placed under it.</summary>
+    private static decimal AllocationOrderKey(VoucherExportContext context, VoucherLineExportDto line) =>
+        line.Amount - context.lineAllocatedAmt.GetValueOrDefault(line.Id);
+
+    /// <summary>The item's amount is exactly what is left of the line.</summary>
+    private static bool IsPrimaryAllocationTarget(VoucherExportContext context, VoucherLineExportDto line, VoucherItemLineExportDto item) =>
+        AllocationOrderKey(context, line) == item.Amount;
+
+    /// <summary>The item's amount fits in what is left of the line.</summary>
+    private static bool IsSecondaryAllocationTarget(VoucherExportContext context, VoucherLineExportDto line, VoucherItemLineExportDto item) =>
+        AllocationOrderKey(context, line) > item.Amount;
+
+    /// <summary>Something is left of the line at all.</summary>
+    private static bool IsFallbackAllocationTarget(VoucherExportContext context, VoucherLineExportDto line, VoucherItemLineExportDto item) =>
+        AllocationOrderKey(context, line) > 0m;
 
     /// <summary>
     /// Holds the state for a single voucher that is shared with the allocation predicates. It is

@@ -3,12 +3,9 @@ using System.Xml;
 using System.Xml.Linq;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Companies;
-using BranoRel.Application.Features.Groups;
-using BranoRel.Application.Features.Ledgers;
-using BranoRel.Application.Features.StockItems;
-using BranoRel.Domain.Entities;
+using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Entities.Inventory;
 using BranoRel.Domain.Enums;
-using BranoRel.Shared;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Infrastructure.Services;
@@ -96,7 +93,7 @@ public partial class TallyXmlExportService : ITallyXmlExportService
 
     private async Task<IReadOnlyList<Company>> LoadCompaniesAsync(IReadOnlyList<Guid>? ids, CancellationToken ct)
     {
-        var q = _context.Companies.AsNoTracking();
+        var q = _db.Companies.AsNoTracking();
         // An empty list is treated like null, never as "match nothing".
         if (ids is { Count: > 0 }) q = q.Where(c => ids.Contains(c.Id));
         return await q.OrderBy(c => c.Name).ToListAsync(ct);
@@ -106,7 +103,7 @@ public partial class TallyXmlExportService : ITallyXmlExportService
     {
         // ParentGroup is included because ToGroupMaster reads its name; without it PARENT would
         // come out blank.
-        var q = _context.AccountGroups.AsNoTracking().Include(g => g.ParentGroup).AsQueryable();
+        var q = _db.AccountGroups.AsNoTracking().Include(g => g.ParentGroup).AsQueryable();
         if (ids is { Count: > 0 }) q = q.Where(g => ids.Contains(g.Id));
         return await q.OrderBy(g => g.Name).ToListAsync(ct);
     }
@@ -115,7 +112,7 @@ public partial class TallyXmlExportService : ITallyXmlExportService
     {
         // Group, State and Company are included because the ledger mapping reads them after the
         // context is gone.
-        var q = _context.Ledgers.AsNoTracking()
+        var q = _db.Ledgers.AsNoTracking()
             .Include(l => l.Group).Include(l => l.State).Include(l => l.Company).AsQueryable();
         if (ids is { Count: > 0 }) q = q.Where(l => ids.Contains(l.Id));
         return await q.OrderBy(l => l.Name).ToListAsync(ct);
@@ -123,7 +120,7 @@ public partial class TallyXmlExportService : ITallyXmlExportService
 
     private async Task<IReadOnlyList<StockItem>> LoadStockItemsAsync(IReadOnlyList<Guid>? ids, CancellationToken ct)
     {
-        var q = _context.StockItems.AsNoTracking()
+        var q = _db.StockItems.AsNoTracking()
             .Include(s => s.Group).Include(s => s.PrimaryUnit).Include(s => s.Company).AsQueryable();
         if (ids is { Count: > 0 }) q = q.Where(s => ids.Contains(s.Id));
         return await q.OrderBy(s => s.Name).ToListAsync(ct);
