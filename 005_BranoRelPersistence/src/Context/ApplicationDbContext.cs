@@ -182,6 +182,11 @@ public class ApplicationDbContext(
             }
         }
 
+        // On the PostgreSQL stand-in only, the SQL-Server-only column types, defaults and index
+        // filters of the configurations are rewritten.
+        if (Database.IsNpgsql())
+            PostgreSqlModelAdjustments.Apply(modelBuilder);
+
         base.OnModelCreating(modelBuilder);
     }
 

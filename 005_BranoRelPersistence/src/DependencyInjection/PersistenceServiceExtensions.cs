@@ -15,6 +15,11 @@ public static class PersistenceServiceExtensions
         this IServiceCollection services,
         IConfiguration configuration)
     {
+        // The code writes local-kind DateTime values and non-UTC DateTimeOffset values, as SQL Server
+        // takes them; Npgsql takes them too in its legacy timestamp mode (set before its first use).
+        if (IsPostgreSql(configuration))
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+
         services.AddScoped<AuditSaveChangesInterceptor>();
         services.AddScoped<SyncOutboxInterceptor>();
         services.AddScoped<TrialVoucherDateInterceptor>();
@@ -38,6 +43,19 @@ public static class PersistenceServiceExtensions
             var retryDelaySeconds = ReadPositiveInt(configuration, "Database:MaxRetryDelaySeconds", 10);
             var commandTimeoutSeconds = ReadPositiveInt(configuration, "Database:CommandTimeoutSeconds", 90);
 
+            // Database:Provider = PostgreSQL puts the ERP database on a PostgreSQL server (the schema is
+            // made from the model there); SQL Server stays the default.
+            if (IsPostgreSql(configuration))
+            {
+                options.UseNpgsql(connectionString, npgsql =>
+                {
+                    npgsql.EnableRetryOnFailure(maxRetryCount: retryCount, maxRetryDelay: TimeSpan.FromSeconds(retryDelaySeconds), errorCodesToAdd: null);
+                    npgsql.CommandTimeout(commandTimeoutSeconds);
+                    npgsql.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery);
+                });
+                return;
+            }
+
             options.UseSqlServer(connectionString, sql =>
             {
                 // With no extra error numbers, only the transient errors known to the SQL Server
@@ -60,6 +78,10 @@ public static class PersistenceServiceExtensions
 
         return services;
     }
+
+    /// <summary>True when <c>Database:Provider</c> names PostgreSQL (any letter case).</summary>
+    public static bool IsPostgreSql(IConfiguration configuration) =>
+        string.Equals(configuration["Database:Provider"], "PostgreSQL", StringComparison.OrdinalIgnoreCase);
 
     private static int ReadPositiveInt(IConfiguration configuration, string key, int fallback)
     {

@@ -3,6 +3,7 @@ using System.Text;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.Compliance;
 using BranoRel.Domain.Entities.MultiBranch;
+using BranoRel.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 
@@ -163,7 +164,7 @@ public class SyncOutboxInterceptor : SaveChangesInterceptor
 
         // 3) Vouchers that already have a pending or failed event, stored or added in this save — avoids duplicates.
         var alreadyPending = context.Set<SyncOutboxEvent>().AsNoTracking()
-            .Where(e => ids.Contains(e.EntityId) && (e.Status == SyncStatus.Pending || e.Status == SyncStatus.Failed))
+            .Where(e => ids.Contains(e.EntityId) && (e.Status == SyncEventStatus.Pending || e.Status == SyncEventStatus.Failed))
             .Select(e => e.EntityId)
             .ToHashSet();
 

@@ -5,6 +5,13 @@ namespace BranoRel.Persistence.Migrations
     public partial class AddBarcodePrintingProfiles : Migration
     {
         /// <summary>
+        /// The body of this step is not among the sources, so it changes nothing here. The schema
+        /// of the PostgreSQL stand-in is made from the model instead (EnsureCreated).
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+        /// <summary>
         /// Reverting deletes both tables with every stored profile row; the data cannot be
         /// recovered by reapplying Up.
         /// </summary>

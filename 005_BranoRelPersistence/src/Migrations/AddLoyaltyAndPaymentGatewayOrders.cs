@@ -11,5 +11,12 @@ namespace BranoRel.Persistence.Migrations
     [Migration("20260913060000_AddLoyaltyAndPaymentGatewayOrders")]
     public partial class AddLoyaltyAndPaymentGatewayOrders : Migration
     {
+        /// <summary>
+        /// The body of this step is not among the sources, so it changes nothing here. The schema
+        /// of the PostgreSQL stand-in is made from the model instead (EnsureCreated).
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -1,5 +1,6 @@
 #nullable disable
 
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -7,8 +8,17 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace BranoRel.Persistence.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(BranoRel.Persistence.Context.ApplicationDbContext))]
+    [Migration("20260827073553_AddMonthlyTargets")]
     public partial class AddMonthlyTargets : Migration
     {
+        /// <summary>
+        /// The body of this step is not among the sources, so it changes nothing here. The schema
+        /// of the PostgreSQL stand-in is made from the model instead (EnsureCreated).
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {

@@ -11,5 +11,12 @@ namespace BranoRel.Persistence.Migrations
     [Migration("20260913020000_AddReversingJournalMemorandumFields")]
     public partial class AddReversingJournalMemorandumFields : Migration
     {
+        /// <summary>
+        /// The body of this step is not among the sources, so it changes nothing here. The schema
+        /// of the PostgreSQL stand-in is made from the model instead (EnsureCreated).
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -13,5 +13,12 @@ namespace BranoRel.Persistence.Migrations
     [Migration("20260918132449_FixTallySyncConfigColumnDrift")]
     public partial class FixTallySyncConfigColumnDrift : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
+        /// <summary>
+        /// The body of this step is not among the sources, so it changes nothing here. The schema
+        /// of the PostgreSQL stand-in is made from the model instead (EnsureCreated).
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -2,6 +2,7 @@ using System.Data;
 using System.Data.Common;
 using BranoRel.Persistence.Context;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace BranoRel.Persistence.Seed;
 

@@ -4,6 +4,7 @@ using BranoRel.Persistence.Context;
 using BranoRel.Shared.Exceptions;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Npgsql;
 using System.Data;
 
 namespace BranoRel.Persistence.Services;
@@ -25,6 +26,22 @@ public class VoucherNumberingService : IVoucherNumberingService
 
     public async Task<string> GetNextVoucherNumberAsync(Guid voucherTypeId, CancellationToken cancellationToken = default)
     {
+        int nextNumber;
+        if (_context.Database.IsNpgsql())
+        {
+            // PostgreSQL form of the same single-statement increment: UPDATE ... RETURNING.
+            var returned = await _context.Database.SqlQueryRaw<int>(
+                "UPDATE \"VoucherTypes\" SET \"CurrentNumber\" = \"CurrentNumber\" + 1 WHERE \"Id\" = @voucherTypeId RETURNING \"CurrentNumber\" AS \"Value\"",
+                new NpgsqlParameter("voucherTypeId", voucherTypeId))
+                .ToListAsync(cancellationToken);
+
+            if (returned.Count == 0)
+                throw new NotFoundException("VoucherType", voucherTypeId);
+
+            nextNumber = returned[0];
+        }
+        else
+        {
         var nextNumberParam = new SqlParameter("@nextNumber", SqlDbType.Int) { Direction = ParameterDirection.Output };
 
         // The counter is incremented and read in one UPDATE, so two concurrent callers can never
@@ -37,7 +54,8 @@ public class VoucherNumberingService : IVoucherNumberingService
         if (rowsAffected == 0)
             throw new NotFoundException("VoucherType", voucherTypeId);
 
-        var nextNumber = (int)nextNumberParam.Value;
+        nextNumber = (int)nextNumberParam.Value;
+        }
 
         var voucherType = await _context.VoucherTypes
             .AsNoTracking()
@@ -79,6 +97,15 @@ public class VoucherNumberingService : IVoucherNumberingService
             return;
 
         // Guarded: only rewind if nothing was issued after this one.
+        if (_context.Database.IsNpgsql())
+        {
+            await _context.Database.ExecuteSqlRawAsync(
+                "UPDATE \"VoucherTypes\" SET \"CurrentNumber\" = \"CurrentNumber\" - 1 WHERE \"Id\" = @voucherTypeId AND \"CurrentNumber\" = @issued",
+                new[] { new NpgsqlParameter("voucherTypeId", voucherTypeId), new NpgsqlParameter("issued", issued) },
+                cancellationToken);
+            return;
+        }
+
         await _context.Database.ExecuteSqlRawAsync(
             "UPDATE VoucherTypes SET CurrentNumber = CurrentNumber - 1 WHERE Id = @voucherTypeId AND CurrentNumber = @issued",
             new[] { new SqlParameter("@voucherTypeId", voucherTypeId), new SqlParameter("@issued", issued) },

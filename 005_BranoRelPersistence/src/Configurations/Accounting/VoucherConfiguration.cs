@@ -119,8 +119,8 @@ public class VoucherConfiguration : IEntityTypeConfiguration<Voucher>
         // Covers daybook/ledger date-range + type filters and
         // InvoiceEligibilityValidator's latest-voucher-by-date query in a single seek without
         // a key lookup (INCLUDE columns avoid going back to the clustered index).
-        builder.HasIndex(v => new { v.CompanyId, v.Status, v.VoucherDate })
-            .IncludeProperties(v => new { v.VoucherTypeId, v.PartyLedgerId, v.VoucherNumber, v.CreatedAtUtc, v.IsDeleted })
+        SqlServerIndexBuilderExtensions.IncludeProperties(builder.HasIndex(v => new { v.CompanyId, v.Status, v.VoucherDate }),
+            v => new { v.VoucherTypeId, v.PartyLedgerId, v.VoucherNumber, v.CreatedAtUtc, v.IsDeleted })
             .HasDatabaseName("IX_Vouchers_CompanyId_Status_VoucherDate");
 
         // Restrict blocks deleting a company while vouchers still reference it.

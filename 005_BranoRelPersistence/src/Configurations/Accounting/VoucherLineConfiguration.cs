@@ -33,13 +33,13 @@ public class VoucherLineConfiguration : IEntityTypeConfiguration<VoucherLine>
 
         // The included VoucherId, Side and Amount let ledger balance queries read everything from
         // this index alone, without going back to the table.
-        builder.HasIndex(l => l.LedgerId)
-            .IncludeProperties(l => new { l.VoucherId, l.Side, l.Amount })
+        SqlServerIndexBuilderExtensions.IncludeProperties(builder.HasIndex(l => l.LedgerId),
+            l => new { l.VoucherId, l.Side, l.Amount })
             .HasDatabaseName("IX_VoucherLines_LedgerId");
         // Loading a voucher's lines with their ledger, side and amount is served entirely from
         // this index.
-        builder.HasIndex(l => l.VoucherId)
-            .IncludeProperties(l => new { l.LedgerId, l.Side, l.Amount })
+        SqlServerIndexBuilderExtensions.IncludeProperties(builder.HasIndex(l => l.VoucherId),
+            l => new { l.LedgerId, l.Side, l.Amount })
             .HasDatabaseName("IX_VoucherLines_VoucherId");
         
         builder.Ignore(l => l.DomainEvents);
