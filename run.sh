@@ -36,5 +36,21 @@ case "${1:-test}" in
     dotnet build ElraTro.sln -c Release -nologo -clp:ErrorsOnly
     dotnet test ElraTro.sln -c Release --no-build -nologo
     ;;
+  synccenter|app)
+    postgres_up
+    export Database__Provider=PostgreSQL ConnectionStrings__DefaultConnection="$ELRATRO_PG_CONNECTION"
+    export ELRATRO_LICENSE_SERVER=${ELRATRO_LICENSE_SERVER:-http://127.0.0.1:5099}
+    export ELRATRO_PRINTER_OUTPUT=${ELRATRO_PRINTER_OUTPUT:-/tmp/elratro-printer.bin}
+    if [ "$1" = synccenter ]; then proj=012_ElraTroDesktopSyncCenter/ElraTro.Desktop.SyncCenter.csproj
+    else proj=004_ElraTroDesktopApp/ElraTro.Desktop.App.csproj
+      dotnet run --project stubs/LicenseServer -- --urls "$ELRATRO_LICENSE_SERVER" >/tmp/elratro-license-server.log 2>&1 &
+    fi
+    shift
+    if [ -z "${DISPLAY:-}" ]; then
+      command -v xvfb-run >/dev/null 2>&1 || apt_install xvfb xauth
+      exec xvfb-run -a dotnet run --project "$proj" -- "$@"
+    fi
+    exec dotnet run --project "$proj" -- "$@"
+    ;;
   *) echo "usage: ./run.sh test|app|synccenter" >&2; exit 2 ;;
 esac

@@ -1,5 +1,4 @@
 using System.Net;
-using BranoRel.Shared.Errors;
 
 namespace ElraTro.Desktop.Client;
 

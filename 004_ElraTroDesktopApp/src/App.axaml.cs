@@ -17,6 +17,7 @@ using ElraTro.Desktop.Core.Updates;
 using ElraTro.Desktop.Host;
 using ElraTro.Desktop.Sync.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Http;
 
 namespace ElraTro.Desktop.App;
 
@@ -100,6 +101,9 @@ public class App : Application
             // this machine at 5178.
             options.BaseUrl = "http://127.0.0.1:5178";
         });
+        // The embedded host listens where StartAsync put it; the client's requests follow it there.
+        services.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.AdditionalHandlers.Insert(0,
+            new EmbeddedHostAddressHandler(b.Services.GetRequiredService<IEmbeddedHostManager>(), "http://127.0.0.1:5178"))));
 
         // Report export used by the shared report workspace.
         services.AddSingleton<IReportExportService, ReportExportService>();

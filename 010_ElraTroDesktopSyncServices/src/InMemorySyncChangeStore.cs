@@ -37,7 +37,7 @@ public class InMemorySyncChangeStore : ISyncChangeStore
                 Operation: operation,
                 RowVersionHash: rowVersionHash,
                 BaseServerSequence: baseServerSequence,
-                CreatedAtUtc: DateTimeOffset.UtcNow,
+                ChangedAtUtc: DateTimeOffset.UtcNow,
                 DeviceId: deviceId,
                 Status: SyncStatus.Pending,
                 Attempts: 0,
@@ -85,7 +85,7 @@ public class InMemorySyncChangeStore : ISyncChangeStore
                 {
                     // Records are immutable, so the entry is replaced in place with a copy
                     // carrying the new status.
-                    _changes[i] = _changes[i] with { Status = SyncStatus.Acknowledged };
+                    _changes[i] = _changes[i] with { Status = SyncStatus.Acked };
                 }
             }
             // Refreshes every known company, since the acked ids may span several.
@@ -103,7 +103,7 @@ public class InMemorySyncChangeStore : ISyncChangeStore
             {
                 if (idSet.Contains(_changes[i].Id))
                 {
-                    _changes[i] = _changes[i] with { Status = SyncStatus.Conflicted, LastError = reason };
+                    _changes[i] = _changes[i] with { Status = SyncStatus.Conflict, LastError = reason };
                 }
             }
             RefreshPendingCounts();

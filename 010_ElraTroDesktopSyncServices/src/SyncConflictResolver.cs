@@ -32,7 +32,7 @@ public class SyncConflictResolver : ISyncConflictResolver
 
     public bool CanAutoMerge(string entityName) => MasterEntities.Contains(entityName);
 
-    public (bool IsConflict, SyncConflict? Conflict, string ResolvedJson) EvaluateAndResolve(
+    public (bool HasConflict, SyncConflict? ConflictRecord, string ResolvedPayloadJson) EvaluateAndResolve(
         Guid companyId,
         string entityName,
         Guid entityId,
@@ -139,7 +139,7 @@ public class SyncConflictResolver : ISyncConflictResolver
             LocalPayloadJson = localJson ?? string.Empty,
             RemotePayloadJson = remoteJson ?? string.Empty,
             BaseSnapshotJson = baseJson,
-            ConflictType = SyncConflictType.EditEdit,
+            ConflictType = SyncConflictType.ConcurrentEdit,
             DetectedAtUtc = DateTimeOffset.UtcNow,
             IsResolved = false
         };

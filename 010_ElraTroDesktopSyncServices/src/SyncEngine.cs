@@ -127,7 +127,7 @@ public class SyncEngine : ISyncEngine
             var ackedIds = new List<long>();
             foreach (var result in pushResponse.Results)
             {
-                if (result.Status == SyncStatus.Applied)
+                if (result.Status == SyncStatus.Acked)
                 {
                     // Only applied results count as acknowledged; conflict and rejection outcomes
                     // are recorded separately below.
@@ -148,7 +148,7 @@ public class SyncEngine : ISyncEngine
                             EntityId = result.EntityId,
                             LocalPayloadJson = pendingItem.PayloadJson,
                             RemotePayloadJson = result.ServerVersionJson ?? string.Empty,
-                            ConflictType = SyncConflictType.BaseVersionMismatch,
+                            ConflictType = SyncConflictType.VersionMismatch,
                             DetectedAtUtc = DateTimeOffset.UtcNow,
                             IsResolved = false
                         };

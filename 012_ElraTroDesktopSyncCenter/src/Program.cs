@@ -31,11 +31,12 @@ internal sealed class Program
         // The named mutex and event are shared by every copy; only the first gets createdNew and
         // keeps running.
         using var mutex = new Mutex(true, InstanceName, out var createdNew);
-        using var showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, InstanceName + ".Show");
+        // Named events exist only on Windows; elsewhere a later copy just exits without waking the first.
+        using var showSignal = OperatingSystem.IsWindows() ? new EventWaitHandle(false, EventResetMode.AutoReset, InstanceName + ".Show") : null;
         if (!createdNew)
         {
             // A later copy only wakes the first one through the event and exits with code 0.
-            showSignal.Set();
+            showSignal?.Set();
             return 0;
         }
         var listener = new Thread(() =>
@@ -44,11 +45,11 @@ internal sealed class Program
             {
                 // AutoReset releases one wait per Set, so each later launch raises ShowRequested
                 // once.
-                showSignal.WaitOne();
+                showSignal!.WaitOne();
                 ShowRequested?.Invoke();
             }
         }) { IsBackground = true, Name = "SyncCenter.ShowListener" };
-        listener.Start();
+        if (showSignal is not null) listener.Start();
         App.StartMinimized = args.Any(a => string.Equals(a, "--minimized", StringComparison.OrdinalIgnoreCase));
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }

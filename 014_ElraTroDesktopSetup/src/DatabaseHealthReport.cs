@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BranoRel.Application.Interfaces;
 using BranoRel.Domain.Entities;
 using BranoRel.Persistence;
 using Microsoft.Data.SqlClient;

@@ -103,6 +103,8 @@ public class DatabaseProvisioner
             .AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["ConnectionStrings:DefaultConnection"] = connectionString,
+                // The server's Database:Provider setting (environment variable Database__Provider).
+                ["Database:Provider"] = Environment.GetEnvironmentVariable("Database__Provider"),
                 ["Jwt:Issuer"] = "ElraTro.Desktop.Setup",
                 ["Jwt:Audience"] = "ElraTro.Desktop.Setup",
                 ["Jwt:SigningKey"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(48)),
@@ -122,12 +124,20 @@ public class DatabaseProvisioner
         await using var sp = BuildSeedServices(connectionString);
         using var scope = sp.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        // Heal compatibility gaps before the migrations, then repair what is still incompatible after them.
-        await DbSchemaHealer.HealSchemaAsync(db, false);
-        // Migrations run between the two heal passes; the first pass prepares the schema and the
-        // second repairs what is still incompatible afterwards.
-        await db.Database.MigrateAsync(cancellationToken);
-        await DbSchemaHealer.HealSchemaAsync(db, true);
+        // On PostgreSQL the schema is made from the model; the healer and the migrations are SQL Server's.
+        if (db.Database.IsNpgsql())
+        {
+            await db.Database.EnsureCreatedAsync(cancellationToken);
+        }
+        else
+        {
+            // Heal compatibility gaps before the migrations, then repair what is still incompatible after them.
+            await DbSchemaHealer.HealSchemaAsync(db, false);
+            // Migrations run between the two heal passes; the first pass prepares the schema and the
+            // second repairs what is still incompatible afterwards.
+            await db.Database.MigrateAsync(cancellationToken);
+            await DbSchemaHealer.HealSchemaAsync(db, true);
+        }
         await BranchRestoreDetector.DetectAsync(db, cancellationToken);
         var passwordHasher = scope.ServiceProvider.GetRequiredService<IPasswordHasher>();
         // Seeding happens only after the schema is migrated and healed.

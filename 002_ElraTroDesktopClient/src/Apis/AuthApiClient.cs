@@ -29,13 +29,8 @@ internal class AuthApiClient : IAuthApi
             _client,
             "api/v1/auth/login",
             new LoginCommand(
-                EmailOrUsername: emailOrUsername,
-                Password: password,
-                DeviceName: null,
-                DeviceId: null,
-                MacAddress: null,
-                IpAddress: null,
-                UserAgent: null
+                Email: emailOrUsername,
+                Password: password
             ),
             cancellationToken);
 

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BranoRel.Shared.Api;
 
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Application.Features.Reports.Common;

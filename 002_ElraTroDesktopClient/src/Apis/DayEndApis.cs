@@ -1,6 +1,4 @@
 using System.Net.Http.Json;
-using BranoRel.Application.Features.DayEndClosing;
-using BranoRel.Application.Features.Shifts;
 
 namespace ElraTro.Desktop.Client.Apis;
 

@@ -46,8 +46,8 @@ public partial interface IInventoryMastersApi
     /// </summary>
     Task<IReadOnlyCollection<GstTaxRateDto>> GetGstRatesAsync(Guid companyId, bool activeOnly = false, CancellationToken ct = default)
         => Task.FromResult<IReadOnlyCollection<GstTaxRateDto>>(StandardGstRates.All
-            .Select(r => new GstTaxRateDto(null, r, null, IsActive: true, IsStandard: true,
-                0, UseInPortal: StandardGstRates.IsPortalRate(r)))
+            .Select(r => new GstTaxRateDto(null, r, null, IsStandard: true, IsActive: true,
+                0, AcceptedByPortal: StandardGstRates.IsPortalRate(r)))
             .ToList());
 
     /// <summary>

@@ -4,44 +4,6 @@ using BranoRel.Domain.Entities.Pos;
 namespace ElraTro.Desktop.Client.Apis;
 
 /// <summary>
-/// Opening details for a cashier shift, including the float and the bank and UPI accounts used for
-/// settlement.
-/// </summary>
-public sealed record StartShiftRequest(
-    string? CounterNumber,
-    string? CashierName,
-    string? ClientCashierId,
-    decimal OpeningFloatAmount,
-    Guid? OpeningFloatLedgerId,
-    Guid? CashFloatLedgerId,
-    string? ChequeBankName,
-    string? ChequeBankAccount,
-    string? CardBankName,
-    string? CardBankAccount,
-    string? Upi1Label,
-    string? Upi1BankName,
-    string? Upi1BankAccount,
-    string? Upi2Label,
-    string? Upi2BankName,
-    string? Upi2BankAccount);
-
-/// <summary>
-/// The counted cash is what the server compares against the expected closing amount.
-/// </summary>
-public sealed record CloseShiftRequest(decimal CashCountedAmount, string? Notes);
-
-/// <summary>
-/// Settles a day's cash. The bank deposit moves from cash in hand to the bank through the transit
-/// ledger.
-/// </summary>
-public sealed record ExecuteDayCloseRequest(
-    DateOnly EntryDate,
-    Guid BankLedgerId,
-    decimal BankDepositAmount,
-    Guid CashInHandLedgerId,
-    Guid TransitLedgerId);
-
-/// <summary>
 /// Cashier shift and day-close operations for point of sale, scoped to one company per call.
 /// </summary>
 public interface IPosShiftsApi

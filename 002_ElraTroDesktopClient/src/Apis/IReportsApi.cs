@@ -1,4 +1,3 @@
-using BranoRel.Application.Features.Accounting.Queries;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Enums;

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Domain.Enums;
-using ElraTro.Desktop.Client.Api;
 
 namespace ElraTro.Desktop.Client.Apis;
 

@@ -12,7 +12,7 @@ namespace ElraTro.Desktop.Client.Apis
   public record CreateVoucherTypeRequest(
    string Name,
    VoucherCategory Category,
-   VoucherNumberingMethod NumberingMethod = VoucherNumberingMethod.Auto,
+   VoucherNumberingMethod NumberingMethod = VoucherNumberingMethod.Automatic,
    string? Prefix = null,
    string? Suffix = null,
    bool ResetNumberingEachFinancialYear = true,

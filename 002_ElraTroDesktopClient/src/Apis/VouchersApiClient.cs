@@ -1,15 +1,9 @@
 using System.Net.Http.Json;
 using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.Masters.Dtos;
-using BranoRel.Application.Features.Parties.Commands;
-using BranoRel.Application.Features.Items.Dtos;
 using BranoRel.Application.Features.Auth.Dtos;
 using BranoRel.Application.Features.Auth.Commands;
 using BranoRel.Application.Features.Companies.Dtos;
-using BranoRel.Application.Features.Parties.Dtos;
-using BranoRel.Application.Features.PartyGroups.Dtos;
-using BranoRel.Application.Features.Parties.Queries;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;

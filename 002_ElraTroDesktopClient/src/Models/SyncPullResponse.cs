@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BranoRel.Domain.Models;
 
 namespace ElraTro.Desktop.Client.Models;
 

@@ -1,5 +1,4 @@
 using System;
-using BranoRel.Sync.Contracts;
 
 namespace ElraTro.Desktop.Client.Models;
 

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BranoRel.Application.Abstractions.Contracts;
 using BranoRel.Application.Features.Inventory.Dtos;
 
 namespace ElraTro.Desktop.App.ViewModels;

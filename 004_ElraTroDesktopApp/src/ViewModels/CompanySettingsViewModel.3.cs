@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
-using ElraTro.Desktop.Core.Api;
-using ElraTro.Desktop.Core.Outlines;
 using BranoRel.Application.Features.Ledgers.Dtos;
 using BranoRel.Application.Features.Notifications.Commands;
 using BranoRel.Application.Features.Notifications.Dtos;

@@ -1,8 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ElraTro.Desktop.Core.Channel;
 using ElraTro.Desktop.Core.Masters;
-using ElraTro.Desktop.Core.Branding;
-using ElraTro.Desktop.Core.Features;
 using BranoRel.Application.Features.Ledgers.Dtos;
 using BranoRel.Application.Features.Notifications.Dtos;
 using BranoRel.Shared.Constants;

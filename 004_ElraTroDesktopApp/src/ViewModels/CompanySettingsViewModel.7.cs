@@ -6,11 +6,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;
-using ElraTro.Desktop.Core.Shell;
-using BranoRel.Application.Features.Admin.Dtos;
 using BranoRel.Application.Features.Companies.Dtos;
 using BranoRel.Application.Features.Notifications.Dtos;
-using BranoRel.Application.Features.Storage.Dtos;
 
 namespace ElraTro.Desktop.App.ViewModels;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.Client;
 

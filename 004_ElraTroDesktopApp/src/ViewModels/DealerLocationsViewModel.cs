@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Client;
-using ElraTro.Desktop.Core.Dispatch;
 using ElraTro.Desktop.Core.Settings;
 using BranoRel.Application.Features.DealerLocations;
 using BranoRel.Application.Features.Routes;

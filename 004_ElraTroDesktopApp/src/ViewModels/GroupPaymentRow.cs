@@ -3,13 +3,10 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.Client;
 using BranoRel.Application.Features.GroupCompanies;
 using BranoRel.Application.Features.PaymentApprovals.Dtos;
-using BranoRel.Domain.Entities.HeadOffice;
 using BranoRel.Domain.Entities.Payments;
-using OrgMode = BranoRel.Domain.Entities.Sync.OrganizationDataMode;
 namespace ElraTro.Desktop.App.ViewModels;
 
 /// <summary>

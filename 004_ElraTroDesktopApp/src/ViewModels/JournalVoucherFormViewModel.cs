@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client.Services;
 using BranoRel.Domain.Enums;
-using BranoRel.Shared.Vouchers;
 using System;
 using System.Collections.Generic;
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;
-using ElraTro.Desktop.Client.Extensions;
 using ElraTro.Desktop.Core.Reports;
 using ElraTro.Desktop.Core.Settings;
 using ElraTro.Desktop.Core.Sharing;

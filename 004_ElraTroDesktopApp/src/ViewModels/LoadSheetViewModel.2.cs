@@ -4,7 +4,6 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
-using ElraTro.Desktop.Client.Contracts;
 namespace ElraTro.Desktop.App.ViewModels;
 public sealed record LoadSheetTotalsRow(int Parties, int Bills, int Items, decimal Quantity, decimal Amount, decimal Weight);
 public sealed record LoadSheetItemDropRow(int Sequence, string PartyName, string VoucherNumber, decimal Quantity);

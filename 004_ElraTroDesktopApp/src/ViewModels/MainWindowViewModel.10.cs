@@ -1,9 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ElraTro.Desktop.Client.Services;
-using ElraTro.Desktop.Host.Services;
-using BranoRel.Application.Backup;
-using BranoRel.Application.Diagnostics;
 using BranoRel.Shared;
 
 namespace ElraTro.Desktop.App.ViewModels;
@@ -13,6 +10,35 @@ namespace ElraTro.Desktop.App.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel : ViewModelBase
 {
+    /// <summary>The screen shown in the shell's content area.</summary>
+    [ObservableProperty]
+    private ViewModelBase? _currentContent;
+
+    /// <summary>False while the licence, login or setup screen has the window to itself.</summary>
+    [ObservableProperty]
+    private bool _isShellVisible;
+
+    [ObservableProperty]
+    private string _activeCompanyName = string.Empty;
+
+    [ObservableProperty]
+    private string _currentUserName = string.Empty;
+
+    [ObservableProperty]
+    private bool _isShortcutsOpen;
+
+    [ObservableProperty]
+    private bool _isAboutOpen;
+
+    [ObservableProperty]
+    private bool _isWorkingDateOpen;
+
+    [ObservableProperty]
+    private bool _isExitOpen;
+
+    [ObservableProperty]
+    private bool _isDiscardConfirmOpen;
+
     [ObservableProperty]
     private string _discardConfirmText;
 

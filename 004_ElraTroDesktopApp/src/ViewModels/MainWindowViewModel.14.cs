@@ -12,8 +12,6 @@ using Avalonia.Threading;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Setup;
 using ElraTro.Desktop.Host;
-using BranoRel.Application.CompanySetup;
-using BranoRel.Application.Verticals;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 

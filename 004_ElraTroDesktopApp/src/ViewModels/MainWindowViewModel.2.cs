@@ -2,8 +2,6 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Core;
-using ElraTro.Desktop.Core.Constants;
-using ElraTro.Desktop.Core.Services;
 using BranoRel.Shared;
 
 namespace ElraTro.Desktop.App.ViewModels;

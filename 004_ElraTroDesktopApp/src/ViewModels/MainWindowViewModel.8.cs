@@ -6,8 +6,6 @@ using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Core;
 using ElraTro.Licensing;
 using BranoRel.Application.Common;
-using BranoRel.Domain.Settings;
-using BranoRel.Domain.Vouchers;
 using BranoRel.Shared;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
-using ElraTro.Desktop.Core.Services;
-using BranoRel.Application.Abstractions;
 using BranoRel.Application.Features.BranchSync.RestoreCheck;
 using BranoRel.Application.Features.Companies.Dtos;
 

@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Models;
-using ElraTro.Desktop.Core.Configuration;
 using ElraTro.Desktop.Host;
 using System.Net.Http.Json;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ElraTro.Desktop.App.Behaviors;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;

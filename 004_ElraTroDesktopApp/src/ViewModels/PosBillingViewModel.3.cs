@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BranoRel.Shared.Pagination;
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Core;

@@ -5,16 +5,9 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.Navigation;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.App.Views;
-using ElraTro.Desktop.Client.Http;
-using ElraTro.Desktop.Core.MasterData;
 using ElraTro.Desktop.Core.Printing;
-using ElraTro.Desktop.Core.Services;
 using ElraTro.Desktop.Core.Settings;
-using BranoRel.Application.Features.POS.POS.Dtos;
-using BranoRel.Application.Features.Parties.Dtos;
 using BranoRel.Application.Features.Inventory.Dtos;
 using BranoRel.Application.Features.Inventory.RateHistory;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.ViewModels.Reports;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Core.Pos;

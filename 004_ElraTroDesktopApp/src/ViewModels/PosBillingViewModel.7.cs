@@ -1,13 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BranoRel.Application.Features.Inventory.Dtos;
-using BranoRel.Application.Features.Sales.Dtos;
-using ElraTro.Desktop.App.Setup;
 using ElraTro.Desktop.Core;
 using ElraTro.Licensing;
-using ElraTro.Desktop.Client.Printing;
-using ElraTro.Desktop.Client.Inventory;
-using ElraTro.Desktop.Client.Setup;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ElraTro.Desktop.App.ViewModels;

@@ -1,13 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.App.Models;
-using ElraTro.Desktop.App.Services;
 using BranoRel.Application.Common.Models;
-using BranoRel.Application.Features.Crm.Dtos;
 using BranoRel.Application.Features.Inventory.Dtos;
-using BranoRel.Application.Features.Sales.Dtos;
-using BranoRel.Application.Features.StockJournals.Dtos;
 using BranoRel.Domain.Enums;
 using Microsoft.Extensions.DependencyInjection;
 

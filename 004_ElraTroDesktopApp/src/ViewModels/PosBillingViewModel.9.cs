@@ -9,12 +9,9 @@ using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client.Services;
 using ElraTro.Desktop.Core.Licensing;
 using ElraTro.Desktop.Core.Printing;
-using ElraTro.Desktop.Core.Represent;
-using ElraTro.Desktop.Core.Workforce;
 using BranoRel.Application.Features.Inventory.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
 using BranoRel.Application.Features.Pos;
-using BranoRel.Domain.Features.Inventory.Enums;
 
 namespace ElraTro.Desktop.App.ViewModels;
 

@@ -1,9 +1,7 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.Helpers;
 using ElraTro.Licensing;
-using BranoRel.Application.Dtos;
 using BranoRel.Domain.Enums;
 
 namespace ElraTro.Desktop.App.ViewModels;

@@ -6,9 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
 using BranoRel.Application.Features.Vouchers;
 using BranoRel.Application.Features.Vouchers.Returns;
-using BranoRel.Shared.Contracts.Vouchers;
 using BranoRel.Shared.Enums;
-using BranoRel.Shared.Sync;
 using System;
 
 namespace ElraTro.Desktop.App.ViewModels;

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Core.Settings;
-using ElraTro.Desktop.Core.ViewModels;
 using BranoRel.Application.Features.AddOns.Targets.Dtos;
 
 namespace ElraTro.Desktop.App.ViewModels;

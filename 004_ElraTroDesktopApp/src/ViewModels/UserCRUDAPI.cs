@@ -37,11 +37,6 @@ public sealed record UserEditDto(
     [property: JsonPropertyName("partyId")] string? PartyId,
     [property: JsonPropertyName("partyName")] string? PartyName);
 
-public sealed record UserEditResult(
-    [property: JsonPropertyName("card")] UserEditDto Card,
-    [property: JsonPropertyName("roles")] IReadOnlyList<BranoRel.Domain.Users.Role> AssignedRoles,
-    [property: JsonPropertyName("companies")] IReadOnlyList<BranoRel.Domain.Companies.CompanyDto> AssignedCompanies);
-
 /// <summary>
 /// Serialized as a name, e.g. Role.Management becomes "Management".
 /// </summary>

@@ -3,23 +3,15 @@ using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.Controls;
 using ElraTro.Desktop.Client.Apis;
 using ElraTro.Licensing;
-using BranoRel.Application.Features.Accounting.Dtos;
-using BranoRel.Application.Features.Accounting.Queries;
-using BranoRel.Application.Features.AuditTrail.Dtos;
-using BranoRel.Application.Features.CompanyUsers.Dtos;
 using BranoRel.Application.Features.Companies.Dtos;
 using BranoRel.Application.Features.Inventory.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.Products.Dtos;
 using BranoRel.Application.Features.Reports.Queries;
-using BranoRel.Application.Features.Reports.Reporting;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;
-using BranoRel.Application.Features.VoucherTypes.Dtos;
 using BranoRel.Domain.Entities;
 using BranoRel.Domain.Enums;
 using ElraTro.Desktop.App.Views;
-using ElraTro.Desktop.App.Services;
 
 namespace ElraTro.Desktop.App.ViewModels;
 

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.Client;
 
 using ElraTro.Desktop.Sync;
@@ -13,17 +12,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using BranoRel.Application.Features.ClientCache;
-using BranoRel.Application.Features.CompanyProfiles.Dtos;
-using BranoRel.Application.Features.Imei.Dtos;
 using BranoRel.Application.Features.Inventory.Dtos;
-using BranoRel.Application.Features.ItemBatches.Dtos;
-using BranoRel.Application.Features.CashMemo;
 using BranoRel.Application.Features.CostCentres.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;
-using BranoRel.Application.Features.Vouchers.Validators;
 using BranoRel.Domain.Enums;
 
 namespace ElraTro.Desktop.App.ViewModels;

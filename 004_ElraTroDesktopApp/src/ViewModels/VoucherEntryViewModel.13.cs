@@ -3,15 +3,10 @@ using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.Controls;
 using ElraTro.Desktop.Client.Models;
 using ElraTro.Desktop.Client.Services;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.App.Views;
 using ElraTro.Desktop.Core;
 using BranoRel.Application.Features.Inventory.Dtos;
-using BranoRel.Application.Features.Security.Commands;
 using BranoRel.Domain.Entities;
-using BranoRel.Shared.Contracts.Api;
-using BranoRel.Shared.Contracts.Masters;
-using BranoRel.Shared.Contracts.Printing;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using System.Text.Json;
@@ -75,7 +70,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// </summary>
     [ObservableProperty]
     private bool _showColNarration;
-    #endregion
 
     /// <summary>True when the QuickAdd box has ≥1 match shown; drives the popup open state.</summary>
     [ObservableProperty]

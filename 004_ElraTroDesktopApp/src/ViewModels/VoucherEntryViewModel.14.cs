@@ -3,16 +3,11 @@ using System.Net.Http.Json;
 using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.Services;
 using Avalonia.Input;
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.Core.Theming;
 using ElraTro.Desktop.Client.Services;
 using ElraTro.Desktop.Core.Security;
 using BranoRel.Application.Features.Inventory.Dtos;
-using BranoRel.Application.Features.Voucher.Commands;
-using BranoRel.Application.Features.Voucher.Dtos;
-using BranoRel.Shared.SpotAlters;
 
 namespace ElraTro.Desktop.App.ViewModels;
 

@@ -2,34 +2,12 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.Printing;
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.App.Services;
-using ElraTro.Desktop.Client.Auth;
-using ElraTro.Desktop.Client.ClientHost;
 using ElraTro.Desktop.Client.Models;
-using ElraTro.Desktop.Client.Services.Vouchers;
-using ElraTro.Desktop.Core.CustomControls;
-using ElraTro.Desktop.Core.Enums;
-using ElraTro.Desktop.Core.Models;
-using ElraTro.Desktop.Core.Services;
-using ElraTro.Desktop.Core.Shell;
-using ElraTro.Desktop.Core.Shortcuts;
-using ElraTro.Desktop.App.Tenant;
-using ElraTro.Desktop.Sync.Diagnostics;
 using BranoRel.Application.Features.Companies.Dtos;
-using BranoRel.Application.Features.FyBranches.Dtos;
-using BranoRel.Application.Features.Items.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.OrderMatching.Queries;
-using BranoRel.Application.Features.PriceListCategories.Dtos;
-using BranoRel.Application.Features.Stock.Queries;
 using BranoRel.Application.Features.Users.Dtos;
 using BranoRel.Application.Features.Vouchers.Dtos;
-using BranoRel.Application.Features.Vouchers.Validation;
-using BranoRel.Shared.Models;
-using BranoRel.Shared.Requests.Vouchers;
-using BranoRel.Shared.Responses;
 
 namespace ElraTro.Desktop.App.ViewModels;
 
@@ -86,6 +64,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// must be raised here; skipping one leaves the voucher-number field, the return-from-bill
     /// option or the tender mode stale after loading or leaving a bill.
     /// </summary>
+    [ObservableProperty] private bool _isEditMode;
+
     partial void OnIsEditModeChanged(bool value)
     {
         OnPropertyChanged(nameof(CanEditVoucherNumber));

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Core;
 using BranoRel.Application.Features.Inventory.Dtos;
@@ -14,6 +13,8 @@ namespace ElraTro.Desktop.App.ViewModels;
 
 public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUnsavedChanges, ElraTro.Desktop.App.Controls.ISpotAlterHost
 {
+    [ObservableProperty] private VoucherTypeDto? _selectedVoucherType;
+
     // React to voucher-type changes (new-entry switching only; edit load is suspended).
     partial void OnSelectedVoucherTypeChanged(VoucherTypeDto? value)
     {

@@ -4,14 +4,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client.Services;
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.App.Services;
-using ElraTro.Desktop.Core.Services;
-using BranoRel.Application.Customization.Dtos;
 using BranoRel.Application.Features.Inventory.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.Sales.Dtos;
 using BranoRel.Shared.Enums;
-using BranoRel.Shared.Models;
 
 namespace ElraTro.Desktop.App.ViewModels;
 

@@ -7,7 +7,6 @@ using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.App.Controls;
 using BranoRel.Application.Features.Ledgers.Commands;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.StockItems.Dtos;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Domain.Enums;

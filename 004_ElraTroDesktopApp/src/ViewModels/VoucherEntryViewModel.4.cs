@@ -1,11 +1,9 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.Client.Api;
 using ElraTro.Desktop.Client;
 using BranoRel.Application.Features.Inventory.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.Manufacturing.Dtos;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Domain.Enums;
 

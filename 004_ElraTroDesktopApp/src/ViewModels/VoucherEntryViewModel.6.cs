@@ -3,11 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.Controls;
 using ElraTro.Desktop.Client;
-using ElraTro.Desktop.Client.Hub;
 using ElraTro.Desktop.Core;
 using BranoRel.Application.Features.Inventory.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
-using BranoRel.Application.Features.Masters.Dtos;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Domain.Enums;
 

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Core.Tax;
 using BranoRel.Application.Features.Inventory.Dtos;

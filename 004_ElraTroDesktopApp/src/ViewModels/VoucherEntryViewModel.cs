@@ -10,10 +10,7 @@ using BranoRel.Application.Features.Inventory.Dtos;
 using BranoRel.Application.Features.Ledgers.Dtos;
 using ElraTro.Desktop.Setup;
 using ElraTro.Desktop.Core.Settings;
-using ElraTro.Desktop.Core.Stock;
-using ElraTro.Desktop.Core.Voucher;
 
-using ElraTro.Desktop.Client.Authentication;
 
 using BranoRel.Domain.Enums;
 

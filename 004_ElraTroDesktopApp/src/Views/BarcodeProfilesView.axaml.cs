@@ -7,9 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using ElraTro.Desktop.App.Models;
 using ElraTro.Desktop.App.ViewModels;
-using BranoRel.Domain.Barcode;
 
 namespace ElraTro.Desktop.App.Views
 {

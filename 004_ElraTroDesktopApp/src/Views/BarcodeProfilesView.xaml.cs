@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ElraTro.Desktop.Core.Barcodes;
 
 namespace ElraTro.Desktop.App.Views;
 

@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using ElraTro.Desktop.Core.ViewModels;
 using ElraTro.Desktop.Host;
 using Microsoft.Extensions.DependencyInjection;
 

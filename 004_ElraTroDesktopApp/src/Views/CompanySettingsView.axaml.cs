@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using ElraTro.Desktop.Core.Models;
 
 namespace ElraTro.Desktop.App.Views
 {

@@ -4,10 +4,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Sync;
 using Microsoft.Extensions.DependencyInjection;
-using ElraTro.Desktop.Core.Navigation;
 using ElraTro.Desktop.Setup;
-using ElraTro.Desktop.Core.Runtime;
-using BranoRel.Domain.Exceptions;
 
 namespace ElraTro.Desktop.App.Views;
 

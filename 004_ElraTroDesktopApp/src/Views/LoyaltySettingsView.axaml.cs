@@ -2,10 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using ElraTro.Desktop.App.ViewModels;
-using BranoRel.Application.Authorization;
-using BranoRel.Application.Authorization.Pricing;
-using BranoRel.Application.DTOs.Requests;
-using BranoRel.Application.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ElraTro.Desktop.App.Views;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Styling;
 using ElraTro.Desktop.App.Modules;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.App.ViewModels;
 namespace ElraTro.Desktop.App.Views;
 
@@ -57,7 +56,7 @@ public partial class MainWindow : Window
         () => new TargetDashboardView(),
         () => new MarketConnectView(),
         () => new PriceListMatrixView(),
-        () => new Finance.BomMasterView(),
+        () => new BomMasterView(),
         () => new ReportsHubView(),
         () => new FinancialStatementView(),
         () => new TradingPlView(),
@@ -135,7 +134,7 @@ public partial class MainWindow : Window
         {
             // The service provider may be null. The palette is then shown without property
             // injection.
-            var sp = ElraTro.Desktop.App.ElraTroApp.Services;
+            var sp = ElraTro.Desktop.App.App.Services;
             var palette = new ElraTro.Desktop.App.Views.CommandPaletteWindow();
 
             // DataContext is read when a module is selected rather than captured now, so a

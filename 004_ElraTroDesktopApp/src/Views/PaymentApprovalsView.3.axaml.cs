@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.App.ViewModels;
 
 namespace ElraTro.Desktop.App.Views;

@@ -1,5 +1,4 @@
 using ElraTro.Desktop.App.Controls;
-using ElraTro.Desktop.App.Services;
 using ElraTro.Desktop.App.ViewModels;
 using Avalonia;
 using Avalonia.Controls;

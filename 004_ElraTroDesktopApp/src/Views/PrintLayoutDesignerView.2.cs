@@ -2,7 +2,6 @@ namespace ElraTro.Desktop.App.Views;
 
 using BranoRel.Application.Features.Designer;
 using BranoRel.Application.Features.Designer.Layouts;
-using BranoRel.Domain.Prints;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;

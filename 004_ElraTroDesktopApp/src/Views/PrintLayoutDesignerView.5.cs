@@ -13,9 +13,6 @@ using Avalonia.Threading;
 using ElraTro.Desktop.App.ViewModels;
 using BranoRel.Application.Common;
 using BranoRel.Application.Features.Designer.Layouts;
-using BranoRel.Application.Features.Sales;
-using BranoRel.Application.Reporting;
-using BranoRel.Application.Resilience;
 
 namespace ElraTro.Desktop.App.Views;
 

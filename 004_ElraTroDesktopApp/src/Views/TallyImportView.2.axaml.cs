@@ -7,10 +7,7 @@ using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Client;
-using ElraTro.Desktop.Core.Constants;
-using ElraTro.Desktop.Core.Tally;
 using Microsoft.Win32;
-using BranoRel.Shared.Models;
 
 namespace ElraTro.Desktop.App.Views;
 

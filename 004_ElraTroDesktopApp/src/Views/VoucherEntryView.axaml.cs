@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ElraTro.Desktop.App.Controls;
 using ElraTro.Desktop.App.ViewModels;
-using ElraTro.Desktop.App.Services;
 
 namespace ElraTro.Desktop.App.Views;
 

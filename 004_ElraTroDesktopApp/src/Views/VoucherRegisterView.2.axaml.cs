@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using ElraTro.Desktop.App.ViewModels;
-using BranoRel.Shared.Api;
 
 namespace ElraTro.Desktop.App.Views;
 

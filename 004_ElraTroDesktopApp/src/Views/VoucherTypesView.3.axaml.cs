@@ -6,9 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.Messaging;
-using ElraTro.Desktop.Core.Master.Models;
 using ElraTro.Desktop.App.ViewModels;
-using ElraTro.Desktop.App.AppShell;
 using ElraTro.Desktop.Client;
 
 namespace ElraTro.Desktop.App.Views;

@@ -21,6 +21,14 @@ public sealed class ErpDatabase
 
     public ErpDatabase(string connectionString) => ConnectionString = connectionString;
 
+    /// <summary>
+    /// The server's Database:Provider setting (as the environment variable Database__Provider):
+    /// PostgreSQL puts the ERP database on PostgreSQL, with the server's
+    /// ConnectionStrings:DefaultConnection; SQL Server stays the default.
+    /// </summary>
+    public static bool IsPostgreSql =>
+        string.Equals(Environment.GetEnvironmentVariable("Database__Provider"), "PostgreSQL", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>The shared ERP connection string, or <c>null</c> if ERP has never been pointed at a database.</summary>
     public static string? ReadElraTroionString()
     {
@@ -28,7 +36,9 @@ public sealed class ErpDatabase
         {
             // A blank or whitespace-only setting counts as never saved, so callers fall back the
             // same way as when the key is absent.
-            var value = new LocalSettingsStore().Get<string?>("ConnectionString", null);
+            var value = IsPostgreSql
+                ? Environment.GetEnvironmentVariable("ConnectionStrings__DefaultConnection")
+                : new LocalSettingsStore().Get<string?>("ConnectionString", null);
             return string.IsNullOrWhiteSpace(value) ? null : value;
         }
         catch
@@ -62,7 +72,15 @@ public sealed class ErpDatabase
 
     public ApplicationDbContext Open()
     {
-        var options = new DbContextOptionsBuilder<ApplicationDbContext>()
+        var options = IsPostgreSql
+            ? new DbContextOptionsBuilder<ApplicationDbContext>()
+                .UseNpgsql(ConnectionString, npgsql =>
+                {
+                    npgsql.CommandTimeout(120);
+                    npgsql.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery);
+                })
+                .Options
+            : new DbContextOptionsBuilder<ApplicationDbContext>()
             .UseSqlServer(ConnectionString, sql =>
             {
                 // Two minutes per command; the context from OpenWithoutOutbox allows five.
@@ -84,18 +102,27 @@ public sealed class ErpDatabase
     {
         await using var db = Open();
 
+        // On PostgreSQL the schema is made from the model (the migrations and the healer are SQL
+        // Server's).
+        if (IsPostgreSql)
+        {
+            await db.Database.EnsureCreatedAsync(ct);
+            await BranchRestoreDetector.DetectAsync(db, ct);
+            return;
+        }
+
         // Read before the first heal so the list reflects the schema as found, not as healed.
         var pending = await db.Database.GetPendingMigrationsAsync(ct);
 
         // 1) HEAL FIRST — before any migration runs.
-        await DbSchemaHealer.HealSchemaAsync(db, postMigration: false);
+        await DbSchemaHealer.HealSchemaAsync(db, forceRerun: false);
 
         // 2) MIGRATE — only when migrations are pending.
         if (pending.Any())
             await db.Database.MigrateAsync(ct);
 
         // 3) HEAL AGAIN — after the migrate.
-        await DbSchemaHealer.HealSchemaAsync(db, postMigration: true);
+        await DbSchemaHealer.HealSchemaAsync(db, forceRerun: true);
 
         // 4) DETECT whether the health bell should offer a branch restore.
         await BranchRestoreDetector.DetectAsync(db, ct);
@@ -107,7 +134,15 @@ public sealed class ErpDatabase
     /// </summary>
     public ApplicationDbContext OpenWithoutOutbox()
     {
-        var options = new DbContextOptionsBuilder<ApplicationDbContext>()
+        var options = IsPostgreSql
+            ? new DbContextOptionsBuilder<ApplicationDbContext>()
+                .UseNpgsql(ConnectionString, npgsql =>
+                {
+                    npgsql.CommandTimeout(300);
+                    npgsql.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery);
+                })
+                .Options
+            : new DbContextOptionsBuilder<ApplicationDbContext>()
             .UseSqlServer(ConnectionString, sql =>
             {
                 sql.CommandTimeout(300);

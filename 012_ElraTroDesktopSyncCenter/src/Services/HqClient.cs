@@ -78,7 +78,7 @@ public sealed class HqClient : IDisposable
     /// </summary>
     public static async Task<BranchEnrollmentResultDto> EnrollAsync(string hqBaseUrl, Guid companyId,
         string branchCode, string otp, string deviceIdentifier, string? deviceLabel,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // This client is disposed with the call. It carries no token because enrollment comes
         // before any credential exists.
@@ -119,7 +119,7 @@ public sealed class HqClient : IDisposable
     /// Proves the secret with a fresh token, then proves the device can read a sync endpoint by
     /// fetching the restore watermark.
     /// </summary>
-    public async Task TestAsync(Guid branchId, CancellationToken ct)
+    public async Task TestAsync(Guid branchId, CancellationToken ct = default)
     {
         // Clearing the token forces GetTokenAsync to prove the secret now rather than relying on a
         // token cached earlier. The watermark call then finds a fresh token and does not fetch

@@ -1,4 +1,3 @@
-using ElraTro.Desktop.Core.Services;
 using BranoRel.Application.Features.BranchSync.RestoreCheck;
 using BranoRel.Application.Features.BranchSync.Services;
 using BranoRel.Domain.Entities.MultiBranch;
@@ -31,7 +30,7 @@ public sealed partial class RestoreVerificationService
 
     public RestoreVerificationResult? LastResult { get; private set; }
 
-    public async Task<BranchHoldState> GetHoldStateAsync(Guid localCompanyId, CancellationToken ct)
+    public async Task<BranchHoldState> GetHoldStateAsync(Guid localCompanyId, CancellationToken ct = default)
     {
         await using var db = _erp.Open();
         var identity = await db.BranchSyncIdentities.AsNoTracking()
@@ -106,7 +105,7 @@ public sealed partial class RestoreVerificationService
     /// Unblocks data entry without the check. Owner or Administrator only, needs a reason, and it
     /// is written into the integrity log and reported to HQ - it never silently disappears.
     /// </summary>
-    public async Task<string> OverrideHoldAsync(SyncCenterSettings settings, string email, string password, string reason, HqClient? hq, CancellationToken ct)
+    public async Task<string> OverrideHoldAsync(SyncCenterSettings settings, string email, string password, string reason, HqClient? hq, CancellationToken ct = default)
     {
         // Whitespace is trimmed before the length check, so padding cannot make up the 10
         // characters.

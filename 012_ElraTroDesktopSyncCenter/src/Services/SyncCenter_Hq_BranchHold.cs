@@ -4,8 +4,7 @@ using System.Collections.Generic;
 using ElraTro.Desktop.SyncCenter.Services;
 using BranoRel.Application.Features.BranchSync;
 using BranoRel.Domain.Enums;
-using BranoRel.Domain.Errors;
-using BranoRel.Domain.Results;
+using RestoreCheck = BranoRel.Application.Features.BranchSync.RestoreCheck;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 

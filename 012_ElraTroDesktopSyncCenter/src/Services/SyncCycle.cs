@@ -19,4 +19,4 @@ public sealed record OutboxSummary(
     int Pending,
     int Failed,
     int DeadLetter,
-    IReadOnlyList<(Guid Id, string EntityType, DateTimeOffset DetectedAtUtc)> Problems);
+    IReadOnlyList<(Guid voucher, string? error, DateTimeOffset at)> Problems);

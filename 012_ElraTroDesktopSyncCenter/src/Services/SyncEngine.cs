@@ -14,6 +14,7 @@ using BranoRel.Application.Features.MasterDistribution.Dtos;
 using BranoRel.Application.Features.InterBranchTransfers.Dtos;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Entities.MultiBranch;
+using BranoRel.Domain.Enums;
 using BranoRel.Persistence.Context;
 
 namespace ElraTro.Desktop.SyncCenter.Services;
@@ -41,7 +42,7 @@ public sealed partial class SyncEngine
 
     public RestoreVerificationService Restore { get; }
 
-    public async Task<SyncCycleResult> RunCycleAsync(SyncCenterSettings settings, CancellationToken ct)
+    public async Task<SyncCycleResult> RunCycleAsync(SyncCenterSettings settings, CancellationToken ct = default)
     {
         if (!settings.IsEnrolled)
         {
@@ -326,7 +327,7 @@ public sealed partial class SyncEngine
             .FirstOrDefaultAsync(ct);
     }
 
-    public async Task<OutboxSummary> GetOutboxSummaryAsync(Guid localCompanyId, CancellationToken ct)
+    public async Task<OutboxSummary> GetOutboxSummaryAsync(Guid localCompanyId, CancellationToken ct = default)
     {
         await using var db = _erp.Open();
         var events = db.SyncOutboxEvents
@@ -335,13 +336,13 @@ public sealed partial class SyncEngine
 
         // RejectedByHq rows still count as pending because they wait to be sent again.
         var pending = await events.CountAsync(
-            e => e.Status == SyncOutboxStatus.Pending || e.Status == SyncOutboxStatus.RejectedByHq, ct);
-        var failed = await events.CountAsync(e => e.Status == SyncOutboxStatus.FailedRetryable, ct);
-        var deadLetter = await events.CountAsync(e => e.Status == SyncOutboxStatus.DeadLetter, ct);
+            e => e.Status == SyncEventStatus.Pending, ct);
+        var failed = await events.CountAsync(e => e.Status == SyncEventStatus.Failed, ct);
+        var deadLetter = await events.CountAsync(e => e.Status == SyncEventStatus.DeadLetter, ct);
 
         // Most recent failure first.
         var failures = await events
-            .Where(e => e.Status == SyncOutboxStatus.FailedRetryable || e.Status == SyncOutboxStatus.DeadLetter)
+            .Where(e => e.Status == SyncEventStatus.Failed || e.Status == SyncEventStatus.DeadLetter)
             .OrderByDescending(e => e.LastAttemptAtUtc)
             .Take(BatchSize)
             .Select(e => new
@@ -357,12 +358,12 @@ public sealed partial class SyncEngine
             failures.Select(p => (p.EntityId, p.LastErrorMessage, p.LastAttemptAtUtc ?? p.CreatedAtUtc)).ToList());
     }
 
-    public async Task<int> RequeueFailedAsync(Guid localCompanyId, CancellationToken ct)
+    public async Task<int> RequeueFailedAsync(Guid localCompanyId, CancellationToken ct = default)
     {
         await using var db = _erp.Open();
         var rows = await db.SyncOutboxEvents
             .Where(e => e.CompanyId == localCompanyId
-                && (e.Status == SyncOutboxStatus.FailedRetryable || e.Status == SyncOutboxStatus.DeadLetter))
+                && (e.Status == SyncEventStatus.Failed || e.Status == SyncEventStatus.DeadLetter))
             .ToListAsync(ct);
 
         // Requeue resets each row in memory; nothing is changed in the database until the single
@@ -374,7 +375,7 @@ public sealed partial class SyncEngine
         return rows.Count;
     }
 
-    public async Task<int> QueueExistingVouchersAsync(SyncCenterSettings settings, DateOnly fromDate, CancellationToken ct)
+    public async Task<int> QueueExistingVouchersAsync(SyncCenterSettings settings, DateOnly fromDate, CancellationToken ct = default)
     {
         await using var db = _erp.Open();
 
@@ -389,7 +390,7 @@ public sealed partial class SyncEngine
         var queued = (await db.SyncOutboxEvents
             .AsNoTracking()
             .Where(e => e.CompanyId == settings.LocalCompanyId
-                && (e.Status == SyncOutboxStatus.Pending || e.Status == SyncOutboxStatus.FailedRetryable))
+                && (e.Status == SyncEventStatus.Pending || e.Status == SyncEventStatus.Failed))
             .Select(e => e.EntityId)
             .ToListAsync(ct)).ToHashSet();
 
@@ -546,7 +547,7 @@ public sealed partial class SyncEngine
 
         // Only packages that have left Pending and whose acknowledgement never reached HQ are
         // resent. An exception here is not caught and ends the rest of the cycle.
-        foreach (var p in packages.Where(p => p.Status != StagedPackageStatus.Pending && !p.AckSent))
+        foreach (var p in packages.Where(p => p.Status != StagedPackageStatus.Received && !p.AckSent))
         {
             await hq.AcknowledgePackageAsync(settings.BranchId, p.Id,
                 p.Status == StagedPackageStatus.Imported,
@@ -556,7 +557,7 @@ public sealed partial class SyncEngine
     }
 
     public async Task<IReadOnlyList<MasterImportPreviewRow>> PreviewPackageAsync(
-        SyncCenterSettings settings, StagedPackage package, CancellationToken ct)
+        SyncCenterSettings settings, StagedPackage package, CancellationToken ct = default)
     {
         var payload = ReadPackage(package);
 
@@ -566,7 +567,7 @@ public sealed partial class SyncEngine
 
     // Imports one staged package after verifying it against HQ's published checksum.
     public async Task<BranoRel.Application.Features.BranchSync.Services.MasterImportResult> ImportPackageAsync(
-        SyncCenterSettings settings, StagedPackage package, CancellationToken ct)
+        SyncCenterSettings settings, StagedPackage package, CancellationToken ct = default)
     {
         BranoRel.Application.Features.BranchSync.Services.MasterImportResult result;
         try
@@ -652,11 +653,11 @@ public sealed partial class SyncEngine
     /// "Import from Sync Center" dialog (BO-XIT.30.6) can fill a voucher from it. The staged
     /// document is marked Imported with the inbox id.
     /// </summary>
-    public async Task ImportTransferToErpAsync(SyncCenterSettings settings, StagedTransfer transfer, CancellationToken ct)
+    public async Task ImportTransferToErpAsync(SyncCenterSettings settings, StagedTransfer transfer, CancellationToken ct = default)
     {
         // Only Pending or Imported transfers may be imported. An Imported one can be imported
         // again to rebuild its inbox row.
-        if (transfer.Status is not (StagedTransferStatus.Pending or StagedTransferStatus.Imported))
+        if (transfer.Status is not (StagedTransferStatus.Received or StagedTransferStatus.ImportedToErp))
         {
             throw new InvalidOperationException($"Transfer {transfer.TransferNumber} is already {transfer.Status}.");
         }
@@ -664,7 +665,7 @@ public sealed partial class SyncEngine
         var lines = SyncJson.Deserialize<List<TransferItemInput>>(transfer.LinesJson) ?? new List<TransferItemInput>();
         var inboxLines = lines.Select(l => new SyncInboxLineDto(
             ItemName: l.ItemName,
-            ItemCode: string.IsNullOrWhiteSpace(l.ItemCode) ? null : l.ItemCode,
+            PartNumber: string.IsNullOrWhiteSpace(l.ItemCode) ? null : l.ItemCode,
             Unit: l.Unit,
             Quantity: l.RequestedQuantity,
             Rate: l.Rate,
@@ -684,7 +685,7 @@ public sealed partial class SyncEngine
         if (transfer.InboxId is { } existingId)
         {
             var existing = await db.SyncInboxVouchers.FirstOrDefaultAsync(i => i.Id == existingId, ct);
-            if (existing is not null && existing.Status == SyncInboxStatus.Available) return;
+            if (existing is not null && existing.Status == SyncInboxStatus.Pending) return;
         }
 
         var inbox = SyncInboxVoucher.Create(
@@ -700,7 +701,7 @@ public sealed partial class SyncEngine
         db.SyncInboxVouchers.Add(inbox);
         await db.SaveChangesAsync(ct);
 
-        await _store.SetTransferStatusAsync(transfer.Id, transfer.Direction, StagedTransferStatus.Imported,
+        await _store.SetTransferStatusAsync(transfer.Id, transfer.Direction, StagedTransferStatus.ImportedToErp,
             inbox.Id,
             null,
             $"Imported - open {(outward ? "a Material Out (or Stock Journal) voucher" : "a Material In (or Stock Journal) voucher")} in ElraTro and choose 'Import from Sync Center' > {transfer.TransferNumber}.",

@@ -8,7 +8,7 @@ namespace ElraTro.Desktop.SyncCenter.Services;
 public sealed class TallyExportRunner
 {
     public static async Task<RunSummary> RunAsync(SyncCenterSettings settings, string tallyUrl,
-        bool runAll, CancellationToken ct)
+        bool runAll, CancellationToken ct = default)
     {
         // Runs use a ten-minute client timeout because large exports are fetched and loaded in the
         // same session.
@@ -76,7 +76,7 @@ public sealed class TallyExportRunner
             return new RunSummary(ran, failed, messages, refreshed.Select(Row).ToList());
     }
 
-    public static async Task<List<TallyExportRow>> ListAsync(SyncCenterSettings settings, CancellationToken ct)
+    public static async Task<List<TallyExportRow>> ListAsync(SyncCenterSettings settings, CancellationToken ct = default)
     {
         using var hq = new HqClient(settings.HqUrl,
             settings.HqCompanyId, settings.CredentialId, settings.UnprotectSecret());

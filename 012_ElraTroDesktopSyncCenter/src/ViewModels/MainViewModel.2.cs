@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Core.Sync;
@@ -86,7 +87,7 @@ public partial class MainViewModel : ObservableObject
             IsReady = true;
             await RefreshAllAsync();
             await RefreshRecoveryStateAsync();
-            ReportLicenseAsync(background: true);
+            _ = ReportLicenseAsync(force: false);
 
             // A credential without enrolment means the branch was connected but its ERP company
             // was never linked, so the Recovery tab is opened; tab indexes 4 and 5 must follow the
@@ -179,6 +180,48 @@ public partial class MainViewModel : ObservableObject
     }
 
     public void Stop() => _loopCts?.Cancel();
+
+    /// <summary>
+    /// The once-a-minute tick: follows the database ElraTro uses, then runs an automatic cycle when
+    /// one is allowed. Work is posted to the UI thread because it changes bound state.
+    /// </summary>
+    private async Task WorkerLoopAsync(CancellationToken token)
+    {
+        while (!token.IsCancellationRequested)
+        {
+            try
+            {
+                // A switch re-runs InitializeAsync, which starts a fresh loop and cancels this one.
+                if (await Dispatcher.UIThread.InvokeAsync(FollowErpDatabaseAsync)) return;
+                if (AutomaticTryAllowed()) await Dispatcher.UIThread.InvokeAsync(() => RunCycleAsync(userInitiated: false));
+            }
+            catch
+            {
+                // A failed tick is retried on the next one.
+            }
+
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(Math.Max(15, _settings.IntervalSeconds)), token);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Checks the licence before a cycle; an unusable licence stops the cycle and says why.
+    /// </summary>
+    private async Task<bool> LicenseAllowsSyncAsync(bool userInitiated)
+    {
+        await ReportLicenseAsync(force: userInitiated);
+        if (_license.IsUsable) return true;
+        StatusText = "Sync paused - " + _license.Summary;
+        if (userInitiated) ShowBanner("Licence: " + _license.Summary, true);
+        return false;
+    }
 
     [RelayCommand]
     private Task SyncNowAsync() => RunCycleAsync(userInitiated: true);
@@ -290,7 +333,7 @@ public partial class MainViewModel : ObservableObject
         {
             // A refusal by HQ is handled separately from connection failures and is not recorded
             // as "offline".
-            await OnHqRefusedAsync(ex, userInitiated: true);
+            await OnHqRefusedAsync(ex, notify: true);
         }
         catch (Exception ex)
         {
@@ -325,8 +368,8 @@ public partial class MainViewModel : ObservableObject
         if (IsEnrolled && ConnectionProblem is null)
         {
             // Not awaited: the cycle returns without waiting for exports or the backup to finish.
-            RunTallyExportsAsync(userInitiated: false);
-            RunDataSafeAsync(userInitiated: false);
+            _ = RunTallyExportsAsync(runAll: false);
+            _ = RunDataSafeAsync(userInitiated: false);
         }
     }
 
@@ -612,7 +655,7 @@ public partial class MainViewModel : ObservableObject
         {
             // A refusal during recovery is treated as not user-initiated, and its summary is also
             // written to the recovery status.
-            await OnHqRefusedAsync(ex, userInitiated: false);
+            await OnHqRefusedAsync(ex, notify: false);
             RecoveryStatus = ex.Problem.Summary;
         }
         catch (Exception ex)

@@ -577,7 +577,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void DismissBanner() => BannerText = null;
 
-    public void ShowBanner(string text, bool isError)
+    public void ShowBanner(string text, bool isError = false)
     {
         BannerIsError = isError;
         BannerText = text;

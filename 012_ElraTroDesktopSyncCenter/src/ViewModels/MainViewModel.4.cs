@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Core.Sync;
 using ElraTro.Desktop.SyncCenter.Services;
 using BranoRel.Application.Common.Interfaces;
-using BranoRel.Application.Features.Accounting;
 using BranoRel.Application.Features.Auth;
 using BranoRel.Domain.Enums;
 using BranoRel.Infrastructure.Identity;
@@ -404,7 +403,7 @@ public partial class MainViewModel : ObservableObject
                 try
                 {
                     return await OwnerSignIn.VerifyAsync(context, new BcryptPasswordHasher(), name, password,
-                        note: "Sync Center sign-in");
+                        source: "Sync Center sign-in", CancellationToken.None);
                 }
                 finally { if (context is not null) await context.DisposeAsync(); }
             });

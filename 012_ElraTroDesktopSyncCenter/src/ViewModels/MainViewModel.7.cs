@@ -10,24 +10,6 @@ namespace ElraTro.Desktop.SyncCenter.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private bool _isSigningIn;
-
-    [ObservableProperty]
-    private string _signedInAs = string.Empty;
-
-    [ObservableProperty]
-    private string _tallyUrl = string.Empty;
-
-    [ObservableProperty]
-    private string _tallyStatus = string.Empty;
-
-    [ObservableProperty]
-    private bool _tallyBusy;
-
-    [ObservableProperty]
-    private bool _isConfirmingExit;
-
     partial void OnConnectionProblemChanged(HqAuthProblem? value)
     {
         // Steps are rebuilt from scratch and numbered from 1, so two steps become "1. ..." and "2.
@@ -86,10 +68,10 @@ public partial class MainViewModel : ObservableObject
             // skipped.
             PackagePreviewSummary = value.Package.Status == StagedPackageStatus.Imported
                 ? $"Imported {value.Package.ImportedAtUtc?.ToLocalTime():dd-MM-yyyy HH:mm}: {value.Package.StatusMessage}"
-                : $"Checksum verified. If imported now: {rows.Count(r => r.Action == MasterImportAction.Create)} new, " +
+                : $"Checksum verified. If imported now: {rows.Count(r => r.Action == MasterImportAction.New)} new, " +
                   $"{rows.Count(r => r.Action == MasterImportAction.Update)} updated, " +
                   $"{rows.Count(r => r.Action == MasterImportAction.Unchanged)} already up to date" +
-                  $"{(rows.Any(r => r.Action == MasterImportAction.Skipped) ? $", {rows.Count(r => r.Action == MasterImportAction.Skipped)} skipped." : ".")}";
+                  $"{(rows.Any(r => r.Action == MasterImportAction.Skip) ? $", {rows.Count(r => r.Action == MasterImportAction.Skip)} skipped." : ".")}";
         }
         catch (Exception ex)
         {

@@ -9,7 +9,6 @@ using ElraTro.Desktop.SyncCenter.Services;
 using ElraTro.Desktop.SyncCenter.Views;
 using BranoRel.Application.Features.BranchSync.Services;
 using BranoRel.Application.Features.InterBranchTransfers.Dtos;
-using BranoRel.Infrastructure.Imports;
 using BranoRel.Persistence;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using BranoRel.Domain.Users;
 
 namespace BranoRel.Domain.Identity;
 
