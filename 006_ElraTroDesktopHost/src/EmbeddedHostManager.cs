@@ -3,8 +3,10 @@ using ElraTro.Licensing;
 using BranoRel.Api.Extensions;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Persistence.Context;
+using BranoRel.Persistence.DependencyInjection;
 using BranoRel.Persistence.Seed;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -84,6 +86,15 @@ public class EmbeddedHostManager : IEmbeddedHostManager, IAsyncDisposable
             // Request bodies are capped at 100 MiB (104,857,600 bytes).
             options.Limits.MaxRequestBodySize = 100 * 1024 * 1024;
         });
+
+        // ELRATRO_PG_CONNECTION puts the ERP database on a PostgreSQL server (its value is the connection
+        // string unless the caller passes one); SQL Server stays the default.
+        var pgConnection = Environment.GetEnvironmentVariable("ELRATRO_PG_CONNECTION");
+        if (!string.IsNullOrEmpty(pgConnection))
+        {
+            builder.Configuration["Database:Provider"] = "PostgreSQL";
+            connectionString ??= pgConnection;
+        }
 
         // Use the caller's connection string; when neither the caller nor the
         // configuration supplies one, fall back to the local SQLEXPRESS instance.
@@ -201,9 +212,13 @@ public class EmbeddedHostManager : IEmbeddedHostManager, IAsyncDisposable
         {
             using var scope = _app!.Services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            // On PostgreSQL the schema is made from the model; the SQL Server steps (data-folder database,
+            // schema healer, migrations) do not apply there.
+            var postgreSql = PersistenceServiceExtensions.IsPostgreSql(_app.Configuration);
             // The database is ensured before the marker is read, since the marker lives inside
             // that database.
-            await DataFolderDatabase.EnsureAsync(db.Database.GetConnectionString(), null, cancellationToken);
+            if (!postgreSql)
+                await DataFolderDatabase.EnsureAsync(db.Database.GetConnectionString(), null, cancellationToken);
             var ready = await DatabaseReadyMarker.ReadAsync(db, cancellationToken);
             if (ready.IsCurrent)
             {
@@ -236,11 +251,18 @@ public class EmbeddedHostManager : IEmbeddedHostManager, IAsyncDisposable
             {
                 // Heal the schema before and after the migration, then check
                 // whether the branch database was restored or copied.
-                await DbSchemaHealer.HealSchemaAsync(db, repairAttempted: false);
-                await db.Database.MigrateAsync(cancellationToken);
-                // The second heal runs after the migration and is told that a repair was already
-                // attempted.
-                await DbSchemaHealer.HealSchemaAsync(db, repairAttempted: true);
+                if (postgreSql)
+                {
+                    await db.Database.EnsureCreatedAsync(cancellationToken);
+                }
+                else
+                {
+                    await DbSchemaHealer.HealSchemaAsync(db, forceRerun: false);
+                    await db.Database.MigrateAsync(cancellationToken);
+                    // The second heal runs after the migration and is told that a repair was already
+                    // attempted.
+                    await DbSchemaHealer.HealSchemaAsync(db, forceRerun: true);
+                }
 
                 var restored = await BranchRestoreDetector.DetectAsync(db, cancellationToken);
                 if (restored > 0)

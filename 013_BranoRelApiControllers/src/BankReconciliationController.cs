@@ -58,7 +58,7 @@ public class BankReconciliationController : BaseApiController
         // A body with no Lines still reaches the command as an empty array rather than null, so
         // the import handler never sees a null line list.
         var result = await Mediator.Send(
-            new ImportBankStatementCommand(companyId, request.FileName, request.Lines ?? Array.Empty<BankLineInput>(), request.BankLedgerId),
+            new ImportBankStatementCommand(companyId, request.FileName, request.Lines ?? [], request.BankLedgerId),
             ct);
         return Ok(result);
     }

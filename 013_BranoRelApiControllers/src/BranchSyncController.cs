@@ -9,6 +9,7 @@ using BranoRel.Application.Features.BranchSync.RestoreCheck;
 using BranoRel.Application.Features.BranchSync.Dtos;
 using BranoRel.Application.Features.InterBranchTransfers.Commands;
 using BranoRel.Application.Features.InterBranchTransfers.Dtos;
+using BranoRel.Application.Features.InterBranchTransfers.Queries;
 using BranoRel.Application.Features.TallyImport.AutoExport;
 using BranoRel.Application.Common.Models;
 using Microsoft.AspNetCore.Authorization;

@@ -1,6 +1,5 @@
 using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.Designer.Reports;
-using BranoRel.Shared.Common;
 using Asp.Versioning;
 using MediatR;
 using Microsoft.AspNetCore.Authorization;

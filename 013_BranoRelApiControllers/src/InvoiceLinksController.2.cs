@@ -1,3 +1,4 @@
+using Asp.Versioning;
 using System.Net.Mime;
 using BranoRel.Api.Services;
 using BranoRel.Application.Common.Interfaces;
@@ -47,7 +48,7 @@ public class InvoiceLinksController(
         return Ok(new InvoiceLinkStatusDto(
             Available: hosting.Available,
             Enabled: enabled,
-            RetentionDays: 7,
+            Days: 7,
             Reason: hosting.Reason ?? (enabled ? null : "The invoice PDF link is turned off in Settings › Customer sharing & app controls.")));
     }
 

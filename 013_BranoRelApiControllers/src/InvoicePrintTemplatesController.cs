@@ -1,3 +1,4 @@
+using Asp.Versioning;
 using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.Printing.Commands;
 using BranoRel.Application.Features.Printing.Dtos;

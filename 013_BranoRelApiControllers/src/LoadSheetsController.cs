@@ -67,13 +67,13 @@ public class LoadSheetsController : BaseApiController
         // Because noRoute is a plain bool, leaving it out sends false.
         var result = await Mediator.Send(new GetLoadSheetCandidatesQuery(
             companyId,
+            kind ?? "orders",
             from,
             to,
-            kind ?? "orders",
             routeId,
             noRoute,
-            onlyPending ?? true,
             search,
+            onlyPending ?? true,
             excludeLoadSheetId), ct);
         return Ok(result);
     }

@@ -3,6 +3,8 @@ using BranoRel.Application.Features.MasterImport.Commands;
 using BranoRel.Application.Features.MasterImport.Dtos;
 using BranoRel.Application.Features.MasterImport.Queries;
 using BranoRel.Shared.Json;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
 using System.Text.Json.Serialization;
 
 namespace BranoRel.Api.Controllers;

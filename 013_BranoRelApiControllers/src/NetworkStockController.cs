@@ -43,7 +43,7 @@ public class NetworkStockController : BaseApiController
         [FromQuery] Guid? stockGroupId = null,
         [FromQuery] Guid? branchId = null,
         [FromQuery] bool onlyHeldElsewhere = false,
-        [FromQuery] NetworkStockSort sort = NetworkStockSort.NameAsc,
+        [FromQuery] NetworkStockSort sort = NetworkStockSort.Name,
         CancellationToken ct = default)
     {
         // Paging and filter values are forwarded to the query without checks here. With a pageSize

@@ -2,6 +2,7 @@ using Asp.Versioning;
 using BranoRel.Application.Common.Exceptions;
 using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.Printing.Portable;
+using BranoRel.Shared.Constants;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

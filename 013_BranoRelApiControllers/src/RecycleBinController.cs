@@ -111,7 +111,7 @@ public class RecycleBinController : BaseApiController
     [HasPermission("RecycleBin.Purge")]
     [ProducesResponseType(typeof(EmptyRecycleBinResultDto), 200)]
     public async Task<ActionResult<EmptyRecycleBinResultDto>> EmptyPreview(Guid companyId, CancellationToken ct)
-        => Ok(await Mediator.Send(new EmptyRecycleBinCommand(companyId, PreviewOnly: true), ct));
+        => Ok(await Mediator.Send(new EmptyRecycleBinCommand(companyId, DryRun: true), ct));
 
     /// <summary>
     /// With PreviewOnly false this purges the whole bin for the company in a single request.
@@ -120,5 +120,5 @@ public class RecycleBinController : BaseApiController
     [HasPermission("RecycleBin.Purge")]
     [ProducesResponseType(typeof(EmptyRecycleBinResultDto), 200)]
     public async Task<ActionResult<EmptyRecycleBinResultDto>> Empty(Guid companyId, CancellationToken ct)
-        => Ok(await Mediator.Send(new EmptyRecycleBinCommand(companyId, PreviewOnly: false), ct));
+        => Ok(await Mediator.Send(new EmptyRecycleBinCommand(companyId, DryRun: false), ct));
 }

@@ -6,7 +6,6 @@ using BranoRel.Application.Features.Compliance.Queries;
 using BranoRel.Application.Features.Reports.Commands;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
-using BranoRel.Application.Features.Reports.Export;
 using BranoRel.Application.Features.Reports.Queries;
 using BranoRel.Application.Features.Reports.SalesTaxRegister;
 using BranoRel.Domain.Enums;
@@ -26,7 +25,7 @@ public class ReportsController : BaseApiController
     private static readonly Dictionary<VoucherCategory, string> VoucherRegisterReportKeys = new()
     {
         [VoucherCategory.Sales] = "sales-register",
-        [VoucherCategory.PointOfSale] = "pos-register",
+        [VoucherCategory.PosInvoice] = "pos-register",
         [VoucherCategory.Purchase] = "purchase-register",
         [VoucherCategory.Contra] = "contra-register",
         [VoucherCategory.Payment] = "payment-register",
@@ -35,7 +34,7 @@ public class ReportsController : BaseApiController
         [VoucherCategory.DebitNote] = "debit-note-register",
         [VoucherCategory.CreditNote] = "credit-note-register",
         [VoucherCategory.ManufacturingJournal] = "mfg-journal-register",
-        [VoucherCategory.StockTransfer] = "stock-transfer-register",
+        [VoucherCategory.StockJournal] = "stock-transfer-register",
         [VoucherCategory.PhysicalStock] = "physical-stock-register"
     };
 
@@ -466,7 +465,7 @@ public class ReportsController : BaseApiController
             ToDate: toDate,
             Take: take,
             ItemGroupId: null,
-            Scope: BranoRel.Application.Features.Reports.Queries.TopCustomersScope.SalesOnly), ct);
+            Scope: BranoRel.Application.Features.Reports.Queries.TopCustomersScope.Month), ct);
         return Ok(r);
     }
 
@@ -920,7 +919,7 @@ public class ReportsController : BaseApiController
         [FromQuery] DateOnly? fromDate,
         [FromQuery] DateOnly? toDate,
         [FromQuery] int limit = 10,
-        [FromQuery] TopCustomersScope scope = TopCustomersScope.SalesOnly,
+        [FromQuery] TopCustomersScope scope = TopCustomersScope.Month,
         CancellationToken ct = default)
     {
         var dto = await Mediator.Send(
@@ -972,7 +971,7 @@ public class ReportsController : BaseApiController
         [FromQuery] DateOnly? toDate,
         [FromQuery] int take = 10,
         [FromQuery] Guid? itemGroupId = null,
-        [FromQuery] TopCustomersScope scope = TopCustomersScope.SalesOnly,
+        [FromQuery] TopCustomersScope scope = TopCustomersScope.Month,
         CancellationToken ct = default)
     {
         var dto = await Mediator.Send(
@@ -1050,7 +1049,7 @@ public class ReportsController : BaseApiController
         var dto = await Mediator.Send(
             new GetBusinessFlashQuery(
                 companyId, fromDate, toDate,
-                IncludeSalesStudy: User.HasClaim("reportKey", "*")
+                ShowCosts: User.HasClaim("reportKey", "*")
                                    || User.HasClaim("reportKey", "business-dashboard")),
             ct);
         return Ok(dto);

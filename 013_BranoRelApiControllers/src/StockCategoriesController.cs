@@ -35,7 +35,7 @@ public class StockCategoriesController : BaseApiController
         // sequence; the code is only suggested and is not reserved, so two clients can receive the
         // same value.
         var code = await Mediator.Send(
-            new GetNextMasterCodeQuery(companyId, Group: true), ct);
+            new GetNextMasterCodeQuery(companyId, Category: true), ct);
         return Ok(new NextCodeDto(code));
     }
 

@@ -38,7 +38,7 @@ public class SyncController : BaseApiController
             request.DeviceLabel ?? request.MachineName,
             DateTimeOffset.UtcNow,
             IsActive: true,
-            RegistrationToken: Guid.NewGuid().ToString("N"));
+            AccessToken: Guid.NewGuid().ToString("N"));
 
         Devices[deviceId] = result;
         return Ok(result);

@@ -169,7 +169,7 @@ public class TallyImportController : BaseApiController
             // example audit=report with only auditFrom, silently falls back to Continue.
             var mode = string.Equals(audit, "report", StringComparison.OrdinalIgnoreCase) && auditFrom.HasValue && auditTo.HasValue
                 ? TallyAuditMode.Report
-                : TallyAuditMode.Continue;
+                : TallyAuditMode.Off;
             var result = await Mediator.Send(new ImportTallyVouchersCommand(companyId, tempPath, auditFrom, auditTo, mode, ledgerOnly), ct);
             try
             {

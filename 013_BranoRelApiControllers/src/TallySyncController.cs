@@ -138,7 +138,7 @@ public class TallySyncController : BaseApiController
             config = new TallySyncConfiguration(
                 companyId: companyId,
                 autoSyncEnabled: enabled,
-                syncMethod: TallySyncMethod.WebXml,
+                syncMethod: TallySyncMethod.DirectHttp,
                 tallyServerUrl: "http://localhost:9009",
                 tallyCompanyName: tallyCompanyName ?? company.Name,
                 syncIntervalMinutes: 15,
@@ -190,7 +190,6 @@ public class TallySyncController : BaseApiController
             config.AutoExportEnabled, config.ExportOnVoucherSave, config.ExportMastersEnabled, config.ExportVouchersEnabled,
             config.ExportBatchDays, config.ExportBatchSize, config.LastExportTime, config.LastExportStatus, config.LastExportErrorMessage,
             config.SyncScheduleType, config.DailySyncTime,
-            ScheduledSyncSuspendedUntilChange: false,
             BusinessHoursOnly: config.BusinessHoursOnly,
             BusinessHoursStartTime: config.BusinessHoursStartTime ?? "09:00",
             BusinessHoursEndTime: config.BusinessHoursEndTime ?? "20:00"));
@@ -257,7 +256,7 @@ public class TallySyncController : BaseApiController
             config = new TallySyncConfiguration(
                 companyId: companyId,
                 autoSyncEnabled: false,
-                syncMethod: TallySyncMethod.WebXml,
+                syncMethod: TallySyncMethod.DirectHttp,
                 tallyServerUrl: "http://localhost:9009",
                 tallyCompanyName: name,
                 syncIntervalMinutes: 15,
@@ -305,13 +304,13 @@ public class TallySyncController : BaseApiController
         if (company is null)
         {
             return NotFound(new TallyLicenseStatusDto(
-                IsActive: false,
+                IsValid: false,
                 CompanyId: companyId.ToString(),
                 CompanyName: "Unknown",
-                CompanyStatus: "NotFound",
-                SyncEnabled: false,
+                LicenseStatus: "NotFound",
+                IsTallySyncEnabled: false,
                 ExpiryDate: null,
-                LicensePlan: "None",
+                LicenseTier: "None",
                 Message: $"Company {companyId} not found in ConnectERP."));
         }
 
@@ -325,16 +324,16 @@ public class TallySyncController : BaseApiController
         var licenseGuard = HttpContext.RequestServices.GetService<BranoRel.Application.Common.Interfaces.ILicenseGuard>();
         // The guard is optional; without a registered ILicenseGuard no enforcement applies. At
         // Standard level or above it overrides every company-specific answer.
-        if (licenseGuard is not null && licenseGuard.Level >= BranoRel.Shared.LicenseEnforcementLevel.Standard)
+        if (licenseGuard is not null && licenseGuard.Level >= BranoRel.Application.Common.Interfaces.LicenseLevel.SoftRestricted)
         {
             return Ok(new TallyLicenseStatusDto(
-                IsActive: false,
+                IsValid: false,
                 CompanyId: company.Id.ToString(),
                 CompanyName: company.Name,
-                CompanyStatus: "Inactive",
-                SyncEnabled: false,
+                LicenseStatus: "Inactive",
+                IsTallySyncEnabled: false,
                 ExpiryDate: null,
-                LicensePlan: "Standard",
+                LicenseTier: "Standard",
                 Message: string.IsNullOrWhiteSpace(licenseGuard.Message) ? "The ConnectERP license is not active." : licenseGuard.Message));
         }
 
@@ -347,13 +346,13 @@ public class TallySyncController : BaseApiController
                 : "Company is active in ConnectERP and Tally synchronization is enabled.";
 
         return Ok(new TallyLicenseStatusDto(
-            IsActive: companyActive,
+            IsValid: companyActive,
             CompanyId: company.Id.ToString(),
             CompanyName: company.Name,
-            CompanyStatus: companyStatus,
-            SyncEnabled: companyActive,
+            LicenseStatus: companyStatus,
+            IsTallySyncEnabled: companyActive,
             ExpiryDate: null,
-            LicensePlan: "Standard",
+            LicenseTier: "Standard",
             Message: message));
     }
 
@@ -571,7 +570,7 @@ public class TallySyncController : BaseApiController
         CancellationToken ct = default)
     {
         var result = await Mediator.Send(
-            new TriggerTallySyncNowCommand(companyId, trigger: "Manual", syncType, fromDate, toDate), ct);
+            new TriggerTallySyncNowCommand(companyId, "Manual", syncType, fromDate, toDate), ct);
 
         return Ok(result);
     }

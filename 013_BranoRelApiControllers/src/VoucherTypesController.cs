@@ -83,7 +83,7 @@ public class VoucherTypesController : BaseApiController
 public record CreateVoucherTypeRequest(
     string Name,
     VoucherCategory Category,
-    VoucherNumberingMethod NumberingMethod = VoucherNumberingMethod.Auto,
+    VoucherNumberingMethod NumberingMethod = VoucherNumberingMethod.Automatic,
     string? Prefix = null,
     string? Suffix = null,
     bool ResetNumberingEachFinancialYear = true,

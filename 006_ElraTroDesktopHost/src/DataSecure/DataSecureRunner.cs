@@ -244,7 +244,7 @@ public sealed class DataSecureRunner : BackgroundService
                 // This skip happens without reading the database. _safe is emptied every
                 // FullCheckEvery and by ResetChangeTracking, so a company skipped here is
                 // re-exported at the latest on the next full check. A force run never skips here.
-                if (!force && _safe.TryGetValue(id, out var asked) && asked.Local == version.Local && asked.Dump == version.Dump)
+                if (!force && _safe.TryGetValue(id, out var asked) && asked.Local == version.Company && asked.Dump == version.All)
                 {
                     safe++;
                     continue;

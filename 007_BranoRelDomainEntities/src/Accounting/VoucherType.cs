@@ -15,7 +15,7 @@ public class VoucherType : BaseAuditableEntity, ICompanyScoped
     public VoucherCategory Category { get; private set; }
 
     public string Prefix { get; private set; } = null!;
-    public string Suffix { get; private set; } = null!;
+    public string? Suffix { get; private set; }
 
     public VoucherNumberingMethod NumberingMethod { get; private set; } = VoucherNumberingMethod.Automatic;
     /// <summary>
@@ -64,7 +64,7 @@ public class VoucherType : BaseAuditableEntity, ICompanyScoped
     {
         NumberingMethod = method;
         Prefix = prefix;
-        Suffix = suffix!;
+        Suffix = suffix;
         ResetNumberingEachFinancialYear = resetEachFinancialYear;
         // Values below 1 are clamped to 1, and negative widths to 0, so the formatting below never
         // receives an invalid width.

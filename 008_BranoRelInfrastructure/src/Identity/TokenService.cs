@@ -38,7 +38,8 @@ public class TokenService : ITokenService
         if (companyId is { } id) claims.Add(new Claim("companyId", id.ToString()));
         claims.AddRange(permissions.Select(p => new Claim("permission", p)));
         claims.AddRange(accessibleCompanyIds.Select(c => new Claim("companyAccess", c.ToString())));
-        if (allowedReportKeys is not null) claims.AddRange(allowedReportKeys.Select(k => new Claim("reportKey", k)));
+        // No list means every report (the owner): the API reads that as the admin key "*".
+        claims.AddRange((allowedReportKeys ?? ["*"]).Select(k => new Claim("reportKey", k)));
 
         var expires = DateTimeOffset.UtcNow.AddMinutes(_options.AccessTokenExpirationMinutes);
         var accessToken = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor

@@ -180,8 +180,8 @@ namespace BranoRel.Api.Services
                             
                             var command = new TriggerMarketSyncNowCommand(
                                 config.CompanyId, 
-                                SyncType: "Scheduled", 
-                                Entity: "All");
+                                TriggerType: "Scheduled", 
+                                SyncModule: "All");
                                 
                             // The command uses the same lock name the startup recovery probes, so
                             // a run in progress blocks recovery of its log.

@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Loyalty.Commands;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Entities.Loyalty;
+using BranoRel.Domain.Enums;
 using BranoRel.Application.Features.Loyalty.Common;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -72,7 +74,7 @@ public class RewardPointsBackfillService : IRewardPointsBackfillService
             var db = scope.ServiceProvider.GetRequiredService<IApplicationDbContext>();
             var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
 
-            var setting = await RewardPointsSettingsHelper.GetOrCreateAsync(db, companyId);
+            var setting = await RewardPointsSettingsHelper.GetOrCreateAsync(db, companyId, CancellationToken.None);
             if (!setting.IsEnabled)
             {
                 // A disabled program ends as Succeeded with IsEnabled false, not as Failed, and no
@@ -100,9 +102,9 @@ public class RewardPointsBackfillService : IRewardPointsBackfillService
                 .AsNoTracking()
                 .Where(v => v.CompanyId == companyId
                     && v.Status == VoucherStatus.Posted
-                    && (v.VoucherType.Category == Domain.Enums.VoucherTypeCategory.Sales
-                        || v.VoucherType.Category == Domain.Enums.VoucherTypeCategory.POS
-                        || v.VoucherType.Category == Domain.Enums.VoucherTypeCategory.SalesReturn))
+                    && (v.VoucherType.Category == VoucherCategory.Sales
+                        || v.VoucherType.Category == VoucherCategory.PosInvoice
+                        || v.VoucherType.Category == VoucherCategory.CreditNote))
                 .Select(v => v.Id)
                 .ToListAsync();
 
@@ -238,18 +240,18 @@ public class RewardPointsRecalculationService : IRewardPointsRecalculationServic
             var candidateVoucherIds = await db.Vouchers
                 .AsNoTracking()
                 .Where(v => v.CompanyId == companyId &&
-                    (v.VoucherType.Category == Domain.Enums.VoucherTypeCategory.Sales
-                        || v.VoucherType.Category == Domain.Enums.VoucherTypeCategory.POS
-                        || v.VoucherType.Category == Domain.Enums.VoucherTypeCategory.SalesReturn))
+                    (v.VoucherType.Category == VoucherCategory.Sales
+                        || v.VoucherType.Category == VoucherCategory.PosInvoice
+                        || v.VoucherType.Category == VoucherCategory.CreditNote))
                 .Select(v => v.Id)
                 .ToListAsync();
 
             var ledgerVoucherIds = await db.RewardPointTransactions
                 .AsNoTracking()
                 .Where(t => t.CompanyId == companyId && t.SourceVoucherId != null
-                    && (t.TransactionType == Domain.Enums.RewardTransactionType.Earn
-                        || t.TransactionType == Domain.Enums.RewardTransactionType.ReturnReversal
-                        || t.TransactionType == Domain.Enums.RewardTransactionType.VoucherDeleted))
+                    && (t.TransactionType == RewardPointTransactionType.Accrual
+                        || t.TransactionType == RewardPointTransactionType.CreditNoteReversal
+                        || t.TransactionType == RewardPointTransactionType.Recalculation))
                 .Select(t => t.SourceVoucherId!.Value)
                 .Distinct()
                 .ToListAsync();

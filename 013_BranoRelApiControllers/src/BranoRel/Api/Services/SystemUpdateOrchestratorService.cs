@@ -149,7 +149,7 @@ namespace BranoRel.Api.Services
                     repoRoot, job, db, ct);
 
                 // ---- Step 3: Deploy to Local Hosting + Cloud Sync folders ----
-                await AdvanceAsync(db, broadcaster, job, SystemUpdateStatus.Deploying,
+                await AdvanceAsync(db, broadcaster, job, SystemUpdateStatus.Staging,
                     $"Deploying {job.Version} to local & cloud hosting folders...", ct);
 
                 // Overwrite current frontend wwwroot files
@@ -174,7 +174,7 @@ namespace BranoRel.Api.Services
 
                 // ReadyToRestart and the restart flag are saved before the broadcast and before
                 // stopping, so the record survives the process exit.
-                job.SetStatus(SystemUpdateStatus.ReadyToRestart,
+                job.SetStatus(SystemUpdateStatus.AwaitingRestart,
                     $"Software update {job.Version} verified and deployed. Restarting server now...");
                 job.MarkRestartApplied();
                 await db.SaveChangesAsync(ct);

@@ -86,9 +86,9 @@ public class TallyAutoSyncBackgroundService : BackgroundService
                 // Keeps the counters and details recorded so far; only the status and message
                 // change.
                 log.Complete("Interrupted",
-                    created: log.MastersCreated, skipped: log.MastersSkipped,
+                    mastersCreated: log.MastersCreated, mastersSkipped: log.MastersSkipped,
                     vouchersCreated: log.VouchersCreated, vouchersSkipped: log.VouchersSkipped,
-                    message: "This sync was still in progress when the application was restarted (or crashed) and could not finish - it is not a real sync failure, just an unresolved leftover from the previous process run. Run a fresh sync if needed.",
+                    errorMessage: "This sync was still in progress when the application was restarted (or crashed) and could not finish - it is not a real sync failure, just an unresolved leftover from the previous process run. Run a fresh sync if needed.",
                     detailsJson: log.DetailsJson);
             }
 
