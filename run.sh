@@ -34,7 +34,11 @@ case "${1:-test}" in
   test)
     postgres_up
     dotnet build ElraTro.sln -c Release -nologo -clp:ErrorsOnly
-    dotnet test ElraTro.sln -c Release --no-build -nologo
+    log=$(mktemp); rc=0
+    dotnet test ElraTro.sln -c Release --no-build -nologo 2>&1 | tee "$log" || rc=$?
+    # one closing line over all test projects
+    grep -oE "Failed: +[0-9]+, Passed: +[0-9]+" "$log" | awk -F'[:,]' '{f+=$2; p+=$4} END {printf "%d passed, %d failed\n", p, f}'
+    rm -f "$log"; exit "$rc"
     ;;
   synccenter|app)
     postgres_up
