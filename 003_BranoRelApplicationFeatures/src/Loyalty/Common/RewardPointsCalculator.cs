@@ -104,7 +104,7 @@ public static class RewardPointsCalculator
             .FirstOrDefaultAsync(v => v.Id == voucherId && v.CompanyId == companyId, cancellationToken);
         // Only approved vouchers produce points. A missing voucher or one in any other status
         // yields no row.
-        if (voucher is null || voucher.Status != VoucherStatus.Approved) return null;
+        if (voucher is null || voucher.Status != VoucherStatus.Posted) return null;
 
         // A voucher whose type failed to load is treated as a sale rather than a return.
         var isSalesReturn = voucher.VoucherType is

@@ -159,7 +159,7 @@ public class GetMarketPartyBalanceQueryHandler : IRequestHandler<GetMarketPartyB
                               on l.VoucherId equals v.Id
                           where v.CompanyId == companyId
                                 && typeIds.Contains(v.VoucherTypeId)
-                                && v.Status == VoucherStatus.Approved
+                                && v.Status == VoucherStatus.Posted
                                 && l.LedgerId == ledgerId
                                 && l.Side == side
                           orderby v.VoucherDate descending, v.CreatedAtUtc descending

@@ -32,7 +32,7 @@ internal static class ShiftTotalsReconciler
             .Include(v => v.VoucherType)
             .Where(v => v.CompanyId == companyId
                         && v.CashierShiftId == shift.Id
-                        && v.Status == VoucherStatus.Approved)
+                        && v.Status == VoucherStatus.Posted)
             .ToListAsync(cancellationToken);
 
         // An empty approved list alone is not enough to skip: if any voucher of another status is

@@ -33,7 +33,7 @@ public static class LedgerBalanceCalculator
             .AsNoTracking()
             .Where(v =>
                 v.CompanyId == companyId &&
-                v.Status == VoucherStatus.Approved &&
+                v.Status == VoucherStatus.Posted &&
                 v.VoucherDate <= asOf)
             .MaxAsync(v => (DateOnly?)v.VoucherDate, cancellationToken);
 
@@ -208,7 +208,7 @@ public static class LedgerBalanceCalculator
         var lines =
             from line in db.VoucherLines.AsNoTracking()
             join voucher in db.Vouchers on line.VoucherId equals voucher.Id
-            where voucher.CompanyId == companyId && voucher.Status == VoucherStatus.Approved
+            where voucher.CompanyId == companyId && voucher.Status == VoucherStatus.Posted
                   && voucher.VoucherType.Category != VoucherCategory.Memorandum
             select new { line, voucher };
 

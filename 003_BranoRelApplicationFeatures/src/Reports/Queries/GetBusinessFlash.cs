@@ -85,7 +85,7 @@ public partial class GetBusinessFlashQueryHandler
             .Include(v => v.VoucherType).Include(v => v.Lines).Include(v => v.ItemLines)
             .Where(v => v.CompanyId == request.CompanyId
                         && v.VoucherDate >= loadFrom && v.VoucherDate <= toDate
-                        && (v.Status == VoucherStatus.Approved || v.Status == VoucherStatus.Draft)
+                        && (v.Status == VoucherStatus.Posted || v.Status == VoucherStatus.Draft)
                         && v.VoucherType != null
                         && Loaded.Contains(v.VoucherType.Category))
             .AsSplitQuery()
@@ -94,7 +94,7 @@ public partial class GetBusinessFlashQueryHandler
         // Narrows the wider load back to the chosen period. This list still holds vouchers in the
         // WillChangeInTally status, which only the pending count in the sales summary uses.
         var all = loaded.Where(v => v.VoucherDate >= fromDate && v.VoucherDate <= toDate).ToList();
-        var posted = all.Where(v => v.Status == VoucherStatus.Approved).ToList();
+        var posted = all.Where(v => v.Status == VoucherStatus.Posted).ToList();
         var sales = posted.Where(IsSales).ToList();
         var returns = posted.Where(v => v.VoucherType.Category == VoucherCategory.CreditNote).ToList();
 
@@ -216,7 +216,7 @@ public partial class GetBusinessFlashQueryHandler
             : (await _db.VoucherLines.AsNoTracking()
                 .Join(_db.Vouchers.AsNoTracking(), l => l.VoucherId, v => v.Id, (l, v) => new { l, v })
                 .Where(x => x.v.CompanyId == request.CompanyId
-                            && x.v.Status == VoucherStatus.Approved
+                            && x.v.Status == VoucherStatus.Posted
                             && x.v.VoucherDate >= fromDate && x.v.VoucherDate <= toDate
                             && cashIds.Contains(x.l.LedgerId)
                             && x.v.VoucherType.Category != VoucherCategory.Memorandum
@@ -367,7 +367,7 @@ public partial class GetBusinessFlashQueryHandler
             }
 
         // ── Pace: this period vs the period before ─────────────────────────────
-        var prevPart = loaded.Where(v => v.Status == VoucherStatus.Approved && IsSales(v)
+        var prevPart = loaded.Where(v => v.Status == VoucherStatus.Posted && IsSales(v)
                                          && v.VoucherDate >= prevFrom && v.VoucherDate <= prevTo).ToList();
         var prevValue = prevPart.Sum(v => InvoiceValue(v, BalanceType.Debit));
         var pace = new FlashComparisonDto(prevFrom, prevTo, prevPart.Count,
@@ -377,7 +377,7 @@ public partial class GetBusinessFlashQueryHandler
                                           PctOf(sales.Count, prevPart.Count));
 
         // ── Month to date ──────────────────────────────────────────────────────
-        var monthAll = loaded.Where(v => v.Status == VoucherStatus.Approved
+        var monthAll = loaded.Where(v => v.Status == VoucherStatus.Posted
                                          && v.VoucherDate >= monthFrom && v.VoucherDate <= toDate).ToList();
         var mtd = monthAll.Where(IsSales).ToList();
         decimal mGross = mtd.Sum(v => InvoiceValue(v, BalanceType.Debit)),
@@ -421,7 +421,7 @@ public partial class GetBusinessFlashQueryHandler
             .Include(v => v.VoucherType).Include(v => v.Lines)
             .Where(v => v.CompanyId == request.CompanyId
                         && v.VoucherDate > toDate && v.VoucherDate <= pdcTo
-                        && v.Status == VoucherStatus.Approved
+                        && v.Status == VoucherStatus.Posted
                         && v.VoucherType != null
                         && (v.VoucherType.Category == VoucherCategory.Receipt
                             || v.VoucherType.Category == VoucherCategory.Payment))

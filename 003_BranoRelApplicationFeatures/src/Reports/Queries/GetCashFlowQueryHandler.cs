@@ -56,7 +56,7 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
                 (line, voucher) => new { line, voucher })
             .Where(x =>
                 x.voucher.CompanyId == request.CompanyId &&
-                x.voucher.Status == VoucherStatus.Approved &&
+                x.voucher.Status == VoucherStatus.Posted &&
                 x.voucher.VoucherDate >= fromDate &&
                 x.voucher.VoucherDate <= toDate &&
                 cashBankLedgerIds.Contains(x.line.LedgerId))

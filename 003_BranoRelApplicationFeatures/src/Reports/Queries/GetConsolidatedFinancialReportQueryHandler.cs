@@ -45,7 +45,7 @@ public class GetConsolidatedFinancialReportQueryHandler : IRequestHandler<GetCon
             .Include(v => v.Lines)
             .Include(v => v.VoucherType)
             .Where(v => v.CompanyId == request.CompanyId &&
-                        v.Status == Domain.Enums.VoucherStatus.Approved &&
+                        v.Status == Domain.Enums.VoucherStatus.Posted &&
                         v.VoucherDate >= fromDate &&
                         v.VoucherDate <= toDate &&
                         v.VoucherType.Category != Domain.Enums.VoucherCategory.Receipt &&

@@ -25,7 +25,7 @@ public class GetSalesStudyQueryHandler : IRequestHandler<GetSalesStudyQuery, Sal
             .Include(v => v.Lines).ThenInclude(l => l.Ledger).ThenInclude(l => l!.AccountGroup)
             .Where(v =>
                 v.CompanyId == request.CompanyId &&
-                v.Status == VoucherStatus.Approved &&
+                v.Status == VoucherStatus.Posted &&
                 v.VoucherDate >= request.FromDate &&
                 v.VoucherDate <= request.ToDate &&
                 v.VoucherType != null &&

@@ -93,7 +93,7 @@ public class GetTopCustomerListQueryHandler
             .Join(_db.Vouchers.AsNoTracking(), line => line.VoucherId, voucher => voucher.Id,
                   (line, voucher) => new { line, voucher })
             .Where(x => x.voucher.CompanyId == request.CompanyId
-                     && x.voucher.Status == VoucherStatus.Approved
+                     && x.voucher.Status == VoucherStatus.Posted
                      && x.voucher.VoucherDate >= fromDate && x.voucher.VoucherDate <= toDate
                      && debtorIds.Contains(x.line.LedgerId)
                      && x.voucher.VoucherType != null

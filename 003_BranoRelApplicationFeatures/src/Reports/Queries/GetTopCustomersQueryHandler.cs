@@ -72,7 +72,7 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
             from line in _db.VoucherLines.AsNoTracking()
             join voucher in _db.Vouchers.AsNoTracking() on line.VoucherId equals voucher.Id
             where voucher.CompanyId == request.CompanyId
-                && voucher.Status == VoucherStatus.Approved
+                && voucher.Status == VoucherStatus.Posted
                 && debtorList.Contains(line.LedgerId)
             select (DateOnly?)voucher.VoucherDate;
 
@@ -195,7 +195,7 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
                 (line, voucher) => new { line, voucher })
             .Where(x =>
                 x.voucher.CompanyId == companyId
-                && x.voucher.Status == VoucherStatus.Approved
+                && x.voucher.Status == VoucherStatus.Posted
                 && x.voucher.VoucherDate >= fromDate
                 && x.voucher.VoucherDate <= toDate
                 && debtorLedgerIds.Contains(x.line.LedgerId)

@@ -37,9 +37,9 @@ public class CreateRoleCommandValidator : AbstractValidator<CreateRoleCommand>
         // A null key list is validated as empty, so omitting permissions passes; each supplied key
         // must appear in the permission catalogue, and duplicates are not rejected here.
         RuleForEach(x => x.PermissionKeys ?? new List<string>())
-            .Must(k => Shared.Constants.Permissions.All.Contains(k)).WithMessage("'{PropertyValue}' is not a recognised permission key.");
+            .Must(k => Shared.Constants.Permissions.All.Contains(k)).WithMessage("'{PropertyValue}' is not a recognised permission key.").OverridePropertyName(nameof(CreateRoleCommand.PermissionKeys));
         RuleForEach(x => x.AllowedReportKeys ?? new List<string>())
-            .Must(k => Roles.Common.ReportKeysCatalog.Exists(k)).WithMessage("'{PropertyValue}' is not a recognised report key.");
+            .Must(k => Roles.Common.ReportKeysCatalog.Exists(k)).WithMessage("'{PropertyValue}' is not a recognised report key.").OverridePropertyName(nameof(CreateRoleCommand.AllowedReportKeys));
         // Null means no day limit is set and skips the check; zero is allowed and passes as a
         // valid limit.
         RuleFor(x => x.MaxBackdatedVoucherDays)

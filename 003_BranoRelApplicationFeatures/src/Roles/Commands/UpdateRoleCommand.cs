@@ -46,9 +46,9 @@ public class UpdateRoleCommandValidator : AbstractValidator<UpdateRoleCommand>
         // A null list is treated as empty, so sending no keys passes and removes every grant from
         // the role.
         RuleForEach(x => x.PermissionKeys ?? new()).Must(k => Permissions.All.Contains(k))
-            .WithMessage("'{PropertyValue}' is not a recognised permission key.");
+            .WithMessage("'{PropertyValue}' is not a recognised permission key.").OverridePropertyName(nameof(UpdateRoleCommand.PermissionKeys));
         RuleForEach(x => x.AllowedReportKeys ?? new()).Must(k => ReportKeysCatalog.Exists(k))
-            .WithMessage("'{PropertyValue}' is not a recognised report key.");
+            .WithMessage("'{PropertyValue}' is not a recognised report key.").OverridePropertyName(nameof(UpdateRoleCommand.AllowedReportKeys));
         // A null value skips this check; zero is allowed.
         RuleFor(x => x.MaxBackdatedVoucherDays)
             .GreaterThanOrEqualTo(0)

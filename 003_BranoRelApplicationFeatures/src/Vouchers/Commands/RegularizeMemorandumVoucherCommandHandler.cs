@@ -200,7 +200,7 @@ public class RegularizeMemorandumVoucherCommandHandler : IRequestHandler<Regular
         // Mirrors CreateVoucherCommandHandler: a one-step Sales line earns
         // loyalty rewards; an approval-required line doesn't credit yet (only
         // an Approved voucher does, via ApproveVoucherCommandHandler).
-        if (target.Status == VoucherStatus.Approved
+        if (target.Status == VoucherStatus.Posted
             && targetType.Category is VoucherCategory.Sales or VoucherCategory.Receipt)
         {
             try

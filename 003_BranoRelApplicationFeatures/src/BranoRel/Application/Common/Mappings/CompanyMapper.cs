@@ -15,5 +15,9 @@ public partial class CompanyMapper : ICompanyMapper
     /// Mapperly fills in this partial method at build time, so the mapping's behavior follows the
     /// properties of the entity and the DTO.
     /// </summary>
+    // A company without a mailing name of its own goes by its name, as the rest of the code reads it.
+    [MapPropertyFromSource(nameof(CompanyDto.MailingName), Use = nameof(MailingNameOf))]
     public partial CompanyDto ToDto(Company company);
+
+    private static string MailingNameOf(Company company) => company.MailingName ?? company.Name;
 }
