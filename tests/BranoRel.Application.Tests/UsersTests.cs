@@ -1,0 +1,47 @@
+using BranoRel.Application.Features.Ledgers.Queries;
+using BranoRel.Application.Features.Roles.Commands;
+using BranoRel.Application.Features.Users.Commands;
+using BranoRel.Application.Features.Users.Queries;
+using BranoRel.Shared.Constants;
+using BranoRel.Shared.Exceptions;
+using BranoRel.Shared.Pagination;
+
+namespace BranoRel.Application.Tests;
+
+[Collection(ErpServer.Collection)]
+public class UsersTests(ErpServer server)
+{
+    [Fact]
+    public async Task User_created_with_a_new_role_signs_in_to_its_company_only()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        var role = await server.SendAsync(new CreateRoleCommand("Counter Clerk " + Guid.NewGuid().ToString("N")[..6], "Billing counter",
+            [Permissions.All.First()]), owner);
+
+        var email = $"clerk.{Guid.NewGuid():N}@example.com";
+        var user = await server.SendAsync(new CreateUserCommand("Asha Clerk", email, "Clerk@12345", [role.Id], [company.Id]), owner);
+
+        Assert.Equal(role.Id, Assert.Single(user.Roles).RoleId);
+        Assert.Equal(company.Id, Assert.Single(user.CompanyAccess).CompanyId);
+        Assert.Contains(await server.SendAsync(new GetUsersQuery(), owner), u => u.Id == user.Id);
+
+        var clerk = await server.SignInAsync(email, "Clerk@12345");
+        Assert.Equal(user.Id.ToString(), clerk.FindFirst("sub")?.Value);
+        Assert.Contains(clerk.FindAll("companyAccess"), c => c.Value == company.Id.ToString());
+
+        var otherCompany = await server.CreateCompanyAsync();
+        await Assert.ThrowsAsync<ForbiddenException>(() =>
+            server.SendAsync(new GetLedgersQuery(otherCompany.Id, new PaginationRequest()), clerk));
+    }
+
+    [Fact]
+    public async Task Role_with_an_unknown_permission_key_is_refused()
+    {
+        var owner = await server.OwnerAsync();
+        var ex = await Assert.ThrowsAsync<FluentValidation.ValidationException>(() => server.SendAsync(
+            new CreateRoleCommand("Odd Role", "", ["No.Such.Permission"]), owner));
+
+        Assert.Contains(ex.Errors, e => e.PropertyName.StartsWith(nameof(CreateRoleCommand.PermissionKeys)));
+    }
+}
