@@ -7,4 +7,8 @@ namespace ElraTro.Desktop.App.Controls;
 
 public partial class CadSelector : UserControl
 {
+    public CadSelector()
+    {
+        InitializeComponent();
+    }
 }

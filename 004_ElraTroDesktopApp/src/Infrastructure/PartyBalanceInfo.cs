@@ -46,8 +46,8 @@ public sealed record PartyBalanceInfo(decimal Previous, decimal Bill, decimal No
         {
             VoucherCategory.Receipt => "This receipt",
             VoucherCategory.Payment => "This payment",
-            VoucherCategory.Voucher or VoucherCategory.Statement or VoucherCategory.Credit
-                or VoucherCategory.Debit => "This voucher",
+            VoucherCategory.Journal or VoucherCategory.Contra or VoucherCategory.CreditNote
+                or VoucherCategory.DebitNote => "This voucher",
             _ => "This bill",
         });
 }

@@ -33,13 +33,14 @@ public sealed class PrintPreviewService
     /// <summary>Receives the preview window's messages (text, and whether it is an error).</summary>
     public Action<string, bool>? Report { get; set; }
 
-    public void Show(PrintJob job, bool printNow)
+    /// <summary>With <paramref name="closeAfterPrint"/> the job prints at once and the window closes after.</summary>
+    public void Show(PrintJob job, bool closeAfterPrint = false)
     {
         // The preview window must be created on the UI thread.
         if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
-            RunPreview(job, printNow);
+            RunPreview(job, closeAfterPrint);
         else
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => RunPreview(job, printNow));
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => RunPreview(job, closeAfterPrint));
     }
 
     private void RunPreview(PrintJob job, bool printNow)

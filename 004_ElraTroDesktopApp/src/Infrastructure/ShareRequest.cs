@@ -18,11 +18,11 @@ public sealed record ShareRequest(
 {
     public Guid? VoucherId { get; init; }
     public Guid? PartyLedgerId { get; init; }
-    public bool WantsConfirmation { get; init; }
-    public Func<Task<string>>? MakeHtml { get; init; }
+    public bool WantsConfirmation { get; set; }
+    public Func<Task<string>>? MakeHtml { get; set; }
     public Func<Task<string>>? FindPhone { get; init; }
     /// <summary>
     /// Used when no file name is given.
     /// </summary>
-    public string FileName { get; init; } = "document";
+    public string FileName { get; set; } = "document";
 }

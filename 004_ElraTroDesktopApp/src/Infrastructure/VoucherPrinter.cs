@@ -193,7 +193,7 @@ public sealed class VoucherPrinter
 
         // A POS category is treated as POS even when the caller did not say so, so the POS profile
         // decides the balance block.
-        var pos = isPos || voucher.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.POS;
+        var pos = isPos || voucher.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.PosInvoice;
         var balance = ProfileFor(voucher.VoucherCategory, pos).ShowPartyBalance
             ? await PartyBalanceAsync(companyId, voucher)
             : null;
@@ -341,7 +341,7 @@ public sealed class VoucherPrinter
             BranoRel.Domain.Enums.VoucherCategory.PurchaseOrder => $"{greeting}, please find our {title} {v.VoucherNumber} dated {date} for Rs. {amount}. - {companyName}",
             _ => $"{greeting}, your {title} {v.VoucherNumber} dated {date} for Rs. {amount} from {companyName}." +
                  ((doc.Total > 0 && !string.IsNullOrWhiteSpace(c.UpiId) &&
-                   v.VoucherCategory is BranoRel.Domain.Enums.VoucherCategory.Sales or BranoRel.Domain.Enums.VoucherCategory.SalesOrder or BranoRel.Domain.Enums.VoucherCategory.POS)
+                   v.VoucherCategory is BranoRel.Domain.Enums.VoucherCategory.Sales or BranoRel.Domain.Enums.VoucherCategory.SalesOrder or BranoRel.Domain.Enums.VoucherCategory.PosInvoice)
                     ? $" Pay by UPI: {c.UpiId!.Trim()}."
                     : string.Empty) +
                  " Thank you for your business!"
@@ -408,10 +408,10 @@ public sealed class VoucherPrinter
 
         foreach (var v in loaded.Where(x => !designedIds.Contains(x.Id)))
         {
-            var profile = ProfileFor(v.VoucherCategory, isPos || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.POS);
+            var profile = ProfileFor(v.VoucherCategory, isPos || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.PosInvoice);
             var balance = profile.ShowPartyBalance ? await PartyBalanceAsync(companyId, v) : null;
             bills.Add((Build(v, company, profile, types.FirstOrDefault(t => t.Id == v.VoucherTypeId), null, balance?.TextFor(v.VoucherCategory),
-                CompanyFor(company, PrintProfiles.DocumentFor(v.VoucherCategory.ToString(), isPos || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.POS))), profile));
+                CompanyFor(company, PrintProfiles.DocumentFor(v.VoucherCategory.ToString(), isPos || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.PosInvoice))), profile));
         }
 
         // Text receipts all print with the first receipt's column width in the preview, while each
@@ -503,7 +503,7 @@ public sealed class VoucherPrinter
             return null;
         }
         var name = vouchers.Count == 1 ? $"{vouchers[0].VoucherTypeName} {vouchers[0].VoucherNumber}" : $"{vouchers.Count} vouchers - {rendered.LayoutName}";
-        var profile = ProfileFor(vouchers[0].VoucherCategory, isPos || vouchers[0].VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.POS);
+        var profile = ProfileFor(vouchers[0].VoucherCategory, isPos || vouchers[0].VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.PosInvoice);
         // A layout whose paper does not fit this printer is not used - the standard template prints instead.
         if (!PrintPaper.Fits(profile, rendered.PaperWidthMm))
             return null;
@@ -721,7 +721,7 @@ public sealed class VoucherPrinter
             .ToList();
 
         // POS receipts group by the ledger's tax head (GST / VAT / CGST / ...).
-        if (p.Document == "POS" || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.POS)
+        if (p.Document == "POS" || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.PosInvoice)
             taxRows = PosTaxLines.Group(taxLines.Select(l => (Label: l.TaxHead ?? l.LedgerName, l.Amount)));
 
         // Round-off is signed by side: for Sales and Debit Note a credit round-off adds to the
@@ -763,8 +763,8 @@ public sealed class VoucherPrinter
             BranoRel.Domain.Enums.VoucherCategory.SalesOrder => "SALES ORDER",
             BranoRel.Domain.Enums.VoucherCategory.PurchaseOrder => "PURCHASE ORDER",
             BranoRel.Domain.Enums.VoucherCategory.Quotation => "QUOTATION",
-            BranoRel.Domain.Enums.VoucherCategory.BillOfSupply => "RECEIPT NOTE",
-            BranoRel.Domain.Enums.VoucherCategory.Delivery => "DELIVERY CHALLAN",
+            BranoRel.Domain.Enums.VoucherCategory.ReceiptNote => "RECEIPT NOTE",
+            BranoRel.Domain.Enums.VoucherCategory.DeliveryNote => "DELIVERY CHALLAN",
             BranoRel.Domain.Enums.VoucherCategory.CreditNote => "CREDIT NOTE",
             BranoRel.Domain.Enums.VoucherCategory.DebitNote => "DEBIT NOTE",
             BranoRel.Domain.Enums.VoucherCategory.Receipt => "RECEIPT",
@@ -799,7 +799,7 @@ public sealed class VoucherPrinter
 
         // A POS bill lists its debited legs (round-off aside) as payments, labelled by their narration.
         PrintPosDetails? pos = null;
-        if (p.Document == "POS" || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.POS)
+        if (p.Document == "POS" || v.VoucherCategory == BranoRel.Domain.Enums.VoucherCategory.PosInvoice)
         {
             // Every debited line except round-off counts as a payment.
             var payments = v.Lines

@@ -579,7 +579,7 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
             $"Managers (Owner, or a role with \"Edit saved invoices\"): {p.ManagerCount}, with a mobile number: {p.ManagersWithMobile}.",
         };
 
-        var needsOtp = p.Mode is InvoiceEditApprovalMode.Otp or InvoiceEditApprovalMode.OtpOrPassword;
+        var needsOtp = p.Mode is InvoiceEditApprovalMode.ManagerOtp or InvoiceEditApprovalMode.ManagerPasswordOrOtp;
         if (needsOtp) info.Add(p.OtpDeliveryNote ?? string.Empty);
 
         // A warning is shown only when approval is switched on and nobody could approve, or OTP is

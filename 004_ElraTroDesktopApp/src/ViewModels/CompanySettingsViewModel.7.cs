@@ -21,13 +21,13 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     public static IReadOnlyList<EditApprovalChoice> EditApprovalChoices { get; } =
         new EditApprovalChoice[]
         {
-            new(BranoRel.Domain.Enums.InvoiceEditApprovalMode.EveryonesManager,
+            new(BranoRel.Domain.Enums.InvoiceEditApprovalMode.Off,
                 "Off - users whose role may alter vouchers change saved invoices"),
-            new(BranoRel.Domain.Enums.InvoiceEditApprovalMode.ManagerSignsIn,
+            new(BranoRel.Domain.Enums.InvoiceEditApprovalMode.ManagerPassword,
                 "Manager signs in to approve"),
             new(BranoRel.Domain.Enums.InvoiceEditApprovalMode.ManagerOtp,
                 "One-time code to the manager's mobile"),
-            new(BranoRel.Domain.Enums.InvoiceEditApprovalMode.Both,
+            new(BranoRel.Domain.Enums.InvoiceEditApprovalMode.ManagerPasswordOrOtp,
                 "Manager signs in, or a code to the manager's mobile"),
         };
 

@@ -22,10 +22,10 @@ public partial class CreditTenderSlot : ObservableObject
     public CreditReferenceKind Kind { get; }
 
     /// <summary>What this slot is called on the screen: "Sales return" or "Exchange".</summary>
-    public string Label => Kind == CreditReferenceKind.Debit ? "Exchange" : "Sales return";
+    public string Label => Kind == CreditReferenceKind.Exchange ? "Exchange" : "Sales return";
 
     /// <summary>Prompt text for the number box - it tells you which number this slot is looking for.</summary>
-    public string Watermark => Kind == CreditReferenceKind.Debit
+    public string Watermark => Kind == CreditReferenceKind.Exchange
         ? "Exchange no. - or Find to pick"
         : "Credit note no. - or Find to pick";
 

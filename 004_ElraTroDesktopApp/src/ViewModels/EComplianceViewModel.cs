@@ -86,7 +86,7 @@ public partial class EComplianceViewModel : ObservableObject
         {
         // Only non-cancelled sales bills and delivery challans are checked. For anything else the
         // sheet never opens and the caller resumes at once.
-        if ((bill.VoucherCategory != VoucherCategory.Sale && bill.VoucherCategory != VoucherCategory.DeliveryChallan)
+        if ((bill.VoucherCategory != VoucherCategory.Sales && bill.VoucherCategory != VoucherCategory.DeliveryNote)
             || bill.Status == VoucherStatus.Cancelled)
         {
             return;

@@ -19,12 +19,12 @@ public partial class GroupPaymentRow : ObservableObject
 
     public GroupPaymentProposalDto Dto { get; }
     public PaymentProposalDto P        => Dto.Proposal;
-    public bool IsActionable           => Dto.CanAct && P.Status == PaymentProposalStatus.Pending;
+    public bool IsActionable           => Dto.CanAct && P.Status == PaymentProposalStatus.PendingApproval;
     /// <summary>
     /// IsActionable and IsLocked are exclusive and both false once the proposal leaves Pending, so
     /// a decided row shows neither approve controls nor a lock.
     /// </summary>
-    public bool IsLocked               => !Dto.CanAct && P.Status == PaymentProposalStatus.Pending;
+    public bool IsLocked               => !Dto.CanAct && P.Status == PaymentProposalStatus.PendingApproval;
 
     // Grid-friendly flat accessors
     public string CompanyName  => Dto.CompanyName;
@@ -44,7 +44,7 @@ public partial class GroupPaymentRow : ObservableObject
     public string Remarks      => P.DecisionRemarks;
     public string StatusText   => P.Status switch
     {
-        PaymentProposalStatus.Pending  => "Pending approval",
+        PaymentProposalStatus.PendingApproval  => "Pending approval",
         PaymentProposalStatus.Approved => "Approved",
         PaymentProposalStatus.Rejected => "Rejected",
         PaymentProposalStatus.Cancelled => "Cancelled",
@@ -55,7 +55,7 @@ public partial class GroupPaymentRow : ObservableObject
     /// </summary>
     public string StatusBg => P.Status switch
     {
-        PaymentProposalStatus.Pending  => "#FEF3C7",
+        PaymentProposalStatus.PendingApproval  => "#FEF3C7",
         PaymentProposalStatus.Approved => "#DCFCE7",
         PaymentProposalStatus.Rejected => "#FEE2E2",
         _ => "#F1F5F9"

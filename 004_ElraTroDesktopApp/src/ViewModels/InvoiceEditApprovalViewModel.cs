@@ -121,8 +121,8 @@ public partial class InvoiceEditApprovalViewModel : ObservableObject
             // first in the list, or null when there are none.
             SelectedManager = Managers.FirstOrDefault(m => m.HasMobile) ?? Managers.FirstOrDefault();
 
-            CanUsePassword = status.Mode is InvoiceEditApprovalMode.Password or InvoiceEditApprovalMode.PasswordOrOtp;
-            CanUseOtp = status.Mode is InvoiceEditApprovalMode.Otp or InvoiceEditApprovalMode.PasswordOrOtp;
+            CanUsePassword = status.Mode is InvoiceEditApprovalMode.ManagerPassword or InvoiceEditApprovalMode.ManagerPasswordOrOtp;
+            CanUseOtp = status.Mode is InvoiceEditApprovalMode.ManagerOtp or InvoiceEditApprovalMode.ManagerPasswordOrOtp;
 
             Title = "Manager's approval - invoice " + status.VoucherNumber;
             Intro = "This invoice is saved. Changing, cancelling or deleting it needs a manager's approval" +

@@ -172,7 +172,7 @@ public partial class LedgersViewModel : ViewModelBase, IKeyboardScreen, IUnsaved
             notes.Add("PAN " + NewPan);
         }
         // A GSTIN only exists for a registered party - say so.
-        if (NewGstRegistrationType is GstRegistrationType.Unregistered or GstRegistrationType.Consumer)
+        if (NewGstRegistrationType is GstRegistrationType.Unregistered or GstRegistrationType.ConsumerEndUser)
         {
             NewGstRegistrationType = GstRegistrationType.Regular;
             notes.Add("registration Regular");
@@ -997,7 +997,7 @@ public partial class LedgersViewModel : ViewModelBase, IKeyboardScreen, IUnsaved
 
         // A GSTIN only exists for someone GST-registered, and a registered party must have one
         // - otherwise this saves a GSTIN with a registration type that says there is none.
-        if (gstin != null && NewGstRegistrationType is GstRegistrationType.Unregistered or GstRegistrationType.Consumer)
+        if (gstin != null && NewGstRegistrationType is GstRegistrationType.Unregistered or GstRegistrationType.ConsumerEndUser)
         {
             return "A party with a GSTIN cannot be Unregistered / Consumer - choose its registration type.";
         }

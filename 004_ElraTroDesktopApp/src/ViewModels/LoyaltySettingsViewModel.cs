@@ -89,8 +89,8 @@ public partial class LoyaltySettingsViewModel(
     [
         new(PointCalculationBasis.SaleValue, "Sale value (points per ₹ of the bill)"),
         new(PointCalculationBasis.GrossProfit, "Gross profit (points per ₹ of GP)"),
-        new(PointCalculationBasis.GpTiers, "GP% tiers by item group"),
-        new(PointCalculationBasis.InvoiceGpTiers, "GP% tiers on the whole invoice")
+        new(PointCalculationBasis.GpPercentTierByItemGroup, "GP% tiers by item group"),
+        new(PointCalculationBasis.GpPercentTierWholeInvoice, "GP% tiers on the whole invoice")
     ];
 
     public ObservableCollection<PickerItem> StockGroups { get; } = [];
@@ -126,10 +126,10 @@ public partial class LoyaltySettingsViewModel(
 
     public string BasisHint => SelectedBasis?.Value switch
     {
-        PointCalculationBasis.GpTiers =>
+        PointCalculationBasis.GpPercentTierByItemGroup =>
             "Points come from the 'GP% Tiers by Item Group' tab: the highest band each item " +
             "group's GP% reaches wins.",
-        PointCalculationBasis.InvoiceGpTiers =>
+        PointCalculationBasis.GpPercentTierWholeInvoice =>
             "Points come from the 'GP% Tiers - Whole Invoice' tab, evaluated once on the whole " +
             "bill's GP%.",
         PointCalculationBasis.GrossProfit =>

@@ -40,7 +40,7 @@ public partial class MainWindowViewModel : ViewModelBase
             await Task.Run(license.Check);
             // A failed online refresh is ignored, so the result from the local Check stands when
             // the server cannot be reached.
-            try { await license.RefreshAsync(); } catch { /* keep the local result */ }
+            try { await license.RefreshAsync(false); } catch { /* keep the local result */ }
             var result = license.Current;
 
             if (!result.IsUsable)

@@ -585,7 +585,7 @@ public partial class MainWindowViewModel : ViewModelBase
         vm.RequestClose += NavigateBack;
         vm.RequestOpenVoucher += id => NavigateToEditVoucher(id);
         // Ledger statements opened from here are never marked as opened from a ledger row.
-        vm.InitializeAsync(ledgerId, ledgerName, fromLedgerRow: false, from, to);
+        vm.InitializeAsync(ledgerId, ledgerName, fromDate: from, toDate: to);
         CurrentContent = vm;
     }
 

@@ -464,7 +464,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _settings.Remove("ActiveCompanyName");
         _settings.Remove("ActiveCompanyIsGroup");
         ActiveCompanyName = "No company selected";
-        BranchMasters.Set(Guid.Empty, isGroup: false);
+        BranchMasters.Set(Guid.Empty, false, true, null, false);
         _navigationHistory.Clear();
 
         // Stays off unless the restart fails; then the sign-in screen lets the user pick another
@@ -554,7 +554,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
             try
             {
-                await LicenseService.RefreshAsync(acceptLock: true);
+                await LicenseService.RefreshAsync(force: true);
             }
             catch
             {
@@ -623,7 +623,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 // Refresh from the licence server in the background; lock if it says so.
                 _ = Task.Run(async () =>
                 {
-                    try { await LicenseService.RefreshAsync(acceptLock: true); }
+                    try { await LicenseService.RefreshAsync(force: true); }
                     catch { /* the server could not be reached */ }
 
                     Dispatcher.UIThread.Post(() =>
@@ -638,7 +638,7 @@ public partial class MainWindowViewModel : ViewModelBase
             }
             try
             {
-                await LicenseService.RefreshAsync(acceptLock: true);
+                await LicenseService.RefreshAsync(force: true);
             }
             catch
             {
@@ -685,7 +685,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
             try
             {
-                await LicenseService.RefreshAsync();
+                await LicenseService.RefreshAsync(false);
             }
             catch
             {

@@ -360,7 +360,7 @@ public partial class OutstandingBillsViewModel : ViewModelBase, IKeyboardScreen
         // the same settlement as the list on screen.
         var method = IsOnAccountMethod
             ? UnreferencedSettlementMethod.OnAccount
-            : UnreferencedSettlementMethod.Proportionate;
+            : UnreferencedSettlementMethod.Fifo;
 
         // Owned by the main window when there is one.
         void OpenWindow()
@@ -449,7 +449,7 @@ public partial class OutstandingBillsViewModel : ViewModelBase, IKeyboardScreen
             StatusMessage = $"Calculating " + ViewTitle + "...";
             
             var response = await _client.Reports.GetOutstandingBillsAsync(companyId.Value, AsOfDate, 
-                IsOnAccountMethod ? UnreferencedSettlementMethod.OnAccount : UnreferencedSettlementMethod.Proportionate, default);
+                IsOnAccountMethod ? UnreferencedSettlementMethod.OnAccount : UnreferencedSettlementMethod.Fifo, default);
             // A load that is no longer the newest drops its response here, before _allBills or the
             // bucket totals are touched, so switching side or method twice in quick succession
             // shows only the last request's rows.

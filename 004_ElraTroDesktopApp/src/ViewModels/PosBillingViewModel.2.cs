@@ -86,8 +86,8 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     [ObservableProperty] private string _customerName = "Cash Customer";
     [ObservableProperty] private string _customerPhone = string.Empty;
     [ObservableProperty] private string _cardReference = string.Empty, _upiReference = string.Empty, _chequeReference = string.Empty;
-    public CreditTenderSlot PosReturn { get; } = new(CreditReferenceKind.Advance);
-    public CreditTenderSlot PosExchange { get; } = new(CreditReferenceKind.Against);
+    public CreditTenderSlot PosReturn { get; } = new(CreditReferenceKind.SalesReturn);
+    public CreditTenderSlot PosExchange { get; } = new(CreditReferenceKind.Exchange);
     [ObservableProperty] private string _couponCode = string.Empty;
     public ObservableCollection<LedgerChoice> PartyChoices { get; } = new();
     public ObservableCollection<LedgerChoice> AnyLedgerChoices { get; } = new();

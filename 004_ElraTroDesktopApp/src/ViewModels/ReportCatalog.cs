@@ -148,7 +148,7 @@ public static class ReportCatalog
             { Picker = ReportPicker.AccountGroup, PickerQueryName = "rootAccountGroupId" },
 
         Register("sales-register", "Sales Register", VoucherCategory.Sales) with { Shortcut = "S" },
-        Register("pos-register", "POS Register", VoucherCategory.Pos),
+        Register("pos-register", "POS Register", VoucherCategory.PosInvoice),
         Register("purchase-register", "Purchase Register", VoucherCategory.Purchase) with { Shortcut = "U" },
         Register("contra-register", "Contra Register", VoucherCategory.Contra),
         Register("payment-register", "Payment Register", VoucherCategory.Payment) with { Shortcut = "Y" },
@@ -222,7 +222,7 @@ public static class ReportCatalog
               MovementAnalysis = true },
         Register("mfg-journal-register", "Manufacturing Journal Register", VoucherCategory.ManufacturingJournal, Inv) with
             { Shortcut = "M" },
-        Register("stock-transfer-register", "Stock Transfer Register", VoucherCategory.StockTransfer, Inv),
+        Register("stock-transfer-register", "Stock Transfer Register", VoucherCategory.StockJournal, Inv),
         Register("physical-stock-register", "Physical Stock Register", VoucherCategory.PhysicalStock, Inv),
         new("movement-item-category-wise", "Movement Analysis — Stock Category Wise", Inv,
             "Opening, inward, outward, closing and profit by stock category",

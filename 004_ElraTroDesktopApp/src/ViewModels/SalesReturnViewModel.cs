@@ -342,8 +342,8 @@ public partial class SalesReturnViewModel : ViewModelBase
         // Any index other than 1 or 2 settles as a credit note, which matches option 0.
         var settlement = SettlementIndex switch
         {
-            1 => SalesReturnSettlement.Refunded,
-            2 => SalesReturnSettlement.AdjustOnAccount,
+            1 => SalesReturnSettlement.Refund,
+            2 => SalesReturnSettlement.PartyAccount,
             _ => SalesReturnSettlement.CreditNote,
         };
 
@@ -358,7 +358,7 @@ public partial class SalesReturnViewModel : ViewModelBase
                 selected.Select(l => new SalesReturnLineInput(l.ItemLineId, l.ReturnQuantity)).ToList(),
                 settlement,
                 _idempotencyKey,
-                RefundLedger: settlement == SalesReturnSettlement.Refunded ? RefundLedger!.Id : null,
+                RefundLedger: settlement == SalesReturnSettlement.Refund ? RefundLedger!.Id : null,
                 Narration: string.IsNullOrWhiteSpace(Narration) ? null : Narration.Trim());
 
             var result = await ErpApi.PostAsync<SalesReturnResultDto>(
@@ -368,7 +368,7 @@ public partial class SalesReturnViewModel : ViewModelBase
             {
                 SalesReturnSettlement.CreditNote =>
                     $"Credit note {result.VoucherNumber} for ₹{result.Amount:N2} saved. The customer gives this number at the counter to spend it (Sales Return in the payment box).",
-                SalesReturnSettlement.Refunded =>
+                SalesReturnSettlement.Refund =>
                     $"Sales return {result.VoucherNumber} saved: refund ₹{result.Amount:N2} from {RefundLedger!.Name}.",
                 _ => $"Sales return {result.VoucherNumber} saved: ₹{result.Amount:N2} taken off {bill.PartyName}'s account.",
             };

@@ -236,7 +236,7 @@ public partial class SyncCenterViewModel : ViewModelBase
             SetStatus($"Cannot auto-merge {SelectedConflict.EntityName}: vouchers require whole-document manual choice.", isError: true);
             return;
         }
-        await _syncEngine.ResolveConflictAsync(SelectedConflict.Id, SyncResolution.AutoMerge, "Auto-merged non-conflicting fields");
+        await _syncEngine.ResolveConflictAsync(SelectedConflict.Id, SyncResolution.Merge, "Auto-merged non-conflicting fields");
         SetStatus($"Auto-merged fields for {SelectedConflict.EntityName}.", isError: false);
         await LoadStateAsync();
     }

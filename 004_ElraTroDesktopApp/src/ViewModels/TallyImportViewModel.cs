@@ -374,7 +374,7 @@ public partial class TallyImportViewModel : ViewModelBase
             var companyId = GetCompanyId();
             var cmd = new UpdateTallySyncConfigurationDto(
                 AutoSyncEnabled,
-                string.IsNullOrWhiteSpace(HotFolderPath) ? BranoRel.Domain.Entities.Accounting.TallySyncMethod.DirectServer : BranoRel.Domain.Entities.Accounting.TallySyncMethod.FolderWatch,
+                string.IsNullOrWhiteSpace(HotFolderPath) ? BranoRel.Domain.Entities.Accounting.TallySyncMethod.DirectHttp : BranoRel.Domain.Entities.Accounting.TallySyncMethod.HotFolder,
                 TallyServerUrl,
                 TallyCompanyName,
                 SyncIntervalMinutes,

@@ -296,12 +296,12 @@ public static class CategoryBadgeConverter
     /// </summary>
     public static readonly IValueConverter IsPos =
         new Avalonia.Data.Converters.FuncValueConverter<BranoRel.Domain.Enums.VoucherCategory, bool>(
-            c => c == BranoRel.Domain.Enums.VoucherCategory.PointOfSale);
+            c => c == BranoRel.Domain.Enums.VoucherCategory.PosInvoice);
 
     /// <summary>
     /// This is true only for Manufacturing.
     /// </summary>
     public static readonly IValueConverter IsMfg =
         new Avalonia.Data.Converters.FuncValueConverter<BranoRel.Domain.Enums.VoucherCategory, bool>(
-            c => c == BranoRel.Domain.Enums.VoucherCategory.Manufacturing);
+            c => c == BranoRel.Domain.Enums.VoucherCategory.ManufacturingJournal);
 }

@@ -125,7 +125,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             if (partyLine is null) return;
             // Only the NewRef allocation names this bill's own reference. Without one, the
             // received amount stays unknown and the edit checks are off.
-            var billRef = partyLine.BillAllocations?.FirstOrDefault(b => b.RefType == BillRefType.NewRef)?.BillReference;
+            var billRef = partyLine.BillAllocations?.FirstOrDefault(b => b.RefType == BillRefType.NewReference)?.BillReference;
             if (billRef is null) return;
             var pending = (await _client.Ledgers.GetPendingBillsAsync(companyId, partyId))
                 .FirstOrDefault(p => string.Equals(p.BillReference, billRef, StringComparison.OrdinalIgnoreCase));

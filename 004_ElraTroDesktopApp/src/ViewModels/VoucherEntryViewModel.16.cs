@@ -47,13 +47,13 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             ApplicableDate = VoucherDate.AddDays(1);   // default the Credit Date to the following day
         // Relies on the enum order: every category from Sales through POSInvoice counts as an item
         // invoice, so inserting a new category inside that range silently changes this check.
-        IsItemInvoiceMode = cat is >= VoucherCategory.Sales and <= VoucherCategory.POSInvoice
+        IsItemInvoiceMode = cat is >= VoucherCategory.Sales and <= VoucherCategory.PosInvoice
             or VoucherCategory.StockJournal or VoucherCategory.PhysicalStock;
         // The upper bound is exclusive, so POSInvoice is an item invoice but not inventory-only;
         // moving CreditNote or POSInvoice in the enum shifts which types skip ledger posting.
-        IsInventoryOnlyMode = cat is >= VoucherCategory.CreditNote and < VoucherCategory.POSInvoice
+        IsInventoryOnlyMode = cat is >= VoucherCategory.CreditNote and < VoucherCategory.PosInvoice
             or VoucherCategory.StockJournal or VoucherCategory.PhysicalStock;
-        IsManufacturingMode = cat == VoucherCategory.Manufacturing;
+        IsManufacturingMode = cat == VoucherCategory.ManufacturingJournal;
 
         // New only: Dr/Cr & receipt-payment start on a single ledger, no opposing party.
         IsSingleAccountMode = !IsEditMode && cat is VoucherCategory.Payment or VoucherCategory.Receipt or VoucherCategory.Contra;
@@ -71,17 +71,13 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         // Item ledger = the sales/purchase-side account; the party = customer/supplier.
         (ItemLedgerLabel, PartyLabel) = cat switch
         {
-            VoucherCategory.Sales or VoucherCategory.POSInvoice => ("Sales Account", "Party (Customer) *"),
+            VoucherCategory.Sales or VoucherCategory.PosInvoice => ("Sales Account", "Party (Customer) *"),
             VoucherCategory.Purchase => ("Purchase Account", "Party (Supplier) *"),
-            VoucherCategory.SalesReturn => ("Sales Return Account", "Party (Customer) *"),
-            VoucherCategory.PurchaseReturn => ("Purchase Return Account", "Party (Supplier) *"),
-            VoucherCategory.CreditNote => ("Sales Account", "Customer (Party) *"),
-            VoucherCategory.DebitNote => ("Purchase Account", "Supplier (Party) *"),
+            VoucherCategory.CreditNote => ("Sales Return Account", "Party (Customer) *"),
+            VoucherCategory.DebitNote => ("Purchase Return Account", "Party (Supplier) *"),
             VoucherCategory.DeliveryNote => ("Sales Account", "Customer (Party) *"),
             VoucherCategory.ReceiptNote => ("Purchase Account", "Supplier (Party) *"),
             VoucherCategory.PurchaseOrder => ("Quotation Account", "Customer (Party) *"),
-            VoucherCategory.DiscountDC => ("Sales Return Account", "Customer (Party) *"),
-            VoucherCategory.CrN => ("Purchase Return Account", "Supplier (Party) *"),
             _ => ("Account", "Party Ledger"),
         };
 
@@ -124,8 +120,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             // Creditors, all others Sundry Debtors; Cash-in-Hand comes first and Bank
             // Accounts last, each of those sorted by name.
             bool supplierSide =
-                cat is VoucherCategory.Purchase or VoucherCategory.PurchaseReturn
-                    or VoucherCategory.DebitNote or VoucherCategory.ReceiptNote or VoucherCategory.CrN;
+                cat is VoucherCategory.Purchase or VoucherCategory.DebitNote
+                    or VoucherCategory.DebitNote or VoucherCategory.ReceiptNote or VoucherCategory.DebitNote;
             // A party that sits in both Cash-in-Hand and a debtor group appears once, at its
             // Cash-in-Hand position, because the GroupBy keeps the first occurrence.
             string[] partyGroups = supplierSide ? ["Sundry Creditors"]
@@ -156,7 +152,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
 
         // Sales/POS: default the Party to the Cash-in-Hand group (or "Cash").
         if (SelectedPartyLedger is null && !IsEditMode && PartyChoices.Count > 0
-            && cat is VoucherCategory.Sales or VoucherCategory.POSInvoice)
+            && cat is VoucherCategory.Sales or VoucherCategory.PosInvoice)
         {
             // Fallback order: first Cash-in-Hand ledger, then any name containing "Cash", then the
             // first choice; this only runs when no party is set, so a carried-over party is never

@@ -99,14 +99,14 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             var reference =
                 bill.Lines
                     .SelectMany(l => l.BillAllocations ?? System.Array.Empty<BillAllocationDto>())
-                    .FirstOrDefault(b => b.RefType == BillRefType.New)?.BillReference;
+                    .FirstOrDefault(b => b.RefType == BillRefType.NewReference)?.BillReference;
 
             // A receipt against a bill already held.
             List<BillAllocationInput>? allocations = party.IsBillWiseTrackingEnabled
                 ? new List<BillAllocationInput>
                 {
                     reference != null
-                        ? new BillAllocationInput(BillRefType.Agst, reference, received)
+                        ? new BillAllocationInput(BillRefType.AgainstReference, reference, received)
                         : new BillAllocationInput(BillRefType.OnAccount, bill.VoucherNumber, received),
                 }
                 : null;
@@ -197,7 +197,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             {
                 var history = await _client.Inventory.GetItemRateHistoryAsync(
                     GetCompanyId(),
-                    SelectedVoucherType?.Category == VoucherCategory.PurchaseInvoice,
+                    SelectedVoucherType?.Category == VoucherCategory.Purchase,
                     ledger.Id,
                     DateOnly.FromDateTime(VoucherDate.Date));
                 // If the history fails to load, partyRates stays empty and rates fall back to
@@ -207,7 +207,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             catch { /* the tooltip is informative - the rate pick is not */ }
         }
 
-        if (SelectedVoucherType?.Category == VoucherCategory.PurchaseInvoice)
+        if (SelectedVoucherType?.Category == VoucherCategory.Purchase)
         {
             // If the alert fails to load, it falls back to off with a zero threshold instead of
             // blocking the refresh.

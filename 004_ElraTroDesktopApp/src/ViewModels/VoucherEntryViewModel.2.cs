@@ -109,9 +109,9 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
 
     [ObservableProperty] private string _tenderChequeNo = string.Empty;
     [ObservableProperty] private string _tenderCouponCode = string.Empty;
-    public CreditTenderSlot TenderReturn { get; } = new(CreditReferenceKind.CreditNote);
+    public CreditTenderSlot TenderReturn { get; } = new(CreditReferenceKind.SalesReturn);
     public CreditTenderSlot TenderExchange { get; } =
-        new(CreditReferenceKind.SchemeOrDiscount);
+        new(CreditReferenceKind.Exchange);
 
 
     public VoucherEntryViewModel(IElraTroClient client, ISettingsStore settings, IWorkingDateService? workingDate = null)

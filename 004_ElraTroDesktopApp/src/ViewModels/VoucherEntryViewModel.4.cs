@@ -64,7 +64,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             // Only the first NewRef allocation across all lines feeds the header bill reference
             // and due date; any further NewRef entries are not shown here.
             var ba = v.Lines.SelectMany(l => l.BillAllocations ?? Array.Empty<BillAllocationDto>())
-                .FirstOrDefault(b => b.RefType == BillRefType.NewRef);
+                .FirstOrDefault(b => b.RefType == BillRefType.NewReference);
             if (ba != null)
             {
                 BillReference = ba.BillReference;
@@ -99,10 +99,10 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                     LedgerChoices = ParticularChoices(),
                 };
                 var allocs = ll.BillAllocations ?? Array.Empty<BillAllocationDto>();
-                var es = allocs.Where(b => b.RefType == BillRefType.AgainstRef).ToList();
+                var es = allocs.Where(b => b.RefType == BillRefType.AgainstReference).ToList();
                 // An AgainstRef allocation takes priority; otherwise the first non-NewRef
                 // allocation (Advance or On Account) sets the line's bill kind.
-                var adv = es.FirstOrDefault() ?? allocs.FirstOrDefault(b => b.RefType != BillRefType.NewRef);
+                var adv = es.FirstOrDefault() ?? allocs.FirstOrDefault(b => b.RefType != BillRefType.NewReference);
                 if (adv != null)
                 {
                     // This branch only runs for copies, so asCopy is always true here and the
@@ -111,7 +111,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                         m.RestoreSavedShares(
                             es.Select(b => new ElraTro.Desktop.Core.Payments.BillShare(b.BillReference, b.Amount)),
                             allocs.FirstOrDefault(b => b.RefType == BillRefType.Advance)?.BillReference);
-                    m.BillRefKind = adv.RefType == BillRefType.AgainstRef ? "Against Ref"
+                    m.BillRefKind = adv.RefType == BillRefType.AgainstReference ? "Against Ref"
                         : adv.RefType == BillRefType.Advance ? "Advance" : "On Account";
                     m.BillReference = adv.BillReference;
                 }
@@ -143,7 +143,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                 };
                 if (l.BillAllocations is not null)
                     foreach (var ba in l.BillAllocations)
-                        if (!asCopy || ba.RefType != BillRefType.NewRef)   // a copy doesn't carry the bill
+                        if (!asCopy || ba.RefType != BillRefType.NewReference)   // a copy doesn't carry the bill
                             m.BillAllocations.Add(new BillAllocationModel
                             {
                                 RefType = ba.RefType, BillReference = ba.BillReference,

@@ -118,7 +118,6 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                 // are handed to ItemRateResolver in that order.
                 return ItemRateResolver.ForPurchase(PartyLastRate(item.Id)?.Rate,
                     _historyRates.PurchaseRate(item.Id), item.PurchaseRate).Rate;
-            case VoucherCategory.SalesReturn: case VoucherCategory.PurchaseReturn:
             case VoucherCategory.CreditNote: case VoucherCategory.DebitNote:
                 return item.PurchaseRate;
             case VoucherCategory.Sales: case VoucherCategory.Quotation:

@@ -106,7 +106,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     [RelayCommand]
     public void AddLine() => AddLine(IsSingleAccountMode
         ? ParticularsSide
-        : (Lines.Count > 0 && TotalDebit > TotalCredit ? BalanceType.Cr : BalanceType.Dr));
+        : (Lines.Count > 0 && TotalDebit > TotalCredit ? BalanceType.Credit : BalanceType.Debit));
 
     /// <summary>Add a ledger line on an explicit side.</summary>
     public void AddLine(BalanceType side)
@@ -304,8 +304,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         // Inward on the vouchers that bring stock in.
         var isPurchaseSide = SelectedVoucherType?.Category is
             VoucherCategory.Purchase or VoucherCategory.DebitNote or VoucherCategory.ReceiptNote
-            or VoucherCategory.Stock or VoucherCategory.StockAdjustment or VoucherCategory.MaterialIn
-            or VoucherCategory.JobWork;
+            or VoucherCategory.StockJournal or VoucherCategory.PhysicalStock or VoucherCategory.MaterialIn
+            or VoucherCategory.JobWorkIn;
 
         // Reuse a pristine first line rather than always growing the list.
         if (ItemLines.Count == 1 && ItemLines[0].StockItemId == Guid.Empty)
@@ -413,7 +413,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         // Unlisted categories, including a missing voucher type, default to inward.
         var isPurchaseSide = SelectedVoucherType?.Category switch
         {
-            VoucherCategory.Purchase or VoucherCategory.Stock or VoucherCategory.JobWork
+            VoucherCategory.Purchase or VoucherCategory.StockJournal or VoucherCategory.JobWorkIn
                 or VoucherCategory.MaterialIn => true,
             VoucherCategory.Sales or VoucherCategory.DebitNote or VoucherCategory.DeliveryNote
                 or VoucherCategory.RejectionOut or VoucherCategory.JobWorkOut or VoucherCategory.StockJournal

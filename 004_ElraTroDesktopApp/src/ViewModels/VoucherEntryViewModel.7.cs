@@ -81,7 +81,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         if (!IsEditMode && (ItemLedgerChoices.Count == 0
             || GstLedgerRules.Incomplete(TaxLedgerChoices.Select(l => l.Name))))
             _ = EnsureInvoiceDefaultsAsync();
-        bool purchase = SelectedVoucherType.Category is VoucherCategory.Purchase or VoucherCategory.PurchaseReturn;
+        bool purchase = SelectedVoucherType.Category is VoucherCategory.Purchase or VoucherCategory.DebitNote;
         var issues = new List<string>();
         if (ItemLedgerChoices.Count == 0)
             issues.Add(purchase
@@ -140,7 +140,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         if (!string.IsNullOrWhiteSpace(BillReference) && NetPartyAmount > 0)
             partyLine.BillAllocations.Add(new BillAllocationModel
             {
-                RefType = BillRefType.New,
+                RefType = BillRefType.NewReference,
                 BillReference = BillReference.Trim(),
                 Amount = NetPartyAmount,
                 DueDate = DueDate.HasValue ? DateOnly.FromDateTime(DueDate.Value.Date) : null,
@@ -257,7 +257,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             {
                 // For other categories the label is the text before the first '('; for example,
                 // "Deposit (Bank)" becomes "Deposit".
-                var accountLabel = type.Category switch { VoucherCategory.Payment => "Payment Account (Cash/Bank paid from)", VoucherCategory.Receipt => "Receipt Account (Cash/Bank received into)", VoucherCategory.Transfer => "From Account (Cash/Bank transferred from)", _ => AccountLabel.Split('(')[0].Trim() + " (Cash/Bank)" };
+                var accountLabel = type.Category switch { VoucherCategory.Payment => "Payment Account (Cash/Bank paid from)", VoucherCategory.Receipt => "Receipt Account (Cash/Bank received into)", VoucherCategory.Contra => "From Account (Cash/Bank transferred from)", _ => AccountLabel.Split('(')[0].Trim() + " (Cash/Bank)" };
                 messages.Add(accountLabel + " is mandatory. Please select an account.");
             }
             if (Lines.Count == 0) messages.Add("At least one particular line is mandatory.");
@@ -288,10 +288,10 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                     // Finance vouchers bill a customer; the stock purchase/sale/return ones, a supplier.
                     var partyType = type.Category switch
                     {
-                        VoucherCategory.SalesReturn or VoucherCategory.BankReceipt or VoucherCategory.CashReceipt
-                            or VoucherCategory.OtherReceipt or VoucherCategory.CreditNote or VoucherCategory.Sales => "Customer",
-                        VoucherCategory.PurchaseReturn or VoucherCategory.BankPayment or VoucherCategory.CashPayment
-                            or VoucherCategory.OtherPayment or VoucherCategory.DebitNote or VoucherCategory.Purchase => "Supplier",
+                        VoucherCategory.CreditNote or VoucherCategory.Receipt or VoucherCategory.Receipt
+                            or VoucherCategory.Receipt or VoucherCategory.CreditNote or VoucherCategory.Sales => "Customer",
+                        VoucherCategory.DebitNote or VoucherCategory.Payment or VoucherCategory.Payment
+                            or VoucherCategory.Payment or VoucherCategory.DebitNote or VoucherCategory.Purchase => "Supplier",
                         _ => "Party",
                     };
                     messages.Add(partyType + " details are mandatory. Please select a " + partyType.ToLowerInvariant() + " for this " + type.Name + ".");

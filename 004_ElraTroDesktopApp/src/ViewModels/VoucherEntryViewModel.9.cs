@@ -112,7 +112,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// note / manufacturing, sales rate otherwise.</summary>
     private bool ItemSearchShowsPurchaseRate =>
         IsPurchaseSide
-        || SelectedVoucherType?.Category is VoucherCategory.Purchase or VoucherCategory.DebitNote or VoucherCategory.Manufacturing;
+        || SelectedVoucherType?.Category is VoucherCategory.Purchase or VoucherCategory.DebitNote or VoucherCategory.ManufacturingJournal;
 
     /// <summary>"Reset" in an item-search grid — restores the item-search columns to the defaults.</summary>
     [RelayCommand]

@@ -194,12 +194,12 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
 
     /// <summary>Customer slab selling rates — sale bills, credit notes and POS only.</summary>
     private bool UsesCustomerSlab => !IsManufacturingMode && SelectedVoucherType?.Category is
-        VoucherCategory.Sales or VoucherCategory.POS or VoucherCategory.CreditNote;
+        VoucherCategory.Sales or VoucherCategory.PosInvoice or VoucherCategory.CreditNote;
 
     /// <summary>Party last rates — sales, purchase and POS bills.</summary>
     private bool UsesPartyRates => !IsManufacturingMode && SelectedVoucherType?.Category is
         VoucherCategory.Sales
-        or VoucherCategory.Purchase or VoucherCategory.POS;
+        or VoucherCategory.Purchase or VoucherCategory.PosInvoice;
 
     private decimal? PartySlabRate(Guid itemId) =>
         UsesCustomerSlab ? _partySlab.RateFor(itemId) : null;

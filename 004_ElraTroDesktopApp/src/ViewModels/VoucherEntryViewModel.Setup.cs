@@ -429,7 +429,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         }
     }
 
-    public bool IsPosInvoice => SelectedVoucherType is { Category: VoucherCategory.PointOfSale } && IsAccountedInvoice;
+    public bool IsPosInvoice => SelectedVoucherType is { Category: VoucherCategory.PosInvoice } && IsAccountedInvoice;
 
     /// <summary>An accounted sale made against a Cash-in-Hand party.</summary>
     private bool IsCashPartySale => IsSalesInvoice && IsAccountedInvoice && !IsPosInvoice

@@ -599,7 +599,7 @@ public partial class VoucherLineModel : ObservableObject
                 // The bills take their share and the rest of the amount is the party's
                 // advance of its own.
                 var allocations = ticked
-                    .Select(s => new BillAllocationInput(BillRefType.AgainstRef, s.Reference.Trim(), s.Amount))
+                    .Select(s => new BillAllocationInput(BillRefType.AgainstReference, s.Reference.Trim(), s.Amount))
                     .ToList();
 
                 // Uses the unrounded Amount, while the summary rounds it first; the figures can
@@ -630,8 +630,8 @@ public partial class VoucherLineModel : ObservableObject
     {
         BillRefType? type = BillRefKind switch
         {
-            "New Ref" => BillRefType.NewRef,
-            "Against Ref" => BillRefType.AgainstRef,
+            "New Ref" => BillRefType.NewReference,
+            "Against Ref" => BillRefType.AgainstReference,
             "Advance" => BillRefType.Advance,
             "On Account" => BillRefType.OnAccount,
             _ => null,

@@ -26,7 +26,7 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
     private readonly ISettingsStore _settings;
     private readonly IReportExportService _exportService;
 
-    [ObservableProperty] private VoucherCategory _selectedCategory = VoucherCategory.Sale;
+    [ObservableProperty] private VoucherCategory _selectedCategory = VoucherCategory.Sales;
     [ObservableProperty] private string _categoryTitle = "Sales Register";
     /// <summary>
     /// The financial year starts on 1 April, so from January to March the default From date falls
@@ -64,15 +64,15 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
     public bool ShowVoucherList => !ShowMonthly;
     public bool ShowDetailList => !ShowMonthly && HasBillDetail;
     public bool ShowSimpleList => !ShowMonthly && !HasBillDetail;
-    public bool ShowProfit => SelectedCategory is VoucherCategory.Sale or VoucherCategory.POS;
+    public bool ShowProfit => SelectedCategory is VoucherCategory.Sales or VoucherCategory.PosInvoice;
 
-    public bool ShowSalesmanRoute => SelectedCategory is VoucherCategory.Sale or VoucherCategory.Credit or VoucherCategory.POS;
+    public bool ShowSalesmanRoute => SelectedCategory is VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.PosInvoice;
 
     /// <summary>
     ///     Layout-settings grid ids. Sale keeps "VoucherRegisterFull"; every other
     ///     category gets its own id with the category name appended.
     /// </summary>
-    public string DetailGridId => SelectedCategory == VoucherCategory.Sale
+    public string DetailGridId => SelectedCategory == VoucherCategory.Sales
         ? VoucherGridId
         : $"{VoucherGridId}_{SelectedCategory}";
 
@@ -111,10 +111,10 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
     public ObservableCollection<string> RouteOptions { get; } = [AllRoutes];
     public ObservableCollection<VoucherCategory> AvailableCategories { get; } =
     [
-        VoucherCategory.Sale, VoucherCategory.POS, VoucherCategory.Purchase,
+        VoucherCategory.Sales, VoucherCategory.PosInvoice, VoucherCategory.Purchase,
         VoucherCategory.Payment, VoucherCategory.Receipt, VoucherCategory.Contra, VoucherCategory.Journal,
-        VoucherCategory.Debit, VoucherCategory.Credit,
-        VoucherCategory.Manufacturing, VoucherCategory.Transfer, VoucherCategory.StockVerification
+        VoucherCategory.DebitNote, VoucherCategory.CreditNote,
+        VoucherCategory.ManufacturingJournal, VoucherCategory.StockJournal, VoucherCategory.PhysicalStock
     ];
 
     /// <summary>Every loaded voucher, for filtering and month selection (the Grand Total row's scope).</summary>
@@ -230,23 +230,23 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
     {
         CategoryTitle = SelectedCategory switch
         {
-            VoucherCategory.Sale => "Sales Register",
-            VoucherCategory.POS => "POS Register",
+            VoucherCategory.Sales => "Sales Register",
+            VoucherCategory.PosInvoice => "POS Register",
             VoucherCategory.Purchase => "Purchase Register",
             VoucherCategory.Payment => "Payment Register",
             VoucherCategory.Receipt => "Receipt Register",
             VoucherCategory.Contra => "Contra Register",
             VoucherCategory.Journal => "Journal Register",
-            VoucherCategory.Debit => "Debit Note Register",
-            VoucherCategory.Credit => "Credit Note Register",
-            VoucherCategory.Manufacturing => "Manufacturing Journal Register",
-            VoucherCategory.Transfer => "Stock Transfer Register",
-            VoucherCategory.StockVerification => "Physical Stock Register",
+            VoucherCategory.DebitNote => "Debit Note Register",
+            VoucherCategory.CreditNote => "Credit Note Register",
+            VoucherCategory.ManufacturingJournal => "Manufacturing Journal Register",
+            VoucherCategory.StockJournal => "Stock Transfer Register",
+            VoucherCategory.PhysicalStock => "Physical Stock Register",
             _ => SelectedCategory + " Register"
         };
 
-        HasBillDetail = SelectedCategory is VoucherCategory.Sale or VoucherCategory.Purchase or VoucherCategory.Debit or VoucherCategory.Credit or VoucherCategory.POS;
-        HasPayment = SelectedCategory is VoucherCategory.Sale or VoucherCategory.Purchase or VoucherCategory.POS;
+        HasBillDetail = SelectedCategory is VoucherCategory.Sales or VoucherCategory.Purchase or VoucherCategory.DebitNote or VoucherCategory.CreditNote or VoucherCategory.PosInvoice;
+        HasPayment = SelectedCategory is VoucherCategory.Sales or VoucherCategory.Purchase or VoucherCategory.PosInvoice;
         OnPropertyChanged(nameof(ShowProfit));
         OnPropertyChanged(nameof(ShowSalesmanRoute));
         OnPropertyChanged(nameof(DetailGridId));

@@ -271,10 +271,10 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
     {
         VoucherCategory.Contra or VoucherCategory.Payment or VoucherCategory.Receipt or
         VoucherCategory.Journal or VoucherCategory.Sales or VoucherCategory.Purchase or
-        VoucherCategory.CreditNote or VoucherCategory.DebitNote or VoucherCategory.PosSale or
+        VoucherCategory.CreditNote or VoucherCategory.DebitNote or VoucherCategory.PosInvoice or
         VoucherCategory.ReversingJournal or VoucherCategory.Memorandum => "Accounting",
 
-        VoucherCategory.StockJournal or VoucherCategory.MfgJournal or VoucherCategory.PhysicalStock or
+        VoucherCategory.StockJournal or VoucherCategory.ManufacturingJournal or VoucherCategory.PhysicalStock or
         VoucherCategory.MaterialIn or VoucherCategory.MaterialOut => "Inventory & Manufacturing",
 
         _ => "Orders & Challans"
@@ -292,7 +292,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         VoucherCategory.CreditNote => "CN/",
         VoucherCategory.ReversingJournal => "RJ/",
         VoucherCategory.Memorandum => "MEMO/",
-        VoucherCategory.PosSale => "POS/",
+        VoucherCategory.PosInvoice => "POS/",
         VoucherCategory.SalesOrder => "SO/",
         VoucherCategory.PurchaseOrder => "PO/",
         VoucherCategory.DeliveryNote => "DC/",
@@ -301,7 +301,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         VoucherCategory.RejectionIn => "REJ-IN/",
         VoucherCategory.RejectionOut => "REJ-OUT/",
         VoucherCategory.StockJournal => "STK/",
-        VoucherCategory.MfgJournal => "MFG/",
+        VoucherCategory.ManufacturingJournal => "MFG/",
         VoucherCategory.PhysicalStock => "PHY/",
         VoucherCategory.MaterialIn => "MATIN/",
         VoucherCategory.MaterialOut => "MATOUT/",
@@ -425,11 +425,11 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
 
         if (SelectedBaseType.Category == VoucherCategory.Sales && UseForPos)
         {
-            EffectiveCategory = VoucherCategory.PosSale;
+            EffectiveCategory = VoucherCategory.PosInvoice;
         }
         else if (SelectedBaseType.Category == VoucherCategory.StockJournal && UseForMfg)
         {
-            EffectiveCategory = VoucherCategory.MfgJournal;
+            EffectiveCategory = VoucherCategory.ManufacturingJournal;
         }
         else
         {
@@ -476,7 +476,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         {
             ledgers = _allLedgers.Where(l => (l.AccountGroupName ?? string.Empty).Contains("Purchase", StringComparison.OrdinalIgnoreCase));
         }
-        else if (cat is VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.PosSale)
+        else if (cat is VoucherCategory.Sales or VoucherCategory.CreditNote or VoucherCategory.PosInvoice)
         {
             ledgers = _allLedgers.Where(l => (l.AccountGroupName ?? string.Empty).Contains("Sales", StringComparison.OrdinalIgnoreCase));
         }
@@ -520,21 +520,21 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         // Sales.
         var baseType = PredefinedBaseTypes.FirstOrDefault(b => b.Category == targetCat) ?? (targetCat switch
         {
-            VoucherCategory.PosSale => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.Sales),
-            VoucherCategory.MfgJournal => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.StockJournal),
+            VoucherCategory.PosInvoice => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.Sales),
+            VoucherCategory.ManufacturingJournal => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.StockJournal),
             _ => PredefinedBaseTypes[0]
         });
 
         // The base type is set before the toggles because its change handler clears UseForPos and
         // UseForMfg for a non-matching type; the reverse order would undo the flags.
         SelectedBaseType = baseType;
-        UseForPos = targetCat == VoucherCategory.PosSale;
-        UseForMfg = targetCat == VoucherCategory.MfgJournal;
+        UseForPos = targetCat == VoucherCategory.PosInvoice;
+        UseForMfg = targetCat == VoucherCategory.ManufacturingJournal;
 
         NumberingMethod = VoucherNumberingMethod.Auto;
         // The prefix is set after the toggles because their handlers also write Prefix; this
         // assignment decides the final value.
-        Prefix = targetCat == VoucherCategory.PosSale ? "POS/" : (targetCat == VoucherCategory.MfgJournal ? "MFG/" : baseType.DefaultPrefix);
+        Prefix = targetCat == VoucherCategory.PosInvoice ? "POS/" : (targetCat == VoucherCategory.ManufacturingJournal ? "MFG/" : baseType.DefaultPrefix);
         Suffix = string.Empty;
         StartingNumber = 1;
         NumberWidth = 4;
@@ -554,7 +554,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
     [RelayCommand]
     public void OpenCreatePos()
     {
-        OpenCreate(VoucherCategory.PosSale);
+        OpenCreate(VoucherCategory.PosInvoice);
     }
 
     [RelayCommand]
@@ -573,14 +573,14 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         // type with the matching toggle on.
         var mappedType = PredefinedBaseTypes.FirstOrDefault(b => b.Category == vt.Category) ?? (vt.Category switch
         {
-            VoucherCategory.PosSale => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.Sales),
-            VoucherCategory.MfgJournal => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.StockJournal),
+            VoucherCategory.PosInvoice => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.Sales),
+            VoucherCategory.ManufacturingJournal => PredefinedBaseTypes.First(b => b.Category == VoucherCategory.StockJournal),
             _ => PredefinedBaseTypes[0]
         });
 
         SelectedBaseType = mappedType;
-        UseForPos = vt.Category == VoucherCategory.PosSale;
-        UseForMfg = vt.Category == VoucherCategory.MfgJournal;
+        UseForPos = vt.Category == VoucherCategory.PosInvoice;
+        UseForMfg = vt.Category == VoucherCategory.ManufacturingJournal;
         // The stored category is set directly so the edit form keeps it even when the catalog
         // mapping fell back to Sales.
         EffectiveCategory = vt.Category;
@@ -642,7 +642,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         if (string.IsNullOrWhiteSpace(tag)) return;
         tag = tag.Trim().ToUpperInvariant();
 
-        if (UseForPos || EffectiveCategory == VoucherCategory.PosSale)
+        if (UseForPos || EffectiveCategory == VoucherCategory.PosInvoice)
         {
             Prefix = $"POS-{tag}/";
             if (string.IsNullOrWhiteSpace(FormName) || FormName.StartsWith("POS Counter", StringComparison.OrdinalIgnoreCase))

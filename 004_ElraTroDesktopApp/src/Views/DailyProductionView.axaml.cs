@@ -42,7 +42,7 @@ namespace ElraTro.Desktop.App.Views
         /// </summary>
         private void BuildMatrix()
         {
-            var grid = this.FindControl<Controls.ErpGrid>("MatrixGrid");
+            var grid = this.FindControl<ElraTro.Desktop.App.Controls.ErpGrid>("MatrixGrid");
             if (grid == null || _vm == null) return;
 
             // Reset the source first so rebuilding the column list on an

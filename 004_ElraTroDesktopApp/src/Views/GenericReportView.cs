@@ -39,6 +39,30 @@ public partial class GenericReportView : UserControl
         private static readonly IBrush PageMuted = new SolidColorBrush(Color.Parse("#64748B"));
         private static readonly IBrush PageTitle = new SolidColorBrush(Color.Parse("#1E3A8A"));
 
+    /// <summary>
+    /// Numeric columns whose sign carries meaning (balances, profit, variance) are coloured by it;
+    /// plain amounts and quantities are not.
+    /// </summary>
+    private static bool IsSignedColumn(ReportColumn column) =>
+        column.Kind == ColumnKind.Balance
+        || column.Header.Contains("profit", System.StringComparison.OrdinalIgnoreCase)
+        || column.Header.Contains("variance", System.StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The grid width of a column: its own print width when set, otherwise enough for its longest
+    /// text (header or cell, about 7.5 px a character plus padding), between 60 (160 for the label
+    /// column) and 420.
+    /// </summary>
+    private static double FitWidth(ReportTable table, ReportColumn column, int index)
+    {
+        if (column.Width > 0) return column.Width;
+        var longest = column.Header.Length;
+        foreach (var row in table.Rows)
+            if (index < row.Length && row[index] is { } text && text.Length > longest)
+                longest = text.Length;
+        return System.Math.Clamp(longest * 7.5 + 24, index == 0 ? 160 : 60, 420);
+    }
+
     private Control PageRow(GenericReportViewModel vm, ReportTable table, ReportGridRow row, string columns)
     {
         var kind = row.Info.Kind;

@@ -128,12 +128,8 @@ public partial class LedgerStatementView : UserControl
         // A fixed width makes the Auto column size the same on every row, whatever the text
         // length, so the due columns stay aligned down the list.
         text.Width = width;
-        // Binds to the enclosing UserControl's DataContext rather than the row's, so one
-        // view-model flag shows or hides these columns on every row together.
-        text.Bind(Visual.IsVisibleProperty, new Binding($"DataContext.{nameof(LedgerStatementViewModel.ShowDueColumns)}")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
-        });
+        // (The statement view model has no due-columns switch, so these columns are not bound to
+        // one.)
         return text;
     }
 }

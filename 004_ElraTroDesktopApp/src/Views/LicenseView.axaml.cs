@@ -11,7 +11,7 @@ public partial class LicenseView : UserControl
 	// The layout is built in code (LicenseView.g.cs); no markup is loaded.
 	public LicenseView() => BuildContent();
 
-	private static Control BuildActivationRow()
+	private static Control BuildMobileDeviceRow()
 	{
 		// The star column lets the text take the spare width, and the auto column keeps the
 		// buttons at their natural size on the right.
@@ -30,13 +30,13 @@ public partial class LicenseView : UserControl
 
 		var title = new TextBlock();
 		info.Children.Add(title);
-		title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+		title.Bind(TextBlock.TextProperty, new Binding("Name"));
 		title.FontWeight = FontWeight.SemiBold;
 		ApplyForeground(title, "Ink");
 
 		var detail = new TextBlock();
 		info.Children.Add(detail);
-		detail.Bind(TextBlock.TextProperty, new Binding("Details"));
+		detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
 		detail.FontSize = 11d;
 		ApplyForeground(detail, "InkMuted");
 
@@ -52,8 +52,8 @@ public partial class LicenseView : UserControl
 		remove.Content = "Remove";
 		// Each button shows only while its own flag is true; if both flags are true, both appear
 		// side by side.
-		remove.Bind(Visual.IsVisibleProperty, new Binding("IsLicensed"));
-		remove.Bind(Button.CommandProperty, ViewModelCommand("DeactivateCommand"));
+		remove.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
+		remove.Bind(Button.CommandProperty, ViewModelCommand("RemoveMobileDeviceCommand"));
 		// An empty binding passes the row's entry as the parameter, so the command knows which row
 		// was clicked.
 		remove.Bind(Button.CommandParameterProperty, new Binding());
@@ -62,8 +62,8 @@ public partial class LicenseView : UserControl
 		actions.Children.Add(allowAgain);
 		allowAgain.Classes.Add("secondary");
 		allowAgain.Content = "Allow again";
-		allowAgain.Bind(Visual.IsVisibleProperty, new Binding("CanActivate"));
-		allowAgain.Bind(Button.CommandProperty, ViewModelCommand("ActivateCommand"));
+		allowAgain.Bind(Visual.IsVisibleProperty, new Binding("IsRemoved"));
+		allowAgain.Bind(Button.CommandProperty, ViewModelCommand("AllowMobileDeviceCommand"));
 		allowAgain.Bind(Button.CommandParameterProperty, new Binding());
 
 		return row;

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using ElraTro.Desktop.App.ViewModels;
 
 namespace ElraTro.Desktop.App.Views;

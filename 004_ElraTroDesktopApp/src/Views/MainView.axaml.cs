@@ -28,11 +28,11 @@ public partial class MainView : UserControl
         // press.
         e.Handled = true;
 
-        // Without a MainShellViewModel as DataContext the press is still swallowed but nothing
+        // Without the shell's view model as DataContext the press is still swallowed but nothing
         // navigates.
-        if (DataContext is MainShellViewModel shell)
+        if (DataContext is MainWindowViewModel shell)
         {
-            await shell.GoBackAsync();
+            shell.NavigateBack();
         }
     }
 }

@@ -148,10 +148,9 @@ public partial class MainWindow : Window
                 }
             };
 
-            if (sp is not null)
-            {
-                Microsoft.Extensions.DependencyInjection.ActivatorUtilities.InjectProperties(sp, palette);
-            }
+            // (ActivatorUtilities has no property injection; the palette takes nothing from the
+            // container.)
+            _ = sp;
 
             // The palette is modal to this window. Awaiting it lets the catch below handle errors
             // raised while it is shown.
@@ -164,5 +163,19 @@ public partial class MainWindow : Window
             Debug.WriteLine($"OpenCommandPaletteAsync ERROR: {ex}");
             MessageBoxHelper.Error($"Command Palette Error: {ex.Message}", title: "Command Palette");
         }
+    }
+
+    /// <summary>No theme setting exists in this version: the window keeps the application's theme.</summary>
+    private void ApplyThemeFromSettings() { }
+
+    /// <summary>No company logo is cached in this version: nothing to refresh.</summary>
+    private void RefreshCachedLogo() { }
+
+    /// <summary>Starts the embedded server (which creates the database) when the container has one.</summary>
+    private async System.Threading.Tasks.Task InitializeDbAndLoadCurrencyAsync()
+    {
+        if (ElraTro.Desktop.App.App.Services?.GetService(typeof(ElraTro.Desktop.Host.IEmbeddedHostManager))
+                is ElraTro.Desktop.Host.IEmbeddedHostManager { IsRunning: false } host)
+            await host.StartAsync();
     }
 }

@@ -180,7 +180,7 @@ public partial class PaymentApprovalsView : UserControl
         {
             Header = "Cash / Bank Ledger",
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildFundLedgerCell())
+            CellTemplate = new FuncDataTemplate<object>((_, _) => CellTemplates.BuildFundNameCell(null!))
         });
         fundsGrid.Columns.Add(new DataGridTextColumn
         {
@@ -194,7 +194,7 @@ public partial class PaymentApprovalsView : UserControl
             Header = "Balance",
             Width = new DataGridLength(140),
             CellStyleClasses = { "num" },
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildFundBalanceCell())
+            CellTemplate = new FuncDataTemplate<object>((_, _) => CellTemplates.BuildBalanceCell())
         });
         // Available for Payment is read-only and can differ from the Balance column; only the
         // editable Use column sets how much is drawn.
@@ -316,7 +316,7 @@ public partial class PaymentApprovalsView : UserControl
         {
             Header = "Ledger",
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildCreditorLedgerCell())
+            CellTemplate = new FuncDataTemplate<object>((_, _) => CellTemplates.BuildCreditorCell())
         });
         creditorsGrid.Columns.Add(new DataGridTextColumn
         {
@@ -346,13 +346,13 @@ public partial class PaymentApprovalsView : UserControl
         {
             Header = "Age",
             Width = new DataGridLength(80),
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildCreditorAgeCell())
+            CellTemplate = new FuncDataTemplate<object>((_, _) => CellTemplates.BuildAgeCell())
         });
         creditorsGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Nearest Due",
             Width = new DataGridLength(120),
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildCreditorDueCell())
+            CellTemplate = new FuncDataTemplate<object>((_, _) => CellTemplates.BuildDueCell())
         });
         // Amount has no StringFormat so that typed edits pass back to the row; this column is the
         // editable payment value.
@@ -368,7 +368,7 @@ public partial class PaymentApprovalsView : UserControl
         {
             Header = "",
             Width = new DataGridLength(70),
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildCreditorActionCell())
+            CellTemplate = new FuncDataTemplate<object>((_, _) => CellTemplates.BuildFillCell())
         });
         creditorsDock.Children.Add(creditorsGrid);
         creditorsCard.Child = creditorsDock;

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -215,7 +216,7 @@ public partial class PendingSalesOrdersView : UserControl
                 {
                     Header = "Action",
                     Width = new DataGridLength(230),
-                    CellTemplate = new FuncDataTemplate<object>((_, _) => BuildActionCell()),
+                    CellTemplate = new FuncDataTemplate<object>((_, _) => BuildOrderActions()),
                 },
             },
         };

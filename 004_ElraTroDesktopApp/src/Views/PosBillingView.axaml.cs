@@ -47,7 +47,7 @@ public partial class PosBillingView : UserControl
         {
             // A/B bill view is up — intercept every key so nothing leaks into the hidden
             // main grid, also while a dialog sits on top of it.
-            e.Handled = vm.HandleKey(e.Key, e.KeyModifiers);
+            e.Handled = vm.HandleKey(e.Key, e.KeyModifiers, e.Source is TextBox);
             return;
         }
 
@@ -364,7 +364,7 @@ public partial class PosBillingView : UserControl
     private void OnLookupDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
     {
         if (DataContext is PosBillingViewModel vm)
-            vm.PickLookupItem();
+            vm.PickLookupItem(vm.SelectedLookupItem);
     }
 
     private void OnSuggestionDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)

@@ -25,12 +25,12 @@ namespace ElraTro.Desktop.App.Views
             // The id changes with the slab set, so each distinct set of slabs keeps its own grid
             // layout.
             grid.GridId = "PriceSlabMatrix_" + string.Join("|", _vm.Slabs);
-            grid.Columns.Add(Col("★", nameof(PriceListRowVm.FavoriteGlyph), 36));
-            grid.Columns.Add(Col("Item", nameof(PriceListRowVm.Name), 270));
-            grid.Columns.Add(Col("Code", nameof(PriceListRowVm.Sku), 100));
-            grid.Columns.Add(Col("Group", nameof(PriceListRowVm.GroupName), 140));
-            grid.Columns.Add(Col("Stock", nameof(PriceListRowVm.StockText), 150));
-            grid.Columns.Add(Col("Base Rate", nameof(PriceListRowVm.BaseRate), 115, format: "{0:N2}"));
+            grid.Columns.Add(Col("★", nameof(PriceMatrixRow.FavoriteGlyph), 36));
+            grid.Columns.Add(Col("Item", nameof(PriceMatrixRow.Name), 270));
+            grid.Columns.Add(Col("Code", nameof(PriceMatrixRow.Sku), 100));
+            grid.Columns.Add(Col("Group", nameof(PriceMatrixRow.GroupName), 140));
+            grid.Columns.Add(Col("Stock", nameof(PriceMatrixRow.StockText), 150));
+            grid.Columns.Add(Col("Base Rate", nameof(PriceMatrixRow.BaseRate), 115, format: "{0:N2}"));
             for (int i = 0; i < _vm.Slabs.Count; i++)
             {
                 var slab = _vm.Slabs[i];

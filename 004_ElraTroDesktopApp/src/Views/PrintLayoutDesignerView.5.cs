@@ -46,10 +46,10 @@ public sealed partial class PrintLayoutDesignerView : UserControl
 
         ((Panel)_props).Children.Add(Caption("POSITION AND SIZE (mm)"));
         ((Panel)_props).Children.Add(Row(
-            Labeled("X", NumberBox(el.X, v => _vm.Change(l => l.Elements[_vm.ElementIndex].X = v), 70)),
-            Labeled("Y", NumberBox(el.Y, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Y = v), 70)),
-            Labeled("Width", NumberBox(el.W, v => _vm.Change(l => l.Elements[_vm.ElementIndex].W = v), 70)),
-            Labeled("Height", NumberBox(el.H, v => _vm.Change(l => l.Elements[_vm.ElementIndex].H = v), 70))));
+            Labeled("X", NumberBox(el.X, v => _vm.Patch(e => e.X = v), 70)),
+            Labeled("Y", NumberBox(el.Y, v => _vm.Patch(e => e.Y = v), 70)),
+            Labeled("Width", NumberBox(el.W, v => _vm.Patch(e => e.W = v), 70)),
+            Labeled("Height", NumberBox(el.H, v => _vm.Patch(e => e.H = v), 70))));
 
         // Every setter below looks up the element through _vm.ElementIndex when it runs, not
         // through el. It edits the layout instance that Change passes in, so the captured el is
@@ -58,7 +58,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         if (el.Type == "text")
         {
             ((Panel)_props).Children.Add(Caption("CONTENT"));
-            ((Panel)_props).Children.Add(TextBoxFor(el.Text, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Text = v), multiline: true));
+            ((Panel)_props).Children.Add(TextBoxFor(el.Text, v => _vm.Patch(e => e.Text = v), multiline: true));
             ((Panel)_props).Children.Add(new TextBlock
             {
                 Text = "Put fields inside the text with { }: e.g. Invoice No: {Doc.Number}, Date: {Doc.Date:dd-MM-yyyy}",
@@ -68,19 +68,19 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         if (el.Type == "field")
         {
             ((Panel)_props).Children.Add(Caption("CONTENT"));
-            ((Panel)_props).Children.Add(FieldPicker(el.Field, r, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Field = v)));
-            ((Panel)_props).Children.Add(Labeled("Text before (prefix)", TextBoxFor(el.Text, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Text = v), placeholder: "e.g. GSTIN: ")));
-            ((Panel)_props).Children.Add(Labeled("Text after (suffix)", TextBoxFor(el.Suffix, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Suffix = v))));
+            ((Panel)_props).Children.Add(FieldPicker(el.Field, r, v => _vm.Patch(e => e.Field = v)));
+            ((Panel)_props).Children.Add(Labeled("Text before (prefix)", TextBoxFor(el.Text, v => _vm.Patch(e => e.Text = v), watermark: "e.g. GSTIN: ")));
+            ((Panel)_props).Children.Add(Labeled("Text after (suffix)", TextBoxFor(el.Suffix, v => _vm.Patch(e => e.Suffix = v))));
         }
         if (el.Type == "formula")
         {
             ((Panel)_props).Children.Add(Caption("CALCULATION"));
             ((Panel)_props).Children.Add(FormulaBox(
                 "Formula (Excel-style: + - * /, IF(), ROUND(), SUM([Item.Amount]), WORDS([Total.Grand]) …)",
-                el.Formula, r, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Formula = v),
+                el.Formula, r, v => _vm.Patch(e => e.Formula = v),
                 "e.g. ROUND([Item.Qty] * [Item.Rate], 2)"));
-            ((Panel)_props).Children.Add(Labeled("Text before (prefix)", TextBoxFor(el.Text, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Text = v))));
-            ((Panel)_props).Children.Add(Labeled("Text after (suffix)", TextBoxFor(el.Suffix, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Suffix = v))));
+            ((Panel)_props).Children.Add(Labeled("Text before (prefix)", TextBoxFor(el.Text, v => _vm.Patch(e => e.Text = v))));
+            ((Panel)_props).Children.Add(Labeled("Text after (suffix)", TextBoxFor(el.Suffix, v => _vm.Patch(e => e.Suffix = v))));
         }
         if (el.Type is "field" or "formula")
         {
@@ -98,12 +98,12 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             // Clearing the selection raises SelectionChanged with index -1; the guard keeps that
             // from writing a format. The index points straight into formats, so the displayed
             // array must stay in the same order.
-            fmt.SelectionChanged += (_, _) => { if (fmt.SelectedIndex >= 0) _vm.Change(l => l.Elements[_vm.ElementIndex].Format = formats[fmt.SelectedIndex]); };
+            fmt.SelectionChanged += (_, _) => { if (fmt.SelectedIndex >= 0) _vm.Patch(e => e.Format = formats[fmt.SelectedIndex]); };
             ((Panel)_props).Children.Add(fmt);
             ((Panel)_props).Children.Add(Labeled("…or your own format", TextBoxFor(match < 0 ? el.Format : null,
-                v => _vm.Change(l => l.Elements[_vm.ElementIndex].Format = v), placeholder: "IN = 1,23,456.00 (Indian)")));
+                v => _vm.Patch(e => e.Format = v), watermark: "IN = 1,23,456.00 (Indian)")));
             ((Panel)_props).Children.Add(Check("Hide when zero or blank", el.HideWhenZero,
-                v => _vm.Change(l => l.Elements[_vm.ElementIndex].HideWhenZero = v)));
+                v => _vm.Patch(e => e.HideWhenZero = v)));
         }
         if (el.Type is "barcode" or "qrcode")
         {
@@ -114,30 +114,30 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             string source = !string.IsNullOrEmpty(el.Formula) ? "formula"
                 : !string.IsNullOrEmpty(el.Field) ? "field" : "text";
             ((Panel)_props).Children.Add(Choice(new[] { "field", "formula", "text" }, new[] { "A field", "A formula", "Fixed text" }, source,
-                v => _vm.Change(l => { var elx = l.Elements[_vm.ElementIndex]; elx.Field = null; elx.Formula = null; })));
+                v => _vm.Patch(elx => { elx.Field = null; elx.Formula = null; })));
             // Only the editor for the current source is built. Switching the choice above clears
             // Field and Formula, and this panel is rebuilt from the result.
-            if (source == "field") ((Panel)_props).Children.Add(FieldPicker(el.Field, r, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Field = v)));
+            if (source == "field") ((Panel)_props).Children.Add(FieldPicker(el.Field, r, v => _vm.Patch(e => e.Field = v)));
             else if (source == "formula") ((Panel)_props).Children.Add(FormulaBox("Formula",
-                el.Formula, r, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Formula = v),
+                el.Formula, r, v => _vm.Patch(e => e.Formula = v),
                 el.Type == "qrcode" ? "e.g. CONCAT(\"upi://pay?pa=shop@upi&am=\", [Total.Grand])" : "e.g. [Item.Barcode]"));
-            else ((Panel)_props).Children.Add(TextBoxFor(el.Text, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Text = v), placeholder: "Fields can go inside { }"));
+            else ((Panel)_props).Children.Add(TextBoxFor(el.Text, v => _vm.Patch(e => e.Text = v), watermark: "Fields can go inside { }"));
             // Symbology defaults to code128 when none is stored; the value is written only when
             // the user picks one.
             if (el.Type == "barcode")
             {
                 ((Panel)_props).Children.Add(Labeled("Symbology", Choice(new[] { "code128", "ean13" },
                     new[] { "Code 128 (any text)", "EAN-13 (12 / 13 digits)" }, el.Symbology ?? "code128",
-                    v => _vm.Change(l => l.Elements[_vm.ElementIndex].Symbology = v))));
+                    v => _vm.Patch(e => e.Symbology = v))));
                 ((Panel)_props).Children.Add(Check("Print the value under the bars", el.ShowBarcodeText,
-                    v => _vm.Change(l => l.Elements[_vm.ElementIndex].ShowBarcodeText = v)));
+                    v => _vm.Patch(e => e.ShowBarcodeText = v)));
             }
         }
         if (el.Type == "image")
         {
             ((Panel)_props).Children.Add(Caption("PICTURE"));
             ((Panel)_props).Children.Add(Check("Use the company logo", el.ImageData == "company-logo",
-                v => _vm.Change(l => l.Elements[_vm.ElementIndex].ImageData = v ? "company-logo" : null)));
+                v => _vm.Patch(e => e.ImageData = v ? "company-logo" : null)));
             // The file picker is offered only while the logo marker is not set. Ticking the logo
             // hides it on the next rebuild.
             if (el.ImageData != "company-logo")
@@ -171,7 +171,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
                         // The picture is stored inline as Base64 text in ImageData. That replaces
                         // the "company-logo" marker, so the logo checkbox reads unticked
                         // afterwards.
-                        _vm.Change(l => l.Elements[_vm.ElementIndex].ImageData = Convert.ToBase64String(bytes));
+                        _vm.Patch(e => e.ImageData = Convert.ToBase64String(bytes));
                     }
                     catch { }
                 };
@@ -188,18 +188,18 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             string[] fonts = ["", "Arial", "Calibri", "Segoe UI", "Tahoma", "Verdana", "Times New Roman", "Georgia", "Courier New", "Consolas", "Nirmala UI"];
             ((Panel)_props).Children.Add(Row(
                 Labeled("Font", Choice(fonts, fonts.Select(f => f.Length == 0 ? "(page font)" : f).ToArray(),
-                    el.FontFamily ?? string.Empty, v => _vm.Change(l => l.Elements[_vm.ElementIndex].FontFamily = v))),
-                Labeled("Size pt", NumberBox(el.FontSizePt ?? 0, v => _vm.Change(l => l.Elements[_vm.ElementIndex].FontSizePt = v), 60))));
+                    el.FontFamily ?? string.Empty, v => _vm.Patch(e => e.FontFamily = v))),
+                Labeled("Size pt", NumberBox(el.FontSizePt ?? 0, v => _vm.Patch(e => e.FontSizePt = v), 60))));
             ((Panel)_props).Children.Add(Row(
-                Check("Bold", el.Bold, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Bold = v)),
-                Check("Italic", el.Italic, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Italic = v)),
-                Check("Underline", el.Underline, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Underline = v))));
+                Check("Bold", el.Bold, v => _vm.Patch(e => e.Bold = v)),
+                Check("Italic", el.Italic, v => _vm.Patch(e => e.Italic = v)),
+                Check("Underline", el.Underline, v => _vm.Patch(e => e.Underline = v))));
             ((Panel)_props).Children.Add(Row(
-                Labeled("Align", Choice(["left", "center", "right"], ["Left", "Centre", "Right"], el.Align, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Align = v))),
-                Labeled("Vertical", Choice(["top", "middle", "bottom"], ["Top", "Middle", "Bottom"], el.VAlign, v => _vm.Change(l => l.Elements[_vm.ElementIndex].VAlign = v)))));
+                Labeled("Align", Choice(["left", "center", "right"], ["Left", "Centre", "Right"], el.Align, v => _vm.Patch(e => e.Align = v))),
+                Labeled("Vertical", Choice(["top", "middle", "bottom"], ["Top", "Middle", "Bottom"], el.VAlign, v => _vm.Patch(e => e.VAlign = v)))));
             ((Panel)_props).Children.Add(Check("Wrap long text onto more lines", el.Wrap,
-                v => _vm.Change(l => l.Elements[_vm.ElementIndex].Wrap = v)));
-            ((Panel)_props).Children.Add(ColorRow("Text colour", el.Color, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Color = v)));
+                v => _vm.Patch(e => e.Wrap = v)));
+            ((Panel)_props).Children.Add(ColorRow("Text colour", el.Color, v => _vm.Patch(e => e.Color = v)));
         }
         // Lines get thickness and style; every other type, including pictures and barcodes, gets
         // border and fill instead.
@@ -207,25 +207,25 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         {
             ((Panel)_props).Children.Add(Caption("LINE"));
             ((Panel)_props).Children.Add(Row(
-                Labeled("Thickness pt", NumberBox(el.LinePt, v => _vm.Change(l => l.Elements[_vm.ElementIndex].LinePt = v), 70)),
+                Labeled("Thickness pt", NumberBox(el.LinePt, v => _vm.Patch(e => e.LinePt = v), 70)),
                 Labeled("Style", Choice(["solid", "dashed", "dotted"], ["Solid", "Dashed", "Dotted"], el.LineStyle ?? "solid",
-                    v => _vm.Change(l => l.Elements[_vm.ElementIndex].LineStyle = v)))));
+                    v => _vm.Patch(e => e.LineStyle = v)))));
             ((Panel)_props).Children.Add(new TextBlock { Text = "Height 0 = horizontal line; width 0 = vertical line.", FontSize = 11, Foreground = Muted });
-            ((Panel)_props).Children.Add(ColorRow("Colour", el.Color, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Color = v)));
+            ((Panel)_props).Children.Add(ColorRow("Colour", el.Color, v => _vm.Patch(e => e.Color = v)));
         }
         else
         {
             ((Panel)_props).Children.Add(Caption("BORDER AND FILL"));
             ((Panel)_props).Children.Add(Row(
-                Labeled("Border pt", NumberBox(el.BorderPt, v => _vm.Change(l => l.Elements[_vm.ElementIndex].BorderPt = v), 70)),
+                Labeled("Border pt", NumberBox(el.BorderPt, v => _vm.Patch(e => e.BorderPt = v), 70)),
                 Labeled("Sides", Choice(["all", "t", "b", "tb", "l", "r", "lr"], ["All sides", "Top", "Bottom", "Top and bottom", "Left", "Right", "Left and right"],
-                    el.BorderSides ?? "all", v => _vm.Change(l => l.Elements[_vm.ElementIndex].BorderSides = v)))));
-            ((Panel)_props).Children.Add(ColorRow("Border colour", el.BorderColor, v => _vm.Change(l => l.Elements[_vm.ElementIndex].BorderColor = v)));
-            ((Panel)_props).Children.Add(ColorRow("Fill", el.Background, v => _vm.Change(l => l.Elements[_vm.ElementIndex].Background = v)));
+                    el.BorderSides ?? "all", v => _vm.Patch(e => e.BorderSides = v)))));
+            ((Panel)_props).Children.Add(ColorRow("Border colour", el.BorderColor, v => _vm.Patch(e => e.BorderColor = v)));
+            ((Panel)_props).Children.Add(ColorRow("Fill", el.Background, v => _vm.Patch(e => e.Background = v)));
         }
 
         ((Panel)_props).Children.Add(Caption("PRINT ONLY WHEN (optional)"));
-        ((Panel)_props).Children.Add(FormulaBox("Condition", el.VisibleWhen, r, v => _vm.Change(l => l.Elements[_vm.ElementIndex].VisibleWhen = v),
+        ((Panel)_props).Children.Add(FormulaBox("Condition", el.VisibleWhen, r, v => _vm.Patch(e => e.VisibleWhen = v),
             "e.g. [Total.IGST] > 0"));
     }
 

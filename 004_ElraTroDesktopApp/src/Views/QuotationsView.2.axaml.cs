@@ -30,7 +30,7 @@ public partial class QuotationsView : UserControl
     {
         // Opens whatever SelectedQuotation holds when the double-tap arrives. The returned task is
         // discarded, so the handler does not wait for the open to finish.
-        if (DataContext is QuotationsViewModel vm) _ = vm.OpenSelected();
+        if (DataContext is QuotationsViewModel vm) _ = vm.OpenQuotationAsync(vm.SelectedQuotation);
     }
 
     /// <summary>

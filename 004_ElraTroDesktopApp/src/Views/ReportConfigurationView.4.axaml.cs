@@ -14,12 +14,12 @@ public partial class ReportConfigurationView : UserControl
     internal static readonly ITemplate<Panel?> PrimaryKeyChipPanel = CreateChipPanel();
 
     internal static readonly IDataTemplate PrimaryKeyChipTemplate =
-        CreateKeyChipTemplate("BrandBlueSoft", "BrandBlueDeep", "RemovePrimaryKeyCommand");
+        CreateKeyChipTemplate("BrandBlueSoft", "BrandBlueDeep", "RemoveAccountGroupCommand");
 
     internal static readonly ITemplate<Panel?> SecondaryKeyChipPanel = CreateChipPanel();
 
     internal static readonly IDataTemplate SecondaryKeyChipTemplate =
-        CreateKeyChipTemplate("BrandTealSoft", "Ink", "RemoveSecondaryKeyCommand");
+        CreateKeyChipTemplate("BrandTealSoft", "Ink", "RemoveLedgerCommand");
 
     /// <summary>
     /// A fresh WrapPanel per call lets chips flow onto new lines when the list is wider than its

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
@@ -117,7 +118,7 @@ public partial class RoutesView : UserControl
         var tabs = new TabControl
         {
             Padding = new Thickness(0),
-            [!TabControl.SelectedIndexProperty] = new Binding("SelectedTabIndex")
+            [!TabControl.SelectedIndexProperty] = new Binding("SelectedTab")
         };
         tabs.Items.Add(new TabItem { Header = "Routes & Customers", Content = BuildRoutesTab() });
         tabs.Items.Add(new TabItem { Header = "Route-wise Summary", Content = BuildSummaryTab() });
@@ -145,7 +146,7 @@ public partial class RoutesView : UserControl
                     IsIndeterminate = true,
                     Width = 120,
                     Height = 4,
-                    [!Visual.IsVisibleProperty] = new Binding("IsBusy")
+                    [!Visual.IsVisibleProperty] = new Binding("IsLoading")
                 }
             }
         };
@@ -182,7 +183,7 @@ public partial class RoutesView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 8,
             VerticalAlignment = VerticalAlignment.Top,
-            Children = { newLoadSheet, CommandButton("secondary", "Refresh", "RefreshCommand") }
+            Children = { newLoadSheet, CommandButton("secondary", "Refresh", "LoadCommand") }
         };
         // Column 1 of the header grid is Auto, so the buttons keep their own width and the title
         // and subtitle wrap in the star column.
@@ -218,14 +219,14 @@ public partial class RoutesView : UserControl
             Margin = new Thickness(0, 0, 0, 8),
             Children =
             {
-                CommandButton("primary", "+ Add Route", "AddRouteCommand"),
+                CommandButton("primary", "+ Add Route", "NewRouteCommand"),
                 CommandButton("secondary", "Edit", "EditRouteCommand"),
                 deleteRoute,
                 new TextBox
                 {
                     Watermark = "Search routes",
                     Width = 240,
-                    [!TextBox.TextProperty] = new Binding("RouteSearchText")
+                    [!TextBox.TextProperty] = new Binding("RouteSearch")
                 }
             }
         };
@@ -274,14 +275,14 @@ public partial class RoutesView : UserControl
 
     private Control BuildRouteEditor()
     {
-        var editorTitle = new TextBlock { [!TextBlock.TextProperty] = new Binding("EditorTitle") };
+        var editorTitle = new TextBlock { [!TextBlock.TextProperty] = new Binding("FormTitle") };
         editorTitle.Classes.Add("h2");
 
         var nameField = Field("Route Name *", new TextBox
         {
             Watermark = "e.g. Route 3 - Market Road",
             MaxLength = 100,
-            [!TextBox.TextProperty] = new Binding("EditName")
+            [!TextBox.TextProperty] = new Binding("FormName")
         });
         nameField.Margin = new Thickness(0, 0, 10, 0);
         Grid.SetColumn(nameField, 0);
@@ -290,7 +291,7 @@ public partial class RoutesView : UserControl
         {
             Watermark = "R3",
             MaxLength = 20,
-            [!TextBox.TextProperty] = new Binding("EditCode")
+            [!TextBox.TextProperty] = new Binding("FormCode")
         });
         codeField.Margin = new Thickness(0, 0, 10, 0);
         Grid.SetColumn(codeField, 1);
@@ -299,7 +300,7 @@ public partial class RoutesView : UserControl
         {
             Watermark = "e.g. Gandhi Nagar, Market Road, Bus Stand",
             MaxLength = 200,
-            [!TextBox.TextProperty] = new Binding("EditArea")
+            [!TextBox.TextProperty] = new Binding("FormArea")
         });
         Grid.SetColumn(areaField, 2);
 
@@ -313,7 +314,7 @@ public partial class RoutesView : UserControl
 
         var visitDays = Field("Visit Days", new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("VisitDayChoices"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("VisitDays"),
             ItemsPanel = new FuncTemplate<Panel?>(CreateVisitDaysPanel),
             ItemTemplate = new FuncDataTemplate<VisitDayChoice>((_, _) => CreateVisitDayItem())
         });
@@ -321,8 +322,8 @@ public partial class RoutesView : UserControl
         var salesmanField = Field("Salesman", new SearchComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            [!SearchComboBox.ItemsSourceProperty] = new Binding("Salesmen"),
-            [!SearchComboBox.SelectedItemProperty] = new Binding("EditSalesman")
+            [!SearchComboBox.ItemsSourceProperty] = new Binding("SalesmanOptions"),
+            [!SearchComboBox.SelectedItemProperty] = new Binding("FormSalesman")
         });
         salesmanField.Margin = new Thickness(0, 0, 10, 0);
         Grid.SetColumn(salesmanField, 0);
@@ -330,8 +331,8 @@ public partial class RoutesView : UserControl
         var vehicleField = Field("Usual Vehicle (fills a new load sheet)", new SearchComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            [!SearchComboBox.ItemsSourceProperty] = new Binding("Vehicles"),
-            [!SearchComboBox.SelectedItemProperty] = new Binding("EditVehicle")
+            [!SearchComboBox.ItemsSourceProperty] = new Binding("VehicleOptions"),
+            [!SearchComboBox.SelectedItemProperty] = new Binding("FormVehicle")
         });
         vehicleField.Margin = new Thickness(0, 0, 10, 0);
         Grid.SetColumn(vehicleField, 1);
@@ -344,7 +345,7 @@ public partial class RoutesView : UserControl
             Maximum = 100000m,
             FormatString = "0",
             ShowButtonSpinner = false,
-            [!NumericUpDown.ValueProperty] = new Binding("EditSortOrder")
+            [!NumericUpDown.ValueProperty] = new Binding("FormSortOrder")
         });
         sortField.Margin = new Thickness(0, 0, 10, 0);
         Grid.SetColumn(sortField, 2);
@@ -353,7 +354,7 @@ public partial class RoutesView : UserControl
         {
             Content = "Active",
             VerticalAlignment = VerticalAlignment.Bottom,
-            [!CheckBox.IsCheckedProperty] = new Binding("EditIsActive")
+            [!CheckBox.IsCheckedProperty] = new Binding("FormIsActive")
         };
         Grid.SetColumn(activeBox, 3);
 
@@ -368,7 +369,7 @@ public partial class RoutesView : UserControl
         var remarksField = Field("Remarks", new TextBox
         {
             MaxLength = 500,
-            [!TextBox.TextProperty] = new Binding("EditRemarks")
+            [!TextBox.TextProperty] = new Binding("FormRemarks")
         });
 
         var buttons = new StackPanel
@@ -378,7 +379,7 @@ public partial class RoutesView : UserControl
             Spacing = 8,
             Children =
             {
-                CommandButton("secondary", "Cancel", "CancelEditCommand"),
+                CommandButton("secondary", "Cancel", "CancelRouteCommand"),
                 CommandButton("primary", "Save Route", "SaveRouteCommand")
             }
         };
@@ -389,7 +390,7 @@ public partial class RoutesView : UserControl
             Padding = new Thickness(16),
             CornerRadius = new CornerRadius(8),
             Margin = new Thickness(0, 0, 0, 8),
-            [!Visual.IsVisibleProperty] = new Binding("IsEditing"),
+            [!Visual.IsVisibleProperty] = new Binding("IsFormOpen"),
             Child = new StackPanel
             {
                 Spacing = 10,
@@ -406,18 +407,18 @@ public partial class RoutesView : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Binding("SelectedRouteTitle")
+            [!TextBlock.TextProperty] = new Binding("CustomersHeader")
         };
         routeTitle.Classes.Add("h3");
 
         var removeCustomer = CommandButton("secondary", "Remove", "RemoveCustomerCommand");
         ToolTip.SetTip(removeCustomer, "Take the selected customer off this route");
 
-        var addCustomers = CommandButton("primary", "+ Add Customers", "AddCustomersCommand");
+        var addCustomers = CommandButton("primary", "+ Add Customers", "OpenPickCommand");
         // With a Command bound, the button is enabled only when both this binding and the
         // command's CanExecute allow it. Clearing HasSelectedRoute disables it whatever the
         // command says.
-        addCustomers[!InputElement.IsEnabledProperty] = new Binding("HasSelectedRoute");
+        addCustomers[!InputElement.IsEnabledProperty] = new Binding("CanAddCustomers");
 
         var paneActions = new StackPanel
         {
@@ -473,11 +474,11 @@ public partial class RoutesView : UserControl
         {
             Content = "Include customers on other routes",
             Margin = new Thickness(10, 0, 0, 0),
-            [!CheckBox.IsCheckedProperty] = new Binding("PickerIncludeOtherRoutes")
+            [!CheckBox.IsCheckedProperty] = new Binding("PickShowAll")
         };
         Grid.SetColumn(includeOthers, 1);
 
-        var tickAll = CommandButton("secondary", "Tick all shown", "TickAllShownCommand");
+        var tickAll = CommandButton("secondary", "Tick all shown", "PickAllShownCommand");
         tickAll.Margin = new Thickness(10, 0, 0, 0);
         Grid.SetColumn(tickAll, 2);
 
@@ -490,7 +491,7 @@ public partial class RoutesView : UserControl
                 new TextBox
                 {
                     Watermark = "Search name, address or phone",
-                    [!TextBox.TextProperty] = new Binding("PickerSearchText")
+                    [!TextBox.TextProperty] = new Binding("PickSearch")
                 },
                 includeOthers,
                 tickAll
@@ -501,7 +502,7 @@ public partial class RoutesView : UserControl
         var list = new ListBox
         {
             Background = Brushes.Transparent,
-            [!ItemsControl.ItemsSourceProperty] = new Binding("PickerRows"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("PickList"),
             ItemTemplate = new FuncDataTemplate<PickCustomerRow>((_, _) => CreatePickCustomerItem())
         };
         var listCard = Card(list, 6);
@@ -523,8 +524,8 @@ public partial class RoutesView : UserControl
             Children =
             {
                 pickedCount,
-                CommandButton("secondary", "Cancel", "CancelPickerCommand"),
-                CommandButton("primary", "Add to Route", "AddPickedCustomersCommand")
+                CommandButton("secondary", "Cancel", "ClosePickCommand"),
+                CommandButton("primary", "Add to Route", "AddPickedCommand")
             }
         };
         Grid.SetRow(buttons, 2);
@@ -535,7 +536,7 @@ public partial class RoutesView : UserControl
             Padding = new Thickness(12),
             CornerRadius = new CornerRadius(8),
             Margin = new Thickness(0, 0, 0, 8),
-            [!Visual.IsVisibleProperty] = new Binding("IsPickerOpen"),
+            [!Visual.IsVisibleProperty] = new Binding("IsPickOpen"),
             Child = new Grid
             {
                 RowDefinitions = new RowDefinitions("Auto,260,Auto"),
@@ -616,7 +617,7 @@ public partial class RoutesView : UserControl
             Margin = new Thickness(0, 8, 0, 0),
             FontWeight = FontWeight.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Right,
-            [!TextBlock.TextProperty] = new Binding("SummaryTotalText")
+            [!TextBlock.TextProperty] = new Binding("SummaryTotals")
         };
         Grid.SetRow(totals, 2);
         tab.Children.Add(totals);

@@ -1186,8 +1186,8 @@ public sealed class ServiceDeskWindow : Window
         {
             ItemsSource = new[]
             {
-                ServiceResolution.Repaired, ServiceResolution.Replaced, ServiceResolution.NoFault,
-                ServiceResolution.Refund, ServiceResolution.Scrapped
+                ServiceResolution.Repaired, ServiceResolution.Replaced, ServiceResolution.ReturnedUnrepaired,
+                ServiceResolution.Refunded, ServiceResolution.RejectedByBrand
             }.Select(ServiceJobPrint.Resolution).ToArray(),
             PlaceholderText = "choose",
             HorizontalAlignment = HorizontalAlignment.Stretch
@@ -1439,10 +1439,10 @@ public sealed class ServiceDeskWindow : Window
             }
 
             var ends = new[]
-                { ServiceResolution.Repaired, ServiceResolution.Replaced, ServiceResolution.NoFault, ServiceResolution.Refund, ServiceResolution.Scrapped };
+                { ServiceResolution.Repaired, ServiceResolution.Replaced, ServiceResolution.ReturnedUnrepaired, ServiceResolution.Refunded, ServiceResolution.RejectedByBrand };
 
             result = new ChangeServiceJobStatusInput(to, d, string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim(),
-                to == ServiceJobStatus.SentOut ? (by.SelectedIndex == 1 ? ServiceRepairBy.Supplier : ServiceRepairBy.Brand) : null,
+                to == ServiceJobStatus.SentOut ? (by.SelectedIndex == 1 ? ServiceRepairBy.Supplier : ServiceRepairBy.BrandServiceCentre) : null,
                 to == ServiceJobStatus.SentOut ? sentTo.Text!.Trim() : null, null,
                 to is ServiceJobStatus.SentOut or ServiceJobStatus.Ready && !string.IsNullOrWhiteSpace(reference.Text)
                     ? reference.Text.Trim() : null,
@@ -1474,9 +1474,9 @@ public sealed class ServiceDeskWindow : Window
 
     private static string ActionLabel(ServiceJobStatus s) => s switch
     {
-        ServiceJobStatus.Repairing => "Start repair",
+        ServiceJobStatus.InRepair => "Start repair",
         ServiceJobStatus.SentOut => "Send out",
-        ServiceJobStatus.WaitingParts => "Waiting for parts",
+        ServiceJobStatus.WaitingForParts => "Waiting for parts",
         ServiceJobStatus.Ready => "Mark ready",
         ServiceJobStatus.Delivered => "Deliver",
         ServiceJobStatus.Cancelled => "Cancel job",

@@ -231,7 +231,7 @@ public sealed class SupplierTieUpsWindow : Window
                 // last one.
                 for (var page = 1; page <= 50; page++)
                 {
-                    var got = await _client.Ledgers.GetAllAsync(_companyId, page, 200, cancellationToken: CancellationToken.None);
+                    var got = await _client.Ledgers.GetAllAsync(_companyId, page, 200, ct: CancellationToken.None);
                     all.AddRange(got.Items);
                     if (got.Items.Count < 200) break;
                 }
@@ -286,7 +286,7 @@ public sealed class SupplierTieUpsWindow : Window
         // value minus 1. Read does the reverse, so both must change together if either order
         // changes.
         _period.SelectedIndex = s is null ? 0 : (int)s.Period - 1;
-        _basis.SelectedIndex = s is { Basis: SchemeBasis.Quantity } ? 1 : 0;
+        _basis.SelectedIndex = s is { Basis: SchemeBasis.PurchaseQuantity } ? 1 : 0;
         // Combo index 0 is the "(all items from the supplier)" entry, so group indexes are shifted
         // by one. A group id not in _groups gives FindIndex -1, then +1 = 0, which shows "all
         // items".
@@ -377,7 +377,7 @@ public sealed class SupplierTieUpsWindow : Window
             supplier.Id,
             _brand.Text,
             (SchemePeriod)(Math.Max(0, _period.SelectedIndex) + 1),
-            _basis.SelectedIndex == 1 ? SchemeBasis.Quantity : SchemeBasis.Value,
+            _basis.SelectedIndex == 1 ? SchemeBasis.PurchaseQuantity : SchemeBasis.PurchaseValue,
             groupId,
             DateOnly.FromDateTime(from),
             DateOnly.FromDateTime(to),

@@ -31,13 +31,13 @@ namespace ElraTro.Desktop.App.Views
             // The right padding matches the header cell's, so right-aligned values stay under
             // their header text.
             cell.Padding = new Thickness(8, 6, 12, 6);
-            cell.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            cell.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
             var text = new TextBlock();
             cell.Child = text;
             text.Bind(TextBlock.TextProperty, new Binding("Text"));
-            text.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
-            text.Bind(TextBlock.FontWeightProperty, new Binding("FontWeight"));
+            text.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+            text.Bind(TextBlock.FontWeightProperty, new Binding("Weight"));
             text.FontSize = 13.5;
             text.HorizontalAlignment = HorizontalAlignment.Right;
             text.VerticalAlignment = VerticalAlignment.Center;
@@ -49,7 +49,7 @@ namespace ElraTro.Desktop.App.Views
             var cell = new Border();
             cell.Bind(Layoutable.WidthProperty, new Binding("Width"));
             cell.Padding = new Thickness(8, 0, 12, 0);
-            cell.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            cell.Bind(ToolTip.TipProperty, new Binding("Tip"));
             // Alpha 0x00 makes this brush fully transparent. A non-null background lets the whole
             // padded cell, not just the text, take pointer hits, so the tooltip shows anywhere
             // over the header.

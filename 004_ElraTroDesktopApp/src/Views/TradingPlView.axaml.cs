@@ -44,7 +44,7 @@ public partial class TradingPlView : UserControl
             [Grid.RowProperty] = 1,
             Name = "PlList",
             Classes = { "rList" },
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Lines"),
             ItemTemplate = plRow,
             SelectionMode = SelectionMode.Single,
         };
@@ -85,9 +85,9 @@ public partial class TradingPlView : UserControl
                                     },
                                     new ItemsControl
                                     {
-                                        [!ItemsControl.ItemsSourceProperty] = new Binding("Columns"),
-                                        ItemsPanel = new FuncTemplate<Panel?>(BuildHeadPanel),
-                                        ItemTemplate = new FuncDataTemplate<TradingPlColumnHead>((_, _) => BuildColumnHead()),
+                                        [!ItemsControl.ItemsSourceProperty] = new Binding("Heads"),
+                                        ItemsPanel = CellsPanelTemplate,
+                                        ItemTemplate = HeaderCellTemplate,
                                     },
                                 },
                             },

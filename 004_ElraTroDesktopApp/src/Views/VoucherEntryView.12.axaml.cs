@@ -79,7 +79,7 @@ public partial class VoucherEntryView : UserControl
         discard.Classes.Add("danger");
         discard.Classes.Add("tool");
         ToolTip.SetTip(discard, "Discard this held bill");
-        discard.Bind(Button.CommandProperty, ViewModelCommand(nameof(VoucherEntryViewModel.DiscardHeldBillCommand)));
+        discard.Bind(Button.CommandProperty, ViewModelCommand(nameof(VoucherEntryViewModel.DeleteHeldBillCommand)));
         discard.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(discard);
 

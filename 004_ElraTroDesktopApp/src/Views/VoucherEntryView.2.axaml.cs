@@ -52,7 +52,7 @@ public partial class VoucherEntryView : UserControl
                 {
                     return;
                 }
-                if (vmTender.HandleKey(e.Key, e.KeyModifiers, includeCtrl: true))
+                if (vmTender.HandleKey(e.Key, e.KeyModifiers, inTextInput: false))
                 {
                     e.Handled = true;
                     return;

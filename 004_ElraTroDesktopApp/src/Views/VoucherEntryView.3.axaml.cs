@@ -221,7 +221,7 @@ public partial class VoucherEntryView : UserControl
             var blankLine = row.DataContext as VoucherLineModel;
             // Only a fully blank, non-billwise line gets the settle step; a line already filled
             // goes straight to its bills or combo.
-            if (blankLine is { Ledger: null, Amount: 0, IsBillwise: false } &&
+            if (blankLine is { Ledger: null, Amount: 0, ShowBillPicker: false } &&
                 row.GetVisualDescendants().OfType<SearchComboBox>().FirstOrDefault() is { } blankCombo)
             {
                 blankCombo.FocusBox(); // FocusBox defers the real focus until the box is ready
@@ -281,11 +281,7 @@ public partial class VoucherEntryView : UserControl
             if (row.GetVisualDescendants().OfType<TextBox>().Any(t => t.Name == "BillApplied")
                 && FocusItemQuantity(row)) return;
 
-            var line = row.DataContext as VoucherItemLineModel;
-            // Bills are offered only when there is an outstanding amount; zero or less skips the
-            // picker.
-            if (line?.ShowBillPicker == true && line.OutstandingAmount > 0
-                && FocusItemBillControl(row, 0, "BillTick")) return;
+            // (Item lines carry no bill picker in this view model, so there is no bill to enter.)
             // Focus is tried on the row first; the item combo is the fallback only when the row
             // refuses it.
             if (row.Focus()) return;

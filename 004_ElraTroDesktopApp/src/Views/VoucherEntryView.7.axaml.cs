@@ -18,6 +18,13 @@ public partial class VoucherEntryView : UserControl
     /// </summary>
     private static readonly FuncDataTemplate<object> BillTemplate = new((_, scope) => BuildBillRow(scope));
 
+    /// <summary>The pending bills of a line's bill picker use the bill row.</summary>
+    private static readonly FuncDataTemplate<object> PendingBillTemplate = BillTemplate;
+
+    /// <summary>A ledger in the line's ledger picker: its name.</summary>
+    private static readonly FuncDataTemplate<object> LedgerItemTemplate = new((_, _) =>
+        new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") });
+
     private static readonly FuncDataTemplate<object> DisplayNameTemplate = new((_, _) =>
         new TextBlock { [!TextBlock.TextProperty] = new Binding("DisplayName") });
 
@@ -47,7 +54,7 @@ public partial class VoucherEntryView : UserControl
             Margin = new Thickness(0, 0, 8, 0),
             Content = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("BillNumber"),
+                [!TextBlock.TextProperty] = new Binding("BillReference"),
                 FontWeight = FontWeight.Bold,
             },
         };
@@ -71,7 +78,7 @@ public partial class VoucherEntryView : UserControl
         {
             Name = "BillApplied",
             [Grid.ColumnProperty] = 2,
-            [!TextBox.TextProperty] = new Binding("AppliedText"),
+            [!TextBox.TextProperty] = new Binding("Applied"),
             Watermark = "Amount applied",
             HorizontalContentAlignment = HorizontalAlignment.Right,
         };

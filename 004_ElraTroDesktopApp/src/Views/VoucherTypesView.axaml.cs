@@ -4,4 +4,8 @@ namespace ElraTro.Desktop.App.Views;
 
 public partial class VoucherTypesView : UserControl
 {
+    public VoucherTypesView()
+    {
+        InitializeComponent();
+    }
 }
