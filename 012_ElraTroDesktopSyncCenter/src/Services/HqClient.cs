@@ -84,7 +84,7 @@ public sealed class HqClient : IDisposable
         // before any credential exists.
         using var http = CreateHttp(hqBaseUrl);
         var response = await http.PostAsJsonAsync("api/v1/branch-auth/enroll",
-            new { companyId, branchCode, otp, deviceIdentifier, deviceLabel }, SyncJson.Options, ct);
+            new { companyId, branchCode, otpCode = otp, deviceIdentifier, deviceLabel }, SyncJson.Options, ct);
         await EnsureSuccessAsync(response, ct);
         // The result is assumed non-null. If HQ returns a JSON null, the caller receives null
         // despite the annotation.

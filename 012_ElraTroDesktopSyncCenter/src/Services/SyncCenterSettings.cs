@@ -112,6 +112,8 @@ public sealed class SyncCenterSettings
     public static string Protect(string secret)
     {
         var bytes = Encoding.UTF8.GetBytes(secret);
+        // DPAPI exists only on Windows; elsewhere the key is kept as it is.
+        if (!OperatingSystem.IsWindows()) return Convert.ToBase64String(bytes);
         return Convert.ToBase64String(
             ProtectedData.Protect(bytes, Entropy, DataProtectionScope.LocalMachine));
     }
@@ -127,7 +129,7 @@ public sealed class SyncCenterSettings
             // A null key becomes an empty string, so missing and damaged keys both end in the same
             // exception rather than a null reference.
             var bytes = Convert.FromBase64String(ProtectedSecret ?? string.Empty);
-            return Encoding.UTF8.GetString(
+            return Encoding.UTF8.GetString(!OperatingSystem.IsWindows() ? bytes :
                 ProtectedData.Unprotect(bytes, Entropy, DataProtectionScope.LocalMachine));
         }
         // A damaged value surfaces as a Base64 FormatException; both mean
