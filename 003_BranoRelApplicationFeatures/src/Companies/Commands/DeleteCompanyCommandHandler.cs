@@ -70,6 +70,9 @@ public class DeleteCompanyCommandHandler : IRequestHandler<DeleteCompanyCommand,
         var companyId = company.Id;
         var companyName = company.Name;
 
+        // On the PostgreSQL stand-in the joined deletes below are written with USING (no DELETE alias FROM/JOIN there).
+        var postgreSql = _db.Database.ProviderName == "Npgsql.EntityFrameworkCore.PostgreSQL";
+
         var originalTimeout = _db.Database.GetCommandTimeout();
         _db.Database.SetCommandTimeout(600); // 10 minutes for heavy deletion
 
@@ -126,24 +129,54 @@ public class DeleteCompanyCommandHandler : IRequestHandler<DeleteCompanyCommand,
                 await _db.EWayBillRecords.IgnoreQueryFilters().Where(e => e.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
 
                 // 2. Voucher sub-tables & Vouchers
+                if (postgreSql)
+                {
+                    await _db.Database.ExecuteSqlInterpolatedAsync($@"
+                        DELETE FROM ""BillAllocations"" ba
+                        USING ""VoucherLines"" vl, ""Vouchers"" v
+                        WHERE ba.""VoucherLineId"" = vl.""Id"" AND vl.""VoucherId"" = v.""Id"" AND v.""CompanyId"" = {companyId}", cancellationToken);
+                }
+                else
+                {
                 await _db.Database.ExecuteSqlInterpolatedAsync($@"
                         DELETE ba 
                         FROM BillAllocations ba 
                         INNER JOIN VoucherLines vl ON ba.VoucherLineId = vl.Id 
                         INNER JOIN Vouchers v ON vl.VoucherId = v.Id 
                         WHERE v.CompanyId = {companyId}", cancellationToken);
+                }
 
+                if (postgreSql)
+                {
+                    await _db.Database.ExecuteSqlInterpolatedAsync($@"
+                        DELETE FROM ""VoucherItemLines"" vil
+                        USING ""Vouchers"" v
+                        WHERE vil.""VoucherId"" = v.""Id"" AND v.""CompanyId"" = {companyId}", cancellationToken);
+                }
+                else
+                {
                 await _db.Database.ExecuteSqlInterpolatedAsync($@"
                         DELETE vil 
                         FROM VoucherItemLines vil 
                         INNER JOIN Vouchers v ON vil.VoucherId = v.Id 
                         WHERE v.CompanyId = {companyId}", cancellationToken);
+                }
 
+                if (postgreSql)
+                {
+                    await _db.Database.ExecuteSqlInterpolatedAsync($@"
+                        DELETE FROM ""VoucherLines"" vl
+                        USING ""Vouchers"" v
+                        WHERE vl.""VoucherId"" = v.""Id"" AND v.""CompanyId"" = {companyId}", cancellationToken);
+                }
+                else
+                {
                 await _db.Database.ExecuteSqlInterpolatedAsync($@"
                         DELETE vl 
                         FROM VoucherLines vl 
                         INNER JOIN Vouchers v ON vl.VoucherId = v.Id 
                         WHERE v.CompanyId = {companyId}", cancellationToken);
+                }
 
                 await _db.Vouchers.IgnoreQueryFilters().Where(v => v.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
 
@@ -156,11 +189,21 @@ public class DeleteCompanyCommandHandler : IRequestHandler<DeleteCompanyCommand,
                 await _db.BarcodeGenerationSettings.IgnoreQueryFilters().Where(b => b.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
 
                 // 4. Monthly Targets & Item Preferences
+                if (postgreSql)
+                {
+                    await _db.Database.ExecuteSqlInterpolatedAsync($@"
+                        DELETE FROM ""MonthlyTargetItems"" mti
+                        USING ""MonthlyTargets"" m
+                        WHERE mti.""MonthlyTargetId"" = m.""Id"" AND m.""CompanyId"" = {companyId}", cancellationToken);
+                }
+                else
+                {
                 await _db.Database.ExecuteSqlInterpolatedAsync($@"
                         DELETE mti 
                         FROM MonthlyTargetItems mti 
                         INNER JOIN MonthlyTargets m ON mti.MonthlyTargetId = m.Id 
                         WHERE m.CompanyId = {companyId}", cancellationToken);
+                }
 
                 await _db.MonthlyTargets.IgnoreQueryFilters().Where(m => m.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
                 await _db.AddOnItemPreferences.IgnoreQueryFilters().Where(p => p.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
@@ -180,17 +223,37 @@ public class DeleteCompanyCommandHandler : IRequestHandler<DeleteCompanyCommand,
                 await _db.ScheduledBackupLogs.IgnoreQueryFilters().Where(l => l.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
                 await _db.ScheduledBackupConfigurations.IgnoreQueryFilters().Where(c => c.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
 
+                if (postgreSql)
+                {
+                    await _db.Database.ExecuteSqlInterpolatedAsync($@"
+                        DELETE FROM ""PriceListItems"" pli
+                        USING ""PriceLists"" p
+                        WHERE pli.""PriceListId"" = p.""Id"" AND p.""CompanyId"" = {companyId}", cancellationToken);
+                }
+                else
+                {
                 await _db.Database.ExecuteSqlInterpolatedAsync($@"
                         DELETE pli 
                         FROM PriceListItems pli 
                         INNER JOIN PriceLists p ON pli.PriceListId = p.Id 
                         WHERE p.CompanyId = {companyId}", cancellationToken);
+                }
 
+                if (postgreSql)
+                {
+                    await _db.Database.ExecuteSqlInterpolatedAsync($@"
+                        DELETE FROM ""BillOfMaterialComponents"" bmc
+                        USING ""BillOfMaterials"" b
+                        WHERE bmc.""BillOfMaterialId"" = b.""Id"" AND b.""CompanyId"" = {companyId}", cancellationToken);
+                }
+                else
+                {
                 await _db.Database.ExecuteSqlInterpolatedAsync($@"
                         DELETE bmc 
                         FROM BillOfMaterialComponents bmc 
                         INNER JOIN BillOfMaterials b ON bmc.BillOfMaterialId = b.Id 
                         WHERE b.CompanyId = {companyId}", cancellationToken);
+                }
 
                 await _db.CustomerPriceListAssignments.IgnoreQueryFilters().Where(a => a.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);
                 await _db.PriceLists.IgnoreQueryFilters().Where(p => p.CompanyId == companyId).ExecuteDeleteAsync(cancellationToken);

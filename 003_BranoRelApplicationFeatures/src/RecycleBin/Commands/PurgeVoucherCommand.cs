@@ -159,11 +159,22 @@ public class PurgeVoucherCommandHandler : IRequestHandler<PurgeVoucherCommand, R
 
                 // Bill allocations referencing this voucher's lines do not cascade - clear every one
                 // of them before those lines are deleted below.
+                // On the PostgreSQL stand-in the same delete is written with USING (no DELETE alias FROM/JOIN there).
+                if (_db.Database.ProviderName == "Npgsql.EntityFrameworkCore.PostgreSQL")
+                {
+                    await _db.Database.ExecuteSqlInterpolatedAsync($@"
+                    DELETE FROM ""BillAllocations"" ba
+                    USING ""VoucherLines"" vl
+                    WHERE ba.""VoucherLineId"" = vl.""Id"" AND vl.""VoucherId"" = {voucherId}", cancellationToken);
+                }
+                else
+                {
                 await _db.Database.ExecuteSqlInterpolatedAsync($@"
                     DELETE ba
                     FROM BillAllocations ba
                     INNER JOIN VoucherLines vl ON ba.VoucherLineId = vl.Id
                     WHERE vl.VoucherId = {voucherId}", cancellationToken);
+                }
 
                 // Item lines and voucher lines must go before the voucher row, which they
                 // reference.
