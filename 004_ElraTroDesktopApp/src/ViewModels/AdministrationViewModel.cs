@@ -345,7 +345,7 @@ public partial class AdministrationViewModel : ViewModelBase
             // (OnSelectedRoleChanged).
             IsDeleteRoleArmed = true;
             Say("Press Delete role again to delete \"" + row.Name + "\" (users keep their other roles).", error: true);
-            RightsEditor.Say("Press Delete role again to delete \"" + row.Name + "\".", error: true);
+            RightsEditor.Say("Press Delete role again to delete \"" + row.Name + "\".", bad: true);
             return;
         }
 
@@ -365,7 +365,7 @@ public partial class AdministrationViewModel : ViewModelBase
         catch (Exception ex)
         {
             Say($"Role not deleted: {ErpApi.Friendly(ex)}", error: true);
-            RightsEditor.Say($"Role not deleted: {ErpApi.Friendly(ex)}", error: true);
+            RightsEditor.Say($"Role not deleted: {ErpApi.Friendly(ex)}", bad: true);
         }
         finally
         {

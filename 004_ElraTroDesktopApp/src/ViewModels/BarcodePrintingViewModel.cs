@@ -388,7 +388,7 @@ public partial class BarcodePrintingViewModel : ViewModelBase
     /// The dates and the MRP go on every label.
     /// </summary>
     public List<DesignerLabelRequest> LabelLines(decimal? mrp = null) => BarcodePrintRun.Lines(PrintItems.Select(l => (l.StockItemId, l.Barcode, l.LabelCount)))
-        .Select(x => new DesignerLabelRequest(x.StockItemId, x.Copies, null,
+        .Select(x => new DesignerLabelRequest(x.id, x.copies, null,
             MfgDate is { } mfg ? DateOnly.FromDateTime(mfg) : null,
             ExpDate is { } exp ? DateOnly.FromDateTime(exp) : null,
             null, mrp))
@@ -424,7 +424,7 @@ public partial class BarcodePrintingViewModel : ViewModelBase
         try
         {
             var render = await DesignerApis.RenderLayoutAsync(_client.HttpClient, GetCompanyId(),
-                new DesignerApis.RenderBody(layoutId, null, null, null, requests));
+                new DesignerApis.RenderBody(layoutId, null, null, null, requests, null));
 
             var file = VoucherPrinter.WriteHtml("Barcode labels", render.Html);
 
@@ -434,7 +434,7 @@ public partial class BarcodePrintingViewModel : ViewModelBase
             var job = new Views.PrintJob(
                 $"{copies} barcode label(s) - {render.LayoutName}", file,
                 new Core.Printing.PrintProfile { Document = "Barcode labels", PrinterName = PrinterName == DefaultPrinterChoice ? null : PrinterName },
-                PaperMm: paperMm);
+                Page: paperMm);
 
             var preview = PrintPreviewService.Current;
             if (preview is not null) preview.Show(job);

@@ -124,7 +124,7 @@ public partial class BusinessMonitorViewModel : ViewModelBase, IKeyboardScreen
             // already shown stay, and the status still reports an update.
             try
             {
-                var ratios = await _client.Reports.GetRatioAnalysisAsync(companyId.Value, toDate: AsOfDate);
+                var ratios = await _client.Reports.GetRatioAnalysisAsync(companyId.Value, asOfDate: AsOfDate);
                 if (version != _loadVersion) return;
                 Metrics.Add(new KpiMetricDisplayItem("Ratios", "Current Ratio", $"{ratios.CurrentRatio:N2}", "Liquidity"));
                 Metrics.Add(new KpiMetricDisplayItem("Ratios", "Quick Ratio", $"{ratios.QuickRatio:N2}", "Acid test"));

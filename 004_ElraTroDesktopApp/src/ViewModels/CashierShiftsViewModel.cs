@@ -177,7 +177,7 @@ public partial class CashierShiftsViewModel : ViewModelBase
             StatusMessage = "Starting new shift...";
 
             var req = new StartShiftRequest(
-                ShiftDate: DateOnly.FromDateTime(DateTime.Today),
+                Date: DateOnly.FromDateTime(DateTime.Today),
                 ShiftName: StartShiftName,
                 CounterNumber: StartCounterNumber,
                 CashierName: StartCashierName,
@@ -238,7 +238,7 @@ public partial class CashierShiftsViewModel : ViewModelBase
             StatusMessage = "Closing shift & validating physical cash count...";
 
             var req = new CloseShiftRequest(
-                CountedCash: CountedActualCash,
+                ActualCash: CountedActualCash,
                 Notes2000: Notes2000,
                 Notes500: Notes500,
                 Notes200: Notes200,

@@ -581,7 +581,7 @@ public partial class CompanyDataToolsViewModel : ViewModelBase, IKeyboardScreen
     [RelayCommand]
     public Task CopyDailyToGoogleDriveAsync() => RunDailyAsync(async _ =>
     {
-        StatusMessage = await _daily.CopyToGoogleDriveAsync(interactive: true);
+        StatusMessage = await _daily.CopyToGoogleDriveAsync(userInitiated: true);
     });
 
     [RelayCommand]
@@ -614,7 +614,7 @@ public partial class CompanyDataToolsViewModel : ViewModelBase, IKeyboardScreen
     [RelayCommand]
     public Task DailyBackupNowAsync() => RunDailyAsync(async p =>
     {
-        var result = await _daily.RunAsync(p, interactive: true);
+        var result = await _daily.RunAsync(p, userInitiated: true);
         // A null result means nothing ran, so no message or health report is shown.
         if (result is null) return;
         // A backup that did not make it into the weekly rotation is reported as an error, even
@@ -627,7 +627,7 @@ public partial class CompanyDataToolsViewModel : ViewModelBase, IKeyboardScreen
     [RelayCommand]
     public Task CopyDailyToExternalAsync() => RunDailyAsync(async _ =>
     {
-        StatusMessage = await _daily.CopyToExternalAsync(interactive: true);
+        StatusMessage = await _daily.CopyToExternalAsync(userInitiated: true);
     });
 
     [RelayCommand]
@@ -755,7 +755,7 @@ public partial class CompanyDataToolsViewModel : ViewModelBase, IKeyboardScreen
         // Drive rather than the server. Redirects are turned off so BackupFromLink can handle them
         // itself, and the five-minute timeout allows for large backups.
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
-        var downloaded = await BackupFromLink.DownloadAsync(http, DriveLink);
+        var downloaded = await BackupFromLink.DownloadAsync(http, DriveLink, CancellationToken.None);
         _restorePayload = downloaded.BackupPayload;
         RestoreFile = $"{downloaded.FileName} (Google Drive, {downloaded.SizeBytes / 1024.0:N0} KB)";
         RestoreSizeBytes = downloaded.SizeBytes;

@@ -369,7 +369,7 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
         try
         {
             var cmd = new UpdateCompanyCommand(
-                Id: _loaded.Id,
+                CompanyId: _loaded.Id,
                 Name: Name.Trim(),
                 MailingName: T(MailingName),
                 Address: T(Address),
@@ -440,7 +440,7 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
 
             // The extra panels save on their own endpoints.
             await SaveStockCostingIfChangedAsync();
-            await SaveMarginCostingIfChangedAsync();
+            await ApplyMarginCostingAsync();
             await SaveInvoiceEditPolicyIfChangedAsync();
             await SavePurchaseRateAlertIfChangedAsync();
             await SaveCustomerSharingIfChangedAsync();
@@ -566,8 +566,8 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
         await LoadStockCostingAsync();
         await LoadMarginCostingAsync();
         await LoadTemplatesAsync();
-        await LoadInvoiceEditPolicyAsync();
-        await LoadPurchaseRateAlertAsync();
+        await LoadEditApprovalAsync();
+        await LoadAlertsAsync();
         await LoadBankLedgersAsync();
         await LoadCustomerSharingAsync();
     }

@@ -12,8 +12,8 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     /// <summary>
     /// Both pickers start at code 0 until settings load.
     /// </summary>
-    [ObservableProperty] private MarginCostingOption _selectedMargin = new(0, "Rate excluding tax");
-    [ObservableProperty] private MarginCostingOption _selectedProductionCost = new(0, "Material cost only");
+    [ObservableProperty] private MarginCostingOption _selectedMargin = new("0", "Rate excluding tax", string.Empty);
+    [ObservableProperty] private MarginCostingOption _selectedProductionCost = new("0", "Material cost only", string.Empty);
 
     [ObservableProperty]
     private CodeLabel? _templateChannel;

@@ -213,7 +213,7 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
     [ObservableProperty] private bool _saleRateChange;
     [ObservableProperty] private bool _saleHighDiscount;
     [ObservableProperty] private bool _saleOverdueBills;
-    private EntryAlertSettings _loadedAlerts = EntryAlertSettings.Default;
+    private EntryAlertSettings _loadedAlerts = new();
 
     [ObservableProperty] private MessageTemplateDto? _selectedTemplate;
     [ObservableProperty] private bool _isTemplateEditorOpen;

@@ -12,6 +12,7 @@ using ElraTro.Desktop.App.Infrastructure;
 using ElraTro.Desktop.App.Views;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;
+using ElraTro.Desktop.Client.Services;
 using ElraTro.Desktop.Core.Settings;
 using BranoRel.Application.Features.Compliance.Dtos;
 using BranoRel.Application.Features.Compliance.Gstr1Fix;

@@ -212,7 +212,9 @@ public partial class ContactsViewModel : ViewModelBase, IKeyboardScreen, IUnsave
                     NewName.Trim(),
                     string.IsNullOrWhiteSpace(NewPhone) ? null : NewPhone.Trim(),
                     string.IsNullOrWhiteSpace(NewEmail) ? null : NewEmail.Trim(),
-                    string.IsNullOrWhiteSpace(NewNotes) ? null : NewNotes.Trim()
+                    string.IsNullOrWhiteSpace(NewNotes) ? null : NewNotes.Trim(),
+                    LinkedLedgerId: null,
+                    OptInMarketing: true
                 );
 
                 var created = await _client.Contacts.CreateAsync(companyId, command);

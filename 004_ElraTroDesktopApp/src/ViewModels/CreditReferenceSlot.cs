@@ -291,8 +291,7 @@ public partial class CreditTenderSlot : ObservableObject
             Side: side,
             Amount: amount,
             Narration: text,
-            ReferenceBillId: null,
-            Bills: new List<BillAllocationInput>
+            BillAllocations: new List<BillAllocationInput>
             {
                 new(BillRefType.Advance, Reference.Number, amount, null),
             });

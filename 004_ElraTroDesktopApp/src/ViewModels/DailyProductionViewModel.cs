@@ -1,9 +1,12 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.Client;
+using ElraTro.Desktop.Client.Apis;
+using ElraTro.Desktop.Core.Settings;
+using BranoRel.Application.Features.AddOns.DailyTracking.Dtos;
 
 namespace ElraTro.Desktop.App.ViewModels;
 
@@ -13,133 +16,304 @@ namespace ElraTro.Desktop.App.ViewModels;
 /// </summary>
 public partial class DailyProductionViewModel : ViewModelBase
 {
-    public IRelayCommand CloseCommand { get; }
+    private readonly IElraTroClient _client;
+    private readonly ISettingsStore _settings;
 
-    public DailyProductionViewModel()
+    public DailyProductionViewModel(IElraTroClient client, ISettingsStore settings)
     {
-        CloseCommand = new RelayCommand(() =>
-            ElraTro.Desktop.App.ViewModels.ViewModelNavigator.TryClose(
-                Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime));
+        _client = client;
+        _settings = settings;
 
-        // Entry starts as key-only while the matrix starts with all items.
-        EntryKeyOnly = true;
-        MatrixKeyOnly = false;
-        Year = DateTime.Today.Year;
-
-        // Fire-and-forget; IsLoading stays true until InitAsync finishes, on success or failure.
-        _ = InitAsync();
+        // Year 2000 only supplies a date for the month name; the name follows the current UI
+        // culture.
+        Months = Enumerable.Range(1, 12)
+            .Select(m => new ChoiceItem<int>(m,
+                new DateTime(2000, m, 1).ToString("MMMM", CultureInfo.CurrentUICulture)))
+            .ToList();
+        // Months is indexed 0–11, so the 1-based month number is shifted down by one.
+        _selectedMonth = Months[DateTime.Today.Month - 1];
+        // One entry per year from 2021 to the current year, newest first; in 2025 the count is
+        // 5, giving 2025 to 2021.
+        Years = Enumerable.Range(2021, DateTime.Today.Year - 2020)
+            .Reverse().ToList();
+        _selectedYear = DateTime.Today.Year;
     }
 
-    private async Task InitAsync()
+    private Guid CompanyId => _settings.Get<Guid?>("ActiveCompanyId", null) ?? Guid.Empty;
+    private HttpClient Http => _client.HttpClient;
+
+    public event Action? RequestClose;
+
+    /// <summary>Raised once the matrix's columns and rows are replaced; the view rebuilds its grid.</summary>
+    public event Action? MatrixRebuilt;
+
+    [ObservableProperty] private int _selectedTabIndex;
+    [ObservableProperty] private DateTime? _productionDate = DateTime.Today;
+    [ObservableProperty] private PickerItem? _selectedGroup;
+    // Entry starts as key-only while the matrix starts with all items.
+    [ObservableProperty] private bool _keyItemsOnly = true;
+    [ObservableProperty] private bool _matrixKeyItemsOnly;
+    [ObservableProperty] private decimal _totalProduced;
+    [ObservableProperty] private decimal _totalProductionValue;
+    [ObservableProperty] private ChoiceItem<int>? _selectedMonth;
+    [ObservableProperty] private int _selectedYear;
+    [ObservableProperty] private decimal _monthTotal;
+    [ObservableProperty] private string? _statusMessage;
+    [ObservableProperty] private string? _errorMessage;
+    [ObservableProperty] private bool _isBusy;
+
+    public ObservableCollection<PickerItem> Groups { get; } = new();
+    public ObservableCollection<DailyProductionEntryRow> Entries { get; } = new();
+    public IReadOnlyList<ChoiceItem<int>> Months { get; }
+    public IReadOnlyList<int> Years { get; }
+    public List<DailyProductionMatrixColumnDto> MatrixColumns { get; private set; } = new();
+    public ObservableCollection<DailyProductionMatrixRow> MatrixRows { get; } = new();
+    public string MatrixHint => "Correct any day's quantity in its cell, then Save Matrix.";
+
+    public async Task InitializeAsync(int tab)
     {
+        SelectedTabIndex = tab;
+        if (CompanyId == Guid.Empty)
+        {
+            ErrorMessage = "Select a company first (Companies > Companies).";
+            return;
+        }
         try
         {
-            var groups = await CloudCatalog.GetEntryGroupsAsync();
-            ItemGroups = new ObservableCollection<PickerItem>(
-                groups.Select(g => new PickerItem(g.Name, g.Id)));
-            OnPropertyChanged(nameof(ItemGroups));
-            // Year 2000 only supplies a date for the month name; the name follows the current UI
-            // culture.
-            Months = Enumerable.Range(1, 12)
-                .Select(m => new ChoiceItem<int>(m,
-                    new DateTime(2000, m, 1).ToString("MMMM", CultureInfo.CurrentUICulture)))
-                .ToList();
-            OnPropertyChanged(nameof(Months));
-            // Months is indexed 0–11, so the 1-based month number is shifted down by one.
-            SelectedMonth = Months[DateTime.Today.Month - 1];
-            OnPropertyChanged(nameof(SelectedMonth));
-            // One entry per year from 2021 to the current year, newest first; in 2025 the count is
-            // 5, giving 2025 to 2021.
-            Years = Enumerable.Range(2021, DateTime.Today.Year - 2020)
-                .Reverse().ToList();
-            OnPropertyChanged(nameof(Years));
+            Groups.Clear();
+            // The Guid.Empty entry stands for all groups; the load then omits stockItemGroupId.
+            Groups.Add(new PickerItem(Guid.Empty, "(All groups)"));
+            foreach (var g in (await _client.Inventory.GetItemGroupsAsync(CompanyId)).OrderBy(g => g.Name))
+                Groups.Add(new PickerItem(g.Id, g.Name));
+        }
+        catch { /* the entry still works without the group filter */ }
+        _selectedGroup = Groups.FirstOrDefault();
+        OnPropertyChanged(nameof(SelectedGroup));
 
-            // The By Item Matrix tab renders on open with the current
-            // month/year.
-            await LoadMatrixAsync();
-            StatusMessage = ItemGroups.Count == 0 ? "No entry groups found." : "";
+        await LoadEntriesAsync();
+        // The By Item Matrix tab renders on open with the current month/year.
+        await LoadMatrixAsync();
+    }
+
+    partial void OnProductionDateChanged(DateTime? value) => _ = LoadEntriesAsync();
+    partial void OnSelectedGroupChanged(PickerItem? value) => _ = LoadEntriesAsync();
+    partial void OnKeyItemsOnlyChanged(bool value) => _ = LoadEntriesAsync();
+    partial void OnMatrixKeyItemsOnlyChanged(bool value) => _ = LoadMatrixAsync();
+
+    [RelayCommand]
+    public void GoBack() => RequestClose?.Invoke();
+
+    // ---------------------------------------------------------------- daily entry
+
+    public async Task LoadEntriesAsync()
+    {
+        if (CompanyId == Guid.Empty) return;
+        var date = (ProductionDate ?? DateTime.Today).ToString("yyyy-MM-dd");
+        var group = SelectedGroup is { } g && g.Id != Guid.Empty ? $"&stockItemGroupId={g.Id}" : string.Empty;
+        IsBusy = true;
+        ErrorMessage = null;
+        try
+        {
+            var summary = await ErpApi.GetAsync<DailyProductionDateSummaryDto>(Http,
+                $"api/v1/daily-tracking/production-daily?companyId={CompanyId}&date={date}&onlyFavourites={(KeyItemsOnly ? "true" : "false")}{group}");
+            Entries.Clear();
+            foreach (var item in summary.Items)
+            {
+                var row = new DailyProductionEntryRow(item);
+                row.PropertyChanged += (_, _) => RecalcEntries();
+                Entries.Add(row);
+            }
+            RecalcEntries();
+            StatusMessage = Entries.Count == 0 ? "No finished items found." : string.Empty;
         }
         catch (Exception ex)
         {
-            ErrorMessage = ex.Message;
+            ErrorMessage = ErpApi.Friendly(ex);
         }
         finally
         {
-            IsLoading = false;
+            IsBusy = false;
         }
     }
 
-    [ObservableProperty]
-    private int selectedTab;
-
-    public DateTime? EntryDate { get; set; } = DateTime.Today;
-
-    public ObservableCollection<PickerItem> ItemGroups { get; private set; } = new();
-    public PickerItem? EntryGroup { get; set; }
-    public bool EntryKeyOnly { get; set; }
-
-    partial void OnMatrixKeyOnlyChanged(bool newValue)
+    private void RecalcEntries()
     {
-        _ = LoadMatrixAsync();
+        TotalProduced = Entries.Sum(e => e.QuantityProduced);
+        TotalProductionValue = Entries.Sum(e => e.ProductionValue);
     }
 
-    private bool _hasLoadedStockTake;
-
-    partial void OnSelectedTabChanged(int newValue)
+    [RelayCommand]
+    public async Task SaveProductionAsync()
     {
-        // Tab index 7 triggers a one-off load; the flag is set before the call so repeated
-        // switches never start a second load.
-        if (newValue == 7 && !_hasLoadedStockTake)
+        if (CompanyId == Guid.Empty) return;
+        var date = DateOnly.FromDateTime(ProductionDate ?? DateTime.Today);
+        IsBusy = true;
+        ErrorMessage = null;
+        try
         {
-            _hasLoadedStockTake = true;
-            _ = LoadStockTakeAsync();
+            await ErpApi.PostAsync<DailyProductionDateSummaryDto>(Http, "api/v1/daily-tracking/production-daily",
+                new SaveDailyProductionDateCommand(CompanyId, date,
+                    Entries.Select(e => new SaveDailyProductionDateItemInput(e.StockItemId, e.QuantityProduced, e.Notes)).ToList()));
+            IsBusy = false;
+            // The save answers with every item of the day; the list is read again with its filters.
+            await LoadEntriesAsync();
+            StatusMessage = $"Saved production for {date:dd-MMM-yyyy}.";
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ErpApi.Friendly(ex);
+        }
+        finally
+        {
+            IsBusy = false;
         }
     }
 
     [RelayCommand]
-    private async Task SaveEntryAsync()
+    public async Task ToggleFavouriteAsync(DailyProductionEntryRow? row)
     {
-        if (EntryGroup == null) throw new InvalidOperationException("Pick an entry group.");
-        // Captured before the await so the reset below follows the key-only choice as it was when
-        // saving began.
-        var entered = EntryKeyOnly;
-        await CloudCatalog.SaveDailyProductionAsync(
-            EntryDate!.Value, EntryGroup.Id, EntryKeyOnly, EntryTotalQty, EntryTotalValue);      if (entered)
+        if (row == null || CompanyId == Guid.Empty) return;
+        try
         {
-            EntryTotalQty = 0;
-            OnPropertyChanged(nameof(EntryTotalQty));
+            await ErpApi.PostAsync(Http, "api/v1/daily-tracking/toggle-favourite",
+                new ToggleItemFavouriteCommand(CompanyId, row.StockItemId, !row.IsFavourite));
+            row.IsFavourite = !row.IsFavourite;
         }
-        StatusMessage = "Saved.";
-        await LoadEntryAsync();
+        catch (Exception ex)
+        {
+            ErrorMessage = ErpApi.Friendly(ex);
+        }
     }
 
-    public decimal EntryTotalQty { get; set; }
-    public decimal EntryTotalValue { get; set; }
-    public IReadOnlyList<ChoiceItem<int>> Months { get; private set; } = Array.Empty<ChoiceItem<int>>();
-
-    public ChoiceItem<int>? SelectedMonth { get; set; }
-
-    public IReadOnlyList<int> Years { get; private set; } = Array.Empty<int>();
-    public int Year { get; set; }
-
-    [ObservableProperty]
-    private bool matrixKeyOnly;
+    // ---------------------------------------------------------------- monthly matrix
 
     [RelayCommand]
-    private async Task LoadMatrixAsync()
+    public async Task LoadMatrixAsync()
     {
-        // Does nothing until InitAsync has set a month, so a key-only toggle before that loads
-        // nothing.
-        if (SelectedMonth == null) return;
-        var grid = await CloudCatalog.GetMatrixAsync(SelectedMonth.Value, Year, MatrixKeyOnly);
-        WebViewGridHelper.ApplyMansonGrid(grid, Avalonia.Media.Color.FromRgb(68,85,68), null);
-        // The grand total is reset to 0 after every matrix load.
-        MatrixGrandTotal = 0;
-        OnPropertyChanged(nameof(MatrixGrandTotal));
+        if (CompanyId == Guid.Empty || SelectedMonth == null) return;
+        IsBusy = true;
+        ErrorMessage = null;
+        try
+        {
+            var matrix = await ErpApi.GetAsync<DailyProductionMatrixDto>(Http,
+                $"api/v1/daily-tracking/production-matrix?companyId={CompanyId}&year={SelectedYear}&month={SelectedMonth.Value}&onlyFavourites={(MatrixKeyItemsOnly ? "true" : "false")}");
+            MatrixColumns = matrix.Columns;
+            MatrixRows.Clear();
+            foreach (var r in matrix.Rows)
+            {
+                // Cells follow MatrixColumns' order: the view binds Cells[i] to column i.
+                var row = new DailyProductionMatrixRow(r.Date, r.DateFormatted, MatrixColumns
+                    .Select(c => new DailyProductionMatrixCell(c.StockItemId, r.QuantitiesByItem.GetValueOrDefault(c.StockItemId)))
+                    .ToList());
+                row.PropertyChanged += (_, _) => MonthTotal = MatrixRows.Sum(x => x.Total);
+                MatrixRows.Add(row);
+            }
+            MonthTotal = matrix.GrandTotalProduction;
+            MatrixRebuilt?.Invoke();
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ErpApi.Friendly(ex);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
-    public decimal MatrixGrandTotal { get; set; }
-    public string ColumnTotalsText { get; } = "";
-    public string? StatusMessage { get; set; }
-    public bool IsLoading { get; set; } = true;
+    [RelayCommand]
+    public async Task SaveMatrixAsync()
+    {
+        if (CompanyId == Guid.Empty) return;
+        // Only the cells typed over are sent.
+        var cells = MatrixRows
+            .SelectMany(r => r.Cells.Where(c => c.Quantity != c.Original)
+                .Select(c => new SaveDailyProductionCellInput(r.Date, c.StockItemId, c.Quantity)))
+            .ToList();
+        IsBusy = true;
+        ErrorMessage = null;
+        try
+        {
+            await ErpApi.PostAsync<bool>(Http, "api/v1/daily-tracking/production-matrix",
+                new SaveDailyProductionBulkCommand(CompanyId, cells));
+            IsBusy = false;
+            // The save answers only true/false, so the matrix is read again to show what is stored.
+            await LoadMatrixAsync();
+            StatusMessage = $"Saved {cells.Count} matrix cell(s).";
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ErpApi.Friendly(ex);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+}
+
+/// <summary>One finished item's production on the entry day.</summary>
+public partial class DailyProductionEntryRow : ObservableObject
+{
+    public DailyProductionEntryRow(DailyProductionDateItemDto item)
+    {
+        StockItemId = item.StockItemId;
+        ItemName = item.ItemName;
+        GroupName = item.GroupName;
+        CostRate = item.CostRate;
+        _isFavourite = item.IsFavourite;
+        _quantityProduced = item.QuantityProduced;
+        _notes = item.Notes;
+    }
+
+    public Guid StockItemId { get; }
+    public string ItemName { get; }
+    public string? GroupName { get; }
+    public decimal CostRate { get; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(FavouriteMark))]
+    private bool _isFavourite;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ProductionValue))]
+    private decimal _quantityProduced;
+
+    [ObservableProperty] private string? _notes;
+
+    public string FavouriteMark => IsFavourite ? "★" : "☆";
+    public decimal ProductionValue => Math.Round(QuantityProduced * CostRate, 2, MidpointRounding.AwayFromZero);
+}
+
+/// <summary>One day of the monthly matrix: a cell per item column and the day's total.</summary>
+public partial class DailyProductionMatrixRow : ObservableObject
+{
+    public DailyProductionMatrixRow(DateOnly date, string dateLabel, List<DailyProductionMatrixCell> cells)
+    {
+        Date = date;
+        DateLabel = dateLabel;
+        Cells = cells;
+        foreach (var c in cells) c.PropertyChanged += (_, _) => OnPropertyChanged(nameof(Total));
+    }
+
+    public DateOnly Date { get; }
+    public string DateLabel { get; }
+    public List<DailyProductionMatrixCell> Cells { get; }
+    public decimal Total => Cells.Sum(c => c.Quantity);
+}
+
+/// <summary>One item's quantity on one day of the matrix; Original is what the server holds.</summary>
+public partial class DailyProductionMatrixCell : ObservableObject
+{
+    public DailyProductionMatrixCell(Guid stockItemId, decimal quantity)
+    {
+        StockItemId = stockItemId;
+        Original = quantity;
+        _quantity = quantity;
+    }
+
+    public Guid StockItemId { get; }
+    public decimal Original { get; }
+
+    [ObservableProperty] private decimal _quantity;
 }

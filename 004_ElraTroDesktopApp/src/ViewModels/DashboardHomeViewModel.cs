@@ -492,10 +492,10 @@ public partial class DashboardHomeViewModel : ViewModelBase
             var delta = Change(now.Sales, before.Sales);
             Periods.Add(new PeriodCard(
                 title, compare,
-                Short(now.Sales), delta?.Text ?? "", delta?.Up ?? true, HasGrowth: delta != null,
-                Purchase: Short(now.Purchase), GrossProfit: Short(now.GrossProfit),
+                Short(now.Sales), delta?.Text ?? "", delta?.Up ?? true, HasChange: delta != null,
+                Purchase: Short(now.Purchase), Profit: Short(now.GrossProfit),
                 Margin: now.GrossProfitMarginPercent.ToString("0.0", CultureInfo.InvariantCulture) + "%",
-                Report: "sales-register"));
+                ReportKey: "sales-register"));
         }
         Period("Today", "vs previous day", es.ThisDay, es.PrevDay);
         Period("This week", "vs last week", es.ThisWeek, es.PrevWeek);
@@ -506,15 +506,15 @@ public partial class DashboardHomeViewModel : ViewModelBase
         CashAndBank = Rupees(k.CashBalance + k.BankBalance);
         Receivables = Rupees(k.TotalReceivables);
         Payables = Rupees(k.TotalPayables);
-        MoneyTiles.Add(new MoneyTile("Cash in hand", Rupees(k.CashBalance), "All cash ledgers", k.CashBalance < 0, Report: "cash-bank-summary"));
+        MoneyTiles.Add(new MoneyTile("Cash in hand", Rupees(k.CashBalance), "All cash ledgers", k.CashBalance < 0, ReportKey: "cash-bank-summary"));
         // An overdrawn bank balance is flagged only when there is no overdraft limit. With a
         // limit, the subtitle shows the balance still available.
-        MoneyTiles.Add(new MoneyTile("Bank balance", Rupees(k.BankBalance), k.BankOdLimit > 0 ? $"Available with OD {Rupees(k.BankAvailableBalance)}" : "All bank accounts", k.BankBalance < 0 && k.BankOdLimit <= 0, Report: "cash-bank-summary"));
-        MoneyTiles.Add(new MoneyTile("To receive", Rupees(k.TotalReceivables), $"{k.TotalCustomersCount:N0} customers", false, Report: "outstanding-receivables"));
-        MoneyTiles.Add(new MoneyTile("To pay", Rupees(k.TotalPayables), $"{k.TotalSuppliersCount:N0} suppliers", false, Report: "outstanding-payables"));
-        MoneyTiles.Add(new MoneyTile("Stock value", Rupees(k.ClosingStockValue), $"{k.TotalStockItemsCount:N0} items", false, Report: "stock-summary"));
+        MoneyTiles.Add(new MoneyTile("Bank balance", Rupees(k.BankBalance), k.BankOdLimit > 0 ? $"Available with OD {Rupees(k.BankAvailableBalance)}" : "All bank accounts", k.BankBalance < 0 && k.BankOdLimit <= 0, ReportKey: "cash-bank-summary"));
+        MoneyTiles.Add(new MoneyTile("To receive", Rupees(k.TotalReceivables), $"{k.TotalCustomersCount:N0} customers", false, ReportKey: "outstanding-receivables"));
+        MoneyTiles.Add(new MoneyTile("To pay", Rupees(k.TotalPayables), $"{k.TotalSuppliersCount:N0} suppliers", false, ReportKey: "outstanding-payables"));
+        MoneyTiles.Add(new MoneyTile("Stock value", Rupees(k.ClosingStockValue), $"{k.TotalStockItemsCount:N0} items", false, ReportKey: "stock-summary"));
         // A negative figure is a fact worth stating — the cushion is gone.
-        MoneyTiles.Add(new MoneyTile("Working capital", Rupees(k.NetWorkingCapital), "Current assets less liabilities", k.NetWorkingCapital < 0, Report: "balance-sheet"));
+        MoneyTiles.Add(new MoneyTile("Working capital", Rupees(k.NetWorkingCapital), "Current assets less liabilities", k.NetWorkingCapital < 0, ReportKey: "balance-sheet"));
 
         var totals = d.MonthlySalesVsPurchaseTrend;
         // Sales and purchase share one scale, set by the largest single monthly figure of either

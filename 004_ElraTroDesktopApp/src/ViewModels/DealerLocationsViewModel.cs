@@ -127,7 +127,7 @@ public partial class DealerLocationsViewModel : ViewModelBase
         await RunAsync(async () =>
         {
             var routes = await ErpApi.GetAsync<List<SalesRouteDto>>(_client.HttpClient, $"{Base}/sales-routes?activeOnly=true");
-            var salesmen = await _client.Salesmen.GetAllAsync(CompanyId, activeOnly: false);
+            var salesmen = await _client.Salesmen.GetAllAsync(CompanyId, includeInactive: true);
 
             // Routes are fetched once and feed two lists: the dealer filter and the location
             // form's route choice. Each is rebuilt with its null-Id first entry.

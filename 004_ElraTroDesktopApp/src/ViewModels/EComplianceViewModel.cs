@@ -100,13 +100,13 @@ public partial class EComplianceViewModel : ObservableObject
         // An IRN already on the bill is passed in, so the rules do not ask for the e-Invoice
         // again.
         var need = EComplianceRules.Check(
-            canTransact: true,
+            isSalesOrPos: true,
             company.IsEInvoiceApplicable,
             company.IsEWayBillApplicable,
             company.EWayBillThreshold,
             gstin,
             value,
-            einvoicePresent: !string.IsNullOrWhiteSpace(bill.Irn));
+            hasIrn: !string.IsNullOrWhiteSpace(bill.Irn));
         // Nothing needed means no state is touched and the sheet stays closed.
         if (!need.Any)
         {

@@ -106,7 +106,7 @@ public partial class ExchangeViewModel : ViewModelBase
         if (CompanyId == Guid.Empty) return;
         var created = await Views.QuickMasterWindow.CreateLedgerAsync(
             _client, CompanyId, (request as ElraTro.Desktop.App.Controls.SearchCreateRequest)?.Text,
-            fixedGroup: "Sundry Debtors", CustomerChoices, "New customer");
+            defaultGroupName: "Sundry Debtors", CustomerChoices, "New customer");
         if (created is null) return;
         // Make sure it is a choice, then pick it (assigning it to the property).
         if (CustomerChoices.All(c => c.Id != created.Id)) CustomerChoices.Add(created);

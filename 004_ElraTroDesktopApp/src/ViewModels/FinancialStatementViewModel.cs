@@ -840,14 +840,14 @@ public partial class FinancialStatementViewModel : ViewModelBase, IKeyboardScree
             if (n.IsLeafGroup)
             {
                 var id = isDiff ? null : (Guid?)n.Ledgers[0].LedgerId;
-                target.Add(new TAccountLineItem(n.GroupName, n.Values[0], id, IsTotal: level == 0, IsProfitLoss: false,
-                    IndentDetail: level > 0, Level: level, GroupId: n.GroupId, IsDifference: isDiff, IsHeader: true, IsOpeningStock: IsStockName(n.GroupName)));
+                target.Add(new TAccountLineItem(n.GroupName, n.Values[0], id, IsGroup: level == 0, IsResult: false,
+                    IsChild: level > 0, Level: level, GroupId: n.GroupId, IsDifference: isDiff, IsHeader: true, OpensStockSummary: IsStockName(n.GroupName)));
                 return;
             }
             var canExpand = n.Children.Count + n.Ledgers.Count > 0;
             var open = canExpand && IsGroupExpanded(n.GroupId, level);
-            target.Add(new TAccountLineItem(n.GroupName, n.Values[0], null, IsTotal: true, IsProfitLoss: false,
-                IndentDetail: level > 0, Level: level, GroupId: n.GroupId, CanExpand: canExpand, IsExpanded: open, IsDifference: isDiff, IsHeader: true));
+            target.Add(new TAccountLineItem(n.GroupName, n.Values[0], null, IsGroup: true, IsResult: false,
+                IsChild: level > 0, Level: level, GroupId: n.GroupId, CanExpand: canExpand, IsExpanded: open, IsDifference: isDiff, IsHeader: true));
             if (!open) return;
 
             foreach (var child in n.Children) Walk(child, level + 1);
@@ -856,8 +856,8 @@ public partial class FinancialStatementViewModel : ViewModelBase, IKeyboardScree
             foreach (var l in n.Ledgers)
             {
                 var lDiff = IsDifferenceName(l.LedgerName) || l.LedgerId == Guid.Empty;
-                target.Add(new TAccountLineItem(l.LedgerName, l.Values[0], lDiff ? null : l.LedgerId, IsTotal: false, IsProfitLoss: false,
-                    IndentDetail: true, Level: level + 1, IsDifference: lDiff, IsOpeningStock: IsStockName(l.LedgerName)));
+                target.Add(new TAccountLineItem(l.LedgerName, l.Values[0], lDiff ? null : l.LedgerId, IsGroup: false, IsResult: false,
+                    IsChild: true, Level: level + 1, IsDifference: lDiff, OpensStockSummary: IsStockName(l.LedgerName)));
             }
         }
     }
@@ -885,41 +885,41 @@ public partial class FinancialStatementViewModel : ViewModelBase, IKeyboardScree
         // per-category lines beneath each (detailed view) break the figure down by stock group.
         if (pl.OpeningStock != 0)
         {
-            TradingLeftLines.Add(new TAccountLineItem("Opening Stock", pl.OpeningStock, null, IsTotal: true, IsProfitLoss: false, IndentDetail: false, Level: 0, GroupId: null, IsOpeningStock: true));
+            TradingLeftLines.Add(new TAccountLineItem("Opening Stock", pl.OpeningStock, null, IsGroup: true, IsResult: false, IsChild: false, Level: 0, GroupId: null, OpensStockSummary: true));
             if (IsDetailedView)
                 foreach (var g in (pl.StockGroups ?? Array.Empty<StockGroupValuationDto>()).Where(g => g.OpeningValue != 0))
-                    TradingLeftLines.Add(new TAccountLineItem(g.GroupName, g.OpeningValue, null, IsTotal: false, IsProfitLoss: false, IndentDetail: true, Level: 1, GroupId: null, IsStockDetail: true));
+                    TradingLeftLines.Add(new TAccountLineItem(g.GroupName, g.OpeningValue, null, IsGroup: false, IsResult: false, IsChild: true, Level: 1, GroupId: null, IsStockDetail: true));
         }
         AddTreeLines(TradingLeftLines, Pl(pl.DirectExpenses));
         // Gross profit is carried on the debit side when it is zero or positive, and a loss on the
         // credit side, so exactly one c/o line balances the Trading account.
         if (pl.GrossProfit >= 0)
-            TradingLeftLines.Add(new TAccountLineItem("Gross Profit c/o", pl.GrossProfit, null, IsTotal: false, IsProfitLoss: true, IndentDetail: false, TextColor: ProfitGreen));
+            TradingLeftLines.Add(new TAccountLineItem("Gross Profit c/o", pl.GrossProfit, null, IsGroup: false, IsResult: true, IsChild: false, AccentColor: ProfitGreen));
         AddTreeLines(TradingRightLines, Pl(pl.DirectIncomes));
         if (pl.ClosingStock != 0)
         {
-            TradingRightLines.Add(new TAccountLineItem("Closing Stock", pl.ClosingStock, null, IsTotal: true, IsProfitLoss: false, IndentDetail: false, Level: 0, GroupId: null, IsOpeningStock: true));
+            TradingRightLines.Add(new TAccountLineItem("Closing Stock", pl.ClosingStock, null, IsGroup: true, IsResult: false, IsChild: false, Level: 0, GroupId: null, OpensStockSummary: true));
             if (IsDetailedView)
                 foreach (var g in (pl.StockGroups ?? Array.Empty<StockGroupValuationDto>()).Where(g => g.ClosingValue != 0))
-                    TradingRightLines.Add(new TAccountLineItem(g.GroupName, g.ClosingValue, null, IsTotal: false, IsProfitLoss: false, IndentDetail: true, Level: 1, GroupId: null, IsStockDetail: true));
+                    TradingRightLines.Add(new TAccountLineItem(g.GroupName, g.ClosingValue, null, IsGroup: false, IsResult: false, IsChild: true, Level: 1, GroupId: null, IsStockDetail: true));
         }
         if (pl.GrossProfit < 0)
-            TradingRightLines.Add(new TAccountLineItem("Gross Loss c/o", -pl.GrossProfit, null, IsTotal: false, IsProfitLoss: true, IndentDetail: false, TextColor: LossRed));
+            TradingRightLines.Add(new TAccountLineItem("Gross Loss c/o", -pl.GrossProfit, null, IsGroup: false, IsResult: true, IsChild: false, AccentColor: LossRed));
         // Both sides of the T should balance, so the larger side is the figure shown. For example,
         // with expenses 800, opening stock 200, incomes 900 and closing stock 300, both sides come
         // to 1,000.
         TradingTotal = Math.Max(pl.DirectExpenseTotal + pl.OpeningStock, pl.DirectIncomeTotal + pl.ClosingStock);
 
         if (pl.GrossProfit < 0)
-            PlLeftLines.Add(new TAccountLineItem("Gross Loss b/f", -pl.GrossProfit, null, IsTotal: false, IsProfitLoss: true, IndentDetail: false, TextColor: LossRed));
+            PlLeftLines.Add(new TAccountLineItem("Gross Loss b/f", -pl.GrossProfit, null, IsGroup: false, IsResult: true, IsChild: false, AccentColor: LossRed));
         AddTreeLines(PlLeftLines, Pl(pl.IndirectExpenses));
         if (pl.NetProfit >= 0)
-            PlLeftLines.Add(new TAccountLineItem("Net Profit", pl.NetProfit, null, IsTotal: false, IsProfitLoss: true, IndentDetail: false, TextColor: ProfitGreen));
+            PlLeftLines.Add(new TAccountLineItem("Net Profit", pl.NetProfit, null, IsGroup: false, IsResult: true, IsChild: false, AccentColor: ProfitGreen));
         if (pl.GrossProfit >= 0)
-            PlRightLines.Add(new TAccountLineItem("Gross Profit b/f", pl.GrossProfit, null, IsTotal: false, IsProfitLoss: true, IndentDetail: false, TextColor: ProfitGreen));
+            PlRightLines.Add(new TAccountLineItem("Gross Profit b/f", pl.GrossProfit, null, IsGroup: false, IsResult: true, IsChild: false, AccentColor: ProfitGreen));
         AddTreeLines(PlRightLines, Pl(pl.IndirectIncomes));
         if (pl.NetProfit < 0)
-            PlRightLines.Add(new TAccountLineItem("Net Loss", -pl.NetProfit, null, IsTotal: false, IsProfitLoss: true, IndentDetail: false, TextColor: LossRed));
+            PlRightLines.Add(new TAccountLineItem("Net Loss", -pl.NetProfit, null, IsGroup: false, IsResult: true, IsChild: false, AccentColor: LossRed));
 
         // This mirrors the lines added above: the gross result is brought forward, and the net
         // result is placed on the side opposite its sign.
@@ -980,11 +980,11 @@ public partial class FinancialStatementViewModel : ViewModelBase, IKeyboardScree
         if (opening != 0 || period != 0)
         {
             var target = pnlOnLiabilities ? LiabilitiesPnlLines : AssetsPnlLines;
-            target.Add(new TAccountLineItem("Profit & Loss A/c", sign * pnl, null, IsTotal: true, IsProfitLoss: false, IndentDetail: false, Level: 0, GroupId: null, IsPnl: true));
+            target.Add(new TAccountLineItem("Profit & Loss A/c", sign * pnl, null, IsGroup: true, IsResult: false, IsChild: false, Level: 0, GroupId: null, OpensProfitAndLoss: true));
             if (IsDetailedView)
             {
-                target.Add(new TAccountLineItem("Opening Balance", sign * opening, null, IsTotal: false, IsProfitLoss: false, IndentDetail: true, Level: 1, GroupId: null, TextColor: "#757575"));
-                target.Add(new TAccountLineItem("Current Period", sign * period, null, IsTotal: false, IsProfitLoss: false, IndentDetail: true, Level: 1, GroupId: null, TextColor: "#757575"));
+                target.Add(new TAccountLineItem("Opening Balance", sign * opening, null, IsGroup: false, IsResult: false, IsChild: true, Level: 1, GroupId: null, AccentColor: "#757575"));
+                target.Add(new TAccountLineItem("Current Period", sign * period, null, IsGroup: false, IsResult: false, IsChild: true, Level: 1, GroupId: null, AccentColor: "#757575"));
             }
         }
 

@@ -65,7 +65,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
         SelectedGstinChoice = AllGstins;
         ShowGstinPicker = false;
         var companyId = _settings.Get<Guid?>("ActiveCompanyId");
-        if (companyId is null or Guid.Empty) return;
+        if (companyId is null || companyId == Guid.Empty) return;
         try
         {
             var gstins = await _client.Compliance.GetGstinsAsync(companyId.Value);
@@ -467,7 +467,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
         // A configured scope decides WHAT the report returns, so the note must surface.
         // Omitting ?year= lets the server resolve the CURRENT Financial Year, so this needs no client FY math that would have to agree.
         var companyId = _settings.Get<Guid?>("ActiveCompanyId");
-        if (companyId is null or Guid.Empty) return;
+        if (companyId is null || companyId == Guid.Empty) return;
         try
         {
             var reportKey = Definition?.Key ?? "";
@@ -714,7 +714,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
     {
         if (Definition is null) return;
         var companyId = _settings.Get<Guid?>("ActiveCompanyId");
-        if (companyId is null or Guid.Empty) { ErrorMessage = "Select a company first (File > Switch Company)."; return; }
+        if (companyId is null || companyId == Guid.Empty) { ErrorMessage = "Select a company first (File > Switch Company)."; return; }
         // A required-period report must have both dates. An optional period simply leaves a
         // missing date out of the URL.
         if (Definition.Params == ReportParams.Period && (FromDate is null || ToDate is null)) { ErrorMessage = "Choose both From and To dates."; return; }
@@ -1057,7 +1057,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
         {
             try
             {
-                var hits = await _client.Vouchers.GetVouchersAsync(vncid, null, null, null, page: 1, pageSize: 5, search: meta.VoucherNumber.Trim());
+                var hits = await _client.Vouchers.GetVouchersAsync(vncid, null, null, null, page: 1, pageSize: 5, searchTerm: meta.VoucherNumber.Trim());
                 // The search is loose, so only an exact, case-insensitive number match opens.
                 // Anything else falls through to the ledger name.
                 if (hits.Items.FirstOrDefault(v => v.VoucherNumber.Equals(meta.VoucherNumber.Trim(), StringComparison.OrdinalIgnoreCase)) is { } hit)
@@ -1078,7 +1078,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
             try
             {
                 var cleanNo = cells[voucherNoIdx].Trim();
-                var hits = await _client.Vouchers.GetVouchersAsync(cid, null, null, null, page: 1, pageSize: 5, search: cleanNo);
+                var hits = await _client.Vouchers.GetVouchersAsync(cid, null, null, null, page: 1, pageSize: 5, searchTerm: cleanNo);
                 // Prefer an EXACT number match — a loose search can return several vouchers whose number CONTAINS what was clicked ("12" matches "123").
                 // Only open unambiguously; otherwise fall through to the ledger column.
                 if (hits.Items.FirstOrDefault(v => v.VoucherNumber.Equals(cleanNo, StringComparison.OrdinalIgnoreCase)) is { } hit)
@@ -1381,8 +1381,8 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
         var vm = new MovementAnalysisViewModel(_client, _settings);
         var itemGroupId = SelectedItemGroup?.Id is { } selIG && selIG != Guid.Empty ? selIG : (Guid?)null;
         var categoryId = ShowCategoryPicker && SelectedStockCategory?.Id is { } selC && selC != Guid.Empty ? selC : (Guid?)null;
-        await MovementAnalysisWindow.ShowAsync(vm, from, to, stockItemId: null, itemGroupId: itemGroupId,
-            openItemQuery: id => RequestOpenStockQuery?.Invoke(id),
+        await MovementAnalysisWindow.ShowAsync(vm, from, to, stockItemId: null, stockGroupId: itemGroupId,
+            openItem: id => RequestOpenStockQuery?.Invoke(id),
             stockCategoryId: categoryId);
     }
 

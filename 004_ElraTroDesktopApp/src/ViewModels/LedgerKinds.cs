@@ -12,10 +12,10 @@ public static class LedgerKinds
     public static LedgerKind Of(AccountGroupDto? group, IEnumerable<AccountGroupDto> all)
     {
         if (group is null) return LedgerKind.None;
-        // The Banking nature of the group itself is passed on apart from the chain traced from its
-        // id through every parent.
+        // GroupNature has no Banking value, so bank groups are known by name in the chain traced
+        // from its id through every parent.
         return LedgerKindRules.FromChain(
             LedgerKindRules.Chain(group.Id, all, g => g.Id, g => g.ParentGroupId, g => g.Name),
-            group.Nature == BranoRel.Domain.Enums.GroupNature.Banking);
+            false);
     }
 }

@@ -307,10 +307,10 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
                     ? (l.Narration ?? l.VoucherTypeName)
                     : l.ContraLedgerName!,
                 l.Debit, l.Credit, l.RunningBalance, l.RunningBalanceType.ToString(), l.VoucherId,
-                category: l.Category.ToString(),
-                cogs: l.Cogs, grossProfit: l.GrossProfit, grossProfitPercent: l.GrossProfitPercent,
-                narration: l.Narration,
-                showRunningBalance: ShowRunningBalance));
+                Category: l.Category.ToString(),
+                Cogs: l.Cogs, GrossProfit: l.GrossProfit, GrossProfitPercent: l.GrossProfitPercent,
+                Narration: l.Narration,
+                ShowBalance: ShowRunningBalance));
         Transactions.Add(new LedgerStatementRowItem(ToDate, string.Empty, string.Empty, "Closing Balance", 0, 0,
             statement.ClosingBalance, statement.ClosingBalanceType.ToString(), Guid.Empty,
             true, string.Empty, null, null, null, null, true, false));
@@ -645,7 +645,7 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
             if (Infrastructure.PrintPreviewService.Current is { } preview)
                 preview.Show(new ElraTro.Desktop.App.Views.PrintJob(
                     $"Ledger: {SelectedLedger?.Name}", filename, new Core.Printing.PrintProfile(),
-                    BodyShare: request), false);
+                    Share: request), false);
             else
                 try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filename) { UseShellExecute = true }); }
                 catch { /* no handler registered */ }

@@ -415,7 +415,7 @@ public partial class LedgersViewModel : ViewModelBase, IKeyboardScreen, IUnsaved
             // A failure loading salesmen leaves an empty list rather than failing the whole load.
             try
             {
-                var people = await _client.Salesmen.GetAllAsync(companyId, activeOnly: true);
+                var people = await _client.Salesmen.GetAllAsync(companyId, includeInactive: false);
                 Salesmen = new ObservableCollection<SalesmanDto>(people.OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase));
             }
             catch
@@ -1001,7 +1001,7 @@ public partial class LedgersViewModel : ViewModelBase, IKeyboardScreen, IUnsaved
         {
             return "A party with a GSTIN cannot be Unregistered / Consumer - choose its registration type.";
         }
-        if (gstin == null && NewGstRegistrationType is GstRegistrationType.Regular or GstRegistrationType.Composition or GstRegistrationType.UnknownConstitution)
+        if (gstin == null && NewGstRegistrationType is GstRegistrationType.Regular or GstRegistrationType.Composition)
         {
             return $"Enter the GSTIN for a {NewGstRegistrationType} party, or choose Unregistered.";
         }

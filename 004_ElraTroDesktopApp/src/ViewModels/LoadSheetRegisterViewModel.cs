@@ -171,7 +171,7 @@ public partial class LoadSheetRegisterViewModel : ViewModelBase
             var path = invoiceList
                 ? await LoadSheetPrint.SaveAndOpenInvoiceListAsync(
                     full, company, _settings.Get<string>("CurrentUserFullName"))
-                : await LoadSheetPrint.SaveAndOpenAsync(full, company);
+                : await LoadSheetPrint.SaveAndOpenAsync(full, company, hideAmounts: false);
             StatusMessage = "Print view saved to " + path;
         }
         catch (Exception ex) { ErrorMessage = "Not printed: " + ErpApi.Friendly(ex); }

@@ -533,7 +533,7 @@ public partial class OnboardingWizardViewModel : ViewModelBase, IKeyboardScreen
             var requestedGp = _existing?.BooksBeginningFrom ?? fy;   // keep an existing company's books-beginning date
 
             var updated = await _client.Companies.UpdateAsync(created.Id, new UpdateCompanyCommand(
-                Id: created.Id,
+                CompanyId: created.Id,
                 Name: CompanyName.Trim(),
                 MailingName: TrimOrNull(MailingName) ?? CompanyName.Trim(),
                 Address: TrimOrNull(Address),
@@ -553,7 +553,7 @@ public partial class OnboardingWizardViewModel : ViewModelBase, IKeyboardScreen
                 IsCostCentresEnabled: IsCostCentresEnabled,
                 IsBatchTrackingEnabled: IsBatchTrackingEnabled,
                 IsMultiCurrencyEnabled: created.IsMultiCurrencyEnabled,
-                IsGstTransactionMode: true,
+                IsActive: true,
                 GstFilingFrequency: GstFilingFrequency,
                 IsEInvoiceApplicable: IsGstRegistered && IsEInvoiceApplicable,
                 IsEWayBillApplicable: IsGstRegistered && IsEWayBillApplicable,
@@ -561,7 +561,7 @@ public partial class OnboardingWizardViewModel : ViewModelBase, IKeyboardScreen
                 // Credentials a blank field leaves unchanged - the owner typed them in other product screens.
                 GspApiKey: null,
                 GstFilingEnvironment: created.GstFilingEnvironment,
-                GspClientSecret: null,
+                GspApiSecret: null,
                 EInvoiceUsername: created.EInvoiceUsername,
                 EInvoicePassword: null,
                 EWayBillUsername: created.EWayBillUsername,

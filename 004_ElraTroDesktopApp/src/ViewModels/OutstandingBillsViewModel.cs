@@ -326,9 +326,9 @@ public partial class OutstandingBillsViewModel : ViewModelBase, IKeyboardScreen
                        + ". Kindly arrange the payment. Please ignore if already paid. Thank you.";
 
         share.Open(new ShareRequest(
-            ReportLabel: "payment reminder", Channel: "reminder",
-            PartyName: item.PartyName, PhoneNumber: phone,
-            Placeholders: placeholders, BodyText: message)
+            Title: "payment reminder", Category: "reminder",
+            PartyName: item.PartyName, Phone: phone,
+            Values: placeholders, DefaultMessage: message)
         {
             PartyLedgerId = item.LedgerId,
             FileName = $"Pending bills {item.PartyName} {AsOfDate:dd-MM-yyyy}",

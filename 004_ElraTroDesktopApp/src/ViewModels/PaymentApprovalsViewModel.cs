@@ -442,7 +442,7 @@ public partial class PaymentApprovalsViewModel(
                     fundLedgerId = fundId,
                     paymentDate = DateOnly.FromDateTime(PaymentDate.Date),
                     narration = string.IsNullOrWhiteSpace(Narration) ? null : Narration.Trim(),
-                    lines = lines.Select(l => new { partyLedgerId = l.LedgerId, amount = l.Amount }).ToList()
+                    lines = lines.Select(l => new { partyLedgerId = l.CreditorId, amount = l.Amount }).ToList()
                 };
 
                 var batch = await ErpApi.PostAsync<List<PaymentProposalDto>>(

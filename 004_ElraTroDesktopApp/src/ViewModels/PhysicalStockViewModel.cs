@@ -321,8 +321,7 @@ public partial class PhysicalStockViewModel : ViewModelBase, IKeyboardScreen, IU
                 null,
                 _idempotencyKey,
                 new List<VoucherLineInput>(),
-                itemLines,
-                IsServerManaged: true);
+                itemLines);
 
             VoucherDto voucher = await _client.Vouchers.CreateAsync(CompanyId, command);
             // A fresh idempotency key is issued only after a successful save. A retry after a

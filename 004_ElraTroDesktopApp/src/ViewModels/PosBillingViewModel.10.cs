@@ -84,7 +84,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
 
     // The ledger saved under a setting key, looked up in the given pool; null when the key is
     // unset or the ledger is no longer in the pool.
-    private LedgerChoice? SavedLedger(string key, IEnumerable<LedgerChoice> pool)
+    private LedgerChoice? FindChoice(string key, IEnumerable<LedgerChoice> pool)
     {
         // Null as the default means an unset key and a stored Guid are told apart, and the ledger
         // is matched by Id.
@@ -97,7 +97,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     /// Null text never matches; matching is a case-insensitive substring, so "Output" matches
     /// "output".
     /// </summary>
-    internal static bool ContainsWord(string? t, string w) =>
+    internal static bool Contains(string? t, string w) =>
         t is not null && t.Contains(w, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
@@ -133,7 +133,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     }
 
     // An unset key keeps the caller's default.
-    private bool ColumnVisible(string name, bool fallback)
+    private bool Setting(string name, bool fallback)
     {
         // A nullable bool means an unset column keeps the fallback instead of reading as hidden.
         bool? v = _settings.Get<bool?>(ColumnKey + name, null);

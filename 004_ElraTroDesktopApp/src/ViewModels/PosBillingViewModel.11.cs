@@ -2,10 +2,11 @@ using ElraTro.Desktop.Core.Pos;
 using ElraTro.Desktop.Core.Printing;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;
+using BranoRel.Domain.Enums;
 namespace ElraTro.Desktop.App.ViewModels;
 public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsavedChanges, Controls.ISpotAlterHost
 {
-    private async Task SaveBillAsync()
+    public async Task CompleteBillAsync()
     {
         // Stops a second save while one is in progress; IsLoading is cleared in finally whether
         // the save succeeds or fails.
@@ -89,11 +90,11 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             // credit part and that ledger tracks bills; the reference reuses creditRef so the new
             // bill matches the narration.
             var partyBillWise = HasParty && _ledgerById.TryGetValue(PartyLedger.Id, out var partyLedger) && partyLedger.IsBillWiseTrackingEnabled;
-            var lines = postingLines.Select(line => new VoucherLineInput(line.LedgerId, line.IsDebit, line.Amount,
+            var lines = postingLines.Select(line => new VoucherLineInput(line.LedgerId, line.IsDebit ? BalanceType.Debit : BalanceType.Credit, line.Amount, line.Narration, null,
                 partyBillWise && line.LedgerId == PartyLedger.Id && TenderCredit > 0
-                    ? new BillReferenceInput(BillReferenceType.New, creditRef, null, line.Amount, 0) : null)).ToList();
-            var items = CartItems.Select((l, index) => new VoucherItemLineInput(l.StockItemId, l.BatchId, l.Quantity, l.Mrp, l.Rate,
-                l.BachatPercent, l.DiscountPercent, l.CessPercent, l.DiscountAmount, l.ExtraChargePercent, l.ExtraChargeKind, index + 1, l.ActualQuantity, l.Value)).ToList();
+                    ? [new BillAllocationInput(BillRefType.NewReference, creditRef, line.Amount)] : null)).ToList();
+            var items = CartItems.Select(l => new VoucherItemLineInput(l.StockItemId, l.Quantity, l.Rate,
+                l.TaxableValue, l.Description, false)).ToList();
             // Blank or "Cash Customer" in any case counts as no customer, so no customer narration
             // or name goes on the voucher.
             var defaultCustomerOmitted = string.IsNullOrWhiteSpace(CustomerName) || CustomerName.Trim()
@@ -110,7 +111,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
                 string.IsNullOrWhiteSpace(CashierName) ? null : CashierName, true, null);
             var voucher = await _client.Vouchers.CreateAsync(_companyId, command);
             _historyRates = _historyRates.WithSales(items.Select(l => (l.StockItemId, l.Rate)));
-            var receiptTenders = tenders.Select(t => (t.Name, t.Amount)).ToList();
+            var receiptTenders = tenders.Select(t => (t.Mode, t.Amount)).ToList();
             // Cash given and change print on the receipt only when more cash was handed over than
             // was due; otherwise both go as 0.
             _lastReceipt = DocumentRenderer.Bytes(CartDocument(voucher.VoucherNumber, receiptTenders,

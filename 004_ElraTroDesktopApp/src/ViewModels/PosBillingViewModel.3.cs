@@ -31,7 +31,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         _companyId = _settings.Get<Guid?>("ActiveCompanyId") ?? Guid.Empty;
         if (_companyId == Guid.Empty)
         {
-            SetStatus("No company is open. Use File > Switch Company first.", isError: true);
+            SetStatus("No company is open. Use File > Switch Company first.", error: true);
             return;
         }
 
@@ -134,7 +134,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         }
         catch (Exception ex)
         {
-            SetStatus($"Could not load POS data: {ex.Message}", isError: true);
+            SetStatus($"Could not load POS data: {ex.Message}", error: true);
         }
         finally
         {
@@ -371,7 +371,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         // of hammering the server.
         if (DateTime.UtcNow - _itemsRefreshedAt < TimeSpan.FromSeconds(20))
         {
-            SetStatus($"No item found for \"{input}\".", isError: true);
+            SetStatus($"No item found for \"{input}\".", error: true);
             return;
         }
 
@@ -388,7 +388,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
                 string.Equals(i.PartNumber, input, StringComparison.OrdinalIgnoreCase) ||
                 i.Name.Contains(input, StringComparison.OrdinalIgnoreCase)))
             {
-                SetStatus($"No item found for \"{input}\".", isError: true);
+                SetStatus($"No item found for \"{input}\".", error: true);
                 return;
             }
             // The original typed text is restored because ScanOrAddItem reads BarcodeInput.
@@ -397,7 +397,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         }
         catch (Exception ex)
         {
-            SetStatus($"No item found for \"{input}\" ({ex.Message}).", isError: true);
+            SetStatus($"No item found for \"{input}\" ({ex.Message}).", error: true);
         }
     }
 }

@@ -178,7 +178,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     {
         try
         {
-            var r = await _client.Inventory.GetItemRateHistoryAsync(_companyId, false);
+            var r = await _client.Inventory.GetItemRateHistoryAsync(_companyId, false, null);
             return new ElraTro.Desktop.Core.Pos.ItemHistoryRates(
                 r.HistoryRates, null);
         }
@@ -528,7 +528,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
                 string.IsNullOrWhiteSpace(_storeAddress)
                     ? Array.Empty<string>()
                     : new[] { _storeAddress },
-                _storeGstin, _storePhone);
+                _storeGstin, _storePhone, null, null);
 
         // The Select index i pairs each cart line with totals.Lines[i]. This needs the calculator
         // to return one line per input, in cart order.
@@ -536,9 +536,8 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             c.ItemName, c.Hsn, c.Quantity, c.Unit, c.Rate,
             c.TaxPercent > 0 ? c.TaxPercent : null,
             totals.Lines[i].Taxable,
-            Description: string.IsNullOrWhiteSpace(c.Description) ? null : c.Description.Trim(),
-            DiscountPercent: c.DiscountPercent > 0 ? c.DiscountPercent : null,
-            DiscountAmount: 0m)).ToList();
+            Note: string.IsNullOrWhiteSpace(c.Description) ? null : c.Description.Trim(),
+            DiscountPercent: c.DiscountPercent > 0 ? c.DiscountPercent : null)).ToList();
 
         // A blank name or "Cash Customer" (any case) is a counter sale. It prints no party unless
         // a phone number was given.
@@ -552,9 +551,9 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
                 string.IsNullOrWhiteSpace(CustomerPhone) ? null : CustomerPhone.Trim());
 
         var details = new PrintPosDetails(
-            CashierName: string.IsNullOrWhiteSpace(CashierName) ? null : CashierName.Trim(),
+            Cashier: string.IsNullOrWhiteSpace(CashierName) ? null : CashierName.Trim(),
             Counter: CounterNumber,
-            BillDateTime: DateTime.Now,
+            Time: DateTime.Now,
             Payments: payments,
             CashReceived: cashReceived,
             Change: change,
@@ -564,7 +563,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         return new PrintDocument(
             Title: "TAX INVOICE",
             Company: company,
-            No: billNumber,
+            Number: billNumber,
             Date: DateOnly.FromDateTime(DateTime.Today),
             Party: customer,
             Items: items,
@@ -572,7 +571,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             Taxes: ReceiptTaxes(totals.Tax),
             Taxable: totals.Taxable,
             RoundOff: totals.RoundOff,
-            NetPayable: totals.NetPayable,
+            Total: totals.NetPayable,
             AmountInWords: DocumentRenderer.AmountInWords(totals.NetPayable),
             Pos: details);
     }

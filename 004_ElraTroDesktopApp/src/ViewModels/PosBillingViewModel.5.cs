@@ -74,7 +74,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             // recalled bill is judged at the discount it was held at.
             alerts = await EntryAlertsApi.CheckAsync(_client, _companyId, "Sales", null, DateOnly.FromDateTime(DateTime.Today), null, GrandTotal,
                 lines.Select(c => new BranoRel.Application.Features.EntryAlerts.EntryAlertLine(
-                    c.StockItemId, c.Quantity, c.Rate, c.DiscountPercent > 0 ? c.DiscountPercent : c.HoldDiscountPercent)).ToList());
+                    c.StockItemId, c.Quantity, c.Rate, c.DiscountPercent > 0 ? c.DiscountPercent : c.HoldDiscountPercent)).ToList(), null);
         }
         catch { return true; }
         if (alerts.Count == 0) return true;
@@ -434,7 +434,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             if (existing.Any(c => c.PhoneNumber == phone)) return;
             await _client.Contacts.CreateAsync(_companyId, new CreateContactCommand(
                 _companyId, name, phone, null, "Added at POS counter",
-                DefaultPriceListId: null, CanBookCredit: true));
+                LinkedLedgerId: null, OptInMarketing: false));
         }
         catch { /* saving a contact must never disturb billing */ }
     }

@@ -43,7 +43,7 @@ public partial class PrintLayoutDesignerViewModel : ViewModelBase
 
     // the band whose ribbon the properties panel acts on: may be a band with
     // nothing selected (Add field drops into it)
-    public (int Band, LayoutBandPart Part) ActivePart { get; set; } = (0, LayoutBandPart.Left);
+    public (int Band, LayoutBandPart Part) ActivePart { get; set; } = (0, LayoutBandPart.Body);
 
     // ---- catalogue & layouts on the server ----
     public List<DesignerFieldDto> Fields { get; private set; } = new();
@@ -213,7 +213,7 @@ public partial class PrintLayoutDesignerViewModel : ViewModelBase
         var d = layout.Bands.FindIndex(b => b.Kind is "detail" or "label");
         // FindIndex returns -1 when there is no detail or label band, so this falls back to band
         // 0.
-        ActivePart = (System.Math.Max(0, d), LayoutBandPart.Left);
+        ActivePart = (System.Math.Max(0, d), LayoutBandPart.Body);
         LayoutId = id;
         LayoutName = name!;
         IsActive = active;
@@ -374,9 +374,9 @@ public partial class PrintLayoutDesignerViewModel : ViewModelBase
         {
             // A detail band with no Source counts as an "items" band.
             var d = Layout.Bands.FindIndex(b => b.Kind == "detail" && (b.Source ?? "items") == scope);
-            if (d >= 0) return (d, LayoutBandPart.Left);
+            if (d >= 0) return (d, LayoutBandPart.Body);
         }
-        return (0, LayoutBandPart.Left);
+        return (0, LayoutBandPart.Body);
     }
 
     public void AddField(DesignerFieldDto f, (int Band, LayoutBandPart Part)? at = null, decimal? x = null, decimal? y = null)
@@ -520,7 +520,7 @@ public partial class PrintLayoutDesignerViewModel : ViewModelBase
         Change(l => { at = PrintLayoutEditing.AddBand(l, kind, source); });
         // The new band's index is whatever AddBand returns, and it becomes the active part with
         // nothing selected.
-        SelectPart(at, LayoutBandPart.Left);
+        SelectPart(at, LayoutBandPart.Body);
     }
 
     public void RemoveActiveBand()
@@ -531,7 +531,7 @@ public partial class PrintLayoutDesignerViewModel : ViewModelBase
         Selection.Clear();
         Change(l => l.Bands.RemoveAt(band));
         // Indexes after the removed band shift down, so the active part resets to band 0.
-        ActivePart = (0, LayoutBandPart.Left);
+        ActivePart = (0, LayoutBandPart.Body);
         SelectionChanged?.Invoke();
     }
 
@@ -731,7 +731,7 @@ public partial class PrintLayoutDesignerViewModel : ViewModelBase
             var band = ActivePart.Band >= 0 && ActivePart.Band < Layout.Bands.Count ? Layout.Bands[ActivePart.Band] : null;
             // Only the left part of a detail band checks formulas against the band's row source,
             // with "items" when none is set. Every other part checks at document level.
-            var source = band is { Kind: "detail" } && ActivePart.Part == LayoutBandPart.Left ? (band.Source ?? "items") : null;
+            var source = band is { Kind: "detail" } && ActivePart.Part == LayoutBandPart.Body ? (band.Source ?? "items") : null;
             var result = await DesignerApis.CheckLayoutFormulaAsync(_client.HttpClient, CompanyId, Kind, formula, source);
             return result.Ok
                 ? "✔ Formula is correct. Sample result: " + (string.IsNullOrEmpty(result.SampleValue) ? "(blank)" : result.SampleValue)

@@ -459,7 +459,7 @@ public partial class QuotationsViewModel : ViewModelBase, ISpotAlterHost
 
             // A converted or cancelled quotation can no longer be changed.
             IsLocked = d.ConvertedToInvoiceVoucherId.HasValue
-                       || d.Status is VoucherStatus.Converted or VoucherStatus.Cancelled;
+                       || d.Status is VoucherStatus.Cancelled;
             LockReason = d.ConvertedToInvoiceVoucherId.HasValue ? "Converted to a Sales invoice - it can no longer be changed."
                 : IsLocked ? "Cancelled - it can no longer be changed." : null;
 
@@ -663,13 +663,13 @@ public partial class QuotationsViewModel : ViewModelBase, ISpotAlterHost
             if (EditingVoucherId is null)
             {
                 voucher = await _client.Vouchers.CreateAsync(CompanyId, new CreateVoucherCommand(CompanyId,
-                    voucherTypeId, date, Blank(Narration), ReferenceNumber: null,
+                    voucherTypeId, date, Blank(Narration), ReferenceNumber: null, ManualVoucherNumber: null,
                     IdempotencyKey: _idempotencyKey, Lines: [],
                     ItemLines: itemLines,
-                    PartyLedgerName: item.Name,
-                    PartyAddress: item.Address,
-                    PartyState: item.State,
-                    PartyGstin: item.Gstin,
+                    BuyerName: item.Name,
+                    BuyerAddress: item.Address,
+                    BuyerState: item.State,
+                    BuyerGstin: item.Gstin,
                     ShipToSameAsBuyer: true,
                     PartyLedgerId: item.Id));
                 // From here on the document counts as saved: later saves update this voucher, and
@@ -689,10 +689,10 @@ public partial class QuotationsViewModel : ViewModelBase, ISpotAlterHost
                     current?.ReferenceNumber,
                     Lines: [],
                     ItemLines: itemLines,
-                    PartyLedgerName: item.Name,
-                    PartyAddress: item.Address,
-                    PartyState: item.State,
-                    PartyGstin: item.Gstin,
+                    BuyerName: item.Name,
+                    BuyerAddress: item.Address,
+                    BuyerState: item.State,
+                    BuyerGstin: item.Gstin,
                     ShipToSameAsBuyer: current?.ShipToSameAsBuyer ?? true,
                     ConsigneeName: current?.ConsigneeName,
                     ConsigneeAddress: current?.ConsigneeAddress,
@@ -831,7 +831,7 @@ public partial class QuotationsViewModel : ViewModelBase, ISpotAlterHost
         await RunAsync(async () =>
         {
             await ErpApi.PostAsync<QuotationTermTemplateDto>(_client.HttpClient, $"{Base}/terms",
-                new SaveQuotationTermTemplateRequest(title, Terms!.Trim(), MakeDefault: false));
+                new SaveQuotationTermTemplateRequest(title, Terms!.Trim(), IsDefault: false));
             NewTermTitle = null;
             await LoadTermsAsync();
             StatusMessage = $"Terms saved as '{title}'.";
@@ -851,7 +851,7 @@ public partial class QuotationsViewModel : ViewModelBase, ISpotAlterHost
         await RunAsync(async () =>
         {
             await ErpApi.PutAsync<QuotationTermTemplateDto>(_client.HttpClient, $"{Base}/terms/{t.Id}",
-                new SaveQuotationTermTemplateRequest(t.Title, t.Body, MakeDefault: true));
+                new SaveQuotationTermTemplateRequest(t.Title, t.Body, IsDefault: true));
             await LoadTermsAsync();
             StatusMessage = $"'{t.Title}' will be filled in on new quotations.";
         });

@@ -181,7 +181,7 @@ public partial class RecycleBinViewModel : ViewModelBase
                 var impact = await _client.RecycleBin.GetVoucherRestoreImpactAsync(companyId, v.Id);
                 return (impact.HasBlockingCollision, impact.Warnings);
             },
-            () => _client.RecycleBin.RestoreVoucherAsync(companyId, v.Id, allowReestimation: true),
+            () => _client.RecycleBin.RestoreVoucherAsync(companyId, v.Id, acknowledgeWarnings: true),
             () =>
             {
                 Vouchers.Remove(v);
@@ -205,7 +205,7 @@ public partial class RecycleBinViewModel : ViewModelBase
                 var impact = await _client.RecycleBin.GetMasterRestoreImpactAsync(companyId, "ledger", l.Id);
                 return (impact.HasBlockingCollision, impact.Warnings);
             },
-            () => _client.RecycleBin.RestoreMasterAsync(companyId, "ledger", l.Id, allowReestimation: true),
+            () => _client.RecycleBin.RestoreMasterAsync(companyId, "ledger", l.Id, acknowledgeWarnings: true),
             () =>
             {
                 Ledgers.Remove(l);
@@ -227,7 +227,7 @@ public partial class RecycleBinViewModel : ViewModelBase
                 var impact = await _client.RecycleBin.GetMasterRestoreImpactAsync(companyId, m.Kind, m.Id);
                 return (impact.HasBlockingCollision, impact.Warnings);
             },
-            () => _client.RecycleBin.RestoreMasterAsync(companyId, m.Kind, m.Id, allowReestimation: true),
+            () => _client.RecycleBin.RestoreMasterAsync(companyId, m.Kind, m.Id, acknowledgeWarnings: true),
             () =>
             {
                 Masters.Remove(m);
@@ -336,7 +336,7 @@ public partial class RecycleBinViewModel : ViewModelBase
         try
         {
             // Ask the server what would happen before destroying anything.
-            var preview = await _client.RecycleBin.EmptyRecycleBinAsync(companyId, preview: true);
+            var preview = await _client.RecycleBin.EmptyRecycleBinAsync(companyId, dryRun: true);
             // If nothing is removable, the same preview is shown with only an OK button and the
             // real empty call is never sent. The status tells "bin empty" (nothing kept) apart
             // from "all items still in use" (some kept).
@@ -354,7 +354,7 @@ public partial class RecycleBinViewModel : ViewModelBase
 
             // The second call does the real delete. Its counts can differ from the preview, so the
             // message uses this result, not the preview.
-            var result = await _client.RecycleBin.EmptyRecycleBinAsync(companyId, preview: false);
+            var result = await _client.RecycleBin.EmptyRecycleBinAsync(companyId, dryRun: false);
             message = $"Removed for good: {result.VouchersRemoved} voucher(s), {result.MastersRemoved} master(s)."
                           + (result.Kept.Count > 0 ? $" {result.Kept.Count} kept because they are still in use." : "");
         }

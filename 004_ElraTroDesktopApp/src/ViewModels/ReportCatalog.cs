@@ -192,7 +192,7 @@ public static class ReportCatalog
             "reports/outstanding-bills", ReportParams.AsOf)
             { OnlyTable = "Payables", RowFilter = r => Num(r, "overdueDays") > 0 },
         new("cancelled-vouchers", "Cancelled Vouchers", Fin, "Vouchers cancelled in the period", "vouchers", ReportParams.OptionalPeriod)
-            { Query = "status=Cancelled&pageNumber=1&pageSize=500&sortDescending=true" },
+            { ExtraQuery = "status=Cancelled&pageNumber=1&pageSize=500&sortDescending=true" },
         new("post-dated-vouchers", "Post Dated Vouchers", Fin, "Vouchers dated after today", "vouchers", ReportParams.None)
             { DynamicQuery = () => $"fromDate={DateTime.Today.AddDays(1):yyyy-MM-dd}&toDate={DateTime.Today.AddYears(5):yyyy-MM-dd}&pageNumber=1&pageSize=1000" },
 
@@ -205,7 +205,7 @@ public static class ReportCatalog
             { Picker = ReportPicker.ItemGroup, ItemPickerQueryName = "stockGroupId", ItemPickerAllowsAll = true },
         new("network-stock-short", "Short Here, Available at Other Branches", Inv,
             "Items out of stock here that another branch holds - ask HQ for a transfer",
-            "network-stock", ReportParams.None) { Query = "onlyShortHere=true",
+            "network-stock", ReportParams.None) { ExtraQuery = "onlyShortHere=true",
             Picker = ReportPicker.ItemGroup, ItemPickerQueryName = "stockGroupId", ItemPickerAllowsAll = true },
         new("gross-profit-item-wise", "Gross Profit (Item Wise)", Inv,
             "Sales, cost and gross profit per stock item", "reports/item-profitability", ReportParams.Period),
@@ -307,13 +307,13 @@ public static class ReportCatalog
             "Dealer-wise quantity sold per item group with growth", "reports/dealer-qty-sales-analysis", ReportParams.OptionalPeriod)
             { Picker = ReportPicker.AccountAndItemGroup },
         new("top-customers-month-year", "Top Customers (This Month and Year)", Biz, "Best customers this month and this year",
-            "reports/top-customers-month-and-year", ReportParams.None) { Query = "limit=15" },
+            "reports/top-customers-month-and-year", ReportParams.None) { ExtraQuery = "limit=15" },
         new("top-moving-products-month", "Top Moving Products (This Month)", Biz, "Best-selling items this month",
-            "reports/top-moving-stock-items", ReportParams.None) { Query = "scope=Month&take=25" },
+            "reports/top-moving-stock-items", ReportParams.None) { ExtraQuery = "scope=Month&take=25" },
         new("top-receivables-debtor-balances", "Top Receivables (Debtor Balances)", Biz, "Customers who owe you the most",
-            "reports/top-receivables", ReportParams.AsOf) { Query = "limit=25" },
+            "reports/top-receivables", ReportParams.AsOf) { ExtraQuery = "limit=25" },
         new("monthwise-business-trend", "Monthwise Business Trend", Biz, "Sales, purchase and profit month by month",
-            "reports/monthwise-business-trend", ReportParams.OptionalPeriod) { Query = "months=12" },
+            "reports/monthwise-business-trend", ReportParams.OptionalPeriod) { ExtraQuery = "months=12" },
         new("salesmen-performance", "Salesmen Performance", Biz, "Sales and collections per salesman",
             "reports/salesmen-performance", ReportParams.OptionalPeriod),
         new("counter-salesmen-performance", "Counter Salesmen Performance", Biz,
@@ -361,7 +361,7 @@ public static class ReportCatalog
         new("daily-stock-register", "Daily Stock Comparison Register", Inv,
             "Day-by-day physical stock of raw materials and finished goods", "daily-tracking/stock-register", ReportParams.Period)
             { CompanyAsQuery = true, FromParamName = "startDate", ToParamName = "endDate",
-              DefaultPeriodDays = 7, Query = "onlyFavourites=false" },
+              DefaultPeriodDays = 7, ExtraQuery = "onlyFavourites=false" },
         new("target-performance-dashboard", "Target & Performance Dashboard", Biz,
             "Monthly sales and production targets against achievement, with projected month-end profit",
             "targets/dashboard", ReportParams.AsOf)

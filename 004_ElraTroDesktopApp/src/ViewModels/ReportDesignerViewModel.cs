@@ -44,7 +44,7 @@ public partial class ReportDesignerViewModel : ViewModelBase
     /// <summary>The active company's name - empty when it could not be loaded.</summary>
     public string CompanyName { get; private set; } = string.Empty;
 
-    public ReportDefinition Definition { get; private set; } = new();
+    public BranoRel.Application.Features.Designer.Reports.ReportDefinition Definition { get; private set; } = new();
     public ReportSourceDto? Source =>
         Sources.FirstOrDefault(s => s.Key == Definition.Source);
     public ReportResultDto? Result { get; private set; }
@@ -193,11 +193,11 @@ public partial class ReportDesignerViewModel : ViewModelBase
     /// <summary>Opens a report in the designer - a saved one, or a fresh one.</summary>
     public void Load(string json, string name, string description, Guid? id)
     {
-        ReportDefinition parsed;
+        BranoRel.Application.Features.Designer.Reports.ReportDefinition parsed;
         // A definition that cannot be parsed opens as an empty one rather than failing. Other
         // exception types still propagate to the caller.
-        try { parsed = ReportDefinition.Parse(json); }
-        catch (ReportDesignException) { parsed = new ReportDefinition(); }
+        try { parsed = BranoRel.Application.Features.Designer.Reports.ReportDefinition.Parse(json); }
+        catch (ReportDesignException) { parsed = new BranoRel.Application.Features.Designer.Reports.ReportDefinition(); }
 
         // Column ids must be unique and not empty, because KeyLabel and other edits look columns
         // up by id. Missing or repeated ids get fresh ones, and the first column with a given id
@@ -237,7 +237,7 @@ public partial class ReportDesignerViewModel : ViewModelBase
     /// <summary>A fresh report of a source.</summary>
     public void NewBlank(ReportSourceDto source)
     {
-        var blank = new ReportDefinition { Source = source.Key };
+        var blank = new BranoRel.Application.Features.Designer.Reports.ReportDefinition { Source = source.Key };
         Load(blank.ToJson(),
             DesignerSaveRules.NextFreeName("My report", Reports.Select(r => r.Name)),
             string.Empty, null);
@@ -259,7 +259,7 @@ public partial class ReportDesignerViewModel : ViewModelBase
     // ---- editing ------------------------------------------------------------
 
     /// <summary>Applies a change to the definition.</summary>
-    public void Edit(Action<ReportDefinition> change)
+    public void Edit(Action<BranoRel.Application.Features.Designer.Reports.ReportDefinition> change)
     {
         change(Definition);
         Changed();

@@ -358,7 +358,7 @@ public partial class SalesReturnViewModel : ViewModelBase
                 selected.Select(l => new SalesReturnLineInput(l.ItemLineId, l.ReturnQuantity)).ToList(),
                 settlement,
                 _idempotencyKey,
-                RefundLedger: settlement == SalesReturnSettlement.Refund ? RefundLedger!.Id : null,
+                RefundLedgerId: settlement == SalesReturnSettlement.Refund ? RefundLedger!.Id : null,
                 Narration: string.IsNullOrWhiteSpace(Narration) ? null : Narration.Trim());
 
             var result = await ErpApi.PostAsync<SalesReturnResultDto>(

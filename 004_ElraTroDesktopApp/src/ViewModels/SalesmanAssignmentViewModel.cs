@@ -316,7 +316,7 @@ public partial class SalesmanAssignmentViewModel : ViewModelBase, IKeyboardScree
                     StatusMessage = $"Saving {ok + failed.Count + 1} of {changed.Count}...";
                     var saved = await _client.Ledgers.UpdateAsync(
                         CompanyId, r.Ledger.Id,
-                        LedgersViewModel.UpdateFrom(r.Ledger, null, r.Salesman, salesmanSet: true));
+                        LedgersViewModel.UpdateFrom(r.Ledger, null, r.Salesman, setSalesman: true));
                     // Only rows the server accepted are passed to Saved. A failed row is only
                     // recorded in the failure list.
                     r.Saved(saved);

@@ -19,14 +19,14 @@ internal static class ScreenExport
 
     public static async Task RunAsync(ReportFiles.Kind kind, string title, string period,
         string[] headers, IReadOnlyList<object[]> rows, Action<string> status, Action<string> error,
-        IReadOnlyList<(string Label, string Value)>? kpis = null)
+        params (string Label, string Value)[] summary)
     {
         // Clears any earlier error before this attempt so a stale message is not left showing.
         error(null);
         if (rows.Count == 0) { status("Nothing to export - no rows on screen."); return; }
         try
         {
-            var path = await ReportFiles.SaveAsync(kind, title, period, headers, rows, kpis);
+            var path = await ReportFiles.SaveAsync(kind, title, period, headers, rows, summary.Length == 0 ? null : summary);
             // A null path is reported as nothing exported rather than as a failure.
             status(path == null ? "Nothing to export." : "Saved to " + path);
         }

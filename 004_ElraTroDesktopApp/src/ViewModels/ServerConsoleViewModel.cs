@@ -212,9 +212,9 @@ namespace ElraTro.Desktop.App.ViewModels
                 Port: ServerPort,
                 Version: AppInfo.DisplayVersion,
                 InstanceId: Guid.NewGuid().ToString("N")[..8],
-                RequiresPairing: false,
+                IsSecure: false,
                 IPv4Addresses: ips,
-                DiscoveredAtUtc: DateTimeOffset.UtcNow
+                BroadcastTimeUtc: DateTimeOffset.UtcNow
             );
 
             await _discoveryService.StartBroadcastingAsync(advertisement, 37749);
@@ -306,9 +306,9 @@ namespace ElraTro.Desktop.App.ViewModels
                 var client = new LanConnectedClient(
                     Id: Guid.NewGuid().ToString("N")[..8],
                     MachineName: ClientMachineName,
-                    IPAddress: TargetServerHost,
+                    IpAddress: TargetServerHost,
                     UserName: "LAN Operator",
-                    AppVersion: AppInfo.DisplayVersion,
+                    ClientVersion: AppInfo.DisplayVersion,
                     ConnectedAtUtc: DateTimeOffset.UtcNow
                 );
                 _clientRegistry.RegisterClient(client);

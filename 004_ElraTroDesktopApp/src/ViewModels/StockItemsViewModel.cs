@@ -480,7 +480,7 @@ public partial class StockItemsViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             // The GST dropdown's list comes from the API, inactive rates included.
             try
             {
-                var rates = await _client.Inventory.GetGstRatesAsync(companyId, includeInactive: true);
+                var rates = await _client.Inventory.GetGstRatesAsync(companyId, activeOnly: false);
                 // Duplicate percents from several rate records are merged into one entry and shown
                 // in ascending order.
                 AvailableGstRates = new ObservableCollection<decimal>(

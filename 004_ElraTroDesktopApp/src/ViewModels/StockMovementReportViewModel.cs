@@ -267,8 +267,8 @@ public partial class StockMovementReportViewModel : ViewModelBase, IKeyboardScre
             return;
         }
         await Views.MovementAnalysisWindow.ShowAsync(
-            new MovementAnalysisViewModel(_client, _settings), FromDate, ToDate, SelectedItem?.Id,
-            onOpenStockQuery: id => RequestOpenStockQuery?.Invoke(id));
+            new MovementAnalysisViewModel(_client, _settings), FromDate, ToDate, SelectedItem?.Id, null,
+            openItem: id => RequestOpenStockQuery?.Invoke(id));
     }
 
     /// <summary>The shell listens for this and opens the named report with the

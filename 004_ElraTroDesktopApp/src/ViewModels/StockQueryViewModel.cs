@@ -325,8 +325,8 @@ public partial class StockQueryViewModel : ViewModelBase, IKeyboardScreen
             // voucher number match is preferred, otherwise the first result is opened even if its
             // number differs.
             var matches = await _client.Vouchers.GetVouchersAsync(
-                companyId, fromDate: null, toDate: null, partyId: null,
-                page: 1, pageSize: 5, search: voucherNumber.Trim());
+                companyId, fromDate: null, toDate: null, voucherTypeId: null,
+                page: 1, pageSize: 5, searchTerm: voucherNumber.Trim());
 
             var match = matches.Items.FirstOrDefault(v =>
                             v.VoucherNumber.Equals(voucherNumber.Trim(), StringComparison.OrdinalIgnoreCase))

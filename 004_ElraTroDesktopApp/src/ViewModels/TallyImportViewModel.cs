@@ -213,7 +213,7 @@ public partial class TallyImportViewModel : ViewModelBase
             // The server returns a path that is joined to the company's tally-sync endpoint below,
             // rather than a full link.
             var link = await ElraTro.Desktop.Client.ErpApi.PostAsync<ConnectorDownloadLink>(_client.HttpClient,
-                $"api/v1/companies/{companyId}/tally-sync/connector-download-link?kind={kind}");
+                $"api/v1/companies/{companyId}/tally-sync/connector-download-link?kind={kind}", new { });
 
             // The link path is relative to the company's tally-sync endpoint; a leading "/" is
             // trimmed so it is not resolved against the host root.
@@ -775,9 +775,9 @@ public partial class TallyImportViewModel : ViewModelBase
             // records.
             var result = await _client.TallyImport.ImportVouchersAsync(
                 companyId, xmlBytes, fileName,
-                dateFrom: AuditFromDate,
-                dateTo: AuditToDate,
-                mode: "report",
+                auditFrom: AuditFromDate,
+                auditTo: AuditToDate,
+                audit: "report",
                 ledgerOnly: VouchersLedgerOnly);
 
             // The GUID list is taken from the exact bytes sent for the report, so a later cancel
@@ -833,7 +833,7 @@ public partial class TallyImportViewModel : ViewModelBase
 
             // Send the Tally GUIDs so the server can protect any candidate that still exists in Tally.
             var result = await _client.TallyImport.CancelVouchersNotInTallyAsync(companyId,
-                new TallyParityCancelRequest(ids, _auditedTallyGuids, ApplyOpeningFix: false));
+                new TallyParityCancelRequest(ids, _auditedTallyGuids));
 
             StatusMessage = $"Cancellation applied: {result.Cancelled} cancelled, {result.ProtectedByTallyGuid} protected, {result.Failed} failed.";
             // The extras are cleared only after the server call returns. On an exception they stay

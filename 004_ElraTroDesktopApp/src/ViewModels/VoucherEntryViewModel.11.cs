@@ -201,7 +201,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             ? TenderParts(BalanceType.Debit, "received with the bill") : new();
         try
         {
-            await SaveVoucherAsync();
+            await SaveAsync();
         }
         finally
         {
@@ -229,7 +229,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             if (party is not null
                 && (cash + receiptParts.Sum(p => p.Amount)) > 0m)
             {
-                await PostReceiptForBillAsync(bill, party, cash, cashLedger, receiptParts);
+                await PostBillPaymentAsync(bill, party, cash, cashLedger, receiptParts);
                 if (wasEdit && IsEditMode)
                 {
                     LoadEditReceivedAsync(GetCompanyId(), bill);       // reflects the receipt just posted
@@ -541,23 +541,17 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
 
         // Invoice-driven: the company's e-Invoice document type (set in
         // Compliance settings) gates auto-IRN too - any other type prints.
-        var egate = LastSavedVoucherType?.EGate ?? EGate.None;
-        // Auto e-invoicing runs only for B2B or BtoC types, only on new bills, and only when the
-        // auto switch is on. Everything else returns at once.
-        if (egate is not (EGate.B2B or EGate.BtoC)
-            || IsEditMode || !Compliance.AutoGenerate)
+        // Only new bills; the compliance sheet itself decides (sales / challan, company settings,
+        // threshold) whether an e-Invoice or e-Way Bill is needed.
+        if (IsEditMode)
         {
             return;
         }
 
         try
         {
-            // B2C: Tally puts the consumer's GSTIN on the invoice too - send the
-            // customer's ledger GST no (captured when the party was named).
-            await Compliance.GenerateForVoucherAsync(saved.Id,
-                egate == EGate.BtoC && LastSavedCustomerGst is { } g && g.Length == 15
-                    ? g : null);
-            StatusMessage = Compliance.IraDone
+            await Compliance.RunAsync(GetCompanyId(), saved);
+            StatusMessage = Compliance.EInvoiceDone
                 ? $"{StatusMessage} + e-invoiced (IRN {Compliance.Irn![..Math.Min(10, Compliance.Irn.Length)]}…)"
                 : StatusMessage;
         }

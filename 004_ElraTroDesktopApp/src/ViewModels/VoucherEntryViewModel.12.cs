@@ -73,7 +73,7 @@ namespace ElraTro.Desktop.App.ViewModels
 
         // Display-friendly item label for the Production orientation area (avoids a converter).
         public string ProdSelectedItemName => SelectedManufacturedItem?.Name ?? "";
-        public string ProdSelectedItemUnit => SelectedManufacturedItem?.Unit?.Symbol ?? "";
+        public string ProdSelectedItemUnit => SelectedManufacturedItem?.UnitSymbol ?? "";
 
         // Manual numbering: the voucher number is typed by the user instead of being pre-filled.
         [ObservableProperty] private bool _isManualNumbering;

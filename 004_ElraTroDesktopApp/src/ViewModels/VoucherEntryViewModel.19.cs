@@ -177,7 +177,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         }
     }
 
-    private async Task SyncItemLedgersToFormAsync()
+    private async Task RefreshPartySlabAsync()
     {
         var slabRequest = ++_slabRequest;
         var ledger = SelectedPartyLedger;

@@ -16,6 +16,7 @@ namespace ElraTro.Desktop.App.ViewModels;
 
 public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUnsavedChanges, ISpotAlterHost
 {
+    [RelayCommand]
     public Task SaveAsync()
     {
         // Run validation + save even when IsBalanced is false — match the Save button
@@ -60,7 +61,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                     // Simple account mode: the rounded total posts to the picked ledger on its own side;
                     // each row posts to its own ledger on the particulars side.
                     var total = Math.Round(Lines.Sum(l => l.Amount), 2, MidpointRounding.AwayFromZero);
-                    var simpleLines = new List<VoucherLineInput> { new(_accountLedger!.Id, _accountSide, total) };
+                    var simpleLines = new List<VoucherLineInput> { new(_accountLedger!.Id, _accountSide, total, null) };
                     foreach (var line in Lines)
                         simpleLines.Add(new VoucherLineInput(line.LedgerId, ParticularsSide, Math.Round(line.Amount, 2, MidpointRounding.AwayFromZero), line.Narration, line.CostCentreId, line.ToBillAllocations()));
                     rb = simpleLines;
@@ -145,7 +146,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                     // Manufacturing replaces both the ledger and the item payload built above,
                     // including any round-off, TDS, TCS and tender legs.
                     var mfg = BuildManufacturingPayload();
-                    rb = mfg.Ledgers; itemLines = mfg.Items;
+                    rb = mfg.Lines; itemLines = mfg.Items;
                 }
                 // Block edit when the voucher was synced from a branch: the owning branch must change it.
                 if (IsEditMode && EditingVoucherId is { } ownedId && BranchOwner is not null)

@@ -24,7 +24,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// Opens the quick master form for a picker or line; request is either a SearchCreateRequest
     /// carrying typed text and its target, or the target itself.
     /// </summary>
-    private async Task OpenComposerAsync(object? request)
+    [RelayCommand]
+    private async Task SpotCreate(object? request)
     {
         // Ignores a second request while one form is already open, so two windows never race to
         // fill the same target.

@@ -171,7 +171,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             // Clear the shown category and type so the fill selects the source voucher's type.
             _shownCategory = null;
             SelectedVoucherType = null;
-            FillFromVoucher(v, copyAsNew: true);
+            FillFromVoucher(v, asCopy: true);
             if (SelectedVoucherType is null)
             {
                 ErrorMessage = $"The voucher type '{v.VoucherTypeName}' of this voucher is no longer available, so it cannot be copied.";

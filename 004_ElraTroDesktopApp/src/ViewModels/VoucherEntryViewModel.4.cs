@@ -19,7 +19,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     /// Fill the screen from an existing voucher — edit or copy (<paramref name="asCopy"/>
     /// loads it as a fresh entry: default new-voucher date, no voucher number).
     /// </summary>
-    private void FillFromVoucher(VoucherDto v, bool asCopy)
+    private void FillFromVoucher(VoucherDto v, bool asCopy = false)
     {
         _splitTax.Clear();
         _carryLines.Clear();

@@ -98,8 +98,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     private static async System.Threading.Tasks.Task<ItemHistoryRates> LoadHistoryRatesAsync(
         ElraTro.Desktop.Client.Apis.IElraTroClient client, System.Guid companyId)
     {
-        var all = TolerateFailure(client.Inventory.GetItemRateHistoryAsync(companyId));
-        var purchase = TolerateFailure(client.Inventory.GetItemRateHistoryAsync(companyId, isPurchase: true));
+        var all = client.Inventory.GetItemHistoryRatesAsync(companyId, false);
+        var purchase = client.Inventory.GetItemHistoryRatesAsync(companyId, true);
         // Both requests are started before either is awaited, so they run concurrently.
         return new ItemHistoryRates(await all, await purchase);
     }
@@ -265,13 +265,13 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     private async System.Threading.Tasks.Task<MasterSnapshot> FetchSnapshotAsync(System.Guid companyId)
     {
         // The snapshot's wall time is the slowest leg because they run together.
-        var typesTask = Timed("voucher types", () => _client.Vouchers.GetTypesAsync(companyId));
+        var typesTask = Timed("voucher types", () => _client.VoucherTypes.GetAllAsync(companyId));
         // ALL ledgers, not one page.
-        var ledgersTask = Timed("ledgers (all pages)", () => _client.Ledgers.GetAllAsync(companyId));
+        var ledgersTask = Timed("ledgers (all pages)", () => _client.Ledgers.GetAllAsync(companyId, 1, 100000));
         // Account groups are optional — a failed call leaves them out.
         var groupsTask = Timed("account groups", () => _client.AccountGroups.GetAllAsync(companyId));
         var companyTask = Timed("company", () => _client.Companies.GetByIdAsync(companyId));
-        var centresTask = Timed("cost centres", () => _client.CostCentres.GetAllAsync(companyId));
+        var centresTask = Timed("cost centres", () => _client.CostCentres.GetCentresAsync(companyId));
 
         // Types, ledgers and cost centres are required, so a failure in any of them faults the
         // snapshot. Groups and the company state are tolerated as null.
@@ -284,7 +284,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         try { state = (await companyTask).State; } catch { /* unavailable */ }
         IReadOnlyCollection<CostCentreDto> centres = await centresTask;
 
-        return new MasterSnapshot(types, ledgers, groups, state, centres);
+        return new MasterSnapshot(types, ledgers.Items.ToList(), groups, state, centres);
     }
 
     private static async System.Threading.Tasks.Task FillStockAsync(

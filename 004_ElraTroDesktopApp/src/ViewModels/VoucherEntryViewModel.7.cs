@@ -20,8 +20,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         decimal itemsTotal = ItemLines.Sum(i => i.Amount);
         // Split tax groups that all carry a rate apply their blended rate to the subtotal;
         // otherwise a single non-CGST/SGST tax ledger's rate, else each line's own rate.
-        decimal? blendRate = _splitTax.Count > 1 && _splitTax.All(t => t.Gst.GstRatePercent is > 0)
-            ? _splitTax.Sum(t => t.Gst.GstRatePercent!.Value) : null;
+        decimal? blendRate = _splitTax.Count > 1 && _splitTax.All(t => t.Ledger.GstRatePercent is > 0)
+            ? _splitTax.Sum(t => t.Ledger.GstRatePercent!.Value) : null;
         decimal tax = blendRate.HasValue
             ? itemsTotal * blendRate.Value / 100m
             : (_splitTax.Count <= 1 && _taxLedger?.GstRatePercent is > 0 && !IsCentralGst(_taxLedger) && !IsStateGst(_taxLedger)

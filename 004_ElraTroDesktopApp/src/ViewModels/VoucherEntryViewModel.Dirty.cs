@@ -243,7 +243,7 @@ public partial class VoucherEntryViewModel
         bool alt = modifiers == KeyModifiers.Alt;
         // The save runs without being awaited so key handling returns at once; its outcome is
         // reported by the save itself.
-        if (ctrl && key == Key.S) { _ = SaveVoucherAsync(); return true; }
+        if (ctrl && key == Key.S) { _ = SaveAsync(); return true; }
         // Alt+C is reported as handled only in edit mode, so otherwise the key passes on to the
         // parent.
         if (alt && key == Key.C) { if (IsEditMode) CopyAsNew(); return IsEditMode; }
@@ -284,7 +284,7 @@ public partial class VoucherEntryViewModel
                 return true;
             case Key.F4: // tender, or save a tender bill being edited
                 if (IsTenderAvailable) { OpenTender(); return true; }
-                if (IsTenderBillInEdit) _ = SaveVoucherAsync();
+                if (IsTenderBillInEdit) _ = SaveAsync();
                 return true;
             case Key.F7: // tender
                 if (IsTenderAvailable || CanReceiveInEdit) OpenTender();
@@ -355,11 +355,11 @@ public partial class VoucherEntryViewModel
         {
             // AddOnce skips a ledger already in the list, which matters when the server returns
             // one that was already loaded.
-            AddOnce(Ledgers, l, sorted: false);
+            AddOnce(Ledgers, l);
             if (InGroup(l, new[] { "Duties & Taxes" }))
-            { AddOnce(TaxLedgerChoices, l, sorted: false); AddOnce(ChargeLedgerChoices, l, sorted: false); }
+            { AddOnce(TaxLedgerChoices, l); AddOnce(ChargeLedgerChoices, l); }
             if (InGroup(l, ItemLedgerGroups()))
-                AddOnce(ItemLedgerChoices, l, sorted: false);
+                AddOnce(ItemLedgerChoices, l);
         }
         // The caches are cleared before the auto-picks below so those picks see the new ledgers.
         InvalidateMasterCaches();

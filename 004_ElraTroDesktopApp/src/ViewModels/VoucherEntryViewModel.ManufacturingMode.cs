@@ -230,11 +230,12 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         // warning is shown.
         if (warning is null)
         {
-            var slab = ItemRateResolver.SlabDeviationPercent(line.Rate, line.PartySlabRate);
+            var slabRate = PartySlabRate(line.StockItemId);
+            var slab = slabRate is > 0 ? Math.Abs(line.Rate - slabRate.Value) / slabRate.Value * 100 : (decimal?)null;
             // A deviation that is null or zero gives no warning.
             if (slab is > 0)
                 warning = $"Mismatch of {slab:0.##}% with the supplier's slab rate " +
-                          $"(₹{line.PartySlabRate:0.##}) for this customer";
+                          $"(₹{slabRate:0.##}) for this customer";
         }
         return (hint, warning);
     }

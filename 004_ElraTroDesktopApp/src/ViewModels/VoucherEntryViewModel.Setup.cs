@@ -43,24 +43,24 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                 StatusMessage = $"Ledger \"{ledger.Name}\" created and selected as the party.";
                 break;
             case "itemLedger":
-                AddOnce(ItemLedgerChoices, ledger, select: true);
+                AddOnce(ItemLedgerChoices, ledger);
                 // First() cannot throw here, because AddOnce has just put this ledger into the
                 // list.
                 ItemLedger = ItemLedgerChoices.First(l => l.Id == ledger.Id);
                 StatusMessage = $"Ledger \"{ledger.Name}\" created.";
                 break;
             case "tax":
-                AddOnce(TaxLedgerChoices, ledger, select: true);
+                AddOnce(TaxLedgerChoices, ledger);
                 TaxLedger = TaxLedgerChoices.First(l => l.Id == ledger.Id);
                 StatusMessage = $"Tax ledger \"{ledger.Name}\" created.";
                 break;
             case "account":
-                AddOnce(CashBankLedgers, ledger, select: true);
+                AddOnce(CashBankLedgers, ledger);
                 AccountLedger = CashBankLedgers.First(l => l.Id == ledger.Id);
                 StatusMessage = $"Account \"{ledger.Name}\" created.";
                 break;
             case ChargeLineModel line:
-                AddOnce(ChargeLedgerChoices, ledger, select: true);
+                AddOnce(ChargeLedgerChoices, ledger);
                 line.Ledger = ChargeLedgerChoices.First(l => l.Id == ledger.Id);
                 StatusMessage = $"Charge ledger \"{ledger.Name}\" created.";
                 break;
@@ -73,7 +73,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                 StatusMessage = $"Ledger \"{ledger.Name}\" created.";
                 break;
             case MfgExpenseModel expense:
-                AddOnce(MfgExpenseChoices, ledger, select: true);
+                AddOnce(MfgExpenseChoices, ledger);
                 // This skips the case where the expense shares the screen-wide list, so the ledger
                 // is not added to the same collection twice.
                 if (expense.LedgerChoices is ObservableCollection<LedgerDto> expChoices && expChoices != MfgExpenseChoices)
@@ -499,7 +499,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                 IsPurchaseInvoice ? ReferenceNumber?.Trim() : null,
                 NetPartyAmount,
                 lines,
-                excludeVoucherId: IsEditMode ? EditingVoucherId : null);
+                editingVoucherId: IsEditMode ? EditingVoucherId : null);
         }
         catch
         {

@@ -56,7 +56,7 @@ public partial class VoucherEntryViewModel
     private Guid? _loadedSyncInboxId;
     private Guid? _printPromptVoucherId;
     private Guid? _autoSwitchedTypeId;
-    private bool? _partyBalanceDr;
+    private decimal? _partyBalanceDr;
     private bool? _lossEnabled;
     private decimal? _lossPercent;
     private decimal _editReceived;

@@ -1,7 +1,7 @@
 namespace ElraTro.Desktop.App.ViewModels;
 
 /// <summary>Represents a voucher filter group in the UI combo dropdown.</summary>
-public sealed record VoucherFilterGroup(string Value, string Label, string[] Categories)
+public sealed record VoucherFilterGroup(string Value, string Label, params string[] Categories)
 {
     /// <summary>Displays the label in the combo dropdown.</summary>
     public override string ToString() => Label;

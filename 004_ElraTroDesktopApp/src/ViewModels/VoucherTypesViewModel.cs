@@ -108,7 +108,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
     private VoucherCategory _effectiveCategory = VoucherCategory.Sales;
 
     [ObservableProperty]
-    private VoucherNumberingMethod _numberingMethod = VoucherNumberingMethod.Auto;
+    private VoucherNumberingMethod _numberingMethod = VoucherNumberingMethod.Automatic;
 
     [ObservableProperty]
     private string _prefix = "INV/";
@@ -162,11 +162,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         // Form edits are tracked under the single "Form" key; the numbering, toggle, approval,
         // default and ledger properties are excluded from it, so changing only those does not make
         // HasUnsavedChanges true.
-        _changes = FormChangeTracker.Watch(
-            this,
-            formOpenProperty: nameof(IsFormOpen),
-            extraProperties: new[] { "Form" },
-            excludeExtraProperties: new[] { nameof(SelectedBaseType), nameof(UseForPos), nameof(UseForMfg), nameof(NumberingMethod), nameof(Prefix), nameof(Suffix), nameof(StartingNumber), nameof(NumberWidth), nameof(FillWithZero), nameof(ResetNumberingEachFY), nameof(IsNarrationMandatory), nameof(IsApprovalRequired), nameof(IsDefault), nameof(SelectedDefaultLedger) });
+        _changes = FormChangeTracker.Watch(this, nameof(IsFormOpen), new[] { "Form" });
         _client = client;
         _settings = settings;
         _mainViewModel = mainViewModel;
@@ -241,7 +237,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
             var listTask = _client.VoucherTypes.GetAllAsync(companyId);
             // Ledgers are loaded in one very large page so the default-ledger picker can be
             // filtered locally without paging.
-            var ledgersTask = _client.Ledgers.GetAllAsync(companyId, pageNumber: 1, pageSize: 100000);
+            var ledgersTask = _client.Ledgers.GetAllAsync(companyId, page: 1, pageSize: 100000);
 
             // Both requests run in parallel; if either fails, both lists stay as before and only
             // the error is shown.
@@ -531,7 +527,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
         UseForPos = targetCat == VoucherCategory.PosInvoice;
         UseForMfg = targetCat == VoucherCategory.ManufacturingJournal;
 
-        NumberingMethod = VoucherNumberingMethod.Auto;
+        NumberingMethod = VoucherNumberingMethod.Automatic;
         // The prefix is set after the toggles because their handlers also write Prefix; this
         // assignment decides the final value.
         Prefix = targetCat == VoucherCategory.PosInvoice ? "POS/" : (targetCat == VoucherCategory.ManufacturingJournal ? "MFG/" : baseType.DefaultPrefix);
@@ -626,7 +622,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
     [RelayCommand]
     public void ApplyStandardDefaults()
     {
-        NumberingMethod = VoucherNumberingMethod.Auto;
+        NumberingMethod = VoucherNumberingMethod.Automatic;
         Prefix = GetStandardCategoryPrefix(EffectiveCategory);
         Suffix = string.Empty;
         StartingNumber = 1;

@@ -93,7 +93,7 @@ namespace ElraTro.Desktop.App.Views
                             {
                                 Classes = { "secondary" },
                                 Content = "Contact support",
-                                [!Button.CommandProperty] = new Binding("ContactSupportCommand")
+                                [!Button.CommandProperty] = new Binding("OpenSupportCommand")
                             },
                             new Button
                             {
@@ -129,7 +129,7 @@ namespace ElraTro.Desktop.App.Views
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("StatusDetail"),
+                            [!TextBlock.TextProperty] = new Binding("StatusMessage"),
                             [!TextBlock.ForegroundProperty] = new Binding("StatusForeground"),
                             TextWrapping = TextWrapping.Wrap
                         }
@@ -164,13 +164,13 @@ namespace ElraTro.Desktop.App.Views
                 }
             });
 
-            AddDetailRow(details, 0, "Licensed to", "LicensedTo");
+            AddDetailRow(details, 0, "Licensed to", "Customer");
             AddDetailRow(details, 1, "Edition", "Edition");
-            AddDetailRow(details, 2, "Allows", "Allows");
+            AddDetailRow(details, 2, "Allows", "Limits");
             AddDetailRow(details, 3, "Valid until", "ValidUntil");
-            AddDetailRow(details, 4, "Updates until", "UpdatesUntil");
+            AddDetailRow(details, 4, "Updates until", "SupportUntil");
             AddDetailRow(details, 5, "License key", "LicenseKey").FontFamily = new FontFamily("Consolas");
-            AddDetailRow(details, 6, "This computer", "ThisComputer");
+            AddDetailRow(details, 6, "This computer", "Computer");
             AddDetailRow(details, 7, "Last confirmed", "LastConfirmed");
 
             return new Border
@@ -180,7 +180,7 @@ namespace ElraTro.Desktop.App.Views
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(16),
-                [!Visual.IsVisibleProperty] = new Binding("IsLicensed"),
+                [!Visual.IsVisibleProperty] = new Binding("HasLicense"),
                 Child = details
             };
         }
@@ -208,7 +208,7 @@ namespace ElraTro.Desktop.App.Views
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(14),
-                [!Visual.IsVisibleProperty] = new Binding("IsLicensed"),
+                [!Visual.IsVisibleProperty] = new Binding("HasLicense"),
                 Child = new StackPanel
                 {
                     Spacing = 8,
@@ -243,7 +243,7 @@ namespace ElraTro.Desktop.App.Views
                                     [Grid.ColumnProperty] = 1,
                                     Classes = { "secondary" },
                                     Content = "Show phones",
-                                    [!Button.CommandProperty] = new Binding("ShowPhonesCommand"),
+                                    [!Button.CommandProperty] = new Binding("LoadMobileDevicesCommand"),
                                     VerticalAlignment = VerticalAlignment.Top,
                                     [ToolTip.TipProperty] = "Needs a signed-in administrator (Users: manage)."
                                 }
@@ -251,23 +251,23 @@ namespace ElraTro.Desktop.App.Views
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("MobileDevicesSummary"),
+                            [!TextBlock.TextProperty] = new Binding("MobileUsage"),
                             FontWeight = FontWeight.SemiBold,
                             Foreground = FindBrush("Ink"),
-                            [!Visual.IsVisibleProperty] = new Binding("MobileDevicesLoaded")
+                            [!Visual.IsVisibleProperty] = new Binding("ShowMobileDevices")
                         },
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("MobileDevices"),
-                            [!Visual.IsVisibleProperty] = new Binding("MobileDevicesLoaded"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowMobileDevices"),
                             ItemTemplate = new FuncDataTemplate<MobileDeviceRow>((_, _) => BuildMobileDeviceRow())
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("MobileDevicesMessage"),
+                            [!TextBlock.TextProperty] = new Binding("MobileMessage"),
                             TextWrapping = TextWrapping.Wrap,
                             Foreground = FindBrush("InkSoft"),
-                            [!Visual.IsVisibleProperty] = new Binding("MobileDevicesMessage") { Converter = ObjectConverters.IsNotNull }
+                            [!Visual.IsVisibleProperty] = new Binding("MobileMessage") { Converter = ObjectConverters.IsNotNull }
                         }
                     }
                 }
@@ -280,14 +280,14 @@ namespace ElraTro.Desktop.App.Views
             {
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(12, 8, 12, 8),
-                [!Border.BackgroundProperty] = new Binding("MessageBackground"),
-                [!Visual.IsVisibleProperty] = new Binding("Message") { Converter = ObjectConverters.IsNotNull },
+                [!Border.BackgroundProperty] = new Binding("ResultBackground"),
+                [!Visual.IsVisibleProperty] = new Binding("ResultMessage") { Converter = ObjectConverters.IsNotNull },
                 Child = new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("Message"),
+                    [!TextBlock.TextProperty] = new Binding("ResultMessage"),
                     TextWrapping = TextWrapping.Wrap,
                     FontWeight = FontWeight.SemiBold,
-                    [!TextBlock.ForegroundProperty] = new Binding("MessageForeground")
+                    [!TextBlock.ForegroundProperty] = new Binding("ResultForeground")
                 }
             };
         }
@@ -312,7 +312,7 @@ namespace ElraTro.Desktop.App.Views
                         {
                             new TextBox
                             {
-                                [!TextBox.TextProperty] = new Binding("LicenseKeyInput"),
+                                [!TextBox.TextProperty] = new Binding("NewKey"),
                                 Watermark = "ERPC-XXXXX-XXXXX-XXXXX-XXXXX",
                                 FontFamily = new FontFamily("Consolas"),
                                 FontSize = 15
@@ -336,21 +336,21 @@ namespace ElraTro.Desktop.App.Views
                             new TextBox
                             {
                                 [Grid.ColumnProperty] = 0,
-                                [!TextBox.TextProperty] = new Binding("CustomerName"),
+                                [!TextBox.TextProperty] = new Binding("ContactName"),
                                 Watermark = "Your name",
                                 Margin = new Thickness(0, 0, 6, 0)
                             },
                             new TextBox
                             {
                                 [Grid.ColumnProperty] = 1,
-                                [!TextBox.TextProperty] = new Binding("CustomerMobile"),
+                                [!TextBox.TextProperty] = new Binding("ContactPhone"),
                                 Watermark = "Mobile",
                                 Margin = new Thickness(3, 0, 3, 0)
                             },
                             new TextBox
                             {
                                 [Grid.ColumnProperty] = 2,
-                                [!TextBox.TextProperty] = new Binding("CustomerEmail"),
+                                [!TextBox.TextProperty] = new Binding("ContactEmail"),
                                 Watermark = "Email (optional)",
                                 Margin = new Thickness(6, 0, 0, 0)
                             }
@@ -363,7 +363,7 @@ namespace ElraTro.Desktop.App.Views
                         BorderThickness = new Thickness(1),
                         CornerRadius = new CornerRadius(8),
                         Padding = new Thickness(12),
-                        [!Visual.IsVisibleProperty] = new Binding("IsOtpPending"),
+                        [!Visual.IsVisibleProperty] = new Binding("OtpPending"),
                         Child = new StackPanel
                         {
                             Spacing = 8,
@@ -425,7 +425,7 @@ namespace ElraTro.Desktop.App.Views
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(14),
-                [!Visual.IsVisibleProperty] = new Binding("IsOfflineMode"),
+                [!Visual.IsVisibleProperty] = new Binding("ShowOffline"),
                 Child = new StackPanel
                 {
                     Spacing = 8,
@@ -488,15 +488,15 @@ namespace ElraTro.Desktop.App.Views
                             {
                                 Classes = { "secondary" },
                                 Content = "No internet? Offline activation",
-                                [!Button.CommandProperty] = new Binding("ShowOfflineActivationCommand"),
-                                [!Visual.IsVisibleProperty] = new Binding("!IsOfflineMode")
+                                [!Button.CommandProperty] = new Binding("ShowMachineCodeCommand"),
+                                [!Visual.IsVisibleProperty] = new Binding("!ShowOffline")
                             },
                             new Button
                             {
                                 Classes = { "secondary" },
                                 Content = "Start free trial",
                                 [!Button.CommandProperty] = new Binding("StartTrialCommand"),
-                                [!Visual.IsVisibleProperty] = new Binding("!IsLicensed"),
+                                [!Visual.IsVisibleProperty] = new Binding("!HasLicense"),
                                 [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
                             }
                         }
@@ -512,8 +512,8 @@ namespace ElraTro.Desktop.App.Views
                             {
                                 Classes = { "secondary" },
                                 Content = "Release this PC",
-                                [!Button.CommandProperty] = new Binding("ReleaseThisPcCommand"),
-                                [!Visual.IsVisibleProperty] = new Binding("IsLicensed"),
+                                [!Button.CommandProperty] = new Binding("ReleaseCommand"),
+                                [!Visual.IsVisibleProperty] = new Binding("HasLicense"),
                                 [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                                 [ToolTip.TipProperty] = "Moving to a new computer? Release this one first so its seat is free."
                             },
@@ -522,7 +522,7 @@ namespace ElraTro.Desktop.App.Views
                                 Classes = { "primary" },
                                 Content = "Check online now",
                                 [!Button.CommandProperty] = new Binding("CheckOnlineCommand"),
-                                [!Visual.IsVisibleProperty] = new Binding("IsLicensed"),
+                                [!Visual.IsVisibleProperty] = new Binding("HasLicense"),
                                 [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
                             }
                         }

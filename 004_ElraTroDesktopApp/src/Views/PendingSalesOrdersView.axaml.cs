@@ -595,7 +595,7 @@ public partial class PendingSalesOrdersView : UserControl
         // Runs only when DataContext is the expected view model. ApplyColumns is handed over as
         // the callback to run after the dialog.
         if (DataContext is PendingSalesOrdersViewModel vm)
-            await ElraTro.Desktop.App.ColumnEditor.ShowAsync(this, vm, () => vm.ApplyColumns());
+            await ElraTro.Desktop.App.ColumnEditor.ShowAsync(this, vm, () => { }); // (the view model keeps no column set to re-apply)
     }
 
     /// <summary>Open the grid's Excel view (real numbers, filters, fit-to-page) beside it.</summary>
@@ -614,7 +614,7 @@ public partial class PendingSalesOrdersView : UserControl
         {
             Title = "Pending sales orders",
             PageSize = "A4",
-            Subtitle = (DataContext as PendingSalesOrdersViewModel)?.ScopeLabel ?? "",
+            Subtitle = "", // (the pending-orders view model has no scope line)
         });
     }
 
@@ -628,7 +628,7 @@ public partial class PendingSalesOrdersView : UserControl
         // rows are supplied separately when printing.
         var doc = ElraTro.Desktop.App.Controls.GridPrinter.BuildPagedDocument(
             "Pending sales orders", GridSettings.GetCompanyName(),
-            (DataContext as PendingSalesOrdersViewModel)?.ScopeLabel ?? "");
+            ""); // (the pending-orders view model has no scope line)
         await ElraTro.Desktop.App.Controls.GridPrinter.PrintAsync(wn, PendingSalesOrdersViewGrid1, "Pending sales orders", doc);
     }
     /// <summary>Save the grid (as shown) to a .csv file and open it in the default app (Excel).</summary>

@@ -22,45 +22,47 @@ public sealed partial class PrintLayoutDesignerView : UserControl
     /// </summary>
     private void Build()
     {
-        var back = Btn("← Back (Esc)", false);  back.Click += (_, _) => RequestClose();
-        var newBtn = Btn("＋ New", accent: true);    newBtn.Click += (_, _) => DoNew();
+        // The buttons and lists are wired through the same handlers as the designer's markup.
+        var h = new DesignerHandlers { View = this };
+        var back = Btn("← Back (Esc)", false);  back.Click += h.OnClose;
+        var newBtn = Btn("＋ New", primary: true);    newBtn.Click += h.OnNew;
         var openBtn = Btn("📂 Open", tip: "Open a saved layout - search by name; layouts copied into the profiles folder from another PC are listed too");
-        openBtn.Click += (_, _) => DoOpen();
-        _save.Click += async (_, _) => await DoSaveAsync();
-        _saveCopy.Click += async (_, _) => await DoSaveCopyAsync();
-        _undo.Click += (_, _) => DoUndo();
-        _redo.Click += (_, _) => DoRedo();
-        _pageBtn.Click += async (_, _) => await DoSetPageAsync();
-        var previewBtn = Btn("👁 Preview");      previewBtn.Click += async (_, _) => await DoPreviewAsync();
+        openBtn.Click += h.OnOpen;
+        _save.Click += async (_, _) => await SaveAsync();
+        _saveCopy.Click += async (_, _) => await SaveCopyAsAsync();
+        _undo.Click += h.OnUndo;
+        _redo.Click += h.OnRedo;
+        _pageBtn.Click += async (_, _) => await PickPageSetupAsync();
+        var previewBtn = Btn("👁 Preview");      previewBtn.Click += async (_, _) => await PreviewAsync();
         var defaultBtn = Btn("★ Use for printing", tip: "Choose which vouchers print with this layout (web and desktop)");
-        defaultBtn.Click += async (_, _) => await DoSetDefaultAsync();
-        var delBtn = Btn("🗑 Delete");            delBtn.Click += async (_, _) => await DoDeleteAsync();
+        defaultBtn.Click += async (_, _) => await DefaultsAsync();
+        var delBtn = Btn("🗑 Delete");            delBtn.Click += h.OnDelete;
         var foldBtn = Btn("📁 Profiles folder",
             tip: "Open the folder your layouts are saved in, save every layout there, or import a layout file from another installation");
         var foldMenu = new MenuFlyout();
         var openFolder = new MenuItem { Header = "Open the folder" };
-        openFolder.Click += (_, _) => DoOpenFolder();
+        openFolder.Click += h.OnOpenFolder;
         foldMenu.Items.Add(openFolder);
         var saveAll = new MenuItem { Header = "Save all layouts to the folder" };
-        saveAll.Click += async (_, _) => await DoSaveAllToFolderAsync();
+        saveAll.Click += h.OnSaveAll;
         var importFile = new MenuItem { Header = "Import a layout file (.erpprint)..." };
-        importFile.Click += async (_, _) => await DoImportFileAsync();
+        importFile.Click += h.OnImport;
         foldMenu.Items.Add(saveAll);
         foldMenu.Items.Add(importFile);
         foldMenu.Opening += (_, _) =>
         {
             // The folder is resolved each time the menu opens, so the header and tooltip always
             // show the current location rather than the one at build time.
-            var folder = LayoutFolder.Resolve(0);
-            openFolder.Header = "📂 Open: " + LayoutFolder.Display(folder);
+            var folder = _vm?.ProfilesFolder;
+            openFolder.Header = "📂 Open: " + folder;
             ToolTip.SetTip(openFolder, folder);
         };
         foldBtn.Flyout = foldMenu;
 
         // The name is written back only when the box loses focus, trimmed, and only while a
         // document is loaded. A null Text is stored as an empty string, never as null.
-        _name.LostFocus += (_, _) => { if (_doc is not null) _doc.Name = _name.Text?.Trim() ?? ""; };
-        _active.IsCheckedChanged += (_, _) => { if (_doc is not null) _doc.IsActive = _active.IsChecked == true; };
+        _name.LostFocus += h.OnNameCommitted;
+        _active.IsCheckedChanged += h.OnActiveToggled;
 
         var header = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
         foreach (Control c in new Control[] { back, _title, newBtn, openBtn, _name, _save, _saveCopy, _undo, _redo, _pageBtn,
@@ -79,8 +81,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         // Selecting the layout that is already open does nothing, so re-selecting it in the list
         // does not reload it and lose unsaved edits. When no document is open, _doc?.Id is null
         // and any selection loads.
-        _layouts.SelectionChanged += async (_, _) =>
-        { if (_layouts.SelectedItem is PrintLayoutSummaryDto l && l.Id != _doc?.Id) await LoadAsync(l.Id); };
+        _layouts.SelectionChanged += h.OnLayoutSelected;
 
         _samples.ItemTemplate = new FuncDataTemplate<PrintLayoutTemplateDto>((t, _) => new StackPanel
         {
@@ -92,7 +93,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             }
         });
         ToolTip.SetTip(_samples, "Ready-made designs: open one to get a copy you can change and save under your own name. Samples never change.");
-        _samples.SelectionChanged += async (_, _) => await UseSelectedSampleAsync();
+        _samples.SelectionChanged += h.OnSampleSelected;
 
         var palette = new WrapPanel();
         foreach (var (t, label) in new[] { ("text", "Text"), ("field", "Field"), ("formula", "Formula"), ("line", "Line"), ("box", "Box"), ("image", "Picture"), ("logo", "Logo"), ("barcode", "Barcode"), ("qrcode", "QR code") })
@@ -100,10 +101,10 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             // Copied per iteration so each button's handler adds its own element type.
             var type = t;
             var b = new Button { Content = label, Width = 74, Margin = new Thickness(0, 0, 4, 4), FontSize = 11, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center };
-            b.Click += (_, _) => AddElement(type);
+            b.Click += (_, _) => _vm?.AddTool(type);
             palette.Children.Add(b);
         }
-        _fieldSearch.TextChanged += (_, _) => ApplyFieldFilter();
+        _fieldSearch.TextChanged += h.OnSearchChanged;
         // The list mixes category headings, which are plain strings and render bold, with
         // DesignerFieldDto rows. Any other item renders as an empty TextBlock. Fields without a
         // sample value show their key instead of "e.g. ...".
@@ -120,7 +121,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
                     : (Control)new TextBlock());
         // Choosing a field in the list adds it to the layout straight away; there is no separate
         // confirm step.
-        _fields.SelectionChanged += (_, _) => AddSelectedField();
+        _fields.SelectionChanged += h.OnFieldPicked;
 
         var left = new DockPanel { Width = 250, Margin = new Thickness(0, 0, 8, 0) };
         var palPane = new StackPanel { Spacing = 2 };
@@ -141,15 +142,17 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         Button zoomOut = Btn("−", false, tip: "Zoom out"), zoomIn = Btn("+", false, tip: "Zoom in");
         // Zoom steps multiply or divide by the same factor, so one step out followed by one step
         // in returns exactly to the start, for example 1.0 → 1.2 → 1.0.
-        zoomOut.Click += (_, _) => SetZoom(_zoom / 1.2);
-        zoomIn.Click += (_, _) => SetZoom(_zoom * 1.2);
+        zoomOut.Click += h.OnZoomOut;
+        zoomIn.Click += h.OnZoomIn;
         // Index 2, "Snap 1 mm", is the starting snap. Changing snap or grid only redraws the
         // paper; the element positions already placed are not moved.
         var snap = new ComboBox
             { ItemsSource = new[] { "No snap", "Snap 0.5 mm", "Snap 1 mm", "Snap 2 mm", "Snap 5 mm" }, SelectedIndex = 2, VerticalAlignment = VerticalAlignment.Center };
-        snap.SelectionChanged += (_, _) => RenderPaper();
+        h.snap = snap;
+        snap.SelectionChanged += h.OnSnapChanged;
         var grid = new CheckBox { Content = "Grid", IsChecked = true, VerticalAlignment = VerticalAlignment.Center };
-        grid.IsCheckedChanged += (_, _) => RenderPaper();
+        h.grid = grid;
+        grid.IsCheckedChanged += h.OnGridToggled;
         align.Children.Add(zoomOut);
         align.Children.Add(_zoomText);
         align.Children.Add(zoomIn);
@@ -160,12 +163,12 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         foreach (var (mode, tbl, fn) in new[] { ("left", "⇤", "Align left edges"), ("centerH", "↔", "Align centres"), ("right", "⇥", "Align right edges"),
             ("top", "⤒", "Align tops"), ("centerV", "↕", "Align middles"), ("bottom", "⤓", "Align bottoms"),
             ("sameWidth", "=W", "Same width"), ("sameHeight", "=H", "Same height") })
-        { var m = mode; var b = Btn(tbl, false, tip: fn + " (to the first selected)"); b.Click += (_, _) => DoAlign(m); align.Children.Add(b); }
+        { var m = mode; var b = Btn(tbl, false, tip: fn + " (to the first selected)"); b.Click += (_, _) => _vm?.Align(m); align.Children.Add(b); }
         Button spaceH = Btn("⋯", false, tip: "Space evenly across"), spaceV = Btn("⋮", false, tip: "Space evenly down"),
                dup = Btn("⧉", false, tip: "Duplicate (Ctrl+D)");
-        spaceH.Click += (_, _) => DoSpace(false);
-        spaceV.Click += (_, _) => DoSpace(true);
-        dup.Click += (_, _) => DuplicateSelection();
+        spaceH.Click += h.OnDistributeHorizontally;
+        spaceV.Click += h.OnDistributeVertically;
+        dup.Click += h.OnDuplicate;
         var addBand = new ComboBox
         {
             PlaceholderText = "+ Band",
@@ -175,7 +178,8 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         };
         // Picking an entry in the band combo adds the band immediately; the combo acts as a menu
         // rather than holding a setting.
-        addBand.SelectionChanged += (_, _) => AddBand();
+        h.addBand = addBand;
+        addBand.SelectionChanged += h.OnAddBand;
         align.Children.Add(spaceH);
         align.Children.Add(spaceV);
         align.Children.Add(dup);
@@ -200,7 +204,8 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         // e.Source is the element actually hit. Selection is cleared only for presses on the grey
         // scroll background or the padding pane, so presses on the paper or its elements keep the
         // selection.
-        paperScroll.PointerPressed += (s, e) => { if (ReferenceEquals(e.Source, s) || ReferenceEquals(e.Source, pane)) ClearSelection(); };
+        h.paperScroll = paperScroll;
+        paperScroll.PointerPressed += h.OnPaperPressed;
 
         var centre = new DockPanel();
         DockPanel.SetDock(align, Dock.Top);
@@ -217,11 +222,11 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         Grid.SetColumn(left, 0); Grid.SetColumn(centre, 1); Grid.SetColumn(right, 2);
         _editor.Children.Add(left); _editor.Children.Add(centre); _editor.Children.Add(right);
 
-        var createBtn = Btn("＋ New layout", accent: true);
+        var createBtn = Btn("＋ New layout", primary: true);
         createBtn.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
         // The layout is created before the editor is shown, so the editor never appears without a
         // document.
-        createBtn.Click += (_, _) => { DoNew(); _editor.IsVisible = true; _welcome.IsVisible = false; };
+        createBtn.Click += h.OnNewEmpty;
         _welcome.Children.Add(new TextBlock { Text = "Design your own prints", FontSize = 18, FontWeight = FontWeight.Bold,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center });
         _welcome.Children.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Foreground = Muted,
@@ -229,7 +234,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         _welcome.Children.Add(createBtn);
         var openBtn2 = Btn("📂 Open a saved layout");
         openBtn2.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-        openBtn2.Click += (_, _) => DoOpen();
+        openBtn2.Click += h.OnOpen;
         _welcome.Children.Add(openBtn2);
 
         var statusBar = new Border { Padding = new Thickness(10, 6), Margin = new Thickness(0, 8, 0, 0),

@@ -432,8 +432,8 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             "text" => Resolve(el.Text ?? string.Empty),
             "field" when !string.IsNullOrEmpty(el.Field) =>
                 Resolve(el.Text ?? string.Empty) +
-                (_vm!.Fields.FirstOrDefault(f => f.Source == el.Source && f.ColumnName == el.Field)?.Sample
-                 ?? "[" + (_vm.Fields.FirstOrDefault(f => f.Source == el.Source && f.ColumnName == el.Field)?.Label ?? el.Field) + "]") +
+                (_vm!.Fields.FirstOrDefault(f => f.Key == el.Field)?.Sample
+                 ?? "[" + (_vm.Fields.FirstOrDefault(f => f.Key == el.Field)?.Label ?? el.Field) + "]") +
                 el.Suffix,
             "field" => "(choose a field)",
             "formula" => Resolve(el.Text ?? string.Empty) + "= " + (string.IsNullOrEmpty(el.Formula) ? "(formula)" : el.Formula) + el.Suffix,

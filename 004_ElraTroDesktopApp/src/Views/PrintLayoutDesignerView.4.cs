@@ -236,7 +236,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         _drag = new Drag(onHandle ? "resize" : "move", e.GetPosition(this), origin, refs, r.Band, r.Part, 0);
         if (!inBatch)
         {
-            _vm.Select(r);
+            _vm.Select(r, additive: false);
         }
 
         // The checkpoint is taken before anything changes. OnDragEnd drops it again when nothing
@@ -471,7 +471,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         _fields.ItemsSource = groups;
         // An out-of-range band index gives null, and the generic hint is shown.
         var scopedBand = band >= 0 && band < _vm.Layout.Bands.Count ? _vm.Layout.Bands[band] : null;
-        _fieldHint.Text = scopedBand?.Kind == "detail" && part == LayoutBandPart.Main
+        _fieldHint.Text = scopedBand?.Kind == "detail" && part == LayoutBandPart.Body
             ? "Click a field to add it as a new column (with its title)."
             : "Fields for the selected band. Select a Detail band for item / line fields.";
     }

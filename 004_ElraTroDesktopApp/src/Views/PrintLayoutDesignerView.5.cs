@@ -31,12 +31,12 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             "barcode" => "Barcode", _ => "QR code",
         };
 
-        var actions = Btn("\u25b2", toolTip: "Bring to front");
-        actions.Click += (_, _) => _vm.BringToFront();
-        var back = Btn("\u25bc", toolTip: "Send to back");
-        back.Click += (_, _) => _vm.SendToBack();
-        var del = Btn("\U0001f5d1", toolTip: "Delete (Del)");
-        del.Click += (_, _) => _vm.DeleteSelected();
+        var actions = Btn("\u25b2", tip: "Bring to front");
+        actions.Click += (_, _) => _vm.Reorder(true);
+        var back = Btn("\u25bc", tip: "Send to back");
+        back.Click += (_, _) => _vm.Reorder(false);
+        var del = Btn("\U0001f5d1", tip: "Delete (Del)");
+        del.Click += (_, _) => _vm.DeleteSelection();
         ((Panel)_props).Children.Add(new DockPanel { Children =
         {
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { actions, back, del },
@@ -267,7 +267,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
 
         // The detail band can also print rows that are not item lines: tells the
         // preview which rows to repeat, and therefore which {column} fields mean.
-        if (band.Kind == "detail" && part == LayoutBandPart.Main)
+        if (band.Kind == "detail" && part == LayoutBandPart.Body)
         {
             ((Panel)_props).Children.Add(Labeled("One row for each", Choice(
                 ["items", "ledgers", "hsn", "taxrates", "tenders"],
@@ -284,7 +284,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         // to whatever width the chosen paper happens to be. Ticked, the band spans the
         // page, which is what a user wants when they draw their own design for paper
         // whose width they are entitled to know.
-        if (part == LayoutBandPart.Main)
+        if (part == LayoutBandPart.Body)
         {
             ((Panel)_props).Children.Add(Caption("PAGE WIDTH"));
             ((Panel)_props).Children.Add(Check("Stretch with the page width (fonts stay the same)", band.StretchToWidth,
@@ -348,6 +348,21 @@ public sealed partial class PrintLayoutDesignerView : UserControl
 
     private Window? Owner => TopLevel.GetTopLevel(this) as Window;
 
+    /// <summary>A message with an OK button, modal to the owner window (nothing without one).</summary>
+    private async Task MessageAsync(string title, string message)
+    {
+        if (Owner is null) return;
+        var win = SmallWindow(title, 420);
+        var ok = Btn("OK", primary: true);
+        ok.Click += (_, _) => win.Close();
+        win.Content = new StackPanel { Margin = new Thickness(18), Spacing = 14, Children =
+        {
+            new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
+            Row(ok),
+        } };
+        await win.ShowDialog(Owner);
+    }
+
     private async Task<bool> ConfirmAsync(string title, string message)
     {
         // Without an owner window no dialog can be shown, and the action is treated as confirmed.
@@ -355,7 +370,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         // ok stays false unless Yes is clicked, so closing the window any other way counts as No.
         bool ok = false;
         var win = SmallWindow(title, 420);
-        var yes = Btn("Yes", accent: true);
+        var yes = Btn("Yes", primary: true);
         yes.Click += (_, _) => { ok = true; win.Close(); };
         var no = Btn("No");
         no.Click += (_, _) => win.Close();

@@ -44,8 +44,17 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         {
             Foreground = new SolidColorBrush(Color.Parse("#B42318")), TextWrapping = TextWrapping.Wrap
         };
-        var apply = Btn("Apply", accent: true);
+        var apply = Btn("Apply", primary: true);
         var boxes = new List<(TextBox Box, Action<decimal> Set, Func<decimal> Get)>();
+        // The problems of the working copy with the current bands; Apply is offered only without any.
+        void RefreshProblems()
+        {
+            var all = PrintLayoutEditing.PageProblems(new PrintLayoutDefinition { Page = s, Bands = _vm.Layout.Bands }, _vm.Kind);
+            problems.Text = string.Join(Environment.NewLine, all);
+            apply.IsEnabled = all.Count == 0;
+        }
+        // Font and fill-page take effect at once (not held back for Apply).
+        void Set(object? _) => _vm.Change(l => { l.Page.FontFamily = s.FontFamily; l.Page.FillPage = s.FillPage; });
         // This parses the value's text with the invariant culture and returns fb (default 0) when
         // that text does not parse.
         decimal Val(Func<decimal> get, decimal fb = 0m) { return !decimal.TryParse(get().ToString(), NumberStyles.Any, Inv, out var x) ? fb : x; }
@@ -53,15 +62,15 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         (string Name, Action Use)[] presets = _vm.IsLabel
             // A label roll and the A4 sheet the same labels come on.
             ? [
-                ("50 x 25 mm, 1 across (roll)",        () => { s.WidthMm = 50m;   s.HeightMm = 25m;   s.Across = 1m; s.Down = 1m; s.GapXMm = 0m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
-                ("38 x 25 mm, 2 across (roll)",        () => { s.WidthMm = 38m;   s.HeightMm = 25m;   s.Across = 2m; s.Down = 1m; s.GapXMm = 3m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
-                ("50 x 25 mm, 2 across (4 inch roll)", () => { s.WidthMm = 50m;   s.HeightMm = 25m;   s.Across = 2m; s.Down = 1m; s.GapXMm = 3m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
-                ("38 x 25 mm, 3 across (4 inch roll)", () => { s.WidthMm = 38m;   s.HeightMm = 25m;   s.Across = 3m; s.Down = 1m; s.GapXMm = 3m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
-                ("100 x 50 mm, 1 across (roll)",       () => { s.WidthMm = 100m;  s.HeightMm = 50m;   s.Across = 1m; s.Down = 1m; s.GapXMm = 0m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
-                ("A4 sheet, 65 labels (38.1 x 21.2 mm)", () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 5m; s.Down = 13m; s.GapXMm = 2.5m; s.GapYMm = 0m; s.MarginTopMm = 10.7m; s.MarginRightMm = 4.7m; s.MarginBottomMm = 10.7m; s.MarginLeftMm = 4.7m; }),
-                ("A4 sheet, 21 labels (70 x 42.3 mm)", () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 3m; s.Down = 7m;  s.GapXMm = 0m;   s.GapYMm = 0m; s.MarginTopMm = 15.3m; s.MarginRightMm = 1.8m; s.MarginBottomMm = 15.3m; s.MarginLeftMm = 1.8m; }),
-                ("A4 sheet, 40 labels (52.5 x 29.7 mm)", () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 4m; s.Down = 10m; s.GapXMm = 0m;   s.GapYMm = 0m; s.MarginTopMm = 13.5m; s.MarginRightMm = 0m; s.MarginBottomMm = 13.5m; s.MarginLeftMm = 0m; }),
-                ("A4 sheet, 24 labels (64 x 34 mm)",   () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 3m; s.Down = 8m;  s.GapXMm = 2.5m; s.GapYMm = 0m; s.MarginTopMm = 13.5m; s.MarginRightMm = 4.5m; s.MarginBottomMm = 13.5m; s.MarginLeftMm = 4.5m; })]
+                ("50 x 25 mm, 1 across (roll)",        () => { s.WidthMm = 50m;   s.HeightMm = 25m;   s.Across = 1; s.Down = 1; s.GapXMm = 0m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
+                ("38 x 25 mm, 2 across (roll)",        () => { s.WidthMm = 38m;   s.HeightMm = 25m;   s.Across = 2; s.Down = 1; s.GapXMm = 3m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
+                ("50 x 25 mm, 2 across (4 inch roll)", () => { s.WidthMm = 50m;   s.HeightMm = 25m;   s.Across = 2; s.Down = 1; s.GapXMm = 3m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
+                ("38 x 25 mm, 3 across (4 inch roll)", () => { s.WidthMm = 38m;   s.HeightMm = 25m;   s.Across = 3; s.Down = 1; s.GapXMm = 3m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
+                ("100 x 50 mm, 1 across (roll)",       () => { s.WidthMm = 100m;  s.HeightMm = 50m;   s.Across = 1; s.Down = 1; s.GapXMm = 0m; s.GapYMm = 0m; s.MarginTopMm = 0m; s.MarginRightMm = 0m; s.MarginBottomMm = 0m; s.MarginLeftMm = 0m; }),
+                ("A4 sheet, 65 labels (38.1 x 21.2 mm)", () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 5; s.Down = 13; s.GapXMm = 2.5m; s.GapYMm = 0m; s.MarginTopMm = 10.7m; s.MarginRightMm = 4.7m; s.MarginBottomMm = 10.7m; s.MarginLeftMm = 4.7m; }),
+                ("A4 sheet, 21 labels (70 x 42.3 mm)", () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 3; s.Down = 7;  s.GapXMm = 0m;   s.GapYMm = 0m; s.MarginTopMm = 15.3m; s.MarginRightMm = 1.8m; s.MarginBottomMm = 15.3m; s.MarginLeftMm = 1.8m; }),
+                ("A4 sheet, 40 labels (52.5 x 29.7 mm)", () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 4; s.Down = 10; s.GapXMm = 0m;   s.GapYMm = 0m; s.MarginTopMm = 13.5m; s.MarginRightMm = 0m; s.MarginBottomMm = 13.5m; s.MarginLeftMm = 0m; }),
+                ("A4 sheet, 24 labels (64 x 34 mm)",   () => { s.WidthMm = 210m; s.HeightMm = 297m; s.Across = 3; s.Down = 8;  s.GapXMm = 2.5m; s.GapYMm = 0m; s.MarginTopMm = 13.5m; s.MarginRightMm = 4.5m; s.MarginBottomMm = 13.5m; s.MarginLeftMm = 4.5m; })]
             : [("A4 portrait (210 x 297 mm)", () => { s.WidthMm = 210m; s.HeightMm = 297m; s.MarginTopMm = s.MarginRightMm = s.MarginBottomMm = s.MarginLeftMm = 10m; }),
                ("A4 landscape (297 x 210 mm)", () => { s.WidthMm = 297m; s.HeightMm = 210m; s.MarginTopMm = s.MarginRightMm = s.MarginBottomMm = s.MarginLeftMm = 10m; }),
                ("A5 portrait (148 x 210 mm)", () => { s.WidthMm = 148m; s.HeightMm = 210m; s.MarginTopMm = s.MarginRightMm = s.MarginBottomMm = s.MarginLeftMm = 8m; }),
@@ -74,17 +83,17 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         // A preset writes only into the working copy s. The loop then rewrites every registered
         // box from its getter, so all fields show the preset's numbers. The model changes only on
         // Apply.
-        preset.SelectionChanged += (_, _) => { if (preset.SelectedIndex >= 0) { presets[preset.SelectedIndex].Use(); foreach (var (Box, _, Get) in boxes) Box.Text = RoundStr(Get()); } };
+        preset.SelectionChanged += (_, _) => { if (preset.SelectedIndex >= 0) { presets[preset.SelectedIndex].Use(); foreach (var (Box, _, Get) in boxes) Box.Text = Num(Get()); RefreshProblems(); } };
         panel.Children.Add(preset);
 
         // Each box is registered with its getter and setter, so a preset can refresh it and the
         // box can push its value back into s.
-        TextBox MmBox(Func<decimal> g, Action<decimal> set) { var b = NumberBox(RoundStr(g())); boxes.Add((b, set, g)); return b; }
+        TextBox MmBox(Func<decimal> g, Action<decimal> set) { var b = NumberBox(g(), v => { set(v); RefreshProblems(); }); boxes.Add((b, set, g)); return b; }
         if (_vm.IsLabel)
         {
             panel.Children.Add(Caption("EACH LABEL"));
             panel.Children.Add(Row(Labeled("Width mm", MmBox(() => s.WidthMm, v => s.WidthMm = v)), Labeled("Height mm", MmBox(() => s.HeightMm, v => s.HeightMm = v))));
-            panel.Children.Add(Row(Labeled("Across", MmBox(() => s.Across, v => s.Across = v)), Labeled("Down (rows per sheet)", MmBox(() => s.Down, v => s.Down = v)), Labeled("Gap across", MmBox(() => s.GapXMm, v => s.GapXMm = v)), Labeled("Gap down", MmBox(() => s.GapYMm, v => s.GapYMm = v))));
+            panel.Children.Add(Row(Labeled("Across", MmBox(() => s.Across, v => s.Across = (int)v)), Labeled("Down (rows per sheet)", MmBox(() => s.Down, v => s.Down = (int)v)), Labeled("Gap across", MmBox(() => s.GapXMm, v => s.GapXMm = v)), Labeled("Gap down", MmBox(() => s.GapYMm, v => s.GapYMm = v))));
         }
         panel.Children.Add(Caption(_vm.IsLabel ? "PAPER / ROLL" : "PAPER"));
         // In a label layout these boxes bind the same WidthMm and HeightMm as the label row above,
@@ -105,10 +114,10 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         // shown. s.FontFamily keeps its stored value until the user picks another font. The index
         // is set before the handler is attached, so this raises no change.
         var font = new ComboBox { ItemsSource = families, SelectedIndex = Math.Max(0, Array.IndexOf(families, s.FontFamily)), Width = 160 };
-        font.SelectionChanged += (_, _) => { if (_vm is not null && font.SelectedItem is string f) { Set(s.FontFamily = f); RequestPreview(); } };
+        font.SelectionChanged += (_, _) => { if (_vm is not null && font.SelectedItem is string f) { Set(s.FontFamily = f); RenderPaper(); } };
         var textRow = Row(Labeled("Font", font), Labeled("Size pt", MmBox(() => Val(() => s.FontSizePt), v => s.FontSizePt = v)));
         // A label layout gets no copies box, and its stored Copies value stays as it was.
-        if (!_vm.IsLabel) textRow.Children.Add(Labeled("Copies", MmBox(() => Val(() => s.Copies), v => s.Copies = v)));
+        if (!_vm.IsLabel) ((Panel)textRow).Children.Add(Labeled("Copies", MmBox(() => Val(() => s.Copies), v => s.Copies = (int)v)));
         panel.Children.Add(textRow);
 
         panel.Children.Add(problems);
@@ -152,18 +161,18 @@ public sealed partial class PrintLayoutDesignerView : UserControl
 
             async void Search()
             {
-                var found = await _vm.SearchVouchersAsync(search.Text ?? "");
+                var found = await _vm.FindVouchersAsync(search.Text ?? "");
                 // An empty or null result leaves the previous list in place rather than clearing
                 // it.
                 if (found is { Count: > 0 })
-                    results.ItemsSource = found;
+                    results.ItemsSource = found.Select(f => new VoucherListItem(f.Id, f.Label)).ToList();
             }
 
             search.KeyDown += (_, e) => { if (e.Key == Key.Enter) Search(); };
             var byNumber = Btn("Search");
             byNumber.Click += (_, _) => Search();
 
-            var sample = Btn("Preview with sample data", accent: true);
+            var sample = Btn("Preview with sample data", primary: true);
             sample.Click += (_, _) => { chosen = true; w.Close(); };
             // A double-tap counts as a choice even when no voucher row is selected. In that case
             // voucherId stays null and the preview falls back to sample data.
@@ -227,7 +236,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
             Content = DefaultForLabel(c), IsChecked = current.Contains(c), Tag = c
         }).ToList();
 
-        var save   = Btn("Save", accent: true);
+        var save   = Btn("Save", primary: true);
         var cancel = Btn("Cancel");
         var ok     = false;
 
@@ -261,6 +270,12 @@ public sealed partial class PrintLayoutDesignerView : UserControl
     /// Captures a drag gesture: the pointer start, each element's original box in mm keyed by id,
     /// and for band resizing the band index, part and its starting height.
     /// </summary>
+    /// <summary>A voucher found for the preview, shown by its label.</summary>
+    private sealed record VoucherListItem(Guid Id, string Label)
+    {
+        public override string ToString() => Label;
+    }
+
     private sealed partial record Drag(string Mode, Point Start,
         Dictionary<string, (decimal X, decimal Y, decimal W, decimal H)> Origin,
         List<LayoutElementRef> Refs, int Band, LayoutBandPart Part, decimal OriginHeight)

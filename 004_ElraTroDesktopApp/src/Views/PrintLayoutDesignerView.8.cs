@@ -48,7 +48,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         await w.ShowDialog(VisualRoot as Window);
         // Choosing "Without document" closes the dialog with no id, so no preview is loaded in
         // that case or when the window is simply closed.
-        if (chosen && voucherId.HasValue) await _vm!.PreviewAsync(voucherId.Value);
+        if (chosen && voucherId.HasValue) await _vm!.RenderPreviewAsync(voucherId.Value);
 
         async Task RunSearchAsync()
         {
@@ -68,7 +68,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         TextBlock problem = new() { Foreground = global::Avalonia.Media.Brushes.Firebrick, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, MinHeight = 24 };
         string? result = null;
         // The names are captured once when the dialog opens; names added later are not checked.
-        IReadOnlyList<string> used = _vm!.LayoutNames;
+        IReadOnlyList<string> used = _vm!.UsedNames;
         // A name is rejected when it is empty after trimming, or when it matches an existing name
         // after both are trimmed and compared ignoring case, so " Invoice " clashes with
         // "invoice".

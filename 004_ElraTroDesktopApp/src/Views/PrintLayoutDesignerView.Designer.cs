@@ -153,9 +153,10 @@ public sealed partial class PrintLayoutDesignerView
         var result = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11 };
         void check()
         {
-            var f = BranoRel.Shared.Formats.FormulaEvaluator.Validate(box.Text);
-            result.Text = f.Ok ? $"= {f.Result}" : $"✗ {f.Error}";
-            result.Foreground = f.Ok ? Muted : Brushes.Firebrick;
+            // The shared designer grammar checks the formula (the preview is the server's, on Check).
+            var ok = BranoRel.Application.Features.Designer.Expressions.DesignerExpression.TryParse(box.Text ?? string.Empty, out _, out var error);
+            result.Text = ok ? "= ✓" : $"✗ {error}";
+            result.Foreground = ok ? Muted : Brushes.Firebrick;
         }
         box.LostFocus += (_, _) => { set(box.Text ?? string.Empty); check(); }; // never validate/save on every key
         box.KeyDown += (_, k) => { if (k.Key == Avalonia.Input.Key.Enter) { set(box.Text ?? string.Empty); check(); } };
@@ -168,7 +169,7 @@ public sealed partial class PrintLayoutDesignerView
             var (s, en) = (Math.Min(at, end), Math.Max(at, end));
             box.Text = (box.Text ?? "")[..s] + "[" + o.Key + "]" + (box.Text ?? "")[en..];
             box.CaretIndex = s + o.Key.Length + 2;
-            fieldPick.SelectedIndex = -1;
+            fieldPick.SelectedItem = null;
             set(box.Text); check();
         };
 

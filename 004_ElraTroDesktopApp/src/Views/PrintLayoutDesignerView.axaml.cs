@@ -56,7 +56,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
 
         internal async void OnDelete(object sender, RoutedEventArgs e)
         {
-            await View.DeleteAsync();
+            await View.DeleteLayoutAsync();
         }
 
         internal async void OnOpenFolder(object sender, RoutedEventArgs e)

@@ -77,7 +77,7 @@ public partial class ReportConfigurationView
         return card;
 
         static Control MappingRow(string label, string items, string selected, string addCommand, string mapped,
-            Avalonia.Controls.Templates.ITemplate<Panel?> chipsPanel, Avalonia.Controls.Templates.IDataTemplate chip)
+            ITemplate<Panel?> chipsPanel, Avalonia.Controls.Templates.IDataTemplate chip)
         {
             var row = new StackPanel { Spacing = 4 };
             var pick = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
