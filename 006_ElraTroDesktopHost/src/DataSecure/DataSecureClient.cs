@@ -166,6 +166,52 @@ public sealed class DataSecureClient : IDisposable
         }, ct);
     }
 
+    /// <summary>
+    /// Downloads one encrypted backup to <paramref name="targetPath"/>: the server grants the
+    /// download as it grants an upload (a token), then the file streams in with
+    /// <paramref name="progress"/> reported 0..1, and its hash is checked against the backup's.
+    /// </summary>
+    public async Task<DataSecureResponse> DownloadAsync(
+        string backupId, string targetPath, IProgress<double>? progress, CancellationToken ct = default)
+    {
+        var grant = await SendAsync(new DataSecureRequest { Action = "download", BackupId = backupId }, ct);
+        if (!grant.Ok || grant.Token == null) return grant;
+        try
+        {
+            using var msg = new HttpRequestMessage(HttpMethod.Get, $"api/datasecure/download/{backupId}");
+            msg.Headers.Add("X-DataSecure-Token", grant.Token);
+            using var response = await _http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, ct);
+            if (!response.IsSuccessStatusCode)
+                return new DataSecureResponse { Error = $"The licence server gave an unexpected answer ({(int)response.StatusCode})." };
+            var size = response.Content.Headers.ContentLength ?? grant.Backup?.SizeBytes ?? 0;
+            await using (var input = await response.Content.ReadAsStreamAsync(ct))
+            await using (var output = File.Create(targetPath))
+            {
+                var buffer = new byte[81920];
+                long done = 0;
+                int read;
+                while ((read = await input.ReadAsync(buffer, ct)) > 0)
+                {
+                    await output.WriteAsync(buffer.AsMemory(0, read), ct);
+                    done += read;
+                    progress?.Report(size == 0 ? 1 : (double)done / size);
+                }
+            }
+            if (grant.Backup?.Sha256 is { Length: > 0 } expected)
+            {
+                await using var check = File.OpenRead(targetPath);
+                var sha = Convert.ToHexString(await SHA256.HashDataAsync(check, ct)).ToLowerInvariant();
+                if (!string.Equals(sha, expected, StringComparison.OrdinalIgnoreCase))
+                    return new DataSecureResponse { Error = "The downloaded backup is damaged. Try again." };
+            }
+            return new DataSecureResponse { Ok = true, Backup = grant.Backup };
+        }
+        catch (HttpRequestException ex)
+        {
+            return new DataSecureResponse { Error = "Could not reach the licence server: " + ex.Message };
+        }
+    }
+
     private async Task<DataSecureResponse> CallAsync(
         Func<HttpRequestMessage> build, CancellationToken ct)
     {
