@@ -37,6 +37,12 @@ public sealed class ErpServer : IAsyncLifetime
     private ClaimsPrincipal? _owner;
 
     public ServiceProvider Services { get; private set; } = null!;
+
+    /// <summary>
+    /// The server's clock: the real time unless a test sets a day with <see cref="TestClock.At"/> (a trial
+    /// licence takes vouchers dated the 1st or 2nd only, and some jobs date theirs today).
+    /// </summary>
+    public TestClock Clock { get; } = new();
     public IConfiguration Configuration { get; private set; } = null!;
 
     public static string OwnerEmail => DbInitializer.OwnerEmail;
@@ -66,6 +72,7 @@ public sealed class ErpServer : IAsyncLifetime
         services.AddApplication();
         services.AddPersistence(Configuration);
         services.AddInfrastructure(Configuration, addJwtAuthentication: false);
+        services.AddSingleton<IDateTimeProvider>(Clock);
         // The desktop host's own licence guard, warmed as EmbeddedHostManager does: no licence exists here,
         // so requests run in trial mode, behind the check.
         var licenseGuard = new ElraTro.Desktop.Host.DesktopLicenseGuard();
@@ -90,7 +97,14 @@ public sealed class ErpServer : IAsyncLifetime
     /// Sends the request through MediatR in a new scope, as one HTTP request of <paramref name="user"/>
     /// (none: an anonymous request), optionally with the X-Company-Id header the desktop client sends.
     /// </summary>
-    public async Task<TResponse> SendAsync<TResponse>(IRequest<TResponse> request, ClaimsPrincipal? user = null, Guid? companyId = null)
+    public Task<TResponse> SendAsync<TResponse>(IRequest<TResponse> request, ClaimsPrincipal? user = null, Guid? companyId = null) =>
+        RunAsync(mediator => mediator.Send(request), user, companyId);
+
+    /// <summary>Sends a request that returns nothing (a delete, say), as <see cref="SendAsync{TResponse}"/> does.</summary>
+    public Task SendAsync(IRequest request, ClaimsPrincipal? user = null, Guid? companyId = null) =>
+        RunAsync(async mediator => { await mediator.Send(request); return true; }, user, companyId);
+
+    private async Task<TResponse> RunAsync<TResponse>(Func<IMediator, Task<TResponse>> send, ClaimsPrincipal? user, Guid? companyId)
     {
         using var scope = Services.CreateScope();
         var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
@@ -102,7 +116,7 @@ public sealed class ErpServer : IAsyncLifetime
         accessor.HttpContext = context;
         try
         {
-            return await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
+            return await send(scope.ServiceProvider.GetRequiredService<IMediator>());
         }
         finally
         {
@@ -150,6 +164,29 @@ public sealed class ErpServer : IAsyncLifetime
             IsGstEnabled: gst, IsTdsEnabled: false, IsTcsEnabled: false, IsPayrollEnabled: false,
             IsCostCentresEnabled: false, IsBatchTrackingEnabled: false, IsMultiCurrencyEnabled: false),
             await OwnerAsync());
+    }
+}
+
+/// <summary>The real clock, or the real time of day on a day a test sets, until the returned scope ends.</summary>
+public sealed class TestClock : IDateTimeProvider
+{
+    private DateOnly? _day;
+
+    public DateTimeOffset UtcNow => _day is { } day
+        ? new DateTimeOffset(day.ToDateTime(TimeOnly.FromDateTime(DateTime.UtcNow)), TimeSpan.Zero)
+        : DateTimeOffset.UtcNow;
+
+    public DateOnly Today => _day ?? DateOnly.FromDateTime(DateTime.Today);
+
+    public IDisposable At(DateOnly day)
+    {
+        _day = day;
+        return new Reset(this);
+    }
+
+    private sealed class Reset(TestClock clock) : IDisposable
+    {
+        public void Dispose() => clock._day = null;
     }
 }
 

@@ -70,8 +70,8 @@ public static class StockCostingCalculator
                         && v.VoucherDate <= asOfDate)
             .SelectMany(v => v.ItemLines
                 // With a scope, only the lines of the items in it are read.
-                .Where(l => scopeList == null || scopeList.Contains(l.StockItemId))
-                .Select(l => new { v, il = l }))
+                .Where(l => scopeList == null || scopeList.Contains(l.StockItemId)),
+                (v, l) => new { v, il = l })
             .Select(x => new Movement(
                 x.il.StockItemId,
                 x.v.Id,

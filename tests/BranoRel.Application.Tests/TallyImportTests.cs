@@ -1,0 +1,114 @@
+using BranoRel.Application.Features.TallyImport.Commands;
+using BranoRel.Domain.Enums;
+using BranoRel.Shared.Exceptions;
+using Microsoft.EntityFrameworkCore;
+
+namespace BranoRel.Application.Tests;
+
+/// <summary>
+/// Tally XML exports imported through the import commands, as the Tally import screen's upload does
+/// (the controller saves the upload to a temp file and sends the command with its path).
+/// </summary>
+[Collection(ErpServer.Collection)]
+public class TallyImportTests(ErpServer server)
+{
+    private const string Masters = """
+        <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
+          <TALLYMESSAGE><GROUP NAME="Pune Customers"><PARENT>Sundry Debtors</PARENT></GROUP></TALLYMESSAGE>
+          <TALLYMESSAGE><LEDGER NAME="Ravi Traders"><PARENT>Pune Customers</PARENT><OPENINGBALANCE>-2500.00</OPENINGBALANCE>
+            <PARTYGSTIN>27AAAAA0000A1Z5</PARTYGSTIN><GSTREGISTRATIONTYPE>Regular</GSTREGISTRATIONTYPE><LEDSTATENAME>Maharashtra</LEDSTATENAME></LEDGER></TALLYMESSAGE>
+          <TALLYMESSAGE><LEDGER NAME="Fan Sales"><PARENT>Sales Accounts</PARENT></LEDGER></TALLYMESSAGE>
+          <TALLYMESSAGE><LEDGER NAME="Output CGST"><PARENT>Duties &amp; Taxes</PARENT></LEDGER></TALLYMESSAGE>
+          <TALLYMESSAGE><LEDGER NAME="Output SGST"><PARENT>Duties &amp; Taxes</PARENT></LEDGER></TALLYMESSAGE>
+          <TALLYMESSAGE><UNIT NAME="Nos"><ORIGINALNAME>Numbers</ORIGINALNAME><DECIMALPLACES>0</DECIMALPLACES></UNIT></TALLYMESSAGE>
+          <TALLYMESSAGE><STOCKITEM NAME="Ceiling Fan"><BASEUNITS>Nos</BASEUNITS><GSTHSNCODE>84145110</GSTHSNCODE></STOCKITEM></TALLYMESSAGE>
+        </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+        """;
+
+    private const string Vouchers = """
+        <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
+          <TALLYMESSAGE><VOUCHER VCHTYPE="Sales">
+            <DATE>20250601</DATE><GUID>tally-vch-0001</GUID><VOUCHERTYPENAME>Sales</VOUCHERTYPENAME><VOUCHERNUMBER>T-1</VOUCHERNUMBER>
+            <PARTYLEDGERNAME>Ravi Traders</PARTYLEDGERNAME><NARRATION>Fans</NARRATION>
+            <ALLLEDGERENTRIES.LIST><LEDGERNAME>Ravi Traders</LEDGERNAME><ISDEEMEDPOSITIVE>Yes</ISDEEMEDPOSITIVE><AMOUNT>-1180.00</AMOUNT></ALLLEDGERENTRIES.LIST>
+            <ALLLEDGERENTRIES.LIST><LEDGERNAME>Fan Sales</LEDGERNAME><ISDEEMEDPOSITIVE>No</ISDEEMEDPOSITIVE><AMOUNT>1000.00</AMOUNT></ALLLEDGERENTRIES.LIST>
+            <ALLLEDGERENTRIES.LIST><LEDGERNAME>Output CGST</LEDGERNAME><ISDEEMEDPOSITIVE>No</ISDEEMEDPOSITIVE><AMOUNT>90.00</AMOUNT></ALLLEDGERENTRIES.LIST>
+            <ALLLEDGERENTRIES.LIST><LEDGERNAME>Output SGST</LEDGERNAME><ISDEEMEDPOSITIVE>No</ISDEEMEDPOSITIVE><AMOUNT>90.00</AMOUNT></ALLLEDGERENTRIES.LIST>
+          </VOUCHER></TALLYMESSAGE>
+        </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+        """;
+
+    [Fact]
+    public async Task Tally_masters_import_creates_groups_ledgers_units_and_items_once()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        using var file = new TempXml(Masters);
+
+        var first = await server.SendAsync(new ImportTallyMastersCommand(company.Id, file.Path, LedgerOnly: false), owner);
+        var again = await server.SendAsync(new ImportTallyMastersCommand(company.Id, file.Path, LedgerOnly: false), owner);
+
+        Assert.Equal(1, first.GroupsCreated);
+        Assert.Equal(4, first.LedgersCreated);
+        Assert.Equal(1, first.StockItemsCreated);
+        Assert.Equal(0, again.GroupsCreated + again.LedgersCreated + again.StockItemsCreated + again.UnitsCreated);
+        var ravi = await server.QueryAsync(db => db.Ledgers.Include(l => l.AccountGroup)
+            .SingleAsync(l => l.CompanyId == company.Id && l.Name == "Ravi Traders"));
+        Assert.Equal("Pune Customers", ravi.AccountGroup!.Name);
+        Assert.Equal(2500m, ravi.OpeningBalance);
+        Assert.Equal(BalanceType.Debit, ravi.OpeningBalanceType);
+        Assert.Equal("27AAAAA0000A1Z5", ravi.Gstin);
+        Assert.Equal("84145110", await server.QueryAsync(db => db.StockItems
+            .Where(i => i.CompanyId == company.Id && i.Name == "Ceiling Fan").Select(i => i.HsnCode).SingleAsync()));
+    }
+
+    [Fact]
+    public async Task Tally_vouchers_import_posts_the_sale_once()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        using var masters = new TempXml(Masters);
+        using var vouchers = new TempXml(Vouchers);
+        await server.SendAsync(new ImportTallyMastersCommand(company.Id, masters.Path, LedgerOnly: false), owner);
+
+        var first = await server.SendAsync(new ImportTallyVouchersCommand(company.Id, vouchers.Path), owner);
+        var again = await server.SendAsync(new ImportTallyVouchersCommand(company.Id, vouchers.Path), owner);
+
+        Assert.Equal(1, first.VouchersCreated);
+        Assert.Equal(0, first.VouchersRejected);
+        Assert.True(first.BatchComplete);
+        Assert.Equal(0, again.VouchersCreated);
+        var voucher = await server.QueryAsync(db => db.Vouchers.Include(v => v.Lines)
+            .SingleAsync(v => v.CompanyId == company.Id));
+        Assert.Equal(new DateOnly(2025, 6, 1), voucher.VoucherDate);
+        Assert.Equal(4, voucher.Lines.Count);
+        Assert.Equal(1180m, voucher.Lines.Where(l => l.Side == BalanceType.Debit).Sum(l => l.Amount));
+        Assert.Equal(1180m, voucher.Lines.Where(l => l.Side == BalanceType.Credit).Sum(l => l.Amount));
+    }
+
+    [Fact]
+    public async Task A_file_that_is_not_tally_xml_is_refused()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        using var file = new TempXml("this is not xml <");
+
+        var ex = await Assert.ThrowsAsync<ValidationAppException>(() =>
+            server.SendAsync(new ImportTallyMastersCommand(company.Id, file.Path, LedgerOnly: false), owner));
+
+        Assert.Contains("File", ex.Errors.Keys);
+    }
+
+    private sealed class TempXml : IDisposable
+    {
+        public TempXml(string xml)
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"tally-{Guid.NewGuid():N}.xml");
+            File.WriteAllText(Path, xml);
+        }
+
+        public string Path { get; }
+
+        public void Dispose() => File.Delete(Path);
+    }
+}
