@@ -45,4 +45,11 @@ public partial class HelpSupportView : UserControl
             win.Show();
         }
     }
+
+    /// <summary>The licence request goes through the licence screen.</summary>
+    private void OnLicenseRequestClick(object? sender, RoutedEventArgs e)
+    {
+        if (ElraTro.Desktop.App.App.Services?.GetService(typeof(MainWindowViewModel)) is MainWindowViewModel shell)
+            shell.NavigateToLicense();
+    }
 }
