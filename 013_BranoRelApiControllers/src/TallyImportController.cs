@@ -9,6 +9,9 @@ using BranoRel.Application.Features.TallyImport.Queries;
 using BranoRel.Domain.Entities.Accounting;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using TallyParityReportRequest = ElraTro.Desktop.Client.Apis.TallyParityReportRequest;
+using TallyParityCancelRequest = ElraTro.Desktop.Client.Apis.TallyParityCancelRequest;
+using UpdateTallySyncIssuesRequest = ElraTro.Desktop.Client.Apis.UpdateTallySyncIssuesRequest;
 
 namespace BranoRel.Api.Controllers;
 

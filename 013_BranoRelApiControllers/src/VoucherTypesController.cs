@@ -6,6 +6,7 @@ using BranoRel.Application.Features.Vouchers.Queries;
 using BranoRel.Domain.Enums;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using UpdateVoucherTypeRequest = ElraTro.Desktop.Client.Apis.UpdateVoucherTypeRequest;
 
 namespace BranoRel.Api.Controllers;
 

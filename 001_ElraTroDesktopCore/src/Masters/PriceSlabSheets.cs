@@ -112,21 +112,7 @@ public static class PriceSlabSheets
         if (ci < 0 || si < 0)
             throw new InvalidDataException("The first row must have a \"Customer\" column and an \"Assigned Slab\" column (export the assignments to see the layout).");
 
-        static string K(string? s) => new((s ?? string.Empty).Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
-        var byKey = new Dictionary<string, List<AssignCustomer>>();
-        void Add(string? key, AssignCustomer c)
-        {
-            var k = K(key);
-            if (k.Length == 0) return;
-            if (!byKey.TryGetValue(k, out var l)) byKey[k] = l = new();
-            if (!l.Contains(c)) l.Add(c);
-        }
-        foreach (var c in customers)
-        {
-            Add(c.Name, c);
-            foreach (var a in c.Aliases) Add(a, c);
-            Add(c.Gstin, c);
-        }
+        var byKey = SalesmanAssignmentImport.CustomerIndex(customers);
 
         var lines = new List<SlabAssignmentLine>();
         var seen = new Dictionary<Guid, int>();
@@ -140,7 +126,7 @@ public static class PriceSlabSheets
             string? problem = null;
             AssignCustomer? customer = null;
             if (customerText.Length == 0) problem = "Customer is blank";
-            else if (!byKey.TryGetValue(K(customerText), out var found) || found.Count == 0) problem = "Customer not found";
+            else if (!byKey.TryGetValue(SalesmanAssignmentImport.K(customerText), out var found) || found.Count == 0) problem = "Customer not found";
             else if (found.Count > 1) problem = $"Customer name matches {found.Count} ledgers - use the GSTIN or exact name";
             else customer = found[0];
 

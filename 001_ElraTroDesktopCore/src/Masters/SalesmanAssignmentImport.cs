@@ -47,7 +47,7 @@ public static class SalesmanAssignmentImport
     /// Keeps letters and digits, lower-cased, so "ACME Traders", "acme-traders" and "Acme
     /// Traders." all become the key "acmetraders".
     /// </summary>
-    private static string K(string? s) =>
+    internal static string K(string? s) =>
         new(((s ?? string.Empty).Where(char.IsLetterOrDigit)).Select(char.ToLowerInvariant).ToArray());
 
     /// <summary>The words a spreadsheet actually contains for "no" - "none", "nil" and "n/a".</summary>
@@ -58,19 +58,9 @@ public static class SalesmanAssignmentImport
         return w is "none" or "nil" or "na" ? w : null;
     }
 
-    /// <summary>Checks every row against <paramref name="customers"/> and <paramref name="salesmen"/>
-    /// without writing anything.</summary>
-    public static List<AssignmentLine> Match(
-        IReadOnlyList<string[]> sheet, IEnumerable<AssignCustomer> customers, IEnumerable<AssignSalesman> salesmen)
+    /// <summary>The customers keyed by name, alias, GSTIN and the last ten digits of the phone.</summary>
+    internal static Dictionary<string, List<AssignCustomer>> CustomerIndex(IEnumerable<AssignCustomer> customers)
     {
-        if (sheet.Count == 0) throw new InvalidDataException("The sheet is empty.");
-        var header = sheet[0];
-        var ci = SheetIo.Column(header, CustomerColumn);
-        var si = SheetIo.Column(header, SalesmanColumn);
-        if (ci < 0 || si < 0)
-            throw new InvalidDataException(
-                "The first row must have a \"Customer\" column and a \"Salesman\" column (download the template to see the layout).");
-
         // Several ledgers routinely share a name, so a name maps to a LIST and an
         // ambiguous row says so instead of quietly assigning the wrong party.
         var byKey = new Dictionary<string, List<AssignCustomer>>();
@@ -94,6 +84,23 @@ public static class SalesmanAssignmentImport
             // keyed.
             if (digits.Length >= 10) Add(digits[^10..], c);
         }
+        return byKey;
+    }
+
+    /// <summary>Checks every row against <paramref name="customers"/> and <paramref name="salesmen"/>
+    /// without writing anything.</summary>
+    public static List<AssignmentLine> Match(
+        IReadOnlyList<string[]> sheet, IEnumerable<AssignCustomer> customers, IEnumerable<AssignSalesman> salesmen)
+    {
+        if (sheet.Count == 0) throw new InvalidDataException("The sheet is empty.");
+        var header = sheet[0];
+        var ci = SheetIo.Column(header, CustomerColumn);
+        var si = SheetIo.Column(header, SalesmanColumn);
+        if (ci < 0 || si < 0)
+            throw new InvalidDataException(
+                "The first row must have a \"Customer\" column and a \"Salesman\" column (download the template to see the layout).");
+
+        var byKey = CustomerIndex(customers);
 
         var salesmanList = salesmen.ToList();
         var lines = new List<AssignmentLine>();
