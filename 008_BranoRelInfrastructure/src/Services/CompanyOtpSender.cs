@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
@@ -17,14 +18,22 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
 {
     private readonly IHttpClientFactory _http;
     private readonly IWhatsAppNotificationSender _whatsApp;
+    private readonly IConfiguration _configuration;
     private readonly ILogger<CompanyOtpSender> _log;
 
-    public CompanyOtpSender(IHttpClientFactory http, IWhatsAppNotificationSender whatsApp, ILogger<CompanyOtpSender> log)
+    public CompanyOtpSender(IHttpClientFactory http, IWhatsAppNotificationSender whatsApp, IConfiguration configuration, ILogger<CompanyOtpSender> log)
     {
         _http = http;
         _whatsApp = whatsApp;
+        _configuration = configuration;
         _log = log;
     }
+
+    /// <summary>A provider's address with its scheme and host replaced by <c>Sms:BaseUrl</c>, when set.</summary>
+    private string At(string url)
+        => _configuration["Sms:BaseUrl"] is { Length: > 0 } baseUrl
+            ? baseUrl.TrimEnd('/') + new Uri(url).PathAndQuery
+            : url;
 
     private static string Provider(Company c)
         => (c.SmsProviderName ?? string.Empty).Trim().ToLowerInvariant().Replace(" ", string.Empty);
@@ -142,7 +151,7 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
             {
                 case "fast2sms":
                     // Fast2SMS quick route (q); the API key goes in the authorization header.
-                    request = new HttpRequestMessage(HttpMethod.Post, "https://www.fast2sms.com/dev/bulkV2")
+                    request = new HttpRequestMessage(HttpMethod.Post, At("https://www.fast2sms.com/dev/bulkV2"))
                     {
                         Content = new StringContent(JsonSerializer.Serialize(new
                         {
@@ -156,7 +165,7 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
                     break;
 
                 case "textlocal":
-                    request = new HttpRequestMessage(HttpMethod.Post, "https://api.textlocal.in/send/")
+                    request = new HttpRequestMessage(HttpMethod.Post, At("https://api.textlocal.in/send/"))
                     {
                         Content = new FormUrlEncodedContent(new Dictionary<string, string>
                         {
@@ -180,8 +189,8 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
                         return "MSG91 needs the OTP template ID in the Sender ID field.";
                     }
                     request = new HttpRequestMessage(HttpMethod.Post,
-                        "https://control.msg91.com/api/v5/otp?template_id=" + Uri.EscapeDataString(sender!)
-                        + "&mobile=91" + mobile10 + "&otp=" + otp);
+                        At("https://control.msg91.com/api/v5/otp?template_id=" + Uri.EscapeDataString(sender!)
+                        + "&mobile=91" + mobile10 + "&otp=" + otp));
                     request.Headers.TryAddWithoutValidation("authkey", key);
                     request.Content = new StringContent("{}", Encoding.UTF8, "application/json");
                     break;
@@ -198,7 +207,7 @@ public sealed class CompanyOtpSender : IOtpSender, ISmsTextSender
                         return "Twilio needs the sending number in the Sender ID field.";
                     }
                     request = new HttpRequestMessage(HttpMethod.Post,
-                        "https://api.twilio.com/2010-04-01/Accounts/" + Uri.EscapeDataString(sid[0]) + "/Messages.json")
+                        At("https://api.twilio.com/2010-04-01/Accounts/" + Uri.EscapeDataString(sid[0]) + "/Messages.json"))
                     {
                         Content = new FormUrlEncodedContent(new Dictionary<string, string>
                         {

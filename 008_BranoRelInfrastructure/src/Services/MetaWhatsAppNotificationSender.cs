@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Notifications;
@@ -42,13 +43,18 @@ public class MetaWhatsAppNotificationSender : IWhatsAppNotificationSender
     /// lifetime stays with the factory while each send disposes its own client.
     /// </summary>
     private readonly IHttpClientFactory _httpClientFactory;
+    private readonly IConfiguration _configuration;
     private readonly ILogger<MetaWhatsAppNotificationSender> _logger;
 
-    public MetaWhatsAppNotificationSender(IHttpClientFactory httpClientFactory, ILogger<MetaWhatsAppNotificationSender> logger)
+    public MetaWhatsAppNotificationSender(IHttpClientFactory httpClientFactory, IConfiguration configuration, ILogger<MetaWhatsAppNotificationSender> logger)
     {
         _httpClientFactory = httpClientFactory;
+        _configuration = configuration;
         _logger = logger;
     }
+
+    /// <summary>The Graph API's address, from <c>WhatsApp:GraphBaseUrl</c> (default <c>https://graph.facebook.com</c>).</summary>
+    private string GraphBaseUrl => (_configuration["WhatsApp:GraphBaseUrl"] is { Length: > 0 } url ? url : "https://graph.facebook.com").TrimEnd('/');
 
     public async Task<WhatsAppSendResult> SendAsync(Company company, string toPhoneE164, string message, CancellationToken ct)
     {
@@ -96,7 +102,7 @@ public class MetaWhatsAppNotificationSender : IWhatsAppNotificationSender
                     bodyText: WhatsAppDeliverySettings.TemplateParameter(message));
 
             using var client = _httpClientFactory.CreateClient("MetaWhatsAppClient");
-            using var request = new HttpRequestMessage(HttpMethod.Post, $"https://graph.facebook.com/{GraphApiVersion}/{phoneNumberId}/messages");
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{GraphBaseUrl}/{GraphApiVersion}/{phoneNumberId}/messages");
             request.Content = new StringContent(body, Encoding.UTF8, "application/json");
 
             // The Meta access token goes in the Authorization header rather than the URL (?access_token=...),
@@ -164,7 +170,7 @@ public class MetaWhatsAppNotificationSender : IWhatsAppNotificationSender
                 part.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(mimeType);
                 form.Add(part, "file", fileName);
 
-                using var upload = new HttpRequestMessage(HttpMethod.Post, $"https://graph.facebook.com/{GraphApiVersion}/{phoneNumberId}/media");
+                using var upload = new HttpRequestMessage(HttpMethod.Post, $"{GraphBaseUrl}/{GraphApiVersion}/{phoneNumberId}/media");
                 upload.Content = form;
                 upload.Headers.Add("Authorization", $"Bearer {accessToken}");
 
@@ -213,7 +219,7 @@ public class MetaWhatsAppNotificationSender : IWhatsAppNotificationSender
                     header: new { type = "document", document = new { id = mediaId, filename = fileName } },
                     bodyText: WhatsAppDeliverySettings.TemplateParameter(caption ?? fileName));
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, $"https://graph.facebook.com/{GraphApiVersion}/{phoneNumberId}/messages");
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{GraphBaseUrl}/{GraphApiVersion}/{phoneNumberId}/messages");
             request.Content = new StringContent(body, Encoding.UTF8, "application/json");
             request.Headers.Add("Authorization", $"Bearer {accessToken}");
 

@@ -6,6 +6,7 @@ using BranoRel.Application.Common.Interfaces;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Shared.Exceptions;
 using BranoRel.Shared.Security;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace BranoRel.Infrastructure.Services;
@@ -28,23 +29,27 @@ public class SandboxGspClient : IGspClient
     private const string GstrSessionCachePrefix = "gsp:gstr-session:";
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ICacheService _cache;
+    private readonly IConfiguration _configuration;
     private readonly ILogger<SandboxGspClient> _logger;
 
-    public SandboxGspClient(IHttpClientFactory httpClientFactory, ICacheService cache, ILogger<SandboxGspClient> logger)
+    public SandboxGspClient(IHttpClientFactory httpClientFactory, ICacheService cache, IConfiguration configuration, ILogger<SandboxGspClient> logger)
     {
         _httpClientFactory = httpClientFactory;
         _cache = cache;
+        _configuration = configuration;
         _logger = logger;
     }
 
     /// <summary>
-    /// The Production environment maps to the production host, and every other value maps to the test
-    /// host.
+    /// <c>Gsp:BaseUrl</c> when set, for both environments; otherwise the Production environment maps to
+    /// the production host, and every other value maps to the test host.
     /// </summary>
-    private static string BaseUrl(Company company)
-        => company.GstFilingEnvironment == GstFilingEnvironment.Production
-            ? "https://api.sandbox.co.in"
-            : "https://test-api.sandbox.co.in";
+    private string BaseUrl(Company company)
+        => _configuration["Gsp:BaseUrl"] is { Length: > 0 } url
+            ? url.TrimEnd('/')
+            : company.GstFilingEnvironment == GstFilingEnvironment.Production
+                ? "https://api.sandbox.co.in"
+                : "https://test-api.sandbox.co.in";
 
     private static (string GspApiKey, string GspApiSecret) RequireGspCredentials(Company company)
     {
