@@ -1,6 +1,6 @@
 // Stand-in for the GST suvidha provider (and the e-invoice, e-way bill and GST portals behind it)
 // that BranoRel.Infrastructure's SandboxGspClient calls, on the routes and fields it sends and reads:
-//   POST /authenticate (x-api-key, x-api-secret) -> data.access_token, a token of its own valid 24 hours
+//   POST /authenticate (x-api-key, x-api-secret) -> data.access_token, a token (JWT) of its own valid 24 hours
 //   POST /gst/compliance/e-invoice/tax-payer/authenticate?force=false,
 //        /gst/compliance/e-way-bill/tax-payer/authenticate  { username, password, gstin }
 //        -> data { access_token, expiry (unix ms, 6 hours) }: a portal session for that GSTIN
@@ -41,8 +41,9 @@ DateTime Now() => DateTimeOffset.UtcNow.ToOffset(ist).DateTime;
 
 string NewToken(string kind, string owner, TimeSpan life)
 {
-    var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-    tokens[token] = (kind, owner, DateTimeOffset.UtcNow + life);
+    var expiry = DateTimeOffset.UtcNow + life;
+    var token = Sign(new JsonObject { ["kind"] = kind, ["sub"] = owner, ["exp"] = expiry.ToUnixTimeSeconds(), ["jti"] = B64(RandomNumberGenerator.GetBytes(12)) });
+    tokens[token] = (kind, owner, expiry);
     return token;
 }
 string? Holder(HttpRequest request, string kind) =>
