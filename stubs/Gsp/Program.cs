@@ -10,9 +10,10 @@
 //        ErrorDetails: [{ ErrorCode: "2150", ErrorMessage: "Duplicate IRN" }] }
 //   GET  .../invoice/{irn}; POST .../invoice/{irn}/cancel { Irn, CnlRsn, CnlRem } within 24 hours of its
 //        acknowledgement; POST .../invoice/{irn}/e-way-bill { Irn, Distance, TransMode, .. }
-//        -> data.Data { EwbNo, EwbDt, EwbValidTill } (one day per 200 km)
+//        -> data.Data { EwbNo, EwbDt, EwbValidTill } (one day per 200 km); other refusals
+//        data { Status: 0, ErrorDetails: [{ ErrorMessage }] }
 //   POST /gst/compliance/e-way-bill/consignor/bill (the e-way bill JSON) and .../bill/{ewbNo}/cancel
-//        -> data { status: "1", data { .. } } or data { status: "0", error { errorCodes } }
+//        -> data { status: "1", data { ewayBillNo, ewayBillDate, validUpto } } or data { status: "0" }
 //   POST /gst/compliance/tax-payer/otp { username, gstin }: makes a six-digit code and prints it on the
 //        console (where the GST portal would text it); POST .../otp/verify?otp= checks it
 //        -> data { status_cd: "1", access_token, session_expiry (unix ms, 6 hours) }
@@ -57,30 +58,31 @@ string Sign(JsonNode payload)
 string S(JsonNode? node, string path) => path.Split('.').Aggregate(node, (n, p) => n?[p])?.ToString() ?? "";
 // Field names as written (the portals' own mixed case), not the web default's camelCase.
 var asWritten = new JsonSerializerOptions();
-IResult Data(object data) => Results.Json(new { code = 200, timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), data }, asWritten);
-IResult EInvoiceError(string code, string message) => Data(new { Status = 0, ErrorDetails = new[] { new { ErrorCode = code, ErrorMessage = message } } });
-IResult EwbError(string codes) => Data(new { status = "0", error = new { errorCodes = codes + "," } });
-IResult GstrError(string code, string message) => Data(new { status_cd = "0", error = new { error_cd = code, message } });
-object EInvoiceData(Irn i) => new { i.AckNo, AckDt = i.AckDt.ToString("yyyy-MM-dd HH:mm:ss"), Irn = i.Id, i.SignedInvoice, SignedQRCode = i.SignedQrCode, Status = i.Cancelled is null ? "ACT" : "CNL", EwbNo = (long?)null };
+IResult Data(object data) => Results.Json(new { data }, asWritten);
+// A refusal carries a code only where the project names one (2150 duplicate, 1005 invalid session).
+IResult EInvoiceError(string? code, string message) => Data(new { Status = 0, ErrorDetails = new object[] { code is null ? new { ErrorMessage = message } : new { ErrorCode = code, ErrorMessage = message } } });
+IResult EwbError(string message) { Console.WriteLine("e-way bill refused: " + message); return Data(new { status = "0", error = new { message } }); }
+IResult GstrError(string message) => Data(new { status_cd = "0", error = new { message } });
+object EInvoiceData(Irn i) => new { i.AckNo, AckDt = i.AckDt.ToString("yyyy-MM-dd HH:mm:ss"), Irn = i.Id, i.SignedInvoice, SignedQRCode = i.SignedQrCode };
 
 app.MapPost("/authenticate", (HttpRequest request) =>
 {
     string apiKey = request.Headers["x-api-key"].ToString(), secret = request.Headers["x-api-secret"].ToString();
     if (apiKey.Length == 0 || secret.Length == 0)
-        return Results.Json(new { code = 401, message = "Invalid API key or secret" }, statusCode: 401);
+        return Results.Json(new { message = "Invalid API key or secret" }, statusCode: 401);
     return Data(new { access_token = NewToken("gsp", apiKey, TimeSpan.FromHours(24)) });
 });
 
 foreach (var portal in new[] { "e-invoice", "e-way-bill" })
     app.MapPost($"/gst/compliance/{portal}/tax-payer/authenticate", async (HttpRequest request) =>
     {
-        if (Holder(request, "gsp") is null) return Results.Json(new { code = 401, message = "Invalid or expired access token" }, statusCode: 401);
+        if (Holder(request, "gsp") is null) return Results.Json(new { message = "Invalid or expired access token" }, statusCode: 401);
         var body = await JsonNode.ParseAsync(request.Body);
         var gstin = S(body, "gstin");
-        var error = portal == "e-invoice" ? EInvoiceError("1005", "Invalid username or password, or GSTIN") : EwbError("108");
+        var error = portal == "e-invoice" ? EInvoiceError(null, "Invalid username or password, or GSTIN") : EwbError("Invalid username or password, or GSTIN");
         if (S(body, "username").Length == 0 || S(body, "password").Length == 0 || !gstinPattern.IsMatch(gstin)) return error;
         var life = TimeSpan.FromHours(6);
-        return Data(new { access_token = NewToken(portal, gstin, life), expiry = (DateTimeOffset.UtcNow + life).ToUnixTimeMilliseconds(), gstin });
+        return Data(new { access_token = NewToken(portal, gstin, life), expiry = (DateTimeOffset.UtcNow + life).ToUnixTimeMilliseconds() });
     });
 
 app.MapPost("/gst/compliance/e-invoice/tax-payer/invoice", async (HttpRequest request) =>
@@ -89,13 +91,12 @@ app.MapPost("/gst/compliance/e-invoice/tax-payer/invoice", async (HttpRequest re
     var invoice = (await JsonNode.ParseAsync(request.Body))!;
     string seller = S(invoice, "SellerDtls.Gstin"), buyer = S(invoice, "BuyerDtls.Gstin");
     string type = S(invoice, "DocDtls.Typ"), number = S(invoice, "DocDtls.No");
-    if (seller != gstin) return EInvoiceError("2211", "The seller GSTIN does not match the GSTIN of the session");
-    if (!gstinPattern.IsMatch(buyer)) return EInvoiceError("3028", "The buyer GSTIN is not valid");
-    if (type is not ("INV" or "CRN" or "DBN")) return EInvoiceError("3029", "Document type should be INV, CRN or DBN");
-    if (number.Length is 0 or > 16) return EInvoiceError("3039", "Document number should be 1 to 16 characters");
+    if (seller != gstin) return EInvoiceError(null, "The seller GSTIN does not match the GSTIN of the session");
+    if (!gstinPattern.IsMatch(buyer)) return EInvoiceError(null, "The buyer GSTIN is not valid");
+    if (type.Length == 0 || number.Length == 0) return EInvoiceError(null, "The document type and number are required");
     if (!DateTime.TryParseExact(S(invoice, "DocDtls.Dt"), "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) || date > Now())
-        return EInvoiceError("2240", "The document date is not valid or is in the future");
-    if (invoice["ItemList"] is not JsonArray { Count: > 0 } items) return EInvoiceError("3030", "The invoice has no items");
+        return EInvoiceError(null, "The document date is not valid or is in the future");
+    if (invoice["ItemList"] is not JsonArray { Count: > 0 } items) return EInvoiceError(null, "The invoice has no items");
 
     var year = date.Month >= 4 ? date.Year : date.Year - 1;
     var financialYear = $"{year}-{(year + 1) % 100:D2}";
@@ -119,30 +120,29 @@ app.MapPost("/gst/compliance/e-invoice/tax-payer/invoice", async (HttpRequest re
 app.MapGet("/gst/compliance/e-invoice/tax-payer/invoice/{irn}", (string irn, HttpRequest request) =>
 {
     if (Holder(request, "e-invoice") is not { } gstin) return EInvoiceError("1005", "Invalid Token");
-    return irns.TryGetValue(irn, out var i) && i.Gstin == gstin ? Data(new { Status = 1, Data = EInvoiceData(i) }) : EInvoiceError("2283", "IRN details are not found");
+    return irns.TryGetValue(irn, out var i) && i.Gstin == gstin ? Data(new { Status = 1, Data = EInvoiceData(i) }) : EInvoiceError(null, "IRN details are not found");
 });
 
 app.MapPost("/gst/compliance/e-invoice/tax-payer/invoice/{irn}/cancel", async (string irn, HttpRequest request) =>
 {
     if (Holder(request, "e-invoice") is not { } gstin) return EInvoiceError("1005", "Invalid Token");
     var body = (await JsonNode.ParseAsync(request.Body))!;
-    if (!irns.TryGetValue(irn, out var i) || i.Gstin != gstin || S(body, "Irn") != irn) return EInvoiceError("2283", "IRN details are not found");
-    if (i.Cancelled is not null) return EInvoiceError("9999", "Invoice is not active");
-    if (S(body, "CnlRsn") is not ("1" or "2" or "3" or "4")) return EInvoiceError("2264", "Cancel reason should be 1, 2, 3 or 4");
-    if (Now() - i.AckDt > TimeSpan.FromHours(24)) return EInvoiceError("2270", "The allowed cancellation time limit is crossed, you cannot cancel the IRN");
-    if (ewbs.Values.Any(e => e.Irn == irn && e.Cancelled is null)) return EInvoiceError("2230", "This IRN cannot be cancelled because e-way bill is generated for this IRN, cancel the e-way bill first");
-    var cancelled = irns[irn] = i with { Cancelled = Now() };
+    if (!irns.TryGetValue(irn, out var i) || i.Gstin != gstin || S(body, "Irn") != irn) return EInvoiceError(null, "IRN details are not found");
+    if (i.Cancelled is not null) return EInvoiceError(null, "The IRN is already cancelled");
+    if (S(body, "CnlRsn").Length == 0) return EInvoiceError(null, "The cancel reason is required");
+    if (Now() - i.AckDt > TimeSpan.FromHours(24)) return EInvoiceError(null, "The IRN can be cancelled only within 24 hours of its acknowledgement");
+    irns[irn] = i with { Cancelled = Now() };
     Console.WriteLine($"IRN {irn} cancelled, reason {S(body, "CnlRsn")}: {S(body, "CnlRem")}");
-    return Data(new { Status = 1, Data = new { Irn = irn, CancelDate = cancelled.Cancelled!.Value.ToString("yyyy-MM-dd HH:mm:ss") } });
+    return Data(new { Status = 1 });
 });
 
-Ewb NewEwb(string gstin, string? irn, int distance)
+Ewb NewEwb(string gstin, string? irn, int distance, string transport)
 {
     var now = Now();
     var ewb = new Ewb(RandomNumberGenerator.GetString("123456789", 1) + RandomNumberGenerator.GetString("0123456789", 11), gstin, irn, now,
         now.Date.AddDays((distance + 199) / 200).AddHours(23).AddMinutes(59), null);
     ewbs[ewb.Number] = ewb;
-    Console.WriteLine($"e-way bill {ewb.Number} for {gstin}{(irn is null ? "" : " IRN " + irn)}, {distance} km, valid till {ewb.ValidTill:yyyy-MM-dd HH:mm}");
+    Console.WriteLine($"e-way bill {ewb.Number} for {gstin}{(irn is null ? "" : " IRN " + irn)}, {distance} km by {transport}, valid till {ewb.ValidTill:yyyy-MM-dd HH:mm}");
     return ewb;
 }
 
@@ -150,60 +150,56 @@ app.MapPost("/gst/compliance/e-invoice/tax-payer/invoice/{irn}/e-way-bill", asyn
 {
     if (Holder(request, "e-invoice") is not { } gstin) return EInvoiceError("1005", "Invalid Token");
     var body = (await JsonNode.ParseAsync(request.Body))!;
-    if (!irns.TryGetValue(irn, out var i) || i.Gstin != gstin || S(body, "Irn") != irn) return EInvoiceError("2283", "IRN details are not found");
-    if (i.Cancelled is not null) return EInvoiceError("4002", "E-way bill cannot be generated for a cancelled IRN");
-    if (!int.TryParse(S(body, "Distance"), out var distance) || distance is < 1 or > 4000) return EInvoiceError("4009", "Distance should be 1 to 4000 km");
-    if (S(body, "TransMode") is not ("" or "1" or "2" or "3" or "4")) return EInvoiceError("4010", "Transport mode should be 1, 2, 3 or 4");
-    if (S(body, "TransMode") == "1" && S(body, "VehNo").Length == 0 && S(body, "TransId").Length == 0)
-        return EInvoiceError("4011", "Vehicle number or transporter id is required for road transport");
-    var ewb = NewEwb(gstin, irn, distance);
+    if (!irns.TryGetValue(irn, out var i) || i.Gstin != gstin || S(body, "Irn") != irn) return EInvoiceError(null, "IRN details are not found");
+    if (i.Cancelled is not null) return EInvoiceError(null, "An e-way bill cannot be made for a cancelled IRN");
+    if (!int.TryParse(S(body, "Distance"), out var distance) || distance < 1) return EInvoiceError(null, "The distance is required");
+    var ewb = NewEwb(gstin, irn, distance, $"{S(body, "TransMode")} {S(body, "VehNo")} {S(body, "TransName")}".Trim());
     return Data(new { Status = 1, Data = new { EwbNo = long.Parse(ewb.Number), EwbDt = ewb.Date.ToString("yyyy-MM-dd HH:mm:ss"), EwbValidTill = ewb.ValidTill.ToString("yyyy-MM-dd HH:mm:ss") } });
 });
 
 app.MapPost("/gst/compliance/e-way-bill/consignor/bill", async (HttpRequest request) =>
 {
-    if (Holder(request, "e-way-bill") is not { } gstin) return EwbError("238");
+    if (Holder(request, "e-way-bill") is not { } gstin) return EwbError("invalid or expired session");
     var bill = (await JsonNode.ParseAsync(request.Body))!;
-    if (S(bill, "fromGstin") != gstin) return EwbError("209");
-    if (S(bill, "docNo").Length == 0 || bill["itemList"] is not JsonArray { Count: > 0 }) return EwbError("201");
-    if (!int.TryParse(S(bill, "transDistance"), out var distance) || distance is < 1 or > 4000) return EwbError("702");
-    var ewb = NewEwb(gstin, null, distance);
+    if (S(bill, "fromGstin") != gstin) return EwbError("the supplier GSTIN does not match the session");
+    if (S(bill, "docNo").Length == 0 || bill["itemList"] is not JsonArray { Count: > 0 }) return EwbError("no document number or items");
+    if (!int.TryParse(S(bill, "transDistance"), out var distance) || distance < 1) return EwbError("no distance");
+    var ewb = NewEwb(gstin, null, distance, $"{S(bill, "transMode")} {S(bill, "vehicleNo")} {S(bill, "transporterName")}".Trim());
     var f = "dd/MM/yyyy hh:mm:ss tt";
     return Data(new { status = "1", data = new { ewayBillNo = long.Parse(ewb.Number), ewayBillDate = ewb.Date.ToString(f, CultureInfo.InvariantCulture), validUpto = ewb.ValidTill.ToString(f, CultureInfo.InvariantCulture) } });
 });
 
 app.MapPost("/gst/compliance/e-way-bill/consignor/bill/{ewbNo}/cancel", async (string ewbNo, HttpRequest request) =>
 {
-    if (Holder(request, "e-way-bill") is not { } gstin) return EwbError("238");
+    if (Holder(request, "e-way-bill") is not { } gstin) return EwbError("invalid or expired session");
     var body = (await JsonNode.ParseAsync(request.Body))!;
-    if (!ewbs.TryGetValue(ewbNo, out var ewb) || ewb.Gstin != gstin || S(body, "ewbNo") != ewbNo) return EwbError("325");
-    if (ewb.Cancelled is not null) return EwbError("312");
-    if (!int.TryParse(S(body, "cancelRsnCode"), out var reason) || reason is < 1 or > 4) return EwbError("311");
-    if (Now() - ewb.Date > TimeSpan.FromHours(24)) return EwbError("315");
-    var cancelled = ewbs[ewbNo] = ewb with { Cancelled = Now() };
-    Console.WriteLine($"e-way bill {ewbNo} cancelled, reason {reason}: {S(body, "cancelRmrk")}");
-    return Data(new { status = "1", data = new { ewayBillNo = long.Parse(ewbNo), cancelDate = cancelled.Cancelled!.Value.ToString("dd/MM/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture) } });
+    if (!ewbs.TryGetValue(ewbNo, out var ewb) || ewb.Gstin != gstin || S(body, "ewbNo") != ewbNo) return EwbError($"no e-way bill {ewbNo} of {gstin}");
+    if (ewb.Cancelled is not null) return EwbError($"e-way bill {ewbNo} is already cancelled");
+    if (Now() - ewb.Date > TimeSpan.FromHours(24)) return EwbError($"e-way bill {ewbNo} is older than 24 hours");
+    ewbs[ewbNo] = ewb with { Cancelled = Now() };
+    Console.WriteLine($"e-way bill {ewbNo} cancelled, reason {S(body, "cancelRsnCode")}: {S(body, "cancelRmrk")}");
+    return Data(new { status = "1" });
 });
 
 app.MapPost("/gst/compliance/tax-payer/otp", async (HttpRequest request) =>
 {
-    if (Holder(request, "gsp") is null) return GstrError("AUTH4033", "Invalid or expired access token");
+    if (Holder(request, "gsp") is null) return GstrError("Invalid or expired access token");
     var body = (await JsonNode.ParseAsync(request.Body))!;
     string username = S(body, "username"), gstin = S(body, "gstin");
-    if (username.Length == 0 || !gstinPattern.IsMatch(gstin)) return GstrError("AUTH4037", "Invalid username or GSTIN");
+    if (username.Length == 0 || !gstinPattern.IsMatch(gstin)) return GstrError("Invalid username or GSTIN");
     var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
     otps[username + "|" + gstin] = (code, DateTimeOffset.UtcNow.AddMinutes(10));
     Console.WriteLine($"GST portal one-time code for {username} ({gstin}): {code}");
-    return Data(new { status_cd = "1", message = "OTP sent to the mobile number and e-mail registered on the GST portal" });
+    return Data(new { status_cd = "1" });
 });
 
 app.MapPost("/gst/compliance/tax-payer/otp/verify", async (string? otp, HttpRequest request) =>
 {
-    if (Holder(request, "gsp") is null) return GstrError("AUTH4033", "Invalid or expired access token");
+    if (Holder(request, "gsp") is null) return GstrError("Invalid or expired access token");
     var body = (await JsonNode.ParseAsync(request.Body))!;
     var key = S(body, "username") + "|" + S(body, "gstin");
-    if (!otps.TryGetValue(key, out var sent) || sent.Expiry < DateTimeOffset.UtcNow) return GstrError("AUTH4038", "The OTP has expired or was not requested");
-    if (otp != sent.Code) return GstrError("AUTH4034", "Invalid OTP");
+    if (!otps.TryGetValue(key, out var sent) || sent.Expiry < DateTimeOffset.UtcNow) return GstrError("The OTP has expired or was not requested");
+    if (otp != sent.Code) return GstrError("Invalid OTP");
     otps.TryRemove(key, out _);
     var life = TimeSpan.FromHours(6);
     return Data(new { status_cd = "1", access_token = NewToken("gstr", S(body, "gstin"), life), session_expiry = (DateTimeOffset.UtcNow + life).ToUnixTimeMilliseconds() });

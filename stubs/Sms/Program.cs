@@ -5,11 +5,11 @@
 //   Fast2SMS  POST /dev/bulkV2, header authorization: <key>, JSON { route, message, flash, numbers }
 //             -> { return: true, request_id, message: [..] } or { return: false, status_code, message }
 //   Textlocal POST /send/, form apikey, numbers (91 + 10 digits), sender, message
-//             -> { status: "success", batch_id, messages: [{ id, recipient }], .. } or { status: "failure", errors }
+//             -> { return: true, status: "success", messages: [{ id, recipient }] } or { return: false, status: "failure", errors }
 //   MSG91     POST /api/v5/otp?template_id=&mobile=&otp=, header authkey: <key>
 //             -> { type: "success", request_id } or { type: "error", message }
 //   Twilio    POST /2010-04-01/Accounts/{AccountSid}/Messages.json, Basic AccountSid:AuthToken, form To, From, Body
-//             -> 201 { sid, status: "queued", to, from, body, .. } or 4xx { code, message, status }
+//             -> 201 { sid, status: "queued", to, from, body } or 4xx { message, status }
 // With --key <key> only that key is taken (Twilio: that AuthToken, with the Account SID of the
 // address); without it any key without spaces is.
 // Start: dotnet run --project stubs/Sms -- --urls http://127.0.0.1:5096 [--key <key>]
@@ -37,12 +37,12 @@ string Keep(string provider, string to, string text)
 app.MapPost("/dev/bulkV2", async (HttpRequest request) =>
 {
     if (!KeyOk(request.Headers.Authorization))
-        return Results.Json(new { @return = false, status_code = 412, message = "Invalid Authentication, Check Authorization Key" }, statusCode: 401);
+        return Results.Json(new { @return = false, message = "Invalid Authentication, Check Authorization Key" }, statusCode: 401);
     var body = (await JsonDocument.ParseAsync(request.Body)).RootElement;
     var message = body.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "";
     var numbers = (body.TryGetProperty("numbers", out var n) ? n.GetString() ?? "" : "").Split(',', StringSplitOptions.TrimEntries);
-    if (message.Length == 0) return Results.Json(new { @return = false, status_code = 409, message = "Message text is required" }, statusCode: 400);
-    if (numbers.Any(x => !Mobile(x))) return Results.Json(new { @return = false, status_code = 411, message = "Invalid Numbers" }, statusCode: 400);
+    if (message.Length == 0) return Results.Json(new { @return = false, message = "Message text is required" }, statusCode: 400);
+    if (numbers.Any(x => !Mobile(x))) return Results.Json(new { @return = false, message = "Invalid Numbers" }, statusCode: 400);
     var id = string.Join(",", numbers.Select(x => Keep("fast2sms", x, message)));
     return Results.Json(new { @return = true, request_id = id, message = new[] { "SMS sent successfully." } });
 });
@@ -50,21 +50,15 @@ app.MapPost("/dev/bulkV2", async (HttpRequest request) =>
 app.MapPost("/send/", async (HttpRequest request) =>
 {
     var form = await request.ReadFormAsync();
-    var failure = (int code, string message) => Results.Json(new { errors = new[] { new { code, message } }, status = "failure" });
-    if (!KeyOk(form["apikey"])) return failure(3, "Invalid login details");
+    var failure = (string message) => Results.Json(new { @return = false, errors = new[] { new { message } }, status = "failure" });
+    if (!KeyOk(form["apikey"])) return failure("Invalid login details");
     var numbers = form["numbers"].ToString().Split(',', StringSplitOptions.TrimEntries);
-    if (numbers.Any(x => !x.StartsWith("91") || !Mobile(x[2..]))) return failure(4, "No recipients specified");
-    if (form["message"].ToString().Length == 0) return failure(5, "No message content");
+    if (numbers.Any(x => !x.StartsWith("91") || !Mobile(x[2..]))) return failure("No valid recipients");
+    if (form["message"].ToString().Length == 0) return failure("No message content");
     var sender = form["sender"].ToString();
-    if (sender.Length == 0) return failure(43, "Invalid sender name");
-    var batch = RandomNumberGenerator.GetInt32(100_000_000, int.MaxValue);
-    var ids = numbers.Select(x => new { id = Keep("textlocal", x, $"[{sender}] {form["message"]}"), recipient = long.Parse(x) }).ToArray();
-    return Results.Json(new
-    {
-        balance = 1000 - sent.Count, batch_id = batch, cost = ids.Length, num_messages = ids.Length,
-        message = new { num_parts = 1, sender, content = form["message"].ToString() },
-        receipt_url = "", custom = "", messages = ids, status = "success",
-    });
+    if (sender.Length == 0) return failure("No sender name");
+    var ids = numbers.Select(x => new { id = Keep("textlocal", x, $"[{sender}] {form["message"]}"), recipient = x }).ToArray();
+    return Results.Json(new { @return = true, messages = ids, status = "success" });
 });
 
 app.MapPost("/api/v5/otp", (HttpRequest request, string? template_id, string? mobile, string? otp) =>
@@ -79,22 +73,17 @@ app.MapPost("/api/v5/otp", (HttpRequest request, string? template_id, string? mo
 
 app.MapPost("/2010-04-01/Accounts/{accountSid}/Messages.json", async (string accountSid, HttpRequest request) =>
 {
-    var error = (int status, int code, string message) => Results.Json(new { code, message, more_info = $"https://www.twilio.com/docs/errors/{code}", status }, statusCode: status);
+    var error = (int status, string message) => Results.Json(new { message, status }, statusCode: status);
     var auth = request.Headers.Authorization.ToString();
     var pair = auth.StartsWith("Basic ") ? Encoding.UTF8.GetString(Convert.FromBase64String(auth[6..])).Split(':', 2) : [];
     if (pair.Length != 2 || pair[0] != accountSid || !KeyOk(pair[1]))
-        return error(401, 20003, "Authenticate");
+        return error(401, "Authenticate");
     var form = await request.ReadFormAsync();
     string to = form["To"].ToString(), from = form["From"].ToString(), text = form["Body"].ToString();
-    if (!to.StartsWith("+91") || !Mobile(to[3..])) return error(400, 21211, $"The 'To' number {to} is not a valid phone number.");
-    if (!from.StartsWith('+') || from.Length < 8) return error(400, 21212, $"The 'From' number {from} is not a valid phone number.");
-    if (text.Length == 0) return error(400, 21602, "Message body is required.");
-    var now = DateTimeOffset.UtcNow.ToString("r");
-    return Results.Json(new
-    {
-        sid = "SM" + Keep("twilio", to, text), account_sid = accountSid, to, from, body = text, status = "queued",
-        num_segments = ((text.Length - 1) / 160 + 1).ToString(), date_created = now, date_updated = now, direction = "outbound-api",
-    }, statusCode: 201);
+    if (!to.StartsWith("+91") || !Mobile(to[3..])) return error(400, $"The 'To' number {to} is not a valid phone number.");
+    if (!from.StartsWith('+') || from.Length < 8) return error(400, $"The 'From' number {from} is not a valid phone number.");
+    if (text.Length == 0) return error(400, "Message body is required.");
+    return Results.Json(new { sid = "SM" + Keep("twilio", to, text), to, from, body = text, status = "queued" }, statusCode: 201);
 });
 
 app.Run();

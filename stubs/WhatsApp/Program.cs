@@ -3,7 +3,7 @@
 // against the one it was started with:
 //   POST /{version}/{phoneNumberId}/media     multipart (messaging_product, type, file) -> { id }
 //   POST /{version}/{phoneNumberId}/messages  { messaging_product, to, type: text | document | template, ... }
-//                                             -> { messaging_product, contacts: [{ input, wa_id }], messages: [{ id }] }
+//                                             -> { messaging_product, messages: [{ id }] }
 // Each message gets a fresh "wamid." id and is kept, and printed on the console, with its sending
 // number id, recipient, type and text, document or template. A wrong token, a recipient that is not
 // a phone number with its country code, or a document id it never gave out is refused in the Graph
@@ -22,7 +22,7 @@ var media = new ConcurrentDictionary<string, (string PhoneNumberId, string FileN
 var messages = new ConcurrentQueue<object>();
 
 IResult Error(int status, int code, string message, string type = "OAuthException") =>
-    Results.Json(new { error = new { message, type, code, fbtrace_id = RandomNumberGenerator.GetHexString(16) } }, statusCode: status);
+    Results.Json(new { error = new { message, type, code } }, statusCode: status);
 bool Authorized(HttpRequest request) => request.Headers.Authorization.ToString() == "Bearer " + token;
 JsonElement Obj(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) ? v : default;
 string Str(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
@@ -81,12 +81,7 @@ app.MapPost("/{version}/{phoneNumberId}/messages", async (string phoneNumberId, 
     var id = "wamid." + Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).Replace('+', '-').Replace('/', '_');
     messages.Enqueue(new { id, phoneNumberId, to, type, content });
     Console.WriteLine($"message {id} from {phoneNumberId} to {to}, {type}: {content}");
-    return Results.Json(new
-    {
-        messaging_product = "whatsapp",
-        contacts = new[] { new { input = to, wa_id = digits } },
-        messages = new[] { new { id } },
-    });
+    return Results.Json(new { messaging_product = "whatsapp", messages = new[] { new { id } } });
 });
 
 app.Run();
