@@ -21,6 +21,15 @@ public sealed class ErpDatabase
 
     public ErpDatabase(string connectionString) => ConnectionString = connectionString;
 
+    static ErpDatabase()
+    {
+        // Sync Center writes local-kind DateTime values and non-UTC DateTimeOffset values, as SQL Server
+        // takes them; Npgsql takes them too in its legacy timestamp mode (set before its first use), as the
+        // server's AddPersistence does.
+        if (IsPostgreSql)
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+    }
+
     /// <summary>
     /// The server's Database:Provider setting (as the environment variable Database__Provider):
     /// PostgreSQL puts the ERP database on PostgreSQL, with the server's

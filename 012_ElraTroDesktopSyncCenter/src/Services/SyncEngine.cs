@@ -418,6 +418,10 @@ public sealed partial class SyncEngine
 
         // Stamps this branch on the queued vouchers that carry no branch yet, within the same date
         // range. Vouchers that already have a branch keep it.
+        if (ErpDatabase.IsPostgreSql)
+            await db.Database.ExecuteSqlInterpolatedAsync(
+                $@"UPDATE ""Vouchers"" SET ""BranchId"" = {settings.BranchId} WHERE ""CompanyId"" = {settings.LocalCompanyId} AND ""BranchId"" IS NULL AND ""VoucherDate"" >= {fromDate}", ct);
+        else
         await db.Database.ExecuteSqlInterpolatedAsync(
             $"UPDATE dbo.Vouchers SET BranchId = {settings.BranchId} WHERE CompanyId = {settings.LocalCompanyId} AND BranchId IS NULL AND VoucherDate >= {fromDate.ToDateTime(TimeOnly.MinValue)}", ct);
 

@@ -112,6 +112,8 @@ public partial class MainViewModel : ObservableObject
             // Any failure during start-up, including migration of the ERP database, ends here; the
             // loop is not started in this case.
             ShowBanner("Sync Center could not open its database: " + Inner(ex).Message, true);
+            // The sign-in card's buttons learn the state they are in here too (no later step tells them).
+            OnPropertyChanged(nameof(CanSignIn));
         }
         finally
         {

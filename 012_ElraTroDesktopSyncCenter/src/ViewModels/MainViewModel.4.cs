@@ -44,6 +44,11 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
+            if (ErpDatabase.IsPostgreSql)
+            {
+                var pg = new Npgsql.NpgsqlConnectionStringBuilder(connectionString);
+                return (string.IsNullOrWhiteSpace(pg.Database) ? "ElraTro" : pg.Database) + " on " + pg.Host;
+            }
             var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(connectionString);
             // An empty catalog is shown as "ElraTro"; an unparseable string gets a generic name
             // instead of throwing.
