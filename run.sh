@@ -18,6 +18,8 @@ apt_install() {
 
 postgres_up() {
   ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || apt_install postgresql
+  # pg_dump / pg_restore for the backups (they come with postgresql; postgresql-client where only the server is elsewhere)
+  command -v pg_dump >/dev/null 2>&1 || ls /usr/lib/postgresql/*/bin/pg_dump >/dev/null 2>&1 || apt_install postgresql-client
   if ! pg_isready -h 127.0.0.1 -p 5432 -q 2>/dev/null; then
     local ver; ver=$(ls /etc/postgresql 2>/dev/null | sort -V | tail -1)
     [ -n "$ver" ] || { pg_createcluster "$(ls /usr/lib/postgresql | sort -V | tail -1)" main; ver=$(ls /etc/postgresql | sort -V | tail -1); }

@@ -44,11 +44,6 @@ public static class DailyBackupService
         try
         {
             var health = await CheckCoreAsync(connectionString, progress);
-            // Backups are SQL Server's own (BACKUP DATABASE); a database on PostgreSQL gets none.
-            if (IsPostgreSql)
-                return new DailyBackupResult(false, false,
-                    "The daily backup is made by SQL Server; this database is on PostgreSQL, so none was made.",
-                    null, string.Empty, false, health);
 
             var database = DatabaseName(connectionString);
             var day = DateTime.Today.DayOfWeek;
@@ -165,7 +160,7 @@ public static class DailyBackupService
         return new DatabaseHealthReport(problems.Count == 0, problems, warnings, passed, DateTime.Now);
     }
 
-    /// <summary>The backup is zipped beside a small manifest (database, day, app version, SHA-256 of the .bak); the .bak itself is removed.</summary>
+    /// <summary>The backup is zipped beside a small manifest (database, day, app version, SHA-256 of the .bak, or .dump on PostgreSQL); the .bak itself is removed.</summary>
     private static async Task WriteZipAsync(string bakFile, string zipFile, string database, DayOfWeek day, string appVersion, DatabaseHealthReport health)
     {
         string sha;

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using Microsoft.Data.SqlClient;
+using Npgsql;
 
 namespace ElraTro.Desktop.Setup;
 
@@ -22,6 +24,8 @@ public static class DatabaseBackupService
     public static async Task<DatabaseBackupResult> BackupAsync(
         string connectionString, string? targetFolder = null, int keep = 15, CancellationToken ct = default)
     {
+        if (IsPostgreSql) return await PgDumpAsync(connectionString, targetFolder, keep, ct);
+
         // Connect to master rather than the database itself.
         var b = new SqlConnectionStringBuilder(string.IsNullOrWhiteSpace(connectionString) ? DefaultConnectionString : connectionString);
         // An empty or whitespace connection string falls back to DefaultConnectionString, so the
@@ -75,6 +79,51 @@ public static class DatabaseBackupService
         return new DatabaseBackupResult(file, database, DateTime.Now);
     }
 
+    /// <summary>
+    /// The PostgreSQL form: pg_dump's custom format (-Fc) with the connection's own credentials. A blank
+    /// connection is the server's own (ConnectionStrings:DefaultConnection); a blank folder is the user's
+    /// ElraTro\Backups folder. Same naming and pruning, on the .dump files.
+    /// </summary>
+    private static async Task<DatabaseBackupResult> PgDumpAsync(string connectionString, string? targetFolder, int keep, CancellationToken ct)
+    {
+        var b = new NpgsqlConnectionStringBuilder(string.IsNullOrWhiteSpace(connectionString)
+            ? Environment.GetEnvironmentVariable("ConnectionStrings__DefaultConnection") : connectionString);
+        var database = b.Database;
+        if (string.IsNullOrWhiteSpace(database)) throw new InvalidOperationException("The connection has no database name, so there is nothing to back up.");
+        var folder = string.IsNullOrWhiteSpace(targetFolder)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElraTro", "Backups")
+            : targetFolder;
+        Directory.CreateDirectory(folder);
+        var file = Path.Combine(folder, $"{Safe(database)}_{DateTime.Now:yyyyMMdd_HHmmss}.dump");
+        await RunPgToolAsync("pg_dump", b, ["-Fc", "-f", file, database], ct);
+        TryPrune(folder, database, keep, ".dump");
+        return new DatabaseBackupResult(file, database, DateTime.Now);
+    }
+
+    /// <summary>
+    /// Runs a PostgreSQL client tool (pg_dump, pg_restore) on the PATH or in /usr/lib/postgresql/&lt;v&gt;/bin
+    /// against the connection's host, port and login; the password goes through PGPASSWORD.
+    /// </summary>
+    public static async Task RunPgToolAsync(string tool, NpgsqlConnectionStringBuilder b, IEnumerable<string> args, CancellationToken ct)
+    {
+        var bin = Directory.Exists("/usr/lib/postgresql")
+            ? Directory.GetDirectories("/usr/lib/postgresql").Select(d => Path.Combine(d, "bin", tool)).Where(File.Exists)
+                .OrderByDescending(f => int.TryParse(Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(f))), out var v) ? v : 0).FirstOrDefault()
+            : null;
+        var start = new ProcessStartInfo(bin ?? tool) { RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in new[] { "-h", b.Host ?? "localhost", "-p", b.Port.ToString(), "-U", b.Username ?? Environment.UserName, "-w" }.Concat(args))
+            start.ArgumentList.Add(a);
+        if (!string.IsNullOrEmpty(b.Password)) start.Environment["PGPASSWORD"] = b.Password;
+        using var process = Process.Start(start) ?? throw new InvalidOperationException(tool + " did not start.");
+        var error = await process.StandardError.ReadToEndAsync(ct);
+        await process.WaitForExitAsync(ct);
+        if (process.ExitCode != 0) throw new InvalidOperationException($"{tool} failed: {error.Trim()}");
+    }
+
+    /// <summary>The server's Database:Provider setting, as the environment variable Database__Provider.</summary>
+    public static bool IsPostgreSql =>
+        string.Equals(Environment.GetEnvironmentVariable("Database__Provider"), "PostgreSQL", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>Bracket-quoted identifier, so a database called "My DB" backs up too.</summary>
     internal static string Bracket(string name) => "[" + name.Replace("]", "]]") + "]";
 
@@ -86,7 +135,7 @@ public static class DatabaseBackupService
     /// Keeps the newest N backups of this database. Never lets housekeeping fail the backup itself —
     /// the .bak is already on disk by the time this runs.
     /// </summary>
-    private static void TryPrune(string folder, string database, int keep)
+    private static void TryPrune(string folder, string database, int keep, string extension = ".bak")
     {
         try
         {
@@ -95,7 +144,7 @@ public static class DatabaseBackupService
             // Matches on the Safe() prefix, so databases whose names map to the same safe form
             // share one keep count; with keep = 15 and 20 files, the 5 oldest by write time go.
             foreach (var old in new DirectoryInfo(folder)
-                         .GetFiles(Safe(database) + "_*.bak")
+                         .GetFiles(Safe(database) + "_*" + extension)
                          .OrderByDescending(f => f.LastWriteTimeUtc)
                          .Skip(keep))
                 old.Delete();
@@ -105,7 +154,7 @@ public static class DatabaseBackupService
 }
 
 /// <summary>Where a backup was written.</summary>
-/// <param name="FilePath">The .bak on the SQL Server instance's machine.</param>
+/// <param name="FilePath">The .bak on the SQL Server instance's machine (the .dump on PostgreSQL).</param>
 /// <param name="DatabaseName">The backed-up database.</param>
 /// <param name="CreatedAt">When the backup completed.</param>
 public record DatabaseBackupResult(string FilePath, string DatabaseName, DateTime CreatedAt);

@@ -9,6 +9,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using System.Security.Cryptography;
 
 namespace ElraTro.Desktop.Setup;
@@ -46,6 +47,7 @@ public class DatabaseProvisioner
     /// <summary>The ERP databases on an instance — every one with a Companies table.</summary>
     public static async Task<IReadOnlyList<string>> ListErpDatabasesAsync(string connectionString, CancellationToken cancellationToken = default)
     {
+        if (DatabaseBackupService.IsPostgreSql) return await ListPgErpDatabasesAsync(connectionString, cancellationToken);
         var result = new List<string>();
         try
         {
@@ -81,11 +83,53 @@ public class DatabaseProvisioner
         return result;
     }
 
+    /// <summary>
+    /// The PostgreSQL form: the connectable databases of pg_database (listed from the postgres database)
+    /// that have a Companies table.
+    /// </summary>
+    private static async Task<IReadOnlyList<string>> ListPgErpDatabasesAsync(string connectionString, CancellationToken cancellationToken)
+    {
+        var result = new List<string>();
+        try
+        {
+            var b = new NpgsqlConnectionStringBuilder(connectionString) { Database = "postgres", Timeout = 10, Pooling = false };
+            var names = new List<string>();
+            await using (var conn = new NpgsqlConnection(b.ConnectionString))
+            {
+                await conn.OpenAsync(cancellationToken);
+                await using var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE NOT datistemplate AND datallowconn ORDER BY datname", conn);
+                await using var r = await cmd.ExecuteReaderAsync(cancellationToken);
+                while (await r.ReadAsync(cancellationToken)) names.Add(r.GetString(0));
+            }
+
+            foreach (var n in names)
+            {
+                try
+                {
+                    b.Database = n;
+                    await using var conn = new NpgsqlConnection(b.ConnectionString);
+                    await conn.OpenAsync(cancellationToken);
+                    await using var cmd = new NpgsqlCommand("SELECT to_regclass('\"Companies\"') IS NOT NULL", conn);
+                    if (await cmd.ExecuteScalarAsync(cancellationToken) is true) result.Add(n);
+                }
+                catch (NpgsqlException) { /* unreadable database — not ours to offer */ }
+            }
+        }
+        catch { /* no list — the picker just stays empty */ }
+        return result;
+    }
+
     /// <summary>Can we reach this instance with this login at all? (For listing databases there.)</summary>
     public static async Task<bool> TestConnectionAsync(string connectionString, CancellationToken cancellationToken = default)
     {
         try
         {
+            if (DatabaseBackupService.IsPostgreSql)
+            {
+                await using var pg = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(connectionString) { Timeout = 10 }.ConnectionString);
+                await pg.OpenAsync(cancellationToken);
+                return true;
+            }
             // Opens against whatever database the string names, so a missing database also reports
             // false.
             var b = new SqlConnectionStringBuilder(connectionString) { ConnectTimeout = 10 };

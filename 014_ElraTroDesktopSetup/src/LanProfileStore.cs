@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
+using Npgsql;
 
 namespace ElraTro.Desktop.Setup;
 
@@ -42,9 +43,40 @@ public static class LanProfileStore
         IF @@ROWCOUNT = 0 INSERT dbo.ElraTroLanProfile ([Key], [Value]) VALUES (@key, @value);
         """;
 
+    /// <summary>The PostgreSQL forms of the two statements above; the upsert is one atomic statement there.</summary>
+    private const string PgEnsureTableSql = """
+        CREATE TABLE IF NOT EXISTS "ElraTroLanProfile" (
+            "Key" varchar(200) NOT NULL PRIMARY KEY,
+            "Value" text NULL,
+            "UpdatedAtUtc" timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'utc'));
+        """;
+
+    private const string PgUpsertSql = """
+        INSERT INTO "ElraTroLanProfile" ("Key", "Value") VALUES (@key, @value)
+        ON CONFLICT ("Key") DO UPDATE SET "Value" = EXCLUDED."Value", "UpdatedAtUtc" = now() AT TIME ZONE 'utc';
+        """;
+
     /// <summary>Ecrit/met a jour plusieurs entrees du profil partage.</summary>
     public static async Task WriteAsync(string connectionString, IDictionary<string, string?> values, CancellationToken ct = default)
     {
+        if (DatabaseBackupService.IsPostgreSql)
+        {
+            await using var pg = new NpgsqlConnection(connectionString);
+            await pg.OpenAsync(ct).ConfigureAwait(false);
+            await using (var ensure = new NpgsqlCommand(PgEnsureTableSql, pg))
+                await ensure.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            await using var pgTx = await pg.BeginTransactionAsync(ct).ConfigureAwait(false);
+            foreach (var field in values)
+            {
+                await using var command = new NpgsqlCommand(PgUpsertSql, pg, pgTx);
+                command.Parameters.AddWithValue("key", field.Key);
+                command.Parameters.AddWithValue("value", (object?)field.Value ?? DBNull.Value);
+                await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            }
+            await pgTx.CommitAsync(ct).ConfigureAwait(false);
+            return;
+        }
+
         await using var connection = new SqlConnection(connectionString);
         await connection.OpenAsync(ct).ConfigureAwait(false);
 
@@ -72,6 +104,19 @@ public static class LanProfileStore
     {
         // Keys are matched case-insensitively on read, so "serverversion" finds ServerVersionKey.
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (DatabaseBackupService.IsPostgreSql)
+        {
+            await using var pg = new NpgsqlConnection(connectionString);
+            await pg.OpenAsync(ct).ConfigureAwait(false);
+            await using (var check = new NpgsqlCommand("SELECT to_regclass('\"ElraTroLanProfile\"') IS NOT NULL", pg))
+                if (await check.ExecuteScalarAsync(ct).ConfigureAwait(false) is not true) return result;
+            await using var pgRead = new NpgsqlCommand("SELECT \"Key\", \"Value\" FROM \"ElraTroLanProfile\"", pg);
+            await using var pgReader = await pgRead.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            while (await pgReader.ReadAsync(ct).ConfigureAwait(false))
+                result[pgReader.GetString(0)] = pgReader.IsDBNull(1) ? string.Empty : pgReader.GetString(1);
+            return result;
+        }
+
         await using var connection = new SqlConnection(connectionString);
         await connection.OpenAsync(ct).ConfigureAwait(false);
 

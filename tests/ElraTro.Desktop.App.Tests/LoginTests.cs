@@ -15,6 +15,7 @@ public sealed class HostFixture : IAsyncLifetime
 
     public EmbeddedHostManager Host { get; } = new();
     public string BaseUrl { get; private set; } = "";
+    public string Connection => _connection;
 
     public async Task InitializeAsync()
     {

@@ -67,7 +67,10 @@ public sealed class DailyBackupRunner
     /// <summary>Whether a backup or a copy is running right now, from any source.</summary>
     public bool IsBusy => Volatile.Read(ref _busy) == 1 || DailyBackupService.IsRunning;
 
-    private string? ConnectionString => _settings.Get<string>("ConnectionString");
+    /// <summary>The saved connection; on PostgreSQL the one the server runs on (its environment setting), as Sync Center reads it.</summary>
+    private string? ConnectionString => DatabaseBackupService.IsPostgreSql
+        ? Environment.GetEnvironmentVariable("ConnectionStrings__DefaultConnection")
+        : _settings.Get<string>("ConnectionString");
 
     /// <summary>The saved folders and time of day.</summary>
     public DailyBackupConfig Load()
@@ -461,7 +464,9 @@ public sealed class DailyBackupRunner
     /// <summary>The database the backups are for: the one in the saved connection string.</summary>
     private string DatabaseName()
     {
-        var catalog = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(
+        var catalog = DatabaseBackupService.IsPostgreSql
+            ? new Npgsql.NpgsqlConnectionStringBuilder(ConnectionString).Database
+            : new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(
             ConnectionString ?? "Server=localhost\\SQLEXPRESS;Database=ElraTro;Trusted_Connection=True;TrustServerCertificate=True;MultipleActiveResultSets=True;").InitialCatalog;
         // A connection string without a database name falls back to "ElraTro", which is the
         // same name Slots uses.
@@ -504,11 +509,9 @@ public sealed class DailyBackupRunner
     {
         try
         {
-            var catalog = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(
-                ConnectionString ?? "Server=localhost\\SQLEXPRESS;Database=ElraTro;Trusted_Connection=True;TrustServerCertificate=True;MultipleActiveResultSets=True;").InitialCatalog;
             // Any error, such as a missing or unreadable folder, gives an empty list rather than
             // an exception.
-            return WeeklyBackupStore.ListSlots(WeeklyBackupStore.NormaliseRoot(Load().Folder), string.IsNullOrWhiteSpace(catalog) ? "ElraTro" : catalog);
+            return WeeklyBackupStore.ListSlots(WeeklyBackupStore.NormaliseRoot(Load().Folder), DatabaseName());
         }
         catch
         {

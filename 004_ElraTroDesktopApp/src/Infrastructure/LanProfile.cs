@@ -38,7 +38,9 @@ public static class LanProfile
             {
                 values["ServerVersion"] = AppInfo.Version;
                 values["ServerMachine"] = Environment.MachineName;
-                values["SqlServer"] = new SqlConnectionStringBuilder(connectionString).DataSource;
+                values["SqlServer"] = DatabaseBackupService.IsPostgreSql
+                    ? new Npgsql.NpgsqlConnectionStringBuilder(connectionString).Host ?? string.Empty
+                    : new SqlConnectionStringBuilder(connectionString).DataSource;
                 values["SharedSettings"] = SharedClientSettings.Export(local);
             }
             await LanProfileStore.WriteAsync(connectionString, values);

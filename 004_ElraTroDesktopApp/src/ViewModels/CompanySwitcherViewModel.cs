@@ -86,11 +86,11 @@ public partial class CompanySwitcherViewModel : ViewModelBase
                 // Only the catalog is replaced, and server and credentials are kept. If the stored
                 // string cannot be parsed, the builder throws and the catch reports it;
                 // DatabaseName has already been saved by then.
-                var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(currentConnString)
-                {
-                    InitialCatalog = newName
-                };
-                _settings.Set("ConnectionString", builder.ConnectionString);
+                // On PostgreSQL the connection names its database with the Npgsql keywords.
+                var connection = ElraTro.Desktop.Setup.DatabaseBackupService.IsPostgreSql
+                    ? new Npgsql.NpgsqlConnectionStringBuilder(currentConnString) { Database = newName }.ConnectionString
+                    : new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(currentConnString) { InitialCatalog = newName }.ConnectionString;
+                _settings.Set("ConnectionString", connection);
             }
 
             IsRenameDatabaseMode = false;
