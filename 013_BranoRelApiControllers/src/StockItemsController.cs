@@ -200,6 +200,27 @@ public class StockItemsController : BaseApiController
         return Ok(result);
     }
 
+    /// <summary>The company's abnormal-purchase-rate alert (off, or the change % that warns).</summary>
+    [HttpGet("/api/v{version:apiVersion}/companies/{companyId:guid}/settings/purchase-rate-alert")]
+    [HasPermission("Inventory.View")]
+    [ProducesResponseType(typeof(PurchaseRateAlertSettingsDto), StatusCodes.Status200OK)]
+    public async Task<ActionResult<PurchaseRateAlertSettingsDto>> GetPurchaseRateAlert(Guid companyId, CancellationToken ct)
+        => Ok(await Mediator.Send(new GetPurchaseRateAlertSettingsQuery(companyId), ct));
+
+    [HttpPut("/api/v{version:apiVersion}/companies/{companyId:guid}/settings/purchase-rate-alert")]
+    [HasPermission("Inventory.Manage")]
+    [ProducesResponseType(typeof(PurchaseRateAlertSettingsDto), StatusCodes.Status200OK)]
+    public async Task<ActionResult<PurchaseRateAlertSettingsDto>> SetPurchaseRateAlert(
+        Guid companyId, SetPurchaseRateAlertSettingsCommand command, CancellationToken ct)
+    {
+        if (companyId != command.CompanyId)
+        {
+            return BadRequest("Route companyId does not match request body.");
+        }
+
+        return Ok(await Mediator.Send(command, ct));
+    }
+
     /// <summary>
     /// Stock by branch for one item.
     /// </summary>

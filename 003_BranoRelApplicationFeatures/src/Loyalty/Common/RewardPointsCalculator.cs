@@ -84,7 +84,7 @@ public static class RewardPointsCalculator
     /// Returns the earn or reverse target for the supplied voucher — the resolved
     /// ledger the signed point count lands against, and the voucher number to stamp
     /// on the transaction. Returns <c>null</c> when the voucher must not produce a
-    /// row at all: loyalty disabled, the voucher is not Approved, no eligible party
+    /// row at all: loyalty disabled, the voucher is not posted, no eligible party
     /// line, the calculated magnitude is zero, or
     /// <see cref="RewardPointsSetting.EligibleStockGroupId"/> names a group none of
     /// the voucher's lines use.
@@ -102,7 +102,7 @@ public static class RewardPointsCalculator
             .AsNoTracking()
             .Include(v => v.VoucherType)
             .FirstOrDefaultAsync(v => v.Id == voucherId && v.CompanyId == companyId, cancellationToken);
-        // Only approved vouchers produce points. A missing voucher or one in any other status
+        // Only posted vouchers produce points. A missing voucher or one in any other status
         // yields no row.
         if (voucher is null || voucher.Status != VoucherStatus.Posted) return null;
 

@@ -152,7 +152,7 @@ public class GetMarketPartyBalanceQueryHandler : IRequestHandler<GetMarketPartyB
         if (typeIds.Count == 0)
             return null!;
 
-        // Only approved vouchers on the given side of this party's line count. Ties on voucher
+        // Only posted vouchers on the given side of this party's line count. Ties on voucher
         // date are broken by creation time so the newest entry wins.
         var last = await (from l in _db.VoucherLines.AsNoTracking()
                           join v in _db.Vouchers.AsNoTracking()

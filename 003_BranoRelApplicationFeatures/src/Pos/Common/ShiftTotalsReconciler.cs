@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Pos.Common;
 
 /// <summary>
-/// Recomputes a <see cref="CashierShift"/>'s summary totals from the approved vouchers stamped
+/// Recomputes a <see cref="CashierShift"/>'s summary totals from the posted vouchers stamped
 /// with this shift. POS returns add their cash credit lines to refunds; every other voucher counts
 /// as an invoice and its debit (tender) lines are split into cash, UPI, card or bank by ledger.
 /// A shift with no vouchers stamped at all is left untouched.
@@ -35,7 +35,7 @@ internal static class ShiftTotalsReconciler
                         && v.Status == VoucherStatus.Posted)
             .ToListAsync(cancellationToken);
 
-        // An empty approved list alone is not enough to skip: if any voucher of another status is
+        // An empty posted list alone is not enough to skip: if any voucher of another status is
         // stamped, totals are reset to zero so a shift whose last sale was cancelled no longer
         // shows it.
         if (sales.Count == 0 && !await db.Vouchers.AsNoTracking().AnyAsync(v => v.CompanyId == companyId && v.CashierShiftId == shift.Id, cancellationToken))

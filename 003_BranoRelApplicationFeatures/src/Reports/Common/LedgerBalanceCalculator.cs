@@ -10,7 +10,7 @@ namespace BranoRel.Application.Features.Reports.Common;
 ///
 /// A ledger's balance is reported as separate debit and credit totals:
 ///
-///   Debit  = opening debit  + SUM(debit lines)    (approved vouchers within the date window)
+///   Debit  = opening debit  + SUM(debit lines)    (posted vouchers within the date window)
 ///   Credit = opening credit + SUM(credit lines)   (opening is split by its balance type)
 ///
 /// Opening-balance and memorandum vouchers never count as movements.
@@ -18,7 +18,7 @@ namespace BranoRel.Application.Features.Reports.Common;
 public static class LedgerBalanceCalculator
 {
     /// <summary>
-    /// Returns the latest approved voucher date on or before <paramref name="asOf"/>, or
+    /// Returns the latest posted voucher date on or before <paramref name="asOf"/>, or
     /// <paramref name="asOf"/> itself when the company has no such voucher.
     /// </summary>
     public static async Task<DateOnly> GetFinancialYearReferenceDateAsync(
@@ -28,7 +28,7 @@ public static class LedgerBalanceCalculator
         CancellationToken cancellationToken)
     {
         // The nullable cast makes Max return null on an empty set instead of throwing, which is
-        // how "no approved voucher" is detected.
+        // how "no posted voucher" is detected.
         var latest = await db.Vouchers
             .AsNoTracking()
             .Where(v =>
@@ -45,7 +45,7 @@ public static class LedgerBalanceCalculator
     /// <summary>
     /// Computes a calculated closing balance for every ledger in the company as of
     /// <paramref name="asOfDate"/>: opening (split by balance type) + movement from all
-    /// approved vouchers on/before that date. Active ledgers with no movement are
+    /// posted vouchers on/before that date. Active ledgers with no movement are
     /// still included (so they appear with a 0 closing balance rather than being silently dropped).
     /// </summary>
     public static async Task<List<LedgerBalanceResult>> GetClosingBalancesAsync(
@@ -60,7 +60,7 @@ public static class LedgerBalanceCalculator
             .Where(l => l.CompanyId == companyId)
             .ToListAsync(cancellationToken);
 
-        // All approved voucher movements up to and including as-of date
+        // All posted voucher movements up to and including as-of date
         var movements = await GetMovementTotalsAsync(db, companyId, fromDate: null, toDate: asOfDate, cancellationToken);
 
         // Inactive ledgers are kept only if they carry an opening balance or have movement, so
@@ -193,7 +193,7 @@ public static class LedgerBalanceCalculator
     }
 
     /// <summary>
-    /// Returns debit and credit totals per ledger for approved vouchers, excluding opening-balance
+    /// Returns debit and credit totals per ledger for posted vouchers, excluding opening-balance
     /// and memorandum categories. A null fromDate or toDate leaves that end of the window open.
     /// </summary>
     private static async Task<Dictionary<Guid, (decimal Debit, decimal Credit)>> GetMovementTotalsAsync(

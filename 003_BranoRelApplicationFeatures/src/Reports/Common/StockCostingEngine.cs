@@ -139,11 +139,11 @@ public static class StockCostingEngine
     {
         return m.Category switch
         {
-            VoucherCategory.Receipt => Kind.Receipt,
+            VoucherCategory.Purchase => Kind.Receipt,
             VoucherCategory.DebitNote => Kind.PurchaseReturn,
             VoucherCategory.CreditNote => Kind.SalesReturn,
-            VoucherCategory.DeliveryNote or VoucherCategory.JobWorkOut => Kind.Issue,
-            VoucherCategory.Journal or VoucherCategory.Purchase
+            VoucherCategory.Sales or VoucherCategory.DeliveryNote or VoucherCategory.JobWorkOut => Kind.Issue,
+            VoucherCategory.Journal or VoucherCategory.StockJournal
                 => m.IsInward ? Kind.Receipt : Kind.Issue,
             VoucherCategory.PhysicalStock => Kind.Count,
             _ => Kind.None,
@@ -647,10 +647,9 @@ public static class StockCostingEngine
             }
 
             var kind = Classify(m);
-            // Only true receipts and opening entries set the rate. Inward journal, reconciliation
-            // and purchase-voucher movements count toward quantity here, but their rate is
-            // ignored.
-            if (kind == Kind.Receipt && m.Category is VoucherCategory.Receipt)
+            // Only purchases set the rate. Inward journal movements count toward quantity here,
+            // but their rate is ignored.
+            if (kind == Kind.Receipt && m.Category is VoucherCategory.Purchase)
             {
                 var arrived = UnitCost(m);
                 if (arrived > 0m)

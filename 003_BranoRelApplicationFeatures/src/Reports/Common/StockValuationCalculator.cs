@@ -296,20 +296,16 @@ public static partial class StockValuationCalculator
                 qty += movQty;
                 val += amt;
                 break;
-            // Sales deduct the line amount, not cost, so the running value follows the sale price;
-            // the per-unit value afterwards can differ from the pre-sale average.
-            case VoucherCategory.Sales:
-                qty -= movQty;
-                val -= amt;
-                break;
             case VoucherCategory.CreditNote:
-                // Sales return back into stock.
+                // Sales return back into stock, at the stock's per-unit value (not the sale price).
                 qty += movQty;
-                val += amt;
+                val += movQty * outUnit;
                 break;
-            case VoucherCategory.DebitNote:
             // These deduct at the stock's current per-unit value rather than the line amount, so
-            // the running average is kept instead of being shifted by the document price.
+            // the running average is kept instead of being shifted by the document price (a sale's
+            // price is its revenue, not the cost of the goods that left).
+            case VoucherCategory.Sales:
+            case VoucherCategory.DebitNote:
             case VoucherCategory.DeliveryNote:
                 qty -= movQty;
                 val -= movQty * outUnit;

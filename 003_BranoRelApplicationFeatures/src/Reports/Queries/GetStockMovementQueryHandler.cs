@@ -420,7 +420,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     /// </summary>
     public static decimal GetInwardQuantity(VoucherCategory category, bool isInward, decimal quantity) => category switch
     {
-        VoucherCategory.Receipt => quantity,
+        VoucherCategory.Purchase => quantity,
         VoucherCategory.DebitNote => -quantity,
         VoucherCategory.StockJournal => isInward ? quantity : 0,
         _ => 0
@@ -432,7 +432,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
         var postedAmount = amount > 0 ? amount : quantity * rate;
         return category switch
         {
-            VoucherCategory.Receipt => postedAmount,
+            VoucherCategory.Purchase => postedAmount,
             VoucherCategory.DebitNote => -postedAmount,
             VoucherCategory.StockJournal => isInward ? postedAmount : 0,
             _ => 0
@@ -442,7 +442,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
     public static decimal GetOutwardQuantity(VoucherCategory category, bool isInward, decimal quantity) => category switch
     {
         VoucherCategory.Sales => quantity,
-        VoucherCategory.CreditNote => quantity,
+        VoucherCategory.CreditNote => -quantity,
         VoucherCategory.StockJournal => !isInward ? quantity : 0,
         _ => 0
     };
@@ -453,7 +453,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
         return category switch
         {
             VoucherCategory.Sales => postedAmount,
-            VoucherCategory.CreditNote => postedAmount,
+            VoucherCategory.CreditNote => -postedAmount,
             VoucherCategory.StockJournal => !isInward ? postedAmount : 0,
             _ => 0
         };
@@ -461,7 +461,7 @@ public class GetStockMovementQueryHandler : IRequestHandler<GetStockMovementQuer
 
     public static bool IsInwardMovement(VoucherCategory category, bool isInward) => category switch
     {
-        VoucherCategory.Receipt => true,
+        VoucherCategory.Purchase => true,
         VoucherCategory.DebitNote => true,
         VoucherCategory.StockJournal => isInward,
         _ => false

@@ -67,7 +67,7 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
 
         var debtorList = debtorRootIds.ToList();
 
-        // Latest approved voucher date for this company + this debtor set.
+        // Latest posted voucher date for this company + this debtor set.
         var latestBookDateQuery =
             from line in _db.VoucherLines.AsNoTracking()
             join voucher in _db.Vouchers.AsNoTracking() on line.VoucherId equals voucher.Id
@@ -76,7 +76,7 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
                 && debtorList.Contains(line.LedgerId)
             select (DateOnly?)voucher.VoucherDate;
 
-        // MaxAsync over a nullable projection yields null when no approved debtor voucher exists,
+        // MaxAsync over a nullable projection yields null when no posted debtor voucher exists,
         // so the range then anchors on today.
         DateOnly latestBookDate = await latestBookDateQuery.MaxAsync(cancellationToken) ?? BusinessClock.Today;
 

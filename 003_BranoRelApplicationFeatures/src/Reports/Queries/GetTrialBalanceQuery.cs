@@ -141,24 +141,23 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
             }
         }
 
-        // Any opening imbalance is surfaced as an explicit difference line so the TB always foots.
-        var openingDebitSum = lines.Sum(l => l.OpeningDebit);
-        // Despite its name, this holds opening credits minus opening debits. The 0.001 tolerance
-        // ignores rounding residue.
-        var openingCreditSum = lines.Sum(l => l.OpeningCredit) - openingDebitSum;
-        if (Math.Abs(openingCreditSum) > 0.001m)
+        // Any imbalance is surfaced as an explicit difference line so the TB always foots: the
+        // opening one, and the stock change of an inventory-valued Stock in Hand line, whose
+        // counterpart no ledger carries.
+        var openingCreditSum = lines.Sum(l => l.OpeningCredit) - lines.Sum(l => l.OpeningDebit);
+        // Each holds credits minus debits. The 0.001 tolerance ignores rounding residue.
+        var closingCreditSum = lines.Sum(l => l.Credit) - lines.Sum(l => l.Debit);
+        var periodCreditSum = lines.Sum(l => l.TransactionCredit) - lines.Sum(l => l.TransactionDebit);
+        if (Math.Abs(openingCreditSum) > 0.001m || Math.Abs(closingCreditSum) > 0.001m)
         {
             // The difference goes to the side that brings the totals level. For example, opening
-            // debits of 1,000 against credits of 1,200 give a 200 debit line. That line is also
-            // added to the closing Debit/Credit.
-            var diffDebit = openingCreditSum > 0 ? openingCreditSum : 0m;
-            var diffCredit = openingCreditSum < 0 ? -openingCreditSum : 0m;
+            // debits of 1,000 against credits of 1,200 give a 200 debit line.
             lines.Add(new TrialBalanceLineDto(
                 Guid.Empty, "Difference in opening balances",
                 Guid.Empty, "Difference in opening balances",
-                Debit: diffDebit, Credit: diffCredit,
-                OpeningDebit: diffDebit, OpeningCredit: diffCredit,
-                TransactionDebit: 0m, TransactionCredit: 0m));
+                Debit: Math.Max(closingCreditSum, 0m), Credit: Math.Max(-closingCreditSum, 0m),
+                OpeningDebit: Math.Max(openingCreditSum, 0m), OpeningCredit: Math.Max(-openingCreditSum, 0m),
+                TransactionDebit: Math.Max(periodCreditSum, 0m), TransactionCredit: Math.Max(-periodCreditSum, 0m)));
         }
 
         // Totals include the Stock in Hand and difference lines added above.

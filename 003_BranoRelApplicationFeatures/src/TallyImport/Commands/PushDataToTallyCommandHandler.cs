@@ -276,7 +276,7 @@ public class PushDataToTallyCommandHandler : IRequestHandler<PushDataToTallyComm
             // A voucher is dropped when it has no creator and no branch. Rows created by the
             // import system user are also dropped, so data pulled from Tally is not pushed back.
             vouchersQuery = vouchersQuery.Where(v => v.CreatedByUserId != systemUserId && (v.CreatedByUserId != null || v.BranchId != null));
-            vouchersQuery = vouchersQuery.Where(v => v.Status == VoucherStatus.Posted); // APPROVED only
+            vouchersQuery = vouchersQuery.Where(v => v.Status == VoucherStatus.Posted); // posted only
             if (command.Request.FromDate.HasValue)
             {
                 var fDate = DateOnly.FromDateTime(command.Request.FromDate.Value);

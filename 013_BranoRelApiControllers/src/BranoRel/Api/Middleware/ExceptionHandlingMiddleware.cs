@@ -79,6 +79,10 @@ public sealed class ExceptionHandlingMiddleware
         UnauthorizedAccessException => (StatusCodes.Status401Unauthorized, "Unauthorized", ex.Message, null, null),
         GspApiException g => (StatusCodes.Status502BadGateway, "Bad Gateway", ex.Message, g.NicErrorCodes, null),
         AppException => (StatusCodes.Status400BadRequest, "Bad Request", ex.Message, null, null),
+        // The domain entities' own guards (a GST rate above 100%, an empty id): the caller's input.
+        ArgumentException when ex.TargetSite?.DeclaringType?.Assembly is { } thrower
+            && (thrower == typeof(BranoRel.Domain.Common.BaseEntity).Assembly || thrower == typeof(BranoRel.Shared.Guards.Guard).Assembly)
+            => (StatusCodes.Status400BadRequest, "Bad Request", ex.Message, null, null),
         _ => (StatusCodes.Status500InternalServerError, "Internal Server Error", "An unexpected error occurred.", null, null),
     };
 }
