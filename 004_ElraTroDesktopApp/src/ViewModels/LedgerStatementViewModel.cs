@@ -35,8 +35,9 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
 
     [ObservableProperty] private decimal _openingBalance;
     [ObservableProperty] private string _openingSide = "Debit";
-    [ObservableProperty] private decimal _closingBalance;
-    [ObservableProperty] private string _closingSide = "Debit";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ClosingText))] private decimal _closingBalance;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ClosingText), nameof(ClosingIsDebit))] private string _closingSide = "Debit";
+    public bool ClosingIsDebit => !ClosingSide.StartsWith("C");
     [ObservableProperty, NotifyPropertyChangedFor(nameof(TotalDebitText))] private decimal _totalDebit;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(TotalCreditText))] private decimal _totalCredit;
     public string TotalDebitText => Fmt.AmtZero(TotalDebit);
@@ -432,7 +433,7 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
         return ElraTro.Desktop.Core.Printing.StatementSettings.WithConfirmationSlip(html, ElraTro.Desktop.Core.Printing.StatementSettings.ConfirmationSlipHtml(_settings.Get<string?>("ActiveCompanyName") ?? string.Empty, SelectedLedger.Name, ToDate, ClosingText));
     }
 
-    private string ClosingText => ShareText.Rupees(ClosingBalance) + " " + (ClosingSide.StartsWith("C") ? "Cr" : "Dr");
+    public string ClosingText => ShareText.Rupees(ClosingBalance) + " " + (ClosingSide.StartsWith("C") ? "Cr" : "Dr");
 
     // ── the party's own confirmation of this balance ──────────────────────
     public static IReadOnlyList<string> ConfirmStatuses { get; } = new[] { "Confirmed - the balance agrees", "Disputed - their books differ" };

@@ -10,7 +10,10 @@ public record ReportTileItem(string Key, string Title, string Category, string D
 /// <summary>
 ///     One step of a navigation breadcrumb — label + navigate action.
 /// </summary>
-public record BreadcrumbItem(string Label, System.Action NavigateAction);
+public record BreadcrumbItem(string Label, System.Action NavigateAction)
+{
+    public CommunityToolkit.Mvvm.Input.IRelayCommand NavigateCommand { get; } = new CommunityToolkit.Mvvm.Input.RelayCommand(NavigateAction);
+}
 
 /// <summary>Report picker row — Definition + selection flag for the favourites checklist.</summary>
 public partial class FavouriteChoice(ReportDefinition def, bool selected) : ObservableObject
