@@ -12,7 +12,7 @@ namespace BranoRel.Application.Features.DealerLocations;
 public record SaveDispatchLocationRequest(
     string Name,
     string Kind,
-    string Address,
+    string? Address,
     decimal? Latitude,
     decimal? Longitude,
     Guid? RouteId,
