@@ -48,7 +48,7 @@ public partial class PriceListMatrixView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left
         }, "subtitle"));
         header.Children.Add(titles);
-        var back = CommandButton("Back (Esc)", "ghost", "BackCommand");
+        var back = CommandButton("Back (Esc)", "ghost", "CloseCommand");
         Grid.SetColumn(back, 1);
         back.VerticalAlignment = VerticalAlignment.Top;
         header.Children.Add(back);
@@ -73,7 +73,7 @@ public partial class PriceListMatrixView : UserControl
         // Tabs
         var tabs = new TabControl();
         Grid.SetRow(tabs, 2);
-        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedTabIndex"));
+        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedTab"));
         tabs.Items.Add(new TabItem { Header = "Price Slabs Matrix", Content = BuildMatrixTab(nameScope) });
         tabs.Items.Add(new TabItem { Header = "Customer Slab Assignments", Content = BuildAssignmentsTab(nameScope) });
         root.Children.Add(tabs);
@@ -99,7 +99,7 @@ public partial class PriceListMatrixView : UserControl
             Width = 80,
             VerticalAlignment = VerticalAlignment.Center
         };
-        busy.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
+        busy.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
         footer.Children.Add(busy);
         root.Children.Add(footer);
 
@@ -143,15 +143,15 @@ public partial class PriceListMatrixView : UserControl
         listBar.Children.Add(priceListPicker);
         listBar.Children.Add(FilterLabel("Name"));
         var nameBox = new TextBox { Width = 220, Margin = new Thickness(0, 0, 14, 0) };
-        nameBox.Bind(TextBox.TextProperty, new Binding("PriceListName"));
+        nameBox.Bind(TextBox.TextProperty, new Binding("ListName"));
         listBar.Children.Add(nameBox);
         listBar.Children.Add(FilterLabel("Valid from"));
-        var validFrom = DatePicker("ValidFrom");
+        var validFrom = DatePicker("StartDate");
         validFrom.Width = 135;
         validFrom.Margin = new Thickness(0, 0, 8, 0);
         listBar.Children.Add(validFrom);
         listBar.Children.Add(FilterLabel("until"));
-        var validTo = DatePicker("ValidTo");
+        var validTo = DatePicker("EndDate");
         validTo.Width = 135;
         validTo.Margin = new Thickness(0, 0, 8, 0);
         listBar.Children.Add(validTo);
@@ -162,13 +162,13 @@ public partial class PriceListMatrixView : UserControl
             Margin = new Thickness(0, 0, 14, 0)
         }, "pill");
         var pillText = new TextBlock { FontSize = 11 };
-        pillText.Bind(TextBlock.TextProperty, new Binding("ValidityText"));
+        pillText.Bind(TextBlock.TextProperty, new Binding("MatrixStatus"));
         pill.Child = pillText;
         listBar.Children.Add(pill);
         var importMatrix = CommandButton("Import Excel", "secondary", "ImportMatrixCommand");
         // Import and Save are disabled while the view model is busy; Export and the other commands
         // are not gated here.
-        importMatrix.Bind(InputElement.IsEnabledProperty, new Binding("IsNotBusy"));
+        importMatrix.Bind(InputElement.IsEnabledProperty, new Binding("!IsLoading"));
         importMatrix.Margin = new Thickness(0, 0, 6, 0);
         // The tooltip sets out the expected sheet layout: an item key column, then one column per
         // slab, where an unknown slab header creates a new slab.
@@ -178,7 +178,7 @@ public partial class PriceListMatrixView : UserControl
         exportMatrix.Margin = new Thickness(0, 0, 10, 0);
         listBar.Children.Add(exportMatrix);
         var saveMatrix = CommandButton("Save Matrix", "primary", "SaveMatrixCommand");
-        saveMatrix.Bind(InputElement.IsEnabledProperty, new Binding("IsNotBusy"));
+        saveMatrix.Bind(InputElement.IsEnabledProperty, new Binding("!IsLoading"));
         listBar.Children.Add(saveMatrix);
         var unsaved = new TextBlock
         {
@@ -187,7 +187,7 @@ public partial class PriceListMatrixView : UserControl
             Margin = new Thickness(10, 0, 0, 0)
         };
         BindResource(unsaved, TextBlock.ForegroundProperty, "Warning");
-        unsaved.Bind(Visual.IsVisibleProperty, new Binding("HasUnsavedChanges"));
+        unsaved.Bind(Visual.IsVisibleProperty, new Binding("IsDirty"));
         listBar.Children.Add(unsaved);
         grid.Children.Add(listBar);
 
@@ -238,7 +238,7 @@ public partial class PriceListMatrixView : UserControl
             Width = 110,
             Margin = new Thickness(0, 0, 4, 0)
         };
-        percent.Bind(NumericUpDown.ValueProperty, new Binding("BulkPercent"));
+        percent.Bind(NumericUpDown.ValueProperty, new Binding("AdjustPercent"));
         slabBar.Children.Add(percent);
         slabBar.Children.Add(new TextBlock
         {
@@ -261,10 +261,10 @@ public partial class PriceListMatrixView : UserControl
             Width = 240,
             Margin = new Thickness(0, 0, 10, 0)
         };
-        search.Bind(TextBox.TextProperty, new Binding("MatrixSearchText"));
+        search.Bind(TextBox.TextProperty, new Binding("SearchText"));
         filterBar.Children.Add(search);
         filterBar.Children.Add(FilterLabel("Group"));
-        var groupPicker = Picker("Groups", "SelectedGroup");
+        var groupPicker = Picker("ItemGroups", "GroupFilter");
         groupPicker.Width = 220;
         groupPicker.Margin = new Thickness(0, 0, 10, 0);
         filterBar.Children.Add(groupPicker);
@@ -274,7 +274,7 @@ public partial class PriceListMatrixView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 10, 0)
         };
-        favourites.Bind(ToggleButton.IsCheckedProperty, new Binding("FavouritesOnly"));
+        favourites.Bind(ToggleButton.IsCheckedProperty, new Binding("FavoritesOnly"));
         ToolTip.SetTip(favourites, "Items marked as POS favourites on the Stock Items screen");
         filterBar.Children.Add(favourites);
         var changedOnly = new CheckBox
@@ -283,10 +283,10 @@ public partial class PriceListMatrixView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 10, 0)
         };
-        changedOnly.Bind(ToggleButton.IsCheckedProperty, new Binding("ImportChangesOnly"));
+        changedOnly.Bind(ToggleButton.IsCheckedProperty, new Binding("UpdatedOnly"));
         // The checkbox is hidden until an import has produced changes, but its bound value stays
         // as it is while hidden.
-        changedOnly.Bind(Visual.IsVisibleProperty, new Binding("HasImportChanges"));
+        changedOnly.Bind(Visual.IsVisibleProperty, new Binding("HasImportedItems"));
         filterBar.Children.Add(changedOnly);
         var matrixColumns = new GridColumnsButton();
         matrixColumns.SetValue(GridColumnsButton.TargetProperty, matrixGrid);
@@ -345,9 +345,9 @@ public partial class PriceListMatrixView : UserControl
             Watermark = "Search customer, GSTIN or slab...",
             Width = 260
         };
-        search.Bind(TextBox.TextProperty, new Binding("AssignSearchText"));
+        search.Bind(TextBox.TextProperty, new Binding("AssignmentSearch"));
         toolbar.Children.Add(search);
-        toolbar.Children.Add(CommandButton("Reload", "secondary", "ReloadAssignmentsCommand"));
+        toolbar.Children.Add(CommandButton("Reload", "secondary", "LoadAssignmentsCommand"));
         var importAssign = CommandButton("Import Excel", "secondary", "ImportAssignmentsCommand");
         // Imported rows go into the price list chosen in the editor on the right
         // (AssignPriceList), not into one named in the sheet.
@@ -488,7 +488,7 @@ public partial class PriceListMatrixView : UserControl
         var newAssignment = CommandButton("New", "secondary", "NewAssignmentCommand");
         newAssignment.Margin = new Thickness(0, 0, 8, 6);
         actions.Children.Add(newAssignment);
-        var remove = CommandButton("Remove", "danger", "RemoveAssignmentCommand");
+        var remove = CommandButton("Remove", "danger", "DeleteAssignmentCommand");
         remove.Margin = new Thickness(0, 0, 8, 6);
         actions.Children.Add(remove);
         form.Children.Add(actions);

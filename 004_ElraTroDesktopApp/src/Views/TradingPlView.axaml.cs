@@ -115,7 +115,7 @@ public partial class TradingPlView : UserControl
                         {
                             [Grid.ColumnProperty] = 0,
                             Classes = { "rBack" },
-                            [!Button.CommandProperty] = new Binding("Back"),
+                            [!Button.CommandProperty] = new Binding("CloseCommand"),
                             VerticalAlignment = VerticalAlignment.Center,
                             [ToolTip.TipProperty] = "Back (Esc)",
                             Content = new StackPanel
@@ -160,13 +160,13 @@ public partial class TradingPlView : UserControl
                         {
                             [Grid.ColumnProperty] = 3,
                             Classes = { "rTitle" },
-                            [!TextBlock.TextProperty] = new Binding("Title"),
+                            [!TextBlock.TextProperty] = new Binding("ReportTitle"),
                             Margin = new Thickness(8, 0, 0, 0),
                         },
                         new TextBlock
                         {
                             [Grid.ColumnProperty] = 4,
-                            [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                            [!TextBlock.TextProperty] = new Binding("PeriodText"),
                             FontSize = 12,
                             Foreground = Hex("#FF757575"),
                             VerticalAlignment = VerticalAlignment.Center,
@@ -180,17 +180,17 @@ public partial class TradingPlView : UserControl
                     [Grid.RowProperty] = 2,
                     Columns = 3,
                     Margin = new Thickness(0, 0, 0, 8),
-                    [!Visual.IsVisibleProperty] = new Binding("HasReport"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasData"),
                     Children =
                     {
                         Card("SALES & DIRECT INCOME", new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("TotalSales") { StringFormat = "₹ {0}" },
+                            [!TextBlock.TextProperty] = new Binding("SalesText") { StringFormat = "₹ {0}" },
                             FontSize = 16,
                             FontWeight = FontWeight.Bold,
                         }, 12),
-                        Card("GROSS PROFIT", ProfitFigure("GrossProfit", "GrossProfitBrush", "GrossMargin"), 12),
-                        Card("NET PROFIT", ProfitFigure("NetProfit", "NetProfitBrush", "NetMargin"), 0),
+                        Card("GROSS PROFIT", ProfitFigure("GrossProfitText", "GrossProfitBrush", "GrossMarginText"), 12),
+                        Card("NET PROFIT", ProfitFigure("NetProfitText", "NetProfitBrush", "NetMarginText"), 0),
                     },
                 },
                 new Border
@@ -222,9 +222,9 @@ public partial class TradingPlView : UserControl
                                                     Orientation = Orientation.Horizontal,
                                                     Children =
                                                     {
-                                                        SegmentToggle("Vertical", "IsVertical"),
+                                                        SegmentToggle("Vertical", "IsVerticalChoice"),
                                                         SegmentDivider(),
-                                                        SegmentToggle("Monthly side by side", "IsMonthly"),
+                                                        SegmentToggle("Monthly side by side", "IsMonthlyChoice"),
                                                     },
                                                 }),
                                             Segment("Condensed shows the primary groups; Detailed opens each one level (Alt+F1)",
@@ -233,15 +233,15 @@ public partial class TradingPlView : UserControl
                                                     Orientation = Orientation.Horizontal,
                                                     Children =
                                                     {
-                                                        SegmentToggle("Condensed", "IsCondensed"),
+                                                        SegmentToggle("Condensed", "IsCondensedChoice"),
                                                         SegmentDivider(),
-                                                        SegmentToggle("Detailed", "IsDetailed"),
+                                                        SegmentToggle("Detailed", "IsDetailedChoice"),
                                                     },
                                                 }),
                                             Segment("Colour drastic changes: green where they increase profit (more sales or profit, less expense), red where they reduce it. Nominal changes stay plain.",
-                                                SegmentToggle("Highlight changes", "HighlightChanges")),
-                                            Field("Drastic at", Picker("ThresholdOptions", "SelectedThreshold", 130), "HighlightChanges"),
-                                            Field("Compare with", Picker("CompareOptions", "SelectedCompare", 190), "ShowCompare"),
+                                                SegmentToggle("Highlight changes", "IsHighlight")),
+                                            Field("Drastic at", Picker("ThresholdChoices", "ThresholdChoice", 130), "IsHighlight"),
+                                            Field("Compare with", Picker("CompareChoices", "CompareChoice", 190), "ShowCompareChoice"),
                                             new StackPanel
                                             {
                                                 Orientation = Orientation.Horizontal,
@@ -272,7 +272,7 @@ public partial class TradingPlView : UserControl
                                             {
                                                 IsIndeterminate = true,
                                                 Width = 60,
-                                                [!Visual.IsVisibleProperty] = new Binding("IsBusy"),
+                                                [!Visual.IsVisibleProperty] = new Binding("IsLoading"),
                                                 VerticalAlignment = VerticalAlignment.Center,
                                                 Margin = new Thickness(0, 0, 8, 0),
                                             },
@@ -280,7 +280,7 @@ public partial class TradingPlView : UserControl
                                             {
                                                 Classes = { "rOutline" },
                                                 Content = "Expand all",
-                                                [!Button.CommandProperty] = new Binding("ExpandAll"),
+                                                [!Button.CommandProperty] = new Binding("ExpandAllCommand"),
                                                 VerticalAlignment = VerticalAlignment.Center,
                                                 [ToolTip.TipProperty] = "Open every group down to the ledgers",
                                             },
@@ -288,13 +288,13 @@ public partial class TradingPlView : UserControl
                                             {
                                                 Classes = { "rOutline" },
                                                 Content = "Collapse",
-                                                [!Button.CommandProperty] = new Binding("Collapse"),
+                                                [!Button.CommandProperty] = new Binding("CollapseAllCommand"),
                                                 VerticalAlignment = VerticalAlignment.Center,
                                                 Margin = new Thickness(0, 0, 6, 0),
                                             },
-                                            IconButton("ExportCsv", "Export CSV",
+                                            IconButton("ExportCsvCommand", "Export CSV",
                                                 "M18 15v3H6v-3H4v3c0 1.1.9 2 2 2h12c1.1 0 2-.9 2-2v-3zm-1-4-1.41-1.41L13 12.17V4h-2v8.17L8.41 9.59 7 11l5 5z"),
-                                            IconButton("Print", "Print",
+                                            IconButton("PrintCommand", "Print",
                                                 "M19 8h-1V3H6v5H5c-1.66 0-3 1.34-3 3v6h4v4h12v-4h4v-6c0-1.66-1.34-3-3-3M8 5h8v3H8zm8 12v2H8v-4h8zm2-2v-2H6v2H4v-4c0-.55.45-1 1-1h14c.55 0 1 .45 1 1v4z"),
                                         },
                                     },
@@ -306,8 +306,8 @@ public partial class TradingPlView : UserControl
                                 Spacing = 4,
                                 Children =
                                 {
-                                    Message("rError", "Error"),
-                                    Message("rInfo", "Info"),
+                                    Message("rError", "ErrorMessage"),
+                                    Message("rInfo", "NoteMessage"),
                                 },
                             },
                             new StackPanel
@@ -327,14 +327,14 @@ public partial class TradingPlView : UserControl
                                     new WrapPanel
                                     {
                                         Orientation = Orientation.Horizontal,
-                                        [!Visual.IsVisibleProperty] = new Binding("HighlightChanges"),
+                                        [!Visual.IsVisibleProperty] = new Binding("IsHighlight"),
                                         Children =
                                         {
                                             Badge("Better for profit", "#242E7D32", "#FF1B5E20", 6),
                                             Badge("Worse for profit", "#21D32F2F", "#FFB71C1C", 8),
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("CompareNote"),
+                                                [!TextBlock.TextProperty] = new Binding("HighlightLegend"),
                                                 FontSize = 11,
                                                 Foreground = Hex("#FF757575"),
                                                 VerticalAlignment = VerticalAlignment.Center,
@@ -486,7 +486,7 @@ public partial class TradingPlView : UserControl
     {
         Classes = { "rChip" },
         Content = text,
-        [!Button.CommandProperty] = new Binding("SetPeriod"),
+        [!Button.CommandProperty] = new Binding("SetPresetCommand"),
         CommandParameter = period,
     };
 
