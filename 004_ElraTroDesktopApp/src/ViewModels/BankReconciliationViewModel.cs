@@ -75,6 +75,9 @@ public partial class BankReconciliationViewModel : ViewModelBase
     /// <summary>Acting on a payment only makes sense while it is still awaiting a credit.</summary>
     public bool CanActOnPayment => SelectedPayment?.ReconStatus == "Awaiting";
 
+    /// <summary>Whether the selected payment has statement credits suggested for it.</summary>
+    public bool HasSuggestions => Suggestions.Count > 0;
+
     // ---- Loading --------------------------------------------------------------
 
     [RelayCommand]
@@ -311,6 +314,7 @@ public partial class BankReconciliationViewModel : ViewModelBase
         Note = null;
         // CanActOnPayment is computed, so its change has to be raised by hand.
         OnPropertyChanged(nameof(CanActOnPayment));
+        OnPropertyChanged(nameof(HasSuggestions));
     }
 
     partial void OnBankLedgerChanged(BankLedgerOptionDto? value)

@@ -90,7 +90,7 @@ public partial class PaymentApprovalsView : UserControl
         Grid.SetRow(tabs, 2);
         // The selected tab is bound to SelectedTabIndex, so the view model can switch tabs, for
         // example to show the queue after a submit.
-        tabs.Bind(TabControl.SelectedIndexProperty, new Binding("SelectedTabIndex"));
+        tabs.Bind(TabControl.SelectedIndexProperty, new Binding("SelectedTab"));
         // Tab order sets the index: 0 Propose, 1 Queue, 2 My Proposals, 3 Settings. Reordering
         // these calls changes what each SelectedTabIndex value opens.
         tabs.Items.Add(new TabItem { Header = "Propose Payment", Content = BuildProposeTab(nameScope) });
@@ -128,7 +128,7 @@ public partial class PaymentApprovalsView : UserControl
         dates.Children.Add(DatePicker("PaymentDate", 16));
         // Refresh reloads balances and creditors as of the chosen date; changing a date by itself
         // only updates the property.
-        dates.Children.Add(CommandButton("Refresh", "RefreshCommand", "secondary"));
+        dates.Children.Add(CommandButton("Refresh", "LoadWorkspaceCommand", "secondary"));
         grid.Children.Add(dates);
 
         // Funds to pay from
@@ -153,7 +153,7 @@ public partial class PaymentApprovalsView : UserControl
         });
         // The button sits in the Auto column, so a long header text wraps or clips without pushing
         // it off the card.
-        var useAllFunds = CommandButton("Use all funds", "UseAllFundsCommand", "ghost");
+        var useAllFunds = CommandButton("Use all funds", "SelectAllFundsCommand", "ghost");
         Grid.SetColumn(useAllFunds, 1);
         fundsHeader.Children.Add(useAllFunds);
         fundsDock.Children.Add(fundsHeader);
@@ -229,20 +229,20 @@ public partial class PaymentApprovalsView : UserControl
             BorderThickness = new Thickness(1)
         };
         Grid.SetRow(summary, 2);
-        // Background and border both follow HasFundsShortfall through the same converter pair, so
+        // Background and border both follow IsOverAllocated through the same converter pair, so
         // the card's look changes when payable exceeds the selected funds.
-        summary.Bind(Border.BackgroundProperty, new Binding("HasFundsShortfall") { Converter = PaymentConverters.WarnBg });
-        summary.Bind(Border.BorderBrushProperty, new Binding("HasFundsShortfall") { Converter = PaymentConverters.WarnBorder });
+        summary.Bind(Border.BackgroundProperty, new Binding("IsOverAllocated") { Converter = PaymentConverters.WarnBg });
+        summary.Bind(Border.BorderBrushProperty, new Binding("IsOverAllocated") { Converter = PaymentConverters.WarnBorder });
         var summaryPanel = new StackPanel { Spacing = 2 };
         var summaryText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.SemiBold };
-        summaryText.Bind(TextBlock.TextProperty, new Binding("FundsSummary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("AllocationText"));
         summaryPanel.Children.Add(summaryText);
         var totalAvailable = new Run();
         // OneWay is set because a Run's Text would otherwise try to write the formatted text back
         // to the decimal total.
-        totalAvailable.Bind(Run.TextProperty, new Binding("TotalAvailable") { Mode = BindingMode.OneWay, StringFormat = "₹{0:N2}" });
+        totalAvailable.Bind(Run.TextProperty, new Binding("TotalAvailableFunds") { Mode = BindingMode.OneWay, StringFormat = "₹{0:N2}" });
         var totalPayable = new Run();
-        totalPayable.Bind(Run.TextProperty, new Binding("TotalPayable") { Mode = BindingMode.OneWay, StringFormat = "₹{0:N2}" });
+        totalPayable.Bind(Run.TextProperty, new Binding("TotalCreditors") { Mode = BindingMode.OneWay, StringFormat = "₹{0:N2}" });
         summaryPanel.Children.Add(new TextBlock
         {
             Classes = { "caption" },
@@ -276,18 +276,18 @@ public partial class PaymentApprovalsView : UserControl
             Width = 240,
             Margin = new Thickness(0, 0, 10, 0)
         };
-        search.Bind(TextBox.TextProperty, new Binding("CreditorSearch"));
+        search.Bind(TextBox.TextProperty, new Binding("Search"));
         creditorsToolbar.Children.Add(search);
         // Auto-fill is a command, so the rule of filling oldest bills first lives in the view
         // model; this button only triggers it.
-        var autoFill = CommandButton("Auto-fill from funds (oldest first)", "AutoFillCommand", "secondary");
+        var autoFill = CommandButton("Auto-fill from funds (oldest first)", "AutoAllocateCommand", "secondary");
         autoFill.Margin = new Thickness(0, 0, 6, 0);
         creditorsToolbar.Children.Add(autoFill);
         // "Tick all shown" works on the rows left by CreditorSearch, not on every creditor.
-        var tickAll = CommandButton("Tick all shown", "TickAllShownCommand", "ghost");
+        var tickAll = CommandButton("Tick all shown", "SelectAllCreditorsCommand", "ghost");
         tickAll.Margin = new Thickness(0, 0, 6, 0);
         creditorsToolbar.Children.Add(tickAll);
-        var clear = CommandButton("Clear", "ClearSelectionCommand", "ghost");
+        var clear = CommandButton("Clear", "ClearCreditorsCommand", "ghost");
         clear.Margin = new Thickness(0, 0, 6, 0);
         creditorsToolbar.Children.Add(clear);
         var creditorsColumns = new GridColumnsButton();
@@ -384,16 +384,16 @@ public partial class PaymentApprovalsView : UserControl
             Margin = new Thickness(0, 8, 0, 0)
         };
         Grid.SetRow(billsCard, 4);
-        // The bills card shows only while IsBillsPanelOpen is true; its row is Auto, so a hidden
+        // The bills card shows only while ShowBills is true; its row is Auto, so a hidden
         // card takes no space.
-        billsCard.Bind(Visual.IsVisibleProperty, new Binding("IsBillsPanelOpen"));
+        billsCard.Bind(Visual.IsVisibleProperty, new Binding("ShowBills"));
         var billsDock = new DockPanel();
         var billsToolbar = new WrapPanel { Margin = new Thickness(10, 8, 10, 4) };
         DockPanel.SetDock(billsToolbar, Dock.Top);
         var billsCreditorName = new Run();
-        // OneWay, because the name is only displayed through the nested SelectedCreditor path and
+        // OneWay, because the name is only displayed through the nested BillsFor path and
         // must never be written back.
-        billsCreditorName.Bind(Run.TextProperty, new Binding("SelectedCreditor.Creditor.LedgerName") { Mode = BindingMode.OneWay });
+        billsCreditorName.Bind(Run.TextProperty, new Binding("BillsFor.Creditor.LedgerName") { Mode = BindingMode.OneWay });
         billsToolbar.Children.Add(new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
@@ -406,7 +406,7 @@ public partial class PaymentApprovalsView : UserControl
             }
         });
         billsToolbar.Children.Add(Label("Bills on or before"));
-        billsToolbar.Children.Add(DatePicker("BillsUpToDate", 12));
+        billsToolbar.Children.Add(DatePicker("BillsOnOrBefore", 12));
         billsToolbar.Children.Add(Label("Min. balance"));
         // Minimum 0 stops negative thresholds; the step of 1000 only changes the spinner
         // increment, not the values allowed.
@@ -418,7 +418,7 @@ public partial class PaymentApprovalsView : UserControl
             Width = 140,
             Margin = new Thickness(0, 0, 12, 0)
         };
-        minBalance.Bind(NumericUpDown.ValueProperty, new Binding("MinBalance"));
+        minBalance.Bind(NumericUpDown.ValueProperty, new Binding("BillsMinBalance"));
         billsToolbar.Children.Add(minBalance);
         var clearFilters = CommandButton("Clear filters", "ClearBillFiltersCommand", "ghost");
         clearFilters.Margin = new Thickness(0, 0, 6, 0);
@@ -430,7 +430,7 @@ public partial class PaymentApprovalsView : UserControl
         // The caption is docked Bottom and added before the grid, because a DockPanel gives the
         // fill area to its last child, which here is the grid.
         DockPanel.SetDock(billsCaption, Dock.Bottom);
-        billsCaption.Bind(TextBlock.TextProperty, new Binding("BillsSummary"));
+        billsCaption.Bind(TextBlock.TextProperty, new Binding("BillsTotalText"));
         billsDock.Children.Add(billsCaption);
 
         // Read-only with a capped height so a creditor with many bills scrolls inside the card
@@ -547,9 +547,9 @@ public partial class PaymentApprovalsView : UserControl
         statusFilter.Bind(ItemsControl.ItemsSourceProperty, new Binding("StatusFilters"));
         // The filter is bound to the item, not the index, so the view model's StatusFilters list
         // sets the choices and their order.
-        statusFilter.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedStatusFilter"));
+        statusFilter.Bind(ComboBox.SelectedItemProperty, new Binding("QueueFilter"));
         filterBar.Children.Add(statusFilter);
-        filterBar.Children.Add(CommandButton("Refresh", "RefreshQueueCommand", "secondary"));
+        filterBar.Children.Add(CommandButton("Refresh", "LoadQueueCommand", "secondary"));
         grid.Children.Add(filterBar);
 
         var card = Card();
@@ -649,7 +649,7 @@ public partial class PaymentApprovalsView : UserControl
             Margin = new Thickness(0, 0, 8, 0)
         };
         Grid.SetColumn(remarks, 0);
-        remarks.Bind(TextBox.TextProperty, new Binding("Remarks"));
+        remarks.Bind(TextBox.TextProperty, new Binding("DecisionText"));
         decisionRow.Children.Add(remarks);
         var reject = CommandButton("Reject", "RejectCommand", "danger");
         Grid.SetColumn(reject, 1);
@@ -673,7 +673,7 @@ public partial class PaymentApprovalsView : UserControl
             Margin = new Thickness(0, 8, 0, 0)
         };
 
-        var refresh = CommandButton("Refresh", "RefreshMyProposalsCommand", "secondary");
+        var refresh = CommandButton("Refresh", "LoadMineCommand", "secondary");
         Grid.SetRow(refresh, 0);
         refresh.HorizontalAlignment = HorizontalAlignment.Left;
         refresh.Margin = new Thickness(0, 0, 0, 8);
@@ -712,7 +712,7 @@ public partial class PaymentApprovalsView : UserControl
         };
         // The checkbox writes straight to IsMakerCheckerEnabled, but nothing is stored until
         // SaveSettingsCommand runs.
-        enabled.Bind(CheckBox.IsCheckedProperty, new Binding("IsMakerCheckerEnabled"));
+        enabled.Bind(CheckBox.IsCheckedProperty, new Binding("IsEnabled"));
         panel.Children.Add(enabled);
 
         panel.Children.Add(new TextBlock
@@ -741,7 +741,7 @@ public partial class PaymentApprovalsView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<CreditorGroupChoice>((_, _) => BuildCreditorGroupChoice())
         };
-        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("CreditorGroupChoices"));
+        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("CreditorGroups"));
         panel.Children.Add(new Border
         {
             Background = Brushes.White,
@@ -753,7 +753,7 @@ public partial class PaymentApprovalsView : UserControl
             Child = new ScrollViewer { Content = groups }
         });
 
-        var save = CommandButton("Save settings", "SaveSettingsCommand", "primary");
+        var save = CommandButton("Save settings", "SaveSettingCommand", "primary");
         save.HorizontalAlignment = HorizontalAlignment.Left;
         panel.Children.Add(save);
 

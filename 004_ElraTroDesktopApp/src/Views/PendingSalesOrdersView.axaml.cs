@@ -92,9 +92,9 @@ public partial class PendingSalesOrdersView : UserControl
                             Children =
                             {
                                 ToolbarButton("Dispatch / Payment", "OpenDispatchCommand"),
-                                ToolbarButton("Refresh", "RefreshCommand"),
+                                ToolbarButton("Refresh", "LoadOrdersCommand"),
                                 ToolbarButton("Export CSV", "ExportCsvCommand", "The rows on screen as a CSV file (opens when saved)"),
-                                ToolbarButton("Excel", "OpenExcelCommand", "The rows on screen as an Excel sheet with real numbers"),
+                                ToolbarButton("Excel", "ExportExcelCommand", "The rows on screen as an Excel sheet with real numbers"),
                                 ToolbarButton("Print list", "PrintListCommand", "The rows on screen as a printable page"),
                             },
                         },
@@ -121,12 +121,12 @@ public partial class PendingSalesOrdersView : UserControl
                                 {
                                     new CheckBox
                                     {
-                                        // IsChecked writes back to StrictCreditLimit. The box is
-                                        // disabled while CanEditCreditPolicy is false, so it can
+                                        // IsChecked writes back to StrictCreditLimitEnforcement. The box is
+                                        // disabled while CanChangeSalesOrderSettings is false, so it can
                                         // be seen but not changed.
                                         Content = "Strictly block a Party Portal order that would exceed the customer's credit limit",
-                                        [!ToggleButton.IsCheckedProperty] = new Binding("StrictCreditLimit"),
-                                        [!InputElement.IsEnabledProperty] = new Binding("CanEditCreditPolicy"),
+                                        [!ToggleButton.IsCheckedProperty] = new Binding("StrictCreditLimitEnforcement"),
+                                        [!InputElement.IsEnabledProperty] = new Binding("CanChangeSalesOrderSettings"),
                                     },
                                     new TextBlock
                                     {
@@ -170,7 +170,7 @@ public partial class PendingSalesOrdersView : UserControl
                 {
                     [Grid.RowProperty] = 3,
                     IsIndeterminate = true,
-                    [!Visual.IsVisibleProperty] = new Binding("IsBusy"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsLoading"),
                     Height = 4,
                     Margin = new Thickness(0, 8, 0, 0),
                 },
@@ -205,7 +205,7 @@ public partial class PendingSalesOrdersView : UserControl
                 new DataGridTextColumn
                 {
                     Header = "Delivery",
-                    Binding = new Binding("DeliveryStatus") { Converter = EnumDisplayConverters.Spaced },
+                    Binding = new Binding("DispatchStatus") { Converter = EnumDisplayConverters.Spaced },
                     Width = new DataGridLength(120),
                 },
                 TextColumn("Vehicle", "DeliveryVehicleNumber", new DataGridLength(110)),
@@ -288,13 +288,13 @@ public partial class PendingSalesOrdersView : UserControl
                             {
                                 Field("Delivery Status", new ComboBox
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("DeliveryStatuses"),
-                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("DeliveryStatus"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("StatusOptions"),
+                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("DispatchStatus"),
                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                 }, 0),
                                 Field("Expected Delivery", DatePicker("ExpectedDeliveryDate"), 1),
-                                Field("Dispatched On", DatePicker("DispatchedAt"), 2),
-                                Field("Delivered On", DatePicker("DeliveredAt"), 3, gap: false),
+                                Field("Dispatched On", DatePicker("DispatchedDate"), 2),
+                                Field("Delivered On", DatePicker("DeliveredDate"), 3, gap: false),
                             },
                         },
                         SectionLabel("Own vehicle"),
@@ -305,8 +305,8 @@ public partial class PendingSalesOrdersView : UserControl
                             {
                                 Field("Fleet Vehicle", new SearchComboBox
                                 {
-                                    [!SearchComboBox.ItemsSourceProperty] = new Binding("FleetVehicles"),
-                                    [!SearchComboBox.SelectedItemProperty] = new Binding("SelectedFleetVehicle"),
+                                    [!SearchComboBox.ItemsSourceProperty] = new Binding("VehicleChoices"),
+                                    [!SearchComboBox.SelectedItemProperty] = new Binding("SelectedVehicle"),
                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                 }, 0),
                                 Field("Vehicle Number", new TextBox
@@ -316,7 +316,7 @@ public partial class PendingSalesOrdersView : UserControl
                                 }, 1),
                                 Field("Driver", new SearchComboBox
                                 {
-                                    [!SearchComboBox.ItemsSourceProperty] = new Binding("Drivers"),
+                                    [!SearchComboBox.ItemsSourceProperty] = new Binding("DriverChoices"),
                                     [!SearchComboBox.SelectedItemProperty] = new Binding("SelectedDriver"),
                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                 }, 2),
@@ -348,7 +348,7 @@ public partial class PendingSalesOrdersView : UserControl
                         },
                         Field("Note to customer (optional)", new TextBox
                         {
-                            [!TextBox.TextProperty] = new Binding("CustomerNote"),
+                            [!TextBox.TextProperty] = new Binding("DeliveryNotes"),
                             AcceptsReturn = true,
                             Height = 54,
                             TextWrapping = TextWrapping.Wrap,
@@ -384,7 +384,7 @@ public partial class PendingSalesOrdersView : UserControl
 
     /// <summary>
     /// Static because every value comes from bindings, which resolve against the overlay's
-    /// DataContext. The whole section is hidden when ShowPaymentSection is false.
+    /// DataContext. The whole section is hidden when HasPayment is false.
     /// </summary>
     private static Border BuildPaymentSection() => new()
     {
@@ -393,7 +393,7 @@ public partial class PendingSalesOrdersView : UserControl
         BorderThickness = new Thickness(1),
         CornerRadius = new CornerRadius(8),
         Padding = new Thickness(12),
-        [!Visual.IsVisibleProperty] = new Binding("ShowPaymentSection"),
+        [!Visual.IsVisibleProperty] = new Binding("HasPayment"),
         Child = new StackPanel
         {
             Spacing = 8,
@@ -405,14 +405,14 @@ public partial class PendingSalesOrdersView : UserControl
                     ColumnDefinitions = new ColumnDefinitions("*,*,*,*"),
                     Children =
                     {
-                        AmountCell(0, Caption("Order Value"), "PaymentSummary.OrderValue", FontWeight.SemiBold, null),
-                        AmountCell(1, Caption("Paid"), "PaymentSummary.Paid", FontWeight.SemiBold, "MoneyDeep"),
-                        AmountCell(2, Caption("Awaiting bank credit"), "PaymentSummary.AwaitingBankCredit", FontWeight.SemiBold, "WarningDeep"),
+                        AmountCell(0, Caption("Order Value"), "Payment.OrderValue", FontWeight.SemiBold, null),
+                        AmountCell(1, Caption("Paid"), "Payment.PaidAmount", FontWeight.SemiBold, "MoneyDeep"),
+                        AmountCell(2, Caption("Awaiting bank credit"), "Payment.AwaitingCreditAmount", FontWeight.SemiBold, "WarningDeep"),
                         AmountCell(3, new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("PaymentSummary.BalanceLabel") { StringFormat = "Balance due ({0})" },
+                            [!TextBlock.TextProperty] = new Binding("Payment.PaymentStatus") { StringFormat = "Balance due ({0})" },
                             Classes = { "caption" },
-                        }, "PaymentSummary.BalanceDue", FontWeight.Bold, "DangerDeep"),
+                        }, "Payment.BalanceDue", FontWeight.Bold, "DangerDeep"),
                     },
                 },
                 new ErpGrid
@@ -465,7 +465,7 @@ public partial class PendingSalesOrdersView : UserControl
                         new TextBox
                         {
                             [Grid.ColumnProperty] = 3,
-                            [!TextBox.TextProperty] = new Binding("UpiReference"),
+                            [!TextBox.TextProperty] = new Binding("UpiUtr"),
                             Watermark = "12-digit UPI reference (optional)",
                         },
                         new Button

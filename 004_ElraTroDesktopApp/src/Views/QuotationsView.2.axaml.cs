@@ -35,7 +35,7 @@ public partial class QuotationsView : UserControl
 
     /// <summary>
     /// The layout is built in code. The list and the editor both sit in row 2 and take turns by
-    /// binding IsVisible to IsEditing and !IsEditing, so exactly one of them shows. Row 0 holds the
+    /// binding IsVisible to IsEditorOpen and !IsEditorOpen, so exactly one of them shows. Row 0 holds the
     /// header, row 1 the banners and row 3 the status bar.
     /// </summary>
     private void InitializeComponent()
@@ -66,10 +66,10 @@ public partial class QuotationsView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 8,
             VerticalAlignment = VerticalAlignment.Top,
-            [!Visual.IsVisibleProperty] = new Binding("!IsEditing"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsEditorOpen"),
         };
         Grid.SetColumn(actions, 1);
-        actions.Children.Add(CommandButton("secondary", "Defaults", "ShowDefaultsCommand"));
+        actions.Children.Add(CommandButton("secondary", "Defaults", "OpenDefaultsCommand"));
         actions.Children.Add(CommandButton("primary", "+ New Quotation", "NewQuotationCommand"));
         header.Children.Add(actions);
 
@@ -117,7 +117,7 @@ public partial class QuotationsView : UserControl
         defaultsPanel.Children.Add(defaultsGrid);
 
         var defaultsButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-        defaultsButtons.Children.Add(CommandButton("secondary", "Cancel", "CancelDefaultsCommand"));
+        defaultsButtons.Children.Add(CommandButton("secondary", "Cancel", "CloseDefaultsCommand"));
         defaultsButtons.Children.Add(CommandButton("primary", "Save Defaults", "SaveDefaultsCommand"));
         defaultsPanel.Children.Add(defaultsButtons);
 
@@ -138,23 +138,23 @@ public partial class QuotationsView : UserControl
         var list = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,*"),
-            [!Visual.IsVisibleProperty] = new Binding("!IsEditing"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsEditorOpen"),
         };
         Grid.SetRow(list, 2);
 
         var filter = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 0, 0, 8) };
         filter.Children.Add(new TextBlock { Text = "From", VerticalAlignment = VerticalAlignment.Center });
-        filter.Children.Add(DatePicker("FromDate", 140));
+        filter.Children.Add(DatePicker("ListFrom", 140));
         filter.Children.Add(new TextBlock { Text = "To", VerticalAlignment = VerticalAlignment.Center });
-        filter.Children.Add(DatePicker("ToDate", 140));
+        filter.Children.Add(DatePicker("ListTo", 140));
         filter.Children.Add(CommandButton("secondary", "Show", "LoadCommand"));
-        var open = CommandButton("secondary", "Open", "OpenSelectedCommand");
+        var open = CommandButton("secondary", "Open", "OpenQuotationCommand");
         // The command gets no parameter, so it has to act on the SelectedQuotation binding rather
         // than on anything passed from the button.
         open.CommandParameter = null;
         open.Margin = new Thickness(20, 0, 0, 0);
         filter.Children.Add(open);
-        var convert = CommandButton("primary", "Convert to Sales Invoice", "ConvertToSalesInvoiceCommand");
+        var convert = CommandButton("primary", "Convert to Sales Invoice", "ConvertToInvoiceCommand");
         // Like Open, conversion receives no parameter and works on the current selection.
         convert.CommandParameter = null;
         filter.Children.Add(convert);
@@ -204,7 +204,7 @@ public partial class QuotationsView : UserControl
         var editor = new StackPanel { Spacing = 10, Margin = new Thickness(0, 0, 8, 0) };
         var scroller = new ScrollViewer
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsEditing"),
+            [!Visual.IsVisibleProperty] = new Binding("IsEditorOpen"),
             Content = editor,
         };
         Grid.SetRow(scroller, 2);
@@ -216,7 +216,7 @@ public partial class QuotationsView : UserControl
         top.Children.Add(editorTitle);
         var topButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         Grid.SetColumn(topButtons, 1);
-        topButtons.Children.Add(CommandButton("secondary", "← Back to list", "BackToListCommand"));
+        topButtons.Children.Add(CommandButton("secondary", "← Back to list", "CloseEditorCommand"));
         topButtons.Children.Add(CommandButton("secondary", "Print / PDF", "PrintCommand"));
         var share = CommandButton("secondary", "📤 WhatsApp / SMS", "ShareCommand");
         ToolTip.SetTip(share, "Send this to the customer on WhatsApp (with the PDF) or by SMS");
@@ -240,7 +240,7 @@ public partial class QuotationsView : UserControl
             [!Visual.IsVisibleProperty] = new Binding("IsLocked"),
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("LockedMessage"),
+                [!TextBlock.TextProperty] = new Binding("LockReason"),
                 Foreground = Brush.Parse("#3730A3"),
             },
         });
@@ -250,7 +250,7 @@ public partial class QuotationsView : UserControl
         party.Children.Add(Field("Customer *", new SearchComboBox
         {
             [!SearchComboBox.ItemsSourceProperty] = new Binding("Customers"),
-            [!SearchComboBox.SelectedItemProperty] = new Binding("SelectedCustomer"),
+            [!SearchComboBox.SelectedItemProperty] = new Binding("Customer"),
             PlaceholderText = "Search customer...",
             HorizontalAlignment = HorizontalAlignment.Stretch,
             CreateKind = "customer",
@@ -258,13 +258,13 @@ public partial class QuotationsView : UserControl
         }, 0, true));
         party.Children.Add(Field("Document", new ComboBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("DocumentTitles"),
-            [!ComboBox.SelectedItemProperty] = new Binding("SelectedDocumentTitle"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Titles"),
+            [!ComboBox.SelectedItemProperty] = new Binding("DocumentTitle"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
         }, 1, true));
         // A NaN width leaves the picker unsized, so the Stretch alignment set next can fill its
         // grid column.
-        var date = DatePicker("VoucherDate", double.NaN);
+        var date = DatePicker("QuoteDate", double.NaN);
         date.HorizontalAlignment = HorizontalAlignment.Stretch;
         party.Children.Add(Field("Date", date, 2, true));
         var validUntil = DatePicker("ValidUntil", double.NaN);
@@ -272,8 +272,8 @@ public partial class QuotationsView : UserControl
         party.Children.Add(Field("Valid Until", validUntil, 3, true));
         party.Children.Add(Field("Print", new ComboBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("PrintFormats"),
-            [!ComboBox.SelectedItemProperty] = new Binding("SelectedPrintFormat"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("PrintModes"),
+            [!ComboBox.SelectedItemProperty] = new Binding("PrintMode"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
         }, 4, false));
         editor.Children.Add(party);
@@ -284,7 +284,7 @@ public partial class QuotationsView : UserControl
         // rates negative. The upper bound of 10000 % is as far as the spinner goes.
         wording.Children.Add(Field("Overall Margin % on DP", new NumericUpDown
         {
-            [!NumericUpDown.ValueProperty] = new Binding("OverallMarginPercent"),
+            [!NumericUpDown.ValueProperty] = new Binding("GlobalMarginPercent"),
             Minimum = -100,
             Maximum = 10000,
             Increment = 1,
@@ -335,7 +335,7 @@ public partial class QuotationsView : UserControl
         var itemSearch = new SearchComboBox
         {
             [!SearchComboBox.ItemsSourceProperty] = new Binding("Items"),
-            [!SearchComboBox.SelectedItemProperty] = new Binding("SelectedItemToAdd"),
+            [!SearchComboBox.SelectedItemProperty] = new Binding("ItemToAdd"),
             PlaceholderText = "Search an item to add (its last DP is filled in)",
             HorizontalAlignment = HorizontalAlignment.Stretch,
             CreateKind = "item",
@@ -359,14 +359,14 @@ public partial class QuotationsView : UserControl
         var totals = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*,*,*,*") };
         // Cost, quote, margin and GST are shown as they come from the view model. The view does no
         // arithmetic on them.
-        totals.Children.Add(Figure("Cost at DP", Amount("CostTotal", "₹ {0:N2}"), 0));
-        totals.Children.Add(Figure("Quote Total", Amount("QuoteTotal", "₹ {0:N2}"), 1));
-        var margin = Amount("MarginTotal", "₹ {0:N2}");
+        totals.Children.Add(Figure("Cost at DP", Amount("TotalCost", "₹ {0:N2}"), 0));
+        totals.Children.Add(Figure("Quote Total", Amount("TotalAmount", "₹ {0:N2}"), 1));
+        var margin = Amount("MarginAmount", "₹ {0:N2}");
         margin.Foreground = Resource("MoneyDeep");
         totals.Children.Add(Figure("Margin", margin, 2));
         totals.Children.Add(Figure("Markup on DP", Amount("MarkupPercent", "{0:N2} %"), 3));
-        totals.Children.Add(Figure("GST", Amount("GstTotal", "₹ {0:N2}"), 4));
-        var net = Amount("NetTotal", "₹ {0:N2}");
+        totals.Children.Add(Figure("GST", Amount("GstAmount", "₹ {0:N2}"), 4));
+        var net = Amount("NetAmount", "₹ {0:N2}");
         net.FontWeight = FontWeight.Bold;
         net.FontSize = 16;
         // Only the net figure carries "rounded". The other totals show two decimals without
@@ -401,7 +401,7 @@ public partial class QuotationsView : UserControl
         terms.Children.Add(termsHeader);
         terms.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("TermsText"),
+            [!TextBox.TextProperty] = new Binding("Terms"),
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             Height = 110,
@@ -409,15 +409,15 @@ public partial class QuotationsView : UserControl
         var termActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         termActions.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("NewTermTemplateTitle"),
+            [!TextBox.TextProperty] = new Binding("NewTermTitle"),
             Watermark = "Title to save these terms as",
             Width = 220,
         });
-        termActions.Children.Add(CommandButton("ghost", "Save as template", "SaveTermTemplateCommand"));
+        termActions.Children.Add(CommandButton("ghost", "Save as template", "SaveTermsAsTemplateCommand"));
         // These two commands act on SelectedTermTemplate, the entry picked in the combo above, not
         // on the text in the box.
-        termActions.Children.Add(CommandButton("ghost", "Make picked default", "MakeTermTemplateDefaultCommand"));
-        termActions.Children.Add(CommandButton("ghost", "Delete picked", "DeleteTermTemplateCommand"));
+        termActions.Children.Add(CommandButton("ghost", "Make picked default", "MakeTermsDefaultCommand"));
+        termActions.Children.Add(CommandButton("ghost", "Delete picked", "DeleteTermsTemplateCommand"));
         terms.Children.Add(termActions);
         footer.Children.Add(terms);
 
@@ -458,12 +458,12 @@ public partial class QuotationsView : UserControl
         message.Classes.Add("caption");
         status.Children.Add(message);
 
-        // The bar is indeterminate because the view model exposes only IsBusy, with no progress
+        // The bar is indeterminate because the view model exposes only IsLoading, with no progress
         // value.
         status.Children.Add(new ProgressBar
         {
             IsIndeterminate = true,
-            [!Visual.IsVisibleProperty] = new Binding("IsBusy"),
+            [!Visual.IsVisibleProperty] = new Binding("IsLoading"),
             Width = 120,
             Height = 4,
         });

@@ -37,7 +37,8 @@ public static class ApiCoreExtensions
         services.AddInfrastructure(configuration, addJwtAuthentication: true);
 
         // The same JSON rules as the desktop client's ErpJson: camelCase, enums as names, flexible dictionaries.
-        services.AddControllers()
+        // A nullable reference member (string? Narration) is optional; the validators say what is required.
+        services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddApplicationPart(typeof(BaseApiController).Assembly)
             .AddJsonOptions(options =>
             {
