@@ -439,8 +439,8 @@ public partial class PaymentApprovalsViewModel(
 
                 var dto = new
                 {
-                    fundLedgerId = fundId,
-                    paymentDate = DateOnly.FromDateTime(PaymentDate.Date),
+                    payFromLedgerId = fundId,
+                    proposedPaymentDate = DateOnly.FromDateTime(PaymentDate.Date),
                     narration = string.IsNullOrWhiteSpace(Narration) ? null : Narration.Trim(),
                     lines = lines.Select(l => new { partyLedgerId = l.CreditorId, amount = l.Amount }).ToList()
                 };
@@ -634,7 +634,7 @@ public partial class PaymentApprovalsViewModel(
             ErrorMessage = "Only a pending proposal can be approved.";
             return;
         }
-        await Decide($"{Base}/{p.Id}/approve", new { note = string.IsNullOrWhiteSpace(DecisionText) ? null : DecisionText!.Trim() },
+        await Decide($"{Base}/{p.Id}/approve", new { remarks = string.IsNullOrWhiteSpace(DecisionText) ? null : DecisionText!.Trim() },
             $"Approved: Payment voucher posted for {p.PartyLedgerName} ({p.Amount:N2}).");
     }
 
@@ -659,7 +659,7 @@ public partial class PaymentApprovalsViewModel(
             ErrorMessage = "Type the reason for rejecting in the remarks box.";
             return;
         }
-        await Decide($"{Base}/{p.Id}/reject", new { remarks = DecisionText!.Trim() }, $"Rejected the proposal for {p.PartyLedgerName}.");
+        await Decide($"{Base}/{p.Id}/reject", new { reason = DecisionText!.Trim() }, $"Rejected the proposal for {p.PartyLedgerName}.");
     }
 
     [RelayCommand]

@@ -107,9 +107,9 @@ public class GetPaymentProposalWorkspaceQueryHandler : IRequestHandler<GetPaymen
         }
         // Unreferenced settlements are applied oldest-first to bills.
         var outstanding = await BillOutstandingCalculator.ComputeAsync(_db, request.CompanyId, asOfDate, ledgerFilter, ledgerIds, cancellationToken, UnreferencedSettlementMethod.Fifo, null);
-        // Only bills still pending on the Dr side are kept; Cr-side pending rows never reach the
-        // supplier list or its totals.
-        var allRows = outstanding.Where(b => b.PendingBalanceType == BranoRel.Domain.Enums.BalanceType.Debit).ToList();
+        // Only bills still pending on the Cr side (what is owed to the supplier) are kept; Dr-side
+        // pending rows never reach the supplier list or its totals.
+        var allRows = outstanding.Where(b => b.PendingBalanceType == BranoRel.Domain.Enums.BalanceType.Credit).ToList();
 
         // For ledgers that only surface a fallback balance row, recompute the opening-balance FIFO
         // split from their transactions to find the oldest bill date.
@@ -185,7 +185,7 @@ public class GetPaymentProposalWorkspaceQueryHandler : IRequestHandler<GetPaymen
                 DateOnly? oldestBill;
                 DateOnly? oldestDue;
                 // Fallback ledgers skip the reconciler: their rows are a balance rather than
-                // individual bills, so every Dr row counts as pending as-is and the bill count is
+                // individual bills, so every Cr row counts as pending as-is and the bill count is
                 // simply the row count.
                 if (rows.Count > 0 && rows[0].IsFallbackBalance)
                 {
