@@ -121,7 +121,7 @@ public sealed class ShareService
                 $"{Base}/notifications/send-whatsapp",
                 new
                 {
-                    customerPhone = phone,
+                    recipientPhone = phone,
                     message,
                     voucherId = r.VoucherId?.ToString(),
                     partyLedgerId = r.PartyLedgerId?.ToString(),
@@ -148,7 +148,7 @@ public sealed class ShareService
                 $"{Base}/notifications/send-whatsapp-document",
                 new
                 {
-                    customerPhone = phone,
+                    recipientPhone = phone,
                     fileName = Path.GetFileName(pdfFile),
                     contentBase64 = b64,
                     caption,
@@ -233,7 +233,7 @@ public sealed class ShareService
                 $"{Base}/notifications/send-sms",
                 new
                 {
-                    customerPhone = phone,
+                    recipientPhone = phone,
                     message,
                     voucherId = r.VoucherId?.ToString(),
                     partyLedgerId = r.PartyLedgerId?.ToString(),

@@ -284,7 +284,7 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
         {
             var result = await ErpApi.PostAsync<SendWhatsAppMessageResultDto>(
                 _client.HttpClient, $"{CompanyBase}/notifications/test-whatsapp",
-                new { to = WhatsappTestPhone.Trim() });
+                new { testPhone = WhatsappTestPhone.Trim() });
             // A null result or Success false both count as failure; a missing error message is
             // reported as no reply from the provider.
             TemplateStatus = result is { Success: true }
