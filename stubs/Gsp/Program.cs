@@ -79,8 +79,8 @@ foreach (var portal in new[] { "e-invoice", "e-way-bill" })
         if (Holder(request, "gsp") is null) return Results.Json(new { message = "Invalid or expired access token" }, statusCode: 401);
         var body = await JsonNode.ParseAsync(request.Body);
         var gstin = S(body, "gstin");
-        var error = portal == "e-invoice" ? EInvoiceError(null, "Invalid username or password, or GSTIN") : EwbError("Invalid username or password, or GSTIN");
-        if (S(body, "username").Length == 0 || S(body, "password").Length == 0 || !gstinPattern.IsMatch(gstin)) return error;
+        if (S(body, "username").Length == 0 || S(body, "password").Length == 0 || !gstinPattern.IsMatch(gstin))
+            return portal == "e-invoice" ? EInvoiceError(null, "Invalid username or password, or GSTIN") : EwbError("Invalid username or password, or GSTIN");
         var life = TimeSpan.FromHours(6);
         return Data(new { access_token = NewToken(portal, gstin, life), expiry = (DateTimeOffset.UtcNow + life).ToUnixTimeMilliseconds() });
     });
