@@ -10,6 +10,7 @@ using BranoRel.Persistence.Seed;
 using ElraTro.Desktop.Core.Settings;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Npgsql;
 
 namespace ElraTro.Desktop.SyncCenter.Services;
 
@@ -46,12 +47,14 @@ public sealed class BranchRecoveryService
     {
         using var hq = Hq(settings);
         var summary = await hq.GetRecoverySummaryAsync(settings.BranchId, ct);
-        var builder = new SqlConnectionStringBuilder(_erp.ConnectionString);
+        var server = ErpDatabase.IsPostgreSql
+            ? new NpgsqlConnectionStringBuilder(_erp.ConnectionString).Host ?? string.Empty
+            : new SqlConnectionStringBuilder(_erp.ConnectionString).DataSource;
         var local = await ReadLocalAsync(settings, ct);
         var block = summary.ExpiresAtUtc < DateTimeOffset.UtcNow
             ? "HQ's authorisation for this recovery has expired - ask HQ to authorise it again."
             : null;
-        return new RecoveryCheck(summary, builder.DataSource, builder.InitialCatalog, local, block);
+        return new RecoveryCheck(summary, server, Catalog(), local, block);
     }
 
     private async Task<LocalDatabaseState> ReadLocalAsync(SyncCenterSettings settings, CancellationToken ct)
@@ -205,6 +208,18 @@ public sealed class BranchRecoveryService
             await DataSafeService.DecryptAsync(enc, bak, Convert.FromBase64String(key.KeyBase64), ct);
 
             progress.Report($"Restoring into {temp}...");
+            // On PostgreSQL: a new database, and pg_restore of the dump into it (objects owned by this login).
+            if (ErpDatabase.IsPostgreSql)
+            {
+                await using (var pg = new NpgsqlConnection(WithCatalog("postgres")))
+                {
+                    await pg.OpenAsync(ct);
+                    await using var create = new NpgsqlCommand($"CREATE DATABASE \"{temp.Replace("\"", "\"\"")}\"", pg);
+                    await create.ExecuteNonQueryAsync(ct);
+                }
+                await DataSafeService.PgToolAsync("pg_restore", _erp.ConnectionString, ["--no-owner", "-d", temp, bak], ct);
+            }
+            else
             await using (var conn = new SqlConnection(WithCatalog("master")))
             {
                 await conn.OpenAsync(ct);
@@ -261,7 +276,7 @@ public sealed class BranchRecoveryService
     {
         var s = await _store.GetSettingsAsync(ct);
         var temp = s.GetValueOrDefault(TempDbKey) ?? throw new InvalidOperationException("There is no recovered database to switch to.");
-        var previous = new SqlConnectionStringBuilder(_erp.ConnectionString).InitialCatalog;
+        var previous = Catalog();
         SetErpDatabase(temp);
         await _store.SaveSettingsAsync(new Dictionary<string, string?>
         {
@@ -289,7 +304,14 @@ public sealed class BranchRecoveryService
     {
         var s = await _store.GetSettingsAsync(ct);
         var temp = s.GetValueOrDefault(TempDbKey);
-        if (!string.IsNullOrEmpty(temp))
+        if (!string.IsNullOrEmpty(temp) && ErpDatabase.IsPostgreSql)
+        {
+            await using var pg = new NpgsqlConnection(WithCatalog("postgres"));
+            await pg.OpenAsync(ct);
+            await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{temp.Replace("\"", "\"\"")}\" WITH (FORCE)", pg);
+            await drop.ExecuteNonQueryAsync(ct);
+        }
+        else if (!string.IsNullOrEmpty(temp))
         {
             await using var conn = new SqlConnection(WithCatalog("master"));
             await conn.OpenAsync(ct);
@@ -357,10 +379,18 @@ public sealed class BranchRecoveryService
     }
 
     private string TempName()
-        => $"{new SqlConnectionStringBuilder(_erp.ConnectionString).InitialCatalog}_Recovered_{DateTime.Now:yyyyMMddHHmm}";
+        => $"{Catalog()}_Recovered_{DateTime.Now:yyyyMMddHHmm}";
+
+    /// <summary>The ERP connection's database; on PostgreSQL through the Npgsql builder.</summary>
+    private string Catalog()
+        => (ErpDatabase.IsPostgreSql
+            ? new NpgsqlConnectionStringBuilder(_erp.ConnectionString).Database
+            : new SqlConnectionStringBuilder(_erp.ConnectionString).InitialCatalog) ?? string.Empty;
 
     private string WithCatalog(string catalog)
-        => new SqlConnectionStringBuilder(_erp.ConnectionString) { InitialCatalog = catalog }.ConnectionString;
+        => ErpDatabase.IsPostgreSql
+            ? new NpgsqlConnectionStringBuilder(_erp.ConnectionString) { Database = catalog }.ConnectionString
+            : new SqlConnectionStringBuilder(_erp.ConnectionString) { InitialCatalog = catalog }.ConnectionString;
 
     /// <summary>ElraTro keeps its database in the machine's local settings; Sync Center follows it there.</summary>
     private void SetErpDatabase(string catalog)

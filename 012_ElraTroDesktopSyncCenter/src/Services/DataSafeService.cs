@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using BranoRel.Application.Features.BranchSync.DataSafe;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Npgsql;
 
 namespace ElraTro.Desktop.SyncCenter.Services;
 
@@ -12,7 +14,7 @@ public sealed record DataSafeState(bool Enabled, int IntervalHours, DateTimeOffs
 public sealed record DataSafeOutcome(bool Done, string Message);
 
 /// <summary>
-/// Data Safe: a full copy of the branch's ERP database (SQL Server BACKUP, copy-only), encrypted
+/// Data Safe: a full copy of the branch's ERP database (SQL Server BACKUP, copy-only; pg_dump -Fc on PostgreSQL), encrypted
 /// with the branch key HQ hands out and uploaded to HQ in parts. The schedule and the last result
 /// live in the Sync Center database's settings.
 /// </summary>
@@ -62,16 +64,13 @@ public sealed class DataSafeService
 
     public async Task<DataSafeOutcome> BackupAsync(SyncCenterSettings settings, bool userInitiated, IProgress<string> progress, CancellationToken ct)
     {
-        if (ErpDatabase.IsPostgreSql)
-        {
-            return new DataSafeOutcome(false, "Data Safe copies SQL Server databases only; this ERP database is on PostgreSQL.");
-        }
-
         var state = await GetStateAsync(ct);
-        var erp = new SqlConnectionStringBuilder(_erp.ConnectionString);
-        var database = string.IsNullOrWhiteSpace(erp.InitialCatalog) ? "ElraTro" : erp.InitialCatalog;
+        var catalog = ErpDatabase.IsPostgreSql
+            ? new NpgsqlConnectionStringBuilder(_erp.ConnectionString).Database
+            : new SqlConnectionStringBuilder(_erp.ConnectionString).InitialCatalog;
+        var database = string.IsNullOrWhiteSpace(catalog) ? "ElraTro" : catalog;
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BranoRel", "DataSafe");
-        var bak = Path.Combine(folder, $"{database}-{DateTime.Now:yyyyMMdd_HHmmss}.bak");
+        var bak = Path.Combine(folder, $"{database}-{DateTime.Now:yyyyMMdd_HHmmss}{(ErpDatabase.IsPostgreSql ? ".dump" : ".bak")}");
         var enc = bak + ".enc";
         try
         {
@@ -103,6 +102,15 @@ public sealed class DataSafeService
             progress.Report("Backing up the ERP database...");
             Directory.CreateDirectory(folder);
             long databaseBytes;
+            if (ErpDatabase.IsPostgreSql)
+            {
+                await using var pg = new NpgsqlConnection(_erp.ConnectionString);
+                await pg.OpenAsync(ct);
+                await using var size = new NpgsqlCommand("SELECT pg_database_size(current_database())", pg);
+                databaseBytes = (long)(await size.ExecuteScalarAsync(ct))!;
+                await PgToolAsync("pg_dump", _erp.ConnectionString, ["-Fc", "-f", bak, database], ct);
+            }
+            else
             await using (var conn = new SqlConnection(_erp.ConnectionString))
             {
                 await conn.OpenAsync(ct);
@@ -174,6 +182,27 @@ public sealed class DataSafeService
         {
             try { File.Delete(bak); File.Delete(enc); } catch { }
         }
+    }
+
+    /// <summary>
+    /// Runs a PostgreSQL client tool (pg_dump, pg_restore) from /usr/lib/postgresql/&lt;v&gt;/bin or the PATH
+    /// against the connection's host, port and login; the password goes through PGPASSWORD.
+    /// </summary>
+    internal static async Task PgToolAsync(string tool, string connectionString, IEnumerable<string> args, CancellationToken ct)
+    {
+        var b = new NpgsqlConnectionStringBuilder(connectionString);
+        var bin = Directory.Exists("/usr/lib/postgresql")
+            ? Directory.GetDirectories("/usr/lib/postgresql").Select(d => Path.Combine(d, "bin", tool)).Where(File.Exists)
+                .OrderByDescending(f => int.TryParse(Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(f))), out var v) ? v : 0).FirstOrDefault()
+            : null;
+        var start = new ProcessStartInfo(bin ?? tool) { RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in new[] { "-h", b.Host ?? "localhost", "-p", b.Port.ToString(), "-U", b.Username ?? Environment.UserName, "-w" }.Concat(args))
+            start.ArgumentList.Add(a);
+        if (!string.IsNullOrEmpty(b.Password)) start.Environment["PGPASSWORD"] = b.Password;
+        using var process = Process.Start(start) ?? throw new InvalidOperationException(tool + " did not start.");
+        var error = await process.StandardError.ReadToEndAsync(ct);
+        await process.WaitForExitAsync(ct);
+        if (process.ExitCode != 0) throw new InvalidOperationException($"{tool} failed: {error.Trim()}");
     }
 
     /// <summary>AES-256-CBC with a random IV written first; <see cref="DecryptAsync"/> reverses it.</summary>
