@@ -160,7 +160,7 @@ public class ScreenJobTests(HostFixture fixture) : IClassFixture<HostFixture>
         await orders.RecordUpiPaymentAsync();
         await s.Client.HttpClient.PostAsync<ImportBankStatementResult>($"api/v1/companies/{s.CompanyId}/bank-reconciliation/import",
             new ImportBankStatementRequest("statement.csv",
-                [new BankLineInput(TrialDay, "UPI/412345678901/Recon Customer", "412345678901", null, 1500, null)], bank.Id));
+                [new BankLineInput(TrialDay, "UPI CR Recon Customer", "BANKREF-55", null, 1500, null)], bank.Id));
 
         var vm = new BankReconciliationViewModel(s.Client, s.Settings);
         await vm.LoadAsync();
@@ -168,7 +168,8 @@ public class ScreenJobTests(HostFixture fixture) : IClassFixture<HostFixture>
         Assert.Equal(1, vm.Summary!.UnmatchedLineCount);
         if (!TrialTakesToday)
         {
-            // The UPI receipt is dated today, which the trial refuses: no payment awaits a match.
+            // The UPI receipt is dated today, which the trial refuses: no payment awaits a match. (The
+            // bank's reference is not the UTR, so the import cannot match it by itself.)
             Assert.StartsWith(TrialRefusal, orders.DispatchError);
             Assert.Empty(vm.Payments);
             return;
@@ -183,7 +184,7 @@ public class ScreenJobTests(HostFixture fixture) : IClassFixture<HostFixture>
         Assert.Equal(1, vm.Summary!.CreditedCount);
         vm.LineFilter = vm.LineFilters.First(f => f.Code == "matched");
         await vm.LoadLinesAsync();
-        Assert.Equal("412345678901", Assert.Single(vm.Lines).Reference);
+        Assert.Equal("BANKREF-55", Assert.Single(vm.Lines).Reference);
     }
 
     [Fact]

@@ -37,8 +37,8 @@ public static class ApiCoreExtensions
         services.AddInfrastructure(configuration, addJwtAuthentication: true);
 
         // The same JSON rules as the desktop client's ErpJson: camelCase, enums as names, flexible dictionaries.
-        // Nullable reference types are on for the build; a non-nullable string of a posted record is
-        // not thereby required (the records' own validators say what is).
+        // MVC's implicit [Required] took the request records' nullable members (a voucher's
+        // string? Narration, a company's Cin) as required; the validators say what is required.
         services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddApplicationPart(typeof(BaseApiController).Assembly)
             .AddJsonOptions(options =>
