@@ -206,7 +206,6 @@ public class ScreenJobTests(HostFixture fixture) : IClassFixture<HostFixture>
         await vm.SubmitProposalsAsync();
 
         Assert.Null(vm.ErrorMessage);
-        vm.QueueFilter = "All";
         await vm.LoadQueueAsync();
         var proposal = Assert.Single(vm.Proposals);
         Assert.Equal(("Proposal Supplier", 6000m), (proposal.PartyLedgerName, proposal.Amount));

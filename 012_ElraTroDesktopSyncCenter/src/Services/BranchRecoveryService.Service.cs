@@ -8,6 +8,7 @@ using BranoRel.Domain.Entities.MultiBranch;
 using BranoRel.Infrastructure.Identity;
 using BranoRel.Persistence.Seed;
 using ElraTro.Desktop.Core.Settings;
+using ElraTro.Desktop.Setup;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
@@ -217,7 +218,7 @@ public sealed class BranchRecoveryService
                     await using var create = new NpgsqlCommand($"CREATE DATABASE \"{temp.Replace("\"", "\"\"")}\"", pg);
                     await create.ExecuteNonQueryAsync(ct);
                 }
-                await DataSafeService.PgToolAsync("pg_restore", _erp.ConnectionString, ["--no-owner", "-d", temp, bak], ct);
+                await DatabaseBackupService.RunPgToolAsync("pg_restore", new NpgsqlConnectionStringBuilder(_erp.ConnectionString), ["--no-owner", "-d", temp, bak], ct);
             }
             else
             await using (var conn = new SqlConnection(WithCatalog("master")))

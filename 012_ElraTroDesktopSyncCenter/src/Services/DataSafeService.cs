@@ -1,6 +1,6 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using BranoRel.Application.Features.BranchSync.DataSafe;
+using ElraTro.Desktop.Setup;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
@@ -108,7 +108,7 @@ public sealed class DataSafeService
                 await pg.OpenAsync(ct);
                 await using var size = new NpgsqlCommand("SELECT pg_database_size(current_database())", pg);
                 databaseBytes = (long)(await size.ExecuteScalarAsync(ct))!;
-                await PgToolAsync("pg_dump", _erp.ConnectionString, ["-Fc", "-f", bak, database], ct);
+                await DatabaseBackupService.RunPgToolAsync("pg_dump", new NpgsqlConnectionStringBuilder(_erp.ConnectionString), ["-Fc", "-f", bak, database], ct);
             }
             else
             await using (var conn = new SqlConnection(_erp.ConnectionString))
@@ -182,27 +182,6 @@ public sealed class DataSafeService
         {
             try { File.Delete(bak); File.Delete(enc); } catch { }
         }
-    }
-
-    /// <summary>
-    /// Runs a PostgreSQL client tool (pg_dump, pg_restore) from /usr/lib/postgresql/&lt;v&gt;/bin or the PATH
-    /// against the connection's host, port and login; the password goes through PGPASSWORD.
-    /// </summary>
-    internal static async Task PgToolAsync(string tool, string connectionString, IEnumerable<string> args, CancellationToken ct)
-    {
-        var b = new NpgsqlConnectionStringBuilder(connectionString);
-        var bin = Directory.Exists("/usr/lib/postgresql")
-            ? Directory.GetDirectories("/usr/lib/postgresql").Select(d => Path.Combine(d, "bin", tool)).Where(File.Exists)
-                .OrderByDescending(f => int.TryParse(Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(f))), out var v) ? v : 0).FirstOrDefault()
-            : null;
-        var start = new ProcessStartInfo(bin ?? tool) { RedirectStandardError = true, UseShellExecute = false };
-        foreach (var a in new[] { "-h", b.Host ?? "localhost", "-p", b.Port.ToString(), "-U", b.Username ?? Environment.UserName, "-w" }.Concat(args))
-            start.ArgumentList.Add(a);
-        if (!string.IsNullOrEmpty(b.Password)) start.Environment["PGPASSWORD"] = b.Password;
-        using var process = Process.Start(start) ?? throw new InvalidOperationException(tool + " did not start.");
-        var error = await process.StandardError.ReadToEndAsync(ct);
-        await process.WaitForExitAsync(ct);
-        if (process.ExitCode != 0) throw new InvalidOperationException($"{tool} failed: {error.Trim()}");
     }
 
     /// <summary>AES-256-CBC with a random IV written first; <see cref="DecryptAsync"/> reverses it.</summary>
