@@ -26,7 +26,7 @@ internal class PosShiftsApiClient : IPosShiftsApi
     /// Both filters are optional; blank or whitespace values are dropped rather than sent as empty
     /// parameters, so the server picks its own default shift.
     /// </summary>
-    public async Task<CashierShiftDto> GetActiveShiftAsync(Guid companyId, string? counterNumber = null, string? cashierName = null, CancellationToken ct = default)
+    public async Task<CashierShiftDto?> GetActiveShiftAsync(Guid companyId, string? counterNumber = null, string? cashierName = null, CancellationToken ct = default)
     {
         var url = $"api/v1/companies/{companyId}/pos-shifts/active";
         var queryParams = new List<string>();
@@ -48,6 +48,8 @@ internal class PosShiftsApiClient : IPosShiftsApi
             throw new ApiException(response.StatusCode, "Failed to get active cashier shift", err);
         }
 
+        // No open shift: the server answers 204 with no body.
+        if (response.StatusCode == System.Net.HttpStatusCode.NoContent) return null;
         return await ErpJson.ReadErpJsonAsync<CashierShiftDto>(response.Content, ct);
     }
 

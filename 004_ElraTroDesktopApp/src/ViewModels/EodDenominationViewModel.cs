@@ -61,8 +61,8 @@ public partial class EodDenominationViewModel : ViewModelBase
     /// <summary> the date field in the modal - the calendar's date of the day.</summary>
     public DateTimeOffset? DatePicked
     {
-        // The calendar binds to DateTimeOffset; the date is given midnight and the local offset,
-        // and the setter keeps only the calendar date.
+        // The calendar binds it through DateConverters.OffsetToDateTime; the date is given midnight
+        // and the local offset, and the setter keeps only the calendar date.
         get => new DateTimeOffset(Date.ToDateTime(TimeOnly.MinValue));
         set { if (value is { } d) Date = DateOnly.FromDateTime(d.Date); }
     }
