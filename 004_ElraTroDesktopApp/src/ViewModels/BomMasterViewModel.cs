@@ -19,7 +19,8 @@ public partial class BomMasterViewModel : ViewModelBase
     private readonly IElraTroClient _client;
     private readonly ISettingsStore _settings;
 
-    [ObservableProperty] private bool _isLoading;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotBusy))] private bool _isLoading;
+    public bool IsNotBusy => !IsLoading;
     [ObservableProperty] private string? _errorMessage;
     [ObservableProperty] private string? _statusMessage;
 

@@ -17,6 +17,7 @@ public sealed class SimpleMasterRow
     public string? ParentName { get; init; }
     public bool IsActive { get; init; }
     public string? ProductType { get; init; }
+    public string StatusText => IsActive ? "Active" : "Inactive";
 
     public override string ToString() => Name;
 }

@@ -27,14 +27,14 @@ public partial class SimpleMasterViewModel : ViewModelBase, IKeyboardScreen, ISp
     [ObservableProperty] private string _searchText = string.Empty;
     [ObservableProperty] private SimpleMasterRow? _selected;
 
-    [ObservableProperty] private Guid? _editingId;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowCancel), nameof(ShowActive))] private Guid? _editingId;
     [ObservableProperty] private string _formName = string.Empty;
     [ObservableProperty] private string? _formCode;
     [ObservableProperty] private SimpleMasterRow? _formParent;
     [ObservableProperty] private bool _formIsActive = true;
     [ObservableProperty] private string _formTitle = "New";
 
-    [ObservableProperty] private bool _isLoading;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotBusy))] private bool _isLoading;
     [ObservableProperty] private string? _statusMessage;
     [ObservableProperty] private string? _errorMessage;
 
@@ -53,6 +53,13 @@ public partial class SimpleMasterViewModel : ViewModelBase, IKeyboardScreen, ISp
 
     public string SheetKey => Kind == SimpleMasterKind.ItemGroups ? "StockItemGroups" : "StockCategories";
     public bool IsItemGroups => Kind == SimpleMasterKind.ItemGroups;
+    public bool IsNotBusy => !IsLoading;
+
+    /// <summary>Cancel shows while an entry is being edited, and in the spot-create popup.</summary>
+    public bool ShowCancel => IsSpotMode || EditingId is not null;
+
+    /// <summary>The active flag is saved only when an existing item group is updated.</summary>
+    public bool ShowActive => IsItemGroups && EditingId is not null;
 
     /// <summary>
     /// True when this screen is hosted as a spot-create popup rather than as a normal navigable page.
@@ -80,6 +87,14 @@ public partial class SimpleMasterViewModel : ViewModelBase, IKeyboardScreen, ISp
     public void CancelSpot()
     {
         SpotCancelled?.Invoke();
+    }
+
+    /// <summary>Cancel (Esc): the popup closes; on the screen the edit is dropped for a new entry.</summary>
+    [RelayCommand]
+    public void Cancel()
+    {
+        if (IsSpotMode) CancelSpot();
+        else New();
     }
 
     /// <summary>

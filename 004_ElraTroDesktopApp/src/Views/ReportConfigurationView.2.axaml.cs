@@ -81,11 +81,11 @@ public partial class ReportConfigurationView : UserControl
             VerticalAlignment = VerticalAlignment.Top
         };
         Grid.SetColumn(actions, 1);
-        // These bind by name to SaveCommand, ReloadCommand and BackCommand on the view model, so
-        // renaming those properties breaks the buttons without a compile error.
-        actions.Children.Add(CreateCommandButton("primary", "Save All Changes", "SaveCommand"));
-        actions.Children.Add(CreateCommandButton("secondary", "Reload", "ReloadCommand"));
-        actions.Children.Add(CreateCommandButton("ghost", "Back", "BackCommand"));
+        // These bind by name to SaveAllGeneralConfigsCommand, LoadCommand and CloseCommand on the
+        // view model, so renaming those properties breaks the buttons without a compile error.
+        actions.Children.Add(CreateCommandButton("primary", "Save All Changes", "SaveAllGeneralConfigsCommand"));
+        actions.Children.Add(CreateCommandButton("secondary", "Reload", "LoadCommand"));
+        actions.Children.Add(CreateCommandButton("ghost", "Back", "CloseCommand"));
         header.Children.Add(actions);
 
         return header;
@@ -158,9 +158,9 @@ public partial class ReportConfigurationView : UserControl
             Height = 3,
             Margin = new Thickness(0, 4, 0, 4)
         };
-        // This only shows while IsBusy is true. The bar is indeterminate, so it signals activity,
+        // This only shows while IsLoading is true. The bar is indeterminate, so it signals activity,
         // not how far along the work is.
-        progress.Bind(IsVisibleProperty, new Binding("IsBusy"));
+        progress.Bind(IsVisibleProperty, new Binding("IsLoading"));
         notices.Children.Add(progress);
 
         return notices;
@@ -218,7 +218,7 @@ public partial class ReportConfigurationView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<ReportConfigItemViewModel>((item, _) => CreateReportItemView(item))
         };
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredReports"));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredConfigLines"));
 
         // The list sits in the star row, and the ScrollViewer lets long lists scroll within that
         // row instead of growing the window.
