@@ -32,10 +32,14 @@ public static class InstalledPrinters
     private const uint Local = 0x00000002;
     private const uint Connections = 0x00000004;
 
-    /// <summary>Installed printer queue names (deduped, sorted; empty off Windows).</summary>
+    /// <summary>Off Windows, the raw-printer stand-in (stubs/RawPrinter) when its output file is set.</summary>
+    private static string? StandInPrinter =>
+        Environment.GetEnvironmentVariable("ELRATRO_PRINTER_OUTPUT") is { Length: > 0 } path ? path : null;
+
+    /// <summary>Installed printer queue names (deduped, sorted; off Windows only the stand-in printer).</summary>
     public static IReadOnlyList<string> List()
     {
-        if (!OperatingSystem.IsWindows()) return Array.Empty<string>();
+        if (!OperatingSystem.IsWindows()) return StandInPrinter is { } standIn ? new[] { standIn } : Array.Empty<string>();
         try
         {
             // First call with a zero-size buffer only asks the spooler how many bytes the entries
@@ -67,10 +71,10 @@ public static class InstalledPrinters
         catch { return Array.Empty<string>(); }
     }
 
-    /// <summary>The machine's current default printer (null if none/off Windows).</summary>
+    /// <summary>The machine's current default printer (null if none; off Windows the stand-in printer).</summary>
     public static string? Default()
     {
-        if (!OperatingSystem.IsWindows()) return null;
+        if (!OperatingSystem.IsWindows()) return StandInPrinter;
         try
         {
             var size = 0;
