@@ -37,7 +37,9 @@ public static class ApiCoreExtensions
         services.AddInfrastructure(configuration, addJwtAuthentication: true);
 
         // The same JSON rules as the desktop client's ErpJson: camelCase, enums as names, flexible dictionaries.
-        services.AddControllers()
+        // Nullable reference types are on for the build; a non-nullable string of a posted record is
+        // not thereby required (the records' own validators say what is).
+        services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddApplicationPart(typeof(BaseApiController).Assembly)
             .AddJsonOptions(options =>
             {
