@@ -479,6 +479,9 @@ namespace ElraTro.Desktop.Core.Updates
         {
             if (!File.Exists(stagedInstallerPath))
                 throw new FileNotFoundException("Staged update installer not found.", stagedInstallerPath);
+            // The installer is a Windows setup program: elsewhere the verified installer stays staged.
+            if (!OperatingSystem.IsWindows())
+                throw new PlatformNotSupportedException($"The installer runs on Windows only; it is kept in {Path.GetDirectoryName(stagedInstallerPath)}.");
 
             string version = VersionFromInstallerName(stagedInstallerPath) ?? "update";
             // A stale log from an earlier attempt would make a clean run look failed.
