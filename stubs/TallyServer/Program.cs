@@ -3,9 +3,17 @@
 // "Import Data" envelope is loaded into the company its SVCURRENTCOMPANY names (masters by name,
 // vouchers by REMOTEID) and answered with Tally's RESPONSE counts (CREATED/ALTERED/ERRORS...) for what
 // was posted; an "Export" envelope (open companies, current company, masters, vouchers) is answered
-// from what it holds. Nothing is kept on disk.
+// from what it holds. Like Tally, it numbers what it keeps: each master and voucher gets a MASTERID
+// (one series for masters, one for vouchers) and every change a new company-wide ALTERID; an import
+// answers the last voucher and master ids it touched (LASTVCHID, LASTMID), and counts as EXCEPTIONS
+// the vouchers whose debits and credits do not agree (not loaded). Exports honour the request's
+// ACCOUNTTYPE ("All Masters", "All Accounting Masters", "All Inventory Masters", or one kind such as
+// "Ledgers", "Groups", "Stock Items", "Units"), its SVFROMDATE/SVTODATE period for vouchers and a
+// "$AlterID > n" filter; a company collection gives each company's LASTVOUCHERDATE. Nothing is kept on disk.
 // Start: dotnet run --project stubs/TallyServer -- --urls http://127.0.0.1:9000 --company "My Company"
 // and point the caller's Tally URL (Sync Center's Tally tab, the company's Tally settings) at it.
+using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 var books = new Dictionary<string, Dictionary<string, XElement>>(StringComparer.OrdinalIgnoreCase);
@@ -33,7 +41,8 @@ app.Run();
 // Loads each TALLYMESSAGE object into the company and counts what happened, the way Tally answers.
 XElement Import(XDocument doc)
 {
-    int created = 0, altered = 0, deleted = 0, errors = 0;
+    int created = 0, altered = 0, deleted = 0, errors = 0, exceptions = 0;
+    long lastVoucherId = 0, lastMasterId = 0;
     var problems = new List<string>();
     var objects = doc.Descendants("TALLYMESSAGE").SelectMany(m => m.Elements()).ToList();
     var name = Value(doc, "SVCURRENTCOMPANY") ?? books.Keys.FirstOrDefault() ?? "";
@@ -58,15 +67,26 @@ XElement Import(XDocument doc)
             action is "ALTER" or "DELETE" && !exists ? $"{type} '{Key(o)}' does not exist!" : null;
         if (problem is not null) { errors++; problems.Add(problem); continue; }
         if (action == "DELETE") { book.Remove(key); deleted++; continue; }
+        if (type == "VOUCHER" && Difference(o) is var diff && diff != 0)
+        {
+            exceptions++;
+            problems.Add($"Voucher totals do not match! Difference: {diff:0.00}");
+            continue;
+        }
         if (exists) altered++; else created++;
+        // The master id stays with the object; the alter id moves on with every change.
+        var id = exists ? Id(book[key], "MASTERID") : book.Values.Where(x => x.Name.LocalName == "VOUCHER" == (type == "VOUCHER")).Select(x => Id(x, "MASTERID")).DefaultIfEmpty(0).Max() + 1;
+        o.SetElementValue("MASTERID", id);
+        o.SetElementValue("ALTERID", book.Values.Select(x => Id(x, "ALTERID")).DefaultIfEmpty(0).Max() + 1);
+        if (type == "VOUCHER") lastVoucherId = id; else lastMasterId = id;
         book[key] = o;
     }
     return new XElement("RESPONSE",
         problems.Select(p => new XElement("LINEERROR", p)),
         new XElement("CREATED", created), new XElement("ALTERED", altered), new XElement("DELETED", deleted),
-        new XElement("LASTVCHID", 0), new XElement("LASTMID", 0), new XElement("COMBINED", 0),
+        new XElement("LASTVCHID", lastVoucherId), new XElement("LASTMID", lastMasterId), new XElement("COMBINED", 0),
         new XElement("IGNORED", 0), new XElement("ERRORS", errors), new XElement("CANCELLED", 0),
-        new XElement("EXCEPTIONS", 0));
+        new XElement("EXCEPTIONS", exceptions));
 }
 
 // Answers a collection, function or report request from what the open companies hold.
@@ -74,20 +94,52 @@ XElement Export(XDocument doc)
 {
     var what = string.Join(" ", new[] { Value(doc, "ID"), Value(doc, "REPORTNAME") }
         .Concat(doc.Descendants("COLLECTION").Elements("TYPE").Select(t => t.Value))).ToUpperInvariant();
-    var company = Value(doc, "SVCURRENTCOMPANY") ?? books.Keys.FirstOrDefault();
+    var named = Value(doc, "SVCURRENTCOMPANY");
+    var company = named ?? books.Keys.FirstOrDefault();
     IEnumerable<XElement> held = company is not null && books.TryGetValue(company, out var b) ? b.Values : [];
+    // Only what changed after the alter id a "$AlterID > n" filter names.
+    var alter = Regex.Match(string.Join(" ", doc.Descendants().Where(e => !e.HasElements).Select(e => e.Value)), @"\$AlterID\s*(>=?)\s*(\d+)", RegexOptions.IgnoreCase);
+    if (alter.Success) held = held.Where(o => Id(o, "ALTERID") > long.Parse(alter.Groups[2].Value) - (alter.Groups[1].Value == ">=" ? 1 : 0)).ToList();
+    var from = Date(Value(doc, "SVFROMDATE")) ?? DateTime.MinValue;
+    var to = Date(Value(doc, "SVTODATE")) ?? DateTime.MaxValue;
+    var accountType = (Value(doc, "ACCOUNTTYPE") ?? "Ledgers").ToUpperInvariant().Replace(" ", "");
     object data =
         what.Contains("CURRENTCOMPANY") ? new XElement("RESULT", new XAttribute("TYPE", "String"), company ?? "") :
-        what.Contains("COMPAN") ? books.Keys.Select(n => new XElement("COMPANY", new XAttribute("NAME", n), new XElement("NAME", n))) :
+        what.Contains("COMPAN") ? books.Where(c => named is null || c.Key.Equals(named, StringComparison.OrdinalIgnoreCase)).Select(c =>
+            new XElement("COMPANY", new XAttribute("NAME", c.Key), new XElement("NAME", c.Key),
+                c.Value.Values.Where(o => o.Name.LocalName == "VOUCHER").Select(o => Date((string?)o.Element("DATE"))).Max() is { } last
+                    ? new XElement("LASTVOUCHERDATE", new XAttribute("TYPE", "Date"), last.ToString("yyyyMMdd")) : null)) :
         what.Contains("VOUCHER") || what.Contains("DAY BOOK") || what.Contains("DAYBOOK")
-            ? held.Where(o => o.Name.LocalName == "VOUCHER") :
-        what.Contains("LEDGER") || what.Contains("ACCOUNTS") ? held.Where(o => o.Name.LocalName == "LEDGER") :
+            ? held.Where(o => o.Name.LocalName == "VOUCHER" && Date((string?)o.Element("DATE")) is { } d && d >= from && d <= to) :
+        what.Contains("ACCOUNTS") ? held.Where(o => o.Name.LocalName != "VOUCHER" && OfAccountType(o.Name.LocalName.ToUpperInvariant(), accountType)) :
+        what.Contains("LEDGER") ? held.Where(o => o.Name.LocalName == "LEDGER") :
         what.Contains("MASTERS") ? held.Where(o => o.Name.LocalName != "VOUCHER") :
         Array.Empty<XElement>();
     return new XElement("ENVELOPE",
         new XElement("HEADER", new XElement("VERSION", 1), new XElement("STATUS", 1)),
         new XElement("BODY", new XElement("DESC"), new XElement("DATA", new XElement("COLLECTION", data))));
 }
+
+// "All Masters", the accounting or the inventory ones, or one kind named in the plural ("Stock Items").
+static bool OfAccountType(string kind, string accountType) => accountType switch
+{
+    "ALLMASTERS" => true,
+    "ALLACCOUNTINGMASTERS" => kind is "GROUP" or "LEDGER" or "COSTCATEGORY" or "COSTCENTRE" or "CURRENCY" or "VOUCHERTYPE" or "BUDGET",
+    "ALLINVENTORYMASTERS" => kind is "STOCKGROUP" or "STOCKCATEGORY" or "STOCKITEM" or "UNIT" or "GODOWN",
+    _ => accountType == kind + "S" || accountType == kind + "ES" || (kind.EndsWith('Y') && accountType == kind[..^1] + "IES"),
+};
+
+// The difference between a voucher's debits and credits (ledger entries and the accounting
+// allocations of its inventory entries); zero when they agree.
+static decimal Difference(XElement voucher) => voucher.Descendants()
+    .Where(e => e.Name.LocalName is "ALLLEDGERENTRIES.LIST" or "LEDGERENTRIES.LIST" or "ACCOUNTINGALLOCATIONS.LIST")
+    .Sum(e => decimal.TryParse((string?)e.Element("AMOUNT"), NumberStyles.Number, CultureInfo.InvariantCulture, out var a) ? a : 0m);
+
+static long Id(XElement o, string name) => long.TryParse((string?)o.Element(name), out var id) ? id : 0;
+
+// Tally's dates: 20250401 or 1-Apr-2025.
+static DateTime? Date(string? text) =>
+    DateTime.TryParseExact(text?.Trim(), ["yyyyMMdd", "d-MMM-yyyy", "dd-MMM-yyyy"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
 
 // Tally keeps masters by name and vouchers by the REMOTEID their sender gave them.
 static string Key(XElement o) => (o.Name.LocalName.Equals("VOUCHER", StringComparison.OrdinalIgnoreCase)
