@@ -58,7 +58,7 @@ public sealed record SignedInCompany(IElraTroClient Client, LocalSettingsStore S
         await login.LoginAsync();
         login.NewPassword = login.ConfirmNewPassword = "OwnerStandIn2026";
         await login.ChangeDefaultPasswordAsync();
-        var wizard = new OnboardingWizardViewModel(client, settings) { CompanyName = company, IsGstRegistered = false };
+        var wizard = new OnboardingWizardViewModel(client, settings) { CompanyName = company, IsGstRegistered = true, Gstin = "29ABCDE1234F1Z5" };
         wizard.State = wizard.States.First(s => s.Contains("Karnataka"));
         await wizard.FinishAsync();
         var id = (await client.Companies.GetAllAsync()).Single(c => c.Name == company).Id;
