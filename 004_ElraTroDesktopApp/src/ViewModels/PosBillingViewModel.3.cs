@@ -114,11 +114,11 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             // The register bills sale vouchers only.
             VoucherTypeChoices.Clear();
             var voucherTypes = await _client.VoucherTypes.GetAllAsync(_companyId);
-            // Sales orders sort ahead of sales, so FirstOrDefault picks a sales order type when no
-            // saved type matches.
+            // Sales sort ahead of sales orders, so FirstOrDefault picks a sales type when no saved
+            // type matches.
             foreach (var v in voucherTypes
                 .Where(v => v.Category == VoucherCategory.Sales || v.Category == VoucherCategory.SalesOrder)
-                .OrderBy(v => v.Category == VoucherCategory.SalesOrder ? 0 : 1))
+                .OrderBy(v => v.Category == VoucherCategory.Sales ? 0 : 1))
                 VoucherTypeChoices.Add(new VoucherTypeChoice(v.Id, v.Name, v.Category));
 
             // Settings are applied after every choice list is filled, because FindChoice and the
