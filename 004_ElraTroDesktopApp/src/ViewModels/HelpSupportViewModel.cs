@@ -77,6 +77,17 @@ public partial class HelpSupportViewModel : ViewModelBase
     [ObservableProperty] private string _newText = string.Empty;
     [ObservableProperty] private string _contactName = string.Empty;
     [ObservableProperty] private string _contactPhone = string.Empty;
+    [ObservableProperty] private string _contactEmail = string.Empty;
+    [ObservableProperty] private string? _newCaseProductSku;
+    [ObservableProperty] private string _searchQuery = string.Empty;
+    private List<SupportTicketDto> _allTickets = new();
+
+    // the licence the requests go under (it is sent with every call) and the product it is for
+    public string LicenseId => _license.Current.License?.LicenseId ?? string.Empty;
+    public string ShopName => _license.Current.License?.Customer ?? string.Empty;
+    public IReadOnlyList<string> ProductSKUs => _license.Current.License is { } l ? new[] { l.EditionCode ?? l.Edition } : Array.Empty<string>();
+    /// <summary>the licence request button shows while this PC has no usable licence</summary>
+    public bool CanShowLicenseRequestButton => _license.IsLocked;
 
     public HelpSupportViewModel(AppLicenseService license, IElraTroClient? client = null, ISettingsStore? settings = null)
     {
@@ -266,8 +277,8 @@ public partial class HelpSupportViewModel : ViewModelBase
         if (data is null) return;
         ApplyConfig(data.Config);
         var keep = Ticket?.Id;
-        Tickets.Clear();
-        foreach (var t in data.Tickets ?? []) Tickets.Add(new SupportTicketRow(t));
+        _allTickets = data.Tickets ?? [];
+        ShowTickets();
         // After reloading, the same ticket stays selected when it is still listed; otherwise the
         // first open one, then the first of any status.
         var remembered = Tickets.FirstOrDefault(t => t.Ticket.Id == keep)
@@ -287,6 +298,17 @@ public partial class HelpSupportViewModel : ViewModelBase
     }
 
     [RelayCommand] private Task Refresh() => LoadAsync();
+
+    /// <summary>the list shows the tickets whose number or subject holds the search text</summary>
+    private void ShowTickets()
+    {
+        Tickets.Clear();
+        var q = SearchQuery.Trim();
+        foreach (var t in _allTickets.Where(t => q.Length == 0 || t.Number.ToString() == q || t.Subject.Contains(q, StringComparison.OrdinalIgnoreCase)))
+            Tickets.Add(new SupportTicketRow(t));
+    }
+
+    partial void OnSearchQueryChanged(string value) => ShowTickets();
 
     [RelayCommand]
     private void NewRequest()
@@ -314,7 +336,10 @@ public partial class HelpSupportViewModel : ViewModelBase
             Subject = NewSubject.Trim(),
             Category = NewCategory,
             Priority = NewPriority,
-            Text = NewText.Trim(),
+            // the request has no fields of its own for the product and the e-mail, so they go with the text
+            Text = NewText.Trim()
+                + (string.IsNullOrWhiteSpace(NewCaseProductSku) ? "" : "\nProduct: " + NewCaseProductSku)
+                + (string.IsNullOrWhiteSpace(ContactEmail) ? "" : "\nE-mail: " + ContactEmail.Trim()),
             ContactName = ContactName.Trim(),
             Phone = ContactPhone.Trim(),
             Source = "ERP desktop"

@@ -35,6 +35,10 @@ public partial class LoadSheetPickedItem : ObservableObject
         => $"{VoucherNumber} · {LoadSheetFormat.Date(VoucherDate)} · {Kind}"
            + (RouteName is null ? string.Empty : " · " + RouteName);
 
+    /// <summary>The route the drop list groups under; the header shows on the first drop of each route.</summary>
+    public string GroupHeader => RouteName ?? "No route";
+    [ObservableProperty] private bool _first;
+
     [ObservableProperty] private int _sequence;
     [ObservableProperty] private decimal _amount;
     [ObservableProperty] private string? _balanceText;

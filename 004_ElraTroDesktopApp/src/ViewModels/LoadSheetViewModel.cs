@@ -624,10 +624,11 @@ namespace ElraTro.Desktop.App.ViewModels
 
         private void Renumber()
         {
-            // Drop sequence numbers run from 1 in list order.
+            // Drop sequence numbers run from 1 in list order; a route's header shows on its first drop.
             for (var i = 0; i < Picked.Count; i++)
             {
                 Picked[i].Sequence = i + 1;
+                Picked[i].First = i == 0 || Picked[i - 1].RouteName != Picked[i].RouteName;
             }
 
             OnPropertyChanged(nameof(PickedHeader));

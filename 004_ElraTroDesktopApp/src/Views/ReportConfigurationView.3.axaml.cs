@@ -53,7 +53,7 @@ public partial class ReportConfigurationView : UserControl
         SetResource(title, TextBlock.ForegroundProperty, "Ink");
 
         var categoryText = new TextBlock { FontSize = 10.5 };
-        BindTo(categoryText, TextBlock.TextProperty, "Category");
+        BindTo(categoryText, TextBlock.TextProperty, "ScopeType");
         SetResource(categoryText, TextBlock.ForegroundProperty, "InkMuted");
 
         var categoryBadge = new Border
@@ -72,7 +72,7 @@ public partial class ReportConfigurationView : UserControl
         defaultText.Classes.Add("caption");
         // StringFormat puts the prefix in front of the summary, so a summary of "90 days" reads as
         // "Default: 90 days".
-        defaultText.Bind(TextBlock.TextProperty, new Binding("DefaultSummary") { StringFormat = "Default: {0}" });
+        defaultText.Bind(TextBlock.TextProperty, new Binding("DefaultDescription") { StringFormat = "Default: {0}" });
 
         var effectiveLabel = new TextBlock
         {
@@ -83,7 +83,7 @@ public partial class ReportConfigurationView : UserControl
         SetResource(effectiveLabel, TextBlock.ForegroundProperty, "InkSoft");
 
         var effectiveText = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold };
-        BindTo(effectiveText, TextBlock.TextProperty, "EffectiveSummary");
+        BindTo(effectiveText, TextBlock.TextProperty, "CurrentConfiguredSummary");
         SetResource(effectiveText, TextBlock.ForegroundProperty, "BrandBlueDeep");
 
         var effectiveBadge = new Border
@@ -117,14 +117,14 @@ public partial class ReportConfigurationView : UserControl
         var save = new Button { Content = "Save", MinWidth = 75 };
         save.Classes.Add("primary");
         BindTo(save, Button.CommandProperty, "SaveCommand");
-        // Save and Reset are disabled while IsBusy is true, so a second click cannot start another
+        // Save and Reset are disabled while IsSaving is true, so a second click cannot start another
         // save or reset while one is still running.
-        save.Bind(InputElement.IsEnabledProperty, new Binding("IsBusy") { Converter = BoolConverters.Not });
+        save.Bind(InputElement.IsEnabledProperty, new Binding("IsSaving") { Converter = BoolConverters.Not });
 
         var reset = new Button { Content = "Reset" };
         reset.Classes.Add("ghost");
-        BindTo(reset, Button.CommandProperty, "ResetCommand");
-        reset.Bind(InputElement.IsEnabledProperty, new Binding("IsBusy") { Converter = BoolConverters.Not });
+        BindTo(reset, Button.CommandProperty, "ResetToDefaultCommand");
+        reset.Bind(InputElement.IsEnabledProperty, new Binding("IsSaving") { Converter = BoolConverters.Not });
 
         var actions = new StackPanel
         {
@@ -152,19 +152,19 @@ public partial class ReportConfigurationView : UserControl
         // Each field appears only when its Show flag is true, so a report lists only the
         // parameters it uses. The WrapPanel lets the fields that remain flow to a new line when
         // the card is narrow.
-        parameters.Children.Add(ParameterField("Account Group:", "ShowAccountGroup",
-            GroupPicker("AccountGroups", "SelectedAccountGroup", 240)));
-        parameters.Children.Add(ParameterField("Item Group:", "ShowItemGroup",
-            GroupPicker("ItemGroups", "SelectedItemGroup", 220)));
+        parameters.Children.Add(ParameterField("Account Group:", "HasAccountGroup",
+            GroupPicker("AvailableAccountGroups", "SelectedAccountGroup", 240)));
+        parameters.Children.Add(ParameterField("Item Group:", "HasItemGroup",
+            GroupPicker("AvailableItemGroups", "SelectedItemGroup", 220)));
         // The presets pass their value as a string, such as "90", the same form as the text bound
-        // to InactivityDaysText, so the command receives the text to store rather than a number.
-        parameters.Children.Add(ParameterField("Inactivity Days:", "ShowInactivityDays",
-            NumberBox("InactivityDaysText", 80),
-            Presets("SetInactivityDaysCommand",
+        // to DaysThresholdText, so the command receives the text to store rather than a number.
+        parameters.Children.Add(ParameterField("Inactivity Days:", "HasDaysThreshold",
+            NumberBox("DaysThresholdText", 80),
+            Presets("SetDaysPresetCommand",
                 ("30d", "30"), ("60d", "60"), ("90d", "90"), ("180d", "180"), ("365d", "365"))));
-        parameters.Children.Add(ParameterField("Growth %:", "ShowGrowthPercent",
+        parameters.Children.Add(ParameterField("Growth %:", "HasGrowthPercent",
             NumberBox("GrowthPercentText", 70),
-            Presets("SetGrowthPercentCommand",
+            Presets("SetGrowthPresetCommand",
                 ("+10%", "10"), ("+15%", "15"), ("+20%", "20"))));
 
         return parameters;
@@ -245,7 +245,7 @@ public partial class ReportConfigurationView : UserControl
 
     /// <summary>
     /// Every button shares the one command and differs only by CommandParameter. For example,
-    /// "+15%" sends "15" to SetGrowthPercentCommand.
+    /// "+15%" sends "15" to SetGrowthPresetCommand.
     /// </summary>
     private static Control Presets(string commandPath, params (string Content, string Parameter)[] presets)
     {
