@@ -18,6 +18,7 @@ public sealed record LoadSheetItemRow(Guid StockItemId, string ItemName, string 
     /// pcs".
     /// </summary>
     public string QuantityText => $"{LoadSheetFormat.Qty(Quantity)} {UnitName}".Trim() + (AlternateQuantity is decimal alt ? $" = {LoadSheetFormat.Qty(alt)} {AlternateUnitName}".TrimEnd() : string.Empty);
+    public string AmountText => LoadSheetFormat.Amt(Amount);
     /// <summary>
     /// Drop count pluralises except at exactly 1; weight shows only when above zero, so zero or
     /// negative weight is omitted.
