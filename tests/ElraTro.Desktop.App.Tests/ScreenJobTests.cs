@@ -19,7 +19,7 @@ namespace ElraTro.Desktop.App.Tests;
 /// sales order screens, each through its view model against the embedded server: the owner signed
 /// in and one company made through the onboarding wizard, as a new user starts.
 /// </summary>
-public class ScreenJobTests(HostFixture fixture) : IClassFixture<HostFixture>
+public partial class ScreenJobTests(HostFixture fixture) : IClassFixture<HostFixture>
 {
     private sealed record Session(IElraTroClient Client, LocalSettingsStore Settings, Guid CompanyId);
 
