@@ -5,16 +5,14 @@
 //   POST /api/v1/sync/{customers | items | pricelists | sales-invoices | dispatch-tracking}
 //                                                   a JSON array; each record is kept by its id (or code)
 //   POST /api/v1/sync/loyalty-points                { balances, recentTransactions }; the latest is kept
-//   GET  /api/v1/sync/{kind}                        what it keeps of that kind (the market side's view)
 //   GET  /api/v1/sync/sales-orders[?since=]         the orders it holds, booked after since if given,
 //                                                   as the client reads them (orderNumber, orderDate,
 //                                                   customerName, ..., grandTotal, items[])
 //   GET  /api/v1/sync/salesmen-targets              { salesmen, targets } it holds
-// The market side books orders with POST /market/sales-orders (one order, as above) and sets
-// salesmen and targets with PUT /market/salesmen-targets; --orders <file> loads a JSON array of
-// orders at start. Nothing is kept on disk.
-// Start: dotnet run --project stubs/MarketConnect -- --urls http://127.0.0.1:5096 --api-key <key>
-// and give http://127.0.0.1:5096 and that key as the MarketConnect address and API key (MarketConnect screen).
+// The market side's orders are loaded at start from --orders <file> (a JSON array of orders, as
+// above); it sets salesmen and targets with PUT /market/salesmen-targets. Nothing is kept on disk.
+// Start: dotnet run --project stubs/MarketConnect -- --urls http://127.0.0.1:5094 --api-key <key>
+// and give http://127.0.0.1:5094 and that key as the MarketConnect address and API key (MarketConnect screen).
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -107,19 +105,6 @@ app.MapGet("/api/v1/sync/salesmen-targets", (HttpRequest r) =>
 {
     if (!Authorized(r)) return Refused();
     lock (gate) return Results.Json(targets);
-});
-
-app.MapGet("/api/v1/sync/{kind}", (string kind, HttpRequest r) =>
-{
-    if (!Authorized(r)) return Refused();
-    lock (gate) return pushed.TryGetValue(kind, out var held) ? Results.Json(held) : Results.Json(new JsonArray());
-});
-
-app.MapPost("/market/sales-orders", async (HttpRequest r) =>
-{
-    if (!Authorized(r)) return Refused();
-    try { return Book(await JsonNode.ParseAsync(r.Body)) is { } problem ? Results.BadRequest(new { error = problem }) : Results.Ok(new { booked = true }); }
-    catch (JsonException) { return Results.BadRequest(new { error = "The body is not JSON." }); }
 });
 
 app.MapPut("/market/salesmen-targets", async (HttpRequest r) =>

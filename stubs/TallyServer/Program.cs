@@ -3,17 +3,14 @@
 // "Import Data" envelope is loaded into the company its SVCURRENTCOMPANY names (masters by name,
 // vouchers by REMOTEID) and answered with Tally's RESPONSE counts (CREATED/ALTERED/ERRORS...) for what
 // was posted; an "Export" envelope (open companies, current company, masters, vouchers) is answered
-// from what it holds. Like Tally, it numbers what it keeps: each master and voucher gets a MASTERID
-// (one series for masters, one for vouchers) and every change a new company-wide ALTERID; an import
-// answers the last voucher and master ids it touched (LASTVCHID, LASTMID), and counts as EXCEPTIONS
-// the vouchers whose debits and credits do not agree (not loaded). Exports honour the request's
-// ACCOUNTTYPE ("All Masters", "All Accounting Masters", "All Inventory Masters", or one kind such as
-// "Ledgers", "Groups", "Stock Items", "Units"), its SVFROMDATE/SVTODATE period for vouchers and a
-// "$AlterID > n" filter; a company collection gives each company's LASTVOUCHERDATE. Nothing is kept on disk.
+// from what it holds. An import counts as EXCEPTIONS the vouchers whose debits and credits do not
+// agree (not loaded). Exports honour the request's ACCOUNTTYPE ("All Masters", "All Accounting
+// Masters", "All Inventory Masters", or one kind such as "Ledgers", "Groups", "Stock Items", "Units")
+// and its SVFROMDATE/SVTODATE period for vouchers; a company collection gives each company's
+// LASTVOUCHERDATE. Nothing is kept on disk.
 // Start: dotnet run --project stubs/TallyServer -- --urls http://127.0.0.1:9000 --company "My Company"
 // and point the caller's Tally URL (Sync Center's Tally tab, the company's Tally settings) at it.
 using System.Globalization;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 var books = new Dictionary<string, Dictionary<string, XElement>>(StringComparer.OrdinalIgnoreCase);
@@ -42,7 +39,6 @@ app.Run();
 XElement Import(XDocument doc)
 {
     int created = 0, altered = 0, deleted = 0, errors = 0, exceptions = 0;
-    long lastVoucherId = 0, lastMasterId = 0;
     var problems = new List<string>();
     var objects = doc.Descendants("TALLYMESSAGE").SelectMany(m => m.Elements()).ToList();
     var name = Value(doc, "SVCURRENTCOMPANY") ?? books.Keys.FirstOrDefault() ?? "";
@@ -74,17 +70,12 @@ XElement Import(XDocument doc)
             continue;
         }
         if (exists) altered++; else created++;
-        // The master id stays with the object; the alter id moves on with every change.
-        var id = exists ? Id(book[key], "MASTERID") : book.Values.Where(x => x.Name.LocalName == "VOUCHER" == (type == "VOUCHER")).Select(x => Id(x, "MASTERID")).DefaultIfEmpty(0).Max() + 1;
-        o.SetElementValue("MASTERID", id);
-        o.SetElementValue("ALTERID", book.Values.Select(x => Id(x, "ALTERID")).DefaultIfEmpty(0).Max() + 1);
-        if (type == "VOUCHER") lastVoucherId = id; else lastMasterId = id;
         book[key] = o;
     }
     return new XElement("RESPONSE",
         problems.Select(p => new XElement("LINEERROR", p)),
         new XElement("CREATED", created), new XElement("ALTERED", altered), new XElement("DELETED", deleted),
-        new XElement("LASTVCHID", lastVoucherId), new XElement("LASTMID", lastMasterId), new XElement("COMBINED", 0),
+        new XElement("COMBINED", 0),
         new XElement("IGNORED", 0), new XElement("ERRORS", errors), new XElement("CANCELLED", 0),
         new XElement("EXCEPTIONS", exceptions));
 }
@@ -97,9 +88,6 @@ XElement Export(XDocument doc)
     var named = Value(doc, "SVCURRENTCOMPANY");
     var company = named ?? books.Keys.FirstOrDefault();
     IEnumerable<XElement> held = company is not null && books.TryGetValue(company, out var b) ? b.Values : [];
-    // Only what changed after the alter id a "$AlterID > n" filter names.
-    var alter = Regex.Match(string.Join(" ", doc.Descendants().Where(e => !e.HasElements).Select(e => e.Value)), @"\$AlterID\s*(>=?)\s*(\d+)", RegexOptions.IgnoreCase);
-    if (alter.Success) held = held.Where(o => Id(o, "ALTERID") > long.Parse(alter.Groups[2].Value) - (alter.Groups[1].Value == ">=" ? 1 : 0)).ToList();
     var from = Date(Value(doc, "SVFROMDATE")) ?? DateTime.MinValue;
     var to = Date(Value(doc, "SVTODATE")) ?? DateTime.MaxValue;
     var accountType = (Value(doc, "ACCOUNTTYPE") ?? "Ledgers").ToUpperInvariant().Replace(" ", "");
@@ -134,8 +122,6 @@ static bool OfAccountType(string kind, string accountType) => accountType switch
 static decimal Difference(XElement voucher) => voucher.Descendants()
     .Where(e => e.Name.LocalName is "ALLLEDGERENTRIES.LIST" or "LEDGERENTRIES.LIST" or "ACCOUNTINGALLOCATIONS.LIST")
     .Sum(e => decimal.TryParse((string?)e.Element("AMOUNT"), NumberStyles.Number, CultureInfo.InvariantCulture, out var a) ? a : 0m);
-
-static long Id(XElement o, string name) => long.TryParse((string?)o.Element(name), out var id) ? id : 0;
 
 // Tally's dates: 20250401 or 1-Apr-2025.
 static DateTime? Date(string? text) =>

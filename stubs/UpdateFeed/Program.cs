@@ -2,13 +2,13 @@
 // the feed named by the UpdateFeedSource setting or ELRATRO_DOWNLOAD_FEED) and the server's
 // GetAppVersionQuery (ELRATRO_DOWNLOAD_FEED). It publishes one version, given at start, and its
 // installer file:
-//   GET /version.json         { version, releaseNotes, releaseDate, installerFileName, size, sha256, mandatory }
-//                             size and sha256 worked out from the file as it is at that moment,
+//   GET /version.json         { version, releaseNotes, releaseDate, installerFileName, sha256, mandatory }
+//                             sha256 worked out from the file as it is at that moment,
 //                             releaseDate its last write time
 //   GET /{installerFileName}  the file's bytes, read from disk on each download
-// Start: dotnet run --project stubs/UpdateFeed -- --urls http://127.0.0.1:5095 --version 9.1.0
+// Start: dotnet run --project stubs/UpdateFeed -- --urls http://127.0.0.1:5093 --version 9.1.0
 //        --file /path/ElraTro-Setup-9.1.0.exe [--notes "What changed"]
-// and point the app at it with ELRATRO_DOWNLOAD_FEED=http://127.0.0.1:5095 (or the update screen's
+// and point the app at it with ELRATRO_DOWNLOAD_FEED=http://127.0.0.1:5093 (or the update screen's
 // feed source; the server reads the same environment variable).
 using System.Security.Cryptography;
 
@@ -30,7 +30,6 @@ app.MapGet("/version.json", async () =>
         releaseNotes = notes,
         releaseDate = File.GetLastWriteTimeUtc(file),
         installerFileName = name,
-        size = stream.Length,
         sha256,
         mandatory = false,
     });

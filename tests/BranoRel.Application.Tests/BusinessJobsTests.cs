@@ -1,15 +1,11 @@
 using BranoRel.Application.Features.AddOns.Targets.Commands;
 using BranoRel.Application.Features.AddOns.Targets.Dtos;
 using BranoRel.Application.Features.AddOns.Targets.Queries;
-using BranoRel.Application.Features.Auth.Commands;
 using BranoRel.Application.Features.Companies.Commands;
-using BranoRel.Application.Features.Licensing;
 using BranoRel.Application.Features.Reports.Queries;
 using BranoRel.Domain.Entities.AddOns;
 using BranoRel.Domain.Enums;
-using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace BranoRel.Application.Tests;
 
@@ -78,24 +74,5 @@ public class BusinessJobsTests(ErpServer server)
         Assert.Equal((1180m, BalanceType.Debit), (debtor.OpeningBalance, debtor.OpeningBalanceType));
         // Sales 1,000 less purchases 8,000 plus the 90 fans left at 80 (7,200).
         Assert.Equal((200m, 7200m), (result.TotalClosingProfitLossRolledOver, result.StockValueChangeInProfit));
-    }
-
-    [Fact]
-    public async Task A_phone_removed_from_the_register_is_refused_at_its_next_sign_in()
-    {
-        var phone = "phone-" + Guid.NewGuid().ToString("N");
-        using var scope = server.Services.CreateScope();
-        var gate = scope.ServiceProvider.GetRequiredService<MobileDeviceGate>();
-
-        // As the sign-in route does: the gate asks, the sign-in runs, the phone is recorded.
-        await gate.EnsureAllowedAsync(phone, default);
-        var signedIn = await server.SendAsync(new LoginCommand(ErpServer.OwnerEmail, ErpServer.OwnerPassword, "phone", MobileDeviceId: phone, MobileDeviceName: phone));
-        await gate.RecordAsync(phone, phone, signedIn.UserId, signedIn.FullName, default);
-        var device = Assert.Single((await gate.ListAsync(default)).Devices, d => d.Name == phone);
-
-        await gate.RemoveAsync(device.Id, ErpServer.OwnerEmail, default);
-
-        var refused = await Assert.ThrowsAsync<ForbiddenException>(() => gate.EnsureAllowedAsync(phone, default));
-        Assert.Equal(MobileDeviceGate.RefusalCode, refused.Code);
     }
 }

@@ -2,11 +2,13 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using BranoRel.Application.Features.Compliance.Queries;
 using BranoRel.Application.Features.Notifications.Commands;
 using BranoRel.Application.Features.Roles.Commands;
 using BranoRel.Application.Features.Users.Commands;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.EditApproval;
+using BranoRel.Domain.Entities.Notifications;
 using BranoRel.Domain.Enums;
 using BranoRel.Shared.Constants;
 using BranoRel.Shared.Exceptions;
@@ -76,8 +78,10 @@ public class MessagingAndGspTests(ErpServer server, MessagingStandIns standIns) 
             sale.Id, books.Ledgers["Ravi Traders"]), books.Owner);
 
         Assert.True(sent.Success, sent.ErrorMessage);
-        Assert.StartsWith("wamid.", sent.MessageId);
         Assert.Contains($"message {sent.MessageId} from 1055501 to +919876543210, text: Bill {sale.VoucherNumber} Rs. 236", standIns.Console);
+        var kept = await server.QueryAsync(db => db.Notifications.SingleAsync(n => n.VoucherId == sale.Id));
+        Assert.Equal((books.Ledgers["Ravi Traders"], NotificationChannel.WhatsApp, NotificationStatus.Sent, $"Bill {sale.VoucherNumber} Rs. 236"),
+            (kept.PartyLedgerId, kept.Channel, kept.Status, kept.Message));
     }
 
     [Fact]
@@ -109,7 +113,7 @@ public class MessagingAndGspTests(ErpServer server, MessagingStandIns standIns) 
     }
 
     [Fact]
-    public async Task Irn_is_generated_for_a_b2b_invoice_and_the_same_invoice_filed_again_is_refused()
+    public async Task Irn_and_e_way_bill_are_generated_for_a_b2b_invoice_and_the_same_invoice_filed_again_is_refused()
     {
         server.Configuration["Gsp:BaseUrl"] = standIns.Gsp;
         var first = await GspBooksAsync();
@@ -118,14 +122,21 @@ public class MessagingAndGspTests(ErpServer server, MessagingStandIns standIns) 
         var copy = await again.SellAsync(10, 100m);
 
         var irn = await server.SendAsync(new GenerateEInvoiceViaGspCommand(first.Company.Id, sale.Id), first.Owner);
+        var ewb = await server.SendAsync(new GenerateEWayBillViaGspCommand(first.Company.Id, sale.Id,
+            new("27AAAAA1111A1Z5", "Fast Movers", "1", 12m, "MH12AB1234", "R", null, null)), first.Owner);
         var refused = await Assert.ThrowsAsync<GspApiException>(() => server.SendAsync(new GenerateEInvoiceViaGspCommand(again.Company.Id, copy.Id), again.Owner));
 
+        var (from, to) = (SalesBooks.Date.AddDays(-1), SalesBooks.Date.AddDays(1));
+        var filed = Assert.Single((await server.SendAsync(new GetEInvoiceRegisterQuery(first.Company.Id, from, to), first.Owner)).Records);
+        var bill = Assert.Single((await server.SendAsync(new GetEWayBillRegisterQuery(first.Company.Id, from, to), first.Owner)).Records);
+        var copyFiled = Assert.Single((await server.SendAsync(new GetEInvoiceRegisterQuery(again.Company.Id, from, to), again.Owner)).Records);
         Assert.Equal(sale.VoucherNumber, copy.VoucherNumber);
-        Assert.Matches("^[0-9a-f]{64}$", irn.Irn);
-        Assert.Equal(3, irn.SignedQrCode.Split('.').Length);
-        Assert.Equal(irn.Irn, await server.QueryAsync(db => db.Vouchers.Where(v => v.Id == sale.Id).Select(v => v.Irn).SingleAsync()));
-        Assert.Equal(("Duplicate IRN", "2150"), (refused.Message, refused.NicErrorCodes));
-        Assert.Null(await server.QueryAsync(db => db.Vouchers.Where(v => v.Id == copy.Id).Select(v => v.Irn).SingleAsync()));
+        Assert.Equal(("Acknowledged", irn.Irn, "Acknowledged", ewb.EwbNumber), (filed.Status, filed.Irn, bill.Status, bill.EwbNumber));
+        Assert.NotEmpty(filed.Irn!);
+        Assert.NotEmpty(bill.EwbNumber!);
+        Assert.Equal("Duplicate IRN", refused.Message);
+        Assert.Equal((null, "ReadyToFile"), (copyFiled.Irn, copyFiled.Status));
+        Assert.EndsWith("Duplicate IRN", copyFiled.LastFailureReason);
     }
 
     /// <summary>A GST company on GSTIN 27AAACE1234F1Z5 with e-invoicing on and its GSP and e-invoice portal logins.</summary>

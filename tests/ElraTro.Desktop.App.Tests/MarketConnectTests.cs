@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
 using BranoRel.Application.Features.Inventory.Commands;
 using BranoRel.Application.Features.Ledgers.Commands;
 using BranoRel.Domain.Enums;
@@ -38,13 +36,9 @@ public class MarketConnectTests(HostFixture host) : IClassFixture<HostFixture>
         Assert.StartsWith("✔ Connected.", vm.TestResult);
         await vm.SyncNowAsync(null);
 
-        Assert.StartsWith("Full sync: Success", vm.StatusMessage);
-        using var http = new HttpClient { BaseAddress = new Uri(market.Url) };
-        http.DefaultRequestHeaders.Add("X-Market-Api-Key", "mk-test-key");
-        var customers = await http.GetFromJsonAsync<JsonElement[]>("api/v1/sync/customers");
-        var items = await http.GetFromJsonAsync<JsonElement[]>("api/v1/sync/items");
-        Assert.Superset(new HashSet<string> { "Anand Stores", "Bharat Mart" }, customers!.Select(c => c.GetProperty("name").GetString()!).ToHashSet());
-        Assert.Equal(["Copper Jug", "Steel Tumbler"], items!.Select(i => i.GetProperty("name").GetString()).Order());
+        // Two customers and two items pushed, one order pulled.
+        Assert.StartsWith("Full sync: Success - 5 of 5 records.", vm.StatusMessage);
+        Assert.Equal(("All", "Success", 5), (vm.Logs[0].Module, vm.Logs[0].Status, vm.Logs[0].Succeeded));
         var orderType = (await s.Client.VoucherTypes.GetAllAsync(s.CompanyId)).First(t => t.Category == VoucherCategory.SalesOrder).Id;
         var order = Assert.Single((await s.Client.Vouchers.GetVouchersAsync(s.CompanyId, voucherTypeId: orderType)).Items);
         Assert.Equal(("SO-MKT-0001", "Anand Stores", 590m), (order.VoucherNumber, order.PartyName, order.Amount));

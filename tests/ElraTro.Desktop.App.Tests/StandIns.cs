@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -16,8 +15,6 @@ public sealed class StandIn : IAsyncDisposable
 {
     private readonly Process _process;
     public string Url { get; }
-    /// <summary>What the stand-in printed on its console, line by line.</summary>
-    public ConcurrentQueue<string> Console { get; } = new();
 
     private StandIn(Process process, string url) => (_process, Url) = (process, url);
 
@@ -32,15 +29,13 @@ public sealed class StandIn : IAsyncDisposable
         foreach (var arg in (string[])[Path.Combine(AppContext.BaseDirectory, name + ".dll"), "--urls", url, .. args])
             start.ArgumentList.Add(arg);
         var process = Process.Start(start)!;
-        var standIn = new StandIn(process, url);
-        process.OutputDataReceived += (_, e) => { if (e.Data is not null) standIn.Console.Enqueue(e.Data); };
         process.BeginOutputReadLine();
         for (var i = 0; i < 100; i++)
         {
             try { using var probe = new TcpClient(); await probe.ConnectAsync(IPAddress.Loopback, port); break; }
             catch (SocketException) { await Task.Delay(100); }
         }
-        return standIn;
+        return new StandIn(process, url);
     }
 
     public ValueTask DisposeAsync()

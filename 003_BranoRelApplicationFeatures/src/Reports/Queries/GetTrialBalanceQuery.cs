@@ -151,7 +151,9 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
         if (Math.Abs(openingCreditSum) > 0.001m || Math.Abs(closingCreditSum) > 0.001m)
         {
             // The difference goes to the side that brings the totals level. For example, opening
-            // debits of 1,000 against credits of 1,200 give a 200 debit line.
+            // debits of 1,000 against credits of 1,200 give a 200 debit line. Though named
+            // "Difference in opening balances", it holds the opening difference and, in its period
+            // and closing figures, also the Stock in Hand change that no ledger carries.
             lines.Add(new TrialBalanceLineDto(
                 Guid.Empty, "Difference in opening balances",
                 Guid.Empty, "Difference in opening balances",
