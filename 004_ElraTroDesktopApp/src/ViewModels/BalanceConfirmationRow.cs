@@ -1,3 +1,4 @@
+using Avalonia.Media;
 using ElraTro.Desktop.Core.Sharing;
 using BranoRel.Application.Features.BalanceConfirmations;
 using BranoRel.Domain.Entities.Accounting;
@@ -37,4 +38,30 @@ public sealed class BalanceConfirmationRow
         $" on {Dto.ReceivedOn:dd-MMM-yyyy}";
 
     public string Note => Dto.Note;
+
+    /// <summary>Green for a confirmed balance, red for a disputed one.</summary>
+    public IBrush StatusBrush => IsDisputed ? ReportInk.Loss : ReportInk.Profit;
+
+    public string StatusLabel => LedgerStatementViewModel.ConfirmStatuses[IsDisputed ? 1 : 0];
+
+    public string StateText => $"{(IsDisputed ? "DISPUTED" : "Confirmed")} {Dto.AsOfDate:dd-MMM-yyyy}";
+
+    public string LedgerName => Dto.LedgerName;
+
+    public string BooksText => $"₹{ShareText.Rupees(Dto.Balance)} {Side(Dto.BalanceType)}";
+
+    /// <summary>
+    /// A disputed row names the party's figure (₹0 when none was given, as in Summary); a
+    /// confirmed one agrees with the books.
+    /// </summary>
+    public string AgreedClause => IsDisputed
+        ? $" ·  party ₹{ShareText.Rupees(Dto.PartyBalance ?? 0)} {Side(Dto.PartyBalanceType)}  ·  difference"
+        : " ·  party agrees  ·  difference";
+
+    /// <summary>Books less the party's figure, Dr positive and Cr negative, shown unsigned.</summary>
+    public string Difference =>
+        $"₹{ShareText.Rupees(IsDisputed ? Math.Abs(Signed(Dto.Balance, Dto.BalanceType) - Signed(Dto.PartyBalance ?? 0, Dto.PartyBalanceType)) : 0)}";
+
+    private static decimal Signed(decimal amount, BranoRel.Domain.Enums.BalanceType? t)
+        => Side(t) == "Cr" ? -amount : amount;
 }

@@ -42,9 +42,7 @@ public record LedgerStatementRowItem(
         : string.Empty;
 
     /// <summary>Green for a profit, red for a loss, as the gross-profit chip colours them.</summary>
-    public IBrush ProfitBrush => GrossProfit < 0 ? LossBrush : GainBrush;
-    private static readonly IBrush GainBrush = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.Parse("#FF2E7D32"));
-    private static readonly IBrush LossBrush = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.Parse("#FFD32F2F"));
+    public IBrush ProfitBrush => GrossProfit < 0 ? ReportInk.Loss : ReportInk.Profit;
 
     /// <summary>Formatted "dd-MMM-yyyy" date string — empty for summary rows.</summary>
     public string DateText => IsSummary ? string.Empty : VoucherDate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);

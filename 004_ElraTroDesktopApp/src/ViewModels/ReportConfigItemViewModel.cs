@@ -27,6 +27,16 @@ public partial class ReportConfigItemViewModel : ObservableObject
     public bool HasDaysThreshold => ScopeType is "AccountGroupAndDays";
     public bool HasGrowthPercent => ScopeType is "AccountGroupItemGroupAndGrowth";
 
+    /// <summary>The badge's reading of ScopeType; an unknown scope is shown unchanged.</summary>
+    public string Category => ScopeType switch
+    {
+        "AccountGroup"                   => "Account Group",
+        "ItemGroup"                      => "Item Group",
+        "AccountGroupAndDays"            => "Account Group & Inactivity Days",
+        "AccountGroupItemGroupAndGrowth" => "Account Group, Item Group & Growth %",
+        _                                => ScopeType
+    };
+
     public ObservableCollection<PickerItem> AvailableAccountGroups { get; } = [];
     public ObservableCollection<PickerItem> AvailableItemGroups { get; } = [];
 

@@ -88,11 +88,11 @@ public partial class PaymentApprovalsView : UserControl
 
         var tabs = new TabControl();
         Grid.SetRow(tabs, 2);
-        // The selected tab is bound to SelectedTabIndex, so the view model can switch tabs, for
+        // The selected tab is bound to SelectedTab, so the view model can switch tabs, for
         // example to show the queue after a submit.
         tabs.Bind(TabControl.SelectedIndexProperty, new Binding("SelectedTab"));
         // Tab order sets the index: 0 Propose, 1 Queue, 2 My Proposals, 3 Settings. Reordering
-        // these calls changes what each SelectedTabIndex value opens.
+        // these calls changes what each SelectedTab value opens.
         tabs.Items.Add(new TabItem { Header = "Propose Payment", Content = BuildProposeTab(nameScope) });
         tabs.Items.Add(new TabItem { Header = "Approval Queue", Content = BuildQueueTab(nameScope) });
         tabs.Items.Add(new TabItem { Header = "My Proposals", Content = BuildMyProposalsTab() });
@@ -283,7 +283,7 @@ public partial class PaymentApprovalsView : UserControl
         var autoFill = CommandButton("Auto-fill from funds (oldest first)", "AutoAllocateCommand", "secondary");
         autoFill.Margin = new Thickness(0, 0, 6, 0);
         creditorsToolbar.Children.Add(autoFill);
-        // "Tick all shown" works on the rows left by CreditorSearch, not on every creditor.
+        // "Tick all shown" works on the rows left by Search, not on every creditor.
         var tickAll = CommandButton("Tick all shown", "SelectAllCreditorsCommand", "ghost");
         tickAll.Margin = new Thickness(0, 0, 6, 0);
         creditorsToolbar.Children.Add(tickAll);
@@ -710,8 +710,8 @@ public partial class PaymentApprovalsView : UserControl
             Content = "Enable Payment Maker-Checker (require approval for payments)",
             FontWeight = FontWeight.SemiBold
         };
-        // The checkbox writes straight to IsMakerCheckerEnabled, but nothing is stored until
-        // SaveSettingsCommand runs.
+        // The checkbox writes straight to IsEnabled, but nothing is stored until
+        // SaveSettingCommand runs.
         enabled.Bind(CheckBox.IsCheckedProperty, new Binding("IsEnabled"));
         panel.Children.Add(enabled);
 

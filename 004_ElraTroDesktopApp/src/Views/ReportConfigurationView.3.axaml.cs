@@ -53,7 +53,7 @@ public partial class ReportConfigurationView : UserControl
         SetResource(title, TextBlock.ForegroundProperty, "Ink");
 
         var categoryText = new TextBlock { FontSize = 10.5 };
-        BindTo(categoryText, TextBlock.TextProperty, "ScopeType");
+        BindTo(categoryText, TextBlock.TextProperty, "Category");
         SetResource(categoryText, TextBlock.ForegroundProperty, "InkMuted");
 
         var categoryBadge = new Border

@@ -479,7 +479,7 @@ public partial class TradingPlView : UserControl
     };
 
     /// <summary>
-    /// Every chip shares SetPeriod; the string parameter ("ThisMonth", "LastFY", ...) selects the
+    /// Every chip shares SetPresetCommand; the string parameter ("ThisMonth", "LastFY", ...) selects the
     /// range.
     /// </summary>
     private static Button Chip(string text, string period) => new()
@@ -506,7 +506,7 @@ public partial class TradingPlView : UserControl
     };
 
     /// <summary>
-    /// Shows only while the bound text is non-empty, so clearing Error or Info to null or "" hides
+    /// Shows only while the bound text is non-empty, so clearing ErrorMessage or NoteMessage to null or "" hides
     /// the banner.
     /// </summary>
     private static Border Message(string kind, string path) => new()
