@@ -303,16 +303,16 @@ public partial class TargetSetupViewModel : ViewModelBase
                 year = Year,
                 month = MonthChoice.Value,
                 granularity = Granularity,
-                labourCost = LabourCost,
-                electricityCost = ElectricityCost,
-                otherExpenses = OtherExpenses,
-                groupExpenses = GroupExpenses,
+                expectedLabourCost = LabourCost,
+                expectedElectricityCost = ElectricityCost,
+                expectedOtherExpenses = OtherExpenses,
+                expectedGroupExpenses = GroupExpenses,
                 customOverheads = custom,
                 customOverheadsJson = JsonSerializer.Serialize(custom),
                 electricityLedgerId = _electricityLedgerId,
-                lines = _allLines.Where(l => l.HasTarget).Select(l => new
+                items = _allLines.Where(l => l.HasTarget).Select(l => new
                 {
-                    categoryName = l.Name,
+                    itemCategoryName = l.Name,
                     targetSalesQuantity = l.TargetQty,
                     avgSellingPrice = l.SellingPrice,
                     avgCostRate = l.CostRate,
@@ -355,10 +355,10 @@ public partial class TargetSetupViewModel : ViewModelBase
                 companyId = CompanyId,
                 year = Year,
                 month = MonthChoice.Value,
-                labourCost = ActualLabour,
-                electricityCost = ActualElectricity,
-                otherExpenses = ActualOther,
-                groupExpenses = ActualGroup,
+                actualLabourCost = ActualLabour,
+                actualElectricityCost = ActualElectricity,
+                actualOtherExpenses = ActualOther,
+                actualGroupExpenses = ActualGroup,
             });
 
             StatusMessage = $"Actual expenses for {MonthChoice.Label} {Year} saved.";
