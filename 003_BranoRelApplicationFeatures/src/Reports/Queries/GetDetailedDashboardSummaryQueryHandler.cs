@@ -386,11 +386,11 @@ public class GetDetailedDashboardSummaryQueryHandler
             })
             .ToListAsync(cancellationToken);
 
-        // Every ledger starts at 0, so a ledger with no entries still has a balance. Entries for
-        // ledgers missing from the list are added as new keys.
-        var closingNetDebitByLedger = ledgers.ToDictionary(l => l.Id, _ => 0m);
+        // Every ledger starts at its opening balance (debit plus, credit minus), so a ledger with no
+        // entries still has a balance. Entries for ledgers missing from the list are added as new keys.
+        var closingNetDebitByLedger = ledgers.ToDictionary(l => l.Id, l => l.OpeningBalanceType == BalanceType.Debit ? l.OpeningBalance : -l.OpeningBalance);
         foreach (var b in ledgerBalances)
-            closingNetDebitByLedger[b.LedgerId] = b.Debit - b.Credit;
+            closingNetDebitByLedger[b.LedgerId] = closingNetDebitByLedger.GetValueOrDefault(b.LedgerId) + b.Debit - b.Credit;
 
         // ---- Executive totals -------------------------------------------
         var cashBalance = cashLedgerIds.Sum(id => closingNetDebitByLedger.GetValueOrDefault(id, 0m));
