@@ -83,6 +83,7 @@ public class TriggerTallySyncNowCommandHandler : IRequestHandler<TriggerTallySyn
 
             var status = totals.Partial ? "Partial" : "Success";
             var details = Details(totals, null);
+            Reattach(log, config);
             log.Complete(status, totals.MastersCreated, totals.MastersSkipped,
                 totals.VouchersCreated, totals.VouchersSkipped, null, details);
             RecordOutcome(request, config, status, null, details);
@@ -95,6 +96,7 @@ public class TriggerTallySyncNowCommandHandler : IRequestHandler<TriggerTallySyn
             _logger.LogError(ex, "Tally sync ({Trigger}, {SyncType}) failed for company {CompanyId}",
                 request.TriggerType, request.SyncType, request.CompanyId);
             var details = Details(totals, ex);
+            Reattach(log, config);
             log.Complete("Failed", totals.MastersCreated, totals.MastersSkipped,
                 totals.VouchersCreated, totals.VouchersSkipped, ex.Message, details);
             RecordOutcome(request, config, "Failed", ex.Message, details);
@@ -167,6 +169,7 @@ public class TriggerTallySyncNowCommandHandler : IRequestHandler<TriggerTallySyn
                 BatchStatus(result), result.Warnings.Count));
 
             // Progress after each batch, so the log shows how far a long pull has come.
+            Reattach(log, config);
             log.UpdateProgress(totals.MastersCreated, totals.MastersSkipped, totals.VouchersCreated, totals.VouchersSkipped);
             await _db.SaveChangesAsync(ct);
         }
@@ -218,6 +221,16 @@ public class TriggerTallySyncNowCommandHandler : IRequestHandler<TriggerTallySyn
         totals.Warnings.AddRange(r.Warnings);
         totals.Partial |= BatchStatus(r) != "Success";
         return r;
+    }
+
+    /// <summary>
+    /// The voucher import clears the change tracker, which detaches the log and the configuration;
+    /// they are attached again (a no-op while still tracked) so what is recorded on them is saved.
+    /// </summary>
+    private void Reattach(TallySyncLog log, TallySyncConfiguration? config)
+    {
+        _db.TallySyncLogs.Attach(log);
+        if (config is not null) _db.TallySyncConfigurations.Attach(config);
     }
 
     /// <summary>As for an uploaded voucher file: Success needs no rejections and a complete batch.</summary>
