@@ -52,7 +52,10 @@ public partial class LedgerStatementView : UserControl
         ToolTip.SetTip(remove, "Remove this confirmation");
         // The command lives on the view model of the nearest enclosing ItemsControl, not on the
         // confirmation, so the binding walks up past the item's own DataContext.
-        remove.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.DeleteConfirmationCommand"));
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.DeleteConfirmationCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+        });
         // An empty binding path yields the DataContext itself, so the command receives this
         // confirmation as its parameter.
         remove.Bind(Button.CommandParameterProperty, new Binding());

@@ -50,7 +50,10 @@ public partial class PendingSalesOrdersView : UserControl
         // Each row's DataContext is the order, so the command is looked up on the nearest ancestor
         // UserControl's view model. The command name is joined into the binding path as text, so a
         // misspelled name fails only when the binding resolves.
-        button.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext." + commandName));
+        button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
+        });
         // The "." path passes the row's own DataContext, the selected order, as the command
         // argument.
         button.Bind(Button.CommandParameterProperty, new Binding("."));

@@ -205,7 +205,7 @@ public partial class PendingSalesOrdersView : UserControl
                 new DataGridTextColumn
                 {
                     Header = "Delivery",
-                    Binding = new Binding("DispatchStatus") { Converter = EnumDisplayConverters.Spaced },
+                    Binding = new Binding("DeliveryStatus") { Converter = EnumDisplayConverters.Spaced, Mode = BindingMode.OneWay },
                     Width = new DataGridLength(120),
                 },
                 TextColumn("Vehicle", "DeliveryVehicleNumber", new DataGridLength(110)),
@@ -576,11 +576,12 @@ public partial class PendingSalesOrdersView : UserControl
 
     private static DataGridTextColumn TextColumn(string header, string path, DataGridLength width, string? format = null, bool numeric = false)
     {
-        // A null format leaves the bound value's default text.
+        // A null format leaves the bound value's default text. One-way, as the Delivery column: a grid
+        // column binds two-way otherwise and writes its shown text back into the row.
         var column = new DataGridTextColumn
         {
             Header = header,
-            Binding = new Binding(path) { StringFormat = format },
+            Binding = new Binding(path) { StringFormat = format, Mode = BindingMode.OneWay },
             Width = width,
         };
         // The "num" class lets styles treat these cells as numbers: Items, Total Amount and the
