@@ -1,4 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using ElraTro.Desktop.App.ViewModels;
+using ElraTro.Desktop.App.Views;
 
 namespace ElraTro.Desktop.App.Tests;
 
@@ -29,5 +34,28 @@ public partial class ScreenJobTests
         Assert.True(vm.CanCollect);
         vm.CollectMoneyCommand.Execute(null);
         Assert.Equal(vm.SheetId, receipt);
+    }
+
+    [AvaloniaFact]
+    public async Task The_cross_on_a_picked_bill_takes_it_off_the_load_sheet()
+    {
+        var s = await SignedIn();
+        var first = await SalesOrder(s, "Cross Customer A", "Cross Kettle", 300);
+        var second = await SalesOrder(s, "Cross Customer B", "Cross Mug", 200);
+        var vm = new LoadSheetViewModel(s.Client, s.Settings);
+        await vm.InitializeAsync(null, null);
+        vm.From = TrialDay;
+        await vm.LoadCandidatesAsync();
+        var window = new Window { Width = 1366, Height = 800, Content = new LoadSheetView { DataContext = vm } };
+        window.Show();
+        foreach (var id in new[] { first, second }) vm.Candidates.Single(c => c.Row.VoucherId == id).IsPicked = true;
+        Dispatcher.UIThread.RunJobs();
+
+        var crosses = window.GetVisualDescendants().OfType<Button>().Where(b => "✕".Equals(b.Content)).ToList();
+        Assert.Equal(2, crosses.Count);
+        Assert.True(crosses[0].IsEffectivelyEnabled);
+        crosses[0].Command!.Execute(crosses[0].CommandParameter);
+        Assert.Equal(second, Assert.Single(vm.Picked).VoucherId);
+        Assert.True(vm.IsEditable);
     }
 }

@@ -26,6 +26,9 @@ public partial class LoadSheetPickedItem : ObservableObject
     public string Kind { get; }
     public string PartyName { get; }
     public string? RouteName { get; }
+    /// <summary>The bill's lines' quantities added up, in their base units.</summary>
+    public decimal Quantity { get; init; }
+    public string BaseQuantityText => LoadSheetFormat.Qty(Quantity);
 
     /// <summary>
     /// Computed once per read and never notified; it relies on its inputs being get-only. A null

@@ -96,6 +96,7 @@ namespace ElraTro.Desktop.App.ViewModels
             _to = today;
             _sheetDate = today;
             _kind = KindOptions[0];
+            Warnings.CollectionChanged += (_, _) => OnPropertyChanged(nameof(DocumentWarningsTitle));
         }
 
         public string Title =>
@@ -140,6 +141,7 @@ namespace ElraTro.Desktop.App.ViewModels
         }
 
         public string PickedHeader => $"Drop order ({Picked.Count})";
+        public string DocumentWarningsTitle => Warnings.Count == 0 ? null : $"Warnings ({Warnings.Count})";
         public string TripText => IsSaved ? "Trip: " + Status : "Not saved yet";
 
         /// <summary>
@@ -364,7 +366,7 @@ namespace ElraTro.Desktop.App.ViewModels
             foreach (var b in row.Bills)
             {
                 Picked.Add(new LoadSheetPickedItem(b.VoucherId, b.VoucherNumber, b.VoucherDate,
-                    b.Kind, b.PartyName, b.RouteName, b.Amount));
+                    b.Kind, b.PartyName, b.RouteName, b.Amount) { Quantity = b.Quantity });
             }
 
             if (row.Bills.Count > 0)
@@ -509,7 +511,7 @@ namespace ElraTro.Desktop.App.ViewModels
             if (c.IsPicked && existing == null)
             {
                 Picked.Add(new LoadSheetPickedItem(c.Row.VoucherId, c.Row.VoucherNumber, c.Row.VoucherDate,
-                    c.Row.Kind, c.Row.PartyName, c.Row.RouteName, c.Row.Amount));
+                    c.Row.Kind, c.Row.PartyName, c.Row.RouteName, c.Row.Amount) { Quantity = c.Row.Quantity });
             }
             else if (!c.IsPicked && existing != null)
             {
