@@ -1,9 +1,11 @@
+using BranoRel.Application.Features.BalanceConfirmations;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ElraTro.Desktop.App.ViewModels;
+using ElraTro.Desktop.Client;
 using ElraTro.Desktop.App.Views;
 using ElraTro.Desktop.Core.Reports;
 
@@ -36,5 +38,15 @@ public partial class ScreenJobTests
         Assert.Equal([
             $"DISPUTED {day}   ·   Confirm Traders    —   Books  ₹5,000.00 Dr  ·  party ₹4,200.00 Dr  ·  difference ₹800.00",
             $"Confirmed {day}   ·   Confirm Traders    —   Books  ₹5,000.00 Dr  ·  party agrees  ·  difference ₹0.00"], drawn);
+
+        // The ✕ on the disputed row takes it off; the confirmed one stays, here and on the server.
+        var remove = window.GetVisualDescendants().OfType<Button>()
+            .First(b => b.DataContext is BalanceConfirmationRow { IsDisputed: true } && Equals(b.Content, "✕"));
+        remove.Command!.Execute(remove.CommandParameter);
+        for (var i = 0; i < 50 && vm.Confirmations.Count != 1; i++) await Task.Delay(100);
+        Assert.False(Assert.Single(vm.Confirmations).IsDisputed);
+        var left = await ErpApi.GetAsync<List<BalanceConfirmationDto>>(s.Client.HttpClient,
+            $"api/v1/companies/{s.CompanyId}/balance-confirmations?ledgerId={party.Id}");
+        Assert.Equal(vm.Confirmations[0].Dto.Id, Assert.Single(left).Id);
     }
 }
