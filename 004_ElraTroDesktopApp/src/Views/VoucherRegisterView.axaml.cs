@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -20,6 +23,18 @@ public partial class VoucherRegisterView : UserControl
     public VoucherRegisterView()
     {
         InitializeComponent();
+        // The register type picker shows each category with spaced words ("POS Invoice").
+        if (this.FindControl<ComboBox>("CategoryPicker") is { } picker)
+            picker.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildKindCell());
+        UseCellBuilders("MonthGrid", t => t switch
+        {
+            "Month" => BuildDateCell, "Vouchers" => BuildCountText, "Taxable Value" => BuildTaxableCell,
+            "Tax (GST)" => BuildTaxCell, "Amount" => BuildGrossCell, "Balance Pending" => BuildBalanceCell, _ => null
+        });
+        UseCellBuilders("VoucherDetailGrid", t => t switch
+        {
+            "Amount" => BuildAmountCell, "Balance" => BuildBoldBalanceCell, "Status" => BuildPaymentStatusCell, _ => null
+        });
         CaptureDefaults();
         DataContextChanged += (_, _) =>
         {
@@ -42,6 +57,14 @@ public partial class VoucherRegisterView : UserControl
                 && DataContext is VoucherRegisterViewModel vm)
             { vm.OpenMonthCommand.Execute(r); e.Handled = true; }
         }, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>Gives a grid's template columns the cell their header names.</summary>
+    private void UseCellBuilders(string grid, Func<string, Func<TextBlock>?> builder)
+    {
+        foreach (var col in this.FindControl<ErpGrid>(grid)?.Columns.OfType<DataGridTemplateColumn>() ?? [])
+            if (builder(ErpGrid.GetColumnTitle(col)) is { } build)
+                col.CellTemplate = new FuncDataTemplate<object>((_, _) => build());
     }
 
     private void OnVmChanged(object? sender, PropertyChangedEventArgs e)

@@ -1,0 +1,86 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BranoRel.Application.Features.Vouchers.Commands;
+using BranoRel.Domain.Enums;
+using CommunityToolkit.Mvvm.Input;
+using ElraTro.Desktop.App.ViewModels;
+using ElraTro.Desktop.App.Views;
+using ElraTro.Desktop.Core.Reports;
+
+namespace ElraTro.Desktop.App.Tests;
+
+/// <summary>
+/// The voucher register, target dashboard, line receipt and Tally screens, each drawn in a headless
+/// window and driven through its controls.
+/// </summary>
+public partial class ScreenJobTests
+{
+    private static Window Draw(Control view, object vm)
+    {
+        view.DataContext = vm;
+        var window = new Window { Width = 1366, Height = 900, Content = view };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static IEnumerable<T> All<T>(Window window) where T : Control
+    {
+        Dispatcher.UIThread.RunJobs();
+        return window.GetVisualDescendants().OfType<T>().Where(c => c.IsEffectivelyVisible);
+    }
+
+    private static Button ButtonOf(Window window, string content) => All<Button>(window).Single(b => content.Equals(b.Content));
+
+    private static TextBox BoxOf(Window window, string watermark) => All<TextBox>(window).Single(t => t.Watermark == watermark);
+
+    private static CalendarDatePicker PickerOf(Window window, string watermark) => All<CalendarDatePicker>(window).Single(p => p.Watermark == watermark);
+
+    /// <summary>Clicks the button: runs its command and waits for it, or raises its click for the code-behind.</summary>
+    private static async Task Click(Button button)
+    {
+        Assert.True(button.IsEffectivelyEnabled);
+        if (button.Command is IAsyncRelayCommand run) await run.ExecuteAsync(button.CommandParameter);
+        else if (button.Command is { } command) command.Execute(button.CommandParameter);
+        else button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static async Task<Guid> LedgerVoucher(Session s, VoucherCategory category, DateOnly date, string narration,
+        Guid debit, Guid credit, decimal amount)
+    {
+        var type = (await s.Client.VoucherTypes.GetAllAsync(s.CompanyId)).First(t => t.Category == category);
+        return (await s.Client.Vouchers.CreateAsync(s.CompanyId, new CreateVoucherCommand(s.CompanyId, type.Id, date, narration, null, null,
+            Guid.NewGuid(), [new(debit, BalanceType.Debit, amount, null), new(credit, BalanceType.Credit, amount, null)]))).Id;
+    }
+
+    [AvaloniaFact]
+    public async Task The_voucher_register_lists_the_chosen_type_for_the_chosen_period()
+    {
+        var s = await SignedIn();
+        var cash = (await s.Client.Ledgers.GetAllAsync(s.CompanyId)).Items.First(l => l.Name == "Cash").Id;
+        var rent = (await Ledger(s, "Register Rent", "Indirect Expenses")).Id;
+        var shown = await LedgerVoucher(s, VoucherCategory.Payment, TrialDay, "register rent", rent, cash, 700);
+        await LedgerVoucher(s, VoucherCategory.Payment, TrialDay.AddMonths(-1), "register rent", rent, cash, 300);
+        await LedgerVoucher(s, VoucherCategory.Receipt, TrialDay, "register rent", cash, rent, 500);
+        var vm = new VoucherRegisterViewModel(s.Client, s.Settings, new ReportExportService());
+        var window = Draw(new VoucherRegisterView(), vm);
+
+        window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "CategoryPicker").SelectedItem = VoucherCategory.Payment;
+        PickerOf(window, "From").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        PickerOf(window, "To").SelectedDate = TrialDay.AddMonths(1).AddDays(-1).ToDateTime(TimeOnly.MinValue);
+        await Click(ButtonOf(window, "Load"));
+        BoxOf(window, "Search").Text = "register rent";
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("Payment Register", vm.CategoryTitle);
+        var row = Assert.Single(vm.Vouchers);
+        var voucher = await s.Client.Vouchers.GetByIdAsync(s.CompanyId, shown);
+        Assert.Equal((voucher!.VoucherNumber, TrialDay, 700m), (row.VoucherNumber, row.VoucherDate, row.Amount));
+        Assert.Equal(2, vm.MonthRows.Count);
+        Assert.Contains(All<TextBlock>(window), t => t.Text == row.VoucherNumber);
+    }
+}
