@@ -1,13 +1,16 @@
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BranoRel.Application.Features.AddOns.Targets.Dtos;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Domain.Enums;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.App.Views;
+using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Core.Reports;
 
 namespace ElraTro.Desktop.App.Tests;
@@ -82,5 +85,28 @@ public partial class ScreenJobTests
         Assert.Equal((voucher!.VoucherNumber, TrialDay, 700m), (row.VoucherNumber, row.VoucherDate, row.Amount));
         Assert.Equal(2, vm.MonthRows.Count);
         Assert.Contains(All<TextBlock>(window), t => t.Text == row.VoucherNumber);
+    }
+
+    [AvaloniaFact]
+    public async Task A_target_month_picked_on_its_chip_takes_its_actual_expenses()
+    {
+        var s = await SignedIn();
+        var vm = new TargetDashboardViewModel(s.Client, s.Settings, new ReportExportService());
+        var window = Draw(new TargetDashboardView(), vm);
+        await vm.InitializeAsync();
+
+        var chip = ButtonOf(window, TrialDay.ToString("MMM", CultureInfo.InvariantCulture));
+        await Click(chip);
+        await Until(() => !vm.IsLoading && chip.Classes.Contains("active"));
+        await Click(ButtonOf(window, "Edit expenses"));
+        BoxOf(window, "Actual labour").Text = "4800";
+        BoxOf(window, "Actual electricity").Text = "1200";
+        await Click(ButtonOf(window, "Save expenses"));
+
+        Assert.Null(vm.ErrorMessage);
+        var end = TrialDay.AddMonths(1).AddDays(-1);
+        var held = await ErpApi.GetAsync<TargetPerformanceDashboardDto>(s.Client.HttpClient,
+            $"api/v1/targets/dashboard?companyId={s.CompanyId}&fromDate={TrialDay:yyyy-MM-dd}&toDate={end:yyyy-MM-dd}");
+        Assert.Equal((4800m, 1200m), (held!.GpNpAnalysis.ActualLabourCost, held.GpNpAnalysis.ActualElectricityCost));
     }
 }

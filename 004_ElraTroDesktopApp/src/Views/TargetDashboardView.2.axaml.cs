@@ -26,7 +26,7 @@ public partial class TargetDashboardView : UserControl
         button.Bind(ContentControl.ContentProperty, new Binding("Label"));
         // The binding walks up to the nearest enclosing UserControl so the command comes from the
         // dashboard's view model, not from the chip item that is the button's own DataContext.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.PickMonthCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

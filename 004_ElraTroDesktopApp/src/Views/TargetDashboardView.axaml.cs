@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace ElraTro.Desktop.App.Views
 {
@@ -11,6 +12,12 @@ namespace ElraTro.Desktop.App.Views
         {
             // Must run first so XAML-declared controls exist before use.
             InitializeComponent();
+            // The month chips are the first-commit chip panel and buttons.
+            if (this.FindControl<ItemsControl>("MonthChips") is { } chips)
+            {
+                chips.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildChipPanel());
+                chips.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildChipButton());
+            }
         }
     }
 }
