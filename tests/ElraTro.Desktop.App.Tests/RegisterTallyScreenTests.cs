@@ -5,12 +5,15 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BranoRel.Application.Features.AddOns.Targets.Dtos;
+using BranoRel.Application.Features.RouteCollections;
+using BranoRel.Application.Features.Routes;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Domain.Enums;
 using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.App.Views;
 using ElraTro.Desktop.Client;
+using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Core.Reports;
 
 namespace ElraTro.Desktop.App.Tests;
@@ -108,5 +111,79 @@ public partial class ScreenJobTests
         var held = await ErpApi.GetAsync<TargetPerformanceDashboardDto>(s.Client.HttpClient,
             $"api/v1/targets/dashboard?companyId={s.CompanyId}&fromDate={TrialDay:yyyy-MM-dd}&toDate={end:yyyy-MM-dd}");
         Assert.Equal((4800m, 1200m), (held!.GpNpAnalysis.ActualLabourCost, held.GpNpAnalysis.ActualElectricityCost));
+    }
+
+    /// <summary>The one dialog the window has open (a confirmation, a line receipt, a hand-over), once it shows.</summary>
+    private static async Task<Window> Dialog(Window owner, Func<Window, bool> which)
+    {
+        await Until(() => owner.OwnedWindows.Any(which));
+        Dispatcher.UIThread.RunJobs();
+        return owner.OwnedWindows.Single(which);
+    }
+
+    [AvaloniaFact]
+    public async Task A_line_receipt_is_posted_from_a_route_with_one_customer_part_paid()
+    {
+        var s = await SignedIn();
+        var route = await s.Client.HttpClient.PostAsync<SalesRouteDto>($"api/v1/companies/{s.CompanyId}/sales-routes",
+            new SaveSalesRouteRequest("Receipt Line", "RCL", "Town", "Mon", null, null));
+        var (part, full) = (await Ledger(s, "Line Customer Part", "Sundry Debtors", 1000), await Ledger(s, "Line Customer Full", "Sundry Debtors", 600));
+        await s.Client.HttpClient.PutAsync<AssignRouteCustomersResultDto>($"api/v1/companies/{s.CompanyId}/sales-routes/customers",
+            new AssignRouteCustomersRequest(route.Id, [part.Id, full.Id]));
+        var vm = new LineReceiptViewModel(s.Client, s.Settings);
+        var window = Draw(new LineReceiptView(), vm);
+        await vm.InitializeAsync();
+
+        PickerOf(window, "Date").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        All<ComboBox>(window).Single(c => c.PlaceholderText == "Route").SelectedItem = vm.Routes.Single(r => r.Id == route.Id);
+        await Until(() => vm.Visible.Count == 2 && !vm.IsLoading);
+        foreach (var name in new[] { "Line Customer Full", "Line Customer Part" })
+            All<CheckBox>(window).Single(c => name.Equals(c.Content)).IsChecked = true;
+        All<TextBox>(window).Single(t => t.Watermark == "Amount received" && t.DataContext is LineReceiptCustomerRow { Name: "Line Customer Part" }).Text = "400";
+        All<TextBox>(window).Single(t => t.Watermark == "Remarks").Text = "Monday line";
+        await Click(ButtonOf(window, "Post receipt"));
+        var confirm = await Dialog(window, w => w is not LineReceiptWindow);
+        Assert.Contains("Rs. 600.00 stays due (part payments)", confirm.GetVisualDescendants().OfType<SelectableTextBlock>().Single().Text);
+        await Click(confirm.GetVisualDescendants().OfType<Button>().Single(b => "Post receipt".Equals(b.Content)));
+        var posted = await Dialog(window, w => w is LineReceiptWindow);
+        await Until(() => posted.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("✔ Cash receipt") == true));
+        posted.Close();
+
+        var summary = (await s.Client.HttpClient.RouteCollectionsAsync(s.CompanyId, TrialDay, TrialDay, route.Id)).Single();
+        var held = await s.Client.HttpClient.RouteCollectionAsync(s.CompanyId, summary.Id);
+        Assert.Equal(("Monday line", 1000m), (held!.Remarks, held.TotalAmount));
+        Assert.Equal([("Line Customer Full", 600m, 0m), ("Line Customer Part", 400m, 600m)],
+            held.Lines.Select(l => (l.Name, l.Amount, l.BalanceAfter)).OrderBy(l => l.Name));
+    }
+
+    [AvaloniaFact]
+    public async Task A_line_receipt_opened_from_the_register_is_handed_over()
+    {
+        var s = await SignedIn();
+        var party = await Ledger(s, "Register Line Party", "Sundry Debtors", 500);
+        var cash = (await s.Client.HttpClient.RouteCollectionCashLedgersAsync(s.CompanyId)).First(c => !c.IsBank);
+        var made = await s.Client.HttpClient.CreateRouteCollectionAsync(s.CompanyId, new CreateRouteCollectionRequest(TrialDay, null, null,
+            "Register Ravi", null, cash.Id, null, Guid.NewGuid(), [new RouteCollectionEntryRequest(party.Id, 500, null!)]));
+        var vm = new LineReceiptRegisterViewModel(s.Client, s.Settings);
+        var window = Draw(new LineReceiptRegisterView(), vm);
+
+        PickerOf(window, "From").SelectedDate = PickerOf(window, "To").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        All<ComboBox>(window).Single(c => Equals(c.SelectedItem, "All")).SelectedItem = "With line manager";
+        await Until(() => !vm.IsLoading);
+        await Click(ButtonOf(window, "Refresh"));
+        BoxOf(window, "Search").Text = "Register Ravi";
+        All<DataGrid>(window).Single().SelectedItem = Assert.Single(vm.Rows);
+        await Click(ButtonOf(window, "Open"));
+        var receipt = await Dialog(window, w => w is LineReceiptWindow);
+        await Until(() => receipt.GetVisualDescendants().OfType<Button>().Any(b => "🤝 Hand over to office…".Equals(b.Content)));
+        await Click(receipt.GetVisualDescendants().OfType<Button>().Single(b => "🤝 Hand over to office…".Equals(b.Content)));
+        var handOver = await Dialog(receipt, _ => true);
+        handOver.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "Office cashier's name").Text = "Office Meena";
+        await Click(handOver.GetVisualDescendants().OfType<Button>().Single(b => "Confirm hand-over".Equals(b.Content)));
+        await Until(() => vm.Rows.Count == 0);
+        receipt.Close();
+
+        var held = await s.Client.HttpClient.RouteCollectionAsync(s.CompanyId, made!.Id);
+        Assert.Equal(("HandedOver", "Office Meena", 500m), (held!.Status, held.HandedOverTo, held.HandedOverAmount));
     }
 }
