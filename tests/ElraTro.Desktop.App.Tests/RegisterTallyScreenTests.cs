@@ -186,4 +186,79 @@ public partial class ScreenJobTests
         var held = await s.Client.HttpClient.RouteCollectionAsync(s.CompanyId, made!.Id);
         Assert.Equal(("HandedOver", "Office Meena", 500m), (held!.Status, held.HandedOverTo, held.HandedOverAmount));
     }
+
+    private static string TallyVoucher(string type, string number, string debit, string credit, decimal amount) => $"""
+        <TALLYMESSAGE><VOUCHER VCHTYPE="{type}"><DATE>{TrialDay:yyyyMMdd}</DATE><GUID>screen-{number}</GUID><VOUCHERTYPENAME>{type}</VOUCHERTYPENAME><VOUCHERNUMBER>{number}</VOUCHERNUMBER>
+          <ALLLEDGERENTRIES.LIST><LEDGERNAME>{debit}</LEDGERNAME><ISDEEMEDPOSITIVE>Yes</ISDEEMEDPOSITIVE><AMOUNT>-{amount}</AMOUNT></ALLLEDGERENTRIES.LIST>
+          <ALLLEDGERENTRIES.LIST><LEDGERNAME>{credit}</LEDGERNAME><ISDEEMEDPOSITIVE>No</ISDEEMEDPOSITIVE><AMOUNT>{amount}</AMOUNT></ALLLEDGERENTRIES.LIST></VOUCHER></TALLYMESSAGE>
+        """;
+
+    private static string TallyEnvelope(string messages) => $"""
+        <ENVELOPE><HEADER><TALLYREQUEST>Import Data</TALLYREQUEST></HEADER><BODY><IMPORTDATA><REQUESTDATA>
+        {messages}
+        </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+        """;
+
+    private static async Task<IEnumerable<string>> LedgerNames(Session s) =>
+        (await s.Client.Ledgers.GetAllAsync(s.CompanyId, pageSize: 1000)).Items.Select(l => l.Name);
+
+    [AvaloniaFact]
+    public async Task Tally_masters_and_vouchers_are_imported_from_xml_files_named_on_the_screen()
+    {
+        var s = await SignedIn();
+        var folder = Directory.CreateTempSubdirectory("tally-files-").FullName;
+        var (masters, vouchers) = (Path.Combine(folder, "masters.xml"), Path.Combine(folder, "daybook.xml"));
+        await File.WriteAllTextAsync(masters, TallyEnvelope("""
+            <TALLYMESSAGE><LEDGER NAME="Screen Tally Customer"><PARENT>Sundry Debtors</PARENT></LEDGER></TALLYMESSAGE>
+            <TALLYMESSAGE><LEDGER NAME="Screen Tally Sales"><PARENT>Sales Accounts</PARENT></LEDGER></TALLYMESSAGE>
+            """));
+        await File.WriteAllTextAsync(vouchers, TallyEnvelope(
+            TallyVoucher("Sales", "ST-1", "Screen Tally Customer", "Screen Tally Sales", 1500m)
+            + TallyVoucher("Sales", "ST-2", "Screen Tally Customer", "Screen Tally Sales", 250m)));
+        var vm = new TallyImportViewModel(s.Client, s.Settings);
+        var window = Draw(new TallyImportView(), vm);
+        await vm.InitializeAsync();
+
+        await Click(ButtonOf(window, "Import masters"));
+        Assert.Equal("Masters import failed: Please provide a valid file path or XML content.", vm.StatusMessage);
+        BoxOf(window, "Masters XML: file path or the XML itself").Text = masters;
+        await Click(ButtonOf(window, "Import masters"));
+        Assert.Equal(2, vm.MastersLedgersCreated);
+        BoxOf(window, "Vouchers XML: file path or the XML itself").Text = vouchers;
+        await Click(ButtonOf(window, "Analyse vouchers"));
+        Assert.Equal(2, vm.AnalysisTotalVouchers);
+        await Click(ButtonOf(window, "Import vouchers"));
+
+        Assert.Equal("Vouchers imported: 2 created, 0 previously imported.", vm.StatusMessage);
+        Assert.Subset((await LedgerNames(s)).ToHashSet(), new HashSet<string> { "Screen Tally Customer", "Screen Tally Sales" });
+        var held = (await s.Client.Vouchers.GetVouchersAsync(s.CompanyId, TrialDay, TrialDay, pageSize: 500)).Items;
+        Assert.Equal([1500m, 250m], new[] { "ST-1", "ST-2" }.Select(n => held.Single(v => v.VoucherNumber == n).Amount));
+    }
+
+    [AvaloniaFact]
+    public async Task A_tally_sync_runs_against_the_tally_url_typed_on_the_screen()
+    {
+        var s = await SignedIn();
+        await using var tally = await StandIn.StartAsync("TallyServer", "--company", "Screen Books");
+        using (var http = new HttpClient())
+            await http.PostAsync(tally.Url, new StringContent(TallyEnvelope("""
+                <TALLYMESSAGE><GROUP NAME="Screen Sync Dealers"><PARENT>Sundry Debtors</PARENT></GROUP></TALLYMESSAGE>
+                <TALLYMESSAGE><LEDGER NAME="Screen Sync Dealer"><PARENT>Screen Sync Dealers</PARENT></LEDGER></TALLYMESSAGE>
+                """)));
+        var vm = new TallyImportViewModel(s.Client, s.Settings);
+        var window = Draw(new TallyImportView(), vm);
+        await vm.InitializeAsync();
+
+        All<TabItem>(window).Single(t => "Sync".Equals(t.Header)).IsSelected = true;
+        BoxOf(window, "Tally URL (e.g. http://localhost:9000)").Text = tally.Url;
+        BoxOf(window, "Tally company").Text = "Screen Books";
+        await Click(ButtonOf(window, "Test connection"));
+        Assert.StartsWith("Connected: Screen Books", vm.ConnectionStatusText);
+        await Click(ButtonOf(window, "Save settings"));
+        await Click(ButtonOf(window, "Sync now"));
+
+        Assert.Equal("Sync Complete: 2 masters, 0 vouchers created.", vm.StatusMessage);
+        Assert.Equal(tally.Url, (await s.Client.TallySync.GetConfigurationAsync(s.CompanyId)).TallyServerUrl);
+        Assert.Contains("Screen Sync Dealer", await LedgerNames(s));
+    }
 }
