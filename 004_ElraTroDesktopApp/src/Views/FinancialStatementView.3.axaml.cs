@@ -33,7 +33,7 @@ namespace ElraTro.Desktop.App.Views
             // An empty panel whose bound margin pushes the chevron and label right by the row's
             // depth.
             var indent = new Panel();
-            indent.Bind(Layoutable.MarginProperty, new Binding("IndentMargin"));
+            indent.Bind(Layoutable.MarginProperty, new Binding("Indent"));
             labelPanel.Children.Add(indent);
 
             var chevronHost = new Panel
@@ -43,7 +43,7 @@ namespace ElraTro.Desktop.App.Views
             };
             // When hidden, the host takes no space in the StackPanel, so leaf labels sit 24 pixels
             // further left than parent labels at the same depth.
-            chevronHost.Bind(Visual.IsVisibleProperty, new Binding("HasChildren"));
+            chevronHost.Bind(Visual.IsVisibleProperty, new Binding("ShowChevronSlot"));
             chevronHost.VerticalAlignment = VerticalAlignment.Center;
             labelPanel.Children.Add(chevronHost);
 
@@ -52,30 +52,30 @@ namespace ElraTro.Desktop.App.Views
             collapsedChevron.Data = Geometry.Parse("M 1,1 L 5,5 L 1,9");
             // Both chevrons overlap in the same host, and only their bindings decide which one
             // shows.
-            collapsedChevron.Bind(Visual.IsVisibleProperty, new Binding("IsCollapsed"));
+            collapsedChevron.Bind(Visual.IsVisibleProperty, new Binding("ShowChevronRight"));
             chevronHost.Children.Add(collapsedChevron);
 
             var expandedChevron = new Path();
             expandedChevron.Classes.Add("rChev");
             expandedChevron.Data = Geometry.Parse("M 1,1 L 5,5 L 9,1");
-            expandedChevron.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
+            expandedChevron.Bind(Visual.IsVisibleProperty, new Binding("ShowChevronDown"));
             chevronHost.Children.Add(expandedChevron);
 
             var label = new TextBlock();
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
-            label.Bind(TextBlock.FontWeightProperty, new Binding("LabelFontWeight"));
-            label.Bind(TextBlock.FontStyleProperty, new Binding("FontStyle"));
-            label.Bind(TextBlock.ForegroundProperty, new Binding("LabelForeground"));
+            label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            label.Bind(TextBlock.FontWeightProperty, new Binding("Weight"));
+            label.Bind(TextBlock.FontStyleProperty, new Binding("Style"));
+            label.Bind(TextBlock.ForegroundProperty, new Binding("NameBrush"));
             label.FontSize = 13.5;
             label.VerticalAlignment = VerticalAlignment.Center;
             label.TextTrimming = TextTrimming.CharacterEllipsis;
             label.Margin = new Thickness(4, 0, 0, 0);
             labelPanel.Children.Add(label);
 
-            grid.Children.Add(BuildAmountCell(1, 170, "ShowCurrentColumn", "CurrentAmountText"));
-            grid.Children.Add(BuildAmountCell(2, 190, "ShowComparativeColumn", "ComparativeAmountText"));
-            grid.Children.Add(BuildAmountCell(3, 190, "ShowBudgetColumn", "BudgetAmountText"));
-            grid.Children.Add(BuildAmountCell(4, 180, "ShowVarianceColumn", "VarianceAmountText"));
+            grid.Children.Add(BuildAmountCell(1, 170, "ShowTbOpening", "OpeningBalance"));
+            grid.Children.Add(BuildAmountCell(2, 190, "ShowTbDebit", "Debit"));
+            grid.Children.Add(BuildAmountCell(3, 190, "ShowTbCredit", "Credit"));
+            grid.Children.Add(BuildAmountCell(4, 180, "ShowTbClosing", "ClosingBalance"));
 
             return row;
         }
@@ -104,8 +104,8 @@ namespace ElraTro.Desktop.App.Views
             amount.Classes.Add("rTd");
             amount.Classes.Add("num");
             amount.Bind(TextBlock.TextProperty, new Binding(textProperty));
-            amount.Bind(TextBlock.FontWeightProperty, new Binding("AmountFontWeight"));
-            amount.Bind(TextBlock.FontStyleProperty, new Binding("FontStyle"));
+            amount.Bind(TextBlock.FontWeightProperty, new Binding("AmountWeight"));
+            amount.Bind(TextBlock.FontStyleProperty, new Binding("Style"));
             cell.Children.Add(amount);
 
             return cell;

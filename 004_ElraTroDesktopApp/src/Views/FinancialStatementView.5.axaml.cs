@@ -39,7 +39,7 @@ public partial class FinancialStatementView : UserControl
         // Left column: indent / chevron / title
         var label = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
         // An empty spacer whose bound margin sets the indent depth for the row's level.
-        label.Children.Add(new Panel { [!Layoutable.MarginProperty] = new Binding("IndentMargin") });
+        label.Children.Add(new Panel { [!Layoutable.MarginProperty] = new Binding("Indent") });
 
         // Hidden when the row has no children; a hidden control takes no layout space, so leaf
         // titles sit 24 px further left than parent titles at the same indent.
@@ -47,31 +47,31 @@ public partial class FinancialStatementView : UserControl
         {
             Width = 24,
             Height = 20,
-            [!Visual.IsVisibleProperty] = new Binding("HasChildren"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowChevronSlot"),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        // Both chevrons share one cell. The bound item must keep IsCollapsed and IsExpanded
+        // Both chevrons share one cell. The bound item must keep ShowChevronRight and ShowChevronDown
         // opposite, or both or neither show. This one points right; the next points down.
         chevrons.Children.Add(new Avalonia.Controls.Shapes.Path
         {
             Classes = { "rChev" },
             Data = Avalonia.Media.Geometry.Parse("M 1,1 L 5,5 L 1,9"),
-            [!Visual.IsVisibleProperty] = new Binding("IsCollapsed"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowChevronRight"),
         });
         chevrons.Children.Add(new Avalonia.Controls.Shapes.Path
         {
             Classes = { "rChev" },
             Data = Avalonia.Media.Geometry.Parse("M 1,1 L 5,5 L 9,1"),
-            [!Visual.IsVisibleProperty] = new Binding("IsExpanded"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowChevronDown"),
         });
         label.Children.Add(chevrons);
 
         var codeAndTitle = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Title"),
-            [!TextBlock.FontWeightProperty] = new Binding("FontWeight"),
-            [!TextBlock.FontStyleProperty] = new Binding("FontStyle"),
-            [!TextBlock.ForegroundProperty] = new Binding("TitleBrush"),
+            [!TextBlock.TextProperty] = new Binding("DisplayName"),
+            [!TextBlock.FontWeightProperty] = new Binding("Weight"),
+            [!TextBlock.FontStyleProperty] = new Binding("Style"),
+            [!TextBlock.ForegroundProperty] = new Binding("NameBrush"),
             FontSize = 13.5,
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -84,8 +84,8 @@ public partial class FinancialStatementView : UserControl
         {
             Classes = { "rTd", "num" },
             [!TextBlock.TextProperty] = new Binding("AmountText"),
-            [!TextBlock.FontWeightProperty] = new Binding("FontWeight"),
-            [!TextBlock.FontStyleProperty] = new Binding("FontStyle"),
+            [!TextBlock.FontWeightProperty] = new Binding("Weight"),
+            [!TextBlock.FontStyleProperty] = new Binding("Style"),
             [!TextBlock.ForegroundProperty] = new Binding("AmountBrush"),
         };
         // The amount's Auto column keeps its full width, so only the title in the star column gets

@@ -34,15 +34,15 @@ public partial class FinancialStatementView : UserControl
             foreach (var cls in classes)
                 chip.Classes.Add(cls);
 
-            // The "sel" class is present only while the item's IsActive is true, which is how the
+            // The "sel" class is present only while the item's IsSelected is true, which is how the
             // selected chip gets highlighted.
-            chip.BindClass("sel", new Binding("IsActive"), null);
-            chip.Bind(ContentControl.ContentProperty, new Binding("Title"));
+            chip.BindClass("sel", new Binding("IsSelected"), null);
+            chip.Bind(ContentControl.ContentProperty, new Binding("Label"));
             chip.Bind(InputElement.IsEnabledProperty, new Binding("IsEnabled"));
-            chip.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+            chip.Bind(ToolTip.TipProperty, new Binding("Tip"));
             // The chip's own DataContext is its item, so the command is looked up on the nearest
             // ancestor UserControl's DataContext instead.
-            chip.Bind(Button.CommandProperty, new Binding("DataContext.SelectToolCommand")
+            chip.Bind(Button.CommandProperty, new Binding("DataContext.PickPeriodCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

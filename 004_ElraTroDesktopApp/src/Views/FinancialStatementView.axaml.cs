@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -25,6 +26,14 @@ public partial class FinancialStatementView : UserControl
     public FinancialStatementView()
     {
         InitializeComponent();
+        // The rows of every list take the row builders: the trial balance's four-amount row and the
+        // T-accounts' one-amount row; the period chips take the chip builders.
+        DataTemplates.Add(new FuncDataTemplate<FinancialLineDisplayItem>((_, _) => BuildStatementRow()));
+        DataTemplates.Add(new FuncDataTemplate<TAccountLineItem>((line, _) => RowTemplate.Build(line)));
+        MonthChipList.ItemsPanel = new FuncTemplate<Panel?>(ToolChipTemplates.BuildChipPanel);
+        MonthChipList.ItemTemplate = new FuncDataTemplate<PeriodChip>((_, _) => ToolChipTemplates.BuildToolChip());
+        QuarterChipList.ItemsPanel = new FuncTemplate<Panel?>(ToolChipTemplates.BuildChipPanel);
+        QuarterChipList.ItemTemplate = new FuncDataTemplate<PeriodChip>((_, _) => ToolChipTemplates.BuildAltToolChip());
         DataContextChanged += (_, _) =>
         {
             if (_vm != null) _vm.PropertyChanged -= OnVmChanged;

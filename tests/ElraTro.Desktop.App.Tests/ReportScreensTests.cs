@@ -1,0 +1,106 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BranoRel.Application.Features.Ledgers.Dtos;
+using BranoRel.Application.Features.Vouchers.Commands;
+using BranoRel.Domain.Enums;
+using ElraTro.Desktop.App.ViewModels;
+using ElraTro.Desktop.App.Views;
+using ElraTro.Desktop.Core.Reports;
+
+namespace ElraTro.Desktop.App.Tests;
+
+/// <summary>
+/// The financial statements, generic reports, dashboard and GST hub, each drawn in a window with its
+/// view model and worked through its controls, against vouchers dated the 1st of this month.
+/// </summary>
+public partial class ScreenJobTests
+{
+    private static Window Draw(Control view)
+    {
+        var window = new Window { Width = 1500, Height = 1000, Content = view };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    /// <summary>Waits (running the window's jobs) until the screen shows what the job waits for.</summary>
+    private static async Task Shown(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(done());
+    }
+
+    private static T Named<T>(Window window, string name) where T : Control =>
+        window.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
+
+    private static void Click(Button button)
+    {
+        Assert.True(button.IsEffectivelyEnabled);
+        button.Command!.Execute(button.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>A button of the screen by its caption.</summary>
+    private static Button Captioned(Visual within, string caption) =>
+        within.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && (b.Content as string) == caption);
+
+    private static IEnumerable<string> Texts(Visual within) =>
+        within.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "");
+
+    /// <summary>A voucher of the given category, dated the 1st, of two ledger lines.</summary>
+    private static async Task<Guid> TwoLineVoucher(Session s, VoucherCategory category, Guid debit, Guid credit, decimal amount, Guid? party = null)
+    {
+        var type = (await s.Client.VoucherTypes.GetAllAsync(s.CompanyId)).First(t => t.Category == category);
+        return (await s.Client.Vouchers.CreateAsync(s.CompanyId, new CreateVoucherCommand(s.CompanyId, type.Id, TrialDay, null, null, null, Guid.NewGuid(),
+            [new VoucherLineInput(debit, BalanceType.Debit, amount, null), new VoucherLineInput(credit, BalanceType.Credit, amount, null)],
+            PartyLedgerId: party))).Id;
+    }
+
+    private static async Task<LedgerDto> Existing(Session s, string name) =>
+        (await s.Client.Ledgers.GetAllAsync(s.CompanyId, 1, 1000)).Items.First(l => l.Name == name);
+
+    [AvaloniaFact]
+    public async Task A_trial_balance_for_the_month_picked_on_its_chip_shows_each_ledgers_opening_debit_credit_and_closing()
+    {
+        var s = await SignedIn();
+        var party = await Ledger(s, "TB Month Party", "Sundry Debtors", 500);
+        var sales = await Existing(s, "Sales Account");
+        var cash = await Existing(s, "Cash");
+        await TwoLineVoucher(s, VoucherCategory.Sales, party.Id, sales.Id, 1200, party.Id);
+        await TwoLineVoucher(s, VoucherCategory.Receipt, cash.Id, party.Id, 300, party.Id);
+        var vm = new FinancialStatementViewModel(s.Client, s.Settings, new ReportExportService());
+        var window = Draw(new FinancialStatementView { DataContext = vm });
+        await vm.InitializeAsync(FinancialReportMode.TrialBalance);
+
+        var month = TrialDay.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture);
+        Click(Captioned(Named<ItemsControl>(window, "MonthChipList"), month));
+        await Shown(() => vm.FromDate == TrialDay && !vm.IsLoading && vm.HasLines);
+        Assert.Equal(TrialDay.AddMonths(1).AddDays(-1), vm.ToDate);
+
+        // Enter on a group row opens it, until the party's own row shows.
+        var list = Named<ListBox>(window, "TbList");
+        for (var i = 0; i < 60 && !vm.Lines.Any(l => l.Name == party.Name); i++)
+        {
+            list.SelectedItem = vm.Lines.First(l => l.CanExpand && !l.IsExpanded);
+            list.ContainerFromItem(list.SelectedItem)!.Focus();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        }
+        await Shown(() => list.GetVisualDescendants().OfType<ListBoxItem>().Any(r => r.DataContext is FinancialLineDisplayItem { Name: "TB Month Party" }));
+        var row = list.GetVisualDescendants().OfType<ListBoxItem>().Single(r => r.DataContext is FinancialLineDisplayItem { Name: "TB Month Party" });
+
+        var tb = await s.Client.Reports.GetTrialBalanceAsync(s.CompanyId, vm.ToDate, TrialDay);
+        var held = tb.Lines.Single(l => l.LedgerId == party.Id);
+        Assert.Equal((500m, 1200m, 300m, 1400m), (held.OpeningDebit - held.OpeningCredit, held.TransactionDebit, held.TransactionCredit, held.Debit - held.Credit));
+        Assert.Equal(["TB Month Party", Fmt.Bal(500m), Fmt.Amt(1200m), Fmt.Amt(300m), Fmt.Bal(1400m)], Texts(row).Where(t => t.Length > 0));
+    }
+}
