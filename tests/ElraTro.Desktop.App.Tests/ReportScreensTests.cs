@@ -8,6 +8,7 @@ using Avalonia.VisualTree;
 using BranoRel.Application.Features.Ledgers.Dtos;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Domain.Enums;
+using ElraTro.Desktop.App.Controls;
 using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.App.Views;
 using ElraTro.Desktop.Core.Reports;
@@ -102,5 +103,81 @@ public partial class ScreenJobTests
         var held = tb.Lines.Single(l => l.LedgerId == party.Id);
         Assert.Equal((500m, 1200m, 300m, 1400m), (held.OpeningDebit - held.OpeningCredit, held.TransactionDebit, held.TransactionCredit, held.Debit - held.Credit));
         Assert.Equal(["TB Month Party", Fmt.Bal(500m), Fmt.Amt(1200m), Fmt.Amt(300m), Fmt.Bal(1400m)], Texts(row).Where(t => t.Length > 0));
+    }
+
+    [AvaloniaFact]
+    public async Task The_profit_and_loss_of_a_period_picked_on_its_dates_shows_its_trading_account()
+    {
+        var s = await SignedIn();
+        var income = await Ledger(s, "PL Counter Sales", "Sales Accounts");
+        var cash = await Existing(s, "Cash");
+        await TwoLineVoucher(s, VoucherCategory.Sales, cash.Id, income.Id, 1500);
+        var held = await s.Client.Reports.GetProfitAndLossAsync(s.CompanyId, TrialDay, TrialDay);
+        Assert.Equal(1500m, held.DirectIncomes.Single(l => l.LedgerId == income.Id).Amount);
+        var vm = new FinancialStatementViewModel(s.Client, s.Settings, new ReportExportService());
+        var window = Draw(new FinancialStatementView { DataContext = vm });
+        await vm.InitializeAsync(FinancialReportMode.ProfitAndLoss);
+
+        Named<CalendarDatePicker>(window, "FromDatePicker").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        Named<CalendarDatePicker>(window, "ToDatePicker").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        var credit = Named<ListBox>(window, "TradingRightList");
+        var debit = Named<ListBox>(window, "TradingLeftList");
+        await Shown(() => (vm.FromDate, vm.ToDate) == (TrialDay, TrialDay) && !vm.IsLoading
+            && Texts(credit).Contains(Fmt.AmtZero(held.DirectIncomeTotal)) && vm.GrossProfit == held.GrossProfit);
+        Assert.Contains(held.GrossProfit >= 0 ? "Gross Profit c/o" : "Gross Loss c/o", Texts(held.GrossProfit >= 0 ? debit : credit));
+        Assert.Equal(Fmt.AmtZero(held.DirectIncomeTotal + held.ClosingStock), vm.TradingTotalText);
+
+        // Enter on the Sales Accounts group opens it onto the ledger the sale went to.
+        credit.SelectedItem = vm.TradingRightLines.First(l => l.CanExpand && l.Name == "Sales Accounts");
+        credit.ContainerFromItem(credit.SelectedItem)!.Focus();
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await Shown(() => credit.GetVisualDescendants().OfType<ListBoxItem>().Any(r => r.DataContext is TAccountLineItem { Name: "PL Counter Sales" }));
+        var row = credit.GetVisualDescendants().OfType<ListBoxItem>().Single(r => r.DataContext is TAccountLineItem { Name: "PL Counter Sales" });
+        Assert.Equal(["PL Counter Sales", "1,500.00"], Texts(row).Where(t => t.Length > 0));
+    }
+
+    [AvaloniaFact]
+    public async Task A_ledger_movement_report_filtered_to_a_period_and_a_party_is_drilled_into_and_exported()
+    {
+        var s = await SignedIn();
+        var party = await Ledger(s, "GR Movement Party", "Sundry Debtors");
+        var other = await Ledger(s, "GR Other Party", "Sundry Debtors");
+        var sales = await Existing(s, "Sales Account");
+        await TwoLineVoucher(s, VoucherCategory.Sales, party.Id, sales.Id, 2400, party.Id);
+        await TwoLineVoucher(s, VoucherCategory.Sales, other.Id, sales.Id, 700, other.Id);
+        var vm = new GenericReportViewModel(s.Client, s.Settings, new ReportExportService());
+        (Guid? Ledger, string Name, DateOnly? From, DateOnly? To)? opened = null;
+        vm.RequestOpenLedgerStatement += (id, name, from, to) => opened = (id, name, from, to);
+        var window = Draw(new GenericReportView { DataContext = vm });
+        vm.Configure(ReportCatalog.All.Single(r => r.Key == "ledger-movement"));
+        await Shown(() => vm.Ledgers.Any(l => l.Id == party.Id) && vm.StatusMessage?.Contains("entries") == true);
+
+        Named<CalendarDatePicker>(window, "FromDatePicker").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        Named<CalendarDatePicker>(window, "ToDatePicker").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        Named<SearchComboBox>(window, "LedgerPicker").SelectedItem = vm.Ledgers.Single(l => l.Id == party.Id);
+        var grid = Named<DataGrid>(window, "ReportGrid");
+        DataGridRow PartyRow() => grid.GetVisualDescendants().OfType<DataGridRow>().FirstOrDefault(r => r.DataContext is ReportGridRow g && g.Cells.Contains(party.Name))!;
+        await Shown(() => !vm.IsLoading && vm.PeriodText == $"{TrialDay:dd-MMM-yyyy} to {TrialDay:dd-MMM-yyyy}" && PartyRow() is not null
+            && !vm.DisplayedRows.Any(r => r.Cells.Contains(other.Name)));
+        Assert.Contains("2,400.00", ((ReportGridRow)PartyRow().DataContext!).Cells);
+
+        // A double click on the party's row opens its ledger over the report's period.
+        var cell = PartyRow().GetVisualDescendants().OfType<DataGridCell>().First();
+        var at = cell.TranslatePoint(new Point(8, 8), window)!.Value;
+        for (var click = 0; click < 2; click++)
+        {
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+        await Shown(() => opened is not null);
+        Assert.Equal((party.Id, party.Name, TrialDay, TrialDay), opened!.Value);
+
+        Click(Captioned(window, "Excel"));
+        await Shown(() => vm.StatusMessage?.StartsWith("Exported to ") == true);
+        var file = vm.StatusMessage!["Exported to ".Length..];
+        var sheet = await File.ReadAllTextAsync(file);
+        File.Delete(file);
+        Assert.Contains(party.Name, sheet);
+        Assert.DoesNotContain(other.Name, sheet);
     }
 }

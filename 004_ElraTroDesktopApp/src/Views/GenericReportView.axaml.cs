@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.VisualTree;
 using ElraTro.Desktop.App.ViewModels;
 
 namespace ElraTro.Desktop.App.Views;
@@ -16,19 +17,69 @@ public partial class GenericReportView : UserControl
     public GenericReportView()
     {
         InitializeComponent();
+        SummaryCards.ItemsPanel = CardsPanelTemplate;
+        SummaryCards.ItemTemplate = CardTemplate;
+        TableTabs.ItemsPanel = TitlesPanelTemplate;
+        TableTabs.ItemTemplate = TitleTemplate;
+        // A double-tap on a grid row opens what stands behind it, or opens / closes a group row.
+        ReportGrid.DoubleTapped += OnGridDoubleTapped;
         // The grid is rebuilt for the selected table whenever the view model or its table changes.
         DataContextChanged += (_, _) =>
         {
-            if (_vm is not null) _vm.PropertyChanged -= OnVmChanged;
+            if (_vm is not null) { _vm.PropertyChanged -= OnVmChanged; _vm.TablesReloaded -= BuildPage; }
             _vm = DataContext as GenericReportViewModel;
-            if (_vm is not null) _vm.PropertyChanged += OnVmChanged;
+            if (_vm is not null) { _vm.PropertyChanged += OnVmChanged; _vm.TablesReloaded += BuildPage; }
             BuildGrid(_vm?.SelectedTable);
+            BuildPage();
         };
     }
 
     private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(GenericReportViewModel.SelectedTable)) BuildGrid(_vm?.SelectedTable);
+    }
+
+    private void OnGridDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
+    {
+        if (_vm is null || e.Source is not Visual source) return;
+        if (source.FindAncestorOfType<DataGridRow>(true)?.DataContext is not ReportGridRow row) return;
+        e.Handled = true;
+        _vm.OnRowDoubleClicked(row);
+    }
+
+    /// <summary>
+    /// A single-page report shows every table at once, one under another: its title, its column
+    /// strip and its rows as PageRow draws them, with the columns at the widths the grid would give.
+    /// </summary>
+    private void BuildPage()
+    {
+        PageStack.Children.Clear();
+        if (_vm is not { IsSinglePage: true } vm) return;
+        foreach (var table in vm.Tables.Where(t => t.Rows.Count > 0))
+        {
+            var columns = string.Join(",", table.Columns.Select((c, i) =>
+                FitWidth(table, c, i).ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            PageStack.Children.Add(new TextBlock
+            {
+                Text = table.Title, Foreground = PageTitle, FontWeight = FontWeight.SemiBold, FontSize = 15,
+                Margin = new Thickness(0, 14, 0, 6),
+            });
+            var head = new Grid { ColumnDefinitions = new ColumnDefinitions(columns) };
+            for (var i = 0; i < table.Columns.Count; i++)
+            {
+                var header = new TextBlock
+                {
+                    Text = table.Columns[i].Header.ToUpperInvariant(), FontWeight = FontWeight.SemiBold, FontSize = 11,
+                    Foreground = PageMuted, Margin = new Thickness(i == 0 ? 14 : 8, 6, 8, 6),
+                    TextAlignment = table.Columns[i].IsNumeric ? TextAlignment.Right : TextAlignment.Left,
+                };
+                Grid.SetColumn(header, i);
+                head.Children.Add(header);
+            }
+            PageStack.Children.Add(new Border { Background = PageHeadBack, BorderBrush = PageLine, BorderThickness = new Thickness(0, 0, 0, 1), Child = head });
+            foreach (var row in vm.PageRows(table))
+                PageStack.Children.Add(PageRow(vm, table, row, columns));
+        }
     }
 
     private static readonly ITemplate<Panel?> TitlesPanelTemplate =
