@@ -180,4 +180,33 @@ public partial class ScreenJobTests
         Assert.Contains(party.Name, sheet);
         Assert.DoesNotContain(other.Name, sheet);
     }
+
+    [AvaloniaFact]
+    public async Task The_dashboards_cash_tile_shows_the_cash_in_hand_and_opens_its_report()
+    {
+        var s = await SignedIn();
+        var cash = await Existing(s, "Cash");
+        var sales = await Existing(s, "Sales Account");
+        await TwoLineVoucher(s, VoucherCategory.Sales, cash.Id, sales.Id, 900);
+        var vm = new DashboardHomeViewModel(s.Settings, s.Client);
+        string? opened = null;
+        vm.OpenReportRequested += key => opened = key;
+        var window = Draw(new DashboardHomeView { DataContext = vm });
+        await vm.RefreshAsync(null, null);
+        Dispatcher.UIThread.RunJobs();
+
+        var kpis = (await s.Client.Reports.GetDetailedDashboardAsync(s.CompanyId, null, 10)).Kpis;
+        Assert.True(kpis.CashBalance >= 900);
+        var tile = Named<ItemsControl>(window, "MoneyTileList").GetVisualDescendants().OfType<Button>()
+            .Single(b => b.DataContext is MoneyTile { Title: "Cash in hand" });
+        Assert.Equal(["Cash in hand", "₹" + kpis.CashBalance.ToString("N0", Fmt.India), "All cash ledgers"], Texts(tile));
+        Click(tile);
+        Assert.Equal("cash-bank-summary", opened);
+
+        // The report the tile names lists the cash ledger with the same balance.
+        var report = new GenericReportViewModel(s.Client, s.Settings, new ReportExportService());
+        report.Configure(ReportCatalog.All.Single(r => r.Key == opened));
+        await Shown(() => report.StatusMessage?.Contains("entries") == true);
+        Assert.Contains(report.DisplayedRows, r => r.Cells.Contains("Cash") && r.Cells.Contains(Fmt.Bal(kpis.CashBalance)));
+    }
 }

@@ -40,10 +40,10 @@ namespace ElraTro.Desktop.App.Views
                     Margin = new Thickness(0, 0, 8, 0)
                 };
                 Grid.SetColumn(titleBlock, 1);
-                titleBlock.Bind(TextBlock.TextProperty, new Binding("Title"));
+                titleBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
                 // The tooltip repeats the title because long titles get trimmed with an ellipsis
                 // in the star-sized column.
-                titleBlock.Bind(ToolTip.TipProperty, new Binding("Title"));
+                titleBlock.Bind(ToolTip.TipProperty, new Binding("Name"));
                 grid.Children.Add(titleBlock);
 
                 var valueStack = new StackPanel
@@ -58,7 +58,7 @@ namespace ElraTro.Desktop.App.Views
                 {
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                shareBlock.Bind(TextBlock.TextProperty, new Binding("ShareText"));
+                shareBlock.Bind(TextBlock.TextProperty, new Binding("Note"));
                 shareBlock.Classes.Add("caption");
                 valueStack.Children.Add(shareBlock);
 
@@ -67,7 +67,7 @@ namespace ElraTro.Desktop.App.Views
                     FontWeight = FontWeight.SemiBold,
                     Foreground = this.FindResource("Ink") as IBrush
                 };
-                amountBlock.Bind(TextBlock.TextProperty, new Binding("AmountText"));
+                amountBlock.Bind(TextBlock.TextProperty, new Binding("Amount"));
                 valueStack.Children.Add(amountBlock);
 
                 grid.Children.Add(valueStack);
@@ -82,10 +82,10 @@ namespace ElraTro.Desktop.App.Views
                 // column empty in the second row.
                 Grid.SetColumnSpan(shareBar, 2);
                 shareBar.Classes.Add("share");
-                // Binds to the ProgressBar's default range of 0 to 100, so SharePercent must
+                // Binds to the ProgressBar's default range of 0 to 100, so Share must
                 // already be a percentage: a 0.25 share must arrive as 25, or the bar stays nearly
                 // empty.
-                shareBar.Bind(ProgressBar.ValueProperty, new Binding("SharePercent"));
+                shareBar.Bind(ProgressBar.ValueProperty, new Binding("Share"));
                 grid.Children.Add(shareBar);
 
                 return grid;

@@ -49,14 +49,14 @@ namespace ElraTro.Desktop.App.Views
             button.Classes.Add("ghost");
             // The command lives on the ItemsControl's DataContext, not on the item, because each
             // button's own DataContext is the record it shows.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenItemCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenVoucherCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
                     AncestorType = typeof(ItemsControl)
                 }
             });
-            // An empty binding passes the whole record as the parameter, so OpenItemCommand
+            // An empty binding passes the whole record as the parameter, so OpenVoucherCommand
             // receives the item rather than a field of it.
             button.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -74,13 +74,13 @@ namespace ElraTro.Desktop.App.Views
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             var titleRun = new Run();
-            titleRun.Bind(Run.TextProperty, new Binding("Title"));
+            titleRun.Bind(Run.TextProperty, new Binding("Type"));
             title.Inlines!.Add(titleRun);
             // The space keeps the reference from running into the title, since the two runs share
             // one line and one ellipsis.
             title.Inlines.Add(" ");
             var referenceRun = new Run { Foreground = Brush("InkMuted") };
-            referenceRun.Bind(Run.TextProperty, new Binding("Reference"));
+            referenceRun.Bind(Run.TextProperty, new Binding("Number"));
             title.Inlines.Add(referenceRun);
             left.Children.Add(title);
 
@@ -91,7 +91,7 @@ namespace ElraTro.Desktop.App.Views
                 MaxWidth = 260,
                 HorizontalAlignment = HorizontalAlignment.Left
             };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Narration"));
             subtitle.Classes.Add("caption");
             left.Children.Add(subtitle);
 
@@ -110,14 +110,14 @@ namespace ElraTro.Desktop.App.Views
                 Foreground = Brush("Ink"),
                 HorizontalAlignment = HorizontalAlignment.Right
             };
-            value.Bind(TextBlock.TextProperty, new Binding("Value"));
+            value.Bind(TextBlock.TextProperty, new Binding("Amount"));
             right.Children.Add(value);
 
             var detail = new TextBlock
             {
                 HorizontalAlignment = HorizontalAlignment.Right
             };
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Date"));
             detail.Classes.Add("caption");
             right.Children.Add(detail);
 

@@ -35,18 +35,18 @@ public partial class DashboardHomeView
         tile.HorizontalAlignment = HorizontalAlignment.Stretch;
         tile.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         // The command lives on the view model behind the ItemsControl, not on the tile's item, so
-        // the binding climbs to that ancestor; the item's Key is then passed as the parameter.
-        tile.Bind(Button.CommandProperty, new Binding("DataContext.OpenTileCommand")
+        // the binding climbs to that ancestor; the item's ReportKey is then passed as the parameter.
+        tile.Bind(Button.CommandProperty, new Binding("DataContext.OpenReportCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
                 AncestorType = typeof(ItemsControl)
             }
         });
-        tile.Bind(Button.CommandParameterProperty, new Binding("Key"));
+        tile.Bind(Button.CommandParameterProperty, new Binding("ReportKey"));
 
         var caption = new TextBlock();
-        caption.Bind(TextBlock.TextProperty, new Binding("Label"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Title"));
         caption.Classes.Add("caption");
 
         var figure = new TextBlock();
@@ -59,7 +59,7 @@ public partial class DashboardHomeView
         figure.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var detail = new TextBlock();
-        detail.Bind(TextBlock.TextProperty, new Binding("Title"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Note"));
         detail.Classes.Add("caption");
         detail.TextTrimming = TextTrimming.CharacterEllipsis;
 
@@ -83,7 +83,7 @@ public partial class DashboardHomeView
         };
         // The transparent background makes the whole cell hit-testable, so the tooltip also shows
         // when the pointer is over the empty space above short bars.
-        bar.Bind(ToolTip.TipProperty, new Binding("StepLabel"));
+        bar.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
         var bars = new StackPanel
         {
@@ -96,7 +96,7 @@ public partial class DashboardHomeView
         var primary = new Border { Width = 11 };
         // The bound value is used directly as a height in pixels, so it only reads as a percentage
         // when it stays within 0 to 150; a value of 50 gives a bar one third of the row.
-        primary.Bind(Layoutable.HeightProperty, new Binding("BarHeightPercent"));
+        primary.Bind(Layoutable.HeightProperty, new Binding("SalesHeight"));
         primary.CornerRadius = new CornerRadius(2, 2, 0, 0);
         // Binds to the resource so the brush follows theme changes; bottom alignment keeps the
         // bars growing upward from a shared baseline.
@@ -105,7 +105,7 @@ public partial class DashboardHomeView
         bars.Children.Add(primary);
 
         var secondary = new Border { Width = 11 };
-        secondary.Bind(Layoutable.HeightProperty, new Binding("SecondaryHeightPercent"));
+        secondary.Bind(Layoutable.HeightProperty, new Binding("PurchaseHeight"));
         secondary.CornerRadius = new CornerRadius(2, 2, 0, 0);
         secondary.Bind(Border.BackgroundProperty, secondary.GetResourceObservable("BrandTeal"));
         secondary.VerticalAlignment = VerticalAlignment.Bottom;
@@ -115,7 +115,7 @@ public partial class DashboardHomeView
 
         var label = new TextBlock();
         Grid.SetRow(label, 1);
-        label.Bind(TextBlock.TextProperty, new Binding("StepLabel"));
+        label.Bind(TextBlock.TextProperty, new Binding("Month"));
         label.Classes.Add("caption");
         label.HorizontalAlignment = HorizontalAlignment.Center;
         label.Margin = new Thickness(0, 4, 0, 0);

@@ -18,5 +18,13 @@ public partial class DashboardHomeView : UserControl
     {
         // Loads the layout from the .axaml file; named child controls stay null until this runs.
         InitializeComponent();
+        MoneyTileList.ItemsPanel = TilePanelTemplate;
+        MoneyTileList.ItemTemplate = TileTemplate;
+        TrendBars.ItemsPanel = BarPanelTemplate;
+        TrendBars.ItemTemplate = BarTemplate;
+        foreach (var list in new[] { TopCustomerList, TopProductList, TopSupplierList, TopReceivableList, TopPayableList })
+            list.ItemTemplate = CreateRankRowTemplate();
+        RecentList.ItemsPanel = CreateRecentItemsPanel();
+        RecentList.ItemTemplate = CreateRecentItemTemplate();
     }
 }
