@@ -1,8 +1,11 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls.Platform;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BranoRel.Application.Features.Ledgers.Dtos;
@@ -208,5 +211,99 @@ public partial class ScreenJobTests
         report.Configure(ReportCatalog.All.Single(r => r.Key == opened));
         await Shown(() => report.StatusMessage?.Contains("entries") == true);
         Assert.Contains(report.DisplayedRows, r => r.Cells.Contains("Cash") && r.Cells.Contains(Fmt.Bal(kpis.CashBalance)));
+    }
+
+    /// <summary>
+    /// The save dialog as the user answers it: the file goes to the path given here. (Avalonia lets
+    /// no test class implement its storage interfaces, so the answer is a proxy of them.)
+    /// </summary>
+    private sealed class SaveDialogAnswer(string path) : IStorageProviderFactory
+    {
+        public string? Suggested { get; private set; }
+
+        public IStorageProvider CreateProvider(TopLevel topLevel)
+        {
+            var provider = DispatchProxy.Create<IStorageProvider, Answer>();
+            ((Answer)(object)provider).Reply = (method, args) =>
+            {
+                if (method.Name != nameof(IStorageProvider.SaveFilePickerAsync)) return method.Name == "get_CanSave" ? true : null;
+                Suggested = ((FilePickerSaveOptions)args![0]!).SuggestedFileName;
+                var file = DispatchProxy.Create<IStorageFile, Answer>();
+                ((Answer)(object)file).Reply = (m, _) => m.Name switch
+                {
+                    "get_Path" => new Uri(path),
+                    "get_Name" => Path.GetFileName(path),
+                    nameof(IStorageFile.OpenWriteAsync) => Task.FromResult<Stream>(File.Create(path)),
+                    _ => null,
+                };
+                return Task.FromResult<IStorageFile?>(file);
+            };
+            return provider;
+        }
+
+        public class Answer : DispatchProxy
+        {
+            public Func<MethodInfo, object?[]?, object?> Reply { get; set; } = (_, _) => null;
+            protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => Reply(targetMethod!, args);
+        }
+    }
+
+    /// <summary>Has the app's file dialogs answered by the given factory (null: by the platform again).</summary>
+    private static void AnswerFileDialogs(IStorageProviderFactory? factory)
+    {
+        // Avalonia's service locator is public only at run time.
+        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
+        var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
+        binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(binding, [factory]);
+    }
+
+    [AvaloniaFact]
+    public async Task Gstr3b_loaded_from_its_tab_for_a_chosen_month_is_saved_as_portal_json()
+    {
+        var s = await SignedIn();
+        var item = await Item(s, "3B Steel Kettle", 1000);
+        var cash = await Existing(s, "Cash");
+        var sales = await Existing(s, "Sales Account");
+        var type = (await s.Client.VoucherTypes.GetAllAsync(s.CompanyId)).First(t => t.Category == VoucherCategory.Sales);
+        await s.Client.Vouchers.CreateAsync(s.CompanyId, new CreateVoucherCommand(s.CompanyId, type.Id, TrialDay, null, null, null, Guid.NewGuid(),
+            [new(cash.Id, BalanceType.Debit, 2000, null), new(sales.Id, BalanceType.Credit, 2000, null)],
+            [new VoucherItemLineInput(item, 2, 1000, 2000, null, false)], BuyerName: "Walk-in Meera"));
+        var monthEnd = TrialDay.AddMonths(1).AddDays(-1);
+        var held = await s.Client.Compliance.GetGstr3bAsync(s.CompanyId, TrialDay, monthEnd);
+        Assert.True(held.OutwardTaxableSupplies.TaxableValue >= 2000 && held.OutwardTaxableSupplies.CgstAmount >= 180);
+        var path = Path.Combine(Directory.CreateTempSubdirectory("elratro-gstr3b-").FullName, "gstr3b.json");
+        var dialog = new SaveDialogAnswer(path);
+        AnswerFileDialogs(dialog);
+        try
+        {
+            var vm = new ComplianceHubViewModel(s.Client, s.Settings);
+            var window = Draw(new ComplianceHubView { DataContext = vm });
+            await Shown(() => vm.StatusMessage.StartsWith("GSTR-1 loaded"));
+
+            Named<CalendarDatePicker>(window, "FromDatePicker").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+            Named<CalendarDatePicker>(window, "ToDatePicker").SelectedDate = monthEnd.ToDateTime(TimeOnly.MinValue);
+            var tabs = Named<TabControl>(window, "ComplianceTabs");
+            tabs.SelectedItem = tabs.Items.OfType<TabItem>().Single(t => (string?)t.Header == "GSTR-3B");
+            await Shown(() => vm.StatusMessage.StartsWith("GSTR-3B loaded"));
+            Assert.Equal((TrialDay, monthEnd, 1), (vm.FromDate, vm.ToDate, vm.SelectedTabIndex));
+            var figures = Texts(Named<Grid>(window, "Gstr3bFigures")).ToList();
+            foreach (var amount in new[] { held.OutwardTaxableSupplies.TaxableValue, held.OutwardTaxableSupplies.CgstAmount, held.OutwardTaxableSupplies.SgstAmount, held.NetTaxPayable })
+                Assert.Contains($"₹{amount:N2}", figures);
+
+            Click(Captioned(window, "Export JSON"));
+            await Shown(() => vm.IsJsonModalOpen);
+            Click(Captioned(window, "Save…"));
+            await Shown(() => vm.StatusMessage.StartsWith("Saved "));
+            Assert.Equal($"GSTR3B_{TrialDay:MMyyyy}.json", dialog.Suggested);
+            using var portal = await s.Client.HttpClient.GetAsync(
+                $"api/v1/companies/{s.CompanyId}/reports/gstr3b/portal-json?fromDate={TrialDay:yyyy-MM-dd}&toDate={monthEnd:yyyy-MM-dd}");
+            Assert.True(System.Text.Json.Nodes.JsonNode.DeepEquals(
+                System.Text.Json.Nodes.JsonNode.Parse(await portal.Content.ReadAsStringAsync()),
+                System.Text.Json.Nodes.JsonNode.Parse(await File.ReadAllTextAsync(path))));
+        }
+        finally
+        {
+            AnswerFileDialogs(null);
+        }
     }
 }
