@@ -23,6 +23,9 @@ public partial class GenericReportView : UserControl
         TableTabs.ItemTemplate = TitleTemplate;
         // A double-tap on a grid row opens what stands behind it, or opens / closes a group row.
         ReportGrid.DoubleTapped += OnGridDoubleTapped;
+        // Keys on the selected row, ahead of the grid's own: Enter drills like a double-click, Right /
+        // Left open or close a group (Left then moves to its parent), Ctrl+I explains a margin.
+        ReportGrid.AddHandler(KeyDownEvent, OnGridKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // The grid is rebuilt for the selected table whenever the view model or its table changes.
         DataContextChanged += (_, _) =>
         {
@@ -45,6 +48,27 @@ public partial class GenericReportView : UserControl
         if (source.FindAncestorOfType<DataGridRow>(true)?.DataContext is not ReportGridRow row) return;
         e.Handled = true;
         _vm.OnRowDoubleClicked(row);
+    }
+
+    private void OnGridKeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
+    {
+        if (_vm is null || ReportGrid.SelectedItem is not ReportGridRow row) return;
+        if (e.Key == Avalonia.Input.Key.Enter && e.KeyModifiers == Avalonia.Input.KeyModifiers.None)
+        {
+            e.Handled = true;
+            _vm.OnRowDoubleClicked(row);
+        }
+        else if (e.Key is Avalonia.Input.Key.Left or Avalonia.Input.Key.Right && e.KeyModifiers == Avalonia.Input.KeyModifiers.None
+            && _vm.SetGroupOpen(row, e.Key == Avalonia.Input.Key.Right) is { } next)
+        {
+            e.Handled = true;
+            ReportGrid.SelectedItem = next;
+        }
+        else if (e.Key == Avalonia.Input.Key.I && e.KeyModifiers == Avalonia.Input.KeyModifiers.Control && _vm.IsMarginReport)
+        {
+            e.Handled = true;
+            _vm.ExplainMargin(row);
+        }
     }
 
     /// <summary>
