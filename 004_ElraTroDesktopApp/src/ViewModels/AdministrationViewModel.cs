@@ -417,6 +417,20 @@ public partial class AdministrationViewModel : ViewModelBase
         OpenUser(null);
     }
 
+    /// <summary>Opens the user form for a user of the list; the user already selected is opened again with its saved values.</summary>
+    [RelayCommand]
+    public void EditUser(UserRow? row)
+    {
+        if (row is null)
+        {
+            Say("Select a user first.", error: true);
+            return;
+        }
+
+        if (ReferenceEquals(SelectedUser, row)) OpenUser(row.User);
+        else SelectedUser = row;
+    }
+
     private void OpenUser(UserDto? user)
     {
         _editingUserId = user?.Id;

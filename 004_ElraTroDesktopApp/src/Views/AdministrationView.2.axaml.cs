@@ -34,11 +34,11 @@ public partial class AdministrationView : UserControl
         details.Children.Add(header);
 
         var nameText = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 13.5 };
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("FullName"));
         header.Children.Add(nameText);
 
         var roleText = new TextBlock { FontSize = 10.5, Foreground = ResourceBrush("InkSoft") };
-        roleText.Bind(TextBlock.TextProperty, new Binding("RoleName"));
+        roleText.Bind(TextBlock.TextProperty, new Binding("RolesText"));
         var roleBadge = new Border
         {
             Background = ResourceBrush("SurfaceSunken"),
@@ -50,13 +50,13 @@ public partial class AdministrationView : UserControl
 
         var contactText = new TextBlock { FontSize = 11.5, Foreground = ResourceBrush("InkSoft") };
         var emailRun = new Run();
-        emailRun.Bind(Run.TextProperty, new Binding("Email"));
+        emailRun.Bind(Run.TextProperty, new Binding("Login"));
         // Inlines is assumed non-null here; email and phone are bound as separate runs so each
         // updates on its own around the fixed separator.
         contactText.Inlines!.Add(emailRun);
         contactText.Inlines.Add(new Run { Text = "   📱 " });
         var phoneRun = new Run();
-        phoneRun.Bind(Run.TextProperty, new Binding("Phone"));
+        phoneRun.Bind(Run.TextProperty, new Binding("Mobile"));
         contactText.Inlines.Add(phoneRun);
         details.Children.Add(contactText);
 
@@ -66,7 +66,7 @@ public partial class AdministrationView : UserControl
             Foreground = ResourceBrush("BrandBlueDeep"),
             TextWrapping = TextWrapping.Wrap
         };
-        accessText.Bind(TextBlock.TextProperty, new Binding("AccessSummary"));
+        accessText.Bind(TextBlock.TextProperty, new Binding("CompaniesText"));
         details.Children.Add(accessText);
 
         var notesText = new TextBlock
@@ -75,7 +75,7 @@ public partial class AdministrationView : UserControl
             Foreground = ResourceBrush("InkMuted"),
             TextWrapping = TextWrapping.Wrap
         };
-        notesText.Bind(TextBlock.TextProperty, new Binding("Notes"));
+        notesText.Bind(TextBlock.TextProperty, new Binding("TypeText"));
         details.Children.Add(notesText);
 
         var status = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right, Spacing = 2 };
@@ -94,7 +94,7 @@ public partial class AdministrationView : UserControl
         // Two text blocks share StatusText and are toggled by opposite bindings on IsDisabled, so
         // exactly one shows: green via MoneyDeep when active, red via Danger when disabled.
         // Swapping one brush instead would need a converter.
-        activeText.Bind(Visual.IsVisibleProperty, new Binding("!IsDisabled"));
+        activeText.Bind(Visual.IsVisibleProperty, new Binding("!IsInactive"));
         status.Children.Add(activeText);
 
         var disabledText = new TextBlock
@@ -104,7 +104,7 @@ public partial class AdministrationView : UserControl
             Foreground = ResourceBrush("Danger")
         };
         disabledText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        disabledText.Bind(Visual.IsVisibleProperty, new Binding("IsDisabled"));
+        disabledText.Bind(Visual.IsVisibleProperty, new Binding("IsInactive"));
         status.Children.Add(disabledText);
 
         var lastSignInText = new TextBlock
@@ -114,7 +114,7 @@ public partial class AdministrationView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         // With a null LastSignIn the format applies to an empty value and shows just the label.
-        lastSignInText.Bind(TextBlock.TextProperty, new Binding("LastSignIn") { StringFormat = "Last sign-in {0}" });
+        lastSignInText.Bind(TextBlock.TextProperty, new Binding("LastLoginText") { StringFormat = "Last sign-in {0}" });
         status.Children.Add(lastSignInText);
 
         return row;

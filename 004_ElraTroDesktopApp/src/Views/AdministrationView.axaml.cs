@@ -1,10 +1,12 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using ElraTro.Desktop.App.ViewModels;
 
 namespace ElraTro.Desktop.App.Views;
 
@@ -13,6 +15,8 @@ public partial class AdministrationView : UserControl
     public AdministrationView()
     {
         InitializeComponent();
+        // Each user of the list is drawn by the row builder (name, roles, contact, companies, status).
+        UsersList.ItemTemplate = new FuncDataTemplate<UserRow>((_, _) => BuildUserRow());
     }
 
     /// <summary>

@@ -12,5 +12,7 @@ public SetupWizardView()
 {
 // Must run first so the AXAML-declared controls exist.
 InitializeComponent();
+// The status line under the steps is the shared status template.
+StatusHost.ContentTemplate = StatusMessageTemplate;
 }
 }
