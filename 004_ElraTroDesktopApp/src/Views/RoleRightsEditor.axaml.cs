@@ -109,8 +109,10 @@ public sealed class RoleRightsEditor : UserControl
                                                  CustomDateFormatString = "dd-MMM-yyyy",
                                                  HorizontalAlignment = HorizontalAlignment.Stretch,
                                                  Watermark = "none" };
+        // TextChanging comes while the text is set; TextChanged is posted and would arrive after Show
+        // has cleared _syncing, marking every role just opened as changed.
         foreach (Control input in new Control[] { _name, _description, _days })
-            ((TextBox)input).TextChanged += (_, _) => { if (!_syncing) _dirty = true; };
+            ((TextBox)input).TextChanging += (_, _) => { if (!_syncing) _dirty = true; };
         _cutoff.SelectedDateChanged += (_, _) => { if (!_syncing) _dirty = true; };
 
         _fullAccess = new Border { Padding = new Thickness(10, 8),
