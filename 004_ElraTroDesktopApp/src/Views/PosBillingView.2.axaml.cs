@@ -122,7 +122,7 @@ public partial class PosBillingView : UserControl
             // The quantity buttons bind through the enclosing DataGrid's DataContext because the
             // row's own DataContext is the line item, which does not hold these commands; the line
             // item itself is passed as the command parameter.
-            decreaseButton.Bind(Button.CommandProperty, new Binding("DataContext.DecreaseQuantityCommand")
+            decreaseButton.Bind(Button.CommandProperty, new Binding("DataContext.DecrementQuantityCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGrid) }
             });
@@ -148,7 +148,7 @@ public partial class PosBillingView : UserControl
             increaseButton.Padding = new Thickness(0);
             increaseButton.HorizontalContentAlignment = HorizontalAlignment.Center;
             increaseButton.VerticalContentAlignment = VerticalAlignment.Center;
-            increaseButton.Bind(Button.CommandProperty, new Binding("DataContext.IncreaseQuantityCommand")
+            increaseButton.Bind(Button.CommandProperty, new Binding("DataContext.IncrementQuantityCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGrid) }
             });
@@ -163,7 +163,7 @@ public partial class PosBillingView : UserControl
             unitButton.Classes.Add("secondary");
             unitButton.Padding = new Thickness(4, 2, 4, 2);
             unitButton.FontSize = 11;
-            unitButton.Bind(ContentControl.ContentProperty, new Binding("UnitName"));
+            unitButton.Bind(ContentControl.ContentProperty, new Binding("ActiveUnit"));
             // Unlike the quantity buttons, this command is resolved on the line item itself, so
             // each row toggles its own unit.
             unitButton.Bind(Button.CommandProperty, new Binding("ToggleUnitCommand"));

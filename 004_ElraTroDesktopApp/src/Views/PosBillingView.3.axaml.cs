@@ -25,7 +25,9 @@ public partial class PosBillingView : UserControl
             case Key.Enter when (e.KeyModifiers & KeyModifiers.Control) != 0:
                 var btn = this.FindControl<Button>("CheckoutButton");
                 // If no control named CheckoutButton is found, the shortcut does nothing.
-                if (btn is not null) btn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                // A raised Click event only reaches Click handlers; Avalonia 11 runs a button's
+                // command from its own OnClick, so the command is run here.
+                if (btn?.Command?.CanExecute(btn.CommandParameter) == true) btn.Command.Execute(btn.CommandParameter);
                 break;
         }
     }

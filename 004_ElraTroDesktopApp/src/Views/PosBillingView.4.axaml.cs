@@ -43,7 +43,7 @@ namespace ElraTro.Desktop.App.Views
             {
                 Foreground = this.FindResource("InkMuted") as IBrush
             };
-            serialText.Bind(TextBlock.TextProperty, new Binding("Sno"));
+            serialText.Bind(TextBlock.TextProperty, new Binding("No"));
             // Column 0 is the default, so no Grid.SetColumn is needed.
             grid.Children.Add(serialText);
 
@@ -61,7 +61,7 @@ namespace ElraTro.Desktop.App.Views
                 Foreground = this.FindResource("Ink") as IBrush,
                 TextWrapping = TextWrapping.Wrap
             };
-            productNameText.Bind(TextBlock.TextProperty, new Binding("ProductName"));
+            productNameText.Bind(TextBlock.TextProperty, new Binding("Item"));
             productPanel.Children.Add(productNameText);
 
             var stockText = new TextBlock
@@ -69,10 +69,10 @@ namespace ElraTro.Desktop.App.Views
                 TextWrapping = TextWrapping.Wrap
             };
             stockText.Classes.Add("caption");
-            stockText.Bind(TextBlock.TextProperty, new Binding("StockLine"));
-            // When HasStockDetails is false the caption is hidden and takes no height, so the row
+            stockText.Bind(TextBlock.TextProperty, new Binding("Note"));
+            // When HasNote is false the caption is hidden and takes no height, so the row
             // stays one line tall.
-            stockText.Bind(Visual.IsVisibleProperty, new Binding("HasStockDetails"));
+            stockText.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
             productPanel.Children.Add(stockText);
 
             var unitPriceText = new TextBlock
@@ -81,7 +81,7 @@ namespace ElraTro.Desktop.App.Views
                 Foreground = this.FindResource("Ink") as IBrush
             };
             Grid.SetColumn(unitPriceText, 2);
-            unitPriceText.Bind(TextBlock.TextProperty, new Binding("UnitPrice"));
+            unitPriceText.Bind(TextBlock.TextProperty, new Binding("Rate"));
             grid.Children.Add(unitPriceText);
 
             var quantityText = new TextBlock
@@ -90,7 +90,7 @@ namespace ElraTro.Desktop.App.Views
                 Foreground = this.FindResource("Ink") as IBrush
             };
             Grid.SetColumn(quantityText, 3);
-            quantityText.Bind(TextBlock.TextProperty, new Binding("QtyString") { StringFormat = "{0:N2}" });
+            quantityText.Bind(TextBlock.TextProperty, new Binding("Quantity") { StringFormat = "{0:N2}" });
             grid.Children.Add(quantityText);
 
             var discountText = new TextBlock
@@ -99,7 +99,7 @@ namespace ElraTro.Desktop.App.Views
                 Foreground = this.FindResource("InkSoft") as IBrush
             };
             Grid.SetColumn(discountText, 4);
-            discountText.Bind(TextBlock.TextProperty, new Binding("Disc"));
+            discountText.Bind(TextBlock.TextProperty, new Binding("Gst"));
             grid.Children.Add(discountText);
 
             var amountText = new TextBlock

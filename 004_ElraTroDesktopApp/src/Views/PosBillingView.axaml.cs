@@ -26,6 +26,7 @@ public partial class PosBillingView : UserControl
     public PosBillingView()
     {
         InitializeComponent();
+        UseBuiltTemplates();
         AttachedToVisualTree += OnAttachedToVisualTree;
         DetachedFromVisualTree += OnDetachedFromVisualTree;
         DataContextChanged += OnDataContextChanged;
@@ -34,7 +35,7 @@ public partial class PosBillingView : UserControl
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
 
         // F8 / Ctrl+F  → focus the product-search box
-        // Ctrl+Enter   → trigger Checkout by raising the Click event of the checkout button.
+        // Ctrl+Enter   → trigger Checkout by running the checkout button's command.
         KeyDown += OnKeyDown;
     }
 

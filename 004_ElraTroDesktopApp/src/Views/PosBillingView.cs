@@ -28,7 +28,7 @@ public partial class PosBillingView : UserControl
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Mode"));
         label.Classes.Add("sumlabel");
         grid.Children.Add(label);
 
@@ -38,7 +38,7 @@ public partial class PosBillingView : UserControl
         };
         Grid.SetColumn(value, 1);
         // N2 uses the current culture's separators, e.g. 1234.5 shows as 1,234.50 under en-US.
-        value.Bind(TextBlock.TextProperty, new Binding("Value") { StringFormat = "{0:N2}" });
+        value.Bind(TextBlock.TextProperty, new Binding("Amount") { StringFormat = "{0:N2}" });
         value.Classes.Add("sumvalue");
         grid.Children.Add(value);
 
