@@ -1,6 +1,8 @@
 using System.Text;
 using System.Windows.Input;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -12,7 +14,13 @@ using BranoRel.Domain.Enums;
 using ElraTro.Desktop.App.Infrastructure;
 using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.App.Views;
+using ElraTro.Desktop.Client;
+using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Core.Pos;
+using ElraTro.Desktop.Core.Settings;
+using ElraTro.Desktop.Host;
+using BranoRel.Shared.Constants;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ElraTro.Desktop.App.Tests;
 
@@ -26,11 +34,11 @@ public partial class ScreenJobTests
     private sealed record PosCounter(Session S, PosBillingViewModel Vm, PosBillingView View, Window Window);
 
     /// <summary>The counter screen drawn and loaded, printing to the raw-printer stand-in's file when one is given.</summary>
-    private async Task<PosCounter> OpenPosAsync()
+    private async Task<PosCounter> OpenPosAsync(Session? session = null, PosBillingViewModel? built = null)
     {
-        var s = await SignedIn();
+        var s = session ?? await SignedIn();
         var raw = new WindowsRawPrinter();
-        var vm = new PosBillingViewModel(s.Client, s.Settings, new HeldBillsManager(), raw,
+        var vm = built ?? new PosBillingViewModel(s.Client, s.Settings, new HeldBillsManager(), raw,
             new VoucherPrinter(s.Client, s.Settings, raw, new PrintPreviewService()));
         var view = new PosBillingView { DataContext = vm };
         var w = new Window { Width = 1366, Height = 900, Content = view };
@@ -269,5 +277,78 @@ public partial class ScreenJobTests
         Assert.Equal($"Cash given ₹500.00 is less than the cash due ₹{pos.Vm.NetPayable:N2}.", message.Text);
         Assert.Single(pos.Vm.CartItems);
         Assert.Equal(before, await PosBillCountAsync(s, type));
+    }
+
+    [AvaloniaFact]
+    public async Task Pos_a_new_customer_is_created_and_billed_on_credit()
+    {
+        // The customer form opens on the app's own services, so the counter runs there too: the app's
+        // server on a database of this test's own, the owner signed in and one company open.
+        T Get<T>() where T : notnull => App.Services!.GetRequiredService<T>();
+        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        await ((MainWindowViewModel)desktop.MainWindow!.DataContext!).Login.WaitUntilReady!();
+        var host = (EmbeddedHostManager)Get<IEmbeddedHostManager>();
+        await host.StopAsync();
+        var database = TestAppBuilder.UniqueDatabase();
+        Environment.SetEnvironmentVariable("ELRATRO_PG_CONNECTION", TestAppBuilder.BaseConnection);
+        await host.StartAsync(0, database);
+        try
+        {
+            var login = Get<LoginViewModel>();
+            login.Email = "owner";
+            login.Password = DefaultCredentials.KnownDefaults[0];
+            await login.LoginAsync();
+            login.NewPassword = login.ConfirmNewPassword = "PosCredit2026";
+            await login.ChangeDefaultPasswordAsync();
+            var wizard = Get<OnboardingWizardViewModel>();
+            wizard.CompanyName = "Credit Counter Traders";
+            wizard.State = wizard.States.First(x => x.Contains("Karnataka"));
+            wizard.IsGstRegistered = true;
+            wizard.Gstin = "29ABCDE1234F1Z5";
+            await wizard.FinishAsync();
+            var switcher = Get<CompanySwitcherViewModel>();
+            await switcher.LoadCompaniesAsync();
+            switcher.SelectCompany(switcher.Companies.Single(c => c.Name == "Credit Counter Traders"));
+            var s = new Session(Get<IElraTroClient>(), (LocalSettingsStore)Get<ISettingsStore>(), Get<ISettingsStore>().Get<Guid?>("ActiveCompanyId")!.Value);
+            await Item(s, "Pos Credit Mixer", 2400);
+            var pos = await OpenPosAsync(s, Get<PosBillingViewModel>());
+            var type = pos.Vm.SelectedVoucherType.Id;
+            await PosScanAsync(pos, "Pos Credit Mixer");
+
+            pos.Window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "Customer name").Text = "Credit Meena";
+            pos.Window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "Phone").Text = "9845012345";
+            var create = PosControl<ElraTro.Desktop.App.Controls.SearchComboBox>(pos, "PartyBox")
+                .GetVisualDescendants().OfType<Button>().Single(b => b.Content is "+");
+            create.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            await Until(() => desktop.Windows.Any(w => w.Title == "New customer" && w.IsVisible));
+            var form = desktop.Windows.Single(w => w.Title == "New customer").GetVisualDescendants().OfType<LedgerFormView>().Single();
+            Assert.Equal("Credit Meena", form.GetVisualDescendants().OfType<TextBox>().First().Text);
+            // The ledger form's save (its markup is another screen's).
+            await ((LedgersViewModel)form.DataContext!).SaveLedgerCommand.ExecuteAsync(null);
+            await Until(() => pos.Vm.HasParty);
+            var party = (await s.Client.Ledgers.GetAllAsync(s.CompanyId)).Items.Single(l => l.Name == "Credit Meena");
+            Assert.Equal(("Sundry Debtors", party.Id), (party.AccountGroupName, pos.Vm.PartyLedger.Id));
+
+            PosClick(pos.Window, pos.Vm.OpenTenderCommand);
+            await Until(() => pos.Vm.IsTenderDialogOpen);
+            PosClick(pos.Window, pos.Vm.BalanceOnCreditCommand);
+            Assert.Equal(pos.Vm.NetPayable, pos.Vm.TenderCredit);
+            await PosCompleteAsync(pos);
+
+            if (!TrialTakesToday)
+            {
+                Assert.Contains(TrialRefusal, PosControl<TextBlock>(pos, "TenderErrorText").Text);
+                Assert.Equal(0, await PosBillCountAsync(s, type));
+                return;
+            }
+            var bill = await s.Client.Vouchers.GetByIdAsync(s.CompanyId, Assert.IsType<VoucherListItemDto>(await s.Client.Vouchers.GetLatestAsync(s.CompanyId, type)).Id);
+            Assert.Equal(party.Id, bill.PartyLedgerId);
+            Assert.Contains(bill.Lines, l => l.LedgerId == party.Id && l.Side == BalanceType.Debit && l.Amount == bill.DebitTotal);
+        }
+        finally
+        {
+            await host.StopAsync();
+            await TestAppBuilder.DropDatabaseAsync(database);
+        }
     }
 }
