@@ -294,22 +294,20 @@ public partial class ScreenJobTests
         await host.StartAsync(0, database);
         try
         {
-            var login = Get<LoginViewModel>();
-            login.Email = "owner";
-            login.Password = DefaultCredentials.KnownDefaults[0];
+            // Signed in on the app's client and settings, with view models of this test's own, so the
+            // main window is not told of it.
+            var settings = (LocalSettingsStore)Get<ISettingsStore>();
+            var client = Get<IElraTroClient>();
+            var login = new LoginViewModel(client, settings) { Email = "owner", Password = DefaultCredentials.KnownDefaults[0] };
             await login.LoginAsync();
             login.NewPassword = login.ConfirmNewPassword = "PosCredit2026";
             await login.ChangeDefaultPasswordAsync();
-            var wizard = Get<OnboardingWizardViewModel>();
-            wizard.CompanyName = "Credit Counter Traders";
+            var wizard = new OnboardingWizardViewModel(client, settings) { CompanyName = "Credit Counter Traders", IsGstRegistered = true, Gstin = "29ABCDE1234F1Z5" };
             wizard.State = wizard.States.First(x => x.Contains("Karnataka"));
-            wizard.IsGstRegistered = true;
-            wizard.Gstin = "29ABCDE1234F1Z5";
             await wizard.FinishAsync();
-            var switcher = Get<CompanySwitcherViewModel>();
-            await switcher.LoadCompaniesAsync();
-            switcher.SelectCompany(switcher.Companies.Single(c => c.Name == "Credit Counter Traders"));
-            var s = new Session(Get<IElraTroClient>(), (LocalSettingsStore)Get<ISettingsStore>(), Get<ISettingsStore>().Get<Guid?>("ActiveCompanyId")!.Value);
+            var company = (await client.Companies.GetAllAsync()).Single(c => c.Name == "Credit Counter Traders");
+            settings.Set("ActiveCompanyId", company.Id);
+            var s = new Session(client, settings, company.Id);
             await Item(s, "Pos Credit Mixer", 2400);
             var pos = await OpenPosAsync(s, Get<PosBillingViewModel>());
             var type = pos.Vm.SelectedVoucherType.Id;
