@@ -45,16 +45,6 @@ public partial class ScreenJobTests
 
     private static CalendarDatePicker PickerOf(Window window, string watermark) => All<CalendarDatePicker>(window).Single(p => p.Watermark == watermark);
 
-    /// <summary>Clicks the button: runs its command and waits for it, or raises its click for the code-behind.</summary>
-    private static async Task Click(Button button)
-    {
-        Assert.True(button.IsEffectivelyEnabled);
-        if (button.Command is IAsyncRelayCommand run) await run.ExecuteAsync(button.CommandParameter);
-        else if (button.Command is { } command) command.Execute(button.CommandParameter);
-        else button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static async Task<Guid> LedgerVoucher(Session s, VoucherCategory category, DateOnly date, string narration,
         Guid debit, Guid credit, decimal amount)
     {

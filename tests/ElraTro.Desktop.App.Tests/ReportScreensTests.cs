@@ -24,14 +24,6 @@ namespace ElraTro.Desktop.App.Tests;
 /// </summary>
 public partial class ScreenJobTests
 {
-    private static Window Draw(Control view)
-    {
-        var window = new Window { Width = 1500, Height = 1000, Content = view };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     /// <summary>Waits (running the window's jobs) until the screen shows what the job waits for.</summary>
     private static async Task Shown(Func<bool> done)
     {
@@ -46,13 +38,6 @@ public partial class ScreenJobTests
 
     private static T Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
-
-    private static void Click(Button button)
-    {
-        Assert.True(button.IsEffectivelyEnabled);
-        button.Command!.Execute(button.CommandParameter);
-        Dispatcher.UIThread.RunJobs();
-    }
 
     /// <summary>A button of the screen by its caption.</summary>
     private static Button Captioned(Visual within, string caption) =>
@@ -87,7 +72,7 @@ public partial class ScreenJobTests
         await vm.InitializeAsync(FinancialReportMode.TrialBalance);
 
         var month = TrialDay.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture);
-        Click(Captioned(Named<ItemsControl>(window, "MonthChipList"), month));
+        await Click(Captioned(Named<ItemsControl>(window, "MonthChipList"), month));
         await Shown(() => vm.FromDate == TrialDay && !vm.IsLoading && vm.HasLines);
         Assert.Equal(TrialDay.AddMonths(1).AddDays(-1), vm.ToDate);
 
@@ -175,7 +160,7 @@ public partial class ScreenJobTests
         await Shown(() => opened is not null);
         Assert.Equal((party.Id, party.Name, TrialDay, TrialDay), opened!.Value);
 
-        Click(Captioned(window, "Excel"));
+        await Click(Captioned(window, "Excel"));
         await Shown(() => vm.StatusMessage?.StartsWith("Exported to ") == true);
         var file = vm.StatusMessage!["Exported to ".Length..];
         var sheet = await File.ReadAllTextAsync(file);
@@ -203,7 +188,7 @@ public partial class ScreenJobTests
         var tile = Named<ItemsControl>(window, "MoneyTileList").GetVisualDescendants().OfType<Button>()
             .Single(b => b.DataContext is MoneyTile { Title: "Cash in hand" });
         Assert.Equal(["Cash in hand", "₹" + kpis.CashBalance.ToString("N0", Fmt.India), "All cash ledgers"], Texts(tile));
-        Click(tile);
+        await Click(tile);
         Assert.Equal("cash-bank-summary", opened);
 
         // The report the tile names lists the cash ledger with the same balance.
@@ -290,9 +275,9 @@ public partial class ScreenJobTests
             foreach (var amount in new[] { held.OutwardTaxableSupplies.TaxableValue, held.OutwardTaxableSupplies.CgstAmount, held.OutwardTaxableSupplies.SgstAmount, held.NetTaxPayable })
                 Assert.Contains($"₹{amount:N2}", figures);
 
-            Click(Captioned(window, "Export JSON"));
+            await Click(Captioned(window, "Export JSON"));
             await Shown(() => vm.IsJsonModalOpen);
-            Click(Captioned(window, "Save…"));
+            await Click(Captioned(window, "Save…"));
             await Shown(() => vm.StatusMessage.StartsWith("Saved "));
             Assert.Equal($"GSTR3B_{TrialDay:MMyyyy}.json", dialog.Suggested);
             using var portal = await s.Client.HttpClient.GetAsync(

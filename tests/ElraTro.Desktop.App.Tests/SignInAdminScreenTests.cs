@@ -25,14 +25,6 @@ public partial class ScreenJobTests
 {
     private static MainWindowViewModel Shell => App.Services!.GetRequiredService<MainWindowViewModel>();
 
-    private static Window Draw(Control view)
-    {
-        var window = new Window { Width = 1366, Height = 900, Content = view };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     /// <summary>The one control of its kind that the user sees and that matches.</summary>
     private static T Seen<T>(Window window, Func<T, bool> match) where T : Control
     {

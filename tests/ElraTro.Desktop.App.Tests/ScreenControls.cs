@@ -1,0 +1,28 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
+
+namespace ElraTro.Desktop.App.Tests;
+
+/// <summary>What the screen tests share: a view drawn in a headless window, and a button pressed.</summary>
+public partial class ScreenJobTests
+{
+    private static Window Draw(Control view)
+    {
+        var window = new Window { Width = 1500, Height = 1000, Content = view };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    /// <summary>Clicks the button: runs its command and waits for it, or raises its click for the code-behind.</summary>
+    private static async Task Click(Button button)
+    {
+        Assert.True(button.IsEffectivelyEnabled);
+        if (button.Command is IAsyncRelayCommand run) await run.ExecuteAsync(button.CommandParameter);
+        else if (button.Command is { } command) command.Execute(button.CommandParameter);
+        else button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+}
