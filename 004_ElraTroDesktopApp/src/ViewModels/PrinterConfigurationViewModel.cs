@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using ElraTro.Desktop.Core.Printing;
 
 namespace ElraTro.Desktop.App.ViewModels;
@@ -38,4 +39,20 @@ public partial class PrinterConfigurationViewModel : ViewModelBase
 
     /// <summary>Set by the print designer: Back leaves through the designer's own Back.</summary>
     public Action? BackOverride { get; set; }
+
+    /// <summary>Layouts: the print designer's layouts tab (this page's own when shown inside it).</summary>
+    [RelayCommand]
+    private void ShowLayouts()
+    {
+        if (SwitchToLayouts is { } switchTab) switchTab();
+        else Main.OpenPrintDesigner(PrintDesignerViewModel.LayoutsTab, SelectedDocument);
+    }
+
+    /// <summary>Back: the print designer's Back when shown inside it, else the previous screen.</summary>
+    [RelayCommand]
+    private void Back()
+    {
+        if (BackOverride is { } back) back();
+        else Main.NavigateBack();
+    }
 }

@@ -20,26 +20,26 @@ public partial class CompanyDataToolsView : UserControl
             Margin = new Thickness(0, 3, 0, 3),
         };
 
-        var title = Cell(0, "Title", "Ink");
+        var title = Cell(0, "Day", "Ink");
         title.FontWeight = FontWeight.SemiBold;
         row.Children.Add(title);
-        row.Children.Add(Cell(1, "CreatedText", "InkSoft"));
-        row.Children.Add(Cell(2, "LocationText", "InkSoft"));
-        row.Children.Add(Cell(3, "SizeText", "InkSoft"));
-        var path = Cell(4, "Path", "InkSoft");
+        row.Children.Add(Cell(1, "Taken", "InkSoft"));
+        row.Children.Add(Cell(2, "LastTransaction", "InkSoft"));
+        row.Children.Add(Cell(3, "Size", "InkSoft"));
+        var path = Cell(4, "Slot.Folder", "InkSoft");
         path.TextTrimming = TextTrimming.CharacterEllipsis;
         row.Children.Add(path);
 
-        var check = RowButton(5, "Check", "VerifyBackupCommand");
+        var check = RowButton(5, "Check", "CheckDailySlotCommand");
         check.Margin = new Thickness(0, 0, 4, 0);
         ToolTip.SetTip(check, "Check it can be restored: reads it to the end against its checksum and compares the pendrive / Google Drive copies");
         row.Children.Add(check);
-        row.Children.Add(RowButton(6, "Open", "OpenBackupCommand"));
+        row.Children.Add(RowButton(6, "Open", "OpenDailyFolderCommand"));
 
-        // Both messages share the second grid row and the same CheckMessage text; only the colour
+        // Both messages share the second grid row and the same CheckResult text; only the colour
         // differs, so the two visibility flags should not be true together.
-        row.Children.Add(CheckMessage("CheckPassed", "MoneyDeep"));
-        row.Children.Add(CheckMessage("CheckFailed", "Danger"));
+        row.Children.Add(CheckMessage("CheckGood", "MoneyDeep"));
+        row.Children.Add(CheckMessage("CheckBad", "Danger"));
         return row;
     }
 
@@ -60,8 +60,8 @@ public partial class CompanyDataToolsView : UserControl
         var button = new Button { Content = content };
         button.Classes.Add("ghost");
         Grid.SetColumn(button, column);
-        // The buttons are hidden while IsAvailable is false.
-        button.Bind(Visual.IsVisibleProperty, new Binding("IsAvailable"));
+        // The buttons are hidden while Exists is false.
+        button.Bind(Visual.IsVisibleProperty, new Binding("Exists"));
         // The command lives on the list's view model, not on the row item, so the binding climbs
         // to the enclosing ItemsControl and reads its DataContext; a plain path would resolve
         // against the backup row and find nothing.
@@ -88,7 +88,7 @@ public partial class CompanyDataToolsView : UserControl
         // Spans all seven columns so a long message wraps across the full row width instead of
         // squeezing into the first column.
         Grid.SetColumnSpan(text, 7);
-        text.Bind(TextBlock.TextProperty, new Binding("CheckMessage"));
+        text.Bind(TextBlock.TextProperty, new Binding("CheckResult"));
         text.Bind(Visual.IsVisibleProperty, new Binding(visiblePath));
         return text;
     }

@@ -29,12 +29,12 @@ public partial class PrinterConfigurationView : UserControl
             // If WebView2 can't start on this machine the host fires Failed -
             // fall back to the message instead of a permanent white square.
             _web.Failed += msg => Dispatcher.UIThread.Post(() =>
-                ShowFallback($"The live preview could not start ({msg}). Use Test preview below."));
+                ShowFallback($"The live preview could not start ({msg})."));
             PreviewHost.Child = _web;
         }
         else
         {
-            ShowFallback("The live preview needs Windows - use Test preview below.");
+            ShowFallback("The live preview needs Windows.");
         }
 
         DataContextChanged += (_, _) => Attach(DataContext as PrinterConfigurationViewModel);
