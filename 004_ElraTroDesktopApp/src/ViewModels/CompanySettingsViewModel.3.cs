@@ -192,7 +192,7 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
             name = TemplateName.Trim(),
             channel = TemplateChannel?.Code ?? "all",
             voucherCategory = TemplateCategory?.Code ?? "all",
-            messageText = TemplateText.Trim(),
+            templateText = TemplateText.Trim(),
             isDefault = TemplateIsDefault
         };
         try

@@ -1,0 +1,296 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Platform;
+using Avalonia.Headless.XUnit;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BranoRel.Application.Features.Companies.Commands;
+using BranoRel.Application.Features.Loyalty.Dtos;
+using BranoRel.Application.Features.Notifications.Dtos;
+using CommunityToolkit.Mvvm.Input;
+using ElraTro.Desktop.App.Infrastructure;
+using ElraTro.Desktop.App.ViewModels;
+using ElraTro.Desktop.App.Views;
+using ElraTro.Desktop.Client;
+using ElraTro.Desktop.Client.Apis;
+using ElraTro.Desktop.Core.Settings;
+
+namespace ElraTro.Desktop.App.Tests;
+
+/// <summary>
+/// Company settings, data tools, cashier shifts, loyalty settings and the onboarding wizard, each
+/// drawn in a headless window and driven through its controls; what the server then holds is read
+/// back through the client.
+/// </summary>
+public partial class ScreenJobTests
+{
+    /// <summary>A company of the test's own (the signed-in owner's), open in a settings store of its own.</summary>
+    private static async Task<Session> OwnCompany(Session s, string name)
+    {
+        var year = new DateOnly(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
+        var company = await s.Client.Companies.CreateAsync(new CreateCompanyCommand(name, year, year, true, false, false, false, false, false, false));
+        var settings = new LocalSettingsStore(Path.Combine(Directory.CreateTempSubdirectory("elratro-own-").FullName, "settings.json"));
+        settings.Set("ActiveCompanyId", company.Id);
+        settings.Set("ActiveCompanyName", company.Name);
+        return new Session(s.Client, settings, company.Id);
+    }
+
+    private static Window Show(Control view)
+    {
+        var window = new Window { Width = 1366, Height = 900, Content = view };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static IEnumerable<T> Shown<T>(Window w) where T : Control
+        => w.GetVisualDescendants().OfType<T>().Where(c => c.IsEffectivelyVisible);
+
+    private static TextBox Box(Window w, string watermark) => Shown<TextBox>(w).Single(t => t.Watermark == watermark);
+
+    /// <summary>The control of a type that follows its label in the label's panel.</summary>
+    private static T After<T>(Window w, string label) where T : Control
+    {
+        var text = Shown<TextBlock>(w).First(t => t.Text == label);
+        var siblings = ((Panel)text.Parent!).Children;
+        return siblings.Skip(siblings.IndexOf(text) + 1).OfType<T>().First();
+    }
+
+    private static async Task Click(Window w, string content, Control? within = null)
+    {
+        var button = (within?.GetVisualDescendants() ?? w.GetVisualDescendants()).OfType<Button>()
+            .First(b => b.IsEffectivelyVisible && content.Equals(b.Content));
+        Assert.True(button.IsEffectivelyEnabled, content);
+        if (button.Command is IAsyncRelayCommand command) await command.ExecuteAsync(button.CommandParameter);
+        else button.Command!.Execute(button.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Tab(Window w, int index)
+    {
+        w.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex = index;
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task Company_settings_change_the_company_name_and_gstin_and_read_them_back()
+    {
+        var s = await OwnCompany(await SignedIn(), "Settings Traders");
+        var vm = new CompanySettingsViewModel(s.Client, s.Settings);
+        await vm.LoadAsync();
+        var w = Show(new CompanySettingsView { DataContext = vm });
+
+        Box(w, "Company name").Text = "Settings Traders Bengaluru";
+        Box(w, "GSTIN").Text = "29AAACS1234K1Z1";
+        await Click(w, "Save (Ctrl+S)");
+
+        Assert.Null(vm.ErrorMessage);
+        var saved = await s.Client.Companies.GetByIdAsync(s.CompanyId);
+        Assert.Equal(("Settings Traders Bengaluru", "29AAACS1234K1Z1", "AAACS1234K"), (saved.Name, saved.Gstin, saved.Pan));
+        Assert.Equal(("Settings Traders Bengaluru", "29AAACS1234K1Z1"), (Box(w, "Company name").Text, Box(w, "GSTIN").Text));
+    }
+
+    [AvaloniaFact]
+    public async Task A_message_template_is_made_in_the_editor_and_made_the_default()
+    {
+        var s = await OwnCompany(await SignedIn(), "Template Traders");
+        var vm = new CompanySettingsViewModel(s.Client, s.Settings);
+        await vm.LoadAsync();
+        var w = Show(new CompanySettingsView { DataContext = vm });
+        Tab(w, CompanySettingsViewModel.Tabs.MessageTemplates);
+
+        await Click(w, "New template");
+        Box(w, "Template name").Text = "Festive thanks";
+        await Click(w, "{CashierName}");
+        await Click(w, "Save template");
+        Assert.False(vm.IsTemplateEditorOpen, vm.TemplateStatus);
+        var row = w.GetVisualDescendants().OfType<ListBoxItem>().Single(i => (i.DataContext as MessageTemplateDto)?.Name == "Festive thanks");
+        await Click(w, "Make default", row);
+
+        var templates = await ErpApi.GetAsync<List<MessageTemplateDto>>(s.Client.HttpClient, $"api/v1/companies/{s.CompanyId}/message-templates");
+        var made = templates.Single(t => t.Name == "Festive thanks");
+        Assert.True(made.IsDefault);
+        Assert.EndsWith("{CompanyName} {CashierName}", made.TemplateText);
+    }
+
+    /// <summary>
+    /// The pickers a window opens: each open or save picker answers with the file given. (Avalonia's
+    /// storage interfaces are not for implementing in code, so the picker and its file are proxies.)
+    /// </summary>
+    private sealed class PickedPath(string path) : IStorageProviderFactory
+    {
+        public IStorageProvider CreateProvider(TopLevel topLevel) => Picker.Of<IStorageProvider>(path);
+    }
+
+    /// <summary>Registers the pickers' factory as a platform does (Avalonia keeps its locator's writer to itself).</summary>
+    private static void UsePickers(IStorageProviderFactory? factory)
+    {
+        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
+        var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
+        binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(binding, [factory]);
+    }
+
+    public class Picker : System.Reflection.DispatchProxy
+    {
+        private string _path = "";
+
+        public static T Of<T>(string path)
+        {
+            var proxy = Create<T, Picker>();
+            ((Picker)(object)proxy!)._path = path;
+            return proxy;
+        }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "get_CanOpen" or "get_CanSave" => true,
+            "get_Path" => new Uri(_path),
+            "get_Name" => Path.GetFileName(_path),
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Of<IStorageFile>(_path)]),
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Of<IStorageFile>(_path)),
+            "Dispose" => null,
+            _ => throw new NotSupportedException(method.Name),
+        };
+    }
+
+    private CompanyDataToolsViewModel DataTools(Session s) => new(s.Client, s.Settings, fixture.Host, new DailyBackupRunner(s.Settings, fixture.Host));
+
+    [AvaloniaFact]
+    public async Task A_password_protected_company_backup_is_exported_and_restored_under_a_new_name()
+    {
+        var s = await OwnCompany(await SignedIn(), "Backup Traders");
+        await Ledger(s, "Backup Customer", "Sundry Debtors");
+        var file = Path.Combine(Directory.CreateTempSubdirectory("elratro-export-").FullName, "backup.elratro");
+        UsePickers(new PickedPath(file));
+        try
+        {
+            var vm = DataTools(s);
+            await vm.LoadAsync();
+            var w = Show(new CompanyDataToolsView { DataContext = vm });
+
+            Box(w, "Backup password (blank uses the standard one)").Text = "Monsoon#42";
+            await Click(w, "Export backup…");
+            Assert.Null(vm.ErrorMessage);
+            Assert.True(File.Exists(file));
+
+            Box(w, "Password of the backup (blank uses the standard one)").Text = "Monsoon#42";
+            await Click(w, "Pick backup file…");
+            Assert.Null(vm.ErrorMessage);
+            Assert.Equal(file, Box(w, "No backup file selected").Text);
+            Box(w, "Name of the restored company").Text = "Backup Traders Copy";
+            await Click(w, "Restore");
+
+            Assert.Null(vm.ErrorMessage);
+            var restored = (await s.Client.Companies.GetAllAsync()).Single(c => c.Name == "Backup Traders Copy");
+            Assert.Contains((await s.Client.Ledgers.GetAllAsync(restored.Id)).Items, l => l.Name == "Backup Customer");
+        }
+        finally
+        {
+            UsePickers(null);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_year_end_tab_splits_the_books_into_a_new_years_company()
+    {
+        var s = await OwnCompany(await SignedIn(), "Split Traders");
+        var vm = DataTools(s);
+        var w = Show(new CompanyDataToolsView { DataContext = vm });
+        Tab(w, 3);
+
+        After<TextBox>(w, "New year's company name").Text = "Split Traders Next Year";
+        var from = After<DatePicker>(w, "First day of the new financial year");
+        from.SelectedDate = from.SelectedDate!.Value.AddYears(1);
+        await Click(w, "Split year");
+
+        Assert.Null(vm.ErrorMessage);
+        var next = (await s.Client.Companies.GetAllAsync()).Single(c => c.Name == "Split Traders Next Year");
+        Assert.Equal(DateOnly.FromDateTime(vm.SplitFromDate!.Value.Date), next.CurrentFinancialYearFrom);
+    }
+
+    [AvaloniaFact]
+    public async Task A_shift_is_closed_with_its_note_counts_and_the_day_is_closed()
+    {
+        var s = await OwnCompany(await SignedIn(), "Shift Traders");
+        var vm = new CashierShiftsViewModel(s.Client, s.Settings);
+        await vm.InitializeAsync();
+        var w = Show(new CashierShiftsView { DataContext = vm });
+
+        Box(w, "Cashier").Text = "Meena";
+        await Click(w, "Start Shift");
+        After<NumericUpDown>(w, "₹500 ×").Value = 2;
+        After<NumericUpDown>(w, "₹100 ×").Value = 3;
+        After<NumericUpDown>(w, "₹1 ×").Value = 4;
+        Box(w, "Supervisor").Text = "Ravi";
+        Box(w, "Remarks").Text = "Counted twice";
+        await Click(w, "Close Shift");
+        Box(w, "Closed by").Text = "Manager Anil";
+        await Click(w, "Day Close");
+
+        var shift = Assert.Single(await s.Client.PosShifts.GetShiftsAsync(s.CompanyId));
+        Assert.Equal((2, 3, 4, 1304m, "Ravi", "Meena"), (shift.Notes500, shift.Notes100, shift.Coins1, shift.ActualCash, shift.SupervisorName, shift.CashierName));
+        var close = Assert.Single(await s.Client.PosShifts.GetDayCloseHistoryAsync(s.CompanyId));
+        Assert.Equal(("Manager Anil", 1), (close.ClosedBy, close.TotalShiftsCount));
+        Assert.StartsWith("Day Close #", vm.StatusMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task A_redemption_slab_and_an_offer_are_saved_from_the_loyalty_screen()
+    {
+        var s = await OwnCompany(await SignedIn(), "Loyalty Traders");
+        var vm = new LoyaltySettingsViewModel(s.Client, s.Settings);
+        await vm.InitializeAsync();
+        var w = Show(new LoyaltySettingsView { DataContext = vm });
+
+        Tab(w, 4);
+        After<NumericUpDown>(w, "From points").Value = 500;
+        After<NumericUpDown>(w, "₹ per point").Value = 0.25m;
+        await Click(w, "Save slab");
+        Assert.Null(vm.ErrorMessage);
+        Tab(w, 5);
+        Box(w, "Offer title").Text = "Diwali 10% off";
+        Shown<NumericUpDown>(w).First().Value = 10;
+        await Click(w, "Save offer");
+        Assert.Null(vm.ErrorMessage);
+
+        var slabs = await ErpApi.GetAsync<List<RewardPointsRedemptionSlabDto>>(s.Client.HttpClient, $"api/v1/companies/{s.CompanyId}/loyalty/settings/redemption-slabs");
+        Assert.Equal((500, 0.25m), (Assert.Single(slabs).MinPoints, slabs[0].RupeesPerPoint));
+        var offers = await ErpApi.GetAsync<List<OfferDto>>(s.Client.HttpClient, $"api/v1/companies/{s.CompanyId}/loyalty/offers");
+        Assert.Equal(("Diwali 10% off", 10m, true), (Assert.Single(offers).Title, offers[0].DiscountValue, offers[0].IsActive));
+    }
+
+    [AvaloniaFact]
+    public async Task The_onboarding_wizard_is_finished_with_upi_and_whatsapp_details()
+    {
+        var s = await SignedIn();
+        var settings = new LocalSettingsStore(Path.Combine(Directory.CreateTempSubdirectory("elratro-wizard-").FullName, "settings.json"));
+        var vm = new OnboardingWizardViewModel(s.Client, settings);
+        var w = Show(new OnboardingWizardView { DataContext = vm });
+
+        After<TextBox>(w, "Company name").Text = "Wizard Traders";
+        var state = After<ComboBox>(w, "State");
+        state.SelectedItem = state.Items.OfType<string>().First(n => n.Contains("Karnataka"));
+        await Click(w, "Next");
+        After<TextBox>(w, "GSTIN").Text = "29AAACW1234K1Z8";
+        await Click(w, "Next");
+        Box(w, "store@bank").Text = "wizardtraders@okhdfc";
+        After<TextBox>(w, "UPI payee name").Text = "Wizard Traders Counter";
+        await Click(w, "Next");
+        await Click(w, "Next");
+        Shown<CheckBox>(w).Single(c => "WhatsApp".Equals(c.Content)).IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+        Box(w, "Phone number ID from Meta").Text = "109876543210";
+        Box(w, "Access token from Meta").Text = "EAAG-wizard-token";
+        await Click(w, "Next");
+        Assert.Null(vm.ErrorMessage);
+        await Click(w, "Create my company");
+
+        Assert.Null(vm.ErrorMessage);
+        var company = (await s.Client.Companies.GetAllAsync()).Single(c => c.Name == "Wizard Traders");
+        company = await s.Client.Companies.GetByIdAsync(company.Id);
+        Assert.Equal(("wizardtraders@okhdfc", "Wizard Traders Counter"), (company.UpiId, company.UpiPayeeName));
+        Assert.Equal(("109876543210", true), (company.WhatsappPhoneNumberId, company.WhatsappNotificationsEnabled));
+        Assert.False(string.IsNullOrEmpty(company.WhatsappApiKey));
+    }
+}
