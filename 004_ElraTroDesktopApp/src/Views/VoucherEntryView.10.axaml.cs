@@ -17,7 +17,7 @@ public partial class VoucherEntryView : UserControl
 
         // The tile's DataContext is the product, so the command is found on the enclosing
         // UserControl's DataContext.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.AddItemCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.QuickPickItemCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -53,7 +53,7 @@ public partial class VoucherEntryView : UserControl
 
         var stockText = new TextBlock();
         // "0.##" drops trailing zeros, so 12.50 shows as "Stock: 12.5" and 3 as "Stock: 3".
-        stockText.Bind(TextBlock.TextProperty, new Binding("Stock")
+        stockText.Bind(TextBlock.TextProperty, new Binding("CurrentStockQty")
         {
             StringFormat = "Stock: {0:0.##}"
         });
@@ -63,7 +63,7 @@ public partial class VoucherEntryView : UserControl
 
         var rateText = new TextBlock();
         // N2 always shows two decimals with group separators, so 1234.5 shows as "₹ 1,234.50".
-        rateText.Bind(TextBlock.TextProperty, new Binding("Rate")
+        rateText.Bind(TextBlock.TextProperty, new Binding("SalesRate")
         {
             StringFormat = "₹ {0:N2}"
         });

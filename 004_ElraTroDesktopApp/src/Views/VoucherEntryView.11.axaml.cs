@@ -32,9 +32,9 @@ public partial class VoucherEntryView : UserControl
             })
         };
         Grid.SetColumn(ledgerPicker, 0);
-        ledgerPicker.Bind(SearchComboBox.ItemsSourceProperty, new Binding("LedgerOptions"));
-        ledgerPicker.Bind(SearchComboBox.SelectedItemProperty, new Binding("SelectedLedger"));
-        ledgerPicker.Bind(SearchComboBox.CreateCommandProperty, ViewModelBinding("CreateLedgerCommand"));
+        ledgerPicker.Bind(SearchComboBox.ItemsSourceProperty, new Binding("LedgerChoices"));
+        ledgerPicker.Bind(SearchComboBox.SelectedItemProperty, new Binding("Ledger"));
+        ledgerPicker.Bind(SearchComboBox.CreateCommandProperty, ViewModelBinding("SpotCreateCommand"));
         // An empty Binding passes the row's own DataContext, so the create command knows which
         // charge row asked for a new ledger.
         ledgerPicker.Bind(SearchComboBox.CreateCommandParameterProperty, new Binding());

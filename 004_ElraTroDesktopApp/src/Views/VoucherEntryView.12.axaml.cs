@@ -47,11 +47,11 @@ public partial class VoucherEntryView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         info.Children.Add(title);
 
         var heldAt = new TextBlock { FontSize = 11 };
-        heldAt.Bind(TextBlock.TextProperty, new Binding("HeldAt") { StringFormat = "held {0:dd-MMM HH:mm}" });
+        heldAt.Bind(TextBlock.TextProperty, new Binding("SavedAt") { StringFormat = "held {0:dd-MMM HH:mm}" });
         if (this.TryFindResource("InkMuted", out var muted))
             heldAt.Foreground = muted as IBrush;
         info.Children.Add(heldAt);

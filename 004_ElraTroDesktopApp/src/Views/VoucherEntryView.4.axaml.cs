@@ -23,11 +23,11 @@ public partial class VoucherEntryView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             FontSize = 12
         };
-        caption.Bind(TextBlock.TextProperty, new Binding("Header"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(caption);
 
-        grid.Children.Add(CreateMoveButton(1, "▲", "Move left", "MoveColumnLeftCommand"));
-        grid.Children.Add(CreateMoveButton(2, "▼", "Move right", "MoveColumnRightCommand"));
+        grid.Children.Add(CreateMoveButton(1, "▲", "Move left", "MoveItemColumnLeftCommand"));
+        grid.Children.Add(CreateMoveButton(2, "▼", "Move right", "MoveItemColumnRightCommand"));
 
         return grid;
     }

@@ -43,9 +43,9 @@ public partial class VoucherEntryView : UserControl
             ItemTemplate = LedgerItemTemplate,
         };
         Grid.SetColumn(ledger, 0);
-        ledger.Bind(SearchComboBox.ItemsSourceProperty, new Binding("Ledgers"));
-        ledger.Bind(SearchComboBox.SelectedItemProperty, new Binding("SelectedLedger"));
-        ledger.Bind(SearchComboBox.CreateCommandProperty, ViewModelBinding("CreateLedgerCommand"));
+        ledger.Bind(SearchComboBox.ItemsSourceProperty, new Binding("LedgerChoices"));
+        ledger.Bind(SearchComboBox.SelectedItemProperty, new Binding("Ledger"));
+        ledger.Bind(SearchComboBox.CreateCommandProperty, ViewModelBinding("SpotCreateCommand"));
         // An empty binding passes the line itself, so the create command knows which line gets the
         // new ledger.
         ledger.Bind(SearchComboBox.CreateCommandParameterProperty, new Binding());
@@ -69,7 +69,7 @@ public partial class VoucherEntryView : UserControl
 
         var billRef = new TextBox { Watermark = "Bill ref / no.", Margin = new Thickness(0, 0, 8, 0) };
         Grid.SetColumn(billRef, 3);
-        billRef.Bind(TextBox.TextProperty, new Binding("BillRef"));
+        billRef.Bind(TextBox.TextProperty, new Binding("BillReference"));
         row.Children.Add(billRef);
 
         var narration = new TextBox { Watermark = "Line narration...", Margin = new Thickness(0, 0, 8, 0) };
@@ -123,8 +123,8 @@ public partial class VoucherEntryView : UserControl
         var autoPick = new Button { Content = "Auto-pick oldest bills", IsTabStop = false };
         autoPick.Classes.Add("secondary");
         Grid.SetColumn(autoPick, 1);
-        autoPick.Bind(Button.CommandProperty, new Binding("AutoPickBillsCommand"));
-        autoPick.Bind(Visual.IsVisibleProperty, new Binding("CanAutoPickBills"));
+        autoPick.Bind(Button.CommandProperty, new Binding("AutoPickOldestBillsCommand"));
+        autoPick.Bind(Visual.IsVisibleProperty, new Binding("HasPendingBills"));
         ToolTip.SetTip(autoPick, "Applies the amount to the oldest bills first");
         header.Children.Add(autoPick);
 
@@ -142,17 +142,17 @@ public partial class VoucherEntryView : UserControl
             Foreground = new ImmutableSolidColorBrush(0xFFB45309),
             TextWrapping = TextWrapping.Wrap,
         };
-        error.Bind(TextBlock.TextProperty, new Binding("BillsError"));
-        // The error text shows only while BillsError is non-null; an empty string still counts as
+        error.Bind(TextBlock.TextProperty, new Binding("BillsNote"));
+        // The error text shows only while BillsNote is non-null; an empty string still counts as
         // set.
-        error.Bind(Visual.IsVisibleProperty, new Binding("BillsError") { Converter = ObjectConverters.IsNotNull });
+        error.Bind(Visual.IsVisibleProperty, new Binding("BillsNote") { Converter = ObjectConverters.IsNotNull });
         pickerBody.Children.Add(error);
 
         var summary = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-        summary.Bind(TextBlock.TextProperty, new Binding("AllocationSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("BillSummary"));
         // summary and overSummary bind the same text with opposite visibility, so exactly one
         // shows, and red marks an over-allocation.
-        summary.Bind(Visual.IsVisibleProperty, new Binding("!IsOverAllocated"));
+        summary.Bind(Visual.IsVisibleProperty, new Binding("!BillsOverApplied"));
         pickerBody.Children.Add(summary);
 
         var overSummary = new TextBlock
@@ -161,8 +161,8 @@ public partial class VoucherEntryView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Foreground = new ImmutableSolidColorBrush(0xFFB91C1C),
         };
-        overSummary.Bind(TextBlock.TextProperty, new Binding("AllocationSummary"));
-        overSummary.Bind(Visual.IsVisibleProperty, new Binding("IsOverAllocated"));
+        overSummary.Bind(TextBlock.TextProperty, new Binding("BillSummary"));
+        overSummary.Bind(Visual.IsVisibleProperty, new Binding("BillsOverApplied"));
         pickerBody.Children.Add(overSummary);
 
         return root;

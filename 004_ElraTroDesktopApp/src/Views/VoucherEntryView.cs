@@ -42,11 +42,11 @@ public partial class VoucherEntryView : UserControl
             ItemTemplate = new FuncDataTemplate<LedgerDto>((_, _) => BuildLedgerItem())
         };
         Grid.SetColumn(ledger, 1);
-        ledger.Bind(SearchComboBox.ItemsSourceProperty, new Binding("Ledgers"));
+        ledger.Bind(SearchComboBox.ItemsSourceProperty, new Binding("LedgerChoices"));
         ledger.Bind(SearchComboBox.SelectedItemProperty, new Binding("Ledger"));
         // The command lives on the view's DataContext, not the line, so the binding walks up to
         // the nearest UserControl ancestor.
-        ledger.Bind(SearchComboBox.CreateCommandProperty, new Binding("DataContext.CreateLedgerCommand")
+        ledger.Bind(SearchComboBox.CreateCommandProperty, new Binding("DataContext.SpotCreateCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });

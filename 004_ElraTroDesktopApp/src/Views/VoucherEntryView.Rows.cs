@@ -1,0 +1,27 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using ElraTro.Desktop.App.ViewModels;
+using BranoRel.Application.Features.Inventory.Dtos;
+
+namespace ElraTro.Desktop.App.Views;
+
+/// <summary>The lists of the markup take their rows from the row builders of the code-behind
+/// (the particulars with their pending bills, ledger lines, charges, the item-column order, the quick-pick tiles and the held bills).</summary>
+public partial class VoucherEntryView
+{
+    protected override void OnInitialized()
+    {
+        base.OnInitialized();
+        Rows("ParticularLines", LineTemplate);
+        Rows("LedgerLines", new FuncDataTemplate<VoucherLineModel>((_, _) => BuildVoucherLine()));
+        Rows("ChargeLines", new FuncDataTemplate<ChargeLineModel>((_, _) => BuildChargeRow()));
+        Rows("ItemColumnOrderList", new FuncDataTemplate<ItemColumnEntry>((_, _) => BuildColumnOrderRow()));
+        Rows("QuickItemTiles", new FuncDataTemplate<StockItemDto>((_, _) => BuildItemTile()));
+        Rows("HeldBillsList", CreateHeldBillTemplate());
+    }
+
+    private void Rows(string list, IDataTemplate row)
+    {
+        if (this.FindControl<ItemsControl>(list) is { } items) items.ItemTemplate = row;
+    }
+}
