@@ -72,7 +72,7 @@ public partial class VoucherItemLineModel : ObservableObject
             }
         }
     }
-    public string ActiveUnitSymbol => string.IsNullOrWhiteSpace(UnitSymbol) ? "Unit" : UnitSymbol;
+    public string ActiveUnitSymbol => UseAlternateUnit ? AltUnitLabel : string.IsNullOrWhiteSpace(UnitSymbol) ? "Unit" : UnitSymbol;
     public string? HsnCode => _stockItem?.HsnCode;
     public string StockQtyText => _stockItem is null ? string.Empty : $"{_stockItem.CurrentStockQty:0.##}";
     [ObservableProperty] private string? _unitSymbol;
