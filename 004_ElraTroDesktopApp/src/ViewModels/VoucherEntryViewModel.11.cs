@@ -563,6 +563,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             ErrorMessage = $"Bill saved, but e-invoicing did not complete: {ex.Message}";
         }
 
+        // Then the bill prints as the voucher type's print profile says (preview, print, ask or not).
+        AfterSavePrint(saved.Id);
     }
 
     #endregion

@@ -255,6 +255,9 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
     partial void OnSelectedManufacturedItemChanged(StockItemDto? value)
     {
         RefreshMfgTotals();
+        // The production area's item name and unit follow the finished good.
+        OnPropertyChanged(nameof(ProdSelectedItemName));
+        OnPropertyChanged(nameof(ProdSelectedItemUnit));
         // _mfgSuspend keeps a load from fetching recipes and overwriting the loaded components;
         // totals still refresh.
         if (!_mfgSuspend) _ = LoadMfgBomsAsync();

@@ -84,6 +84,11 @@ public partial class VoucherEntryViewModel
     public string UnsavedChangesText => IsEditMode
         ? $"Your changes to {SelectedVoucherType?.Name ?? "the voucher"} {VoucherNumber} are not saved. Leave without saving them?"
         : $"The {SelectedVoucherType?.Name ?? "voucher"} you are entering is not saved. Leave it and lose what you typed? (Esc keeps it open.)";
+
+    /// <summary>The exit confirmation reads the question again each time it opens: the voucher type
+    /// and number it names may have changed since the screen was drawn.</summary>
+    partial void OnIsExitConfirmOpenChanged(bool value) => OnPropertyChanged(nameof(UnsavedChangesText));
+
     // No lookup to return to: leaving closes the voucher window (DiscardChanges above).
     public bool ReturnAfterDiscard => false;
 
