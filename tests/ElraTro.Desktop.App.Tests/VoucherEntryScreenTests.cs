@@ -215,6 +215,7 @@ public partial class ScreenJobTests
         var journal = await e.SaveAsync();
 
         Assert.Equal(VoucherCategory.StockJournal, journal.VoucherCategory);
+        Assert.Equal([("Move Bolt", false), ("Move Nut", true)], journal.ItemLines.Select(l => (l.StockItemName, l.IsInward)).OrderBy(l => l.StockItemName));
         var stock = await s.Client.Inventory.GetStockItemsAsync(s.CompanyId);
         Assert.Equal((45m, 60m), (stock.Single(i => i.Name == "Move Bolt").CurrentStockQty, stock.Single(i => i.Name == "Move Nut").CurrentStockQty));
     }

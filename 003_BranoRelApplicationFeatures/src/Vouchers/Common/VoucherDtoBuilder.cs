@@ -81,7 +81,7 @@ public static class VoucherDtoBuilder
             return new VoucherItemLineDto(
                 l.Id, l.StockItemId, si?.Name ?? "(unknown item)", si?.Unit?.Symbol,
                 l.Quantity, l.Rate, l.Amount, l.Narration, si?.HsnCode,
-                si?.GstRatePercent, true);
+                si?.GstRatePercent, l.IsInward);
         }).ToList();
 
         // A missing user row or no CreatedByUserId both give a null creator name.
