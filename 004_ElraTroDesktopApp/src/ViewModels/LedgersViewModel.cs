@@ -103,6 +103,10 @@ public partial class LedgersViewModel : ViewModelBase, IKeyboardScreen, IUnsaved
     public IReadOnlyList<GstRegistrationType> GstRegistrationTypes { get; } =
         Enum.GetValues<GstRegistrationType>();
 
+    /// <summary>Dr or Cr, for the opening balance's dropdown.</summary>
+    public IReadOnlyList<BalanceType> BalanceTypes { get; } =
+        Enum.GetValues<BalanceType>();
+
     /// <summary>
     /// The fixed CRM lifecycle statuses.
     /// </summary>

@@ -316,6 +316,15 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     public void NavigateToHome()
     {
+        // A group company's own home screen is its group reports (OpenGroupHomeIfGroup), so Home
+        // brings the user back to them.
+        if (_settings.Get<bool?>("ActiveCompanyIsGroup", null) == true)
+        {
+            NavigateToGroupReports();
+            _navigationHistory.Clear();
+            return;
+        }
+
         // Home is the root of navigation, so the back history is cleared whenever it is shown.
         _navigationHistory.Clear();
         CurrentRoute = "/home";
@@ -385,6 +394,8 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (WorkingDateEdit.HasValue)
             _workingDate.Set(DateOnly.FromDateTime(WorkingDateEdit.Value.DateTime));
+        // The status line shows the date just chosen.
+        UpdateWorkingDateText();
         IsWorkingDateOpen = false;
     }
 
@@ -395,6 +406,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void ResetWorkingDate()
     {
         _workingDate.ResetToToday();
+        UpdateWorkingDateText();
         IsWorkingDateOpen = false;
     }
 

@@ -20,8 +20,8 @@ public partial class MainWindow : Window
         };
 
         var key = new TextBlock();
-        // Bound by name against the row's data context, which must expose Key and Label.
-        key.Bind(TextBlock.TextProperty, new Binding("Key"));
+        // Bound by name against the row's data context, a ShortcutInfo with Gesture and Action.
+        key.Bind(TextBlock.TextProperty, new Binding("Gesture"));
 
         var keycap = new Border { HorizontalAlignment = HorizontalAlignment.Left, Child = key };
         keycap.Classes.Add("keycap");
@@ -29,7 +29,7 @@ public partial class MainWindow : Window
 
         var label = new TextBlock();
         Grid.SetColumn(label, 1);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Action"));
         label.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(label);
 
