@@ -43,7 +43,7 @@ public partial class ScreenJobTests
         var remove = window.GetVisualDescendants().OfType<Button>()
             .First(b => b.DataContext is BalanceConfirmationRow { IsDisputed: true } && Equals(b.Content, "✕"));
         remove.Command!.Execute(remove.CommandParameter);
-        for (var i = 0; i < 50 && vm.Confirmations.Count != 1; i++) await Task.Delay(100);
+        await Until(() => vm.Confirmations.Count == 1);
         Assert.False(Assert.Single(vm.Confirmations).IsDisputed);
         var left = await ErpApi.GetAsync<List<BalanceConfirmationDto>>(s.Client.HttpClient,
             $"api/v1/companies/{s.CompanyId}/balance-confirmations?ledgerId={party.Id}");

@@ -128,14 +128,6 @@ public partial class ScreenJobTests
     private static T Named<T>(Control root, string name) where T : Control =>
         root.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
 
-    private static Window Draw(Control view)
-    {
-        var window = new Window { Width = 1366, Height = 900, Content = view };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     private static async Task Settled(Func<bool> done)
     {
         Dispatcher.UIThread.RunJobs();

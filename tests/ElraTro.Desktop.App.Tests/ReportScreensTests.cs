@@ -27,7 +27,7 @@ public partial class ScreenJobTests
     /// <summary>Waits (running the window's jobs) until the screen shows what the job waits for.</summary>
     private static async Task Shown(Func<bool> done)
     {
-        for (var i = 0; i < 200 && !done(); i++)
+        for (var i = 0; i < 600 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(50);

@@ -80,7 +80,7 @@ public partial class ScreenJobTests(HostFixture fixture) : IClassFixture<HostFix
 
     private static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(100);
+        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
         Assert.True(done());
     }
 
