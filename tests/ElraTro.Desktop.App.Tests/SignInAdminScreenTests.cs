@@ -102,6 +102,18 @@ public partial class ScreenJobTests
     }
 
     [AvaloniaFact]
+    public async Task Recover_access_on_the_sign_in_screen_opens_the_recovery_screen_and_back()
+    {
+        var window = Draw(new LoginView { DataContext = Shell.Login });
+        await Eventually(() => !Shell.Login.IsStarting);
+        await Press(window, "Can't sign in? Recover access");
+
+        var recovery = Assert.IsType<AccessRecoveryViewModel>(Shell.CurrentContent);
+        recovery.Close();
+        Assert.Same(Shell.Login, Shell.CurrentContent);
+    }
+
+    [AvaloniaFact]
     public async Task A_forgotten_password_is_reset_through_the_security_question()
     {
         var s = await SignedIn();

@@ -89,6 +89,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Login.LoginSucceeded += OnLoginSucceeded;
         Login.RequestLicense += NavigateToLicense;
         Login.RequestAppUpdate += NavigateToAppUpdate;
+        Login.RequestRecovery += NavigateToAccessRecovery;
         Login.RequestReconfigure += () => { CurrentRoute = "/setup"; CurrentContent = SetupWizard; };
         Login.WaitUntilReady = WaitForHostAsync;
         CompanySwitcher.CompanySelected += OnCompanySelected;
@@ -236,6 +237,20 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             _navigationHistory.Push((CurrentContent, CurrentRoute));
         }
+    }
+
+    /// <summary>Recover access, from the sign-in screen; closing it returns there with the recovered sign-in name.</summary>
+    private void NavigateToAccessRecovery()
+    {
+        var vm = _serviceProvider.GetRequiredService<AccessRecoveryViewModel>();
+        vm.Closed += email =>
+        {
+            if (email is not null) Login.Email = email;
+            CurrentRoute = "/login";
+            CurrentContent = Login;
+        };
+        CurrentRoute = "/recovery";
+        CurrentContent = vm;
     }
 
     /// <summary>Back to the previous screen, or Home when there is none.</summary>
