@@ -102,6 +102,7 @@ public partial class ScreenJobTests
         var (shell, window, _) = await MainWindowAsync(s);
         try
         {
+            var from = shell.CurrentContent;
             shell.ChangeDatabaseConnectionCommand.Execute(null);
             Dispatcher.UIThread.RunJobs();
             var warning = Panel(window, "ChangeDatabaseWarningPanel");
@@ -113,6 +114,10 @@ public partial class ScreenJobTests
             Assert.Same(shell.SetupWizard, shell.CurrentContent);
             Assert.True(shell.SetupWizard.IsChangingDatabase);
             Assert.Single(window.GetVisualDescendants().OfType<SetupWizardView>());
+
+            // The wizard's Cancel returns to the screen it was opened from.
+            Click(window.GetVisualDescendants().OfType<SetupWizardView>().Single(), "Cancel");
+            Assert.Same(from, shell.CurrentContent);
         }
         finally
         {

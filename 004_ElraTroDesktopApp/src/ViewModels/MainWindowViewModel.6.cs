@@ -335,6 +335,14 @@ public partial class MainWindowViewModel : ViewModelBase
             _watchingWizardSteps = true;
             SetupWizard.PropertyChanged += (_, e) =>
             {
+                // The wizard's own Cancel ends the change: back to the work it was opened from.
+                if (e.PropertyName == nameof(SetupWizardViewModel.IsChangingDatabase)
+                    && !SetupWizard.IsChangingDatabase && CurrentContent == SetupWizard)
+                {
+                    EndInAppDatabaseChangeOnCancel();
+                    return;
+                }
+
                 if (e.PropertyName != nameof(SetupWizardViewModel.CurrentStep))
                 {
                     return;
