@@ -347,6 +347,8 @@ public partial class ScreenJobTests
         {
             await host.StopAsync();
             await TestAppBuilder.DropDatabaseAsync(database);
+            // The app's client now reaches no server: print profiles load through the tests' own clients again.
+            ElraTro.Desktop.App.Infrastructure.CompanyPrintProfiles.Client = null;
         }
     }
 }

@@ -65,6 +65,8 @@ public class ScreenSweepTests
             desktop.ShutdownMode = shutdownMode;
             await host.StopAsync();
             await TestAppBuilder.DropDatabaseAsync(database);
+            // The app's client now reaches no server: print profiles load through the tests' own clients again.
+            ElraTro.Desktop.App.Infrastructure.CompanyPrintProfiles.Client = null;
         }
         Assert.True(failures.Count == 0, string.Join("\n", failures));
     }
