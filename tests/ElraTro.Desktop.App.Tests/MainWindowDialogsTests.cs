@@ -133,13 +133,6 @@ public partial class ScreenJobTests
     private static T Named<T>(Control root, string name) where T : Control =>
         root.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
 
-    private static async Task Settled(Func<bool> done)
-    {
-        Dispatcher.UIThread.RunJobs();
-        await Until(() => { Dispatcher.UIThread.RunJobs(); return done(); });
-        Dispatcher.UIThread.RunJobs();
-    }
-
     [AvaloniaFact]
     public async Task The_exit_dialog_closes_the_app_with_and_without_a_backup()
     {
@@ -163,7 +156,7 @@ public partial class ScreenJobTests
             var exit = Panel(window, "ExitPanel");
             Assert.True(exit.IsEffectivelyVisible);
             Click(exit, "Back up & close (Enter)");
-            await Settled(() => exits.Shutdowns == 1);
+            await Shown(() => exits.Shutdowns == 1);
             var dump = s.Settings.Get<string>("LastBackupFile");
             Assert.True(File.Exists(dump) && new FileInfo(dump!).Length > 0, dump);
             Assert.StartsWith(new Npgsql.NpgsqlConnectionStringBuilder(fixture.Connection).Database!, Path.GetFileName(dump));
@@ -176,7 +169,7 @@ public partial class ScreenJobTests
             var skip = Panel(window, "ExitPanel").GetVisualDescendants().OfType<Button>().Single(b => b.Command == shell.ExitWithoutBackupCommand);
             Assert.StartsWith("Backing up and closing in", (string)skip.Content!);
             Click(skip, (string)skip.Content!);
-            await Settled(() => exits.Shutdowns == 2);
+            await Shown(() => exits.Shutdowns == 2);
             Assert.Equal(dump, s.Settings.Get<string>("LastBackupFile"));
             Assert.False(s.Settings.Get("BackupOnExit", true));
             CloseMainWindow(shell, window);
@@ -232,7 +225,7 @@ public partial class ScreenJobTests
         var vm = new LedgersViewModel(s.Client, s.Settings, AppShell);
         var w = Draw(new LedgersView { DataContext = vm });
         Click(w, "Refresh");
-        await Settled(() => !vm.IsLoading && vm.Groups.Count > 0);
+        await Shown(() => !vm.IsLoading && vm.Groups.Count > 0);
 
         Click(w, "+ Create Ledger (Alt+C)");
         Named<TextBox>(w, "LedgerNameBox").Text = "Form Traders";
@@ -244,7 +237,7 @@ public partial class ScreenJobTests
         Named<TextBox>(w, "GstinBox").Text = "29ABCDE1234F1Z5";
         Named<TextBox>(w, "AddressBox").Text = "12 MG Road, Bengaluru";
         Click(w, "✓ Save Ledger");
-        await Settled(() => !vm.IsLoading && !vm.IsCreateMode);
+        await Shown(() => !vm.IsLoading && !vm.IsCreateMode);
 
         async Task<BranoRel.Application.Features.Ledgers.Dtos.LedgerDto> ReadBack() =>
             (await s.Client.Ledgers.GetAllAsync(s.CompanyId, 1, 100000)).Items.Single(l => l.Name == "Form Traders");
@@ -259,7 +252,7 @@ public partial class ScreenJobTests
         Named<TextBox>(w, "AddressBox").Text = "14 Brigade Road, Bengaluru";
         Named<TextBox>(w, "OpeningBalanceBox").Text = "6500";
         Click(w, "✓ Save Ledger");
-        await Settled(() => !vm.IsLoading && !vm.IsCreateMode);
+        await Shown(() => !vm.IsLoading && !vm.IsCreateMode);
 
         var altered = await ReadBack();
         Assert.Equal((made.Id, 6500m, "14 Brigade Road, Bengaluru", "29ABCDE1234F1Z5"), (altered.Id, altered.OpeningBalance, altered.Address, altered.Gstin));
@@ -272,12 +265,12 @@ public partial class ScreenJobTests
         var vm = new LedgersViewModel(s.Client, s.Settings, AppShell);
         var w = Draw(new LedgersView { DataContext = vm });
         Click(w, "Refresh");
-        await Settled(() => !vm.IsLoading && vm.Groups.Count > 0);
+        await Shown(() => !vm.IsLoading && vm.Groups.Count > 0);
         var before = (await s.Client.Ledgers.GetAllAsync(s.CompanyId, 1, 100000)).Items.Count;
 
         Click(w, "+ Create Ledger (Alt+C)");
         Click(w, "✓ Save Ledger");
-        await Settled(() => !vm.IsLoading);
+        await Shown(() => !vm.IsLoading);
 
         Assert.Contains(w.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Ledger name is required." && t.IsEffectivelyVisible);
         Assert.Equal(before, (await s.Client.Ledgers.GetAllAsync(s.CompanyId, 1, 100000)).Items.Count);
@@ -290,7 +283,7 @@ public partial class ScreenJobTests
         var vm = new VoucherTypesViewModel(s.Client, s.Settings, AppShell);
         var w = Draw(new VoucherTypesView { DataContext = vm });
         Click(w, "Refresh");
-        await Settled(() => !vm.IsLoading && vm.VoucherTypes.Count > 0);
+        await Shown(() => !vm.IsLoading && vm.VoucherTypes.Count > 0);
         async Task<BranoRel.Application.Features.Vouchers.Dtos.VoucherTypeDto?> ReadBack() =>
             (await s.Client.VoucherTypes.GetAllAsync(s.CompanyId)).SingleOrDefault(t => t.Name == "Purchase Bills");
 
@@ -300,7 +293,7 @@ public partial class ScreenJobTests
         Named<TextBox>(w, "VoucherTypeNameBox").Text = "Purchase Bills";
         Named<TextBox>(w, "PrefixBox").Text = "PB/";
         Click(w, "✓ Save");
-        await Settled(() => !vm.IsLoading && !vm.IsFormOpen);
+        await Shown(() => !vm.IsLoading && !vm.IsFormOpen);
         var made = Assert.IsType<BranoRel.Application.Features.Vouchers.Dtos.VoucherTypeDto>(await ReadBack());
         Assert.Equal((BranoRel.Domain.Enums.VoucherCategory.Purchase, "PB/", false), (made.Category, made.Prefix, made.IsDefault));
 
@@ -310,15 +303,15 @@ public partial class ScreenJobTests
         Click(w, "✏ Alter");
         Named<TextBox>(w, "SuffixBox").Text = "/26";
         Click(w, "✓ Save");
-        await Settled(() => !vm.IsLoading && !vm.IsFormOpen);
+        await Shown(() => !vm.IsLoading && !vm.IsFormOpen);
         Assert.Equal(("PB/", "/26"), ((await ReadBack())!.Prefix, (await ReadBack())!.Suffix));
 
         Click(w, "★ Default");
-        await Settled(() => !vm.IsLoading);
+        await Shown(() => !vm.IsLoading);
         Assert.True((await ReadBack())!.IsDefault);
 
         Click(w, "✕");
-        await Settled(() => !vm.IsLoading);
+        await Shown(() => !vm.IsLoading);
         Assert.Null(await ReadBack());
     }
 

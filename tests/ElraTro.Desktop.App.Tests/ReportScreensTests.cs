@@ -24,18 +24,6 @@ namespace ElraTro.Desktop.App.Tests;
 /// </summary>
 public partial class ScreenJobTests
 {
-    /// <summary>Waits (running the window's jobs) until the screen shows what the job waits for.</summary>
-    private static async Task Shown(Func<bool> done)
-    {
-        for (var i = 0; i < 600 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(done());
-    }
-
     private static T Named<T>(Window window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
 

@@ -16,6 +16,18 @@ public partial class ScreenJobTests
         return window;
     }
 
+    /// <summary>Waits (running the window's jobs) until the screen shows what the job waits for.</summary>
+    private static async Task Shown(Func<bool> done)
+    {
+        for (var i = 0; i < 600 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(done());
+    }
+
     /// <summary>Clicks the button: runs its command and waits for it, or raises its click for the code-behind.</summary>
     private static async Task Click(Button button)
     {

@@ -61,10 +61,7 @@ public partial class ScreenJobTests
     {
         var button = (within?.GetVisualDescendants() ?? w.GetVisualDescendants()).OfType<Button>()
             .First(b => b.IsEffectivelyVisible && content.Equals(b.Content));
-        Assert.True(button.IsEffectivelyEnabled, content);
-        if (button.Command is IAsyncRelayCommand command) await command.ExecuteAsync(button.CommandParameter);
-        else button.Command!.Execute(button.CommandParameter);
-        Dispatcher.UIThread.RunJobs();
+        await Click(button);
     }
 
     private static void Tab(Window w, int index)

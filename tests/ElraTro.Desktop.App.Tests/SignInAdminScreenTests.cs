@@ -44,18 +44,7 @@ public partial class ScreenJobTests
     /// <summary>Presses the button the user sees with this caption; a command is awaited to its end.</summary>
     private static async Task Press(Window window, string caption)
     {
-        var button = Seen<Button>(window, b => caption.Equals(b.Content));
-        Assert.True(button.IsEffectivelyEnabled, caption);
-        if (button.Command is IAsyncRelayCommand asyncCommand) await asyncCommand.ExecuteAsync(button.CommandParameter);
-        else if (button.Command is { } command) command.Execute(button.CommandParameter);
-        else button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task Eventually(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
+        await Click(Seen<Button>(window, b => caption.Equals(b.Content)));
     }
 
     /// <summary>Types the user name and password into the sign-in screen and presses Sign in.</summary>
@@ -105,7 +94,7 @@ public partial class ScreenJobTests
     public async Task Recover_access_on_the_sign_in_screen_opens_the_recovery_screen_and_back()
     {
         var window = Draw(new LoginView { DataContext = Shell.Login });
-        await Eventually(() => !Shell.Login.IsStarting);
+        await Until(() => !Shell.Login.IsStarting);
         await Press(window, "Can't sign in? Recover access");
 
         var recovery = Assert.IsType<AccessRecoveryViewModel>(Shell.CurrentContent);
@@ -146,7 +135,7 @@ public partial class ScreenJobTests
         var window = Draw(new AdministrationView { DataContext = vm });
         await vm.LoadDataCommand.ExecuteAsync(null);
         Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.BillingStaff);
-        await Eventually(() => Shows(window, "Role: " + SystemRoles.BillingStaff));
+        await Until(() => Shows(window, "Role: " + SystemRoles.BillingStaff));
 
         await Press(window, "Copy role");
         Assert.Equal(SystemRoles.BillingStaff + " (copy)", Seen<TextBox>(window, t => t.Watermark == "e.g. Cashier, Store Manager").Text);
@@ -159,7 +148,7 @@ public partial class ScreenJobTests
         Assert.True(Shows(window, "Give the role a name (2 letters or more)."));
         Type(window, "e.g. Cashier, Store Manager", "Counter Billing");
         await Press(window, "Save role  Ctrl+S");
-        await Eventually(() => vm.Roles.Any(r => r.Name == "Counter Billing"));
+        await Until(() => vm.Roles.Any(r => r.Name == "Counter Billing"));
 
         var role = vm.Roles.Single(r => r.Name == "Counter Billing").Role;
         var rights = (await s.Client.GetRoleRightsAsync(role.Id))!.Tabs.SelectMany(t => t.Rows.SelectMany(r => t.Columns
