@@ -254,7 +254,8 @@ public partial class ScreenJobTests
         await e.Click("↩ Bring back");
         var bill = await e.SaveAsync();
 
-        Assert.Equal("Held Fan", Assert.Single(bill.ItemLines).StockItemName);
+        var line = Assert.Single(bill.ItemLines);
+        Assert.Equal(("Held Fan", false), (line.StockItemName, line.IsInward));
     }
 
     [AvaloniaFact]

@@ -434,7 +434,7 @@ public partial class VoucherEntryViewModel
         var bill = new HeldBill(Guid.NewGuid(), DateTimeOffset.Now, label, SelectedVoucherType!.Id,
             SelectedPartyLedger?.Id, ItemLedger?.Id, TaxLedger?.Id, Narration, ReferenceNumber, BillReference,
             items.Select(i => new HeldBillItem(i.StockItemId, i.Quantity, i.Rate, i.DiscountPercent, i.FreeQuantity,
-                i.DiscountTypedAsValue ? i.DiscountValue : 0m)).ToList());
+                i.DiscountTypedAsValue ? i.DiscountValue : 0m, i.IsInward)).ToList());
         var bills = ReadHeldBills();
         // The newest bill goes first. Once the list is over MaxHeldBills, the oldest bills are
         // dropped without a warning.
@@ -557,6 +557,7 @@ public partial class VoucherEntryViewModel
                     DiscountPercent = held.DiscountPercent,
                     FreeQuantity = held.FreeQuantity,
                     Rate = held.Rate,
+                    IsInward = held.IsInward,
                 };
                 // A stored value of 0 means the discount came from the percent, so DiscountValue
                 // is only set when a value was typed.
