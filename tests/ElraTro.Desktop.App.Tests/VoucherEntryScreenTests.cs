@@ -27,8 +27,8 @@ public partial class ScreenJobTests
         var customer = await Ledger(s, "Screen Customer", "Sundry Debtors");
         var units = await s.Client.Inventory.GetUnitsAsync(s.CompanyId);
         var (box, piece) = (units.ElementAt(0), units.ElementAt(1));
-        await s.Client.Inventory.CreateStockItemAsync(s.CompanyId, new CreateStockItemCommand(s.CompanyId, "Screen Tiles", box.Id, 1200, 960, 50, 960,
-            "6907", 18m, AlternateUnitId: piece.Id, AlternateUnitConversionFactor: 10));
+        await s.Client.Inventory.CreateStockItemAsync(s.CompanyId, new CreateStockItemCommand(s.CompanyId, "Screen Tiles", box.Id, 600, 420, 50, 420,
+            "6907", 18m, AlternateUnitId: piece.Id, AlternateUnitConversionFactor: 12));
         await Item(s, "Screen Grout", 250);
         var e = await VoucherEntryDriver.OpenAsync(s, VoucherCategory.Sales, "Screen Grout");
 
@@ -36,7 +36,7 @@ public partial class ScreenJobTests
         e.Pick("Select party", "Screen Customer");
         e.Pick("Select item", "Screen Tiles");
         await e.Click(e.Row(0), box.Symbol);                                   // the unit button: to the other unit
-        e.Type(e.Box("Qty", e.Row(0)), "30");
+        e.Type(e.Box("Qty", e.Row(0)), "18");
         await e.Click("Add item line");
         e.Pick("Select item", "Screen Grout", 1);
         e.Type(e.Box("Qty", e.Row(1)), "2");
@@ -45,7 +45,8 @@ public partial class ScreenJobTests
 
         Assert.Equal(customer.Id, bill.PartyLedgerId);
         var tiles = bill.ItemLines.Single(l => l.StockItemName == "Screen Tiles");
-        Assert.Equal((30m, 120m, $"30 {piece.Symbol}"), (tiles.Quantity, tiles.Rate, tiles.Narration));
+        Assert.Equal((1.5m, 600m, 900m, $"18 {piece.Symbol}"), (tiles.Quantity, tiles.Rate, tiles.Amount, tiles.Narration));
+        Assert.Equal(48.5m, (await s.Client.Inventory.GetStockItemsAsync(s.CompanyId)).Single(i => i.Name == "Screen Tiles").CurrentStockQty);
         Assert.Equal(450m, bill.ItemLines.Single(l => l.StockItemName == "Screen Grout").Amount);
     }
 

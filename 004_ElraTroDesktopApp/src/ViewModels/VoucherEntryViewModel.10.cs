@@ -58,7 +58,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                 var hasStock = item.CurrentStockQty + (IsEditMode ? _editOriginalQty.GetValueOrDefault(grp.Key) : 0);
                 // Lines are grouped by item, so the same item on several lines is checked as one
                 // total against stock.
-                var asked = grp.Sum(l => l.Quantity);
+                var asked = grp.Sum(l => l.BaseUnitQuantity);
                 if (asked > hasStock)
                     warnings.Add($"\"{item.Name}\": {asked:0.###} on the bill, only {Math.Max(0, hasStock):0.###} {item.UnitSymbol} in stock.");
             }

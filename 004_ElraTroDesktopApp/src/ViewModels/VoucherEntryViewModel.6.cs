@@ -544,10 +544,11 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
         // Inventory-only (stock-journal) vouchers legitimately go to 0 or
         // negative - a pure movement doesn't need the item to literally
         // exist already.
-        if (checksStock && !IsInventoryOnlyMode && line.Quantity + line.FreeQuantity > item.CurrentStockQty)
+        if (checksStock && !IsInventoryOnlyMode && line.BaseUnitQuantity
+            + (line.UseAlternateUnit ? line.FreeQuantity / line.AlternateUnitConversionFactor!.Value : line.FreeQuantity) > item.CurrentStockQty)
             warnings.Add($"Only {item.CurrentStockQty:0.##} in stock");
         // The below-cost check skips lines with no rate and items with no purchase rate.
-        if (checksStock && line.Rate > 0 && item.PurchaseRate > 0 && line.Rate < item.PurchaseRate)
+        if (checksStock && line.Rate > 0 && item.PurchaseRate > 0 && line.BaseRate < item.PurchaseRate)
             warnings.Add($"Rate is below purchase cost ({item.PurchaseRate:0.##})");
 
         // Append the party's latest rate and any below-rate warning.

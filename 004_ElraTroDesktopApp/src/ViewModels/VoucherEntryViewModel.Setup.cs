@@ -475,7 +475,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             .Where(l => l.StockItemId != Guid.Empty && l.Quantity > 0)
             .Select(l => new EntryAlertLine(
                 l.StockItemId,
-                l.Quantity,
+                l.BaseUnitQuantity,
                 l.BaseRate,
                 l.DiscountPercent > 0
                     ? l.DiscountPercent

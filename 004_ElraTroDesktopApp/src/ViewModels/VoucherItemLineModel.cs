@@ -83,18 +83,17 @@ public partial class VoucherItemLineModel : ObservableObject
     [ObservableProperty] private decimal _dpPrice;
     [ObservableProperty] private decimal _lppPrice;
     public string AltUnitLabel => string.IsNullOrWhiteSpace(AlternateUnitSymbol) ? "Alt" : AlternateUnitSymbol!;
-    // Compatibility helpers for callers that assume base-unit quantity/rate fields.
-    public decimal BaseUnitQuantity => Quantity;
-    /// <summary>
-    /// Both figures are in whichever unit is active, so in alternate mode they are alternate-unit
-    /// values.
-    /// </summary>
-    public decimal BaseRate => decimal.Round(Rate, 4, MidpointRounding.AwayFromZero);
+    // Main-unit figures. In the other unit the quantity is divided and the rate multiplied by the
+    // factor: 18 Pcs at 50 with 12 Pcs a Box give 1.5 Box at 600.
+    public decimal BaseUnitQuantity => UseAlternateUnit && AlternateUnitConversionFactor > 0
+        ? decimal.Round(Quantity / AlternateUnitConversionFactor.Value, 4, MidpointRounding.AwayFromZero) : Quantity;
+    public decimal BaseRate => decimal.Round(UseAlternateUnit && AlternateUnitConversionFactor > 0
+        ? Rate * AlternateUnitConversionFactor.Value : Rate, 4, MidpointRounding.AwayFromZero);
 
     public decimal AltQuantity
     {
         get => HasAlternateUnit && AlternateUnitConversionFactor > 0
-            ? decimal.Round(Quantity * AlternateUnitConversionFactor.Value, 3, MidpointRounding.AwayFromZero)
+            ? decimal.Round(BaseUnitQuantity * AlternateUnitConversionFactor.Value, 3, MidpointRounding.AwayFromZero)
             : 0m;
         set
         {
@@ -108,7 +107,7 @@ public partial class VoucherItemLineModel : ObservableObject
             try
             {
                 var factor = AlternateUnitConversionFactor.Value;
-                Quantity = factor > 0
+                Quantity = factor > 0 && !UseAlternateUnit
                     ? decimal.Round(value / factor, 3, MidpointRounding.AwayFromZero)
                     : value;
             }
@@ -129,11 +128,11 @@ public partial class VoucherItemLineModel : ObservableObject
         {
             if (!HasAlternateUnit || AlternateUnitConversionFactor.GetValueOrDefault() <= 0) return string.Empty;
             var factor = AlternateUnitConversionFactor.Value;
-            var baseQty = Quantity;
+            var baseQty = BaseUnitQuantity;
             var altQty = decimal.Round(baseQty * factor, 3, MidpointRounding.AwayFromZero);
             var altSym = !string.IsNullOrWhiteSpace(AlternateUnitSymbol) ? AlternateUnitSymbol : "Alt";
             var baseSym = !string.IsNullOrWhiteSpace(UnitSymbol) ? UnitSymbol : "Main";
-            return $"1 {baseSym} = {factor} {altSym} ({baseQty} {baseSym} = {altQty} {altSym})";
+            return $"1 {baseSym} = {factor} {altSym} ({baseQty:0.####} {baseSym} = {altQty:0.###} {altSym})";
         }
     }
     [RelayCommand]
