@@ -7,6 +7,7 @@ using Avalonia.VisualTree;
 using BranoRel.Application.Features.Users.Commands;
 using BranoRel.Shared.Constants;
 using CommunityToolkit.Mvvm.Input;
+using ElraTro.Desktop.App.Infrastructure;
 using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.App.Views;
 using ElraTro.Desktop.Client;
@@ -14,6 +15,8 @@ using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Core.Settings;
 using ElraTro.Desktop.Host;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Http;
+using Npgsql;
 
 namespace ElraTro.Desktop.App.Tests;
 
@@ -179,16 +182,23 @@ public partial class ScreenJobTests
     public async Task Change_database_on_the_sign_in_screen_leads_to_the_wizard_that_sets_up_a_new_database()
     {
         Environment.SetEnvironmentVariable("Database__Provider", "PostgreSQL");
-        var unreachable = new ServiceCollection().AddElraTroClient(o => o.BaseUrl = "http://127.0.0.1:9")
-            .BuildServiceProvider().GetRequiredService<IElraTroClient>();
+        // The app's shell, on a database its server cannot reach; its client follows its server as the app's does.
+        var server = new HostFixture();
         var settings = new LocalSettingsStore(Path.Combine(Directory.CreateTempSubdirectory("elratro-setup-").FullName, "settings.json"));
-        var login = new LoginViewModel(unreachable, settings);
-        var wizard = new SetupWizardViewModel(settings);
-        var window = await SignInOnScreen(login, "owner", "Whatever2026");
-        // What the main window does on the sign-in screen's request.
-        login.RequestReconfigure += () => window.Content = new SetupWizardView { DataContext = wizard };
+        settings.Set("ConnectionString", new NpgsqlConnectionStringBuilder(TestAppBuilder.BaseConnection) { Password = "not-this" }.ConnectionString);
+        var client = new ServiceCollection().AddElraTroClient(o => o.BaseUrl = "http://127.0.0.1:9")
+            .ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(b => b.AdditionalHandlers.Insert(0,
+                new EmbeddedHostAddressHandler(server.Host, "http://127.0.0.1:9"))))
+            .BuildServiceProvider().GetRequiredService<IElraTroClient>();
+        var shell = new SessionServices(new Session(client, settings, Guid.Empty), server).Shell();
+        await Until(() => shell.CurrentContent is LicenseViewModel);
+        await Press(await SignInOnScreen(shell.Login, "owner", "Whatever2026"), "Change database");
+        var window = new MainWindow { DataContext = shell };
+        window.Show();
+        Assert.True(Shows(window, "Database server"));
+        await Press(window, "Cancel");
+        Assert.Same(shell.Login, shell.CurrentContent);
         await Press(window, "Change database");
-        Assert.IsType<SetupWizardView>(window.Content);
 
         var database = TestAppBuilder.UniqueDatabase();
         try
@@ -206,15 +216,16 @@ public partial class ScreenJobTests
             Assert.True(Shows(window, "Done"));
             Assert.True(Shows(window, "The database 'Setup Trial' is ready. Sign in as asha."));
             Assert.Equal(database, settings.Get<string>("ConnectionString"));
-            await using var host = new EmbeddedHostManager();
-            var baseUrl = await host.StartAsync(0, database);
-            var admin = new ServiceCollection().AddElraTroClient(o => o.BaseUrl = baseUrl).BuildServiceProvider()
-                .GetRequiredService<IElraTroClient>();
-            var auth = await admin.Auth.LoginAsync("asha", "Asha2026");
-            Assert.Equal("Asha Rao", auth.FullName);
+            await Press(window, "Done");
+            await Shown(() => shell.Login.Email == "asha");
+            Type(window, "Password", "Asha2026");
+            await Press(window, "Sign in");
+            Assert.Null(shell.Login.ErrorMessage);
+            Assert.Equal("Asha Rao", shell.CurrentUserName);
         }
         finally
         {
+            await server.DisposeAsync();
             await TestAppBuilder.DropDatabaseAsync(database);
         }
     }

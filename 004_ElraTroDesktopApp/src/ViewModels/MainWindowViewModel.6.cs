@@ -327,7 +327,12 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         IsChangeDatabaseWarningOpen = false;
+        OpenDatabaseChange(CurrentContent!, CurrentRoute);
+    }
 
+    /// <summary>The wizard changes the database: its Cancel returns to <paramref name="returnTo"/>, its Done to sign-in on the new database.</summary>
+    private void OpenDatabaseChange(ViewModelBase returnTo, string returnRoute)
+    {
         // The step watcher is attached once for the view model's life; without this flag every
         // change-database run would add another handler and complete the switch several times.
         if (!_watchingWizardSteps)
@@ -365,7 +370,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // Snapshot taken before the wizard opens: the connection string, database name and run
         // mode saved here are what DatabaseSettingsChanged compares against later, and the screen
         // and route are where a cancel returns.
-        _databaseSwitch = new DatabaseSwitch(CurrentContent!, CurrentRoute, _settings.Get<string>("ConnectionString"), _settings.Get<string>("DatabaseName"), _settings.Get<string>("RunMode"));
+        _databaseSwitch = new DatabaseSwitch(returnTo, returnRoute, _settings.Get<string>("ConnectionString"), _settings.Get<string>("DatabaseName"), _settings.Get<string>("RunMode"));
         var company = _settings.Get<Guid?>("ActiveCompanyId") is { } changeCompanyId && changeCompanyId != Guid.Empty
             ? ActiveCompanyName
             : null;
@@ -405,9 +410,9 @@ public partial class MainWindowViewModel : ViewModelBase
             return true;
         }
 
-        // Returning to the wizard or the sign-in screen would trap the user in the flow being
-        // cancelled, so those fall back to the dashboard.
-        if (from.ReturnTo is { } returnTo && returnTo != SetupWizard && returnTo != Login)
+        // Returning to the wizard would trap the user in the flow being cancelled, so that falls
+        // back to the dashboard; a change opened from the sign-in screen returns there.
+        if (from.ReturnTo is { } returnTo && returnTo != SetupWizard)
         {
             CurrentRoute = from.ReturnRoute;
             CurrentContent = returnTo;

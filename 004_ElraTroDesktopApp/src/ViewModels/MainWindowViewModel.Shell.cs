@@ -90,7 +90,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Login.RequestLicense += NavigateToLicense;
         Login.RequestAppUpdate += NavigateToAppUpdate;
         Login.RequestRecovery += NavigateToAccessRecovery;
-        Login.RequestReconfigure += () => { CurrentRoute = "/setup"; CurrentContent = SetupWizard; };
+        Login.RequestReconfigure += () => OpenDatabaseChange(Login, "/login");
         Login.WaitUntilReady = WaitForHostAsync;
         CompanySwitcher.CompanySelected += OnCompanySelected;
         CompanySwitcher.CompanyDeleteRequested += OnCompanyDeleteRequested;

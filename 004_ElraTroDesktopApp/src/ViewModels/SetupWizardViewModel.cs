@@ -54,7 +54,7 @@ public partial class SetupWizardViewModel : ViewModelBase
         CurrentStep = ConnectionStep;
     }
 
-    /// <summary>Stops a change that is under way; the saved settings stay as they are.</summary>
+    /// <summary>Stops a change that is under way (Cancel) or leaves the wizard once it is done (Done); the saved settings stay as they are.</summary>
     [RelayCommand]
     public void Cancel()
     {
