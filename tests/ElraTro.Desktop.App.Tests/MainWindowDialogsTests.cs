@@ -282,6 +282,7 @@ public partial class ScreenJobTests
         var s = await SignedIn();
         var vm = new VoucherTypesViewModel(s.Client, s.Settings, AppShell);
         var w = Draw(new VoucherTypesView { DataContext = vm });
+        w.Width = 1600;
         Click(w, "Refresh");
         await Shown(() => !vm.IsLoading && vm.VoucherTypes.Count > 0);
         async Task<BranoRel.Application.Features.Vouchers.Dtos.VoucherTypeDto?> ReadBack() =>
@@ -310,8 +311,8 @@ public partial class ScreenJobTests
         await Shown(() => !vm.IsLoading);
         Assert.True((await ReadBack())!.IsDefault);
 
-        Click(w, "✕");
-        await Shown(() => !vm.IsLoading);
+        ClickAt(w, ButtonOf(w, "✕"));
+        await Shown(() => !vm.IsLoading && vm.VoucherTypes.All(t => t.Name != "Purchase Bills"));
         Assert.Null(await ReadBack());
     }
 

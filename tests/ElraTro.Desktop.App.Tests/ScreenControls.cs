@@ -1,4 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
@@ -35,6 +38,15 @@ public partial class ScreenJobTests
         if (button.Command is IAsyncRelayCommand run) await run.ExecuteAsync(button.CommandParameter);
         else if (button.Command is { } command) command.Execute(button.CommandParameter);
         else button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>A mouse click at the middle of the control where the window draws it: whatever lies on top there takes it.</summary>
+    private static void ClickAt(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
     }
 }
