@@ -245,6 +245,9 @@ public partial class ScreenJobTests
         Assert.True(counter.IsEffectivelyVisible);
         counter.Text = "07";
         pos.Window.GetVisualDescendants().OfType<CheckBox>().Single(c => c.Content is "Barcode").IsChecked = true;
+        var first = pos.Vm.ColumnOrder[0];
+        ClickAt(pos.Window, PosControl<ItemsControl>(pos, "ColumnOrderList").GetVisualDescendants().OfType<Button>().First(b => b.Content is "▼"));
+        Assert.Equal(first, pos.Vm.ColumnOrder[1]);
         PosClick(pos.Window, pos.Vm.ToggleSettingsCommand);
         pos.Window.Close();
 
