@@ -78,6 +78,7 @@ public partial class ScreenJobTests
         Assert.Equal((voucher!.VoucherNumber, TrialDay, 700m), (row.VoucherNumber, row.VoucherDate, row.Amount));
         Assert.Equal(2, vm.MonthRows.Count);
         Assert.Contains(All<TextBlock>(window), t => t.Text == row.VoucherNumber);
+        Assert.Contains(All<TextBlock>(window), t => t.Text == $"{TrialDay:dd-MMM-yyyy}");
     }
 
     [AvaloniaFact]
