@@ -2,9 +2,13 @@ using System.Security.Claims;
 using BranoRel.Application.Features.Companies.Dtos;
 using BranoRel.Application.Features.Inventory.Commands;
 using BranoRel.Application.Features.Ledgers.Commands;
+using BranoRel.Application.Features.Roles.Rights;
+using BranoRel.Application.Features.Users.Commands;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Domain.Enums;
+using BranoRel.Shared.Constants;
+using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Tests;
@@ -74,6 +78,31 @@ public class VouchersTests(ErpServer server)
             ]), books.Owner));
 
         Assert.Contains("Lines", ex.Errors.Keys);
+    }
+
+    [Fact]
+    public async Task A_role_made_from_the_ready_made_billing_staff_saves_a_receipt_and_is_refused_a_payment()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        var template = await server.SendAsync(new GetRoleRightsTemplateQuery("ready:" + SystemRoles.BillingStaff), books.Owner);
+        var grants = template.Tabs.SelectMany(t => t.Rows).Where(r => r.Cells.Values.Any(on => on))
+            .ToDictionary(r => r.Key, r => r.Cells.Where(c => c.Value).Select(c => c.Key).ToList());
+        var role = await server.SendAsync(new SaveRoleRightsCommand(null, "Counter " + Guid.NewGuid().ToString("N")[..6], null, null, null, grants), books.Owner);
+        var email = $"biller.{Guid.NewGuid():N}@example.com";
+        await server.SendAsync(new CreateUserCommand("Kaveri Biller", email, "Biller@12345", [role.RoleId!.Value], [books.Company.Id]), books.Owner);
+        var biller = await server.SignInAsync(email, "Biller@12345");
+
+        async Task<VoucherDto> Post(VoucherCategory category, string debit, string credit)
+        {
+            var type = await server.QueryAsync(db => db.VoucherTypes
+                .Where(t => t.CompanyId == books.Company.Id && t.Category == category).Select(t => t.Id).FirstAsync());
+            return await server.SendAsync(new CreateVoucherCommand(books.Company.Id, type, SalesBooks.Date, null, null, null, Guid.NewGuid(),
+                [new(books.Ledgers[debit], BalanceType.Debit, 500m, null), new(books.Ledgers[credit], BalanceType.Credit, 500m, null)]), biller);
+        }
+
+        Assert.Equal(VoucherCategory.Receipt, (await Post(VoucherCategory.Receipt, "Cash", "Ravi Traders")).VoucherCategory);
+        var refused = await Assert.ThrowsAsync<ForbiddenException>(() => Post(VoucherCategory.Payment, "Ravi Traders", "Cash"));
+        Assert.StartsWith("Your role does not allow you to create Payment vouchers", refused.Message);
     }
 }
 

@@ -128,7 +128,7 @@ public partial class ScreenJobTests
     }
 
     [AvaloniaFact]
-    public async Task A_role_copied_from_another_with_a_right_added_gets_a_user_who_signs_in()
+    public async Task A_role_copied_from_another_with_pos_billing_added_reads_back_so_and_gets_a_user_who_signs_in()
     {
         var s = await SignedIn();
         var vm = new AdministrationViewModel(s.Client, Shell, s.Settings);
@@ -139,10 +139,10 @@ public partial class ScreenJobTests
 
         await Press(window, "Copy role");
         Assert.Equal(SystemRoles.BillingStaff + " (copy)", Seen<TextBox>(window, t => t.Watermark == "e.g. Cashier, Store Manager").Text);
-        var right = window.GetVisualDescendants().OfType<CheckBox>()
-            .First(c => c.IsEffectivelyEnabled && c.IsChecked == false && AutomationProperties.GetName(c) is { Length: > 0 });
-        var rightName = AutomationProperties.GetName(right);
-        right.IsChecked = true;
+        Task Transactions() => Click(Seen<Button>(window, b => b.Content is Panel { Children: [TextBlock { Text: "Transactions" }, ..] }));
+        await Transactions();
+        string[] posBilling = ["POS billing - Open", "POS billing - Add new"];
+        foreach (var right in posBilling) Seen<CheckBox>(window, c => AutomationProperties.GetName(c) == right).IsChecked = true;
         Type(window, "e.g. Cashier, Store Manager", "");
         await Press(window, "Save role  Ctrl+S");
         Assert.True(Shows(window, "Give the role a name (2 letters or more)."));
@@ -150,10 +150,14 @@ public partial class ScreenJobTests
         await Press(window, "Save role  Ctrl+S");
         await Until(() => vm.Roles.Any(r => r.Name == "Counter Billing"));
 
-        var role = vm.Roles.Single(r => r.Name == "Counter Billing").Role;
-        var rights = (await s.Client.GetRoleRightsAsync(role.Id))!.Tabs.SelectMany(t => t.Rows.SelectMany(r => t.Columns
-            .Where(c => r.Cells.TryGetValue(c.Key, out var on) && on).Select(c => r.Name + " - " + c.Label))).ToList();
-        Assert.Contains(rightName, rights);
+        // Opened again from the list, the role shows just the two voucher rights ticked.
+        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.BillingStaff);
+        await Until(() => Shows(window, "Role: " + SystemRoles.BillingStaff));
+        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == "Counter Billing");
+        await Until(() => Shows(window, "Role: Counter Billing"));
+        await Transactions();
+        Assert.Equal(posBilling, window.GetVisualDescendants().OfType<CheckBox>()
+            .Where(c => c.IsEffectivelyVisible && c.IsChecked == true).Select(AutomationProperties.GetName).OfType<string>());
 
         Seen<TabControl>(window, _ => true).SelectedIndex = 1;
         await Press(window, "New User");

@@ -153,6 +153,9 @@ public sealed class SecurityFacilityBehavior<TRequest, TResponse>(
         // vouchers".
         var what = facility == "Vouchers.All" ? verb + " vouchers" : verb + " " + Words(category) + " vouchers";
 
+        // Every tier also requires Display: the rights grid keeps a voucher kind the role may not
+        // open as one View rule, which stands in for its other tiers.
+        await gate.EnsureAllowedAsync(facility, SecurityAccessType.Display, what, ct);
         // Delete also requires the Alter tier.
         if (access == SecurityAccessType.Delete)
             await gate.EnsureAllowedAsync(facility, SecurityAccessType.Alter, what, ct);

@@ -34,14 +34,16 @@ public static class SecurityRuleEvaluator
         foreach (var role in chain)
         {
             // SortOrder does not change the outcome here, since Any only asks whether some rule
-            // matches.
+            // matches. The rights grid's Facility rules and the ready-made roles'
+            // VoucherSecurityLevel rules take an access away; their VoucherTypeLevel rules give it
+            // back.
             var denies = role.SecurityRules
-                .Where(s => s.RuleType == SecurityRuleType.Deny)
+                .Where(s => s.RuleType is SecurityRuleType.Deny or SecurityRuleType.Facility or SecurityRuleType.VoucherSecurityLevel)
                 .OrderBy(s => s.SortOrder)
                 .ToList();
 
             var grants = role.SecurityRules
-                .Where(s => s.RuleType == SecurityRuleType.Grant)
+                .Where(s => s.RuleType is SecurityRuleType.Grant or SecurityRuleType.VoucherTypeLevel)
                 .OrderBy(s => s.SortOrder)
                 .ToList();
 
