@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using BranoRel.Application.Features.Auth.Commands;
 using BranoRel.Application.Features.Companies.Dtos;
 using BranoRel.Application.Features.Inventory.Commands;
 using BranoRel.Application.Features.Ledgers.Commands;
@@ -90,7 +91,9 @@ public class VouchersTests(ErpServer server)
         var role = await server.SendAsync(new SaveRoleRightsCommand(null, "Counter " + Guid.NewGuid().ToString("N")[..6], null, null, null, grants), books.Owner);
         var email = $"biller.{Guid.NewGuid():N}@example.com";
         await server.SendAsync(new CreateUserCommand("Kaveri Biller", email, "Biller@12345", [role.RoleId!.Value], [books.Company.Id]), books.Owner);
-        var biller = await server.SignInAsync(email, "Biller@12345");
+        var login = await server.SendAsync(new LoginCommand(email, "Biller@12345", "tests"));
+        Assert.Equal(["Receipt", "Sales", "CreditNote", "PosInvoice"], login.AllowedVoucherCategories!.Where(c => c is "Sales" or "CreditNote" or "Receipt" or "PosInvoice" or "Payment" or "Journal"));
+        var biller = await server.PrincipalAsync(login.AccessToken);
 
         async Task<VoucherDto> Post(VoucherCategory category, string debit, string credit)
         {

@@ -101,7 +101,7 @@ public static class UserAccessResolver
         var all = Enum.GetValues<VoucherCategory>();
         var allowed = all
             .Where(c => SecurityRuleEvaluator.IsAllowedForAnyRole(
-                roleIds, SecurityRuleEvaluator.VoucherFacility(c) ?? "Vouchers.All", SecurityAccessType.Voucher, rolesById))
+                roleIds, SecurityRuleEvaluator.VoucherFacility(c) ?? "Vouchers.All", SecurityAccessType.Display, rolesById))
             .Select(c => c.ToString())
             .ToList();
 
