@@ -139,12 +139,8 @@ public partial class ScreenJobTests
 
         // A double click on the party's row opens its ledger over the report's period.
         var cell = PartyRow().GetVisualDescendants().OfType<DataGridCell>().First();
-        var at = cell.TranslatePoint(new Point(8, 8), window)!.Value;
-        for (var click = 0; click < 2; click++)
-        {
-            window.MouseDown(at, MouseButton.Left);
-            window.MouseUp(at, MouseButton.Left);
-        }
+        ClickAt(window, cell);
+        ClickAt(window, cell);
         await Shown(() => opened is not null);
         Assert.Equal((party.Id, party.Name, TrialDay, TrialDay), opened!.Value);
 
