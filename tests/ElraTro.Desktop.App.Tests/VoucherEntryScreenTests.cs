@@ -48,6 +48,14 @@ public partial class ScreenJobTests
         Assert.Equal((1.5m, 600m, 900m, $"18 {piece.Symbol}"), (tiles.Quantity, tiles.Rate, tiles.Amount, tiles.Narration));
         Assert.Equal(48.5m, (await s.Client.Inventory.GetStockItemsAsync(s.CompanyId)).Single(i => i.Name == "Screen Tiles").CurrentStockQty);
         Assert.Equal(450m, bill.ItemLines.Single(l => l.StockItemName == "Screen Grout").Amount);
+
+        e.Pick("Select item", "Screen Tiles");                                 // 7 Pcs: not whole boxes
+        await e.Click(e.Row(0), box.Symbol);
+        e.Type(e.Box("Qty", e.Row(0)), "7");
+        var odd = (await e.SaveAsync()).ItemLines.Single();
+        Assert.Equal(350m, odd.Amount);
+        Assert.InRange(odd.Quantity * odd.Rate, 349.99m, 350.01m);
+        Assert.Equal(48.5m - 7m / 12, (await s.Client.Inventory.GetStockItemsAsync(s.CompanyId)).Single(i => i.Name == "Screen Tiles").CurrentStockQty, 4);
     }
 
     [AvaloniaFact]
@@ -245,10 +253,15 @@ public partial class ScreenJobTests
     public async Task A_held_bill_is_recalled_from_the_list_and_saved()
     {
         var s = await SignedIn();
-        await Item(s, "Held Fan", 1500);
+        var units = await s.Client.Inventory.GetUnitsAsync(s.CompanyId);
+        var (box, piece) = (units.ElementAt(0), units.ElementAt(1));
+        await s.Client.Inventory.CreateStockItemAsync(s.CompanyId, new CreateStockItemCommand(s.CompanyId, "Held Fan", box.Id, 600, 420, 50, 420,
+            "7323", 12m, AlternateUnitId: piece.Id, AlternateUnitConversionFactor: 12));
         var e = await VoucherEntryDriver.OpenAsync(s, VoucherCategory.Sales, "Held Fan");
 
         e.Pick("Select item", "Held Fan");
+        await e.Click(e.Row(0), box.Symbol);                                   // held in its other unit
+        e.Type(e.Box("Qty", e.Row(0)), "6");
         await e.Click("Hold · F6");
         Assert.DoesNotContain(e.Vm.ItemLines, l => l.StockItemName == "Held Fan");
         await e.Click("↩ Recall");
@@ -256,7 +269,8 @@ public partial class ScreenJobTests
         var bill = await e.SaveAsync();
 
         var line = Assert.Single(bill.ItemLines);
-        Assert.Equal(("Held Fan", false), (line.StockItemName, line.IsInward));
+        Assert.Equal(("Held Fan", false, 0.5m, 600m, 300m), (line.StockItemName, line.IsInward, line.Quantity, line.Rate, line.Amount));
+        Assert.Equal(49.5m, (await s.Client.Inventory.GetStockItemsAsync(s.CompanyId)).Single(i => i.Name == "Held Fan").CurrentStockQty);
     }
 
     [AvaloniaFact]

@@ -8,7 +8,7 @@ namespace ElraTro.Desktop.App.ViewModels;
 /// </summary>
 public sealed record HeldBillItem(
     Guid StockItemId, decimal Quantity, decimal Rate, decimal DiscountPercent,
-    decimal FreeQuantity, decimal DiscountValue = 0m, bool IsInward = true);
+    decimal FreeQuantity, decimal DiscountValue = 0m, bool IsInward = true, bool UseAlternateUnit = false);
 
 /// <summary>
 /// A whole bill put aside for recall; Id identifies it and SavedAt records when it was held, with

@@ -434,7 +434,7 @@ public partial class VoucherEntryViewModel
         var bill = new HeldBill(Guid.NewGuid(), DateTimeOffset.Now, label, SelectedVoucherType!.Id,
             SelectedPartyLedger?.Id, ItemLedger?.Id, TaxLedger?.Id, Narration, ReferenceNumber, BillReference,
             items.Select(i => new HeldBillItem(i.StockItemId, i.Quantity, i.Rate, i.DiscountPercent, i.FreeQuantity,
-                i.DiscountTypedAsValue ? i.DiscountValue : 0m, i.IsInward)).ToList());
+                i.DiscountTypedAsValue ? i.DiscountValue : 0m, i.IsInward, i.UseAlternateUnit)).ToList());
         var bills = ReadHeldBills();
         // The newest bill goes first. Once the list is over MaxHeldBills, the oldest bills are
         // dropped without a warning.
@@ -552,6 +552,9 @@ public partial class VoucherEntryViewModel
                 {
                     StockItemId = held.StockItemId,
                     StockItemName = stock.Name ?? string.Empty,
+                    // The item is set before the unit, as its setter restarts the line in the main unit.
+                    StockItem = stock,
+                    UseAlternateUnit = held.UseAlternateUnit,
                     GstRatePercent = stock?.GstRatePercent ?? 0m,
                     Quantity = held.Quantity,
                     DiscountPercent = held.DiscountPercent,

@@ -86,7 +86,7 @@ public partial class VoucherItemLineModel : ObservableObject
     // Main-unit figures. In the other unit the quantity is divided and the rate multiplied by the
     // factor: 18 Pcs at 50 with 12 Pcs a Box give 1.5 Box at 600.
     public decimal BaseUnitQuantity => UseAlternateUnit && AlternateUnitConversionFactor > 0
-        ? decimal.Round(Quantity / AlternateUnitConversionFactor.Value, 4, MidpointRounding.AwayFromZero) : Quantity;
+        ? Quantity / AlternateUnitConversionFactor.Value : Quantity;
     public decimal BaseRate => decimal.Round(UseAlternateUnit && AlternateUnitConversionFactor > 0
         ? Rate * AlternateUnitConversionFactor.Value : Rate, 4, MidpointRounding.AwayFromZero);
 
