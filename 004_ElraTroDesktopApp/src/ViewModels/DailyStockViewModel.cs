@@ -247,8 +247,8 @@ public partial class DailyStockViewModel : ViewModelBase
             await ErpApi.PostAsync(Http, "api/v1/daily-tracking/stock-sheet", new
             {
                 companyId = CompanyId,
-                asOnDate = (AsOnDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
-                requests = changed.Select(r => new { r.StockItemId, r.TodaysStock, r.OrderedQty, r.AvgRate, r.Notes }).ToList(),
+                date = (AsOnDate ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                items = changed.Select(r => new { r.StockItemId, StockQuantity = r.TodaysStock, OrderedQuantity = r.OrderedQty, r.AvgRate, r.Notes }).ToList(),
             });
 
             // Once the post succeeds, the saved values become the new baseline. These rows then
@@ -373,7 +373,7 @@ public partial class DailyStockViewModel : ViewModelBase
             await ErpApi.PostAsync(Http, "api/v1/daily-tracking/conversion-matrix", new
             {
                 companyId = CompanyId,
-                requests = ConversionItems.Select(i => new
+                items = ConversionItems.Select(i => new
                 {
                     stockItemId = i.StockItemId,
                     isFavourite = i.IsFavourite,
