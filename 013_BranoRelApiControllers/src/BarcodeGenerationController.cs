@@ -17,7 +17,8 @@ public record SaveBarcodeGenerationSettingsRequest(
     bool AutoGenerateOnCreate,
     int? GroupCodeWidth = null,
     int? CategoryCodeWidth = null,
-    int? ItemCodeWidth = null);
+    int? ItemCodeWidth = null,
+    string? ExistingItems = null);
 
 public record GenerateBarcodeRequest(Guid? ItemGroupId, Guid? StockCategoryId = null);
 
@@ -34,7 +35,6 @@ public class BarcodeGenerationController : BaseApiController
 
     /// <summary>
     /// Saving settings needs BarcodePrinting.Manage, while reading them needs only Inventory.View.
-    /// The last command argument is always null from this endpoint.
     /// </summary>
     [HttpPut("settings")]
     [HasPermission("BarcodePrinting.Manage")]
@@ -51,7 +51,7 @@ public class BarcodeGenerationController : BaseApiController
             request.GroupCodeWidth,
             request.CategoryCodeWidth,
             request.ItemCodeWidth,
-            null), ct));
+            request.ExistingItems), ct));
 
     /// <summary>
     /// Both ids are nullable, and StockCategoryId may be left out of the body. They pass to the

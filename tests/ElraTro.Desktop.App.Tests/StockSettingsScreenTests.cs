@@ -39,4 +39,37 @@ public partial class ScreenJobTests
         Assert.Equal([("Bottle", 48m, 0m), ("Towel", 64m, 20m)], overview.RawMaterials.Select(r => (r.ItemName, r.TodaysStock, r.OrderedQty)));
         Assert.Equal(("Lamp", 19m), overview.FinishedStock.Select(r => (r.ItemName, r.TodaysStock)).Single());
     }
+
+    [Fact]
+    public async Task A_new_barcode_prefix_keeps_the_items_barcodes_and_then_regenerates_them()
+    {
+        var s = await OwnCompany(await SignedIn(), "Barcode Prefix Traders");
+        await Item(s, "Coded Kettle", 900);
+        await Item(s, "Coded Mug", 150);
+        async Task<Dictionary<string, string?>> Barcodes()
+            => (await s.Client.Inventory.GetStockItemsAsync(s.CompanyId)).ToDictionary(i => i.Name, i => i.Barcode);
+        var before = await Barcodes();
+        var vm = new BarcodeGenerationViewModel(s.Client, s.Settings);
+        await vm.LoadAsync();
+
+        vm.Prefix = "8901234";
+        await vm.SaveAsync();
+        Assert.True(vm.IsChoiceStep1);
+        vm.KeepExisting = true;
+        vm.ContinueChoice();
+        await vm.ConfirmChoiceAsync();
+        Assert.Null(vm.ErrorMessage);
+        await Item(s, "Coded Lamp", 700);
+        var kept = await Barcodes();
+        Assert.Equal((before["Coded Kettle"], before["Coded Mug"]), (kept["Coded Kettle"], kept["Coded Mug"]));
+        Assert.StartsWith("8901234", kept["Coded Lamp"]);
+
+        vm.Prefix = "8907";
+        await vm.SaveAsync();
+        vm.RegenerateExisting = true;
+        vm.ContinueChoice();
+        await vm.ConfirmChoiceAsync();
+        Assert.Null(vm.ErrorMessage);
+        Assert.All((await Barcodes()).Values, b => Assert.StartsWith("8907", b));
+    }
 }
