@@ -12,10 +12,9 @@ namespace ElraTro.Desktop.App.ViewModels;
 public partial class PhysicalStockLine : ObservableObject
 {
     /// <summary>
-    /// Assigning the field directly skips OnItemChanged, so Rate stays zero until the item is set
-    /// again or the rate is edited.
+    /// Setting the item through its property runs OnItemChanged, so Rate starts at the item's rate.
     /// </summary>
-    public PhysicalStockLine(StockItemDto item) => _item = item;
+    public PhysicalStockLine(StockItemDto item) => Item = item;
 
     // The backing store is set before any object initializer runs,
     // so the generated property accessors below are safe throughout that initializer.
