@@ -2,8 +2,10 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BranoRel.Application.Features.Dispatch;
 using ElraTro.Desktop.App.ViewModels;
 using ElraTro.Desktop.App.Views;
+using ElraTro.Desktop.Client;
 
 namespace ElraTro.Desktop.App.Tests;
 
@@ -57,5 +59,30 @@ public partial class ScreenJobTests
         crosses[0].Command!.Execute(crosses[0].CommandParameter);
         Assert.Equal(second, Assert.Single(vm.Picked).VoucherId);
         Assert.True(vm.IsEditable);
+    }
+
+    [Fact]
+    public async Task A_picked_vehicle_and_driver_show_in_the_load_sheet_register_and_its_search()
+    {
+        var s = await SignedIn();
+        var order = await SalesOrder(s, "Fleet Customer", "Fleet Kettle", 400);
+        var fleet = $"api/v1/companies/{s.CompanyId}/dispatch";
+        await ErpApi.PostAsync<VehicleDto>(s.Client.HttpClient, fleet + "/vehicles", new SaveVehicleRequest("ka05mn4321", null, null, true, false, null, null, null));
+        await ErpApi.PostAsync<DriverDto>(s.Client.HttpClient, fleet + "/drivers", new SaveDriverRequest("Fleet Ravi", null, null));
+        var vm = new LoadSheetViewModel(s.Client, s.Settings);
+        await vm.InitializeAsync(null, null);
+        vm.From = vm.SheetDate = TrialDay;
+        await vm.LoadCandidatesAsync();
+        vm.Candidates.Single(c => c.Row.VoucherId == order).IsPicked = true;
+        vm.Vehicle = vm.VehicleOptions.Single(o => o.Name == "KA05MN4321");
+        vm.Driver = vm.DriverOptions.Single(o => o.Name == "Fleet Ravi");
+        await vm.SaveAsync();
+        Assert.Null(vm.ErrorMessage);
+
+        var register = new LoadSheetRegisterViewModel(s.Client, s.Settings) { From = TrialDay };
+        await register.LoadAsync();
+        register.Search = "KA05MN4321";
+        var row = Assert.Single(register.Sheets);
+        Assert.Equal((vm.SheetId, "KA05MN4321", "Fleet Ravi"), (row.Id, row.VehicleNumber, row.DriverName));
     }
 }

@@ -63,11 +63,19 @@ public partial class SaveLoadSheetCommandHandler(IApplicationDbContext db) : IRe
             ? await db.SalesRoutes.AsNoTracking().Where(r => r.Id == rid && r.CompanyId == request.CompanyId)
                 .Select(r => r.Name).FirstOrDefaultAsync(ct)
             : null;
+        var vehicleNumber = h.VehicleId is { } vid
+            ? await db.Vehicles.AsNoTracking().Where(v => v.Id == vid && v.CompanyId == request.CompanyId)
+                .Select(v => v.RegistrationNumber).FirstOrDefaultAsync(ct)
+            : h.VehicleNumber;
+        var driverName = h.DriverId is { } did
+            ? await db.Drivers.AsNoTracking().Where(d => d.Id == did && d.CompanyId == request.CompanyId)
+                .Select(d => d.Name).FirstOrDefaultAsync(ct)
+            : h.DriverName;
 
         try
         {
-            sheet.SetHeader(h.SheetDate, h.RouteId, routeName, h.VehicleId, h.VehicleNumber,
-                h.DriverId, h.DriverName, h.DriverPhone, h.HelperName, h.Remarks);
+            sheet.SetHeader(h.SheetDate, h.RouteId, routeName, h.VehicleId, vehicleNumber,
+                h.DriverId, driverName, h.DriverPhone, h.HelperName, h.Remarks);
             sheet.SetBills(voucherIds);
         }
         catch (InvalidOperationException e)
