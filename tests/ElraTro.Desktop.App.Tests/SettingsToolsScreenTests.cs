@@ -1,11 +1,14 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Platform;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BranoRel.Application.Features.Companies.Commands;
+using BranoRel.Application.Features.Designer.Layouts;
 using BranoRel.Application.Features.Loyalty.Dtos;
 using BranoRel.Application.Features.Notifications.Dtos;
 using CommunityToolkit.Mvvm.Input;
@@ -19,9 +22,9 @@ using ElraTro.Desktop.Core.Settings;
 namespace ElraTro.Desktop.App.Tests;
 
 /// <summary>
-/// Company settings, data tools, cashier shifts, loyalty settings and the onboarding wizard, each
-/// drawn in a headless window and driven through its controls; what the server then holds is read
-/// back through the client.
+/// Company settings, data tools, cashier shifts, loyalty settings, the onboarding wizard and the
+/// layout designer, each drawn in a headless window and driven through its controls; what the
+/// server then holds is read back through the client.
 /// </summary>
 public partial class ScreenJobTests
 {
@@ -289,5 +292,53 @@ public partial class ScreenJobTests
         Assert.Equal(("wizardtraders@okhdfc", "Wizard Traders Counter"), (company.UpiId, company.UpiPayeeName));
         Assert.Equal(("109876543210", true), (company.WhatsappPhoneNumberId, company.WhatsappNotificationsEnabled));
         Assert.False(string.IsNullOrEmpty(company.WhatsappApiKey));
+    }
+
+    /// <summary>A text element the designer draws on its paper: the box around the text that starts so.</summary>
+    private static Border Drawn(Window w, string text) => Shown<TextBlock>(w)
+        .Single(t => t.Text?.StartsWith(text) == true && t.FindAncestorOfType<Canvas>() is not null).FindAncestorOfType<Border>()!;
+
+    /// <summary>Picks a layout by its name in the designer's start / open picker.</summary>
+    private static Task Pick(Window picker, string name) => Click(picker.GetVisualDescendants().OfType<Button>()
+        .Single(b => b.Content is StackPanel p && ((TextBlock)p.Children[0]).Text == name));
+
+    [AvaloniaTheory]
+    [InlineData("Document", "A4 GST Tax Invoice", "Bill To")]
+    [InlineData("BarcodeLabel", "Barcode label 50 x 25 mm (roll)", "MRP ₹")]
+    public async Task A_ready_made_layout_is_drawn_and_an_element_dragged_is_saved_and_reopened_where_moved(string kind, string sample, string text)
+    {
+        var s = await SignedIn();
+        var vm = new PrintLayoutDesignerViewModel(s.Client, s.Settings);
+        var w = Show(new PrintLayoutDesignerView { DataContext = vm });
+        await vm.InitializeAsync(kind);
+        await Click(w, "＋ New layout");
+        await Pick(await Dialog(w, _ => true), sample);
+        Assert.Equal(vm.Layout.Bands.Sum(b => b.Elements.Count + b.HeaderElements.Count),
+            Shown<Canvas>(w).Sum(c => c.Children.OfType<Border>().Count()));
+
+        ClickAt(w, Drawn(w, text));
+        var picked = Assert.Single(vm.Selection);
+        var moved = PrintLayoutEditing.Find(vm.Layout, picked)!;
+        var (x, y) = (moved.X, moved.Y);
+        var box = Drawn(w, text);
+        var from = box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(from, MouseButton.Left);
+        w.MouseMove(new Point(from.X + 40, from.Y - 20));
+        w.MouseUp(new Point(from.X + 40, from.Y - 20), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(moved.X > x && moved.Y < y);
+        await Click(w, "💾 Save *");
+        await Shown(() => vm.IsSaved && !vm.IsBusy);
+        Assert.Null(vm.ErrorMessage);
+
+        var again = new PrintLayoutDesignerViewModel(s.Client, s.Settings);
+        var w2 = Show(new PrintLayoutDesignerView { DataContext = again });
+        await again.InitializeAsync(kind);
+        await Click(w2, "📂 Open a saved layout");
+        await Pick(await Dialog(w2, _ => true), vm.LayoutName);
+        await Shown(() => again.IsOpen);
+        var reopened = PrintLayoutEditing.Find(again.Layout, picked)!;
+        Assert.Equal((moved.X, moved.Y), (reopened.X, reopened.Y));
+        Assert.Equal((Canvas.GetLeft(Drawn(w, text)), Canvas.GetTop(Drawn(w, text))), (Canvas.GetLeft(Drawn(w2, text)), Canvas.GetTop(Drawn(w2, text))));
     }
 }

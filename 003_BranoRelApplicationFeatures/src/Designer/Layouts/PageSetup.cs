@@ -13,7 +13,7 @@ public sealed class PageSetup
     public decimal MarginBottomMm { get; set; } = 10m;
     public decimal MarginLeftMm { get; set; } = 10m;
     public decimal MarginRightMm { get; set; } = 10m;
-    public string? FontFamily { get; set; }
+    public string? FontFamily { get; set; } = "Arial";
     public decimal FontSizePt { get; set; } = 9m;
     /// <summary>Copies of each document, 1 - 5.</summary>
     public int Copies { get; set; } = 1;
