@@ -107,6 +107,32 @@ public class VouchersTests(ErpServer server)
         var refused = await Assert.ThrowsAsync<ForbiddenException>(() => Post(VoucherCategory.Payment, "Ravi Traders", "Cash"));
         Assert.StartsWith("Your role does not allow you to create Payment vouchers", refused.Message);
     }
+
+    [Fact]
+    public async Task A_user_in_the_seeded_billing_staff_role_saves_a_receipt_and_is_refused_a_payment()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        var role = await server.QueryAsync(db => db.Roles.SingleAsync(r => r.Name == SystemRoles.BillingStaff));
+        var email = $"biller.{Guid.NewGuid():N}@example.com";
+        await server.SendAsync(new CreateUserCommand("Meena Biller", email, "Biller@12345", [role.Id], [books.Company.Id]), books.Owner);
+        var login = await server.SendAsync(new LoginCommand(email, "Biller@12345", "tests"));
+        Assert.Equal(["Receipt", "Sales", "CreditNote", "PosInvoice"], login.AllowedVoucherCategories!.Where(c => c is "Sales" or "CreditNote" or "Receipt" or "PosInvoice" or "Payment" or "Journal"));
+        var biller = await server.PrincipalAsync(login.AccessToken);
+        // The role takes no back-dated voucher and the trial only the 1st or 2nd: the receipt is dated the 1st of next month.
+        var date = DateOnly.FromDateTime(DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(1));
+
+        async Task<VoucherDto> Post(VoucherCategory category, string debit, string credit)
+        {
+            var type = await server.QueryAsync(db => db.VoucherTypes
+                .Where(t => t.CompanyId == books.Company.Id && t.Category == category).Select(t => t.Id).FirstAsync());
+            return await server.SendAsync(new CreateVoucherCommand(books.Company.Id, type, date, null, null, null, Guid.NewGuid(),
+                [new(books.Ledgers[debit], BalanceType.Debit, 500m, null), new(books.Ledgers[credit], BalanceType.Credit, 500m, null)]), biller);
+        }
+
+        Assert.Equal(VoucherCategory.Receipt, (await Post(VoucherCategory.Receipt, "Cash", "Ravi Traders")).VoucherCategory);
+        var refused = await Assert.ThrowsAsync<ForbiddenException>(() => Post(VoucherCategory.Payment, "Ravi Traders", "Cash"));
+        Assert.StartsWith("Your role does not allow you to create Payment vouchers", refused.Message);
+    }
 }
 
 /// <summary>A GST company with a registered and an unregistered customer in its own state, CGST/SGST ledgers and an 18% item, selling through CreateVoucherCommand.</summary>

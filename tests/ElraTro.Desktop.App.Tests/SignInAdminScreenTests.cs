@@ -137,11 +137,11 @@ public partial class ScreenJobTests
         var vm = new AdministrationViewModel(s.Client, Shell, s.Settings);
         var window = Draw(new AdministrationView { DataContext = vm });
         await vm.LoadDataCommand.ExecuteAsync(null);
-        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.BillingStaff);
-        await Until(() => Shows(window, "Role: " + SystemRoles.BillingStaff));
+        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.Auditor);
+        await Until(() => Shows(window, "Role: " + SystemRoles.Auditor));
 
         await Press(window, "Copy role");
-        Assert.Equal(SystemRoles.BillingStaff + " (copy)", Seen<TextBox>(window, t => t.Watermark == "e.g. Cashier, Store Manager").Text);
+        Assert.Equal(SystemRoles.Auditor + " (copy)", Seen<TextBox>(window, t => t.Watermark == "e.g. Cashier, Store Manager").Text);
         Task Transactions() => Click(Seen<Button>(window, b => b.Content is Panel { Children: [TextBlock { Text: "Transactions" }, ..] }));
         await Transactions();
         string[] posBilling = ["POS billing - Open", "POS billing - Add new"];
@@ -154,8 +154,8 @@ public partial class ScreenJobTests
         await Until(() => vm.Roles.Any(r => r.Name == "Counter Billing"));
 
         // Opened again from the list, the role shows just the two voucher rights ticked.
-        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.BillingStaff);
-        await Until(() => Shows(window, "Role: " + SystemRoles.BillingStaff));
+        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.Auditor);
+        await Until(() => Shows(window, "Role: " + SystemRoles.Auditor));
         Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == "Counter Billing");
         await Until(() => Shows(window, "Role: Counter Billing"));
         await Transactions();

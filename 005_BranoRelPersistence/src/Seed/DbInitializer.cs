@@ -1,4 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Features.Roles.Common;
 using BranoRel.Domain.Entities.Identity;
 using BranoRel.Persistence.Context;
 using BranoRel.Shared.Constants;
@@ -40,10 +41,13 @@ public static class DbInitializer
         var existing = await db.Roles.IgnoreQueryFilters().Select(r => r.Name).ToListAsync(cancellationToken);
         foreach (var (name, description) in StaffRoles.Where(r => !existing.Contains(r.Name)))
         {
-            var role = new ApplicationRole(name, description, isSystemDefined: true);
+            // The ready-made roles come from their setups; the Accountant and Data Entry Operator get their report keys.
+            var setup = DefaultRoleSetups.SupermarketRoles.Concat(DefaultRoleSetups.FieldRoles).FirstOrDefault(s => s.Name == name);
+            var role = setup is null ? new ApplicationRole(name, description, isSystemDefined: true) : DefaultRoleSetups.Build(setup);
             // The owner is a super user whatever its grants; the administrator holds every staff key.
             if (name is SystemRoles.Owner or SystemRoles.Administrator)
                 foreach (var key in Permissions.All) role.GrantPermission(key);
+            foreach (var key in DefaultRoleSetups.SystemRoleReports.GetValueOrDefault(name, [])) role.AllowReportKey(key);
             db.Roles.Add(role);
         }
         await db.SaveChangesAsync(cancellationToken);
