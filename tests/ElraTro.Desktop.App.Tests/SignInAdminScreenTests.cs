@@ -220,8 +220,10 @@ public partial class ScreenJobTests
             Assert.True(Shows(window, "Done"));
             Assert.True(Shows(window, "The database 'Setup Trial' is ready. Sign in as asha."));
             Assert.Equal(database, settings.Get<string>("ConnectionString"));
+            Assert.NotNull(shell.Login.ErrorMessage);
             await Press(window, "Done");
             await Shown(() => shell.Login.Email == "asha");
+            Assert.Null(shell.Login.ErrorMessage);
             Type(window, "Password", "Asha2026");
             await Press(window, "Sign in");
             Assert.Null(shell.Login.ErrorMessage);

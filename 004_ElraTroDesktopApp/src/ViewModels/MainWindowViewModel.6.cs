@@ -505,6 +505,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         Login.RefreshDatabaseInfo();
         Login.StatusMessage = null;
+        Login.ErrorMessage = null;
 
         // When the wizard created an admin account, its email is prefilled and the password
         // cleared for the first sign-in.
