@@ -137,11 +137,11 @@ public partial class ScreenJobTests
         var vm = new AdministrationViewModel(s.Client, Shell, s.Settings);
         var window = Draw(new AdministrationView { DataContext = vm });
         await vm.LoadDataCommand.ExecuteAsync(null);
-        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.BillingStaff);
-        await Until(() => Shows(window, "Role: " + SystemRoles.BillingStaff));
+        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.Auditor);
+        await Until(() => Shows(window, "Role: " + SystemRoles.Auditor));
 
         await Press(window, "Copy role");
-        Assert.Equal(SystemRoles.BillingStaff + " (copy)", Seen<TextBox>(window, t => t.Watermark == "e.g. Cashier, Store Manager").Text);
+        Assert.Equal(SystemRoles.Auditor + " (copy)", Seen<TextBox>(window, t => t.Watermark == "e.g. Cashier, Store Manager").Text);
         Task Transactions() => Click(Seen<Button>(window, b => b.Content is Panel { Children: [TextBlock { Text: "Transactions" }, ..] }));
         await Transactions();
         string[] posBilling = ["POS billing - Open", "POS billing - Add new"];
@@ -154,8 +154,8 @@ public partial class ScreenJobTests
         await Until(() => vm.Roles.Any(r => r.Name == "Counter Billing"));
 
         // Opened again from the list, the role shows just the two voucher rights ticked.
-        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.BillingStaff);
-        await Until(() => Shows(window, "Role: " + SystemRoles.BillingStaff));
+        Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == SystemRoles.Auditor);
+        await Until(() => Shows(window, "Role: " + SystemRoles.Auditor));
         Seen<ListBox>(window, l => l.ItemsSource == vm.Roles).SelectedItem = vm.Roles.Single(r => r.Name == "Counter Billing");
         await Until(() => Shows(window, "Role: Counter Billing"));
         await Transactions();
@@ -220,8 +220,10 @@ public partial class ScreenJobTests
             Assert.True(Shows(window, "Done"));
             Assert.True(Shows(window, "The database 'Setup Trial' is ready. Sign in as asha."));
             Assert.Equal(database, settings.Get<string>("ConnectionString"));
+            Assert.NotNull(shell.Login.ErrorMessage);
             await Press(window, "Done");
             await Shown(() => shell.Login.Email == "asha");
+            Assert.Null(shell.Login.ErrorMessage);
             Type(window, "Password", "Asha2026");
             await Press(window, "Sign in");
             Assert.Null(shell.Login.ErrorMessage);
