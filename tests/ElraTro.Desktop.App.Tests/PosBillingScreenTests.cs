@@ -8,6 +8,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BranoRel.Application.Features.Inventory.Commands;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Domain.Enums;
@@ -170,6 +171,60 @@ public partial class ScreenJobTests
         Assert.Equal(("Pos Held Lamp", 1m, 750m), (line.ItemName, line.Quantity, line.Rate));
         Assert.Equal("Held Ravi", pos.Vm.CustomerName);
         Assert.Empty(pos.Vm.HeldList);
+    }
+
+    [AvaloniaFact]
+    public async Task Pos_a_row_in_its_other_unit_is_held_recalled_and_saved_in_its_main_unit()
+    {
+        var s = await SignedIn();
+        var units = await s.Client.Inventory.GetUnitsAsync(s.CompanyId);
+        await s.Client.Inventory.CreateStockItemAsync(s.CompanyId, new CreateStockItemCommand(s.CompanyId, "Pos Ceramic Mug", units.Single(u => u.Symbol == "Box").Id,
+            600, 420, 20, 420, "6912", 12m, AlternateUnitId: units.Single(u => u.Symbol == "Pcs").Id, AlternateUnitConversionFactor: 12));
+        var rules = new CompanySettingsViewModel(s.Client, s.Settings);
+        await rules.LoadAsync();
+        rules.RestrictSaleBelowDpPrice = true;
+        await rules.SaveAsync();
+        try
+        {
+            var pos = await OpenPosAsync();
+            var type = pos.Vm.SelectedVoucherType.Id;
+            await PosScanAsync(pos, "Pos Ceramic Mug");
+            var grid = PosControl<DataGrid>(pos, "CartGrid");
+            await Click(grid.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "Box"));   // the unit button: to Pcs
+            for (var i = 1; i < 18; i++) await Click(grid.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "+"));
+            grid.CurrentColumn = grid.Columns.Single(c => c.Header is "Rate");
+            grid.BeginEdit();
+            Dispatcher.UIThread.RunJobs();
+            grid.GetVisualDescendants().OfType<TextBox>().Single(t => t.IsEffectivelyVisible).Text = "50";
+            grid.CommitEdit();
+
+            PosClick(pos.Window, pos.Vm.HoldCurrentBillCommand);
+            PosClick(pos.Window, pos.Vm.ShowHeldBillsCommand);
+            await Click(pos.Window.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "Recall" && b.IsEffectivelyVisible));
+            var unit = grid.GetVisualDescendants().OfType<Button>().Single(b => b.Command == Assert.Single(pos.Vm.CartItems).ToggleUnitCommand);
+            Assert.Equal((18m, 50m, "Pcs", true), (pos.Vm.CartItems[0].Quantity, pos.Vm.CartItems[0].Rate, unit.Content, unit.IsEffectivelyEnabled));
+
+            // ₹50 a Pc is ₹600 a Box, above the Box's cost of ₹420: the rule lets it through.
+            PosClick(pos.Window, pos.Vm.OpenTenderCommand);
+            await Until(() => pos.Vm.IsTenderDialogOpen);
+            await PosCompleteAsync(pos);
+            if (!TrialTakesToday)
+            {
+                Assert.Contains(TrialRefusal, PosControl<TextBlock>(pos, "TenderErrorText").Text);
+                return;
+            }
+            var bill = await s.Client.Vouchers.GetByIdAsync(s.CompanyId, Assert.IsType<VoucherListItemDto>(await s.Client.Vouchers.GetLatestAsync(s.CompanyId, type)).Id);
+            var mug = Assert.Single(bill.ItemLines);
+            Assert.Equal((1.5m, 600m, 900m, "18 Pcs"), (mug.Quantity, mug.Rate, mug.Amount, mug.Narration));
+            Assert.Equal(18.5m, (await s.Client.Inventory.GetStockItemsAsync(s.CompanyId)).Single(i => i.Name == "Pos Ceramic Mug").CurrentStockQty);
+            await PosScanAsync(pos, "Pos Ceramic Mug");
+            Assert.Equal((600m, "Box"), (pos.Vm.CartItems[0].Rate, pos.Vm.CartItems[0].ActiveUnit));
+        }
+        finally
+        {
+            rules.RestrictSaleBelowDpPrice = false;
+            await rules.SaveAsync();
+        }
     }
 
     [AvaloniaFact]

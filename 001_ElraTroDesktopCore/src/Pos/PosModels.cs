@@ -5,7 +5,9 @@ namespace ElraTro.Desktop.Core.Pos;
 public record PosHeldCartItem(
     Guid StockItemId, string StockItemName, string? Barcode,
     decimal Quantity, decimal Rate, decimal DiscountPercent,
-    decimal TaxPercent, decimal Amount);
+    decimal TaxPercent, decimal Amount,
+    string? UnitSymbol = null, string? AlternateUnitSymbol = null,
+    decimal? AlternateUnitConversionFactor = null, bool HasAlternateUnit = false, bool UseAlternateUnit = false);
 
 public record PosHeldBill(
     Guid Id, DateTime CreatedAt,

@@ -93,8 +93,8 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             var lines = postingLines.Select(line => new VoucherLineInput(line.LedgerId, line.IsDebit ? BalanceType.Debit : BalanceType.Credit, line.Amount, line.Narration, null,
                 partyBillWise && line.LedgerId == PartyLedger.Id && TenderCredit > 0
                     ? [new BillAllocationInput(BillRefType.NewReference, creditRef, line.Amount)] : null)).ToList();
-            var items = CartItems.Select(l => new VoucherItemLineInput(l.StockItemId, l.Quantity, l.Rate,
-                l.TaxableValue, l.Description, false)).ToList();
+            var items = CartItems.Select(l => new VoucherItemLineInput(l.StockItemId, l.BaseUnitQuantity, l.BaseRate,
+                l.TaxableValue, LineNarration(l), false)).ToList();
             // Blank or "Cash Customer" in any case counts as no customer, so no customer narration
             // or name goes on the voucher.
             var defaultCustomerOmitted = string.IsNullOrWhiteSpace(CustomerName) || CustomerName.Trim()

@@ -536,7 +536,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
             c.ItemName, c.Hsn, c.Quantity, c.Unit, c.Rate,
             c.TaxPercent > 0 ? c.TaxPercent : null,
             totals.Lines[i].Taxable,
-            Note: string.IsNullOrWhiteSpace(c.Description) ? null : c.Description.Trim(),
+            Note: LineNarration(c),
             DiscountPercent: c.DiscountPercent > 0 ? c.DiscountPercent : null)).ToList();
 
         // A blank name or "Cash Customer" (any case) is a counter sale. It prints no party unless

@@ -38,7 +38,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
                 // A zero or negative rate is always reported when this rule is on, even when no
                 // cost is known.
                 if (c.Rate <= 0) issues.Add($"\"{c.ItemName}\": the sale rate is ₹0.00.");
-                else if (cost > 0 && c.Rate < cost) issues.Add($"\"{c.ItemName}\": ₹{c.Rate:N2} is below its cost ₹{cost:N2}.");
+                else if (cost > 0 && c.BaseRate < cost) issues.Add($"\"{c.ItemName}\": ₹{c.BaseRate:N2} is below its cost ₹{cost:N2}.");
             }
         }
         if (_company?.RestrictSaleOnInsufficientStock == true)
@@ -51,7 +51,7 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
                 // An item not in the cache has no stock figure to compare against and is let
                 // through.
                 if (item is null) continue;
-                var qty = g.Sum(c => c.Quantity);
+                var qty = g.Sum(c => c.BaseUnitQuantity);
                 if (qty > item.CurrentStockQty)
                     issues.Add($"\"{item.Name}\": {qty:0.###} on the bill, only {Math.Max(0, item.CurrentStockQty):0.###} {item.UnitSymbol} in stock.");
             }
@@ -446,7 +446,8 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
         var totals = CurrentTotals();
         // Each held line keeps its total from the current totals, matched by position to the cart.
         var held = CartItems.Select((c, i) => new PosHeldCartItem(
-            c.StockItemId, c.ItemName, c.Barcode, c.Quantity, c.Rate, c.HoldDiscountPercent, c.TaxPercent, totals.Lines[i].Total));
+            c.StockItemId, c.ItemName, c.Barcode, c.Quantity, c.Rate, c.HoldDiscountPercent, c.TaxPercent, totals.Lines[i].Total,
+            c.UnitSymbol, c.AlternateUnitSymbol, c.AlternateUnitConversionFactor, c.HasAlternateUnit, c.UseAlternateUnit));
         var billId = _heldBills.HoldBill(CustomerName, CustomerPhone, held, $"Held at {DateTime.Now:t}");
         HeldBillsCount = _heldBills.Count;
         // After holding, the screen returns to a cash customer with no bill discount, ready for
@@ -507,6 +508,11 @@ public partial class PosBillingViewModel : ViewModelBase, IKeyboardScreen, IUnsa
                 Rate = item.Rate,
                 DiscountPercent = item.DiscountPercent,
                 TaxPercent = item.TaxPercent,
+                UnitSymbol = item.UnitSymbol,
+                AlternateUnitSymbol = item.AlternateUnitSymbol,
+                AlternateUnitConversionFactor = item.AlternateUnitConversionFactor,
+                HasAlternateUnit = item.HasAlternateUnit,
+                UseAlternateUnit = item.UseAlternateUnit,
             };
             // Each recalled line recalculates totals whenever it changes, as cart lines do.
             stock.PropertyChanged += (_, _) => RecalculateTotals();

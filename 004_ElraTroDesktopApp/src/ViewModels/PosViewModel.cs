@@ -208,6 +208,12 @@ public partial class PosCartLineItem : ObservableObject
             return Quantity;
         }
     }
+    /// <summary>
+    ///     Rate per primary (stored) unit, to go with BaseUnitQuantity: when UseAlternateUnit is
+    ///     set, the entered rate is multiplied by AlternateUnitConversionFactor.
+    /// </summary>
+    public decimal BaseRate => UseAlternateUnit && AlternateUnitConversionFactor.GetValueOrDefault() > Decimal.Zero
+        ? Math.Round(Rate * AlternateUnitConversionFactor.Value, 4, MidpointRounding.AwayFromZero) : Rate;
 
     /// <summary>
     /// When quantity or rate changes, the percent is re-derived so the rupee discount stays fixed
