@@ -201,9 +201,9 @@ public partial class PosCartLineItem : ObservableObject
             if (UseAlternateUnit && AlternateUnitConversionFactor.GetValueOrDefault() > Decimal.Zero)
             {
                 decimal? alternateUnitConversionFactor = AlternateUnitConversionFactor;
-                // For example, 5 entered with a factor of 50 gives 0.1000. The result is kept to
-                // four places.
-                return Math.Round(Quantity / alternateUnitConversionFactor.Value, 4, MidpointRounding.AwayFromZero);
+                // For example, 5 entered with a factor of 50 gives 0.1. The result is not rounded, so
+                // that it times BaseRate gives back the amount (7 Pcs at 12 a Box is 7/12 Box).
+                return Quantity / alternateUnitConversionFactor.Value;
             }
             return Quantity;
         }
