@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BranoRel.Application.Features.Inventory.Commands;
+using BranoRel.Application.Features.Ledgers.Commands;
 using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Domain.Enums;
 using CommunityToolkit.Mvvm.Input;
@@ -271,6 +272,41 @@ public partial class ScreenJobTests
         var line = Assert.Single(bill.ItemLines);
         Assert.Equal(("Held Fan", false, 0.5m, 600m, 300m), (line.StockItemName, line.IsInward, line.Quantity, line.Rate, line.Amount));
         Assert.Equal(49.5m, (await s.Client.Inventory.GetStockItemsAsync(s.CompanyId)).Single(i => i.Name == "Held Fan").CurrentStockQty);
+    }
+
+    [AvaloniaFact]
+    public async Task A_bill_to_the_default_cash_party_splits_its_gst_on_a_fresh_screen_and_on_the_next_bill()
+    {
+        var s = await SignedIn();
+        var box = (await s.Client.Inventory.GetUnitsAsync(s.CompanyId)).First();
+        await s.Client.Inventory.CreateStockItemAsync(s.CompanyId, new CreateStockItemCommand(s.CompanyId, "Cash Mug", box.Id, 600, 420, 50, 420, "6912", 12m));
+        var debtors = (await s.Client.AccountGroups.GetAllAsync(s.CompanyId)).First(g => g.Name == "Sundry Debtors").Id;
+        await s.Client.Ledgers.CreateAsync(s.CompanyId, new CreateLedgerCommand(s.CompanyId, "Pune Buyer", debtors, 0, BalanceType.Debit,
+            false, false, null, null, null, null, "Maharashtra", null, null, null));
+        await Ledger(s, "Mysuru Buyer", "Sundry Debtors");
+        var e = await VoucherEntryDriver.OpenAsync(s, VoucherCategory.Sales, "Cash Mug");
+        static string Posted(BranoRel.Application.Features.Vouchers.Dtos.VoucherDto bill) =>
+            string.Join(", ", bill.Lines.OrderBy(l => l.LedgerName, StringComparer.Ordinal).Select(l => $"{l.LedgerName} {l.Side} {l.Amount:0}"));
+
+        const string split = "CGST Credit 36, Cash Debit 672, SGST Credit 36, Sales Account Credit 600";
+        e.Pick("Select item", "Cash Mug");                                    // the party left at its default, Cash
+        Assert.Null(e.Vm.TaxHint);
+        Assert.Equal(split, Posted(await e.SaveAsync()));
+        e.Pick("Select item", "Cash Mug");                                    // the next bill on the same screen
+        Assert.Equal(split, Posted(await e.SaveAsync()));
+        await e.Click("Party ▾");
+        e.Pick("Select party", "Pune Buyer");
+        e.Pick("Select item", "Cash Mug");
+        Assert.Equal("IGST Credit 72, Pune Buyer Debit 672, Sales Account Credit 600", Posted(await e.SaveAsync()));
+        e.Pick("Select item", "Cash Mug");                                    // back at Cash after the out-of-state bill
+        Assert.Equal(split, Posted(await e.SaveAsync()));
+        e.Pick("Select tax ledger (GST)", "IGST");                            // picked by hand: kept on the next bills
+        e.Pick("Select item", "Cash Mug");
+        Assert.Equal("Cash Debit 672, IGST Credit 72, Sales Account Credit 600", Posted(await e.SaveAsync()));
+        e.Pick("Select item", "Cash Mug");
+        Assert.Equal("Cash Debit 672, IGST Credit 72, Sales Account Credit 600", Posted(await e.SaveAsync()));
+        e.Pick("Select party", "Mysuru Buyer");
+        Assert.Equal("IGST", e.Vm.TaxLedger?.Name);
     }
 
     [AvaloniaFact]

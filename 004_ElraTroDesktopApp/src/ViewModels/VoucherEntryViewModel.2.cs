@@ -213,8 +213,9 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             IsLoading = false;
             _suspendSync = false;
         }
-        // The sync and totals run after _suspendSync is cleared, so they take effect on the final
-        // state.
+        // The tax pick, sync and totals run after _suspendSync is cleared, so they take effect on
+        // the final state, the party defaulted above included.
+        AutoPickTaxLedger();
         SyncItemLinesToLedgerLines();
         RecalculateTotals();
     }

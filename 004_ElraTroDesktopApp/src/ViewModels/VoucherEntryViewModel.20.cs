@@ -250,7 +250,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                     var dateToKeep = VoucherDate;
                     var partyPrefill = _accountLedger;
                     var itemToKeep = _itemLedger;
-                    var taxToKeep = _taxLedger;
+                    var taxToKeep = _taxAuto ? null : _taxLedger;   // an automatic pick is made again for the new bill's party
                     await InitializeNewVoucherAsync(typeToKeep.Category);
                     // InitializeNewVoucherAsync reset the type to the category's preferred — put the
                     // one the operator was just working (and the date they'd set) back in place.
@@ -260,7 +260,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                     // fields are set directly, so change notification is raised by hand.
                     if (partyPrefill != null && IsSingleAccountMode) { _accountLedger = partyPrefill; OnPropertyChanged(nameof(AccountLedger)); }
                     if (itemToKeep != null && IsAccountedInvoice) { _itemLedger = itemToKeep; OnPropertyChanged(nameof(ItemLedger)); }
-                    if (taxToKeep != null && IsAccountedInvoice) { _taxLedger = taxToKeep; OnPropertyChanged(nameof(TaxLedger)); }
+                    if (taxToKeep != null && IsAccountedInvoice) { _taxLedger = taxToKeep; _taxAuto = false; PairSplitGst(_taxLedger); OnPropertyChanged(nameof(TaxLedger)); }
                     // Totals are recomputed because the restored ledgers and type can change the
                     // derived figures on the fresh voucher.
                     RecalculateTotals();
