@@ -277,7 +277,14 @@ public partial class ScreenJobTests
     [AvaloniaFact]
     public async Task A_bill_to_the_default_cash_party_splits_its_gst_on_a_fresh_screen_and_on_the_next_bill()
     {
-        var s = await SignedIn();
+        var owner = await SignedIn();                                         // a company of its own: its sales ledger is the wizard's
+        var settings = new ElraTro.Desktop.Core.Settings.LocalSettingsStore(Path.Combine(Directory.CreateTempSubdirectory("elratro-cash-gst-").FullName, "settings.json"));
+        var wizard = new OnboardingWizardViewModel(owner.Client, settings) { CompanyName = "Cash Mug Traders", IsGstRegistered = true, Gstin = "29ABCDE1234F3Z3" };
+        wizard.State = wizard.States.First(x => x.Contains("Karnataka"));
+        await wizard.FinishAsync();
+        var company = (await owner.Client.Companies.GetAllAsync()).Single(c => c.Name == "Cash Mug Traders");
+        settings.Set("ActiveCompanyId", company.Id);
+        var s = new Session(owner.Client, settings, company.Id);
         var box = (await s.Client.Inventory.GetUnitsAsync(s.CompanyId)).First();
         await s.Client.Inventory.CreateStockItemAsync(s.CompanyId, new CreateStockItemCommand(s.CompanyId, "Cash Mug", box.Id, 600, 420, 50, 420, "6912", 12m));
         var debtors = (await s.Client.AccountGroups.GetAllAsync(s.CompanyId)).First(g => g.Name == "Sundry Debtors").Id;
