@@ -138,11 +138,12 @@ public sealed record PrintProfile
 
     /// <summary>
     /// Take everything else from <paramref name="source"/>, keeping this profile's
-    /// Document, PrinterName, Copies, AfterSave, CutPaper and OpenDrawer.
+    /// Document, Layout, PrinterName, Copies, AfterSave, CutPaper and OpenDrawer.
     /// </summary>
     public PrintProfile WithContentOf(PrintProfile source) => source with
     {
         Document    = Document,
+        Layout      = Layout,
         PrinterName = PrinterName,
         Copies      = Copies,
         AfterSave   = AfterSave,
