@@ -36,6 +36,8 @@ public static class AccountTree
         // Duplicate group ids keep the first entry instead of throwing in ToDictionary.
         var groupById = groups.GroupBy(g => g.Id).ToDictionary(g => g.Key, g => g.First());
         var nodeById = new Dictionary<System.Guid, AccountTreeNode>();
+        // Group ids whose node is being created further up the current Node call chain.
+        var building = new HashSet<System.Guid>();
         // Returns the one node per group id, creating missing ancestors on the way. The name comes
         // from the group list first, then the line, then a placeholder; the empty id is labelled
         // as opening-balance difference.
@@ -48,9 +50,12 @@ public static class AccountTree
                 Values = new decimal[numValues] };
             nodeById[groupId] = n;
             // A group naming itself as parent is not linked, and recursion stops at depth 64, so a
-            // cyclic or very deep parent chain cannot overflow the stack.
-            if (g?.ParentGroupId is { } pid && pid != groupId && depth < 64)
+            // cyclic or very deep parent chain cannot overflow the stack. A parent that is still
+            // being created further up the chain is not linked, so a cycle is broken once.
+            building.Add(groupId);
+            if (g?.ParentGroupId is { } pid && pid != groupId && depth < 64 && !building.Contains(pid))
                 Node(pid, null, depth + 1).Children.Add(n);
+            building.Remove(groupId);
             return n;
         }
         void SortNode(AccountTreeNode s)
@@ -81,13 +86,13 @@ public static class AccountTree
                 // Values beyond numValues or beyond the line's own array are ignored, so short or
                 // long arrays never throw.
                 for (var i = 0; i < numValues && i < line.Values.Length; i++) p.Values[i] += line.Values[i];
-                p = groupById.TryGetValue(p.GroupId, out var g) && g.ParentGroupId is { } pid && nodeById.TryGetValue(pid, out var parent) ? parent : null;
+                p = groupById.TryGetValue(p.GroupId, out var g) && g.ParentGroupId is { } pid && nodeById.TryGetValue(pid, out var parent) && parent.Children.Contains(p) ? parent : null;
             }
         }
 
-        // A node is a root when its group is unknown, has no parent, or its parent never became a
-        // node; every node reached through lines therefore appears somewhere in the result.
-        var roots = nodeById.Values.Where(n => !(groupById.TryGetValue(n.GroupId, out var g) && g.ParentGroupId is { } pid && nodeById.ContainsKey(pid))).ToList();
+        // A node is a root when its group is unknown, has no parent, or it was never linked under
+        // its parent node; every node reached through lines therefore appears somewhere in the result.
+        var roots = nodeById.Values.Where(n => !(groupById.TryGetValue(n.GroupId, out var g) && g.ParentGroupId is { } pid && nodeById.TryGetValue(pid, out var par) && par.Children.Contains(n))).ToList();
         // Roots follow primary-group order; unmatched names rank 50, before the profit and loss
         // (998) and opening-difference (999) groups.
         roots.Sort((a, b) => { var rank = PrimaryOrder(a.GroupName).CompareTo(PrimaryOrder(b.GroupName)); return rank == 0 ? CompareNames(a.GroupName, b.GroupName) : rank; });
