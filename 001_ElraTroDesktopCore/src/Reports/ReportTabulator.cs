@@ -408,7 +408,9 @@ public static class ReportTabulator
                 {
                     // Midnight means a date-only value; keep it that way.
                     if (text.Length > 10 && text.Contains('T') && !text[11..].StartsWith("00:00:00"))
-                        return DateTime.Parse(text, CultureInfo.InvariantCulture).ToString("dd-MMM-yyyy HH:mm", CultureInfo.InvariantCulture);
+                        return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var stamp)
+                            ? stamp.ToString("dd-MMM-yyyy HH:mm", CultureInfo.InvariantCulture)
+                            : text;
                     return date.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
                 }
 
