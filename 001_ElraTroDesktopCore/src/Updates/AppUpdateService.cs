@@ -132,7 +132,7 @@ namespace ElraTro.Desktop.Core.Updates
                 string downloadUrl = manifest.DownloadUrl;
                 if (string.IsNullOrWhiteSpace(downloadUrl))
                 {
-                    downloadUrl = baseUrl.TrimEnd('/') + "/" + manifest.InstallerFileName;
+                    downloadUrl = manifestUrl.Substring(0, manifestUrl.LastIndexOf('/') + 1) + manifest.InstallerFileName;
                 }
 
                 return new UpdateCheckResult(
