@@ -1,5 +1,6 @@
 using BranoRel.Application.Features.Pos.Dtos;
 using BranoRel.Domain.Entities.Pos;
+using System.Globalization;
 using System.Net.Http.Json;
 
 namespace ElraTro.Desktop.Client.Apis;
@@ -59,7 +60,7 @@ internal class PosShiftsApiClient : IPosShiftsApi
         var queryParams = new List<string>();
         // Dates go out as ISO yyyy-MM-dd, so 5 March 2024 is sent as date=2024-03-05 regardless of
         // the desktop's culture.
-        if (date.HasValue) queryParams.Add($"date={date.Value:yyyy-MM-dd}");
+        if (date.HasValue) queryParams.Add($"date={date.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}");
         if (!string.IsNullOrWhiteSpace(counterNumber)) queryParams.Add($"counterNumber={Uri.EscapeDataString(counterNumber)}");
         // The enum is sent by its member name, not its number, so renaming a ShiftStatus member
         // changes the query the server receives.
@@ -127,7 +128,7 @@ internal class PosShiftsApiClient : IPosShiftsApi
     {
         // The date is required here, so it is always appended rather than built through the
         // optional query list.
-        var url = $"api/v1/companies/{companyId}/pos-shifts/day-close/summary?date={date:yyyy-MM-dd}";
+        var url = $"api/v1/companies/{companyId}/pos-shifts/day-close/summary?date={date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}";
         var response = await _client.GetAsync(url, ct);
         if (!response.IsSuccessStatusCode)
         {
