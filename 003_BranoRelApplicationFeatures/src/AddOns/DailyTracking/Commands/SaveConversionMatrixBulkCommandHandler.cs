@@ -32,8 +32,8 @@ public class SaveConversionMatrixBulkCommandHandler : IRequestHandler<SaveConver
             .Where(p => p.CompanyId == request.CompanyId && itemIds.Contains(p.StockItemId))
             .ToDictionaryAsync(p => p.StockItemId, cancellationToken);
 
-        // If an item appears twice in the batch and has no stored row, each occurrence adds a new
-        // preference; with a stored row, the last input wins.
+        // If an item appears twice in the batch, the first occurrence creates or loads its
+        // preference and the last input wins.
         foreach (var input in request.Items)
         {
             if (existing.TryGetValue(input.StockItemId, out var pref))
@@ -67,6 +67,7 @@ public class SaveConversionMatrixBulkCommandHandler : IRequestHandler<SaveConver
                     input.StandardCostRate,
                     input.DisplayOrder);
                 _db.AddOnItemPreferences.Add(newPref);
+                existing[input.StockItemId] = newPref;
             }
         }
 
