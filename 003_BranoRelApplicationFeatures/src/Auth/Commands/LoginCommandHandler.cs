@@ -352,7 +352,7 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, AuthResultDto>
     }
 
     /// <summary>
-    /// Picks among accounts the identifier cannot tell apart: the one account whose
+    /// Picks among accounts the identifier cannot tell apart: the one account not locked out whose
     /// <see cref="ProvesPassword"/> passes wins. When none passes, the failed attempt is
     /// counted against every candidate and the sign-in is refused; when several pass, the
     /// sign-in is refused as ambiguous. Never guesses between two signers.
@@ -363,7 +363,7 @@ public class LoginCommandHandler : IRequestHandler<LoginCommand, AuthResultDto>
         string identifier,
         CancellationToken cancellationToken)
     {
-        var pinMatches = pool.Where(u => ProvesPassword(u, password)).ToList();
+        var pinMatches = pool.Where(u => !u.IsLockedOut && ProvesPassword(u, password)).ToList();
         if (pinMatches.Count == 1)
         {
             return pinMatches[0];
