@@ -35,16 +35,17 @@ public static class OwnerSignIn
         }
         else if (candidates.Count > 1)
         {
-            // Several accounts match: the password decides, and only if it fits exactly one.
-            var byPassword = candidates.Where(u => hasher.Verify(password, u.PasswordHash)).ToList();
+            // Several accounts match: the password decides among those not locked out, and only if
+            // it fits exactly one.
+            var byPassword = candidates.Where(u => !u.IsLockedOut && hasher.Verify(password, u.PasswordHash)).ToList();
             // When no candidate or more than one candidate takes the password, there is no single
             // account to sign in, and the attempt fails.
             user = byPassword.Count == 1 ? byPassword[0] : null;
             if (user is null)
             {
-                // Every candidate gets a failed attempt, because the one that was meant cannot be
-                // told apart from the rest.
-                foreach (var tried in candidates)
+                // Every candidate not locked out gets a failed attempt, because the one that was
+                // meant cannot be told apart from the rest.
+                foreach (var tried in candidates.Where(u => !u.IsLockedOut))
                     tried.RegisterFailedLoginAttempt(await LastFailureAsync(db, tried.Id, ct));
                 // With no single account there is no user id to record, so the log row holds only
                 // what was typed.
