@@ -39,6 +39,7 @@ public sealed class GetOwnerAgingQueryHandler : IRequestHandler<GetOwnerAgingQue
         // Bucket edges in days; defaults to 30/60/90/120, at most eight.
         var edges = (request.BucketDays is { Count: > 0 } ? request.BucketDays : new List<int> { 30, 60, 90, 120 })
             .Where(d => d > 0).Distinct().OrderBy(d => d).Take(8).ToList();
+        if (edges.Count == 0) edges = new List<int> { 30, 60, 90, 120 };
         var bands = new List<string>();
         // The label loop reads edges[0], so it assumes at least one positive edge remains after
         // filtering; there is always one more band than edges.
@@ -65,6 +66,7 @@ public sealed class GetOwnerAgingQueryHandler : IRequestHandler<GetOwnerAgingQue
         // hqId is read before the permission filter, so entries without a branch still map to HQ
         // even when HQ is later filtered out. Counts then drops them.
         var hqId = branches.FirstOrDefault(x => x.IsHeadquarters)?.Id;
+        var companyHasBranches = branches.Count > 0;
         // Without a current user service no permission filter applies and every active branch is
         // kept.
         var allowed = _user is not null ? await BranchScope.AllowedAsync(_db, _user, request.CompanyId, ct) : null;
@@ -80,7 +82,7 @@ public sealed class GetOwnerAgingQueryHandler : IRequestHandler<GetOwnerAgingQue
         var set = branches.Select(x => x.Id).ToHashSet();
 
         // No branches at all and no HQ: everything is gathered under a single company row.
-        var noBranches = branches.Count == 0 && hqId is null && request.BranchId is null;
+        var noBranches = !companyHasBranches && hqId is null && request.BranchId is null;
 
         // Entries without a branch belong to HQ.
         Guid B(Guid? bid) => noBranches ? Guid.Empty : bid ?? hqId ?? Guid.Empty;
