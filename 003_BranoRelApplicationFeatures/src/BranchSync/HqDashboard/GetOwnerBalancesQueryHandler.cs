@@ -42,6 +42,7 @@ public sealed class GetOwnerBalancesQueryHandler : IRequestHandler<GetOwnerBalan
         // Taken before scoping, so branchless amounts still map to HQ even when the user cannot
         // see HQ. They are then dropped, because HQ has no column.
         var hqId = branches.FirstOrDefault(b => b.IsHeadquarters)?.BranchId;
+        var companyHasBranches = branches.Count > 0;
 
         // SS-5/SS-6: an admin sees everything; a branch user is confined to what they
         // may see. TB-50: the picker can also NARROW the view to one or more branches —
@@ -62,8 +63,8 @@ public sealed class GetOwnerBalancesQueryHandler : IRequestHandler<GetOwnerBalan
         // ByBranch[i] lines up with branches[i].
         var col = branches.Select((b, i) => (b.BranchId, i)).ToDictionary(x => x.BranchId, x => x.i);
         // True only for a company with no active branch. A branch user or picker that filters
-        // every column away still leaves hqId set, so the result is empty rather than unsplit.
-        var noBranches = branches.Count == 0 && hqId is null;
+        // every column away still leaves the company with branches, so the result is empty rather than unsplit.
+        var noBranches = !companyHasBranches;
 
         // ── Ledgers: classified by their group's nature ─────────────────────────
         var groups = await _db.AccountGroups.IgnoreQueryFilters().AsNoTracking()
