@@ -50,7 +50,7 @@ public sealed class GetOwnerVouchersQueryHandler : IRequestHandler<GetOwnerVouch
         var vouchers = await _db.Vouchers.AsNoTracking()
             .Where(v => v.CompanyId == request.CompanyId
                         && v.VoucherDate >= fromDate && v.VoucherDate < toDate && cats.Contains(v.VoucherType.Category)
-                        && (v.BranchId ?? hqId) == bid)
+                        && (bid == null || (v.BranchId ?? hqId) == bid))
             .Select(v => new { v.Id, v.VoucherDate, v.VoucherNumber, TypeName = v.VoucherType.Name, v.VoucherType.Category, v.BranchId, v.PartyLedgerId })
             .ToListAsync(ct);
         // Branch visibility is applied in memory after the load. This keeps the request's BranchId
