@@ -88,11 +88,22 @@ public static class BranchSeriesRules
     /// </summary>
     public static bool TypeProducesSeries(string? typePrefix, string? typeSuffix, string? seriesPrefix, string? seriesSuffix)
     {
-        // Evaluated on a sample of the type's own numbers (prefix + "1" + suffix).
-        var sample = typePrefix?.Trim() + "1" + typeSuffix?.Trim();
+        // Evaluated on samples of the type's own numbers (prefix + digits + suffix), the digits
+        // taken from those the series asks for right after the type prefix / before the type suffix.
+        var tp = typePrefix?.Trim() ?? string.Empty;
+        var ts = typeSuffix?.Trim() ?? string.Empty;
+        var sp = BranchNumberSeries.Normalize(seriesPrefix) ?? string.Empty;
+        var ss = BranchNumberSeries.Normalize(seriesSuffix) ?? string.Empty;
+        var pd = sp.Length > tp.Length && sp.StartsWith(tp, StringComparison.OrdinalIgnoreCase)
+            ? new string(sp[tp.Length..].TakeWhile(c => c is >= '0' and <= '9').ToArray()) : string.Empty;
+        var sd = ss.Length > ts.Length && ss.EndsWith(ts, StringComparison.OrdinalIgnoreCase)
+            ? new string(ss[..^ts.Length].Reverse().TakeWhile(c => c is >= '0' and <= '9').Reverse().ToArray()) : string.Empty;
+        var samples = new List<string> { pd + "1" + sd };
+        for (var i = 1; i <= pd.Length; i++) samples.Add(pd[..i]);
+        for (var i = 1; i <= sd.Length; i++) samples.Add(sd[^i..]);
         // Example: type "BR1-" with series prefix "BR1" gives sample "BR1-1", which carries the
         // series, so it is refused; type "BR" gives "BR1", which does not carry "BR1-".
-        return BranchNumberSeries.Carries(sample, seriesPrefix, seriesSuffix);
+        return samples.Any(d => BranchNumberSeries.Carries(tp + d + ts, seriesPrefix, seriesSuffix));
     }
 
     /// <summary>
