@@ -429,6 +429,9 @@ public sealed class MasterPackageImporter
             // item is reported rather than silently left unassigned.
             c.Add("category → " + i.CategoryName);
         }
+        if (i.GroupName is not null && state.Groups.TryGetValue(SyncJson.NameKey(i.GroupName), out var grp)
+            && e.ItemGroupId != grp.Id)
+            c.Add("group → " + grp.Name);
         if (!string.Equals(e.Name, i.Name.Trim(), StringComparison.Ordinal)) c.Add("name " + e.Name + " → " + i.Name);
         if (e.SalesRate != Math.Max(0, i.SalesRate)) c.Add($"sale rate {e.SalesRate:0.##} → {i.SalesRate:0.##}");
         if (e.PurchaseRate != Math.Max(0, i.PurchaseRate)) c.Add($"purchase rate {e.PurchaseRate:0.##} → {i.PurchaseRate:0.##}");
