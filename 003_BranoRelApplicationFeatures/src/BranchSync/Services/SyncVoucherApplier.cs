@@ -255,14 +255,16 @@ public sealed class SyncVoucherApplier
             SetParty(existing, partyLedgerId, payload.Party);
             await ApplyStatutoryAsync(existing, payload.Statutory, "the branch", ct);
 
-            // Re-derive the status from the new lines; an already-posted voucher only has its
-            // balance revalidated.
+            // Re-derive the status from the new lines; an approved voucher the branch has since
+            // posted is posted here too, and any other posted, pending or approved voucher only has
+            // its balance revalidated.
             switch (existing.Status)
             {
-                case VoucherStatus.Draft or VoucherStatus.Approved:
+                case VoucherStatus.Draft:
+                case VoucherStatus.Approved when payload.Status == VoucherStatus.Posted:
                     ApplyStatus(existing, payload.Status, voucherType.Category);
                     break;
-                case VoucherStatus.Posted:
+                case VoucherStatus.Posted or VoucherStatus.PendingApproval or VoucherStatus.Approved:
                     existing.RevalidateBalance(voucherType.Category);
                     break;
             }
