@@ -80,6 +80,8 @@ public class BackfillEInvoiceRecordsCommandHandler
             {
                 // Isolate a per-voucher failure — never abort the sweep.
                 skipped++;
+                // Drop the failed row's tracked changes so later vouchers do not save them again.
+                if (_db is DbContext dbContext) dbContext.ChangeTracker.Clear();
                 // Cancellation is excluded from the catch, so an aborted request stops the sweep
                 // instead of marking every remaining voucher as skipped.
                 _logger.LogWarning(ex,
