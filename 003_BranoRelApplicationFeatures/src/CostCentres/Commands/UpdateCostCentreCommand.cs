@@ -46,13 +46,26 @@ public class UpdateCostCentreCommandHandler : IRequestHandler<UpdateCostCentreCo
         CostCentre? parent = null;
         if (request.ParentCostCentreId is { } parentId)
         {
-            // Only direct self-parenting is rejected; a parent that is a descendant of this centre
-            // passes this check.
+            // Direct self-parenting is rejected here; a parent that is a descendant of this centre
+            // is rejected by the ancestor walk below.
             if (parentId == request.CostCentreId)
                 throw new ConflictException("A cost centre cannot be its own parent.");
             parent = await _db.CostCentres
                 .FirstOrDefaultAsync(c => c.Id == parentId && c.CompanyId == request.CompanyId, cancellationToken)
                 ?? throw new NotFoundException(nameof(CostCentre), parentId);
+
+            // Ancestors already visited end the walk, so a cycle already stored cannot loop it.
+            var ancestorId = parent.ParentCostCentreId;
+            var visited = new HashSet<Guid>();
+            while (ancestorId is { } currentId && visited.Add(currentId))
+            {
+                if (currentId == request.CostCentreId)
+                    throw new ConflictException("A cost centre cannot be placed under one of its own descendants.");
+                ancestorId = await _db.CostCentres
+                    .Where(c => c.Id == currentId && c.CompanyId == request.CompanyId)
+                    .Select(c => c.ParentCostCentreId)
+                    .FirstOrDefaultAsync(cancellationToken);
+            }
         }
 
         // The name check excludes this centre itself, so saving it with its current name or a case
