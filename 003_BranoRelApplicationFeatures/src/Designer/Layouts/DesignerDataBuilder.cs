@@ -260,8 +260,14 @@ public static class DesignerDataBuilder
         // totals
         var party_ = v.PartyLedgerId is { } pid ? pid : Guid.Empty;
         var partyAmount = party_ != Guid.Empty
-            ? v.Lines.Where(l => l.LedgerId == party_).Sum(l => l.Amount) : 0m;
-        // The party ledger's own lines give the bill amount; without a party, or when they sum to
+            ? (v.VoucherCategory is VoucherCategory.Sales or VoucherCategory.PosInvoice
+                ? v.Lines.Where(l => l.Side == BalanceType.Debit && l.Amount > 0m
+                    && !l.LedgerName.Contains("round", StringComparison.OrdinalIgnoreCase)
+                    && !l.LedgerName.Contains("discount", StringComparison.OrdinalIgnoreCase)).Sum(l => l.Amount)
+                : v.Lines.Where(l => l.LedgerId == party_).Sum(l => l.Amount))
+            : 0m;
+        // The party ledger's own lines give the bill amount (on sales and POS bills, all tender
+        // legs, the party's credit share included); without a party, or when they sum to
         // zero or less, the larger of the debit and credit totals is used instead.
         var grand = partyAmount > 0 ? partyAmount : Math.Max(v.DebitTotal, v.CreditTotal);
         // An unsaved voucher with no ledger lines has no postings to read, so the grand total is
