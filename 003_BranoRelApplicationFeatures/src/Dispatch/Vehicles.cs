@@ -93,7 +93,7 @@ public class SaveVehicleCommandHandler : IRequestHandler<SaveVehicleCommand, Veh
             _db.Vehicles.Add(row);
         }
 
-        row.Update(reg, r.VehicleType, r.DefaultDriverId, r.IsActive,
+        row.Update(reg, r.VehicleType, r.DefaultDriverId == Guid.Empty ? null : r.DefaultDriverId, r.IsActive,
                    r.GpsEnabled, r.GpsDeviceId, r.GpsProvider, r.TrackingUrlTemplate);
 
         await _db.SaveChangesAsync(ct);
