@@ -43,6 +43,10 @@ public class CreateStockItemCommandHandler : IRequestHandler<CreateStockItemComm
                 ?? throw new NotFoundException(nameof(StockItemGroup), groupId);
         }
 
+        if (request.StockCategoryId is Guid stockCategoryId
+            && !await _db.StockCategories.AnyAsync(c => c.Id == stockCategoryId && c.CompanyId == request.CompanyId, cancellationToken))
+            throw new NotFoundException("StockCategory", stockCategoryId);
+
         // Name clash is case-insensitive within the company: "Bolt" and "BOLT" count as the same
         // item.
         var exists = await _db.StockItems.AnyAsync(s => s.CompanyId == request.CompanyId && s.Name.ToLower() == request.Name.ToLower(), cancellationToken);
@@ -128,7 +132,7 @@ public class CreateStockItemCommandHandler : IRequestHandler<CreateStockItemComm
         // when the item has no free-text Category.
         string? categoryName = null;
         if (request.StockCategoryId is Guid catId)
-            categoryName = (await _db.StockCategories.FirstOrDefaultAsync(c => c.Id == catId, cancellationToken))?.Name;
+            categoryName = (await _db.StockCategories.FirstOrDefaultAsync(c => c.Id == catId && c.CompanyId == request.CompanyId, cancellationToken))?.Name;
 
         return new StockItemDto(item.Id, item.Name, item.UnitId, unit.Symbol, item.HsnCode, item.GstRatePercent,
             item.SalesRate, item.PurchaseRate, item.OpeningStockQty, item.OpeningStockRate, item.OpeningStockQty, item.IsActive,
