@@ -65,7 +65,8 @@ namespace BranoRel.Application.Features.Inventory.Commands
             // BOM replace its recipe (handled when that BOM is met below, not during grouping).
             var bomGroups = request.Rows
                 .Where(r => !string.IsNullOrWhiteSpace(r.FinishedGoodName) && !string.IsNullOrWhiteSpace(r.ComponentItemName))
-                .GroupBy(r => (FinishedGood: r.FinishedGoodName.Trim(), BomName: string.IsNullOrWhiteSpace(r.BomName) ? "Standard BOM" : r.BomName.Trim()));
+                .GroupBy(r => (FinishedGood: r.FinishedGoodName.Trim().ToLowerInvariant(), BomName: (string.IsNullOrWhiteSpace(r.BomName) ? "Standard BOM" : r.BomName.Trim()).ToLowerInvariant()))
+                .Select(g => g.GroupBy(r => (FinishedGood: g.First().FinishedGoodName.Trim(), BomName: string.IsNullOrWhiteSpace(g.First().BomName) ? "Standard BOM" : g.First().BomName.Trim())).First());
 
             var bomsCreated = 0;
             var componentsAdded = 0;
