@@ -55,8 +55,7 @@ public class UpdateStockCategoryCommandHandler : IRequestHandler<UpdateStockCate
         string? parentCategoryName = null;
         if (request.ParentCategoryId is { } pcId)
         {
-            // Only direct self-parenting is refused here; a parent that sits below this category
-            // is not checked.
+            // Self-parenting is refused here, and so is a parent that sits below this category.
             if (pcId == request.StockCategoryId)
                 throw new ConflictException("A stock category cannot be its own parent.");
 
@@ -64,6 +63,17 @@ public class UpdateStockCategoryCommandHandler : IRequestHandler<UpdateStockCate
             var parent = await _db.StockCategories
                 .FirstOrDefaultAsync(c => c.CompanyId == request.CompanyId && c.Id == pcId, cancellationToken)
                 ?? throw new NotFoundException(nameof(StockCategory), pcId);
+            var ancestorId = parent.ParentCategoryId;
+            var seen = new HashSet<Guid>();
+            while (ancestorId is { } aId && seen.Add(aId))
+            {
+                if (aId == request.StockCategoryId)
+                    throw new ConflictException("A stock category cannot be moved under one of its own descendants.");
+                ancestorId = await _db.StockCategories
+                    .Where(c => c.CompanyId == request.CompanyId && c.Id == aId)
+                    .Select(c => c.ParentCategoryId)
+                    .FirstOrDefaultAsync(cancellationToken);
+            }
             parentCategoryName = parent.Name;
         }
 
