@@ -133,6 +133,13 @@ public class UpdateStockItemCommandHandler : IRequestHandler<UpdateStockItemComm
                 ?? throw new NotFoundException(nameof(StockItemGroup), groupId);
         }
 
+        if (request.StockCategoryId is { } stockCategoryId
+            && !await _db.StockCategories.AnyAsync(
+                c => c.Id == stockCategoryId && c.CompanyId == request.CompanyId, cancellationToken))
+        {
+            throw new NotFoundException("StockCategory", stockCategoryId);
+        }
+
         // All lookups and checks above finish before the first setter, so a NotFound, Conflict or
         // validation failure leaves the tracked item unchanged.
         item.Rename(request.Name);
@@ -181,9 +188,10 @@ public class UpdateStockItemCommandHandler : IRequestHandler<UpdateStockItemComm
         string? catName = null;
         if (item.StockCategoryId is { } catId)
         {
-            // The category is looked up by id alone, without a company filter, and only after
+            // The category is looked up by id within the company, and only after
             // saving, so it reflects the id just stored.
-            catName = (await _db.StockCategories.FirstOrDefaultAsync(c => c.Id == catId, cancellationToken))?.Name;
+            catName = (await _db.StockCategories.FirstOrDefaultAsync(
+                c => c.Id == catId && c.CompanyId == request.CompanyId, cancellationToken))?.Name;
         }
 
         return new StockItemDto(
