@@ -82,6 +82,22 @@ public class UpdateStockItemGroupCommandHandler : IRequestHandler<UpdateStockIte
                 ?? throw new NotFoundException(nameof(StockItemGroup), pgId);
 
             parentGroupName = parent.Name;
+
+            // The parent may not be the group itself or any group beneath it.
+            var ancestor = parent;
+            var seen = new HashSet<Guid>();
+            while (ancestor is not null && seen.Add(ancestor.Id))
+            {
+                if (ancestor.Id == group.Id)
+                {
+                    throw new ConflictException("An item group cannot be placed under itself or one of its own sub-groups.");
+                }
+
+                ancestor = ancestor.ParentGroupId is { } nextId
+                    ? await _db.StockItemGroups.FirstOrDefaultAsync(
+                        g => g.CompanyId == request.CompanyId && g.Id == nextId, cancellationToken)
+                    : null;
+            }
         }
 
         // Blank = keep the current code, or take the next free one if there is none.
