@@ -26,7 +26,7 @@ public class GetLedgerPendingBillsQueryHandler : IRequestHandler<GetLedgerPendin
     {
         var ledger = await _db.Ledgers
             .AsNoTracking()
-            .FirstOrDefaultAsync(l => l.Id == request.LedgerId, cancellationToken);
+            .FirstOrDefaultAsync(l => l.Id == request.LedgerId && l.CompanyId == request.CompanyId, cancellationToken);
         if (ledger is null)
             return [];
 
