@@ -20,8 +20,8 @@ public class PreviewLoadSheetQueryValidator : AbstractValidator<PreviewLoadSheet
         When(x => x.Request is not null, () =>
         {
             // The 1000-bill cap bounds the size of the voucher lookup a preview triggers.
-            RuleFor(x => x.Request.VoucherIds).NotNull()
-                .Must(v => v!.Count <= 1000).WithMessage("A load sheet can carry at most 1000 bills.");
+            RuleFor(x => x.Request.VoucherIds)
+                .Must(v => v is null || v.Count <= 1000).WithMessage("A load sheet can carry at most 1000 bills.");
         });
     }
 }
