@@ -27,7 +27,7 @@ public class SaveLoadSheetCommandValidator : AbstractValidator<SaveLoadSheetComm
         {
             // An empty list fails with its own message, and the count is capped at 1000 bills.
             RuleFor(x => x.Sheet.VoucherIds).NotNull()
-                .Must(v => v.Count > 0).WithMessage("Pick at least one order or invoice.")
+                .Must(v => v is null || v.Count > 0).WithMessage("Pick at least one order or invoice.")
                 .Must(v => v is null || v.Count <= 1000).WithMessage("A load sheet can carry at most 1000 bills.");
             RuleFor(x => x.Sheet.VehicleNumber).MaximumLength(100);
             RuleFor(x => x.Sheet.DriverName).MaximumLength(100);
