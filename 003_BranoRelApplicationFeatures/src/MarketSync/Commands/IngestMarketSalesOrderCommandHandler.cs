@@ -200,7 +200,20 @@ public class IngestMarketSalesOrderCommandHandler : IRequestHandler<IngestMarket
             totalAmount = request.Order.Items?.Sum(i => i.TotalAmount > 0 ? i.TotalAmount : (i.Quantity * i.UnitPrice)) ?? 1m;
         }
 
-        // Numbering continues the "SO-MKT-" sequence.
+        // Numbering continues the "SO-MKT-" sequence. Different orders of one company share the
+        // sequence, so numbering and the voucher save run under a company-wide lock.
+        await using var numberLock = await Common.Locking.SqlAppLock.TryAcquireAsync(
+            _db.Database,
+            $"MarketOrderSeq:{request.CompanyId:N}",
+            30000,
+            cancellationToken);
+        if (numberLock is null)
+        {
+            return new MarketSalesOrderIngestResultDto(
+                false, null, string.Empty, request.Order.OrderNumber,
+                "Another order for this company is being recorded; try again in a moment.", "Busy");
+        }
+
         var maxSeqIndex = (await _db.Vouchers.IgnoreQueryFilters()
                 .Where(v => v.CompanyId == request.CompanyId
                             && v.VoucherNumber.StartsWith("SO-MKT-"))
