@@ -60,7 +60,7 @@ public class GetMarketPartyBalanceQueryHandler : IRequestHandler<GetMarketPartyB
                 // Only the last seven digits are matched in SQL, so a number stored with spaces,
                 // dashes or a country prefix is still fetched; the exact ten-digit suffix check is
                 // then done in memory on the digit-only form.
-                var candidates = await q.Where(l => l.PhoneNumber != null && l.PhoneNumber.Contains(last10.Substring(last10.Length - 7)))
+                var candidates = await q.Where(l => l.PhoneNumber != null && l.PhoneNumber.Replace(" ", "").Replace("-", "").Contains(last10.Substring(last10.Length - 7)))
                     .Select(l => new { l.Id, l.PhoneNumber, l.IsActive })
                     .ToListAsync(ct);
                 ledgerId = candidates
