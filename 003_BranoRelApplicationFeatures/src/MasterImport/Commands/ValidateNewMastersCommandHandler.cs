@@ -46,7 +46,8 @@ public class ValidateNewMastersCommandHandler : IRequestHandler<ValidateNewMaste
         // Live and recycled are tracked apart so a row that would put a deleted master back can say so.
         var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var recycled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var existingCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Item Code already used by live items → the names of those items.
+        var codeHolders = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         var itemCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Barcode already used by an item (live or recycled) → that item's name.
         var dbBarcodeHolder = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -70,9 +71,12 @@ public class ValidateNewMastersCommandHandler : IRequestHandler<ValidateNewMaste
                 existing = (await db.StockItems.AsNoTracking()
                     .Where(s => s.CompanyId == companyId).Select(s => s.Name)
                     .ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                existingCodes = (await db.StockItems.AsNoTracking()
-                    .Where(s => s.CompanyId == companyId && s.PartNumber != null && s.PartNumber != "").Select(s => s.PartNumber)
-                    .ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                codeHolders = (await db.StockItems.AsNoTracking()
+                    .Where(s => s.CompanyId == companyId && s.PartNumber != null && s.PartNumber != "")
+                    .Select(s => new { s.PartNumber, s.Name })
+                    .ToListAsync(ct))
+                    .GroupBy(s => s.PartNumber!, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.Select(s => s.Name).ToList(), StringComparer.OrdinalIgnoreCase);
                 recycled = (await db.StockItems.AsNoTracking()
                     .IgnoreQueryFilters().Where(s => s.CompanyId == companyId && s.IsDeleted).Select(s => s.Name)
                     .ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -218,13 +222,16 @@ public class ValidateNewMastersCommandHandler : IRequestHandler<ValidateNewMaste
                     msgs.Add($"Item Code '{partNumber}' was turned into a number by Excel (scientific form), so its real digits are lost. Format the Item Code column as Text, type the codes again, or leave it empty.");
                 else
                 {
-                    // The short-circuit matters. A code already in the database never reaches
-                    // itemCodes.Add, and a code already in the file makes Add return false. Rows
-                    // whose name already exists are exempt, because they are the item that owns
-                    // the code.
-                    if (partNumber.Length > 0 && (existingCodes.Contains(partNumber) ||
+                    // The short-circuit matters. A code held in the database by an item with a
+                    // different name never reaches itemCodes.Add, and a code already in the file
+                    // makes Add return false. An existing name that is skipped rather than updated
+                    // writes no code, so it is exempt from the database check; for a file repeat,
+                    // rows whose name already exists are exempt.
+                    if (partNumber.Length > 0 && (((updateExisting || !existing.Contains(name)) &&
+                        codeHolders.TryGetValue(partNumber, out var holders) &&
+                        holders.Any(h => !h.Equals(name, StringComparison.OrdinalIgnoreCase))) ||
                         // A second row of this file with the same code.
-                        !itemCodes.Add(partNumber)) && !existing.Contains(name))
+                        (!itemCodes.Add(partNumber) && !existing.Contains(name))))
                         msgs.Add($"Item Code '{partNumber}' is already used by another item.");
                     else if (partNumber.Length > 50) msgs.Add("Item Code / SKU is longer than 50 characters.");
                 }
