@@ -42,7 +42,7 @@ public class UpdateMessageTemplateCommandHandler : IRequestHandler<UpdateMessage
         var category = string.IsNullOrWhiteSpace(request.VoucherCategory) ? "all" : request.VoucherCategory.Trim().ToLowerInvariant();
 
         // If we are setting this as default, unset other defaults for the same category and channel
-        if (request.IsDefault && !template.IsDefault)
+        if (request.IsDefault)
         {
             // Category must match exactly; an "all" category does not overlap specific categories
             // here.
