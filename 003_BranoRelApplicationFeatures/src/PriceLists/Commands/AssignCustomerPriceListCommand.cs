@@ -28,6 +28,9 @@ public class AssignCustomerPriceListCommandHandler : IRequestHandler<AssignCusto
         var ledger = await _context.Ledgers
             .FirstOrDefaultAsync(l => l.CompanyId == command.CompanyId && l.Id == req.LedgerId, cancellationToken);
         if (ledger is null) throw new NotFoundException("Ledger", req.LedgerId);
+        if (req.PriceListId.HasValue && !await _context.PriceLists
+                .AnyAsync(p => p.CompanyId == command.CompanyId && p.Id == req.PriceListId.Value, cancellationToken))
+            throw new NotFoundException("PriceList", req.PriceListId.Value);
 
         CustomerPriceListAssignment? assignment = null;
         // Guid.Empty is treated like no id, so a client sending an empty id gets

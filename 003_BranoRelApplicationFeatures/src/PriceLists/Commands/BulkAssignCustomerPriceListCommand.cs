@@ -32,12 +32,17 @@ public class BulkAssignCustomerPriceListCommandHandler : IRequestHandler<BulkAss
             .ToListAsync(cancellationToken);
 
         var validLedgerIdSet = validLedgerIds.ToHashSet();
+        var validPriceListIds = (await _context.PriceLists
+            .Where(p => p.CompanyId == command.CompanyId)
+            .Select(p => p.Id)
+            .ToListAsync(cancellationToken)).ToHashSet();
         var count = 0;
         foreach (var req in requests)
         {
             // Invalid rows are skipped silently, with no error, so callers learn about them only
             // through a lower count.
-            if (req.LedgerId == Guid.Empty || string.IsNullOrWhiteSpace(req.SlabName) || !validLedgerIdSet.Contains(req.LedgerId))
+            if (req.LedgerId == Guid.Empty || string.IsNullOrWhiteSpace(req.SlabName) || !validLedgerIdSet.Contains(req.LedgerId)
+                || (req.PriceListId is { } priceListId && !validPriceListIds.Contains(priceListId)))
                 continue;
             // If the same ledger appears twice, this query does not see the first pending insert,
             // so both inserts can be saved together.
