@@ -41,32 +41,32 @@ internal static partial class MasterRecycleBin
 
         // Each kind is queried with its own filter on company and IsDeleted, then merged in
         // memory, so the sort below covers all six kinds.
-        foreach (var g in await db.Ledgers.AsNoTracking().Where(l => l.CompanyId == companyId && l.IsDeleted)
+        foreach (var g in await db.Ledgers.IgnoreQueryFilters().AsNoTracking().Where(l => l.CompanyId == companyId && l.IsDeleted)
             .Select(l => new { l.Id, Name = l.Name ?? "", ParentLabel = "", DeletedAtUtc = l.DeletedAtUtc, DeletedByUserId = l.DeletedByUserId })
             .ToListAsync(ct))
             raw.Add(("ledger", g.Id, g.Name, g.ParentLabel, g.DeletedAtUtc, g.DeletedByUserId));
 
-        foreach (var g in await db.StockItems.AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
+        foreach (var g in await db.StockItems.IgnoreQueryFilters().AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
             .Select(s => new { s.Id, Name = s.Name ?? "", ParentLabel = s.PartNumber ?? "", DeletedAtUtc = s.DeletedAtUtc, DeletedByUserId = s.DeletedByUserId })
             .ToListAsync(ct))
             raw.Add(("stockItem", g.Id, g.Name, g.ParentLabel, g.DeletedAtUtc, g.DeletedByUserId));
 
-        foreach (var g in await db.StockItemGroups.AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
+        foreach (var g in await db.StockItemGroups.IgnoreQueryFilters().AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
             .Select(s => new { s.Id, Name = s.Name ?? "", ParentLabel = s.Code ?? "", DeletedAtUtc = s.DeletedAtUtc, DeletedByUserId = s.DeletedByUserId })
             .ToListAsync(ct))
             raw.Add(("stockGroup", g.Id, g.Name, g.ParentLabel, g.DeletedAtUtc, g.DeletedByUserId));
 
-        foreach (var g in await db.StockCategories.AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
+        foreach (var g in await db.StockCategories.IgnoreQueryFilters().AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
             .Select(s => new { s.Id, Name = s.Name ?? "", ParentLabel = "", DeletedAtUtc = s.DeletedAtUtc, DeletedByUserId = s.DeletedByUserId })
             .ToListAsync(ct))
             raw.Add(("stockCategory", g.Id, g.Name, g.ParentLabel, g.DeletedAtUtc, g.DeletedByUserId));
 
-        foreach (var g in await db.Units.AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
+        foreach (var g in await db.Units.IgnoreQueryFilters().AsNoTracking().Where(s => s.CompanyId == companyId && s.IsDeleted)
             .Select(s => new { s.Id, Name = s.Name ?? "", DeletedAtUtc = s.DeletedAtUtc, DeletedByUserId = s.DeletedByUserId })
             .ToListAsync(ct))
             raw.Add(("unit", g.Id, g.Name, "", g.DeletedAtUtc, g.DeletedByUserId));
 
-        foreach (var g in await db.AccountGroups.AsNoTracking().Where(a => a.CompanyId == companyId && a.IsDeleted)
+        foreach (var g in await db.AccountGroups.IgnoreQueryFilters().AsNoTracking().Where(a => a.CompanyId == companyId && a.IsDeleted)
             .Select(a => new { a.Id, Name = a.Name ?? "", Nature = a.Nature, DeletedAtUtc = a.DeletedAtUtc, DeletedByUserId = a.DeletedByUserId })
             .ToListAsync(ct))
             raw.Add(("accountGroup", g.Id, g.Name, g.Nature.ToString(), g.DeletedAtUtc, g.DeletedByUserId));
@@ -137,8 +137,8 @@ internal static partial class MasterRecycleBin
         // Unit / AccountGroup path — version-checked update.
         if (kind is "unit")
         {
-            // No company filter is applied to this lookup, and companyId is not used on this path.
-            var u = await db.Units.FirstOrDefaultAsync(x => x.Id == id, ct)
+            // The lookup is limited to rows of the caller's company.
+            var u = await db.Units.FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == companyId, ct)
                 ?? throw new NotFoundException($"Unit '{id}' not found.");
             EnsureNotAlreadyDeleted(u.IsDeleted, "Unit");
             // The deletion time comes from the client clock, while UpdatedAtUtc uses server time.
@@ -153,7 +153,7 @@ internal static partial class MasterRecycleBin
 
         if (kind is "accountGroup")
         {
-            var a = await db.AccountGroups.FirstOrDefaultAsync(x => x.Id == id, ct)
+            var a = await db.AccountGroups.FirstOrDefaultAsync(x => x.Id == id && x.CompanyId == companyId, ct)
                 ?? throw new NotFoundException($"Account Group '{id}' not found.");
             EnsureNotAlreadyDeleted(a.IsDeleted, "Account Group");
             a.DeletedAtUtc = clientNowUtc;
