@@ -222,7 +222,7 @@ public static class GpPlHeadMapper
         var matched = key switch
         {
             "DirectExpenses" => groups.Where(g => g.Nature == GroupNature.Expenses && NameContains(g, "direct expense") && !NameContains(g, "indirect")).ToList(),
-            "OtherIncome" => groups.Where(g => g.Nature == GroupNature.Income && NameContains(g, "direct income")).ToList(),
+            "OtherIncome" => groups.Where(g => g.Nature == GroupNature.Income && NameContains(g, "direct income") && !g.AffectsGrossProfit).ToList(),
             "AllOtherExpense" => groups.Where(g => g.Nature == GroupNature.Expenses && NameContains(g, "indirect expense")).ToList(),
             "RepaymentPaid" => groups.Where(g => g.Nature == GroupNature.Liabilities && NameContains(g, "loan") && !IsOverdraft(g)).ToList(),
             _ => new List<AccountGroup>()
