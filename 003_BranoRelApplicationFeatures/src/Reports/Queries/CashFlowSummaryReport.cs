@@ -114,9 +114,10 @@ public class GetCashFlowSummaryQueryHandler : IRequestHandler<GetCashFlowSummary
 
             foreach (var line in otherLines)
             {
-                // Each other line adds its full Amount whatever its Side, so a voucher's Dr and Cr
-                // lines in one group add up rather than cancel.
-                bucket[line.GroupName] = bucket.GetValueOrDefault(line.GroupName) + line.Amount;
+                // A line on the opposite side to the net cash movement adds its Amount and a line on
+                // the same side subtracts it, so a voucher's lines sum to its net cash movement.
+                var signed = line.Side == (net > 0m ? BalanceType.Credit : BalanceType.Debit) ? line.Amount : -line.Amount;
+                bucket[line.GroupName] = bucket.GetValueOrDefault(line.GroupName) + signed;
             }
         }
 
