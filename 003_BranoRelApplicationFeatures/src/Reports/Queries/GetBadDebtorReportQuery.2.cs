@@ -178,7 +178,7 @@ public class GetBadDebtorReportQueryHandler
             return new BadDebtorReportDto(today, daysThreshold, fromDate, scopeLabel,
                 Array.Empty<BadDebtorLineDto>(), 0m, minAmount);
 
-        // ── 6. Last transaction date per bad debtor (no cutoff filter) ────────
+        // ── 6. Last transaction date per bad debtor (up to the report date) ───
         var lastTransactionMap = await _db.VoucherLines
             .AsNoTracking()
             .Join(_db.Vouchers.AsNoTracking(), l => l.VoucherId, v => v.Id,
@@ -187,6 +187,7 @@ public class GetBadDebtorReportQueryHandler
                      && x.Status      == VoucherStatus.Posted
                      && x.VoucherType.Category != VoucherCategory.CreditNote
                      && x.VoucherType.Category != VoucherCategory.DebitNote
+                     && x.VoucherDate <= today
                      && badDebtorIds.Contains(x.LedgerId))
             .GroupBy(x => x.LedgerId)
             .Select(g => new { LedgerId = g.Key, LastDate = g.Max(x => x.VoucherDate) })
