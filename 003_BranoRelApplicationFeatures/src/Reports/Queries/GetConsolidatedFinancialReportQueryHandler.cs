@@ -47,9 +47,7 @@ public class GetConsolidatedFinancialReportQueryHandler : IRequestHandler<GetCon
             .Where(v => v.CompanyId == request.CompanyId &&
                         v.Status == Domain.Enums.VoucherStatus.Posted &&
                         v.VoucherDate >= fromDate &&
-                        v.VoucherDate <= toDate &&
-                        v.VoucherType.Category != Domain.Enums.VoucherCategory.Receipt &&
-                        v.VoucherType.Category != Domain.Enums.VoucherCategory.Payment);
+                        v.VoucherDate <= toDate);
 
         if (request.BranchId.HasValue)
         {
