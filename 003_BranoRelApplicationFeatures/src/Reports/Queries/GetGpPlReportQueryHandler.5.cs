@@ -177,9 +177,10 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
         var grossProfitDisplay = grossProfit.Key == GpPlMetricKey.GrossProfit
             ? Math.Abs(grossProfitSum)
             : -Math.Abs(grossProfitSum);
-        // For example, revenue 250 plus a gross loss of -300 gives -50, which is reported as
-        // PlAfterGross 50 on the Debit side.
-        var plAfterGross = revenueSum + grossProfitDisplay;
+        // Every P&L line counts here, signed, so negative lines are subtracted. For example, lines
+        // of 200, 50 and -30 (220) plus a gross loss of -300 give -80, which is reported as
+        // PlAfterGross 80 on the Debit side.
+        var plAfterGross = plGroupTotals.Sum(t => t.Amount) + grossProfitDisplay;
 
         var pl = plAfterGross >= 0
             ? new GpPlMetricDto(GpPlMetricKey.PlAfterGross, plAfterGross, BalanceType.Credit)
@@ -190,13 +191,14 @@ public partial class GetGpPlReportQueryHandler : IRequestHandler<GetGpPlReportQu
         // surface ledger-level rows here too (not just group rows) so
         // the end-user can verify the totals tab-by-tab.
         var dataDump = tradingAgg
-            .Concat(plAgg)
+            .Select(kv => (kv.Key, kv.Value, Pattern: AnalyticsPattern.TradingAccount))
+            .Concat(plAgg.Select(kv => (kv.Key, kv.Value, Pattern: AnalyticsPattern.ProfitAndLoss)))
             .Select(kv => new GpPlDataRowDto(
                 kv.Key.Ledger,
                 kv.Key.Group,
                 kv.Value >= 0 ? BalanceType.Debit : BalanceType.Credit,
                 Math.Abs(kv.Value),
-                kv.Value >= 0 ? AnalyticsPattern.TradingAccount : AnalyticsPattern.ProfitAndLoss,
+                kv.Pattern,
                 kv.Key.LedgerId))
             .OrderByDescending(r => r.Amount)
             .ToList();
