@@ -537,12 +537,13 @@ public class GetGstr1ReturnQueryHandler
 
         // ---- Document-issue summary (Table 13) --------------------------------
         // Per voucher type: first and last number, count and cancelled count. Document type
-        // numbers follow the return: 1 = invoices for outward supply, 5 = credit notes.
+        // numbers follow the return: 1 = invoices for outward supply, 4 = debit notes, 5 = credit notes.
         var docSummary = vouchers
             .Where(v => (v.Status == VoucherStatus.Posted || v.Status == VoucherStatus.Cancelled)
                      && v.VoucherType.Category != VoucherCategory.SalesOrder)
             .GroupBy(v => (Name: v.VoucherType.Name,
-                           DocNum: v.VoucherType.Category == VoucherCategory.CreditNote ? 5 : 1))
+                           DocNum: v.VoucherType.Category == VoucherCategory.CreditNote ? 5
+                                 : v.VoucherType.Category == VoucherCategory.DebitNote ? 4 : 1))
             .Select(g =>
             {
                 // Natural ordering puts "INV-9" before "INV-10". First and last are by number, not
