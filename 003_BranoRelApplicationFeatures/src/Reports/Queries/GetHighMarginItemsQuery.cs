@@ -29,10 +29,10 @@ public class GetHighMarginItemsQueryHandler : IRequestHandler<GetHighMarginItems
     public async Task<HighMarginItemsDto> Handle(GetHighMarginItemsQuery request, CancellationToken cancellationToken)
     {
         var today = BusinessClock.Today;
-        // Defaults are anchored to today, so an explicit ToDate in an earlier month still gets a
-        // From of this month's first day, which can leave From after To and the report empty.
-        var from = request.FromDate ?? new DateOnly(today.Year, today.Month, 1);
+        // To defaults to today; From defaults to the first day of To's month, so it never
+        // falls after an explicit ToDate in an earlier month.
         var to   = request.ToDate ?? today;
+        var from = request.FromDate ?? new DateOnly(to.Year, to.Month, 1);
 
         // Optional item-group scope (subtree), resolved up front.
         HashSet<Guid>? targetItemIds = null;

@@ -32,10 +32,10 @@ public class GetHighMovingItemsQueryHandler : IRequestHandler<GetHighMovingItems
     public async Task<HighMovingItemsDto> Handle(GetHighMovingItemsQuery request, CancellationToken cancellationToken)
     {
         var today = BusinessClock.Today;
-        // Default period is month to date: 1st of the current business month through today. A
+        // Default period is month to date: 1st of the To month through today. A
         // FromDate later than ToDate matches no vouchers and returns an empty report.
-        var fromDate = request.FromDate ?? new DateOnly(today.Year, today.Month, 1);
         var toDate = request.ToDate ?? today;
+        var fromDate = request.FromDate ?? new DateOnly(toDate.Year, toDate.Month, 1);
 
         // Optional stock-group filter (includes nested sub-groups).
         HashSet<Guid>? targetItemIds = null;

@@ -26,9 +26,9 @@ public class GetTopCustomerListQueryHandler
         CancellationToken cancellationToken)
     {
         var today    = BusinessClock.Today;
-        // By default the period runs from the first day of the current month through today.
-        var fromDate = request.FromDate ?? new DateOnly(today.Year, today.Month, 1);
+        // By default the period runs from the first day of the To month through today.
         var toDate   = request.ToDate   ?? today;
+        var fromDate = request.FromDate ?? new DateOnly(toDate.Year, toDate.Month, 1);
 
         var groups = await _db.AccountGroups.AsNoTracking()
             .Where(g => g.CompanyId == request.CompanyId)

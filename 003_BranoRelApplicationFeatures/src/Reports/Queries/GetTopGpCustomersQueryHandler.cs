@@ -22,9 +22,9 @@ public class GetTopGpCustomersQueryHandler
         GetTopGpCustomersQuery request, CancellationToken cancellationToken)
     {
         var today    = BusinessClock.Today;
-        // Missing dates default to the current month to date, e.g. the 1st through today.
-        var fromDate = request.FromDate ?? new DateOnly(today.Year, today.Month, 1);
+        // Missing dates default to the To month to date, e.g. the 1st through today.
         var toDate   = request.ToDate   ?? today;
+        var fromDate = request.FromDate ?? new DateOnly(toDate.Year, toDate.Month, 1);
 
         // 1. customer ledger ids in scope.
         //

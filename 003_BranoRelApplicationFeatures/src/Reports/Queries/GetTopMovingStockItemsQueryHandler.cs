@@ -62,8 +62,8 @@ public class GetTopMovingStockItemsQueryHandler
         }
         else
         {
-            fromDate = request.FromDate ?? new DateOnly(today.Year, today.Month, 1);
             toDate = request.ToDate ?? today;
+            fromDate = request.FromDate ?? new DateOnly(toDate.Year, toDate.Month, 1);
         }
 
         // --- 2. Resolve item group (the report's configured item group, overridden by request.ItemGroupId) ----------

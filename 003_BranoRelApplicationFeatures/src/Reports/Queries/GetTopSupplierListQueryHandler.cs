@@ -32,8 +32,8 @@ public class GetTopSupplierListQueryHandler
         var today    = BranoRel.Application.Common.BusinessClock.Today;
         // The default range is month to date, so on the 15th it runs from the 1st to the 15th.
         // Both ends are inclusive in the filter.
-        var fromDate = request.FromDate ?? new DateOnly(today.Year, today.Month, 1);
         var toDate   = request.ToDate   ?? today;
+        var fromDate = request.FromDate ?? new DateOnly(toDate.Year, toDate.Month, 1);
 
         // ── 1. Build group hierarchy for recursive lookup ──────────────────
         var allGroups = await _db.AccountGroups
