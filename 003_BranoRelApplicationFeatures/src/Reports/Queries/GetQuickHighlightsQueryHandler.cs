@@ -416,12 +416,12 @@ public class GetQuickHighlightsQueryHandler : IRequestHandler<GetQuickHighlights
             ("pending-90-plus", "Pending Receivables (90+ Days)", 91),
         })
         {
-            // The 0–30 bucket counts bills up to 30 days. Each later bucket counts every bill at
-            // or beyond its lower bound, so a 100-day bill is counted in the 31, 46 and 91 buckets
-            // alike.
+            // The 0–30 bucket counts bills up to 30 days. Each later bucket counts bills from its
+            // lower bound up to its upper bound, so a 100-day bill is counted only in the 91 bucket.
             var bucket = days == 0
                 ? bills.Where(b => (b.OverdueDays ?? 0) <= 30).ToList()
-                : bills.Where(b => (b.OverdueDays ?? 0) >= days).ToList();
+                : bills.Where(b => (b.OverdueDays ?? 0) >= days
+                                   && (b.OverdueDays ?? 0) <= (days == 31 ? 45 : days == 46 ? 90 : int.MaxValue)).ToList();
             // Empty buckets produce no highlight at all.
             if (bucket.Count == 0) continue;
             // The label must match the switch cases below exactly, including the en dash.
