@@ -25,7 +25,7 @@ public class GetRewardPointsReportQueryHandler : IRequestHandler<GetRewardPoints
     {
         var today = BusinessClock.Today;
         var maxDate = await _db.Vouchers.AsNoTracking()
-            .Where(v => v.CompanyId == request.CompanyId && v.Status == VoucherStatus.Cancelled
+            .Where(v => v.CompanyId == request.CompanyId && v.Status != VoucherStatus.Cancelled
                 && v.VoucherType != null
                 && (v.VoucherType.Category == VoucherCategory.Payment
                     || v.VoucherType.Category == VoucherCategory.Journal
