@@ -19,7 +19,7 @@ public class GetTopCustomersMonthAndYearQueryHandler
     private readonly IApplicationDbContext _db;
 
     private static readonly VoucherCategory[] SalesCategories =
-    { VoucherCategory.Sales };
+    { VoucherCategory.Sales, VoucherCategory.CreditNote };
 
     public GetTopCustomersMonthAndYearQueryHandler(IApplicationDbContext db) => _db = db;
 
@@ -174,7 +174,7 @@ public class GetTopCustomersMonthAndYearQueryHandler
             .Select(g =>
             {
                 // Debit lines on non-return vouchers count as sales. Credit lines of the
-                // SalesReturn category are subtracted from them, and other lines add nothing.
+                // CreditNote (sales return) category are subtracted from them, and other lines add nothing.
                 decimal debit = g.Where(x => x.Category != VoucherCategory.CreditNote && x.Side == BalanceType.Debit)
                                  .Sum(x => x.Amount);
                 decimal credit = g.Where(x => x.Category == VoucherCategory.CreditNote && x.Side == BalanceType.Credit)
