@@ -16,8 +16,8 @@ namespace BranoRel.Application.Features.Reports.Queries;
 /// (resolved from the report's saved config, override-able via <c>ItemGroupId</c>); filtering by group includes that group's
 /// <em>descendants</em> (by <see cref="StockItem.ItemGroupId"/>).
 ///
-/// The line value is the line <c>Amount</c> when positive, otherwise <c>Quantity × Rate</c>. Lines of Sales vouchers have their
-/// quantity and value negated; only items with a positive net quantity are kept.
+/// The line value is the line <c>Amount</c> when positive, otherwise <c>Quantity × Rate</c>. Lines of every source category count
+/// with their quantity and value as stored; only items with a positive net quantity are kept.
 ///
 /// The result is enriched via a batched dictionary lookup for unit symbol and item name (stock items that no longer exist are
 /// shown as "(unknown item)").
@@ -106,17 +106,15 @@ public class GetTopMovingStockItemsQueryHandler
                         && (v.VoucherType.Category == VoucherCategory.Sales
                             || v.VoucherType.Category == VoucherCategory.PosInvoice));
 
-        // Per-line signed deltas: Sales voucher lines are negated, the other categories count as stored.
+        // Per-line deltas: lines of every source category count as stored.
         var movement = await sourceVouchers
             .SelectMany(v => v.ItemLines
                 .Where(il => groupItemIds == null || groupItemIds.Contains(il.StockItemId))
                 .Select(il => new
                 {
                     il.StockItemId,
-                    SignedQty = (int)v.VoucherType!.Category == (int)VoucherCategory.Sales ? -il.Quantity : il.Quantity,
-                    SignedValue = (int)v.VoucherType!.Category == (int)VoucherCategory.Sales
-                        ? -(il.Amount > 0m ? il.Amount : il.Quantity * il.Rate)
-                        : (il.Amount > 0m ? il.Amount : il.Quantity * il.Rate)
+                    SignedQty = il.Quantity,
+                    SignedValue = il.Amount > 0m ? il.Amount : il.Quantity * il.Rate
                 }))
             .GroupBy(x => x.StockItemId)
             .Select(g => new { StockItemId = g.Key, QuantitySold = g.Sum(x => x.SignedQty), SalesValue = g.Sum(x => x.SignedValue) })
