@@ -150,14 +150,14 @@ public class GetTopSupplierListQueryHandler
                 // Debit Note: Credit Purchase ledger = return from supplier
                 //             Debit Creditor ledger = reduces payable
                 var debits = g
-                    .Where(x => x.Category != VoucherCategory.DebitNote && x.Side == BalanceType.Debit)
+                    .Where(x => x.Category == VoucherCategory.DebitNote && x.Side == BalanceType.Debit)
                     .Sum(x => x.Amount);
 
                 var credits = g
-                    .Where(x => x.Category == VoucherCategory.DebitNote && x.Side == BalanceType.Credit)
+                    .Where(x => x.Category != VoucherCategory.DebitNote && x.Side == BalanceType.Credit)
                     .Sum(x => x.Amount);
 
-                var net = debits - credits;
+                var net = credits - debits;
                 return new
                 {
                     LedgerId   = g.Key,
