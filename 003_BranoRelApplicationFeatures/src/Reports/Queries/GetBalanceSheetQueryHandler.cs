@@ -87,7 +87,7 @@ public class GetBalanceSheetQueryHandler : IRequestHandler<GetBalanceSheetQuery,
             else
             {
                 // Find Stock-in-Hand group by name
-                var stockGroup = groups.FirstOrDefault(g => g.Name == "Stock-in-Hand" || g.Name == "Current Assets");
+                var stockGroup = groups.FirstOrDefault(g => g.Name == "Stock-in-Hand") ?? groups.FirstOrDefault(g => g.Name == "Current Assets");
                 // If neither named group exists, the first asset-nature group takes the stock.
                 // With no asset group at all, the closing stock is not shown.
                 if (stockGroup == null) stockGroup = groups.FirstOrDefault(g => g.Nature == GroupNature.Assets);

@@ -114,9 +114,10 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
                 lines.RemoveAll(l => stockBasis.StockLedgerIds.Contains(l.LedgerId));
 
                 var stockGroup = await _db.AccountGroups.AsNoTracking()
-                    .FirstOrDefaultAsync(g => g.CompanyId == request.CompanyId
-                                              && (g.Name == "Stock-in-Hand" || g.Name == "Current Assets"),
-                        cancellationToken);
+                    .Where(g => g.CompanyId == request.CompanyId
+                                && (g.Name == "Stock-in-Hand" || g.Name == "Current Assets"))
+                    .OrderBy(g => g.Name == "Stock-in-Hand" ? 0 : 1)
+                    .FirstOrDefaultAsync(cancellationToken);
                 // If no group named Stock-in-Hand or Current Assets exists, the first
                 // Assets-nature group is used. If that is also missing, the line gets an empty id
                 // and the name "Current Assets".
