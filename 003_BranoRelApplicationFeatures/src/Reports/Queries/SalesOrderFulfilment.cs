@@ -123,7 +123,7 @@ public static class SalesOrderFulfilment
                     item?.GroupName, g.Select(l => l.OrderId).Distinct().Count(),
                     g.Select(l => l.PartyName).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
                     ordered, dispatched, pending, g.Sum(l => l.ShortClosedQty), R(extra),
-                    ordered > 0 ? Math.Round(Math.Min(dispatched, ordered) * 100m / ordered, 2, MidpointRounding.AwayFromZero) : 0m,
+                    ordered > 0 ? Math.Round(g.Sum(l => Math.Min(l.DispatchedQty, l.OrderedQty)) * 100m / ordered, 2, MidpointRounding.AwayFromZero) : 0m,
                     Math.Round(ordValue, 2, MidpointRounding.AwayFromZero),
                     Math.Round(penValue, 2, MidpointRounding.AwayFromZero),
                     R(stock),
