@@ -105,7 +105,7 @@ public class GetSalesTaxRegisterQueryHandler : IRequestHandler<GetSalesTaxRegist
         // Bills are loaded in no particular order; the order is set only by the sort after the
         // rows are built.
         var bills = await billQuery
-            .Select(v => new { v.Id, v.VoucherDate, v.VoucherNumber, TypeName = v.VoucherType.Name, v.BuyerName, v.BuyerState, v.BuyerGstin })
+            .Select(v => new { v.Id, v.VoucherDate, v.VoucherNumber, TypeName = v.VoucherType.Name, v.BuyerName, v.BuyerState, v.BuyerGstin, IsCreditNote = v.VoucherType.Category == VoucherCategory.CreditNote })
             .ToListAsync(ct);
 
         // With no bills, the empty register still echoes the requested rate as its single column.
@@ -191,7 +191,7 @@ public class GetSalesTaxRegisterQueryHandler : IRequestHandler<GetSalesTaxRegist
                 .OrderBy(g => g.Key)
                 .Select(g =>
                 {
-                    decimal taxable = R2(g.Sum(il => il.Amount));
+                    decimal taxable = R2(g.Sum(il => il.Amount)) * (b.IsCreditNote ? -1m : 1m);
                     // The full tax is kept unrounded here, so the intra-state split rounds only
                     // once, at the half.
                     decimal full = taxable * g.Key / 100m;
@@ -221,7 +221,7 @@ public class GetSalesTaxRegisterQueryHandler : IRequestHandler<GetSalesTaxRegist
                 cells,
                 cells.Sum(c => c.TaxableValue),
                 cells.Sum(c => c.TaxAmount),
-                R2(txv)));
+                R2(txv) * (b.IsCreditNote ? -1m : 1m)));
         }
 
         // Oldest first: date, then series, then bill no. (numeric-aware ordering).
