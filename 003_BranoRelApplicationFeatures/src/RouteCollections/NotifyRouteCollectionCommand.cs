@@ -64,7 +64,7 @@ public class NotifyRouteCollectionCommandHandler
             if (scope != null && !scope.Contains(line.LedgerId)) continue;
 
             var message = RouteCollectionRules.Message(
-                companyName, line.Name, line.Amount, rc.CollectionDate,
+                companyName, line.Name ?? string.Empty, line.Amount, rc.CollectionDate,
                 rc.ReceiptVoucherNumber ?? rc.Number, line.Allocations.Select(a => a.InvoiceNumber ?? a.BillReference).ToList(),
                 line.BalanceAfter, rc.CollectorName);
 

@@ -25,10 +25,10 @@ public static class RouteCollectionPrint
     /// been posted yet.
     /// </summary>
     public static string LineMessage(RouteCollectionDto r, RouteCollectionLineDto line, string companyName) =>
-        RouteCollectionRules.Message(companyName, line.Name, line.Amount, r.CollectionDate,
+        RouteCollectionRules.Message(companyName, line.Name ?? string.Empty, line.Amount, r.CollectionDate,
             r.ReceiptVoucherNumber ?? r.Number,
             line.Allocations.Select(a => a.InvoiceNumber ?? a.BillReference).ToList(),
-            line.BalanceAfter, r.CollectorName);
+            line.BalanceAfter, r.CollectorName ?? string.Empty);
 
     public static string ToHtml(RouteCollectionDto r, string companyName)
     {
