@@ -293,7 +293,7 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
                         // a duplicate component line counts as a difference.
                         var existingMat = existingBom.Components.Select(c => (c.ComponentStockItemId, c.Quantity)).OrderBy(c => c.ComponentStockItemId).ToList();
                         var newMat = resolvedComps.OrderBy(c => c.ComponentId).ToList();
-                        bool matChanged = !existingMat.SequenceEqual(newMat.Select(c => (c.ComponentId, c.Quantity)));
+                        bool matChanged = newMat.Count > 0 && !existingMat.SequenceEqual(newMat.Select(c => (c.ComponentId, c.Quantity)));
 
                         bool outputChanged = existingBom.OutputQuantity != bom.OutputQuantity;
 
@@ -398,7 +398,7 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
     }
 
     /// <summary>
-    /// The first matching keyword list wins, checked in the order income, expense, liability; for
+    /// The first matching keyword list wins, checked in the order income, expense, asset-side loans, liability; for
     /// example "Sales Accounts" gives Income and "Cost of Sales" also gives Income because "sales"
     /// is checked first.
     /// </summary>
@@ -410,6 +410,7 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
 
         if (ContainsAny(hint, "income", "sales", "revenue", "gain")) return GroupNature.Income;
         if (ContainsAny(hint, "expense", "purchase", "cost", "overhead", "cess", "charges")) return GroupNature.Expense;
+        if (ContainsAny(hint, "(asset)")) return GroupNature.Asset;
         if (ContainsAny(hint, "liabilit", "creditor", "capital", "loan", "duties", "provision", "reserve", "payable")) return GroupNature.Liability;
         // Everything else - bank, cash, deposits, debtors, assets or unknown - is Asset.
         return GroupNature.Asset;
