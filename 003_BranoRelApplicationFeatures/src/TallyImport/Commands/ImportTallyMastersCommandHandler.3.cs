@@ -68,6 +68,7 @@ public partial class ImportTallyMastersCommandHandler
             // is created with a trimmed name; a name differing only by surrounding spaces is
             // therefore treated as new.
             if (existingVoucherTypes.TryGetValue(vt.Name, out _)) { skipped++; continue; }
+            VoucherType? added = null;
             try
             {
                 // The parent's name is matched in preference to the type's own, so a user-named
@@ -81,6 +82,7 @@ public partial class ImportTallyMastersCommandHandler
                     vt.StartingNumber, 0, false);
                 if (!vt.IsActive) newVt.Deactivate();
                 _db.VoucherTypes.Add(newVt);
+                added = newVt;
                 // Saving per type means one rejected type only adds a warning and is counted as
                 // skipped, while every type saved before it stays in the books.
                 await _db.SaveChangesAsync(ct);
@@ -91,6 +93,7 @@ public partial class ImportTallyMastersCommandHandler
             }
             catch (Exception ex)
             {
+                if (added != null) _db.VoucherTypes.Remove(added);
                 warnings.Add($"Voucher Type '{vt.Name}': {DescribeValidationFailure(ex)}");
                 skipped++;
             }
