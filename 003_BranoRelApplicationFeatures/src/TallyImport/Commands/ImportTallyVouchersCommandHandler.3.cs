@@ -321,8 +321,10 @@ public partial class ImportTallyVouchersCommandHandler
         Guid groupId;
         var group = await _db.AccountGroups.FirstOrDefaultAsync(
             g => g.CompanyId == companyId
-                 && (g.Name.Equals(groupName, StringComparison.OrdinalIgnoreCase)
-                     || g.Name.Contains("Direct", StringComparison.OrdinalIgnoreCase)), ct);
+                 && g.Name.ToLower() == groupName.ToLower(), ct);
+        group ??= await _db.AccountGroups.FirstOrDefaultAsync(
+            g => g.CompanyId == companyId
+                 && g.Name.ToLower().Contains("direct"), ct);
         if (group != null)
         {
             groupId = group.Id;
