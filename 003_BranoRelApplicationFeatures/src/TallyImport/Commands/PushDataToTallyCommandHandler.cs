@@ -310,7 +310,7 @@ public class PushDataToTallyCommandHandler : IRequestHandler<PushDataToTallyComm
 
         // The default chunk size for vouchers is 100, while masters default to 200. A BatchSize of
         // 0 or a negative value in the request falls back to the config, then to the default.
-        int batchSize = command.Request.BatchSize is > 0 ? command.Request.BatchSize.Value : (config?.ExportBatchSize ?? 100);
+        int batchSize = command.Request.BatchSize is > 0 ? command.Request.BatchSize.Value : (config?.ExportBatchSize is int storedSize && storedSize > 0 ? storedSize : 100);
         int batchDays = command.Request.BatchDays is > 0 ? command.Request.BatchDays.Value : (config?.ExportBatchDays ?? 15);
 
         var candidateIds = candidates.Select(v => v.Id).ToList();
