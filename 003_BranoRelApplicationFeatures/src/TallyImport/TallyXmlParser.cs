@@ -846,8 +846,8 @@ public static class TallyXmlParser
                 else if (string.Equals(Text(ie, "ISDEEMEDPOSITIVE"), "No", StringComparison.OrdinalIgnoreCase)) isInward = false;
                 else if (string.Equals(Text(ie, "ISOUTWARD"), "No", StringComparison.OrdinalIgnoreCase)) isInward = true;
                 else if (string.Equals(Text(ie, "ISOUTWARD"), "Yes", StringComparison.OrdinalIgnoreCase)) isInward = false;
-                else if (isInTag) isInward = true;
                 else if (isOutTag) isInward = false;
+                else if (isInTag) isInward = true;
                 else isInward = amt < 0;
                 // Identical rows, same item, quantity, rate, amount and direction, are counted
                 // once. This collapses a line that the export repeats in more than one list.
@@ -859,20 +859,22 @@ public static class TallyXmlParser
             // A component that is also a produced item is not counted as consumed.
             var inwardNames = new HashSet<string>(outputs.Select(e => e.StockItemName), StringComparer.OrdinalIgnoreCase);
             // Once duplicates are removed, the consumed value is the sum of the remaining
-            // components. An output with no amount takes that whole value, and its rate is that
-            // value divided by its quantity. For example, inputs worth 900 and an output of 3 give
-            // rate 300.
+            // components. Outputs with no amount share that value equally, and each rate is its
+            // share divided by its quantity. For example, inputs worth 900 and a single output of
+            // 3 give rate 300.
             inputs = [.. inputs.Where(e => !inwardNames.Contains(e.StockItemName))];
             decimal inputValue = inputs.Sum(e => e.Amount);
+            int unvaluedOutputs = outputs.Count(o => o.Amount <= 0);
+            decimal outputShare = unvaluedOutputs > 0 ? inputValue / unvaluedOutputs : 0m;
             for (int oi = 0; oi < outputs.Count; oi++)
             {
                 var op = outputs[oi];
                 if (op.Amount <= 0 && inputValue > 0)
                 {
-                    decimal newRate = op.Quantity > 0 ? Math.Round(inputValue / op.Quantity, 4, MidpointRounding.AwayFromZero) : 0m;
-                    // Each output without an amount receives the full input value. With several
-                    // such outputs, the value is counted once for each of them.
-                    outputs[oi] = new ParsedTallyInventoryEntry(op.StockItemName, op.Quantity, newRate, Math.Round(inputValue, 2, MidpointRounding.AwayFromZero), true);
+                    decimal newRate = op.Quantity > 0 ? Math.Round(outputShare / op.Quantity, 4, MidpointRounding.AwayFromZero) : 0m;
+                    // Each output without an amount receives an equal share of the input value,
+                    // so the input value is counted only once across them.
+                    outputs[oi] = new ParsedTallyInventoryEntry(op.StockItemName, op.Quantity, newRate, Math.Round(outputShare, 2, MidpointRounding.AwayFromZero), true);
                 }
             }
             inventoryEntries.AddRange(outputs);
