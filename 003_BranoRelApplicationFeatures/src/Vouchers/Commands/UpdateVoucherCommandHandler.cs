@@ -36,6 +36,7 @@ public class UpdateVoucherCommandHandler(
             // Each attempt of the strategy opens its own transaction, and disposing it without a
             // commit rolls back.
             await using var transaction = await _db.Database.BeginTransactionAsync(cancellationToken);
+            var committed = false;
             try
             {
                 var (voucher, justPosted) = await LoadAndApplyAsync(request, cancellationToken);
@@ -43,6 +44,7 @@ public class UpdateVoucherCommandHandler(
                 await _db.SaveChangesAsync(cancellationToken);
 
                 await transaction.CommitAsync(cancellationToken);
+                committed = true;
 
             // A voucher transitioning to Posted accrues Reward Points — done AFTER the
             // commit, and only for Sales / POS / Cash Counter vouchers. Best-effort — a
@@ -120,7 +122,14 @@ public class UpdateVoucherCommandHandler(
             {
                 // Explicit rollback so a partially-applied edit (line deletes already
                 // executed against the DB) can never commit.
-                await transaction.RollbackAsync(CancellationToken.None);
+                if (!committed)
+                    await transaction.RollbackAsync(CancellationToken.None);
+
+                // Detach the in-memory mutations so a retry reloads the voucher from the database.
+                foreach (var entry in _db.ChangeTracker.Entries().ToList())
+                {
+                    entry.State = EntityState.Detached;
+                }
                 throw;
             }
         });
