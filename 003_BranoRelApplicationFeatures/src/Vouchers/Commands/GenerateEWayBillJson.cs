@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BranoRel.Application.Common.Interfaces;
@@ -128,7 +129,7 @@ public class GenerateEWayBillJsonCommandHandler : IRequestHandler<GenerateEWayBi
             DocType: "INV",
 
             DocNo: docNo,
-            DocDate: voucher.VoucherDate.ToString("dd/MM/yyyy"),
+            DocDate: voucher.VoucherDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
 
             FromGstin: isPurchase ? counterparty?.Gstin : company.Gstin,
             FromTrdName: fromName,
@@ -156,7 +157,7 @@ public class GenerateEWayBillJsonCommandHandler : IRequestHandler<GenerateEWayBi
             VehicleNumber: request.Transport.VehicleNumber,
             VehicleType: request.Transport.VehicleType,
             TransDocNo: request.Transport.TransDocNo,
-            TransDocDate: request.Transport.TransDocDate?.ToString("dd/MM/yyyy"),
+            TransDocDate: request.Transport.TransDocDate?.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
 
             IsMandatory: nonAdvanceValue >= 50000m);
 

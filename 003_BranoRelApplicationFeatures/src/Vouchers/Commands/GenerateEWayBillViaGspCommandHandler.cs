@@ -74,7 +74,7 @@ public class GenerateEWayBillViaGspCommandHandler : IRequestHandler<GenerateEWay
                 ? await _gspClient.GenerateEWayBillForIrnAsync(company, voucher.Irn!,
                     request.Transport.TransporterId ?? "", request.Transport.TransporterName,
                     request.Transport.TransMode, (int)request.Transport.DistanceKm,
-                    request.Transport.TransDocNo, request.Transport.TransDocDate?.ToString("dd/MM/yyyy"),
+                    request.Transport.TransDocNo, request.Transport.TransDocDate?.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
                     request.Transport.VehicleNumber, request.Transport.VehicleType, ct)
                 : await _gspClient.GenerateStandaloneEWayBillAsync(company, BuildStandaloneRequestJson(dto), ct);
 

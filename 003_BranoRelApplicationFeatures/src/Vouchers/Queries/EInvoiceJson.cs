@@ -1,3 +1,4 @@
+using System.Globalization;
 using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Shared.Constants;
@@ -167,7 +168,7 @@ public class GetEInvoiceJsonQueryHandler : IRequestHandler<GetEInvoiceJsonQuery,
         return new EInvoiceDto(
             "1.1",
             new EInvoiceTranDtlsDto("GST", "B2B", "N", "N"),
-            new EInvoiceDocDtlsDto("INV", voucher.VoucherNumber, voucher.VoucherDate.ToString("dd/MM/yyyy")),
+            new EInvoiceDocDtlsDto("INV", voucher.VoucherNumber, voucher.VoucherDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)),
             new EInvoicePartyDtlsDto(
                 company.Gstin, company.Name,
                 company.Address, null,
