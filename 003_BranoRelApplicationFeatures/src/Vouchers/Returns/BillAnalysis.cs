@@ -82,7 +82,7 @@ internal sealed class BillAnalysis
                     {
                         ["Lines"] = ["An item is not on this bill - open the bill again."],
                     });
-            var remaining = item.Line.Quantity - item.Returned;
+            var remaining = item.Line.Quantity - item.Returned - picked.Where(p => p.Item.Line.Id == item.Line.Id).Sum(p => p.Qty);
             // The tolerance lets a request that matches the remainder up to rounding still pass;
             // the amount taken is then capped at the remainder.
             if (input.Quantity > remaining + QtyEpsilon)
