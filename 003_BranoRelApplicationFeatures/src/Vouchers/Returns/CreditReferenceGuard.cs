@@ -107,8 +107,10 @@ public static class CreditReferenceGuard
                     if (available <= 0)
                         missingReason = foundRows.Select(m => m.Problem).FirstOrDefault(p => p is not null);
                 }
-                else if (spent.TryGetValue(reference, out var u))
-                    available = Math.Max(0, Math.Round(u, 2, MidpointRounding.AwayFromZero));
+                // Stored spellings that differ only in letter case are added together.
+                else if (spent.Any(kv => string.Equals(kv.Key, reference, StringComparison.OrdinalIgnoreCase)))
+                    available = Math.Max(0, Math.Round(spent.Where(kv => string.Equals(kv.Key, reference,
+                        StringComparison.OrdinalIgnoreCase)).Sum(kv => kv.Value), 2, MidpointRounding.AwayFromZero));
                 else
                 {
                     var problems = new Dictionary<string, string[]>();
