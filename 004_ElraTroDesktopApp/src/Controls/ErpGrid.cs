@@ -828,7 +828,8 @@ namespace ElraTro.Desktop.App.Controls
 
         private void ShowHeaderContextMenu(DataGridColumnHeader header)
         {
-            var targetCol = header.DataContext as DataGridColumn;
+            var targetCol = header.DataContext as DataGridColumn
+                ?? Columns.FirstOrDefault(c => c.Header != null && Equals(c.Header, header.Content));
             var cm = new ContextMenu();
 
             if (targetCol != null && !string.IsNullOrWhiteSpace(GetColumnTitle(targetCol)))
@@ -1112,6 +1113,7 @@ namespace ElraTro.Desktop.App.Controls
                     e.Handled = true;
                     return;
                 }
+                base.OnKeyDown(e);
             }
             else if (e.Key == Key.Tab && e.KeyModifiers == KeyModifiers.None)
             {
