@@ -21,7 +21,7 @@ public sealed class LegacyBackendProbeService
         try
         {
             var (code, json) = await r.RequestRawAsync(
-                t.Method, t.Path, token: null, cookie: cookie, auth: auth, ct: ct);
+                t.Method, t.Path, body: body, token: null, cookie: cookie, auth: auth, ct: ct);
             using var doc = JsonDocument.Parse(json);
             var data = doc.RootElement.GetProperty("data");
             // The total comes from "total" when present, otherwise from the length of the data

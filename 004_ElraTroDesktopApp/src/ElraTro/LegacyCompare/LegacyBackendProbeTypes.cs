@@ -11,14 +11,15 @@ public sealed record LegacyProbeResult(int StatusCode, long TotalInt64, long Row
 /// <summary>Sends raw requests to the legacy backend at the given base address.</summary>
 public sealed class LegacyBackendProbeRequest(HttpClient http, string baseUrl)
 {
-    /// <summary>Sends the request with the given bearer token, cookie or Authorization header; returns the status and body.</summary>
-    public async Task<(int StatusCode, string Body)> RequestRawAsync(string method, string path,
+    /// <summary>Sends the request, with its JSON body if any, and the given bearer token, cookie or Authorization header; returns the status and body.</summary>
+    public async Task<(int StatusCode, string Body)> RequestRawAsync(string method, string path, string? body = null,
         string? token = null, string? cookie = null, string? auth = null, CancellationToken ct = default)
     {
         using var request = new HttpRequestMessage(new HttpMethod(method), new Uri(new Uri(baseUrl), path));
         if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         else if (auth is not null) request.Headers.TryAddWithoutValidation("Authorization", auth);
         if (cookie is not null) request.Headers.TryAddWithoutValidation("Cookie", cookie);
+        if (body is not null) request.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
         using var response = await http.SendAsync(request, ct);
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync(ct));
     }
