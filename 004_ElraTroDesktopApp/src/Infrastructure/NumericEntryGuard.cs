@@ -63,7 +63,9 @@ public static class NumericEntryGuard
         return trimmed.Length == 0 || trimmed is "-" or "." or "-." or "," or "₹";
     }
 
-    private static bool HasConversionError(TextBox box) => DataValidationErrors.GetHasErrors(box);
+    private static bool HasConversionError(TextBox box) =>
+        DataValidationErrors.GetHasErrors(box) &&
+        (DataValidationErrors.GetErrors(box)?.Any(e => e is InvalidCastException or FormatException) ?? false);
 
     private static void OnTextChanged(TextBox box)
     {
