@@ -108,6 +108,8 @@ public partial class AdministrationViewModel : ViewModelBase
         UserSecurityQuestion = "";
         UserSecurityAnswer = "";
         ResetPasswordValue = "";
+        UserRoles.Clear();
+        UserCompanies.Clear();
         IsUserEditorOpen = true;
         // The back button closes the editor instead of leaving the screen while it is open.
         RegisterBackAction(() =>
