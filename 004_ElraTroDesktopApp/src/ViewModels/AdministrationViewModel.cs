@@ -194,8 +194,8 @@ public partial class AdministrationViewModel : ViewModelBase
     {
         // If the company list fails, the roles and users still load, and the user form then simply
         // offers no companies.
-        try { _companies = await _client.Companies.GetAllAsync(); }
-        catch { _companies = Array.Empty<CompanyDto>(); }
+        try { _companies = await _client.Companies.GetAllAsync(); _companiesFailed = false; }
+        catch { _companies = Array.Empty<CompanyDto>(); _companiesFailed = true; }
     }
 
     // ------------------------------------------------------------------ Roles
@@ -205,6 +205,8 @@ public partial class AdministrationViewModel : ViewModelBase
     public ObservableCollection<UserRow> Users { get; } = new();
 
     private IReadOnlyCollection<CompanyDto> _companies = Array.Empty<CompanyDto>();
+
+    private bool _companiesFailed;
 
     private async Task ReloadRolesAsync(Guid? select = null)
     {
@@ -548,6 +550,15 @@ public partial class AdministrationViewModel : ViewModelBase
         if (Roles.Count == 0)
         {
             Say("The roles could not be loaded, so this user is not saved (it would lose its roles)."
+                + " Press Refresh and try again.", error: true);
+            return;
+        }
+
+        // Without the company list an existing user would be saved with NO companies - refuse the
+        // save instead and let the Refresh button put the list back.
+        if (_companiesFailed && !IsNewUser)
+        {
+            Say("The companies could not be loaded, so this user is not saved (it would lose its companies)."
                 + " Press Refresh and try again.", error: true);
             return;
         }
