@@ -204,8 +204,10 @@ public partial class BankReconciliationViewModel : ViewModelBase
         });
 
         // Reloads even after a failed import, so both lists show the server's current state.
+        var importError = ErrorMessage;
         await LoadPaymentsAsync();
         await LoadLinesAsync();
+        ErrorMessage ??= importError;
     }
 
     [RelayCommand]
@@ -220,8 +222,10 @@ public partial class BankReconciliationViewModel : ViewModelBase
                 ? $"{matched} payment(s) matched to the statement by UTR and amount."
                 : "No new matches - tick the remaining payments by hand.";
         });
+        var matchError = ErrorMessage;
         await LoadPaymentsAsync();
         await LoadLinesAsync();
+        ErrorMessage ??= matchError;
     }
 
     // ---- Acting on a payment ---------------------------------------------------
@@ -250,8 +254,10 @@ public partial class BankReconciliationViewModel : ViewModelBase
                             + $"marked credited - its receipt is posted to {BankLedger.Name}.";
         });
         // Lines reload too, because marking credited can change which statement lines are matched.
+        var markError = ErrorMessage;
         await LoadPaymentsAsync();
         await LoadLinesAsync();
+        ErrorMessage ??= markError;
     }
 
     [RelayCommand]
@@ -271,7 +277,9 @@ public partial class BankReconciliationViewModel : ViewModelBase
                             + $"{p.OrderNumber} marked NOT credited - the customer still owes it.";
         });
         // Only payments are reloaded here, because marking not credited carries no statement line.
+        var markError = ErrorMessage;
         await LoadPaymentsAsync();
+        ErrorMessage ??= markError;
     }
 
     // ---- Statement lines ---------------------------------------------------------
@@ -283,8 +291,10 @@ public partial class BankReconciliationViewModel : ViewModelBase
         if (l == null) return;
         // Ignoring or restoring a line can change which payments it matches, so both lists reload.
         await RunAsync(() => ErpApi.PostAsync(_client.HttpClient, $"{Base}/lines/{l.Id}/ignore", new { }));
+        var lineError = ErrorMessage;
         await LoadLinesAsync();
         await LoadPaymentsAsync();
+        ErrorMessage ??= lineError;
     }
 
     [RelayCommand]
@@ -293,8 +303,10 @@ public partial class BankReconciliationViewModel : ViewModelBase
         var l = SelectedLine;
         if (l == null) return;
         await RunAsync(() => ErpApi.PostAsync(_client.HttpClient, $"{Base}/lines/{l.Id}/restore", new { }));
+        var lineError = ErrorMessage;
         await LoadLinesAsync();
         await LoadPaymentsAsync();
+        ErrorMessage ??= lineError;
     }
 
     /// <summary>
