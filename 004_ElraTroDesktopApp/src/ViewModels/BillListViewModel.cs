@@ -68,10 +68,10 @@ public partial class BillListViewModel : ObservableObject
         // Only ticked bills that are not cancelled can be sent, so a ticked cancelled bill never
         // counts towards the "one at a time" check.
         var sent = _all.Where(r => r.IsSelected && !r.IsCancelled).ToList();
-        // The cursor bill wins whenever it is not cancelled. The ticks decide only when the cursor
-        // is empty or on a cancelled bill, and then only if exactly one is ticked.
-        var one = SelectedRow is { IsCancelled: false } open ? open
-            : sent.Count == 1 ? sent[0] : null;
+        // The ticks decide whenever any bill is ticked, and then only if exactly one is ticked.
+        // With nothing ticked, the cursor bill is sent when it is not cancelled.
+        var one = sent.Count == 1 ? sent[0]
+            : sent.Count == 0 && SelectedRow is { IsCancelled: false } open ? open : null;
         if (one is null)
         {
             SetMessage(sent.Count > 1
