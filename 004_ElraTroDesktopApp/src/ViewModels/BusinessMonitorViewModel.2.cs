@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 
 namespace ElraTro.Desktop.App.ViewModels;
 
-public partial class BusinessMonitorViewModel : ObservableObject
+public partial class BusinessMonitorViewModel
 {
     /// <summary>
     /// The date is taken once, when the view model is built, so it does not roll over at midnight
