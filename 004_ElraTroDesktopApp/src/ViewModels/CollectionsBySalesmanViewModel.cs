@@ -246,7 +246,9 @@ public partial class CollectionsBySalesmanViewModel : ViewModelBase
             IsPosting = false;
             // Reloading after success or failure shows what the server now holds, including the
             // receipts already handed over before a failure, and clears the ticks.
+            var postError = ErrorMessage;
             await LoadAsync();
+            if (postError is not null) ErrorMessage = postError;
         }
     }
 
