@@ -417,7 +417,16 @@ public partial class ComplianceHubViewModel : ViewModelBase, IKeyboardScreen
         // A null result means the dialog was dismissed without a fix, so nothing is reloaded.
         var result = await Gstr1FixWindow.FixAsync(_client, cid, row.Source);
         if (result is not null)
-            await AfterGstr1FixAsync(cid, result);
+        {
+            try
+            {
+                await AfterGstr1FixAsync(cid, result);
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = "Reload after fix failed: " + ErpApi.Friendly(ex);
+            }
+        }
     }
 
     /// <summary>Applies every suggested fix once the user has confirmed the list of changes.</summary>
@@ -945,8 +954,15 @@ public partial class ComplianceHubViewModel : ViewModelBase, IKeyboardScreen
         var path = await FileDialogs.SaveAsync("Save JSON for the GST portal", _jsonModalFileName, "json", "JSON file");
         if (path is null) return; // user cancelled
 
-        await File.WriteAllTextAsync(path, JsonModalContent);
-        StatusMessage = $"Saved {Path.GetFileName(path)} - upload it on the GST portal or the Offline Tool.";
+        try
+        {
+            await File.WriteAllTextAsync(path, JsonModalContent);
+            StatusMessage = $"Saved {Path.GetFileName(path)} - upload it on the GST portal or the Offline Tool.";
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Save failed: {ErpApi.Friendly(ex)}";
+        }
     }
 
     [RelayCommand]
