@@ -18,6 +18,7 @@ public partial class ContactsViewModel : ViewModelBase, IKeyboardScreen, IUnsave
     private readonly ISettingsStore _settings;
     private readonly MainWindowViewModel _mainViewModel;
     private readonly FormChangeTracker _changes;
+    private ContactDto? _editingContact;
 
     public ContactsViewModel(IElraTroClient client, ISettingsStore settings, MainWindowViewModel mainViewModel)
     {
@@ -141,6 +142,7 @@ public partial class ContactsViewModel : ViewModelBase, IKeyboardScreen, IUnsave
     public void EditSelectedContact()
     {
         if (SelectedContact == null) return;
+        _editingContact = SelectedContact;
         EditingContactId = SelectedContact.Id;
         NewName = SelectedContact.Name;
         NewPhone = SelectedContact.PhoneNumber ?? string.Empty;
@@ -185,8 +187,8 @@ public partial class ContactsViewModel : ViewModelBase, IKeyboardScreen, IUnsave
                     string.IsNullOrWhiteSpace(NewPhone) ? null : NewPhone.Trim(),
                     string.IsNullOrWhiteSpace(NewEmail) ? null : NewEmail.Trim(),
                     string.IsNullOrWhiteSpace(NewNotes) ? null : NewNotes.Trim(),
-                    LinkedLedgerId: SelectedContact?.LinkedLedgerId,
-                    OptInMarketing: SelectedContact?.OptInMarketing ?? true
+                    LinkedLedgerId: _editingContact?.LinkedLedgerId,
+                    OptInMarketing: _editingContact?.OptInMarketing ?? true
                 );
 
                 var updated = await _client.Contacts.UpdateAsync(companyId, EditingContactId.Value, command);
