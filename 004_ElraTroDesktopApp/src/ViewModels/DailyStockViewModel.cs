@@ -289,6 +289,7 @@ public partial class DailyStockViewModel : ViewModelBase
                 isFavourite = !row.IsFavourite,
             });
             row.IsFavourite = !row.IsFavourite;
+            foreach (var c in ConversionItems.Where(c => c.StockItemId == row.StockItemId)) c.IsFavourite = row.IsFavourite;
             // Filtering runs again because favourites sort first, and with OnlyFavourites on an
             // unflagged row must disappear.
             ApplyFilter();
