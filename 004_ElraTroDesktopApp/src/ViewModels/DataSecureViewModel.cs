@@ -83,6 +83,12 @@ public partial class DataSecureViewModel : ViewModelBase
     [ObservableProperty] private string? _confirmPassphrase;
     [ObservableProperty] private bool _confirmStartOver;
 
+    partial void OnServerHasKeyChanged(bool value) => OnPropertyChanged(nameof(AsksConfirm));
+    partial void OnConfirmStartOverChanged(bool value) => OnPropertyChanged(nameof(AsksConfirm));
+
+    /// <summary>True when the passphrase must be typed twice: a first setup or a start over.</summary>
+    public bool AsksConfirm => !ServerHasKey || ConfirmStartOver;
+
     [ObservableProperty] private string? _spaceText;
     [ObservableProperty] private double _spaceUsedPercent;
     [ObservableProperty] private string? _lastBackupText;
@@ -205,7 +211,9 @@ public partial class DataSecureViewModel : ViewModelBase
         IsEnabled = local.Enabled;
         // A key flag with no readable key counts as no passphrase here, so setup is asked for
         // again.
-        HasKeyHere = local.HasKey && local.ReadKey() is not null;
+        // A key whose check value differs from the server's was made from an older passphrase.
+        HasKeyHere = local.HasKey && local.ReadKey() is not null
+            && (!ServerHasKey || local.KeyCheck == _serverCheck);
         if (editable)
         {
             BackupTime = local.BackupTime;
@@ -347,7 +355,7 @@ public partial class DataSecureViewModel : ViewModelBase
             throw new InvalidOperationException("Use a passphrase of at least 8 characters.");
         }
         // The same licence may be set up once - a second PC uses the first one's passphrase.
-        if (!ServerHasKey && pass != ConfirmPassphrase)
+        if (AsksConfirm && pass != ConfirmPassphrase)
         {
             throw new InvalidOperationException("The two passphrases are not the same.");
         }
