@@ -293,10 +293,11 @@ public partial class DayBookViewModel : ViewModelBase, IKeyboardScreen
         IsLoading = true;
         try
         {
-            await _client.Vouchers.ApproveAsync(companyId, SelectedVoucher.Id);
-            // This reads SelectedVoucher again after the await, unlike cancel and delete, so it
-            // can report whatever is selected at that moment.
-            StatusMessage = $"Voucher {SelectedVoucher.VoucherNumber} approved successfully.";
+            var target = SelectedVoucher;
+            await _client.Vouchers.ApproveAsync(companyId, target.Id);
+            // The selection is captured before awaiting, as in cancel and delete, so the status
+            // reports the voucher actually approved.
+            StatusMessage = $"Voucher {target.VoucherNumber} approved successfully.";
             await LoadVouchersAsync();
         }
         catch (Exception ex)
