@@ -126,6 +126,9 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
     // each change restarts the wait (S7-UIUX-CODE.md).
     private int _reloadTicket;
 
+    /// Tags each report load so a response that finishes after a newer load started is dropped.
+    private int _loadTicket;
+
     /// <summary>Picker reloads (From/To date, group/item group, threshold) wait here this
     /// long before firing, and each change RESTARTS the wait — so picking, say, the From date
     /// and then the To date fires ONE load instead of one load per change. The table stays on
@@ -725,6 +728,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
         // Item reports that need an explicit item group refuse a blank picker instead of silently running unscoped.
         if (ShowItemGroupPicker && RequiresExplicitGroups && (SelectedItemGroup is null || SelectedItemGroup.Id == Guid.Empty)) { ErrorMessage = "Choose an item group first (or set one in Settings > Report Configuration)."; return; }
 
+        var load = ++_loadTicket;
         IsLoading = true;
         ErrorMessage = null;
         StatusMessage = "Loading...";
@@ -737,6 +741,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
             var url = BuildUrl(companyId.Value);
             using var resp = await _client.HttpClient.GetAsync(url);
             var body = await resp.Content.ReadAsStringAsync();
+            if (load != _loadTicket) return; // superseded by a newer load
             // A 204/blank body decodes to an empty report.
             if (resp.IsSuccessStatusCode && string.IsNullOrWhiteSpace(body)) body = "{}";
             if (!resp.IsSuccessStatusCode)
@@ -813,6 +818,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
                 tabulated.Tables.Clear();
                 tabulated.Tables.AddRange(tables);
             }
+            if (load != _loadTicket) return; // superseded by a newer load
             Banner = tabulated.Banner;
             if (IsMarginReport) _ = ShowMarginBannerAsync(companyId.Value, tabulated.Banner);   // margin report (margin-report-confidence-spec.md §2.2)
             Summary.Clear();
@@ -846,8 +852,8 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
             StatusMessage = $"{entries} entries · generated {DateTime.Now:HH:mm:ss}";
             TablesReloaded?.Invoke();
         }
-        catch (Exception ex) { ErrorMessage = $"Could not load the report: {ex.Message}"; StatusMessage = null; }
-        finally { IsLoading = false; }
+        catch (Exception ex) { if (load == _loadTicket) { ErrorMessage = $"Could not load the report: {ex.Message}"; StatusMessage = null; } }
+        finally { if (load == _loadTicket) IsLoading = false; }
     }
 
     // ---------------------------------------------------- per-page display
