@@ -68,6 +68,7 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
     // ── filter changes reload the statement on their own ──
     private bool _initializing;
     private int _reloadTicket;
+    private int _loadTicket;
 
     partial void OnSelectedLedgerChanged(LedgerDto? value)
     {
@@ -240,6 +241,7 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
         if (SelectedLedger is null) { StatusMessage = "Please select a ledger."; return; }
         var companyId = _settings.Get<Guid?>("ActiveCompanyId");
         if (companyId is null || companyId == Guid.Empty) return;
+        var ticket = ++_loadTicket;
 
         try
         {
@@ -251,6 +253,7 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
             Transactions.Clear();
 
             var statement = await _client.Reports.GetLedgerStatementAsync(companyId.Value, SelectedLedger.Id, FromDate, ToDate, ShowGrossProfit);
+            if (ticket != _loadTicket) return; // a newer load has started
             _lastStatement = statement;
             Render(statement);
             // The books closing balance and the party's own confirmation of it, side by side.
@@ -263,7 +266,7 @@ public partial class LedgerStatementViewModel : ViewModelBase, IKeyboardScreen
         }
         finally
         {
-            IsLoading = false;
+            if (ticket == _loadTicket) IsLoading = false;
         }
     }
     private static string SpacedCategory(string c) => c switch
