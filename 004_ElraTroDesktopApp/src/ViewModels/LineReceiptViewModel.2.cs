@@ -349,6 +349,7 @@ public partial class LineReceiptViewModel : ViewModelBase
 
         if (source == null || CompanyId == Guid.Empty)
         {
+            IsLoading = false;
             Recalc();
             return;
         }
