@@ -166,7 +166,11 @@ public partial class LineReceiptCustomerRow : ObservableObject
         if (_syncing) return;
         _syncing = true;
         // Naming an amount for a customer is the same as ticking them — the common case.
-        if (Amount > 0m && !IsTicked) IsTicked = true;
+        if (Amount > 0m && !IsTicked)
+        {
+            IsTicked = true;
+            foreach (var bill in Bills) bill.IsTicked = true;
+        }
         _syncing = false;
         Refresh();
     }
