@@ -202,9 +202,10 @@ public partial class LoadSheetRegisterViewModel : ViewModelBase
         catch (Exception ex) { ErrorMessage = ErpApi.Friendly(ex); }
         finally { IsLoading = false; }
         // The reload runs even when the delete failed, so the list still shows the service's
-        // current state; it clears the error set just above, because LoadAsync resets
-        // ErrorMessage.
+        // current state; LoadAsync resets ErrorMessage, so a delete error is set again after it.
+        var deleteError = ErrorMessage;
         await LoadAsync();
+        if (deleteError is not null) ErrorMessage = deleteError;
     }
 
     /// <summary>Exports the listed sheets to CSV under Documents\ElraTro Exports.</summary>
