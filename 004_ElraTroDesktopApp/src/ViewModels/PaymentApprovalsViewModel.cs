@@ -329,11 +329,11 @@ public partial class PaymentApprovalsViewModel(
         // Whatever is left of the chosen accounts (this creditor's own amount
         // back in), but never more than the creditor owes.
         var hasFunds = Funds.Any(f => f.IsSelected);
-        // Adding this row's own Amount back lets the row be refilled without counting its current
+        // Adding a ticked row's own Amount back lets the row be refilled without counting its current
         // value against itself. Example: funds 1,000, proposed 700 of which this row is 200, so
         // Remaining is 300 and fundsLeft is 500. With no account ticked the row is filled to the
         // full pending amount.
-        var fundsLeft = hasFunds ? Math.Max(0m, Remaining + row.Amount) : row.Creditor.TotalPending;
+        var fundsLeft = hasFunds ? Math.Max(0m, Remaining + (row.IsSelected ? row.Amount : 0m)) : row.Creditor.TotalPending;
         row.Amount = Math.Min(row.Creditor.TotalPending, fundsLeft);
         // A row filled to zero is unticked so SubmitProposalsAsync does not treat it as chosen.
         row.IsSelected = row.Amount > 0;
