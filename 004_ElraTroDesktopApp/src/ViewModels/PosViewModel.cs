@@ -102,10 +102,14 @@ public partial class PosCartLineItem : ObservableObject
         }
         set
         {
-            // Negative input clamps to zero, which clears the money discount. Values round to
-            // paise, so 10.005 becomes 10.01.
+            // Negative input clamps to zero, which clears the money discount and the percent.
+            // Values round to paise, so 10.005 becomes 10.01.
             decimal number = Math.Max(Decimal.Zero, Math.Round(value, 2, MidpointRounding.AwayFromZero));
             _discountValue = number;
+            if (number <= Decimal.Zero)
+            {
+                DiscountPercent = Decimal.Zero;
+            }
             SyncPercentFromValue();
             NotifyLine();
         }
