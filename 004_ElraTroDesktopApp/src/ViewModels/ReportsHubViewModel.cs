@@ -459,8 +459,8 @@ namespace ElraTro.Desktop.App.ViewModels
             if (inTextInput)
             {
                 // Enter in a text box opens the first filtered report, so searching and then
-                // pressing Enter opens the top match.
-                if (key == Key.Enter && FilteredReports.Count > 0)
+                // pressing Enter opens the top match; the customise panel's search box is left out.
+                if (key == Key.Enter && !ShowCustomize && FilteredReports.Count > 0)
                 {
                     FilteredReports[0].LaunchAction();
                     return true;
