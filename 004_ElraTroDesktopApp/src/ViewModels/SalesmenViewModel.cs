@@ -189,7 +189,7 @@ public partial class SalesmenViewModel : ViewModelBase, IKeyboardScreen, IUnsave
                     string.IsNullOrWhiteSpace(NewCode) ? null : NewCode.Trim(),
                     string.IsNullOrWhiteSpace(NewPhone) ? null : NewPhone.Trim(),
                     string.IsNullOrWhiteSpace(NewEmail) ? null : NewEmail.Trim(),
-                    SelectedSalesman?.IsActive ?? true);
+                    Salesmen.FirstOrDefault(s => s.Id == EditingSalesmanId.Value)?.IsActive ?? true);
 
                 var updated = await _client.Salesmen.UpdateAsync(companyId, EditingSalesmanId.Value, command, CancellationToken.None);
 
