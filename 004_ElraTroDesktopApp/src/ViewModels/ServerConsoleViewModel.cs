@@ -348,7 +348,8 @@ namespace ElraTro.Desktop.App.ViewModels
             {
                 ListenOnAllInterfaces = true;
                 await StartServerAsync();
-                StatusMessage = "Switched to LAN Server mode. Kestrel now accepting incoming LAN connections.";
+                if (_hostManager.IsRunning)
+                    StatusMessage = "Switched to LAN Server mode. Kestrel now accepting incoming LAN connections.";
             }
             else if (mode == LanDeploymentMode.LanClient)
             {
@@ -360,8 +361,12 @@ namespace ElraTro.Desktop.App.ViewModels
             {
                 await _discoveryService.StopBroadcastingAsync();
                 await _discoveryService.StopListeningAsync();
+                var restartOnLoopback = _hostManager.IsRunning && _hostManager.IsListeningOnAllInterfaces;
                 ListenOnAllInterfaces = false;
-                StatusMessage = "Switched to Standalone mode (local loopback).";
+                if (restartOnLoopback)
+                    await StartServerAsync();
+                if (!restartOnLoopback || _hostManager.IsRunning)
+                    StatusMessage = "Switched to Standalone mode (local loopback).";
             }
         }
 
