@@ -612,9 +612,9 @@ public partial class StockItemsViewModel : ViewModelBase, IKeyboardScreen, IUnsa
     [RelayCommand]
     public async Task GenerateBarcodeAsync()
     {
-        // The company id is read here only as a stored Guid. A company id stored as text gives
+        // The company id is read as a stored Guid or as text. An unreadable value gives
         // Guid.Empty, so nothing is generated.
-        var companyId = _settings.Get<Guid?>("ActiveCompanyId") ?? Guid.Empty;
+        var companyId = GetCompanyId();
         if (companyId == Guid.Empty) return;
 
         // An existing barcode is never replaced here. The field must be cleared first.
