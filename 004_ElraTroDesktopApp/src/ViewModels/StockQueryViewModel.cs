@@ -16,6 +16,7 @@ public partial class StockQueryViewModel : ViewModelBase, IKeyboardScreen
 {
     private readonly IElraTroClient _client;
     private readonly ISettingsStore _settings;
+    private int _queryVersion;
 
     [ObservableProperty]
     private string? _statusMessage;
@@ -174,8 +175,8 @@ public partial class StockQueryViewModel : ViewModelBase, IKeyboardScreen
         if (SelectedStockItem is not null)
         {
             // Fire-and-forget: ExecuteQueryAsync handles its own exceptions, so nothing is lost by
-            // discarding the task. Overlapping calls are not cancelled, so whichever finishes last
-            // sets the result.
+            // discarding the task. Overlapping calls are not cancelled; only the latest one sets
+            // the result.
             _ = ExecuteQueryAsync(SelectedStockItem.Id);
         }
     }
@@ -269,6 +270,7 @@ public partial class StockQueryViewModel : ViewModelBase, IKeyboardScreen
             return;
         }
 
+        var version = ++_queryVersion;
         IsLoading = true;
         // A previous error is cleared only once validation passes, so a validation message
         // replaces it but a successful query removes it.
@@ -277,6 +279,7 @@ public partial class StockQueryViewModel : ViewModelBase, IKeyboardScreen
         {
             var result = await _client.Inventory.GetStockQueryAsync(
                 companyId, id.Value, DateOnly.FromDateTime(from.Date), DateOnly.FromDateTime(to.Date));
+            if (version != _queryVersion) return;
             // QueryResult is set before the collections are refilled, so its change handlers run
             // while RecentPurchases and RecentSales still hold the previous item's lines.
             QueryResult = result;
@@ -299,11 +302,11 @@ public partial class StockQueryViewModel : ViewModelBase, IKeyboardScreen
         }
         catch (Exception ex)
         {
-            ErrorMessage = $"Failed to query stock item: {ex.Message}";
+            if (version == _queryVersion) ErrorMessage = $"Failed to query stock item: {ex.Message}";
         }
         finally
         {
-            IsLoading = false;
+            if (version == _queryVersion) IsLoading = false;
         }
     }
 
