@@ -51,6 +51,7 @@ public partial class TargetSetupViewModel : ViewModelBase
         [new ChoiceItem<int>(1, "Item group wise"), new ChoiceItem<int>(2, "Item wise")];
 
     private readonly List<TargetLine> _allLines = [];
+    private int _loadVersion;
     public ObservableCollection<TargetLine> Lines { get; } = [];
 
     // ---- header controls -------------------------------------------------
@@ -151,10 +152,12 @@ public partial class TargetSetupViewModel : ViewModelBase
 
         IsLoading = true;
         ErrorMessage = null;
+        var version = ++_loadVersion;
         try
         {
             var setup = await ErpApi.GetAsync<MonthlyTargetSetupDto>(Http,
                 $"api/v1/targets/setup?companyId={CompanyId}&year={Year}&month={MonthChoice.Value}&granularity={Granularity}");
+            if (version != _loadVersion) return;
 
             // Handlers are detached from the old lines so discarded rows can no longer trigger
             // Totals.
@@ -221,8 +224,8 @@ public partial class TargetSetupViewModel : ViewModelBase
                 ? $"No target saved yet for {MonthChoice.Label} {Year} - last year / last month figures are shown to help you set one."
                 : $"Loaded the saved target for {MonthChoice.Label} {Year}.";
         }
-        catch (Exception ex) { ErrorMessage = ErpApi.Friendly(ex); }
-        finally { IsLoading = false; }
+        catch (Exception ex) { if (version == _loadVersion) ErrorMessage = ErpApi.Friendly(ex); }
+        finally { if (version == _loadVersion) IsLoading = false; }
     }
 
     private void OnLineChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
