@@ -45,10 +45,15 @@ public partial class TargetLine : ObservableObject
     {
         // Recalc writes GpPercent itself, so this guard stops that write from re-entering as a
         // typed margin.
-        if (!_recalculating) Recalc(true);
+        if (!_recalculating)
+        {
+            _gpTyped = true;
+            Recalc(true);
+        }
     }
 
     bool _recalculating;
+    bool _gpTyped;
 
     /// <summary>
     /// Keeps the three linked figures consistent:
@@ -80,7 +85,7 @@ public partial class TargetLine : ObservableObject
             else
             {
                 // A zero margin is replaced by 25 only when it was not typed; a typed 0 stays 0.
-                var pct = GpPercent == 0m && !fromGp ? 25m : GpPercent;
+                var pct = GpPercent == 0m && !fromGp && !_gpTyped ? 25m : GpPercent;
                 GpAmount = Math.Round(SalesValue * pct / 100m, 2, MidpointRounding.AwayFromZero);
             }
         }
