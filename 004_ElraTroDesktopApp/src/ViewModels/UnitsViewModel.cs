@@ -264,7 +264,7 @@ public partial class UnitsViewModel : ViewModelBase, IKeyboardScreen, IUnsavedCh
                     NewSymbol.Trim(),
                     NewName.Trim(),
                     NewDecimalPlaces,
-                    SelectedUnit?.IsActive ?? true);
+                    Units.FirstOrDefault(u => u.Id == EditingUnitId.Value)?.IsActive ?? true);
 
                 var updated = await _client.Inventory.UpdateUnitAsync(companyId, EditingUnitId.Value, command);
                 // IndexOf on a null from FirstOrDefault returns -1, so an updated unit that is no
