@@ -534,7 +534,7 @@ public partial class VoucherEntryViewModel
             var party = Ledgers.FirstOrDefault(l => bill.PartyLedgerId.HasValue && l.Id == bill.PartyLedgerId.Value);
             // A party that no longer exists is skipped, and the cash default is applied after the
             // loop.
-            if (party is not null) SelectParty(party);
+            if (party is not null) SelectParty(party); else SelectedPartyLedger = null;
             Narration = bill.Narration;
             ReferenceNumber = bill.Reference;
             BillReference = bill.BillReference;
