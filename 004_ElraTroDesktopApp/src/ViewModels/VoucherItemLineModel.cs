@@ -147,7 +147,7 @@ public partial class VoucherItemLineModel : ObservableObject
         if (UseAlternateUnit)
         {
             // Base -> alternate: quantity multiplies and rate divides.
-            Rate = decimal.Round(Rate / factor, 2, MidpointRounding.AwayFromZero);
+            Rate = Rate / factor;
             Quantity = decimal.Round(Quantity * factor, 3, MidpointRounding.AwayFromZero);
         }
         else
