@@ -352,6 +352,14 @@ public partial class VoucherLineModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (!cts.IsCancellationRequested)
+            {
+                foreach (var bill in PendingBills)
+                    bill.Changed = null;
+
+                PendingBills.Clear();
+            }
+
             BillsNote = $"Could not load the pending bills: {ex.Message}";
         }
         finally
