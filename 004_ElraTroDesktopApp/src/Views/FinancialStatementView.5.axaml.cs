@@ -37,7 +37,7 @@ public partial class FinancialStatementView : UserControl
         var grid = (Grid)border.Child!;
 
         // Left column: indent / chevron / title
-        var label = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+        var label = new DockPanel { LastChildFill = true, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
         // An empty spacer whose bound margin sets the indent depth for the row's level.
         label.Children.Add(new Panel { [!Layoutable.MarginProperty] = new Binding("Indent") });
 
