@@ -255,6 +255,7 @@ public sealed class OutstandingRemindersWindow : Window
     {
         _confirmBar.IsVisible = false;
         _send.IsVisible = true;
+        if (_busy) return;
         // Rows already marked "Sent" are left out. Pressing Send again after a stop or failure
         // only retries the rest, so nobody gets a second message.
         var todo = _rows.Where(r => r.Include && r.Party.Phone is not null && r.Status != "Sent").ToList();
