@@ -96,14 +96,12 @@ public sealed partial class PrintLayoutDesignerView : UserControl
 
     private async System.Threading.Tasks.Task PickPageSetupAsync()
     {
-        // The dialog edits the layout's page object in place, so every keystroke, preset and
-        // checkbox change is kept even when the user cancels; the applied flag is set but the
-        // changes are not rolled back.
+        // The dialog edits the layout's page object in place; the values it can change are saved
+        // first and put back unless the user presses OK.
         PageSetup p = _vm!.Layout.Page;
+        var saved = (p.LabelWidthMm, p.LabelHeightMm, p.Across, p.Down, p.WidthMm, p.HeightMm, p.GapXMm, p.GapYMm, p.MarginLeftMm, p.MarginTopMm, p.MarginRightMm, p.MarginBottomMm, p.FontFamily, p.FontSizePt, p.Copies, p.FillPage);
         Window w = new() { Title = "Page setup", Width = 600, Height = 640, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        // Fill-page is cleared on the live page object before the user chooses anything, matching
-        // the checkbox that always starts unchecked.
-        p.FillPage = false;
+        // Fill-page keeps its stored value, and the checkbox starts from that value.
         System.Collections.Generic.List<(TextBox Box, Action<decimal> Set, Func<decimal> Get)> boxes = new();
         TextBlock problems = new() { TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, Foreground = global::Avalonia.Media.Brushes.Firebrick };
         Button apply = new() { Content = "OK", IsEnabled = false };
@@ -164,7 +162,7 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         string[] fonts = ["Arial", "Roboto", "Segoe UI"];
         font.ItemsSource = fonts;
         font.SelectionChanged += (_, _) => { if (font.SelectedItem is string f) p.FontFamily = f; };
-        CheckBox fill = new() { IsChecked = false, Content = "Fit the picture to fill the whole page" };
+        CheckBox fill = new() { IsChecked = p.FillPage, Content = "Fit the picture to fill the whole page" };
         fill.Click += (_, __) => p.FillPage = fill.IsChecked == true;
         StackPanel panel = new() { Margin = new global::Avalonia.Thickness(12), Spacing = 6 };
         // Copies is rounded half away from zero and clamped to 1..10, so 0.5 gives 1 and 12 gives
@@ -184,25 +182,10 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         apply.Click += (_, __) => { applied = true; w.Close(); };
         panel.Children.Add(DesignerView.ButtonRow(cancel, apply));
         w.Content = panel;
-        p.LabelWidthMm = 70;
-        // The dialog opens on the 3 x 7 A4 sheet values regardless of the layout's stored page: 3
-        // x 70 = 210 mm across, and 7 x 42.3 + 0.4 + 0.4 = 296.9 mm down, inside the 297 mm
-        // height. Written as 423 / 10 to get exactly 42.3 as a decimal.
-        p.LabelHeightMm = 423M / 10;
-        p.Across = 3;
-        p.Down = 7;
-        p.WidthMm = 210;
-        p.HeightMm = 297;
-        p.GapXMm = 0;
-        p.GapYMm = 0;
-        p.MarginLeftMm = 0;
-        p.MarginRightMm = 0;
-        p.MarginTopMm = 0.4M;
-        p.MarginBottomMm = 0.4M;
-        // Must follow the assignments above, because each box was created showing the value read
-        // when the panel was built; this pushes the preset defaults into the boxes and recomputes
-        // problems, which also decides whether OK starts enabled.
+        // This pushes the layout's stored page values into the boxes and recomputes problems,
+        // which also decides whether OK starts enabled.
         SetFields();
         await w.ShowDialog(VisualRoot as Window);
+        if (!applied) (p.LabelWidthMm, p.LabelHeightMm, p.Across, p.Down, p.WidthMm, p.HeightMm, p.GapXMm, p.GapYMm, p.MarginLeftMm, p.MarginTopMm, p.MarginRightMm, p.MarginBottomMm, p.FontFamily, p.FontSizePt, p.Copies, p.FillPage) = saved;
     }
 }
