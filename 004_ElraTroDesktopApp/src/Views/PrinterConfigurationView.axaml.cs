@@ -41,6 +41,8 @@ public partial class PrinterConfigurationView : UserControl
         // Detaching drops both subscriptions, so the main window's view model does not keep this
         // view alive after it leaves the tree.
         DetachedFromVisualTree += (_, _) => Attach(null);
+        // Re-attaching restores them for the current DataContext.
+        AttachedToVisualTree += (_, _) => Attach(DataContext as PrinterConfigurationViewModel);
     }
 
     private void ShowFallback(string text)
