@@ -688,7 +688,8 @@ public sealed class RoleRightsEditor : UserControl
         DateOnly? cutoff = _cutoff.SelectedDate is { } picked ? DateOnly.FromDateTime(picked) : null;
 
         // The button is disabled while the save runs so a second click cannot send it twice.
-        // Ctrl+S does not check this.
+        // Ctrl+S checks this too.
+        if (!_save.IsEnabled) return;
         _save.IsEnabled = false;
         try
         {
