@@ -456,7 +456,10 @@ public sealed class ServiceDeskWindow : Window
             else if (e.Key == Key.S && e.KeyModifiers.HasFlag(KeyModifiers.Control))
             {
                 e.Handled = true;
-                await SaveAsync();
+                if (_save.IsEnabled)
+                {
+                    await SaveAsync();
+                }
             }
         };
 
