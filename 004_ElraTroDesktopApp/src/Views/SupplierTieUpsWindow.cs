@@ -388,7 +388,7 @@ public sealed class SupplierTieUpsWindow : Window
 
     private async Task SaveAsync()
     {
-        if (!_canManage) return;
+        if (!_canManage || !_save.IsEnabled) return;
         var input = Read();
         if (input is null) return;
         try
