@@ -71,8 +71,8 @@ public partial class TargetDashboardView : UserControl {
         WeightedCell(grid, 1, "TargetQuantity", "{0:N0}");
         WeightedCell(grid, 2, "AchievedQuantity", "{0:N0}");
         WeightedCell(grid, 3, "RemainingQuantity", "{0:N0}");
-        WeightedCell(grid, 4, "TargetValue", "{0:N2}");
-        var forecastQuantity = WeightedCell(grid, 5, "ForecastQuantity", "{0:N0}");
+        WeightedCell(grid, 5, "TargetValue", "{0:N2}");
+        var forecastQuantity = WeightedCell(grid, 4, "ForecastQuantity", "{0:N0}");
         // A fixed brush set here rather than bound, so forecast quantity keeps the same colour on
         // every row.
         forecastQuantity.Foreground = this.FindResource("BrandBlue") as IBrush;
