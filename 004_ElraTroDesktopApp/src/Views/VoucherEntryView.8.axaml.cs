@@ -66,7 +66,7 @@ public partial class VoucherEntryView : UserControl
             // The create command is looked up on the enclosing UserControl's DataContext rather
             // than on the row, because the row's DataContext is the line itself; the empty binding
             // on the next line passes that line as the parameter.
-            itemPicker.Bind(SearchComboBox.CreateCommandProperty, new Binding("DataContext.CreateSellingRateCommand") { RelativeSource = userControlAncestor });
+            itemPicker.Bind(SearchComboBox.CreateCommandProperty, new Binding("DataContext.CreateItemCommand") { RelativeSource = userControlAncestor });
             itemPicker.Bind(SearchComboBox.CreateCommandParameterProperty, new Binding());
             itemPicker.Bind(SearchComboBox.ItemTemplateProperty, new Binding("DataContext.ItemTemplate") { RelativeSource = userControlAncestor });
             itemPicker.Bind(SearchComboBox.ListHeaderTemplateProperty, new Binding("DataContext.PickerHeaderTemplate") { RelativeSource = userControlAncestor });
