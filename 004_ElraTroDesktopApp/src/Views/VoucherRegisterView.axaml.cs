@@ -20,6 +20,8 @@ public partial class VoucherRegisterView : UserControl
     /// </summary>
     private readonly Dictionary<DataGridColumn, bool> _defaults = new();
     private VoucherRegisterViewModel? _vm;
+    private (bool, bool, bool)? _detailFlags;
+    private (bool, bool)? _monthFlags;
     public VoucherRegisterView()
     {
         InitializeComponent();
@@ -84,7 +86,8 @@ public partial class VoucherRegisterView : UserControl
         {
             // Reset before switching the id so columns hidden for the previous view do not carry
             // into the newly restored layout.
-            if (detail.GridId != vm.DetailGridId) { ResetToDefaults(detail); detail.GridId = vm.DetailGridId; detail.RestoreGridLayout(); }
+            var df = (vm.ShowProfit, vm.ShowSalesmanRoute, vm.HasPayment);
+            if (detail.GridId != vm.DetailGridId || _detailFlags != df) { ResetToDefaults(detail); detail.GridId = vm.DetailGridId; detail.RestoreGridLayout(); _detailFlags = df; }
             foreach (var col in detail.Columns)
             {
                 var t = ErpGrid.GetColumnTitle(col);
@@ -99,11 +102,13 @@ public partial class VoucherRegisterView : UserControl
         var months = this.FindControl<ErpGrid>("MonthGrid");
         if (months != null)
         {
-            if (months.GridId != vm.MonthGridId)
+            var mf = (vm.HasBillDetail, vm.HasPayment);
+            if (months.GridId != vm.MonthGridId || _monthFlags != mf)
             {
                 ResetToDefaults(months);
                 months.GridId = vm.MonthGridId;
                 months.RestoreGridLayout();
+                _monthFlags = mf;
             }
             foreach (var col in months.Columns)
             {
