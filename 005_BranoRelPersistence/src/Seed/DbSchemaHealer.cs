@@ -713,9 +713,9 @@ BEGIN
 END
 ");
                     await db.Database.ExecuteSqlRawAsync(@"
-IF COL_LENGTH(N'dbo.Branches', N'PolicyJson') IS NULL
+IF OBJECT_ID(N'[dbo].[Branches]', N'U') IS NOT NULL AND COL_LENGTH(N'dbo.Branches', N'PolicyJson') IS NULL
     ALTER TABLE [dbo].[Branches] ADD [PolicyJson] nvarchar(4000) NULL;
-IF COL_LENGTH(N'dbo.BranchSyncIdentities', N'PolicyJson') IS NULL
+IF OBJECT_ID(N'[dbo].[BranchSyncIdentities]', N'U') IS NOT NULL AND COL_LENGTH(N'dbo.BranchSyncIdentities', N'PolicyJson') IS NULL
     ALTER TABLE [dbo].[BranchSyncIdentities] ADD [PolicyJson] nvarchar(4000) NULL;
 IF OBJECT_ID(N'[dbo].[UserBranchAccess]', N'U') IS NULL
 BEGIN
