@@ -31,7 +31,7 @@ public class VoucherNumberingService : IVoucherNumberingService
         {
             // PostgreSQL form of the same single-statement increment: UPDATE ... RETURNING.
             var returned = await _context.Database.SqlQueryRaw<int>(
-                "UPDATE \"VoucherTypes\" SET \"CurrentNumber\" = \"CurrentNumber\" + 1 WHERE \"Id\" = @voucherTypeId RETURNING \"CurrentNumber\" AS \"Value\"",
+                "UPDATE \"VoucherTypes\" SET \"CurrentNumber\" = CASE WHEN \"CurrentNumber\" + 1 < \"StartingNumber\" THEN \"StartingNumber\" ELSE \"CurrentNumber\" + 1 END WHERE \"Id\" = @voucherTypeId RETURNING \"CurrentNumber\" AS \"Value\"",
                 new NpgsqlParameter("voucherTypeId", voucherTypeId))
                 .ToListAsync(cancellationToken);
 
@@ -47,7 +47,7 @@ public class VoucherNumberingService : IVoucherNumberingService
         // The counter is incremented and read in one UPDATE, so two concurrent callers can never
         // receive the same value without an explicit lock.
         var rowsAffected = await _context.Database.ExecuteSqlRawAsync(
-            "UPDATE VoucherTypes SET @nextNumber = CurrentNumber = CurrentNumber + 1 WHERE Id = @voucherTypeId",
+            "UPDATE VoucherTypes SET @nextNumber = CurrentNumber = CASE WHEN CurrentNumber + 1 < StartingNumber THEN StartingNumber ELSE CurrentNumber + 1 END WHERE Id = @voucherTypeId",
             new[] { nextNumberParam, new SqlParameter("@voucherTypeId", voucherTypeId) },
             cancellationToken);
 
@@ -72,7 +72,7 @@ public class VoucherNumberingService : IVoucherNumberingService
             .FirstAsync(cancellationToken);
 
         // Values below StartingNumber are lifted to it, e.g. a counter at 1 with StartingNumber
-        // 100 yields 100, but the stored counter stays 1.
+        // 100 yields 100, and the stored counter is lifted to 100 by the UPDATE above.
         var effectiveNumber = nextNumber < voucherType.StartingNumber ? voucherType.StartingNumber : nextNumber;
 
         // With width 5 and zero fill, 42 becomes "00042"; a number longer than the width is not

@@ -86,9 +86,10 @@ public class VoucherType : BaseAuditableEntity, ICompanyScoped
     public string ReserveNextNumber()
     {
         CurrentNumber++;
-        // Guards against a counter still below StartingNumber, which can happen when
-        // ConfigureNumbering was never called.
-        var n = CurrentNumber < StartingNumber ? StartingNumber : CurrentNumber;
+        // Lifts a counter still below StartingNumber, which can happen when ConfigureNumbering
+        // was never called, so the next call does not hand out StartingNumber again.
+        if (CurrentNumber < StartingNumber) CurrentNumber = StartingNumber;
+        var n = CurrentNumber;
         var numeric = FillWithZero && NumberWidth > 0 ? n.ToString($"D{NumberWidth}") : n.ToString();
         return Prefix + numeric + Suffix;
     }
