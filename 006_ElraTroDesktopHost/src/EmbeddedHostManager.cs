@@ -166,7 +166,17 @@ public class EmbeddedHostManager : IEmbeddedHostManager, IAsyncDisposable
 
         // The host starts even if preparation logged errors, because PrepareDatabaseAsync swallows
         // its own exceptions.
-        await _app.StartAsync(cancellationToken);
+        try
+        {
+            await _app.StartAsync(cancellationToken);
+        }
+        catch
+        {
+            await _app.DisposeAsync();
+            _app = null;
+            _baseUrl = string.Empty;
+            throw;
+        }
 
         // One small EF probe after the host has started, to remove the
         // first-query penalty. When upkeep was skipped, the owner's first
