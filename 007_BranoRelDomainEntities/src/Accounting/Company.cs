@@ -343,9 +343,8 @@ public class Company : BaseAuditableEntity
         string? gstrPortalUsername)
     {
         GstFilingEnvironment = environment;
-        // Assigned directly, so a null here clears the GSP key, unlike the secrets below and
-        // unlike ConfigureCompliance.
-        GspApiKey = gspApiKey;
+        // Same three-state secret rule as the secrets below and ConfigureCompliance.
+        if (gspApiKey is not null) GspApiKey = gspApiKey.Length == 0 ? null : gspApiKey;
         if (gspApiSecret is not null) GspApiSecret = gspApiSecret.Length == 0 ? null : gspApiSecret;
         EInvoiceUsername = eInvoiceUsername;
         if (eInvoicePassword is not null) EInvoicePassword = eInvoicePassword.Length == 0 ? null : eInvoicePassword;
