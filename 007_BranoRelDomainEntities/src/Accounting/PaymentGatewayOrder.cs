@@ -52,7 +52,13 @@ public class PaymentGatewayOrder : BaseAuditableEntity, ICompanyScoped
     }
 
     /// <summary>
-    /// No state guard, so this also moves a Paid order to Failed.
+    /// A Paid order is left as Paid.
     /// </summary>
-    public void MarkFailed() => Status = PaymentGatewayOrderStatus.Failed;
+    public void MarkFailed()
+    {
+        if (Status == PaymentGatewayOrderStatus.Paid)
+            return;
+
+        Status = PaymentGatewayOrderStatus.Failed;
+    }
 }
