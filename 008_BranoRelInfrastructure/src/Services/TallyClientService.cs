@@ -385,7 +385,9 @@ public class TallyClientService : ITallyClientService
           <COLLECTION NAME=""CompanyLastVoucherInfo"">
             <TYPE>Company</TYPE>
             <FETCH>NAME, STARTINGFROM, BOOKSFROM, ENDINGAT, LASTVOUCHERDATE</FETCH>
+            <FILTER>CompanyLastVoucherFilter</FILTER>
           </COLLECTION>
+          <SYSTEM TYPE=""Formulae"" NAME=""CompanyLastVoucherFilter"">$Name = ##SVCurrentCompany</SYSTEM>
         </TDLMESSAGE>
       </TDL>
     </DESC>
@@ -1040,7 +1042,7 @@ public class TallyClientService : ITallyClientService
             };
             
             using var xmlReader = XmlReader.Create(responseStream, settings);
-            while (xmlReader.ReadToFollowing("VOUCHER"))
+            while ((xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "VOUCHER" && xmlReader.HasAttributes) || xmlReader.ReadToFollowing("VOUCHER"))
             {
                 if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.HasAttributes)
                 {
