@@ -105,7 +105,23 @@ public partial class TallyXmlExportService : ITallyXmlExportService
         // come out blank.
         var q = _db.AccountGroups.AsNoTracking().Include(g => g.ParentGroup).AsQueryable();
         if (ids is { Count: > 0 }) q = q.Where(g => ids.Contains(g.Id));
-        return await q.OrderBy(g => g.Name).ToListAsync(ct);
+        return ParentsFirst(await q.OrderBy(g => g.Name).ToListAsync(ct));
+    }
+
+    // Keeps the name order but moves each exported parent ahead of its sub-groups.
+    private static List<AccountGroup> ParentsFirst(List<AccountGroup> groups)
+    {
+        var byId = groups.ToDictionary(g => g.Id);
+        var placed = new HashSet<Guid>();
+        var result = new List<AccountGroup>(groups.Count);
+        void Place(AccountGroup g)
+        {
+            if (!placed.Add(g.Id)) return;
+            if (g.ParentGroup is { } p && byId.TryGetValue(p.Id, out var parent)) Place(parent);
+            result.Add(g);
+        }
+        foreach (var g in groups) Place(g);
+        return result;
     }
 
     private async Task<IReadOnlyList<Ledger>> LoadLedgersAsync(IReadOnlyList<Guid>? ids, CancellationToken ct)
