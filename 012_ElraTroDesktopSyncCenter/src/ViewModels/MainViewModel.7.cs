@@ -41,8 +41,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// async void handler: exceptions escape to the UI context, so the whole preview body stays
-    /// inside try/catch; a later selection can finish after an earlier one, and rows from both can
-    /// land in the preview.
+    /// inside try/catch; a preview that finishes after the selection has moved on is discarded.
     /// </summary>
     async partial void OnSelectedPackageChanged(PackageRow? value)
     {
@@ -58,6 +57,10 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var rows = await _engine.PreviewPackageAsync(_settings, value.Package, CancellationToken.None);
+            if (!ReferenceEquals(SelectedPackage, value))
+            {
+                return;
+            }
             foreach (var r in rows)
             {
                 PackagePreview.Add(r);
@@ -77,7 +80,10 @@ public partial class MainViewModel : ObservableObject
         {
             // Show the innermost exception's message in place of the summary, so a preview failure
             // never propagates out of the async void handler.
-            PackagePreviewSummary = Inner(ex).Message;
+            if (ReferenceEquals(SelectedPackage, value))
+            {
+                PackagePreviewSummary = Inner(ex).Message;
+            }
         }
     }
 
