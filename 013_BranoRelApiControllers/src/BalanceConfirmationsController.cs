@@ -24,7 +24,7 @@ public class BalanceConfirmationsController : BaseApiController
 
     /// <summary>Record a party's balance confirmation and its resolution.</summary>
     [HttpPost]
-    [HasAnyPermission("Ledgers.View", "Vouchers.Create")]
+    [HasAnyPermission("Ledgers.Manage", "Vouchers.Create")]
     [ProducesResponseType(typeof(BalanceConfirmationDto), StatusCodes.Status200OK)]
     public async Task<ActionResult<BalanceConfirmationDto>> Record(
         Guid companyId, RecordBalanceConfirmationCommand command, CancellationToken ct)
