@@ -344,22 +344,24 @@ namespace BranoRel.Api.Services
             foreach (var dir in Directory.GetDirectories(sourceDir, "*", SearchOption.AllDirectories))
             {
                 var dirName = Path.GetFileName(dir);
-                if (excludeNames != null && excludeNames.Contains(dirName, StringComparer.OrdinalIgnoreCase))
+                if (excludeNames != null && Path.GetRelativePath(sourceDir, dir)
+                        .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                        .Any(p => excludeNames.Contains(p, StringComparer.OrdinalIgnoreCase)))
                 {
                     continue;
                 }
                 // Destination paths come from a plain string replacement of the source prefix.
-                // Excluding a directory skips only that directory's own creation; its files are
-                // still copied when their own names are not excluded, because File.Copy then
-                // creates their folders implicitly through the loop above only if another path
-                // did.
+                // Excluding a directory skips that directory, its subdirectories and every file
+                // below it.
                 Directory.CreateDirectory(dir.Replace(sourceDir, destinationDir));
             }
 
             foreach (var file in Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories))
             {
                 var fileName = Path.GetFileName(file);
-                if (excludeNames != null && excludeNames.Contains(fileName, StringComparer.OrdinalIgnoreCase))
+                if (excludeNames != null && Path.GetRelativePath(sourceDir, file)
+                        .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                        .Any(p => excludeNames.Contains(p, StringComparer.OrdinalIgnoreCase)))
                 {
                     continue;
                 }
