@@ -51,7 +51,7 @@ public sealed class ItemLocationsController : BaseApiController
 
         var result = await Mediator.Send(command, ct);
         // The Location header points at the company's list, since there is no single-location GET.
-        return CreatedAtAction(nameof(List), new { companyId }, result);
+        return CreatedAtAction(nameof(List), new { version = RouteData.Values["version"], companyId }, result);
     }
 
     [HttpPut("{itemLocationId:guid}")]
