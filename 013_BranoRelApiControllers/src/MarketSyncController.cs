@@ -36,9 +36,9 @@ public class MarketSyncController : BaseApiController
     [ProducesResponseType(typeof(MarketConnectionTestResultDto), 200)]
     public async Task<ActionResult<MarketConnectionTestResultDto>> TestConnection(Guid companyId, [FromBody] TestMarketConnectionCommand command, CancellationToken ct)
     {
-        // The body may carry its own company id; the route value is used only when the body leaves
-        // it empty, so a non-empty body id is sent on unchanged.
-        if (command.CompanyId == Guid.Empty)
+        // The body may carry its own company id; the route value always replaces it, so the test
+        // runs only against the company in the route.
+        if (command.CompanyId != companyId)
         {
             command = command with { CompanyId = companyId };
         }
