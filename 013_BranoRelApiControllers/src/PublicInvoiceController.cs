@@ -120,11 +120,12 @@ public class PublicInvoiceController : ControllerBase
             var partyPublic = BuildPublicLedgerDto(partyLedger);
 
             MasterLedgerDto? bankLedger = null;
-            // Bank ledger fallback order: the voucher's own BankLedgerId, then the first entry
-            // that is neither party nor tax, then any non-party entry.
+            // Bank ledger fallback order: the voucher's own BankLedgerId, then (except on sales
+            // invoices) the first entry that is neither party nor tax, then any non-party entry.
             var bankId = voucherResult.Data.BankLedgerId ?? 
+                         (voucherResult.Data.TransactionType == "SalesInvoice" ? (Guid?)null :
                          voucherResult.Data.Entries.FirstOrDefault(e => !e.IsPartyLedger && !e.IsTaxLedger)?.LedgerId ??
-                         voucherResult.Data.Entries.FirstOrDefault(e => !e.IsPartyLedger)?.LedgerId;
+                         voucherResult.Data.Entries.FirstOrDefault(e => !e.IsPartyLedger)?.LedgerId);
             // Looked up by payment mode name only when no entry gives a bank ledger; a missing
             // bank is not an error, so BankLedger may be null.
             if (!bankId.HasValue && !string.IsNullOrEmpty(voucherResult.Data.ModeOfPayment))
