@@ -448,6 +448,7 @@ public class ReportsController : BaseApiController
     /// Top moving stock items by quantity for the selected period.
     /// </summary>
     [HttpGet("top-moving-items")]
+    [HasReportAccess("top-moving-products-month")]
     [ProducesResponseType(typeof(TopMovingStockItemsDto), StatusCodes.Status200OK)]
     public async Task<ActionResult<TopMovingStockItemsDto>> TopMovingItems(
         Guid companyId,
@@ -457,8 +458,8 @@ public class ReportsController : BaseApiController
         CancellationToken ct = default)
     {
         // This endpoint pins the query to all item groups and to the SalesOnly scope, with take
-        // defaulting to 10. Unlike top-moving-stock-items, it carries no HasReportAccess
-        // attribute, so only Reports.View guards it.
+        // defaulting to 10. Like top-moving-stock-items, it requires the same report key
+        // as well as Reports.View.
         var r = await Mediator.Send(new GetTopMovingStockItemsQuery(
             companyId,
             FromDate: fromDate,
