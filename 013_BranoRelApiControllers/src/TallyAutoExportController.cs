@@ -48,10 +48,10 @@ public class TallyAutoExportController : BaseApiController
     /// The action segment is free text taken from the route; which actions exist is decided by the
     /// command handler, not by routing.
     /// </summary>
-    [HttpPost("{id:guid}/{action}")]
+    [HttpPost("{id:guid}/{actionName}")]
     [HasPermission("DataImport.Manage")]
     [ProducesResponseType(typeof(bool), StatusCodes.Status200OK)]
-    public async Task<ActionResult<bool>> Act(Guid companyId, Guid id, string action, CancellationToken ct)
+    public async Task<ActionResult<bool>> Act(Guid companyId, Guid id, [FromRoute(Name = "actionName")] string action, CancellationToken ct)
     {
         // The boolean result is returned as 200 whether it is true or false, so callers must read
         // the body.
