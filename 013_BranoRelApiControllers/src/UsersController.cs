@@ -58,8 +58,10 @@ public class UsersController : BaseApiController
     public async Task<ActionResult<UserDetail>> Create(
         [FromQuery] Guid? companyId, [FromBody] CreateUserRequest req, CancellationToken ct)
     {
+        var callerCompanyId = ResolveCallerCompanyId(companyId);
+        if (callerCompanyId is null) return BadRequest("companyId is required.");
         var created = await _svc.CreateAsync(
-            ResolveCallerCompanyId(companyId)!.Value, req.UserName, req.Password,
+            callerCompanyId.Value, req.UserName, req.Password,
             req.DisplayName, req.Phone, req.RoleIds, req.LapsedBillsPasswordAssistsEnabled,
             req.DefaultBillSettings, req.DefaultSalesmanId,
             req.BillOutDefaults, req.PrintLayoutIds, ct);
