@@ -78,4 +78,22 @@ public class ReportTests
     [InlineData("60", "31", 5, true)]    // inverted: flagged, not filtered
     public void Outstanding_age_range(string from, string to, int? days, bool kept) =>
         Assert.Equal(kept, OutstandingAgeRange.FromText(from, to).Contains(days));
+
+    [Fact]
+    public void Group_listed_as_its_own_parent_totals_its_ledger_once()
+    {
+        var group = System.Guid.NewGuid();
+        var roots = AccountTree.Build([new AccountGroupInfo(group, "Sundry Debtors", group)],
+            [new AccountTreeLine(System.Guid.NewGuid(), "Kiran", group, "Sundry Debtors", [100m])], 1);
+
+        var node = Assert.Single(roots);
+        Assert.Equal(100m, node.Values[0]);
+    }
+
+    [Fact]
+    public void Text_starting_with_a_date_and_holding_a_capital_T_is_shown_as_is()
+    {
+        using var doc = JsonDocument.Parse("\"2024-03-05 Trip to Pune\"");
+        Assert.Equal("2024-03-05 Trip to Pune", ReportTabulator.FormatValue("note", doc.RootElement));
+    }
 }
