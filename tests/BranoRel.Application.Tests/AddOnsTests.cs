@@ -1,4 +1,5 @@
 using BranoRel.Application.Features.AddOns.DailyTracking.Dtos;
+using BranoRel.Domain.Entities.AddOns;
 using BranoRel.Application.Features.AddOns.DailyTracking.Queries;
 using BranoRel.Shared.Exceptions;
 
@@ -31,6 +32,18 @@ public class AddOnsTests(ErpServer server)
 
         await Assert.ThrowsAsync<ValidationAppException>(() => server.SendAsync(new SaveDailyStockBulkCommand(other.Id, SalesBooks.Date,
             [new(books.ItemId, 1m, 0m)]), books.Owner));
+    }
+
+    [Fact]
+    public async Task Item_listed_twice_in_a_conversion_batch_keeps_one_row_with_the_last_input()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+
+        var matrix = await server.SendAsync(new SaveConversionMatrixBulkCommand(books.Company.Id,
+            [new(books.ItemId, false, AddOnItemType.Other, 10m, null, 0m, null, 0m, 0m, 0m, 1),
+             new(books.ItemId, false, AddOnItemType.Other, 12m, null, 0m, null, 0m, 0m, 0m, 1)]), books.Owner);
+
+        Assert.Equal(12m, matrix.Single(r => r.StockItemId == books.ItemId).PcsInBox);
     }
 
     private static IEnumerable<DailyStockRowDto> Rows(DailyStockSheetDto sheet) =>

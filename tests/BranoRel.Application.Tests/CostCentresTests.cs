@@ -40,4 +40,16 @@ public class CostCentresTests(ErpServer server)
         await server.SendAsync(new DeleteCostCentreCommand(company.Id, west.Id), owner);
         Assert.Empty(await server.SendAsync(new GetCostCentresQuery(company.Id), owner));
     }
+
+    [Fact]
+    public async Task Centre_cannot_be_moved_under_its_own_sub_centre()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        var category = await server.SendAsync(new CreateCostCategoryCommand(company.Id, "Regions", true, false), owner);
+        var west = await server.SendAsync(new CreateCostCentreCommand(company.Id, "West", category.Id, null), owner);
+        var pune = await server.SendAsync(new CreateCostCentreCommand(company.Id, "Pune", category.Id, west.Id), owner);
+
+        await Assert.ThrowsAsync<ConflictException>(() => server.SendAsync(new UpdateCostCentreCommand(company.Id, west.Id, "West", category.Id, pune.Id), owner));
+    }
 }
