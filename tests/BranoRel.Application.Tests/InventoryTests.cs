@@ -1,4 +1,5 @@
 using BranoRel.Application.Features.Inventory.Commands;
+using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Tests;
 
@@ -20,5 +21,22 @@ public class InventoryTests(ErpServer server)
         Assert.Equal(group.Id, item.ItemGroupId);
         Assert.Equal(18m, item.GstRatePercent);
         Assert.Equal(10m, item.OpeningStockQty);
+    }
+
+    [Fact]
+    public async Task Bom_sheet_rows_naming_the_finished_good_in_another_case_keep_all_their_components()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        var unit = await server.SendAsync(new CreateUnitCommand(company.Id, "Crt", "Cartons", 0), owner);
+        foreach (var name in new[] { "Table", "Top", "Leg" })
+            await server.SendAsync(new CreateStockItemCommand(company.Id, name, unit.Id, 100m, 80m, 0m, 0m, null, 18m), owner);
+
+        await server.SendAsync(new ImportBomsFromExcelCommand(company.Id,
+            [new("Table", "", 1m, "Top", 1m), new("TABLE", "", 1m, "Leg", 4m)]), owner);
+
+        var components = await server.QueryAsync(db => db.BillOfMaterials.Where(b => b.CompanyId == company.Id)
+            .SelectMany(b => b.Components).CountAsync());
+        Assert.Equal(2, components);
     }
 }

@@ -1,4 +1,8 @@
+using BranoRel.Application.Features.Ledgers.Commands;
 using BranoRel.Application.Features.Reports.Queries;
+using BranoRel.Application.Features.Vouchers.Commands;
+using BranoRel.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Tests;
 
@@ -39,5 +43,27 @@ public class ReportsTests(ErpServer server)
         Assert.Empty(gstr1.B2B);
         var line = Assert.Single(gstr1.B2CS);
         Assert.Equal(("Maharashtra", 18m, 500m, 45m, 45m), (line.PlaceOfSupplyState, line.RatePercent, line.TaxableValue, line.CgstAmount, line.SgstAmount));
+    }
+
+    [Fact]
+    public async Task Cash_flow_summary_counts_a_receipt_with_a_discount_line_at_the_cash_received()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        var companyId = books.Company.Id;
+        var expenses = await server.QueryAsync(db => db.AccountGroups.SingleAsync(g => g.CompanyId == companyId && g.Name == "Indirect Expenses"));
+        var discount = await server.SendAsync(new CreateLedgerCommand(companyId, "Discount Allowed", expenses.Id, 0m, BalanceType.Debit,
+            false, false, null, null, null, null, null, null, null, null), books.Owner);
+        var receipt = await server.QueryAsync(db => db.VoucherTypes
+            .Where(t => t.CompanyId == companyId && t.Category == VoucherCategory.Receipt).Select(t => t.Id).FirstAsync());
+        await server.SendAsync(new CreateVoucherCommand(companyId, receipt, SalesBooks.Date, null, null, null, Guid.NewGuid(),
+            [
+                new(books.Ledgers["Cash"], BalanceType.Debit, 900m, null),
+                new(discount.Id, BalanceType.Debit, 100m, null),
+                new(books.Ledgers["Ravi Traders"], BalanceType.Credit, 1000m, null),
+            ]), books.Owner);
+
+        var flow = await server.SendAsync(new GetCashFlowSummaryQuery(companyId, SalesBooks.Date, SalesBooks.Date), books.Owner);
+
+        Assert.Equal(900m, flow.TotalInflow);
     }
 }
