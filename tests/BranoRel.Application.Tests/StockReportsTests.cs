@@ -71,4 +71,28 @@ public class StockReportsTests(ErpServer server)
         Assert.Contains(result.Voucher.Lines, l => l.LedgerId == books.Ledgers["Ravi Traders"] && l.Side == BalanceType.Credit && l.Amount == 236m);
         Assert.Equal(2m, Assert.Single(result.Voucher.ItemLines).Quantity);
     }
+
+    [Fact]
+    public async Task Top_moving_items_list_an_item_sold_on_a_sales_voucher()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        await books.SellAsync(10, 100m);
+
+        var report = await server.SendAsync(new GetTopMovingStockItemsQuery(books.Company.Id, SalesBooks.Date, MonthEnd), books.Owner);
+
+        var item = Assert.Single(report.Items);
+        Assert.Equal((10m, 1000m), (item.QuantitySold, item.SalesValue));
+    }
+
+    [Fact]
+    public async Task Top_customers_take_a_sales_return_off_the_customer_sales()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        await ReturnAsync(books, await books.SellAsync(10, 100m), 2);
+
+        var report = await server.SendAsync(new GetTopCustomersMonthAndYearQuery(books.Company.Id), books.Owner);
+
+        // 1,180 sold less the 236 returned.
+        Assert.Equal(944m, Assert.Single(report.MonthItems).Amount);
+    }
 }
