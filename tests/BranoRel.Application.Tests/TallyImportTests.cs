@@ -87,6 +87,19 @@ public class TallyImportTests(ErpServer server)
     }
 
     [Fact]
+    public async Task Tally_vouchers_import_creates_the_ledgers_the_masters_did_not_bring()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        using var vouchers = new TempXml(Vouchers);
+
+        var result = await server.SendAsync(new ImportTallyVouchersCommand(company.Id, vouchers.Path), owner);
+
+        Assert.Equal(1, result.VouchersCreated);
+        Assert.True(await server.QueryAsync(db => db.Ledgers.AnyAsync(l => l.CompanyId == company.Id && l.Name == "Fan Sales")));
+    }
+
+    [Fact]
     public async Task A_file_that_is_not_tally_xml_is_refused()
     {
         var owner = await server.OwnerAsync();
