@@ -55,4 +55,25 @@ public class PersistenceOnPostgreSqlTests : IClassFixture<PostgreSqlDatabase>
 
         Assert.Equal(first + 1, second);
     }
+
+    [Fact]
+    public async Task Voucher_numbers_do_not_repeat_while_the_counter_is_below_the_starting_number()
+    {
+        using var scope = _database.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var company = new Company("Starting Number Co", new DateOnly(2026, 4, 1), new DateOnly(2026, 4, 1));
+        var type = new VoucherType(company.Id, "Sales", VoucherCategory.Sales);
+        type.ConfigureNumbering(VoucherNumberingMethod.Automatic, "", "", false, startingNumber: 100);
+        // A counter below the starting number, as a company restore sets it.
+        typeof(VoucherType).GetProperty("CurrentNumber")!.SetValue(type, 0);
+        db.Companies.Add(company);
+        db.VoucherTypes.Add(type);
+        await db.SaveChangesAsync();
+
+        var numbering = scope.ServiceProvider.GetRequiredService<IVoucherNumberingService>();
+        var first = await numbering.GetNextVoucherNumberAsync(type.Id);
+        var second = await numbering.GetNextVoucherNumberAsync(type.Id);
+
+        Assert.Equal(("100", "101"), (first, second));
+    }
 }
