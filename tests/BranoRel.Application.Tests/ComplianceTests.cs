@@ -76,6 +76,30 @@ public class ComplianceTests(ErpServer server)
             new CancelEInvoiceRecordCommand(books.Company.Id, Guid.NewGuid(), "none"), books.Owner));
     }
 
+    [Fact]
+    public async Task Saving_gst_filing_settings_without_a_new_gsp_key_keeps_the_stored_one()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        await server.QueryAsync(async db =>
+        {
+            var company = await db.Companies.SingleAsync(c => c.Id == books.Company.Id);
+            company.ConfigureGstFiling(BranoRel.Domain.Entities.Accounting.GstFilingEnvironment.Sandbox, "gsp-key", null, "einv-user", null, "ewb-user", null, null);
+            return await db.SaveChangesAsync();
+        });
+
+        // As the company settings save does: a key left unchanged comes as null to both methods.
+        var key = await server.QueryAsync(async db =>
+        {
+            var company = await db.Companies.SingleAsync(c => c.Id == books.Company.Id);
+            company.ConfigureCompliance("Monthly", true, true, "Sandbox", null);
+            company.ConfigureGstFiling(BranoRel.Domain.Entities.Accounting.GstFilingEnvironment.Sandbox, null, null, "einv-user", null, "ewb-user", null, null);
+            await db.SaveChangesAsync();
+            return company.GspApiKey;
+        });
+
+        Assert.Equal("gsp-key", key);
+    }
+
     private async Task<SalesBooks> EInvoiceBooksAsync()
     {
         var books = await SalesBooks.OpenAsync(server);
