@@ -302,6 +302,25 @@ public partial class ScreenJobTests
     private static Task Pick(Window picker, string name) => Click(picker.GetVisualDescendants().OfType<Button>()
         .Single(b => b.Content is StackPanel p && ((TextBlock)p.Children[0]).Text == name));
 
+    [AvaloniaFact]
+    public async Task Page_setup_cancelled_leaves_the_layouts_page_as_it_was()
+    {
+        var s = await SignedIn();
+        var vm = new PrintLayoutDesignerViewModel(s.Client, s.Settings);
+        var w = Show(new PrintLayoutDesignerView { DataContext = vm });
+        await vm.InitializeAsync("BarcodeLabel");
+        await Click(w, "＋ New layout");
+        await Pick(await Dialog(w, _ => true), "Barcode label 50 x 25 mm (roll)");
+        var page = vm.Layout.Page;
+        var before = (page.LabelWidthMm, page.LabelHeightMm, page.Across, page.Down, page.WidthMm, page.HeightMm);
+
+        await Click(w, "Label 50 x 25 mm, 1 across");                         // the page set-up button
+        await Click(await Dialog(w, d => d.Title == "Page setup"), "Cancel");
+        await Shown(() => w.OwnedWindows.Count == 0);
+
+        Assert.Equal(before, (page.LabelWidthMm, page.LabelHeightMm, page.Across, page.Down, page.WidthMm, page.HeightMm));
+    }
+
     [AvaloniaTheory]
     [InlineData("Document", "A4 GST Tax Invoice", "Bill To")]
     [InlineData("BarcodeLabel", "Barcode label 50 x 25 mm (roll)", "MRP ₹")]

@@ -60,6 +60,24 @@ public partial class ScreenJobTests
     }
 
     [AvaloniaFact]
+    public async Task A_line_in_its_other_unit_keeps_a_rate_that_does_not_divide_evenly()
+    {
+        var s = await SignedIn();
+        var units = await s.Client.Inventory.GetUnitsAsync(s.CompanyId);
+        var (box, piece) = (units.ElementAt(0), units.ElementAt(1));
+        await s.Client.Inventory.CreateStockItemAsync(s.CompanyId, new CreateStockItemCommand(s.CompanyId, "Screen Bulbs", box.Id, 100, 70, 50, 70,
+            "8539", 18m, AlternateUnitId: piece.Id, AlternateUnitConversionFactor: 12));
+        var e = await VoucherEntryDriver.OpenAsync(s, VoucherCategory.Sales, "Screen Bulbs");
+
+        e.Pick("Select item", "Screen Bulbs");
+        await e.Click(e.Row(0), box.Symbol);                                   // 100 a box is 8.33... a piece
+        e.Type(e.Box("Qty", e.Row(0)), "24");
+        var line = Assert.Single((await e.SaveAsync()).ItemLines);
+
+        Assert.Equal((2m, 100m, 200m), (line.Quantity, line.Rate, line.Amount));
+    }
+
+    [AvaloniaFact]
     public async Task A_purchase_invoice_is_saved_from_a_picked_supplier()
     {
         var s = await SignedIn();
