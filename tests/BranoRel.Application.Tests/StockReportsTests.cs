@@ -3,6 +3,7 @@ using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Application.Features.Vouchers.Dtos;
 using BranoRel.Application.Features.Vouchers.Returns;
 using BranoRel.Domain.Enums;
+using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Tests;
@@ -94,5 +95,17 @@ public class StockReportsTests(ErpServer server)
 
         // 1,180 sold less the 236 returned.
         Assert.Equal(944m, Assert.Single(report.MonthItems).Amount);
+    }
+
+    [Fact]
+    public async Task Sales_return_listing_one_bill_line_twice_cannot_return_more_than_was_billed()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        var invoice = await books.SellAsync(10, 100m);
+        var lineId = invoice.ItemLines.Single().Id;
+
+        await Assert.ThrowsAsync<ValidationAppException>(() => server.SendAsync(new CreateSalesReturnFromInvoiceCommand(
+            books.Company.Id, invoice.Id, SalesBooks.Date, [new(lineId, 6), new(lineId, 6)],
+            SalesReturnSettlement.PartyAccount, Guid.NewGuid()), books.Owner));
     }
 }
