@@ -112,6 +112,26 @@ public class TallyImportTests(ErpServer server)
         Assert.Contains("File", ex.Errors.Keys);
     }
 
+    [Fact]
+    public void Manufacturing_voucher_books_consumed_lines_out_and_values_outputs_once()
+    {
+        const string xml = """
+            <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
+              <TALLYMESSAGE><VOUCHER VCHTYPE="Manufacturing Journal">
+                <DATE>20250601</DATE><VOUCHERTYPENAME>Manufacturing Journal</VOUCHERTYPENAME><VOUCHERNUMBER>M-1</VOUCHERNUMBER>
+                <INVENTORYENTRIESIN.LIST><STOCKITEMNAME>Fan A</STOCKITEMNAME><ACTUALQTY>2 Nos</ACTUALQTY></INVENTORYENTRIESIN.LIST>
+                <INVENTORYENTRIESIN.LIST><STOCKITEMNAME>Fan B</STOCKITEMNAME><ACTUALQTY>1 Nos</ACTUALQTY></INVENTORYENTRIESIN.LIST>
+                <INVENTORYENTRIESOUT.LIST><STOCKITEMNAME>Motor</STOCKITEMNAME><ACTUALQTY>3 Nos</ACTUALQTY><AMOUNT>900.00</AMOUNT></INVENTORYENTRIESOUT.LIST>
+              </VOUCHER></TALLYMESSAGE>
+            </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+            """;
+
+        var voucher = Assert.Single(Features.TallyImport.TallyXmlParser.ParseVouchers(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml))));
+
+        Assert.False(voucher.InventoryEntries.Single(e => e.StockItemName == "Motor").IsInward);
+        Assert.Equal(900m, voucher.InventoryEntries.Where(e => e.IsInward).Sum(e => e.Amount));
+    }
+
     private sealed class TempXml : IDisposable
     {
         public TempXml(string xml)
