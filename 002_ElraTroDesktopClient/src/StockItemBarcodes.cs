@@ -5,7 +5,7 @@ using BranoRel.Application.Features.Inventory.Dtos;
 namespace ElraTro.Desktop.Client;
 
 /// <summary>
-/// Editing an item's barcode without losing the rest of it (issue #85).
+/// Editing an item's barcode without losing the rest of it.
 /// <para>
 /// <see cref="IInventoryApi.UpdateStockItemAsync"/> rewrites EVERY column, and
 /// <see cref="UpdateStockItemCommand"/>'s constructor defaults its optional
@@ -46,8 +46,8 @@ public static class StockItemBarcodes
     /// <remarks>
     /// An item that still has a barcode is left alone. A failure on one item is
     /// reported back rather than thrown: the others were real and are already
-    /// saved server-side — a counter losing THEIR edit over one neighbour's
-    /// barcode was issue #36.
+    /// saved server-side — a counter must not lose THEIR edit over one neighbour's
+    /// barcode.
     /// </remarks>
     public static async Task<Result> MakeMissingAsync(
         IElraTroClient client, Guid companyId, IEnumerable<StockItemDto> items, CancellationToken ct = default)
@@ -80,8 +80,8 @@ public static class StockItemBarcodes
     /// <param name="Updated">Items stamped with a barcode.</param>
     /// <param name="Failed">
     /// Items left untouched, paired with why. Rolling the lot back when one of
-    /// them failed is what issue #36 was — the ones that worked were still
-    /// saved server-side, so the counter lost edits that were in fact live. The
+    /// them failed would be wrong — the ones that worked are still
+    /// saved server-side, so the counter would lose edits that are in fact live. The
     /// caller decides how to say so.
     /// </param>
     public sealed record Result(

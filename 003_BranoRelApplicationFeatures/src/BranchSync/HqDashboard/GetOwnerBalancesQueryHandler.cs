@@ -44,8 +44,8 @@ public sealed class GetOwnerBalancesQueryHandler : IRequestHandler<GetOwnerBalan
         var hqId = branches.FirstOrDefault(b => b.IsHeadquarters)?.BranchId;
         var companyHasBranches = branches.Count > 0;
 
-        // SS-5/SS-6: an admin sees everything; a branch user is confined to what they
-        // may see. TB-50: the picker can also NARROW the view to one or more branches —
+        // An admin sees everything; a branch user is confined to what they
+        // may see. The picker can also NARROW the view to one or more branches —
         // applied after scoping, so it can only narrow, never widen beyond access.
         if (_user is not null)
         {

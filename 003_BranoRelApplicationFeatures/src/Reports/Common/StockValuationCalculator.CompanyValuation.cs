@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Reports.Common;
 
 /// <summary>
-/// ALY-937: the single calculation of a company's stock valuation. Every method computes from the
+/// The single calculation of a company's stock valuation. Every method computes from the
 /// same movement data with the same three-tier resolution (opening date override, then closing
 /// date override, else the costing method) and the same per-item zero-stock rule, so the Closing
 /// Stock report, the Stock Book balance, the Balance Sheet and the header opening all report one
@@ -113,7 +113,7 @@ public static partial class StockValuationCalculator
         var openingValueTotal = Math.Round(totalOpening, 2, MidpointRounding.AwayFromZero);
         var closingTotal = Math.Round(total, 2, MidpointRounding.AwayFromZero);
 
-        // ALY-936: close the gap against a closing-date override that reconciles to the
+        // Close the gap against a closing-date override that reconciles to the
         // items' Tally sync stock; the bridge keeps the stated total equal to the ledger's own
         // closing balance.
         var ledgerIdsForOverride = await StockBasisResolver.GetStockLedgerIdsAsync(
@@ -152,7 +152,7 @@ public static partial class StockValuationCalculator
     }
 
     /// <summary>
-    /// ALY-962: the company's stock valuation as at each of a run of dates, in ONE pass. A
+    /// The company's stock valuation as at each of a run of dates, in ONE pass. A
     /// monthly valuation trend (the Graph Report) reads the valuation at every cut-off; computing
     /// <see cref="CalculateAsync"/> per period would re-read every stock item and re-walk every
     /// movement once per month. Here the movements are loaded once and each item's closing is
@@ -235,7 +235,7 @@ public static partial class StockValuationCalculator
                 totals[cuts[i]] = Math.Round(totals[cuts[i]], 2, MidpointRounding.AwayFromZero);
         }
 
-        // ALY-936: the closing-date override replaces the computed value at its date (where it
+        // The closing-date override replaces the computed value at its date (where it
         // reconciles to the Tally sync stock) so a write-up at a restatement does not
         // appear as a spurious rise in the trend chart.
         var ledgerIds = await StockBasisResolver.GetStockLedgerIdsAsync(
