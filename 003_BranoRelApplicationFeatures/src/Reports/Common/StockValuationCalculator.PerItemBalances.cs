@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Reports.Common;
 
 /// <summary>
-/// Computes per-item stock «ведомость » values as of a date (spec §7.6). Each item is costed
+/// Computes per-item stock values as of a date (spec §7.6). Each item is costed
 /// independently via <see cref="StockCostingEngine.Compute"/> using its resolved costing method.
 /// </summary>
 public static partial class StockValuationCalculator
