@@ -371,8 +371,8 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
     }
 
     /// Sets up the viewer for the chosen report. <paramref name="from"/>/<paramref name="to"/> arrive
-    /// from the Reporting Hub's "Period" control so the hub's saved period carries straight through
-    /// (rms-migration-gap-e M9). Null (normal menu open) keeps the per-report defaults.
+    /// from the Reporting Hub's "Period" control so the hub's saved period carries straight through.
+    /// Null (normal menu open) keeps the per-report defaults.
     public void Configure(ReportDefinition def, DateTimeOffset? from = null, DateTimeOffset? to = null)
     {
         Definition = def;

@@ -59,7 +59,7 @@ public class ChangePasswordCommandHandler : IRequestHandler<ChangePasswordComman
         if (!_passwordHasher.Verify(request.CurrentPassword, user.PasswordHash))
             throw new UnauthorizedAccessException("Current password is incorrect.");
 
-        // HO sync (BRANCH-SYNC-PHASE-1) — a synced login changes its password at HQ.
+        // HO sync — a synced login changes its password at HQ.
         await Features.BranchSync.Users.HqManagedLogins.EnsureLocalChangeAllowedAsync(
             _db, _currentUser, user.Id, "Your login", cancellationToken);
 

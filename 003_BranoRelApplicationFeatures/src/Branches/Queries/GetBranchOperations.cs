@@ -13,7 +13,7 @@ namespace BranoRel.Application.Features.Branches.Queries;
 /// </summary>
 public class GetBranchOperationsDashboardQueryHandler : IRequestHandler<GetBranchOperationsDashboardQuery, BranchOperationsDashboardDto>
 {
-    // ADR-030 drain rule: schema version this build supports.
+    // Drain rule: schema version this build supports.
     // Bump this constant whenever the sync payload schema changes.
     public const int CurrentSupportedSchemaVersion = 2;
 
@@ -138,7 +138,7 @@ public class GetBranchOperationsDashboardQueryHandler : IRequestHandler<GetBranc
                 }
             }
 
-            // ADR-030 drain rule
+            // Drain rule
             string compatibility;
             // A branch reporting a newer schema than this build is flagged separately rather than
             // treated as needing an upgrade.

@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Designer.Reports;
 
 /// <summary>
-/// Phase 7c \u2014 fetches the same data the hardcoded export endpoints
+/// Fetches the same data the hardcoded export endpoints
 /// produce, then flattens to <c>List&lt;Dictionary&lt;string, object?&gt;&gt;</c>
 /// rows the key-driven Layout renderer consumes.
 ///
@@ -19,7 +19,7 @@ namespace BranoRel.Application.Features.Designer.Reports;
 /// underlying DTO shape without forcing the report query handlers to
 /// know about the designer. Lives in Application (not Infrastructure)
 /// so it can carry the same MediatR + EF Core dependencies the
-/// hardcoded endpoints already use \u2014 Application owns
+/// hardcoded endpoints already use — Application owns
 /// <c>IApplicationDbContext</c> and the SenderSide handlers, so this
 /// places the orchestration cost where the references already live.
 /// </summary>

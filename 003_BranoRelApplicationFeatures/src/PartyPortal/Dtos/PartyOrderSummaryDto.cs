@@ -3,13 +3,13 @@ using System;
 namespace BranoRel.Application.Features.PartyPortal.Dtos;
 
 /// <summary>
-/// One row for a party looking at one of their orders (Phase 10.1 read-only).
+/// One row for a party looking at one of their orders (read-only).
 /// Surfaces just the fields the party needs to track delivery — total + status
-/// plus the Phase 8.1 fulfillment fields (delivery status, tracking, courier,
+/// plus the fulfillment fields (delivery status, tracking, courier,
 /// dates). The party never sees internal-only fields like TallyMasterId or
 /// SaleOrderEntryLineId.
 /// <para>
-/// <b>Phase 17.1.0</b> — adds <see cref="OrderValue"/>, <see cref="PaidAmount"/>,
+/// Also carries <see cref="OrderValue"/>, <see cref="PaidAmount"/>,
 /// <see cref="AwaitingCreditAmount"/>, <see cref="PaymentStatus"/> (rolled up
 /// across vouchers under this voucher&apos;s Sales Order via
 /// <c>ISalesOrderQueryService</c>). Defaults preserve back-compat.
@@ -30,7 +30,7 @@ public record PartyOrderSummaryDto(
     DateOnly? DeliveredDate,
     string?  DeliveryNotes,
 
-    /// <summary>Phase 17.2.0 — typed delivery-detail columns surfaced from
+    /// <summary>Typed delivery-detail columns surfaced from
     /// the SaleOrderEntry header (copied at voucher POST). Optional; null
     /// for vouchers that didn&apos;t copy them.</summary>
     string?  DeliveryVehicleNumber = null,
@@ -38,11 +38,11 @@ public record PartyOrderSummaryDto(
     string?  DriverPhoneNumber     = null,
     string?  GpsTrackingId         = null,
 
-    // ── Phase 17.1.0 — payment summary (rolled up across the SO) ──
+    // ── Payment summary (rolled up across the SO) ──
     decimal OrderValue         = 0m,    // SO grand total
     decimal PaidAmount         = 0m,    // sum of ReceiptAllocation across this voucher's vouchers
     decimal AwaitingCreditAmount = 0m,  // OrderValue - PaidAmount (floored at 0)
     string  PaymentStatus      = "Unpaid",
 
-    // ── Phase 17.1.0 follow-up — cancellation reason ──
+    // ── Cancellation reason ──
     string? CancelReason = null);

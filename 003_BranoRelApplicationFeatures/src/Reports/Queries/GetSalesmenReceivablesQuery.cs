@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Reports.Queries;
 
 /// <summary>
-/// ADR-006 / Phase 4A deliverable #2 — Salesman Receivables Statement.
+/// Salesman Receivables Statement.
 ///
 /// A read-only <em>view</em> over the existing receivables-ageing report — it
 /// adds <b>no new balance math</b>. It runs exactly the outstanding-bills
@@ -113,11 +113,10 @@ public class GetSalesmenReceivablesQueryHandler
             .ToDictionaryAsync(s => s.Id, s => s.Name, cancellationToken);
 
         // Step 4 — pure client-side roll-up. GroupBy factors no SQL together;
-        // row counts are modest for a receivables report (mirrors Phase 3.4's
-        // "in-memory roll-up is fine at V1 scale" reasoning).
+        // row counts are modest for a receivables report.
         //
         // group.Key is Guid?: a Guid.Empty sentinel could collide with a real
-        // salesman's primary key (R-PICKER-1 lesson). A ledger with no assigned
+        // salesman's primary key. A ledger with no assigned
         // salesman — or one whose salesman row no longer resolves — rolls into
         // the null-guid "Unassigned" bucket. No GetValueOrDefault(x, Guid.Empty)
         // sentinel remains.

@@ -20,7 +20,7 @@ using BranoRel.Domain.Entities.Accounting;
 namespace BranoRel.Api.Services;
 
 /// <summary>
-/// Phase 9.3 Unit F — background service that runs a full, password-zipped
+/// Background service that runs a full, password-zipped
 /// tenant backup per company on a configurable schedule and saves it to a
 /// server directory. Checks once a minute; a company is due once per day at
 /// its configured BackupTime, tracked by LastBackupTime.
@@ -129,7 +129,7 @@ public class ScheduledBackupBackgroundService : BackgroundService
 
                     _logger.LogInformation("Starting scheduled full encrypted backup for company {CompanyId}", companyId);
 
-                    // Phase 12.0 Unit F — record the run as soon as it starts, so an
+                    // Record the run as soon as it starts, so an
                     // overdue/failed schedule is visible even if the snapshot errors.
                     var log = new ScheduledBackupLog(companyId, "Scheduled");
                     innerDb.ScheduledBackupLogs.Add(log);
