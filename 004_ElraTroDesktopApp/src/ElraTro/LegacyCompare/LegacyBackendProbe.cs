@@ -11,8 +11,8 @@ public enum ProbeKind
 public sealed class LegacyBackendProbeService
 {
     /// <summary>
-    /// Any failure, including missing "data" or bad JSON, returns -1 for StatusCode, TotalInt64 and
-    /// RowsInt64 with the message in ErrorBody instead of throwing.
+    /// Any failure, including missing "data" or bad JSON, returns -1 for StatusCode, TotalCount and
+    /// RowCount with the message in ErrorBody instead of throwing.
     /// </summary>
     public async Task<LegacyProbeResult> ExecuteAsync(
         LegacyBackendProbeRequest r, LegacyBackendProbeTarget t, string body,
@@ -31,14 +31,14 @@ public sealed class LegacyBackendProbeService
                 : (data.ValueKind == JsonValueKind.Array ? data.GetArrayLength() : 0);
             return new LegacyProbeResult(
                 StatusCode: code,
-                TotalInt64: total,
-                RowsInt64: data.ValueKind == JsonValueKind.Array ? data.GetArrayLength() : 0,
+                TotalCount: total,
+                RowCount: data.ValueKind == JsonValueKind.Array ? data.GetArrayLength() : 0,
                 TotalSource: data.ValueKind != JsonValueKind.Array,
                 ErrorBody: json);
         }
         catch (Exception ex)
         {
-            return new LegacyProbeResult(StatusCode: -1, TotalInt64: -1, RowsInt64: -1,
+            return new LegacyProbeResult(StatusCode: -1, TotalCount: -1, RowCount: -1,
                 TotalSource: false, ErrorBody: ex.Message);
         }
     }

@@ -6,7 +6,7 @@ namespace ElraTro.LegacyCompare;
 public sealed record LegacyBackendProbeTarget(string Method, string Path);
 
 /// <summary>What a probe of one endpoint found; -1 figures mean the probe failed.</summary>
-public sealed record LegacyProbeResult(int StatusCode, long TotalInt64, long RowsInt64, bool TotalSource, string ErrorBody);
+public sealed record LegacyProbeResult(int StatusCode, long TotalCount, long RowCount, bool TotalSource, string ErrorBody);
 
 /// <summary>Sends raw requests to the legacy backend at the given base address.</summary>
 public sealed class LegacyBackendProbeRequest(HttpClient http, string baseUrl)
