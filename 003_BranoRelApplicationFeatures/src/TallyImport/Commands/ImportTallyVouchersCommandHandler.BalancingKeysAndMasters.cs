@@ -451,7 +451,6 @@ public partial class ImportTallyVouchersCommandHandler
         // Trims the ends and collapses every run of whitespace to one space, so references that
         // differ only in spacing compare equal. Null, empty and whitespace-only input all give
         // null.
-        var collapsed = Regex.Replace(t.Trim(), @"\s+", " ");
-        return collapsed;
+        return Regex.Replace(t.Trim(), @"\s+", " ");
     }
 }
