@@ -83,9 +83,9 @@ public sealed class GetBranchStockQueryHandler : IRequestHandler<GetBranchStockQ
 
         var persisted = await _db.StockItems.AsNoTracking()
             .Where(i => i.CompanyId == request.CompanyId && !i.IsDeleted && i.IsActive)
-            .Select(i => new { i.Id, Name = (string)i.Name, PartNumber = i.PartNumber ?? string.Empty,
+            .Select(i => new { i.Id, i.Name, PartNumber = i.PartNumber ?? string.Empty,
                                Group = i.ItemGroup != null ? i.ItemGroup.Name : string.Empty,
-                               Unit = i.Unit.Symbol, SalesRate = (decimal)i.SalesRate, i.OpeningStockQty })
+                               Unit = i.Unit.Symbol, i.SalesRate, i.OpeningStockQty })
             .ToListAsync(ct);
         var itemIds = persisted.Select(i => i.Id).ToHashSet();
 
