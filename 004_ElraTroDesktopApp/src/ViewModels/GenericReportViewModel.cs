@@ -655,7 +655,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
     // ---------------------------------------------------- URL building
 
     /// Builds the GET for the report + its period params. The period parameters (from/to/as-of),
-    /// the age-days threshold, the pickers and the filters ARE the report (UI-04).
+    /// the age-days threshold, the pickers and the filters ARE the report.
     private string BuildUrl(Guid companyId)
     {
         var def = Definition!;
@@ -711,7 +711,7 @@ public partial class GenericReportViewModel : ViewModelBase, IKeyboardScreen
     // ---------------------------------------------------- load
 
     /// <summary>Runs the report for the chosen scope and fills every returned table's grid. Reads the company from the client's
-    /// active-company setting (fixed at login — UI-01) and the period/threshold/pickers from the header controls.</summary>
+    /// active-company setting (fixed at login) and the period/threshold/pickers from the header controls.</summary>
     [RelayCommand]
     public async Task LoadAsync()
     {

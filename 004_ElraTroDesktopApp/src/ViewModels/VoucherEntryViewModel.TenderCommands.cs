@@ -160,7 +160,7 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
 
     /// <summary>
     /// Confirms the tender, saves the bill with the payment breakdown, then posts
-    /// the received amount as a receipt (QT-05).
+    /// the received amount as a receipt.
     /// </summary>
     [RelayCommand]
     public async Task ConfirmTender()
@@ -173,8 +173,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
             return;
         }
 
-        // QT-07: if the cashier edited Cash afterwards, re-balance silently rather
-        // than handing the save an artificially large balancing CASH leg (-08/09).
+        // If the cashier edited Cash afterwards, re-balance silently rather
+        // than handing the save an artificially large balancing CASH leg.
         if (TenderBill != TenderBillTarget)
         {
             TenderBill = TenderBillTarget;

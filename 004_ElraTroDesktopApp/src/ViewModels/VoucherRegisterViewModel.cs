@@ -57,7 +57,7 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
     private bool _hasBillDetail;
 
     /// <summary>
-    ///     Settlement (paid / balance / status) applies to sales and purchases only (CC-2 / CP-2).
+    ///     Settlement (paid / balance / status) applies to sales and purchases only.
     /// </summary>
     [ObservableProperty] private bool _hasPayment;
 
@@ -86,7 +86,7 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
             ? "VoucherRegisterMonths_Notes"
             : "VoucherRegisterMonths_Plain";
 
-    /// <summary>True once any filter is active — a filtered view is force-switched to the voucher list (CC-3).</summary>
+    /// <summary>True once any filter is active — a filtered view is force-switched to the voucher list.</summary>
     public bool IsFiltered =>
         !string.IsNullOrWhiteSpace(SearchText) || SalesmanFilter != AllSalesmen || RouteFilter != AllRoutes || PaymentFilter != PaymentFilters[0];
 
@@ -399,7 +399,7 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
         // Setting ShowMonthly to false does not call ShowVouchers again, because
         // OnShowMonthlyChanged only acts when the value becomes true. The list filled just above
         // is kept.
-        if (ShowMonthly && IsFiltered) ShowMonthly = false;  // a filtered view lands on the list (CC-3)
+        if (ShowMonthly && IsFiltered) ShowMonthly = false;  // a filtered view lands on the list
     }
 
     [RelayCommand]
@@ -661,7 +661,7 @@ public partial class VoucherRegisterViewModel : ViewModelBase, IKeyboardScreen
             // First press clears the search; the next ones back out and close.
             if (inTextInput && !string.IsNullOrEmpty(SearchText)) { SearchText = string.Empty; return true; }
             // Inside the voucher list, Esc backs out to the month-wise summary; from the
-            // summary (or when there are no months) it closes the window, per ESC-1.
+            // summary (or when there are no months) it closes the window.
             if (!ShowMonthly && MonthRows.Count > 0) { ShowMonthly = true; return true; }
             Close();
             return true;

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Reports.Common;
 
 /// <summary>
-/// ACC-12 — the stock and production COST CALCULATIONS behind the margin report.
+/// The stock and production COST CALCULATIONS behind the margin report.
 ///
 /// One walk of the company's dated movement history, oldest first, replays how each item's stock value moved —
 /// every receipt, every sale taken in FIFO / weighted-average / last-purchase / item-master order, every sales
@@ -295,7 +295,7 @@ public static class StockCostingCalculator
         }
 
         /// <summary>
-        /// ACC-12 — one manufacturing journal, costed as a TRANSFORMATION: the outputs are worth what the
+        /// One manufacturing journal, costed as a TRANSFORMATION: the outputs are worth what the
         /// inputs cost, plus mfg / packing / forwarding / wastage, plus anything a by-product is credited at,
         /// all spread over the units of output by what each output's journal line says it is worth.
         ///

@@ -16,7 +16,7 @@ public static class UserAccessRules
     /// <summary>The boot-seeded admin login. Immovable, like the companies.</summary>
     public const string DefaultSuperAdminEmail = "CONNECT@BRANOREL.LOCAL";
 
-    /// <summary>The real Owner's login. Above <see cref="DefaultSuperAdminEmail"/> — see L-017.</summary>
+    /// <summary>The real Owner's login. Above <see cref="DefaultSuperAdminEmail"/>.</summary>
     public const string DefaultOwnerEmail = "OWNER@BRANOREL.LOCAL";
 
     /// <summary>No token (a maintenance/system caller) or a global admin — unrestricted.</summary>

@@ -3,7 +3,7 @@ namespace BranoRel.Application.Features.Users.Dtos;
 /// <summary>
 /// One company a user can act in: the company's id and its trading name.
 /// Used to show the company selector to a logged-in, non-privileged user,
-/// derived from their existing access rows — see Decision Log E-024.
+/// derived from their existing access rows.
 /// </summary>
 public record UserCompanyAccessSummaryDto(Guid CompanyId, string CompanyName);
 
@@ -25,5 +25,5 @@ public record UserDto(
     string? SecurityQuestion = null,
     // The company ledger a CUSTOMER / SUPPLIER portal login is tied to, so the edit screen
     // can OFFER that account (search-and-pick a party that has no login yet) right here.
-    // Null for staff logins. See Decision Log E-050.
+    // Null for staff logins.
     Guid? PartyLedgerId = null);
