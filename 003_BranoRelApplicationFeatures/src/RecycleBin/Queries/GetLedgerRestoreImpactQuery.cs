@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.RecycleBin.Queries;
 
 /// <summary>
-/// FE08-05 — dependency / collision report for restoring a soft-deleted ledger. Calls the shared
+/// Dependency / collision report for restoring a soft-deleted ledger. Calls the shared
 /// <see cref="MasterRecycleBin.ImpactAsync"/> logic.
 /// </summary>
 /// <param name="CompanyId">Company scoping.</param>

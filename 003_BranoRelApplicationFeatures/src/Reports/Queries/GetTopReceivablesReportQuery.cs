@@ -4,7 +4,7 @@ using MediatR;
 
 namespace BranoRel.Application.Features.Reports.Queries;
 
-/// <summary>SRPT30-1 — الذمم المدينة الكبرى (Top-N من تقرير أعمار الذمم المدينة).</summary>
+/// <summary>الذمم المدينة الكبرى (Top-N من تقرير أعمار الذمم المدينة).</summary>
 public record GetTopReceivablesReportQuery(
     Guid CompanyId,
     int           Limit         = 10,
