@@ -1,7 +1,7 @@
 namespace BranoRel.Api.Controllers;
 
 // The SyncController itself (device registration with its in-memory register, pull, push, bootstrap)
-// stands in SyncController.2.cs; these are the bodies it takes and returns.
+// stands in SyncController.Actions.cs; these are the bodies it takes and returns.
 
 public record RegisterDeviceApiRequest(string MachineName, string DeviceLabel);
 

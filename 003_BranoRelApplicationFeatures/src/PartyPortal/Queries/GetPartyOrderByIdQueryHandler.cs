@@ -97,7 +97,7 @@ public class GetPartyOrderByIdQueryHandler : IRequestHandler<GetPartyOrderByIdQu
             offerDiscount: coupon?.OfferDiscount ?? 0,
             pointsDiscount: coupon?.PointsDiscount ?? 0);
 
-        // The Status filter keeps only AwaitingBank (2) payments.
+        // The Status filter keeps only Received (2) payments.
         // Ints inline, not the enums, per the entity constraint's convention note.
         var payments = await _db.OrderPayments.AsNoTracking()
             .Where(p => p.LedgerId == ledgerId && p.SalesOrderVoucherId == order.Id && (int)p.Status == 2)
