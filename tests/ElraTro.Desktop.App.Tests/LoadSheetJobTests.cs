@@ -21,8 +21,10 @@ public partial class ScreenJobTests
         vm.RequestLineReceipt += id => receipt = id;
 
         await vm.InitializeAsync(null, null);
+        // The From change reloads the candidates after its debounce; a second load of its own
+        // would run beside that one, off the UI thread, and fill the list twice.
         vm.From = vm.SheetDate = TrialDay;
-        await vm.LoadCandidatesAsync();
+        await Until(() => vm.Candidates.Any(c => c.Row.VoucherId == order) && !vm.IsLoading);
         vm.Candidates.Single(c => c.Row.VoucherId == order).IsPicked = true;
         vm.VehicleNumber = "ka01ab1234";
         await vm.SaveAsync();
@@ -71,8 +73,10 @@ public partial class ScreenJobTests
         await ErpApi.PostAsync<DriverDto>(s.Client.HttpClient, fleet + "/drivers", new SaveDriverRequest("Fleet Ravi", null, null));
         var vm = new LoadSheetViewModel(s.Client, s.Settings);
         await vm.InitializeAsync(null, null);
+        // The From change reloads the candidates after its debounce; a second load of its own
+        // would run beside that one, off the UI thread, and fill the list twice.
         vm.From = vm.SheetDate = TrialDay;
-        await vm.LoadCandidatesAsync();
+        await Until(() => vm.Candidates.Any(c => c.Row.VoucherId == order) && !vm.IsLoading);
         vm.Candidates.Single(c => c.Row.VoucherId == order).IsPicked = true;
         vm.Vehicle = vm.VehicleOptions.Single(o => o.Name == "KA05MN4321");
         vm.Driver = vm.DriverOptions.Single(o => o.Name == "Fleet Ravi");
