@@ -25,7 +25,8 @@ public class TallyHistoryTests(HostFixture host) : IClassFixture<HostFixture>
                 {Voucher("Receipt", "R-1", "Cash", "Chamundi Traders", 500m)}{Voucher("Receipt", "R-2", "Cash", "Chamundi Traders", 700m)}
                 </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
                 """));
-        var vm = new TallyImportViewModel(s.Client, s.Settings) { TallyServerUrl = tally.Url, TallyCompanyName = "Tally Books", SyncVouchersEnabled = true };
+        // Auto sync off, so the server's scheduler (every 30 s) adds no history row of its own beside the Sync Now.
+        var vm = new TallyImportViewModel(s.Client, s.Settings) { TallyServerUrl = tally.Url, TallyCompanyName = "Tally Books", SyncVouchersEnabled = true, AutoSyncEnabled = false };
         await vm.SaveConfigurationAsync();
         await vm.SyncNowAsync();
         Assert.Equal("Sync Complete: 2 masters, 4 vouchers created.", vm.StatusMessage);
