@@ -1,4 +1,5 @@
 using BranoRel.Application.Common.Interfaces;
+using BranoRel.Application.Common.Models;
 using BranoRel.Application.Features.EInvoice;
 using MediatR;
 using Microsoft.AspNetCore.Authorization;
@@ -26,6 +27,7 @@ public class EInvoiceController : ControllerBase
     }
 
     [HttpPost("{voucherHeadId:guid}/mark-acknowledged")]
+    [HasPermission("Vouchers.Alter")]
     public async Task<IActionResult> MarkAcknowledged(Guid voucherHeadId, [FromBody] MarkEInvoiceAcknowledgedRequest request, CancellationToken cancellationToken)
     {
         var result = await _mediator.Send(
@@ -48,6 +50,7 @@ public class EInvoiceController : ControllerBase
     }
 
     [HttpPost("{voucherHeadId:guid}/mark-ewaybill-acknowledged")]
+    [HasPermission("Vouchers.Alter")]
     public async Task<IActionResult> MarkEWayBillAcknowledged(Guid voucherHeadId, [FromBody] MarkEWayBillAcknowledgedRequest request, CancellationToken cancellationToken)
     {
         var result = await _mediator.Send(
@@ -58,6 +61,7 @@ public class EInvoiceController : ControllerBase
     }
 
     [HttpPost("{voucherHeadId:guid}/cancel-via-gsp")]
+    [HasPermission("Vouchers.Alter")]
     public async Task<IActionResult> CancelViaGsp(Guid voucherHeadId, [FromBody] CancelEInvoiceViaGspRequest request, CancellationToken cancellationToken)
     {
         var result = await _mediator.Send(
@@ -68,6 +72,7 @@ public class EInvoiceController : ControllerBase
     }
 
     [HttpPost("{voucherHeadId:guid}/cancel-ewaybill-via-gsp")]
+    [HasPermission("Vouchers.Alter")]
     public async Task<IActionResult> CancelEWayBillViaGsp(Guid voucherHeadId, [FromBody] CancelEWayBillViaGspRequest request, CancellationToken cancellationToken)
     {
         var result = await _mediator.Send(
