@@ -2,6 +2,7 @@ using BranoRel.Application.Features.MarketSync.Commands;
 using BranoRel.Application.Features.MarketSync.Dtos;
 using BranoRel.Application.Features.MarketSync.Queries;
 using BranoRel.Domain.Enums;
+using BranoRel.Shared.Constants;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Tests;
@@ -73,4 +74,31 @@ public class MarketSyncTests(ErpServer server)
         Assert.Equal("Failed", result.Status);
         Assert.Equal(0, await server.QueryAsync(db => db.Vouchers.CountAsync(v => v.CompanyId == books.Company.Id)));
     }
+
+    [Fact]
+    public async Task A_salesman_sent_when_no_sales_role_exists_is_given_no_role()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        await RenameRoleAsync(SystemRoles.Salesman, "Field Staff");
+        try
+        {
+            await server.SendAsync(new IngestMarketSalesmenTargetsCommand(books.Company.Id,
+                new([new("Suresh", "suresh.field@example.com", null, "Salesman")], [])), books.Owner);
+        }
+        finally
+        {
+            await RenameRoleAsync("Field Staff", SystemRoles.Salesman);
+        }
+
+        var suresh = await server.QueryAsync(db => db.Users.Include(u => u.UserRoles)
+            .SingleAsync(u => u.Email == "suresh.field@example.com"));
+        Assert.Empty(suresh.UserRoles);
+    }
+
+    private Task RenameRoleAsync(string name, string newName) => server.QueryAsync(async db =>
+    {
+        var role = await db.Roles.SingleAsync(r => r.Name == name);
+        role.UpdateDetails(newName, role.Description);
+        return await db.SaveChangesAsync();
+    });
 }

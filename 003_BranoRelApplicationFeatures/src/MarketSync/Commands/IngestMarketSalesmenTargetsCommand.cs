@@ -31,10 +31,6 @@ public class IngestMarketSalesmenTargetsCommandHandler : IRequestHandler<IngestM
         if (request.IngestDto.Salesmen != null && request.IngestDto.Salesmen.Count > 0)
         {
             var defaultRole = await _db.Roles.FirstOrDefaultAsync(r => r.Name == "Sales" || r.Name == "Salesman" || r.Name == "Standard", cancellationToken);
-            if (defaultRole == null)
-            {
-                defaultRole = await _db.Roles.FirstOrDefaultAsync(cancellationToken);
-            }
 
             var requestedEmails = request.IngestDto.Salesmen
                 .Where(sm => !string.IsNullOrWhiteSpace(sm.Email))
