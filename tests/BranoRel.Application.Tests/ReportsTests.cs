@@ -66,4 +66,16 @@ public class ReportsTests(ErpServer server)
 
         Assert.Equal(900m, flow.TotalInflow);
     }
+
+    [Fact]
+    public async Task Funds_flow_summary_counts_the_profit_of_a_sale_once()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        await books.SellAsync(10, 100m);
+
+        var flow = await server.SendAsync(new GetFundsFlowSummaryQuery(books.Company.Id, SalesBooks.Date, SalesBooks.Date), books.Owner);
+
+        Assert.DoesNotContain(flow.Sources, s => s.GroupName == "Sales Accounts");
+        Assert.Equal(flow.TotalApplications + flow.WorkingCapitalIncrease, flow.TotalSources);
+    }
 }

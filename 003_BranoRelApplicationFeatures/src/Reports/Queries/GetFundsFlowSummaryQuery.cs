@@ -7,6 +7,7 @@ using BranoRel.Application.Common.Interfaces;
 using BranoRel.Application.Features.Reports.Common;
 using BranoRel.Application.Features.Reports.Dtos;
 using BranoRel.Domain.Entities.Accounting;
+using BranoRel.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -142,6 +143,8 @@ internal static class FundsFlowHelper
             // Zero balances are skipped, so a group may appear at only one date; the caller treats
             // the absent side as zero.
             if (b.Net == 0) continue;
+            // Income and expense groups reach the statement through the net profit line instead.
+            if (b.Nature is GroupNature.Income or GroupNature.Expenses) continue;
             if (ClassifyCurrentGroup(groupById, b.AccountGroupId) != CurrentGroupKind.NotCurrent) continue;
 
             // Several ledgers can share a group name, so their balances are summed under one key;
