@@ -132,6 +132,43 @@ public class TallyImportTests(ErpServer server)
         Assert.Equal(900m, voucher.InventoryEntries.Where(e => e.IsInward).Sum(e => e.Amount));
     }
 
+    [Fact]
+    public async Task Pushing_all_to_tally_logs_the_masters_and_the_vouchers_created_apart()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        await books.SellAsync(10, 100m);
+        // Tally, stood in for by a local listener that reports one record created per message it is sent.
+        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var tally = new System.Net.HttpListener();
+        tally.Prefixes.Add(url);
+        tally.Start();
+        _ = Task.Run(async () =>
+        {
+            while (tally.IsListening)
+            {
+                var context = await tally.GetContextAsync();
+                var sent = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                var created = sent.Split("<TALLYMESSAGE").Length - 1;
+                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(
+                    $"<RESPONSE><CREATED>{created}</CREATED><ALTERED>0</ALTERED><ERRORS>0</ERRORS></RESPONSE>"));
+                context.Response.Close();
+            }
+        });
+        await server.QueryAsync(db =>
+        {
+            db.TallySyncConfigurations.Add(new Domain.Entities.Accounting.TallySyncConfiguration(books.Company.Id, tallyServerUrl: url));
+            return db.SaveChangesAsync();
+        });
+
+        var result = await server.SendAsync(new PushDataToTallyCommand(books.Company.Id, new("All")), books.Owner);
+
+        var log = await server.QueryAsync(db => db.TallySyncLogs.SingleAsync(l => l.CompanyId == books.Company.Id));
+        Assert.Equal((result.Created - 1, 1), (log.MastersCreated, log.VouchersCreated));
+    }
+
     private sealed class TempXml : IDisposable
     {
         public TempXml(string xml)

@@ -110,7 +110,7 @@ public class PushDataToTallyCommandHandler : IRequestHandler<PushDataToTallyComm
         var combinedDiagnosticJson = GenerateDiagnosticLogJson(company.Id, company.Name, command.Request, combinedResult, combinedBatches);
         // The combined run is logged under the type "All", whatever the requested ExportType
         // string was.
-        await RecordSyncLogAsync(command.CompanyId, "All", combinedResult, combinedDiagnosticJson, cancellationToken);
+        await RecordSyncLogAsync(command.CompanyId, "All", combinedResult, combinedDiagnosticJson, cancellationToken, vouchersPushResult.PushResult.Created);
         
         await _db.SaveChangesAsync(cancellationToken);
         return BuildResultDto(combinedResult, "All", combinedBatches, combinedDiagnosticJson);
@@ -487,8 +487,8 @@ public class PushDataToTallyCommandHandler : IRequestHandler<PushDataToTallyComm
         config.RecordExportOutcome(result.Success ? "Success" : "Failed", message);
     }
 
-    /// <summary>Writes a permanent audit row to TallySyncLogs for the export operations.</summary>
-    private async Task RecordSyncLogAsync(Guid companyId, string exportType, TallyPushResult result, string detailsJson, CancellationToken cancellationToken)
+    /// <summary>Writes a permanent audit row to TallySyncLogs for the export operations; for "All", <paramref name="vouchersCreated"/> is the vouchers' part of the combined created count.</summary>
+    private async Task RecordSyncLogAsync(Guid companyId, string exportType, TallyPushResult result, string detailsJson, CancellationToken cancellationToken, int vouchersCreated = 0)
     {
         // A failure to build or queue the audit row is only logged, so it does not fail an export
         // that Tally has already applied. A failure at the later SaveChanges is not caught here.
@@ -497,9 +497,9 @@ public class PushDataToTallyCommandHandler : IRequestHandler<PushDataToTallyComm
             var log = new TallySyncLog(companyId, "ManualExport", exportType);
             log.Complete(
                 result.Success ? "Success" : (result.Created > 0 || result.Altered > 0 ? "Partial" : "Failed"),
-                exportType == "Masters" || exportType == "All" ? result.Created : 0,
+                exportType == "Masters" || exportType == "All" ? result.Created - vouchersCreated : 0,
                 0,
-                exportType == "Vouchers" || exportType == "All" ? result.Created : 0,
+                exportType == "Vouchers" ? result.Created : exportType == "All" ? vouchersCreated : 0,
                 0,
                 result.LineErrors.FirstOrDefault() ?? (result.Errors > 0 ? $"{result.Errors} error(s) during export" : null),
                 detailsJson);
