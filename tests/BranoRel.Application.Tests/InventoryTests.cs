@@ -39,4 +39,19 @@ public class InventoryTests(ErpServer server)
             .SelectMany(b => b.Components).CountAsync());
         Assert.Equal(2, components);
     }
+
+    [Fact]
+    public async Task Bom_component_from_another_company_is_refused()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        var other = await server.CreateCompanyAsync();
+        var unit = await server.SendAsync(new CreateUnitCommand(company.Id, "Crt", "Cartons", 0), owner);
+        var otherUnit = await server.SendAsync(new CreateUnitCommand(other.Id, "Crt", "Cartons", 0), owner);
+        var table = await server.SendAsync(new CreateStockItemCommand(company.Id, "Table", unit.Id, 100m, 80m, 0m, 0m, null, 18m), owner);
+        var foreign = await server.SendAsync(new CreateStockItemCommand(other.Id, "Top", otherUnit.Id, 100m, 80m, 0m, 0m, null, 18m), owner);
+
+        await Assert.ThrowsAsync<BranoRel.Shared.Exceptions.NotFoundException>(() => server.SendAsync(
+            new CreateStockItemBomCommand(company.Id, table.Id, "Table", 1m, [new(foreign.Id, 1m)]), owner));
+    }
 }

@@ -68,7 +68,11 @@ public class CreateStockItemBomCommandHandler
             request.IsDefault);
 
         foreach (var component in request.Components)
+        {
+            if (!await _db.StockItems.AnyAsync(s => s.CompanyId == request.CompanyId && s.Id == component.ComponentStockItemId, cancellationToken))
+                throw new NotFoundException("StockItem", component.ComponentStockItemId);
             bom.AddComponent(component.ComponentStockItemId, component.Quantity, null, component.Notes);
+        }
 
         _db.BillOfMaterials.Add(bom);
         await _db.SaveChangesAsync(cancellationToken);

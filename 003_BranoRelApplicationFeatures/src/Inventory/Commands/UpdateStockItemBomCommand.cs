@@ -70,6 +70,8 @@ public class UpdateStockItemBomCommandHandler : IRequestHandler<UpdateStockItemB
         // Insert the new component structures
         foreach (var c in request.Components)
         {
+            if (!await _db.StockItems.AnyAsync(s => s.CompanyId == request.CompanyId && s.Id == c.ComponentStockItemId, cancellationToken))
+                throw new NotFoundException("StockItem", c.ComponentStockItemId);
             bom.AddComponent(c.ComponentStockItemId, c.Quantity, notes: c.Notes);
         }
 
