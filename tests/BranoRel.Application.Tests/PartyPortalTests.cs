@@ -24,6 +24,17 @@ public class PartyPortalTests(ErpServer server)
     }
 
     [Fact]
+    public async Task Party_cannot_read_the_outstanding_bills_of_another_party()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        var (party, _) = await PartyLogins.CustomerAsync(server, books, "Kiran Agencies");
+        await books.SellAsync(1, 100m);
+
+        await Assert.ThrowsAsync<BranoRel.Shared.Exceptions.NotFoundException>(() =>
+            server.SendAsync(new GetPartyOutstandingBillsQuery(books.Ledgers["Ravi Traders"]), party));
+    }
+
+    [Fact]
     public async Task Staff_user_without_a_party_ledger_has_no_dashboard()
     {
         await Assert.ThrowsAsync<UnauthorizedAccessException>(async () =>

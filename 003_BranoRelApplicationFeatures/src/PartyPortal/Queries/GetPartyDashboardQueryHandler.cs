@@ -46,6 +46,8 @@ public partial class GetPartyDashboardQueryHandler : IRequestHandler<GetPartyDas
         var ledgerId = request.LedgerId
             ?? await _db.Users.AsNoTracking().Where(u => u.Id == userId).Select(u => u.PartyLedgerId).FirstOrDefaultAsync(ct)
             ?? throw new UnauthorizedAccessException("User is not linked to a party ledger account.");
+        if (request.LedgerId.HasValue && !await _db.Users.AnyAsync(u => u.Id == userId && u.PartyLedgerId == ledgerId, ct))
+            throw new NotFoundException(nameof(Ledger), ledgerId);
 
         var ledger = await _db.Ledgers.AsNoTracking().FirstOrDefaultAsync(l => l.Id == ledgerId, ct)
                      ?? throw new NotFoundException(nameof(Ledger), ledgerId);

@@ -28,6 +28,8 @@ public class GetPartyOutstandingBillsQueryHandler(
         if (request.LedgerId.HasValue)
         {
             ledgerId = request.LedgerId.Value;
+            if (!await db.Users.AnyAsync(u => u.Id == userId && u.PartyLedgerId == ledgerId, cancellationToken))
+                throw new NotFoundException(nameof(Ledger), ledgerId);
         }
         else
         {
