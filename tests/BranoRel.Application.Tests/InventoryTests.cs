@@ -1,4 +1,6 @@
+using BranoRel.Application.Features.Inventory.Barcodes;
 using BranoRel.Application.Features.Inventory.Commands;
+using BranoRel.Domain.Entities.Inventory;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Tests;
@@ -53,5 +55,26 @@ public class InventoryTests(ErpServer server)
 
         await Assert.ThrowsAsync<BranoRel.Shared.Exceptions.NotFoundException>(() => server.SendAsync(
             new CreateStockItemBomCommand(company.Id, table.Id, "Table", 1m, [new(foreign.Id, 1m)]), owner));
+    }
+
+    [Fact]
+    public async Task Barcode_generation_moves_past_a_run_of_25_hand_entered_barcodes()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        var unit = await server.SendAsync(new CreateUnitCommand(company.Id, "Crt", "Cartons", 0), owner);
+        var setting = await server.QueryAsync(db => BarcodeIssuer.GetSettingOrDefaultAsync(db, company.Id, default));
+        await server.QueryAsync(db =>
+        {
+            for (var n = 1; n <= 25; n++)
+                db.StockItems.Add(new StockItem(company.Id, $"Hand {n}", unit.Id, 0m, 0m, 0m, 0m, barcode: BarcodeFormat.Build(setting, 0, null, n)));
+            return db.SaveChangesAsync();
+        });
+
+        await Assert.ThrowsAsync<BranoRel.Shared.Exceptions.ConflictException>(() =>
+            server.SendAsync(new GenerateBarcodeCommand(company.Id, null), owner));
+        var issued = await server.SendAsync(new GenerateBarcodeCommand(company.Id, null), owner);
+
+        Assert.Equal(BarcodeFormat.Build(setting, 0, null, 26), issued.Code);
     }
 }

@@ -165,8 +165,9 @@ public static class BarcodeIssuer
             return issued;
         }
 
-        // Reached only when all 25 drawn numbers were already in use; the counter has still
-        // advanced by 25 in memory, but nothing is saved here.
+        // Reached only when all 25 drawn numbers were already in use; the counter advanced by 25
+        // is saved, so the next try starts past them.
+        await db.SaveChangesAsync(ct);
         throw new ConflictException("Could not find a free barcode number. Please try again.");
     }
 
@@ -312,6 +313,7 @@ public static class BarcodeIssuer
             return issued;
         }
 
+        await db.SaveChangesAsync(ct);
         throw new ConflictException("Could not find a free barcode number. Please try again.");
     }
 
@@ -360,7 +362,8 @@ public static class BarcodeIssuer
         }
 
         // The new code and the advanced GROUPCODE:LAST counter are saved together with the issued
-        // barcode, so a failed issue leaves the group without a code.
+        // barcode (or with the advanced sequence when no free number is found), so an issue that
+        // fails otherwise leaves the group without a code.
         db.BarcodeSequences.Add(new BarcodeSequence(companyId, scope, next));
         return (int)next;
     }
