@@ -22,6 +22,25 @@ internal static partial class MasterRecycleBin
         // IgnoreQueryFilters is needed because the global filters would otherwise hide
         // soft-deleted rows. Dropping it also drops the tenant filter, so the explicit CompanyId
         // check is the only company scoping here.
+        rows.AddRange((await db.Ledgers.IgnoreQueryFilters().AsNoTracking()
+            .Where(l => l.CompanyId == companyId && l.IsDeleted)
+            .Select(l => new
+            {
+                Id = l.Id,
+                Name = l.Name,
+                Alias = l.Alias,
+                DeletedAtUtc = l.DeletedAtUtc,
+                DeletedByUserId = l.DeletedByUserId
+            })
+            .ToListAsync(ct))
+            .Select(l => (
+                EntityType: "ledger",
+                Id: l.Id,
+                Name: l.Name,
+                CodeOrSymbol: l.Alias,
+                DeletedAtUtc: l.DeletedAtUtc,
+                DeletedByUserId: l.DeletedByUserId)));
+
         rows.AddRange((await db.StockItems.IgnoreQueryFilters().AsNoTracking()
             .Where(s => s.CompanyId == companyId && s.IsDeleted)
             .Select(s => new
