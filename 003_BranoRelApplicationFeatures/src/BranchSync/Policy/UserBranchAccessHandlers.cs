@@ -31,7 +31,7 @@ public sealed class GetUserBranchAccessQueryHandler : IRequestHandler<GetUserBra
     }
 }
 
-// ───────────────── Set a user's list (replaces the whole list) ─────────────────
+// ───────────────── Set a user's list (replaces the list within the caller's branches) ─────────────────
 public sealed record SetUserBranchAccessCommand(Guid CompanyId, Guid UserId, IReadOnlyList<Guid> BranchIds)
     : IRequest<UserBranchAccessDto>, ICompanyScopedRequest;
 
@@ -79,14 +79,16 @@ public sealed class SetUserBranchAccessCommandHandler : IRequestHandler<SetUserB
         var existing = await _db.UserBranchAccess
             .Where(a => a.CompanyId == request.CompanyId && a.UserId == request.UserId)
             .ToListAsync(ct);
-        // Rows for branches no longer wanted are removed and only missing ones are added, so
-        // unchanged grants keep their rows.
-        foreach (var stale in existing.Where(a => !wanted.Contains(a.BranchId))) _db.UserBranchAccess.Remove(stale);
+        // Rows in the caller's scope for branches no longer wanted are removed and only missing
+        // ones are added, so unchanged grants keep their rows.
+        foreach (var stale in existing.Where(a => (mine is null || mine.Contains(a.BranchId)) && !wanted.Contains(a.BranchId))) _db.UserBranchAccess.Remove(stale);
         foreach (var branch in wanted.Where(b => existing.All(a => a.BranchId != b)))
             _db.UserBranchAccess.Add(UserBranchAccess.Create(request.CompanyId, request.UserId, branch));
 
         // Removals and additions are saved together in one call.
         await _db.SaveChangesAsync(ct);
-        return new UserBranchAccessDto(request.UserId, wanted);
+        // The user's full list, with the grants outside the caller's scope it kept.
+        return new UserBranchAccessDto(request.UserId,
+            existing.Where(a => mine is not null && !mine.Contains(a.BranchId)).Select(a => a.BranchId).Concat(wanted).ToList());
     }
 }
