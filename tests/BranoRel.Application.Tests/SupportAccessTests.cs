@@ -1,5 +1,8 @@
 using BranoRel.Application.Features.SupportAccess;
+using BranoRel.Application.Features.Users.Commands;
 using BranoRel.Persistence.Seed;
+using BranoRel.Shared.Constants;
+using Microsoft.EntityFrameworkCore;
 using BranoRel.Shared.Exceptions;
 
 namespace BranoRel.Application.Tests;
@@ -32,5 +35,24 @@ public class SupportAccessTests(ErpServer server)
         var owner = await server.OwnerAsync();
         var ex = await Assert.ThrowsAsync<ValidationAppException>(() => server.SendAsync(new OpenSupportAccessCommand(hours), owner));
         Assert.Contains("Hours", ex.Errors.Keys);
+    }
+
+    [Fact]
+    public async Task Support_cannot_give_a_user_the_owner_role()
+    {
+        var owner = await server.OwnerAsync();
+        var grant = await server.SendAsync(new OpenSupportAccessCommand(1), owner);
+        var support = await server.SignInAsync(DbInitializer.SupportEmail, grant.OneTimePassword);
+        var ownerRole = await server.QueryAsync(db => db.Roles.FirstAsync(r => r.Name == SystemRoles.Owner));
+
+        try
+        {
+            await Assert.ThrowsAsync<ForbiddenException>(() => server.SendAsync(
+                new CreateUserCommand("New Owner", $"owner.{Guid.NewGuid():N}@example.com", "Owner@12345", [ownerRole.Id], []), support));
+        }
+        finally
+        {
+            await server.SendAsync(new CloseSupportAccessCommand(), owner);
+        }
     }
 }

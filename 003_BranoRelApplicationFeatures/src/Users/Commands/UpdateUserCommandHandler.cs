@@ -57,10 +57,10 @@ public class UpdateUserCommandHandler : IRequestHandler<UpdateUserCommand, UserD
             throw new NotFoundException(nameof(BranoRel.Domain.Entities.Accounting.Company),
                 "one or more of the selected companies");
 
-        // roles holds both requested and current roles; each list filters it by its own set, so a
-        // role in both sets appears in both lists.
+        // roles holds both requested and current roles; the first list keeps the current ones, the
+        // second only the requested roles the user does not hold yet.
         var roleNamesForCompanyCheck = roles.Where(r => currentRoleIds.Contains(r.Id)).Select(r => r.Name).ToList();
-        var addedRoleNames = roles.Where(r => roleIds.Contains(r.Id)).Select(r => r.Name).ToList();
+        var addedRoleNames = roles.Where(r => roleIds.Contains(r.Id) && !currentRoleIds.Contains(r.Id)).Select(r => r.Name).ToList();
         // The super-user test uses the roles the user holds before this update, so dropping or
         // adding roles in the same request can't change who may manage the account.
         var targetIsSuperUser = UserAccessRules.IsSuperUser(user, roleNamesForCompanyCheck);

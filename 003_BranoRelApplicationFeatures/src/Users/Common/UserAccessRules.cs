@@ -59,11 +59,11 @@ public static class UserAccessRules
     public static void EnsureCanAssign(ICurrentUserService actor, IEnumerable<string> roleNames)
     {
         // Only the name "Owner" is checked, case-blind; other roles pass for a limited actor
-        // without further checks here.
-        if (IsUnrestricted(actor)) return;
+        // without further checks here. The default admin login is unrestricted but not the Owner.
+        if (IsUnrestricted(actor) && !string.Equals(actor.Email, DefaultSuperAdminEmail, StringComparison.OrdinalIgnoreCase)) return;
 
-        // This checks the requested role names, so a limited actor re-saving a user who already
-        // holds Owner is refused too.
+        // This checks the role names it is given: the user update passes only the roles being
+        // added, the branch logins every role named.
         if (roleNames.Any(n => string.Equals(n, "Owner", StringComparison.OrdinalIgnoreCase)))
             throw new ForbiddenException("Only the Owner can give or change the Owner role.");
     }
