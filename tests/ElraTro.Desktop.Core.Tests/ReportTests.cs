@@ -38,6 +38,22 @@ public class ReportTests
     }
 
     [Fact]
+    public void Stock_group_summary_group_row_fills_each_column_of_its_band()
+    {
+        var group = Guid.NewGuid();
+        using var groups = JsonDocument.Parse($$"""[{"id":"{{group}}","name":"Grocery"}]""");
+        using var doc = JsonDocument.Parse($$"""
+            {"lines":[{"itemGroupId":"{{group}}","stockItemId":"{{Guid.NewGuid()}}","itemName":"Rice","unitSymbol":"kg",
+              "openingQty":10,"openingValue":100,"inwardQty":5,"inwardValue":60,"outwardQty":3,"outwardValue":45,"closingQty":12,"closingValue":130}]}
+            """);
+        var table = ReportLayouts.Build("stock-group-summary", doc.RootElement, new LayoutContext { ItemGroups = groups.RootElement })!.Tables.Single();
+
+        var row = table.Rows[0];
+        Assert.Equal("Grocery", row[0]);
+        Assert.Equal(["100.00", "60.00", "45.00", "130.00"], new[] { row[3], row[6], row[9], row[12] });
+    }
+
+    [Fact]
     public void Unknown_report_key_has_no_layout() =>
         Assert.Null(ReportLayouts.Build("no-such-report", JsonDocument.Parse("{}").RootElement));
 

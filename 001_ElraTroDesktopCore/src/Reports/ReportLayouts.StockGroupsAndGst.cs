@@ -216,11 +216,11 @@ namespace ElraTro.Desktop.Core.Reports
                     foreach (JsonElement l in own)
                     {
                         // Each item's figures go through the same RollUp as its group, so item and
-                        // group rows use the same column order: quantity, rate input and value for
+                        // group rows use the same column order: quantity, rate (value over quantity) and value for
                         // each of opening, inward, outward and closing.
                         decimal[] row = RollUp([l]).U;
                         tb.Row([J.S(l, "itemName"),
-                            row[0], RateIfMoved(row[0], row[1]), row[2], row[3], RateIfMoved(row[3], row[4]), row[5], RateIfMoved(row[5], row[6]), row[7]],
+                            row[0], RateIfMoved(row[0], RateOf(row[1], row[0])), row[1], row[2], RateIfMoved(row[2], RateOf(row[3], row[2])), row[3], row[4], RateIfMoved(row[4], RateOf(row[5], row[4])), row[5], row[6], RateIfMoved(row[6], RateOf(row[7], row[6])), row[7]],
                             ReportRowKind.Detail, indent, M.Item(l, "stockItemId", "itemName"), null, parent);
                     }
                 foreach (Guid sub in idx.DescendantChildrenOf(byNode, id))
@@ -236,7 +236,7 @@ namespace ElraTro.Desktop.Core.Reports
                     return;
                 decimal[] v = RollUp(sub).U;
                 string key = (byCategory ? "sc:" : "sg:") + id;
-                tb.Row([idx.Name(id), v[0], RateIfMoved(v[0], v[1]), v[2], v[3], RateIfMoved(v[3], v[4]), v[5], RateIfMoved(v[5], v[6]), v[7]],
+                tb.Row([idx.Name(id), v[0], RateIfMoved(v[0], RateOf(v[1], v[0])), v[1], v[2], RateIfMoved(v[2], RateOf(v[3], v[2])), v[3], v[4], RateIfMoved(v[4], RateOf(v[5], v[4])), v[5], v[6], RateIfMoved(v[6], RateOf(v[7], v[6])), v[7]],
                     ReportRowKind.Group, indent, key: key, parent: parent);
                 LevelChildren(id, indent + 1, key);
             }
