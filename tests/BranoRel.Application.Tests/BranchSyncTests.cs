@@ -1,6 +1,8 @@
 using BranoRel.Application.Features.BranchSync.Commands;
 using BranoRel.Application.Features.BranchSync.Dtos;
+using BranoRel.Application.Features.BranchSync.Queries;
 using BranoRel.Application.Features.BranchSync.Services;
+using BranoRel.Domain.Entities.MultiBranch;
 using BranoRel.Domain.Enums;
 using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
@@ -86,5 +88,19 @@ public class BranchSyncTests(ErpServer server)
             new IngestBranchSyncEventsCommand(books.Company.Id, pune.Branch.BranchId, [Event(Guid.NewGuid(), "B-1")]), nashik.Device));
         await Assert.ThrowsAsync<ForbiddenException>(() => server.SendAsync(
             new IngestBranchSyncEventsCommand(books.Company.Id, pune.Branch.BranchId, [Event(Guid.NewGuid(), "B-1")]), books.Owner));
+    }
+
+    [Fact]
+    public async Task Reconciliation_report_lists_the_latest_issues_of_a_branch()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        var pune = await BranchDevice.EnrolAsync(server, books, "PUN");
+        var envelopes = Enumerable.Range(1, 201).Select(n => SyncIngestionEnvelope.Create(books.Company.Id, pune.Branch.BranchId,
+            Guid.NewGuid(), n, "Voucher", Guid.NewGuid(), "Upsert", "{}", SyncEnvelopeStatus.Failed, $"error {n}")).ToList();
+        await server.QueryAsync(async db => { db.SyncIngestionEnvelopes.AddRange(envelopes); return await db.SaveChangesAsync(); });
+
+        var report = await server.SendAsync(new GetBranchReconciliationQuery(books.Company.Id, pune.Branch.BranchId), books.Owner);
+
+        Assert.Contains(report.Issues!, i => i.EnvelopeId == envelopes[^1].Id);
     }
 }

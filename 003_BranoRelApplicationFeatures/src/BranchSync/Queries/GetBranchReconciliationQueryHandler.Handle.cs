@@ -47,11 +47,11 @@ public class GetBranchReconciliationQueryHandler
             .CountAsync(v => v.CompanyId == request.CompanyId && v.BranchId == request.BranchId,
                 cancellationToken);
 
-        // Ordered by ServerSequence ascending, so the 200 rows are the earliest committed or
-        // failed submissions, not the latest.
+        // Ordered by ServerSequence descending, so the 200 rows are the latest committed or
+        // failed submissions.
         var issueRows = await envelopes
             .Where(e => e.Status == SyncEnvelopeStatus.Committed || e.Status == SyncEnvelopeStatus.Failed)
-            .OrderBy(e => e.ServerSequence)
+            .OrderByDescending(e => e.ServerSequence)
             .Take(200)
             .Select(e => new { e.Id, e.Status, e.ErrorMessage, e.IngestedAtUtc, e.ApplyAttempts, PayloadJson = e.PayloadJson })
             .ToListAsync(cancellationToken);
