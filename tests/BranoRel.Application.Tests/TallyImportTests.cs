@@ -1,6 +1,7 @@
 using BranoRel.Application.Features.TallyImport.Commands;
 using BranoRel.Domain.Enums;
 using BranoRel.Shared.Exceptions;
+using ElraTro.Desktop.SyncCenter.Tests;
 using Microsoft.EntityFrameworkCore;
 
 namespace BranoRel.Application.Tests;
@@ -10,7 +11,7 @@ namespace BranoRel.Application.Tests;
 /// (the controller saves the upload to a temp file and sends the command with its path).
 /// </summary>
 [Collection(ErpServer.Collection)]
-public class TallyImportTests(ErpServer server)
+public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClassFixture<TallyStubFixture>
 {
     private const string Masters = """
         <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
@@ -137,33 +138,13 @@ public class TallyImportTests(ErpServer server)
     {
         var books = await SalesBooks.OpenAsync(server);
         await books.SellAsync(10, 100m);
-        // Tally, stood in for by a local listener that reports one record created per message it is sent.
-        using var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        using var tally = new System.Net.HttpListener();
-        tally.Prefixes.Add(url);
-        tally.Start();
-        _ = Task.Run(async () =>
-        {
-            while (tally.IsListening)
-            {
-                var context = await tally.GetContextAsync();
-                var sent = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                var created = sent.Split("<TALLYMESSAGE").Length - 1;
-                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(
-                    $"<RESPONSE><CREATED>{created}</CREATED><ALTERED>0</ALTERED><ERRORS>0</ERRORS></RESPONSE>"));
-                context.Response.Close();
-            }
-        });
         await server.QueryAsync(db =>
         {
-            db.TallySyncConfigurations.Add(new Domain.Entities.Accounting.TallySyncConfiguration(books.Company.Id, tallyServerUrl: url));
+            db.TallySyncConfigurations.Add(new Domain.Entities.Accounting.TallySyncConfiguration(books.Company.Id, tallyServerUrl: tally.Url));
             return db.SaveChangesAsync();
         });
 
-        var result = await server.SendAsync(new PushDataToTallyCommand(books.Company.Id, new("All")), books.Owner);
+        var result = await server.SendAsync(new PushDataToTallyCommand(books.Company.Id, new("All", TallyCompanyName: TallyStubFixture.OpenCompany)), books.Owner);
 
         var log = await server.QueryAsync(db => db.TallySyncLogs.SingleAsync(l => l.CompanyId == books.Company.Id));
         Assert.Equal((result.Created - 1, 1), (log.MastersCreated, log.VouchersCreated));
