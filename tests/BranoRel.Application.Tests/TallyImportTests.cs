@@ -1,4 +1,7 @@
+using BranoRel.Application.Features.Companies.Commands;
+using BranoRel.Application.Features.Inventory.Commands;
 using BranoRel.Application.Features.TallyImport.Commands;
+using BranoRel.Application.Features.Vouchers.Commands;
 using BranoRel.Domain.Enums;
 using BranoRel.Shared.Exceptions;
 using ElraTro.Desktop.SyncCenter.Tests;
@@ -111,6 +114,48 @@ public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClass
             server.SendAsync(new ImportTallyMastersCommand(company.Id, file.Path, LedgerOnly: false), owner));
 
         Assert.Contains("File", ex.Errors.Keys);
+    }
+
+    [Fact]
+    public async Task Stock_audit_matches_tally_s_average_cost_over_a_financial_year_from_january()
+    {
+        var owner = await server.OwnerAsync();
+        var yearFrom = new DateOnly(2025, 1, 1);
+        var company = await server.SendAsync(new CreateCompanyCommand("Calendar Co " + Guid.NewGuid().ToString("N")[..8], yearFrom, yearFrom,
+            IsGstEnabled: false, IsTdsEnabled: false, IsTcsEnabled: false, IsPayrollEnabled: false,
+            IsCostCentresEnabled: false, IsBatchTrackingEnabled: false, IsMultiCurrencyEnabled: false), owner);
+        var unitId = await server.QueryAsync(db => db.Units.Where(u => u.CompanyId == company.Id && u.Symbol == "Nos").Select(u => u.Id).SingleAsync());
+        var itemId = (await server.SendAsync(new CreateStockItemCommand(company.Id, "Ceiling Fan", unitId, 300m, 100m, 0m, 0m, "84145110", null), owner)).Id;
+        var ledgers = await server.QueryAsync(db => db.Ledgers.Where(l => l.CompanyId == company.Id).ToDictionaryAsync(l => l.Name, l => l.Id));
+        var types = await server.QueryAsync(db => db.VoucherTypes.Where(t => t.CompanyId == company.Id
+            && (t.Category == VoucherCategory.Purchase || t.Category == VoucherCategory.Sales))
+            .GroupBy(t => t.Category).ToDictionaryAsync(g => g.Key, g => g.Min(t => t.Id)));
+        Task Post(VoucherCategory category, DateOnly date, decimal quantity, decimal rate)
+        {
+            var buying = category == VoucherCategory.Purchase;
+            return server.SendAsync(new CreateVoucherCommand(company.Id, types[category], date, "Fans", null, null, Guid.NewGuid(),
+                [
+                    new(ledgers[buying ? "Purchase Account" : "Cash"], BalanceType.Debit, quantity * rate, null),
+                    new(ledgers[buying ? "Cash" : "Sales Account"], BalanceType.Credit, quantity * rate, null),
+                ],
+                [new(itemId, quantity, rate, quantity * rate, "Fans", IsInward: buying)]), owner);
+        }
+        await Post(VoucherCategory.Purchase, new DateOnly(2025, 3, 1), 2, 100m);
+        await Post(VoucherCategory.Sales, new DateOnly(2025, 3, 2), 1, 300m);
+        await Post(VoucherCategory.Purchase, new DateOnly(2025, 5, 1), 1, 200m);
+        await Post(VoucherCategory.Sales, new DateOnly(2025, 6, 1), 1, 300m);
+        // Tally's average cost of the year: (2 x 100 + 1 x 200) / 3 for the one fan left.
+        using var file = new TempXml("""
+            <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
+              <TALLYMESSAGE><STOCKITEM NAME="Ceiling Fan"><CLOSINGBALANCE>1 Nos</CLOSINGBALANCE><CLOSINGVALUE>133.33</CLOSINGVALUE></STOCKITEM></TALLYMESSAGE>
+            </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+            """);
+
+        var audit = await server.SendAsync(new AuditTallyStockCommand(company.Id, file.Path, new DateOnly(2025, 6, 30), Apply: false), owner);
+
+        var fan = Assert.Single(audit.Items);
+        Assert.Equal(150m, fan.ErpValue); // moving average
+        Assert.Contains("Avg. Cost", fan.MatchingMethods!);
     }
 
     [Fact]

@@ -199,6 +199,7 @@ public static partial class StockValuationCalculator
             })
             .ToListAsync(cancellationToken);
 
+        var (_, fyStartMonth) = await LoadCostingSettingsAsync(db, companyId, cancellationToken);
         var movByItem = await LoadMovementsAsync(db, companyId, asOf, cancellationToken);
 
         var result = new Dictionary<Guid, Dictionary<StockCostingMethod, decimal>>();
@@ -226,8 +227,7 @@ public static partial class StockValuationCalculator
                 }
                 else
                 {
-                    // Unlike the other callers, no financial-year start month is passed here.
-                    var r = StockCostingEngine.Compute(method, input, mov, asOf);
+                    var r = StockCostingEngine.Compute(method, input, mov, asOf, fyStartMonth);
                     qty = r.Quantity;
                     value = r.Value;
                 }
