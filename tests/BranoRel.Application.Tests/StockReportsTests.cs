@@ -98,6 +98,18 @@ public class StockReportsTests(ErpServer server)
     }
 
     [Fact]
+    public async Task Top_customers_of_the_month_take_a_sales_return_off_the_customer_sales()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        await ReturnAsync(books, await books.SellAsync(10, 100m), 2);
+
+        var report = await server.SendAsync(new GetTopCustomersQuery(books.Company.Id), books.Owner);
+
+        // 1,180 sold less the 236 returned.
+        Assert.Equal(944m, Assert.Single(report.Items).Amount);
+    }
+
+    [Fact]
     public async Task Sales_return_listing_one_bill_line_twice_cannot_return_more_than_was_billed()
     {
         var books = await SalesBooks.OpenAsync(server);

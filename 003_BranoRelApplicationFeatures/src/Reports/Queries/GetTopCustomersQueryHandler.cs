@@ -217,6 +217,7 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
     {
         VoucherCategory.Sales,
         VoucherCategory.DeliveryNote,
+        VoucherCategory.CreditNote,
     };
 
     private record LineDto(Guid LedgerId, BalanceType Side, decimal Amount, Guid VoucherId, VoucherCategory Category);
