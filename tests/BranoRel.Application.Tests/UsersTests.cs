@@ -2,6 +2,7 @@ using BranoRel.Application.Features.Ledgers.Queries;
 using BranoRel.Application.Features.Roles.Commands;
 using BranoRel.Application.Features.Users.Commands;
 using BranoRel.Application.Features.Users.Queries;
+using BranoRel.Domain.Enums;
 using BranoRel.Shared.Constants;
 using BranoRel.Shared.Exceptions;
 using BranoRel.Shared.Pagination;
@@ -33,6 +34,20 @@ public class UsersTests(ErpServer server)
         var otherCompany = await server.CreateCompanyAsync();
         await Assert.ThrowsAsync<ForbiddenException>(() =>
             server.SendAsync(new GetLedgersQuery(otherCompany.Id, new PaginationRequest()), clerk));
+    }
+
+    [Fact]
+    public async Task Role_granted_view_and_modify_over_a_base_role_denied_viewing_may_view()
+    {
+        var owner = await server.OwnerAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var denied = await server.SendAsync(new CreateRoleCommand("No Accounts " + tag, "", ["Ledgers.View"],
+            SecurityRules: [new(SecurityRuleType.Deny, SecurityAccessType.View, "Masters.Accounts", "")]), owner);
+
+        var editor = await server.SendAsync(new CreateRoleCommand("Accounts Editor " + tag, "", [], BaseRoleId: denied.Id,
+            SecurityRules: [new(SecurityRuleType.Grant, SecurityAccessType.ViewAndModify, "Masters.Accounts", "")]), owner);
+
+        Assert.Contains("Ledgers.View", editor.EffectivePermissionKeys);
     }
 
     [Fact]

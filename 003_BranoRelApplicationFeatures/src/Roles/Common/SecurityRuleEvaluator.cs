@@ -189,10 +189,11 @@ public static class SecurityRuleEvaluator
         if (ruleAccess == requestedAccess)
             return true;
 
-        // ViewAndModify does not cover plain View; it only covers Modify, Create and an exact
-        // ViewAndModify request.
+        // ViewAndModify covers View, Modify, Create and an exact ViewAndModify request.
         if (ruleAccess == SecurityAccessType.ViewAndModify
-            && (requestedAccess == SecurityAccessType.Modify || requestedAccess == SecurityAccessType.Create))
+            && (requestedAccess == SecurityAccessType.View
+                || requestedAccess == SecurityAccessType.Modify
+                || requestedAccess == SecurityAccessType.Create))
             return true;
 
         if (ruleAccess == SecurityAccessType.ViewAndPrint
