@@ -316,6 +316,31 @@ public partial class ScreenJobTests
         Assert.Null(await ReadBack());
     }
 
+    [AvaloniaFact]
+    public async Task Altering_the_sales_type_then_making_a_pos_counter_shows_each_form_its_own_fields()
+    {
+        var s = await SignedIn();
+        var vm = new VoucherTypesViewModel(s.Client, s.Settings, AppShell);
+        var w = Draw(new VoucherTypesView { DataContext = vm });
+        w.Width = 1600;
+        Click(w, "Refresh");
+        await Shown(() => !vm.IsLoading && vm.VoucherTypes.Count > 0);
+        CheckBox PosToggle() => w.GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, "Use as a POS billing counter"));
+
+        // The built-in Sales type: its name is fixed and it offers no POS toggle.
+        vm.OpenEdit(vm.VoucherTypes.First(t => t.IsSystemDefined && t.Category == BranoRel.Domain.Enums.VoucherCategory.Sales));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(Named<TextBox>(w, "VoucherTypeNameBox").IsEffectivelyEnabled);
+        Assert.False(PosToggle().IsEffectivelyVisible);
+
+        // Closed, then a POS counter made: a new name is typed and the toggle shows, on.
+        Click(w, "Cancel");
+        Click(w, "+ POS Counter");
+        Assert.True(Named<TextBox>(w, "VoucherTypeNameBox").IsEffectivelyEnabled);
+        Assert.True(PosToggle().IsEffectivelyVisible);
+        Assert.True(PosToggle().IsChecked);
+    }
+
     /// <summary>The app's lifetime, counting shutdowns, so a test can close the app without ending the test run.</summary>
     private sealed class ExitRecorder : ClassicDesktopStyleApplicationLifetime, IControlledApplicationLifetime
     {

@@ -81,6 +81,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
     private bool _isFormOpen;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanEditName), nameof(ShowPosToggle), nameof(ShowMfgToggle), nameof(ShowTerminalPresets))]
     private bool _isEditMode;
 
     [ObservableProperty]
@@ -90,6 +91,7 @@ public partial class VoucherTypesViewModel : ViewModelBase, IKeyboardScreen, IUn
     private Guid? _editingId;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanEditName))]
     private bool _isSystemDefined;
 
     [ObservableProperty]
