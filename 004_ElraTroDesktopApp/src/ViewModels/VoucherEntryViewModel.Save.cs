@@ -234,8 +234,8 @@ public partial class VoucherEntryViewModel : ViewModelBase, IKeyboardScreen, IUn
                         null, null, null, true, null);
                     saved = await _client.Vouchers.CreateAsync(companyId, cmd);
                     SavedAny = true;
-                    // This call runs after the server has saved the voucher. If it throws, the
-                    // outer catch reports "not saved" even though the voucher exists.
+                    // This call runs after the server has saved the voucher. It catches its own
+                    // failure and says the voucher was saved, so the outer catch never reports it.
                     await CompleteSyncInboxAsync(saved.Id);   // retire the Branch voucher we entered from (if any)
                     InvalidateStockCache();   // a sale/purchase create moves stock
                     // When the save leaves the voucher pending approval, say so instead of claiming it's saved.
