@@ -275,4 +275,38 @@ public partial class ScreenJobTests
             AnswerFileDialogs(null);
         }
     }
+
+    [AvaloniaFact]
+    public async Task Gstr1_json_exported_with_a_branch_gstin_picked_is_that_gstins_return()
+    {
+        var owner = await SignedIn();                                         // a company of its own: its second GSTIN is a branch's
+        var settings = new ElraTro.Desktop.Core.Settings.LocalSettingsStore(Path.Combine(Directory.CreateTempSubdirectory("elratro-two-gstins-").FullName, "settings.json"));
+        var wizard = new OnboardingWizardViewModel(owner.Client, settings) { CompanyName = "Two Gstin Traders", IsGstRegistered = true, Gstin = "29ABCDE1234F4Z2" };
+        wizard.State = wizard.States.First(x => x.Contains("Karnataka"));
+        await wizard.FinishAsync();
+        var company = (await owner.Client.Companies.GetAllAsync()).Single(c => c.Name == "Two Gstin Traders");
+        settings.Set("ActiveCompanyId", company.Id);
+        var s = new Session(owner.Client, settings, company.Id);
+        using (var branch = await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(s.Client.HttpClient, $"api/v1/companies/{s.CompanyId}/branches",
+            new { BranchCode = "PUN", BranchName = "Pune Depot", State = "Maharashtra", Gstin = "27ABCDE1234F1Z7", IsHeadquarters = true }))
+            Assert.True(branch.IsSuccessStatusCode, await branch.Content.ReadAsStringAsync());
+        var monthEnd = TrialDay.AddMonths(1).AddDays(-1);
+
+        var vm = new ComplianceHubViewModel(s.Client, s.Settings);
+        var window = Draw(new ComplianceHubView { DataContext = vm });
+        await Shown(() => vm.StatusMessage.StartsWith("GSTR-1 loaded"));
+        Named<CalendarDatePicker>(window, "FromDatePicker").SelectedDate = TrialDay.ToDateTime(TimeOnly.MinValue);
+        Named<CalendarDatePicker>(window, "ToDatePicker").SelectedDate = monthEnd.ToDateTime(TimeOnly.MinValue);
+        var picker = window.GetVisualDescendants().OfType<ComboBox>().Single(c => ReferenceEquals(c.ItemsSource, vm.GstinChoices));
+        picker.SelectedItem = vm.GstinChoices.Single(g => g.StartsWith("27ABCDE1234F1Z7"));
+        await Shown(() => vm.StatusMessage.StartsWith("GSTR-1 loaded") && (vm.FromDate, vm.ToDate) == (TrialDay, monthEnd));
+
+        await Click(Captioned(window, "Export JSON"));
+        await Shown(() => vm.IsJsonModalOpen);
+        var exported = System.Text.Json.Nodes.JsonNode.Parse(vm.JsonModalContent)!;
+        Assert.Equal("27ABCDE1234F1Z7", (string?)exported["gstin"]);
+        using var portal = await s.Client.HttpClient.GetAsync(
+            $"api/v1/companies/{s.CompanyId}/reports/gstr1/portal-json?fromDate={TrialDay:yyyy-MM-dd}&toDate={monthEnd:yyyy-MM-dd}&gstin=27ABCDE1234F1Z7");
+        Assert.True(System.Text.Json.Nodes.JsonNode.DeepEquals(System.Text.Json.Nodes.JsonNode.Parse(await portal.Content.ReadAsStringAsync()), exported));
+    }
 }

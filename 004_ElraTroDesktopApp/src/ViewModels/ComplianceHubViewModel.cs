@@ -920,11 +920,12 @@ public partial class ComplianceHubViewModel : ViewModelBase, IKeyboardScreen
         try
         {
             IsLoading = true;
-            // The request sends only the period and not the chosen GSTIN, unlike the GSTR-1,
-            // GSTR-3B and CSV downloads. The file name built by the caller carries only the month
-            // and year of FromDate.
+            // The request sends the period and the chosen GSTIN, as the GSTR-1, GSTR-3B and CSV
+            // downloads do. The file name built by the caller carries only the month and year of
+            // FromDate.
             using var response = await _client.HttpClient.GetAsync(
-                $"api/v1/companies/{companyId.Value}/reports/{returnType}/portal-json?fromDate={FromDate:yyyy-MM-dd}&toDate={ToDate:yyyy-MM-dd}");
+                $"api/v1/companies/{companyId.Value}/reports/{returnType}/portal-json?fromDate={FromDate:yyyy-MM-dd}&toDate={ToDate:yyyy-MM-dd}"
+                + (ChosenGstin is { } gstin ? "&gstin=" + Uri.EscapeDataString(gstin) : ""));
             if (!response.IsSuccessStatusCode) return null;
 
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
