@@ -55,6 +55,9 @@ public partial class CreditTenderSlot : ViewModelBase
     public ObservableCollection<CreditChoice> Choices { get; } = new();
     public string Memo { get; set; }
 
+    /// <summary>The slip last picked in the panel, for the pick callback to apply.</summary>
+    public CreditChoice? PickedSlip { get; private set; }
+
     public IAsyncRelayCommand? OpenPickerCommand { get; }
     public IAsyncRelayCommand? SearchChoicesCommand { get; }
     public IRelayCommand? ClosePickerCommand { get; }
@@ -137,6 +140,7 @@ public partial class CreditTenderSlot : ViewModelBase
     {
         IsPicking = false;
         if (slip == null) return;
+        PickedSlip = slip;
         try
         {
             await _onPick(this);
