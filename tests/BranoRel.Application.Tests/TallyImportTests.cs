@@ -142,19 +142,19 @@ public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClass
         }
         await Post(VoucherCategory.Purchase, new DateOnly(2025, 3, 1), 2, 100m);
         await Post(VoucherCategory.Sales, new DateOnly(2025, 3, 2), 1, 300m);
-        await Post(VoucherCategory.Purchase, new DateOnly(2025, 5, 1), 1, 200m);
+        await Post(VoucherCategory.Purchase, new DateOnly(2025, 5, 1), 2, 200m);
         await Post(VoucherCategory.Sales, new DateOnly(2025, 6, 1), 1, 300m);
-        // Tally's average cost of the year: (2 x 100 + 1 x 200) / 3 for the one fan left.
+        // Tally's average cost of the year: (2 x 100 + 2 x 200) / 4 = 150 for each of the two fans left.
         using var file = new TempXml("""
             <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
-              <TALLYMESSAGE><STOCKITEM NAME="Ceiling Fan"><CLOSINGBALANCE>1 Nos</CLOSINGBALANCE><CLOSINGVALUE>133.33</CLOSINGVALUE></STOCKITEM></TALLYMESSAGE>
+              <TALLYMESSAGE><STOCKITEM NAME="Ceiling Fan"><CLOSINGBALANCE>2 Nos</CLOSINGBALANCE><CLOSINGVALUE>300.00</CLOSINGVALUE></STOCKITEM></TALLYMESSAGE>
             </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
             """);
 
         var audit = await server.SendAsync(new AuditTallyStockCommand(company.Id, file.Path, new DateOnly(2025, 6, 30), Apply: false), owner);
 
         var fan = Assert.Single(audit.Items);
-        Assert.Equal(150m, fan.ErpValue); // moving average
+        Assert.Equal(333.33m, fan.ErpValue); // moving average
         Assert.Contains("Avg. Cost", fan.MatchingMethods!);
     }
 

@@ -225,9 +225,10 @@ public class AuditTallyStockCommandHandler : IRequestHandler<AuditTallyStockComm
                 // 1,000 allows 0.10 and 200 allows 0.05. This is looser than ValueTolerance, so a
                 // near match still names its method.
                 var tolerance = Math.Max(0.05m, tallyValue * 0.0001m);
+                // Each method gives a per-unit value, so it is taken over the item's closing quantity.
                 var agreeing = StockCostingMethodInfo.All
                     .Where(m => values.TryGetValue(m, out var v)
-                                && Math.Abs(Math.Round(v, 2, MidpointRounding.AwayFromZero) - tallyValue) <= tolerance)
+                                && Math.Abs(Math.Round(v * mismatches[index].ErpQty, 2, MidpointRounding.AwayFromZero) - tallyValue) <= tolerance)
                     .Select(StockCostingMethodInfo.DisplayName)
                     .ToList();
                 var current = mismatches[index];
