@@ -65,6 +65,28 @@ public class MasterFooterTests(OpenCompanyFixture company) : IClassFixture<OpenC
     }
 
     [AvaloniaFact]
+    public async Task An_unticked_active_box_on_a_stock_item_row_is_saved()
+    {
+        var vm = new StockItemsViewModel(company.Client, company.Settings, Shell);
+        await vm.LoadStockItemsAsync();
+        vm.ToggleCreateMode();
+        vm.NewName = "Idle Kettle";
+        vm.SelectedUnit = vm.Units.First();
+        vm.NewHsnCode = "7323";
+        await vm.SaveStockItemAsync();
+        await vm.LoadStockItemsAsync();
+        var row = vm.StockItemRows.Single(r => r.Name == "Idle Kettle");
+        Assert.True(row.IsActive);
+
+        row.IsActive = false;
+        await row.SaveAsync();
+
+        Assert.False(row.IsDirty);
+        await vm.LoadStockItemsAsync();
+        Assert.False(vm.StockItemRows.Single(r => r.Name == "Idle Kettle").IsActive);
+    }
+
+    [AvaloniaFact]
     public async Task The_selected_ledger_is_deleted_by_the_footer_button()
     {
         var vm = new LedgersViewModel(company.Client, company.Settings, Shell);

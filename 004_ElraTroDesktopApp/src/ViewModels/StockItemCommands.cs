@@ -19,7 +19,7 @@ internal static class StockItemCommands
         StockItemDto current, Guid companyId, string name, decimal salesRate, decimal purchaseRate,
         string? hsnCode, decimal? gstRatePercent, List<string>? aliases, string? partNumber, string? barcode,
         Guid? alternateUnitId, decimal? alternateFactor, Guid? itemGroupId, decimal mrp, decimal reorderLevel,
-        string? costingMethod = null)
+        string? costingMethod = null, bool? isActive = null)
         => new(
             current.Id, companyId, name, salesRate, purchaseRate, hsnCode, gstRatePercent, aliases,
             partNumber, barcode, alternateUnitId, alternateUnitId.HasValue ? alternateFactor : null, itemGroupId,
@@ -31,7 +31,8 @@ internal static class StockItemCommands
             costingMethod,
             null,
             Mrp: mrp,
-            ReorderLevel: reorderLevel);
+            ReorderLevel: reorderLevel,
+            IsActive: isActive);
 
     /// <summary>The item's MRP — the real backend field, falling back once to the legacy "MRP:&lt;n&gt;" encoding.</summary>
     public static decimal MrpOf(StockItemDto item)

@@ -127,7 +127,8 @@ public partial class StockItemRowViewModel : ObservableObject
                 AlternateUnitConversionFactor,
                 _current.ItemGroupId,
                 Mrp,
-                ReorderLevel);
+                ReorderLevel,
+                isActive: IsActive);
 
             var updated = await _client.Inventory.UpdateStockItemAsync(_companyId, Id, cmd);
             // The server's copy becomes the new baseline, which the barcode lock compares against.

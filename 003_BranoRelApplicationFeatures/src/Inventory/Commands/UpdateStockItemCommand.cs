@@ -37,4 +37,5 @@ public record UpdateStockItemCommand(
     string? CostingMethod = null,
     string? StandardCostsJson = null,
     decimal? Mrp = null,
-    decimal? ReorderLevel = null) : IRequest<StockItemDto>, ICompanyScopedRequest;
+    decimal? ReorderLevel = null,
+    bool? IsActive = null) : IRequest<StockItemDto>, ICompanyScopedRequest;

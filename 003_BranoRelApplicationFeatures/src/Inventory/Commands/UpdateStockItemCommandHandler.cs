@@ -159,6 +159,10 @@ public class UpdateStockItemCommandHandler : IRequestHandler<UpdateStockItemComm
         {
             item.SetIsFavorite(request.IsFavorite.Value);
         }
+        if (request.IsActive != null)
+        {
+            if (request.IsActive.Value) item.Activate(); else item.Deactivate();
+        }
 
         // Costing: switch the method and/or replace the standard rates; null leaves the item's
         // current setting untouched.
