@@ -105,8 +105,9 @@ public class StockReportsTests(ErpServer server)
 
         var report = await server.SendAsync(new GetTopCustomersQuery(books.Company.Id), books.Owner);
 
-        // 1,180 sold less the 236 returned.
-        Assert.Equal(944m, Assert.Single(report.Items).Amount);
+        // 1,180 sold less the 236 returned, on the one invoice.
+        var top = Assert.Single(report.Items);
+        Assert.Equal((944m, 1), (top.Amount, top.Count));
     }
 
     [Fact]

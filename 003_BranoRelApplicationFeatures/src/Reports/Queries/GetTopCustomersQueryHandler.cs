@@ -138,12 +138,12 @@ public class GetTopCustomersQueryHandler : IRequestHandler<GetTopCustomersQuery,
                 decimal aggregate = debitTotal - creditNoteTotal;
 
                 // Rounds away from zero, so 10.005 becomes 10.01. InvoiceCount counts distinct
-                // vouchers, so several lines on one voucher count once.
+                // vouchers other than credit notes, so several lines on one voucher count once.
                 return new TopCustomerDto(
                     LedgerId: g.Key,
                     Name: debtorRootNames.GetValueOrDefault(g.Key, "(unknown customer)"),
                     Amount: Math.Round(aggregate, 2, MidpointRounding.AwayFromZero),
-                    Count: g.Select(l => l.VoucherId).Distinct().Count());
+                    Count: g.Where(x => x.Category != VoucherCategory.CreditNote).Select(l => l.VoucherId).Distinct().Count());
             })
             .Where(c => c.Amount > 0m)
             .OrderByDescending(c => c.Amount)
