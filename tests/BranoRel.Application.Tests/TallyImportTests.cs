@@ -195,6 +195,23 @@ public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClass
         Assert.Equal((result.Created - 1, 1), (log.MastersCreated, log.VouchersCreated));
     }
 
+    [Fact]
+    public async Task A_dismissed_tally_issue_stays_dismissed_when_the_next_audit_finds_the_voucher_again()
+    {
+        var books = await SalesBooks.OpenAsync(server);
+        var sale = await books.SellAsync(1, 100m);
+        var audit = new ReportTallyParityIssuesCommand(books.Company.Id, SalesBooks.Date, SalesBooks.Date, false,
+            [new Features.TallyImport.Dtos.TallyReportedExtraDto(sale.Id, "ErpOnly")]);
+        await server.SendAsync(audit, books.Owner);
+        var issue = await server.QueryAsync(db => db.TallySyncIssues.SingleAsync(i => i.CompanyId == books.Company.Id));
+
+        await server.SendAsync(new UpdateTallySyncIssuesCommand(books.Company.Id, [issue.Id], "Dismiss", "Won't fix"), books.Owner);
+        await server.SendAsync(audit, books.Owner);
+
+        var issues = await server.QueryAsync(db => db.TallySyncIssues.Where(i => i.CompanyId == books.Company.Id).ToListAsync());
+        Assert.Equal([(issue.Id, "Dismissed")], issues.Select(i => (i.Id, i.Status)));
+    }
+
     private sealed class TempXml : IDisposable
     {
         public TempXml(string xml)

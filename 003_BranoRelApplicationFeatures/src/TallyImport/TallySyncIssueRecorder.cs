@@ -17,7 +17,8 @@ public static class TallySyncIssueRecorder
     /// <summary>
     /// Upserts detected drift into the queue. Existing open issues are
     /// refreshed (new amounts / description); already-resolved issues are
-    /// left alone so a "Won't fix" decision isn't undone by the next sync.
+    /// left alone, and a dismissed one is not raised again, so a "Won't fix"
+    /// decision isn't undone by the next sync.
     /// </summary>
     public static async Task<int> RecordAsync(
         IApplicationDbContext db, Guid companyId,
@@ -25,15 +26,16 @@ public static class TallySyncIssueRecorder
     {
         if (notes.Count == 0) return 0;
 
-        // Load the existing open issues in chunks (parameterised IN (…)).
+        // Load the existing open and dismissed issues in chunks (parameterised IN (…)).
         var voucherIds = notes.Where(n => n.VoucherId != null).Select(n => n.VoucherId!.Value).Distinct().ToList();
         var existing = new Dictionary<(Guid Voucher, string Kind), TallySyncIssue>();
         foreach (var chunk in voucherIds.Chunk(IdChunk))
         {
-            // Only open issues are loaded, so a resolved issue is never reopened; re-detection
-            // creates a new one instead.
+            // Dismissed issues are loaded too, so re-detection leaves a "Won't fix" decision standing
+            // instead of opening a new issue; a resolved issue is not matched, so drift that comes
+            // back after it healed opens a new one.
             var issues = await db.TallySyncIssues.Where(i =>
-                    i.CompanyId == companyId && i.Status == "Open"
+                    i.CompanyId == companyId && (i.Status == "Open" || i.Status == "Dismissed")
                     && i.VoucherId != null
                     && chunk.Contains(i.VoucherId!.Value))
                 .ToListAsync(ct);
@@ -47,6 +49,8 @@ public static class TallySyncIssueRecorder
             TallySyncIssue? issue = null;
             if (n.VoucherId is { } vid)
                 existing.TryGetValue((vid, n.Kind), out issue);
+            // A dismissed issue stays dismissed: the note is not recorded again.
+            if (issue is { Status: "Dismissed" }) continue;
 
             if (issue == null)
             {
