@@ -139,6 +139,22 @@ public class MessagingAndGspTests(ErpServer server, MessagingStandIns standIns) 
         Assert.EndsWith("Duplicate IRN", copyFiled.LastFailureReason);
     }
 
+    [Fact]
+    public async Task E_way_bill_for_a_pos_invoice_with_an_irn_is_raised_against_its_irn()
+    {
+        server.Configuration["Gsp:BaseUrl"] = standIns.Gsp;
+        var books = await GspBooksAsync();
+        var pos = await server.SendAsync(new CreateVoucherTypeCommand(books.Company.Id, "POS Invoice", VoucherCategory.PosInvoice,
+            Prefix: "POS" + Guid.NewGuid().ToString("N")[..6] + "-"), books.Owner);
+        var bill = await server.SendAsync(books.SaleCommand(10, 100m) with { VoucherTypeId = pos.Id }, books.Owner);
+
+        var irn = await server.SendAsync(new GenerateEInvoiceViaGspCommand(books.Company.Id, bill.Id), books.Owner);
+        var ewb = await server.SendAsync(new GenerateEWayBillViaGspCommand(books.Company.Id, bill.Id,
+            new("27AAAAA1111A1Z5", "Fast Movers", "1", 12m, "MH12AB1234", "R", null, null)), books.Owner);
+
+        Assert.Single(standIns.Console, l => l.StartsWith($"e-way bill {ewb.EwbNumber} for {Gstin} IRN {irn.Irn}, 12 km"));
+    }
+
     /// <summary>A GST company on GSTIN 27AAACE1234F1Z5 with e-invoicing on and its GSP and e-invoice portal logins.</summary>
     private async Task<SalesBooks> GspBooksAsync()
     {

@@ -63,7 +63,7 @@ public class GenerateEWayBillViaGspCommandHandler : IRequestHandler<GenerateEWay
             .Where(r => r.VoucherId == request.VoucherId)
             .OrderByDescending(r => r.GeneratedAtUtc).FirstAsync(ct);
 
-        var isIrnBound = voucher.VoucherType?.Category is VoucherCategory.StockJournal or VoucherCategory.Sales
+        var isIrnBound = voucher.VoucherType?.Category is VoucherCategory.StockJournal or VoucherCategory.Sales or VoucherCategory.PosInvoice
             && !string.IsNullOrWhiteSpace(voucher.Irn);
         try
         {
