@@ -1,10 +1,17 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using BranoRel.Application.Features.OrderPayments;
+using BranoRel.Application.Features.Payments.Commands;
 using BranoRel.Domain.Entities.Accounting;
 using BranoRel.Domain.Enums;
+using BranoRel.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace BranoRel.Application.Tests;
 
@@ -73,5 +80,47 @@ public class PaymentGatewayTests(ErpServer server, PaymentGatewayStub gateway) :
         Assert.Equal((PaymentGatewayOrderStatus.Created, started.GatewayOrderId), (stored.Status, stored.GatewayOrderId));
         Assert.Equal((OrderPaymentStatus.Initiated, started.GatewayOrderId, (Guid?)null), (pending.Status, pending.GatewayOrderId, pending.ReceiptVoucherId));
         Assert.False(await server.QueryAsync(db => db.Vouchers.AnyAsync(v => v.CompanyId == books.Company.Id && v.VoucherType.Category == VoucherCategory.Receipt)));
+    }
+
+    [Fact]
+    public async Task Paid_order_whose_receipt_could_not_be_posted_is_logged()
+    {
+        server.Configuration["Razorpay:BaseUrl"] = gateway.Url;
+        var log = new LogRecorder();
+        server.Services.GetRequiredService<ILoggerFactory>().AddProvider(log);
+        var books = await SalesBooks.OpenAsync(server);
+        var (party, _) = await PartyLogins.CustomerAsync(server, books, "Kiran Agencies");
+        await server.QueryAsync(async db =>
+        {
+            var company = await db.Companies.SingleAsync(c => c.Id == books.Company.Id);
+            company.ConfigureIntegrations(null, null, null, null, null, null, false, "Razorpay", "rzp_test_kiran", "kiran-secret", null, false);
+            db.VoucherTypes.RemoveRange(db.VoucherTypes.Where(t => t.CompanyId == books.Company.Id && t.Category == VoucherCategory.Receipt));
+            return await db.SaveChangesAsync();
+        });
+        var started = await server.SendAsync(new CreatePartyPaymentOrderCommand(500m), party);
+        var paymentId = "pay_" + Guid.NewGuid().ToString("N")[..14];
+        var signature = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("kiran-secret"),
+            Encoding.UTF8.GetBytes(started.GatewayOrderId + "|" + paymentId))).ToLowerInvariant();
+
+        var verified = await server.SendAsync(new VerifyPartyPaymentCommand(started.GatewayOrderId!, paymentId, signature), party);
+
+        Assert.Equal((true, (Guid?)null), (verified.Verified, verified.ReceiptVoucherId));
+        var stored = await server.QueryAsync(db => db.PaymentGatewayOrders.SingleAsync(o => o.Id == started.PaymentGatewayOrderId));
+        Assert.Equal(PaymentGatewayOrderStatus.Paid, stored.Status);
+        var warning = Assert.Single(log.Entries, e => e.Message.Contains(paymentId));
+        Assert.Equal((LogLevel.Warning, typeof(NotFoundException)), (warning.Level, warning.Exception?.GetType()));
+    }
+
+    private sealed class LogRecorder : ILoggerProvider, ILogger
+    {
+        public ConcurrentQueue<(LogLevel Level, string Message, Exception? Exception)> Entries { get; } = new();
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Warning;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            if (IsEnabled(logLevel)) Entries.Enqueue((logLevel, formatter(state, exception), exception));
+        }
+        public void Dispose() { }
     }
 }

@@ -9,6 +9,7 @@ using BranoRel.Domain.Enums;
 using BranoRel.Shared.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace BranoRel.Application.Features.Payments.Commands;
 
@@ -22,17 +23,20 @@ public class VerifyPartyPaymentCommandHandler : IRequestHandler<VerifyPartyPayme
     private readonly ICurrentUserService _currentUser;
     private readonly IRazorpayClient _razorpayClient;
     private readonly ISender _sender;
+    private readonly ILogger<VerifyPartyPaymentCommandHandler> _logger;
 
     public VerifyPartyPaymentCommandHandler(
         IApplicationDbContext db,
         ICurrentUserService currentUser,
         IRazorpayClient razorpayClient,
-        ISender sender)
+        ISender sender,
+        ILogger<VerifyPartyPaymentCommandHandler> logger)
     {
         _db = db;
         _currentUser = currentUser;
         _razorpayClient = razorpayClient;
         _sender = sender;
+        _logger = logger;
     }
 
     public async Task<PartyPaymentVerifyResultDto> Handle(VerifyPartyPaymentCommand request, CancellationToken cancellationToken)
@@ -102,9 +106,9 @@ public class VerifyPartyPaymentCommandHandler : IRequestHandler<VerifyPartyPayme
         Guid? receiptVoucherId = null;
         string? receiptVoucherNumber = null;
         Guid? gatewayLedgerId = null;
-        // Everything from here to the catch is best effort: any failure leaves both ids null and
-        // the order is still marked paid below, so a verified payment is never reported as failed
-        // because of bookkeeping.
+        // Everything from here to the catch is best effort: any failure but a cancelled request
+        // leaves both ids null and the order is still marked paid below, so a verified payment is
+        // never reported as failed because of bookkeeping.
         try
         {
             // Books the money against the company's online payments gateway ledger.
@@ -151,10 +155,12 @@ public class VerifyPartyPaymentCommandHandler : IRequestHandler<VerifyPartyPayme
             receiptVoucherId = voucher.Id;
             receiptVoucherNumber = voucher.VoucherNumber;
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // A voucher-side failure must not strand a real captured payment — the
-            // order is still marked paid and can be accounted-for manually.
+            // order is still marked paid and can be accounted-for manually, from this warning.
+            _logger.LogWarning(ex, "Razorpay payment {PaymentId} on order {OrderId} is marked paid, but its receipt voucher could not be posted - enter the receipt by hand",
+                request.RazorpayPaymentId, request.RazorpayOrderId);
         }
 
         pgOrder.MarkPaid(request.RazorpayPaymentId, receiptVoucherId);
