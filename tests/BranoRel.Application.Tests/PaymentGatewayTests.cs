@@ -111,6 +111,39 @@ public class PaymentGatewayTests(ErpServer server, PaymentGatewayStub gateway) :
         Assert.Equal((LogLevel.Warning, typeof(NotFoundException)), (warning.Level, warning.Exception?.GetType()));
     }
 
+    /// <summary>
+    /// The receipt is dated today, and the server here runs on a trial licence that refuses vouchers
+    /// dated other than the 1st or 2nd, so on most days the receipt's save is refused.
+    /// </summary>
+    [Fact]
+    public async Task Verified_payment_is_marked_paid_even_when_its_receipt_voucher_is_refused_at_save()
+    {
+        server.Configuration["Razorpay:BaseUrl"] = gateway.Url;
+        var books = await SalesBooks.OpenAsync(server);
+        var (party, _) = await PartyLogins.CustomerAsync(server, books, "Kiran Agencies");
+        await server.QueryAsync(async db =>
+        {
+            var company = await db.Companies.SingleAsync(c => c.Id == books.Company.Id);
+            company.ConfigureIntegrations(null, null, null, null, null, null, false, "Razorpay", "rzp_test_kiran", "kiran-secret", null, false);
+            return await db.SaveChangesAsync();
+        });
+        var orderType = await server.QueryAsync(db => db.VoucherTypes
+            .Where(t => t.CompanyId == books.Company.Id && t.Category == VoucherCategory.SalesOrder).Select(t => t.Id).FirstAsync());
+        var order = await server.SendAsync(books.SaleCommand(10, 100m, "Kiran Agencies") with { VoucherTypeId = orderType, IdempotencyKey = Guid.NewGuid() }, books.Owner);
+        var started = await server.SendAsync(new CreatePartyOrderGatewayPaymentCommand(order.Id, 500m), party);
+        var paymentId = "pay_" + Guid.NewGuid().ToString("N")[..14];
+        var signature = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("kiran-secret"),
+            Encoding.UTF8.GetBytes(started.GatewayOrderId + "|" + paymentId))).ToLowerInvariant();
+
+        var verified = await server.SendAsync(new VerifyPartyPaymentCommand(started.GatewayOrderId!, paymentId, signature), party);
+
+        var stored = await server.QueryAsync(db => db.PaymentGatewayOrders.SingleAsync(o => o.Id == started.PaymentGatewayOrderId));
+        var received = await server.QueryAsync(db => db.OrderPayments.SingleAsync(p => p.SalesOrderVoucherId == order.Id));
+        Assert.Equal((true, PaymentGatewayOrderStatus.Paid, paymentId, verified.ReceiptVoucherId),
+            (verified.Verified, stored.Status, stored.GatewayPaymentId, stored.ReceiptVoucherId));
+        Assert.Equal((OrderPaymentStatus.Received, paymentId, verified.ReceiptVoucherId), (received.Status, received.Reference, received.ReceiptVoucherId));
+    }
+
     private sealed class LogRecorder : ILoggerProvider, ILogger
     {
         public ConcurrentQueue<(LogLevel Level, string Message, Exception? Exception)> Entries { get; } = new();

@@ -161,6 +161,10 @@ public class VerifyPartyPaymentCommandHandler : IRequestHandler<VerifyPartyPayme
             // order is still marked paid and can be accounted-for manually, from this warning.
             _logger.LogWarning(ex, "Razorpay payment {PaymentId} on order {OrderId} is marked paid, but its receipt voucher could not be posted - enter the receipt by hand",
                 request.RazorpayPaymentId, request.RazorpayOrderId);
+            // The receipt's unsaved rows are let go, so they cannot fail the order's own save below.
+            _db.ChangeTracker.Clear();
+            _db.PaymentGatewayOrders.Attach(pgOrder);
+            if (orderPayment is not null) _db.OrderPayments.Attach(orderPayment);
         }
 
         pgOrder.MarkPaid(request.RazorpayPaymentId, receiptVoucherId);
