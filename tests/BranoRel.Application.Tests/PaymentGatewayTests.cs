@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using BranoRel.Application.Features.OrderPayments;
@@ -55,15 +56,7 @@ public class PaymentGatewayTests(ErpServer server, PaymentGatewayStub gateway) :
     [Fact]
     public async Task Dealer_starts_an_online_payment_for_its_order_and_it_stays_unpaid()
     {
-        server.Configuration["Razorpay:BaseUrl"] = gateway.Url;
-        var books = await SalesBooks.OpenAsync(server);
-        var (party, _) = await PartyLogins.CustomerAsync(server, books, "Kiran Agencies");
-        await server.QueryAsync(async db =>
-        {
-            var company = await db.Companies.SingleAsync(c => c.Id == books.Company.Id);
-            company.ConfigureIntegrations(null, null, null, null, null, null, false, "Razorpay", "rzp_test_kiran", "kiran-secret", null, false);
-            return await db.SaveChangesAsync();
-        });
+        var (books, party) = await RazorpayPartyAsync();
         var orderType = await server.QueryAsync(db => db.VoucherTypes
             .Where(t => t.CompanyId == books.Company.Id && t.Category == VoucherCategory.SalesOrder).Select(t => t.Id).FirstAsync());
         var order = await server.SendAsync(books.SaleCommand(10, 100m, "Kiran Agencies") with { VoucherTypeId = orderType, IdempotencyKey = Guid.NewGuid() }, books.Owner);
@@ -85,24 +78,18 @@ public class PaymentGatewayTests(ErpServer server, PaymentGatewayStub gateway) :
     [Fact]
     public async Task Paid_order_whose_receipt_could_not_be_posted_is_logged()
     {
-        server.Configuration["Razorpay:BaseUrl"] = gateway.Url;
         var log = new LogRecorder();
         server.Services.GetRequiredService<ILoggerFactory>().AddProvider(log);
-        var books = await SalesBooks.OpenAsync(server);
-        var (party, _) = await PartyLogins.CustomerAsync(server, books, "Kiran Agencies");
-        await server.QueryAsync(async db =>
+        var (books, party) = await RazorpayPartyAsync();
+        await server.QueryAsync(db =>
         {
-            var company = await db.Companies.SingleAsync(c => c.Id == books.Company.Id);
-            company.ConfigureIntegrations(null, null, null, null, null, null, false, "Razorpay", "rzp_test_kiran", "kiran-secret", null, false);
             db.VoucherTypes.RemoveRange(db.VoucherTypes.Where(t => t.CompanyId == books.Company.Id && t.Category == VoucherCategory.Receipt));
-            return await db.SaveChangesAsync();
+            return db.SaveChangesAsync();
         });
         var started = await server.SendAsync(new CreatePartyPaymentOrderCommand(500m), party);
         var paymentId = "pay_" + Guid.NewGuid().ToString("N")[..14];
-        var signature = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("kiran-secret"),
-            Encoding.UTF8.GetBytes(started.GatewayOrderId + "|" + paymentId))).ToLowerInvariant();
 
-        var verified = await server.SendAsync(new VerifyPartyPaymentCommand(started.GatewayOrderId!, paymentId, signature), party);
+        var verified = await server.SendAsync(new VerifyPartyPaymentCommand(started.GatewayOrderId!, paymentId, Signature(started.GatewayOrderId!, paymentId)), party);
 
         Assert.Equal((true, (Guid?)null), (verified.Verified, verified.ReceiptVoucherId));
         var stored = await server.QueryAsync(db => db.PaymentGatewayOrders.SingleAsync(o => o.Id == started.PaymentGatewayOrderId));
@@ -118,6 +105,25 @@ public class PaymentGatewayTests(ErpServer server, PaymentGatewayStub gateway) :
     [Fact]
     public async Task Verified_payment_is_marked_paid_even_when_its_receipt_voucher_is_refused_at_save()
     {
+        var (books, party) = await RazorpayPartyAsync();
+        var orderType = await server.QueryAsync(db => db.VoucherTypes
+            .Where(t => t.CompanyId == books.Company.Id && t.Category == VoucherCategory.SalesOrder).Select(t => t.Id).FirstAsync());
+        var order = await server.SendAsync(books.SaleCommand(10, 100m, "Kiran Agencies") with { VoucherTypeId = orderType, IdempotencyKey = Guid.NewGuid() }, books.Owner);
+        var started = await server.SendAsync(new CreatePartyOrderGatewayPaymentCommand(order.Id, 500m), party);
+        var paymentId = "pay_" + Guid.NewGuid().ToString("N")[..14];
+
+        var verified = await server.SendAsync(new VerifyPartyPaymentCommand(started.GatewayOrderId!, paymentId, Signature(started.GatewayOrderId!, paymentId)), party);
+
+        var stored = await server.QueryAsync(db => db.PaymentGatewayOrders.SingleAsync(o => o.Id == started.PaymentGatewayOrderId));
+        var received = await server.QueryAsync(db => db.OrderPayments.SingleAsync(p => p.SalesOrderVoucherId == order.Id));
+        Assert.Equal((true, PaymentGatewayOrderStatus.Paid, paymentId, verified.ReceiptVoucherId),
+            (verified.Verified, stored.Status, stored.GatewayPaymentId, stored.ReceiptVoucherId));
+        Assert.Equal((OrderPaymentStatus.Received, paymentId, verified.ReceiptVoucherId), (received.Status, received.Reference, received.ReceiptVoucherId));
+    }
+
+    /// <summary>Books whose company takes Razorpay payments through the gateway stand-in, and Kiran Agencies signed in as a party.</summary>
+    private async Task<(SalesBooks Books, ClaimsPrincipal Party)> RazorpayPartyAsync()
+    {
         server.Configuration["Razorpay:BaseUrl"] = gateway.Url;
         var books = await SalesBooks.OpenAsync(server);
         var (party, _) = await PartyLogins.CustomerAsync(server, books, "Kiran Agencies");
@@ -127,22 +133,13 @@ public class PaymentGatewayTests(ErpServer server, PaymentGatewayStub gateway) :
             company.ConfigureIntegrations(null, null, null, null, null, null, false, "Razorpay", "rzp_test_kiran", "kiran-secret", null, false);
             return await db.SaveChangesAsync();
         });
-        var orderType = await server.QueryAsync(db => db.VoucherTypes
-            .Where(t => t.CompanyId == books.Company.Id && t.Category == VoucherCategory.SalesOrder).Select(t => t.Id).FirstAsync());
-        var order = await server.SendAsync(books.SaleCommand(10, 100m, "Kiran Agencies") with { VoucherTypeId = orderType, IdempotencyKey = Guid.NewGuid() }, books.Owner);
-        var started = await server.SendAsync(new CreatePartyOrderGatewayPaymentCommand(order.Id, 500m), party);
-        var paymentId = "pay_" + Guid.NewGuid().ToString("N")[..14];
-        var signature = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("kiran-secret"),
-            Encoding.UTF8.GetBytes(started.GatewayOrderId + "|" + paymentId))).ToLowerInvariant();
-
-        var verified = await server.SendAsync(new VerifyPartyPaymentCommand(started.GatewayOrderId!, paymentId, signature), party);
-
-        var stored = await server.QueryAsync(db => db.PaymentGatewayOrders.SingleAsync(o => o.Id == started.PaymentGatewayOrderId));
-        var received = await server.QueryAsync(db => db.OrderPayments.SingleAsync(p => p.SalesOrderVoucherId == order.Id));
-        Assert.Equal((true, PaymentGatewayOrderStatus.Paid, paymentId, verified.ReceiptVoucherId),
-            (verified.Verified, stored.Status, stored.GatewayPaymentId, stored.ReceiptVoucherId));
-        Assert.Equal((OrderPaymentStatus.Received, paymentId, verified.ReceiptVoucherId), (received.Status, received.Reference, received.ReceiptVoucherId));
+        return (books, party);
     }
+
+    /// <summary>The checkout's signature of a payment on an order, keyed with the company's Razorpay secret.</summary>
+    private static string Signature(string gatewayOrderId, string paymentId)
+        => Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("kiran-secret"),
+            Encoding.UTF8.GetBytes(gatewayOrderId + "|" + paymentId))).ToLowerInvariant();
 
     private sealed class LogRecorder : ILoggerProvider, ILogger
     {

@@ -276,8 +276,8 @@ public partial class ScreenJobTests
         Assert.Equal(before, (await s.Client.Ledgers.GetAllAsync(s.CompanyId, 1, 100000)).Items.Count);
     }
 
-    [AvaloniaFact]
-    public async Task A_purchase_voucher_type_is_made_altered_set_default_and_deleted()
+    /// <summary>The voucher types screen, drawn wide and refreshed until its list is in.</summary>
+    private async Task<(Session Session, VoucherTypesViewModel Vm, Window Window)> VoucherTypesScreen()
     {
         var s = await SignedIn();
         var vm = new VoucherTypesViewModel(s.Client, s.Settings, AppShell);
@@ -285,6 +285,13 @@ public partial class ScreenJobTests
         w.Width = 1600;
         Click(w, "Refresh");
         await Shown(() => !vm.IsLoading && vm.VoucherTypes.Count > 0);
+        return (s, vm, w);
+    }
+
+    [AvaloniaFact]
+    public async Task A_purchase_voucher_type_is_made_altered_set_default_and_deleted()
+    {
+        var (s, vm, w) = await VoucherTypesScreen();
         async Task<BranoRel.Application.Features.Vouchers.Dtos.VoucherTypeDto?> ReadBack() =>
             (await s.Client.VoucherTypes.GetAllAsync(s.CompanyId)).SingleOrDefault(t => t.Name == "Purchase Bills");
 
@@ -319,12 +326,7 @@ public partial class ScreenJobTests
     [AvaloniaFact]
     public async Task Altering_the_sales_type_then_making_a_pos_counter_shows_each_form_its_own_fields()
     {
-        var s = await SignedIn();
-        var vm = new VoucherTypesViewModel(s.Client, s.Settings, AppShell);
-        var w = Draw(new VoucherTypesView { DataContext = vm });
-        w.Width = 1600;
-        Click(w, "Refresh");
-        await Shown(() => !vm.IsLoading && vm.VoucherTypes.Count > 0);
+        var (_, vm, w) = await VoucherTypesScreen();
         CheckBox PosToggle() => w.GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, "Use as a POS billing counter"));
 
         // The built-in Sales type: its name is fixed and it offers no POS toggle.
