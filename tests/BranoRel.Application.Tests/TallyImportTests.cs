@@ -67,6 +67,26 @@ public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClass
     }
 
     [Fact]
+    public async Task A_new_group_under_primary_is_top_level_and_keeps_its_new_sub_group()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        using var file = new TempXml("""
+            <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
+              <TALLYMESSAGE><GROUP NAME="North Zone"><PARENT>Primary</PARENT></GROUP></TALLYMESSAGE>
+              <TALLYMESSAGE><GROUP NAME="Pune Dealers"><PARENT>North Zone</PARENT></GROUP></TALLYMESSAGE>
+            </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+            """);
+
+        var result = await server.SendAsync(new ImportTallyMastersCommand(company.Id, file.Path, LedgerOnly: false), owner);
+
+        var groups = await server.QueryAsync(db => db.AccountGroups.Where(g => g.CompanyId == company.Id).ToDictionaryAsync(g => g.Name));
+        Assert.Null(groups["North Zone"].ParentGroupId);
+        Assert.Equal(groups["North Zone"].Id, groups["Pune Dealers"].ParentGroupId);
+        Assert.DoesNotContain(result.Warnings, w => w.Contains("not found"));
+    }
+
+    [Fact]
     public async Task Tally_vouchers_import_posts_the_sale_once()
     {
         var owner = await server.OwnerAsync();

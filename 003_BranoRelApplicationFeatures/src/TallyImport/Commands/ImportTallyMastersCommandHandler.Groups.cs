@@ -214,7 +214,8 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
             {
                 var g = remaining[i];
                 Guid? parentId = null;
-                if (!string.IsNullOrWhiteSpace(g.ParentName))
+                if (!string.IsNullOrWhiteSpace(g.ParentName)
+                    && !g.ParentName.Equals("Primary", StringComparison.OrdinalIgnoreCase))
                 {
                     // Passes run from the end of the list backwards so RemoveAt(i) never shifts an
                     // entry that this pass has not yet looked at.
