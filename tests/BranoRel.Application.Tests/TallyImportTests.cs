@@ -87,6 +87,31 @@ public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClass
     }
 
     [Fact]
+    public async Task A_top_level_group_is_not_nested_under_its_own_sub_group_on_re_import()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        using var first = new TempXml("""
+            <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
+              <TALLYMESSAGE><GROUP NAME="North Zone"><PARENT>Primary</PARENT></GROUP></TALLYMESSAGE>
+              <TALLYMESSAGE><GROUP NAME="Pune Dealers"><PARENT>North Zone</PARENT></GROUP></TALLYMESSAGE>
+            </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+            """);
+        using var again = new TempXml("""
+            <ENVELOPE><BODY><IMPORTDATA><REQUESTDATA>
+              <TALLYMESSAGE><GROUP NAME="North Zone"><PARENT>Pune Dealers</PARENT></GROUP></TALLYMESSAGE>
+            </REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>
+            """);
+        await server.SendAsync(new ImportTallyMastersCommand(company.Id, first.Path, LedgerOnly: false), owner);
+
+        var result = await server.SendAsync(new ImportTallyMastersCommand(company.Id, again.Path, LedgerOnly: false), owner);
+
+        var north = await server.QueryAsync(db => db.AccountGroups.SingleAsync(g => g.CompanyId == company.Id && g.Name == "North Zone"));
+        Assert.Null(north.ParentGroupId);
+        Assert.Contains(result.Warnings, w => w.Contains("would create a loop"));
+    }
+
+    [Fact]
     public async Task Tally_vouchers_import_posts_the_sale_once()
     {
         var owner = await server.OwnerAsync();

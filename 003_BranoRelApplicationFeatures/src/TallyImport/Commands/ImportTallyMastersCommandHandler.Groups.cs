@@ -276,9 +276,11 @@ public partial class ImportTallyMastersCommandHandler : IRequestHandler<ImportTa
             if (hasDesiredParent && group.ParentGroupId != desiredParentId)
             {
                 // A top-level group is only nested through HealParentFromImport, which this branch
-                // also uses for system groups. Moving an already nested group goes through
-                // MoveUnder below, and only for non-system groups.
-                if (group.ParentGroupId is null && desiredParentId is { } healParent)
+                // also uses for system groups, unless that would close a loop (then the check below
+                // warns). Moving an already nested group goes through MoveUnder below, and only for
+                // non-system groups.
+                if (group.ParentGroupId is null && desiredParentId is { } healParent
+                    && !WouldCreateGroupCycle(trackedGroups, existingId, healParent))
                 {
                     try
                     {
