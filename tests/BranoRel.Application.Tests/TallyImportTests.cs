@@ -257,6 +257,20 @@ public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClass
         Assert.Equal([(issue.Id, "Dismissed")], issues.Select(i => (i.Id, i.Status)));
     }
 
+    [Fact]
+    public async Task Saving_a_tally_company_already_mapped_to_another_company_is_refused()
+    {
+        var owner = await server.OwnerAsync();
+        var first = await server.CreateCompanyAsync();
+        var second = await server.CreateCompanyAsync();
+        var dto = new Features.TallyImport.Dtos.UpdateTallySyncConfigurationDto(false,
+            Domain.Entities.Accounting.TallySyncMethod.DirectHttp, "http://localhost:9009", "Tally Co " + Guid.NewGuid().ToString("N")[..8], 15, "", true, true);
+        await server.SendAsync(new UpdateTallySyncConfigCommand(first.Id, dto), owner);
+
+        await Assert.ThrowsAsync<ConflictException>(() => server.SendAsync(
+            new UpdateTallySyncConfigCommand(second.Id, dto with { TallyCompanyName = dto.TallyCompanyName.ToUpper() }), owner));
+    }
+
     private sealed class TempXml : IDisposable
     {
         public TempXml(string xml)

@@ -116,6 +116,17 @@ public class EmbeddedHostTests(HostFixture fixture) : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task Enabling_sync_with_a_tally_company_already_mapped_to_another_company_is_refused()
+    {
+        var (client, _, first) = await OwnerWithCompanyAsync("Tally Map First Traders");
+        var (other, _, second) = await OwnerWithCompanyAsync("Tally Map Second Traders");
+        await client.TallySync.EnableSyncAsync(first, true, "Shared Tally Co");
+
+        var ex = await Assert.ThrowsAsync<ApiException>(() => other.TallySync.EnableSyncAsync(second, true, "shared tally co"));
+        Assert.Equal(HttpStatusCode.Conflict, ex.StatusCode);
+    }
+
+    [Fact]
     public async Task A_journal_voucher_on_listed_ledgers_is_saved_listed_and_in_the_trial_balance()
     {
         var (client, _, companyId) = await OwnerWithCompanyAsync("Voucher Test Traders");

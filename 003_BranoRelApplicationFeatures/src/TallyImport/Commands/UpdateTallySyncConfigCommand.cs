@@ -29,6 +29,29 @@ public class UpdateTallySyncConfigCommandHandler : IRequestHandler<UpdateTallySy
 
     public async Task<TallySyncConfigurationDto> Handle(UpdateTallySyncConfigCommand request, CancellationToken cancellationToken)
     {
+        // A Tally company already mapped to another active ConnectERP company is refused, as
+        // map-tally-company refuses it: one Tally company can feed only one ConnectERP company.
+        var name = request.Dto.TallyCompanyName?.Trim();
+        if (!string.IsNullOrEmpty(name))
+        {
+            var mappedTo = await _db.TallySyncConfigurations.AsNoTracking()
+                .Join(_db.Companies.AsNoTracking(), c => c.CompanyId, co => co.Id,
+                    (c, co) => new { c, co })
+                .Where(x => x.c.CompanyId != request.CompanyId
+                            && x.co.IsActive
+                            && x.c.TallyCompanyName != null
+                            && x.c.TallyCompanyName.ToUpper() == name.ToUpper())
+                .Select(x => x.co.Name)
+                .FirstOrDefaultAsync(cancellationToken);
+
+            if (mappedTo is not null)
+            {
+                throw new BranoRel.Shared.Exceptions.ConflictException(
+                    $"Tally company '{name}' is already mapped to ConnectERP company '{mappedTo}'. " +
+                    "One Tally company can feed only one ConnectERP company.");
+            }
+        }
+
         // Looked up by company only, so at most one configuration row per company is assumed;
         // FirstOrDefault takes the first if more exist.
         var config = await _db.TallySyncConfigurations
