@@ -55,9 +55,9 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         }
         // Font and fill-page take effect at once (not held back for Apply).
         void Set(object? _) => _vm.Change(l => { l.Page.FontFamily = s.FontFamily; l.Page.FillPage = s.FillPage; });
-        // This parses the value's text with the invariant culture and returns fb (default 0) when
-        // that text does not parse.
-        decimal Val(Func<decimal> get, decimal fb = 0m) { return !decimal.TryParse(get().ToString(), NumberStyles.Any, Inv, out var x) ? fb : x; }
+        // This writes the value and parses its text back with the invariant culture, and returns
+        // fb (default 0) when that text does not parse.
+        decimal Val(Func<decimal> get, decimal fb = 0m) { return !decimal.TryParse(get().ToString(Inv), NumberStyles.Any, Inv, out var x) ? fb : x; }
 
         (string Name, Action Use)[] presets = _vm.IsLabel
             // A label roll and the A4 sheet the same labels come on.
