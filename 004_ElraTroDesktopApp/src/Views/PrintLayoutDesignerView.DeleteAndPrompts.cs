@@ -46,9 +46,9 @@ public sealed partial class PrintLayoutDesignerView : UserControl
         panel.Children.Add(DesignerView.ButtonRow(blank, ok));
         w.Content = panel;
         await w.ShowDialog(VisualRoot as Window);
-        // Choosing "Without document" closes the dialog with no id, so no preview is loaded in
-        // that case or when the window is simply closed.
-        if (chosen && voucherId.HasValue) await _vm!.RenderPreviewAsync(voucherId.Value);
+        // Choosing "Without document" closes the dialog with no id, which renders the sample data;
+        // closing the window without a choice loads no preview.
+        if (chosen) await _vm!.RenderPreviewAsync(voucherId);
 
         async Task RunSearchAsync()
         {
