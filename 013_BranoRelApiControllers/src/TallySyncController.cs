@@ -136,24 +136,7 @@ public class TallySyncController : BaseApiController
         // one active ConnectERP company.
         var storedName = tallyCompanyName ?? (config?.TallyCompanyName is null ? company.Name : null);
         if (storedName is not null)
-        {
-            var mappedTo = await db.TallySyncConfigurations.AsNoTracking()
-                .Join(db.Companies.AsNoTracking(), c => c.CompanyId, co => co.Id,
-                    (c, co) => new { c, co })
-                .Where(x => x.c.CompanyId != companyId
-                            && x.co.IsActive
-                            && x.c.TallyCompanyName != null
-                            && x.c.TallyCompanyName.ToUpper() == storedName.ToUpper())
-                .Select(x => x.co.Name)
-                .FirstOrDefaultAsync(ct);
-
-            if (mappedTo is not null)
-            {
-                throw new BranoRel.Shared.Exceptions.ConflictException(
-                    $"Tally company '{storedName}' is already mapped to ConnectERP company '{mappedTo}'. " +
-                    "One Tally company can feed only one ConnectERP company.");
-            }
-        }
+            await UpdateTallySyncConfigCommandHandler.EnsureTallyCompanyNotMappedElsewhereAsync(db, companyId, storedName, ct);
 
         // The first call creates a configuration with defaults. The enabled flag drives both
         // auto-sync and auto-export together.

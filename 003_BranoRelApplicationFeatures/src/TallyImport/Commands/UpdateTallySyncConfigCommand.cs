@@ -30,27 +30,10 @@ public class UpdateTallySyncConfigCommandHandler : IRequestHandler<UpdateTallySy
     public async Task<TallySyncConfigurationDto> Handle(UpdateTallySyncConfigCommand request, CancellationToken cancellationToken)
     {
         // A Tally company already mapped to another active ConnectERP company is refused, as
-        // map-tally-company refuses it: one Tally company can feed only one ConnectERP company.
+        // map-tally-company refuses it.
         var name = request.Dto.TallyCompanyName?.Trim();
         if (!string.IsNullOrEmpty(name))
-        {
-            var mappedTo = await _db.TallySyncConfigurations.AsNoTracking()
-                .Join(_db.Companies.AsNoTracking(), c => c.CompanyId, co => co.Id,
-                    (c, co) => new { c, co })
-                .Where(x => x.c.CompanyId != request.CompanyId
-                            && x.co.IsActive
-                            && x.c.TallyCompanyName != null
-                            && x.c.TallyCompanyName.ToUpper() == name.ToUpper())
-                .Select(x => x.co.Name)
-                .FirstOrDefaultAsync(cancellationToken);
-
-            if (mappedTo is not null)
-            {
-                throw new BranoRel.Shared.Exceptions.ConflictException(
-                    $"Tally company '{name}' is already mapped to ConnectERP company '{mappedTo}'. " +
-                    "One Tally company can feed only one ConnectERP company.");
-            }
-        }
+            await EnsureTallyCompanyNotMappedElsewhereAsync(_db, request.CompanyId, name, cancellationToken);
 
         // Looked up by company only, so at most one configuration row per company is assumed;
         // FirstOrDefault takes the first if more exist.
@@ -174,5 +157,29 @@ public class UpdateTallySyncConfigCommandHandler : IRequestHandler<UpdateTallySy
             config.BusinessHoursOnly,
             config.BusinessHoursStartTime ?? "09:00",
             config.BusinessHoursEndTime ?? "20:00");
+    }
+
+    /// <summary>
+    /// Throws a conflict naming the active company that already holds this Tally company (compared
+    /// case-insensitively): one Tally company can feed only one ConnectERP company.
+    /// </summary>
+    public static async Task EnsureTallyCompanyNotMappedElsewhereAsync(IApplicationDbContext db, Guid companyId, string name, CancellationToken ct)
+    {
+        var mappedTo = await db.TallySyncConfigurations.AsNoTracking()
+            .Join(db.Companies.AsNoTracking(), c => c.CompanyId, co => co.Id,
+                (c, co) => new { c, co })
+            .Where(x => x.c.CompanyId != companyId
+                        && x.co.IsActive
+                        && x.c.TallyCompanyName != null
+                        && x.c.TallyCompanyName.ToUpper() == name.ToUpper())
+            .Select(x => x.co.Name)
+            .FirstOrDefaultAsync(ct);
+
+        if (mappedTo is not null)
+        {
+            throw new BranoRel.Shared.Exceptions.ConflictException(
+                $"Tally company '{name}' is already mapped to ConnectERP company '{mappedTo}'. " +
+                "One Tally company can feed only one ConnectERP company.");
+        }
     }
 }
