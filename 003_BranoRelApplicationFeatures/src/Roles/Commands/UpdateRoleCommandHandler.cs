@@ -44,7 +44,7 @@ public class UpdateRoleCommandHandler : IRequestHandler<UpdateRoleCommand, RoleD
         {
             // A role may not be renamed to a name already taken
             // (case-insensitively) by another existing role.
-            var nameTaken = await _db.Roles.AnyAsync(r => r.Id != request.RoleId && r.Name.ToLower() == request.Name.ToLower(), cancellationToken);
+            var nameTaken = await _db.Roles.AnyAsync(r => r.Id != request.RoleId && r.Name.ToLower() == request.Name.Trim().ToLower(), cancellationToken);
             if (nameTaken)
                 throw new ConflictException($"A role named '{request.Name}' already exists.");
             // Renaming onto a name a soft-deleted role still holds — free it first.
