@@ -271,6 +271,26 @@ public class TallyImportTests(ErpServer server, TallyStubFixture tally) : IClass
             new UpdateTallySyncConfigCommand(second.Id, dto with { TallyCompanyName = dto.TallyCompanyName.ToUpper() }), owner));
     }
 
+    [Fact]
+    public async Task A_user_whose_only_branch_is_suspended_gets_no_branch_export()
+    {
+        var owner = await server.OwnerAsync();
+        var company = await server.CreateCompanyAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        await server.SendAsync(new Features.Branches.Commands.CreateBranchCommand(company.Id, "HO", "Head Office", IsHeadquarters: true), owner);
+        var nashik = await server.SendAsync(new Features.Branches.Commands.CreateBranchCommand(company.Id, "NSK", "Nashik"), owner);
+        var role = await server.SendAsync(new Features.Roles.Commands.CreateRoleCommand("Tally Clerk " + tag, "", ["DataImport.Manage"]), owner);
+        var email = $"tally.{tag}@example.com";
+        var clerk = await server.SendAsync(new Features.Users.Commands.CreateUserCommand("Tally Clerk", email, "Clerk@12345", [role.Id], [company.Id]), owner);
+        await server.SendAsync(new Features.BranchSync.Policy.SetUserBranchAccessCommand(company.Id, clerk.Id, [nashik.Id]), owner);
+        await server.SendAsync(new Features.Branches.Commands.SetBranchStatusCommand(company.Id, nashik.Id, BranchActivationStatus.Suspended), owner);
+
+        var signedIn = await server.SignInAsync(email, "Clerk@12345");
+
+        await Assert.ThrowsAsync<FluentValidation.ValidationException>(() => server.SendAsync(
+            new Features.TallyImport.Queries.DownloadBranchTallyExportQuery(company.Id, "Vouchers"), signedIn));
+    }
+
     private sealed class TempXml : IDisposable
     {
         public TempXml(string xml)

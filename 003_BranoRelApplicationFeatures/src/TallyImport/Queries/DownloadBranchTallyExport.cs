@@ -122,8 +122,10 @@ public sealed class DownloadBranchTallyExportQueryHandler
         {
             // null = no branch filter (every branch + Company-level data);
             // otherwise exactly the chosen branches. (Empty = the user has NO
-            // branch access - export nothing, not everything.)
+            // branch access - export nothing; the export service would read it as every branch.)
             var scopedIds = branchIdList;
+            if (scopedIds is { Count: 0 })
+                throw new FluentValidation.ValidationException("None of the active branches is one you work with.");
 
             // Optional Tally company name to carry on the export.
             var personAsBranch = string.IsNullOrWhiteSpace(request.TallyCompanyName)
