@@ -46,8 +46,8 @@ public class GetCustomerActivePricingQueryHandler : IRequestHandler<GetCustomerA
         // History is returned for every branch — including the no-slab case.
         // An operator might invoice a customer with no contracted slab right
         // now, but who has a history of paying 500 for pallets. We want the
-        // form to offer that as a suggestion. Clean separation: ActivePriceList
-        // is null/IsPresent=false; LastBilledRates is populated. Either signal
+        // form to offer that as a suggestion. Clean separation: PriceListId
+        // is null/HasActiveSlab=false; LastBilledRates is populated. Either signal
         // is useful to the UI.
         var rates = await GetCustomerLastBilledRatesQueryHandler.LoadAsync(
             _context, request.CompanyId, request.LedgerId, request.VoucherDate, cancellationToken);
@@ -55,7 +55,7 @@ public class GetCustomerActivePricingQueryHandler : IRequestHandler<GetCustomerA
         // map.
         var lastBilledRates = new Dictionary<Guid, decimal>(rates);
 
-        // A customer with no active assignment on the date gets IsPresent false and no rates, but
+        // A customer with no active assignment on the date gets HasActiveSlab false and no rates, but
         // still receives its billing history.
         if (assignment is null)
         {

@@ -12,7 +12,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BranoRel.Application.Features.Reports.Queries;
 
 /// <summary>
-/// Item movement ranked by quantity sold, using the FIFO cost of goods sold
+/// Item movement ranked by net quantity sold, with the sales value
 /// per item. Period defaults to the current month; <c>StockGroupId</c> optionally
 /// scopes to an item-group subtree.
 /// </summary>
