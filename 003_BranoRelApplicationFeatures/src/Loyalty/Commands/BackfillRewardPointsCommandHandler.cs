@@ -56,7 +56,7 @@ public class BackfillRewardPointsCommandHandler : IRequestHandler<BackfillReward
             .AsNoTracking()
             .Where(v => v.CompanyId == request.CompanyId
                         && v.Status == Domain.Enums.VoucherStatus.Posted
-                        && (v.VoucherType.Category == Domain.Enums.VoucherCategory.Receipt
+                        && (v.VoucherType.Category == Domain.Enums.VoucherCategory.PosInvoice
                             || v.VoucherType.Category == Domain.Enums.VoucherCategory.Sales
                             || v.VoucherType.Category == Domain.Enums.VoucherCategory.CreditNote))
             .Select(v => v.Id)
@@ -83,7 +83,7 @@ public class BackfillRewardPointsCommandHandler : IRequestHandler<BackfillReward
             }
         }
 
-        // Eligible always equals Accrued plus Skipped, since every pending voucher lands in
+        // CandidateVouchers always equals Accrued plus Skipped, since every pending voucher lands in
         // exactly one of the two.
         return new BackfillRewardPointsResultDto(IsEnabled: true, CandidateVouchers: pending.Count, Accrued: accrued, SkippedNoPoints: skipped);
     }

@@ -122,7 +122,7 @@ public static class OrderNotifications
                      : after < -0.005m ? $" You have paid ₹{paid:N2}, which covers it - the extra ₹{-after:N2} stays as credit on your account."
                      : $" You have paid ₹{paid:N2}, which covers it in full.";
         }
-        // The reason and changes texts come from outside, so the message is clipped to 1000
+        // The changes text comes from outside, so the message is clipped to 1000
         // characters.
         return ("Your order was updated", Clip(message, 1000));
     }
