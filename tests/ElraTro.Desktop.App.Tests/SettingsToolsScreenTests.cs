@@ -18,6 +18,7 @@ using ElraTro.Desktop.App.Views;
 using ElraTro.Desktop.Client;
 using ElraTro.Desktop.Client.Apis;
 using ElraTro.Desktop.Core.Settings;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ElraTro.Desktop.App.Tests;
 
@@ -89,6 +90,30 @@ public partial class ScreenJobTests
         var saved = await s.Client.Companies.GetByIdAsync(s.CompanyId);
         Assert.Equal(("Settings Traders Bengaluru", "29AAACS1234K1Z1", "AAACS1234K"), (saved.Name, saved.Gstin, saved.Pan));
         Assert.Equal(("Settings Traders Bengaluru", "29AAACS1234K1Z1"), (Box(w, "Company name").Text, Box(w, "GSTIN").Text));
+    }
+
+    [AvaloniaFact]
+    public async Task Company_settings_save_for_a_role_that_manages_the_company_but_cannot_see_reports()
+    {
+        var s = await OwnCompany(await SignedIn(), "Office Admin Traders");
+        var role = await s.Client.Administration.CreateRoleAsync(new("Office Admin", "company settings", ["Companies.View", "Companies.Manage", "Vouchers.View"]));
+        await s.Client.Administration.CreateUserAsync(new BranoRel.Application.Features.Users.Commands.CreateUserCommand(
+            "Office Admin", "officeadmin@example.com", "OfficePass2026", [role.Id], [s.CompanyId]));
+        var client = new ServiceCollection().AddElraTroClient(o => o.BaseUrl = fixture.BaseUrl)
+            .BuildServiceProvider().GetRequiredService<IElraTroClient>();
+        var settings = new LocalSettingsStore(Path.Combine(Directory.CreateTempSubdirectory("elratro-office-").FullName, "settings.json"));
+        await new LoginViewModel(client, settings) { Email = "officeadmin@example.com", Password = "OfficePass2026" }.LoginAsync();
+        settings.Set("ActiveCompanyId", s.CompanyId);
+        var vm = new CompanySettingsViewModel(client, settings);
+        await vm.LoadAsync();
+        var w = Show(new CompanySettingsView { DataContext = vm });
+
+        Box(w, "Company name").Text = "Office Admin Traders Mysuru";
+        await Click(w, "Save (Ctrl+S)");
+
+        Assert.Null(vm.ErrorMessage);
+        Assert.Equal("Settings saved.", vm.StatusMessage);
+        Assert.Equal("Office Admin Traders Mysuru", (await client.Companies.GetByIdAsync(s.CompanyId)).Name);
     }
 
     [AvaloniaFact]

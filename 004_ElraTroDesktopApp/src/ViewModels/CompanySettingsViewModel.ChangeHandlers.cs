@@ -10,10 +10,10 @@ public partial class CompanySettingsViewModel : ViewModelBase, IKeyboardScreen
 {
 
     /// <summary>
-    /// Both pickers start at code 0 until settings load.
+    /// Both pickers stay null until settings load, so a save sends no margin method then.
     /// </summary>
-    [ObservableProperty] private MarginCostingOption _selectedMargin = new("0", "Rate excluding tax", string.Empty);
-    [ObservableProperty] private MarginCostingOption _selectedProductionCost = new("0", "Material cost only", string.Empty);
+    [ObservableProperty] private MarginCostingOption? _selectedMargin;
+    [ObservableProperty] private MarginCostingOption? _selectedProductionCost;
 
     [ObservableProperty]
     private CodeLabel? _templateChannel;
