@@ -51,12 +51,15 @@ public class UsersTests(ErpServer server)
     }
 
     [Fact]
-    public async Task Renaming_a_role_to_a_taken_name_with_a_trailing_space_is_refused_as_a_conflict()
+    public async Task A_taken_role_name_with_a_trailing_space_is_refused_as_a_conflict_on_create_and_rename()
     {
         var owner = await server.OwnerAsync();
         var tag = Guid.NewGuid().ToString("N")[..6];
         await server.SendAsync(new CreateRoleCommand("Cashier " + tag, "", []), owner);
         var clerk = await server.SendAsync(new CreateRoleCommand("Clerk " + tag, "", []), owner);
+
+        await Assert.ThrowsAsync<ConflictException>(() => server.SendAsync(
+            new CreateRoleCommand("cashier " + tag + " ", "", []), owner));
 
         await Assert.ThrowsAsync<ConflictException>(() => server.SendAsync(
             new UpdateRoleCommand(clerk.Id, "cashier " + tag + " ", "", []), owner));

@@ -32,7 +32,7 @@ public class CreateRoleCommandHandler : IRequestHandler<CreateRoleCommand, RoleD
     public async Task<RoleDto> Handle(CreateRoleCommand request, CancellationToken cancellationToken)
     {
         // Names are compared case-insensitively, so "Sales" blocks "sales".
-        var nameInUse = await _db.Roles.AnyAsync(r => r.Name.ToLower() == request.Name.ToLower(), cancellationToken);
+        var nameInUse = await _db.Roles.AnyAsync(r => r.Name.ToLower() == request.Name.Trim().ToLower(), cancellationToken);
         if (nameInUse)
             throw new ConflictException($"A role named '{request.Name}' already exists.");
 
