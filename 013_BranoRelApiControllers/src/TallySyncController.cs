@@ -233,23 +233,8 @@ public class TallySyncController : BaseApiController
         {
             // The comparison is case-insensitive and excludes this company. Mappings held by
             // inactive companies are ignored, so a deactivated company's Tally name can be reused.
-            var mappedTo = await db.TallySyncConfigurations.AsNoTracking()
-                .Join(db.Companies.AsNoTracking(), c => c.CompanyId, co => co.Id,
-                    (c, co) => new { c, co })
-                .Where(x => x.c.CompanyId != companyId
-                            && x.co.IsActive
-                            && x.c.TallyCompanyName != null
-                            && x.c.TallyCompanyName.ToUpper() == name.ToUpper())
-                .Select(x => x.co.Name)
-                .FirstOrDefaultAsync(ct);
-
             // A clash returns a conflict naming the company that already holds the Tally company.
-            if (mappedTo is not null)
-            {
-                throw new BranoRel.Shared.Exceptions.ConflictException(
-                    $"Tally company '{name}' is already mapped to ConnectERP company '{mappedTo}'. " +
-                    "One Tally company can feed only one ConnectERP company.");
-            }
+            await UpdateTallySyncConfigCommandHandler.EnsureTallyCompanyNotMappedElsewhereAsync(db, companyId, name, ct);
         }
 
         var config = await db.TallySyncConfigurations
