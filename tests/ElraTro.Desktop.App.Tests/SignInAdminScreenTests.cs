@@ -96,13 +96,15 @@ public partial class ScreenJobTests
     [AvaloniaFact]
     public async Task Recover_access_on_the_sign_in_screen_opens_the_recovery_screen_and_back()
     {
-        var window = Draw(new LoginView { DataContext = Shell.Login });
-        await Until(() => !Shell.Login.IsStarting);
+        // A shell of its own, past its start check, so no licence lock left over from another test lands mid-job.
+        var shell = new SessionServices(await SignedIn(), fixture).Shell();
+        await Until(() => shell.CurrentContent is LicenseViewModel);
+        var window = Draw(new LoginView { DataContext = shell.Login });
         await Press(window, "Can't sign in? Recover access");
 
-        var recovery = Assert.IsType<AccessRecoveryViewModel>(Shell.CurrentContent);
+        var recovery = Assert.IsType<AccessRecoveryViewModel>(shell.CurrentContent);
         recovery.Close();
-        Assert.Same(Shell.Login, Shell.CurrentContent);
+        Assert.Same(shell.Login, shell.CurrentContent);
     }
 
     [AvaloniaFact]
